@@ -1,0 +1,224 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using Rebex.SftpServer;
+
+internal static partial class AclNativeMethods
+{
+	private const string AuthzDll = "authz.dll";
+
+	private static readonly IntPtr s_resourceManager;
+
+	[DllImport("advapi32.dll", EntryPoint = "GetNamedSecurityInfo", CharSet = CharSet.Auto)]
+	private static extern int GetNamedSecurityInfo(string objectName, SeObjectKind objectType,
+	                                               SecurityInformationFlags securityInfo, out IntPtr ownerSid,
+	                                               out IntPtr groupSid, out IntPtr dacl, out IntPtr sacl,
+	                                               out IntPtr securityDescriptor);
+
+	[DllImport(AuthzDll, EntryPoint = "AuthzInitializeContextFromSid", CharSet = CharSet.Unicode, SetLastError = true,
+		CallingConvention = CallingConvention.StdCall)]
+	private static extern bool AuthzInitializeContextFromSid(int flags, IntPtr userSid, IntPtr resourceManager,
+	                                                         IntPtr expirationTime, LocallyUniqueId identifier,
+	                                                         IntPtr dynamicGroupArgs, out IntPtr clientContext);
+
+	[DllImport(AuthzDll, EntryPoint = "AuthzFreeResourceManager", SetLastError = true)]
+	private static extern bool AuthzFreeResourceManager(IntPtr resourceManager);
+
+	[DllImport(AuthzDll, EntryPoint = "AuthzInitializeResourceManager", CharSet = CharSet.Unicode, SetLastError = true,
+		CallingConvention = CallingConvention.StdCall)]
+	private static extern bool AuthzInitializeResourceManager(int flags, IntPtr accessCheck, IntPtr computeDynamicGroups,
+	                                                          IntPtr freeDynamicGroups, string name,
+	                                                          out IntPtr resourceManager);
+
+	[DllImport(AuthzDll, EntryPoint = "AuthzAccessCheck", ExactSpelling = true, CharSet = CharSet.Unicode,
+		SetLastError = true)]
+	private static extern bool AuthzAccessCheck(int flags, IntPtr clientContext, ref AuthzAccessRequest request,
+	                                            IntPtr auditEvent, IntPtr securityDescriptor,
+	                                            byte[] optionalSecurityDescriptorArray,
+	                                            int optionalSecurityDescriptorCount, ref AuthzAccessReply reply,
+	                                            out IntPtr auditInfo);
+
+	[DllImport("kernel32.dll", EntryPoint = "LocalFree", SetLastError = true)]
+	private static extern IntPtr LocalFree(IntPtr memory);
+
+	/// <summary>
+	/// Runs once per process before any member is used; if the resource manager cannot be created
+	/// the type fails to initialise and every later call throws.
+	/// </summary>
+	static AclNativeMethods()
+	{
+		if (!AuthzInitializeResourceManager(1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, null, out s_resourceManager))
+		{
+			throw CreateWin32Exception();
+		}
+	}
+
+	/// <summary>
+	/// True only when the right is granted to this SID directly in the list LsaRights returns; the
+	/// right name is compared exactly.
+	/// </summary>
+	public static bool HasServiceLogonRight(SecurityIdentifier sid)
+	{
+		return LsaRights.vlr(sid).Contains("SeServiceLogonRight");
+	}
+
+	public static string GetAccountName(SecurityIdentifier sid)
+	{
+		// Translate throws when the SID cannot be mapped to an account name.
+		var account = (NTAccount) sid.Translate(typeof(NTAccount));
+		return account.Value;
+	}
+
+	/// <summary>
+	/// Returns only rights that were requested and whose matching OpenFlags bits are absent from
+	/// the value ucc yields for this SID and path. Example: requesting Read | Delete when only
+	/// OpenFlags.OwnerRead is set returns Read.
+	/// </summary>
+	public static FileAccessRights GetFileAccessRights(string path, SecurityIdentifier sid,
+	                                                   FileAccessRights requestedRights)
+	{
+		var state = new AccessCheckState();
+		state.Rights = requestedRights;
+
+		var ret = FileAccessRights.None;
+		// Must be set before the CheckRight calls, which read it through the shared state.
+		state.Source = ucc(sid, path);
+		ret |= CheckRight(FileAccessRights.Read, OpenFlags.Read, ref state);
+		// Write is reported only when neither Write nor Append is set, because HasFlag needs every
+		// bit of the combined mask.
+		ret |= CheckRight(FileAccessRights.Write, OpenFlags.Write | OpenFlags.Append, ref state);
+		ret |= CheckRight(FileAccessRights.Delete, OpenFlags.OwnerRead, ref state);
+		return ret;
+	}
+
+	/// <summary>
+	/// Returns null, not None, when the service definition or its account SID cannot be found, so
+	/// callers can tell "no service account" from "no rights".
+	/// </summary>
+	public static FileAccessRights? GetServiceFileAccessRights(string path, FileAccessRights requestedRights)
+	{
+		var definition = ServiceDefinitions.GetSftpDefinition(false);
+		var sid = definition != null ? ServiceDefinitions.GetSecurityIdentifier(definition) : null;
+		if (sid == null)
+		{
+			return null;
+		}
+
+		return GetFileAccessRights(path, sid, requestedRights);
+	}
+
+	/// <summary>
+	/// Adds the right through LSA; the calling process needs rights to change the local policy.
+	/// </summary>
+	public static void GrantServiceLogonRight(SecurityIdentifier sid)
+	{
+		LsaRights.AddAccountRights(sid, new[] {"SeServiceLogonRight"});
+	}
+
+	private static void ThrowIfError(int result)
+	{
+		if (result != 0)
+		{
+			throw CreateWin32Exception(result);
+		}
+	}
+
+	/// <summary>
+	/// Uses the thread's last Win32 error when no code is given, so it must run straight after the
+	/// failing call. It throws itself; the return type only lets callers write "throw
+	/// CreateWin32Exception()".
+	/// </summary>
+	internal static Exception CreateWin32Exception(int? errorCode = null)
+	{
+		if (!errorCode.HasValue)
+		{
+			errorCode = Marshal.GetLastWin32Error();
+		}
+
+		throw new Win32Exception(errorCode.Value);
+	}
+
+	/// <summary>
+	/// A right counts only when it is in state.Rights; HasFlag with a multi-bit flags value checks
+	/// all bits.
+	/// </summary>
+	private static FileAccessRights CheckRight(FileAccessRights right, OpenFlags flags, ref AccessCheckState state)
+	{
+		if (state.Rights.HasFlag(right) && !state.Source.HasFlag(flags))
+		{
+			return right;
+		}
+
+		return FileAccessRights.None;
+	}
+
+	private enum ObjectTypeLevel
+	{
+		None = 0,
+		Level1 = 1,
+		Level2 = 2,
+		Level4 = 4,
+	}
+
+	private struct AuthzAccessReply
+	{
+		public int ResultListLength;
+		public IntPtr GrantedAccessMask;
+		public IntPtr SaclEvaluationResults;
+		public IntPtr Error;
+	}
+
+	private struct AuthzAccessRequest
+	{
+		public int DesiredAccess;
+		public byte[] PrincipalSelfSid;
+		public ObjectTypeListEntry[] ObjectTypeList;
+		public int ObjectTypeListLength;
+		public IntPtr OptionalArguments;
+	}
+
+	/// <summary>
+	/// Pack 4 keeps the two 32-bit halves in the LUID layout the native API expects.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Auto)]
+	private struct LocallyUniqueId
+	{
+		public uint LowPart;
+		public int HighPart;
+	}
+
+	private struct ObjectTypeListEntry
+	{
+		private ObjectTypeLevel Level;
+		private int Sbz;
+		private IntPtr ObjectType;
+	}
+
+	[Flags]
+	private enum SecurityInformationFlags : uint
+	{
+		OwnerSecurity = 1u,
+		GroupSecurity = 2u,
+		DaclSecurity = 4u,
+		SaclSecurity = 8u,
+		GenericAll = 268435456u,
+		GenericExecute = 536870912u,
+		GenericWrite = 1073741824u,
+		GenericRead = 2147483648u,
+	}
+
+	private enum SeObjectKind
+	{
+		Unknown = 0,
+		File = 1,
+	}
+
+	[StructLayout(LayoutKind.Auto)]
+	private struct AccessCheckState
+	{
+		public FileAccessRights Rights;
+		public OpenFlags Source;
+	}
+}

@@ -1,0 +1,189 @@
+using System;
+
+internal static class ArgumentValidator2
+{
+	public static ArchiveMode ConvertFileMode(CompressionMode mode)
+	{
+		switch (mode)
+		{
+		default:
+			throw ArgumentChecks.ttd("mode", mode, "Invalid enum value.");
+		case CompressionMode.jii:
+			return ArchiveMode.frm;
+		case CompressionMode.jih:
+			return ArchiveMode.frk;
+		case CompressionMode.jig:
+			return ArchiveMode.frj;
+		}
+	}
+
+	public static void ValidateItemFlags(ArchiveItemFlags value, string paramName)
+	{
+		if ((value | ArchiveItemFlags.ktk) != ArchiveItemFlags.ktk)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateFileMode(CompressionMode value, string paramName)
+	{
+		if (value != CompressionMode.jig && value != CompressionMode.jih && value != CompressionMode.jii)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateSeekMode(ArchiveAction value, string paramName)
+	{
+		if (value != 0 && value != ArchiveAction.jix && value != ArchiveAction.jiy)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateOpenMode(ArchiveState value, string paramName)
+	{
+		if (value != 0 && value != ArchiveState.jic)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateShareMode(LegacyLinkAction value, string paramName)
+	{
+		if (value != 0 && value != LegacyLinkAction.jif && value != LegacyLinkAction.jie)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateAccessMode(AccessMode3 value, string paramName)
+	{
+		if (value != 0 && value != AccessMode3.jii)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateLockMode(CommentRuleSet value, string paramName)
+	{
+		if (value != 0 && value != CommentRuleSet.jim && value != CommentRuleSet.jil)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateProblemActions(Rebex.IO.Compression.ArchiveProblemActions value, string paramName)
+	{
+		switch (value)
+		{
+		case Rebex.IO.Compression.ArchiveProblemActions.ThrowException:
+		case Rebex.IO.Compression.ArchiveProblemActions.Cancel:
+		case Rebex.IO.Compression.ArchiveProblemActions.Retry:
+		case Rebex.IO.Compression.ArchiveProblemActions.Skip:
+		case (Rebex.IO.Compression.ArchiveProblemActions)4:
+		case Rebex.IO.Compression.ArchiveProblemActions.Rename:
+		case Rebex.IO.Compression.ArchiveProblemActions.FollowLink:
+		case Rebex.IO.Compression.ArchiveProblemActions.OverwriteIfOlder:
+		case Rebex.IO.Compression.ArchiveProblemActions.OverwriteIfDifferentSize:
+		case Rebex.IO.Compression.ArchiveProblemActions.OverwriteIfDifferentChecksum:
+			return;
+		}
+		throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+	}
+
+	public static void ValidateCopyMode(CopyMode value, string paramName)
+	{
+		if (value != 0 && value != CopyMode.jkt && value != CopyMode.jkr && value != CopyMode.jkq && value != CopyMode.jjv)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateFlushMode(FlushMode2 value, string paramName)
+	{
+		if (value != 0 && value != FlushMode2.qeb && value != FlushMode2.jiu && value != FlushMode2.jit && value != FlushMode2.jis)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateBufferMode(AccessMode2 value, string paramName)
+	{
+		if (value != 0 && value != AccessMode2.jdf && value != AccessMode2.jdd)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateCompressionMethod(Rebex.IO.Compression.CompressionMethod value, string paramName)
+	{
+		if (value != Rebex.IO.Compression.CompressionMethod.Store && value != Rebex.IO.Compression.CompressionMethod.Deflate && value != Rebex.IO.Compression.CompressionMethod.Deflate64)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateEncryptionAlgorithm(Rebex.IO.Compression.EncryptionAlgorithm value, string paramName)
+	{
+		if (value != Rebex.IO.Compression.EncryptionAlgorithm.None && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes128 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes192 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes256 && value != Rebex.IO.Compression.EncryptionAlgorithm.Rc2 && value != Rebex.IO.Compression.EncryptionAlgorithm.ZipCrypto)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidatePasswordActions(Rebex.IO.Compression.ArchivePasswordActions value, string paramName)
+	{
+		if (value != Rebex.IO.Compression.ArchivePasswordActions.Ask && value != Rebex.IO.Compression.ArchivePasswordActions.Skip && value != Rebex.IO.Compression.ArchivePasswordActions.Cancel)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateTextMode(CloseMode value, string paramName)
+	{
+		if (value != 0 && value != CloseMode.ish)
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void ValidateCodePage(CodePage value, string paramName)
+	{
+		switch (value)
+		{
+		default:
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		case CodePage.npn:
+		case CodePage.npo:
+		case CodePage.npp:
+		case CodePage.npq:
+		case CodePage.npr:
+			break;
+		}
+	}
+
+	public static void ValidateItemKind(ActionOnExistingFiles value, string paramName)
+	{
+		switch (value)
+		{
+		case ActionOnExistingFiles.vki:
+		case ActionOnExistingFiles.vkj:
+		case ActionOnExistingFiles.vkc:
+		case ActionOnExistingFiles.vkd:
+		case ActionOnExistingFiles.vke:
+		case ActionOnExistingFiles.vkf:
+		case ActionOnExistingFiles.vkg:
+			break;
+		case ActionOnExistingFiles.vkh:
+			throw new ArgumentException(StringFormatter.usy("Enum value '{0}' is not supported.", value), paramName);
+		default:
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static bool HasItemType(ArchiveItemFlags flags, Rebex.IO.Compression.ArchiveItemType itemType)
+	{
+		return ((int)flags & (int)itemType) != 0;
+	}
+}

@@ -1,0 +1,58 @@
+using System.Text;
+
+/// <summary>
+/// SSH_MSG_CHANNEL_WINDOW_ADJUST message.
+/// </summary>
+internal class ChannelWindowAdjustMessage : SshMessage
+{
+	uint recipientChannel;
+	/// <summary>
+	/// The count the recipient may additionally send; it is stored as given, with no range check.
+	/// </summary>
+	uint bytesToAdd;
+
+	/// <summary>
+	/// Gets the recipient channel.
+	/// </summary>
+	public uint RecipientChannel { get { return recipientChannel; } }
+
+	/// <summary>
+	/// Gets the number of bytes to add to the window.
+	/// </summary>
+	public uint BytesToAdd { get { return bytesToAdd; } }
+
+	/// <summary>
+	/// Writes this message.
+	/// </summary>
+	public override void WriteTo(EncodingMemoryStream sb)
+	{
+		// Fields follow the message type byte in this order: channel, then byte count.
+		SshMessage.nnh(sb, 93);
+		SshMessage.nnj(sb, recipientChannel);
+		SshMessage.nnj(sb, bytesToAdd);
+	}
+
+	/// <summary>
+	/// Create new instance of this class.
+	/// </summary>
+	public ChannelWindowAdjustMessage(uint recipientChannel, uint bytesToAdd)
+	{
+		this.recipientChannel = recipientChannel;
+		this.bytesToAdd = bytesToAdd;
+	}
+
+	/// <summary>
+	/// Create new instance of this class.
+	/// </summary>
+	public ChannelWindowAdjustMessage(byte[] data, int position, int count, Encoding encoding)
+	{
+		SshReader bp = new SshReader(data, position, count, encoding);
+
+		byte messageType = bp.pgl();
+		// The first byte must be the window-adjust type, otherwise the packet is rejected.
+		if (messageType != 93) throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.usy("Unexpected packet {0}.", new object[] { messageType }));
+
+		recipientChannel = bp.pgo();
+		bytesToAdd = bp.pgo();
+	}
+}

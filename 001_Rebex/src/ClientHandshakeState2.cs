@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+
+internal class ClientHandshakeState2 : HandshakeState
+{
+  public override Optional<ProtocolVersion> HandshakeOutput
+  {
+    get
+    {
+      // The version comes from the first ServerHello kept in PendingMessage. Until one arrives,
+      // the version is empty.
+      bool flag = !PendingMessage.aeg;
+      return flag ? Optional<ProtocolVersion>.fsk : PendingMessage.ssk().GetNegotiatedVersion();
+    }
+  }
+
+  public override void ProcessMessage(HandshakeMessage message)
+  {
+    HandshakeType type = message.Header.isw;
+    // A Finished message clears both kept messages before it is itself examined.
+    if (type == HandshakeType.Finished)
+      this.ResetMessages();
+    bool flag = message.Header.isw == HandshakeType.inv;
+    if (flag)
+    {
+      // Only the first inv message is kept; later ones are ignored.
+      if (ReceivedMessage.aef)
+        ReceivedMessage = message;
+      return;
+    }
+    bool flag2 = message.Header.isw == HandshakeType.ServerHello && !PendingMessage.aeg;
+    if (flag2)
+      PendingMessage = message;
+  }
+
+  public ClientHandshakeState2() : base(AlertLevel.bsg)
+  {
+  }
+
+  protected override ErrorFactory BuildResult(BufferedFlight flight)
+  {
+    // The alert carries the fragment of the last record in the flight, copied into a new array.
+    DeserializeRecordResult lastRecord = flight.Records.Last<DeserializeRecordResult>();
+    Segment<byte> fragment = vwk.vod<byte>(lastRecord.Data, lastRecord.FragmentStart);
+    byte[] array = fragment.thg();
+    HandshakeMessage pending = PendingMessage.ssk();
+    Segment<byte> received = ReceivedMessage.ssk().Bytes;
+    Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.ssk(), received, (Segment<byte>)array);
+    ErrorFactory result = new ErrorFactory(Optional<Alert>.fsk, (Optional<Exception>)error, true);
+    // The pending ServerHello is disposed only after its bytes and version have gone into the
+    // alert.
+    pending.Dispose();
+    return result;
+  }
+}

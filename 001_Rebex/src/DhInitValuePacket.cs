@@ -1,0 +1,37 @@
+using System;
+
+/// <summary>
+/// Uses the same message type as DhInitPacket, but encodes the value with wmg/wnd instead of
+/// wmj/wnh. Each class can only decode its own payloads.
+/// </summary>
+internal class DhInitValuePacket : SshPacket
+{
+    private byte[] value;
+
+    protected override void WritePayload(BigEndianWriter writer)
+    {
+        writer.wmg(value);
+    }
+
+    public DhInitValuePacket(BigEndianWriter reader) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_INIT)
+    {
+        try
+        {
+            value = reader.wnd();
+        }
+        catch (Exception ex)
+        {
+            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+        }
+    }
+
+    public DhInitValuePacket(byte[] data) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_INIT)
+    {
+        value = data;
+    }
+
+    public byte[] GetValue()
+    {
+        return value;
+    }
+}

@@ -1,0 +1,14 @@
+internal class DirectoryNodeHandler : VfsNode2
+{
+	internal DirectoryNodeHandler(VfsNode node, NodeScope scope, string path = null) : base(node, scope, path)
+	{
+	}
+
+	internal DirectoryHandle GetItem()
+	{
+		var node = GetVfsNode();
+		// A link is followed to its target; the result is null if the node or target is not a
+		// DirectoryHandle.
+		return node.IsLink ? ((DirectoryNode)node).GetTarget() as DirectoryHandle : node as DirectoryHandle;
+	}
+}

@@ -1,0 +1,180 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+
+using Rebex.Security.Cryptography.Pkcs;
+
+/// <summary>
+/// Converts between V2 CNG DSA key blobs, whose seed, Q and X lengths follow the group size, and
+/// key-info objects.
+/// </summary>
+internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFormat
+{
+	public PrivateKeyInfo DecodeDsaV2PrivateKeyInfo(byte[] keyBlob)
+	{
+		return new PrivateKeyInfo(ReadKeyBlob(keyBlob, true));
+	}
+
+	public byte[] EncodeDsaV2PrivateKeyInfo(PrivateKeyInfo privateKeyInfo)
+	{
+		if (privateKeyInfo == null) throw new ArgumentNullException("privateKeyInfo");
+		var parameters = privateKeyInfo.nfs(); //parameters
+
+		return WriteKeyBlob(ref parameters, true);
+	}
+
+	public PublicKeyInfo DecodeDsaV2PublicKeyInfo(byte[] keyBlob)
+	{
+		return new PublicKeyInfo(ReadKeyBlob(keyBlob, false));
+	}
+
+	public byte[] EncodeDsaV2PublicKeyInfo(PublicKeyInfo publicKeyInfo)
+	{
+		if (publicKeyInfo == null) throw new ArgumentNullException("publicKeyInfo");
+		var parameters = publicKeyInfo.ljk();
+
+		return WriteKeyBlob(ref parameters, false);
+	}
+
+	/// <summary>
+	/// Group size is taken from the length of Q, and it also selects the hash algorithm written in
+	/// the header.
+	/// </summary>
+	private byte[] WriteKeyBlob(ref DSAParameters parameters, bool privateKey)
+	{
+		DsaKeyBlobValidator.ValidateDsaParameters(ref parameters, privateKey);
+
+		if (privateKey)
+			DsaKeyBlobValidator.ValidateDsaPrivateKey(ref parameters);
+
+		int groupSize = parameters.Q.Length;
+		int keyLength = parameters.P.Length;
+
+		// header + seed + Q + P + G + Y
+		int size = Marshal.SizeOf(typeof(BCryptNative.DsaV2KeyBlobHeader)) + (
+			(parameters.Seed != null && parameters.Counter > 0) ?
+			parameters.Seed.Length : groupSize
+			) + groupSize + parameters.P.Length + parameters.G.Length + keyLength;
+
+		// Here X takes its own length rather than a fixed 20 bytes.
+		if (privateKey)
+			size += parameters.X.Length;
+
+		byte[] blob = new byte[size];
+		BigEndianWriter writer = new BigEndianWriter(blob);
+
+		int magic = (privateKey) ?
+			0x32565044 : 0x32425044;
+
+		writer.wmc(magic);    // magic
+		writer.wmc(keyLength); // length of P
+
+		// hash algorithm
+		BCryptNative.DsaHashAlgorithm hashAlgorithm = NativeCryptoHelpers.ToHashAlgorithm(groupSize);
+		writer.wmc((int)hashAlgorithm);
+
+		// Header version field, written as 1.
+		writer.wmc(1); // version
+
+		// seed + counter
+		if (parameters.Counter <= 0 || parameters.Seed == null)
+		{
+			// With no usable seed, the seed length and group size are both written as the Q
+			// length. Then groupSize plus 4 bytes of 255 fill the counter and the seed.
+			writer.wmc(groupSize);
+			writer.wmc(groupSize);
+			writer.wlz(255, groupSize + 4);
+		}
+		else
+		{
+			// The seed length is written with a different writer method than the group size.
+			writer.wmb(parameters.Seed.Length);
+			writer.wmc(groupSize);
+			writer.wme(parameters.Seed);
+		}
+
+		// Q (hash)
+		writer.wme(parameters.Q);
+
+		// P G
+		writer.wme(parameters.P);
+		writer.wme(parameters.G);
+
+		if (privateKey)
+		{
+			// private
+			writer.wly(keyLength);
+			writer.wme(parameters.X);
+		}
+		else
+		{
+			// Y
+			writer.wme(parameters.Y);
+		}
+
+		return blob;
+	}
+
+	/// <summary>
+	/// V2 layout: magic, length of P, hash algorithm, version, seed length, group size, counter,
+	/// then seed, Q, P, G, Y and optional X.
+	/// </summary>
+	private DSAParameters ReadKeyBlob(byte[] keyBlob, bool privateKey)
+	{
+		if (keyBlob == null) throw new ArgumentNullException("keyBlob");
+
+		DSAParameters dsap = new DSAParameters();
+
+		BigEndianWriter reader = new BigEndianWriter(keyBlob);
+
+		DsaKeyBlobValidator.ValidateDsaKeyBlobHeader(reader, privateKey); //magic
+
+		int keyLength = reader.wmm(); //length of P
+
+		// The hash algorithm and version are read only to advance the reader and are not checked.
+		reader.wmm(); //hash algorithm
+		reader.wmm(); //version
+
+		int seedLength = reader.wmm();
+		int groupSize = reader.wmm();
+		// The counter is read with a different method than the other header fields.
+		int counter = reader.wmz();
+
+		byte[] seed = reader.wmt(seedLength);
+		//Q
+		byte[] Q = reader.wmt(groupSize);
+		//P
+		byte[] P = reader.wmt(keyLength);
+		//G
+		byte[] G = reader.wmt(keyLength);
+		//Y
+		byte[] Y = reader.wmt(keyLength);
+
+		//X
+		byte[] X = privateKey ? reader.wmt(groupSize) : null;
+
+		// Counter
+		dsap.Counter = counter;
+
+		// Seed
+		dsap.Seed = seed;
+
+		// P
+		dsap.P = P;
+
+		// Q
+		dsap.Q = Q;
+
+		// G
+		dsap.G = G;
+
+		// Y
+		dsap.Y = Y;
+
+		// private
+		if (privateKey)
+			dsap.X = X;
+
+		return dsap;
+	}
+}

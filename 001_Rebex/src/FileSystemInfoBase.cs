@@ -1,0 +1,251 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// Equality and hashing both use the full path with ordinal case-insensitive comparison, so paths
+/// differing only in letter case are the same key in hash sets and dictionaries.
+/// </summary>
+internal abstract class FileSystemInfoBase
+{
+	protected FileSystemInfoBase(VfsNode node)
+	{
+		bool flag;
+		if (node == null)
+		{
+			flag = true;
+		}
+		else
+		{
+			flag = false;
+		}
+		if (flag)
+		{
+			throw new ArgumentNullException("node");
+		}
+		this.Node = node;
+		// The resolved path is kept in both fields, so both start equal.
+		this.OriginalPathRef = (this.PathRef = node.tzd);
+	}
+
+	protected FileSystemInfoBase(string path)
+	{
+		FileTimeHelper.lcq(path);
+		this.OriginalPathRef = (this.PathRef = (NodePath)path);
+	}
+
+	public string DirectoryName
+	{
+		get
+		{
+			return this.PathRef.wwl;
+		}
+	}
+
+	public string FullName
+	{
+		get
+		{
+			return this.PathRef.wws;
+		}
+	}
+
+	public string Name
+	{
+		get
+		{
+			return this.PathRef.wwf;
+		}
+	}
+
+	/// <summary>
+	/// Does nothing; a node already looked up is never fetched again.
+	/// </summary>
+	public void Refresh()
+	{
+	}
+
+	public FileAttributes Attributes
+	{
+		get
+		{
+			this.EnsureNode();
+			return this.Node.tzl.uxh;
+		}
+		set
+		{
+			this.EnsureNode();
+			// The node's setter returns a node, and that result replaces the held one, so later
+			// reads see the new attributes.
+			this.Node = this.Node.uoo(new NodeAttributes(value));
+		}
+	}
+
+	public bool Exists
+	{
+		get
+		{
+			bool flag;
+			if (this.Node != null)
+			{
+				flag = false;
+			}
+			else
+			{
+				flag = true;
+			}
+			if (flag)
+			{
+				// The lookup is needed only while Node is null; a missing node reads as false
+				// instead of throwing.
+				try
+				{
+					this.EnsureNode();
+				}
+				catch (FileNotFoundException)
+				{
+					return false;
+				}
+			}
+			return this.Node.uoq();
+		}
+	}
+
+	public DateTime CreationTime
+	{
+		get
+		{
+			// Timestamps always go to the helper by full path and never use the cached node.
+			return FileTimeHelper.lcr(this.PathRef.wws);
+		}
+		set
+		{
+			FileTimeHelper.lcx(this.PathRef.wws, value);
+		}
+	}
+
+	public DateTime CreationTimeUtc
+	{
+		get
+		{
+			return FileTimeHelper.lcs(this.PathRef.wws);
+		}
+		set
+		{
+			FileTimeHelper.lcy(this.PathRef.wws, value);
+		}
+	}
+
+	public DateTime LastAccessTime
+	{
+		get
+		{
+			return FileTimeHelper.lct(this.PathRef.wws);
+		}
+		set
+		{
+			FileTimeHelper.lcz(this.PathRef.wws, value);
+		}
+	}
+
+	public DateTime LastAccessTimeUtc
+	{
+		get
+		{
+			return FileTimeHelper.lcu(this.PathRef.wws);
+		}
+		set
+		{
+			FileTimeHelper.lda(this.PathRef.wws, value);
+		}
+	}
+
+	public DateTime LastWriteTime
+	{
+		get
+		{
+			return FileTimeHelper.lcv(this.PathRef.wws);
+		}
+		set
+		{
+			FileTimeHelper.ldb(this.PathRef.wws, value);
+		}
+	}
+
+	public DateTime LastWriteTimeUtc
+	{
+		get
+		{
+			return FileTimeHelper.lcw(this.PathRef.wws);
+		}
+		set
+		{
+			FileTimeHelper.ldc(this.PathRef.wws, value);
+		}
+	}
+
+	protected bool IsSamePath(FileSystemInfoBase other)
+	{
+		return other.FullName.Equals(this.FullName, StringComparison.OrdinalIgnoreCase);
+	}
+
+	public override int GetHashCode()
+	{
+		return StringComparer.OrdinalIgnoreCase.GetHashCode(this.FullName);
+	}
+
+	public override string ToString()
+	{
+		return this.PathRef.wws;
+	}
+
+	protected void EnsureNode()
+	{
+		bool flag;
+		if (this.Node != null)
+		{
+			flag = false;
+		}
+		else
+		{
+			flag = true;
+		}
+		if (!flag)
+		{
+			return;
+		}
+		// Any failure from the provider lookup is reported as FileNotFoundException carrying the
+		// full path, and Node stays null, so the next call retries the lookup.
+		try
+		{
+			this.Node = ProviderRegistry.GetNode(this.PathRef);
+		}
+		catch (Exception)
+		{
+			throw new FileNotFoundException(this.PathRef.wws);
+		}
+	}
+
+	public override bool Equals(object obj)
+	{
+		if (obj == null)
+		{
+			return false;
+		}
+		if (object.ReferenceEquals(this, obj))
+		{
+			return true;
+		}
+		FileSystemInfoBase other = obj as FileSystemInfoBase;
+		if (other == null)
+		{
+			return false;
+		}
+		return this.IsSamePath(other);
+	}
+
+	protected NodePath PathRef;
+
+	protected NodePath OriginalPathRef;
+
+	protected VfsNode Node;
+}

@@ -1,0 +1,79 @@
+using System;
+
+internal class LocalHeader
+{
+	private readonly int version;
+
+	private readonly string name;
+
+	private readonly string longName;
+
+	private readonly FileEntry entry;
+
+	/// <summary>
+	/// Versions below 4 carry the long name after the name. Without an entry, a zero flags word is
+	/// written, plus a type byte of 5 from version 4 on.
+	/// </summary>
+	public void WriteHeader(BigEndianWriter writer)
+	{
+		writer.WriteString(this.name);
+		if (this.version < 4)
+		{
+			writer.WriteString(this.longName);
+		}
+		if (this.entry != null)
+		{
+			this.entry.WriteFields(writer);
+			return;
+		}
+		writer.WriteUInt32(0u);
+		if (this.version >= 4)
+		{
+			writer.WriteByte(5);
+		}
+	}
+
+	/// <summary>
+	/// Throws when entry is null, as it is after the version-and-name constructor. The 48 comes
+	/// from BaseSize, not from the bytes written.
+	/// </summary>
+	public int TotalLength
+	{
+		get
+		{
+			int num = this.name.Length + this.entry.BaseSize;
+			if (this.version < 4)
+			{
+				num += this.longName.Length;
+			}
+			return num;
+		}
+	}
+
+	public LocalHeader(string name, string longName, FileEntry entry)
+	{
+		this.version = entry.Version;
+		this.name = name;
+		this.longName = longName;
+		this.entry = entry;
+	}
+
+	public LocalHeader(int version, string name)
+	{
+		this.version = version;
+		this.name = name;
+		this.longName = name;
+	}
+
+	/// <summary>
+	/// Always reads the long name, even for version 4 and above, where WriteHeader does not write
+	/// one.
+	/// </summary>
+	public LocalHeader(BigEndianWriter reader, int version)
+	{
+		this.version = version;
+		this.name = reader.ReadString();
+		this.longName = reader.ReadString();
+		this.entry = new FileEntry(reader, version);
+	}
+}

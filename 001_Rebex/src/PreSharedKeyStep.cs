@@ -1,0 +1,47 @@
+/// <summary>
+/// Handles the server's certificate request and then waits for the certificate.
+/// </summary>
+class PreSharedKeyStep : SimpleStep
+{
+	public PreSharedKeyStep(
+		ConnectionContext super,
+		CipherSuiteRegistry outputQueue, HandshakeConnectionStateBase next
+	) : base(
+		super,
+		next, outputQueue, ConnectionInfo.xhz
+	)
+	{
+	}
+
+	protected override AsyncResult<StateTransition> ProcessMessage(
+		CertificateRequestMessage message
+	)
+	{
+		// The request is checked in order: empty request context, signature algorithms, then
+		// certificate authorities. Any failure stops the chain before the message is recorded.
+		var validated = DeferredExtensions.foz(
+			CertificateAuthLogic.ValidateEmptyRequestContext(message),
+			_ => CertificateAuthLogic.ValidateSignatureAlgorithms(message),
+			(context, algorithms) => new wxj<Unit, Unit>(context, algorithms));
+
+		var authorized = DeferredExtensions.foz(
+			validated,
+			_ => CertificateAuthLogic.ValidateCertificateAuthorities(message),
+			(pair, authorities) => new wxk<wxj<Unit, Unit>, Unit>(pair, authorities));
+
+		var processed = DeferredExtensions.foz(
+			authorized,
+			_ => ProcessHandshakeMessage(message),
+			(triple, received) => new StoreMessageResultPair<wxk<wxj<Unit, Unit>, Unit>, HandshakeMessage>(triple, received));
+
+		// The next state is created with flag xia, and the transition carries it.
+		var withState = DeferredExtensions.fov(
+			processed,
+			quad => new WaitForCertificateStatePair<StoreMessageResultPair<wxk<wxj<Unit, Unit>, Unit>, HandshakeMessage>, ConnectionState>(
+				quad, StateFactory.yov((ConnectionState) this, ConnectionInfo.xia, MessageFlags)));
+
+		return DeferredExtensions.fov(
+			withState,
+			b => new StateTransition(b.WaitForCertificateState));
+	}
+}

@@ -1,0 +1,378 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Rebex.IO;
+using Rebex.IO.FileSystem;
+
+/// <summary>
+/// Decorator over a wrapped provider in which each mutating operation either always throws
+/// FileSystemIsReadOnlyException or throws when the matching ReadOnlyBehavior predicate returns
+/// true. Handlers attached to the wrapped provider's events apply the same rules to changes that
+/// arrive through its own events.
+/// </summary>
+internal class ReadOnlyFileSystem : ProviderWrapper {
+
+	/// <summary>
+	/// Message used in all exceptions thrown by the <see cref='ReadOnlyFileSystem'/>.
+	/// </summary>
+	public const string ReadOnlyMessage = "Operation is not supported on read-only file system.";
+
+	private readonly ReadOnlyFileSystem.ReadOnlyBehavior behavior;
+
+	/// <summary>
+	/// Initializes a new instance of the <see cref='ReadOnlyFileSystem'/> class.
+	/// </summary>
+	public ReadOnlyFileSystem(INodeContainer fileSystem) :base(fileSystem) {
+		behavior = ReadOnlyBehavior.Default;
+		// Handlers are attached here, so both constructors register them exactly once. They read
+		// the behavior field each time an event fires, so a behavior assigned later by the chained
+		// constructor still takes effect.
+		MakeFullyReadOnly();
+	}
+
+	/// <summary>
+	/// Initializes a new instance of the <see cref='ReadOnlyFileSystem'/> class with custom properties.
+	/// </summary>
+	public ReadOnlyFileSystem(INodeContainer fileSystem, ReadOnlyBehavior properties) : this(fileSystem) {
+		// Runs after this(fileSystem) has set the default and attached the handlers. A null
+		// argument falls back to the shared Default instance.
+		behavior = properties ?? ReadOnlyBehavior.Default;
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Create(VfsNode parentNode, VfsNode childNode) {
+		EnsureNotDisposed();
+		// The check runs before delegation, so a refused create never reaches the wrapped
+		// provider.
+		CheckOperation(parentNode.Path, childNode);
+		return ((IVfsProvider)this.WrappedProvider).Create(parentNode, childNode);
+	}
+
+	public override VfsNode Create(NodePath parentPath, VfsNode childNode) {
+		EnsureNotDisposed();
+		CheckOperation(parentPath, childNode);
+		return ((IVfsProvider)this.WrappedProvider).Create(parentPath, childNode);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Link(VfsNode sourceNode, VfsNode destinationParentNode) {
+		EnsureNotDisposed();
+		// Link, Connect, AddNamed, Transform, Apply, Write and Evaluate have no predicate and
+		// always throw once the disposal check passes.
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Link(VfsNode sourceNode, NodePath destinationParentPath) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Link(NodePath sourcePath, VfsNode destinationParentNode) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Connect(VfsNode sourceNode, VfsNode destinationParentNode) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Connect(NodePath sourcePath, NodePath destinationParentPath) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Connect(NodePath sourcePath, VfsNode destinationParentNode) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Connect(VfsNode sourceNode, NodePath destinationParentPath) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Detach(VfsNode node) {
+		EnsureNotDisposed();
+		// Throws when CanDelete returns true for the node's path. With the default behavior that
+		// is every path.
+		CheckNoPreviewMode(node.Path);
+		return ((IVfsProvider)this.WrappedProvider).Detach(node);
+	}
+
+	public override VfsNode Detach(NodePath path) {
+		EnsureNotDisposed();
+		return ((IVfsProvider)this.WrappedProvider).Detach(path);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode AddNamed(VfsNode node, string newName) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode AddNamed(NodePath node, string newName) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Transform(VfsNode parentNode, NodeAttributes properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Transform(NodePath parentPath, NodeAttributes properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Apply(VfsNode parentNode, FileTimes properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Apply(NodePath parentPath, FileTimes properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override void Write<T>(object context, string name, T properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode Resolve(VfsNode node, FileContent properties) {
+		EnsureNotDisposed();
+		// Throws when CanOpen returns true for this path and content. Under the default behavior
+		// every call is refused.
+		CheckArgument2(node.Path, properties);
+		return ((IVfsProvider)this.WrappedProvider).Resolve(node, properties);
+	}
+
+	public override VfsNode Resolve(NodePath path, FileContent properties) {
+		EnsureNotDisposed();
+		CheckArgument2(path, properties);
+		return ((IVfsProvider)this.WrappedProvider).Resolve(path, properties);
+	}
+
+	/// <inheritdoc />
+	public override Attachment Prepare(string name, Attachment parameters, PropertyStore context) {
+		EnsureNotDisposed();
+		// Throws when CanConnect returns true. The default returns true, so Prepare is refused
+		// unless a custom behavior supplies a predicate that returns false.
+		if (behavior.CanConnect())
+			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+		return base.WrappedProvider.Prepare(name, parameters, context);
+	}
+
+	/// <inheritdoc />
+	public override DirectoryHandle Evaluate(string name, Attachment parameters, PropertyStore context) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override DirectoryNode Execute(string name, Attachment parameters, PropertyStore context) {
+		EnsureNotDisposed();
+		// Same rule as Prepare, but driven by CanListen.
+		if (behavior.CanListen())
+			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+		return base.WrappedProvider.Execute(name, parameters, context);
+	}
+
+	/// <inheritdoc />
+	public override INodeContainer WrapProvider(INodeContainer context) {
+		EnsureNotDisposed();
+		// Nested providers receive a copy of the predicate set. Later reassignment of a predicate
+		// on this instance does not reach the child, although the delegates themselves are shared.
+		ReadOnlyBehavior properties = new ReadOnlyBehavior(behavior);
+		return new ReadOnlyFileSystem(context, properties);
+	}
+
+	#region helper methods
+
+	/// <inheritdoc />
+	public override FileContent Bind(VfsNode node, AccessOptions options) {
+		EnsureNotDisposed();
+		CheckAccessMode(options);
+		// Write access is refused before the wrapped provider opens anything, and the returned
+		// content is then made read-only as well.
+		return base.Bind(node, options).AsReadOnly();
+	}
+
+	static void CheckAccessMode(AccessOptions options) {
+		if (IsWriteRequested(options))
+			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	static bool IsWriteRequested(AccessOptions options) {
+		// Only the Write bit is tested. A mode that combines read and write is therefore refused
+		// too.
+		var rslt = (options.Mode & AccessMode.Write) == AccessMode.Write;
+		return rslt;
+	}
+
+	/// <inheritdoc />
+	public override FileContent Bind(NodePath path, AccessOptions options) {
+		CheckAccessMode(options);
+		return base.Bind(path, options).AsReadOnly();
+	}
+
+	#endregion helper methods
+
+	/// <inheritdoc />
+	protected override void Dispose(bool disposing) {
+		// While finalizing, other managed objects may already be gone, so handler removal is done
+		// only on explicit disposal.
+		if (!(disposing)) // finalizing
+			return;
+		// Detaching first ensures the wrapped provider no longer calls into this instance after
+		// disposal.
+		UnregisterEventHandlers();
+		base.Dispose(disposing);
+	}
+
+	private void CheckArgument2(NodePath referenceNodePath, FileContent properties) {
+		if (behavior.CanOpen(referenceNodePath, properties))
+			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	private void CheckNoPreviewMode(NodePath aPath) {
+		if (behavior.CanDelete(aPath))
+			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	private void CheckOperation(NodePath parentPath, VfsNode newNode) {
+		if (behavior.CanCreate(parentPath, newNode))
+			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <summary>
+	/// Every handler added here must have a matching removal in UnregisterEventHandlers. Otherwise
+	/// the wrapped provider keeps this instance alive and keeps raising exceptions from it.
+	/// </summary>
+	private void MakeFullyReadOnly() {
+		WrappedProvider.NodeRemoved += OnNodeRemoved;
+		WrappedProvider.NodeReplacing += ThrowReadOnly;
+		WrappedProvider.NodesConnecting += ThrowReadOnly;
+		WrappedProvider.NodeScanning += OnNodeScanning;
+		WrappedProvider.PropertyChanging += ThrowReadOnly;
+		WrappedProvider.TypeAssigning += ThrowReadOnly;
+		WrappedProvider.InspectionStarting += ThrowReadOnly;
+		WrappedProvider.ValueWriteCompleted += ThrowReadOnly;
+		WrappedProvider.BindingCreating += OnBindingCreating;
+	}
+
+	private void OnNodeScanning(object sender, ChangeArgs<VfsNode> args) {
+		// Scanning is gated by the same CanDelete predicate that Detach uses.
+		var isCheckMyOpe = behavior.CanDelete(args.Value.Path);
+		if (isCheckMyOpe) ThrowReadOnly(sender, args);
+	}
+
+	void OnNodeRemoved(object sender, ChangeArgs<VfsNode> args) {
+		var parentNode = args.Value.Parent;
+		// The removal passes silently only when the node has a parent and CanCreate returns false
+		// for that parent path. A node without a parent always throws.
+		if (parentNode != null && !behavior.CanCreate(args.Value.Parent.Path, args.Value))
+			return;
+		ThrowReadOnly(sender, args);
+	}
+
+	/// <summary>
+	/// Throwing inside the handler aborts the event, and through it the operation on the wrapped
+	/// provider that raised it.
+	/// </summary>
+	private void ThrowReadOnly(object sender, EventArgs args) {
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	private void UnregisterEventHandlers() {
+		WrappedProvider.NodeRemoved -= OnNodeRemoved;
+		WrappedProvider.NodeReplacing -= ThrowReadOnly;
+		WrappedProvider.NodesConnecting -= ThrowReadOnly;
+		WrappedProvider.NodeScanning -= OnNodeScanning;
+		WrappedProvider.PropertyChanging -= ThrowReadOnly;
+		WrappedProvider.TypeAssigning -= ThrowReadOnly;
+		WrappedProvider.InspectionStarting -= ThrowReadOnly;
+		WrappedProvider.ValueWriteCompleted -= ThrowReadOnly;
+		WrappedProvider.BindingCreating -= OnBindingCreating;
+	}
+
+	private void OnBindingCreating(object sender, ChangeArgs<Tuple<VfsNode, FileContent>> args) {
+		if (behavior.CanOpen(args.Value.Item1.Path, args.Value.Item2))
+			ThrowReadOnly(sender, args);
+	}
+
+	/// <summary>
+	/// Filesystem decorator properties.
+	/// </summary>
+	public class ReadOnlyBehavior {
+
+		/// <summary>
+		/// Every predicate returns true, and every check throws on true, so this configuration
+		/// refuses all gated operations.
+		/// </summary>
+		public ReadOnlyBehavior() {
+			CanCreate = (path, node) => true;
+			CanDelete = path => true;
+			CanOpen = (path, content) => true;
+			CanListen = () => true;
+			CanConnect = () => true;
+		}
+
+		/// <summary>
+		/// Copy constructor. Copies settings from the source object to the newly
+		/// created object.
+		/// </summary>
+		public ReadOnlyBehavior(ReadOnlyBehavior original) {
+			if (original == null) {
+				throw new System.ArgumentNullException("originalDecoratorBehavior");
+			}
+			CanCreate = original.CanCreate;
+			CanDelete = original.CanDelete;
+			CanOpen = original.CanOpen;
+			CanListen = original.CanListen;
+			CanConnect = original.CanConnect;
+		}
+
+		public System.Func<NodePath, VfsNode, bool> CanCreate {
+			get; set;
+		}
+
+		public System.Func<NodePath, bool> CanDelete {
+			get; set;
+		}
+
+		public System.Func<bool> CanListen {
+			get; set;
+		}
+
+		public System.Func<bool> CanConnect {
+			get; set;
+		}
+
+		public System.Func<NodePath, FileContent, bool> CanOpen {
+			get; set;
+		}
+
+		#region standard configurations
+
+		public static ReadOnlyBehavior Default {
+			get => defaultBehavior;
+		}
+
+		/// <summary>
+		/// A single shared instance is used wherever null is passed or the one-argument constructor
+		/// runs. Assigning its predicates changes behavior for all such wrappers.
+		/// </summary>
+		private static readonly ReadOnlyBehavior defaultBehavior = new ReadOnlyBehavior();
+
+		#endregion
+	}
+}

@@ -1,0 +1,13 @@
+using System;
+using System.IO;
+
+internal static class StreamExtensions
+{
+    internal static Stream WrapWithNode(this Stream stream, VfsNode2 node)
+    {
+        // Only the node is checked; the stream goes to StreamWrapper.Create as given.
+        if (node is null) throw new ArgumentNullException(nameof(node));
+
+        return StreamWrapper.Create(stream, node.GetVfsNode(), null);
+    }
+}

@@ -1,0 +1,34 @@
+using Rebex.Net;
+using Rebex.Security.Certificates;
+
+internal class Tls12SecretDeriver : SecretDeriver
+{
+	private readonly KeyDerivationBase keyDerivation;
+
+	public Tls12SecretDeriver(KeyDerivationBase keyDerivation)
+	{
+		this.keyDerivation = keyDerivation;
+	}
+
+	public override byte[] Derive(TlsProtocol protocol, SignatureHashAlgorithm hashAlgorithm, byte[] seed)
+	{
+		KeyDerivationParameters obj = new KeyDerivationParameters
+		{
+			uve = "TLS_PRF",
+			dmu = CodePageProvider.nwv.GetBytes("master secret"),
+			dmv = seed,
+			dmw = (int)protocol
+		};
+		// A PRF hash is set only for TLS 1.2 and later. Older protocol values go without one.
+		if ((int)protocol >= 771)
+		{
+			obj.uvf = AlgorithmIdentifierFactory.mxd(hashAlgorithm.ToString());
+		}
+		return this.keyDerivation.yig(obj);
+	}
+
+	public override void Dispose()
+	{
+		this.keyDerivation.Dispose();
+	}
+}

@@ -1,0 +1,63 @@
+using System.IO;
+
+/// <summary>
+/// Gives a shell session access to a process's streams and console through the runner it was
+/// created with.
+/// </summary>
+public class VirtualFileContext
+{
+    internal VirtualFileContext(ProcessRunner globalShellExecuter, ILogger2 ourChannelStd, bool sshExit, string earlyOutputHdr)
+    {
+        runner = globalShellExecuter;
+        logger = ourChannelStd;
+        isTransient = sshExit;
+        displayName = earlyOutputHdr;
+    }
+
+    /// <summary>
+    /// Gets the corresponding <see cref="ServerUser" />.
+    /// </summary>
+    public ServerUser Host => logger.jkd as ServerUser;
+
+    public bool IsTransient => isTransient;
+
+    public string DisplayName => displayName;
+    private readonly ProcessRunner runner;
+    private readonly ILogger2 logger;
+    private readonly bool isTransient;
+    private readonly string displayName;
+
+    public void Close() => runner.lsr();
+
+    public void WriteLineFormat(string p0, params object[] p1) => runner.xyy(p0, p1);
+
+    public void WriteFormat(string p0, params object[] p1) => runner.xzb(p0, p1);
+
+    public void WriteLine(object value) => runner.xyy(value);
+
+    public void Write(object value) => runner.xzb(value);
+
+    public void Flush() => runner.xzb();
+
+    public char? PeekChar() => runner.lsx();
+
+    public string ReadLine() => runner.lsz(false);
+
+    /// <param name="errChannel">Determines whether to read from the standard output (<see langword="false" />) or standard error (<see langword="true" />).</param>
+    public string ReadText(bool errChannel) => runner.lsz(errChannel);
+
+    /// <summary>
+    /// Returns the runner's standard output, which is this context's input side.
+    /// </summary>
+    public Stream InputStream() => runner.StandardOutput;
+
+    /// <summary>
+    /// Returns the runner's standard error, not its standard input.
+    /// </summary>
+    public Stream OutputStream() => runner.StandardError;
+
+    /// <summary>
+    /// Returns the runner's standard input, not its standard error.
+    /// </summary>
+    public Stream ErrorStream() => runner.StandardInput;
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Placeholder type for directory security; it carries no data.
+/// </summary>
+internal class DirectoryAccessControl
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Placeholder type for file system options; it carries no data.
+/// </summary>
+internal class FileSystemOptions
+{
+}

@@ -1,0 +1,135 @@
+using System.Text;
+using Rebex.IO;
+
+internal static class ListingFormatter {
+  public static string NormalizePath(string path, PathFormat format, bool mapDrives) {
+    if (mapDrives) {
+      string text = MapDrivePath(path, format);
+      if (text == null && path.Length > 0 && path[0] == '/') {
+        // A slash-rooted path may wrap a drive path, as in "/C:\dir"; the drive letter sits one
+        // char before ":\".
+        int num = path.IndexOf(":\\");
+        if (num > 0) {
+          text = MapDrivePath(path.Substring(num - 1), format);
+        }
+      }
+      if (text != null) {
+        return text;
+      }
+    }
+    if (format.tjj(path)) {
+      throw new FileSystemException2(ResponseCode.oju);
+    }
+    return path;
+  }
+
+  private static string MapDrivePath(string path, PathFormat format) {
+    if (path.Length < 2) {
+      return null;
+    }
+    int num;
+    if (IsSeparator(path[0])) {
+      // Accepts "C:..." and "/C:..." or "\C:..."; anything else is not a drive path.
+      if (path.Length < 3 || path[2] != ':') {
+        return null;
+      }
+      num = 1;
+    } else {
+      if (path[1] != ':') {
+        return null;
+      }
+      num = 0;
+    }
+    char c = path[num];
+    if (c >= 'A' && c <= 'Z') {
+      // Upper-case drive letters are lowered, so "C:\a\b" maps to "/c/a/b".
+      c = (char)(c + 97 - 65);
+    } else if (c < 'a' || c > 'z') {
+      throw new FileSystemException2(ResponseCode.oju);
+    }
+    num += 2;
+    string text = "/" + c;
+    if (path.Length > num) {
+      // A drive must be followed by a separator or end the path; "C:foo" is rejected.
+      if (!IsSeparator(path[num])) {
+        throw new FileSystemException2(ResponseCode.oju);
+      }
+      num++;
+      path = path.Substring(num).Replace("\\", "/");
+      path = format.tjl("/", path);
+      text += path;
+    } else {
+      text += "/";
+    }
+    return text;
+  }
+
+  private static bool IsSeparator(char c) {
+    if (c != '/') {
+      return c == '\\';
+    }
+    return true;
+  }
+
+  public static string FormatEntry(FileEntry2 entry, System.DateTime now, bool adjustDst, string owner, int detail) {
+    StringBuilder stringBuilder = new StringBuilder();
+    AppendEntry(stringBuilder, entry, now, adjustDst, owner, detail);
+    return stringBuilder.ToString();
+  }
+
+  public static void AppendEntry(StringBuilder builder, FileEntry2 entry, System.DateTime now, bool adjustDst, string owner, int detail) {
+    if (detail > 0) {
+      int links = 1;
+      switch (entry.die) {
+      case ItemType.Directory:
+        builder.Append("drwx------ ");
+        links = 2;
+        break;
+      case ItemType.File:
+        builder.Append("-rw------- ");
+        break;
+      case ItemType.Device:
+        builder.Append("b--------- ");
+        break;
+      default:
+        builder.Append("---------- ");
+        break;
+      }
+      StringBuilderExtensions.AppendFormatted(builder, "{0} {1} {2} ", new object[] { links, owner, "users" });
+      builder.Append(entry.dig.ToString().PadLeft(10)).Append(" ");
+      System.DateTime dateTime = entry.dii;
+      System.DateTime dateTime2 = dateTime.ToLocalTime();
+      if (adjustDst) {
+        if (dateTime2.IsDaylightSavingTime()) {
+          dateTime2 = dateTime2.AddHours(-1.0);
+        }
+      }
+      if (detail > 1) {
+        // The local-minus-UTC offset in minutes; for example, 330 prints as "+0530".
+        long num2 = (dateTime2.Ticks - dateTime.Ticks) / 600000000;
+        bool num3 = num2 >= 0;
+        num2 = System.Math.Abs(num2);
+        StringBuilderExtensions.AppendFormatted(builder, "{0:yyyy-MM-dd HH:mm:ss.fffffff00} ", dateTime2);
+        StringBuilderExtensions.AppendFormatted(builder, "{0}{1:D2}{2:D2} ", new object[] { num3 ? '+' : '-', num2 / 60, num2 % 60 });
+      } else if (now.Year != dateTime2.Year || (now - dateTime2).Duration().TotalDays >= 180.0) {
+        StringBuilderExtensions.AppendFormatted(builder, "{0:MMM dd  yyyy} ", dateTime2);
+      } else {
+        StringBuilderExtensions.AppendFormatted(builder, "{0:MMM dd HH:mm} ", dateTime2);
+      }
+    }
+    for (int i = 0; i < entry.dif.Length; i++) {
+      char c = entry.dif[i];
+      // Control characters become '?', non-breaking spaces become plain spaces and soft hyphens
+      // are dropped, so a name cannot break the listing line.
+      if (c < ' ' || (c >= '\u007f' && c < '\u00a0')) {
+        c = '?';
+      }
+      if (c == '\u00a0') {
+        c = ' ';
+      }
+      if (c != '\u00ad') {
+        builder.Append(c);
+      }
+    }
+  }
+}

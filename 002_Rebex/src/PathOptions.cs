@@ -1,0 +1,6 @@
+/// <summary>
+/// Placeholder type for path options; it carries no data.
+/// </summary>
+internal class PathOptions
+{
+}

@@ -1,0 +1,30 @@
+// This file contains internal structures used by SSL/TLS implementation.
+
+#region using
+
+using System;
+
+#endregion
+
+/// <summary>
+/// Picks the protocol variant for an outgoing send; a null request throws before any field is read.
+/// </summary>
+internal static class SendRequestValidation
+{
+	public static ProtocolVersion ValidateSendRequest(this SendOperation sendDataRequest, ConnectionOptions options)
+	{
+		if (sendDataRequest == null)
+		{
+			throw new ArgumentNullException(nameof(sendDataRequest));
+		}
+
+		// Only a closing send from the Header role gets Version1; every other request gets
+		// Version3.
+		if (sendDataRequest.DataInfo.IsClosing && options.EndPointRole == ReadPhase.Header)
+		{
+			return ProtocolVersion.Version1;
+		}
+
+		return ProtocolVersion.Version3;
+	}
+}

@@ -1,0 +1,86 @@
+/// <summary>
+/// Backed by a byte with gaps between values, so casting an unlisted byte gives a value with no
+/// name.
+/// </summary>
+internal enum AlertDescription3 : byte
+{
+	Type0 = 0,
+	Type10 = 10,
+	Type20 = 20,
+	Type22 = 22,
+	Type40 = 40,
+	Type42 = 42,
+	Type43 = 43,
+	Type44 = 44,
+	Type45 = 45,
+	Type46 = 46,
+	Type47 = 47,
+	Type48 = 48,
+	Type49 = 49,
+	Type50 = 50,
+	Type51 = 51,
+	Type70 = 70,
+	Type71 = 71,
+	Type80 = 80,
+	Type86 = 86,
+	Type90 = 90,
+	Type109 = 109,
+	Type110 = 110,
+	Type112 = 112,
+	Type113 = 113,
+	Type115 = 115,
+	Type116 = 116,
+	Type120 = 120,
+}
+
+internal enum AlertLevel : byte
+{
+	Kind0 = 0,
+	Kind1 = 1,
+	Kind2 = 2,
+}
+
+internal enum Endpoint : int
+{
+	Phase0 = 0,
+	Phase1 = 1,
+	Phase2 = 2,
+}
+
+internal enum ResponseKind : byte
+{
+	Kind1 = 1,
+	Kind3 = 3,
+	Kind4 = 4,
+}
+
+internal enum FrameFlag : byte
+{
+	None = 0,
+	Flag1 = 1,
+	Flag2 = 2,
+	/// <summary>
+	/// 255 sets all eight bits of the byte, not just Flag1 and Flag2, which together make only 3.
+	/// </summary>
+	All = 255,
+}
+
+internal enum TransferMode2 : byte
+{
+	Mode1 = 1,
+	Mode2 = 2,
+	Mode3 = 3,
+}
+
+internal enum ErrorKind : byte
+{
+	Kind0 = 0,
+	Kind1 = 1,
+	Kind2 = 2,
+	Kind3 = 3,
+	Kind4 = 4,
+	Kind5 = 5,
+	Kind6 = 6,
+	Kind7 = 7,
+	Kind8 = 8,
+}
