@@ -1,0 +1,121 @@
+using System;
+using System.Formats.Asn1;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Rebex.Security.Cryptography.Pkcs
+{
+	/// <summary>
+	/// X.509 SubjectPublicKeyInfo: an algorithm identifier and the public key bits. Loads DER or PEM
+	/// ("PUBLIC KEY", "RSA PUBLIC KEY").
+	/// </summary>
+	public class PublicKeyInfo
+	{
+		private byte[] _encoded;
+		private AlgorithmIdentifier _algorithm;
+		private byte[] _publicKey;
+
+		public PublicKeyInfo()
+		{
+		}
+
+		public PublicKeyInfo(byte[] encoded)
+		{
+			Decode(encoded);
+		}
+
+		internal PublicKeyInfo(string oid, byte[] parameters, byte[] publicKey)
+		{
+			var writer = new AsnWriter(AsnEncodingRules.DER);
+			using (writer.PushSequence())
+			{
+				using (writer.PushSequence())
+				{
+					writer.WriteObjectIdentifier(oid);
+					if (parameters != null)
+						writer.WriteEncodedValue(parameters);
+				}
+				writer.WriteBitString(publicKey);
+			}
+			Decode(writer.Encode());
+		}
+
+		public bool IsEmpty => _encoded == null;
+
+		public AlgorithmIdentifier KeyAlgorithm => _algorithm;
+
+		public void Load(Stream input)
+		{
+			var ms = new MemoryStream();
+			input.CopyTo(ms);
+			Decode(PemData.Decode(ms.ToArray(), "PUBLIC KEY", "RSA PUBLIC KEY", out string label));
+		}
+
+		public void Load(string fileName)
+		{
+			using (var input = File.OpenRead(fileName))
+				Load(input);
+		}
+
+		public void Save(Stream output)
+		{
+			output.Write(_encoded, 0, _encoded.Length);
+		}
+
+		public byte[] ToBytes() => (byte[])_encoded.Clone();
+
+		public byte[] GetPublicKeyBytes() => (byte[])_publicKey.Clone();
+
+		public RSAParameters GetRSAParameters()
+		{
+			using (var rsa = RSA.Create())
+			{
+				rsa.ImportSubjectPublicKeyInfo(_encoded, out _);
+				return rsa.ExportParameters(false);
+			}
+		}
+
+		public override bool Equals(object obj) => obj is PublicKeyInfo other && _encoded != null && other._encoded != null && _encoded.SequenceEqual(other._encoded);
+
+		public override int GetHashCode() => _encoded == null ? 0 : Convert.ToBase64String(_encoded).GetHashCode();
+
+		private void Decode(byte[] der)
+		{
+			try
+			{
+				var reader = new AsnReader(der, AsnEncodingRules.BER);
+				var spki = reader.ReadSequence();
+				if (reader.HasData)
+				{
+					throw new CryptographicException("Unexpected data after the public key info.");
+				}
+				var alg = spki.ReadSequence();
+				string oid = alg.ReadObjectIdentifier();
+				byte[] parameters = alg.HasData ? alg.ReadEncodedValue().ToArray() : null;
+				byte[] key = spki.ReadBitString(out _);
+				_algorithm = new AlgorithmIdentifier(oid, parameters);
+				_publicKey = key;
+				_encoded = der;
+			}
+			catch (AsnContentException ex)
+			{
+				// A PKCS#1 RSAPublicKey (SEQUENCE of modulus and exponent) is taken as an RSA key.
+				try
+				{
+					using (var rsa = RSA.Create())
+					{
+						rsa.ImportRSAPublicKey(der, out int read);
+						Decode(rsa.ExportSubjectPublicKeyInfo());
+						return;
+					}
+				}
+				catch (CryptographicException)
+				{
+				}
+				throw new CryptographicException("Invalid public key info.", ex);
+			}
+		}
+	}
+}
