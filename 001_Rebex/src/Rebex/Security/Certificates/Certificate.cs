@@ -1,0 +1,63 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Rebex.Security.Cryptography.Pkcs;
+
+namespace Rebex.Security.Certificates
+{
+	/// <summary>
+	/// An X.509 certificate; parsing is handed on to the platform's X509Certificate2.
+	/// </summary>
+	public class Certificate
+	{
+		private readonly X509Certificate2 _certificate;
+
+		public Certificate(byte[] data)
+		{
+			if (data == null) throw new ArgumentNullException(nameof(data));
+			try
+			{
+				_certificate = X509CertificateLoader.LoadCertificate(data);
+			}
+			catch (CryptographicException ex)
+			{
+				throw new CertificateException("Invalid certificate data.", ex);
+			}
+		}
+
+		public Certificate(X509Certificate2 certificate)
+		{
+			_certificate = certificate ?? throw new ArgumentNullException(nameof(certificate));
+		}
+
+		public KeyAlgorithm KeyAlgorithm
+		{
+			get
+			{
+				switch (_certificate.PublicKey.Oid.Value)
+				{
+					case CryptoProvider.OidRsa: return KeyAlgorithm.RSA;
+					case CryptoProvider.OidDsa: return KeyAlgorithm.DSA;
+					case CryptoProvider.OidEc: return KeyAlgorithm.ECDsa;
+					case Rebex.Security.Cryptography.Ed25519.Oid: return KeyAlgorithm.EdDsa;
+					default: return KeyAlgorithm.Unsupported;
+				}
+			}
+		}
+
+		public string Thumbprint => _certificate.Thumbprint;
+
+		public bool HasPrivateKey() => _certificate.HasPrivateKey;
+
+		/// <summary>Tells whether the private key of the certificate can be used.</summary>
+		internal bool tem() => _certificate.HasPrivateKey;
+
+		public byte[] GetRawCertData() => _certificate.RawData;
+
+		public PublicKeyInfo GetPublicKeyInfo() => new PublicKeyInfo(_certificate.PublicKey.ExportSubjectPublicKeyInfo());
+
+		public X509Certificate2 ToX509Certificate2() => _certificate;
+
+		public override string ToString() => _certificate.Subject;
+	}
+}
