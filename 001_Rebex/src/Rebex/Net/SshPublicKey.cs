@@ -26,6 +26,10 @@ namespace Rebex.Net
 			_key = SshKeyEncoding.DecodePublicKey(_blob);
 		}
 
+		public SshPublicKey(System.IO.Stream input) : this(ReadAll(input))
+		{
+		}
+
 		public SshPublicKey(PublicKeyInfo publicKeyInfo)
 		{
 			if (publicKeyInfo == null) throw new ArgumentNullException(nameof(publicKeyInfo));
@@ -105,6 +109,17 @@ namespace Rebex.Net
 		{
 			var text = Encoding.ASCII.GetString(_blob, 4, (int)(_blob[0] << 24 | _blob[1] << 16 | _blob[2] << 8 | _blob[3])) + " " + Convert.ToBase64String(_blob);
 			return string.IsNullOrEmpty(_comment) ? text : text + " " + _comment;
+		}
+
+		/// <summary>The key as an X.509 SubjectPublicKeyInfo.</summary>
+		public static implicit operator PublicKeyInfo(SshPublicKey key) => key?.GetPublicKeyInfo();
+
+		private static byte[] ReadAll(System.IO.Stream input)
+		{
+			if (input == null) throw new ArgumentNullException(nameof(input));
+			var ms = new System.IO.MemoryStream();
+			input.CopyTo(ms);
+			return ms.ToArray();
 		}
 
 		private static byte[] ReadKeyData(byte[] data, out string comment)
