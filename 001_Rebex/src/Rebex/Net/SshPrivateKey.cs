@@ -124,7 +124,11 @@ namespace Rebex.Net
 		public void Save(string fileName, string password, KeyFormat format)
 		{
 			if (fileName == null) throw new ArgumentNullException(nameof(fileName));
-			using (var output = File.Create(fileName))
+			// a private key file is readable by its owner only (OpenSSH refuses other modes)
+			var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+			if (!OperatingSystem.IsWindows())
+				options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+			using (var output = new FileStream(fileName, options))
 				Save(output, password, format);
 		}
 
