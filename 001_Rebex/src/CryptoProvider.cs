@@ -429,6 +429,10 @@ internal class CryptoProvider : IDisposable
 		};
 	}
 
+	public void rei(DiffieHellmanParameters parameters) => ImportParameters(parameters);
+
+	public int gbw => KeySize;
+
 	public DiffieHellmanParameters ExportParameters(bool includePrivateParameters)
 	{
 		var result = _dh;
