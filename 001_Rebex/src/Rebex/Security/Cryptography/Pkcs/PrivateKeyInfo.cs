@@ -9,7 +9,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 {
 	/// <summary>
 	/// PKCS#8 PrivateKeyInfo: an algorithm identifier and the private key. Loads DER or PEM, plain or
-	/// password-encrypted PKCS#8, and the older PKCS#1 RSA, SEC1 EC and OpenSSL DSA forms.
+	/// password-encrypted PKCS#8, the older PKCS#1 RSA, SEC1 EC and OpenSSL DSA forms, and OpenSSH keys.
 	/// </summary>
 	public class PrivateKeyInfo
 	{
@@ -42,6 +42,14 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		internal void Load(byte[] data, string password)
 		{
+			// a key in OpenSSH's own format, as the keygen verb writes it
+			if (Rebex.Net.SshKeyEncoding.IsOpenSshPrivateKey(data))
+			{
+				using (var key = Rebex.Net.SshKeyEncoding.DecodeOpenSshPrivateKey(data, password, out _))
+					Decode(key.GetPrivateKeyInfo().ToBytes());
+				return;
+			}
+
 			byte[] der = PemData.Decode(data, new[] { "PRIVATE KEY", "ENCRYPTED PRIVATE KEY", "RSA PRIVATE KEY", "EC PRIVATE KEY", "DSA PRIVATE KEY" }, out string label);
 			try
 			{
