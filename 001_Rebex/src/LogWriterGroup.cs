@@ -107,13 +107,13 @@ internal class LogWriterGroup : ILogWriter, IDisposable
     /// <param name="data">The event data to use.</param>
     /// <param name="offset">The offset within the event data.</param>
     /// <param name="count">The data block size.</param>
-    public void WriteData(LogLevel currentLevel, Type componentType, int hashCode, string methodName, string message, byte[] data, int offset, int count)
+    public void Write(LogLevel currentLevel, Type componentType, int hashCode, string methodName, string message, byte[] data, int offset, int count)
     {
         // Same as Write: the data block is passed to every member unchanged, and each member
         // checks offset and count itself.
         foreach (var entry in m_collection)
         {
-            entry.WriteData(currentLevel, componentType, hashCode, methodName, message, data, offset, count);
+            entry.Write(currentLevel, componentType, hashCode, methodName, message, data, offset, count);
         }
     }
 
