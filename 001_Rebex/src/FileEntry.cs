@@ -11,9 +11,9 @@ internal class FileEntry
 
 	private int version;
 
-	private readonly AttributeFlags flags;
+	private readonly SftpAttributeFlags flags;
 
-	private readonly EntryType method;
+	private readonly SftpFileType method;
 
 	private readonly long packedSize;
 
@@ -50,11 +50,11 @@ internal class FileEntry
 		{
 			writer.WriteByte((byte)this.method);
 		}
-		if ((this.flags & AttributeFlags.Size) != 0)
+		if ((this.flags & SftpAttributeFlags.Size) != 0)
 		{
 			writer.WriteInt64(this.packedSize);
 		}
-		if ((this.flags & AttributeFlags.Owner) != 0)
+		if ((this.flags & SftpAttributeFlags.Owner) != 0)
 		{
 			if (this.version < 4)
 			{
@@ -67,40 +67,40 @@ internal class FileEntry
 				writer.WriteString(this.group);
 			}
 		}
-		if ((this.flags & AttributeFlags.Attributes) != 0)
+		if ((this.flags & SftpAttributeFlags.Attributes) != 0)
 		{
 			writer.WriteUInt32(this.checksum);
 		}
 		if (this.version >= 4)
 		{
-			if ((this.flags & AttributeFlags.CreatedTime) != 0)
+			if ((this.flags & SftpAttributeFlags.CreatedTime) != 0)
 			{
 				// Negative seconds, meaning before 1970, are written as 0.
 				writer.WriteUInt64((ulong)Math.Max(0L, this.createdSeconds));
-				if ((this.flags & AttributeFlags.Nanoseconds) != 0)
+				if ((this.flags & SftpAttributeFlags.Nanoseconds) != 0)
 				{
 					writer.WriteInt32(this.createdNanoseconds);
 				}
 			}
-			if ((this.flags & AttributeFlags.ModifiedTime) != 0)
+			if ((this.flags & SftpAttributeFlags.ModifiedTime) != 0)
 			{
 				writer.WriteUInt64((ulong)Math.Max(0L, this.modifiedSeconds));
-				if ((this.flags & AttributeFlags.Nanoseconds) != 0)
+				if ((this.flags & SftpAttributeFlags.Nanoseconds) != 0)
 				{
 					writer.WriteInt32(this.modifiedNanoseconds);
 				}
 			}
-			if ((this.flags & AttributeFlags.AccessedTime) != 0)
+			if ((this.flags & SftpAttributeFlags.AccessedTime) != 0)
 			{
 				writer.WriteUInt64((ulong)Math.Max(0L, this.accessedSeconds));
-				if ((this.flags & AttributeFlags.Nanoseconds) != 0)
+				if ((this.flags & SftpAttributeFlags.Nanoseconds) != 0)
 				{
 					writer.WriteInt32(this.accessedNanoseconds);
 				}
 			}
 			return;
 		}
-		if ((this.flags & AttributeFlags.CreatedTime) == 0)
+		if ((this.flags & SftpAttributeFlags.CreatedTime) == 0)
 		{
 			return;
 		}
@@ -119,11 +119,11 @@ internal class FileEntry
 		get { return 48; }
 	}
 
-	public FileEntry(int version, AttributeFlags flags, long packedSize, int dosDate, int dosTime, string owner, string group, uint checksum, EntryType method, DateTime modifiedTime, DateTime createdTime, DateTime accessedTime)
+	public FileEntry(int version, SftpAttributeFlags flags, long packedSize, int dosDate, int dosTime, string owner, string group, uint checksum, SftpFileType method, DateTime modifiedTime, DateTime createdTime, DateTime accessedTime)
 	{
 		this.version = version;
 		// Clears the bits outside SupportedFlagsMask before they are stored or written.
-		this.flags = (AttributeFlags)((uint)flags & SupportedFlagsMask);
+		this.flags = (SftpAttributeFlags)((uint)flags & SupportedFlagsMask);
 		this.method = method;
 		this.packedSize = packedSize;
 		this.dosDate = dosDate;
@@ -146,16 +146,16 @@ internal class FileEntry
 	public FileEntry(BigEndianWriter reader, int version)
 	{
 		this.version = version;
-		this.flags = (AttributeFlags)reader.ReadUInt32();
+		this.flags = (SftpAttributeFlags)reader.ReadUInt32();
 		if (this.version >= 4)
 		{
-			this.method = (EntryType)reader.ReadByte();
+			this.method = (SftpFileType)reader.ReadByte();
 		}
-		if ((this.flags & AttributeFlags.Size) != 0)
+		if ((this.flags & SftpAttributeFlags.Size) != 0)
 		{
 			this.packedSize = reader.ReadInt64();
 		}
-		if ((this.flags & AttributeFlags.Owner) != 0)
+		if ((this.flags & SftpAttributeFlags.Owner) != 0)
 		{
 			if (this.version < 4)
 			{
@@ -168,46 +168,46 @@ internal class FileEntry
 				this.group = reader.ReadUtf8String();
 			}
 		}
-		if ((this.flags & AttributeFlags.Attributes) != 0)
+		if ((this.flags & SftpAttributeFlags.Attributes) != 0)
 		{
 			this.checksum = reader.ReadUInt32();
 		}
 		if (this.version >= 4)
 		{
-			if ((this.flags & AttributeFlags.CreatedTime) != 0)
+			if ((this.flags & SftpAttributeFlags.CreatedTime) != 0)
 			{
 				// Values above long.MaxValue are capped, so the cast cannot turn negative.
 				this.createdSeconds = (long)Math.Min(reader.ReadUInt64(), 9223372036854775807uL);
-				if ((this.flags & AttributeFlags.Nanoseconds) != 0)
+				if ((this.flags & SftpAttributeFlags.Nanoseconds) != 0)
 				{
 					// Capped at 999999999, so the fraction stays below one second.
 					this.createdNanoseconds = (int)Math.Min(reader.ReadUInt32(), 999999999u);
 				}
 			}
-			if ((this.flags & AttributeFlags.ModifiedTime) != 0)
+			if ((this.flags & SftpAttributeFlags.ModifiedTime) != 0)
 			{
 				this.modifiedSeconds = (long)Math.Min(reader.ReadUInt64(), 9223372036854775807uL);
-				if ((this.flags & AttributeFlags.Nanoseconds) != 0)
+				if ((this.flags & SftpAttributeFlags.Nanoseconds) != 0)
 				{
 					this.modifiedNanoseconds = (int)Math.Min(reader.ReadUInt32(), 999999999u);
 				}
 			}
-			if ((this.flags & AttributeFlags.AccessedTime) != 0)
+			if ((this.flags & SftpAttributeFlags.AccessedTime) != 0)
 			{
 				this.accessedSeconds = (long)Math.Min(reader.ReadUInt64(), 9223372036854775807uL);
-				if ((this.flags & AttributeFlags.Nanoseconds) != 0)
+				if ((this.flags & SftpAttributeFlags.Nanoseconds) != 0)
 				{
 					this.accessedNanoseconds = (int)Math.Min(reader.ReadUInt32(), 999999999u);
 				}
 			}
 			// The extra string is skipped and not kept, so WriteFields never writes it back.
-			if ((this.flags & AttributeFlags.Extra) != 0)
+			if ((this.flags & SftpAttributeFlags.Extra) != 0)
 			{
 				reader.SkipString();
 			}
 			return;
 		}
-		if ((this.flags & AttributeFlags.CreatedTime) == 0)
+		if ((this.flags & SftpAttributeFlags.CreatedTime) == 0)
 		{
 			return;
 		}
@@ -215,12 +215,12 @@ internal class FileEntry
 		this.accessedSeconds = reader.ReadUInt32();
 	}
 
-	public AttributeFlags Flags
+	public SftpAttributeFlags Flags
 	{
 		get { return this.flags; }
 	}
 
-	public EntryType Method
+	public SftpFileType Method
 	{
 		get { return this.method; }
 	}

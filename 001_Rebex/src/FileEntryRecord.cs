@@ -10,7 +10,7 @@ internal class FileEntryRecord : RecordBase
 		this.entry.WriteFields(writer);
 	}
 
-	public FileEntryRecord(FileEntry entry) : base(RecordKind.FileEntry)
+	public FileEntryRecord(FileEntry entry) : base(SftpPacketType.Attrs)
 	{
 		this.entry = entry;
 	}
@@ -19,7 +19,7 @@ internal class FileEntryRecord : RecordBase
 	/// Reads the attribute block with the given protocol version, which must match the version it
 	/// was written with.
 	/// </summary>
-	public FileEntryRecord(BigEndianWriter reader, int version) : base(RecordKind.FileEntry)
+	public FileEntryRecord(BigEndianWriter reader, int version) : base(SftpPacketType.Attrs)
 	{
 		this.entry = new FileEntry(reader, version);
 	}

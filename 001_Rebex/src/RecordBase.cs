@@ -4,14 +4,14 @@
 /// </summary>
 internal abstract class RecordBase
 {
-    private readonly RecordKind kind;
+    private readonly SftpPacketType kind;
 
     public abstract void Write(
         BigEndianWriter writer);
 
-    public RecordKind Kind => this.kind;
+    public SftpPacketType Kind => this.kind;
 
-    public RecordBase(RecordKind kind)
+    public RecordBase(SftpPacketType kind)
     {
         this.kind = kind;
     }

@@ -1,6 +1,6 @@
 internal class TaggedStringRecord : RecordBase
 {
-	private readonly StringTag tag;
+	private readonly SftpStatusCode tag;
 
 	private readonly string text;
 
@@ -14,7 +14,7 @@ internal class TaggedStringRecord : RecordBase
 		writer.WriteInt32(0);
 	}
 
-	public StringTag Tag
+	public SftpStatusCode Tag
 	{
 		get { return this.tag; }
 	}
@@ -24,7 +24,7 @@ internal class TaggedStringRecord : RecordBase
 		get { return this.text; }
 	}
 
-	public TaggedStringRecord(StringTag tag, string text) : base(RecordKind.TaggedString)
+	public TaggedStringRecord(SftpStatusCode tag, string text) : base(SftpPacketType.Status)
 	{
 		this.tag = tag;
 		this.text = text;
