@@ -8,7 +8,7 @@ using Rebex.IO;
 /// background threads, and closes the channel once both senders have finished and the exit code is
 /// known.
 /// </summary>
-internal class ShellSession : ChannelResult, AuthenticationRequest
+internal class ShellChannel : Subsystem, IAuthRequest
 {
     /// <summary>
     /// Each output stream gets its own buffer of ChannelWindowSize, and SendStream reads at most
@@ -25,11 +25,11 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
     private readonly object syncRoot;
     private readonly string id;
     private readonly ILogger2 service;
-    private readonly AuthMethod2 mode;
+    private readonly AccessLevel2 mode;
 
-    private SshChannel inputWindow;
+    private ShellPipe inputWindow;
     private System.IO.Stream stdin, stdinReader;
-    private SshChannel stdout, stderr;
+    private ShellPipe stdout, stderr;
     /// <summary>
     /// Number of output senders still running; the one that brings it to zero sends EOF and, if the
     /// exit code is already set, closes the channel.
@@ -39,10 +39,10 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
     /// Exit code stored by Process_Finished; stays null while the process is still running.
     /// </summary>
     private int? eofCount;
-    private ChannelSession channel;
-    private TerminalWriter terminal;
-    private IProcess process;
-    private IProcess childProcess;
+    private IChannel channel;
+    private AnsiTerminal terminal;
+    private IRedirectTarget process;
+    private IRedirectTarget childProcess;
     private Thread stderrThread;
     private Thread stdoutThread;
     private bool stdoutClosed;
@@ -50,11 +50,11 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
     private string term;
     private int cols;
     private int rows;
-    private readonly ISessionClient fileSystem;
+    private readonly IFileSystem fileSystem;
     private string home;
     private readonly Dictionary<string, string> env;
 
-    public ShellSession(ILogger2 service, AuthMethod2 mode, string id)
+    public ShellChannel(ILogger2 service, AccessLevel2 mode, string id)
     {
         this.syncRoot = new object();
         this.env = new Dictionary<string, string>();
@@ -67,35 +67,41 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         // A missing file system is replaced so later lookups such as the home directory check
         // never hit null.
         if (fileSystem == null)
-            fileSystem = new RootOnlyFileSystem();
+            fileSystem = new UnsupportedFileSystem();
 
-        home = service.GetHomeDirectory();
+        home = service.GetApplicationPath();
         env["HOME"] = home;
         var entry = fileSystem.GetItemInfo(home);
         // HOME keeps the configured value even when it is not a directory, while PWD and the
         // working directory fall back to "/".
-        if (entry == null || entry.ItemType != ItemType.Directory)
+        if (entry == null || entry.Type != ItemType.Directory)
             home = "/";
 
         env["USER"] = this.service.UserName;
-        env["OSVERSION"] = this.service.GetOption<string>(EnvironmentKeys.ServerName2, "1.0");
-        env["SHELL"] = this.service.GetOption<string>(EnvironmentKeys.Banner, "bash");
+        env["OSVERSION"] = this.service.GetSetting<string>(ConfigKeys.Greeting, "1.0");
+        env["SHELL"] = this.service.GetSetting<string>(ConfigKeys.ShellPath, "bash");
         env["PWD"] = home;
-        env["OSTYPE"] = this.service.GetOption<string>(EnvironmentKeys.Goodbye, "Rebex Virtual Shell");
-        env["HOSTNAME"] = this.service.GetOption<string>(EnvironmentKeys.Welcome, "localhost");
+        env["OSTYPE"] = this.service.GetSetting<string>(ConfigKeys.ServerBanner, "Rebex Virtual Shell");
+        env["HOSTNAME"] = this.service.GetSetting<string>(ConfigKeys.Realm, "localhost");
     }
 
     public ILogger2 Context => service;
 
-    string AuthenticationRequest.ExecCommand => id;
+    string IAuthRequest.ContextId => home;
 
-    string ChannelResult.ChannelType => "shell";
+    bool IAuthRequest.Settings => id != null;
 
-    int ChannelResult.WindowSize => inputWindow.FreeSpace;
+    ILogger2 IAuthRequest.Logger => service;
 
-    ChannelSession AuthenticationRequest.Channel => channel;
+    ILogger2 IAuthRequest.hjr => service;
 
-    void ChannelResult.ProcessRequest(string term, int cols, int rows)
+    string Subsystem.ChannelType => "shell";
+
+    int Subsystem.MaxPacketSize => inputWindow.FreeSpace;
+
+    IChannel IAuthRequest.SshChannel => channel;
+
+    void Subsystem.ReceiveData(string term, int cols, int rows)
     {
         this.term = term;
         this.cols = cols;
@@ -120,11 +126,11 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         env["ROWS"] = rows.ToString();
     }
 
-    void ChannelResult.Initialize(ChannelSession channel, string subsystem)
+    void Subsystem.Initialize(IChannel channel, string subsystem)
     {
         this.channel = channel;
         this.env["SSH_CLIENT"] = channel.ClientAddress;
-        this.inputWindow = new SshChannel(InputWindowSize);
+        this.inputWindow = new ShellPipe(InputWindowSize);
         this.inputWindow.DataRead += InputWindow_DataReceived;
         this.stdin = inputWindow.WriteStream;
         this.stdinReader = inputWindow.ReadStream;
@@ -136,27 +142,29 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
             else
                 this.service.Log(Rebex.LogLevel.Debug, "Starting 'exec' subsystem for: {0}.", subsystem);
 
-            process = new CommandShell(this, subsystem);
+            process = new VirtualShell(this, subsystem);
         }
 
         // A terminal writer is created only when a terminal request set term before
         // initialization.
         if (term != null)
         {
-            terminal = new TerminalWriter(this);
+            terminal = new AnsiTerminal(this);
             SetEnvConsole();
         }
     }
 
-    void ChannelResult.Start()
+    void Subsystem.Start2()
     {
         this.process.Finished += Process_Finished;
         this.process.Start();
     }
 
-    System.IO.Stream AuthenticationRequest.OpenStdin() => stdinReader;
+    System.IO.Stream IAuthRequest.OpenStdin() => stdinReader;
 
-    System.IO.Stream AuthenticationRequest.OpenStdout()
+    System.IO.Stream IAuthRequest.CreateStream() => ((IAuthRequest)this).OpenStdout();
+
+    System.IO.Stream IAuthRequest.OpenStdout()
     {
         lock (syncRoot)
         {
@@ -167,7 +175,7 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
             // sender and one count.
             ++writeCount;
 
-            stdout = new SshChannel(ChannelWindowSize);
+            stdout = new ShellPipe(ChannelWindowSize);
             stdoutThread = new Thread(DoSendStdOut);
             stdoutThread.IsBackground = true;
             stdoutThread.Name = Thread.CurrentThread.Name + ".OutputSender";
@@ -177,7 +185,7 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         }
     }
 
-    System.IO.Stream AuthenticationRequest.OpenStderr()
+    System.IO.Stream IAuthRequest.OpenStderr()
     {
         lock (syncRoot)
         {
@@ -186,7 +194,7 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
 
             ++writeCount;
 
-            stderr = new SshChannel(ChannelWindowSize);
+            stderr = new ShellPipe(ChannelWindowSize);
             stderrThread = new Thread(DoSendStdErr);
             stderrThread.IsBackground = true;
             stderrThread.Name = Thread.CurrentThread.Name + ".ErrorSender";
@@ -314,11 +322,11 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         }
         catch (Exception ex)
         {
-            service.HandleException(this.channel, ex);
+            service.ReportError(this.channel, ex);
         }
     }
 
-    void ChannelResult.Process(byte[] buffer, int offset, int count)
+    void Subsystem.ForwardData(byte[] buffer, int offset, int count)
     {
         ArgumentValidator.CheckBuffer(buffer, offset, count);
 
@@ -333,7 +341,7 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         }
     }
 
-    void ChannelResult.EndInput()
+    void Subsystem.ShutdownSend()
     {
         var g = stdin;
         lock (g)
@@ -343,7 +351,7 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         stdin.Close();
     }
 
-    void ChannelResult.Close()
+    void Subsystem.Close()
     {
         var g = stdin;
         lock (g)
@@ -400,7 +408,7 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
             channel.Close(process.ExitCode);
     }
 
-    string AuthenticationRequest.WorkingDirectory
+    string IAuthRequest.CurrentDirectory
     {
         get => home;
         set
@@ -410,25 +418,30 @@ internal class ShellSession : ChannelResult, AuthenticationRequest
         }
     }
 
-    ISessionClient AuthenticationRequest.FileSystem2 => fileSystem;
+    IFileSystem IAuthRequest.FileSystem => fileSystem;
 
-    Dictionary<string, string> AuthenticationRequest.EnvironmentVariables => env;
+    IFileSystem IAuthRequest.hjt => fileSystem;
 
-    TerminalWriter AuthenticationRequest.Terminal => terminal;
+    string IAuthRequest.hju => home;
 
-    bool AuthenticationRequest.HasTerminal => term != null;
+    Dictionary<string, string> IAuthRequest.Environment => env;
 
-    bool AuthenticationRequest.IsExitCommand(string command)
+    Dictionary<string, string> IAuthRequest.hjv => env;
+
+    AnsiTerminal IAuthRequest.Terminal => terminal;
+
+    bool IAuthRequest.IsFullShell => mode == AccessLevel2.ngz;
+
+    bool IAuthRequest.IsCommandAllowed(string command)
     {
-        // In single-command mode every command counts as exit, so the session ends after one
-        // command.
-        if (mode == AuthMethod2.SingleCommand)
-            return true;
+        // Without the full shell only copying files with scp is allowed.
+        if (mode != AccessLevel2.ngz)
+            return command == "scp" || command == "rcp";
 
-        return command == "exit";
+        return true;
     }
 
-    int AuthenticationRequest.RunProcess(IProcess child)
+    int IAuthRequest.RunCommand(IRedirectTarget child)
     {
         try
         {
