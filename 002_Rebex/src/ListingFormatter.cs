@@ -1,8 +1,8 @@
 using System.Text;
 using Rebex.IO;
 
-internal static class ListingFormatter {
-  public static string NormalizePath(string path, PathFormat format, bool mapDrives) {
+internal static class PathFormatter {
+  public static string NormalizePath(string path, IItemEnumerator2 format, bool mapDrives) {
     if (mapDrives) {
       string text = MapDrivePath(path, format);
       if (text == null && path.Length > 0 && path[0] == '/') {
@@ -17,13 +17,13 @@ internal static class ListingFormatter {
         return text;
       }
     }
-    if (format.tjj(path)) {
-      throw new FileSystemException2(ResponseCode.oju);
+    if (path.IndexOfAny(format.GetInvalidChars()) >= 0) {
+      throw new FileSystemException2(FileSystemErrorCode.InvalidPath);
     }
     return path;
   }
 
-  private static string MapDrivePath(string path, PathFormat format) {
+  private static string MapDrivePath(string path, IItemEnumerator2 format) {
     if (path.Length < 2) {
       return null;
     }
@@ -45,18 +45,18 @@ internal static class ListingFormatter {
       // Upper-case drive letters are lowered, so "C:\a\b" maps to "/c/a/b".
       c = (char)(c + 97 - 65);
     } else if (c < 'a' || c > 'z') {
-      throw new FileSystemException2(ResponseCode.oju);
+      throw new FileSystemException2(FileSystemErrorCode.InvalidPath);
     }
     num += 2;
     string text = "/" + c;
     if (path.Length > num) {
       // A drive must be followed by a separator or end the path; "C:foo" is rejected.
       if (!IsSeparator(path[num])) {
-        throw new FileSystemException2(ResponseCode.oju);
+        throw new FileSystemException2(FileSystemErrorCode.InvalidPath);
       }
       num++;
       path = path.Substring(num).Replace("\\", "/");
-      path = format.tjl("/", path);
+      path = format.Combine("/", path);
       text += path;
     } else {
       text += "/";
@@ -71,16 +71,16 @@ internal static class ListingFormatter {
     return true;
   }
 
-  public static string FormatEntry(FileEntry2 entry, System.DateTime now, bool adjustDst, string owner, int detail) {
+  public static string FormatListEntry(ItemInfo entry, System.DateTime now, bool adjustDst, string owner, int detail) {
     StringBuilder stringBuilder = new StringBuilder();
-    AppendEntry(stringBuilder, entry, now, adjustDst, owner, detail);
+    AppendListEntry(stringBuilder, entry, now, adjustDst, owner, detail);
     return stringBuilder.ToString();
   }
 
-  public static void AppendEntry(StringBuilder builder, FileEntry2 entry, System.DateTime now, bool adjustDst, string owner, int detail) {
+  public static void AppendListEntry(StringBuilder builder, ItemInfo entry, System.DateTime now, bool adjustDst, string owner, int detail) {
     if (detail > 0) {
       int links = 1;
-      switch (entry.die) {
+      switch (entry.Type) {
       case ItemType.Directory:
         builder.Append("drwx------ ");
         links = 2;
@@ -95,9 +95,9 @@ internal static class ListingFormatter {
         builder.Append("---------- ");
         break;
       }
-      StringBuilderExtensions.AppendFormatted(builder, "{0} {1} {2} ", new object[] { links, owner, "users" });
-      builder.Append(entry.dig.ToString().PadLeft(10)).Append(" ");
-      System.DateTime dateTime = entry.dii;
+      TextAppender.AppendInvariant(builder, "{0} {1} {2} ", new object[] { links, owner, "users" });
+      builder.Append(entry.Length.ToString().PadLeft(10)).Append(" ");
+      System.DateTime dateTime = entry.LastWriteTime;
       System.DateTime dateTime2 = dateTime.ToLocalTime();
       if (adjustDst) {
         if (dateTime2.IsDaylightSavingTime()) {
@@ -109,16 +109,16 @@ internal static class ListingFormatter {
         long num2 = (dateTime2.Ticks - dateTime.Ticks) / 600000000;
         bool num3 = num2 >= 0;
         num2 = System.Math.Abs(num2);
-        StringBuilderExtensions.AppendFormatted(builder, "{0:yyyy-MM-dd HH:mm:ss.fffffff00} ", dateTime2);
-        StringBuilderExtensions.AppendFormatted(builder, "{0}{1:D2}{2:D2} ", new object[] { num3 ? '+' : '-', num2 / 60, num2 % 60 });
+        TextAppender.AppendInvariant(builder, "{0:yyyy-MM-dd HH:mm:ss.fffffff00} ", dateTime2);
+        TextAppender.AppendInvariant(builder, "{0}{1:D2}{2:D2} ", new object[] { num3 ? '+' : '-', num2 / 60, num2 % 60 });
       } else if (now.Year != dateTime2.Year || (now - dateTime2).Duration().TotalDays >= 180.0) {
-        StringBuilderExtensions.AppendFormatted(builder, "{0:MMM dd  yyyy} ", dateTime2);
+        TextAppender.AppendInvariant(builder, "{0:MMM dd  yyyy} ", dateTime2);
       } else {
-        StringBuilderExtensions.AppendFormatted(builder, "{0:MMM dd HH:mm} ", dateTime2);
+        TextAppender.AppendInvariant(builder, "{0:MMM dd HH:mm} ", dateTime2);
       }
     }
-    for (int i = 0; i < entry.dif.Length; i++) {
-      char c = entry.dif[i];
+    for (int i = 0; i < entry.Name.Length; i++) {
+      char c = entry.Name[i];
       // Control characters become '?', non-breaking spaces become plain spaces and soft hyphens
       // are dropped, so a name cannot break the listing line.
       if (c < ' ' || (c >= '\u007f' && c < '\u00a0')) {
