@@ -6,7 +6,7 @@ using System.Text;
 /// Splits a command line into arguments, options and a trailing redirect, then expands $NAME
 /// references in the arguments.
 /// </summary>
-internal class CommandLineParser
+internal class IExtensionFilter
 {
 	private enum TokenState
 	{
@@ -37,6 +37,12 @@ internal class CommandLineParser
 	public List<string> AllTokens => allTokens;
 
 	public string Redirect => redirect;
+
+	public List<string> hin => arguments;
+
+	public List<string> hio => options;
+
+	public string lky(string name) => GetOptionValue(name);
 
 	/// <summary>
 	/// Matches by prefix. A bare option gives "", and "name=value" gives "value". The first option
@@ -77,12 +83,12 @@ internal class CommandLineParser
 		allTokens.Add(option);
 	}
 
-	public CommandLineParser(string input, Dictionary<string, string> environment, bool noOptions)
+	public IExtensionFilter(string input, Dictionary<string, string> environment, bool noOptions)
 		: this((input != null) ? new StringBuilder(input) : null, environment, noOptions)
 	{
 	}
 
-	public CommandLineParser(StringBuilder input, Dictionary<string, string> environment, bool noOptions)
+	public IExtensionFilter(StringBuilder input, Dictionary<string, string> environment, bool noOptions)
 	{
 		if (input == null)
 		{
