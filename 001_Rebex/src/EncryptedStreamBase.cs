@@ -153,7 +153,7 @@ internal abstract class EncryptedStreamBase : NonClosingStream
 
 	public override int Read(byte[] buffer, int offset, int count)
 	{
-		ThrowIfReady();
+		CheckDisposed();
 		if (mode != ArchiveEncoding.Read)
 			throw new NotSupportedException("The stream is not opened for reading.");
 		if (buffer == null)
@@ -218,7 +218,7 @@ internal abstract class EncryptedStreamBase : NonClosingStream
 
 	public override void Write(byte[] buffer, int offset, int count)
 	{
-		ThrowIfReady();
+		CheckDisposed();
 		if (mode != ArchiveEncoding.Write)
 			throw new NotSupportedException("The stream is not opened for writing.");
 		if (buffer == null)
@@ -242,7 +242,7 @@ internal abstract class EncryptedStreamBase : NonClosingStream
 
 	public override void Flush()
 	{
-		ThrowIfReady();
+		CheckDisposed();
 		if (mode == ArchiveEncoding.Write)
 			base.Flush();
 	}
@@ -253,7 +253,7 @@ internal abstract class EncryptedStreamBase : NonClosingStream
 	{
 		get
 		{
-			ThrowIfReady();
+			CheckDisposed();
 			return false;
 		}
 	}
