@@ -1,0 +1,12 @@
+/// <summary>Protocol versions as the two wire bytes, major then minor (0x0303 is TLS 1.2).</summary>
+internal enum ProtocolVersion : ushort
+{
+	Tls10 = 0x0301,
+	Tls11 = 0x0302,
+	Tls12 = 0x0303,
+	Tls13 = 0x0304,
+
+	lhw = Tls10,
+	lhy = Tls12,
+	lhz = Tls13,
+}

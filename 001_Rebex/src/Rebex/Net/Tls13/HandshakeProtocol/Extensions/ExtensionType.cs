@@ -1,0 +1,35 @@
+namespace Rebex.Net.Tls13.HandshakeProtocol.Extensions
+{
+	/// <summary>
+	/// TLS extension codes (RFC 8446 section 4.2 and the RFCs it names), as two bytes on the wire.
+	/// </summary>
+	internal enum ExtensionType : ushort
+	{
+		ServerName = 0,
+		MaxFragmentLength = 1,
+		StatusRequest = 5,
+		SupportedGroups = 10,
+		SignatureAlgorithms = 13,
+		UseSrtp = 14,
+		Heartbeat = 15,
+		ApplicationLayerProtocolNegotiation = 16,
+		SignedCertificateTimestamp = 18,
+		ClientCertificateType = 19,
+		ServerCertificateType = 20,
+		Padding = 21,
+		PreSharedKey = 41,
+		EarlyData = 42,
+		SupportedVersions = 43,
+		Cookie = 44,
+		PskKeyExchangeModes = 45,
+		CertificateAuthorities = 47,
+		OidFilters = 48,
+		PostHandshakeAuth = 49,
+		SignatureAlgorithmsCert = 50,
+		KeyShare = 51,
+
+		Early_data = EarlyData,
+		PskExchangeModes = PskKeyExchangeModes,
+		PostHandshakeAuthentication = PostHandshakeAuth,
+	}
+}
