@@ -1,0 +1,267 @@
+using System;
+using System.Security.Cryptography;
+
+/// <summary>
+/// An SSH cipher of one direction (RFC 4344 AES-CTR, RFC 5647 with OpenSSH's AES-GCM framing):
+/// holds its key and IV and creates the packet codec that encrypts or decrypts with them.
+/// </summary>
+internal class CipherTransform
+{
+	private readonly string name;
+	private readonly bool encrypt;
+	private readonly bool gcm;
+	private readonly int keySize;
+	private byte[] iv;
+	private byte[] key;
+
+	public CipherTransform(string name, bool encrypt)
+	{
+		this.name = name;
+		this.encrypt = encrypt;
+		switch (name)
+		{
+			case "aes128-ctr": keySize = 16; break;
+			case "aes192-ctr": keySize = 24; break;
+			case "aes256-ctr": keySize = 32; break;
+			case "aes128-gcm@openssh.com": keySize = 16; gcm = true; break;
+			case "aes256-gcm@openssh.com": keySize = 32; gcm = true; break;
+			default: throw new NotSupportedException("Unsupported cipher '" + name + "'.");
+		}
+	}
+
+	public string Name => name;
+
+	public bool Encrypt => encrypt;
+
+	// Authenticated ciphers need no MAC.
+	public bool IsAuthenticated => gcm;
+
+	public int IvSize => gcm ? 12 : 16;
+
+	public int KeySize => keySize;
+
+	public void SetIV(byte[] value) => iv = value;
+
+	public void SetKey(byte[] value) => key = value;
+
+	public ProtocolMessage CreateEncryptor(ProtocolMessage previous, MacAlgorithm mac, int? compressionLevel)
+	{
+		if (compressionLevel != null)
+			throw new NotSupportedException("Compression is not supported.");
+		if (gcm)
+			return new GcmCodec(previous.SequenceNumber, key, iv);
+		return new CtrCodec(previous.SequenceNumber, key, iv, mac);
+	}
+
+	public ProtocolMessage CreateDecryptor(ProtocolMessage previous, MacAlgorithm mac, bool compressed)
+	{
+		if (compressed)
+			throw new NotSupportedException("Compression is not supported.");
+		if (gcm)
+			return new GcmCodec(previous.SequenceNumber, key, iv);
+		return new CtrCodec(previous.SequenceNumber, key, iv, mac);
+	}
+
+	/// <summary>
+	/// Writes length, padding length, payload and random padding into output, padded to a multiple
+	/// of blockSize. With lengthExcluded the length field is not counted in the padding (AEAD).
+	/// Returns the number of bytes written.
+	/// </summary>
+	internal static int Frame(byte[] payload, int length, byte[] output, int blockSize, bool lengthExcluded)
+	{
+		int header = lengthExcluded ? 1 : 5;
+		int padding = blockSize - ((length + header) % blockSize);
+		if (padding < 4)
+			padding += blockSize;
+		int packetLength = length + padding + 1;
+		output[0] = (byte)(packetLength >> 24);
+		output[1] = (byte)(packetLength >> 16);
+		output[2] = (byte)(packetLength >> 8);
+		output[3] = (byte)packetLength;
+		output[4] = (byte)padding;
+		Array.Copy(payload, 0, output, 5, length);
+		RandomNumberGenerator.Fill(new Span<byte>(output, 5 + length, padding));
+		return packetLength + 4;
+	}
+
+	/// <summary>
+	/// Copies the payload of a plain packet (length field first) into a new array.
+	/// </summary>
+	internal static int ExtractPayload(byte[] buffer, int offset, int count, out byte[] payload)
+	{
+		int packetLength = (int)(((uint)buffer[offset] << 24) | ((uint)buffer[offset + 1] << 16) | ((uint)buffer[offset + 2] << 8) | buffer[offset + 3]);
+		int padding = buffer[offset + 4];
+		int length = packetLength - padding - 1;
+		if (length < 1 || packetLength + 4 > count)
+			throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet padding.");
+		payload = new byte[length];
+		Array.Copy(buffer, offset + 5, payload, 0, length);
+		return length;
+	}
+
+	private static int ReadLength(byte[] buffer, int offset)
+		=> (int)(((uint)buffer[offset] << 24) | ((uint)buffer[offset + 1] << 16) | ((uint)buffer[offset + 2] << 8) | buffer[offset + 3]);
+
+	/// <summary>
+	/// AES in counter mode with an HMAC over the plain packet.
+	/// </summary>
+	private sealed class CtrCodec : ProtocolMessage
+	{
+		private readonly Aes aes;
+		private readonly byte[] counter;
+		private readonly byte[] keyStream;
+		private readonly MacAlgorithm mac;
+		private int sequenceNumber;
+		private bool firstBlockDone;
+
+		public CtrCodec(int sequenceNumber, byte[] key, byte[] iv, MacAlgorithm mac)
+		{
+			this.sequenceNumber = sequenceNumber;
+			this.aes = Aes.Create();
+			this.aes.Key = key;
+			this.counter = (byte[])iv.Clone();
+			this.keyStream = new byte[16];
+			this.mac = mac;
+		}
+
+		public override int SequenceNumber => sequenceNumber;
+
+		public override int ExtraLength => 16;
+
+		// Blocks are always whole: SSH packets are padded to the block size.
+		private void Transform(byte[] buffer, int offset, int count)
+		{
+			for (int i = 0; i < count; i += 16)
+			{
+				aes.EncryptEcb(counter, keyStream, PaddingMode.None);
+				for (int j = 0; j < 16 && i + j < count; j++)
+					buffer[offset + i + j] ^= keyStream[j];
+				for (int k = 15; k >= 0; k--)
+				{
+					if (++counter[k] != 0)
+						break;
+				}
+			}
+		}
+
+		public override int Decode(byte[] buffer, int offset, int count)
+		{
+			Transform(buffer, offset, count);
+			firstBlockDone = true;
+			return count;
+		}
+
+		public override int Encode(byte[] buffer, int offset, int count)
+		{
+			int packetLength = ReadLength(buffer, offset);
+			if (packetLength < 12 || (packetLength + 4) % 16 != 0 || packetLength > 262144)
+				throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet length.");
+			return packetLength + 4 + mac.HashSize;
+		}
+
+		public override int DecodeSegment(ArraySegment<byte> packet, out byte[] payload)
+		{
+			byte[] buffer = packet.Array;
+			int offset = packet.Offset;
+			int length = packet.Count - mac.HashSize;
+			int start = firstBlockDone ? 16 : 0;
+			Transform(buffer, offset + start, length - start);
+			firstBlockDone = false;
+			sequenceNumber++;
+			byte[] expected = mac.ComputeHash(sequenceNumber, buffer, offset, length);
+			if (!CryptographicOperations.FixedTimeEquals(expected, new ReadOnlySpan<byte>(buffer, offset + length, mac.HashSize)))
+				throw new SshException(false, DisconnectReason.MacError, "Invalid packet MAC.");
+			return ExtractPayload(buffer, offset, length, out payload);
+		}
+
+		public override int EncodeInto(byte[] payload, int length, byte[] output)
+		{
+			int count = Frame(payload, length, output, 16, false);
+			sequenceNumber++;
+			byte[] hash = mac.ComputeHash(sequenceNumber, output, 0, count);
+			Transform(output, 0, count);
+			Array.Copy(hash, 0, output, count, hash.Length);
+			return count + hash.Length;
+		}
+
+		public override void Close()
+		{
+			aes.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// AES-GCM as OpenSSH frames it: the length field is plain and authenticated, the rest is
+	/// encrypted, and the 16-byte tag follows; the IV's last 8 bytes count the packets.
+	/// </summary>
+	private sealed class GcmCodec : ProtocolMessage
+	{
+		private readonly System.Security.Cryptography.AesGcm aes;
+		private readonly byte[] nonce;
+		private int sequenceNumber;
+
+		public GcmCodec(int sequenceNumber, byte[] key, byte[] iv)
+		{
+			this.sequenceNumber = sequenceNumber;
+			this.aes = new System.Security.Cryptography.AesGcm(key, 16);
+			this.nonce = (byte[])iv.Clone();
+		}
+
+		public override int SequenceNumber => sequenceNumber;
+
+		public override int ExtraLength => 4;
+
+		public override int Decode(byte[] buffer, int offset, int count) => count;
+
+		public override int Encode(byte[] buffer, int offset, int count)
+		{
+			int packetLength = ReadLength(buffer, offset);
+			if (packetLength < 16 || packetLength % 16 != 0 || packetLength > 262144)
+				throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet length.");
+			return packetLength + 4 + 16;
+		}
+
+		private void NextNonce()
+		{
+			for (int k = 11; k >= 4; k--)
+			{
+				if (++nonce[k] != 0)
+					break;
+			}
+		}
+
+		public override int DecodeSegment(ArraySegment<byte> packet, out byte[] payload)
+		{
+			byte[] buffer = packet.Array;
+			int offset = packet.Offset;
+			int length = packet.Count - 4 - 16;
+			byte[] plain = new byte[length + 4];
+			Array.Copy(buffer, offset, plain, 0, 4);
+			try
+			{
+				aes.Decrypt(nonce, new ReadOnlySpan<byte>(buffer, offset + 4, length), new ReadOnlySpan<byte>(buffer, offset + 4 + length, 16), new Span<byte>(plain, 4, length), new ReadOnlySpan<byte>(buffer, offset, 4));
+			}
+			catch (CryptographicException ex)
+			{
+				throw new SshException(false, DisconnectReason.MacError, "Invalid packet MAC.", ex);
+			}
+			NextNonce();
+			sequenceNumber++;
+			return ExtractPayload(plain, 0, plain.Length, out payload);
+		}
+
+		public override int EncodeInto(byte[] payload, int length, byte[] output)
+		{
+			int count = Frame(payload, length, output, 16, true);
+			aes.Encrypt(nonce, new ReadOnlySpan<byte>(output, 4, count - 4), new Span<byte>(output, 4, count - 4), new Span<byte>(output, count, 16), new ReadOnlySpan<byte>(output, 0, 4));
+			NextNonce();
+			sequenceNumber++;
+			return count + 16;
+		}
+
+		public override void Close()
+		{
+			aes.Dispose();
+		}
+	}
+}
