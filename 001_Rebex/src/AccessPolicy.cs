@@ -6,7 +6,7 @@ using Rebex.Net;
 /// The algorithm policy of a server: which key exchange, host key, cipher and MAC algorithms it
 /// offers, in which order, and the identification string it sends.
 /// </summary>
-internal class AccessPolicy : IPropertyBag
+public class AccessPolicy : IPropertyBag
 {
 	private const string SoftwareVersionOptionName = "SoftwareVersion";
 	private const string DefaultSoftwareVersion = "PritemexSftpServer";
@@ -42,7 +42,7 @@ internal class AccessPolicy : IPropertyBag
 
 	public SshMacAlgorithm AllowedMac { get; set; }
 
-	public AuthCapabilities AllowedMethods { get; set; }
+	internal AuthCapabilities AllowedMethods { get; set; }
 
 	// Smallest Diffie-Hellman group (in bits) accepted in a group exchange.
 	public int DHMinimalKeySize { get; set; }

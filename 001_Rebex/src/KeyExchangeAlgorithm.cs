@@ -1,4 +1,5 @@
 using Rebex.Net.Protocols.Ssh.Packets;
+using Rebex.Security.Cryptography;
 
 /// <summary>
 /// Holds the strings shared by every exchange hash; Initialize must run before ProcessPacket, or

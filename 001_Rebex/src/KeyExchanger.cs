@@ -110,7 +110,7 @@ internal class KeyExchanger
 		{
 			// The handler is only created when both names matched; the null checks below report
 			// which list had no match.
-			_keyExchangeHandler = _channel.CreateKeyExchange(kexAlgorithm, hostKeyAlgorithm);
+			_keyExchangeHandler = _channel.CreateNegotiator(kexAlgorithm, hostKeyAlgorithm);
 		}
 		string clientToServerCipher = serverInit.FindEncryptionClientToServer(clientInit);
 		string serverToClientCipher = serverInit.FindLanguagesClientToServer(clientInit);

@@ -8,6 +8,7 @@ using Certificate = Rebex.Security.Certificates.Certificate;
 using KeyAlgorithm = Rebex.Security.Certificates.KeyAlgorithm;
 using HashingAlgorithmId = Rebex.Security.Cryptography.HashingAlgorithmId;
 using DiffieHellmanParameters = Rebex.Security.Cryptography.DiffieHellmanParameters;
+using HashProvider = Rebex.Security.Cryptography.HashProvider;
 
 internal class ServerSessionHost : SubsystemBase
 {

@@ -32,9 +32,9 @@ internal class SshChannel : ChannelBase3, IChannel
 
   bool IChannel.IsClosed => (_state & ChannelState2.wwm) == ChannelState2.wwm;
 
-  int IChannel.LocalId => _localChannel;
+  int IChannel.DataTypeCode => _localChannel;
 
-  string IChannel.SessionId => _session.vep;
+  string IChannel.ChannelName => _session.RemoteVersion;
 
   string ChannelBase3.SubsystemName
   {
@@ -99,7 +99,7 @@ internal class SshChannel : ChannelBase3, IChannel
     }
   }
 
-  public void SendEof()
+  public void EndOfTransmission()
   {
     lock (_sync)
     {
@@ -117,7 +117,7 @@ internal class SshChannel : ChannelBase3, IChannel
   /// Returns how many bytes were handed to the session. This can be less than count when the remote
   /// window runs out. After wwi it reports the whole count as sent.
   /// </summary>
-  public int SendData(int dataType, byte[] buffer, int offset, int count)
+  public int RequestData(int dataType, byte[] buffer, int offset, int count)
   {
     ArgumentValidator.wur(buffer, offset, count);
     int sent = 0;
@@ -157,7 +157,9 @@ internal class SshChannel : ChannelBase3, IChannel
     return sent;
   }
 
-  public int SendData(byte[] buffer, int offset, int count) => SendData(-1, buffer, offset, count);
+  public int RequestData(byte[] buffer, int offset, int count) => RequestData(-1, buffer, offset, count);
+
+  void IChannel.Terminate() => Close(null);
 
   private void SendPacket(SshPacketType packetType)
   {
@@ -180,7 +182,7 @@ internal class SshChannel : ChannelBase3, IChannel
   private void OnDataReceived(byte[] buffer, int offset, int count)
   {
     _subsystem.qbx(buffer, offset, count);
-    AdjustWindow();
+    UpdateWindow();
   }
 
   /// <summary>
@@ -188,7 +190,7 @@ internal class SshChannel : ChannelBase3, IChannel
   /// With tmm 65536 and 20000 left, the increment is 45536 and the window goes back to 65536. With
   /// 40000 left, nothing is sent.
   /// </summary>
-  public void AdjustWindow()
+  public void UpdateWindow()
   {
     lock (_sync)
     {
@@ -249,10 +251,10 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_sync)
     {
       // wwh is set before qca starts the handler, so data it sends right away is accepted.
-      // AdjustWindow then opens the local window for incoming data.
+      // UpdateWindow then opens the local window for incoming data.
       _state |= ChannelState2.wwh;
       _subsystem.qca();
-      AdjustWindow();
+      UpdateWindow();
       if (wantReply)
         SendPacket(SshPacketType.SSH_MSG_CHANNEL_SUCCESS);
     }
@@ -282,7 +284,7 @@ internal class SshChannel : ChannelBase3, IChannel
     {
       _state |= ChannelState2.wwh;
       _subsystem.qca();
-      AdjustWindow();
+      UpdateWindow();
     }
     return true;
   }

@@ -207,17 +207,17 @@ internal class UserAuthHandler2 : IAuthHandler
             _sshCredential = cred;
         }
 
-        Subsystem AuthToken.SignData(string algorithm, string sessionIdentifier, out string result)
+        Subsystem AuthToken.OpenStream(string algorithm, string sessionIdentifier, out string result)
         {
             return _settings.OpenChannel(_sshCredential, _sshTransport, algorithm, out result);
         }
 
-        bool AuthToken.VerifySignature(string algorithm, int signatureIndex, Action<Subsystem> callback)
+        bool AuthToken.Listen(string algorithm, int signatureIndex, Action<Subsystem> callback)
         {
             return _settings.TryOpenChannel(_sshCredential, _sshTransport, algorithm, signatureIndex, callback);
         }
 
-        object AuthToken.GetPublicKey()
+        object AuthToken.GetProviderState()
         {
             return _sshCredential;
         }

@@ -31,9 +31,9 @@ internal class DirectTcpipChannel : ChannelBase4
         _provider = provider;
     }
 
-    internal override KeyExchanger CreateSessionChannel() => new KeyExchanger(_provider.GetAlgorithmProvider(), this, ChannelDefaults.Options);
+    internal override KeyExchanger CreateKeyExchange() => new KeyExchanger(_provider.GetAlgorithmProvider(), this, ChannelDefaults.Options);
 
-    internal override KeyExchangeAlgorithm CreateKeyExchange(string algorithm, string hostKeyAlgorithm)
+    internal override KeyExchangeAlgorithm CreateNegotiator(string algorithm, string hostKeyAlgorithm)
     {
         AlgorithmProvider algorithms = _provider.GetAlgorithmProvider();
         // The host key has to exist before any exchange is built; a missing key ends the session
@@ -77,7 +77,7 @@ internal class DirectTcpipChannel : ChannelBase4
         }
     }
 
-    internal override AuthHandlerBase CreateSession()
+    internal override AuthHandlerBase CreateAuthenticator()
     {
         UserAuthHandler handler = new UserAuthHandler(this, _provider, null);
         handler.SetBanner(_channelName);
