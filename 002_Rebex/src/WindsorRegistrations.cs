@@ -9,6 +9,7 @@ using Rebex.SftpServer.Config.RuntimeConfig;
 using Rebex.SftpServer.Config.YamlConfig;
 using Rebex.SftpServer.AdminWeb.Models.Configuration;
 using Microsoft.AspNetCore.Identity;
+using Rebex.SftpServer.AdminWeb.Authorization;
 using Rebex.SftpServer.AdminWeb.Models.Configuration.Validators;
 
 public static class WindsorRegistrations

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SpaServices.ReactDevelopmentServer;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Rebex.SftpServer.AdminWeb.Authorization;
 using Rebex.SftpServer.AdminWeb.Cli;
 using Rebex.SftpServer.AdminWeb.Configuration;
 using Rebex.SftpServer.Cli;
@@ -61,7 +62,7 @@ namespace Rebex.SftpServer.AdminWeb
             catch (Exception ex)
             {
 #pragma warning disable 0168
-                if (!ExceptionFactory.ArisesFromUnwrappedTargetInvocationException(ex, true))
+                if (!ExceptionTracker.UnregisterTarget(ex, true))
                     Log.Error(ex, "Server could not be started due to invalid configuration");
 #pragma warning restore 0168
             }

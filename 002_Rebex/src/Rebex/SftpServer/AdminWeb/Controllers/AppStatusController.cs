@@ -8,7 +8,6 @@ using Rebex.SftpServer.AdminWeb.Models;
 using Rebex.SftpServer.AdminWeb.Services;
 using Rebex.SftpServer.Config;
 using Rebex.SftpServer.Config.YamlConfig;
-using Rebex.SftpServer.Logging;
 using Rebex.SftpServer.Users;
 
 namespace Rebex.SftpServer.AdminWeb.Controllers

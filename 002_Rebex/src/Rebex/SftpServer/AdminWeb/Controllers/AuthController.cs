@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Rebex.SftpServer.AdminWeb.Authorization;
-using Rebex.SftpServer.Logging;
 using Rebex.SftpServer.Users;
 using System.ComponentModel.DataAnnotations;
 

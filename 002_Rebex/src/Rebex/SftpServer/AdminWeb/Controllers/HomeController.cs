@@ -4,6 +4,7 @@ using System;
 
 namespace Rebex.SftpServer.AdminWeb.Controllers
 {
+    [Route("[controller]/[action]")]
     public class HomeController : Controller
     {
         /// <summary>

@@ -113,6 +113,63 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
             return BadRequest(ModelState);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public async Task<object> SwitchToFree()
+        {
+            // The bundled free license replaces the current one, checked like any other update.
+            await _licenseProvider.SaveLicenseAsync(System.IO.File.ReadAllText(AppPaths.FreeLicensePath));
+            return Get();
+        }
+
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public async Task<object> SwitchToPro([FromBody] SwitchToProModel model)
+        {
+            if (!ModelState.IsValid)
+                return BadRequest(ModelState);
+
+            // Validate has already parsed and checked this text.
+            await _licenseProvider.SaveLicenseAsync(model.License);
+            return Get();
+        }
+
+        public class SwitchToProModel : IValidatableObject
+        {
+            private static readonly string[] LicenseMemberName = new[] { nameof(License) };
+
+            [Required]
+            public string License { get; set; }
+
+            /// <summary>
+            /// Any parse or check failure returns at once; the product test runs only on a license
+            /// that passed both.
+            /// </summary>
+            public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
+            {
+                var errors = new List<ValidationResult>();
+
+                LicenseData license;
+                try
+                {
+                    license = LicenseData.Parse(License);
+                    license.Check(AppConstants.CurrentRelease);
+                }
+                catch (Exception ex)
+                {
+                    errors.Add(new ValidationResult(ex.Message, LicenseMemberName));
+                    return errors;
+                }
+
+                // A license valid for the application but of another edition, e.g. the free one,
+                // is rejected here.
+                if (license.Product != "Pritemex SFTP Server Pro Edition")
+                    errors.Add(new ValidationResult("This license is not applicable for Pro upgrade", LicenseMemberName));
+
+                return errors;
+            }
+        }
+
         public class LicenseModel
         {
             public string DisplayName { get; set; }

@@ -35,6 +35,13 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
             return _wsm.Stop();
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public ServiceStatus Restart()
+        {
+            return _wsm.Restart();
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
