@@ -203,6 +203,15 @@ internal partial class ManagedService : IDisposable
 		}
 		return CurrentStatus;
 	}
+	/// <summary>
+	/// Sends the command, then waits as <see cref="WaitForStatus"/> does for the status it should
+	/// bring.
+	/// </summary>
+	private ServiceStatus ControlAndWaitForStatus(Action<ServiceController> control, ServiceControllerStatus status)
+	{
+		control(_sc);
+		return WaitForStatus(status);
+	}
 	private readonly ServiceController _sc;
 	private static readonly TimeSpan MaxWaitForStatusChange = TimeSpan.FromSeconds(5);
 	private readonly string _serviceName;

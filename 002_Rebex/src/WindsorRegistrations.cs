@@ -28,9 +28,9 @@ public static class WindsorRegistrations
             Castle.MicroKernel.Registration.Component.For<FluentValidation.IValidator<UserEditModel>>().ImplementedBy<UserEditModelValidator>().LifestyleTransient(),
             Castle.MicroKernel.Registration.Component.For<FluentValidation.IValidator<WebConfiguration>>().ImplementedBy<WebConfigurationValidator>().LifestyleTransient(),
             Castle.MicroKernel.Registration.Component.For<FluentValidation.IValidator<ServerConfigurationModel>>().ImplementedBy<ServerConfigurationModelValidator>().LifestyleTransient(),
-            Castle.MicroKernel.Registration.Component.For<LiteDBUserStore>().UsingFactoryMethod(_ => new LiteDBUserStore(AppPaths.UsersDatabasePath)).LifestyleSingleton()
+            Castle.MicroKernel.Registration.Component.For<LiteDBUserStore>().UsingFactoryMethod(_ => new LiteDBUserStore(ConfigPaths.UsersDatabasePath)).LifestyleSingleton()
                 .OnlyNewServices(),
-            Castle.MicroKernel.Registration.Component.For<IUserStore, IUserLocator>().UsingFactoryMethod(_ => _.Resolve<LiteDBUserStore>())
+            Castle.MicroKernel.Registration.Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().UsingFactoryMethod(_ => _.Resolve<LiteDBUserStore>())
                 .LifestyleSingleton().OnlyNewServices(),
             Castle.MicroKernel.Registration.Component.For<AccountLockoutPolicy>().UsingFactoryMethod(_ =>
             {
@@ -47,7 +47,7 @@ public static class WindsorRegistrations
             Castle.MicroKernel.Registration.Component.For<XsrfCookieFilter>().ImplementedBy<XsrfCookieFilter>().LifestyleSingleton(),
             Castle.MicroKernel.Registration.Component.For<YamlConfigurationRepository>()
                 .UsingFactoryMethod<YamlConfigurationRepository>(
-                    _ => new YamlConfigurationRepository(AppPaths.ConfigPath, true, false)).LifestyleSingleton()
+                    _ => new YamlConfigurationRepository(ConfigPaths.ConfigPath, true, false)).LifestyleSingleton()
                 .OnlyNewServices()
         );
         return c;

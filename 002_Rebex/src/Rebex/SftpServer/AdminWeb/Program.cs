@@ -24,7 +24,7 @@ namespace Rebex.SftpServer.AdminWeb
             bool isService = Rebex.SftpServer.Cli.VerbParser.RunsAsService(args);
             // A logger exists before the configuration loads so startup failures are still
             // recorded; it is swapped out below.
-            Log.Logger = SftpLogSetup.CreateMainLogger(isVerbose, isService);
+            Log.Logger = LoggingSetup.BuildDefaultLogger(isVerbose, isService);
 
             bool waitForKeyPress = false;
             try
@@ -32,7 +32,7 @@ namespace Rebex.SftpServer.AdminWeb
                 WebConfiguration cfg = WebConfiguration.LoadOrDefault(null);
                 // Once the configuration is read, logging moves to the console; only the run verb
                 // switches to the web logger built from the loaded logging settings.
-                Log.Logger = SftpLogSetup.CreateConsoleLogger(isVerbose);
+                Log.Logger = LoggingSetup.BuildSinkLogger(isVerbose);
 
                 WaVerbHandler handler = new WaVerbHandler(cfg);
                 VerbOptionsBase parsedVerb;
@@ -45,7 +45,7 @@ namespace Rebex.SftpServer.AdminWeb
                 
                 waitForKeyPress = parsedVerb.WaitForKeyPressUponExit;
                 if (parsedVerb is RunCliOptions)
-                    Log.Logger = SftpLogSetup.CreateWebLogger(isVerbose, cfg.Logging);
+                    Log.Logger = LoggingSetup.CreateWebLogger(isVerbose, cfg.Logging);
                 handler.HandleVerb(parsedVerb);
             }
             catch (YamlDotNet.Core.YamlException ex)

@@ -23,7 +23,7 @@ namespace Rebex.SftpServer.AdminWeb.Configuration {
 		/// and the read; other read or parse errors propagate.
 		/// </summary>
 		public static WebConfiguration LoadOrDefault(string fileName = null) {
-			if (fileName == null) fileName = AppPaths.WebConfigPath;
+			if (fileName == null) fileName = ConfigPaths.WebConfigPath;
 			if (File.Exists(fileName)) {
 				try {
 					var content = File.ReadAllText(fileName);

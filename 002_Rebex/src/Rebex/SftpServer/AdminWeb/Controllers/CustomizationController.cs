@@ -15,12 +15,12 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
     {
         private static Lazy<string> _customizationLazy;
 
-        public CustomizationController(LicenseManager licenseProvider)
+        public CustomizationController(LicenseLoader licenseProvider)
         {
             // Do not reload the customization on each request.
             // Particularly do not load the customization when
             // the client ajax call checks the license status on each page.
-            var license = licenseProvider.VerifiedLicense;
+            var license = licenseProvider.ValidatedLicense;
             var allowCustomization =
                 license != null &&
                 license.Product == "Pritemex SFTP Server Pro Edition";
@@ -36,8 +36,8 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
 
         private static string LoadCustomization(bool allowCustomization)
         {
-            if (allowCustomization && File.Exists(AppPaths.CustomizationPath))
-                return File.ReadAllText(AppPaths.CustomizationPath);
+            if (allowCustomization && File.Exists(ConfigPaths.CustomizationPath))
+                return File.ReadAllText(ConfigPaths.CustomizationPath);
 
             // An empty JSON object lets the client treat missing or unlicensed customization as no
             // branding.

@@ -11,9 +11,9 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
     [Route("[controller]/[action]")]
     public class LicenseController : Controller
     {
-        private readonly LicenseManager _licenseProvider;
+        private readonly LicenseLoader _licenseProvider;
 
-        public LicenseController(LicenseManager licenseProvider)
+        public LicenseController(LicenseLoader licenseProvider)
         {
             _licenseProvider = licenseProvider;
         }
@@ -89,7 +89,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
             {
                 // Check signals an invalid license only through ValidationException; any other
                 // exception propagates to the caller.
-                l.Check(AppConstants.CurrentRelease);
+                l.Check(ProductConstants.BuildInfo);
                 return null;
             }
             catch (ValidationException ex)
@@ -118,7 +118,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
         public async Task<object> SwitchToFree()
         {
             // The bundled free license replaces the current one, checked like any other update.
-            await _licenseProvider.SaveLicenseAsync(System.IO.File.ReadAllText(AppPaths.FreeLicensePath));
+            await _licenseProvider.SaveLicenseAsync(System.IO.File.ReadAllText(ConfigPaths.LicenseFreePath));
             return Get();
         }
 
@@ -153,7 +153,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
                 try
                 {
                     license = LicenseData.Parse(License);
-                    license.Check(AppConstants.CurrentRelease);
+                    license.Check(ProductConstants.BuildInfo);
                 }
                 catch (Exception ex)
                 {
@@ -200,7 +200,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
                     var license = LicenseData.Parse(License);
 
                     // Checks whether the license is valid for this version of the web admin and SFTP server
-                    license.Check(AppConstants.CurrentRelease);
+                    license.Check(ProductConstants.BuildInfo);
                 }
                 catch (Exception ex)
                 {

@@ -76,7 +76,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
             string location = GetLogLocation(logType);
             // Indexing throws for a log type without a template, and a null location from
             // configuration is passed straight to Path.Combine.
-            string fileName = SftpLogSetup.ResolveDatedPath(LogFileTemplates[logType], date);
+            string fileName = LoggingSetup.ExpandDatePattern(LogFileTemplates[logType], date);
             string fullPath = Path.Combine(location, fileName);
 
             return PhysicalFile(fullPath, "text/plain");

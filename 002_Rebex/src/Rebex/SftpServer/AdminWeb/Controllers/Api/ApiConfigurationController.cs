@@ -70,20 +70,20 @@ namespace Rebex.SftpServer.AdminWeb.Controllers.Api {
 
     [HttpPost]
     public Models.PrivateKeyGroup LoadKeys([FromBody] string path) {
-      var evHandler = new CapturingLogSink();
+      var evHandler = new MessageCollectingSink();
       var logger = new Serilog.LoggerConfiguration()
         .AuditTo.Sink(evHandler)
         .CreateLogger();
 
-      var keyGroup = new KeyFileLoader(logger, Array.Empty<string>());
+      var keyGroup = new KeyDirectoryLoader(logger, Array.Empty<string>());
 
       keyGroup.LoadKeys(path);
 
       return new Models.PrivateKeyGroup {
-        Errors = evHandler.ErrorMessages,
-        Warnings = evHandler.WarningMessages,
+        Errors = evHandler.Errors,
+        Warnings = evHandler.WarningsAndAbove,
         Path = path,
-        AssociatedKeys = keyGroup.Keys
+        AssociatedKeys = keyGroup.LoadedKeys
           .Select(o => new Models.KeyInfo(o))
           .ToArray()
       };
