@@ -5,13 +5,6 @@ using System.Threading.Tasks;
 using Rebex.Security.Cryptography;
 using Rebex.Security.Cryptography.Pkcs;
 
-public interface ICertificateProvider
-{
-    Rebex.Security.Certificates.Certificate LoadCertificate();
-
-    Rebex.Security.Certificates.Certificate TryLoadCertificate();
-}
-
 /// <summary>
 /// Exposes registration details and issues a string from a key.
 /// </summary>
