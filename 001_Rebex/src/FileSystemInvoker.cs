@@ -7,7 +7,7 @@ using Rebex.IO;
 internal class FileSystemInvoker : IFileSystem
 {
 	/// <summary>
-	/// Inner file system; every call except GetOptions is passed to it through the invoker.
+	/// Inner file system; every call except GetPathSettings is passed to it through the invoker.
 	/// </summary>
 	private readonly IFileSystem _fsa;
 	/// <summary>
@@ -22,11 +22,11 @@ internal class FileSystemInvoker : IFileSystem
 		_requestStart = requestStart;
 	}
 
-	EntryEnumerator IFileSystem.CreateSymbolicLink(string path, string target)
+	EntryEnumerator IFileSystem.EnumerateItems(string path, string pattern)
 	{
 		// The cast needs the invoker to return the delegate's own result; any other object throws
 		// InvalidCastException.
-		return (EntryEnumerator)_requestStart(() => _fsa.CreateSymbolicLink(path, target));
+		return (EntryEnumerator)_requestStart(() => _fsa.EnumerateItems(path, pattern));
 	}
 
 	FileHandle IFileSystem.OpenFile(string path, FileOpenMode mode, FileAccessOptions access)
@@ -40,9 +40,9 @@ internal class FileSystemInvoker : IFileSystem
 		_requestStart(() => { _fsa.CreateDirectory(path); return null; });
 	}
 
-	void IFileSystem.RemoveDirectory(string path)
+	void IFileSystem.DeleteDirectory(string path)
 	{
-		_requestStart(() => { _fsa.RemoveDirectory(path); return null; });
+		_requestStart(() => { _fsa.DeleteDirectory(path); return null; });
 	}
 
 	void IFileSystem.DeleteFile(string path)
@@ -60,19 +60,19 @@ internal class FileSystemInvoker : IFileSystem
 		_requestStart(() => { _fsa.SetItemInfo(path, info); return null; });
 	}
 
-	void IFileSystem.MoveItem(string source, string destination)
+	void IFileSystem.CopyFile(string source, string destination)
 	{
-		_requestStart(() => { _fsa.MoveItem(source, destination); return null; });
+		_requestStart(() => { _fsa.CopyFile(source, destination); return null; });
 	}
 
-	void IFileSystem.RenameItem(string source, string destination)
+	void IFileSystem.MoveDirectory(string source, string destination)
 	{
-		_requestStart(() => { _fsa.RenameItem(source, destination); return null; });
+		_requestStart(() => { _fsa.MoveDirectory(source, destination); return null; });
 	}
 
-	IItemEnumerator2 IFileSystem.GetOptions()
+	IItemEnumerator2 IFileSystem.GetPathSettings()
 	{
 		// Called directly, without the invoker.
-		return _fsa.GetOptions();
+		return _fsa.GetPathSettings();
 	}
 }

@@ -159,23 +159,23 @@ internal class LocalFileSystemProvider : FileSystemBase
 
         // Only the fields marked in Selection are written. Each time is set through the FileInfo,
         // one property at a time.
-        if ((item.Selection & (ItemFields.CreationTime | ItemFields.LastWriteTime | ItemFields.LastAccessTime)) != 0)
+        if ((item.Fields & (ItemFields.CreationTime | ItemFields.LastWriteTime | ItemFields.LastAccessTime)) != 0)
         {
-            if ((item.Selection & ItemFields.LastAccessTime) != 0)
+            if ((item.Fields & ItemFields.LastAccessTime) != 0)
             {
                 fi.LastAccessTime = item.LastAccessTime;
             }
-            if ((item.Selection & ItemFields.LastWriteTime) != 0)
+            if ((item.Fields & ItemFields.LastWriteTime) != 0)
             {
                 fi.LastWriteTime = item.LastWriteTime;
             }
-            if ((item.Selection & ItemFields.CreationTime) != 0)
+            if ((item.Fields & ItemFields.CreationTime) != 0)
             {
                 fi.CreationTime = item.CreationTime;
             }
         }
 
-        if ((item.Selection & ItemFields.Length) != 0)
+        if ((item.Fields & ItemFields.Length) != 0)
         {
             try
             {
@@ -349,7 +349,7 @@ internal class LocalFileSystemProvider : FileSystemBase
         /// Returns "." first, then "..", then each entry in turn. Each alias is returned once and
         /// then cleared. Null means the end of the listing.
         /// </summary>
-        public ItemInfo MoveNext()
+        public ItemInfo NextItem()
         {
             ItemInfo item = this.current;
             if (item != null)
@@ -388,7 +388,7 @@ internal class LocalFileSystemProvider : FileSystemBase
         /// <summary>
         /// Can be called more than once; after the first call it does nothing.
         /// </summary>
-        public void Dispose2(bool disposing)
+        public void Close(bool completed)
         {
             IEnumerator<string> currentEnumerator = this.enumerator;
             if (currentEnumerator != null)
@@ -474,7 +474,7 @@ internal class LocalFileSystemProvider : FileSystemBase
 
             try
             {
-                if ((item.Selection & ItemFields.Length) != 0)
+                if ((item.Fields & ItemFields.Length) != 0)
                     // set file size by truncating/padding
                     stream.SetLength(item.Length);
             }

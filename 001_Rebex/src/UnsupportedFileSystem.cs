@@ -12,7 +12,7 @@ internal class UnsupportedFileSystem : IFileSystem
 		return new FileSystemException2(FileSystemErrorCode.NotSupported);
 	}
 
-	EntryEnumerator IFileSystem.CreateSymbolicLink(string path, string target)
+	EntryEnumerator IFileSystem.EnumerateItems(string path, string pattern)
 	{
 		throw AccessFilesMissingException();
 	}
@@ -27,7 +27,7 @@ internal class UnsupportedFileSystem : IFileSystem
 		throw AccessFilesMissingException();
 	}
 
-	void IFileSystem.RemoveDirectory(string path)
+	void IFileSystem.DeleteDirectory(string path)
 	{
 		throw AccessFilesMissingException();
 	}
@@ -53,17 +53,17 @@ internal class UnsupportedFileSystem : IFileSystem
 		throw AccessFilesMissingException();
 	}
 
-	void IFileSystem.MoveItem(string source, string destination)
+	void IFileSystem.CopyFile(string source, string destination)
 	{
 		throw AccessFilesMissingException();
 	}
 
-	void IFileSystem.RenameItem(string source, string destination)
+	void IFileSystem.MoveDirectory(string source, string destination)
 	{
 		throw AccessFilesMissingException();
 	}
 
-	IItemEnumerator2 IFileSystem.GetOptions()
+	IItemEnumerator2 IFileSystem.GetPathSettings()
 	{
 		// Uses '/' for the separators and no extra characters, matching the root-only view above.
 		return new IItemEnumerator2('/', '/', '/', true, false, new char[] { });

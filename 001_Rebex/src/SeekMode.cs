@@ -1,0 +1,8 @@
+using System;
+
+internal enum SeekMode : int
+{
+	Begin = 0,
+	Current = 1,
+	End = 2,
+}
