@@ -55,14 +55,14 @@ class CommandExecutor : CommandBase
 		this.request = request;
 		this.commandName = commandName;
 		this.fileSystem = request.hjt;
-		this.pathHelper = this.fileSystem.ugq();
+		this.pathHelper = this.fileSystem.GetPathSettings();
 		this.arguments = arguments;
 
 		// separators recognized in specified path
 		this.separators = (
-			(pathHelper.dfr == pathHelper.dfs) ?
-				new char[] { pathHelper.dfr } :
-				new char[] { pathHelper.dfr, pathHelper.dfs }
+			(pathHelper.DirectorySeparator == pathHelper.AltDirectorySeparator) ?
+				new char[] { pathHelper.DirectorySeparator } :
+				new char[] { pathHelper.DirectorySeparator, pathHelper.AltDirectorySeparator }
 		);
 
 		// current directory and server info
@@ -146,7 +146,7 @@ class CommandExecutor : CommandBase
 		foreach (string argument in this.arguments.hin)
 		{
 			// get normalized path
-			path = this.pathHelper.baq(this.currentDirectory, argument);
+			path = this.pathHelper.Combine(this.currentDirectory, argument);
 
 			// remove trailing directory separators, if any
 			path = path.TrimEnd(separators);
@@ -158,7 +158,7 @@ class CommandExecutor : CommandBase
 			if (!parents)
 			{
 				// just create directory
-				this.fileSystem.ugj(path);
+				this.fileSystem.CreateDirectory(path);
 			}
 			else
 			{
@@ -187,7 +187,7 @@ class CommandExecutor : CommandBase
 					// Existing parents are skipped without trying to create them; EnsureDirectory
 					// also tolerates the one error code it filters, so directories that already
 					// exist never fail the -p form.
-					if (this.fileSystem.ugm(parent) == null)
+					if (this.fileSystem.GetItemInfo(parent) == null)
 						EnsureDirectory(parent);
 				}
 			}
@@ -199,13 +199,13 @@ class CommandExecutor : CommandBase
 		try
 		{
 			// create directory
-			this.fileSystem.ugj(path);
+			this.fileSystem.CreateDirectory(path);
 		}
 		catch (FileSystemException2 ex)
 		{
 			// Only the error code it filters is swallowed; every other file system error still
 			// propagates to Execute.
-			if (ex.api != FileSystemErrorCode.ies) throw;
+			if (ex.ErrorCode != FileSystemErrorCode.AlreadyExists) throw;
 		}
 	}
 
@@ -217,7 +217,7 @@ class CommandExecutor : CommandBase
 		foreach (string argument in arguments.hin)
 		{
 			// remove given directory
-			this.fileSystem.ugk(this.pathHelper.baq(this.currentDirectory, argument));
+			this.fileSystem.DeleteDirectory(this.pathHelper.Combine(this.currentDirectory, argument));
 		}
 	}
 
@@ -291,17 +291,17 @@ class CommandExecutor : CommandBase
 		originalTarget = target;
 
 		// combine it with working directory
-		target = this.pathHelper.baq(this.currentDirectory, target);
+		target = this.pathHelper.Combine(this.currentDirectory, target);
 
 		// query it
-		targetInfo = fileSystem.ugm(target);
+		targetInfo = fileSystem.GetItemInfo(target);
 
 		// multiple sources require an existing target directory
 		if (this.arguments.hin.Count > 1)
 		{
 			// With several sources each one is placed inside the target, so the target must
 			// already exist as a directory.
-			if (targetInfo == null || targetInfo.rye != ItemType.Directory)
+			if (targetInfo == null || targetInfo.Type != ItemType.Directory)
 			{
 				this.errorMessage = StringFormatter.usy(
 					"cannot {0}: Target `{1}' is not a directory",
@@ -313,12 +313,12 @@ class CommandExecutor : CommandBase
 		}
 
 		// target of unsupported type?
-		if (targetInfo != null && targetInfo.rye != ItemType.Directory && targetInfo.rye != ItemType.File)
+		if (targetInfo != null && targetInfo.Type != ItemType.Directory && targetInfo.Type != ItemType.File)
 		{
 			this.errorMessage = StringFormatter.usy(
 				"cannot {0}: Target `{1}' is {2}",
 				operation, target,
-				targetInfo.rye.ToString().ToLower(CultureInfo.InvariantCulture)
+				targetInfo.Type.ToString().ToLower(CultureInfo.InvariantCulture)
 			);
 			exitCode = 1;
 			return;
@@ -328,10 +328,10 @@ class CommandExecutor : CommandBase
 		foreach (string source in this.arguments.hin)
 		{
 			// combine it with directory
-			sourcePath = pathHelper.baq(currentDirectory, source);
+			sourcePath = pathHelper.Combine(currentDirectory, source);
 
 			// query it
-			ItemInfo sourceInfo = fileSystem.ugm(sourcePath);
+			ItemInfo sourceInfo = fileSystem.GetItemInfo(sourcePath);
 
 			// remote path doesn't exist?
 			if (sourceInfo == null)
@@ -346,7 +346,7 @@ class CommandExecutor : CommandBase
 
 			// get resulting target name
 			string destination = target;
-			switch (sourceInfo.rye)
+			switch (sourceInfo.Type)
 			{
 				// copy/move file?
 				case ItemType.File:
@@ -356,10 +356,10 @@ class CommandExecutor : CommandBase
 					 * cp a/b.txt c -> when c is a directory, command effectively
 					 * copies a/b.txt to c/b.txt, because cp wants to behave lik Unix.
 					 */
-					if ((targetInfo != null) && (targetInfo.rye == ItemType.Directory))
+					if ((targetInfo != null) && (targetInfo.Type == ItemType.Directory))
 					{
 						// add current file name to directory
-						destination = pathHelper.baq(target, sourceInfo.ryf);
+						destination = pathHelper.Combine(target, sourceInfo.Name);
 					}
 
 					// can't copy file to itself
@@ -379,7 +379,7 @@ class CommandExecutor : CommandBase
 					// target file exist?
 					if (targetInfo != null)
 					{
-						if (targetInfo.rye != ItemType.Directory)
+						if (targetInfo.Type != ItemType.Directory)
 						{
 							this.errorMessage = StringFormatter.usy(
 								"cannot {0} `{1}': Target is a file", operation,
@@ -390,7 +390,7 @@ class CommandExecutor : CommandBase
 						}
 
 						// add current file name to directory
-						destination = pathHelper.baq(target, sourceInfo.ryf);
+						destination = pathHelper.Combine(target, sourceInfo.Name);
 					}
 
 					// can't copy directory to itself
@@ -410,7 +410,7 @@ class CommandExecutor : CommandBase
 					this.errorMessage = StringFormatter.usy(
 						"cannot {0} `{1}': Is {2}",
 						operation, sourcePath,
-						sourceInfo.rye.ToString().ToLower(CultureInfo.InvariantCulture)
+						sourceInfo.Type.ToString().ToLower(CultureInfo.InvariantCulture)
 					);
 					exitCode = 1;
 					return;
@@ -421,8 +421,8 @@ class CommandExecutor : CommandBase
 				return;
 
 			// choose between copy and move operation
-			if (move) fileSystem.ugo(sourcePath, destination);
-			else fileSystem.ugn(sourcePath, destination);
+			if (move) fileSystem.MoveDirectory(sourcePath, destination);
+			else fileSystem.CopyFile(sourcePath, destination);
 
 			// output progressive information
 			if (verbose) this.xzb(StringFormatter.usy("`{1}' -> `{2}'", operation, sourcePath, destination));
@@ -433,7 +433,7 @@ class CommandExecutor : CommandBase
 						bool verbose, bool force, bool interactive)
 	{
 		// remote destination path exist?
-		ItemInfo targetInfo = this.fileSystem.ugm(target);
+		ItemInfo targetInfo = this.fileSystem.GetItemInfo(target);
 		if (targetInfo == null) return true;
 
 		/*
@@ -481,7 +481,7 @@ class CommandExecutor : CommandBase
 		foreach (string argument in arguments.hin)
 		{
 			// combine it with working directory
-			path = this.pathHelper.baq(this.currentDirectory, argument);
+			path = this.pathHelper.Combine(this.currentDirectory, argument);
 
 			// destroy that path
 			if (Remove(path, null, verbose, force, recursive) == false)
@@ -507,7 +507,7 @@ class CommandExecutor : CommandBase
 		{
 			// get all them paths
 			ItemInfo firstDirectory = null;
-			EntryEnumerator entries = fileSystem.ugh(path, pattern);
+			EntryEnumerator entries = fileSystem.EnumerateItems(path, pattern);
 
 			// go through single files/directories
 			try
@@ -515,11 +515,11 @@ class CommandExecutor : CommandBase
 				while (true)
 				{
 					// query enum if any left
-					ItemInfo entry = entries.mvk();
+					ItemInfo entry = entries.NextItem();
 					if (entry == null) break;
 
 					// skip dummy entries
-					switch (entry.ryf)
+					switch (entry.Name)
 					{
 						case ".":
 						case "..":
@@ -527,7 +527,7 @@ class CommandExecutor : CommandBase
 					}
 
 					// directories found without recursive switch?
-					if (!tree && entry.rye == ItemType.Directory)
+					if (!tree && entry.Type == ItemType.Directory)
 					{
 						// remember first directory entry found
 						if (firstDirectory == null) firstDirectory = entry;
@@ -535,7 +535,7 @@ class CommandExecutor : CommandBase
 					else
 					{
 						// combine entry path
-						string entryPath = pathHelper.baq(path, entry.ryf);
+						string entryPath = pathHelper.Combine(path, entry.Name);
 
 						// remove it
 						if (Remove(entryPath, entry, verbose, force, tree) == false)
@@ -547,7 +547,7 @@ class CommandExecutor : CommandBase
 			{
 				// The enumerator is always closed, even when a nested removal fails and returns
 				// early from inside the loop.
-				entries.yef(true);
+				entries.Close(true);
 			}
 
 			// recursive removal or no directories found? done
@@ -555,13 +555,13 @@ class CommandExecutor : CommandBase
 			else
 			{
 				// report the directory
-				path = pathHelper.baq(path, "../" + firstDirectory.ryf);
+				path = pathHelper.Combine(path, "../" + firstDirectory.Name);
 				info = firstDirectory;
 			}
 		}
 
 		// query object info if not specified
-		if (info == null) info = fileSystem.ugm(path);
+		if (info == null) info = fileSystem.GetItemInfo(path);
 
 		// remote path not found?
 		if (info == null)
@@ -571,27 +571,27 @@ class CommandExecutor : CommandBase
 		}
 
 		// can't remove reparse point
-		if ((info.Flags & ItemFlags.irz) != 0)
+		if ((info.Flags & ItemFlags.ReparsePoint) != 0)
 		{
 			errorMessage = "cannot remove `" + path + "': Is a reparse point";
 			return false;
 		}
 
 		// can't remove read-only item
-		if ((info.Flags & ItemFlags.iru) != 0)
+		if ((info.Flags & ItemFlags.ReadOnly) != 0)
 		{
 			errorMessage = "cannot remove `" + path + "': Is read-only";
 			return false;
 		}
 
 		// do an extra jobs if necessary
-		switch (info.rye)
+		switch (info.Type)
 		{
 			// regular files
 			case ItemType.File:
 
 				// remove file
-				fileSystem.ugl(path);
+				fileSystem.DeleteFile(path);
 
 				// output progressive information, if requested
 				if (verbose) this.xzb("removed `" + path + "'");
@@ -608,14 +608,14 @@ class CommandExecutor : CommandBase
 				}
 
 				// append trailing slash then
-				string contentPattern = (pathHelper.baq(path, "") + pathHelper.dfr + "*");
+				string contentPattern = (pathHelper.Combine(path, "") + pathHelper.DirectorySeparator + "*");
 
 				// remove all the directory content
 				if (Remove(contentPattern, null, verbose, force, tree) == false)
 					return false;
 
 				// remove directory itself
-				fileSystem.ugk(path);
+				fileSystem.DeleteDirectory(path);
 
 				// output progressive information, if requested
 				if (verbose) this.xzb("removed `" + path + "'");
@@ -624,7 +624,7 @@ class CommandExecutor : CommandBase
 			// file type not supported or recognized
 			default:
 				this.errorMessage = "cannot remove `" + path + "': Is " +
-					info.rye.ToString().ToLower(CultureInfo.InvariantCulture);
+					info.Type.ToString().ToLower(CultureInfo.InvariantCulture);
 				return false;
 		}
 
@@ -673,7 +673,7 @@ class CommandExecutor : CommandBase
 		foreach (string argument in paths)
 		{
 			// combine it with working directory
-			path = pathHelper.baq(this.currentDirectory, argument);
+			path = pathHelper.Combine(this.currentDirectory, argument);
 
 			// separate wildcards from the path
 			path = SplitWildcard(path, out pattern);
@@ -682,7 +682,7 @@ class CommandExecutor : CommandBase
 			if (pattern == null)
 			{
 				// get remote info about this path
-				ItemInfo info = fileSystem.ugm(path);
+				ItemInfo info = fileSystem.GetItemInfo(path);
 
 				// non-existant path specified? skip it
 				if (info == null)
@@ -693,7 +693,7 @@ class CommandExecutor : CommandBase
 				}
 
 				// single file requested?
-				if (info.rye != ItemType.Directory)
+				if (info.Type != ItemType.Directory)
 				{
 					// reset buffer
 					buffer.Length = 0;
@@ -717,7 +717,7 @@ class CommandExecutor : CommandBase
 			}
 
 			// scan directory entrances
-			EntryEnumerator entries = fileSystem.ugh(path, pattern);
+			EntryEnumerator entries = fileSystem.EnumerateItems(path, pattern);
 
 			// go through single tokens
 			try
@@ -725,14 +725,14 @@ class CommandExecutor : CommandBase
 				while (true)
 				{
 					// query enum if any left
-					ItemInfo entry = entries.mvk();
+					ItemInfo entry = entries.NextItem();
 					if (entry == null) break;
 
 					// skip . and .. when long format is not requested
 					if (format == 0)
 					{
 						// skip dummy entries
-						switch (entry.ryf)
+						switch (entry.Name)
 						{
 							case ".":
 							case "..":
@@ -758,7 +758,7 @@ class CommandExecutor : CommandBase
 			}
 			finally
 			{
-				entries.yef(true);
+				entries.Close(true);
 			}
 		}
 	}

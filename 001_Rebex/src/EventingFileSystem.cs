@@ -102,7 +102,7 @@ class EventingFileSystem : IFileSystem
         }
     }
 
-    EntryEnumerator IFileSystem.Open(string path, string searchPattern)
+    EntryEnumerator IFileSystem.EnumerateItems(string path, string searchPattern)
     {
         using var _ = this.targetCi.AttachToThread();
 
@@ -127,7 +127,7 @@ class EventingFileSystem : IFileSystem
     /// Builds the permission set from the access flags plus what the open mode implies, authorizes
     /// it, then decides whether the open counts as an upload that left the file incomplete.
     /// </summary>
-    FileHandle IFileSystem.Open(string path, FileOpenMode mode, FileAccessOptions access)
+    FileHandle IFileSystem.OpenFile(string path, FileOpenMode mode, FileAccessOptions access)
     {
         using var _ = this.targetCi.AttachToThread();
 
@@ -315,7 +315,7 @@ class EventingFileSystem : IFileSystem
         }
     }
 
-    void IFileSystem.RenameItem(string srcPath, string destPath)
+    void IFileSystem.MoveDirectory(string srcPath, string destPath)
     {
         using var _ = this.targetCi.AttachToThread();
 
@@ -356,7 +356,7 @@ class EventingFileSystem : IFileSystem
     /// <summary>
     /// Roots are listed with no authorization, no thread attach and no logging.
     /// </summary>
-    IItemEnumerator2 IFileSystem.EnumerateRoots()
+    IItemEnumerator2 IFileSystem.GetPathSettings()
     {
         return targetFs.EnumerateRoots();
     }

@@ -158,7 +158,7 @@ internal class LinkFileSystem : ObservableSource
 
         try
         {
-            ItemInfo info = entries.Next();
+            ItemInfo info = entries.NextItem();
 
             while (info != null)
             {
@@ -176,7 +176,7 @@ internal class LinkFileSystem : ObservableSource
                 if (CheckEnumeratorFlags(filter, info, linkItem))
                     yield return CreateItemNode(itemName, directory, linkItem, info);
 
-                info = entries.Next();
+                info = entries.NextItem();
             }
         }
         finally
@@ -423,7 +423,7 @@ internal class LinkFileSystem : ObservableSource
 
             if (IsEmptyContentsStream(sourceStream, destination))
             {
-                destination.SetInfo(new ItemInfo(null, null, null, 0L, null, null, null));
+                destination.SetItemInfo(new ItemInfo(null, null, null, 0L, null, null, null));
                 return;
             }
 

@@ -47,7 +47,7 @@ internal class ScpSink : CommandBase
         : base(session)
     {
         fileSystem = session.hjt;
-        paths = fileSystem.ugq();
+        paths = fileSystem.GetPathSettings();
         currentPath = session.hju;
         buffer = new byte[8192];
         commandLine = options;
@@ -58,9 +58,9 @@ internal class ScpSink : CommandBase
         {
             isWinScp = true;
         }
-        separatorChars = new char[2] { paths.dfr, paths.dfs };
+        separatorChars = new char[2] { paths.DirectorySeparator, paths.AltDirectorySeparator };
         wildcardChars = new char[2] { '?', '*' };
-        invalidChars = paths.ban();
+        invalidChars = paths.GetInvalidChars();
     }
 
     protected override void Execute()
@@ -107,7 +107,7 @@ internal class ScpSink : CommandBase
                     SendResponse(2, null, "Invalid path.");
                     return;
                 }
-                currentPath = paths.baq(currentPath, text);
+                currentPath = paths.Combine(currentPath, text);
                 if (isSink)
                 {
                     // A bare name with no '/' names the target directory only if it already exists
@@ -115,20 +115,20 @@ internal class ScpSink : CommandBase
                     // host:foo" stores into the current directory when "foo" is not a directory.
                     if (text.IndexOf('/') < 0)
                     {
-                        ItemInfo item = fileSystem.ugm(currentPath);
-                        if (item == null || item.rye != ItemType.Directory)
+                        ItemInfo item = fileSystem.GetItemInfo(currentPath);
+                        if (item == null || item.Type != ItemType.Directory)
                         {
-                            currentPath = paths.baq(currentPath, "..");
+                            currentPath = paths.Combine(currentPath, "..");
                         }
                     }
-                    ItemInfo target = fileSystem.ugm(currentPath);
+                    ItemInfo target = fileSystem.GetItemInfo(currentPath);
                     // A missing target is created as a directory so that incoming C and D records
                     // have somewhere to land. An existing file as the target is refused.
                     if ((object)target == null)
                     {
                         try
                         {
-                            fileSystem.ugj(currentPath);
+                            fileSystem.CreateDirectory(currentPath);
                         }
                         catch (FileSystemException2 ex3)
                         {
@@ -137,7 +137,7 @@ internal class ScpSink : CommandBase
                             return;
                         }
                     }
-                    else if (target.rye != ItemType.Directory)
+                    else if (target.Type != ItemType.Directory)
                     {
                         lsn(1);
                         SendResponse(2, null, "Target is a file.");
@@ -296,13 +296,13 @@ internal class ScpSink : CommandBase
                             SendResponse(1, text2, "Invalid directory name.");
                             return true;
                         }
-                        text = paths.baq(currentPath, text2);
-                        ItemInfo item = fileSystem.ugm(text);
+                        text = paths.Combine(currentPath, text2);
+                        ItemInfo item = fileSystem.GetItemInfo(text);
                         if (item == null)
                         {
-                            fileSystem.ugj(text);
+                            fileSystem.CreateDirectory(text);
                         }
-                        else if (item.rye != ItemType.Directory)
+                        else if (item.Type != ItemType.Directory)
                         {
                             SendResponse(1, text, "A file with an identical name already exists.");
                             return true;
@@ -322,7 +322,7 @@ internal class ScpSink : CommandBase
                     }
                     if (depth > 0)
                     {
-                        currentPath = paths.baq(currentPath, "..");
+                        currentPath = paths.Combine(currentPath, "..");
                     }
                     depth--;
                     return true;
@@ -344,9 +344,9 @@ internal class ScpSink : CommandBase
                             SendResponse(1, text2, "Invalid file name.");
                             return true;
                         }
-                        text = paths.baq(currentPath, text2);
-                        ItemInfo existing = fileSystem.ugm(text);
-                        if (existing != null && existing.rye != ItemType.File)
+                        text = paths.Combine(currentPath, text2);
+                        ItemInfo existing = fileSystem.GetItemInfo(text);
+                        if (existing != null && existing.Type != ItemType.File)
                         {
                             SendResponse(1, text, "Cannot create a file because a directory with an identical name already exists.");
                             return true;
@@ -367,7 +367,7 @@ internal class ScpSink : CommandBase
 
     private bool ReceiveFile(string path, long length)
     {
-        FileHandle handle = fileSystem.ugi(path, FileOpenMode.cnr, FileAccessOptions.qgd);
+        FileHandle handle = fileSystem.OpenFile(path, FileOpenMode.Create, FileAccessOptions.Write);
         try
         {
             SendResponse(0, null, null);
@@ -377,17 +377,17 @@ internal class ScpSink : CommandBase
                 // follows the data is read separately after the file is closed.
                 int num = (int)Math.Min(length, buffer.Length);
                 int num2 = ciz.Read(buffer, 0, num);
-                handle.xll(buffer, 0, num2);
+                handle.Write(buffer, 0, num2);
                 length -= num2;
             }
             // The file is closed before its times are set, so that closing it does not overwrite
             // the modification time. Setting handle to null stops the finally block from closing
             // it a second time.
-            handle.yef(true);
+            handle.Close(true);
             handle = null;
             if (hasTimes)
             {
-                fileSystem.ugp(path, new ItemInfo(null, null, null, null, null, modifiedTime, accessedTime));
+                fileSystem.SetItemInfo(path, new ItemInfo(null, null, null, null, null, modifiedTime, accessedTime));
                 hasTimes = false;
             }
             if (ciz.ReadByte() != 0)
@@ -405,7 +405,7 @@ internal class ScpSink : CommandBase
         }
         finally
         {
-            handle?.yef(false);
+            handle?.Close(false);
         }
     }
 
@@ -418,7 +418,7 @@ internal class ScpSink : CommandBase
             ItemInfo item;
             try
             {
-                item = fileSystem.ugm(currentPath);
+                item = fileSystem.GetItemInfo(currentPath);
             }
             catch (FileSystemException2 ex)
             {
@@ -434,13 +434,13 @@ internal class ScpSink : CommandBase
             {
                 // A file given with -d or with a wildcard is sent on its own, as a plain file, and
                 // any recursion is cancelled.
-                if (item.rye != ItemType.Directory)
+                if (item.Type != ItemType.Directory)
                 {
                     targetIsDirectory = false;
                     recursive = false;
                 }
             }
-            else if (item.rye != ItemType.File && !recursive)
+            else if (item.Type != ItemType.File && !recursive)
             {
                 SendResponse(2, currentPath, "Not a regular file.");
                 return;
@@ -459,22 +459,22 @@ internal class ScpSink : CommandBase
         {
             // Empty names, "." and ".." are skipped silently so that directory listings never
             // recurse into themselves or their parent.
-            if (item.ryf.Length == 0)
+            if (item.Name.Length == 0)
             {
                 return true;
             }
-            if (item.ryf[0] == '.')
+            if (item.Name[0] == '.')
             {
-                if (item.ryf.Length == 1)
+                if (item.Name.Length == 1)
                 {
                     return true;
                 }
-                if (item.ryf == "..")
+                if (item.Name == "..")
                 {
                     return true;
                 }
             }
-            ItemType type = item.rye;
+            ItemType type = item.Type;
             if (type == ItemType.File)
             {
                 return SendFile(item, path);
@@ -485,7 +485,7 @@ internal class ScpSink : CommandBase
             }
             if (!contentsOnly)
             {
-                string format = (path.EndsWith("/.") ? "." : item.ryf);
+                string format = (path.EndsWith("/.") ? "." : item.Name);
                 depth++;
                 // The mode is always reported as 0700, and the directory size field is always 0.
                 this.xzb("D0700 0 {0}", format);
@@ -500,19 +500,19 @@ internal class ScpSink : CommandBase
             // where no D/E is written at all.
             if (recursive)
             {
-                EntryEnumerator entries = fileSystem.ugh(path, mask);
+                EntryEnumerator entries = fileSystem.EnumerateItems(path, mask);
                 try
                 {
                     while (true)
                     {
-                        ItemInfo child = entries.mvk();
+                        ItemInfo child = entries.NextItem();
                         if (child == null)
                         {
                             break;
                         }
                         // Entries carrying either of the two flags are skipped. If one child fails
                         // to send, the whole walk stops.
-                        if ((child.Flags & (ItemFlags.irw | ItemFlags.irz)) == 0 && !SendItem(child, paths.baq(path, child.ryf), null, contentsOnly: false))
+                        if ((child.Flags & (ItemFlags.System | ItemFlags.ReparsePoint)) == 0 && !SendItem(child, paths.Combine(path, child.Name), null, contentsOnly: false))
                         {
                             return false;
                         }
@@ -520,7 +520,7 @@ internal class ScpSink : CommandBase
                 }
                 finally
                 {
-                    entries.yef(true);
+                    entries.Close(true);
                 }
             }
             if (!contentsOnly)
@@ -545,8 +545,8 @@ internal class ScpSink : CommandBase
         {
             if (preserveTimes)
             {
-                modifiedTime = item.ryi;
-                accessedTime = item.ryj;
+                modifiedTime = item.LastWriteTime;
+                accessedTime = item.LastAccessTime;
                 if (isWinScp)
                 {
                     if (modifiedTime.ToLocalTime().IsDaylightSavingTime())
@@ -561,23 +561,23 @@ internal class ScpSink : CommandBase
                 this.xzb("T{0} 0 {1} 0", DateTimeUnixConverter.ToUnixSeconds(modifiedTime), DateTimeUnixConverter.ToUnixSeconds(accessedTime));
                 ReadResponse();
             }
-            long num2 = item.ryg;
+            long num2 = item.Length;
             // The size is taken from the listing before the file is opened. If the file turns out
             // shorter, the rest is padded with zeros so the byte count promised in the C record
             // still holds. For example, with 10 bytes announced and 6 actually read, 4 zero bytes
             // follow.
-            FileHandle handle = fileSystem.ugi(path, FileOpenMode.cns, FileAccessOptions.qgc);
+            FileHandle handle = fileSystem.OpenFile(path, FileOpenMode.Open, FileAccessOptions.Read);
             bool flag = false;
             try
             {
-                this.xzb("C0700 {0} {1}", num2, item.ryf);
+                this.xzb("C0700 {0} {1}", num2, item.Name);
                 ReadResponse();
                 while (num2 > 0)
                 {
                     // Called before each chunk is written in both loops.
                     lsq();
                     num = (int)Math.Min(num2, buffer.Length);
-                    num = handle.xlk(buffer, 0, num);
+                    num = handle.Read(buffer, 0, num);
                     if (num == 0)
                     {
                         break;
@@ -589,7 +589,7 @@ internal class ScpSink : CommandBase
             }
             finally
             {
-                handle.yef(flag);
+                handle.Close(flag);
             }
             // The buffer is cleared so that padding consists of zeros and not leftover file data.
             Array.Clear(buffer, 0, buffer.Length);

@@ -46,7 +46,7 @@ internal class SftpSubsystem : PacketChannelBase
         chroot = args.GetOption(ConfigKeys.Chroot, false);
         encoding = args.GetEncoding();
         handles = new List<OpenHandle>();
-        restrictions = filesystem.GetRestrictions();
+        restrictions = filesystem.GetPathSettings();
         _info = args;
     }
 
@@ -529,7 +529,7 @@ internal class SftpSubsystem : PacketChannelBase
     {
         string path = this.ReadPath(reader);
         path = this.ResolvePath(path);
-        EntryEnumerator directory = this.filesystem.OpenDirectory(path, "*");
+        EntryEnumerator directory = this.filesystem.EnumerateItems(path, "*");
         OpenHandle handle = this.AddHandle(false, path, directory, 0);
         SendHandle(requestId, handle.Id);
     }
@@ -689,7 +689,7 @@ internal class SftpSubsystem : PacketChannelBase
         NamePacket packet = new NamePacket(list);
         int num = 0;
         ItemInfo item;
-        while ((item = directory.ReadNext()) != null)
+        while ((item = directory.NextItem()) != null)
         {
             LocalHeader name = this.ToName(item, now);
             list.Add(name);
@@ -766,7 +766,7 @@ internal class SftpSubsystem : PacketChannelBase
             {
                 FileEntry attributes = new FileEntry(reader, protocolVersion);
                 item = ToItemInfo(attributes);
-                filesystem.SetInfo(text2, item);
+                filesystem.SetItemInfo(text2, item);
             }
         }
         else
@@ -775,7 +775,7 @@ internal class SftpSubsystem : PacketChannelBase
             // same restrictions.
             string text3 = this.ReadPath(reader);
             text3 = this.ResolvePath(text3);
-            filesystem.Move(text2, text3);
+            filesystem.MoveDirectory(text2, text3);
         }
 
         SendOk(requestId);
@@ -821,7 +821,7 @@ internal class SftpSubsystem : PacketChannelBase
             reader.ReadUInt32();
         }
 
-        ItemInfo itemInfo = this.filesystem.GetInfo(text);
+        ItemInfo itemInfo = this.filesystem.GetItemInfo(text);
         if (itemInfo == null)
         {
             this.SendStatus(requestId, SftpStatusCode.NoSuchFile, "File not found.");
@@ -839,7 +839,7 @@ internal class SftpSubsystem : PacketChannelBase
         if (handle == null) return;
 
         ItemInfo info = ToItemInfo(new FileEntry(reader, this.protocolVersion));
-        item.SetInfo(info);
+        item.SetItemInfo(info);
         this.SendOk(requestId);
     }
 

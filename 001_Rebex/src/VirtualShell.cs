@@ -23,7 +23,7 @@ internal class VirtualShell : CommandBase
         _command = command;
         _logger = request.Logger;
         _fileSystem = request.FileSystem;
-        _pathResolver = _fileSystem.CreateEnumerator();
+        _pathResolver = _fileSystem.GetPathSettings();
         _hostName = _logger.GetSetting<string>(ConfigKeys.HostName, "localhost");
         _shellName = _logger.GetSetting<string>(ConfigKeys.ShellName, "Virtual Shell");
         _promptFormat = _logger.GetSetting<string>(ConfigKeys.PromptFormat, "{USERNAME}@{HOSTNAME}:{CURRENTPATH}$ ")
@@ -289,16 +289,16 @@ internal class VirtualShell : CommandBase
             if (args.Arguments.Count == 0)
                 path = _logger.GetHomeDirectory();
             else
-                path = _pathResolver.ResolvePath(_request.CurrentDirectory, args.Arguments[0]);
+                path = _pathResolver.Combine(_request.CurrentDirectory, args.Arguments[0]);
 
-            ItemInfo item = _fileSystem.GetItem(path);
+            ItemInfo item = _fileSystem.GetItemInfo(path);
             if (item == null || item.Type != ItemType.Directory)
             {
                 WriteLine("cd: No such directory.");
                 return 1;
             }
 
-            _request.CurrentDirectory = _pathResolver.ResolvePath(path, "../" + item.Name);
+            _request.CurrentDirectory = _pathResolver.Combine(path, "../" + item.Name);
         }
         catch (Exception ex)
         {
