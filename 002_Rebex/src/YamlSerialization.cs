@@ -31,7 +31,7 @@ internal static class YamlSerialization
 		LogValidationErrors(validationResult, source);
 
 		if (validationResult.IsValid == false)
-			throw ExceptionFactory.Wrap(new ValidationException(validationResult.Errors));
+			throw ExceptionTracker.Register(new ValidationException(validationResult.Errors));
 
 		return result;
 	}

@@ -32,13 +32,13 @@ namespace Rebex.SftpServer.Users {
 					memberMapper.Deserialize = (value, mapper) => Enum.ToObject(memberMapper.DataType, (int) value);
 				}
 			};
-			_users = _db.GetCollection<User>();
-			_userLoginHistory = _db.GetCollection<UserLoginHistory>();
+			_users = (LiteCollection<User>)_db.GetCollection<User>();
+			_userLoginHistory = (LiteCollection<UserLoginHistory>)_db.GetCollection<UserLoginHistory>();
 
 			try {
-				// Holds the engine write lock so index repair does not interleave with other
+				// Holds the database lock so index repair does not interleave with other
 				// writes.
-				using (_db.Engine.Locker.Write()) {
+				lock (_db) {
 					EnsureIndexes();
 				}
 			}
@@ -150,23 +150,23 @@ namespace Rebex.SftpServer.Users {
 
 			// find existing indexes
 			// if anything is not compliant with our new desired indexes, drop it
-			var indexes = coll.GetIndexes().ToArray();
+			var indexes = _db.GetCollection("$indexes").Find(Query.EQ("collection", coll.Name)).Select(i => (Field: i["name"].AsString, Expression: i["expression"].AsString)).ToArray();
 			// Drops every index except the supported one and the built-in "_id" index, so stale
 			// indexes are removed at startup.
 			foreach (var index in indexes.Where(index => !supportedIndexes.Contains(index.Field) && index.Field != "_id")) {
 				coll.DropIndex(index.Field);
 			}
 
-			var index1 = indexes.SingleOrDefault(index => index.Field == indexName1);
+			var index1 = indexes.Where(index => index.Field == indexName1).Select(index => ((string Field, string Expression)?)index).SingleOrDefault();
 			// An index with the right name but a different expression is dropped and rebuilt
 			// below.
-			if (index1 != null && index1.Expression == expression) {
+			if (index1 != null && index1.Value.Expression == expression) {
 				// good index
 				return;
 			}
 
 			if (index1 != null) {
-				coll.DropIndex(index1.Field);
+				coll.DropIndex(index1.Value.Field);
 			}
 
 			coll.EnsureIndex(indexName, expression, unique);
@@ -176,7 +176,7 @@ namespace Rebex.SftpServer.Users {
 		/// Lowercases the name so it matches the LOWER($._id) index; "Alice" and "ALICE" both look
 		/// up "alice".
 		/// </summary>
-		static Query UsernameLookupQuery(string username) => Query.EQ(usernameIndexName, username.ToLowerInvariant());
+		static BsonExpression UsernameLookupQuery(string username) => Query.EQ(usernameCaseInsensitiveIndexExpression, username.ToLowerInvariant());
 
 		UserLoginHistory GetLoginHistory(string username) {
 			var hist = _userLoginHistory.FindOne(UsernameLookupQuery(username));
@@ -191,9 +191,9 @@ namespace Rebex.SftpServer.Users {
 		IReadOnlyCollection<UserLoginHistory> ILoginHistoryStore.GetAll() => _userLoginHistory.FindAll().ToArray();
 
 		UserLoginHistory ILoginHistoryStore.GetModifySave(string username, Func<UserLoginHistory, UserLoginHistory> modifyFunc) {
-			// The read, modify and save run under one write lock, so concurrent changes to the
+			// The read, modify and save run under one database lock, so concurrent changes to the
 			// same history are not lost.
-			using (_db.Engine.Locker.Write()) {
+			lock (_db) {
 				UserLoginHistory info = GetLoginHistory(username), modified;
 				// A null result from modifyFunc throws; returning the same instance skips the
 				// save.

@@ -111,7 +111,7 @@ namespace Rebex.SftpServer.Cli
         {
             // Reads docs/<page>.md from the data directory; a missing page throws
             // FileNotFoundException.
-            var pagePath = AppPaths.ResolveInDataDirectory(Path.Combine("docs", pageName + ".md"));
+            var pagePath = ConfigPaths.ResolveInAppDirectory(Path.Combine("docs", pageName + ".md"));
             CharBuffer buffer = BufferRenderer.RenderDocument(File.ReadAllText(pagePath));
             ConsoleWriter.Write(buffer);
         }

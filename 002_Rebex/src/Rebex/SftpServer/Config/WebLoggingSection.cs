@@ -30,6 +30,6 @@ namespace Rebex.SftpServer.Config
         /// Gets <see cref="Location"/> resolved against the data directory, or <see langword="null"/>
         /// if <see cref="Location"/> is not specified.
         /// </summary>
-        public string? NormalizedLocation => !String.IsNullOrWhiteSpace( Location ) ? AppPaths.ResolveInDataDirectory( Location ) : null;
+        public string? NormalizedLocation => !String.IsNullOrWhiteSpace( Location ) ? ConfigPaths.ResolveInAppDirectory( Location ) : null;
     }
 }

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using FluentValidation;
 using Rebex.SftpServer.Config.YamlConfig.Validators;
-using Rebex.SftpServer.Extensions;
 using Rebex.SftpServer.Util.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
@@ -93,7 +92,7 @@ namespace Rebex.SftpServer.Config.YamlConfig
 
       public async Task Save(ServerConfigurationYaml value)
       {
-         var yamlContent = ConfigLoader.Serialize2(value);
+         var yamlContent = YamlSerialization.SerializeYaml(value);
          var content = Encoding.UTF8.GetBytes(yamlContent);
          await _watcher!.SaveContentAsync(content).ConfigureAwait(false);
       }
@@ -131,7 +130,7 @@ namespace Rebex.SftpServer.Config.YamlConfig
       /// </summary>
       public static ServerConfigurationYaml ParseServerConfiguration(string configuration, bool validate = false)
       {
-         return ConfigLoader.DeserializeWithValidation<ServerConfigurationYaml>(configuration, () => new ServerConfigurationNodeOverride(), validate ? new ServerConfigurationYamlValidator() : null, "config.yaml");
+         return YamlSerialization.LoadConfig<ServerConfigurationYaml>(configuration, () => new ServerConfigurationNodeOverride(), validate ? new ServerConfigurationYamlValidator() : null, "config.yaml");
       }
 
       /// <summary>
