@@ -49,6 +49,11 @@ internal static partial class AclNativeMethods
 	/// </summary>
 	static AclNativeMethods()
 	{
+		// The authorization library exists only on Windows; elsewhere the access checks take the
+		// non-Windows path of GetServiceFileAccessRights.
+		if (!OperatingSystem.IsWindows())
+			return;
+
 		if (!AuthzInitializeResourceManager(1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, null, out s_resourceManager))
 		{
 			throw CreateWin32Exception();
@@ -99,6 +104,11 @@ internal static partial class AclNativeMethods
 	/// </summary>
 	public static FileAccessRights? GetServiceFileAccessRights(string path, FileAccessRights requestedRights)
 	{
+		// Off Windows the service stand-in runs the server as the current user, whose access the
+		// file system itself checks, so every requested right is reported as granted.
+		if (!OperatingSystem.IsWindows())
+			return requestedRights;
+
 		var definition = ServiceDefinitions.GetSftpDefinition(false);
 		var sid = definition != null ? ServiceDefinitions.GetSecurityIdentifier(definition) : null;
 		if (sid == null)
@@ -114,7 +124,64 @@ internal static partial class AclNativeMethods
 	/// </summary>
 	public static void GrantServiceLogonRight(SecurityIdentifier sid)
 	{
-		LsaRights.AddAccountRights(sid, new[] {"SeServiceLogonRight"});
+		LsaRights.GrantAccountRights(sid, new[] {"SeServiceLogonRight"});
+	}
+
+	/// <summary>
+	/// The access the account has to the file or folder, by the Windows access check of its
+	/// security descriptor: read, write, append and delete as <see cref="OpenFlags"/>.
+	/// </summary>
+	public static OpenFlags GetEffectiveAccess(SecurityIdentifier sid, string path)
+	{
+		ThrowIfError(GetNamedSecurityInfo(path, SeObjectKind.File,
+			SecurityInformationFlags.OwnerSecurity | SecurityInformationFlags.GroupSecurity | SecurityInformationFlags.DaclSecurity,
+			out _, out _, out _, out _, out var securityDescriptor));
+		var sidBytes = new byte[sid.BinaryLength];
+		sid.GetBinaryForm(sidBytes, 0);
+		var sidHandle = GCHandle.Alloc(sidBytes, GCHandleType.Pinned);
+		var grantedAccessMask = Marshal.AllocHGlobal(sizeof(int));
+		var error = Marshal.AllocHGlobal(sizeof(int));
+		try
+		{
+			if (!AuthzInitializeContextFromSid(0, sidHandle.AddrOfPinnedObject(), s_resourceManager, IntPtr.Zero,
+				    default(LocallyUniqueId), IntPtr.Zero, out var clientContext))
+				throw CreateWin32Exception();
+
+			// MAXIMUM_ALLOWED asks for every right the descriptor grants.
+			var request = new AuthzAccessRequest { DesiredAccess = 0x02000000 };
+			var reply = new AuthzAccessReply { ResultListLength = 1, GrantedAccessMask = grantedAccessMask, Error = error };
+			if (!AuthzAccessCheck(0, clientContext, ref request, IntPtr.Zero, securityDescriptor, null, 0, ref reply, out _))
+				throw CreateWin32Exception();
+
+			var mask = Marshal.ReadInt32(grantedAccessMask);
+			var flags = default(OpenFlags);
+			if ((mask & 0x0001) != 0) flags |= OpenFlags.Read;   // FILE_READ_DATA
+			if ((mask & 0x0002) != 0) flags |= OpenFlags.Write;  // FILE_WRITE_DATA
+			if ((mask & 0x0004) != 0) flags |= OpenFlags.Append; // FILE_APPEND_DATA
+			if ((mask & 0x10000) != 0) flags |= OpenFlags.Delete; // DELETE
+			return flags;
+		}
+		finally
+		{
+			Marshal.FreeHGlobal(error);
+			Marshal.FreeHGlobal(grantedAccessMask);
+			sidHandle.Free();
+			LocalFree(securityDescriptor);
+		}
+	}
+
+	/// <summary>
+	/// The access the account lacks, in the flags that <see cref="GetFileAccessRights"/> tests:
+	/// Read, Write and Append, and OwnerRead for delete.
+	/// </summary>
+	private static OpenFlags ucc(SecurityIdentifier sid, string path)
+	{
+		var granted = GetEffectiveAccess(sid, path);
+		var denied = default(OpenFlags);
+		if (!granted.HasFlag(OpenFlags.Read)) denied |= OpenFlags.Read;
+		if (!granted.HasFlag(OpenFlags.Write)) denied |= OpenFlags.Write | OpenFlags.Append;
+		if (!granted.HasFlag(OpenFlags.Delete)) denied |= OpenFlags.OwnerRead;
+		return denied;
 	}
 
 	private static void ThrowIfError(int result)

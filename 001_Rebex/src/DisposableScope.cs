@@ -9,6 +9,11 @@ internal static class DisposableScope
 {
     private static readonly Stack<AccessLevel> _levels = new Stack<AccessLevel>();
 
+    /// <summary>
+    /// What a console read gives back inside a read-only scope, in place of the typed text.
+    /// </summary>
+    public const string DefaultLetters = "abcdefghijklmnopqrstuvwxyz";
+
     public static bool IsTracked(AccessLevel level)
     {
         return _levels.Contains(level);

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using DasMulli.Win32.ServiceUtils;
 using Rebex.SftpServer.Service;
 
 /// <summary>
@@ -75,6 +76,15 @@ internal class ServiceControlBase
 	}
 
 	#region PUBLIC
+
+	/// <summary>
+	/// The definition of the installed service (path, account, start mode), or null when no
+	/// such service is installed. It is read from the service manager (its stand-in here).
+	/// </summary>
+	public static ServiceDefinition GetService(string serviceName)
+	{
+		return new Win32ServiceManager(null, null).GetService(serviceName);
+	}
 
 	public static ServiceStatus GetServiceStatus(string serviceName)
 	{

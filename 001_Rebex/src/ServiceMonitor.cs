@@ -259,6 +259,17 @@ internal partial class ServiceMonitor : IDisposable
     /// WaitForStatus throws System.ServiceProcess.TimeoutException when the target is not reached
     /// in time.
     /// </summary>
+    /// <summary>
+    /// Sends the command to the service, then waits (at most <see cref="Timeout"/>) for the status
+    /// it brings.
+    /// </summary>
+    private ServiceStatus ControllerInvoke(Action<ServiceController> command, ServiceControllerStatus cls)
+    {
+        command(_controller);
+
+        return WaitForStatus(cls);
+    }
+
     private ServiceStatus WaitForStatus(ServiceControllerStatus cls)
     {
         _controller.WaitForStatus(cls, Timeout);

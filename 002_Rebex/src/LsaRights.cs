@@ -31,6 +31,45 @@ internal static class LsaRights
 	/// LSA returns NTSTATUS codes; they are converted to Win32 codes so Win32Exception can supply a
 	/// readable message.
 	/// </summary>
+	/// <summary>
+	/// The rights (privileges) the account holds in the local security policy; none when the
+	/// account has no entry in it.
+	/// </summary>
+	public static string[] vlr(SecurityIdentifier sid)
+	{
+		var hPolicy = LsaOpenPolicy();
+
+		try
+		{
+			var status = LsaFunctions.LsaEnumerateAccountRights(hPolicy, GetSidBytes(sid), out var rights, out var count);
+			// STATUS_OBJECT_NAME_NOT_FOUND: the account holds no rights.
+			if (status == 0xC0000034)
+				return Array.Empty<string>();
+			ThrowIfError(status);
+
+			try
+			{
+				var result = new string[count];
+				var size = System.Runtime.InteropServices.Marshal.SizeOf<LSA_UNICODE_STRING>();
+				for (var i = 0; i < count; i++)
+				{
+					var entry = System.Runtime.InteropServices.Marshal.PtrToStructure<LSA_UNICODE_STRING>(rights + i * size);
+					result[i] = entry.Buffer?.Substring(0, entry.Length / sizeof(char));
+				}
+
+				return result;
+			}
+			finally
+			{
+				LsaFunctions.LsaFreeMemory(rights);
+			}
+		}
+		finally
+		{
+			ThrowIfError(LsaFunctions.LsaClose(hPolicy));
+		}
+	}
+
 	private static void ThrowIfError(uint error)
 	{
 		if (error != 0)
