@@ -21,7 +21,36 @@ namespace Rebex.Security.Cryptography
 			_hash = IncrementalHash.CreateHash(GetName(algorithm));
 		}
 
+		private byte[] _key;
+
 		public HashingAlgorithmId Algorithm => _algorithm;
+
+		internal SignatureEncoding Encoding { get; set; }
+
+		internal SignatureEncoding hmw
+		{
+			get => Encoding;
+			set => Encoding = value;
+		}
+
+		/// <summary>
+		/// Sets the key: the hash algorithms created afterwards compute HMACs (RFC 2104) with it.
+		/// </summary>
+		public void SetKey(byte[] key)
+		{
+			_key = (byte[])key?.Clone();
+		}
+
+		public void dam(byte[] key) => SetKey(key);
+
+		/// <summary>
+		/// Creates a new hash algorithm of this kind (an HMAC when a key is set).
+		/// </summary>
+		internal IHashAlgorithm CreateHashAlgorithm() => new IncrementalHashAlgorithm(_algorithm, _key);
+
+		internal IHashAlgorithm CreateHash() => CreateHashAlgorithm();
+
+		internal IHashAlgorithm dau() => CreateHashAlgorithm();
 
 		/// <summary>Hash size in bits.</summary>
 		public int HashSize => GetHashSize(_algorithm).Value * 8;
@@ -92,6 +121,27 @@ namespace Rebex.Security.Cryptography
 				case HashingAlgorithmId.SHA512: return HashAlgorithmName.SHA512;
 				default: throw new NotSupportedException("Hash algorithm " + algorithm + " is not supported.");
 			}
+		}
+
+		private sealed class IncrementalHashAlgorithm : IHashAlgorithm
+		{
+			private readonly IncrementalHash _hash;
+
+			public IncrementalHashAlgorithm(HashingAlgorithmId algorithm, byte[] key)
+			{
+				_hash = key == null ? IncrementalHash.CreateHash(GetName(algorithm)) : IncrementalHash.CreateHMAC(GetName(algorithm), key);
+				HashSize = GetHashSize(algorithm).Value * 8;
+			}
+
+			public int HashSize { get; }
+
+			public void Update(byte[] buffer, int offset, int count) => _hash.AppendData(buffer, offset, count);
+
+			public byte[] ComputeHash() => _hash.GetHashAndReset();
+
+			public void Reset() => _hash.GetHashAndReset();
+
+			public void Dispose() => _hash.Dispose();
 		}
 
 		public void Dispose()
