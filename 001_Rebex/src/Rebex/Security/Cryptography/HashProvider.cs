@@ -123,6 +123,38 @@ namespace Rebex.Security.Cryptography
 			}
 		}
 
+		/// <summary>Wraps a platform hash algorithm instance.</summary>
+		internal static IHashAlgorithm daw(HashAlgorithm algorithm) => new PlatformHashAlgorithm(algorithm);
+
+		internal static IHashAlgorithm fsb(HashAlgorithm algorithm) => daw(algorithm);
+
+		private sealed class PlatformHashAlgorithm : IHashAlgorithm
+		{
+			private readonly HashAlgorithm _hash;
+
+			public PlatformHashAlgorithm(HashAlgorithm hash)
+			{
+				_hash = hash ?? throw new ArgumentNullException(nameof(hash));
+				_hash.Initialize();
+			}
+
+			public int HashSize => _hash.HashSize;
+
+			public void Update(byte[] buffer, int offset, int count) => _hash.TransformBlock(buffer, offset, count, null, 0);
+
+			public byte[] ComputeHash()
+			{
+				_hash.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+				var result = _hash.Hash;
+				_hash.Initialize();
+				return result;
+			}
+
+			public void Reset() => _hash.Initialize();
+
+			public void Dispose() => _hash.Dispose();
+		}
+
 		private sealed class IncrementalHashAlgorithm : IHashAlgorithm
 		{
 			private readonly IncrementalHash _hash;
