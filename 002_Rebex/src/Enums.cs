@@ -367,12 +367,6 @@ internal enum ReadMode
     ReadAll = 2,
 }
 
-internal enum KeyFormat
-{
-    Pem = 1,
-    Der = 2,
-}
-
 internal enum SignStatus
 {
     /// <summary>
