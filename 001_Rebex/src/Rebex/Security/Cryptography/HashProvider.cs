@@ -9,7 +9,7 @@ namespace Rebex.Security.Cryptography
 	public class HashProvider : IDisposable
 	{
 		private readonly HashingAlgorithmId _algorithm;
-		private IncrementalHash _hash;
+		private IHashAlgorithm _hash;
 
 		public HashProvider(HashingAlgorithmId algorithm) : this(algorithm, false)
 		{
@@ -18,7 +18,7 @@ namespace Rebex.Security.Cryptography
 		public HashProvider(HashingAlgorithmId algorithm, bool allowManaged)
 		{
 			_algorithm = algorithm;
-			_hash = IncrementalHash.CreateHash(GetName(algorithm));
+			_hash = CreateAlgorithm(algorithm, null);
 		}
 
 		private byte[] _key;
@@ -46,7 +46,18 @@ namespace Rebex.Security.Cryptography
 		/// <summary>
 		/// Creates a new hash algorithm of this kind (an HMAC when a key is set).
 		/// </summary>
-		internal IHashAlgorithm CreateHashAlgorithm() => new IncrementalHashAlgorithm(_algorithm, _key);
+		internal IHashAlgorithm CreateHashAlgorithm() => CreateAlgorithm(_algorithm, _key);
+
+		/// <summary>
+		/// The platform's hash (or HMAC); SHA-224, which the platform lacks, is the managed SHA-256
+		/// variant.
+		/// </summary>
+		private static IHashAlgorithm CreateAlgorithm(HashingAlgorithmId algorithm, byte[] key)
+		{
+			if (algorithm == HashingAlgorithmId.SHA224 && key == null)
+				return new Sha256Algorithm(false);
+			return new IncrementalHashAlgorithm(algorithm, key);
+		}
 
 		internal IHashAlgorithm CreateHash() => CreateHashAlgorithm();
 
@@ -55,20 +66,20 @@ namespace Rebex.Security.Cryptography
 		/// <summary>Hash size in bits.</summary>
 		public int HashSize => GetHashSize(_algorithm).Value * 8;
 
-		public void Update(byte[] buffer, int offset, int count) => _hash.AppendData(buffer, offset, count);
+		public void Update(byte[] buffer, int offset, int count) => _hash.Update(buffer, offset, count);
 
 		/// <summary>Returns the hash of the data given so far and starts over.</summary>
-		public byte[] ComputeHash() => _hash.GetHashAndReset();
+		public byte[] ComputeHash() => _hash.ComputeHash();
 
 		public byte[] ComputeHash(byte[] buffer) => ComputeHash(buffer, 0, buffer.Length);
 
 		public byte[] ComputeHash(byte[] buffer, int offset, int count)
 		{
-			_hash.AppendData(buffer, offset, count);
-			return _hash.GetHashAndReset();
+			_hash.Update(buffer, offset, count);
+			return _hash.ComputeHash();
 		}
 
-		public void Reset() => _hash.GetHashAndReset();
+		public void Reset() => _hash.Reset();
 
 		public static byte[] ComputeHash(HashingAlgorithmId algorithm, byte[] data)
 		{
@@ -101,6 +112,7 @@ namespace Rebex.Security.Cryptography
 			{
 				case HashingAlgorithmId.MD5:
 				case HashingAlgorithmId.SHA1:
+				case HashingAlgorithmId.SHA224:
 				case HashingAlgorithmId.SHA256:
 				case HashingAlgorithmId.SHA384:
 				case HashingAlgorithmId.SHA512:
