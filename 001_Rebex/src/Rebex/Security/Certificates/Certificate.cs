@@ -30,20 +30,6 @@ namespace Rebex.Security.Certificates
 			_certificate = certificate ?? throw new ArgumentNullException(nameof(certificate));
 		}
 
-		/// <summary>Loads a certificate with its private key from a PKCS#12 (.pfx) file.</summary>
-		public static Certificate LoadPfx(string fileName, string password)
-		{
-			if (fileName == null) throw new ArgumentNullException(nameof(fileName));
-			try
-			{
-				return new Certificate(X509CertificateLoader.LoadPkcs12FromFile(fileName, password, X509KeyStorageFlags.Exportable));
-			}
-			catch (CryptographicException ex)
-			{
-				throw new CertificateException("Unable to load the certificate from '" + fileName + "': " + ex.Message, ex);
-			}
-		}
-
 		public KeyAlgorithm KeyAlgorithm
 		{
 			get
