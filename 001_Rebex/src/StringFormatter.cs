@@ -8,6 +8,4 @@ internal static partial class StringFormatter
 {
 	internal static string Format(string format, params object[] args)
 		=> string.Format(CultureInfo.InvariantCulture, format, args);
-
-	internal static string usy(string format, params object[] args) => Format(format, args);
 }
