@@ -2,128 +2,157 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 /// <summary>
-/// Argument checks shared by the streams, channels and transforms, and the facts about the
-/// platform the code runs on (path separators, new line, which native paths are usable).
+/// Checks and platform facts shared by the file system code.
 /// </summary>
-internal static class ArgumentValidator
+internal static partial class ArgumentValidator
 {
-    // ---- argument checks ----
+	/// <summary>
+	/// Throws when the range does not lie inside the buffer.
+	/// </summary>
+	internal static void ValidateBuffer(byte[] buffer, int offset, int count)
+	{
+		if (buffer == null) throw new ArgumentNullException(nameof(buffer));
+		if (offset < 0 || offset > buffer.Length) throw new ArgumentOutOfRangeException(nameof(offset));
+		if (count < 0 || count > buffer.Length - offset) throw new ArgumentOutOfRangeException(nameof(count));
+	}
 
-    public static void CheckNotNull(object value, string name)
-    {
-        if (value == null)
-            throw new ArgumentNullException(name);
-    }
+	internal static void CheckBuffer(byte[] buffer, int offset, int count) => ValidateBuffer(buffer, offset, count);
 
-    public static void wun(object value, string name) => CheckNotNull(value, name);
+	/// <summary>
+	/// Whether the platform's cryptography serves elliptic-curve key agreement and signatures.
+	/// </summary>
+	internal static bool EcdhSupported => ecdhSupported.Value;
 
-    public static void wuo(string value, string name)
-    {
-        if (value == null)
-            throw new ArgumentNullException(name);
-        if (value.Length == 0)
-            throw new ArgumentException("Argument cannot be empty.", name);
-    }
+	internal static bool EcdsaSupported => ecdsaSupported.Value;
 
-    public static void wup(int port, string name)
-    {
-        if (port < 1 || port > 65535)
-            throw new ArgumentOutOfRangeException(name, port, "Port is out of the range of valid values.");
-    }
+	private static readonly Lazy<bool> ecdhSupported = new Lazy<bool>(() => CanCreate(() => ECDiffieHellman.Create()));
+	private static readonly Lazy<bool> ecdsaSupported = new Lazy<bool>(() => CanCreate(() => ECDsa.Create()));
 
-    public static void wuq(ArraySegment<byte> segment, string name)
-    {
-        if (segment.Array == null)
-            throw new ArgumentNullException(name);
-    }
+	private static bool CanCreate(Func<IDisposable> create)
+	{
+		try
+		{
+			using (create()) return true;
+		}
+		catch (PlatformNotSupportedException)
+		{
+			return false;
+		}
+		catch (CryptographicException)
+		{
+			return false;
+		}
+	}
 
-    /// <summary>The buffer is not null and offset and count lie within it.</summary>
-    public static void CheckBufferRange(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
-    {
-        if (buffer == null)
-            throw new ArgumentNullException(bufferName);
-        if (offset < 0 || offset > buffer.Length)
-            throw new ArgumentOutOfRangeException(offsetName, offset, "Argument is out of range of valid values.");
-        if (count < 0 || count > buffer.Length - offset)
-            throw new ArgumentOutOfRangeException(countName, count, "Argument is out of range of valid values.");
-    }
+	/// <summary>
+	/// The characters a file name on this platform may not hold.
+	/// </summary>
+	internal static char[] EnforcePathLimits() => Path.GetInvalidFileNameChars();
 
-    public static void wus(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
-        => CheckBufferRange(buffer, bufferName, offset, offsetName, count, countName);
+	// ---- argument checks ----
 
-    public static void CheckBuffer(byte[] buffer, int offset, int count)
-        => CheckBufferRange(buffer, "buffer", offset, "offset", count, "count");
+	internal static void CheckNotNull(object value, string name)
+	{
+		if (value == null)
+			throw new ArgumentNullException(name);
+	}
 
-    public static void ValidateBuffer(byte[] buffer, int offset, int count) => CheckBuffer(buffer, offset, count);
+	internal static void wun(object value, string name) => CheckNotNull(value, name);
 
-    public static void wur(byte[] buffer, int offset, int count) => CheckBuffer(buffer, offset, count);
+	internal static void wuo(string value, string name)
+	{
+		if (value == null)
+			throw new ArgumentNullException(name);
+		if (value.Length == 0)
+			throw new ArgumentException("Argument cannot be empty.", name);
+	}
 
-    public static bool wvo(string text, out int value)
-        => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+	internal static void wup(int port, string name)
+	{
+		if (port < 1 || port > 65535)
+			throw new ArgumentOutOfRangeException(name, port, "Port is out of the range of valid values.");
+	}
 
-    public static int wvq() => Environment.ProcessorCount;
+	internal static void wuq(ArraySegment<byte> segment, string name)
+	{
+		if (segment.Array == null)
+			throw new ArgumentNullException(name);
+	}
 
-    public static Version GetAssemblyVersion(Type type) => type.Assembly.GetName().Version;
+	/// <summary>The buffer is not null and offset and count lie within it.</summary>
+	internal static void CheckBufferRange(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
+	{
+		if (buffer == null)
+			throw new ArgumentNullException(bufferName);
+		if (offset < 0 || offset > buffer.Length)
+			throw new ArgumentOutOfRangeException(offsetName, offset, "Argument is out of range of valid values.");
+		if (count < 0 || count > buffer.Length - offset)
+			throw new ArgumentOutOfRangeException(countName, count, "Argument is out of range of valid values.");
+	}
 
-    // ---- paths and text ----
+	internal static void wus(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
+		=> CheckBufferRange(buffer, bufferName, offset, offsetName, count, countName);
 
-    public static char PathSeparator => Path.DirectorySeparatorChar;
+	internal static void wur(byte[] buffer, int offset, int count) => CheckBuffer(buffer, offset, count);
 
-    public static char DirectorySeparator => Path.DirectorySeparatorChar;
+	internal static bool wvo(string text, out int value)
+		=> int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 
-    public static char AltPathSeparator => Path.AltDirectorySeparatorChar;
+	internal static int wvq() => Environment.ProcessorCount;
 
-    public static char gtg => Path.DirectorySeparatorChar;
+	internal static Version GetAssemblyVersion(Type type) => type.Assembly.GetName().Version;
 
-    public static char gth => Path.AltDirectorySeparatorChar;
+	// ---- paths and text ----
 
-    public static char BackDirectorySeparatorChar => '\\';
+	internal static char PathSeparator => Path.DirectorySeparatorChar;
 
-    public static char ForwardDirectorySeparatorChar => '/';
+	internal static char DirectorySeparator => Path.DirectorySeparatorChar;
 
-    public static char[] InvalidPathChars => Path.GetInvalidPathChars();
+	internal static char AltPathSeparator => Path.AltDirectorySeparatorChar;
 
-    public static char[] GetInvalidPathChars() => Path.GetInvalidPathChars();
+	internal static char gtg => Path.DirectorySeparatorChar;
 
-    public static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
+	internal static char gth => Path.AltDirectorySeparatorChar;
 
-    /// <summary>The characters a local path may not hold.</summary>
-    public static char[] EnforcePathLimits() => Path.GetInvalidPathChars();
+	internal static char BackDirectorySeparatorChar => '\\';
 
-    public static string NewLine => Environment.NewLine;
+	internal static char ForwardDirectorySeparatorChar => '/';
 
-    // ---- platform ----
+	internal static char[] InvalidPathChars => Path.GetInvalidPathChars();
 
-    public static bool IsMono => Type.GetType("Mono.Runtime") != null;
+	internal static char[] GetInvalidPathChars() => Path.GetInvalidPathChars();
 
-    public static bool IsWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+	internal static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
 
-    public static bool IsWindows8OrLater => IsWindows && Environment.OSVersion.Version >= new Version(6, 2);
+	internal static string NewLine => Environment.NewLine;
 
-    /// <summary>Windows CNG (bcrypt/ncrypt) can be called.</summary>
-    public static bool IsCNGSupported => IsWindows;
+	// ---- platform ----
 
-    /// <summary>The native CNG transforms are used; elsewhere the managed ones are.</summary>
-    public static bool IsEnabled => IsWindows;
+	internal static bool IsMono => Type.GetType("Mono.Runtime") != null;
 
-    public static bool IsFallbackEnabled => false;
+	internal static bool IsWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
-    public static bool IsFipsModeEnabled => false;
+	internal static bool IsWindows8OrLater => IsWindows && Environment.OSVersion.Version >= new Version(6, 2);
 
-    /// <summary>The runtime's elliptic curve Diffie-Hellman is present (it is on .NET).</summary>
-    public static bool EcdhSupported => true;
+	/// <summary>Windows CNG (bcrypt/ncrypt) can be called.</summary>
+	internal static bool IsCNGSupported => IsWindows;
 
-    /// <summary>Only the legacy frameworks need the eager directory listing and the named-curve fallback.</summary>
-    public static bool EcdsaSupported => false;
+	/// <summary>The native CNG transforms are used; elsewhere the managed ones are.</summary>
+	internal static bool IsEnabled => IsWindows;
 
-    /// <summary>The archive-backed storage replaces the local disk; not on this runtime.</summary>
-    public static bool gtk => false;
+	internal static bool IsFallbackEnabled => false;
 
-    public static bool gto => false;
+	internal static bool IsFipsModeEnabled => false;
 
-    public static bool gtt => false;
+	/// <summary>The archive-backed storage replaces the local disk; not on this runtime.</summary>
+	internal static bool gtk => false;
 
-    public static bool gtv => false;
+	internal static bool gto => false;
+
+	internal static bool gtt => false;
+
+	internal static bool gtv => false;
 }
