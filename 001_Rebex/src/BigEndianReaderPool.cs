@@ -8,6 +8,8 @@ internal class BigEndianReaderPool : IDisposable
 {
     public virtual BigEndianReader GetReader(Segment<byte> data) => new BigEndianReader(data);
 
+    public BigEndianReader Rent(Segment<byte> data) => GetReader(data);
+
     public virtual void Dispose()
     {
     }

@@ -148,6 +148,14 @@ internal class BigEndianWriter : IDisposable
 
     public Segment<byte> ToSegment() => new Segment<byte>(buffer, 0, ppq);
 
+    /// <summary>Writes the packet (its type byte and payload) at the position.</summary>
+    public void WritePacket(Rebex.Net.Protocols.Ssh.IPacketWritable packet)
+    {
+        if (packet == null)
+            throw new ArgumentNullException("packet");
+        packet.Write(this);
+    }
+
     public virtual void Dispose()
     {
     }

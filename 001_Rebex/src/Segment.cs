@@ -158,6 +158,30 @@ internal struct Segment<T> : IEnumerable<T>
 
     public Segment<T> Clone() => new Segment<T>(ToArray());
 
+    /// <summary>A segment over a new array holding a copy of this one's elements.</summary>
+    public Segment<T> Copy() => Clone();
+
+    /// <summary>The first element, or the default value when the segment is empty.</summary>
+    public T FirstItem() => _count == 0 ? default(T) : _array[_offset];
+
+    public bool Any(Func<T, bool> predicate)
+    {
+        for (int i = 0; i < _count; i++)
+        {
+            if (predicate(_array[_offset + i]))
+                return true;
+        }
+        return false;
+    }
+
+    public TAccumulate Aggregate<TAccumulate>(TAccumulate seed, Func<TAccumulate, T, TAccumulate> func)
+    {
+        TAccumulate result = seed;
+        for (int i = 0; i < _count; i++)
+            result = func(result, _array[_offset + i]);
+        return result;
+    }
+
     public void CopyTo(Segment<T> target)
     {
         if (target.Count < _count)

@@ -66,6 +66,27 @@ namespace Rebex.Utils.Functional
         public static Func<T2, T3, T4, TResult> Apply<T1, T2, T3, T4, TResult>(Func<T1, T2, T3, T4, TResult> func, T1 arg1)
             => (arg2, arg3, arg4) => func(arg1, arg2, arg3, arg4);
 
+        /// <summary>The function that applies <paramref name="first"/>, then <paramref name="second"/>.</summary>
+        public static Func<T1, T3> Compose<T1, T2, T3>(Func<T1, T2> first, Func<T2, T3> second)
+            => arg => second(first(arg));
+
+        /// <summary>The function that tries each function in turn and gives the first result that is not null.</summary>
+        public static Func<TArg, TResult> ComposeFirstNotNullResultFunc<TArg, TResult>(Func<TArg, TResult> first, params Func<TArg, TResult>[] others)
+            where TResult : class
+            => arg =>
+            {
+                TResult result = first(arg);
+                if (result != null)
+                    return result;
+                foreach (Func<TArg, TResult> func in others)
+                {
+                    result = func(arg);
+                    if (result != null)
+                        return result;
+                }
+                return null;
+            };
+
         public static Func<T, Unit> ToFunc<T>(Action<T> action)
             => arg =>
             {
