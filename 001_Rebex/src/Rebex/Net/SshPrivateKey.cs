@@ -164,7 +164,7 @@ namespace Rebex.Net
 				return pkcs8;
 			if (_key.Algorithm == AsymmetricKeyAlgorithmId.EdDsa)
 				throw new NotSupportedException("Password-protected Ed25519 keys cannot be saved here.");
-			var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100000);
+			var pbe = new System.Security.Cryptography.PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100000);
 			switch (_key.Algorithm)
 			{
 				case AsymmetricKeyAlgorithmId.RSA: return _key.Rsa.ExportEncryptedPkcs8PrivateKey(password, pbe);
