@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using Rebex.SftpServer.Config;
+using RuntimeConfig = Rebex.SftpServer.Config.RuntimeConfig;
 using System.Xml.XPath;
 
 /// <summary>

@@ -5,6 +5,7 @@ using System.Xml.XPath;
 using Rebex.SftpServer;
 using Rebex.SftpServer.ConsoleApp.Filezilla;
 using Rebex.SftpServer.Config;
+using RuntimeConfig = Rebex.SftpServer.Config.RuntimeConfig;
 
 /// <summary>
 /// FileZilla XML permission

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Rebex.SftpServer.Config;
+using RuntimeConfig = Rebex.SftpServer.Config.RuntimeConfig;
 using Rebex.SftpServer.Users;
 using System.Xml;
 using System.Xml.Linq;

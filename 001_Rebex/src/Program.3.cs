@@ -53,6 +53,12 @@ internal static class ConfigPaths
 	public static readonly string KeysFolderPath;
 
 	/// <summary>
+	///   Name of the single host key file that older versions kept next to the executable; probed
+	///   after the keys folder.
+	/// </summary>
+	public const string DefaultEcdsaKeyFileName = "key_ecdsa";
+
+	/// <summary>
 	///   Path to the keys folder next to the executable
 	/// </summary>
 	public static readonly string AppKeysFolderPath;

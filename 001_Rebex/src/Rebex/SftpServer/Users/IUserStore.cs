@@ -3,9 +3,9 @@ using System.Collections.Generic;
 namespace Rebex.SftpServer.Users
 {
 	/// <summary>
-	/// Stores the users of the server.
+	/// Stores the users of the server; it finds them as <see cref="IUserLocator"/> does.
 	/// </summary>
-	public interface IUserStore
+	public interface IUserStore : IUserLocator
 	{
 		void AddUser(User user);
 
@@ -15,12 +15,8 @@ namespace Rebex.SftpServer.Users
 
 		User GetUser(string username);
 
-		bool TryGetUser(string username, out User user);
-
 		bool TryRemoveUser(string username);
 
 		void UpdateUser(User user);
-
-		bool UserExists(string username);
 	}
 }

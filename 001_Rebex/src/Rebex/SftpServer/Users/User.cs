@@ -108,6 +108,21 @@ namespace Rebex.SftpServer.Users
             set => saltOrder = value;
         }
 
+        /// <summary>
+        /// An empty user, as the user database reads it back.
+        /// </summary>
+        public User()
+        {
+        }
+
+        /// <summary>
+        /// A new user of the given name, with no password, keys or paths yet.
+        /// </summary>
+        public User(string username)
+        {
+            Username = username;
+        }
+
         [BsonId]
         public string Username
         {

@@ -113,7 +113,7 @@ namespace Rebex.SftpServer.Cli
             // FileNotFoundException.
             var pagePath = ConfigPaths.ResolveInAppDirectory(Path.Combine("docs", pageName + ".md"));
             CharBuffer buffer = BufferRenderer.RenderDocument(File.ReadAllText(pagePath));
-            ConsoleWriter.Write(buffer);
+            Rebex.MarkMan.ConsoleWriter.Write(buffer);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using Rebex.CmdParse;
 using Rebex.SftpServer.Cli;
 using Rebex.SftpServer.Config;
+using RuntimeConfig = Rebex.SftpServer.Config.RuntimeConfig;
 
 namespace Rebex.SftpServer.ConsoleApp.Cli
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Rebex.CmdParse;
 using Rebex.SftpServer.Cli;
 using Rebex.SftpServer.Config;
+using RuntimeConfig = Rebex.SftpServer.Config.RuntimeConfig;
 using Rebex.SftpServer.Users;
 
 namespace Rebex.SftpServer.ConsoleApp.Cli
