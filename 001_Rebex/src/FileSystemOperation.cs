@@ -1,14 +1,15 @@
 using System;
 
 /// <summary>
-/// File system operations an action asks to be authorized for.
+/// What a file server action does to the item it names; an action may do several at once, such
+/// as Write | Create when a file is overwritten or made.
 /// </summary>
 [Flags]
-public enum FileSystemOperation
+public enum FileSystemOperation : long
 {
-	Read = 1,
-	Write = 2,
-	Create = 4,
-	List = 8,
-	Delete = 16,
+	Read = 1L,
+	Write = 2L,
+	Create = 4L,
+	List = 8L,
+	Delete = 16L,
 }
