@@ -109,6 +109,18 @@ public class AccessPolicy : IPropertyBag
 		return result;
 	}
 
+	/// <summary>The key exchange algorithms the server implements (what a configuration may name).</summary>
+	public static string[] GetKexAlgorithms() => (string[])SupportedKex.Clone();
+
+	/// <summary>The host key algorithms the server implements.</summary>
+	public static string[] GetHostKeyAlgorithms() => (string[])SupportedHostKey.Clone();
+
+	/// <summary>The encryption algorithms the server implements.</summary>
+	public static string[] GetEncryptionAlgorithms() => (string[])SupportedEncryption.Clone();
+
+	/// <summary>The MAC algorithms the server implements.</summary>
+	public static string[] GetMacAlgorithms() => (string[])SupportedMac.Clone();
+
 	public string[] GetKexAlgorithms(bool client)
 	{
 		var result = new List<string>();

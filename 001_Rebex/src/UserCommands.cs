@@ -310,9 +310,9 @@ public class UserCommands
                 // Keys are compared by public key content, not by object, so a file that holds a
                 // key the user already has counts as unchanged rather than as removed and
                 // re-added.
-                var unchangedKeys = user.Keys.Where(k => newKeys.Any(e => e.PublicKey.EqualsKey(k.PublicKey))).ToArray();
+                var unchangedKeys = user.Keys.Where(k => newKeys.Any(e => e.PublicKey.IsSame(k.PublicKey))).ToArray();
                 var removedKeys = user.Keys.Except(unchangedKeys).ToArray();
-                var addedKeys = newKeys.Where(k => !unchangedKeys.Any(e => e.PublicKey.EqualsKey(k.PublicKey))).ToArray();
+                var addedKeys = newKeys.Where(k => !unchangedKeys.Any(e => e.PublicKey.IsSame(k.PublicKey))).ToArray();
 
                 foreach(var key in unchangedKeys)
                 {
@@ -341,7 +341,7 @@ public class UserCommands
                 // Only keys whose content is not yet on the user are appended. Two copies of the
                 // same new key in the given files would both be appended, since they are checked
                 // against the old keys only.
-                var added = newKeys.Where(k => !user.Keys.Any(e => e.PublicKey.EqualsKey(k.PublicKey))).ToArray();
+                var added = newKeys.Where(k => !user.Keys.Any(e => e.PublicKey.IsSame(k.PublicKey))).ToArray();
                 var unchanged = newKeys.Except(added);
                 foreach (var key in added)
                 {
