@@ -10,6 +10,10 @@ internal static class AdminElevation
     {
         get
         {
+            // Off Windows there is no token owner to check: a privileged process (root) counts
+            // as an administrator.
+            if (!OperatingSystem.IsWindows()) return Environment.IsPrivilegedProcess;
+
             // Checks the owner of the current token; in an elevated process this is typically the
             // Administrators group.
             SecurityIdentifier owner = WindowsIdentity.GetCurrent().Owner;

@@ -171,6 +171,13 @@ internal static class LoggingSetup
             return;
         }
 
+        // The Windows event log exists only on Windows; elsewhere the event log sink writes to
+        // its stand-in, which needs no registered source.
+        if (!OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
         if (!EventLog.SourceExists(EventLogSource))
         {
             var sourceData = new EventSourceCreationData(EventLogSource, "Application");

@@ -10,5 +10,7 @@ namespace Rebex.SftpServer.Users
 		bool TryGetUser(string username, out User user);
 
 		bool UserExists(string username);
+
+		int CountUsers();
 	}
 }

@@ -11,8 +11,6 @@ namespace Rebex.SftpServer.Users
 
 		IReadOnlyCollection<User> AllUsers();
 
-		int CountUsers();
-
 		User GetUser(string username);
 
 		bool TryRemoveUser(string username);
