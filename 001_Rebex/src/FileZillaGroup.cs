@@ -23,9 +23,9 @@ public class FileZillaGroup
 
     public static FileZillaGroup[] ParseGroups(XDocument document)
     {
-        // Matches Group elements that are direct children of any Group element, at any depth in
-        // the document.
-        var ret = (from n in document.XPathSelectElements("//Group/Group")
+        // Matches Group elements that are direct children of a Groups element, at any depth in
+        // the document (as the Users/User elements of the users).
+        var ret = (from n in document.XPathSelectElements("//Groups/Group")
                    select ParseGroup(n)).ToArray();
         return ret;
     }
