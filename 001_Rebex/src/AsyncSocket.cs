@@ -9,6 +9,12 @@ internal class AsyncSocket
     private readonly SocketAsyncEventArgs  receiveArgs;
     private bool                           receivePending;
     private System.Action<System.Net.Sockets.SocketException, int> receiveCallback;
+    public AsyncSocket(Socket socket)
+    {
+        this.socket = socket;
+        this.receiveArgs = new SocketAsyncEventArgs();
+        this.receiveArgs.Completed += OnReceiveCompleted;
+    }
     public System.Net.EndPoint LocalEndPoint { get { return socket.LocalEndPoint; } }
     public System.Net.EndPoint RemoteEndPoint { get { return socket.RemoteEndPoint; } }
     public void Send(byte[] buffer, int offset, int count)

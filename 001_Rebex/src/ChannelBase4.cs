@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using Rebex;
 using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
 using Rebex.Net.Protocols.Ssh.Packets;
 
 internal abstract class ChannelBase4 : SessionCore, IDisposable
@@ -193,7 +194,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		{
 			ChannelRequestHandler handler = service as ChannelRequestHandler;
 			if (handler == null) return null;
-			return handler.GetState();
+			return handler.GetProviderState();
 		}
 	}
 
@@ -279,7 +280,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		if (logWriter == null) return;
 		// The level is checked before formatting, so skipped messages cost no formatting.
 		if (level < logWriter.Level) return;
-		LogMessage(level, StringFormatter.FormatArgs(format, args));
+		LogMessage(level, StringFormatter.Format(format, args));
 	}
 
 	internal ChannelBase4(Socket socket, Type logSourceType, int logSourceId, int sessionId, ChannelDefaults kind)
@@ -391,7 +392,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 					// compose packet
 					int tick = Environment.TickCount;
 					sendBuffer.Clear();
-					((IPacketWritable)packet).WriteTo(sendBuffer);
+					((IPacketWritable)packet).Write(sendBuffer);
 					length = sendBuffer.Length;
 					// The limit applies to the unencoded payload. sendData is reused and only
 					// replaced when it has less than 8192 bytes beyond the payload; a 30000-byte
@@ -638,7 +639,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		bool found = false;
 		while (index < this.receiveBuffer.Length)
 		{
-			if (this.receiveBuffer[index] == 10)
+			if (this.receiveBuffer.GetBuffer()[index] == 10)
 			{
 				found = true;
 				break;
@@ -659,7 +660,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		if (index > 3)
 		{
 			int end = index;
-			if (this.receiveBuffer[end - 1] == 13)
+			if (this.receiveBuffer.GetBuffer()[end - 1] == 13)
 				end--;
 
 			lineBytes = this.receiveBuffer.ReadBytes(end);
@@ -811,7 +812,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		this.lastActivityTick = tick;
 
 		// get packet
-		BigEndianWriter packet = new BigEndianWriter(data, length);
+		BigEndianWriter packet = new BigEndianWriter(data, 0, length);
 		SshPacketType type = (SshPacketType)packet.ReadByte();
 
 		// The state changes before dispatch, so SendPacket limits any reply from the handlers to

@@ -181,7 +181,7 @@ abstract class ChannelContainer : KeyExchangeMethod
                 // Reserved entries hold null until SetChannel fills them, so they are skipped.
                 if (channel != null)
                 {
-                    context.Log(LogLevel.Verbose, StringFormatter.Format("Shutting down channel {0}.", new object[] { channel.LocalChannelNumber }));
+                    context.LogMessage(LogLevel.Verbose, StringFormatter.Format("Shutting down channel {0}.", new object[] { channel.LocalChannelNumber }));
                     channel.NotifyRemoteClosed();
                 }
             }

@@ -65,7 +65,7 @@ class ChannelRequestHandler : ChannelContainer
                 {
                     var failure = new RequestFailure();
                     // Only sent when WantReply is set; a request without it gets no answer at all.
-                    context.SendMessage(failure, null);
+                    context.SendPacket(failure, null);
                 }
                 break;
 
@@ -137,7 +137,7 @@ class ChannelRequestHandler : ChannelContainer
             default:
                 // Any packet type not listed is answered with SSH_MSG_UNIMPLEMENTED carrying the
                 // sequence number.
-                context.SendMessage(new UnimplementedPacket(sequenceNumber), null);
+                context.SendPacket(new UnimplementedPacket(sequenceNumber), null);
                 break;
         }
     }
@@ -159,7 +159,7 @@ class ChannelRequestHandler : ChannelContainer
             {
                 var channel = HandleDirectChannelOpen(open);
                 // The subsystem is started on the channel before being attached to it.
-                subsystem.Start(channel, null);
+                subsystem.Initialize(channel, null);
                 channel.AttachSubsystem(subsystem);
             }
         });
@@ -173,14 +173,14 @@ class ChannelRequestHandler : ChannelContainer
         SshChannel channel = default;
         try
         {
-            var confirmationFlag = context.ConfirmationFlag;
+            var confirmationFlag = context.IgnoreUnsupported;
             var settings = new ChannelOpenConfirmationPacket(open.SenderChannel, localChannelNumber, confirmationFlag ? 1u : 0u);
             channel = new SshChannel(context, this, open, settings, false);
             // The table entry is filled before the confirmation goes out, so data that follows it
             // finds the channel.
             SetChannel(localChannelNumber, channel);
             // send the confirmation
-            context.SendMessage(settings, null);
+            context.SendPacket(settings, null);
 
             return channel;
         }
@@ -196,6 +196,6 @@ class ChannelRequestHandler : ChannelContainer
     void ErrorChannelOpen(ChannelOpenPacket aOpen, SSH_OPEN_RESULT result, string message)
     {
         var failure = new ChannelOpenFailurePacket(aOpen.SenderChannel, result, message);
-        context.SendMessage(failure, null);
+        context.SendPacket(failure, null);
     }
 }

@@ -74,7 +74,7 @@ public class ClientSession
 	{
 		get
 		{
-			return _coreSession.SessionNumber;
+			return _coreSession.SessionId;
 		}
 	}
 
@@ -100,7 +100,7 @@ public class ClientSession
 	{
 		get
 		{
-			return (ChannelContext)_coreSession.Context;
+			return (ChannelContext)_coreSession.Status;
 		}
 	}
 
@@ -115,7 +115,7 @@ public class ClientSession
 			ChannelBase4 sshSession = _coreSession as ChannelBase4;
 			if (sshSession == null)
 				return SshCipher.None;
-			return sshSession.CipherCS;
+			return sshSession.Cipher;
 		}
 	}
 
@@ -141,7 +141,7 @@ public class ClientSession
 		get
 		{
 			// Null when the core user is absent or is not a ServerUser, so UserName is null too.
-			return _coreSession.User as ServerUser;
+			return _coreSession.ServiceState as ServerUser;
 		}
 	}
 
@@ -152,7 +152,7 @@ public class ClientSession
 	{
 		get
 		{
-			IPEndPoint endPoint = _coreSession.ClientEndPoint as IPEndPoint;
+			IPEndPoint endPoint = _coreSession.RemoteEndPoint as IPEndPoint;
 			// Endpoints that are not IP endpoints give IPAddress.None instead of null.
 			if (endPoint == null)
 				return IPAddress.None;
@@ -167,7 +167,7 @@ public class ClientSession
 	{
 		get
 		{
-			return _coreSession.ClientEndPoint;
+			return _coreSession.RemoteEndPoint;
 		}
 	}
 
@@ -180,7 +180,7 @@ public class ClientSession
 		{
 			DateTime now = DateTime.UtcNow;
 			// Initiated is compared against UtcNow, so it must be a UTC time.
-			return now.Subtract(_coreSession.Initiated);
+			return now.Subtract(_coreSession.StartTime);
 		}
 	}
 
@@ -188,7 +188,7 @@ public class ClientSession
 	{
 		get
 		{
-			return _coreSession.State;
+			return _coreSession.RemoteVersion;
 		}
 	}
 
@@ -198,12 +198,11 @@ public class ClientSession
 	}
 
 	/// <summary>
-	/// Locks the session in order to make sure that the connection will not be closed.
+	/// Ends the session: the client is sent a disconnect message and the connection is closed.
 	/// </summary>
 	public void AddReference()
 	{
-		// Each call adds a reference; Release disposes the core session.
-		_coreSession.Ref();
+		_coreSession.Disconnect();
 	}
 
 	internal void Release()
@@ -223,12 +222,12 @@ public class ClientSession
 
 		// The message goes to every bound process whose state is an IAuthRequest; other processes
 		// are skipped, so with none the call sends nothing.
-		foreach (var proc in _coreSession.BindProcessList())
+		foreach (var proc in _coreSession.GetChannels())
 		{
-			IAuthRequest ctx = proc.State as IAuthRequest;
+			IAuthRequest ctx = proc.Subsystem as IAuthRequest;
 			if (ctx != null)
 			{
-				ctx.SshChannel.SendData(msgBytes, 0, msgBytes.Length);
+				ctx.SshChannel.RequestData(msgBytes, 0, msgBytes.Length);
 			}
 		}
 	}

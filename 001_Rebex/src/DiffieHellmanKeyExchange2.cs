@@ -66,7 +66,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
 
             request = new DhGexRequestPacket(msg, type);
 
-            int[] sizes = gateway.GetKeySizes();
+            int[] sizes = gateway.GetDHMinimalKeySizes();
             int preferred = request.Preferred;
             int selected = 0;
 
@@ -87,11 +87,11 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
             }
 
             // Zero means no listed size fell within the requested range.
-            if ((selected == 0) || !gateway.TryGetParameters(selected, out parameters))
+            if ((selected == 0) || !gateway.TryGetDHGroupParameters(selected, out parameters))
                 throw new SshException(true, DisconnectReason.ProtocolError, "Requested key size is not supported.");
 
             var res = new TwoBlobPacket(parameters.P, parameters.G, replyType);
-            packetDispatcher.SendMessage(res, null);
+            packetDispatcher.SendPacket(res, null);
 
             state++;
             return true;
@@ -115,9 +115,9 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
         // The secret must exist before the hash, since the hash includes k.
         ComputeSharedSecret(init, out clientValue, out serverValue);
 
-        byte[] hostKey = keyPairFactory.GetPublicKey();
+        byte[] hostKey = keyPairFactory.ExportKey();
         ComputeExchangeHash(hostKey, clientValue, serverValue);
-        byte[] signature = keyPairFactory.SignHash(ExchangeHash);
+        byte[] signature = keyPairFactory.SignData(ExchangeHash);
 
         DhReplyPacketBase reply;
         if (gex)
@@ -125,7 +125,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
         else
             reply = new DhReplyPacket(hostKey, serverValue, signature);
 
-        packetDispatcher.SendMessage(reply, null);
+        packetDispatcher.SendPacket(reply, null);
         return false;
     }
 

@@ -44,11 +44,11 @@ internal class EcdhKeyExchange2 : KeyExchangeAlgorithm
 		byte[] serverValue;
 		DhInitValuePacket request = new DhInitValuePacket(packet);
 		ExchangeKeys(request, out clientValue, out serverValue);
-		byte[] hostKey = keyPairProvider.GetPublicKey();
+		byte[] hostKey = keyPairProvider.ExportKey();
 		ComputeExchangeHash(hostKey, clientValue, serverValue);
 		// The signature must cover the exchange hash, so the hash has to be computed before the
 		// reply is built.
-		byte[] signature = keyPairProvider.SignHash(ExchangeHash);
+		byte[] signature = keyPairProvider.SignData(ExchangeHash);
 		KexReplyPacket reply = new KexReplyPacket(hostKey, serverValue, signature);
 		packetSender.SendPacket(reply, null);
 		return false;
@@ -74,13 +74,13 @@ internal class EcdhKeyExchange2 : KeyExchangeAlgorithm
 	protected void ComputeExchangeHash(byte[] hostKey, byte[] clientValue, byte[] serverValue)
 	{
 		BigEndianWriter writer = new BigEndianWriter();
-		writer.WriteBytes(clientVersion);
-		writer.WriteBytes(serverVersion);
-		writer.WriteBytes(serverHostKey);
-		writer.WriteBytes(serverKexInit);
-		writer.WriteBytes(hostKey);
-		writer.WriteBytes(clientValue);
-		writer.WriteBytes(serverValue);
+		writer.WriteString(clientVersion);
+		writer.WriteString(serverVersion);
+		writer.WriteString(serverHostKey);
+		writer.WriteString(serverKexInit);
+		writer.WriteString(hostKey);
+		writer.WriteString(clientValue);
+		writer.WriteString(serverValue);
 		// The secret goes in as an mpint, not raw bytes, matching how both sides encode it for
 		// hashing.
 		writer.WriteMpInt(_sharedSecret);

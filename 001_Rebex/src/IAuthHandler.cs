@@ -7,24 +7,24 @@ using Rebex.Security.Cryptography;
 internal interface IAuthHandler
 {
 	// True when the requested service is one the server runs.
-	bool IsPublicKeyPreferred();
+	bool SupportsService();
 
-	string[] AvailableAuthMethods();
+	string[] GetAuthenticationMethods();
 
 	// "none" method.
-	AuthToken GetNextAuthenticatable();
+	AuthToken Authenticate();
 
-	// "keyboard-interactive" method.
-	IAuthPrompt GetAuthenticatable();
+	// "keyboard-interactive" method: a prompt of the handler's own, or null.
+	IAuthPrompt GetKeyboardInteractivePrompt();
 
-	bool Practice(string authMethod, string partialSuccessResult);
+	bool ChangePassword(string password, string newPassword);
 
 	// "password" method.
-	AuthenticationOptions GetNextAuthenticatable(string password);
+	AuthenticationOptions Authenticate(string password);
 
-	// "publickey" method without a signature: may the key be used?
-	bool BeginPublicKeyAuthentication(SshPublicKey key);
+	// "publickey" method: may the key be used?
+	bool IsKeyAccepted(SshPublicKey key);
 
 	// "publickey" method with a verified signature.
-	AuthenticationOptions GetNextAuthenticatable(SshPublicKey key);
+	AuthenticationOptions Authenticate(SshPublicKey key);
 }

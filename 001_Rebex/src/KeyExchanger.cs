@@ -1,6 +1,7 @@
 using System;
 using Rebex;
 using Rebex.Net;
+using Rebex.Net.Protocols.Ssh;
 using Rebex.Net.Protocols.Ssh.Packets;
 using Rebex.Security.Cryptography;
 
@@ -65,11 +66,11 @@ internal class KeyExchanger
 
 	public KexInitPacket CreateNameLists(string kexName)
 	{
-		string[] sshKeyType = _catalog.GetSshKeyType();
-		string[] keyExchanges = _catalog.GetKeyExchanges();
-		string[] macAlgorithms = _catalog.GetMacAlgorithms();
-		string[] csharpAlgorithms = _catalog.GetCsharpAlgorithms(kexName);
-		string[] compressions = _catalog.GetCompressions();
+		string[] sshKeyType = _catalog.GetKexAlgorithms();
+		string[] keyExchanges = _catalog.GetHostKeyAlgorithms();
+		string[] macAlgorithms = _catalog.GetEncryptionAlgorithms();
+		string[] csharpAlgorithms = _catalog.GetMacAlgorithms(kexName);
+		string[] compressions = _catalog.GetCompressionAlgorithms();
 		return new KexInitPacket(sshKeyType, keyExchanges, macAlgorithms, csharpAlgorithms, compressions);
 	}
 
@@ -98,10 +99,10 @@ internal class KeyExchanger
 		// Both init packets are serialized once here since the exchange handler hashes their exact
 		// bytes.
 		BigEndianWriter writer = new BigEndianWriter();
-		writer.WritePacket(serverInit);
+		((IPacketWritable)serverInit).Write(writer);
 		_serverKexInit = writer.ToByteArray();
 		writer.Reset();
-		writer.WritePacket(clientInit);
+		((IPacketWritable)clientInit).Write(writer);
 		_clientKexInit = writer.ToByteArray();
 		writer.Reset();
 		string kexAlgorithm = serverInit.FindCompressionClientToServer(clientInit);
@@ -152,7 +153,7 @@ internal class KeyExchanger
 		// ones, that packet must be dropped once.
 		bool guessMismatch = serverInit.FirstCompressionClientToServer != clientInit.FirstCompressionClientToServer || serverInit.FirstServerHostKeyAlgorithm != clientInit.FirstServerHostKeyAlgorithm;
 		_ignoreGuessedKexPacket = remoteKexInit.FirstKexPacketFollows & guessMismatch;
-		_hashProvider = _catalog.GetHashProvider(kexAlgorithm);
+		_hashProvider = _catalog.GetKexHashAlgorithm(kexAlgorithm);
 		if (_hashProvider == null)
 		{
 			throw new SshException(false, DisconnectReason.KeyExchangeFailed, "Wrong key exchange algorithms.");
@@ -164,7 +165,7 @@ internal class KeyExchanger
 		SshKeyExchangeAlgorithm keyExchangeAlgorithm = SshCipher.GetKeyExchangeAlgorithm(kexAlgorithm, out hashAlgorithm, out minimumKeySize, out maximumKeySize, out curveName);
 		SshHostKeyAlgorithm hostKeyAlgorithmId = SshCipher.GetHostKeyAlgorithm(hostKeyAlgorithm);
 		_sshCipher = new SshCipher(_serverToClientMac, _clientToServerMac, _serverToClientCipher, _clientToServerCipher, keyExchangeAlgorithm, kexAlgorithm, hostKeyAlgorithmId, hostKeyAlgorithm, _serverToClientCompression != "none", _clientToServerCompression != "none");
-		_channel.Log(LogLevel.Debug, "Performing key exchange using {0} with {1}.", new object[] { kexAlgorithm, hostKeyAlgorithm });
+		_channel.LogFormat(LogLevel.Debug, "Performing key exchange using {0} with {1}.", new object[] { kexAlgorithm, hostKeyAlgorithm });
 		_keyExchangeHandler.Initialize(_hashProvider, _clientVersion, _serverVersion, _clientKexInit, _serverKexInit);
 		return _sshCipher;
 	}
@@ -181,7 +182,7 @@ internal class KeyExchanger
 		_hash = _keyExchangeHandler.ExchangeHash;
 		// The first exchange's hash stays the session id for all later re-exchanges; only the
 		// first run uses its own hash.
-		byte[] sessionId = _channel.SessionId;
+		byte[] sessionId = _channel.SessionIdentifier;
 		if (sessionId == null)
 		{
 			sessionId = _hash;
@@ -225,7 +226,7 @@ internal class KeyExchanger
 		// The callback runs when the packet is sent, so new-keys itself still goes out under the
 		// old keys.
 		_channel.SendPacket(newKeys, state.CreateInboundCipher);
-		_channel.Log(LogLevel.Debug, "Cipher info: {0}", new object[] { _sshCipher });
+		_channel.LogFormat(LogLevel.Debug, "Cipher info: {0}", new object[] { _sshCipher });
 		// The other direction switches only when the peer's new-keys is processed.
 		_onKeyExchangeFinished = state.CreateOutboundCipher;
 		_outboundCompression = state.outboundCompression;
@@ -299,9 +300,9 @@ internal class KeyExchanger
 		{
 			// A level is looked up only when compression is not "none"; null means no compression.
 			int? compressionLevel = inboundCompression != "none" ? owner._catalog.GetCompressionLevel(inboundCompression) : (int?)null;
-			ProtocolMessage message = inboundCipher.CreateEncryptor(owner._channel.OutboundMessage, inboundMac, compressionLevel);
-			message.Activate();
-			owner._channel.SetOutboundMessage(message);
+			ProtocolMessage message = inboundCipher.CreateEncryptor(owner._channel.SendCodec, inboundMac, compressionLevel);
+			message.MarkFinished();
+			owner._channel.SetSendCodec(message);
 		}
 
 		/// <summary>
@@ -309,9 +310,9 @@ internal class KeyExchanger
 		/// </summary>
 		internal void CreateOutboundCipher()
 		{
-			ProtocolMessage message = outboundCipher.CreateDecryptor(owner._channel.InboundMessage, outboundMac, outboundCompression != "none");
-			message.Activate();
-			owner._channel.SetInboundMessage(message);
+			ProtocolMessage message = outboundCipher.CreateDecryptor(owner._channel.ReceiveCodec, outboundMac, outboundCompression != "none");
+			message.MarkFinished();
+			owner._channel.SetReceiveCodec(message);
 		}
 	}
 }

@@ -183,7 +183,7 @@ internal class ServerSessionHost : SubsystemBase
             // create a new session
             session = new ClientSession(transport);
             // assign session to transport
-            transport.OwnerObject = session;
+            transport.UserData = session;
             // The placeholder is replaced under the lock so GetConnections never sees a half-built
             // entry.
             lock (_lock)
@@ -213,7 +213,7 @@ internal class ServerSessionHost : SubsystemBase
             transport.LogWriter = _node.LogWriter;
 
             // sink important errors to log
-            transport.ErrorOccurred += OnTransportErrorOccurred;
+            transport.Closed += OnTransportErrorOccurred;
 
             // start processing the connection
             transport.Start();
@@ -242,7 +242,7 @@ internal class ServerSessionHost : SubsystemBase
     private void OnTransportErrorOccurred(object sender, ValueEventArgs<Exception> e)
     {
         SessionCore   transport = (SessionCore)sender;
-        ClientSession session = (ClientSession)transport.OwnerObject;
+        ClientSession session = (ClientSession)transport.UserData;
         int           connectionId = transport.SessionId;
         lock (_lock)
         {
@@ -271,15 +271,14 @@ internal class ServerSessionHost : SubsystemBase
         // accepted afterwards.
         return new DirectTcpipChannel(socket, _type, _serverId, id, _serverEnv) {
             // inherit properties from server
-            ChannelName = _node.Settings.ChannelName,
-            AlgorithmPolicy = _algorithmPolicy.Clone(),
-            ChannelId = _node.Settings.ChannelId,
-            ReadTimeout = _node.Settings.SocketReadTimeout,
-            ServerKeyExchangeRSASize = _node.Settings.RSAKeyExchangeSize,
-            KeyedHashAlgorithm = _node.Settings.KeyedHashAlgorithmId,
-            HashingAlgorithm = _node.Settings.HashingAlgorithmId,
-            CipherMode = _node.Settings.CipherMode,
-            ProtocolVersionCompatibilityMode = _node.Settings.ProtocolVersionReportMode,
+            ChannelName = _node.Settings.Description,
+            LocalVersion = _algorithmPolicy.VersionString,
+            ChannelId = _node.Settings.PendingRequestLimit,
+            IdleTimeoutSeconds = _node.Settings.SessionTimeout,
+            KeepAliveSeconds = _node.Settings.KeepAliveInterval,
+            AuthTimeoutSeconds = _node.Settings.ConnectTimeout,
+            RekeyByteLimit = _node.Settings.MaxWindowSize,
+            IgnoreUnsupported = _node.Settings.NonZeroInitialWindowSize,
         };
     }
 
@@ -501,9 +500,9 @@ internal class ServerSessionHost : SubsystemBase
 
         IAuthHandler ConnectionProvider.CreateAuthHandler(SessionCore transport, EndPoint endPoint, string userName, string serviceName)
         {
-            // OwnerObject was set to the ClientSession in ServeCore before Start, so this cast
+            // UserData was set to the ClientSession in ServeCore before Start, so this cast
             // holds for transports created there.
-            ClientSession session = (ClientSession)transport.OwnerObject;
+            ClientSession session = (ClientSession)transport.UserData;
             return new UserAuthHandler2(_node, _host, session, endPoint, userName, serviceName);
         }
 

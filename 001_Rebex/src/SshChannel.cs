@@ -42,7 +42,7 @@ internal class SshChannel : ChannelBase3, IChannel
     {
       if (_subsystem == null)
         return "none";
-      return _subsystem.tml;
+      return _subsystem.ChannelType;
     }
   }
 
@@ -119,7 +119,7 @@ internal class SshChannel : ChannelBase3, IChannel
   /// </summary>
   public int RequestData(int dataType, byte[] buffer, int offset, int count)
   {
-    ArgumentValidator.wur(buffer, offset, count);
+    ArgumentValidator.ValidateBuffer(buffer, offset, count);
     int sent = 0;
     while (count > 0)
     {
@@ -145,7 +145,7 @@ internal class SshChannel : ChannelBase3, IChannel
       lock (_writer)
       {
         _writer.SetPendingData(dataType, buffer, offset, chunk);
-        _session.dst(_writer, null);
+        _session.SendPacket(_writer, null);
       }
 
       sent += chunk;
@@ -166,7 +166,7 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_writer)
     {
       _writer.BeginMessageType(packetType);
-      _session.dst(_writer, null);
+      _session.SendPacket(_writer, null);
     }
   }
 
@@ -175,19 +175,19 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_writer)
     {
       _writer.BeginPacket(message);
-      _session.dst(_writer, null);
+      _session.SendPacket(_writer, null);
     }
   }
 
   private void OnDataReceived(byte[] buffer, int offset, int count)
   {
-    _subsystem.qbx(buffer, offset, count);
+    _subsystem.ForwardData(buffer, offset, count);
     UpdateWindow();
   }
 
   /// <summary>
-  /// A top-up is sent only when the local window has fallen below half of the handler's size (tmm).
-  /// With tmm 65536 and 20000 left, the increment is 45536 and the window goes back to 65536. With
+  /// A top-up is sent only when the local window has fallen below half of the handler's size (MaxPacketSize).
+  /// With MaxPacketSize 65536 and 20000 left, the increment is 45536 and the window goes back to 65536. With
   /// 40000 left, nothing is sent.
   /// </summary>
   public void UpdateWindow()
@@ -195,7 +195,7 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_sync)
     {
       uint increment = 0u;
-      int windowSize = _subsystem.tmm;
+      int windowSize = _subsystem.MaxPacketSize;
       if (windowSize >= _localWindow && _localWindow < windowSize / 2)
       {
         increment = (uint)(windowSize - _localWindow);
@@ -228,8 +228,8 @@ internal class SshChannel : ChannelBase3, IChannel
       if (_subsystem != null)
       {
         // Terminal settings from an earlier pty-req are passed on before the handler starts.
-        _subsystem.qby(_terminalType, _terminalWidth, _terminalHeight);
-        _subsystem.qbz(this, command);
+        _subsystem.ReceiveData(_terminalType, _terminalWidth, _terminalHeight);
+        _subsystem.Initialize(this, command);
         initialized = true;
       }
     }
@@ -242,7 +242,7 @@ internal class SshChannel : ChannelBase3, IChannel
     {
       // Any failure, whether a null stream or an exception, is logged and answered with FAILURE
       // when the client asked for a reply.
-      _session.dsq(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command != null ? ", " : "", command, error });
+      _session.LogFormat(LogLevel.Error, "Error while initializing subsystem ({0}{1}{2}): {3}", new object[] { subsystemName, command != null ? ", " : "", command, error });
       if (wantReply)
         SendPacket(SshPacketType.SSH_MSG_CHANNEL_FAILURE);
       return false;
@@ -250,10 +250,10 @@ internal class SshChannel : ChannelBase3, IChannel
 
     lock (_sync)
     {
-      // wwh is set before qca starts the handler, so data it sends right away is accepted.
+      // wwh is set before Start2 starts the handler, so data it sends right away is accepted.
       // UpdateWindow then opens the local window for incoming data.
       _state |= ChannelState2.wwh;
-      _subsystem.qca();
+      _subsystem.Start2();
       UpdateWindow();
       if (wantReply)
         SendPacket(SshPacketType.SSH_MSG_CHANNEL_SUCCESS);
@@ -283,7 +283,7 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_sync)
     {
       _state |= ChannelState2.wwh;
-      _subsystem.qca();
+      _subsystem.Start2();
       UpdateWindow();
     }
     return true;
@@ -354,7 +354,7 @@ internal class SshChannel : ChannelBase3, IChannel
             return;
           }
         }
-        _subsystem.qcb();
+        _subsystem.ShutdownSend();
         return;
 
       case SshPacketType.SSH_MSG_CHANNEL_CLOSE:
@@ -366,13 +366,13 @@ internal class SshChannel : ChannelBase3, IChannel
           if (_subsystem == null)
             return;
         }
-        _subsystem.qcc();
+        _subsystem.Close();
         return;
 
       case SshPacketType.SSH_MSG_CHANNEL_REQUEST:
         {
           ChannelRequest request = new ChannelRequest(packet);
-          _session.dsq(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.RequestType, request.Command });
+          _session.LogFormat(LogLevel.Debug, "Received SSH_MSG_CHANNEL_REQUEST: {0}('{1}').", new object[] { request.RequestType, request.Command });
           switch (request.RequestType)
           {
             case "shell":
@@ -403,7 +403,7 @@ internal class SshChannel : ChannelBase3, IChannel
               if (_terminalType != null && SetTerminalSize(request))
               {
                 if (_subsystem != null)
-                  _subsystem.qby(_terminalType, _terminalWidth, _terminalHeight);
+                  _subsystem.ReceiveData(_terminalType, _terminalWidth, _terminalHeight);
                 if (request.WantReply)
                   SendPacket(SshPacketType.SSH_MSG_CHANNEL_SUCCESS);
                 return;
@@ -423,7 +423,7 @@ internal class SshChannel : ChannelBase3, IChannel
       default:
         // Unknown channel message types get SSH_MSG_UNIMPLEMENTED with the packet's sequence
         // number.
-        _session.dst(new UnimplementedPacket(sequenceNumber), null);
+        _session.SendPacket(new UnimplementedPacket(sequenceNumber), null);
         return;
     }
   }
@@ -455,7 +455,7 @@ internal class SshChannel : ChannelBase3, IChannel
       if (_subsystem == null)
         return;
     }
-    _subsystem.qcc();
+    _subsystem.Close();
   }
 
   private class OutboundPacketWriter : SshPacket
@@ -513,7 +513,7 @@ internal class SshChannel : ChannelBase3, IChannel
     public void SetPendingData(int dataType, byte[] data, int offset, int count)
     {
       SshPacketType type;
-      ArgumentValidator.wur(data, offset, count);
+      ArgumentValidator.ValidateBuffer(data, offset, count);
       {
         type = (dataType == -1) ? SshPacketType.SSH_MSG_CHANNEL_DATA : SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA;
 

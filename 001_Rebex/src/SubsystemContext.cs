@@ -106,7 +106,7 @@ internal class SubsystemContext : ILogger2
 
 		// A null filter yields an empty argument array, never null.
 		string[] arguments = filter == null ? new string[0] : filter.Arguments.ToArray();
-		CommandContext context = new CommandContext(this.pathHost.GetRootUser(), command, arguments, this.session, console, request.Environment);
+		CommandContext context = new CommandContext(this.pathHost.GetRootUser(), command, arguments, this.session, console, request.ContextId);
 
 		// When no handler accepts the command it is reported as not run, with exit code 0.
 		if (!this.options.RaiseConnected(this.session, context))

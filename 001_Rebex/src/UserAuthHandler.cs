@@ -1,5 +1,10 @@
 internal class UserAuthHandler : AuthHandlerBase
 {
+    private const string AuthNone = "none";
+    private const string AuthPassword = "password";
+    private const string AuthKeyboardInteractive = "keyboard-interactive";
+    private const string AuthPublicKey = "publickey";
+
     private readonly DirectTcpipChannel channel;
     private readonly ConnectionProvider connectionProvider;
     private readonly AuthRequestBuilder requestBuilder;
@@ -94,11 +99,11 @@ internal class UserAuthHandler : AuthHandlerBase
 
     private bool ProcessAuthRequest(UserAuthRequest request)
     {
-        System.Net.EndPoint remoteEndPoint = channel.Connection.RemoteEndPoint;
+        System.Net.EndPoint remoteEndPoint = channel.Transport.RemoteEndPoint;
 
         if (userName != request.UserName || serviceName != request.ServiceName)
         {
-            authHandler = connectionProvider.GetAuthHandler(
+            authHandler = connectionProvider.CreateAuthHandler(
                 channel, remoteEndPoint, request.ServiceName, request.UserName);
             if (authHandler == null)
                 throw new SshException(
@@ -114,7 +119,7 @@ internal class UserAuthHandler : AuthHandlerBase
                 prompt = null;
             }
 
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Starting authentication as '{0}' for '{1}'.", userName, serviceName);
 
@@ -208,7 +213,7 @@ internal class UserAuthHandler : AuthHandlerBase
                 return true;
             }
 
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Password changed for '{0}'.", userName);
             // After a change, the login is checked against the new password.
@@ -218,7 +223,7 @@ internal class UserAuthHandler : AuthHandlerBase
         AuthenticationOptions options = authHandler.Authenticate(password);
         if (options == null)
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Invalid password for '{0}'.", userName);
             RegisterFailedAttempt();
@@ -233,7 +238,7 @@ internal class UserAuthHandler : AuthHandlerBase
         // still required. No token is stored yet.
         if (options.UseAdditionalMethods)
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Partially authenticated '{0}'.", 
                 userName);
@@ -349,7 +354,7 @@ internal class UserAuthHandler : AuthHandlerBase
         // order. Byte 50 is the user-auth request message number and true marks a signed request.
         // Any change in order or encoding makes every valid signature fail.
         var writer = new BigEndianWriter();
-        writer.WriteBinary(channel.SessionId);
+        writer.WriteBinary(channel.SessionIdentifier);
         writer.WriteByte(50);
         writer.WriteString(userName);
         writer.WriteString(serviceName);
@@ -361,7 +366,7 @@ internal class UserAuthHandler : AuthHandlerBase
 
         if (!publicKey.VerifySignature(signedData, signature, request.PublicKeyAlgorithm))
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Invalid signature of '{0}'.", userName);
             RegisterFailedAttempt();
@@ -371,7 +376,7 @@ internal class UserAuthHandler : AuthHandlerBase
         AuthenticationOptions options = authHandler.Authenticate(publicKey);
         if (options == null)
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Unable to authenticate '{0}' using a private key.", 
                 userName);
@@ -383,7 +388,7 @@ internal class UserAuthHandler : AuthHandlerBase
 
         if (options.UseAdditionalMethods)
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Partially authenticated '{0}'.", 
                 userName);
@@ -441,7 +446,7 @@ internal class UserAuthHandler : AuthHandlerBase
 
         if (!accepted)
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, "Response from '{0}' not accepted.", 
                 userName);
             RegisterFailedAttempt();
@@ -461,7 +466,7 @@ internal class UserAuthHandler : AuthHandlerBase
 
         if (options.UseAdditionalMethods)
         {
-            channel.Log(
+            channel.LogFormat(
                 Rebex.LogLevel.Debug, 
                 "Partially authenticated '{0}'.", 
                 userName);

@@ -62,7 +62,7 @@ internal class UserAuthHandler2 : IAuthHandler
         }
 
         // The none flag overrides all other flags; it is the only case that keeps the credential
-        // for GetNextAuthenticatable.
+        // for Authenticate.
         if ((methods & AuthenticationMethods.NoneAuthentication) == AuthenticationMethods.NoneAuthentication)
         {
             firstPublicKey = cred;
@@ -90,10 +90,10 @@ internal class UserAuthHandler2 : IAuthHandler
         return methodsList.ToArray();
     }
 
-    bool IAuthHandler.IsPublicKeyPreferred() => _isSshConnectionService;
-    string[] IAuthHandler.AvailableAuthMethods() => _availableAuthMethods;
+    bool IAuthHandler.SupportsService() => _isSshConnectionService;
+    string[] IAuthHandler.GetAuthenticationMethods() => _availableAuthMethods;
 
-    AuthToken IAuthHandler.GetNextAuthenticatable()
+    AuthToken IAuthHandler.Authenticate()
     {
         if (!_isSshConnectionService)
             return null;
@@ -106,17 +106,17 @@ internal class UserAuthHandler2 : IAuthHandler
         return null;
     }
 
-    IAuthPrompt IAuthHandler.GetAuthenticatable()
+    IAuthPrompt IAuthHandler.GetKeyboardInteractivePrompt()
     {
         return null;
     }
 
-    bool IAuthHandler.Practice(string authMethod, string partialSuccessResult)
+    bool IAuthHandler.ChangePassword(string authMethod, string partialSuccessResult)
     {
         return false;
     }
 
-    AuthenticationOptions IAuthHandler.GetNextAuthenticatable(string authMethod)
+    AuthenticationOptions IAuthHandler.Authenticate(string authMethod)
     {
         if (!_isSshConnectionService)
             return null;
@@ -143,14 +143,14 @@ internal class UserAuthHandler2 : IAuthHandler
         return new AuthenticationOptions(new string[] { mpublickey });
     }
 
-    bool IAuthHandler.BeginPublicKeyAuthentication(SshPublicKey key)
+    bool IAuthHandler.IsKeyAccepted(SshPublicKey key)
     {
         if (!_isSshConnectionService)
             return false;
         return true;
     }
 
-    AuthenticationOptions IAuthHandler.GetNextAuthenticatable(SshPublicKey key)
+    AuthenticationOptions IAuthHandler.Authenticate(SshPublicKey key)
     {
         if (!_isSshConnectionService)
             return null;

@@ -38,7 +38,7 @@ internal class DirectTcpipChannel : ChannelBase4
         AlgorithmProvider algorithms = _provider.GetAlgorithmProvider();
         // The host key has to exist before any exchange is built; a missing key ends the session
         // with KeyExchangeFailed.
-        AsymmetricKeyProvider serverKey = algorithms.GetServerKey(hostKeyAlgorithm);
+        AsymmetricKeyProvider serverKey = algorithms.CreateHostKeySigner(hostKeyAlgorithm);
         if (serverKey == null)
             throw new SshException(false, DisconnectReason.KeyExchangeFailed, "Server key not found.");
 
@@ -359,7 +359,7 @@ internal class TcpTunnel : Subsystem
 
                 // A send of zero bytes means the client channel cannot take data yet, so the loop
                 // sleeps and retries instead of dropping the remote data.
-                int sent = _channel.Send(_buffer, offset, received);
+                int sent = _channel.RequestData(_buffer, offset, received);
                 offset += sent;
                 received -= sent;
 
