@@ -43,6 +43,8 @@ internal class ChannelStream : Stream, IChannel
 
 	void IChannel.EndOfTransmission() {}
 
+	void IChannel.UpdateWindow() {}
+
 	void IChannel.Close(int? exitCode) => this.ProcessClosed();
 
 	void IChannel.Terminate() => this.ProcessClosed();
@@ -51,7 +53,7 @@ internal class ChannelStream : Stream, IChannel
 	{
 		// Closing from the application side aborts the subsystem first, so it stops writing before
 		// the stream is marked closed.
-		this.command.Abort();
+		this.command.Close();
 		this.ProcessClosed();
 	}
 
@@ -91,7 +93,7 @@ internal class ChannelStream : Stream, IChannel
 	}
 
 	public override void Write(Byte[] buffer, int offset, int count)
-		=> this.command.WriteByteChain(buffer, offset, count);
+		=> this.command.ForwardData(buffer, offset, count);
 
 	string IChannel.ChannelName => channelName;
 

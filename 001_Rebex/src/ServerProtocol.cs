@@ -127,8 +127,8 @@ internal abstract class ServerProtocol : ProtocolBase
 		ChannelStream stream = new ChannelStream(command, channelName);
 		// The stream must exist before the subsystem starts, because the subsystem reads and
 		// writes through it.
-		command.Start(stream, account);
-		command.Run();
+		command.Initialize(stream, account);
+		command.Start2();
 		
 		return stream;
 	}
