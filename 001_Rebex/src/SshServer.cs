@@ -68,6 +68,24 @@ public class SshServer : IDisposable
 	/// </summary>
 	private static int _lastInstanceId;
 
+	/// <summary>
+	/// Creates a server with default settings, no keys, no users and no bindings.
+	/// </summary>
+	public SshServer()
+	{
+		_syncRoot = new object();
+		_instanceId = System.Threading.Interlocked.Increment(ref _lastInstanceId);
+		_settings = new ChannelSettings2();
+		_keys = new PrivateKeyCollection();
+		_users = new Dictionary<string, ServerUser>();
+		_context = new ServerUserCollection(_users);
+		_modules = new List<ProtocolBase>();
+		_bindings = new Dictionary<IPEndPoint, Listener>();
+		_boundModules = new BindingCollection();
+		_hosts = new List<SubsystemBase>();
+		_sessions = GetSessions();
+	}
+
 	// Gets the instance ID of this server as used in log.
 	internal int ServerId { get { return _instanceId; } }
 
