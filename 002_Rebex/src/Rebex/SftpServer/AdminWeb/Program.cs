@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SpaServices.ReactDevelopmentServer;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Rebex.SftpServer.AdminWeb.Authorization;
 using Rebex.SftpServer.AdminWeb.Cli;
 using Rebex.SftpServer.AdminWeb.Configuration;
 using Rebex.SftpServer.Cli;
@@ -23,7 +24,7 @@ namespace Rebex.SftpServer.AdminWeb
             bool isService = Rebex.SftpServer.Cli.VerbParser.RunsAsService(args);
             // A logger exists before the configuration loads so startup failures are still
             // recorded; it is swapped out below.
-            Log.Logger = SftpLogSetup.CreateMainLogger(isVerbose, isService);
+            Log.Logger = LoggingSetup.BuildDefaultLogger(isVerbose, isService);
 
             bool waitForKeyPress = false;
             try
@@ -31,7 +32,7 @@ namespace Rebex.SftpServer.AdminWeb
                 WebConfiguration cfg = WebConfiguration.LoadOrDefault(null);
                 // Once the configuration is read, logging moves to the console; only the run verb
                 // switches to the web logger built from the loaded logging settings.
-                Log.Logger = SftpLogSetup.CreateConsoleLogger(isVerbose);
+                Log.Logger = LoggingSetup.BuildSinkLogger(isVerbose);
 
                 WaVerbHandler handler = new WaVerbHandler(cfg);
                 VerbOptionsBase parsedVerb;
@@ -44,7 +45,7 @@ namespace Rebex.SftpServer.AdminWeb
                 
                 waitForKeyPress = parsedVerb.WaitForKeyPressUponExit;
                 if (parsedVerb is RunCliOptions)
-                    Log.Logger = SftpLogSetup.CreateWebLogger(isVerbose, cfg.Logging);
+                    Log.Logger = LoggingSetup.CreateWebLogger(isVerbose, cfg.Logging);
                 handler.HandleVerb(parsedVerb);
             }
             catch (YamlDotNet.Core.YamlException ex)
@@ -61,7 +62,7 @@ namespace Rebex.SftpServer.AdminWeb
             catch (Exception ex)
             {
 #pragma warning disable 0168
-                if (!ExceptionFactory.ArisesFromUnwrappedTargetInvocationException(ex, true))
+                if (!ExceptionTracker.UnregisterTarget(ex, true))
                     Log.Error(ex, "Server could not be started due to invalid configuration");
 #pragma warning restore 0168
             }
