@@ -34,13 +34,6 @@ internal interface ISegmentSource<T>
     void ForEachSegment(Action<ArraySegment<T>> action);
 }
 
-internal interface IPropertyBag
-{
-    object GetValue(string name);
-
-    void SetValue(string name, object value);
-}
-
 internal interface IIndexedCollection<T>
 {
     T this[int index] { get; }

@@ -17,7 +17,7 @@ public class VirtualFileContext
     /// <summary>
     /// Gets the corresponding <see cref="ServerUser" />.
     /// </summary>
-    public ServerUser Host => logger.jkd as ServerUser;
+    public ServerUser Host => logger.Identity as ServerUser;
 
     public bool IsTransient => isTransient;
 

@@ -1,0 +1,6 @@
+internal interface IPropertyBag
+{
+    object GetValue(string name);
+
+    void SetValue(string name, object value);
+}
