@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rebex.Net;
+using Rebex.Security.Cryptography;
 
 /// <summary>
 /// The algorithm policy of a server: which key exchange, host key, cipher and MAC algorithms it
@@ -114,9 +115,14 @@ public class AccessPolicy : IPropertyBag
 		var result = new List<string>();
 		foreach (string name in Select(kexAlgorithms, SupportedKex))
 		{
-			SshKeyExchangeAlgorithm kex = SshCipher.GetKeyExchangeAlgorithm(name, out _, out _, out _, out _);
-			if ((AllowedKex & kex) != 0)
-				result.Add(name);
+			string curve;
+			SshKeyExchangeAlgorithm kex = SshCipher.GetKeyExchangeAlgorithm(name, out _, out _, out _, out curve);
+			if ((AllowedKex & kex) == 0)
+				continue;
+			// Curves the platform lacks (Curve25519 needs its plugin) are not offered.
+			if (curve != null && !CryptoProvider.IsAlgorithmSupported(AsymmetricKeyAlgorithmId.ECDH, curve, 0))
+				continue;
+			result.Add(name);
 		}
 		return result.ToArray();
 	}
