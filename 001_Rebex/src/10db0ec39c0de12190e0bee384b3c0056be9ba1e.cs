@@ -618,7 +618,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         // Value is read without a check, so a hash provider whose algorithm gives no length throws
         // here instead of writing a header.
         int headerValue = hashLength.Value;
-        PacketWriteExtensions.WriteHeader(hasher, (CipherSuiteId)headerValue);
+        PacketWriteExtensions.WriteHeader(hasher, (Uint24)headerValue);
         var hash = hashingAlgorithm.dax(Bytes.thh());
         PacketWriteExtensions.WriteSegments(hasher, (Segment<byte>)hash);
         // The stored result becomes the message's EncodedBytes, and BinderBytes can only be read

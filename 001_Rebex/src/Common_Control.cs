@@ -250,7 +250,7 @@ internal abstract class HandshakeMessage : IDisposable
 		EnsureNotDisposed();
 		// The body length is cast into the header's length type as is; subclasses must return a
 		// length that fits it.
-		return new HandshakeHeader(GetMessageType(), (CipherSuiteId)GetBodyLength());
+		return new HandshakeHeader(GetMessageType(), (Uint24)GetBodyLength());
 	}
 
 	protected virtual void Dispose(bool disposing)
@@ -290,7 +290,7 @@ internal class HandshakeHeader
 
 	private HandshakeType messageType;
 
-	private CipherSuiteId length;
+	private Uint24 length;
 
 	public HandshakeType MessageType
 	{
@@ -304,7 +304,7 @@ internal class HandshakeHeader
 		}
 	}
 
-	public CipherSuiteId Length
+	public Uint24 Length
 	{
 		get
 		{
@@ -356,7 +356,7 @@ internal class HandshakeHeader
 		}
 	}
 
-	public HandshakeHeader(HandshakeType msgType, CipherSuiteId length)
+	public HandshakeHeader(HandshakeType msgType, Uint24 length)
 	{
 		TlsHelpers.ValidateHandshakeType(msgType);
 		MessageType = msgType;

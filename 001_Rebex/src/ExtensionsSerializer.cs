@@ -205,7 +205,7 @@ internal abstract class MessageDeserializer<TMessage> : IMessageDeserializer whe
         // message type and length
         byte type = rawData.ReadUInt8();
         // The 24-bit length gives at most 16,777,215 bytes of body.
-        CipherSuiteId length = ListReader.ReadUInt24(rawData);
+        Uint24 length = ListReader.ReadUInt24(rawData);
         HandshakeHeader msgHeader = new HandshakeHeader((HandshakeType)type, length);
 
         // move position

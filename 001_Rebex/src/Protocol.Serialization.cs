@@ -47,13 +47,13 @@ internal class CertificateWriter
         // written below, because the reader checks each entry against this total.
         PacketWriteExtensions.WriteHeader(
             writer,
-            (CipherSuiteId)SizeCalculator.GetSize((IEnumerable<CertificateEntry>)message.CertificateEntries));
+            (Uint24)SizeCalculator.GetSize((IEnumerable<CertificateEntry>)message.CertificateEntries));
 
         message.CertificateEntries.ForEach(entry => {
             var data = entry.SelectData();
             // The per-entry length header comes before the data, matching the 24-bit data length
             // the reader expects.
-            PacketWriteExtensions.WriteHeader(writer, (CipherSuiteId)data.Count);
+            PacketWriteExtensions.WriteHeader(writer, (Uint24)data.Count);
             PacketWriteExtensions.WriteSegments(writer, data);
             // The extensions are written after each entry's data, which matches the reader's order
             // of data followed by a 16-bit extensions block.

@@ -243,14 +243,14 @@ internal class CodeWriter
 
 internal static class PacketWriteExtensions
 {
-    public static void WriteHeader(this BigEndianWriter packetStream, CipherSuiteId cipherSuite)
+    public static void WriteHeader(this BigEndianWriter packetStream, Uint24 cipherSuite)
     {
         if (packetStream == null) throw new ArgumentNullException(nameof(packetStream));
 
         // The three fields are written in this fixed order, which the reader must match.
-        packetStream.wlq(cipherSuite.ylz);
-        packetStream.wlq(cipherSuite.yly);
-        packetStream.wlq(cipherSuite.ylx);
+        packetStream.wlq(cipherSuite.HighByte);
+        packetStream.wlq(cipherSuite.MiddleByte);
+        packetStream.wlq(cipherSuite.LowByte);
     }
 
     public static void WriteSegments(this BigEndianWriter packetStream, Segment<byte> bytes)
