@@ -96,7 +96,7 @@ internal struct Uint24 : IEquatable<Uint24>
 	/// Pack = 1 with sequential layout keeps the struct at exactly three bytes in low, mid, high
 	/// order.
 	/// </summary>
-	[Persisted] private byte low;
-	[Persisted] private byte mid;
-	[Persisted] private byte high;
+	[Sensitive] private byte low;
+	[Sensitive] private byte mid;
+	[Sensitive] private byte high;
 }
