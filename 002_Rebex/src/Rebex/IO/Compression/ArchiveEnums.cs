@@ -124,6 +124,11 @@ namespace Rebex.IO.Compression
 		NoCompression = 0,
 		Deflate = 8,
 		EnhancedDeflate = 9,
+
+		// The names under which the server's ZIP streams use these methods.
+		Store = NoCompression,
+		Stored = NoCompression,
+		Deflate64 = EnhancedDeflate,
 	}
 
 	public enum EncryptionAlgorithm : int
