@@ -1,0 +1,35 @@
+/// <summary>
+/// Fixed descriptor of a product component (its feature flags, name, build number, release,
+/// target platform and expected outcome), as handed to the licence check.
+/// </summary>
+internal class ProductInfo
+{
+	private readonly AttributeFlags features;
+	private readonly string name;
+	private readonly int build;
+	private readonly string release;
+	private readonly string platform;
+	private readonly Outcome outcome;
+
+	public ProductInfo(AttributeFlags features, string name, int build, string release, string platform, Outcome outcome)
+	{
+		this.features = features;
+		this.name = name;
+		this.build = build;
+		this.release = release;
+		this.platform = platform;
+		this.outcome = outcome;
+	}
+
+	public AttributeFlags Features => features;
+
+	public string Name => name;
+
+	public int Build => build;
+
+	public string Release => release;
+
+	public string Platform => platform;
+
+	public Outcome Outcome => outcome;
+}
