@@ -701,7 +701,7 @@ class CommandExecutor : CommandBase
 					// add single directory info
 					PathFormatter.AppendListEntry(
 						buffer, info,
-						now, winScpClient, serverInfo.jke, format
+						now, winScpClient, serverInfo.Name2, format
 					);
 
 					// add line end
@@ -746,7 +746,7 @@ class CommandExecutor : CommandBase
 					// add single directory info
 					PathFormatter.AppendListEntry(
 						buffer, entry,
-						now, winScpClient, serverInfo.jke, format
+						now, winScpClient, serverInfo.Name2, format
 					);
 
 					// add line end

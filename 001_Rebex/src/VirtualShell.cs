@@ -57,7 +57,7 @@ internal class VirtualShell : CommandBase
                 return;
             }
 
-            if (_logger.TryHandleCommand(_request, this, "sh", null, out exitCode, out IRedirectTarget target))
+            if (_logger.TryRunCommand(_request, this, "sh", null, out exitCode, out IRedirectTarget target))
             {
                 if (target != null)
                     _request.RunCommand(target);
@@ -116,7 +116,7 @@ internal class VirtualShell : CommandBase
         if (path.Length > 32)
             path = path.Substring(0, 14) + "..." + path.Substring(path.Length - 15);
 
-        Write(_promptFormat, _logger.UserName, _hostName, path);
+        Write(_promptFormat, _logger.Name2, _hostName, path);
     }
 
     private bool ExecuteLine(string line, out int exitCode)
@@ -185,7 +185,7 @@ internal class VirtualShell : CommandBase
             var rawArgs = new IExtensionFilter(args, _request.Environment, false);
             IRedirectTarget target = null;
 
-            if (!_logger.TryHandleCommand(_request, this, name, rawArgs, out result, out target))
+            if (!_logger.TryRunCommand(_request, this, name, rawArgs, out result, out target))
             {
                 string original = name;
                 if (!_request.IsCommandAllowed(name))
@@ -218,7 +218,7 @@ internal class VirtualShell : CommandBase
                         WriteLine(_request.CurrentDirectory);
                         break;
                     case "whoami":
-                        WriteLine(_request.Logger.UserName);
+                        WriteLine(_request.Logger.Name2);
                         break;
                     case "groups":
                         WriteLine("users");
@@ -287,7 +287,7 @@ internal class VirtualShell : CommandBase
         {
             string path;
             if (args.Arguments.Count == 0)
-                path = _logger.GetHomeDirectory();
+                path = _logger.GetApplicationPath();
             else
                 path = _pathResolver.Combine(_request.CurrentDirectory, args.Arguments[0]);
 

@@ -77,7 +77,7 @@ internal class ShellChannel : Subsystem, IAuthRequest
         if (entry == null || entry.Type != ItemType.Directory)
             home = "/";
 
-        env["USER"] = this.service.UserName;
+        env["USER"] = this.service.Name2;
         env["OSVERSION"] = this.service.GetSetting<string>(ConfigKeys.Greeting, "1.0");
         env["SHELL"] = this.service.GetSetting<string>(ConfigKeys.ShellPath, "bash");
         env["PWD"] = home;
@@ -129,7 +129,7 @@ internal class ShellChannel : Subsystem, IAuthRequest
     void Subsystem.Initialize(IChannel channel, string subsystem)
     {
         this.channel = channel;
-        this.env["SSH_CLIENT"] = channel.ClientAddress;
+        this.env["SSH_CLIENT"] = channel.ChannelName;
         this.inputWindow = new ShellPipe(InputWindowSize);
         this.inputWindow.DataRead += InputWindow_DataReceived;
         this.stdin = inputWindow.WriteStream;
@@ -209,7 +209,7 @@ internal class ShellChannel : Subsystem, IAuthRequest
     /// </summary>
     private void InputWindow_DataReceived(object sender, EventArgs e)
     {
-        this.channel.AdjustWindow();
+        this.channel.UpdateWindow();
     }
 
     private void SendStream(int? stream, System.IO.Stream source)
@@ -249,9 +249,9 @@ internal class ShellChannel : Subsystem, IAuthRequest
                 {
                     int r;
                     if (stream == null)
-                        r = channel.SendData(buffer, sum, length);
+                        r = channel.RequestData(buffer, sum, length);
                     else
-                        r = channel.SendData(stream.Value, buffer, sum, length);
+                        r = channel.RequestData(stream.Value, buffer, sum, length);
 
                     // A full send ends the inner loop; otherwise the offset and remaining length
                     // move forward past what was sent.
@@ -283,7 +283,7 @@ internal class ShellChannel : Subsystem, IAuthRequest
                     {
                         // no more space to send, remote window is probably full
 
-                        if (diff > 5000 && this.channel.IsRemoteHalfClosed)
+                        if (diff > 5000 && this.channel.IsClosed)
                         {
                             // when sending fails for more than 5 seconds and remote stream is half-closed,
                             //  there's no point to continue (nobody listens)
@@ -314,7 +314,7 @@ internal class ShellChannel : Subsystem, IAuthRequest
                 // because it sees writeCount at zero.
                 if (isLast)
                 {
-                    channel.SendEof();
+                    channel.EndOfTransmission();
                     if (sentEOF != null)
                         channel.Close(sentEOF);
                 }

@@ -1,0 +1,25 @@
+using System.Globalization;
+
+internal static partial class StringFormatter
+{
+	/// <summary>
+	/// Formats with the invariant culture, as Format does.
+	/// </summary>
+	internal static string usy(string format, params object[] args)
+	{
+		return string.Format(CultureInfo.InvariantCulture, format, args);
+	}
+
+	/// <summary>
+	/// Lowers only the ASCII letters A to Z; every other character is returned as it is.
+	/// </summary>
+	internal static char ToLowerAscii(char c)
+	{
+		return c >= 'A' && c <= 'Z' ? (char)(c + ('a' - 'A')) : c;
+	}
+
+	internal static bool IsEmptyOrWhiteSpace(string value)
+	{
+		return value.Trim().Length == 0;
+	}
+}
