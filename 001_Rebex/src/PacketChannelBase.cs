@@ -73,12 +73,12 @@ internal abstract class PacketChannelBase : Subsystem
 		get { return _sentEof; }
 	}
 
-	string Subsystem.ChannelName
+	string Subsystem.ChannelType
 	{
 		get { return _subsystemName; }
 	}
 
-	int Subsystem.FreeSpace
+	int Subsystem.MaxPacketSize
 	{
 		// Free space is the 131072-byte receive capacity minus bytes buffered and not yet
 		// consumed.
@@ -87,16 +87,16 @@ internal abstract class PacketChannelBase : Subsystem
 
 	#endregion
 
-	void Subsystem.InitializationCompleted(string errorMessage, int errorCode)
+	void Subsystem.ReceiveData(string terminalType, int width, int height)
 	{
 	}
 
-	void Subsystem.OpenCompleted(IChannel transport, string errorMessage)
+	void Subsystem.Initialize(IChannel transport, string command)
 	{
 		_transport = transport;
 	}
 
-	void Subsystem.Finish()
+	void Subsystem.Start2()
 	{
 		OnFinishing(_transport);
 		_sentEof = true;
@@ -178,7 +178,7 @@ internal abstract class PacketChannelBase : Subsystem
 		}
 	}
 
-	void Subsystem.HandleReceivedData(byte[] data, int offset, int count)
+	void Subsystem.ForwardData(byte[] data, int offset, int count)
 	{
 		ArgumentValidator.ValidateBuffer(data, offset, count);
 
@@ -281,7 +281,7 @@ internal abstract class PacketChannelBase : Subsystem
 		OnClosed();
 	}
 
-	void Subsystem.ReceiveEof()
+	void Subsystem.ShutdownSend()
 	{
 		CloseAndNotify();
 	}
@@ -313,7 +313,7 @@ internal abstract class PacketChannelBase : Subsystem
 				return;
 			}
 
-			state.written = _transport.TrySend(state.data, state.offset, state.remaining);
+			state.written = _transport.RequestData(state.data, state.offset, state.remaining);
 			state.offset = state.offset + state.written;
 			state.remaining = state.remaining - state.written;
 
@@ -360,7 +360,7 @@ internal abstract class PacketChannelBase : Subsystem
 						}
 						else
 						{
-							written = owner._transport.TrySend(data, offset, remaining);
+							written = owner._transport.RequestData(data, offset, remaining);
 							offset += written;
 							remaining -= written;
 

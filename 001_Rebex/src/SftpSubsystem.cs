@@ -40,10 +40,10 @@ internal class SftpSubsystem : PacketChannelBase
     public SftpSubsystem(ILogger2 args, IFileSystem fs) : base("sftp")
     {
         rcv = new BufferPool(65549, 16);
-        basePath = args.GetRootPath();
+        basePath = args.GetApplicationPath();
         snd = new BufferPool(256, 16);
         filesystem = fs;
-        chroot = args.GetOption(ConfigKeys.Chroot, false);
+        chroot = args.GetSetting(ConfigKeys.Chroot, false);
         encoding = args.GetEncoding();
         handles = new List<OpenHandle>();
         restrictions = filesystem.GetPathSettings();
@@ -53,12 +53,12 @@ internal class SftpSubsystem : PacketChannelBase
     protected override void OnFinishing(IChannel channel)
     {
         info = channel;
-        winscp = channel.ClientVersion.StartsWith("WinSCP");
+        winscp = channel.ChannelName.StartsWith("WinSCP");
     }
 
     protected override void OnError(Exception error)
     {
-        _info.LogError(info, error);
+        _info.ReportError(info, error);
     }
 
     protected override void OnClosed()
@@ -218,7 +218,7 @@ internal class SftpSubsystem : PacketChannelBase
     {
         // Before version 4 each entry also carries a long listing line formatted for the user.
         // Version 4 and later send attributes only.
-        return new LocalHeader(item.Name, (protocolVersion < 4) ? PathFormatter.FormatListEntry(item, now, winscp, _info.UserName, 1) : null, ToAttributes(item));
+        return new LocalHeader(item.Name, (protocolVersion < 4) ? PathFormatter.FormatListEntry(item, now, winscp, _info.Name2, 1) : null, ToAttributes(item));
     }
 
     private static ItemInfo ToItemInfo(FileEntry attributes)
@@ -351,7 +351,7 @@ internal class SftpSubsystem : PacketChannelBase
                     break;
             }
         }
-        catch (PacketFormatException ex)
+        catch (System.IO.EndOfStreamException ex)
         {
             _info.Log(Rebex.LogLevel.Debug, "SFTP packet parser error: {0}", ex.Message);
             SendStatus(requestId, SftpStatusCode.BadMessage, "Error while parsing request.");
@@ -468,7 +468,7 @@ internal class SftpSubsystem : PacketChannelBase
         // supports is used.
         Rebex.Security.Cryptography.HashingAlgorithmId algorithm = name.Split(',')
             .Select(AlgorithmIdentifierFactory.Parse)
-            .FirstOrDefault(id => HashProvider.IsSupported(id, true));
+            .FirstOrDefault(id => Rebex.Security.Cryptography.HashProvider.IsSupported(id, true));
         if (algorithm == 0)
         {
             SendStatus(requestId, SftpStatusCode.Failure, "No common hashing algorithms");

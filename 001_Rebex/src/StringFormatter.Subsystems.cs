@@ -18,6 +18,14 @@ internal static partial class StringFormatter
 		return c >= 'A' && c <= 'Z' ? (char)(c + ('a' - 'A')) : c;
 	}
 
+	/// <summary>
+	/// The bytes as lower-case hexadecimal text, two digits a byte.
+	/// </summary>
+	internal static string utf(byte[] data)
+	{
+		return System.Convert.ToHexString(data).ToLowerInvariant();
+	}
+
 	internal static bool IsEmptyOrWhiteSpace(string value)
 	{
 		return value.Trim().Length == 0;

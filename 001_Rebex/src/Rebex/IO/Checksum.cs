@@ -136,8 +136,8 @@ namespace Rebex.IO
 		{
 			return Compute(
 				new ReadableSeekable(
-					(origin, idx) => file.xlm((SeekMode)origin, idx),
-					file.xlk),
+					(origin, idx) => file.Seek((SeekMode)origin, idx),
+					file.Read),
 				hashingAlgorithmId,
 				offset,
 				length,
@@ -243,7 +243,7 @@ namespace Rebex.IO
 		{
 			using (var algo = new HashProvider((HashingAlgorithmId)hashingAlgorithmId, true))
 			{
-				using (var checksumTransform = algo.dau())
+				using (var checksumTransform = algo)
 				{
 					// Data is fed to the hash in 64 KiB pieces, so memory use does not depend on
 					// the block size.
