@@ -363,7 +363,7 @@ class EventingFileSystem : IFileSystem
 
     private IDisposable AttachToThread() => targetCi.AttachToThread();
 
-    private void Log(LogLevel level, string format, params object[] args) => logger.Write(level, format, args);
+    private void Log(LogLevel level, string format, params object[] args) => logger.Log(level, format, args);
 
     /// <summary>
     /// Counts bytes passing through an open file handle and reports them when it closes.

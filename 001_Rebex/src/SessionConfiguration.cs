@@ -53,6 +53,15 @@ public class SessionConfiguration : ChannelSettings2, IPropertyBag
 	public bool EnableLogging { get; set; }
 
 	/// <exclude />
+	public bool ShowHiddenItems { get; set; }
+
+	/// <exclude />
+	public bool RestrictList { get; set; }
+
+	/// <exclude />
+	public bool IsServerRunning { get; set; }
+
+	/// <exclude />
 	public Encoding PrimaryEncoding
 	{
 		get
