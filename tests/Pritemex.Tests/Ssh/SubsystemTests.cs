@@ -1,0 +1,273 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using Rebex.SftpServer.Config.RuntimeConfig;
+using Rebex.SftpServer.Config.YamlConfig;
+using Rebex.SftpServer.Users;
+using Renci.SshNet;
+using Renci.SshNet.Common;
+using Xunit;
+
+namespace Pritemex.Tests.Ssh
+{
+    /// <summary>
+    /// Starts the server the way the program does after its licence check (the container the
+    /// program builds, ServerHost.StartAsync) on a free loopback port, and drives the SFTP, SCP,
+    /// shell and tunnelling subsystems with a real SSH client.
+    /// </summary>
+    public class SubsystemTests
+    {
+        private const string UserName = "alice";
+        private const string Password = "Secret-42";
+
+        private sealed class Server : IDisposable
+        {
+            public string Root;
+            public string Dir;
+            public int Port;
+            public int TunnelPort;
+            public IDisposable Host;
+            public IWindsorContainer Container;
+
+            public ConnectionInfo Connection(string password = Password)
+                => new ConnectionInfo("127.0.0.1", Port, UserName, new PasswordAuthenticationMethod(UserName, password)) { Timeout = TimeSpan.FromSeconds(20) };
+
+            public void Dispose()
+            {
+                try { Host?.Dispose(); } catch { }
+                try { Container?.Dispose(); } catch { }
+                try { Directory.Delete(Dir, true); } catch { }
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, string publicKey = null)
+        {
+            var s = new Server();
+            s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
+            s.Root = Path.Combine(s.Dir, "data");
+            string keys = Path.Combine(s.Dir, "keys");
+            Directory.CreateDirectory(s.Root);
+            Directory.CreateDirectory(keys);
+            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ed25519", 0) }, keys, false);
+            s.Port = FreePort();
+            s.TunnelPort = FreePort();
+
+            string config = Path.Combine(s.Dir, "config.yaml");
+            File.WriteAllText(config, string.Join("\n", new[]
+            {
+                "bindings:",
+                "  - ipAddress: 127.0.0.1",
+                "    port: " + s.Port,
+                "    sftp: true",
+                "    scp: true",
+                "keys:",
+                "  - " + keys,
+                "logging:",
+                "  server:",
+                "    location: " + Path.Combine(s.Dir, "logs"),
+                "    minLevel: Debug",
+                "  access:",
+                "    location: " + Path.Combine(s.Dir, "logs"),
+                "    minLevel: Information",
+                "sshShell:",
+                "  enabled: " + (shell ? "true" : "false"),
+                "sshTunneling:",
+                "  enabled: " + (tunneling ? "true" : "false"),
+                "  bindings:",
+                "    - ipAddress: 127.0.0.1",
+                "      port: " + s.TunnelPort,
+                "",
+            }));
+
+            // The configuration and the user store are registered first; the program's own
+            // registrations keep them (OnlyNewServices), everything else is the program's.
+            var container = new WindsorContainer();
+            var store = new LiteDBUserStore(Path.Combine(s.Dir, "users.ldb"));
+            container.Register(
+                Component.For<YamlConfigurationRepository>().Instance(new YamlConfigurationRepository(config, false, true)),
+                Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().Instance(store));
+            ContainerSetup.RegisterServices(ContainerExtensions.RegisterServices(container));
+            s.Container = container;
+
+            var users = container.Resolve<UserManager>();
+            var user = new User { Username = UserName };
+            user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
+            UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
+            if (publicKey != null)
+                user.Keys = PublicKeySection.Load(Encoding.ASCII.GetBytes(publicKey));
+            users.Add(user);
+
+            s.Host = await container.Resolve<ServerHost>().StartAsync();
+            return s;
+        }
+
+        [Fact]
+        public async Task Sftp_ListPutGetMkdirRenameRemove()
+        {
+            using var server = await StartAsync();
+            using var client = new SftpClient(server.Connection());
+            client.Connect();
+
+            client.CreateDirectory("/docs");
+            client.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes("hello sftp")), "/docs/a.txt");
+            Assert.Equal("hello sftp", File.ReadAllText(Path.Combine(server.Root, "docs", "a.txt")));
+            Assert.Contains(client.ListDirectory("/docs"), f => f.Name == "a.txt" && f.Length == 10);
+
+            var download = new MemoryStream();
+            client.DownloadFile("/docs/a.txt", download);
+            Assert.Equal("hello sftp", Encoding.UTF8.GetString(download.ToArray()));
+
+            client.RenameFile("/docs/a.txt", "/docs/b.txt");
+            Assert.True(File.Exists(Path.Combine(server.Root, "docs", "b.txt")));
+            Assert.True(client.GetAttributes("/docs/b.txt").IsRegularFile);
+
+            client.DeleteFile("/docs/b.txt");
+            client.DeleteDirectory("/docs");
+            Assert.False(Directory.Exists(Path.Combine(server.Root, "docs")));
+        }
+
+        [Fact]
+        public async Task Sftp_MissingFileAndPathOutsideRoot_AreRefused()
+        {
+            using var server = await StartAsync();
+            using var client = new SftpClient(server.Connection());
+            client.Connect();
+
+            Assert.Throws<SftpPathNotFoundException>(() => client.DownloadFile("/nothing.txt", new MemoryStream()));
+            // ".." never climbs above the user's root.
+            client.UploadFile(new MemoryStream(new byte[] { 1, 2, 3 }), "/../../escape.bin");
+            Assert.True(File.Exists(Path.Combine(server.Root, "escape.bin")));
+            Assert.False(File.Exists(Path.Combine(server.Dir, "escape.bin")));
+        }
+
+        [Fact]
+        public async Task WrongPassword_IsRefused()
+        {
+            using var server = await StartAsync();
+            using var client = new SftpClient(server.Connection("wrong"));
+            Assert.Throws<SshAuthenticationException>(() => client.Connect());
+        }
+
+        [Fact]
+        public async Task Scp_UploadAndDownload()
+        {
+            using var server = await StartAsync();
+            using var client = new ScpClient(server.Connection());
+            client.Connect();
+
+            client.Upload(new MemoryStream(Encoding.UTF8.GetBytes("hello scp")), "/c.txt");
+            Assert.Equal("hello scp", File.ReadAllText(Path.Combine(server.Root, "c.txt")));
+
+            File.WriteAllText(Path.Combine(server.Root, "d.txt"), "from server");
+            var download = new MemoryStream();
+            client.Download("/d.txt", download);
+            Assert.Equal("from server", Encoding.UTF8.GetString(download.ToArray()));
+        }
+
+        [Fact]
+        public async Task Scp_MissingSource_IsReported()
+        {
+            using var server = await StartAsync();
+            using var client = new ScpClient(server.Connection());
+            client.Connect();
+
+            var ex = Assert.Throws<ScpException>(() => client.Download("/missing.txt", new MemoryStream()));
+            Assert.Contains("missing.txt", ex.Message);
+        }
+
+        [Fact]
+        public async Task Shell_BuiltInCommandsRunInTheUsersRoot()
+        {
+            using var server = await StartAsync(shell: true);
+            Directory.CreateDirectory(Path.Combine(server.Root, "sub"));
+            using var client = new SshClient(server.Connection());
+            client.Connect();
+
+            Assert.Equal("/", client.RunCommand("pwd").Result.Trim());
+            Assert.Contains("sub", client.RunCommand("ls").Result);
+            var unknown = client.RunCommand("no-such-command");
+            Assert.Equal(127, unknown.ExitStatus);
+        }
+
+        [Fact]
+        public async Task Tunnel_ForwardsToLocalPort_WhenEnabled()
+        {
+            var target = new TcpListener(IPAddress.Loopback, 0);
+            target.Start();
+            int targetPort = ((IPEndPoint)target.LocalEndpoint).Port;
+            var echo = Task.Run(async () =>
+            {
+                using var c = await target.AcceptTcpClientAsync();
+                var stream = c.GetStream();
+                var buffer = new byte[4];
+                int n = 0;
+                while (n < 4) n += await stream.ReadAsync(buffer, n, 4 - n);
+                await stream.WriteAsync(buffer.Reverse().ToArray(), 0, 4);
+            });
+
+            using var server = await StartAsync(tunneling: true);
+            var info = new ConnectionInfo("127.0.0.1", server.TunnelPort, UserName, new PasswordAuthenticationMethod(UserName, Password));
+            using var client = new SshClient(info);
+            client.Connect();
+            var forward = new ForwardedPortLocal("127.0.0.1", 0, "127.0.0.1", (uint)targetPort);
+            client.AddForwardedPort(forward);
+            forward.Start();
+
+            using (var local = new TcpClient())
+            {
+                local.Connect(IPAddress.Loopback, (int)forward.BoundPort);
+                var stream = local.GetStream();
+                stream.Write(new byte[] { 1, 2, 3, 4 }, 0, 4);
+                var reply = new byte[4];
+                int n = 0;
+                stream.ReadTimeout = 10000;
+                while (n < 4) n += stream.Read(reply, n, 4 - n);
+                Assert.Equal(new byte[] { 4, 3, 2, 1 }, reply);
+            }
+            forward.Stop();
+            target.Stop();
+        }
+
+        [Fact]
+        public async Task Tunnel_IsRefusedOnTheSftpPort()
+        {
+            var target = new TcpListener(IPAddress.Loopback, 0);
+            target.Start();
+            int targetPort = ((IPEndPoint)target.LocalEndpoint).Port;
+
+            using var server = await StartAsync(tunneling: false);
+            using var client = new SshClient(server.Connection());
+            client.Connect();
+            var forward = new ForwardedPortLocal("127.0.0.1", 0, "127.0.0.1", (uint)targetPort);
+            client.AddForwardedPort(forward);
+            forward.Start();
+
+            using (var local = new TcpClient())
+            {
+                local.Connect(IPAddress.Loopback, (int)forward.BoundPort);
+                var stream = local.GetStream();
+                stream.ReadTimeout = 10000;
+                // The server refuses the channel, so the forwarded connection is closed at once.
+                Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+            }
+            Assert.False(target.Pending());
+            target.Stop();
+        }
+    }
+}
