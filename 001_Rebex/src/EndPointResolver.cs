@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 
@@ -18,5 +20,43 @@ internal static class EndPointResolver
 	public static string GetLocalHostName()
 	{
 		return Dns.GetHostName();
+	}
+
+	/// <summary>
+	/// The end point of a literal IP address, or null when the host is a name that has to be
+	/// resolved first.
+	/// </summary>
+	public static IPEndPoint hxx(string host, int port)
+	{
+		IPAddress address;
+		if (IPAddress.TryParse(host, out address))
+			return new IPEndPoint(address, port);
+		return null;
+	}
+
+	/// <summary>
+	/// Starts resolving a host name; the callback ends it with hxv.
+	/// </summary>
+	public static IAsyncResult hxu(string host, AsyncCallback callback)
+	{
+		return Dns.BeginGetHostEntry(host, callback, null);
+	}
+
+	public static IPHostEntry hxv(IAsyncResult result)
+	{
+		return Dns.EndGetHostEntry(result);
+	}
+
+	/// <summary>
+	/// The end point of the host's first IPv4 address, or of its first address when it has no
+	/// IPv4 one.
+	/// </summary>
+	public static IPEndPoint hxy(IPHostEntry entry, int port)
+	{
+		IPAddress address = entry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
+			?? entry.AddressList.FirstOrDefault();
+		if (address == null)
+			throw new SocketException((int)SocketError.HostNotFound);
+		return new IPEndPoint(address, port);
 	}
 }
