@@ -28,7 +28,7 @@ internal class CertificateStoreHandle
 	{
 		using (var store = new X509Store(_storeName, StoreLocation.CurrentUser))
 		{
-			store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+			store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly | System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
 			return store.Certificates.Cast<X509Certificate2>().Select(c => new Certificate(c)).ToList();
 		}
 	}

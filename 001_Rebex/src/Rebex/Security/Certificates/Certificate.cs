@@ -58,6 +58,9 @@ namespace Rebex.Security.Certificates
 
 		public X509Certificate2 ToX509Certificate2() => _certificate;
 
+		/// <summary>Loads a certificate with its private key from a PKCS #12 (.pfx) file.</summary>
+		public static Certificate LoadPfx(string path, string password) => new Certificate(X509CertificateLoader.LoadPkcs12FromFile(path, password));
+
 		public override string ToString() => _certificate.Subject;
 	}
 }

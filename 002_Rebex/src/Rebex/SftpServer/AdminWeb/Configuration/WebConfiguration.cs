@@ -1,6 +1,5 @@
 using System.IO;
 using Rebex.SftpServer.Config;
-using Rebex.SftpServer.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
 namespace Rebex.SftpServer.AdminWeb.Configuration {
