@@ -4,7 +4,7 @@ using Rebex.SftpServer.Config.RuntimeConfig;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    internal class AccountLockoutPolicyYaml
+    public class AccountLockoutPolicyYaml
     {
         public int? LockoutDurationSeconds { get; set; }
 

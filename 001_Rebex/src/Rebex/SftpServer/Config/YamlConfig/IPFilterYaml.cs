@@ -4,7 +4,7 @@ using Rebex.SftpServer.Config.RuntimeConfig;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    internal class IPFilterYaml
+    public class IPFilterYaml
     {
         public string[] Allow { get; set; }
         public string[] Deny { get; set; }

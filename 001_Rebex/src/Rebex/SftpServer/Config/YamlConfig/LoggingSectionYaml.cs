@@ -2,7 +2,7 @@ using Serilog.Events;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    internal class LoggingSectionYaml
+    public class LoggingSectionYaml
     {
         public LogSection Access { get; set; }
         public LogSection Server { get; set; }

@@ -3,7 +3,7 @@ using YamlDotNet.Serialization;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    class SecuritySectionYaml
+    public class SecuritySectionYaml
     {
         public SecuritySectionYaml() { }
 

@@ -7,7 +7,7 @@ namespace Rebex.SftpServer.Config.YamlConfig
     /// Snapshot of the applied server configuration. Contains all versions of the configuration - from the YAML file, loaded from the YAML
     /// file, processed and validated.
     /// </summary>
-    class ServerConfigurationSnapshot
+    public class ServerConfigurationSnapshot
     {
         /// <summary>
         /// A special snapshot representing a missing/unparseable configuration

@@ -3,7 +3,7 @@ using YamlDotNet.Serialization;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    internal class ServerConfigurationYaml
+    public class ServerConfigurationYaml
     {
         /// <summary>
         /// Configuration of SFTP protocol + SCP

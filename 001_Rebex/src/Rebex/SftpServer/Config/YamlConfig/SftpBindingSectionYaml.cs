@@ -5,7 +5,7 @@ using YamlDotNet.Serialization;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    internal class SftpBindingSectionYaml
+    public class SftpBindingSectionYaml
     {
         [YamlMember(Alias = "ipAddress")]
         public string Address { get; set; }

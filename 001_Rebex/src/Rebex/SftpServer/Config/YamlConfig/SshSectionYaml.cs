@@ -3,7 +3,7 @@ using Rebex.SftpServer.Config.RuntimeConfig;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-    internal class SshSectionYaml
+    public class SshSectionYaml
     {
         public string SoftwareVersion { get; set; }
 

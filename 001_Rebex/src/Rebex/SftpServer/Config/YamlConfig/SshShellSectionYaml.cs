@@ -1,6 +1,6 @@
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-   internal class SshShellSectionYaml
+   public class SshShellSectionYaml
    {
       public bool? Enabled { get; set; }
 

@@ -5,7 +5,7 @@ using static Rebex.SftpServer.Config.ConfigFile.ConfigConstants;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-   internal class SshTunnellingSectionYaml
+   public class SshTunnellingSectionYaml
    {
       public bool Enabled { get; set; }
 

@@ -3,7 +3,7 @@ using Rebex.Security.Cryptography;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-   internal class UsersSectionYaml
+   public class UsersSectionYaml
    {
       public HashingAlgorithmId? PasswordHashAlgorithm { get; set; }
 

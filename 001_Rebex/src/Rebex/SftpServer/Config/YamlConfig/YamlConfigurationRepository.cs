@@ -9,7 +9,7 @@ using YamlDotNet.Serialization.NamingConventions;
 
 namespace Rebex.SftpServer.Config.YamlConfig
 {
-   internal class YamlConfigurationRepository : IDisposable
+   public class YamlConfigurationRepository : IDisposable
    {
       private FileSnapshotWatcher? _watcher;
       private readonly bool _ensureExistsAndValid;
