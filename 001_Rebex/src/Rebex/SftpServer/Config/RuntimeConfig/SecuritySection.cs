@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace Rebex.SftpServer.Config.RuntimeConfig
 {
-    internal class SecuritySection
+    public class SecuritySection
     {
         public SecuritySection(AccountLockoutPolicy alp)
         {
