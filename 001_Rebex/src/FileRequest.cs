@@ -1,23 +1,15 @@
-using System;
-
 /// <summary>
-/// A path of a file server request: teq is the path the client sees, ter the same item's path in
-/// the session's file system.
+/// A path that a file operation works on: the path as the client sees it (teq) and the path
+/// within the user's file system (ter).
 /// </summary>
 internal class FileRequest
 {
-	private readonly string virtualPath;
-	private readonly string fullPath;
+	internal readonly string teq;
+	internal readonly string ter;
 
-	public FileRequest(string virtualPath, string fullPath)
+	internal FileRequest(string virtualPath, string fullPath)
 	{
-		this.virtualPath = virtualPath;
-		this.fullPath = fullPath;
+		this.teq = virtualPath;
+		this.ter = fullPath;
 	}
-
-	public string teq => virtualPath;
-
-	public string ter => fullPath;
-
-	public override string ToString() => virtualPath;
 }

@@ -1,15 +1,14 @@
 using System;
 
 /// <summary>
-/// What a file server action does to the item it names; an action may do several at once, such
-/// as Write | Create when a file is overwritten or made.
+/// File system operations an action asks to be authorized for.
 /// </summary>
 [Flags]
-public enum FileSystemOperation : long
+public enum FileSystemOperation
 {
-	Read = 1L,
-	Write = 2L,
-	Create = 4L,
-	List = 8L,
-	Delete = 16L,
+	Read = 1,
+	Write = 2,
+	Create = 4,
+	List = 8,
+	Delete = 16,
 }
