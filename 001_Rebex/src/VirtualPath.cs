@@ -35,7 +35,7 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
     {
         // Copied once from NodePath so the separator set stays the same as the one the parser
         // uses; GetSeparators hands out copies, so callers cannot change it.
-        separatorChars = NodePath.pvi;
+        separatorChars = NodePath.PathSeparators;
         // Must come after separatorChars is assigned, because building a path may depend on the
         // separator set.
         Empty = new VirtualPath(string.Empty);
@@ -49,9 +49,9 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
     public VirtualPath(string stringPath)
     {
         if (stringPath == null) throw new ArgumentNullException(nameof(stringPath));
-        // An empty string skips Parse and takes NodePath.pvk as its node, so Empty never goes
+        // An empty string skips Parse and takes NodePath.Root as its node, so Empty never goes
         // through the relative-path check that could throw.
-        if (stringPath.Equals(string.Empty)) { CurrentNode = NodePath.pvk; return; }
+        if (stringPath.Equals(string.Empty)) { CurrentNode = NodePath.Root; return; }
         Parse(stringPath);
     }
 
@@ -69,49 +69,49 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
     ///<summary>
     ///Gets the path's root element.
     ///</summary>
-    public string Root => CurrentNode.wwq ? string.Empty : CurrentNode.wwf;
+    public string Root => CurrentNode.IsRoot ? string.Empty : CurrentNode.ProtocolRoot.FullPath;
 
     ///<summary>
     ///Gets the path's root data element.
     ///</summary>
-    public string RootName => CurrentNode.wwq ? string.Empty : CurrentNode.wwg;
+    public string RootName => CurrentNode.IsRoot ? string.Empty : CurrentNode.Protocol;
 
     /// <summary>
     /// Gets whether the path denotes a folder.
     /// </summary>
-    public bool IsFolder => CurrentNode.wwi;
+    public bool IsFolder => CurrentNode.IsFolder;
 
     /// <summary>
     /// Gets the elements of the path without the first one.
     /// </summary>
-    public IEnumerable<string> Components => CurrentNode.wwj.Skip(1);
+    public IEnumerable<string> Components => CurrentNode.Parts.Skip(1);
 
     /// <summary>
     /// Gets the parent path of this path.
     /// </summary>
-    public VirtualPath Parent => new VirtualPath(CurrentNode.wwk);
+    public VirtualPath Parent => new VirtualPath(CurrentNode.Parent);
 
     /// <summary>
     /// Gets the last element of the path.
     /// </summary>
-    public string Name => CurrentNode.wwl;
+    public string Name => CurrentNode.Name;
 
     /// <summary>
     /// Equality, hashing and StartsWith all treat a root path as the empty normalized string, so
     /// every root compares equal to every other root.
     /// </summary>
-    public bool IsRoot => CurrentNode.wwn;
+    public bool IsRoot => CurrentNode.IsFolder;
 
     /// <summary>
     /// Gets a string representation of this path.
     /// </summary>
-    public string FullPath => CurrentNode.wwr;
+    public string FullPath => CurrentNode.NormalizedPath;
 
     /// <summary>
     /// AsRelative and NormalizedPath branch on this flag, so a rooted path keeps its own node and
     /// normalizes to "/" whatever its segments are.
     /// </summary>
-    public bool IsRooted => CurrentNode.wwq;
+    public bool IsRooted => CurrentNode.IsRoot;
 
     /// <summary>
     /// Gets an element of the path which has the given index.
@@ -132,7 +132,7 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
     /// <summary>
     /// The actual path element count (index to the last element).
     /// </summary>
-    public int Depth => CurrentNode.gbf() == 0 ? 0 : CurrentNode.gbf() - 1;
+    public int Depth => CurrentNode.PartCount() == 0 ? 0 : CurrentNode.PartCount() - 1;
 
     /// <summary>
     /// Equals, GetHashCode, StartsWith and PathComparer2 all rest on this key, so changing its form
@@ -145,7 +145,7 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
             if (IsRoot) return string.Empty;
             // Both slashes are forced so that "a/b" and "/a/b/" give the same key, "/a/b/", and
             // StartsWith matches whole segments: "/a/bc/" does not start with "/a/b/".
-            return CurrentNode.wwq ? "/" : PathHelpers.EnsureLeadingSlash(PathHelpers.EnsureTrailingSlash(FullPath));
+            return CurrentNode.IsRoot ? "/" : PathHelpers.EnsureLeadingSlash(PathHelpers.EnsureTrailingSlash(FullPath));
         }
     }
 
@@ -188,7 +188,7 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
         // The index is shifted by one because element 0 of the node is the root, which Components
         // skips, so GetPrefix(0) covers the first visible element.
         var localIndex = index + 1;
-        return new VirtualPath(CurrentNode.gbg(localIndex));
+        return new VirtualPath(CurrentNode.GetSubPath(localIndex));
     }
 
     /// <summary>
@@ -210,14 +210,14 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
     ///</summary>
     ///<param name="otherPath">The other path to append.</param>
     ///<returns>A new <see cref="VirtualPath">path</see>.</returns>
-    public VirtualPath Append(string otherPath) => new VirtualPath(CurrentNode.gbh(otherPath));
+    public VirtualPath Append(string otherPath) => new VirtualPath(CurrentNode.Combine(otherPath));
 
     ///<summary>
     ///Appends a path in a string format to this path.
     ///</summary>
     ///<param name="pathString">The other path in string to append.</param>
     ///<returns>A new <see cref="VirtualPath">path</see> created from current path and path argument.</returns>
-    public VirtualPath AppendRelative(string pathString) => new VirtualPath(CurrentNode.gbi(pathString));
+    public VirtualPath AppendRelative(string pathString) => new VirtualPath(CurrentNode.Combine(pathString));
 
     /// <summary>
     ///     Appends a path segment to the relative form of this path.
@@ -233,7 +233,7 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
     {
         // A rooted path is returned as the same instance; any other path is rebuilt from the node
         // without its root element.
-        return IsRooted ? this : new VirtualPath(CurrentNode.gbk());
+        return IsRooted ? this : new VirtualPath(CurrentNode.GetDirectory());
     }
 
     /// <summary>
@@ -335,7 +335,7 @@ public sealed class VirtualPath : IEnumerable<string>, IEquatable<VirtualPath>
         catch (NodePathException) { ThrowInvalidPath(path); }
     }
 
-    private static void ThrowInvalidPath(string path) => throw new NodePathException(StringFormatter.usy("{0}{1}.", new object[] { "Invalid Path - ", path }));
+    private static void ThrowInvalidPath(string path) => throw new NodePathException(StringFormatter.Format("{0}{1}.", new object[] { "Invalid Path - ", path }));
 
     /// <summary>
     /// Same ignore-case rule as Equals, but it also rejects paths whose runtime types differ and
