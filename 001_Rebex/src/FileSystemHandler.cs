@@ -1,30 +1,24 @@
 using System;
-using System.ComponentModel;
 
 /// <summary>
-/// File server actions. Each value has the name the file system wrapper raises it under and the
-/// name the authorizer checks it under.
+/// The file server action that asks for authorization. The second name of each value is the one
+/// the access checks use: a file rename is reported as OpenFile and DeleteFile, a directory
+/// rename as CreateDirectory and DeleteDirectory, and a copy as two OpenFile actions.
 /// </summary>
-public enum FileSystemHandler
+public enum FileSystemHandler : int
 {
-	OpenFile = 1,
-	GetItem = 1,
-	OpenDirectory = 2,
-	ReadContent = 2,
+	OpenDirectory = 1,
+	GetChildren = OpenDirectory,
+	OpenFile = 2,
+	GetItem = OpenFile,
 	CreateDirectory = 3,
-	CreateItem = 3,
-	DeleteFile = 4,
-	DeleteItem = 4,
-	DeleteDirectory = 5,
-	RenameItem = 5,
-	[EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
-	[Obsolete("CopyFile action is no longer used. It is now reported as two respective OpenFile actions.", false)]
-	CopyFile = 6,
-	[EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
-	[Obsolete("Rename action is no longer used. File rename/move action is reported as OpenFile/DeleteFile actions, Directory rename/move is reported as CreateDirectory/DeleteDirectory actions.", false)]
-	Rename = 7,
+	CreateItem = CreateDirectory,
+	DeleteDirectory = 4,
+	DeleteItem = DeleteDirectory,
+	DeleteFile = 5,
+	RenameItem = DeleteFile,
 	GetItemInfo = 8,
-	GetChildren = 8,
+	ReadContent = GetItemInfo,
 	SetItemInfo = 9,
-	WriteContent = 9,
+	WriteContent = SetItemInfo,
 }
