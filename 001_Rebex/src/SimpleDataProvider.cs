@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Enumeration;
+using System.Linq;
+using Rebex.IO;
+
+/// <summary>
+/// A virtual tree made of directories of this machine's disk, each mounted at a virtual path.
+/// A path under a mount is served from the mount's directory on the disk (the deepest mount
+/// wins); a path above mounts is a read-only virtual directory that lists the mounts under it.
+/// </summary>
+internal class SimpleDataProvider : FileSystemBase2
+{
+	/// <summary>
+	/// The provider's name in node paths such as "vfs:/mount/data".
+	/// </summary>
+	public const string ProviderName = "vfs";
+
+	private readonly object syncRoot = new object();
+	private readonly Dictionary<string, VirtualFileSystemItem> items = new Dictionary<string, VirtualFileSystemItem>(StringComparer.OrdinalIgnoreCase);
+	private readonly MountFileSystem fileSystem;
+	private readonly MountRoot root;
+
+	public SimpleDataProvider()
+	{
+		fileSystem = new MountFileSystem(this);
+		root = new MountRoot(this);
+	}
+
+	/// <summary>
+	/// Mounts the item at the path; an item already mounted there is replaced.
+	/// </summary>
+	public void AddItem(VirtualPath path, VirtualFileSystemItem item)
+	{
+		if (path == null) throw new ArgumentNullException(nameof(path));
+		if (item == null) throw new ArgumentNullException(nameof(item));
+		lock (syncRoot) items[Key(path.Components)] = item;
+	}
+
+	public void RemoveItem(VirtualPath path)
+	{
+		if (path == null) throw new ArgumentNullException(nameof(path));
+		lock (syncRoot) items.Remove(Key(path.Components));
+	}
+
+	internal override object GetPart(Type type)
+	{
+		if (type.IsInstanceOfType(root)) return root;
+		if (type.IsInstanceOfType(fileSystem)) return fileSystem;
+		return null;
+	}
+
+	private static string Key(IEnumerable<string> segments) => "/" + string.Join("/", segments);
+
+	/// <summary>
+	/// Finds where a normalized path ("/a/b") leads: the disk path under the deepest mount that
+	/// holds it, or else the names of the mounts right under it when it is a virtual directory.
+	/// </summary>
+	private Target Resolve(string path)
+	{
+		string[] segments = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+		lock (syncRoot)
+		{
+			for (int n = segments.Length; n >= 0; n--)
+			{
+				if (items.TryGetValue(Key(segments.Take(n)), out VirtualFileSystemItem item))
+				{
+					string physical = item.Data.PhysicalPath;
+					foreach (string segment in segments.Skip(n))
+						physical = Path.Combine(physical, segment);
+					return new Target { PhysicalPath = physical, IsMountRoot = n == segments.Length, Children = ChildrenOf(segments) };
+				}
+			}
+
+			List<string> children = ChildrenOf(segments);
+			bool isAncestor = segments.Length == 0 || items.Keys.Any(k => IsUnder(k, segments));
+			return new Target { Children = isAncestor ? children : null };
+		}
+	}
+
+	private List<string> ChildrenOf(string[] segments)
+	{
+		var names = new List<string>();
+		foreach (string key in items.Keys)
+		{
+			string[] keySegments = key.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+			if (keySegments.Length > segments.Length && IsUnder(key, segments) && !names.Contains(keySegments[segments.Length], StringComparer.OrdinalIgnoreCase))
+				names.Add(keySegments[segments.Length]);
+		}
+		return names;
+	}
+
+	private static bool IsUnder(string key, string[] segments)
+	{
+		string[] keySegments = key.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+		if (keySegments.Length <= segments.Length) return false;
+		for (int i = 0; i < segments.Length; i++)
+			if (!string.Equals(keySegments[i], segments[i], StringComparison.OrdinalIgnoreCase)) return false;
+		return true;
+	}
+
+	private class Target
+	{
+		/// <summary>
+		/// The path on the disk, or null for a virtual directory or a path that is not there.
+		/// </summary>
+		public string PhysicalPath;
+
+		public bool IsMountRoot;
+
+		/// <summary>
+		/// Names of the mounts right under the path; null when the path is neither mounted nor
+		/// above a mount.
+		/// </summary>
+		public List<string> Children;
+
+		public bool IsVirtual => PhysicalPath == null && Children != null;
+	}
+
+	/// <summary>
+	/// The provider's tree as the server's VirtualPathHost sees it.
+	/// </summary>
+	private class MountRoot : IVfsProvider, INodeQuery, FileSystemRootProvider
+	{
+		private readonly SimpleDataProvider owner;
+
+		public MountRoot(SimpleDataProvider owner)
+		{
+			this.owner = owner;
+		}
+
+		public string yvn => ProviderName;
+
+		public IFileSystem ihj => owner.fileSystem;
+
+		public bool uyf(NodePath path)
+		{
+			if (path == null) throw new ArgumentNullException(nameof(path));
+			if (!string.Equals(path.Protocol, yvn, StringComparison.OrdinalIgnoreCase)) return false;
+			return owner.fileSystem.GetItemInfo(path.GetRootedPath()) != null;
+		}
+	}
+
+	/// <summary>
+	/// Serves the tree's paths from the disk through LocalFileSystemProvider.
+	/// </summary>
+	private class MountFileSystem : FileSystemBase
+	{
+		private readonly SimpleDataProvider owner;
+		private readonly LocalFileSystemProvider local = new LocalFileSystemProvider();
+		private readonly IItemEnumerator2 settings = new IItemEnumerator2('/', '/', ':', false, false, ArgumentValidator.EnforcePathLimits());
+
+		public MountFileSystem(SimpleDataProvider owner)
+		{
+			this.owner = owner;
+		}
+
+		private Target Resolve(string path)
+		{
+			if (path == null) throw new ArgumentNullException(nameof(path));
+			try
+			{
+				return owner.Resolve(settings.Combine("/", path));
+			}
+			catch (ArgumentException)
+			{
+				throw GetWellknownException(FileSystemErrorCode.InvalidPath);
+			}
+		}
+
+		/// <summary>
+		/// The disk path of an item that may be changed: a mount's own directory and the virtual
+		/// directories above mounts stay as they are.
+		/// </summary>
+		private string Writable(string path)
+		{
+			Target target = Resolve(path);
+			if (target.PhysicalPath == null)
+				throw GetWellknownException(target.IsVirtual ? FileSystemErrorCode.AccessDenied : FileSystemErrorCode.NotFound);
+			if (target.IsMountRoot)
+				throw GetWellknownException(FileSystemErrorCode.AccessDenied);
+			return target.PhysicalPath;
+		}
+
+		public override EntryEnumerator EnumerateItems(string path, string pattern)
+		{
+			Target target = Resolve(path);
+			if (string.IsNullOrEmpty(pattern)) pattern = "*";
+			var mounts = target.Children ?? new List<string>();
+			var extra = mounts
+				.Where(name => FileSystemName.MatchesSimpleExpression(pattern, name, true))
+				.Select(name => VirtualDirectory(name));
+
+			if (target.PhysicalPath != null)
+				return new MergedEnumerator(local.EnumerateItems(target.PhysicalPath, pattern), mounts, extra);
+
+			if (!target.IsVirtual) throw GetWellknownException(FileSystemErrorCode.NotFound);
+			return new MergedEnumerator(null, mounts, new[] { VirtualDirectory("."), VirtualDirectory("..") }.Concat(extra));
+		}
+
+		public override FileHandle OpenFile(string path, FileOpenMode mode, FileAccessOptions access)
+		{
+			Target target = Resolve(path);
+			if (target.PhysicalPath == null)
+				throw GetWellknownException(target.IsVirtual ? FileSystemErrorCode.AccessDenied : FileSystemErrorCode.NotFound);
+			return local.OpenFile(target.PhysicalPath, mode, access);
+		}
+
+		public override void CreateDirectory(string path)
+		{
+			Target target = Resolve(path);
+			if (target.IsVirtual || target.IsMountRoot) throw GetWellknownException(FileSystemErrorCode.AlreadyExists);
+			local.CreateDirectory(Writable(path));
+		}
+
+		public override void DeleteDirectory(string path) => local.DeleteDirectory(Writable(path));
+
+		public override void DeleteFile(string path) => local.DeleteFile(Writable(path));
+
+		public override ItemInfo GetItemInfo(string path)
+		{
+			Target target = Resolve(path);
+			if (target.PhysicalPath != null) return local.GetItemInfo(target.PhysicalPath);
+			if (target.IsVirtual) return VirtualDirectory(PathHelpers.GetLastSegment(settings.Combine("/", path)));
+			return null;
+		}
+
+		public override void SetItemInfo(string path, ItemInfo info) => local.SetItemInfo(Writable(path), info);
+
+		public override void CopyFile(string sourcePath, string targetPath)
+			=> local.CopyFile(Writable(sourcePath), Writable(targetPath));
+
+		public override void MoveDirectory(string sourcePath, string targetPath)
+			=> local.MoveDirectory(Writable(sourcePath), Writable(targetPath));
+
+		public override IItemEnumerator2 GetPathSettings() => settings;
+
+		private static ItemInfo VirtualDirectory(string name)
+			=> new ItemInfo(ItemType.Directory, null, name, null, null, null, null);
+	}
+
+	/// <summary>
+	/// Lists a directory of the disk followed by the mounts under it; a disk entry with the name of
+	/// a mount is left out, as the mount hides it.
+	/// </summary>
+	private class MergedEnumerator : EntryEnumerator
+	{
+		private readonly EntryEnumerator inner;
+		private readonly ICollection<string> hidden;
+		private readonly IEnumerator<ItemInfo> extra;
+		private bool innerDone;
+
+		public MergedEnumerator(EntryEnumerator inner, ICollection<string> hidden, IEnumerable<ItemInfo> extra)
+		{
+			this.inner = inner;
+			this.hidden = hidden;
+			this.extra = extra.GetEnumerator();
+			innerDone = inner == null;
+		}
+
+		public ItemInfo NextItem()
+		{
+			while (!innerDone)
+			{
+				ItemInfo item = inner.NextItem();
+				if (item == null)
+				{
+					innerDone = true;
+					break;
+				}
+				if (!hidden.Contains(item.Name, StringComparer.OrdinalIgnoreCase))
+					return item;
+			}
+			return extra.MoveNext() ? extra.Current : null;
+		}
+
+		public void SetItemInfo(ItemInfo info) => inner?.SetItemInfo(info);
+
+		public void Close(bool completed)
+		{
+			extra.Dispose();
+			inner?.Close(completed);
+		}
+	}
+}
