@@ -69,6 +69,9 @@ internal class SimpleDataProvider : FileSystemBase2
 					string physical = item.Data.PhysicalPath;
 					foreach (string segment in segments.Skip(n))
 						physical = Path.Combine(physical, segment);
+					// A directory that leads to a deeper mount is virtual unless the disk has it.
+					if (n < segments.Length && !Directory.Exists(physical) && items.Keys.Any(k => IsUnder(k, segments)))
+						break;
 					return new Target { PhysicalPath = physical, IsMountRoot = n == segments.Length, Children = ChildrenOf(segments) };
 				}
 			}

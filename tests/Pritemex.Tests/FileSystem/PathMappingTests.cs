@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Rebex.IO;
+using Xunit;
+
+namespace Pritemex.Tests.FileSystem
+{
+	/// <summary>
+	/// A user's path mappings as a session sees them: the mounts of SimpleDataProvider under
+	/// "/mount" (as UserMountRoot builds them), reached through the provider's parts the way
+	/// VirtualPathHost.Initialize does, and served to the client's paths by InnerFileSystem.
+	/// </summary>
+	public class PathMappingTests : IDisposable
+	{
+		private readonly string temp;
+		private readonly string home;
+		private readonly string data;
+		private readonly SimpleDataProvider provider;
+		private readonly InnerFileSystem fs;
+
+		public PathMappingTests()
+		{
+			temp = Path.Combine(Path.GetTempPath(), "p3map-" + Guid.NewGuid().ToString("N"));
+			home = Path.Combine(temp, "home");
+			data = Path.Combine(temp, "data");
+			Directory.CreateDirectory(home);
+			Directory.CreateDirectory(data);
+			File.WriteAllText(Path.Combine(home, "h.txt"), "home");
+			File.WriteAllText(Path.Combine(data, "d.txt"), "data");
+
+			provider = new SimpleDataProvider();
+			provider.AddItem((VirtualPath)"/mount/", new VirtualFileSystemItem(home));
+			provider.AddItem((VirtualPath)"/mount/Shared/data", new VirtualFileSystemItem(data));
+
+			IInstanceFactory factory = provider;
+			IVfsProvider tree = factory.Create<IVfsProvider>();
+			Assert.True(((INodeQuery)tree).uyf(new NodePath(tree.yvn + ":/mount")));
+			fs = new InnerFileSystem("/mount", factory.Create<FileSystemRootProvider>().ihj);
+		}
+
+		public void Dispose() => Directory.Delete(temp, true);
+
+		private List<string> List(string path)
+		{
+			var names = new List<string>();
+			EntryEnumerator e = fs.Open(path, "*");
+			ItemInfo item;
+			while ((item = e.NextItem()) != null) names.Add(item.Name);
+			e.Close(true);
+			return names;
+		}
+
+		private string Read(string path)
+		{
+			FileHandle h = fs.Open(path, FileOpenMode.Open, FileAccessOptions.Read);
+			var buf = new byte[100];
+			int n = h.Read(buf, 0, buf.Length);
+			h.Close(true);
+			return Encoding.UTF8.GetString(buf, 0, n);
+		}
+
+		[Fact]
+		public void MappedPathsServeTheirDirectories()
+		{
+			Assert.Equal("home", Read("/h.txt"));
+			Assert.Equal("data", Read("/shared/DATA/d.txt"));
+
+			FileHandle h = fs.Open("/shared/data/new.txt", FileOpenMode.CreateNew, FileAccessOptions.Write);
+			h.Write(new byte[] { 65 }, 0, 1);
+			h.Close(true);
+			Assert.Equal("A", File.ReadAllText(Path.Combine(data, "new.txt")));
+
+			// The root lists its disk entries and the mount above "data"; the directory between
+			// is virtual and lists the mount.
+			Assert.Equal(new[] { ".", "..", "Shared", "h.txt" }, List("/").OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(new[] { ".", "..", "data" }, List("/Shared"));
+			Assert.Equal(ItemType.Directory, fs.GetItemInfo("/Shared").Type);
+			Assert.Null(fs.GetItemInfo("/none/x"));
+		}
+
+		[Fact]
+		public void MountsAndVirtualDirectoriesStay()
+		{
+			Assert.Equal(FileSystemErrorCode.AccessDenied, Assert.Throws<FileSystemException2>(() => fs.DeleteDirectory("/shared/data")).ErrorCode);
+			Assert.Equal(FileSystemErrorCode.AccessDenied, Assert.Throws<FileSystemException2>(() => fs.RenameItem("/shared", "/other")).ErrorCode);
+			Assert.Throws<FileSystemException2>(() => fs.CreateDirectory("/shared/new"));
+			Assert.True(Directory.Exists(data));
+			Assert.False(Directory.Exists(Path.Combine(home, "shared")));
+		}
+
+		[Fact]
+		public void PathEscapingAMappingStaysInTheTree()
+		{
+			File.WriteAllText(Path.Combine(temp, "secret.txt"), "secret");
+
+			Assert.Null(fs.GetItemInfo("/shared/data/../../../secret.txt"));
+			Assert.Equal("home", Read("/shared/data/../../../h.txt"));
+		}
+
+		[Fact]
+		public void UnmountedPathIsGone()
+		{
+			provider.RemoveItem((VirtualPath)"/mount/shared/data");
+
+			Assert.Null(fs.GetItemInfo("/shared/data/d.txt"));
+			Assert.Equal(new[] { ".", "..", "h.txt" }, List("/").OrderBy(n => n, StringComparer.Ordinal));
+		}
+	}
+}
