@@ -136,8 +136,8 @@ namespace Rebex.IO
 		{
 			return Compute(
 				new ReadableSeekable(
-					(origin, idx) => file.xlm((SeekMode)origin, idx),
-					file.xlk),
+					(origin, idx) => file.Seek((SeekMode)origin, idx),
+					file.Read),
 				hashingAlgorithmId,
 				offset,
 				length,
