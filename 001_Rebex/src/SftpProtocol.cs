@@ -19,7 +19,7 @@ internal class SftpProtocol : ServerProtocol
 
 		// The subsystem needs an existing virtual root; without one the channel is refused with a
 		// reason.
-		if (mount.GetItem("/") == null)
+		if (mount.GetItemInfo("/") == null)
 		{
 			invalidCommandError = "Virtual root directory does not exist.";
 			return null;
