@@ -241,7 +241,7 @@ internal class SftpSubsystem : PacketChannelBase
         }
         if ((flags & SftpAttributeFlags.Size) != 0) length = attributes.PackedSize;
 
-        return new ItemInfo(default(Rebex.IO.ItemType?), default(ItemFlags?), null, length, creationTimeUtc, lastAccessTimeUtc, lastWriteTimeUtc);
+        return new ItemInfo(default(Rebex.IO.ItemType?), default(ItemFlags?), null, length, creationTimeUtc, lastWriteTimeUtc, lastAccessTimeUtc);
     }
 
     /// <summary>
