@@ -17,8 +17,15 @@ internal class SimpleDataProvider : FileSystemBase2
 	/// </summary>
 	public const string ProviderName = "vfs";
 
+	/// <summary>
+	/// Names compare as the users' path mappings do when their rights are checked: with case on
+	/// Unix and macOS, without case on Windows. A path then reaches a mount only where the rights
+	/// of that mount's mapping apply.
+	/// </summary>
+	private static readonly StringComparer NameComparer = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
+
 	private readonly object syncRoot = new object();
-	private readonly Dictionary<string, VirtualFileSystemItem> items = new Dictionary<string, VirtualFileSystemItem>(StringComparer.OrdinalIgnoreCase);
+	private readonly Dictionary<string, VirtualFileSystemItem> items = new Dictionary<string, VirtualFileSystemItem>(NameComparer);
 	private readonly MountFileSystem fileSystem;
 	private readonly MountRoot root;
 
@@ -88,7 +95,7 @@ internal class SimpleDataProvider : FileSystemBase2
 		foreach (string key in items.Keys)
 		{
 			string[] keySegments = key.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-			if (keySegments.Length > segments.Length && IsUnder(key, segments) && !names.Contains(keySegments[segments.Length], StringComparer.OrdinalIgnoreCase))
+			if (keySegments.Length > segments.Length && IsUnder(key, segments) && !names.Contains(keySegments[segments.Length], NameComparer))
 				names.Add(keySegments[segments.Length]);
 		}
 		return names;
@@ -99,7 +106,7 @@ internal class SimpleDataProvider : FileSystemBase2
 		string[] keySegments = key.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 		if (keySegments.Length <= segments.Length) return false;
 		for (int i = 0; i < segments.Length; i++)
-			if (!string.Equals(keySegments[i], segments[i], StringComparison.OrdinalIgnoreCase)) return false;
+			if (!NameComparer.Equals(keySegments[i], segments[i])) return false;
 		return true;
 	}
 
@@ -192,7 +199,7 @@ internal class SimpleDataProvider : FileSystemBase2
 			if (string.IsNullOrEmpty(pattern)) pattern = "*";
 			var mounts = target.Children ?? new List<string>();
 			var extra = mounts
-				.Where(name => FileSystemName.MatchesSimpleExpression(pattern, name, true))
+				.Where(name => FileSystemName.MatchesSimpleExpression(pattern, name, NameComparer == StringComparer.OrdinalIgnoreCase))
 				.Select(name => VirtualDirectory(name));
 
 			if (target.PhysicalPath != null)
@@ -272,7 +279,7 @@ internal class SimpleDataProvider : FileSystemBase2
 					innerDone = true;
 					break;
 				}
-				if (!hidden.Contains(item.Name, StringComparer.OrdinalIgnoreCase))
+				if (!hidden.Contains(item.Name, NameComparer))
 					return item;
 			}
 			return extra.MoveNext() ? extra.Current : null;

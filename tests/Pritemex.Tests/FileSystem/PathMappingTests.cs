@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Rebex.IO;
+using Rebex.SftpServer.Config.RuntimeConfig;
 using Xunit;
 
 namespace Pritemex.Tests.FileSystem
@@ -66,9 +67,9 @@ namespace Pritemex.Tests.FileSystem
 		public void MappedPathsServeTheirDirectories()
 		{
 			Assert.Equal("home", Read("/h.txt"));
-			Assert.Equal("data", Read("/shared/DATA/d.txt"));
+			Assert.Equal("data", Read("/Shared/data/d.txt"));
 
-			FileHandle h = fs.Open("/shared/data/new.txt", FileOpenMode.CreateNew, FileAccessOptions.Write);
+			FileHandle h = fs.Open("/Shared/data/new.txt", FileOpenMode.CreateNew, FileAccessOptions.Write);
 			h.Write(new byte[] { 65 }, 0, 1);
 			h.Close(true);
 			Assert.Equal("A", File.ReadAllText(Path.Combine(data, "new.txt")));
@@ -84,11 +85,11 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void MountsAndVirtualDirectoriesStay()
 		{
-			Assert.Equal(FileSystemErrorCode.AccessDenied, Assert.Throws<FileSystemException2>(() => fs.DeleteDirectory("/shared/data")).ErrorCode);
-			Assert.Equal(FileSystemErrorCode.AccessDenied, Assert.Throws<FileSystemException2>(() => fs.RenameItem("/shared", "/other")).ErrorCode);
-			Assert.Throws<FileSystemException2>(() => fs.CreateDirectory("/shared/new"));
+			Assert.Equal(FileSystemErrorCode.AccessDenied, Assert.Throws<FileSystemException2>(() => fs.DeleteDirectory("/Shared/data")).ErrorCode);
+			Assert.Equal(FileSystemErrorCode.AccessDenied, Assert.Throws<FileSystemException2>(() => fs.RenameItem("/Shared", "/other")).ErrorCode);
+			Assert.Throws<FileSystemException2>(() => fs.CreateDirectory("/Shared/new"));
 			Assert.True(Directory.Exists(data));
-			Assert.False(Directory.Exists(Path.Combine(home, "shared")));
+			Assert.False(Directory.Exists(Path.Combine(home, "Shared")));
 		}
 
 		[Fact]
@@ -96,16 +97,25 @@ namespace Pritemex.Tests.FileSystem
 		{
 			File.WriteAllText(Path.Combine(temp, "secret.txt"), "secret");
 
-			Assert.Null(fs.GetItemInfo("/shared/data/../../../secret.txt"));
-			Assert.Equal("home", Read("/shared/data/../../../h.txt"));
+			Assert.Null(fs.GetItemInfo("/Shared/data/../../../secret.txt"));
+			Assert.Equal("home", Read("/Shared/data/../../../h.txt"));
+		}
+
+		[Fact]
+		public void MountNamesCompareAsTheMappingsRightsDo()
+		{
+			// The rights of a mapping apply to the paths that start with its virtual path; a path
+			// reaches the mount's directory only under the same comparison.
+			bool sameCase = !"/shared/data/d.txt".StartsWith("/Shared/data", PathMapping.PathComparison);
+			Assert.Equal(sameCase, fs.GetItemInfo("/shared/data/d.txt") == null);
 		}
 
 		[Fact]
 		public void UnmountedPathIsGone()
 		{
-			provider.RemoveItem((VirtualPath)"/mount/shared/data");
+			provider.RemoveItem((VirtualPath)"/mount/Shared/data");
 
-			Assert.Null(fs.GetItemInfo("/shared/data/d.txt"));
+			Assert.Null(fs.GetItemInfo("/Shared/data/d.txt"));
 			Assert.Equal(new[] { ".", "..", "h.txt" }, List("/").OrderBy(n => n, StringComparer.Ordinal));
 		}
 	}

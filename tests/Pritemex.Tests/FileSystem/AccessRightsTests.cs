@@ -1,0 +1,20 @@
+using System;
+using Rebex.SftpServer.Config.RuntimeConfig;
+using Xunit;
+
+namespace Pritemex.Tests.FileSystem
+{
+	public class AccessRightsTests
+	{
+		[Fact]
+		public void FsetLettersGiveRights()
+		{
+			Assert.Equal(FileAccessRights.Read | FileAccessRights.Write, PathMapping.ToFileAccessRights("rw"));
+			Assert.Equal(FileAccessRights.Read, PathMapping.ToFileAccessRights("r"));
+			Assert.Equal(FileAccessRights.All, PathMapping.ToFileAccessRights("*"));
+			Assert.Equal(FileAccessRights.None, PathMapping.ToFileAccessRights("x"));
+			Assert.Equal("rd", PathMapping.SerializeFileAccessRights(FileAccessRights.Read | FileAccessRights.Delete));
+			Assert.Equal("*", PathMapping.SerializeFileAccessRights(FileAccessRights.All));
+		}
+	}
+}
