@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 /// <summary>
@@ -49,4 +51,108 @@ internal static partial class ArgumentValidator
 	/// The characters a file name on this platform may not hold.
 	/// </summary>
 	internal static char[] EnforcePathLimits() => Path.GetInvalidFileNameChars();
+
+	// ---- argument checks ----
+
+	internal static void CheckNotNull(object value, string name)
+	{
+		if (value == null)
+			throw new ArgumentNullException(name);
+	}
+
+	internal static void wun(object value, string name) => CheckNotNull(value, name);
+
+	internal static void wuo(string value, string name)
+	{
+		if (value == null)
+			throw new ArgumentNullException(name);
+		if (value.Length == 0)
+			throw new ArgumentException("Argument cannot be empty.", name);
+	}
+
+	internal static void wup(int port, string name)
+	{
+		if (port < 1 || port > 65535)
+			throw new ArgumentOutOfRangeException(name, port, "Port is out of the range of valid values.");
+	}
+
+	internal static void wuq(ArraySegment<byte> segment, string name)
+	{
+		if (segment.Array == null)
+			throw new ArgumentNullException(name);
+	}
+
+	/// <summary>The buffer is not null and offset and count lie within it.</summary>
+	internal static void CheckBufferRange(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
+	{
+		if (buffer == null)
+			throw new ArgumentNullException(bufferName);
+		if (offset < 0 || offset > buffer.Length)
+			throw new ArgumentOutOfRangeException(offsetName, offset, "Argument is out of range of valid values.");
+		if (count < 0 || count > buffer.Length - offset)
+			throw new ArgumentOutOfRangeException(countName, count, "Argument is out of range of valid values.");
+	}
+
+	internal static void wus(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
+		=> CheckBufferRange(buffer, bufferName, offset, offsetName, count, countName);
+
+	internal static void wur(byte[] buffer, int offset, int count) => CheckBuffer(buffer, offset, count);
+
+	internal static bool wvo(string text, out int value)
+		=> int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+
+	internal static int wvq() => Environment.ProcessorCount;
+
+	internal static Version GetAssemblyVersion(Type type) => type.Assembly.GetName().Version;
+
+	// ---- paths and text ----
+
+	internal static char PathSeparator => Path.DirectorySeparatorChar;
+
+	internal static char DirectorySeparator => Path.DirectorySeparatorChar;
+
+	internal static char AltPathSeparator => Path.AltDirectorySeparatorChar;
+
+	internal static char gtg => Path.DirectorySeparatorChar;
+
+	internal static char gth => Path.AltDirectorySeparatorChar;
+
+	internal static char BackDirectorySeparatorChar => '\\';
+
+	internal static char ForwardDirectorySeparatorChar => '/';
+
+	internal static char[] InvalidPathChars => Path.GetInvalidPathChars();
+
+	internal static char[] GetInvalidPathChars() => Path.GetInvalidPathChars();
+
+	internal static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
+
+	internal static string NewLine => Environment.NewLine;
+
+	// ---- platform ----
+
+	internal static bool IsMono => Type.GetType("Mono.Runtime") != null;
+
+	internal static bool IsWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+
+	internal static bool IsWindows8OrLater => IsWindows && Environment.OSVersion.Version >= new Version(6, 2);
+
+	/// <summary>Windows CNG (bcrypt/ncrypt) can be called.</summary>
+	internal static bool IsCNGSupported => IsWindows;
+
+	/// <summary>The native CNG transforms are used; elsewhere the managed ones are.</summary>
+	internal static bool IsEnabled => IsWindows;
+
+	internal static bool IsFallbackEnabled => false;
+
+	internal static bool IsFipsModeEnabled => false;
+
+	/// <summary>The archive-backed storage replaces the local disk; not on this runtime.</summary>
+	internal static bool gtk => false;
+
+	internal static bool gto => false;
+
+	internal static bool gtt => false;
+
+	internal static bool gtv => false;
 }
