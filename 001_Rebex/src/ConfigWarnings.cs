@@ -1,7 +1,8 @@
 using System.Security.Cryptography;
 
 /// <summary>
-/// Values the configuration's password settings produce.
+/// Values the configuration's password settings produce, and the process-wide cryptography
+/// settings: the random source and whether only FIPS-approved algorithms may be used.
 /// </summary>
 internal static class ConfigWarnings
 {
@@ -12,4 +13,28 @@ internal static class ConfigWarnings
 	{
 		return RandomNumberGenerator.GetBytes(saltSize);
 	}
+
+	/// <summary>
+	/// Cryptographically strong random bytes.
+	/// </summary>
+	public static byte[] GetRandomBytes(int length)
+	{
+		return RandomNumberGenerator.GetBytes(length);
+	}
+
+	/// <summary>
+	/// The cryptographically strong random source.
+	/// </summary>
+	public static RandomNumberGenerator wcc()
+	{
+		return RandomNumberGenerator.Create();
+	}
+
+	/// <summary>
+	/// Set when only FIPS-approved algorithms may be used. .NET here has no system-wide FIPS
+	/// policy, so it is never set.
+	/// </summary>
+	public static bool FipsMode => false;
+
+	public static bool nvb => FipsMode;
 }
