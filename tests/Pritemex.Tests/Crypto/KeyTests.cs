@@ -120,16 +120,22 @@ namespace Pritemex.Tests.Crypto
 		// public key authentication: user keys are added from authorized_keys lines and SSH2 files
 
 		[Fact]
-		public void PublicKeySection_ParsesAuthorizedKeysAndSsh2Files()
+		public void PublicKeySection_ParsesAuthorizedKeysSsh2AndPkcs8Files()
 		{
+			var path = Path.Combine(_dir, "id");
+			SshKeygen($"-q -t ecdsa -N \"\" -f {path}");
+			File.WriteAllText(path + ".pem", SshKeygen($"-e -m PKCS8 -f {path}.pub"));
+
 			var keys = Enumerable.Range(0, 2).Select(i => SshPrivateKey.Generate(SshHostKeyAlgorithm.ED25519).GetSshPublicKey()).ToArray();
 			var authorizedKeys = "# users\n" + keys[0] + " alice@host\nno-pty " + keys[1] + "\n";
 			var ssh2 = "---- BEGIN SSH2 PUBLIC KEY ----\nComment: \"bob\"\n" + Convert.ToBase64String(keys[1].GetPublicKey()) + "\n---- END SSH2 PUBLIC KEY ----\n";
 
 			var fromLines = PublicKeySection.Load(Encoding.ASCII.GetBytes(authorizedKeys));
 			var fromSsh2 = PublicKeySection.Load(Encoding.ASCII.GetBytes(ssh2)).Single();
+			var fromPkcs8 = PublicKeySection.LoadFromFile(path + ".pem").Single();
 
 			Assert.Equal(2, fromLines.Length);
+			Assert.True(fromPkcs8.PublicKey.IsSame(new SshPublicKey(File.ReadAllBytes(path + ".pub"))));
 			Assert.True(fromLines[1].PublicKey.IsSame(keys[1]));
 			Assert.Equal("ED25519", fromSsh2.Algorithm);
 			Assert.Equal("bob", fromSsh2.Comment);
