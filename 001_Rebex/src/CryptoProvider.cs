@@ -49,7 +49,7 @@ internal class CryptoProvider : IDisposable
 			if (_key != null) return _key.KeySize;
 			if (_ed25519 != null) return _ed25519.KeySize;
 			if (_curve25519 != null) return _curve25519.KeySize;
-			if (_dh.P != null) return new BigInteger(_dh.P, true, true).GetBitLength() is long bits ? (int)bits : 0;
+			if (_dh.P != null) return (int)new BigInteger(_dh.P, true, true).GetBitLength();
 			return 0;
 		}
 	}
