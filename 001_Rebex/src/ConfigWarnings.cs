@@ -1,10 +1,9 @@
 using System.Security.Cryptography;
 
 /// <summary>
-/// Values the configuration's password settings produce, and the process-wide cryptography
-/// settings: the random source and whether only FIPS-approved algorithms may be used.
+/// Values the configuration's password settings produce.
 /// </summary>
-internal static class ConfigWarnings
+internal static partial class ConfigWarnings
 {
 	/// <summary>
 	/// A new random salt of the given size in bytes (the configured password salt size).
@@ -13,28 +12,4 @@ internal static class ConfigWarnings
 	{
 		return RandomNumberGenerator.GetBytes(saltSize);
 	}
-
-	/// <summary>
-	/// Cryptographically strong random bytes.
-	/// </summary>
-	public static byte[] GetRandomBytes(int length)
-	{
-		return RandomNumberGenerator.GetBytes(length);
-	}
-
-	/// <summary>
-	/// The cryptographically strong random source.
-	/// </summary>
-	public static RandomNumberGenerator wcc()
-	{
-		return RandomNumberGenerator.Create();
-	}
-
-	/// <summary>
-	/// Set when only FIPS-approved algorithms may be used. .NET here has no system-wide FIPS
-	/// policy, so it is never set.
-	/// </summary>
-	public static bool FipsMode => false;
-
-	public static bool nvb => FipsMode;
 }
