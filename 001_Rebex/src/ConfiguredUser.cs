@@ -52,7 +52,7 @@ public class ConfiguredUser
 	/// </summary>
 	private static ConfiguredUser ParseUser(XElement userElement, FileZillaGroup[] groups)
 	{
-		var groupName = XmlOptionReader.GetOptionValue(userElement, "group");
+		var groupName = XmlOptionReader.GetOptionValue(userElement, "Group");
 		var user = new ConfiguredUser
 		{
 			Name = userElement.Attribute("Name") switch { var v and { } => v.Value, _ => throw new ArgumentException("Missing attribute 'Name'") },
