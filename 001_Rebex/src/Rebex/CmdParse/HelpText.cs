@@ -16,8 +16,8 @@ namespace Rebex.CmdParse
 		{
 			var descriptor = new VerbDescriptor(type);
 			var sb = new StringBuilder(programName);
-			foreach (var verb in descriptor.Verbs)
-				sb.Append(' ').Append(verb.Name);
+			foreach (var place in descriptor.Places)
+				sb.Append(' ').Append(place.First().Name);
 			return sb.ToString();
 		}
 
@@ -28,7 +28,7 @@ namespace Rebex.CmdParse
 		{
 			var descriptor = new VerbDescriptor(type);
 			var sb = new StringBuilder(programName);
-			var words = descriptor.Verbs.Select(v => (v.Index, Text: v.Name))
+			var words = descriptor.Places.Select(p => (Index: p.Key, Text: string.Join("|", p.Select(v => v.Name))))
 				.Concat(descriptor.VariableVerbs.Select(v => (v.Attribute.Index, Text: "<" + v.Attribute.Name + ">")))
 				.OrderBy(w => w.Index);
 			foreach (var word in words)

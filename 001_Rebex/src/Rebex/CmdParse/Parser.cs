@@ -27,7 +27,7 @@ namespace Rebex.CmdParse
 			// The verb with the most fixed words that all match wins (so "path delete" beats "path").
 			var descriptor = descriptors
 				.Where(d => d.Verbs.Count > 0 && d.Matches(words))
-				.OrderByDescending(d => d.Verbs.Count)
+				.OrderByDescending(d => d.Places.Count)
 				.FirstOrDefault();
 
 			if (descriptor == null && words.Count == 0)
@@ -70,7 +70,7 @@ namespace Rebex.CmdParse
 			var instance = Activator.CreateInstance(descriptor.Type);
 			var given = new HashSet<PropertyInfo>();
 
-			int wordCount = descriptor.Verbs.Count;
+			int wordCount = descriptor.Places.Count;
 			foreach (var variable in descriptor.VariableVerbs)
 			{
 				int index = variable.Attribute.Index;

@@ -37,18 +37,19 @@ namespace Rebex.CmdParse
 		public List<(PropertyInfo Property, VariableVerbAttribute Attribute)> VariableVerbs { get; }
 
 		/// <summary>
-		/// Number of leading words the verb takes (fixed and variable).
+		/// The fixed verb words by their place; several names at one place are alternatives
+		/// (e.g. "filezilla" and "import-users").
 		/// </summary>
-		public int WordCount => Verbs.Count + VariableVerbs.Count;
+		public List<IGrouping<int, VerbAttribute>> Places => Verbs.GroupBy(v => v.Index).OrderBy(g => g.Key).ToList();
 
 		/// <summary>
-		/// Whether the fixed verb words stand at their places among the leading words.
+		/// Whether a name for each fixed place stands at that place among the leading words.
 		/// </summary>
 		public bool Matches(IList<string> words)
 		{
-			foreach (var verb in Verbs)
+			foreach (var place in Places)
 			{
-				if (verb.Index >= words.Count || !string.Equals(words[verb.Index], verb.Name, StringComparison.Ordinal))
+				if (place.Key >= words.Count || !place.Any(v => string.Equals(words[place.Key], v.Name, StringComparison.Ordinal)))
 					return false;
 			}
 			return true;
