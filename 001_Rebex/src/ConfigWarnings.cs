@@ -1,10 +1,19 @@
 using System.Security.Cryptography;
 
 /// <summary>
-/// Values the configuration's password settings produce.
+/// Helpers that apply configuration values: the password salt and named options of a settings
+/// object.
 /// </summary>
 internal static class ConfigWarnings
 {
+	/// <summary>
+	/// Sets the named option of a settings object (e.g. "SoftwareVersion" of the algorithm policy).
+	/// </summary>
+	public static void SetParameter(IPropertyBag settings, string name, object value)
+	{
+		settings.SetValue(name, value);
+	}
+
 	/// <summary>
 	/// A new random salt of the given size in bytes (the configured password salt size).
 	/// </summary>
