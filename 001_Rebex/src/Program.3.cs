@@ -268,11 +268,12 @@ internal static class ConfigPaths
 		// missing.
 		var accessLevel = rights.GetValueOrDefault();
 		var missingRights = new List<string>();
-		if (!accessLevel.HasFlag(FileAccessRights.Read))
+		// Only the rights the mapping needs are checked (the query reports no others).
+		if (requiredRights.HasFlag(FileAccessRights.Read) && !accessLevel.HasFlag(FileAccessRights.Read))
 			missingRights.Add("read");
-		if (!accessLevel.HasFlag(FileAccessRights.Write))
+		if (requiredRights.HasFlag(FileAccessRights.Write) && !accessLevel.HasFlag(FileAccessRights.Write))
 			missingRights.Add("write");
-		if (!accessLevel.HasFlag(FileAccessRights.Delete))
+		if (requiredRights.HasFlag(FileAccessRights.Delete) && !accessLevel.HasFlag(FileAccessRights.Delete))
 			missingRights.Add("delete");
 		// One warning lists all missing rights, for example "read, delete" when only write is
 		// granted.
