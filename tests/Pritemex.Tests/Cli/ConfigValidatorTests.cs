@@ -3,6 +3,7 @@ using FluentValidation;
 using Rebex.Security.Cryptography;
 using Rebex.SftpServer.Config.YamlConfig;
 using Rebex.SftpServer.Config.YamlConfig.Validators;
+using Rebex.SftpServer.Util.Serialization;
 using Xunit;
 
 namespace Pritemex.Tests.Cli
@@ -76,6 +77,19 @@ namespace Pritemex.Tests.Cli
 			Assert.False(server.IsValid);
 			Assert.False(access.IsValid);
 			Assert.True(validator.Validate(new LoggingSectionYaml { Server = new LoggingSectionYaml.LogSection { MaxFileCount = 0 } }).IsValid);
+		}
+
+		[Fact]
+		public void DeprecatedTopLevelUserKeys_AreMovedIntoTheUsersSection()
+		{
+			// The 1.0.4 layout: the keys stood at the top level of config.yaml.
+			const string yaml = "usernamePattern: '^[a-z]+$'\npasswordPolicy:\n  hashAlgorithm: SHA256\n  saltSize: 16\n";
+
+			var config = YamlSerialization.LoadConfig<ServerConfigurationYaml>(yaml, () => new ServerConfigurationNodeOverride(), null, "config.yaml");
+
+			Assert.Equal("^[a-z]+$", config.Users.UsernamePattern);
+			Assert.Equal(HashingAlgorithmId.SHA256, config.Users.PasswordHashAlgorithm);
+			Assert.Equal(16, config.Users.PasswordSaltSize);
 		}
 	}
 }

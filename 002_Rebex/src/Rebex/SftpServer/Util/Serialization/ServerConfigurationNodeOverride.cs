@@ -15,7 +15,7 @@ namespace Rebex.SftpServer.Util.Serialization
 		public override bool Override(object obj, string name, IParser parser, Func<IParser, Type, object> nestedObjectDeserializer)
 		{
 			// Skip for nested object.
-			if (!(obj is ServerConfiguration))
+			if (!(obj is ServerConfigurationYaml))
 				return false;
 
 			// Returning true means the key and its value have been consumed here; false leaves the
@@ -31,7 +31,7 @@ namespace Rebex.SftpServer.Util.Serialization
 					var pattern = ReadNested<string>(parser, nestedObjectDeserializer);
 					// Queued rather than applied, because Users may not be populated until the
 					// whole document is read.
-					Subscribe(sc => sc.Users.UsernamePattern = pattern);
+					Subscribe(sc => (sc.Users ??= new UsersSectionYaml()).UsernamePattern = pattern);
 					return true;
 
 				// 1.0.5: "passwordPolicy": informs user about the new "users" node.
@@ -42,10 +42,10 @@ namespace Rebex.SftpServer.Util.Serialization
 					// Only explicitly given values are moved, so an omitted field keeps the value
 					// from the "users" node or its default.
 					if (pps.HashAlgorithm.HasValue)
-						Subscribe(sc => sc.Users.PasswordHashAlgorithm = pps.HashAlgorithm.Value);
+						Subscribe(sc => (sc.Users ??= new UsersSectionYaml()).PasswordHashAlgorithm = pps.HashAlgorithm.Value);
 
 					if (pps.SaltSize.HasValue)
-						Subscribe(sc => sc.Users.PasswordSaltSize = pps.SaltSize.Value);
+						Subscribe(sc => (sc.Users ??= new UsersSectionYaml()).PasswordSaltSize = pps.SaltSize.Value);
 
 					return true;
 			}
