@@ -40,6 +40,18 @@ internal class BigEndianWriter : IDisposable
         ppq = data.Length;
     }
 
+    /// <summary>Wraps the first <paramref name="count"/> bytes of the array as the data.</summary>
+    public BigEndianWriter(byte[] data, int count)
+        : this(data, 0, count)
+    {
+    }
+
+    /// <summary>Reads and writes in the segment's range of its array.</summary>
+    public BigEndianWriter(Segment<byte> data)
+        : this(data.IsNull ? new byte[0] : data.Array, data.IsNull ? 0 : data.Offset, data.Count)
+    {
+    }
+
     public BigEndianWriter(byte[] data, int offset, int count)
     {
         if (data == null)
@@ -102,6 +114,17 @@ internal class BigEndianWriter : IDisposable
     public int Remaining => ppq - ppr;
 
     public byte[] GetBuffer() => buffer;
+
+    /// <summary>The byte at <paramref name="index"/> of the buffer, which must lie before <see cref="Length"/>.</summary>
+    public byte this[int index]
+    {
+        get
+        {
+            if (index < 0 || index >= ppq)
+                throw new ArgumentOutOfRangeException("index");
+            return buffer[index];
+        }
+    }
 
     public byte[] wlk() => buffer;
 

@@ -285,6 +285,18 @@ internal struct Segment<T> : IEnumerable<T>
 
     public static implicit operator Segment<T>(T[] array) => array == null ? default(Segment<T>) : new Segment<T>(array);
 
+    public static implicit operator ArraySegment<T>(Segment<T> segment) => segment.ToArraySegment();
+
+    /// <summary>Two segments are equal when they stand for the same range of the same array.</summary>
+    public static bool operator ==(Segment<T> left, Segment<T> right)
+        => left._array == right._array && left._offset == right._offset && left._count == right._count;
+
+    public static bool operator !=(Segment<T> left, Segment<T> right) => !(left == right);
+
+    public override bool Equals(object obj) => obj is Segment<T> && this == (Segment<T>)obj;
+
+    public override int GetHashCode() => (_array == null ? 0 : _array.GetHashCode()) ^ _offset ^ (_count << 16);
+
     public static implicit operator Segment<T>(ArraySegment<T> segment) => segment.Array == null ? default(Segment<T>) : new Segment<T>(segment.Array, segment.Offset, segment.Count);
 
     public struct Enumerator2 : IEnumerator<T>

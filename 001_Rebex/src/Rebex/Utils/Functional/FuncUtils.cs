@@ -87,6 +87,13 @@ namespace Rebex.Utils.Functional
                 return null;
             };
 
+        public static Func<Unit> ToFunc(Action action)
+            => () =>
+            {
+                action();
+                return Unit.Value;
+            };
+
         public static Func<T, Unit> ToFunc<T>(Action<T> action)
             => arg =>
             {
@@ -103,6 +110,19 @@ namespace Rebex.Utils.Functional
             }
             catch
             {
+            }
+        }
+
+        /// <summary>The function's result, or what <paramref name="onError"/> makes of its exception.</summary>
+        public static T WithExceptionGuard<T>(Func<T> func, Func<Exception, T> onError)
+        {
+            try
+            {
+                return func();
+            }
+            catch (Exception error)
+            {
+                return onError(error);
             }
         }
 
