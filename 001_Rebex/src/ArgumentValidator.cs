@@ -127,8 +127,6 @@ internal static partial class ArgumentValidator
 
 	internal static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
 
-	internal static string NewLine => Environment.NewLine;
-
 	// ---- platform ----
 
 	internal static bool IsMono => Type.GetType("Mono.Runtime") != null;
