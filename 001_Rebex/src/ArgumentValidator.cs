@@ -127,6 +127,9 @@ internal static partial class ArgumentValidator
 
 	internal static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
 
+	/// <summary>The line end of this platform, announced to SFTP clients.</summary>
+	internal static string NewLine => Environment.NewLine;
+
 	// ---- platform ----
 
 	internal static bool IsMono => Type.GetType("Mono.Runtime") != null;
