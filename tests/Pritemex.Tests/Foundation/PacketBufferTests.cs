@@ -75,6 +75,20 @@ namespace Pritemex.Tests.Foundation
         }
 
         [Fact]
+        public void KeyExchangePacketFramesMpintStringAndFlag()
+        {
+            // The packet class of the first commit writes through the writer's short names: its
+            // type byte, the exchange value as mpint, the second value as string, then the flag.
+            var packet = new GexInitExtendedPacket(new byte[] { 0x80 }, new byte[] { 1, 2 }, null);
+            var writer = new BigEndianWriter();
+            writer.WritePacket(packet);
+
+            Assert.Equal(
+                new byte[] { 32, 0, 0, 0, 2, 0x00, 0x80, 0, 0, 0, 2, 1, 2, 0 },
+                writer.ToArray());
+        }
+
+        [Fact]
         public void ReadingPastTheDataFails()
         {
             // A length field larger than what is left must not be trusted.
