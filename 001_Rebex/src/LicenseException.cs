@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// A licence does not allow what was asked for.
+/// </summary>
+internal class LicenseException : Exception
+{
+	public LicenseException(string message) : base(message)
+	{
+	}
+}
