@@ -1,0 +1,193 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Castle.MicroKernel.Registration;
+using Castle.Windsor;
+using Rebex.Net;
+using Rebex.SftpServer.Config.RuntimeConfig;
+using Rebex.SftpServer.Config.YamlConfig;
+using Rebex.SftpServer.Users;
+using Renci.SshNet;
+using Renci.SshNet.Common;
+using Xunit;
+
+namespace Pritemex.Tests.Ssh
+{
+    /// <summary>
+    /// The SSH transport of the server the program's container builds (ServerHost.StartAsync, after
+    /// the program's licence check), driven over loopback by a real client: key exchange, host key
+    /// signature, ciphers and MACs, password and public key logins, and the refusals.
+    /// </summary>
+    public class TransportTests
+    {
+        private const string UserName = "bob";
+        private const string Password = "Transport-7";
+
+        private sealed class Server : IDisposable
+        {
+            public string Dir;
+            public int Port;
+            public IDisposable Host;
+            public IWindsorContainer Container;
+
+            public void Dispose()
+            {
+                try { Host?.Dispose(); } catch { }
+                try { Container?.Dispose(); } catch { }
+                try { Directory.Delete(Dir, true); } catch { }
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static async Task<Server> StartAsync(string publicKey = null, params string[] sshSection)
+        {
+            var s = new Server();
+            s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-transport-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(s.Dir, "data");
+            string keys = Path.Combine(s.Dir, "keys");
+            Directory.CreateDirectory(root);
+            Directory.CreateDirectory(keys);
+            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("rsa", 2048), HostKeys.CreateKey("ecdsa", 256) }, keys, false);
+            s.Port = FreePort();
+
+            string config = Path.Combine(s.Dir, "config.yaml");
+            File.WriteAllText(config, string.Join("\n", new[]
+            {
+                "bindings:",
+                "  - ipAddress: 127.0.0.1",
+                "    port: " + s.Port,
+                "    sftp: true",
+                "    scp: false",
+                "keys:",
+                "  - " + keys,
+                "logging:",
+                "  server:",
+                "    location: " + Path.Combine(s.Dir, "logs"),
+                "    minLevel: Debug",
+                "  access:",
+                "    location: " + Path.Combine(s.Dir, "logs"),
+                "    minLevel: Information",
+            }.Concat(sshSection.Length == 0 ? new string[0] : new[] { "ssh:" }.Concat(sshSection.Select(l => "  " + l))).Concat(new[] { "" })));
+
+            var container = new WindsorContainer();
+            var store = new LiteDBUserStore(Path.Combine(s.Dir, "users.ldb"));
+            container.Register(
+                Component.For<YamlConfigurationRepository>().Instance(new YamlConfigurationRepository(config, false, true)),
+                Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().Instance(store));
+            ContainerSetup.RegisterServices(ContainerExtensions.RegisterServices(container));
+            s.Container = container;
+
+            var user = new User { Username = UserName };
+            user.PathMappings.Add(new PathMapping("/", root, FileAccessRights.All));
+            UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
+            if (publicKey != null)
+                user.Keys = PublicKeySection.Load(Encoding.ASCII.GetBytes(publicKey));
+            container.Resolve<UserManager>().Add(user);
+
+            s.Host = await container.Resolve<ServerHost>().StartAsync();
+            return s;
+        }
+
+        private static ConnectionInfo Password_(Server server, string password = Password)
+            => new ConnectionInfo("127.0.0.1", server.Port, UserName, new PasswordAuthenticationMethod(UserName, password)) { Timeout = TimeSpan.FromSeconds(20) };
+
+        private static string OpenSshPublicKey(SshPrivateKey key)
+            => "ssh-ed25519 " + Convert.ToBase64String(key.GetPublicKey()) + " test";
+
+        private static PrivateKeyFile OpenSshPrivateKey(SshPrivateKey key)
+        {
+            var data = new MemoryStream();
+            key.Save(data, null, KeyFormat.OpenSsh);
+            data.Position = 0;
+            return new PrivateKeyFile(data);
+        }
+
+        [Fact]
+        public async Task PasswordLogin_OpensAChannel()
+        {
+            using var server = await StartAsync();
+            using var client = new SftpClient(Password_(server));
+            client.Connect();
+
+            Assert.True(client.IsConnected);
+            Assert.Empty(client.ListDirectory("/").Where(f => f.Name != "." && f.Name != ".."));
+        }
+
+        [Fact]
+        public async Task PublicKeyLogin_AcceptsTheUsersKeyOnly()
+        {
+            var userKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ED25519);
+            var otherKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ED25519);
+            using var server = await StartAsync(OpenSshPublicKey(userKey));
+
+            using (var client = new SshClient(new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(userKey))) { Timeout = TimeSpan.FromSeconds(20) }))
+            {
+                client.Connect();
+                Assert.True(client.IsConnected);
+            }
+
+            using (var client = new SshClient(new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(otherKey))) { Timeout = TimeSpan.FromSeconds(20) }))
+                Assert.Throws<SshAuthenticationException>(() => client.Connect());
+        }
+
+        [Fact]
+        public async Task UnknownUser_IsRefused()
+        {
+            using var server = await StartAsync();
+            var info = new ConnectionInfo("127.0.0.1", server.Port, "nobody", new PasswordAuthenticationMethod("nobody", Password)) { Timeout = TimeSpan.FromSeconds(20) };
+            using var client = new SshClient(info);
+            Assert.Throws<SshAuthenticationException>(() => client.Connect());
+        }
+
+        /// <summary>
+        /// Each key exchange, cipher and MAC runs its own code: ECDH over Curve25519 and the NIST
+        /// curves, fixed and negotiated Diffie-Hellman groups, AES in counter mode with an HMAC and
+        /// AES-GCM with its own tag.
+        /// </summary>
+        [Theory]
+        [InlineData("curve25519-sha256", "aes128-ctr", "hmac-sha2-256", "ssh-rsa")]
+        [InlineData("ecdh-sha2-nistp256", "aes256-gcm@openssh.com", "hmac-sha2-512", "ecdsa-sha2-nistp256")]
+        [InlineData("diffie-hellman-group14-sha256", "aes256-ctr", "hmac-sha2-512", "rsa-sha2-512")]
+        [InlineData("diffie-hellman-group-exchange-sha256", "aes192-ctr", "hmac-sha1", "rsa-sha2-256")]
+        public async Task NegotiatedAlgorithms_CarryASession(string kex, string cipher, string mac, string hostKey)
+        {
+            using var server = await StartAsync();
+            var info = Password_(server);
+            foreach (var name in info.KeyExchangeAlgorithms.Keys.Where(k => k != kex).ToList()) info.KeyExchangeAlgorithms.Remove(name);
+            foreach (var name in info.Encryptions.Keys.Where(k => k != cipher).ToList()) info.Encryptions.Remove(name);
+            foreach (var name in info.HmacAlgorithms.Keys.Where(k => k != mac).ToList()) info.HmacAlgorithms.Remove(name);
+            foreach (var name in info.HostKeyAlgorithms.Keys.Where(k => k != hostKey).ToList()) info.HostKeyAlgorithms.Remove(name);
+
+            using var client = new SftpClient(info);
+            client.Connect();
+            client.UploadFile(new MemoryStream(new byte[70000]), "/big.bin");
+
+            Assert.Equal(kex, info.CurrentKeyExchangeAlgorithm);
+            Assert.Equal(cipher, info.CurrentServerEncryption);
+            Assert.Equal(70000, client.GetAttributes("/big.bin").Size);
+        }
+
+        [Fact]
+        public async Task ConfiguredAlgorithms_LimitWhatIsOffered()
+        {
+            using var server = await StartAsync(null, "encryptionAlgorithms: [aes128-ctr]");
+            var info = Password_(server);
+            foreach (var name in info.Encryptions.Keys.Where(k => k != "aes256-ctr").ToList()) info.Encryptions.Remove(name);
+
+            using var client = new SshClient(info);
+            Assert.Throws<SshConnectionException>(() => client.Connect());
+        }
+    }
+}
