@@ -60,10 +60,10 @@ public class ServerUser
 			{
 				// A new 64-byte random salt per account makes equal passwords hash differently.
 				_passwordSalt = ConfigWarnings.GetRandomBytes(64);
-				pha.Padding = SignatureEncoding.Asn1;
+				pha.Encoding = SignatureEncoding.Asn1;
 				// Salt goes in before the password bytes; verification must feed them in the same
 				// order.
-				pha.Update(_passwordSalt);
+				pha.Update(_passwordSalt, 0, _passwordSalt.Length);
 				_passwordHash = pha.ComputeHash(pb);
 			}
 		}
@@ -96,8 +96,8 @@ public class ServerUser
 		{
 			// Rebuilds the hash with the same algorithm, padding, salt and UTF-8 bytes as the
 			// constructor.
-			pha.Padding = SignatureEncoding.Asn1;
-			pha.Update(_passwordSalt);
+			pha.Encoding = SignatureEncoding.Asn1;
+			pha.Update(_passwordSalt, 0, _passwordSalt.Length);
 			pcb = pha.ComputeHash(pb);
 		}
 		for (int ii = 0; ii < pcb.Length; ii++)
