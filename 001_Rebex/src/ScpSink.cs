@@ -60,7 +60,7 @@ internal class ScpSink : CommandBase
         }
         separatorChars = new char[2] { paths.DirectorySeparator, paths.AltDirectorySeparator };
         wildcardChars = new char[2] { '?', '*' };
-        invalidChars = paths.GetInvalidChars();
+        invalidChars = Array.FindAll(paths.GetInvalidChars(), c => Array.IndexOf(separatorChars, c) < 0);
     }
 
     protected override void Execute()

@@ -83,12 +83,12 @@ internal class IExtensionFilter
 		allTokens.Add(option);
 	}
 
-	public IExtensionFilter(string input, Dictionary<string, string> environment, bool noOptions)
-		: this((input != null) ? new StringBuilder(input) : null, environment, noOptions)
+	public IExtensionFilter(string input, Dictionary<string, string> environment, bool parseOptions)
+		: this((input != null) ? new StringBuilder(input) : null, environment, parseOptions)
 	{
 	}
 
-	public IExtensionFilter(StringBuilder input, Dictionary<string, string> environment, bool noOptions)
+	public IExtensionFilter(StringBuilder input, Dictionary<string, string> environment, bool parseOptions)
 	{
 		if (input == null)
 		{
@@ -201,7 +201,7 @@ internal class IExtensionFilter
 					continue;
 				}
 			case '-':
-				if (!noOptions)
+				if (parseOptions)
 				{
 					if (state == TokenState.Plain)
 					{

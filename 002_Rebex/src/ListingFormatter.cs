@@ -17,7 +17,7 @@ internal static class PathFormatter {
         return text;
       }
     }
-    if (path.IndexOfAny(format.GetInvalidChars()) >= 0) {
+    if (HasInvalidName(path, format)) {
       throw new FileSystemException2(FileSystemErrorCode.InvalidPath);
     }
     return path;
@@ -62,6 +62,19 @@ internal static class PathFormatter {
       text += "/";
     }
     return text;
+  }
+
+  /// <summary>
+  /// True when a name between the separators holds a character the file system does not allow.
+  /// </summary>
+  private static bool HasInvalidName(string path, IItemEnumerator2 format) {
+    char[] invalid = format.GetInvalidChars();
+    foreach (string name in path.Split(format.DirectorySeparator, format.AltDirectorySeparator)) {
+      if (name.IndexOfAny(invalid) >= 0) {
+        return true;
+      }
+    }
+    return false;
   }
 
   private static bool IsSeparator(char c) {
