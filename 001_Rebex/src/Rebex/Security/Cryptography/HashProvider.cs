@@ -9,7 +9,7 @@ namespace Rebex.Security.Cryptography
 	public class HashProvider : IDisposable
 	{
 		private readonly HashingAlgorithmId _algorithm;
-		private IncrementalHash _hash;
+		private IHashAlgorithm _hash;
 
 		public HashProvider(HashingAlgorithmId algorithm) : this(algorithm, false)
 		{
@@ -18,28 +18,68 @@ namespace Rebex.Security.Cryptography
 		public HashProvider(HashingAlgorithmId algorithm, bool allowManaged)
 		{
 			_algorithm = algorithm;
-			_hash = IncrementalHash.CreateHash(GetName(algorithm));
+			_hash = CreateAlgorithm(algorithm, null);
 		}
 
+		private byte[] _key;
+
 		public HashingAlgorithmId Algorithm => _algorithm;
+
+		internal SignatureEncoding Encoding { get; set; }
+
+		internal SignatureEncoding hmw
+		{
+			get => Encoding;
+			set => Encoding = value;
+		}
+
+		/// <summary>
+		/// Sets the key: the hash algorithms created afterwards compute HMACs (RFC 2104) with it.
+		/// </summary>
+		public void SetKey(byte[] key)
+		{
+			_key = (byte[])key?.Clone();
+		}
+
+		public void dam(byte[] key) => SetKey(key);
+
+		/// <summary>
+		/// Creates a new hash algorithm of this kind (an HMAC when a key is set).
+		/// </summary>
+		internal IHashAlgorithm CreateHashAlgorithm() => CreateAlgorithm(_algorithm, _key);
+
+		/// <summary>
+		/// The platform's hash (or HMAC); SHA-224, which the platform lacks, is the managed SHA-256
+		/// variant.
+		/// </summary>
+		private static IHashAlgorithm CreateAlgorithm(HashingAlgorithmId algorithm, byte[] key)
+		{
+			if (algorithm == HashingAlgorithmId.SHA224 && key == null)
+				return new Sha256Algorithm(false);
+			return new IncrementalHashAlgorithm(algorithm, key);
+		}
+
+		internal IHashAlgorithm CreateHash() => CreateHashAlgorithm();
+
+		internal IHashAlgorithm dau() => CreateHashAlgorithm();
 
 		/// <summary>Hash size in bits.</summary>
 		public int HashSize => GetHashSize(_algorithm).Value * 8;
 
-		public void Update(byte[] buffer, int offset, int count) => _hash.AppendData(buffer, offset, count);
+		public void Update(byte[] buffer, int offset, int count) => _hash.Update(buffer, offset, count);
 
 		/// <summary>Returns the hash of the data given so far and starts over.</summary>
-		public byte[] ComputeHash() => _hash.GetHashAndReset();
+		public byte[] ComputeHash() => _hash.ComputeHash();
 
 		public byte[] ComputeHash(byte[] buffer) => ComputeHash(buffer, 0, buffer.Length);
 
 		public byte[] ComputeHash(byte[] buffer, int offset, int count)
 		{
-			_hash.AppendData(buffer, offset, count);
-			return _hash.GetHashAndReset();
+			_hash.Update(buffer, offset, count);
+			return _hash.ComputeHash();
 		}
 
-		public void Reset() => _hash.GetHashAndReset();
+		public void Reset() => _hash.Reset();
 
 		public static byte[] ComputeHash(HashingAlgorithmId algorithm, byte[] data)
 		{
@@ -72,6 +112,7 @@ namespace Rebex.Security.Cryptography
 			{
 				case HashingAlgorithmId.MD5:
 				case HashingAlgorithmId.SHA1:
+				case HashingAlgorithmId.SHA224:
 				case HashingAlgorithmId.SHA256:
 				case HashingAlgorithmId.SHA384:
 				case HashingAlgorithmId.SHA512:
@@ -92,6 +133,59 @@ namespace Rebex.Security.Cryptography
 				case HashingAlgorithmId.SHA512: return HashAlgorithmName.SHA512;
 				default: throw new NotSupportedException("Hash algorithm " + algorithm + " is not supported.");
 			}
+		}
+
+		/// <summary>Wraps a platform hash algorithm instance.</summary>
+		internal static IHashAlgorithm daw(HashAlgorithm algorithm) => new PlatformHashAlgorithm(algorithm);
+
+		internal static IHashAlgorithm fsb(HashAlgorithm algorithm) => daw(algorithm);
+
+		private sealed class PlatformHashAlgorithm : IHashAlgorithm
+		{
+			private readonly HashAlgorithm _hash;
+
+			public PlatformHashAlgorithm(HashAlgorithm hash)
+			{
+				_hash = hash ?? throw new ArgumentNullException(nameof(hash));
+				_hash.Initialize();
+			}
+
+			public int HashSize => _hash.HashSize;
+
+			public void Update(byte[] buffer, int offset, int count) => _hash.TransformBlock(buffer, offset, count, null, 0);
+
+			public byte[] ComputeHash()
+			{
+				_hash.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+				var result = _hash.Hash;
+				_hash.Initialize();
+				return result;
+			}
+
+			public void Reset() => _hash.Initialize();
+
+			public void Dispose() => _hash.Dispose();
+		}
+
+		private sealed class IncrementalHashAlgorithm : IHashAlgorithm
+		{
+			private readonly IncrementalHash _hash;
+
+			public IncrementalHashAlgorithm(HashingAlgorithmId algorithm, byte[] key)
+			{
+				_hash = key == null ? IncrementalHash.CreateHash(GetName(algorithm)) : IncrementalHash.CreateHMAC(GetName(algorithm), key);
+				HashSize = GetHashSize(algorithm).Value * 8;
+			}
+
+			public int HashSize { get; }
+
+			public void Update(byte[] buffer, int offset, int count) => _hash.AppendData(buffer, offset, count);
+
+			public byte[] ComputeHash() => _hash.GetHashAndReset();
+
+			public void Reset() => _hash.GetHashAndReset();
+
+			public void Dispose() => _hash.Dispose();
 		}
 
 		public void Dispose()
