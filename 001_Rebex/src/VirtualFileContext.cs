@@ -47,17 +47,17 @@ public class VirtualFileContext
     public string ReadText(bool errChannel) => runner.lsz(errChannel);
 
     /// <summary>
-    /// Returns the runner's standard output, which is this context's input side.
+    /// Returns the runner's standard input: what the client sends.
     /// </summary>
-    public Stream InputStream() => runner.StandardOutput;
+    public Stream InputStream() => runner.StandardInput;
 
     /// <summary>
-    /// Returns the runner's standard error, not its standard input.
+    /// Returns the runner's standard output: what the client receives.
     /// </summary>
-    public Stream OutputStream() => runner.StandardError;
+    public Stream OutputStream() => runner.StandardOutput;
 
     /// <summary>
-    /// Returns the runner's standard input, not its standard error.
+    /// Returns the runner's standard error: what the client receives as its error stream.
     /// </summary>
-    public Stream ErrorStream() => runner.StandardInput;
+    public Stream ErrorStream() => runner.StandardError;
 }
