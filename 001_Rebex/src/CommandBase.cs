@@ -373,9 +373,12 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 		WriteLine(format, args);
 	}
 
+	/// <summary>
+	/// Sends what was written so far.
+	/// </summary>
 	internal void xzb()
 	{
-		WriteLine();
+		FlushOutput();
 	}
 
 	#endregion

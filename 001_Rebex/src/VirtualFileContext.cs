@@ -29,13 +29,13 @@ public class VirtualFileContext
 
     public void Close() => runner.lsr();
 
-    public void WriteLineFormat(string p0, params object[] p1) => runner.xyy(p0, p1);
+    public void WriteLineFormat(string p0, params object[] p1) => runner.xzb(p0, p1);
 
-    public void WriteFormat(string p0, params object[] p1) => runner.xzb(p0, p1);
+    public void WriteFormat(string p0, params object[] p1) => runner.xyy(p0, p1);
 
-    public void WriteLine(object value) => runner.xyy(value);
+    public void WriteLine(object value) => runner.xzb(value);
 
-    public void Write(object value) => runner.xzb(value);
+    public void Write(object value) => runner.xyy(value);
 
     public void Flush() => runner.xzb();
 
