@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Ssh
             return port;
         }
 
-        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, string publicKey = null)
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, Rebex.Net.SshPublicKey publicKey = null)
         {
             var s = new Server();
             s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
@@ -110,7 +110,7 @@ namespace Pritemex.Tests.Ssh
             user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
             UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
             if (publicKey != null)
-                user.Keys = PublicKeySection.Load(Encoding.ASCII.GetBytes(publicKey));
+                user.Keys = new[] { new PublicKeySection(publicKey) };
             users.Add(user);
 
             s.Host = await container.Resolve<ServerHost>().StartAsync();
@@ -154,6 +154,29 @@ namespace Pritemex.Tests.Ssh
             client.UploadFile(new MemoryStream(new byte[] { 1, 2, 3 }), "/../../escape.bin");
             Assert.True(File.Exists(Path.Combine(server.Root, "escape.bin")));
             Assert.False(File.Exists(Path.Combine(server.Dir, "escape.bin")));
+        }
+
+        [Fact]
+        public async Task Sftp_PublicKeyLogin()
+        {
+            var key = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ED25519);
+            using var server = await StartAsync(publicKey: key.GetSshPublicKey());
+            var keyFile = new MemoryStream();
+            key.Save(keyFile, null, KeyFormat.OpenSsh);
+            keyFile.Position = 0;
+            var info = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(keyFile)));
+            using var client = new SftpClient(info);
+            client.Connect();
+            Assert.True(client.Exists("/"));
+
+            // Another key is refused.
+            var other = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ED25519);
+            var otherFile = new MemoryStream();
+            other.Save(otherFile, null, KeyFormat.OpenSsh);
+            otherFile.Position = 0;
+            var wrong = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(otherFile)));
+            using var refused = new SftpClient(wrong);
+            Assert.Throws<SshAuthenticationException>(() => refused.Connect());
         }
 
         [Fact]
