@@ -127,6 +127,7 @@ internal static partial class ArgumentValidator
 
 	internal static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
 
+	/// <summary>The line end of this platform, announced to SFTP clients.</summary>
 	internal static string NewLine => Environment.NewLine;
 
 	// ---- platform ----
