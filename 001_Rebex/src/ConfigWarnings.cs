@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 /// and the process-wide cryptography settings: the random source and whether only FIPS-approved
 /// algorithms may be used.
 /// </summary>
-internal static class ConfigWarnings
+internal static partial class ConfigWarnings
 {
 	/// <summary>
 	/// Sets the named option of a settings object (e.g. "SoftwareVersion" of the algorithm policy).

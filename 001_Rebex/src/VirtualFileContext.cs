@@ -29,13 +29,13 @@ public class VirtualFileContext
 
     public void Close() => runner.lsr();
 
-    public void WriteLineFormat(string p0, params object[] p1) => runner.xyy(p0, p1);
+    public void WriteLineFormat(string p0, params object[] p1) => runner.xzb(p0, p1);
 
-    public void WriteFormat(string p0, params object[] p1) => runner.xzb(p0, p1);
+    public void WriteFormat(string p0, params object[] p1) => runner.xyy(p0, p1);
 
-    public void WriteLine(object value) => runner.xyy(value);
+    public void WriteLine(object value) => runner.xzb(value);
 
-    public void Write(object value) => runner.xzb(value);
+    public void Write(object value) => runner.xyy(value);
 
     public void Flush() => runner.xzb();
 
@@ -47,17 +47,17 @@ public class VirtualFileContext
     public string ReadText(bool errChannel) => runner.lsz(errChannel);
 
     /// <summary>
-    /// Returns the runner's standard output, which is this context's input side.
+    /// Returns the runner's standard input: what the client sends.
     /// </summary>
-    public Stream InputStream() => runner.StandardOutput;
+    public Stream InputStream() => runner.StandardInput;
 
     /// <summary>
-    /// Returns the runner's standard error, not its standard input.
+    /// Returns the runner's standard output: what the client receives.
     /// </summary>
-    public Stream OutputStream() => runner.StandardError;
+    public Stream OutputStream() => runner.StandardOutput;
 
     /// <summary>
-    /// Returns the runner's standard input, not its standard error.
+    /// Returns the runner's standard error: what the client receives as its error stream.
     /// </summary>
-    public Stream ErrorStream() => runner.StandardInput;
+    public Stream ErrorStream() => runner.StandardError;
 }
