@@ -95,6 +95,19 @@ namespace Pritemex.Tests.Crypto
 			Assert.Single(HostKeys.LoadKeysFromLocations(new[] { _dir }));
 		}
 
+		// run: the server holds one host key of each algorithm
+
+		[Fact]
+		public void ServerHostKeys_HoldOneKeyPerAlgorithm()
+		{
+			var keys = new PrivateKeyCollection();
+			foreach (var key in HostKeys.GetDefaultHostKeys())
+				keys.Add(key);
+
+			Assert.Equal(3, keys.Count);
+			Assert.Throws<InvalidOperationException>(() => keys.Add(HostKeys.CreateKey("rsa", 1024)));
+		}
+
 		// keys written by OpenSSH in each of its formats load, with the same public key
 
 		[Theory]
