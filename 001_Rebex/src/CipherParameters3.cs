@@ -1,4 +1,5 @@
 using System;
+using Rebex.Security.Cryptography;
 
 /// <summary>
 /// Holds inputs for one secret derivation; either a header with a length, or transcript material

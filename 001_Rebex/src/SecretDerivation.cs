@@ -1,4 +1,5 @@
 using System;
+using Rebex.Security.Cryptography;
 
 internal static class SecretDerivation
 {
