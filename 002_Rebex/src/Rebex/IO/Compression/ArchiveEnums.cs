@@ -22,6 +22,7 @@ namespace Rebex.IO.Compression
 		Save = 4,
 		Close = 5,
 		GetItems = 6,
+		Validate = 7,
 	}
 
 	public enum ArchiveOperationStep : int
@@ -45,6 +46,9 @@ namespace Rebex.IO.Compression
 		DirectoryRetrieved = 17,
 		DirectoryRetrievalSkipped = 18,
 		DirectoryRetrievalFailed = 19,
+		// Saving the archive at its close, reported as one step range by ZipProgressChangedEventArgs.
+		ArchiveSaving = 20,
+		ArchiveSaved = 21,
 	}
 
 	[Flags]
