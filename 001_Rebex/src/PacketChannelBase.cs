@@ -266,7 +266,7 @@ internal abstract class PacketChannelBase : Subsystem
 			_senderClosed = true;
 			try
 			{
-				_transport.Close(null);
+				_transport.Close(0);
 			}
 			catch (Exception x)
 			{
