@@ -16,7 +16,7 @@ public class AccessPolicy : IPropertyBag
 	private static readonly string[] SupportedKex = { "curve25519-sha256", "curve25519-sha256@libssh.org", "ecdh-sha2-nistp521", "ecdh-sha2-nistp384", "ecdh-sha2-nistp256", "diffie-hellman-group-exchange-sha256", "diffie-hellman-group16-sha512", "diffie-hellman-group18-sha512", "diffie-hellman-group15-sha512", "diffie-hellman-group17-sha512", "diffie-hellman-group14-sha256", "diffie-hellman-group14-sha1", "diffie-hellman-group-exchange-sha1", "diffie-hellman-group1-sha1" };
 	private static readonly string[] SupportedHostKey = { "ssh-ed25519", "ecdsa-sha2-nistp521", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp256", "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa-sha256@ssh.com", "ssh-rsa", "ssh-dss", "x509v3-sign-rsa", "x509v3-sign-dss" };
 	private static readonly string[] SupportedEncryption = { "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "aes256-ctr", "aes192-ctr", "aes128-ctr" };
-	private static readonly string[] SupportedMac = { "hmac-sha2-256", "hmac-sha2-512", "hmac-sha1" };
+	private static readonly string[] SupportedMac = { "hmac-sha2-256-etm@openssh.com", "hmac-sha2-512-etm@openssh.com", "hmac-sha2-256", "hmac-sha2-512", "hmac-sha2-256-96-etm@openssh.com", "hmac-sha2-512-96-etm@openssh.com", "hmac-sha1-etm@openssh.com", "hmac-sha1", "hmac-sha1-96" };
 
 	private string[] kexAlgorithms;
 	private string[] hostKeyAlgorithms;
@@ -174,7 +174,7 @@ public class AccessPolicy : IPropertyBag
 		var result = new List<string>();
 		foreach (string name in Select(macAlgorithms, SupportedMac))
 		{
-			SshMacAlgorithm family = name == "hmac-sha1" ? SshMacAlgorithm.SHA1 : name == "hmac-sha2-512" ? SshMacAlgorithm.SHA512 : SshMacAlgorithm.SHA256;
+			SshMacAlgorithm family = name.StartsWith("hmac-sha1", StringComparison.Ordinal) ? SshMacAlgorithm.SHA1 : name.StartsWith("hmac-sha2-512", StringComparison.Ordinal) ? SshMacAlgorithm.SHA512 : SshMacAlgorithm.SHA256;
 			if ((AllowedMac & family) != 0)
 				result.Add(name);
 		}

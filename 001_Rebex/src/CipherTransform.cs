@@ -103,7 +103,8 @@ internal class CipherTransform
 		=> (int)(((uint)buffer[offset] << 24) | ((uint)buffer[offset + 1] << 16) | ((uint)buffer[offset + 2] << 8) | buffer[offset + 3]);
 
 	/// <summary>
-	/// AES in counter mode with an HMAC over the plain packet.
+	/// AES in counter mode with an HMAC over the plain packet, or, for the encrypt-then-MAC forms,
+	/// over the encrypted packet whose length field stays in clear.
 	/// </summary>
 	private sealed class CtrCodec : ProtocolMessage
 	{
@@ -111,6 +112,7 @@ internal class CipherTransform
 		private readonly byte[] counter;
 		private readonly byte[] keyStream;
 		private readonly MacAlgorithm mac;
+		private readonly bool etm;
 		private int sequenceNumber;
 		private bool firstBlockDone;
 
@@ -122,11 +124,12 @@ internal class CipherTransform
 			this.counter = (byte[])iv.Clone();
 			this.keyStream = new byte[16];
 			this.mac = mac;
+			this.etm = mac.IsEncryptThenMac;
 		}
 
 		public override int SequenceNumber => sequenceNumber;
 
-		public override int ExtraLength => 16;
+		public override int ExtraLength => etm ? 4 : 16;
 
 		// Blocks are always whole: SSH packets are padded to the block size.
 		private void Transform(byte[] buffer, int offset, int count)
@@ -146,6 +149,8 @@ internal class CipherTransform
 
 		public override int Decode(byte[] buffer, int offset, int count)
 		{
+			if (etm)
+				return count;
 			Transform(buffer, offset, count);
 			firstBlockDone = true;
 			return count;
@@ -154,7 +159,7 @@ internal class CipherTransform
 		public override int Encode(byte[] buffer, int offset, int count)
 		{
 			int packetLength = ReadLength(buffer, offset);
-			if (packetLength < 12 || (packetLength + 4) % 16 != 0 || packetLength > 262144)
+			if (packetLength < 12 || (packetLength + (etm ? 0 : 4)) % 16 != 0 || packetLength > 262144)
 				throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet length.");
 			return packetLength + 4 + mac.HashSize;
 		}
@@ -164,22 +169,44 @@ internal class CipherTransform
 			byte[] buffer = packet.Array;
 			int offset = packet.Offset;
 			int length = packet.Count - mac.HashSize;
-			int start = firstBlockDone ? 16 : 0;
-			Transform(buffer, offset + start, length - start);
-			firstBlockDone = false;
 			sequenceNumber++;
+			if (etm)
+			{
+				CheckMac(buffer, offset, length);
+				Transform(buffer, offset + 4, length - 4);
+			}
+			else
+			{
+				int start = firstBlockDone ? 16 : 0;
+				Transform(buffer, offset + start, length - start);
+				firstBlockDone = false;
+				CheckMac(buffer, offset, length);
+			}
+			return ExtractPayload(buffer, offset, length, out payload);
+		}
+
+		private void CheckMac(byte[] buffer, int offset, int length)
+		{
 			byte[] expected = mac.ComputeHash(sequenceNumber, buffer, offset, length);
 			if (!CryptographicOperations.FixedTimeEquals(expected, new ReadOnlySpan<byte>(buffer, offset + length, mac.HashSize)))
 				throw new SshException(false, DisconnectReason.MacError, "Invalid packet MAC.");
-			return ExtractPayload(buffer, offset, length, out payload);
 		}
 
 		public override int EncodeInto(byte[] payload, int length, byte[] output)
 		{
-			int count = Frame(payload, length, output, 16, false);
+			int count = Frame(payload, length, output, 16, etm);
 			sequenceNumber++;
-			byte[] hash = mac.ComputeHash(sequenceNumber, output, 0, count);
-			Transform(output, 0, count);
+			byte[] hash;
+			if (etm)
+			{
+				Transform(output, 4, count - 4);
+				hash = mac.ComputeHash(sequenceNumber, output, 0, count);
+			}
+			else
+			{
+				hash = mac.ComputeHash(sequenceNumber, output, 0, count);
+				Transform(output, 0, count);
+			}
 			Array.Copy(hash, 0, output, count, hash.Length);
 			return count + hash.Length;
 		}
