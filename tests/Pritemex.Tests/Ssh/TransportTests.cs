@@ -153,17 +153,18 @@ namespace Pritemex.Tests.Ssh
 
         /// <summary>
         /// Each key exchange, cipher and MAC runs its own code: ECDH over Curve25519 and the NIST
-        /// curves, fixed and negotiated Diffie-Hellman groups, AES in counter mode with an HMAC and
-        /// AES-GCM with its own tag.
+        /// curves, fixed and negotiated Diffie-Hellman groups, AES in counter mode with an HMAC
+        /// (plain and encrypt-then-MAC) and AES-GCM with its own tag. The configuration's ssh
+        /// section names what the server offers.
         /// </summary>
         [Theory]
-        [InlineData("curve25519-sha256", "aes128-ctr", "hmac-sha2-256", "ssh-rsa")]
+        [InlineData("curve25519-sha256", "aes128-ctr", "hmac-sha2-256-etm@openssh.com", "rsa-sha2-512")]
         [InlineData("ecdh-sha2-nistp256", "aes256-gcm@openssh.com", "hmac-sha2-512", "ecdsa-sha2-nistp256")]
         [InlineData("diffie-hellman-group14-sha256", "aes256-ctr", "hmac-sha2-512", "rsa-sha2-512")]
         [InlineData("diffie-hellman-group-exchange-sha256", "aes192-ctr", "hmac-sha1", "rsa-sha2-256")]
         public async Task NegotiatedAlgorithms_CarryASession(string kex, string cipher, string mac, string hostKey)
         {
-            using var server = await StartAsync();
+            using var server = await StartAsync(null, "kexAlgorithms: [" + kex + "]", "encryptionAlgorithms: [" + cipher + "]", "macAlgorithms: [" + mac + "]", "hostKeyAlgorithms: [" + hostKey + "]");
             var info = Password_(server);
             foreach (var name in info.KeyExchangeAlgorithms.Keys.Where(k => k != kex).ToList()) info.KeyExchangeAlgorithms.Remove(name);
             foreach (var name in info.Encryptions.Keys.Where(k => k != cipher).ToList()) info.Encryptions.Remove(name);
