@@ -15,7 +15,7 @@ public class AccessPolicy : IPropertyBag
 	// Algorithms this server implements, in their default order of preference.
 	private static readonly string[] SupportedKex = { "curve25519-sha256", "curve25519-sha256@libssh.org", "ecdh-sha2-nistp521", "ecdh-sha2-nistp384", "ecdh-sha2-nistp256", "diffie-hellman-group-exchange-sha256", "diffie-hellman-group16-sha512", "diffie-hellman-group18-sha512", "diffie-hellman-group15-sha512", "diffie-hellman-group17-sha512", "diffie-hellman-group14-sha256", "diffie-hellman-group14-sha1", "diffie-hellman-group-exchange-sha1", "diffie-hellman-group1-sha1" };
 	private static readonly string[] SupportedHostKey = { "ssh-ed25519", "ecdsa-sha2-nistp521", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp256", "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa-sha256@ssh.com", "ssh-rsa", "ssh-dss", "x509v3-sign-rsa", "x509v3-sign-dss" };
-	private static readonly string[] SupportedEncryption = { "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "aes256-ctr", "aes192-ctr", "aes128-ctr" };
+	private static readonly string[] SupportedEncryption = { "chacha20-poly1305@openssh.com", "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "aes256-ctr", "aes192-ctr", "aes128-ctr" };
 	private static readonly string[] SupportedMac = { "hmac-sha2-256-etm@openssh.com", "hmac-sha2-512-etm@openssh.com", "hmac-sha2-256", "hmac-sha2-512", "hmac-sha2-256-96-etm@openssh.com", "hmac-sha2-512-96-etm@openssh.com", "hmac-sha1-etm@openssh.com", "hmac-sha1", "hmac-sha1-96" };
 
 	private string[] kexAlgorithms;
@@ -162,7 +162,7 @@ public class AccessPolicy : IPropertyBag
 		var result = new List<string>();
 		foreach (string name in Select(encryptionAlgorithms, SupportedEncryption))
 		{
-			SshEncryptionAlgorithm family = name.EndsWith("-gcm@openssh.com", StringComparison.Ordinal) ? SshEncryptionAlgorithm.AESGCM : SshEncryptionAlgorithm.AES;
+			SshEncryptionAlgorithm family = name.StartsWith("chacha20", StringComparison.Ordinal) ? SshEncryptionAlgorithm.ChaCha20Poly1305 : name.EndsWith("-gcm@openssh.com", StringComparison.Ordinal) ? SshEncryptionAlgorithm.AESGCM : SshEncryptionAlgorithm.AES;
 			if ((AllowedEncryption & family) != 0)
 				result.Add(name);
 		}

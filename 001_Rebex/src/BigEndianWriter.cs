@@ -135,7 +135,7 @@ internal class BigEndianWriter : IDisposable
 
         int size = Math.Max(capacity, buffer.Length * 2);
         byte[] grown = new byte[size];
-        Buffer.BlockCopy(buffer, 0, grown, 0, ppq);
+        Buffer.BlockCopy(buffer, 0, grown, 0, buffer.Length);
         buffer = grown;
     }
 

@@ -10,6 +10,7 @@ internal class CipherTransform
 	private readonly string name;
 	private readonly bool encrypt;
 	private readonly bool gcm;
+	private readonly bool chacha;
 	private readonly int keySize;
 	private byte[] iv;
 	private byte[] key;
@@ -25,6 +26,8 @@ internal class CipherTransform
 			case "aes256-ctr": keySize = 32; break;
 			case "aes128-gcm@openssh.com": keySize = 16; gcm = true; break;
 			case "aes256-gcm@openssh.com": keySize = 32; gcm = true; break;
+			// Two ChaCha20 keys: the second encrypts the payload, the first the length field.
+			case "chacha20-poly1305@openssh.com": keySize = 64; chacha = true; break;
 			default: throw new NotSupportedException("Unsupported cipher '" + name + "'.");
 		}
 	}
@@ -34,9 +37,9 @@ internal class CipherTransform
 	public bool Encrypt => encrypt;
 
 	// Authenticated ciphers need no MAC.
-	public bool IsAuthenticated => gcm;
+	public bool IsAuthenticated => gcm || chacha;
 
-	public int IvSize => gcm ? 12 : 16;
+	public int IvSize => chacha ? 0 : gcm ? 12 : 16;
 
 	public int KeySize => keySize;
 
@@ -48,6 +51,8 @@ internal class CipherTransform
 	{
 		if (compressionLevel != null)
 			throw new NotSupportedException("Compression is not supported.");
+		if (chacha)
+			return new ChaChaCodec(previous.SequenceNumber, key);
 		if (gcm)
 			return new GcmCodec(previous.SequenceNumber, key, iv);
 		return new CtrCodec(previous.SequenceNumber, key, iv, mac);
@@ -57,6 +62,8 @@ internal class CipherTransform
 	{
 		if (compressed)
 			throw new NotSupportedException("Compression is not supported.");
+		if (chacha)
+			return new ChaChaCodec(previous.SequenceNumber, key);
 		if (gcm)
 			return new GcmCodec(previous.SequenceNumber, key, iv);
 		return new CtrCodec(previous.SequenceNumber, key, iv, mac);
@@ -289,6 +296,113 @@ internal class CipherTransform
 		public override void Close()
 		{
 			aes.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// ChaCha20-Poly1305 as OpenSSH defines it: the length field is encrypted with the first key,
+	/// the rest with the second, the packet's sequence number is the nonce, and the Poly1305 tag
+	/// (keyed from the second key's first block) covers the whole encrypted packet.
+	/// </summary>
+	private sealed class ChaChaCodec : ProtocolMessage
+	{
+		private readonly byte[] mainKey;
+		private readonly byte[] headerKey;
+		private int sequenceNumber;
+
+		public ChaChaCodec(int sequenceNumber, byte[] key)
+		{
+			this.sequenceNumber = sequenceNumber;
+			this.mainKey = new byte[32];
+			this.headerKey = new byte[32];
+			Array.Copy(key, 0, mainKey, 0, 32);
+			Array.Copy(key, 32, headerKey, 0, 32);
+		}
+
+		public override int SequenceNumber => sequenceNumber;
+
+		public override int ExtraLength => 4;
+
+		private static Org.BouncyCastle.Crypto.Engines.ChaChaEngine CreateEngine(byte[] key, int sequence, bool encrypt)
+		{
+			byte[] nonce = new byte[8];
+			nonce[4] = (byte)(sequence >> 24);
+			nonce[5] = (byte)(sequence >> 16);
+			nonce[6] = (byte)(sequence >> 8);
+			nonce[7] = (byte)sequence;
+			var engine = new Org.BouncyCastle.Crypto.Engines.ChaChaEngine(20);
+			engine.Init(encrypt, new Org.BouncyCastle.Crypto.Parameters.ParametersWithIV(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key), nonce));
+			return engine;
+		}
+
+		// The engine of the payload key, positioned at block 1; block 0 keys Poly1305.
+		private static byte[] PolyKey(Org.BouncyCastle.Crypto.Engines.ChaChaEngine engine)
+		{
+			byte[] block = new byte[64];
+			engine.ProcessBytes(new byte[64], 0, 64, block, 0);
+			byte[] polyKey = new byte[32];
+			Array.Copy(block, polyKey, 32);
+			return polyKey;
+		}
+
+		private static byte[] Tag(byte[] polyKey, byte[] buffer, int offset, int count)
+		{
+			var poly = new Org.BouncyCastle.Crypto.Macs.Poly1305();
+			poly.Init(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(polyKey));
+			poly.BlockUpdate(buffer, offset, count);
+			byte[] tag = new byte[16];
+			poly.DoFinal(tag, 0);
+			return tag;
+		}
+
+		private int DecryptLength(byte[] buffer, int offset, int sequence)
+		{
+			byte[] length = new byte[4];
+			CreateEngine(headerKey, sequence, false).ProcessBytes(buffer, offset, 4, length, 0);
+			return ReadLength(length, 0);
+		}
+
+		public override int Decode(byte[] buffer, int offset, int count) => count;
+
+		public override int Encode(byte[] buffer, int offset, int count)
+		{
+			int packetLength = DecryptLength(buffer, offset, sequenceNumber + 1);
+			if (packetLength < 8 || packetLength % 8 != 0 || packetLength > 262144)
+				throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet length.");
+			return packetLength + 4 + 16;
+		}
+
+		public override int DecodeSegment(ArraySegment<byte> packet, out byte[] payload)
+		{
+			byte[] buffer = packet.Array;
+			int offset = packet.Offset;
+			int length = packet.Count - 16;
+			sequenceNumber++;
+			var engine = CreateEngine(mainKey, sequenceNumber, false);
+			byte[] expected = Tag(PolyKey(engine), buffer, offset, length);
+			if (!CryptographicOperations.FixedTimeEquals(expected, new ReadOnlySpan<byte>(buffer, offset + length, 16)))
+				throw new SshException(false, DisconnectReason.MacError, "Invalid packet MAC.");
+			byte[] plain = new byte[length];
+			int packetLength = DecryptLength(buffer, offset, sequenceNumber);
+			plain[0] = (byte)(packetLength >> 24);
+			plain[1] = (byte)(packetLength >> 16);
+			plain[2] = (byte)(packetLength >> 8);
+			plain[3] = (byte)packetLength;
+			engine.ProcessBytes(buffer, offset + 4, length - 4, plain, 4);
+			return ExtractPayload(plain, 0, plain.Length, out payload);
+		}
+
+		public override int EncodeInto(byte[] payload, int length, byte[] output)
+		{
+			int count = Frame(payload, length, output, 8, true);
+			sequenceNumber++;
+			CreateEngine(headerKey, sequenceNumber, true).ProcessBytes(output, 0, 4, output, 0);
+			var engine = CreateEngine(mainKey, sequenceNumber, true);
+			byte[] polyKey = PolyKey(engine);
+			engine.ProcessBytes(output, 4, count - 4, output, 4);
+			byte[] tag = Tag(polyKey, output, 0, count);
+			Array.Copy(tag, 0, output, count, 16);
+			return count + 16;
 		}
 	}
 }
