@@ -266,7 +266,9 @@ internal abstract class PacketChannelBase : Subsystem
 			_senderClosed = true;
 			try
 			{
-				_transport.Close(null);
+				// The subsystem reports exit status 0 as it closes, as clients that run it as a
+				// command (scp in its SFTP mode) take a missing status for a failure.
+				_transport.Close(0);
 			}
 			catch (Exception x)
 			{
