@@ -64,7 +64,7 @@ namespace Pritemex.Tests.Ssh
             string keys = Path.Combine(s.Dir, "keys");
             Directory.CreateDirectory(s.Root);
             Directory.CreateDirectory(keys);
-            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ed25519", 0) }, keys, false);
+            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ecdsa", 256) }, keys, false);
             s.Port = FreePort();
             s.TunnelPort = FreePort();
 
@@ -159,7 +159,7 @@ namespace Pritemex.Tests.Ssh
         [Fact]
         public async Task Sftp_PublicKeyLogin()
         {
-            var key = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ED25519);
+            var key = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ECDsaNistP256);
             using var server = await StartAsync(publicKey: key.GetSshPublicKey());
             var keyFile = new MemoryStream();
             key.Save(keyFile, null, KeyFormat.OpenSsh);
@@ -170,7 +170,7 @@ namespace Pritemex.Tests.Ssh
             Assert.True(client.Exists("/"));
 
             // Another key is refused.
-            var other = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ED25519);
+            var other = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ECDsaNistP256);
             var otherFile = new MemoryStream();
             other.Save(otherFile, null, KeyFormat.OpenSsh);
             otherFile.Position = 0;
