@@ -461,5 +461,5 @@ internal class ShellChannel : Subsystem, IAuthRequest
         SendStream(null, stdout.ReadStream);
 
     private void DoSendStdErr() =>
-        SendStream(2, stderr.ReadStream);
+        SendStream(1, stderr.ReadStream);
 }
