@@ -73,7 +73,7 @@ public class SftpExecCommandHandler : IRequestHandler
 
         if (process.HasExited) return;
 
-        Log.Warning("Killing process {Process} for user {Username}.", process, session.User.Name);
+        Log.Warning("Killing process {Process} for user {Username}.", process, session.User.UserName);
         process.Kill();
     }
 
