@@ -42,7 +42,7 @@ public class ServiceInstaller
             && installArgs.StartMode != ServiceStartMode.Manual)
         {
             throw
-                ExceptionTracker.Register(
+                ExceptionTracker.LogErrorMessage(
                     new ArgumentException(
                         "Startup mode can be set only to automatic or manual. Other startup modes are not supported."));
         }
