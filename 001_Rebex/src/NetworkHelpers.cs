@@ -67,7 +67,7 @@ internal static partial class NetworkHelpers
         return new DnsEndPoint(address, port);
     }
 
-    public static Task<IPEndPoint[]> ResolveEndPoints(EndPoint endPoint) => NetworkEndPoints.ResolveEndPoints(endPoint);
+    public static Task<IPEndPoint[]> ResolveEndPoints(EndPoint endPoint) => GetIPEndPointsAsync(endPoint, false);
 
-    public static Task<IPEndPoint[]> ResolveEndPointsWithFlag(EndPoint endPoint) => NetworkEndPoints.ResolveEndPointsForBind(endPoint);
+    public static Task<IPEndPoint[]> ResolveEndPointsWithFlag(EndPoint endPoint) => GetIPEndPointsAsync(endPoint, true);
 }
