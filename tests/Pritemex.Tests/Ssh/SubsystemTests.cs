@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Ssh
             return port;
         }
 
-        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, Rebex.Net.SshPublicKey publicKey = null)
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, Rebex.Net.SshPublicKey publicKey = null, FileAccessRights rights = FileAccessRights.All)
         {
             var s = new Server();
             s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
@@ -85,6 +85,10 @@ namespace Pritemex.Tests.Ssh
                 "  access:",
                 "    location: " + Path.Combine(s.Dir, "logs"),
                 "    minLevel: Information",
+                // MACs the client of these tests speaks; the transport itself is tested elsewhere.
+                "ssh:",
+                "  macAlgorithms:",
+                "    - hmac-sha2-256",
                 "sshShell:",
                 "  enabled: " + (shell ? "true" : "false"),
                 "sshTunneling:",
@@ -94,6 +98,10 @@ namespace Pritemex.Tests.Ssh
                 "      port: " + s.TunnelPort,
                 "",
             }));
+
+            // With the shell enabled the program reads the aliases file that 'init' creates.
+            if (shell && !File.Exists(ConfigPaths.AliasesPath))
+                File.Copy(Path.Combine(ConfigPaths.ConfigFolder, ConfigPaths.AliasesDefaultFolderName), ConfigPaths.AliasesPath);
 
             // The configuration and the user store are registered first; the program's own
             // registrations keep them (OnlyNewServices), everything else is the program's.
@@ -107,7 +115,7 @@ namespace Pritemex.Tests.Ssh
 
             var users = container.Resolve<UserManager>();
             var user = new User { Username = UserName };
-            user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
+            user.PathMappings.Add(new PathMapping("/", s.Root, rights));
             UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
             if (publicKey != null)
                 user.Keys = new[] { new PublicKeySection(publicKey) };
@@ -177,6 +185,23 @@ namespace Pritemex.Tests.Ssh
             var wrong = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(otherFile)));
             using var refused = new SftpClient(wrong);
             Assert.Throws<SshAuthenticationException>(() => refused.Connect());
+        }
+
+        [Fact]
+        public async Task Sftp_ReadOnlyMapping_RefusesWritesButServesReads()
+        {
+            using var server = await StartAsync(rights: FileAccessRights.Read);
+            File.WriteAllText(Path.Combine(server.Root, "r.txt"), "read me");
+            using var client = new SftpClient(server.Connection());
+            client.Connect();
+
+            var download = new MemoryStream();
+            client.DownloadFile("/r.txt", download);
+            Assert.Equal("read me", Encoding.UTF8.GetString(download.ToArray()));
+            Assert.Throws<SftpPermissionDeniedException>(() => client.UploadFile(new MemoryStream(new byte[] { 1 }), "/w.txt"));
+            Assert.Throws<SftpPermissionDeniedException>(() => client.DeleteFile("/r.txt"));
+            Assert.False(File.Exists(Path.Combine(server.Root, "w.txt")));
+            Assert.True(File.Exists(Path.Combine(server.Root, "r.txt")));
         }
 
         [Fact]
