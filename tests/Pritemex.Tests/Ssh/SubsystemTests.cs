@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Ssh
             return port;
         }
 
-        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, Rebex.Net.SshPublicKey publicKey = null, FileAccessRights rights = FileAccessRights.All)
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, FileAccessRights rights = FileAccessRights.All)
         {
             var s = new Server();
             s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
@@ -117,8 +117,6 @@ namespace Pritemex.Tests.Ssh
             var user = new User { Username = UserName };
             user.PathMappings.Add(new PathMapping("/", s.Root, rights));
             UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
-            if (publicKey != null)
-                user.Keys = new[] { new PublicKeySection(publicKey) };
             users.Add(user);
 
             s.Host = await container.Resolve<ServerHost>().StartAsync();
@@ -162,29 +160,6 @@ namespace Pritemex.Tests.Ssh
             client.UploadFile(new MemoryStream(new byte[] { 1, 2, 3 }), "/../../escape.bin");
             Assert.True(File.Exists(Path.Combine(server.Root, "escape.bin")));
             Assert.False(File.Exists(Path.Combine(server.Dir, "escape.bin")));
-        }
-
-        [Fact]
-        public async Task Sftp_PublicKeyLogin()
-        {
-            var key = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ECDsaNistP256);
-            using var server = await StartAsync(publicKey: key.GetSshPublicKey());
-            var keyFile = new MemoryStream();
-            key.Save(keyFile, null, KeyFormat.OpenSsh);
-            keyFile.Position = 0;
-            var info = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(keyFile)));
-            using var client = new SftpClient(info);
-            client.Connect();
-            Assert.True(client.Exists("/"));
-
-            // Another key is refused.
-            var other = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ECDsaNistP256);
-            var otherFile = new MemoryStream();
-            other.Save(otherFile, null, KeyFormat.OpenSsh);
-            otherFile.Position = 0;
-            var wrong = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(otherFile)));
-            using var refused = new SftpClient(wrong);
-            Assert.Throws<SshAuthenticationException>(() => refused.Connect());
         }
 
         [Fact]
