@@ -130,14 +130,17 @@ namespace Pritemex.Tests.Ssh
             using var client = new SftpClient(server.Connection());
             client.Connect();
 
+            // Larger than one SFTP packet and one channel window, so it takes many reads and writes.
+            var content = new byte[1 << 20];
+            new Random(7).NextBytes(content);
             client.CreateDirectory("/docs");
-            client.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes("hello sftp")), "/docs/a.txt");
-            Assert.Equal("hello sftp", File.ReadAllText(Path.Combine(server.Root, "docs", "a.txt")));
-            Assert.Contains(client.ListDirectory("/docs"), f => f.Name == "a.txt" && f.Length == 10);
+            client.UploadFile(new MemoryStream(content), "/docs/a.txt");
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(server.Root, "docs", "a.txt")));
+            Assert.Contains(client.ListDirectory("/docs"), f => f.Name == "a.txt" && f.Length == content.Length);
 
             var download = new MemoryStream();
             client.DownloadFile("/docs/a.txt", download);
-            Assert.Equal("hello sftp", Encoding.UTF8.GetString(download.ToArray()));
+            Assert.Equal(content, download.ToArray());
 
             client.RenameFile("/docs/a.txt", "/docs/b.txt");
             Assert.True(File.Exists(Path.Combine(server.Root, "docs", "b.txt")));
@@ -194,8 +197,11 @@ namespace Pritemex.Tests.Ssh
             using var client = new ScpClient(server.Connection());
             client.Connect();
 
-            client.Upload(new MemoryStream(Encoding.UTF8.GetBytes("hello scp")), "/c.txt");
-            Assert.Equal("hello scp", File.ReadAllText(Path.Combine(server.Root, "c.txt")));
+            // More than the shell channel's input buffer, so the upload waits for the window.
+            var content = new byte[300000];
+            new Random(11).NextBytes(content);
+            client.Upload(new MemoryStream(content), "/c.txt");
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(server.Root, "c.txt")));
 
             File.WriteAllText(Path.Combine(server.Root, "d.txt"), "from server");
             var download = new MemoryStream();
