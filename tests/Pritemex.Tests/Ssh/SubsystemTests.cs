@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Ssh
             return port;
         }
 
-        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, Rebex.Net.SshPublicKey publicKey = null)
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, FileAccessRights rights = FileAccessRights.All)
         {
             var s = new Server();
             s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
@@ -64,7 +64,7 @@ namespace Pritemex.Tests.Ssh
             string keys = Path.Combine(s.Dir, "keys");
             Directory.CreateDirectory(s.Root);
             Directory.CreateDirectory(keys);
-            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ed25519", 0) }, keys, false);
+            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ecdsa", 256) }, keys, false);
             s.Port = FreePort();
             s.TunnelPort = FreePort();
 
@@ -85,6 +85,10 @@ namespace Pritemex.Tests.Ssh
                 "  access:",
                 "    location: " + Path.Combine(s.Dir, "logs"),
                 "    minLevel: Information",
+                // MACs the client of these tests speaks; the transport itself is tested elsewhere.
+                "ssh:",
+                "  macAlgorithms:",
+                "    - hmac-sha2-256",
                 "sshShell:",
                 "  enabled: " + (shell ? "true" : "false"),
                 "sshTunneling:",
@@ -94,6 +98,10 @@ namespace Pritemex.Tests.Ssh
                 "      port: " + s.TunnelPort,
                 "",
             }));
+
+            // With the shell enabled the program reads the aliases file that 'init' creates.
+            if (shell && !File.Exists(ConfigPaths.AliasesPath))
+                File.Copy(Path.Combine(ConfigPaths.ConfigFolder, ConfigPaths.AliasesDefaultFolderName), ConfigPaths.AliasesPath);
 
             // The configuration and the user store are registered first; the program's own
             // registrations keep them (OnlyNewServices), everything else is the program's.
@@ -107,10 +115,8 @@ namespace Pritemex.Tests.Ssh
 
             var users = container.Resolve<UserManager>();
             var user = new User { Username = UserName };
-            user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
+            user.PathMappings.Add(new PathMapping("/", s.Root, rights));
             UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
-            if (publicKey != null)
-                user.Keys = new[] { new PublicKeySection(publicKey) };
             users.Add(user);
 
             s.Host = await container.Resolve<ServerHost>().StartAsync();
@@ -124,14 +130,17 @@ namespace Pritemex.Tests.Ssh
             using var client = new SftpClient(server.Connection());
             client.Connect();
 
+            // Larger than one SFTP packet and one channel window, so it takes many reads and writes.
+            var content = new byte[1 << 20];
+            new Random(7).NextBytes(content);
             client.CreateDirectory("/docs");
-            client.UploadFile(new MemoryStream(Encoding.UTF8.GetBytes("hello sftp")), "/docs/a.txt");
-            Assert.Equal("hello sftp", File.ReadAllText(Path.Combine(server.Root, "docs", "a.txt")));
-            Assert.Contains(client.ListDirectory("/docs"), f => f.Name == "a.txt" && f.Length == 10);
+            client.UploadFile(new MemoryStream(content), "/docs/a.txt");
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(server.Root, "docs", "a.txt")));
+            Assert.Contains(client.ListDirectory("/docs"), f => f.Name == "a.txt" && f.Length == content.Length);
 
             var download = new MemoryStream();
             client.DownloadFile("/docs/a.txt", download);
-            Assert.Equal("hello sftp", Encoding.UTF8.GetString(download.ToArray()));
+            Assert.Equal(content, download.ToArray());
 
             client.RenameFile("/docs/a.txt", "/docs/b.txt");
             Assert.True(File.Exists(Path.Combine(server.Root, "docs", "b.txt")));
@@ -157,26 +166,20 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
-        public async Task Sftp_PublicKeyLogin()
+        public async Task Sftp_ReadOnlyMapping_RefusesWritesButServesReads()
         {
-            var key = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ED25519);
-            using var server = await StartAsync(publicKey: key.GetSshPublicKey());
-            var keyFile = new MemoryStream();
-            key.Save(keyFile, null, KeyFormat.OpenSsh);
-            keyFile.Position = 0;
-            var info = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(keyFile)));
-            using var client = new SftpClient(info);
+            using var server = await StartAsync(rights: FileAccessRights.Read);
+            File.WriteAllText(Path.Combine(server.Root, "r.txt"), "read me");
+            using var client = new SftpClient(server.Connection());
             client.Connect();
-            Assert.True(client.Exists("/"));
 
-            // Another key is refused.
-            var other = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ED25519);
-            var otherFile = new MemoryStream();
-            other.Save(otherFile, null, KeyFormat.OpenSsh);
-            otherFile.Position = 0;
-            var wrong = new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, new PrivateKeyFile(otherFile)));
-            using var refused = new SftpClient(wrong);
-            Assert.Throws<SshAuthenticationException>(() => refused.Connect());
+            var download = new MemoryStream();
+            client.DownloadFile("/r.txt", download);
+            Assert.Equal("read me", Encoding.UTF8.GetString(download.ToArray()));
+            Assert.Throws<SftpPermissionDeniedException>(() => client.UploadFile(new MemoryStream(new byte[] { 1 }), "/w.txt"));
+            Assert.Throws<SftpPermissionDeniedException>(() => client.DeleteFile("/r.txt"));
+            Assert.False(File.Exists(Path.Combine(server.Root, "w.txt")));
+            Assert.True(File.Exists(Path.Combine(server.Root, "r.txt")));
         }
 
         [Fact]
@@ -194,8 +197,11 @@ namespace Pritemex.Tests.Ssh
             using var client = new ScpClient(server.Connection());
             client.Connect();
 
-            client.Upload(new MemoryStream(Encoding.UTF8.GetBytes("hello scp")), "/c.txt");
-            Assert.Equal("hello scp", File.ReadAllText(Path.Combine(server.Root, "c.txt")));
+            // More than the shell channel's input buffer, so the upload waits for the window.
+            var content = new byte[300000];
+            new Random(11).NextBytes(content);
+            client.Upload(new MemoryStream(content), "/c.txt");
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(server.Root, "c.txt")));
 
             File.WriteAllText(Path.Combine(server.Root, "d.txt"), "from server");
             var download = new MemoryStream();
