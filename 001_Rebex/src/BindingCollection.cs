@@ -65,17 +65,16 @@ public class BindingCollection : ICollection<RemoteEndpoint>, IEnumerable<Remote
   /// <summary>
   /// The tests are joined by OR, so an endpoint is kept if any one of them matches. For example,
   /// Filter(addr, 22, null) keeps endpoints on addr with any port as well as endpoints on port 22
-  /// with any address. Address is compared with ==, which for IPAddress compares references, so an
-  /// equal address held in another instance does not match.
+  /// with any address. Addresses are compared by value.
   /// </summary>
   private BindingCollection Filter(IPAddress address, int port, ProtocolBase module)
   {
     BindingCollection res = new BindingCollection();
     foreach (RemoteEndpoint x in bindings)
     {
-      // A null module or address only matches an endpoint whose own Channel or Address is also
-      // null.
-      if (x.Channel == module || x.Address == address ||
+      // A null module only matches an endpoint whose own Channel is also null; a null address
+      // matches nothing.
+      if (x.Channel == module || (address != null && address.Equals(x.Address)) ||
           (x.Port == port && port > 0))
         res.bindings.Add(x);
     }
