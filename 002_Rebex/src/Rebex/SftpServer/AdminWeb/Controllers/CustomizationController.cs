@@ -36,8 +36,8 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
 
         private static string LoadCustomization(bool allowCustomization)
         {
-            if (allowCustomization && File.Exists(ConfigPaths.CustomizationPath))
-                return File.ReadAllText(ConfigPaths.CustomizationPath);
+            if (allowCustomization && System.IO.File.Exists(ConfigPaths.CustomizationPath))
+                return System.IO.File.ReadAllText(ConfigPaths.CustomizationPath);
 
             // An empty JSON object lets the client treat missing or unlicensed customization as no
             // branding.
