@@ -90,6 +90,12 @@ internal static class ArrayExtensions {
 
 
     /// <summary>
+    /// <see cref="Select{TIn, TOut}"/> under the name the web administration calls.
+    /// </summary>
+    public static TOut[] SelectArray<TIn, TOut>( this TIn[] array, Func<TIn, TOut> map ) => Select( array, map );
+
+
+    /// <summary>
     /// Maps each element and its index to another type via a map function.
     /// </summary>
     public static TOut[] SelectWithIndex<TIn, TOut>( this TIn[] array, Func<TIn, int, TOut> map )
