@@ -49,36 +49,6 @@ internal enum ToggleState
     On = 1,
 }
 
-[Flags]
-internal enum ItemFlags
-{
-    Locked = 1,
-    Hidden = 2,
-    Archived = 4,
-    ReadOnlyItem = 8,
-    Shared = 16,
-    Pinned = 32,
-    Starred = 64,
-    Flagged = 128,
-    Draft = 256,
-    Published = 512,
-    Scheduled = 1024,
-    Deleted = 2048,
-    Exported = 4096,
-    Imported = 8192,
-    Synced = 16384,
-    Cached = 65536,
-    Indexed = 131072,
-    Encoded = 262144,
-    Compressed2 = 524288,
-    Verified = 1048576,
-    Expired = 2097152,
-    Revoked = 4194304,
-    Suspended = 8388608,
-    Approved = 16777216,
-    Reviewed = 33554432,
-}
-
 internal enum SortOrder
 {
     Ascending = 0,
@@ -182,12 +152,6 @@ public enum FeatureFlags2 : long
     Tracing = 16L,
 }
 
-[Flags]
-public enum ExtensionFlags : long
-{
-    Empty = 0L,
-}
-
 /// <summary>
 /// Values are byte counts, each a multiple of 65536; Default is 0.
 /// </summary>
@@ -259,12 +223,6 @@ internal enum DeliveryState
     Queued = 0,
     Sent = 1,
     Acked = 2,
-}
-
-internal enum AuthMethod
-{
-    Password = 1,
-    PublicKey = 2,
 }
 
 internal enum SignatureMode
