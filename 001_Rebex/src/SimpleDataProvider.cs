@@ -198,9 +198,10 @@ internal class SimpleDataProvider : FileSystemBase2
 			Target target = Resolve(path);
 			if (string.IsNullOrEmpty(pattern)) pattern = "*";
 			var mounts = target.Children ?? new List<string>();
+			string directory = settings.Combine("/", path);
 			var extra = mounts
 				.Where(name => FileSystemName.MatchesSimpleExpression(pattern, name, NameComparer == StringComparer.OrdinalIgnoreCase))
-				.Select(name => VirtualDirectory(name));
+				.Select(name => MountEntry(directory, name));
 
 			if (target.PhysicalPath != null)
 				return new MergedEnumerator(local.EnumerateItems(target.PhysicalPath, pattern), mounts, extra);
@@ -248,6 +249,17 @@ internal class SimpleDataProvider : FileSystemBase2
 
 		private static ItemInfo VirtualDirectory(string name)
 			=> new ItemInfo(ItemType.Directory, null, name, null, null, null, null);
+
+		/// <summary>
+		/// A mount listed in its parent: the mounted directory's own flags and times when the disk
+		/// has it, under the mount's name.
+		/// </summary>
+		private ItemInfo MountEntry(string directory, string name)
+		{
+			ItemInfo info = GetItemInfo(settings.Combine(directory, name));
+			if (info == null || (info.Fields & ItemFields.CreationTime) == 0) return VirtualDirectory(name);
+			return new ItemInfo(info.Type, info.Flags, name, null, info.CreationTime, info.LastWriteTime, info.LastAccessTime);
+		}
 	}
 
 	/// <summary>
