@@ -104,7 +104,7 @@ namespace Pritemex.Tests.Ssh
             => new ConnectionInfo("127.0.0.1", server.Port, UserName, new PasswordAuthenticationMethod(UserName, password)) { Timeout = TimeSpan.FromSeconds(20) };
 
         private static string OpenSshPublicKey(SshPrivateKey key)
-            => "ssh-ed25519 " + Convert.ToBase64String(key.GetPublicKey()) + " test";
+            => "ecdsa-sha2-nistp256 " + Convert.ToBase64String(key.GetPublicKey()) + " test";
 
         private static PrivateKeyFile OpenSshPrivateKey(SshPrivateKey key)
         {
@@ -121,15 +121,47 @@ namespace Pritemex.Tests.Ssh
             using var client = new SftpClient(Password_(server));
             client.Connect();
 
-            Assert.True(client.IsConnected);
-            Assert.Empty(client.ListDirectory("/").Where(f => f.Name != "." && f.Name != ".."));
+            client.UploadFile(new MemoryStream(Encoding.ASCII.GetBytes("over ssh")), "/a.txt");
+            Assert.Contains(client.ListDirectory("/"), f => f.Name == "a.txt" && f.Length == 8);
+        }
+
+        /// <summary>
+        /// Debian's OpenSSH keeps many SFTP writes in flight, so the server's channel and packet
+        /// buffers fill, grow and are compacted while data keeps arriving.
+        /// </summary>
+        [Fact]
+        public async Task OpenSshScp_CarriesALargeFileBothWays()
+        {
+            var userKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ECDsaNistP256);
+            using var server = await StartAsync(OpenSshPublicKey(userKey));
+            string keyFile = Path.Combine(server.Dir, "id_client");
+            userKey.Save(keyFile, null, KeyFormat.OpenSsh);
+            string source = Path.Combine(server.Dir, "source.bin");
+            string copy = Path.Combine(server.Dir, "copy.bin");
+            var data = new byte[20 * 1024 * 1024];
+            new Random(7).NextBytes(data);
+            File.WriteAllBytes(source, data);
+
+            string options = "-i " + keyFile + " -o IdentitiesOnly=yes -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -P " + server.Port + " ";
+            Assert.Equal(0, Run("scp", options + source + " " + UserName + "@127.0.0.1:/large.bin"));
+            Assert.Equal(0, Run("scp", options + UserName + "@127.0.0.1:/large.bin " + copy));
+
+            Assert.True(data.AsSpan().SequenceEqual(File.ReadAllBytes(copy)));
+        }
+
+        private static int Run(string program, string arguments)
+        {
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments) { RedirectStandardError = true, RedirectStandardOutput = true });
+            process.StandardError.ReadToEnd();
+            process.WaitForExit(120000);
+            return process.ExitCode;
         }
 
         [Fact]
         public async Task PublicKeyLogin_AcceptsTheUsersKeyOnly()
         {
-            var userKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ED25519);
-            var otherKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ED25519);
+            var userKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ECDsaNistP256);
+            var otherKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ECDsaNistP256);
             using var server = await StartAsync(OpenSshPublicKey(userKey));
 
             using (var client = new SshClient(new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(userKey))) { Timeout = TimeSpan.FromSeconds(20) }))
