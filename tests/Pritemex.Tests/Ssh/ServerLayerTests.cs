@@ -147,6 +147,29 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
+        public async Task Stopping_EndsOpenSessionsAndListening()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pritemex-layer-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using var server = await StartAsync(new string[0], new PathMapping("/", dir, FileAccessRights.All));
+                using var sftp = server.Sftp();
+                sftp.Connect();
+                sftp.ListDirectory("/");
+
+                server.Host.Dispose();
+
+                Assert.ThrowsAny<Exception>(() => sftp.ListDirectory("/"));
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, server.Port));
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+
+        [Fact]
         public async Task IPFilter_DeniedClientIsDroppedBeforeLogin()
         {
             string dir = Path.Combine(Path.GetTempPath(), "pritemex-layer-data-" + Guid.NewGuid().ToString("N"));
