@@ -61,7 +61,7 @@ namespace Rebex.SftpServer.AdminWeb
 
 		private static ServiceInstaller GetServiceInstaller()
 		{
-			var container = new WindsorContainer().RegisterServices();
+			var container = ContainerExtensions.RegisterServices(new WindsorContainer());
 			return container.Kernel.ResolveNamedService<ServiceInstaller>("PritemexWebAdministration");
 		}
 
