@@ -8,12 +8,12 @@ internal class PathAlias
     public PathAlias(NodePath realPath, NodePath aliasPath)
     {
         // Both paths are checked the same way, and each failure names the argument that caused it.
-        if (NodePath.gbq(realPath))
+        if (NodePath.IsRootOrNull(realPath))
         {
             throw new ArgumentException(nameof(realPath));
         }
 
-        if (NodePath.gbq(aliasPath))
+        if (NodePath.IsRootOrNull(aliasPath))
         {
             throw new ArgumentException(nameof(aliasPath));
         }
