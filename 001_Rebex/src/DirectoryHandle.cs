@@ -1,0 +1,6 @@
+/// <summary>
+/// A file node.
+/// </summary>
+internal interface DirectoryHandle : VfsNode
+{
+}
