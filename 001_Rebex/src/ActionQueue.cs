@@ -126,7 +126,7 @@ internal class ActionQueue : IDisposable
                 return;
             }
 
-            using (FspOperationContext.Enter(context))
+            using (FspOperationContext.Duplicate(context))
             {
                 action();
             }

@@ -12,7 +12,7 @@ internal class CallContext : ICallContextProvider, IDisposable
 	/// <summary>
 	/// Each thread gets its own dictionary, created on first access.
 	/// </summary>
-	private readonly PerThreadValue<Dictionary<string, object>> store = new PerThreadValue<Dictionary<string, object>>(() => new Dictionary<string, object>());
+	private readonly ReentrancyCounter<Dictionary<string, object>> store = new ReentrancyCounter<Dictionary<string, object>>(() => new Dictionary<string, object>());
 
 	/// <summary>
 	/// Get the context value associated with the specified <paramref name="key"/>, or the default value.

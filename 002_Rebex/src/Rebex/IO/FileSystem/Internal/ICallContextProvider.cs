@@ -7,8 +7,8 @@ namespace Rebex.IO.FileSystem.Internal
 		/// <summary>
 		/// Reads are typed through T, while writes take any object.
 		/// </summary>
-		T GetContextValue<T>(string key);
+		T GetValue<T>(string key);
 
-		void SetContextValue(string key, object value);
+		void SetValue(string key, object value);
 	}
 }
