@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Castle.Core;
 using Castle.MicroKernel;
 using Castle.Windsor;
 using Microsoft.AspNetCore.Hosting;
@@ -105,14 +106,19 @@ namespace Rebex.SftpServer.AdminWeb
 
 			services.AddSingleton<XsrfCookieFilter>();
 
-			var serviceTypes = container.Kernel.GetAssignableHandlers(typeof(object))
-				.SelectMany(h => h.ComponentModel.Services)
-				.Distinct()
-				.Where(t => !services.Any(s => s.ServiceType == t))
-				.ToArray();
-
-			foreach (var type in serviceTypes)
-				services.AddTransient(type, _ => container.Resolve(type));
+			// A singleton of the container (its default lifestyle) stays one here, so the host does not
+			// dispose it at the end of a request.
+			var handlers = container.Kernel.GetAssignableHandlers(typeof(object));
+			foreach (var handler in handlers)
+			{
+				foreach (var type in handler.ComponentModel.Services.Where(t => !services.Any(s => s.ServiceType == t)).ToArray())
+				{
+					if (handler.ComponentModel.LifestyleType == LifestyleType.Singleton || handler.ComponentModel.LifestyleType == LifestyleType.Undefined)
+						services.AddSingleton(type, _ => container.Resolve(type));
+					else
+						services.AddTransient(type, _ => container.Resolve(type));
+				}
+			}
 		}
 	}
 }
