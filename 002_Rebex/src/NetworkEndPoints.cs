@@ -39,7 +39,7 @@ internal static class NetworkEndPoints
 	}
 
 	/// <summary>
-	/// Distincts the socket information.
+	/// Finds the endpoints that overlap an endpoint given before them.
 	/// </summary>
 	/// <param name="endpoints">The endpoints.</param>
 	/// <returns></returns>
@@ -59,11 +59,11 @@ internal static class NetworkEndPoints
 
 			foreach (var endPoint in endpoints[i])
 			{
-				// An endpoint is kept only if no endpoint seen before it, from any group, has the
-				// same port and an equivalent address, so the first occurrence wins.
+				// An endpoint is returned when an endpoint seen before it, from any group, has the
+				// same port and an equivalent address, so each overlap is reported at the later one.
 				var differentEndPoint = processedSockets.Any(socket => socket.Port == endPoint.Port && AddressesEquivalent(socket.Address, endPoint.Address));
 
-				if (!differentEndPoint)
+				if (differentEndPoint)
 				{
 					distinctSockets.Add((i, endPoint));
 				}

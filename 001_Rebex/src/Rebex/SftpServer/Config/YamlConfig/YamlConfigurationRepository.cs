@@ -101,7 +101,7 @@ namespace Rebex.SftpServer.Config.YamlConfig
       /// Without overwrite, an existing config file is left alone and the returned task is already
       /// complete.
       /// </summary>
-      public Task Reset(bool overwrite)
+      public async Task Reset(bool overwrite)
       {
          var save = overwrite || !File.Exists(ConfigPaths.ConfigPath);
 
@@ -114,7 +114,14 @@ namespace Rebex.SftpServer.Config.YamlConfig
             File.Copy(ConfigPaths.AliasesDefaultPath, ConfigPaths.ConfigPath, overwrite);
          }
 
-         return waitForFileSave;
+         // A copy that leaves the content as it was raises no change, so the wait gives up quietly.
+         try
+         {
+            await waitForFileSave.ConfigureAwait(false);
+         }
+         catch (TimeoutException)
+         {
+         }
       }
 
       private static ServerConfigurationYaml ParseServerConfiguration(byte[] configuration)
