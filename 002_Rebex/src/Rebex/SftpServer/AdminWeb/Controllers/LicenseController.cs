@@ -117,8 +117,17 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
         [ValidateAntiForgeryToken]
         public async Task<object> SwitchToFree()
         {
-            // The bundled free license replaces the current one, checked like any other update.
-            await _licenseProvider.SaveLicenseAsync(System.IO.File.ReadAllText(ConfigPaths.LicenseFreePath));
+            // The bundled free license replaces the current one, checked like any other update; a
+            // license that fails is reported as the update reports it.
+            try
+            {
+                await _licenseProvider.SaveLicenseAsync(System.IO.File.ReadAllText(ConfigPaths.LicenseFreePath));
+            }
+            catch (Exception ex)
+            {
+                ModelState.AddModelError(nameof(UpdateLicenseModel.License), ex.Message);
+                return BadRequest(ModelState);
+            }
             return Get();
         }
 
