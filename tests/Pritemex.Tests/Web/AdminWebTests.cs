@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -47,7 +48,7 @@ namespace Pritemex.Tests.Web
 
 			// The user is made as the server's "user add --webadmin" makes it.
 			var users = _host.Services.GetRequiredService<UserManager>();
-			var user = new User { Username = AdminName };
+			var user = new User(AdminName);
 			users.SetUserPassword(user, AdminPassword);
 			user.Roles.Add("webadmin");
 			users.Add(user);
@@ -59,6 +60,7 @@ namespace Pritemex.Tests.Web
 		{
 			_host.StopAsync().GetAwaiter().GetResult();
 			_host.Dispose();
+			ConfigPaths.AppDirectory = null;
 		}
 	}
 
@@ -107,6 +109,7 @@ namespace Pritemex.Tests.Web
 		public void Dispose() => _http.Dispose();
 	}
 
+	[Collection("ConfigFolder")]
 	public class AdminWebTests : IClassFixture<AdminWebHost>
 	{
 		private readonly AdminWebHost _host;
@@ -133,6 +136,8 @@ namespace Pritemex.Tests.Web
 			Assert.Equal(AdminWebHost.AdminName, current.GetProperty("username").GetString());
 
 			await client.SendAsync(HttpMethod.Post, "Auth/Logout");
+			var currentAfter = await client.SendAsync(HttpMethod.Get, "Auth/CurrentUser");
+			Assert.Equal("", await currentAfter.Content.ReadAsStringAsync());
 			var after = await client.SendAsync(HttpMethod.Get, "Api/GetUsers");
 			Assert.False(after.IsSuccessStatusCode);
 		}
@@ -187,14 +192,58 @@ namespace Pritemex.Tests.Web
 		}
 
 		[Fact]
-		public async Task ApiConfiguration_GetsAndSavesConfiguration()
+		public async Task ApiConfiguration_SavesAndResetsConfiguration()
 		{
 			using var client = await LoggedInAsync();
-			var config = await client.JsonAsync(HttpMethod.Get, "Api/GetConfiguration");
-			Assert.True(config.TryGetProperty("bindings", out _));
+			var config = JsonNode.Parse((await client.JsonAsync(HttpMethod.Get, "Api/GetConfiguration")).GetRawText());
+			var threshold = (int)config["accountLockout"]["threshold"];
+			config["accountLockout"]["threshold"] = threshold + 1;
+			// The algorithm lists are sent as the suite the configuration file names.
+			foreach (var list in new[] { "encryptionAlgorithms", "hostKeyAlgorithms", "kexAlgorithms", "macAlgorithms" })
+				config["ssh"][list] = new JsonArray("__MODERN");
 
-			var save = await client.SendAsync(HttpMethod.Post, "Api/SaveConfiguration", JsonSerializer.Deserialize<object>(config.GetRawText()));
-			Assert.Equal(HttpStatusCode.OK, save.StatusCode);
+			await client.JsonAsync(HttpMethod.Post, "Api/SaveConfiguration", config);
+			var saved = await client.JsonAsync(HttpMethod.Get, "Api/GetConfiguration");
+			Assert.Equal(threshold + 1, saved.GetProperty("accountLockout").GetProperty("threshold").GetInt32());
+
+			Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(HttpMethod.Post, "Api/ResetConfiguration", true)).StatusCode);
+			var reset = await client.JsonAsync(HttpMethod.Get, "Api/GetConfiguration");
+			Assert.Equal(threshold, reset.GetProperty("accountLockout").GetProperty("threshold").GetInt32());
+		}
+
+		[Fact]
+		public async Task ApiConfiguration_RefusesOverlappingBindings()
+		{
+			using var client = await LoggedInAsync();
+			var config = JsonNode.Parse((await client.JsonAsync(HttpMethod.Get, "Api/GetConfiguration")).GetRawText());
+			foreach (var list in new[] { "encryptionAlgorithms", "hostKeyAlgorithms", "kexAlgorithms", "macAlgorithms" })
+				config["ssh"][list] = new JsonArray("__MODERN");
+			config["bindings"] = new JsonArray(
+				new JsonObject { ["address"] = "127.0.0.1", ["port"] = 2222, ["sftp"] = true },
+				new JsonObject { ["address"] = "127.0.0.1", ["port"] = 2222, ["sftp"] = true });
+
+			var response = await client.SendAsync(HttpMethod.Post, "Api/SaveConfiguration", config);
+			Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+			var errors = await response.Content.ReadAsStringAsync();
+			Assert.Contains("Bindings[1].Address", errors);
+			Assert.DoesNotContain("Bindings[0].Address", errors);
+		}
+
+		[Fact]
+		public async Task ApiConfiguration_LoadsKeysAndParsesPublicKey()
+		{
+			using var client = await LoggedInAsync();
+			var keyFile = Path.Combine(ConfigPaths.ConfigFolder, "web-test-key");
+			var key = Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.RSA, 2048);
+			key.Save(keyFile, null, KeyFormat.OpenSsh);
+
+			var group = await client.JsonAsync(HttpMethod.Post, "Api/LoadKeys", keyFile);
+			Assert.Single(group.GetProperty("associatedKeys").EnumerateArray());
+
+			var parsed = await client.JsonAsync(HttpMethod.Post, "Api/ParsePublicKey", Encoding.ASCII.GetBytes("ssh-rsa " + Convert.ToBase64String(key.GetPublicKey()) + " web-test"));
+			Assert.Equal("RSA", parsed[0].GetProperty("algorithm").GetString());
+			var bad = await client.SendAsync(HttpMethod.Post, "Api/ParsePublicKey", new byte[] { 1, 2, 3 });
+			Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
 		}
 
 		[Fact]
@@ -211,11 +260,17 @@ namespace Pritemex.Tests.Web
 		}
 
 		[Fact]
-		public async Task Log_ListsDatesOfWebLog()
+		public async Task Log_ListsDatesAndReturnsServerLog()
 		{
 			using var client = await LoggedInAsync();
-			var dates = await client.JsonAsync(HttpMethod.Get, "Log/GetDates?logType=WebAdmin");
-			Assert.Equal(JsonValueKind.Array, dates.ValueKind);
+			var logs = ConfigPaths.ResolveInAppDirectory("logs");
+			Directory.CreateDirectory(logs);
+			File.WriteAllText(Path.Combine(logs, "pritemex-server-20240131.log"), "server started");
+
+			var dates = await client.JsonAsync(HttpMethod.Get, "Log/GetDates?logType=Server");
+			Assert.Contains(dates.EnumerateArray(), d => d.GetDateTime() == new DateTime(2024, 1, 31));
+			var log = await client.SendAsync(HttpMethod.Get, "Log/GetLog?logType=Server&date=2024-01-31");
+			Assert.Equal("server started", await log.Content.ReadAsStringAsync());
 		}
 
 		[Fact]
