@@ -1,7 +1,7 @@
 /// <summary>
-/// Licence check of the library components the program is built from. The components run here
-/// under the program's own licence, which the program checks before it runs the server (`run`);
-/// what a component hands in is only its descriptor.
+/// Licence check of the library components the program is built from: a component's descriptor
+/// carries the outcome its build was licensed with. The program's own licence is checked before it
+/// runs the server (`run`).
 /// </summary>
 internal static partial class LicenseChecker
 {
@@ -12,5 +12,7 @@ internal static partial class LicenseChecker
 	{
 		if (product == null)
 			throw new LicenseException("No product information is available for the licence check.");
+		if (product.Outcome != Outcome.Success)
+			throw new LicenseException(product.Name + " is not licensed.");
 	}
 }
