@@ -56,6 +56,17 @@ namespace Pritemex.Tests.Web
 
 		public int Port { get; }
 
+		/// <summary>Adds a user as the server's "user add" does.</summary>
+		public void AddUser(string name, string password, bool webadmin)
+		{
+			var users = _host.Services.GetRequiredService<UserManager>();
+			var user = new User(name);
+			users.SetUserPassword(user, password);
+			if (webadmin)
+				user.Roles.Add("webadmin");
+			users.Add(user);
+		}
+
 		public void Dispose()
 		{
 			_host.StopAsync().GetAwaiter().GetResult();
@@ -152,6 +163,36 @@ namespace Pritemex.Tests.Web
 
 			var noToken = await client.SendAsync(HttpMethod.Post, "Auth/Login", new { username = AdminWebHost.AdminName, password = AdminWebHost.AdminPassword }, withToken: false);
 			Assert.Equal(HttpStatusCode.BadRequest, noToken.StatusCode);
+		}
+
+		[Fact]
+		public async Task Auth_RefusesUserWithoutWebadminRole()
+		{
+			_host.AddUser("plainuser", "pw-plain", webadmin: false);
+			using var client = new AdminWebClient(_host.Port);
+			var response = await client.LoginAsync("plainuser", "pw-plain");
+			Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+			Assert.Contains("does not have webadmin privileges", await response.Content.ReadAsStringAsync());
+		}
+
+		[Fact]
+		public async Task Auth_LocksAccountAfterFailedLoginsUntilUnlocked()
+		{
+			_host.AddUser("lockme", "pw-lock", webadmin: true);
+			using var client = new AdminWebClient(_host.Port);
+			for (var i = 0; i < 10; i++)
+				await client.LoginAsync("lockme", "wrong");
+
+			var locked = await client.LoginAsync("lockme", "pw-lock");
+			Assert.Contains("Account is currently locked", await locked.Content.ReadAsStringAsync());
+
+			using var admin = await LoggedInAsync();
+			var users = await admin.JsonAsync(HttpMethod.Get, "Api/GetUsers");
+			Assert.True(users.EnumerateArray().Single(u => u.GetProperty("username").GetString() == "lockme").GetProperty("isLocked").GetBoolean());
+			Assert.Equal(HttpStatusCode.OK, (await admin.SendAsync(HttpMethod.Post, "Api/UnlockUser", "lockme")).StatusCode);
+
+			var unlocked = await client.LoginAsync("lockme", "pw-lock");
+			Assert.Equal(HttpStatusCode.OK, unlocked.StatusCode);
 		}
 
 		[Fact]
