@@ -98,7 +98,7 @@ internal abstract class ArchiveStreamBase : NonClosingStream
             Seek(destination + length, SeekOrigin.Begin);
             Write(buffer, 0, count);
             if (processor != null)
-                processor.ifv(processorArg, count);
+                processor.ReportProgress(processorArg, count);
         }
         while (length > 0);
     }
@@ -123,7 +123,7 @@ internal abstract class ArchiveStreamBase : NonClosingStream
             Write(buffer, 0, count);
             offset += count;
             if (processor != null)
-                processor.ifv(processorArg, count);
+                processor.ReportProgress(processorArg, count);
         }
         while (offset < length);
     }

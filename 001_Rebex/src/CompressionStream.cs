@@ -222,9 +222,9 @@ internal class CompressionStream : Stream
 					// early finishes the engine instead of raising an error.
 					n = m_substream.Read(m_buffer, 0, m_buffer.Length);
 					if (n <= 0)
-						m_algorithm.Feed(m_buffer, 0, 0, FlushMode.Finish);
+						m_algorithm.SetInput(m_buffer, 0, 0, FlushMode.Finish);
 					else
-						m_algorithm.Feed(m_buffer, 0, n, FlushMode.None);
+						m_algorithm.SetInput(m_buffer, 0, n, FlushMode.None);
 					continue;
 
 				case CompressorState.Error2:
@@ -241,7 +241,7 @@ internal class CompressionStream : Stream
 			}
 			// Output is copied only in the Error2 state. The loop ends when count reaches 0 or the
 			// engine reaches FinishPending.
-			n = m_algorithm.Output(buffer, offset, count);
+			n = m_algorithm.Process(buffer, offset, count);
 			offset += n;
 			count -= n;
 			total += n;
@@ -280,7 +280,7 @@ internal class CompressionStream : Stream
 		// Cleared around the engine calls so that if Feed or WriteOutput throws, Dispose does not
 		// finish an engine left partway through a write.
 		m_needsFinish = false;
-		m_algorithm.Feed(buffer, offset, count, FlushMode.None);
+		m_algorithm.SetInput(buffer, offset, count, FlushMode.None);
 		WriteOutput();
 		m_needsFinish = true;
 	}
@@ -293,7 +293,7 @@ internal class CompressionStream : Stream
 	{
 		while (m_algorithm.State == CompressorState.Error2)
 		{
-			int n = m_algorithm.Output(m_buffer, 0, m_buffer.Length);
+			int n = m_algorithm.Process(m_buffer, 0, m_buffer.Length);
 			if (n <= 0)
 			{
 				continue;
@@ -315,7 +315,7 @@ internal class CompressionStream : Stream
 		m_needsFinish = false;
 		// A Sync flush makes the engine emit what has been fed so far, and only then is the inner
 		// stream flushed.
-		m_algorithm.Feed(m_buffer, 0, 0, FlushMode.Sync);
+		m_algorithm.SetInput(m_buffer, 0, 0, FlushMode.Sync);
 		WriteOutput();
 		m_substream.Flush();
 		m_needsFinish = true;
@@ -327,7 +327,7 @@ internal class CompressionStream : Stream
 	/// </summary>
 	internal void FinishCompression()
 	{
-		m_algorithm.Feed(m_buffer, 0, 0, FlushMode.Finish);
+		m_algorithm.SetInput(m_buffer, 0, 0, FlushMode.Finish);
 		WriteOutput();
 	}
 
@@ -389,7 +389,7 @@ internal class CompressionStream : Stream
 		// so no closing data is written in those cases.
 		if (CanWrite && m_needsFinish)
 			FinishCompression();
-		m_substream.Release();
+		m_substream.Dispose();
 	}
 
 	#endregion

@@ -180,7 +180,7 @@ internal class DecompressionStream : Stream
 						// engine still wants input is an error, not an end of data.
 						if (n <= 0)
 							throw new InvalidOperationException("Data does not end properly.");
-						m_algorithm.Feed(m_buffer, 0, n, FlushMode.None);
+						m_algorithm.SetInput(m_buffer, 0, n, FlushMode.None);
 						continue;
 					}
 
@@ -198,7 +198,7 @@ internal class DecompressionStream : Stream
 			}
 			// count shrinks only by what Output returns. The loop leaves through the break below
 			// once the caller's range is full.
-			n = m_algorithm.Output(buffer, offset, count);
+			n = m_algorithm.Process(buffer, offset, count);
 			offset += n;
 			count -= n;
 			YW += n;
@@ -235,7 +235,7 @@ internal class DecompressionStream : Stream
 		if (count == 0)
 			return;
 
-		m_algorithm.Feed(buffer, offset, count, FlushMode.None);
+		m_algorithm.SetInput(buffer, offset, count, FlushMode.None);
 		WriteOutput();
 	}
 
@@ -244,7 +244,7 @@ internal class DecompressionStream : Stream
 		// Copies engine output to the inner stream for as long as the engine stays in Error2.
 		while (m_algorithm.State == CompressorState.Error2)
 		{
-			int n = m_algorithm.Output(m_buffer, 0, m_buffer.Length);
+			int n = m_algorithm.Process(m_buffer, 0, m_buffer.Length);
 			if (n <= 0)
 			{
 				continue;
@@ -313,7 +313,7 @@ internal class DecompressionStream : Stream
 	{
 		// The inner stream is released only when called from Dispose, not from a finalizer.
 		if (disposing)
-			m_substream.Release();
+			m_substream.Dispose();
 	}
 
 	#endregion
