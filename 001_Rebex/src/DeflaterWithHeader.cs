@@ -93,6 +93,11 @@ internal class DeflaterWithHeader : ICompressor
 
 		public bool Starved;
 
+		/// <summary>
+		/// The most bytes one read returns, so that a decompressor can be kept from reading past the end of its data.
+		/// </summary>
+		public int MaxRead = int.MaxValue;
+
 		public int Available
 		{
 			get { return end - start; }
@@ -124,7 +129,7 @@ internal class DeflaterWithHeader : ICompressor
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			int n = Math.Min(count, end - start);
+			int n = Math.Min(Math.Min(count, MaxRead), end - start);
 			if (n == 0)
 			{
 				Starved = true;

@@ -1,19 +1,23 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 
 /// <summary>
-/// GZip decompressor (RFC 1952) on top of <see cref="GZipStream"/>; the member header's file name,
-/// time and comment are read from the input as it arrives.
+/// GZip decompressor (RFC 1952): reads the member header (file name, time, comment), inflates the
+/// Deflate data a byte at a time so that none of the trailer is taken, and checks the CRC-32 and
+/// length of the trailer.
 /// </summary>
 internal class GzipInflater : DeflaterWithHeader
 {
+	private readonly Crc32 crc = new Crc32();
+	private long length;
 	private bool headerRead;
 	private bool started;
+	private bool dataEnded;
 
 	public GzipInflater() : base(false, null)
 	{
+		Input.MaxRead = 1;
 	}
 
 	public string FileName { get; private set; }
@@ -23,28 +27,49 @@ internal class GzipInflater : DeflaterWithHeader
 	public string Comment { get; private set; }
 
 	/// <summary>
-	/// True until data of the member has been read.
+	/// True until data of the member has been read, and again once the member has ended.
 	/// </summary>
 	public bool IsAtHeader
 	{
-		get { return !started; }
-	}
-
-	protected override Stream CreateStream(Stream source)
-	{
-		return new GZipStream(source, CompressionMode.Decompress, true);
+		get { return !started || state == CompressorState.FinishPending; }
 	}
 
 	public override int Process(byte[] buffer, int offset, int count)
 	{
-		if (!headerRead && state == CompressorState.Error2 && !TryReadHeader())
+		if (state != CompressorState.Error2)
+			throw new InvalidOperationException("Process method can be called only when State is CompressorState.MoreOutput.");
+		if (!headerRead && !TryReadHeader())
 		{
 			// The header is not complete yet.
 			state = CompressorState.NewInput;
 			return 0;
 		}
 		started = true;
-		return base.Process(buffer, offset, count);
+		if (!dataEnded)
+		{
+			int n = base.Process(buffer, offset, count);
+			crc.Update(buffer, offset, n);
+			length += n;
+			if (state != CompressorState.FinishPending)
+				return n;
+			dataEnded = true;
+			state = CompressorState.Error2;
+			if (n > 0)
+				return n;
+		}
+
+		if (Input.Available < 8)
+		{
+			state = CompressorState.NewInput;
+			return 0;
+		}
+		uint sum = (uint)(Input[0] | (Input[1] << 8) | (Input[2] << 16) | (Input[3] << 24));
+		uint size = (uint)(Input[4] | (Input[5] << 8) | (Input[6] << 16) | (Input[7] << 24));
+		Input.Skip(8);
+		if (sum != (uint)crc.Checksum || size != (uint)length)
+			throw new InvalidDataException("CRC check failed.");
+		state = CompressorState.FinishPending;
+		return 0;
 	}
 
 	/// <summary>
@@ -53,6 +78,18 @@ internal class GzipInflater : DeflaterWithHeader
 	/// </summary>
 	public bool ReadHeader(Stream stream, byte[] buffer)
 	{
+		if (state == CompressorState.FinishPending)
+		{
+			// The next member.
+			Restart();
+			crc.Reset();
+			length = 0;
+			headerRead = false;
+			started = false;
+			dataEnded = false;
+			if (Input.Available > 0)
+				state = CompressorState.Error2;
+		}
 		while (!TryReadHeader())
 		{
 			int n = stream.Read(buffer, 0, buffer.Length);
@@ -97,6 +134,7 @@ internal class GzipInflater : DeflaterWithHeader
 			return false;
 
 		uint time = (uint)(input[4] | (input[5] << 8) | (input[6] << 16) | (input[7] << 24));
+		Input.Skip(pos);
 		FileName = name;
 		Comment = comment;
 		ModifiedTime = time == 0 ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds(time).UtcDateTime;
