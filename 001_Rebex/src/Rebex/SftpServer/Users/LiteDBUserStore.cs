@@ -23,7 +23,9 @@ namespace Rebex.SftpServer.Users {
 		public LiteDBUserStore(string userfileName) {
 			if (userfileName == null) throw new ArgumentNullException(nameof(userfileName));
 
-			_db = new LiteDatabase(userfileName);
+			// Each store maps its types with a mapper of its own: the shared global mapper can hand
+			// a half-built type map to a second store being opened at the same time.
+			_db = new LiteDatabase(userfileName, new BsonMapper());
 			_db.Mapper.ResolveMember = (type, info, memberMapper) => {
 				if (memberMapper.DataType.IsEnum) {
 					// Enums are stored as ints, so renaming members keeps data but reordering or
