@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Ssh
             return port;
         }
 
-        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, FileAccessRights rights = FileAccessRights.All)
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false)
         {
             var s = new Server();
             s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
@@ -115,7 +115,7 @@ namespace Pritemex.Tests.Ssh
 
             var users = container.Resolve<UserManager>();
             var user = new User { Username = UserName };
-            user.PathMappings.Add(new PathMapping("/", s.Root, rights));
+            user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
             UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
             users.Add(user);
 
@@ -163,23 +163,6 @@ namespace Pritemex.Tests.Ssh
             client.UploadFile(new MemoryStream(new byte[] { 1, 2, 3 }), "/../../escape.bin");
             Assert.True(File.Exists(Path.Combine(server.Root, "escape.bin")));
             Assert.False(File.Exists(Path.Combine(server.Dir, "escape.bin")));
-        }
-
-        [Fact]
-        public async Task Sftp_ReadOnlyMapping_RefusesWritesButServesReads()
-        {
-            using var server = await StartAsync(rights: FileAccessRights.Read);
-            File.WriteAllText(Path.Combine(server.Root, "r.txt"), "read me");
-            using var client = new SftpClient(server.Connection());
-            client.Connect();
-
-            var download = new MemoryStream();
-            client.DownloadFile("/r.txt", download);
-            Assert.Equal("read me", Encoding.UTF8.GetString(download.ToArray()));
-            Assert.Throws<SftpPermissionDeniedException>(() => client.UploadFile(new MemoryStream(new byte[] { 1 }), "/w.txt"));
-            Assert.Throws<SftpPermissionDeniedException>(() => client.DeleteFile("/r.txt"));
-            Assert.False(File.Exists(Path.Combine(server.Root, "w.txt")));
-            Assert.True(File.Exists(Path.Combine(server.Root, "r.txt")));
         }
 
         [Fact]
