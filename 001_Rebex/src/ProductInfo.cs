@@ -20,16 +20,4 @@ internal class ProductInfo
 		this.platform = platform;
 		this.outcome = outcome;
 	}
-
-	public AttributeFlags Features => features;
-
-	public string Name => name;
-
-	public int Build => build;
-
-	public string Release => release;
-
-	public string Platform => platform;
-
-	public Outcome Outcome => outcome;
 }
