@@ -211,7 +211,7 @@ internal class SftpSubsystem : PacketChannelBase
         DateTime dateTime = item.CreationTime;
         DateTime atime = item.LastAccessTime;
         DateTime mtime = item.LastWriteTime;
-        return new FileEntry(protocolVersion, flags, item.Length, 0, 0, null, null, num, type, atime, dateTime, mtime);
+        return new FileEntry(protocolVersion, flags, item.Length, 0, 0, null, null, num, type, dateTime, atime, mtime);
     }
 
     private LocalHeader ToName(ItemInfo item, DateTime now)
@@ -241,7 +241,7 @@ internal class SftpSubsystem : PacketChannelBase
         }
         if ((flags & SftpAttributeFlags.Size) != 0) length = attributes.PackedSize;
 
-        return new ItemInfo(default(Rebex.IO.ItemType?), default(ItemFlags?), null, length, creationTimeUtc, lastWriteTimeUtc, lastAccessTimeUtc);
+        return new ItemInfo(default(Rebex.IO.ItemType?), default(ItemFlags?), null, length, creationTimeUtc, lastAccessTimeUtc, lastWriteTimeUtc);
     }
 
     /// <summary>

@@ -166,6 +166,28 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
+        public async Task Sftp_TimesAreSetAndReadInTheirOwnFields()
+        {
+            using var server = await StartAsync();
+            string file = Path.Combine(server.Root, "t.txt");
+            File.WriteAllText(file, "x");
+            using var client = new SftpClient(server.Connection());
+            client.Connect();
+
+            var attributes = client.GetAttributes("/t.txt");
+            attributes.LastWriteTimeUtc = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            attributes.LastAccessTimeUtc = new DateTime(2021, 6, 7, 8, 9, 10, DateTimeKind.Utc);
+            client.SetAttributes("/t.txt", attributes);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), File.GetLastWriteTimeUtc(file));
+            Assert.Equal(new DateTime(2021, 6, 7, 8, 9, 10, DateTimeKind.Utc), File.GetLastAccessTimeUtc(file));
+
+            File.SetLastAccessTimeUtc(file, new DateTime(2019, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            var read = client.GetAttributes("/t.txt");
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), read.LastWriteTimeUtc);
+            Assert.Equal(new DateTime(2019, 1, 1, 0, 0, 0, DateTimeKind.Utc), read.LastAccessTimeUtc);
+        }
+
+        [Fact]
         public async Task WrongPassword_IsRefused()
         {
             using var server = await StartAsync();
