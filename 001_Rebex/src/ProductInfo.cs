@@ -20,4 +20,8 @@ internal class ProductInfo
 		this.platform = platform;
 		this.outcome = outcome;
 	}
+
+	public string Name => name;
+
+	public Outcome Outcome => outcome;
 }
