@@ -2,5 +2,5 @@
 // the web project and the tests see the server's internal classes through these.
 using System.Runtime.CompilerServices;
 
-[assembly: InternalsVisibleTo("AdminWeb")]
+[assembly: InternalsVisibleTo("buruwa")]
 [assembly: InternalsVisibleTo("Pritemex.Tests")]
