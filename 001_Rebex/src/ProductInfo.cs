@@ -21,15 +21,7 @@ internal class ProductInfo
 		this.outcome = outcome;
 	}
 
-	public AttributeFlags Features => features;
-
 	public string Name => name;
-
-	public int Build => build;
-
-	public string Release => release;
-
-	public string Platform => platform;
 
 	public Outcome Outcome => outcome;
 }

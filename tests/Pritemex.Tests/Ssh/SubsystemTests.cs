@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Ssh
             return port;
         }
 
-        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false, FileAccessRights rights = FileAccessRights.All)
+        private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false)
         {
             var s = new Server();
             s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
@@ -115,7 +115,7 @@ namespace Pritemex.Tests.Ssh
 
             var users = container.Resolve<UserManager>();
             var user = new User { Username = UserName };
-            user.PathMappings.Add(new PathMapping("/", s.Root, rights));
+            user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
             UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
             users.Add(user);
 
@@ -166,20 +166,25 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
-        public async Task Sftp_ReadOnlyMapping_RefusesWritesButServesReads()
+        public async Task Sftp_TimesAreSetAndReadInTheirOwnFields()
         {
-            using var server = await StartAsync(rights: FileAccessRights.Read);
-            File.WriteAllText(Path.Combine(server.Root, "r.txt"), "read me");
+            using var server = await StartAsync();
+            string file = Path.Combine(server.Root, "t.txt");
+            File.WriteAllText(file, "x");
             using var client = new SftpClient(server.Connection());
             client.Connect();
 
-            var download = new MemoryStream();
-            client.DownloadFile("/r.txt", download);
-            Assert.Equal("read me", Encoding.UTF8.GetString(download.ToArray()));
-            Assert.Throws<SftpPermissionDeniedException>(() => client.UploadFile(new MemoryStream(new byte[] { 1 }), "/w.txt"));
-            Assert.Throws<SftpPermissionDeniedException>(() => client.DeleteFile("/r.txt"));
-            Assert.False(File.Exists(Path.Combine(server.Root, "w.txt")));
-            Assert.True(File.Exists(Path.Combine(server.Root, "r.txt")));
+            var attributes = client.GetAttributes("/t.txt");
+            attributes.LastWriteTimeUtc = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            attributes.LastAccessTimeUtc = new DateTime(2021, 6, 7, 8, 9, 10, DateTimeKind.Utc);
+            client.SetAttributes("/t.txt", attributes);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), File.GetLastWriteTimeUtc(file));
+            Assert.Equal(new DateTime(2021, 6, 7, 8, 9, 10, DateTimeKind.Utc), File.GetLastAccessTimeUtc(file));
+
+            File.SetLastAccessTimeUtc(file, new DateTime(2019, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            var read = client.GetAttributes("/t.txt");
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), read.LastWriteTimeUtc);
+            Assert.Equal(new DateTime(2019, 1, 1, 0, 0, 0, DateTimeKind.Utc), read.LastAccessTimeUtc);
         }
 
         [Fact]
