@@ -1,4 +1,4 @@
-// The project sets GenerateAssemblyInfo to false, so its InternalsVisibleTo item is not emitted:
+// The project sets GenerateAssemblyInfo to false, so its InternalsVisibleTo items are not emitted:
 // the tests see the web administration's internal classes through this.
 using System.Runtime.CompilerServices;
 
