@@ -12,6 +12,7 @@ internal class IDeflateWorker : ICompressor
 	private int outputOffset;
 	private Stream deflater;
 	private bool finished;
+	private bool wroteData;
 	private CompressorState state;
 
 	public IDeflateWorker(bool enhanced, int level, int bufferSize, int memoryLevel, ILogSink log)
@@ -31,6 +32,15 @@ internal class IDeflateWorker : ICompressor
 	protected virtual Stream CreateStream(Stream sink, CompressionLevel level)
 	{
 		return new DeflateStream(sink, level, true);
+	}
+
+	/// <summary>
+	/// The whole compressed form of empty data, which the platform's stream does not write.
+	/// </summary>
+	protected virtual byte[] EmptyData
+	{
+		// One final fixed-Huffman block holding only its end code.
+		get { return new byte[] { 3, 0 }; }
 	}
 
 	protected MemoryStream Output
@@ -61,6 +71,7 @@ internal class IDeflateWorker : ICompressor
 
 		OnInput(buffer, offset, count);
 		deflater.Write(buffer, offset, count);
+		wroteData |= count > 0;
 		switch (flush)
 		{
 			case FlushMode.None:
@@ -69,6 +80,8 @@ internal class IDeflateWorker : ICompressor
 			case FlushMode.FullFlush:
 				// FullFlush is what the scheduler asks of the chunk that ends the data.
 				deflater.Dispose();
+				if (!wroteData)
+					output.Write(EmptyData, 0, EmptyData.Length);
 				finished = true;
 				OnFinish();
 				break;
@@ -108,6 +121,7 @@ internal class IDeflateWorker : ICompressor
 			deflater.Dispose();
 		deflater = null;
 		finished = false;
+		wroteData = false;
 		output.SetLength(0);
 		outputOffset = 0;
 		state = CompressorState.NewInput;

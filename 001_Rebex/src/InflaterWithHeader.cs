@@ -10,6 +10,12 @@ internal class InflaterWithHeader : IDeflateWorker
 	{
 	}
 
+	protected override byte[] EmptyData
+	{
+		// zlib header, an empty final block and the Adler-32 of no data.
+		get { return new byte[] { 0x78, 0x9C, 3, 0, 0, 0, 0, 1 }; }
+	}
+
 	protected override Stream CreateStream(Stream sink, CompressionLevel level)
 	{
 		return new ZLibStream(sink, level, true);
