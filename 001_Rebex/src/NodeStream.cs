@@ -41,7 +41,7 @@ internal class NodeStream : OutputStreamBase
     /// Builds the content from the same stream that is being wrapped.
     /// </summary>
     public NodeStream(Stream originalStream, VfsNode node)
-        : this(originalStream, FileContent.Create(originalStream), node)
+        : this(originalStream, FileContent.FromStream(originalStream), node)
     {
     }
 
@@ -109,7 +109,7 @@ internal class NodeStream : OutputStreamBase
             {
                 // The node is notified with the wrapped stream rewound to the start.
                 Position = 0;
-                node.OnDisposed(nodeData);
+                node.SetContent(nodeData);
                 isModified = false;
             }
             
