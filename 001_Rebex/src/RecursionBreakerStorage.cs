@@ -6,7 +6,7 @@ using Rebex.IO.FileSystem;
 /// <summary>
 /// Holds recursion breakers per each breaker key.
 /// </summary>
-internal class RecursionBreakerStorage : IDisposable
+internal class RecursionBreakerStorage : IRecursionBreakerStorage, IDisposable
 {
     private readonly ReentrancyCounter<Dictionary<object, IRecursionBreakerMarker>> storage;
     private readonly RecursionBreakerFactory recursionBreakerFactory;
