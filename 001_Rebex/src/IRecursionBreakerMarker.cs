@@ -1,6 +1,15 @@
+using System;
+
 /// <summary>
-/// Marks a recursion breaker of any result type, so one store can keep breakers of several types.
+/// Enter and Exit are expected in pairs; GetDepth reports the current nesting, and ThrowIfRecursive
+/// exists so that re-entry can be rejected.
 /// </summary>
-internal interface IRecursionBreakerMarker
+internal interface IRecursionBreakerMarker : IDisposable
 {
+    void Enter();
+    void Exit();
+    int GetDepth();
+    void ThrowIfRecursive();
+    void ThrowIfRecursive(string message);
+    bool IsRecursive();
 }

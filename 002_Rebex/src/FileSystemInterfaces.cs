@@ -134,22 +134,3 @@ internal interface IChannelQueue<T> : IDisposable
     Task<T> TakeAsync(CancellationToken cancellationToken);
     T[] ToArray();
 }
-
-/// <summary>
-/// Enter and Exit are expected in pairs; GetDepth reports the current nesting, and ThrowIfRecursive
-/// exists so that re-entry can be rejected.
-/// </summary>
-internal interface ISessionScope : IDisposable
-{
-    void Enter();
-    void Exit();
-    int GetDepth();
-    void ThrowIfRecursive();
-    void ThrowIfRecursive(string message);
-    bool IsRecursive();
-}
-
-internal interface IScopedSession<T> : ISessionScope, IDisposable
-{
-    FlaggedValue<T> Evaluate();
-}
