@@ -82,7 +82,7 @@ namespace Rebex.SftpServer.AdminWeb
 					{
 						foreach (var (endpoint, certificate) in bindings)
 						{
-							Log.Information("Listening on {Scheme:l}://{Endpoint}", certificate == null ? "http" : "https", endpoint);
+							Log.Information("Listening on {Scheme:l}://{Endpoint:l}", certificate == null ? "http" : "https", endpoint);
 							kestrel.Listen(endpoint, listen =>
 							{
 								if (certificate != null)
