@@ -74,8 +74,11 @@ namespace Rebex.SftpServer.AdminWeb
 		{
 			var bindings = _cfg.Bindings.SelectMany(b => b.GetEndpointCertificatePairs()).ToList();
 
+			// The host logs through the program's logger, whose "Microsoft" level is the configured
+			// ASP.NET level.
 			return Host.CreateDefaultBuilder()
 				.UseContentRoot(AppContext.BaseDirectory)
+				.UseSerilog()
 				.ConfigureWebHostDefaults(web => web
 					.UseContentRoot(AppContext.BaseDirectory)
 					.UseKestrel(kestrel =>
