@@ -24,8 +24,10 @@ namespace Rebex.SftpServer.Users {
 			if (userfileName == null) throw new ArgumentNullException(nameof(userfileName));
 
 			// Each store maps its types with a mapper of its own: the shared global mapper can hand
-			// a half-built type map to a second store being opened at the same time.
-			_db = new LiteDatabase(userfileName, new BsonMapper());
+			// a half-built type map to a second store being opened at the same time. The file is
+			// opened shared: the running server and a command-line verb both write it, and a store
+			// that kept the file to itself would read and write back its own stale copy.
+			_db = new LiteDatabase(new ConnectionString { Filename = userfileName, Connection = ConnectionType.Shared }, new BsonMapper());
 			_db.Mapper.ResolveMember = (type, info, memberMapper) => {
 				if (memberMapper.DataType.IsEnum) {
 					// Enums are stored as ints, so renaming members keeps data but reordering or
