@@ -22,7 +22,7 @@ namespace Rebex.CmdParse
 
 		public string LongName { get; }
 
-		public char? ShortName { get; }
+		public char ShortName { get; }
 
 		public bool Required { get; set; }
 

@@ -56,7 +56,7 @@ namespace Rebex.CmdParse
 					var name = arg.Substring(2).Split('=')[0];
 					if (string.Equals(name, option.LongName, StringComparison.OrdinalIgnoreCase)) return true;
 				}
-				else if (option.ShortName.HasValue && arg.Length == 2 && arg[1] == option.ShortName.Value)
+				else if (option.ShortName != '\0' && arg.Length == 2 && arg[1] == option.ShortName)
 				{
 					return true;
 				}

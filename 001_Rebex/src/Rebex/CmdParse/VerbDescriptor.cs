@@ -61,7 +61,7 @@ namespace Rebex.CmdParse
 			{
 				if (isShort)
 				{
-					if (option.Attribute.ShortName.HasValue && name.Length == 1 && option.Attribute.ShortName.Value == name[0])
+					if (option.Attribute.ShortName != '\0' && name.Length == 1 && option.Attribute.ShortName == name[0])
 						return option;
 				}
 				else if (string.Equals(option.Attribute.LongName, name, StringComparison.OrdinalIgnoreCase))
