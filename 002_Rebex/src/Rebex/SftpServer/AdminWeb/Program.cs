@@ -27,6 +27,8 @@ namespace Rebex.SftpServer.AdminWeb
             Log.Logger = LoggingSetup.BuildDefaultLogger(isVerbose, isService);
 
             bool waitForKeyPress = false;
+
+            PluginRegistration.RegisterPlugins();
             try
             {
                 WebConfiguration cfg = WebConfiguration.LoadOrDefault(null);
