@@ -74,15 +74,18 @@ namespace Rebex.SftpServer.AdminWeb
 		{
 			var bindings = _cfg.Bindings.SelectMany(b => b.GetEndpointCertificatePairs()).ToList();
 
+			// The host logs through the program's logger, whose "Microsoft" level is the configured
+			// ASP.NET level.
 			return Host.CreateDefaultBuilder()
 				.UseContentRoot(AppContext.BaseDirectory)
+				.UseSerilog()
 				.ConfigureWebHostDefaults(web => web
 					.UseContentRoot(AppContext.BaseDirectory)
 					.UseKestrel(kestrel =>
 					{
 						foreach (var (endpoint, certificate) in bindings)
 						{
-							Log.Information("Listening on {Scheme:l}://{Endpoint}", certificate == null ? "http" : "https", endpoint);
+							Log.Information("Listening on {Scheme:l}://{Endpoint:l}", certificate == null ? "http" : "https", endpoint);
 							kestrel.Listen(endpoint, listen =>
 							{
 								if (certificate != null)
