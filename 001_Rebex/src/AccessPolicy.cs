@@ -15,8 +15,8 @@ public class AccessPolicy : IPropertyBag
 	// Algorithms this server implements, in their default order of preference.
 	private static readonly string[] SupportedKex = { "curve25519-sha256", "curve25519-sha256@libssh.org", "ecdh-sha2-nistp521", "ecdh-sha2-nistp384", "ecdh-sha2-nistp256", "diffie-hellman-group-exchange-sha256", "diffie-hellman-group16-sha512", "diffie-hellman-group18-sha512", "diffie-hellman-group15-sha512", "diffie-hellman-group17-sha512", "diffie-hellman-group14-sha256", "diffie-hellman-group14-sha1", "diffie-hellman-group-exchange-sha1", "diffie-hellman-group1-sha1" };
 	private static readonly string[] SupportedHostKey = { "ssh-ed25519", "ecdsa-sha2-nistp521", "ecdsa-sha2-nistp384", "ecdsa-sha2-nistp256", "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa-sha256@ssh.com", "ssh-rsa", "ssh-dss", "x509v3-sign-rsa", "x509v3-sign-dss" };
-	private static readonly string[] SupportedEncryption = { "chacha20-poly1305@openssh.com", "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "aes256-ctr", "aes192-ctr", "aes128-ctr" };
-	private static readonly string[] SupportedMac = { "hmac-sha2-256-etm@openssh.com", "hmac-sha2-512-etm@openssh.com", "hmac-sha2-256", "hmac-sha2-512", "hmac-sha2-256-96-etm@openssh.com", "hmac-sha2-512-96-etm@openssh.com", "hmac-sha1-etm@openssh.com", "hmac-sha1", "hmac-sha1-96" };
+	private static readonly string[] SupportedEncryption = { "chacha20-poly1305@openssh.com", "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "aes256-ctr", "aes192-ctr", "aes128-ctr", "aes256-cbc", "aes192-cbc", "aes128-cbc", "twofish256-ctr", "twofish192-ctr", "twofish128-ctr", "twofish256-cbc", "twofish192-cbc", "twofish128-cbc", "twofish-cbc", "3des-ctr", "3des-cbc", "blowfish-ctr", "blowfish-cbc", "arcfour256", "arcfour128", "arcfour" };
+	private static readonly string[] SupportedMac = { "hmac-sha2-256-etm@openssh.com", "hmac-sha2-512-etm@openssh.com", "hmac-sha2-256", "hmac-sha2-512", "hmac-sha2-256-96-etm@openssh.com", "hmac-sha2-512-96-etm@openssh.com", "hmac-sha1-etm@openssh.com", "hmac-sha1", "hmac-sha1-96", "hmac-md5", "hmac-md5-96" };
 
 	private string[] kexAlgorithms;
 	private string[] hostKeyAlgorithms;
@@ -162,7 +162,9 @@ public class AccessPolicy : IPropertyBag
 		var result = new List<string>();
 		foreach (string name in Select(encryptionAlgorithms, SupportedEncryption))
 		{
-			SshEncryptionAlgorithm family = name.StartsWith("chacha20", StringComparison.Ordinal) ? SshEncryptionAlgorithm.ChaCha20Poly1305 : name.EndsWith("-gcm@openssh.com", StringComparison.Ordinal) ? SshEncryptionAlgorithm.AESGCM : SshEncryptionAlgorithm.AES;
+			SshEncryptionAlgorithm family = name.StartsWith("chacha20", StringComparison.Ordinal) ? SshEncryptionAlgorithm.ChaCha20Poly1305 : name.EndsWith("-gcm@openssh.com", StringComparison.Ordinal) ? SshEncryptionAlgorithm.AESGCM
+				: name.StartsWith("3des", StringComparison.Ordinal) ? SshEncryptionAlgorithm.TripleDES : name.StartsWith("twofish", StringComparison.Ordinal) ? SshEncryptionAlgorithm.Twofish
+				: name.StartsWith("blowfish", StringComparison.Ordinal) ? SshEncryptionAlgorithm.Blowfish : name.StartsWith("arcfour", StringComparison.Ordinal) ? SshEncryptionAlgorithm.RC4 : SshEncryptionAlgorithm.AES;
 			if ((AllowedEncryption & family) != 0)
 				result.Add(name);
 		}
@@ -174,7 +176,7 @@ public class AccessPolicy : IPropertyBag
 		var result = new List<string>();
 		foreach (string name in Select(macAlgorithms, SupportedMac))
 		{
-			SshMacAlgorithm family = name.StartsWith("hmac-sha1", StringComparison.Ordinal) ? SshMacAlgorithm.SHA1 : name.StartsWith("hmac-sha2-512", StringComparison.Ordinal) ? SshMacAlgorithm.SHA512 : SshMacAlgorithm.SHA256;
+			SshMacAlgorithm family = name.StartsWith("hmac-md5", StringComparison.Ordinal) ? SshMacAlgorithm.MD5 : name.StartsWith("hmac-sha1", StringComparison.Ordinal) ? SshMacAlgorithm.SHA1 : name.StartsWith("hmac-sha2-512", StringComparison.Ordinal) ? SshMacAlgorithm.SHA512 : SshMacAlgorithm.SHA256;
 			if ((AllowedMac & family) != 0)
 				result.Add(name);
 		}

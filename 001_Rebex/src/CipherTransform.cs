@@ -2,8 +2,9 @@ using System;
 using System.Security.Cryptography;
 
 /// <summary>
-/// An SSH cipher of one direction (RFC 4344 AES-CTR, RFC 5647 with OpenSSH's AES-GCM framing):
-/// holds its key and IV and creates the packet codec that encrypts or decrypts with them.
+/// An SSH cipher of one direction (RFC 4253 CBC ciphers and arcfour, RFC 4344 CTR ciphers, RFC 4345
+/// arcfour128/256, RFC 5647 with OpenSSH's AES-GCM framing): holds its key and IV and creates the
+/// packet codec that encrypts or decrypts with them.
 /// </summary>
 internal class CipherTransform
 {
@@ -12,6 +13,12 @@ internal class CipherTransform
 	private readonly bool gcm;
 	private readonly bool chacha;
 	private readonly int keySize;
+	private readonly int blockSize;
+	private readonly bool ctr;
+	private readonly bool rc4;
+	private readonly int discard;
+	private readonly Func<Org.BouncyCastle.Crypto.IBlockCipher> engine;
+	private readonly Func<SymmetricAlgorithm> algorithm;
 	private byte[] iv;
 	private byte[] key;
 
@@ -19,11 +26,24 @@ internal class CipherTransform
 	{
 		this.name = name;
 		this.encrypt = encrypt;
+		blockSize = 16;
+		ctr = name.EndsWith("-ctr", StringComparison.Ordinal);
 		switch (name)
 		{
-			case "aes128-ctr": keySize = 16; break;
-			case "aes192-ctr": keySize = 24; break;
-			case "aes256-ctr": keySize = 32; break;
+			case "aes128-ctr": case "aes128-cbc": keySize = 16; algorithm = Aes.Create; break;
+			case "aes192-ctr": case "aes192-cbc": keySize = 24; algorithm = Aes.Create; break;
+			case "aes256-ctr": case "aes256-cbc": keySize = 32; algorithm = Aes.Create; break;
+			case "3des-ctr": case "3des-cbc": keySize = 24; blockSize = 8; algorithm = TripleDES.Create; break;
+			case "twofish128-ctr": case "twofish128-cbc": keySize = 16; engine = () => new Org.BouncyCastle.Crypto.Engines.TwofishEngine(); break;
+			case "twofish192-ctr": case "twofish192-cbc": keySize = 24; engine = () => new Org.BouncyCastle.Crypto.Engines.TwofishEngine(); break;
+			// "twofish-cbc" is the older name of twofish256-cbc.
+			case "twofish256-ctr": case "twofish256-cbc": case "twofish-cbc": keySize = 32; engine = () => new Org.BouncyCastle.Crypto.Engines.TwofishEngine(); break;
+			case "blowfish-ctr": keySize = 32; blockSize = 8; engine = () => new Org.BouncyCastle.Crypto.Engines.BlowfishEngine(); break;
+			case "blowfish-cbc": keySize = 16; blockSize = 8; engine = () => new Org.BouncyCastle.Crypto.Engines.BlowfishEngine(); break;
+			// arcfour128 and arcfour256 throw away the first 1536 bytes of keystream (RFC 4345).
+			case "arcfour": keySize = 16; blockSize = 8; rc4 = true; break;
+			case "arcfour128": keySize = 16; blockSize = 8; rc4 = true; discard = 1536; break;
+			case "arcfour256": keySize = 32; blockSize = 8; rc4 = true; discard = 1536; break;
 			case "aes128-gcm@openssh.com": keySize = 16; gcm = true; break;
 			case "aes256-gcm@openssh.com": keySize = 32; gcm = true; break;
 			// Two ChaCha20 keys: the second encrypts the payload, the first the length field.
@@ -39,7 +59,7 @@ internal class CipherTransform
 	// Authenticated ciphers need no MAC.
 	public bool IsAuthenticated => gcm || chacha;
 
-	public int IvSize => chacha ? 0 : gcm ? 12 : 16;
+	public int IvSize => chacha || rc4 ? 0 : gcm ? 12 : blockSize;
 
 	public int KeySize => keySize;
 
@@ -55,7 +75,7 @@ internal class CipherTransform
 			return new ChaChaCodec(previous.SequenceNumber, key);
 		if (gcm)
 			return new GcmCodec(previous.SequenceNumber, key, iv);
-		return new CtrCodec(previous.SequenceNumber, key, iv, mac);
+		return new CtrCodec(previous.SequenceNumber, CreateTransform(true), blockSize, mac);
 	}
 
 	public ProtocolMessage CreateDecryptor(ProtocolMessage previous, MacAlgorithm mac, bool compressed)
@@ -66,7 +86,62 @@ internal class CipherTransform
 			return new ChaChaCodec(previous.SequenceNumber, key);
 		if (gcm)
 			return new GcmCodec(previous.SequenceNumber, key, iv);
-		return new CtrCodec(previous.SequenceNumber, key, iv, mac);
+		return new CtrCodec(previous.SequenceNumber, CreateTransform(false), blockSize, mac);
+	}
+
+	/// <summary>
+	/// The keystream or chaining state of one direction, kept from packet to packet: transforms
+	/// whole blocks in place.
+	/// </summary>
+	private Action<byte[], int, int> CreateTransform(bool encrypting)
+	{
+		if (rc4)
+		{
+			var arcfour = new Org.BouncyCastle.Crypto.Engines.RC4Engine();
+			arcfour.Init(true, new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key));
+			arcfour.ProcessBytes(new byte[discard], 0, discard, new byte[discard], 0);
+			return (buffer, offset, count) => arcfour.ProcessBytes(buffer, offset, count, buffer, offset);
+		}
+		if (engine != null)
+		{
+			Org.BouncyCastle.Crypto.IBlockCipher mode = ctr ? new Org.BouncyCastle.Crypto.Modes.SicBlockCipher(engine()) : new Org.BouncyCastle.Crypto.Modes.CbcBlockCipher(engine());
+			mode.Init(encrypting, new Org.BouncyCastle.Crypto.Parameters.ParametersWithIV(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key), iv));
+			return (buffer, offset, count) =>
+			{
+				for (int i = 0; i < count; i += blockSize)
+					mode.ProcessBlock(buffer, offset + i, buffer, offset + i);
+			};
+		}
+		SymmetricAlgorithm cipher = algorithm();
+		cipher.Key = key;
+		if (ctr)
+		{
+			byte[] counter = (byte[])iv.Clone();
+			byte[] keyStream = new byte[blockSize];
+			return (buffer, offset, count) =>
+			{
+				for (int i = 0; i < count; i += blockSize)
+				{
+					cipher.EncryptEcb(counter, keyStream, PaddingMode.None);
+					for (int j = 0; j < blockSize && i + j < count; j++)
+						buffer[offset + i + j] ^= keyStream[j];
+					for (int k = blockSize - 1; k >= 0; k--)
+					{
+						if (++counter[k] != 0)
+							break;
+					}
+				}
+			};
+		}
+		cipher.Mode = CipherMode.CBC;
+		cipher.Padding = PaddingMode.None;
+		ICryptoTransform chain = encrypting ? cipher.CreateEncryptor(key, iv) : cipher.CreateDecryptor(key, iv);
+		return (buffer, offset, count) =>
+		{
+			byte[] input = new byte[count];
+			Array.Copy(buffer, offset, input, 0, count);
+			chain.TransformBlock(input, 0, count, buffer, offset);
+		};
 	}
 
 	/// <summary>
@@ -110,49 +185,33 @@ internal class CipherTransform
 		=> (int)(((uint)buffer[offset] << 24) | ((uint)buffer[offset + 1] << 16) | ((uint)buffer[offset + 2] << 8) | buffer[offset + 3]);
 
 	/// <summary>
-	/// AES in counter mode with an HMAC over the plain packet, or, for the encrypt-then-MAC forms,
+	/// A block cipher (counter or CBC mode) or arcfour with an HMAC over the plain packet, or, for the encrypt-then-MAC forms,
 	/// over the encrypted packet whose length field stays in clear.
 	/// </summary>
 	private sealed class CtrCodec : ProtocolMessage
 	{
-		private readonly Aes aes;
-		private readonly byte[] counter;
-		private readonly byte[] keyStream;
+		private readonly Action<byte[], int, int> transform;
+		private readonly int blockSize;
 		private readonly MacAlgorithm mac;
 		private readonly bool etm;
 		private int sequenceNumber;
 		private bool firstBlockDone;
 
-		public CtrCodec(int sequenceNumber, byte[] key, byte[] iv, MacAlgorithm mac)
+		public CtrCodec(int sequenceNumber, Action<byte[], int, int> transform, int blockSize, MacAlgorithm mac)
 		{
 			this.sequenceNumber = sequenceNumber;
-			this.aes = Aes.Create();
-			this.aes.Key = key;
-			this.counter = (byte[])iv.Clone();
-			this.keyStream = new byte[16];
+			this.transform = transform;
+			this.blockSize = blockSize;
 			this.mac = mac;
 			this.etm = mac.IsEncryptThenMac;
 		}
 
 		public override int SequenceNumber => sequenceNumber;
 
-		public override int ExtraLength => etm ? 4 : 16;
+		public override int ExtraLength => etm ? 4 : blockSize;
 
 		// Blocks are always whole: SSH packets are padded to the block size.
-		private void Transform(byte[] buffer, int offset, int count)
-		{
-			for (int i = 0; i < count; i += 16)
-			{
-				aes.EncryptEcb(counter, keyStream, PaddingMode.None);
-				for (int j = 0; j < 16 && i + j < count; j++)
-					buffer[offset + i + j] ^= keyStream[j];
-				for (int k = 15; k >= 0; k--)
-				{
-					if (++counter[k] != 0)
-						break;
-				}
-			}
-		}
+		private void Transform(byte[] buffer, int offset, int count) => transform(buffer, offset, count);
 
 		public override int Decode(byte[] buffer, int offset, int count)
 		{
@@ -166,7 +225,7 @@ internal class CipherTransform
 		public override int Encode(byte[] buffer, int offset, int count)
 		{
 			int packetLength = ReadLength(buffer, offset);
-			if (packetLength < 12 || (packetLength + (etm ? 0 : 4)) % 16 != 0 || packetLength > 262144)
+			if (packetLength < 12 || (packetLength + (etm ? 0 : 4)) % blockSize != 0 || packetLength > 262144)
 				throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet length.");
 			return packetLength + 4 + mac.HashSize;
 		}
@@ -184,7 +243,7 @@ internal class CipherTransform
 			}
 			else
 			{
-				int start = firstBlockDone ? 16 : 0;
+				int start = firstBlockDone ? blockSize : 0;
 				Transform(buffer, offset + start, length - start);
 				firstBlockDone = false;
 				CheckMac(buffer, offset, length);
@@ -201,7 +260,7 @@ internal class CipherTransform
 
 		public override int EncodeInto(byte[] payload, int length, byte[] output)
 		{
-			int count = Frame(payload, length, output, 16, etm);
+			int count = Frame(payload, length, output, blockSize, etm);
 			sequenceNumber++;
 			byte[] hash;
 			if (etm)
@@ -218,10 +277,6 @@ internal class CipherTransform
 			return count + hash.Length;
 		}
 
-		public override void Close()
-		{
-			aes.Dispose();
-		}
 	}
 
 	/// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 
 /// <summary>
-/// An SSH MAC algorithm (RFC 4253 6.4, RFC 6668): HMAC over the sequence number and the plain
+/// An SSH MAC algorithm (RFC 4253 6.4, RFC 6668, RFC 2104 HMAC-MD5): HMAC over the sequence number and the plain
 /// packet.
 /// </summary>
 internal class MacAlgorithm
@@ -34,6 +34,8 @@ internal class MacAlgorithm
 			case "hmac-sha2-512": return new MacAlgorithm(name, HashAlgorithmName.SHA512, 64, 64, false);
 			case "hmac-sha1": return new MacAlgorithm(name, HashAlgorithmName.SHA1, 20, 20, false);
 			case "hmac-sha1-96": return new MacAlgorithm(name, HashAlgorithmName.SHA1, 20, 12, false);
+			case "hmac-md5": return new MacAlgorithm(name, HashAlgorithmName.MD5, 16, 16, false);
+			case "hmac-md5-96": return new MacAlgorithm(name, HashAlgorithmName.MD5, 16, 12, false);
 			// OpenSSH's encrypt-then-MAC forms: the MAC covers the encrypted packet, whose length
 			// field stays in clear.
 			case "hmac-sha2-256-etm@openssh.com": return new MacAlgorithm(name, HashAlgorithmName.SHA256, 32, 32, true);
