@@ -186,7 +186,7 @@ namespace Pritemex.Tests.Ssh
         /// <summary>
         /// Each key exchange, cipher and MAC runs its own code: ECDH over Curve25519 and the NIST
         /// curves, fixed and negotiated Diffie-Hellman groups, AES in counter mode with an HMAC
-        /// (plain and encrypt-then-MAC) and AES-GCM with its own tag. The configuration's ssh
+        /// (plain and encrypt-then-MAC), AES and 3DES in CBC mode, and AES-GCM with its own tag. The configuration's ssh
         /// section names what the server offers.
         /// </summary>
         [Theory]
@@ -194,6 +194,8 @@ namespace Pritemex.Tests.Ssh
         [InlineData("ecdh-sha2-nistp256", "aes256-gcm@openssh.com", "hmac-sha2-512", "ecdsa-sha2-nistp256")]
         [InlineData("diffie-hellman-group14-sha256", "aes256-ctr", "hmac-sha2-512", "rsa-sha2-512")]
         [InlineData("diffie-hellman-group-exchange-sha256", "aes192-ctr", "hmac-sha1", "rsa-sha2-256")]
+        [InlineData("diffie-hellman-group14-sha1", "aes256-cbc", "hmac-sha2-256", "ecdsa-sha2-nistp256")]
+        [InlineData("ecdh-sha2-nistp384", "3des-cbc", "hmac-sha1", "rsa-sha2-256")]
         public async Task NegotiatedAlgorithms_CarryASession(string kex, string cipher, string mac, string hostKey)
         {
             using var server = await StartAsync(null, "kexAlgorithms: [" + kex + "]", "encryptionAlgorithms: [" + cipher + "]", "macAlgorithms: [" + mac + "]", "hostKeyAlgorithms: [" + hostKey + "]");
@@ -210,6 +212,42 @@ namespace Pritemex.Tests.Ssh
             Assert.Equal(kex, info.CurrentKeyExchangeAlgorithm);
             Assert.Equal(cipher, info.CurrentServerEncryption);
             Assert.Equal(70000, client.GetAttributes("/big.bin").Size);
+        }
+
+        /// <summary>
+        /// HMAC-MD5, which SSH.NET lacks, against Debian's OpenSSH.
+        /// </summary>
+        [Fact]
+        public async Task OpenSsh_NegotiatesHmacMd5()
+        {
+            var userKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ECDsaNistP256);
+            using var server = await StartAsync(OpenSshPublicKey(userKey), "macAlgorithms: [__ALL]");
+            string keyFile = Path.Combine(server.Dir, "id_client");
+            userKey.Save(keyFile, null, KeyFormat.OpenSsh);
+            string source = Path.Combine(server.Dir, "source.bin");
+            File.WriteAllBytes(source, new byte[100000]);
+
+            Assert.Equal(0, Run("scp", "-i " + keyFile + " -o IdentitiesOnly=yes -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o MACs=hmac-md5-96 -c aes128-ctr -P " + server.Port + " " + source + " " + UserName + "@127.0.0.1:/md5.bin"));
+            Assert.Equal(100000, new FileInfo(Path.Combine(server.Dir, "data", "md5.bin")).Length);
+        }
+
+        /// <summary>
+        /// The web administration sends the configuration back as it got it, with the suites
+        /// expanded: every name the defaults (no ssh section, config-default.yaml's
+        /// __INTERMEDIATE) and the widest suite expand to must pass.
+        /// </summary>
+        [Theory]
+        [InlineData(null)]
+        [InlineData("__INTERMEDIATE")]
+        [InlineData("__ALL")]
+        public void ExpandedSuites_PassTheValidator(string suite)
+        {
+            var names = suite == null ? null : new[] { suite };
+            var section = new SshSectionYaml { EncryptionAlgorithms = names, KexAlgorithms = names, MacAlgorithms = names, HostKeyAlgorithms = names }.ToConfig();
+
+            var result = new Rebex.SftpServer.AdminWeb.Models.Configuration.Validators.SshSectionModelValidator().Validate(section);
+
+            Assert.True(result.IsValid, string.Join("; ", result.Errors));
         }
 
         [Fact]

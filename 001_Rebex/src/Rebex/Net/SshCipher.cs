@@ -100,7 +100,16 @@ namespace Rebex.Net
 					return SshHostKeyAlgorithm.DSS;
 				case "x509v3-sign-rsa":
 				case "x509v3-sign-rsa-sha256@ssh.com":
+				case "x509v3-ssh-rsa":
+				case "x509v3-rsa2048-sha256":
+				case "x509v3-rsa2048-sha512":
 					return SshHostKeyAlgorithm.RSA | SshHostKeyAlgorithm.Certificate;
+				case "x509v3-ecdsa-sha2-nistp256":
+					return SshHostKeyAlgorithm.ECDsaNistP256 | SshHostKeyAlgorithm.Certificate;
+				case "x509v3-ecdsa-sha2-nistp384":
+					return SshHostKeyAlgorithm.ECDsaNistP384 | SshHostKeyAlgorithm.Certificate;
+				case "x509v3-ecdsa-sha2-nistp521":
+					return SshHostKeyAlgorithm.ECDsaNistP521 | SshHostKeyAlgorithm.Certificate;
 				case "x509v3-sign-dss":
 					return SshHostKeyAlgorithm.DSS | SshHostKeyAlgorithm.Certificate;
 				case "ssh-ed25519":
