@@ -75,7 +75,7 @@ internal class CipherTransform
 			return new ChaChaCodec(previous.SequenceNumber, key);
 		if (gcm)
 			return new GcmCodec(previous.SequenceNumber, key, iv);
-		return new CtrCodec(previous.SequenceNumber, CreateTransform(true), blockSize, mac);
+		return new CtrCodec(previous.SequenceNumber, CreateTransform(true, out IDisposable owner), blockSize, mac, owner);
 	}
 
 	public ProtocolMessage CreateDecryptor(ProtocolMessage previous, MacAlgorithm mac, bool compressed)
@@ -86,15 +86,16 @@ internal class CipherTransform
 			return new ChaChaCodec(previous.SequenceNumber, key);
 		if (gcm)
 			return new GcmCodec(previous.SequenceNumber, key, iv);
-		return new CtrCodec(previous.SequenceNumber, CreateTransform(false), blockSize, mac);
+		return new CtrCodec(previous.SequenceNumber, CreateTransform(false, out IDisposable owner), blockSize, mac, owner);
 	}
 
 	/// <summary>
 	/// The keystream or chaining state of one direction, kept from packet to packet: transforms
 	/// whole blocks in place.
 	/// </summary>
-	private Action<byte[], int, int> CreateTransform(bool encrypting)
+	private Action<byte[], int, int> CreateTransform(bool encrypting, out IDisposable owner)
 	{
+		owner = null;
 		if (rc4)
 		{
 			var arcfour = new Org.BouncyCastle.Crypto.Engines.RC4Engine();
@@ -114,6 +115,7 @@ internal class CipherTransform
 		}
 		SymmetricAlgorithm cipher = algorithm();
 		cipher.Key = key;
+		owner = cipher;
 		if (ctr)
 		{
 			byte[] counter = (byte[])iv.Clone();
@@ -193,12 +195,14 @@ internal class CipherTransform
 		private readonly Action<byte[], int, int> transform;
 		private readonly int blockSize;
 		private readonly MacAlgorithm mac;
+		private readonly IDisposable owner;
 		private readonly bool etm;
 		private int sequenceNumber;
 		private bool firstBlockDone;
 
-		public CtrCodec(int sequenceNumber, Action<byte[], int, int> transform, int blockSize, MacAlgorithm mac)
+		public CtrCodec(int sequenceNumber, Action<byte[], int, int> transform, int blockSize, MacAlgorithm mac, IDisposable owner)
 		{
+			this.owner = owner;
 			this.sequenceNumber = sequenceNumber;
 			this.transform = transform;
 			this.blockSize = blockSize;
@@ -277,6 +281,10 @@ internal class CipherTransform
 			return count + hash.Length;
 		}
 
+		public override void Close()
+		{
+			owner?.Dispose();
+		}
 	}
 
 	/// <summary>
