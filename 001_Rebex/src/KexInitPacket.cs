@@ -84,6 +84,15 @@ internal class KexInitPacket : SshPacket
 		_server_to_client_lang_algs = _client_to_server_lang_algs;
 	}
 
+	/// <summary>
+	/// Tells whether the key exchange list names the given entry, e.g. the "ext-info-c" signal
+	/// of RFC 8308, which is no algorithm and never matches in negotiation.
+	/// </summary>
+	public bool HasKexAlgorithm(string name)
+	{
+		return Array.IndexOf(_kex_algs, name) >= 0;
+	}
+
 	public bool FirstKexPacketFollows
 	{
 		get { return _first_kex_follows; }

@@ -49,6 +49,8 @@ internal class KeyExchanger
 
 	private bool _ignoreGuessedKexPacket;
 
+	private bool _sendExtensionInfo;
+
 	private Action _onKeyExchangeFinished;
 
 	private string _outboundCompression;
@@ -153,6 +155,9 @@ internal class KeyExchanger
 		// ones, that packet must be dropped once.
 		bool guessMismatch = serverInit.FirstCompressionClientToServer != clientInit.FirstCompressionClientToServer || serverInit.FirstServerHostKeyAlgorithm != clientInit.FirstServerHostKeyAlgorithm;
 		_ignoreGuessedKexPacket = remoteKexInit.FirstKexPacketFollows & guessMismatch;
+		// A server answers a client's "ext-info-c" with extension info after its first new-keys
+		// only (RFC 8308, section 2.4).
+		_sendExtensionInfo = _mode == ChannelDefaults.Server && _channel.SessionIdentifier == null && clientInit.HasKexAlgorithm("ext-info-c");
 		_hashProvider = _catalog.GetKexHashAlgorithm(kexAlgorithm);
 		if (_hashProvider == null)
 		{
@@ -226,11 +231,24 @@ internal class KeyExchanger
 		// The callback runs when the packet is sent, so new-keys itself still goes out under the
 		// old keys.
 		_channel.SendPacket(newKeys, state.CreateInboundCipher);
+		if (_sendExtensionInfo)
+		{
+			_channel.SendPacket(new ExtensionInfoPacket(GetPublicKeySignatureAlgorithms()), null);
+		}
 		_channel.LogFormat(LogLevel.Debug, "Cipher info: {0}", new object[] { _sshCipher });
 		// The other direction switches only when the peer's new-keys is processed.
 		_onKeyExchangeFinished = state.CreateOutboundCipher;
 		_outboundCompression = state.outboundCompression;
 		_newKeysSent = true;
+	}
+
+	/// <summary>
+	/// The signature algorithms of the server's list that user authentication accepts for a
+	/// public key (the names SshPublicKey.ParseAlgorithm knows).
+	/// </summary>
+	private static string[] GetPublicKeySignatureAlgorithms()
+	{
+		return Array.FindAll(AccessPolicy.GetHostKeyAlgorithms(), name => SshPublicKey.ParseAlgorithm(name) != SshHostKeyAlgorithm.None);
 	}
 
 	internal void ProcessKexPacket(SshPacketType packetType, BigEndianWriter packet)

@@ -1,7 +1,7 @@
 namespace Rebex.Net.Protocols.Ssh.Packets
 {
 	/// <summary>
-	/// SSH message numbers (RFC 4250, 4252, 4253, 4254, 4419, 4462).
+	/// SSH message numbers (RFC 4250, 4252, 4253, 4254, 4419, 4462, 8308).
 	/// </summary>
 	internal enum SshPacketType : byte
 	{
@@ -11,6 +11,7 @@ namespace Rebex.Net.Protocols.Ssh.Packets
 		SSH_MSG_DEBUG = 4,
 		SSH_MSG_SERVICE_REQUEST = 5,
 		SSH_MSG_SERVICE_ACCEPT = 6,
+		SSH_MSG_EXT_INFO = 7,
 		SSH_MSG_KEXINIT = 20,
 		SSH_MSG_NEWKEYS = 21,
 		NewKeys = 21,
