@@ -1,13 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
+using System.Linq;
 using System.Threading.Tasks;
-using Castle.MicroKernel.Registration;
-using Castle.Windsor;
 using Rebex.SftpServer.Config.RuntimeConfig;
-using Rebex.SftpServer.Config.YamlConfig;
 using Rebex.SftpServer.Users;
 using Xunit;
 
@@ -20,47 +16,18 @@ namespace Pritemex.Tests.Ssh
     /// </summary>
     public class ExtensionInfoTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task OpenSshSftp_LogsInWithAnRsaKeyAndDefaultOptions()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pritemex-extinfo-" + Guid.NewGuid().ToString("N"));
-            string root = Path.Combine(dir, "data");
-            string keys = Path.Combine(dir, "keys");
-            Directory.CreateDirectory(root);
-            Directory.CreateDirectory(keys);
-            string keyFile = Path.Combine(dir, "id_rsa");
+            using var server = new ServerFixture("extinfo", HostKeys.CreateKey("ecdsa", 256));
+            string keyFile = Path.Combine(server.Dir, "id_rsa");
             Assert.Equal(0, Run("ssh-keygen", "-q -t rsa -b 2048 -N \"\" -f " + keyFile, null));
-            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ecdsa", 256) }, keys, false);
-            int port = FreePort();
-            string config = Path.Combine(dir, "config.yaml");
-            File.WriteAllText(config, "bindings:\n  - ipAddress: 127.0.0.1\n    port: " + port + "\n    sftp: true\n    scp: false\nkeys:\n  - " + keys + "\nlogging:\n  server:\n    location: " + Path.Combine(dir, "logs") + "\n");
-
-            using var container = new WindsorContainer();
-            container.Register(
-                Component.For<YamlConfigurationRepository>().Instance(new YamlConfigurationRepository(config, false, true)),
-                Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().Instance(new LiteDBUserStore(Path.Combine(dir, "users.ldb"))));
-            ContainerSetup.RegisterServices(ContainerExtensions.RegisterServices(container));
-            var user = new User { Username = "carol" };
-            user.PathMappings.Add(new PathMapping("/", root, FileAccessRights.All));
+            var user = ServerFixture.NewUser("carol", null, new PathMapping("/", server.Root, FileAccessRights.All));
             user.Keys = PublicKeySection.Load(File.ReadAllBytes(keyFile + ".pub"));
-            container.Resolve<UserManager>().Add(user);
+            await server.StartAsync(server.Bindings(false).Concat(new[] { "logging:", "  server:", "    location: " + Path.Combine(server.Dir, "logs") }), user);
 
-            using (await container.Resolve<ServerHost>().StartAsync())
-            {
-                Assert.Equal(0, Run("sftp", "-i " + keyFile + " -b - -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -P " + port + " carol@127.0.0.1", "mkdir /signed\n"));
-            }
-
-            Assert.True(Directory.Exists(Path.Combine(root, "signed")));
-            try { Directory.Delete(dir, true); } catch { }
+            Assert.Equal(0, Run("sftp", "-i " + keyFile + " -b - -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -P " + server.Port + " carol@127.0.0.1", "mkdir /signed\n"));
+            Assert.True(Directory.Exists(Path.Combine(server.Root, "signed")));
         }
 
         private static int Run(string program, string arguments, string input)

@@ -5,10 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Castle.MicroKernel.Registration;
-using Castle.Windsor;
 using Rebex.SftpServer.Config.RuntimeConfig;
-using Rebex.SftpServer.Config.YamlConfig;
 using Rebex.SftpServer.Users;
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -27,80 +24,17 @@ namespace Pritemex.Tests.Ssh
         private const string UserName = "carol";
         private const string Password = "Layer-31";
 
-        private sealed class Server : IDisposable
+        private static async Task<ServerFixture> StartAsync(string[] extraConfig, params PathMapping[] mappings)
         {
-            public string Dir;
-            public int Port;
-            public IDisposable Host;
-            public IWindsorContainer Container;
-
-            public SftpClient Sftp()
-                => new SftpClient(new ConnectionInfo("127.0.0.1", Port, UserName, new PasswordAuthenticationMethod(UserName, Password)) { Timeout = TimeSpan.FromSeconds(20) });
-
-            public void Dispose()
+            var s = new ServerFixture("layer", HostKeys.CreateKey("ecdsa", 256));
+            await s.StartAsync(s.Config(false).Concat(new[]
             {
-                try { Host?.Dispose(); } catch { }
-                try { Container?.Dispose(); } catch { }
-                try { Directory.Delete(Dir, true); } catch { }
-            }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static async Task<Server> StartAsync(string[] extraConfig, params PathMapping[] mappings)
-        {
-            var s = new Server();
-            s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-layer-" + Guid.NewGuid().ToString("N"));
-            string keys = Path.Combine(s.Dir, "keys");
-            Directory.CreateDirectory(keys);
-            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ecdsa", 256) }, keys, false);
-            s.Port = FreePort();
-
-            string config = Path.Combine(s.Dir, "config.yaml");
-            File.WriteAllText(config, string.Join("\n", new[]
-            {
-                "bindings:",
-                "  - ipAddress: 127.0.0.1",
-                "    port: " + s.Port,
-                "    sftp: true",
-                "    scp: false",
-                "keys:",
-                "  - " + keys,
-                "logging:",
-                "  server:",
-                "    location: " + Path.Combine(s.Dir, "logs"),
-                "    minLevel: Debug",
-                "  access:",
-                "    location: " + Path.Combine(s.Dir, "logs"),
-                "    minLevel: Information",
                 "ssh:",
                 "  encryptionAlgorithms: [__INTERMEDIATE]",
                 "  hostKeyAlgorithms: [__INTERMEDIATE]",
                 "  kexAlgorithms: [__INTERMEDIATE]",
                 "  macAlgorithms: [__INTERMEDIATE]",
-            }.Concat(extraConfig).Concat(new[] { "" })));
-
-            var container = new WindsorContainer();
-            var store = new LiteDBUserStore(Path.Combine(s.Dir, "users.ldb"));
-            container.Register(
-                Component.For<YamlConfigurationRepository>().Instance(new YamlConfigurationRepository(config, false, true)),
-                Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().Instance(store));
-            ContainerSetup.RegisterServices(ContainerExtensions.RegisterServices(container));
-            s.Container = container;
-
-            var user = new User { Username = UserName };
-            foreach (var mapping in mappings) user.PathMappings.Add(mapping);
-            UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
-            container.Resolve<UserManager>().Add(user);
-
-            s.Host = await container.Resolve<ServerHost>().StartAsync();
+            }).Concat(extraConfig), ServerFixture.NewUser(UserName, Password, mappings), Password);
             return s;
         }
 
@@ -120,7 +54,7 @@ namespace Pritemex.Tests.Ssh
                 using var server = await StartAsync(new string[0],
                     new PathMapping("/", readOnly, FileAccessRights.Read),
                     new PathMapping("/in", inbox, FileAccessRights.Read | FileAccessRights.Write));
-                using var sftp = server.Sftp();
+                using var sftp = new SftpClient(server.Connection());
                 sftp.Connect();
 
                 Assert.Contains(sftp.ListDirectory("/"), f => f.Name == "a.txt");
@@ -154,7 +88,7 @@ namespace Pritemex.Tests.Ssh
             try
             {
                 using var server = await StartAsync(new string[0], new PathMapping("/", dir, FileAccessRights.All));
-                using var sftp = server.Sftp();
+                using var sftp = new SftpClient(server.Connection());
                 sftp.Connect();
                 sftp.ListDirectory("/");
 
@@ -178,7 +112,7 @@ namespace Pritemex.Tests.Ssh
             {
                 using var server = await StartAsync(new[] { "ipFilter:", "  deny:", "    - 127.0.0.0/8" },
                     new PathMapping("/", dir, FileAccessRights.All));
-                using var sftp = server.Sftp();
+                using var sftp = new SftpClient(server.Connection());
                 Assert.ThrowsAny<Exception>(() => sftp.Connect());
                 Assert.False(sftp.IsConnected);
             }

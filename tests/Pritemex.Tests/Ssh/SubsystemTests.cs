@@ -6,10 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Castle.MicroKernel.Registration;
-using Castle.Windsor;
 using Rebex.SftpServer.Config.RuntimeConfig;
-using Rebex.SftpServer.Config.YamlConfig;
 using Rebex.SftpServer.Users;
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -27,64 +24,23 @@ namespace Pritemex.Tests.Ssh
         private const string UserName = "alice";
         private const string Password = "Secret-42";
 
-        private sealed class Server : IDisposable
+        private sealed class Server : ServerFixture
         {
-            public string Root;
-            public string Dir;
-            public int Port;
-            public int TunnelPort;
-            public IDisposable Host;
-            public IWindsorContainer Container;
+            public readonly int TunnelPort = FreePort();
 
-            public ConnectionInfo Connection(string password = Password)
-                => new ConnectionInfo("127.0.0.1", Port, UserName, new PasswordAuthenticationMethod(UserName, password)) { Timeout = TimeSpan.FromSeconds(20) };
-
-            public void Dispose()
-            {
-                try { Host?.Dispose(); } catch { }
-                try { Container?.Dispose(); } catch { }
-                try { Directory.Delete(Dir, true); } catch { }
-            }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            public Server() : base("ssh", HostKeys.CreateKey("ecdsa", 256)) { }
         }
 
         private static async Task<Server> StartAsync(bool shell = false, bool tunneling = false)
         {
             var s = new Server();
-            s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-ssh-" + Guid.NewGuid().ToString("N"));
-            s.Root = Path.Combine(s.Dir, "data");
-            string keys = Path.Combine(s.Dir, "keys");
-            Directory.CreateDirectory(s.Root);
-            Directory.CreateDirectory(keys);
-            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("ecdsa", 256) }, keys, false);
-            s.Port = FreePort();
-            s.TunnelPort = FreePort();
 
-            string config = Path.Combine(s.Dir, "config.yaml");
-            File.WriteAllText(config, string.Join("\n", new[]
+            // With the shell enabled the program reads the aliases file that 'init' creates.
+            if (shell && !File.Exists(ConfigPaths.AliasesPath))
+                File.Copy(Path.Combine(ConfigPaths.ConfigFolder, ConfigPaths.AliasesDefaultFolderName), ConfigPaths.AliasesPath);
+
+            await s.StartAsync(s.Config(true).Concat(new[]
             {
-                "bindings:",
-                "  - ipAddress: 127.0.0.1",
-                "    port: " + s.Port,
-                "    sftp: true",
-                "    scp: true",
-                "keys:",
-                "  - " + keys,
-                "logging:",
-                "  server:",
-                "    location: " + Path.Combine(s.Dir, "logs"),
-                "    minLevel: Debug",
-                "  access:",
-                "    location: " + Path.Combine(s.Dir, "logs"),
-                "    minLevel: Information",
                 // MACs the client of these tests speaks; the transport itself is tested elsewhere.
                 "ssh:",
                 "  macAlgorithms:",
@@ -96,30 +52,7 @@ namespace Pritemex.Tests.Ssh
                 "  bindings:",
                 "    - ipAddress: 127.0.0.1",
                 "      port: " + s.TunnelPort,
-                "",
-            }));
-
-            // With the shell enabled the program reads the aliases file that 'init' creates.
-            if (shell && !File.Exists(ConfigPaths.AliasesPath))
-                File.Copy(Path.Combine(ConfigPaths.ConfigFolder, ConfigPaths.AliasesDefaultFolderName), ConfigPaths.AliasesPath);
-
-            // The configuration and the user store are registered first; the program's own
-            // registrations keep them (OnlyNewServices), everything else is the program's.
-            var container = new WindsorContainer();
-            var store = new LiteDBUserStore(Path.Combine(s.Dir, "users.ldb"));
-            container.Register(
-                Component.For<YamlConfigurationRepository>().Instance(new YamlConfigurationRepository(config, false, true)),
-                Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().Instance(store));
-            ContainerSetup.RegisterServices(ContainerExtensions.RegisterServices(container));
-            s.Container = container;
-
-            var users = container.Resolve<UserManager>();
-            var user = new User { Username = UserName };
-            user.PathMappings.Add(new PathMapping("/", s.Root, FileAccessRights.All));
-            UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
-            users.Add(user);
-
-            s.Host = await container.Resolve<ServerHost>().StartAsync();
+            }), ServerFixture.NewUser(UserName, Password, new PathMapping("/", s.Root, FileAccessRights.All)), Password);
             return s;
         }
 

@@ -5,8 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Castle.MicroKernel.Registration;
-using Castle.Windsor;
 using Rebex.Net;
 using Rebex.SftpServer.Config.RuntimeConfig;
 using Rebex.SftpServer.Config.YamlConfig;
@@ -27,81 +25,18 @@ namespace Pritemex.Tests.Ssh
         private const string UserName = "bob";
         private const string Password = "Transport-7";
 
-        private sealed class Server : IDisposable
+        private static async Task<ServerFixture> StartAsync(string publicKey = null, params string[] sshSection)
         {
-            public string Dir;
-            public int Port;
-            public IDisposable Host;
-            public IWindsorContainer Container;
-
-            public void Dispose()
-            {
-                try { Host?.Dispose(); } catch { }
-                try { Container?.Dispose(); } catch { }
-                try { Directory.Delete(Dir, true); } catch { }
-            }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static async Task<Server> StartAsync(string publicKey = null, params string[] sshSection)
-        {
-            var s = new Server();
-            s.Dir = Path.Combine(Path.GetTempPath(), "pritemex-transport-" + Guid.NewGuid().ToString("N"));
-            string root = Path.Combine(s.Dir, "data");
-            string keys = Path.Combine(s.Dir, "keys");
-            Directory.CreateDirectory(root);
-            Directory.CreateDirectory(keys);
-            HostKeys.SaveKeysToDirectory(new[] { HostKeys.CreateKey("rsa", 2048), HostKeys.CreateKey("ecdsa", 256) }, keys, false);
-            s.Port = FreePort();
-
-            string config = Path.Combine(s.Dir, "config.yaml");
-            File.WriteAllText(config, string.Join("\n", new[]
-            {
-                "bindings:",
-                "  - ipAddress: 127.0.0.1",
-                "    port: " + s.Port,
-                "    sftp: true",
-                "    scp: false",
-                "keys:",
-                "  - " + keys,
-                "logging:",
-                "  server:",
-                "    location: " + Path.Combine(s.Dir, "logs"),
-                "    minLevel: Debug",
-                "  access:",
-                "    location: " + Path.Combine(s.Dir, "logs"),
-                "    minLevel: Information",
-            }.Concat(sshSection.Length == 0 ? new string[0] : new[] { "ssh:" }.Concat(sshSection.Select(l => "  " + l))).Concat(new[] { "" })));
-
-            var container = new WindsorContainer();
-            var store = new LiteDBUserStore(Path.Combine(s.Dir, "users.ldb"));
-            container.Register(
-                Component.For<YamlConfigurationRepository>().Instance(new YamlConfigurationRepository(config, false, true)),
-                Component.For<IUserStore, IUserLocator, ILoginHistoryStore>().Instance(store));
-            ContainerSetup.RegisterServices(ContainerExtensions.RegisterServices(container));
-            s.Container = container;
-
-            var user = new User { Username = UserName };
-            user.PathMappings.Add(new PathMapping("/", root, FileAccessRights.All));
-            UserManager.SetUserPassword(user, Password, Rebex.Security.Cryptography.HashingAlgorithmId.SHA512, 20);
+            var s = new ServerFixture("transport", HostKeys.CreateKey("rsa", 2048), HostKeys.CreateKey("ecdsa", 256));
+            var user = ServerFixture.NewUser(UserName, Password, new PathMapping("/", s.Root, FileAccessRights.All));
             if (publicKey != null)
                 user.Keys = PublicKeySection.Load(Encoding.ASCII.GetBytes(publicKey));
-            container.Resolve<UserManager>().Add(user);
-
-            s.Host = await container.Resolve<ServerHost>().StartAsync();
+            await s.StartAsync(s.Config(false).Concat(sshSection.Length == 0 ? new string[0] : new[] { "ssh:" }.Concat(sshSection.Select(l => "  " + l))), user, Password);
             return s;
         }
 
-        private static ConnectionInfo Password_(Server server, string password = Password)
-            => new ConnectionInfo("127.0.0.1", server.Port, UserName, new PasswordAuthenticationMethod(UserName, password)) { Timeout = TimeSpan.FromSeconds(20) };
+        private static ConnectionInfo Password_(ServerFixture server, string password = Password)
+            => server.Connection(password);
 
         private static string OpenSshPublicKey(SshPrivateKey key)
             => "ecdsa-sha2-nistp256 " + Convert.ToBase64String(key.GetPublicKey()) + " test";
