@@ -383,7 +383,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         };
 
         // The server random is 32 bytes, the fixed length of that field.
-        Segment<byte> random = _randomBytesGenerator.olj(32);
+        Segment<byte> random = _randomBytesGenerator.GetBytes(32);
         var clientHello = GetOutgoingMessages<ClientHelloMessage>().Last();
         var supportedVersions = new SupportedVersionsExtension(ProtocolVersion.Tls13, HandshakeType.ServerHello);
         var extensions = new List<Extension>

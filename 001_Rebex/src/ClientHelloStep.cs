@@ -92,8 +92,8 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		Settings = settings;
 
 		// The random value and the session id are both 32 fresh bytes from the generator.
-		Segment<byte> random = randomBytesGenerator.olj(32);
-		Segment<byte> sessionId = randomBytesGenerator.olj(32);
+		Segment<byte> random = randomBytesGenerator.GetBytes(32);
+		Segment<byte> sessionId = randomBytesGenerator.GetBytes(32);
 		Segment<KeyShareEntry> keyShares = Segment<KeyShareEntry>.kri;
 
 		// Key shares are produced only when EnableEarlyData is set; otherwise the key-share
