@@ -14,54 +14,17 @@ namespace Pritemex.Tests.FileSystem
 	/// </summary>
 	public class LocalFileSystemTests : IDisposable
 	{
-		private readonly string parent;
+		private readonly TempFolder parent = new TempFolder("p3fs-");
 		private readonly string root;
 		private readonly InnerFileSystem fs;
 
 		public LocalFileSystemTests()
 		{
-			parent = Path.Combine(Path.GetTempPath(), "p3fs-" + Guid.NewGuid().ToString("N"));
-			root = Path.Combine(parent, "root");
-			Directory.CreateDirectory(root);
+			root = parent.Folder("root");
 			fs = new InnerFileSystem(root, new LocalFileSystemProvider());
 		}
 
-		public void Dispose() => Directory.Delete(parent, true);
-
-		private List<ItemInfo> List(string path)
-		{
-			var items = new List<ItemInfo>();
-			EntryEnumerator e = fs.Open(path, "*");
-			try
-			{
-				ItemInfo item;
-				while ((item = e.NextItem()) != null) items.Add(item);
-			}
-			finally
-			{
-				e.Close(true);
-			}
-			return items;
-		}
-
-		private void WriteFile(string path, string text)
-		{
-			FileHandle h = fs.Open(path, FileOpenMode.Create, FileAccessOptions.Write);
-			byte[] data = Encoding.UTF8.GetBytes(text);
-			h.Write(data, 0, data.Length);
-			h.Close(true);
-		}
-
-		private string ReadFile(string path)
-		{
-			FileHandle h = fs.Open(path, FileOpenMode.Open, FileAccessOptions.Read);
-			var ms = new MemoryStream();
-			var buf = new byte[3];
-			int n;
-			while ((n = h.Read(buf, 0, buf.Length)) > 0) ms.Write(buf, 0, n);
-			h.Close(true);
-			return Encoding.UTF8.GetString(ms.ToArray());
-		}
+		public void Dispose() => parent.Dispose();
 
 		[Fact]
 		public void ListsDirectoryWithDotEntriesFirst()
@@ -69,7 +32,7 @@ namespace Pritemex.Tests.FileSystem
 			File.WriteAllText(Path.Combine(root, "a.txt"), "abc");
 			Directory.CreateDirectory(Path.Combine(root, "d"));
 
-			var items = List("/");
+			var items = fs.List("/");
 
 			Assert.Equal(new[] { ".", ".." }, items.Take(2).Select(i => i.Name));
 			Assert.Equal(new[] { "a.txt", "d" }, items.Skip(2).Select(i => i.Name).OrderBy(n => n));
@@ -82,17 +45,17 @@ namespace Pritemex.Tests.FileSystem
 		public void WritesAndReadsFile()
 		{
 			fs.CreateDirectory("/dir");
-			WriteFile("/dir/f.txt", "hello world");
+			fs.WriteFile("/dir/f.txt", "hello world");
 
 			Assert.Equal("hello world", File.ReadAllText(Path.Combine(root, "dir", "f.txt")));
-			Assert.Equal("hello world", ReadFile("/dir/f.txt"));
+			Assert.Equal("hello world", fs.ReadFile("/dir/f.txt"));
 			Assert.Equal(11L, fs.GetItemInfo("/dir/f.txt").Length);
 		}
 
 		[Fact]
 		public void SeeksAndTruncatesThroughHandle()
 		{
-			WriteFile("/f.txt", "0123456789");
+			fs.WriteFile("/f.txt", "0123456789");
 			FileHandle h = fs.Open("/f.txt", FileOpenMode.Open, FileAccessOptions.ReadWrite);
 			Assert.Equal(4L, h.Seek(SeekMode.Begin, 4));
 			var buf = new byte[2];
@@ -101,13 +64,13 @@ namespace Pritemex.Tests.FileSystem
 			h.SetItemInfo(new ItemInfo(null, null, null, 3L, null, null, null));
 			h.Close(true);
 
-			Assert.Equal("012", ReadFile("/f.txt"));
+			Assert.Equal("012", fs.ReadFile("/f.txt"));
 		}
 
 		[Fact]
 		public void RenamesFilesAndDirectories()
 		{
-			WriteFile("/f.txt", "x");
+			fs.WriteFile("/f.txt", "x");
 			fs.CreateDirectory("/d");
 
 			fs.RenameItem("/f.txt", "/d/g.txt");
@@ -115,14 +78,14 @@ namespace Pritemex.Tests.FileSystem
 
 			Assert.Null(fs.GetItemInfo("/f.txt"));
 			Assert.Null(fs.GetItemInfo("/d"));
-			Assert.Equal("x", ReadFile("/e/g.txt"));
+			Assert.Equal("x", fs.ReadFile("/e/g.txt"));
 		}
 
 		[Fact]
 		public void DeletesFilesAndDirectories()
 		{
 			fs.CreateDirectory("/d");
-			WriteFile("/d/f.txt", "x");
+			fs.WriteFile("/d/f.txt", "x");
 
 			// A directory that is not empty stays.
 			Assert.Throws<FileSystemException2>(() => fs.DeleteDirectory("/d"));
@@ -136,7 +99,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void SetsTimesOfFile()
 		{
-			WriteFile("/f.txt", "x");
+			fs.WriteFile("/f.txt", "x");
 			var time = new DateTime(2020, 5, 17, 10, 30, 0, DateTimeKind.Local);
 
 			fs.SetItemInfo("/f.txt", new ItemInfo(null, null, null, null, null, time, null));
@@ -160,7 +123,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void HandleRefusesAccessNotGivenAtOpen()
 		{
-			WriteFile("/f.txt", "x");
+			fs.WriteFile("/f.txt", "x");
 
 			FileHandle h = fs.Open("/f.txt", FileOpenMode.Open, FileAccessOptions.Read);
 			var e = Assert.Throws<FileSystemException2>(() => h.Write(new byte[1], 0, 1));
@@ -173,17 +136,17 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void PathEscapingTheRootStaysInside()
 		{
-			File.WriteAllText(Path.Combine(parent, "outside.txt"), "secret");
+			File.WriteAllText(Path.Combine(parent.Path, "outside.txt"), "secret");
 			File.WriteAllText(Path.Combine(root, "outside.txt"), "inside");
 
-			Assert.Equal("inside", ReadFile("/../outside.txt"));
-			Assert.Equal("inside", ReadFile("../../outside.txt"));
-			Assert.Equal("inside", ReadFile("/a/../../outside.txt"));
+			Assert.Equal("inside", fs.ReadFile("/../outside.txt"));
+			Assert.Equal("inside", fs.ReadFile("../../outside.txt"));
+			Assert.Equal("inside", fs.ReadFile("/a/../../outside.txt"));
 			Assert.Equal(Path.Combine(root, "outside.txt"), fs.Map("/../../outside.txt").ter);
 			Assert.Equal("/outside.txt", fs.Map("/../../outside.txt").teq);
 
 			fs.DeleteFile("/../outside.txt");
-			Assert.True(File.Exists(Path.Combine(parent, "outside.txt")));
+			Assert.True(File.Exists(Path.Combine(parent.Path, "outside.txt")));
 			// The root itself is not removed or renamed.
 			Assert.Throws<FileSystemException2>(() => fs.DeleteDirectory("/.."));
 			Assert.Throws<FileSystemException2>(() => fs.RenameItem("/", "/x"));

@@ -16,7 +16,7 @@ namespace Pritemex.Tests.FileSystem
 	/// </summary>
 	public class PathMappingTests : IDisposable
 	{
-		private readonly string temp;
+		private readonly TempFolder temp = new TempFolder("p3map-");
 		private readonly string home;
 		private readonly string data;
 		private readonly SimpleDataProvider provider;
@@ -24,11 +24,8 @@ namespace Pritemex.Tests.FileSystem
 
 		public PathMappingTests()
 		{
-			temp = Path.Combine(Path.GetTempPath(), "p3map-" + Guid.NewGuid().ToString("N"));
-			home = Path.Combine(temp, "home");
-			data = Path.Combine(temp, "data");
-			Directory.CreateDirectory(home);
-			Directory.CreateDirectory(data);
+			home = temp.Folder("home");
+			data = temp.Folder("data");
 			File.WriteAllText(Path.Combine(home, "h.txt"), "home");
 			File.WriteAllText(Path.Combine(data, "d.txt"), "data");
 
@@ -42,32 +39,13 @@ namespace Pritemex.Tests.FileSystem
 			fs = new InnerFileSystem("/mount", factory.Create<FileSystemRootProvider>().ihj);
 		}
 
-		public void Dispose() => Directory.Delete(temp, true);
-
-		private List<string> List(string path)
-		{
-			var names = new List<string>();
-			EntryEnumerator e = fs.Open(path, "*");
-			ItemInfo item;
-			while ((item = e.NextItem()) != null) names.Add(item.Name);
-			e.Close(true);
-			return names;
-		}
-
-		private string Read(string path)
-		{
-			FileHandle h = fs.Open(path, FileOpenMode.Open, FileAccessOptions.Read);
-			var buf = new byte[100];
-			int n = h.Read(buf, 0, buf.Length);
-			h.Close(true);
-			return Encoding.UTF8.GetString(buf, 0, n);
-		}
+		public void Dispose() => temp.Dispose();
 
 		[Fact]
 		public void MappedPathsServeTheirDirectories()
 		{
-			Assert.Equal("home", Read("/h.txt"));
-			Assert.Equal("data", Read("/Shared/data/d.txt"));
+			Assert.Equal("home", fs.ReadFile("/h.txt"));
+			Assert.Equal("data", fs.ReadFile("/Shared/data/d.txt"));
 
 			FileHandle h = fs.Open("/Shared/data/new.txt", FileOpenMode.CreateNew, FileAccessOptions.Write);
 			h.Write(new byte[] { 65 }, 0, 1);
@@ -76,8 +54,8 @@ namespace Pritemex.Tests.FileSystem
 
 			// The root lists its disk entries and the mount above "data"; the directory between
 			// is virtual and lists the mount.
-			Assert.Equal(new[] { ".", "..", "Shared", "h.txt" }, List("/").OrderBy(n => n, StringComparer.Ordinal));
-			Assert.Equal(new[] { ".", "..", "data" }, List("/Shared"));
+			Assert.Equal(new[] { ".", "..", "Shared", "h.txt" }, fs.List("/").Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(new[] { ".", "..", "data" }, fs.List("/Shared").Select(i => i.Name));
 			Assert.Equal(ItemType.Directory, fs.GetItemInfo("/Shared").Type);
 			Assert.Null(fs.GetItemInfo("/none/x"));
 		}
@@ -95,10 +73,10 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void PathEscapingAMappingStaysInTheTree()
 		{
-			File.WriteAllText(Path.Combine(temp, "secret.txt"), "secret");
+			File.WriteAllText(Path.Combine(temp.Path, "secret.txt"), "secret");
 
 			Assert.Null(fs.GetItemInfo("/Shared/data/../../../secret.txt"));
-			Assert.Equal("home", Read("/Shared/data/../../../h.txt"));
+			Assert.Equal("home", fs.ReadFile("/Shared/data/../../../h.txt"));
 		}
 
 		[Fact]
@@ -116,7 +94,7 @@ namespace Pritemex.Tests.FileSystem
 			provider.RemoveItem((VirtualPath)"/mount/Shared/data");
 
 			Assert.Null(fs.GetItemInfo("/Shared/data/d.txt"));
-			Assert.Equal(new[] { ".", "..", "h.txt" }, List("/").OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(new[] { ".", "..", "h.txt" }, fs.List("/").Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
 		}
 	}
 }

@@ -16,18 +16,15 @@ namespace Pritemex.Tests.FileSystem
 	/// </summary>
 	public class SessionFileSystemTests : IDisposable
 	{
-		private readonly string temp;
+		private readonly TempFolder temp = new TempFolder("p3ses-");
 		private readonly string home;
 		private readonly string incoming;
 		private readonly IFileSystem fs;
 
 		public SessionFileSystemTests()
 		{
-			temp = Path.Combine(Path.GetTempPath(), "p3ses-" + Guid.NewGuid().ToString("N"));
-			home = Path.Combine(temp, "home");
-			incoming = Path.Combine(temp, "incoming");
-			Directory.CreateDirectory(home);
-			Directory.CreateDirectory(incoming);
+			home = temp.Folder("home");
+			incoming = temp.Folder("incoming");
 			File.WriteAllText(Path.Combine(incoming, "in.txt"), "in");
 
 			var user = new User("alice");
@@ -46,7 +43,7 @@ namespace Pritemex.Tests.FileSystem
 			fs = UserMountRoot.Create(user).CreateFileSystem(server, new ClientSession(null), new NullLog());
 		}
 
-		public void Dispose() => Directory.Delete(temp, true);
+		public void Dispose() => temp.Dispose();
 
 		private void Write(string path, string text)
 		{
