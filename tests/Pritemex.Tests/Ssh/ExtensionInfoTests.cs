@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -21,24 +20,13 @@ namespace Pritemex.Tests.Ssh
         {
             using var server = new ServerFixture("extinfo", HostKeys.CreateKey("ecdsa", 256));
             string keyFile = Path.Combine(server.Dir, "id_rsa");
-            Assert.Equal(0, Run("ssh-keygen", "-q -t rsa -b 2048 -N \"\" -f " + keyFile, null));
+            Assert.Equal(0, ServerFixture.Run("ssh-keygen", "-q -t rsa -b 2048 -N \"\" -f " + keyFile, null));
             var user = ServerFixture.NewUser("carol", null, new PathMapping("/", server.Root, FileAccessRights.All));
             user.Keys = PublicKeySection.Load(File.ReadAllBytes(keyFile + ".pub"));
             await server.StartAsync(server.Bindings(false).Concat(new[] { "logging:", "  server:", "    location: " + Path.Combine(server.Dir, "logs") }), user);
 
-            Assert.Equal(0, Run("sftp", "-i " + keyFile + " -b - -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -P " + server.Port + " carol@127.0.0.1", "mkdir /signed\n"));
+            Assert.Equal(0, ServerFixture.Run("sftp", "-i " + keyFile + " -b - -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -P " + server.Port + " carol@127.0.0.1", "mkdir /signed\n"));
             Assert.True(Directory.Exists(Path.Combine(server.Root, "signed")));
-        }
-
-        private static int Run(string program, string arguments, string input)
-        {
-            using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true });
-            process.StandardInput.Write(input ?? "");
-            process.StandardInput.Close();
-            process.StandardOutput.ReadToEndAsync();
-            process.StandardError.ReadToEnd();
-            process.WaitForExit(60000);
-            return process.ExitCode;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -50,6 +51,18 @@ namespace Pritemex.Tests.Ssh
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>Runs an OpenSSH program with the input given (none if null) and gives its exit code.</summary>
+        public static int Run(string program, string arguments, string input = null)
+        {
+            using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true });
+            process.StandardInput.Write(input ?? "");
+            process.StandardInput.Close();
+            process.StandardOutput.ReadToEndAsync();
+            process.StandardError.ReadToEnd();
+            process.WaitForExit(120000);
+            return process.ExitCode;
         }
 
         /// <summary>The binding on <see cref="Port"/> and the host keys folder.</summary>

@@ -78,19 +78,12 @@ namespace Pritemex.Tests.Ssh
             File.WriteAllBytes(source, data);
 
             string options = "-i " + keyFile + " -o IdentitiesOnly=yes -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -P " + server.Port + " ";
-            Assert.Equal(0, Run("scp", options + source + " " + UserName + "@127.0.0.1:/large.bin"));
-            Assert.Equal(0, Run("scp", options + UserName + "@127.0.0.1:/large.bin " + copy));
+            Assert.Equal(0, ServerFixture.Run("scp", options + source + " " + UserName + "@127.0.0.1:/large.bin"));
+            Assert.Equal(0, ServerFixture.Run("scp", options + UserName + "@127.0.0.1:/large.bin " + copy));
 
             Assert.True(data.AsSpan().SequenceEqual(File.ReadAllBytes(copy)));
         }
 
-        private static int Run(string program, string arguments)
-        {
-            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program, arguments) { RedirectStandardError = true, RedirectStandardOutput = true });
-            process.StandardError.ReadToEnd();
-            process.WaitForExit(120000);
-            return process.ExitCode;
-        }
 
         [Fact]
         public async Task PublicKeyLogin_AcceptsTheUsersKeyOnly()
@@ -162,7 +155,7 @@ namespace Pritemex.Tests.Ssh
             string source = Path.Combine(server.Dir, "source.bin");
             File.WriteAllBytes(source, new byte[100000]);
 
-            Assert.Equal(0, Run("scp", "-i " + keyFile + " -o IdentitiesOnly=yes -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o MACs=hmac-md5-96 -c aes128-ctr -P " + server.Port + " " + source + " " + UserName + "@127.0.0.1:/md5.bin"));
+            Assert.Equal(0, ServerFixture.Run("scp", "-i " + keyFile + " -o IdentitiesOnly=yes -o BatchMode=yes -o StrictHostKeyChecking=no -o UserKnownHostsFile=/dev/null -o MACs=hmac-md5-96 -c aes128-ctr -P " + server.Port + " " + source + " " + UserName + "@127.0.0.1:/md5.bin"));
             Assert.Equal(100000, new FileInfo(Path.Combine(server.Dir, "data", "md5.bin")).Length);
         }
 
