@@ -84,7 +84,7 @@ internal struct CertificateAuthoritiesExtension : IEquatable<CertificateAuthorit
         }
 
         var encodedAuthorities = ((IEnumerable<DistinguishedName>)Authorities)
-            .Select(encodedDN => encodedDN.ToArray())
+            .Select(encodedDN => encodedDN.CopyRawBytes())
             .ToArray();
         // Each entry costs its DER length plus a 2-byte size. A single 10-byte name gives 12, and
         // the outer length is 14.

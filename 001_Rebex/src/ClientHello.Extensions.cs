@@ -28,7 +28,7 @@ internal class ExtensionCollection : IExtensionCollection
 		this._getTotalLength = FuncUtils.Memoize(this._getTotalLength);
 	}
 
-	public Segment<Extension> Items
+	public Segment<Extension> Extensions
 	{
 		get { return this._extensions; }
 	}
@@ -43,7 +43,7 @@ internal class ExtensionCollection : IExtensionCollection
 		return _getExtensions(extensionType);
 	}
 
-	public int GetTotalLength()
+	public int GetExtensionCount()
 	{
 		return _getTotalLength();
 	}
@@ -79,7 +79,7 @@ internal class ExtensionCollection : IExtensionCollection
 
 	private class EmptyExtensionCollection : IExtensionCollection
 	{
-		public Segment<Extension> Items
+		public Segment<Extension> Extensions
 		{
 			get { return Segment<Extension>.Empty; }
 		}
@@ -89,7 +89,7 @@ internal class ExtensionCollection : IExtensionCollection
 			return Enumerable.Empty<Extension>();
 		}
 
-		public int GetTotalLength()
+		public int GetExtensionCount()
 		{
 			return 0;
 		}

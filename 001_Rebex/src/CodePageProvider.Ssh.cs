@@ -10,6 +10,14 @@ internal static partial class CodePageProvider
 		get { return new UTF8Encoding(false); }
 	}
 
+	/// <summary>
+	/// US-ASCII, the encoding of the TLS host names and protocol names.
+	/// </summary>
+	internal static Encoding Ascii
+	{
+		get { return Encoding.ASCII; }
+	}
+
 	internal static Encoding GetEncoding(string name)
 	{
 		return Encoding.GetEncoding(name);

@@ -589,7 +589,7 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 	public int GetExtensionCount()
 	{
 		EnsureNotDisposed();
-		return extensionCollection.GetTotalLength();
+		return extensionCollection.GetExtensionCount();
 	}
 
 	public bool HasExtension(ExtensionType extensionType)
@@ -788,7 +788,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 	public int GetExtensionCount()
 	{
 		EnsureNotDisposed();
-		return extensionCollection.GetTotalLength();
+		return extensionCollection.GetExtensionCount();
 	}
 
 	public bool HasExtension(ExtensionType extensionType)

@@ -208,7 +208,7 @@ internal abstract class Extension : IEquatable<Extension>
             case ExtensionType.CertificateAuthorities:
                 return new TypedExtension<CertificateAuthoritiesExtension>(extensionType, extensionData, handshakeMessageType, CertificateAuthoritiesExtension.ExtensionFactory);
             case ExtensionType.PostHandshakeAuth:
-                return new TypedExtension<PostHandshakeAuthenticationExtension>(extensionType, extensionData, handshakeMessageType, PostHandshakeAuthenticationExtension.PostHandshakeParser);
+                return new TypedExtension<PostHandshakeAuthExtension>(extensionType, extensionData, handshakeMessageType, PostHandshakeAuthExtension.PostHandshakeParser);
             case ExtensionType.KeyShare:
                 // KeyShare has a different layout per message, so the handshake type and data
                 // length choose the parser.

@@ -16,7 +16,7 @@ internal static class ExtensionPacketWriter
 		if (packetStream == null)
 			throw new ArgumentNullException("packetStream");
 
-		new AppLayerProtocolNegotiationExtension(protocols, HandshakeType.ClientHello).WriteTo(packetStream);
+		new AppLayerProtocolNegotiationExtension(protocols, HandshakeType.ClientHello).ToExtension().WriteTo(packetStream);
 	}
 
 	/// <summary>
@@ -31,6 +31,6 @@ internal static class ExtensionPacketWriter
 		if (packetStream == null)
 			throw new ArgumentNullException("packetStream");
 
-		new AppLayerProtocolNegotiationExtension(alpn, HandshakeType.ServerHello).WriteTo(packetStream);
+		new AppLayerProtocolNegotiationExtension(alpn, HandshakeType.ServerHello).ToExtension().WriteTo(packetStream);
 	}
 }

@@ -72,7 +72,7 @@ internal struct SignatureSchemeListExtension : IEquatable<SignatureSchemeListExt
 
             // The byte length becomes an item count. For example, 6 bytes give 3 schemes.
             var listLength = length / 2;
-            var decodeArray = ListReader.ReadList(reader, schemeDecoder, listLength);
+            var decodeArray = ListReader.ReadArray(reader, schemeDecoder, listLength);
 
             if (!ListReader.IsAtEnd(reader)) throw new DecodeException("Invalid raw (byte[]) data for extension.");
 

@@ -248,7 +248,7 @@ internal class ServerHelloReader
         // Each cipher suite takes two bytes, so the byte length is halved; for example, a length
         // of 6 gives 3 suites. An odd trailing byte is dropped by the integer division.
         int cipherSuiteCount = reader.ReadUInt16() / 2;
-        var cipherSuites = ListReader.ReadList<ushort>(reader, ReadCipherSuite, cipherSuiteCount);
+        var cipherSuites = ListReader.ReadArray<ushort>(reader, ReadCipherSuite, cipherSuiteCount);
         // The compression methods are kept as raw bytes with a one-byte length prefix.
         byte compressionLength = reader.ReadByte();
         var compressionMethods = reader.ReadBytes(compressionLength);

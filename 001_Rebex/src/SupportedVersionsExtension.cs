@@ -71,7 +71,7 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     private static SupportedVersionsExtension FromDataForClient(Segment<byte> data, HandshakeType handshakeType)
     {
         using var reader = ReaderFactory.Default.Create(data);
-        var length = reader.ReadInt16();
+        var length = reader.ReadUInt16();
         // Accepted outer length range is 2 to 254.
         if (length < 2 || length > 254) throw new DecodeException("Invalid raw (byte[]) data for extension.");
 
@@ -96,7 +96,7 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     private static SupportedVersionsExtension FromDataForServer(Segment<byte> data, HandshakeType handshakeType)
     {
         var reader = ReaderFactory.Default.Create(data);
-        var length = reader.ReadInt16();
+        var length = reader.ReadUInt16();
         if (length < 2 || length > 254) throw new DecodeException("Invalid raw (byte[]) data for extension.");
 
         return new SupportedVersionsExtension((ProtocolVersion) reader.ReadUInt16(), handshakeType);
