@@ -26,7 +26,7 @@ internal static class ScopeManager
         {
             states.Push(item);
         }
-        return Disposable.Create(delegate {
+        return System.Reactive.Disposables.Disposable.Create(delegate {
             foreach (var item2 in items)
             {
                 states.Pop();
