@@ -32,14 +32,14 @@ internal class LazyNodeProxy<IDENTITY, OUTPUT> : DataFlowBlock<IDENTITY, OUTPUT>
         Node.CompleteNode();
     }
 
-    public void CompleteAsync()
+    public void OnCompleted()
     {
-        Node.CompleteAsync();
+        Node.OnCompleted();
     }
 
-    public void FaultNode(Exception err)
+    public void OnFaulted(Exception err)
     {
-        Node.FaultNode(err);
+        Node.OnFaulted(err);
     }
 
     public Task SendAsync(IDENTITY input, CallOptions options)
@@ -52,16 +52,16 @@ internal class LazyNodeProxy<IDENTITY, OUTPUT> : DataFlowBlock<IDENTITY, OUTPUT>
         Node.Post(input, options);
     }
 
-    public bool TryPost(IDENTITY input, CallOptions options)
+    public bool Offer(IDENTITY input, CallOptions options)
     {
-        return Node.TryPost(input, options);
+        return Node.Offer(input, options);
     }
 
-    public IEnumerable<IDataFlowNode> Links => Node.Links;
+    public IEnumerable<IDataFlowNode> Targets => Node.Targets;
 
     public string Name { get => Node.Name; set => Node.Name = value; }
 
-    public Task CompletionTask => Node.CompletionTask;
+    public Task InnerCompletion => Node.InnerCompletion;
 
     /// <summary>
     /// Reading this forces creation of the real block; a factory that returns null makes every

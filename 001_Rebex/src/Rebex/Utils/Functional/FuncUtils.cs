@@ -152,5 +152,8 @@ namespace Rebex.Utils.Functional
             {
             }
         }
+
+        /// <summary>Awaits the task the function gives for the argument and drops any exception of either.</summary>
+        public static Task WithTaskExceptionGuard<TArg>(Func<TArg, Task> func, TArg arg) => WithTaskExceptionGuard(() => func(arg));
     }
 }

@@ -1,0 +1,41 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+/// <summary>
+/// A request the data flow serves: its kind and id, the task that reports its result, its
+/// cancellation, the errors recorded on it and the count of flow items that still work on it.
+/// </summary>
+internal interface DataRequestBase
+{
+	DataRequestKind RequestType { get; }
+
+	long Id { get; }
+
+	Task<int> Completion { get; }
+
+	CancellationToken CancellationToken { get; }
+
+	void SetError(Exception exception);
+
+	int AddRefs(int count);
+
+	/// <summary>Hands the finished request on (for pooled requests: back to their pool).</summary>
+	void Dispatch();
+
+	DataRequestKind Kind => RequestType;
+
+	long rev => Id;
+
+	Task<int> rew => Completion;
+
+	Task<int> Result => Completion;
+
+	CancellationToken reu => CancellationToken;
+
+	void lfp(Exception exception) => SetError(exception);
+
+	int lfr(int count) => AddRefs(count);
+
+	void OnComplete() => Dispatch();
+}
