@@ -1,0 +1,65 @@
+using System;
+
+/// <summary>
+/// Makes <see cref="AsyncResult{T}"/> values and chains the steps that return them (also in
+/// query syntax): each step runs on the value of the one before, and the first error ends the
+/// chain and is passed on as the result.
+/// </summary>
+internal static class DeferredExtensions
+{
+	public static AsyncResult<T> fou<T>(T value) => new AsyncResult<T>(value);
+
+	public static AsyncResult<T> Success<T>(T value) => fou(value);
+
+	public static AsyncResult<T> Succeed<T>(T value) => fou(value);
+
+	public static AsyncResult<T> FromResult<T>(T value) => fou(value);
+
+	public static AsyncResult<T> Return<T>(T value) => fou(value);
+
+	public static AsyncResult<T> ToResult<T>(T value) => fou(value);
+
+	public static AsyncResult<T> fot<T>(ErrorFactory error) => new AsyncResult<T>(error);
+
+	public static AsyncResult<T> Failure<T>(ErrorFactory error) => fot<T>(error);
+
+	public static AsyncResult<T> Fail<T>(ErrorFactory error) => fot<T>(error);
+
+	/// <summary>The result of the next step run on the value, or the error.</summary>
+	public static AsyncResult<TResult> Bind<T, TResult>(this AsyncResult<T> source, Func<T, AsyncResult<TResult>> next)
+	{
+		if (source == null) throw new ArgumentNullException(nameof(source));
+		if (next == null) throw new ArgumentNullException(nameof(next));
+		return source.IsSuccess ? next(source.Value) : fot<TResult>(source.Error);
+	}
+
+	/// <summary>The next step run on the value and an argument, or the error.</summary>
+	public static AsyncResult<TResult> fpa<T, TArg, TResult>(this AsyncResult<T> source, Func<T, TArg, AsyncResult<TResult>> next, TArg argument)
+	{
+		if (next == null) throw new ArgumentNullException(nameof(next));
+		return Bind(source, value => next(value, argument));
+	}
+
+	/// <summary>The function applied to the value, or the error.</summary>
+	public static AsyncResult<TResult> Select<T, TResult>(this AsyncResult<T> source, Func<T, TResult> selector)
+	{
+		if (selector == null) throw new ArgumentNullException(nameof(selector));
+		return Bind(source, value => fou(selector(value)));
+	}
+
+	public static AsyncResult<TResult> fov<T, TResult>(this AsyncResult<T> source, Func<T, TResult> selector) => Select(source, selector);
+
+	public static AsyncResult<TResult> Map<T, TResult>(this AsyncResult<T> source, Func<T, TResult> selector) => Select(source, selector);
+
+	public static AsyncResult<TResult> Then<T, TResult>(this AsyncResult<T> source, Func<T, TResult> selector) => Select(source, selector);
+
+	/// <summary>The next step run on the value, both values joined by the projection; or the first error.</summary>
+	public static AsyncResult<TResult> SelectMany<T, TNext, TResult>(this AsyncResult<T> source, Func<T, AsyncResult<TNext>> next, Func<T, TNext, TResult> projection)
+	{
+		if (next == null) throw new ArgumentNullException(nameof(next));
+		if (projection == null) throw new ArgumentNullException(nameof(projection));
+		return Bind(source, value => Select(next(value), nextValue => projection(value, nextValue)));
+	}
+
+	public static AsyncResult<TResult> foz<T, TNext, TResult>(this AsyncResult<T> source, Func<T, AsyncResult<TNext>> next, Func<T, TNext, TResult> projection) => SelectMany(source, next, projection);
+}
