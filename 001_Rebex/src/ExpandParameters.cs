@@ -1,7 +1,5 @@
-using Rebex.Security.Authentication.Tls;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
-using Rebex.Security.Cryptography.X509Certificates;
 
 /// <summary>
 /// Immutable bundle for CreateKeyDeriver; the arguments are stored unchecked, so null values are

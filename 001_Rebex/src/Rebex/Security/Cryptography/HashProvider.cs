@@ -25,7 +25,15 @@ namespace Rebex.Security.Cryptography
 
 		public HashingAlgorithmId Algorithm => _algorithm;
 
+		internal HashingAlgorithmId AlgorithmId => _algorithm;
+
 		internal SignatureEncoding Encoding { get; set; }
+
+		internal SignatureEncoding OutputEncoding
+		{
+			get => Encoding;
+			set => Encoding = value;
+		}
 
 		internal SignatureEncoding hmw
 		{

@@ -1,0 +1,34 @@
+using System;
+
+internal static class PacketWriteExtensions
+{
+    public static void WriteHeader(this BigEndianWriter packetStream, Uint24 cipherSuite)
+    {
+        if (packetStream == null) throw new ArgumentNullException(nameof(packetStream));
+
+        // The three fields are written in this fixed order, which the reader must match.
+        packetStream.wlq(cipherSuite.HighByte);
+        packetStream.wlq(cipherSuite.MiddleByte);
+        packetStream.wlq(cipherSuite.LowByte);
+    }
+
+    public static void WriteSegments(this BigEndianWriter packetStream, Segment<byte> bytes)
+    {
+        if (packetStream == null) throw new ArgumentNullException(nameof(packetStream));
+
+        // Empty segments write nothing.
+        if (bytes.kro) return;
+
+        if (bytes.krm)
+        {
+            packetStream.wlw(bytes.krj, bytes.krk, bytes.tod);
+            return;
+        }
+
+        // Composite segments are written part by part in order, recursing into nested parts.
+        foreach (var part in bytes.krn)
+        {
+            WriteSegments(packetStream, part);
+        }
+    }
+}
