@@ -26,7 +26,7 @@ internal readonly struct InputKeyingMaterial : IEquatable<InputKeyingMaterial>
       throw new ArgumentNullException("key");
     }
 
-    @value = value;
+    this.@value = value;
     @isValid = true;
   }
 

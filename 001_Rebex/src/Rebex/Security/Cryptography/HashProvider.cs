@@ -42,11 +42,14 @@ namespace Rebex.Security.Cryptography
 		}
 
 		/// <summary>
-		/// Sets the key: the hash algorithms created afterwards compute HMACs (RFC 2104) with it.
+		/// Sets the key: this provider's ComputeHash and the hash algorithms created afterwards
+		/// compute HMACs (RFC 2104) with it.
 		/// </summary>
 		public void SetKey(byte[] key)
 		{
 			_key = (byte[])key?.Clone();
+			_hash.Dispose();
+			_hash = CreateAlgorithm(_algorithm, _key);
 		}
 
 		public void dam(byte[] key) => SetKey(key);

@@ -1,0 +1,67 @@
+using System;
+using System.Security.Cryptography;
+using Rebex.Security.Cryptography;
+using Xunit;
+
+namespace Pritemex.Tests.Tls
+{
+	/// <summary>
+	/// Part 7: the TLS 1.3 key schedule (RFC 8446 section 7.1) through KeyFactory, the deriver the
+	/// handshake state machine builds.
+	/// </summary>
+	public class KeyScheduleTests
+	{
+		// RFC 8448 section 3 (simple 1-RTT handshake, SHA-256): the early secret extracted from an
+		// empty PSK, and Derive-Secret(early secret, "derived", "") that salts the handshake secret.
+		[Fact]
+		public void EarlyAndDerivedSecretsMatchRfc8448()
+		{
+			Clock deriver = new KeyFactory();
+			using var hash = new HashProvider(HashingAlgorithmId.SHA256);
+			var size = HashingAlgorithmId.SHA256.ToHashSettings();
+
+			PseudoRandomKey early = deriver.Extract(new ExpandParameters(PreBaseSecret.Create(size), new InputKeyingMaterial((Segment<byte>)new byte[32]), size, hash));
+			Assert.Equal("33ad0a1c607ec03b09e6cd9893680ce210adf300aa1f2660e1b22e10f170f92a", Hex(early.PseudoRandomKeyBytes));
+
+			var emptyHash = new TranscriptHash((Segment<byte>)SHA256.HashData(Array.Empty<byte>()), HashingAlgorithmId.SHA256);
+			Secret derived = deriver.DeriveSecret(new CipherParameters3((Secret)early, Tls13Constants.DerivedLabel, emptyHash, hash));
+			Assert.Equal("6f2615a108c702c5678f54fc9dbab69716c076189c48250cebeac3576c3611ba", Hex(derived.Bytes));
+		}
+
+		// Finished (RFC 8446 section 4.4.4): HMAC(HKDF-Expand-Label(secret, "finished", "", 32),
+		// transcript hash); the peer's verify data is accepted only when it matches.
+		[Fact]
+		public void FinishedVerifyDataIsTheHmacOfTheTranscriptAndAWrongOneIsRejected()
+		{
+			var schedule = new KeyScheduleDeriver(new KeyFactory(), new HashServices());
+			var secret = new Secret((Segment<byte>)CreateBytes(32));
+			var transcript = new TranscriptHash((Segment<byte>)SHA256.HashData("abc"u8.ToArray()), HashingAlgorithmId.SHA256);
+
+			Segment<byte> verifyData = schedule.DeriveExpandedSecret(secret, transcript, HashingAlgorithmId.SHA256);
+			Assert.Equal("409e81be5967012460dd009ddd88bea262814901ecc2958b8e2cfcd644a5648c", Hex(verifyData));
+
+			Assert.True(schedule.VerifyServerFinished(secret, transcript, verifyData, HashingAlgorithmId.SHA256));
+			byte[] wrong = verifyData.ToArray();
+			wrong[31] ^= 1;
+			Assert.False(schedule.VerifyServerFinished(secret, transcript, (Segment<byte>)wrong, HashingAlgorithmId.SHA256));
+		}
+
+		private static byte[] CreateBytes(int count)
+		{
+			var bytes = new byte[count];
+			for (int i = 0; i < count; i++) bytes[i] = (byte)i;
+			return bytes;
+		}
+
+		private static string Hex(Segment<byte> bytes) => Convert.ToHexString(bytes.ToArray()).ToLowerInvariant();
+
+		private sealed class HashServices : IHashServiceProvider
+		{
+			public HashProvider CreateHash(HashingAlgorithmId algorithm) => new HashProvider(algorithm);
+
+			public void Dispose()
+			{
+			}
+		}
+	}
+}
