@@ -1,0 +1,101 @@
+using System;
+
+/// <summary>
+/// Counts the records read and written under the current traffic keys. Each count starts at 0 when
+/// keys are installed and must never wrap (RFC 8446 section 5.3); Limit is the number of records
+/// after which the keys are to be updated.
+/// </summary>
+internal class RecordCounter2 : RecordCounter, IWriteRecordCounter
+{
+	private static readonly RecordCounter2 nullCounter = new NullRecordCounter();
+
+	private ulong readCount;
+	private ulong writeCount;
+	private readonly ulong limit;
+
+	public RecordCounter2()
+		: this(0, 0, ulong.MaxValue)
+	{
+	}
+
+	public RecordCounter2(ulong limit)
+		: this(0, 0, limit)
+	{
+	}
+
+	private RecordCounter2(ulong readCount, ulong writeCount, ulong limit)
+	{
+		this.readCount = readCount;
+		this.writeCount = writeCount;
+		this.limit = limit;
+	}
+
+	/// <summary>
+	/// A counter for unprotected records, which take no sequence number: it stays at 0.
+	/// </summary>
+	public static RecordCounter2 NullCounter => nullCounter;
+
+	public virtual ulong ReadCount => readCount;
+
+	public virtual ulong WriteCount => writeCount;
+
+	public ulong Limit => limit;
+
+	public override ulong Current => ReadCount;
+
+	ulong IRecordCounterSplit.Current => WriteCount;
+
+	public override void Increment()
+	{
+		readCount = Next(readCount);
+	}
+
+	void IWriteRecordCounter.Increment()
+	{
+		IncrementWrite();
+	}
+
+	protected virtual void IncrementWrite()
+	{
+		writeCount = Next(writeCount);
+	}
+
+	public virtual RecordCounter2 Clone() => new RecordCounter2(readCount, writeCount, limit);
+
+	/// <summary>
+	/// A new counter with the given counts and limit, the ones not given kept from this one.
+	/// </summary>
+	public virtual RecordCounter2 WithCounters(ulong? readCount, ulong? writeCount, ulong? limit)
+		=> new RecordCounter2(readCount ?? this.readCount, writeCount ?? this.writeCount, limit ?? this.limit);
+
+	public override string ToString() => StringFormatter.Invariant("ReadCount: {0}, WriteCount: {1}, Limit: {2}", new object[] { ReadCount, WriteCount, limit });
+
+	private static ulong Next(ulong count)
+	{
+		if (count == ulong.MaxValue)
+		{
+			throw new InvalidOperationException("TLS record sequence number overflow.");
+		}
+
+		return count + 1;
+	}
+
+	private sealed class NullRecordCounter : RecordCounter2
+	{
+		public override ulong ReadCount => 0;
+
+		public override ulong WriteCount => 0;
+
+		public override void Increment()
+		{
+		}
+
+		protected override void IncrementWrite()
+		{
+		}
+
+		public override RecordCounter2 Clone() => this;
+
+		public override RecordCounter2 WithCounters(ulong? readCount, ulong? writeCount, ulong? limit) => this;
+	}
+}
