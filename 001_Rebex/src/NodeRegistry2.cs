@@ -15,7 +15,7 @@ internal class NodeRegistry2
 	}
 	public Tuple<bool, NodePath> ResolveAliasPath(NodePath path)
 	{
-		// Ordering by gbf picks the shortest matching alias key; a path that is itself an alias
+		// Ordering by PartCount picks the shortest matching alias key; a path that is itself an alias
 		// key is not rewritten.
 		NodePath aliasPath = this.FindAliasRoot(path);
 		bool isAliased = aliasPath != null && !aliasPath.Equals(path);
@@ -25,34 +25,34 @@ internal class NodeRegistry2
 			VfsNode target = this.links[aliasPath].ResolvedTarget;
 			// Keeps the segments past the alias root and appends them to the alias target's
 			// current path.
-			ret = NodePath.gbo(target.CurrentPath, path.wwj.Skip(aliasPath.gbf()).ToArray<string>());
+			ret = NodePath.CombineWith(target.Path, path.Parts.Skip(aliasPath.PartCount()).ToArray<string>());
 		}
 		return Tuple.Create<bool, NodePath>(isAliased, ret);
 	}
 	private NodePath FindAliasRoot(NodePath path)
 	{
-		return this.links.Keys.Where(new Func<NodePath, bool>(path.gbm)).OrderBy(key => key.gbf()).FirstOrDefault<NodePath>();
+		return this.links.Keys.Where(new Func<NodePath, bool>(path.IsUnder)).OrderBy(key => key.PartCount()).FirstOrDefault<NodePath>();
 	}
 	public void ReplaceNode(VfsNode oldNode, NodePath oldPath, VfsNode newNode)
 	{
 		// Only container nodes are re-keyed; for others the call does nothing.
-		if (!oldNode.IsContainer)
+		if (!oldNode.IsLink)
 		{
 			return;
 		}
 		DirectoryNode removed;
 		this.links.TryRemove(oldPath, out removed);
 		// A non-link node is stored as a null value, because the cast with "as" yields null.
-		this.links.TryAdd(newNode.CurrentPath, newNode as DirectoryNode);
+		this.links.TryAdd(newNode.Path, newNode as DirectoryNode);
 	}
 	public void AddNode(VfsNode node)
 	{
-		this.links.TryAdd(node.CurrentPath, node as DirectoryNode);
+		this.links.TryAdd(node.Path, node as DirectoryNode);
 		this.AddToParent(node);
 	}
 	private void AddToParent(VfsNode node)
 	{
-		NodePath parentPath = node.CurrentPath.wwk;
+		NodePath parentPath = node.Path.Parent;
 		ConcurrentBag<VfsNode> siblings;
 		this.children.TryGetValue(parentPath, out siblings);
 		siblings = siblings ?? new ConcurrentBag<VfsNode>();
@@ -70,7 +70,7 @@ internal class NodeRegistry2
 	public void RemoveNode(VfsNode node)
 	{
 		DirectoryNode link;
-		this.links.TryRemove(node.CurrentPath, out link);
+		this.links.TryRemove(node.Path, out link);
 	}
 	public bool ContainsPath(NodePath path)
 	{
@@ -79,7 +79,7 @@ internal class NodeRegistry2
 	public IEnumerable<VfsNode> GetChildren(VfsNode node)
 	{
 		ConcurrentBag<VfsNode> bag;
-		this.children.TryGetValue(node.CurrentPath, out bag);
+		this.children.TryGetValue(node.Path, out bag);
 		// A path with no recorded children yields an empty sequence, never null.
 		return (IEnumerable<VfsNode>)bag ?? Enumerable.Empty<VfsNode>();
 	}

@@ -27,13 +27,13 @@ internal static class ProviderRegistry
 	#region static
 
 	public static VfsNode GetNode(NodePath nodePath) {
-		// An absolute path is required because the protocol part selects the provider. A relative
+		// A path with a protocol is required because the protocol part selects the provider. The empty
 		// path throws ArgumentException.
-		if (nodePath.IsRelative) {
+		if (nodePath.IsRoot) {
 			throw new System.ArgumentException("nodePath");
 		}
 		// Throws FileSystemException when no provider is registered for the protocol.
-		return ((INodeQuery)GetProvider(nodePath.Protocol)).FindNode(nodePath);
+		return ((INodeQuery)GetProvider(nodePath.Protocol)).ExtractNode(nodePath);
 	}
 
 	public static IVfsProvider GetProvider(string protocolName) {
@@ -86,10 +86,10 @@ internal static class ProviderRegistry
 	}
 
 	public static bool NodeExists(NodePath path) {
-		if (path.IsRelative) {
+		if (path.IsRoot) {
 			throw new System.ArgumentException("nodePath");
 		}
-		return ((INodeQuery)GetProvider(path.Protocol)).HasPath(path);
+		return ((INodeQuery)GetProvider(path.Protocol)).CanAdoptPath(path);
 	}
 
 

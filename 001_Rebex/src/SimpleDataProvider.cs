@@ -140,16 +140,57 @@ internal class SimpleDataProvider : FileSystemBase2
 			this.owner = owner;
 		}
 
-		public string yvn => ProviderName;
+		public string Description => ProviderName;
 
 		public IFileSystem ihj => owner.fileSystem;
 
-		public bool uyf(NodePath path)
+		public bool CanAdoptPath(NodePath path)
 		{
 			if (path == null) throw new ArgumentNullException(nameof(path));
-			if (!string.Equals(path.Protocol, yvn, StringComparison.OrdinalIgnoreCase)) return false;
+			if (!string.Equals(path.Protocol, Description, StringComparison.OrdinalIgnoreCase)) return false;
 			return owner.fileSystem.GetItemInfo(path.GetRootedPath()) != null;
 		}
+
+		// The tree's files are served through its file system (ihj); it holds no nodes of the node
+		// library, so the node operations are not offered.
+		public INodeInfo Children => throw new NotSupportedException();
+		public object Tag { get; set; }
+		public VfsNode Create(VfsNode parentNode, VfsNode childNode) => throw new NotSupportedException();
+		public VfsNode Create(NodePath parentPath, VfsNode childNode) => throw new NotSupportedException();
+		public VfsNode Child(VfsNode parent, string name) => throw new NotSupportedException();
+		public VfsNode Child(NodePath parentPath, string name) => throw new NotSupportedException();
+		public VfsNode Join(VfsNode first, VfsNode second) => throw new NotSupportedException();
+		public VfsNode Join(VfsNode first, NodePath secondPath) => throw new NotSupportedException();
+		public VfsNode Join(NodePath firstPath, VfsNode second) => throw new NotSupportedException();
+		public VfsNode Move(VfsNode nodeToMove, VfsNode newParentNode) => throw new NotSupportedException();
+		public VfsNode Move(NodePath nodeToMove, NodePath newParentNodePath) => throw new NotSupportedException();
+		public VfsNode Move(NodePath nodeToMove, VfsNode newParentNode) => throw new NotSupportedException();
+		public VfsNode Move(VfsNode nodeToMove, NodePath newParentNodePath) => throw new NotSupportedException();
+		public VfsNode DetachNode(VfsNode node) => throw new NotSupportedException();
+		public VfsNode DetachByPath(NodePath path) => throw new NotSupportedException();
+		public FileContent Lookup(NodePath path, AccessOptions options) => throw new NotSupportedException();
+		public FileContent Lookup(VfsNode node, AccessOptions options) => throw new NotSupportedException();
+		public VfsNode SetContent(NodePath path, FileContent content) => throw new NotSupportedException();
+		public VfsNode SetContent(VfsNode node, FileContent content) => throw new NotSupportedException();
+		public VfsNode Insert(VfsNode node, NodeAttributes attributes) => throw new NotSupportedException();
+		public VfsNode Insert(NodePath path, NodeAttributes attributes) => throw new NotSupportedException();
+		public long GetLength(VfsNode node) => throw new NotSupportedException();
+		public long GetLengthByPath(NodePath path) => throw new NotSupportedException();
+		public NodeAttributes GetAttributes(VfsNode node) => throw new NotSupportedException();
+		public NodeAttributes GetAttributesByPath(NodePath path) => throw new NotSupportedException();
+		public FileTimes Resolve(VfsNode node) => throw new NotSupportedException();
+		public FileTimes Resolve(NodePath path) => throw new NotSupportedException();
+		public VfsNode Attach(VfsNode node, FileTimes times) => throw new NotSupportedException();
+		public VfsNode Attach(NodePath path, FileTimes times) => throw new NotSupportedException();
+		public IEnumerable<T> GetChildren<T>(VfsNode node, NodeKind kind = NodeKind.All) where T : class, VfsNode => throw new NotSupportedException();
+		public IEnumerable<T> GetChildrenByPath<T>(NodePath path, NodeKind kind = NodeKind.All) where T : class, VfsNode => throw new NotSupportedException();
+		public NodePath ToNode(VfsNode node) => throw new NotSupportedException();
+		public IEnumerable<VfsNode> GetChildren(IEnumerable<NodePath> paths) => throw new NotSupportedException();
+		public IEnumerable<T> GetChildren<T>(IEnumerable<NodePath> paths) where T : class, VfsNode => throw new NotSupportedException();
+		public VfsNode ExtractNode(NodePath nodePath) => throw new NotSupportedException();
+		public T ExtractNode<T>(NodePath path) where T : class, VfsNode => throw new NotSupportedException();
+		public bool CanAdoptNode(VfsNode node) => throw new NotSupportedException();
+		public Attachment Root() => throw new NotSupportedException();
 	}
 
 	/// <summary>

@@ -175,7 +175,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
     /// <summary>
     /// Gets the attributes of the node.
     /// </summary>
-    public NodeAttributes Attributes => ((IPropertyStore)ActivePropertyStore).Get<NodeAttributes>(this, AttributesKey);
+    public NodeAttributes Attributes => ((IPropertyStore)ActivePropertyStore).ReadExtendedProperty<NodeAttributes>(this, AttributesKey);
 
     /// <summary>
     /// Gets the full path of the node.
@@ -237,7 +237,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
     /// <summary>
     /// Gets the date and time stamps of the node.
     /// </summary>
-    public FileTimes Timestamps => ((IPropertyStore)ActivePropertyStore).Get<FileTimes>(this, TimestampsKey);
+    public FileTimes Timestamps => ((IPropertyStore)ActivePropertyStore).ReadExtendedProperty<FileTimes>(this, TimestampsKey);
 
     /// <summary>
     /// Gets the parent of the node.
@@ -523,11 +523,11 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 
     private class ProviderPropertyStore : PropertyStore2, IPropertyStore
     {
-        public T Get<T>(object node, string key) => (T)GetValue<T>(node as VfsNode3, key);
+        public T ReadExtendedProperty<T>(object node, string key) => (T)GetValue<T>(node as VfsNode3, key);
 
-        public void Set<T>(object node, string key, T value) => SetValue(node as VfsNode, key, value);
+        public void WriteExtendedProperty<T>(object node, string key, T value) => SetValue(node as VfsNode, key, value);
 
-        public VfsNode Set<T>(VfsNode node, string key, T value) => SetValue(node, key, value);
+        public VfsNode WriteExtendedProperty<T>(VfsNode node, string key, T value) => SetValue(node, key, value);
 
         private static object GetValue<T>(VfsNode node, string key)
         {
@@ -537,7 +537,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             if (key == TimestampsKey)
                 return provider.GetTimestamps(node);
 
-            return ((IPropertyStore)provider).Get<T>(node, key);
+            return ((IPropertyStore)provider).ReadExtendedProperty<T>(node, key);
         }
 
         private VfsNode SetValue(VfsNode node, string key, object value)
@@ -550,14 +550,14 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             if (key == TimestampsKey)
                 return provider.SetTimestamps(node, (FileTimes)value);
 
-            ((IPropertyStore)provider).Set<object>(node, key, value);
+            ((IPropertyStore)provider).WriteExtendedProperty<object>(node, key, value);
             return null;
         }
     }
 
     private class CachePropertyStore : PropertyStore2, IPropertyStore
     {
-        public T Get<T>(object target, string key)
+        public T ReadExtendedProperty<T>(object target, string key)
         {
             var node = target as VfsNode;
             // Attributes and timestamps are kept on the mount source of the node, not necessarily
@@ -584,9 +584,9 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             return (T)result;
         }
 
-        public void Set<T>(object node, string key, T value) => Store(node, key, value);
+        public void WriteExtendedProperty<T>(object node, string key, T value) => Store(node, key, value);
 
-        public VfsNode Set<T>(VfsNode node, string key, T value)
+        public VfsNode WriteExtendedProperty<T>(VfsNode node, string key, T value)
         {
             Store(node, key, value);
             return node;

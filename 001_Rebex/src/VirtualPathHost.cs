@@ -197,10 +197,10 @@ public class VirtualPathHost : ServerUser, IPropertyBag
             FileSystemRootProvider ap = factory.Create<FileSystemRootProvider>();
             if (rootDir != null && ap != null)
             {
-                // Provider paths are addressed as the provider's yvn value, a colon, then the root
+                // Provider paths are addressed as the provider's name (Description), a colon, then the root
                 // path.
-                var rootNode = new NodePath(rootDir.yvn + ":" + virtualRootPath);
-                if (!((INodeQuery)rootDir).uyf(rootNode)) throw new ArgumentException("Existing path required.", nameof(virtualRootPath));
+                var rootNode = new NodePath(rootDir.Description + ":" + virtualRootPath);
+                if (!((INodeQuery)rootDir).CanAdoptPath(rootNode)) throw new ArgumentException("Existing path required.", nameof(virtualRootPath));
                 fs = ap.ihj;
             }
             // Raised both when the provider lacks either interface and when it yields no file

@@ -35,7 +35,7 @@ namespace Pritemex.Tests.FileSystem
 
 			IInstanceFactory factory = provider;
 			IVfsProvider tree = factory.Create<IVfsProvider>();
-			Assert.True(((INodeQuery)tree).uyf(new NodePath(tree.yvn + ":/mount")));
+			Assert.True(((INodeQuery)tree).CanAdoptPath(new NodePath(tree.Description + ":/mount")));
 			fs = new InnerFileSystem("/mount", factory.Create<FileSystemRootProvider>().ihj);
 		}
 
