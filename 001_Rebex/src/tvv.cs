@@ -153,7 +153,7 @@ internal abstract class CompressionTransformBase : PacketTransformBase
 		// never switches it back off.
 		if (compressionLevel != null)
 		{
-			compressor = new IDeflateWorker((int)compressionLevel);
+			compressor = new IDeflateWorker(false, (int)compressionLevel, 0, 8, null);
 			if (previous is CompressionTransformBase previousTransform)
 			{
 				compressionActive = previousTransform.compressionActive;
@@ -183,7 +183,7 @@ internal abstract class CompressionTransformBase : PacketTransformBase
 		{
 			try
 			{
-				compressor.wxk(payload, 0, length, FlushMode.qkt);
+				compressor.SetInput(payload, 0, length, FlushMode.qkt);
 				if (!headerWritten)
 				{
 					// The first compressed packet of each transform starts with two stream header
@@ -193,25 +193,25 @@ internal abstract class CompressionTransformBase : PacketTransformBase
 					output[offset + 6] = 156;
 					// Capacity shrinks by the header bytes and the two stream bytes written before
 					// the compressor output.
-					length = compressor.wxl(output, offset + 7, output.Length - 7 - offset);
+					length = compressor.Process(output, offset + 7, output.Length - 7 - offset);
 					length += 2;
 					headerWritten = true;
 				}
 				else
 				{
-					length = compressor.wxl(output, offset + 5, output.Length - 5 - offset);
+					length = compressor.Process(output, offset + 5, output.Length - 5 - offset);
 				}
 
 				// Output still pending after the drain means the compressed block did not fit in
 				// the output array.
-				if (compressor.yxd != CompressorState.NewInput)
+				if (compressor.State != CompressorState.NewInput)
 				{
-					throw new SshException(SshErrors.mbz, "Error while compressing data.", new InvalidOperationException("Compressed block size too long."));
+					throw new SshException(false, DisconnectReason.CompressionError, "Error while compressing data.", new InvalidOperationException("Compressed block size too long."));
 				}
 			}
 			catch (Exception e)
 			{
-				throw new SshException(SshErrors.mbz, SshMessages.CompressionFailed, e);
+				throw new SshException(false, DisconnectReason.CompressionError, SshMessages.CompressionFailed, e);
 			}
 		}
 		else
@@ -293,7 +293,7 @@ internal class CipherTransform2 : CompressionTransformBase
 		// This check runs before anything is written to the header.
 		if (packetLength > 16777215)
 		{
-			throw new SshException(SshErrors.mcb, StringFormatter.usy("Attempt to send a packet that is too long - {0} bytes.", new object[] { packetLength }));
+			throw new SshException(false, DisconnectReason.ProtocolError, StringFormatter.usy("Attempt to send a packet that is too long - {0} bytes.", new object[] { packetLength }));
 		}
 
 		ArrayCopier.kzu(buffer, offset, packetLength);
@@ -323,7 +323,7 @@ internal abstract class DecompressionTransformBase : PacketTransformBase
 		outputBuffer = new byte[0];
 		if (compressed)
 		{
-			decompressor = new DeflaterWithHeader();
+			decompressor = new DeflaterWithHeader(false, null);
 			if (previous is DecompressionTransformBase previousTransform)
 			{
 				decompressionActive = previousTransform.decompressionActive;
@@ -363,21 +363,21 @@ internal abstract class DecompressionTransformBase : PacketTransformBase
 			{
 				// Only the first compressed packet of this transform carries the two stream header
 				// bytes, so they are skipped here and the length shrinks by 2.
-				decompressor.wxk(packet.Array, packet.Offset + 7, length - 2, FlushMode.qtc);
+				decompressor.SetInput(packet.Array, packet.Offset + 7, length - 2, FlushMode.qtc);
 				headerSkipped = true;
 			}
 			else
 			{
-				decompressor.wxk(packet.Array, packet.Offset + 5, length, FlushMode.qtc);
+				decompressor.SetInput(packet.Array, packet.Offset + 5, length, FlushMode.qtc);
 			}
 
 			int written = 0;
 			while (true)
 			{
-				written += decompressor.wxl(outputBuffer, written, outputBuffer.Length - written);
+				written += decompressor.Process(outputBuffer, written, outputBuffer.Length - written);
 				// The loop ends once the decompressor asks for new input, meaning this packet's
 				// data is fully drained.
-				if (decompressor.yxd == CompressorState.NewInput)
+				if (decompressor.State == CompressorState.NewInput)
 				{
 					break;
 				}
@@ -400,7 +400,7 @@ internal abstract class DecompressionTransformBase : PacketTransformBase
 		}
 		catch (Exception e)
 		{
-			throw new SshException(SshErrors.mcf, SshMessages.DecompressionFailed, e);
+			throw new SshException(false, DisconnectReason.CompressionError, SshMessages.DecompressionFailed, e);
 		}
 	}
 
