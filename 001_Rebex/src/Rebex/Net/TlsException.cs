@@ -16,5 +16,31 @@ namespace Rebex.Net
 			: base(message, innerException)
 		{
 		}
+
+		internal TlsException(AlertDescription alert)
+			: this(alert, null, null)
+		{
+		}
+
+		internal TlsException(AlertDescription alert, string message)
+			: this(alert, message, null)
+		{
+		}
+
+		internal TlsException(AlertDescription alert, Exception innerException)
+			: this(alert, null, innerException)
+		{
+		}
+
+		internal TlsException(AlertDescription alert, string message, Exception innerException)
+			: base(message ?? StringFormatter.Invariant("TLS alert {0}.", new object[] { alert }), innerException)
+		{
+			Alert = alert;
+		}
+
+		/// <summary>
+		/// The alert the connection fails with, or null when none was given.
+		/// </summary>
+		internal AlertDescription? Alert { get; }
 	}
 }
