@@ -1,3 +1,4 @@
+using Rebex.Security.Cryptography;
 using System.Linq;
 using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
 
@@ -117,7 +118,7 @@ class CertificateMessage : HandshakeMessage {
     protected override int GetBodyLength() {
         // The 1 is the context length byte and the 3 is the 24-bit length of the entry list. For
         // example, a 4-byte context gives 8 plus the entry sizes.
-        return 1 + RequestContext.tod + 3 + xll.agn(CertificateEntries);
+        return 1 + RequestContext.tod + 3 + SizeCalculator.GetSize(CertificateEntries);
     }
 
     protected override HandshakeType GetMessageType() {
@@ -614,12 +615,12 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
 
         var hasher = new BigEndianWriter();
         hasher.wlq(0xfe);
-        int? hashLength = HashProvider.daq(hashingAlgorithm.hmu);
+        int? hashLength = HashProvider.GetHashSize(hashingAlgorithm.Algorithm);
         // Value is read without a check, so a hash provider whose algorithm gives no length throws
         // here instead of writing a header.
         int headerValue = hashLength.Value;
         PacketWriteExtensions.WriteHeader(hasher, (Uint24)headerValue);
-        var hash = hashingAlgorithm.dax(Bytes.thh());
+        var hash = hashingAlgorithm.ComputeHash(Bytes.thh());
         PacketWriteExtensions.WriteSegments(hasher, (Segment<byte>)hash);
         // The stored result becomes the message's EncodedBytes, and BinderBytes can only be read
         // after this assignment.
@@ -638,7 +639,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
             throw new System.InvalidOperationException("Syntetic ClientHello does not have truncated (+PresharedKey.Binders) version.");
         }
 
-        if (fullPresharedKeyExtension == null || fullPresharedKeyExtension.ShouldIncludeBinders == false) {
+        if (fullPresharedKeyExtension.ShouldIncludeBinders == false) {
             throw new System.ArgumentException("fullPresharedKeyExtension");
         }
 

@@ -304,7 +304,7 @@ internal abstract class MessageDeserializer<TMessage> : IMessageDeserializer whe
         int messageLength = (int)header.Length + 4;
         // The message keeps its full wire bytes, header included, sliced from the underlying
         // buffer.
-        message.Bytes = rawData.GetBuffer().Slice(offsetStart, messageLength);
+        message.Bytes = rawData.GetBuffer().AsSegment(offsetStart, messageLength);
 
         // The remaining bytes begin right after this message, e.g. a 36-byte body plus 4 header
         // bytes skips 40.

@@ -12,9 +12,9 @@ internal static class TlsMessageWriters
 		// The random value uses the summary byte format, while short identifiers elsewhere use the
 		// full format.
 		s.WriteBytesLine("random", x.Random, CodeWriter.ByteFormat.Summary);
-		s.WriteBytesLine("legacy_session_id", x.CompressionMethods, CodeWriter.ByteFormat.Full);
+		s.WriteBytesLine("legacy_session_id", x.LegacySessionId, CodeWriter.ByteFormat.Hex);
 		s.WriteSequenceWith<ushort>("cipher_suites", x.CipherSuites, (ch) => TlsHelpers.GetCipherSuiteName((CipherSuite)ch));
-		s.WriteSequenceWith<byte>("legacy_compression_methods", x.LegacySessionId, (ch) => TlsHelpers.GetCompressionMethodName((CompressionMethod3)ch));
+		s.WriteSequenceWith<byte>("legacy_compression_methods", x.CompressionMethods, (ch) => TlsHelpers.GetCompressionMethodName((CompressionMethod3)ch));
 		// Each extension is routed through WriteExtension, so unreadable extensions are shown as
 		// raw bytes instead of ending the message.
 		s.WriteBlock<Extension>("extensions", x.Extensions, (ch) => TlsMessageWriters.WriteExtension(ch, s));
@@ -26,7 +26,7 @@ internal static class TlsMessageWriters
 		s.OpenNamedBlock(x.GetMessageName());
 		s.WriteNamedLine("legacy_version", TlsHelpers.GetProtocolVersionName(x.ProtocolVersion));
 		s.WriteBytesLine("random", x.Random, CodeWriter.ByteFormat.Summary);
-		s.WriteBytesLine("legacy_session_id_echo", x.SessionId, CodeWriter.ByteFormat.Full);
+		s.WriteBytesLine("legacy_session_id_echo", x.SessionId, CodeWriter.ByteFormat.Hex);
 		s.WriteNamedLine("cipher_suite", TlsHelpers.GetCipherSuiteName((CipherSuite)x.CipherSuite));
 		s.WriteNamedLine("legacy_compression_method", TlsHelpers.GetCompressionMethodName((CompressionMethod3)x.CompressionMethod));
 		s.WriteBlock<Extension>("extensions", x.Extensions, (ch) => TlsMessageWriters.WriteExtension(ch, s));
@@ -46,7 +46,7 @@ internal static class TlsMessageWriters
 		s.OpenNamedBlock("CertificateEntry");
 		s.WriteNamedLine("certificate_type", TlsHelpers.GetCertificateTypeName(x.CertificateType));
 		s.WriteBytesLine("ASN1_subjectPublicKeyInfo", x.SubjectPublicKeyInfo, CodeWriter.ByteFormat.Summary);
-		s.WriteBytesLine("cert_data", x.CertificateData, CodeWriter.ByteFormat.Full);
+		s.WriteBytesLine("cert_data", x.CertificateData, CodeWriter.ByteFormat.Hex);
 		s.WriteBlock<Extension>("extensions", x.Extensions, (ch) => TlsMessageWriters.WriteExtension(ch, s));
 		return s.EndBlock();
 	}
@@ -93,7 +93,7 @@ internal static class TlsMessageWriters
 		s.OpenNamedBlock(x.GetMessageName());
 		s.WriteNamedLine("ticket_lifetime", x.TicketLifetime);
 		s.WriteNamedLine("ticket_age_add", x.TicketAgeAdd);
-		s.WriteBytesLine("ticket_nonce", x.TicketNonce, CodeWriter.ByteFormat.Full);
+		s.WriteBytesLine("ticket_nonce", x.TicketNonce, CodeWriter.ByteFormat.Hex);
 		s.WriteBytesLine("ticket", x.Ticket, CodeWriter.ByteFormat.Summary);
 		s.WriteBlock<Extension>("extensions", x.Extensions, (ch) => TlsMessageWriters.WriteExtension(ch, s));
 		return s.EndBlock();

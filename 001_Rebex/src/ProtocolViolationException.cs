@@ -1,0 +1,20 @@
+/// <summary>
+/// The peer broke the order or framing of the protocol; carries the alert to send back, if any.
+/// </summary>
+internal class ProtocolViolationException : TlsProtocolException
+{
+	private readonly Optional<Alert> alert;
+
+	public ProtocolViolationException(string message)
+		: this(message, Optional<Alert>.None)
+	{
+	}
+
+	public ProtocolViolationException(string message, Optional<Alert> alert)
+		: base(message)
+	{
+		this.alert = alert ?? Optional<Alert>.None;
+	}
+
+	public Optional<Alert> Alert => alert;
+}
