@@ -5,7 +5,7 @@ using System;
 /// keys are installed and must never wrap (RFC 8446 section 5.3); Limit is the number of records
 /// after which the keys are to be updated.
 /// </summary>
-internal class RecordCounter2 : RecordCounter, IWriteRecordCounter
+internal class RecordCounter2 : RecordCounter, IWriteRecordCounter, IDisposable
 {
 	private static readonly RecordCounter2 nullCounter = new NullRecordCounter();
 
@@ -67,6 +67,13 @@ internal class RecordCounter2 : RecordCounter, IWriteRecordCounter
 	/// </summary>
 	public virtual RecordCounter2 WithCounters(ulong? readCount, ulong? writeCount, ulong? limit)
 		=> new RecordCounter2(readCount ?? this.readCount, writeCount ?? this.writeCount, limit ?? this.limit);
+
+	/// <summary>
+	/// Counters hold nothing to release.
+	/// </summary>
+	public void Dispose()
+	{
+	}
 
 	public override string ToString() => StringFormatter.Invariant("ReadCount: {0}, WriteCount: {1}, Limit: {2}", new object[] { ReadCount, WriteCount, limit });
 
