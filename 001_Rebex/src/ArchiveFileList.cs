@@ -16,7 +16,7 @@ internal class ArchiveFileList : IEnumerable<string>
     private readonly Dictionary<string, string> dictSearch;
 
     // compression mode
-    private CompressionMode mode;
+    private LegacyTraversalMode mode;
 
     #region Constructors
 
@@ -36,7 +36,7 @@ internal class ArchiveFileList : IEnumerable<string>
     /// <summary>
     /// Initializes a new instance of the <see cref="ArchiveFileList"/> class as an empty collection setting the compression mode.
     /// </summary>
-    public ArchiveFileList(CompressionMode mode)
+    public ArchiveFileList(LegacyTraversalMode mode)
         : this()
     {
         // The same check is applied here and in the Mode setter.
@@ -73,10 +73,10 @@ internal class ArchiveFileList : IEnumerable<string>
     #region Properties
 
     /// <summary>
-    /// Gets or sets the <see cref="CompressionMode"/> to be used when opening the archive.
+    /// Gets or sets the <see cref="LegacyTraversalMode"/> to be used when opening the archive.
     /// </summary>
     /// <value>The archive opening mode.</value>
-    public CompressionMode Mode
+    public LegacyTraversalMode Mode
     {
         get { return mode; }
         set

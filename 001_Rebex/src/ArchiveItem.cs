@@ -87,7 +87,7 @@ public abstract class ArchiveItem : FileSystemItem
 	[Browsable(false)]
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use ExtractToDirectory(string, Rebex.IO.TraversalMode, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
-	public virtual ArchiveOperationResult ExtractToDirectory2(string path, CompressionMode mode, CopyMode copyMode) =>
+	public virtual ArchiveOperationResult ExtractToDirectory2(string path, LegacyTraversalMode mode, LegacyActionOnExisting copyMode) =>
 		ExtractToDirectory3(path, ArgumentValidator2.ConvertFileMode(mode), (ActionOnExistingFiles)copyMode);
 
 	/// <summary>
@@ -98,7 +98,7 @@ public abstract class ArchiveItem : FileSystemItem
 	[Browsable(false)]
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Delete(Rebex.IO.TraversalMode) method instead.", true)]
-	public virtual ArchiveOperationResult Delete5(CompressionMode mode) =>
+	public virtual ArchiveOperationResult Delete5(LegacyTraversalMode mode) =>
 		Delete6(ArgumentValidator2.ConvertFileMode(mode), ArchiveAction.Auto);
 
 	public virtual ArchiveOperationResult Delete3(ArchiveAction action) => Delete6(ArchiveMode.NonRecursive, action);
@@ -106,7 +106,7 @@ public abstract class ArchiveItem : FileSystemItem
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Browsable(false)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Delete(Rebex.IO.TraversalMode, Rebex.IO.Compression.ArchiveSaveAction) method instead.", true)]
-	public virtual ArchiveOperationResult Delete4(CompressionMode mode, ArchiveAction action) =>
+	public virtual ArchiveOperationResult Delete4(LegacyTraversalMode mode, ArchiveAction action) =>
 		Delete6(ArgumentValidator2.ConvertFileMode(mode), action);
 
 	/// <summary>

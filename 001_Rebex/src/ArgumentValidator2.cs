@@ -2,32 +2,32 @@ using System;
 
 internal static class ArgumentValidator2
 {
-	public static ArchiveMode ConvertFileMode(CompressionMode mode)
+	public static ArchiveMode ConvertFileMode(LegacyTraversalMode mode)
 	{
 		switch (mode)
 		{
 		default:
 			throw ArgumentChecks.ttd("mode", mode, "Invalid enum value.");
-		case CompressionMode.jii:
+		case LegacyTraversalMode.jii:
 			return ArchiveMode.frm;
-		case CompressionMode.jih:
+		case LegacyTraversalMode.jih:
 			return ArchiveMode.frk;
-		case CompressionMode.jig:
+		case LegacyTraversalMode.jig:
 			return ArchiveMode.frj;
 		}
 	}
 
-	public static void ValidateItemFlags(ArchiveItemFlags value, string paramName)
+	public static void ValidateItemFlags(ItemTypeFilter value, string paramName)
 	{
-		if ((value | ArchiveItemFlags.ktk) != ArchiveItemFlags.ktk)
+		if ((value | ItemTypeFilter.ktk) != ItemTypeFilter.ktk)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
 	}
 
-	public static void ValidateFileMode(CompressionMode value, string paramName)
+	public static void ValidateFileMode(LegacyTraversalMode value, string paramName)
 	{
-		if (value != CompressionMode.jig && value != CompressionMode.jih && value != CompressionMode.jii)
+		if (value != LegacyTraversalMode.jig && value != LegacyTraversalMode.jih && value != LegacyTraversalMode.jii)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -92,17 +92,17 @@ internal static class ArgumentValidator2
 		throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 	}
 
-	public static void ValidateCopyMode(CopyMode value, string paramName)
+	public static void ValidateCopyMode(LegacyActionOnExisting value, string paramName)
 	{
-		if (value != 0 && value != CopyMode.jkt && value != CopyMode.jkr && value != CopyMode.jkq && value != CopyMode.jjv)
+		if (value != 0 && value != LegacyActionOnExisting.jkt && value != LegacyActionOnExisting.jkr && value != LegacyActionOnExisting.jkq && value != LegacyActionOnExisting.jjv)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
 	}
 
-	public static void ValidateFlushMode(FlushMode2 value, string paramName)
+	public static void ValidateFlushMode(ArchiveOpenMode value, string paramName)
 	{
-		if (value != 0 && value != FlushMode2.qeb && value != FlushMode2.jiu && value != FlushMode2.jit && value != FlushMode2.jis)
+		if (value != 0 && value != ArchiveOpenMode.qeb && value != ArchiveOpenMode.jiu && value != ArchiveOpenMode.jit && value != ArchiveOpenMode.jis)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -126,7 +126,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateEncryptionAlgorithm(Rebex.IO.Compression.EncryptionAlgorithm value, string paramName)
 	{
-		if (value != Rebex.IO.Compression.EncryptionAlgorithm.None && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes128 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes192 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes256 && value != Rebex.IO.Compression.EncryptionAlgorithm.Rc2 && value != Rebex.IO.Compression.EncryptionAlgorithm.ZipCrypto)
+		if (value != Rebex.IO.Compression.EncryptionAlgorithm.None && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes128 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes192 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes256 && value != Rebex.IO.Compression.EncryptionAlgorithm.Unknown && value != Rebex.IO.Compression.EncryptionAlgorithm.Zip20)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -134,7 +134,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidatePasswordActions(Rebex.IO.Compression.ArchivePasswordActions value, string paramName)
 	{
-		if (value != Rebex.IO.Compression.ArchivePasswordActions.Ask && value != Rebex.IO.Compression.ArchivePasswordActions.Skip && value != Rebex.IO.Compression.ArchivePasswordActions.Cancel)
+		if (value != Rebex.IO.Compression.ArchivePasswordActions.UsePassword && value != Rebex.IO.Compression.ArchivePasswordActions.SkipFile && value != Rebex.IO.Compression.ArchivePasswordActions.Cancel)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -182,7 +182,7 @@ internal static class ArgumentValidator2
 		}
 	}
 
-	public static bool HasItemType(ArchiveItemFlags flags, Rebex.IO.Compression.ArchiveItemType itemType)
+	public static bool HasItemType(ItemTypeFilter flags, Rebex.IO.Compression.ArchiveItemType itemType)
 	{
 		return ((int)flags & (int)itemType) != 0;
 	}

@@ -516,13 +516,13 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	/// Passes allowNull as true, so a null archivePathOrMask is accepted here, unlike in delete and
 	/// extract.
 	/// </summary>
-	private void RemoveFile(string archivePathOrMask, ArchiveMode mode, ArchiveItemFlags types)
+	private void RemoveFile(string archivePathOrMask, ArchiveMode mode, ItemTypeFilter types)
 	{
 		ZipArchive.ValidatePathAndMode("archivePathOrMask", archivePathOrMask, mode, this.Options.Separators, true);
 		this.EnsureRemovable(types);
 	}
 
-	private void RemoveFiles(ArchiveFileList pathCollection, ArchiveItemFlags types)
+	private void RemoveFiles(ArchiveFileList pathCollection, ItemTypeFilter types)
 	{
 		if (pathCollection == null)
 		{
@@ -535,7 +535,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		this.EnsureRemovable(types);
 	}
 
-	private void RemoveSet(FileSet set, ArchiveItemFlags types)
+	private void RemoveSet(FileSet set, ItemTypeFilter types)
 	{
 		if (set == null)
 		{
@@ -547,7 +547,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	/// <summary>
 	/// Removal checks only the item flags. It has no disposed or write-mode check.
 	/// </summary>
-	private void EnsureRemovable(ArchiveItemFlags types)
+	private void EnsureRemovable(ItemTypeFilter types)
 	{
 		ArgumentValidator2.ValidateItemFlags(types, "types");
 	}

@@ -583,7 +583,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
 	[EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Delete(string, Rebex.IO.TraversalMode) method instead.", true)]
-	public ArchiveOperationResult Delete(string archiveFileMask, CompressionMode mode)
+	public ArchiveOperationResult Delete(string archiveFileMask, LegacyTraversalMode mode)
 		=> this.Delete15(archiveFileMask, mode, ArchiveAction.Auto);
 
 	public ArchiveOperationResult Delete16(string archiveFileMask, ArchiveMode mode)
@@ -597,7 +597,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 	[EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Delete(string, Rebex.IO.TraversalMode, Rebex.IO.Compression.ArchiveSaveAction) method instead.", true)]
 	[Annotation(Enabled = true)]
-	public ArchiveOperationResult Delete15(string archiveFileMask, CompressionMode mode, ArchiveAction action)
+	public ArchiveOperationResult Delete15(string archiveFileMask, LegacyTraversalMode mode, ArchiveAction action)
 		=> this.DeleteFromPath(archiveFileMask, ArgumentValidator2.ConvertFileMode(mode), action, true);
 
 	[Annotation(Enabled = true)]

@@ -440,7 +440,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
     [Browsable(false)]
     public ArchiveOperationResult AddFileSet(ArchiveFileList set)
     {
-        return AddFileSetLegacy(set, null, CopyMode.Default);
+        return AddFileSetLegacy(set, null, LegacyActionOnExisting.Default);
     }
 
     public ArchiveOperationResult AddItemSet(FileSet set)
@@ -458,7 +458,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
     [Browsable(false)]
     public ArchiveOperationResult AddFileSetTo(ArchiveFileList set, string archivePath)
     {
-        return AddFileSetLegacy(set, archivePath, CopyMode.Default);
+        return AddFileSetLegacy(set, archivePath, LegacyActionOnExisting.Default);
     }
 
     public ArchiveOperationResult AddItemSetTo(FileSet set, string archivePath)
@@ -475,9 +475,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
     [EditorBrowsable(EditorBrowsableState.Never)]
     [Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use Add(Rebex.IO.FileSet, string, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
-    public ArchiveOperationResult AddFileSetLegacy(ArchiveFileList set, string archivePath, CopyMode copyMode)
+    public ArchiveOperationResult AddFileSetLegacy(ArchiveFileList set, string archivePath, LegacyActionOnExisting copyMode)
     {
-        // CopyMode values are cast straight to ActionOnExistingFiles, so this relies on the two
+        // LegacyActionOnExisting values are cast straight to ActionOnExistingFiles, so this relies on the two
         // enums having matching numeric values.
         AddFiles(set, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
         ItemList list = CreateEntriesFromPaths(set, ArchiveOperation.Add);
@@ -488,7 +488,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
     [Obsolete("This method overload has been deprecated and will be removed. Use Add(string, string, Rebex.IO.TraversalMode, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
     [EditorBrowsable(EditorBrowsableState.Never)]
     [Annotation(Enabled = true)]
-    public ArchiveOperationResult AddPathLegacy(string sourcePath, string archivePath, CompressionMode fileMode, CopyMode copyMode)
+    public ArchiveOperationResult AddPathLegacy(string sourcePath, string archivePath, LegacyTraversalMode fileMode, LegacyActionOnExisting copyMode)
     {
         // The legacy flag is passed on to CreateEntryList, so older overloads keep their own
         // listing behaviour.

@@ -720,7 +720,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 	[System.ComponentModel.Browsable(false)]
 	[System.Obsolete("This method overload has been deprecated and will be removed. Use ExtractAll(string, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
 	[System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
-	public ArchiveOperationResult ExtractAll(string targetPath, CopyMode targetOverPref)
+	public ArchiveOperationResult ExtractAll(string targetPath, LegacyActionOnExisting targetOverPref)
 	{
 		return this.ExtractCore(this.Options.PrimarySeparator, targetPath, ArchiveMode.ContentsOnly, TransferMethod.Copy, (ActionOnExistingFiles)targetOverPref, true);
 	}
@@ -792,7 +792,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 	[System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
 	public ArchiveOperationResult Extract(ArchiveFileList fileList, string targetPath)
 	{
-		return this.ExtractFileSet(fileList, targetPath, CopyMode.Default);
+		return this.ExtractFileSet(fileList, targetPath, LegacyActionOnExisting.Default);
 	}
 
 	/// <summary>

@@ -25,7 +25,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
                 throw new InvalidOperationException("One or more items are encrypted already.");
         }
 
-        using (ZipArchive archive = new ZipArchive(encryptedZipFile, FlushMode2.Create, AccessMode2.ReadWrite))
+        using (ZipArchive archive = new ZipArchive(encryptedZipFile, ArchiveOpenMode.Create, AccessMode2.ReadWrite))
         {
             archive.Password = Password;
             archive.Encryption = Encryption;
@@ -72,7 +72,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         if (!isEncrypted)
             throw new InvalidOperationException("No item is encrypted.");
 
-        using (ZipArchive archive = new ZipArchive(decryptedZipFile, FlushMode2.Create, AccessMode2.ReadWrite))
+        using (ZipArchive archive = new ZipArchive(decryptedZipFile, ArchiveOpenMode.Create, AccessMode2.ReadWrite))
         {
             // Encryption is set to None so the entries in the copy are stored unencrypted.
             archive.Encryption = EncryptionAlgorithm.None;
@@ -101,20 +101,20 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
     [Annotation(IsDocumented = true)]
     public ZipItemCollection GetItems2()
     {
-        return this.GetItemsInFolderByType(null, ArchiveMode.Recursive, ArchiveItemFlags.All);
+        return this.GetItemsInFolderByType(null, ArchiveMode.Recursive, ItemTypeFilter.All);
     }
 
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use GetItems(string, Rebex.IO.TraversalMode) method instead.", true)]
-    public ZipItemCollection GetItemsByMode(string path, CompressionMode traversalMode)
+    public ZipItemCollection GetItemsByMode(string path, LegacyTraversalMode traversalMode)
     {
-        return this.GetItemsByModeAndType(path, traversalMode, ArchiveItemFlags.All);
+        return this.GetItemsByModeAndType(path, traversalMode, ItemTypeFilter.All);
     }
 
     [Annotation(IsDocumented = true)]
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use GetItems(string, Rebex.IO.TraversalMode, Rebex.IO.Compression.ArchiveItemTypes) method instead.", true)]
-    public ZipItemCollection GetItemsByModeAndType(string path, CompressionMode traversalMode, ArchiveItemFlags archiveItemTypes)
+    public ZipItemCollection GetItemsByModeAndType(string path, LegacyTraversalMode traversalMode, ItemTypeFilter archiveItemTypes)
     {
         // Arguments are validated before the null path is replaced, so a null path reaches
         // validation as null.
@@ -126,7 +126,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
             path = options.PrimarySeparator;
         }
 
-        // The obsolete CompressionMode is converted to ArchiveMode, and the final true selects the
+        // The obsolete LegacyTraversalMode is converted to ArchiveMode, and the final true selects the
         // legacy traversal behaviour.
         return this.BuildItemCollection(this.CreateEntryList(path, ArgumentValidator2.ConvertFileMode(traversalMode), ArchiveOperation.GetItems, true), archiveItemTypes);
     }
@@ -136,14 +136,14 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
     /// </summary>
     public ZipItemCollection GetItemsInFolder(string path, ArchiveMode traversalMode)
     {
-        return this.GetItemsInFolderByType(path, traversalMode, ArchiveItemFlags.All);
+        return this.GetItemsInFolderByType(path, traversalMode, ItemTypeFilter.All);
     }
 
     /// <summary>
     /// Gets all items from archive.
     /// </summary>
     [Annotation(IsDocumented = true)]
-    public ZipItemCollection GetItemsInFolderByType(string path, ArchiveMode traversalMode, ArchiveItemFlags archiveItemTypes)
+    public ZipItemCollection GetItemsInFolderByType(string path, ArchiveMode traversalMode, ItemTypeFilter archiveItemTypes)
     {
         RemoveFile(path, traversalMode, archiveItemTypes);
 
@@ -162,11 +162,11 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
     /// </summary>
     public ZipItemCollection GetItemsMatching(FileSet mask)
     {
-        return this.GetItemsMatchingByType(mask, ArchiveItemFlags.All);
+        return this.GetItemsMatchingByType(mask, ItemTypeFilter.All);
     }
 
     [Annotation(IsDocumented = true)]
-    public ZipItemCollection GetItemsMatchingByType(FileSet mask, ArchiveItemFlags archiveItemTypes)
+    public ZipItemCollection GetItemsMatchingByType(FileSet mask, ItemTypeFilter archiveItemTypes)
     {
         // The file set is validated with the requested item types before it is wrapped into an
         // entry list.
@@ -174,7 +174,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         return this.BuildItemCollection(this.WrapSet(mask), archiveItemTypes);
     }
 
-    private ZipItemCollection BuildItemCollection(ItemList items, ArchiveItemFlags archiveItemTypes)
+    private ZipItemCollection BuildItemCollection(ItemList items, ItemTypeFilter archiveItemTypes)
     {
         // EnsureNotBusy marks an operation in progress; EndOperation in finally clears it even
         // when listing throws, so later calls are not blocked.
@@ -349,7 +349,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         ValidateAlgorithm(algorithm, "algorithm", false);
 
         // The source is opened read-only; only the target file is created.
-        using (ZipArchive archive = new ZipArchive(zipFileToEncrypt, FlushMode2.Open, AccessMode2.Read))
+        using (ZipArchive archive = new ZipArchive(zipFileToEncrypt, ArchiveOpenMode.Open, AccessMode2.Read))
         {
             archive.Password = password;
             archive.Encryption = algorithm;
@@ -375,7 +375,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         if (password.Length == 0)
             throw new ArgumentException("Password cannot be empty.", "password");
 
-        using (ZipArchive archive = new ZipArchive(zipFileToDecrypt, FlushMode2.Open, AccessMode2.Read))
+        using (ZipArchive archive = new ZipArchive(zipFileToDecrypt, ArchiveOpenMode.Open, AccessMode2.Read))
         {
             archive.Password = password;
             archive.CurrentState = ArchiveState.Immediate;
@@ -398,7 +398,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         if (archiveDirectoryPath.IndexOfAny(ArchiveOptions.CreateDefault().InvalidChars) >= 0)
             throw new ArgumentException("Illegal characters in path.", "archiveDirectoryPath");
 
-        using (ZipArchive archive = new ZipArchive(zipFilePath, FlushMode2.Open, AccessMode2.ReadWrite))
+        using (ZipArchive archive = new ZipArchive(zipFilePath, ArchiveOpenMode.Open, AccessMode2.ReadWrite))
         {
             archive.CreateDirectory(archiveDirectoryPath);
         }
@@ -413,7 +413,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use Delete(string, string, Rebex.IO.TraversalMode) method instead.", true)]
-    public static ArchiveOperationResult Delete12(string zipFilePath, string archivePathOrMask, CompressionMode traversalMode)
+    public static ArchiveOperationResult Delete12(string zipFilePath, string archivePathOrMask, LegacyTraversalMode traversalMode)
     {
         return Delete9(zipFilePath, archivePathOrMask, traversalMode, ArchiveAction.Auto);
     }
@@ -430,7 +430,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use Delete(string, string, Rebex.IO.TraversalMode, Rebex.IO.Compression.ArchiveSaveAction) method instead.", true)]
-    public static ArchiveOperationResult Delete9(string zipFilePath, string archivePathOrMask, CompressionMode traversalMode, ArchiveAction action)
+    public static ArchiveOperationResult Delete9(string zipFilePath, string archivePathOrMask, LegacyTraversalMode traversalMode, ArchiveAction action)
     {
         return DeleteCore(zipFilePath, archivePathOrMask, ArgumentValidator2.ConvertFileMode(traversalMode), action, true);
     }
@@ -448,7 +448,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         ArgumentValidator2.ValidateSeekMode(action, "action");
 
         // The archive must already exist; deleting never creates a file.
-        using (ZipArchive archive = new ZipArchive(zipFilePath, FlushMode2.Open, AccessMode2.ReadWrite))
+        using (ZipArchive archive = new ZipArchive(zipFilePath, ArchiveOpenMode.Open, AccessMode2.ReadWrite))
         {
             // The result is returned inside using, so the archive is disposed after DeleteFromPath
             // finishes.
@@ -477,7 +477,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
         // The archive must already exist; the rename is written when the archive is disposed at
         // the end of the using block.
-        using (ZipArchive archive = new ZipArchive(zipFilePath, FlushMode2.Open, AccessMode2.ReadWrite))
+        using (ZipArchive archive = new ZipArchive(zipFilePath, ArchiveOpenMode.Open, AccessMode2.ReadWrite))
         {
             archive.MoveItem(fromPath, toPath);
         }
@@ -492,7 +492,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use Add(string, string, string, Rebex.IO.TraversalMode, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
-    public static ArchiveOperationResult Add3(string zipFilePath, string sourcePathOrMask, string archiveDirectoryPath, CompressionMode traversalMode, CopyMode actionOnExistingFiles)
+    public static ArchiveOperationResult Add3(string zipFilePath, string sourcePathOrMask, string archiveDirectoryPath, LegacyTraversalMode traversalMode, LegacyActionOnExisting actionOnExistingFiles)
     {
         return AddCore(zipFilePath, sourcePathOrMask, archiveDirectoryPath, ArgumentValidator2.ConvertFileMode(traversalMode), TransferMethod.Copy, (ActionOnExistingFiles)actionOnExistingFiles, true);
     }
@@ -519,7 +519,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 
         // OpenOrCreate lets Add create the archive file when it does not exist yet.
-        using (ZipArchive archive = new ZipArchive(zipFilePath, FlushMode2.OpenOrCreate, AccessMode2.ReadWrite))
+        using (ZipArchive archive = new ZipArchive(zipFilePath, ArchiveOpenMode.OpenOrCreate, AccessMode2.ReadWrite))
         {
             return archive.AddPathInternal(sourcePathOrMask, archiveDirectoryPath, traversalMode, transferMethod, defaultActionOnExistingFiles, obsoleteMode);
         }
@@ -532,7 +532,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use Add(string, string, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
-    public static ArchiveOperationResult Extract6(string zipFilePath, string targetDirectoryPath, CopyMode actionOnExistingFiles)
+    public static ArchiveOperationResult Extract6(string zipFilePath, string targetDirectoryPath, LegacyActionOnExisting actionOnExistingFiles)
     {
         // Extracting without an archive path starts at the root separator and recurses into every
         // entry.
@@ -551,7 +551,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
     [EditorBrowsable(EditorBrowsableState.Never), Browsable(false)]
     [Obsolete("This method overload has been deprecated and will be removed. Use Extract(string, string, string, Rebex.IO.TraversalMode, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
-    public static ArchiveOperationResult Extract3(string zipFilePath, string archivePathOrMask, string targetDirectoryPath, CompressionMode traversalMode, CopyMode actionOnExistingFiles)
+    public static ArchiveOperationResult Extract3(string zipFilePath, string archivePathOrMask, string targetDirectoryPath, LegacyTraversalMode traversalMode, LegacyActionOnExisting actionOnExistingFiles)
     {
         return ExtractCore(zipFilePath, archivePathOrMask, targetDirectoryPath, ArgumentValidator2.ConvertFileMode(traversalMode), TransferMethod.Copy, (ActionOnExistingFiles)actionOnExistingFiles, true);
     }
@@ -575,7 +575,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 
         // Extraction opens the archive read-only, so it never modifies the archive.
-        using (ZipArchive archive = new ZipArchive(zipFilePath, FlushMode2.Open, AccessMode2.Read))
+        using (ZipArchive archive = new ZipArchive(zipFilePath, ArchiveOpenMode.Open, AccessMode2.Read))
         {
             return archive.ExtractCore(archivePathOrMask, targetDirectoryPath, traversalMode, transferMethod, defaultActionOnExistingFiles, obsoleteMode);
         }

@@ -67,7 +67,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 			case OperationKind.Extract12:
 				return archive.FinishOperation((ItemList)args[0], (string)args[1], (TransferMethod)args[2], (ActionOnExistingFiles)args[3]);
 			case OperationKind.GetItems6:
-				return archive.BuildItemCollection((ItemList)args[0], (ArchiveItemFlags)args[1]);
+				return archive.BuildItemCollection((ItemList)args[0], (ItemTypeFilter)args[1]);
 		}
 
 		// Reached only for a kind with no case above. Every member of OperationKind currently has
@@ -153,9 +153,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	[Browsable(false)]
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Delete(string, Rebex.IO.TraversalMode, Rebex.IO.Compression.ArchiveSaveAction) method instead.", true)]
-	public Task<ArchiveOperationResult> Delete22(string path, CompressionMode traversalMode, ArchiveAction action, object userToken = null)
+	public Task<ArchiveOperationResult> Delete22(string path, LegacyTraversalMode traversalMode, ArchiveAction action, object userToken = null)
 	{
-		// The CompressionMode value is converted to ArchiveMode first. obsoleteApiUsed is passed
+		// The LegacyTraversalMode value is converted to ArchiveMode first. obsoleteApiUsed is passed
 		// as true so the entry list is built the way the legacy overload expects.
 		return DeleteInternal(path, ArgumentValidator2.ConvertFileMode(traversalMode), action, true, userToken);
 	}
@@ -322,9 +322,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	[Obsolete("This method overload has been deprecated and will be removed. Use Add(Rebex.IO.FileSet, string, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
 	[Browsable(false)]
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	public Task<ArchiveOperationResult> Add8(ArchiveFileList fileList, string destinationPath, CopyMode copyMode, object userToken = null)
+	public Task<ArchiveOperationResult> Add8(ArchiveFileList fileList, string destinationPath, LegacyActionOnExisting copyMode, object userToken = null)
 	{
-		// CopyMode is cast numerically to ActionOnExistingFiles, so the two enums must keep
+		// LegacyActionOnExisting is cast numerically to ActionOnExistingFiles, so the two enums must keep
 		// matching values member for member. The transfer method is always Copy in this overload.
 		AddFiles(fileList, destinationPath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
 
@@ -346,9 +346,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	[Browsable(false)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Add(string, string, Rebex.IO.TraversalMode, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	public Task<ArchiveOperationResult> Add7(string sourcePath, string destinationPath, CompressionMode traversalMode, CopyMode copyMode, object userToken = null)
+	public Task<ArchiveOperationResult> Add7(string sourcePath, string destinationPath, LegacyTraversalMode traversalMode, LegacyActionOnExisting copyMode, object userToken = null)
 	{
-		// The same numeric CopyMode cast applies, and the transfer method is fixed to Copy.
+		// The same numeric LegacyActionOnExisting cast applies, and the transfer method is fixed to Copy.
 		return AddInternal(sourcePath, destinationPath, ArgumentValidator2.ConvertFileMode(traversalMode), TransferMethod.Copy, (ActionOnExistingFiles)copyMode, true, userToken);
 	}
 
@@ -459,9 +459,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Extract(Rebex.IO.FileSet, string, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
 	[Browsable(false)]
-	public Task<ArchiveOperationResult> Extract11(ArchiveFileList fileList, string destinationPath, CopyMode copyMode, object userToken = null)
+	public Task<ArchiveOperationResult> Extract11(ArchiveFileList fileList, string destinationPath, LegacyActionOnExisting copyMode, object userToken = null)
 	{
-		// The same numeric CopyMode cast applies, and the transfer method is fixed to Copy.
+		// The same numeric LegacyActionOnExisting cast applies, and the transfer method is fixed to Copy.
 		ExtractFiles(fileList, destinationPath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
 
 		ItemList mask = CreateEntriesFromPaths(fileList, ArchiveOperation.Extract);
@@ -482,9 +482,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	[Obsolete("This method overload has been deprecated and will be removed. Use Extract(string, string, Rebex.IO.TraversalMode, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
 	[Browsable(false)]
 	[EditorBrowsable(EditorBrowsableState.Never)]
-	public Task<ArchiveOperationResult> Extract10(string sourcePath, string destinationPath, CompressionMode traversalMode, CopyMode copyMode, object userToken = null)
+	public Task<ArchiveOperationResult> Extract10(string sourcePath, string destinationPath, LegacyTraversalMode traversalMode, LegacyActionOnExisting copyMode, object userToken = null)
 	{
-		// The same numeric CopyMode cast applies, and the transfer method is fixed to Copy.
+		// The same numeric LegacyActionOnExisting cast applies, and the transfer method is fixed to Copy.
 		return ExtractInternal(sourcePath, destinationPath, ArgumentValidator2.ConvertFileMode(traversalMode), TransferMethod.Copy, (ActionOnExistingFiles)copyMode, true, userToken);
 	}
 
@@ -542,7 +542,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	public Task<ZipItemCollection> GetItems5(object userToken = null)
 	{
 		// With no path, the listing covers all depths and both files and directories.
-		return GetItemsInternal(null, ArchiveMode.Recursive, ArchiveItemFlags.FilesAndDirectories, userToken);
+		return GetItemsInternal(null, ArchiveMode.Recursive, ItemTypeFilter.FilesAndDirectories, userToken);
 	}
 
 	/// <summary>
@@ -558,7 +558,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use GetItems(string, Rebex.IO.TraversalMode, Rebex.IO.Compression.ArchiveItemTypes) method instead.", true)]
 	[Browsable(false)]
-	public Task<ZipItemCollection> GetItems4(string sourcePath, CompressionMode traversalMode, ArchiveItemFlags itemTypes, object userToken = null)
+	public Task<ZipItemCollection> GetItems4(string sourcePath, LegacyTraversalMode traversalMode, ItemTypeFilter itemTypes, object userToken = null)
 	{
 		// The check sees the caller's sourcePath, including null.
 		RemoveFile(sourcePath, ArgumentValidator2.ConvertFileMode(traversalMode), itemTypes);
@@ -584,7 +584,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	/// General user context to be passed to the operation-complete event.
 	/// This can be any user-defined object.
 	/// </param>
-	public Task<ZipItemCollection> GetItemsInternal(string sourcePath, ArchiveMode mode, ArchiveItemFlags itemTypes, object userToken = null)
+	public Task<ZipItemCollection> GetItemsInternal(string sourcePath, ArchiveMode mode, ItemTypeFilter itemTypes, object userToken = null)
 	{
 		// The check sees the caller's sourcePath, including null.
 		RemoveFile(sourcePath, mode, itemTypes);
@@ -607,7 +607,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	/// General user context to be passed to the operation-complete event.
 	/// This can be any user-defined object.
 	/// </param>
-	public Task<ZipItemCollection> GetItems3(FileSet fileSet, ArchiveItemFlags itemTypes, object userToken = null)
+	public Task<ZipItemCollection> GetItems3(FileSet fileSet, ItemTypeFilter itemTypes, object userToken = null)
 	{
 		// File-set listings skip the path-to-list step. The set is wrapped exactly as given.
 		RemoveSet(fileSet, itemTypes);

@@ -20,7 +20,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <para>Opens or creates a zip archive within the specified file with read/write access.</para>
 	/// </summary>
 	/// <param name="zipFilePath">The path to ZIP file.</param>
-	public ZipArchive(string zipFilePath) : this(zipFilePath, FlushMode2.OpenOrCreate, AccessMode2.ReadWrite) { 
+	public ZipArchive(string zipFilePath) : this(zipFilePath, ArchiveOpenMode.OpenOrCreate, AccessMode2.ReadWrite) { 
 		
 	}
 
@@ -33,7 +33,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <exception cref="IOException">I/O operation on file failed. The <see cref="Exception.Message"/> property contains more information.</exception>
 	/// <exception cref="UnauthorizedAccessException">File access permission is not granted. The <see cref="Exception.Message"/> property contains more information.</exception>
 	/// <exception cref="ArgumentException"><paramref name="zipFilePath"/> is an empty string ("") or contains only whitespace.</exception>
-	public ZipArchive(string zipFilePath, FlushMode2 openMode): this(zipFilePath, openMode, AccessMode2.ReadWrite) {
+	public ZipArchive(string zipFilePath, ArchiveOpenMode openMode): this(zipFilePath, openMode, AccessMode2.ReadWrite) {
 	}
 
 	/// <summary>
@@ -48,7 +48,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <exception cref="ArgumentException"><paramref name="zipFilePath"/> is an empty string ("") or contains only whitespace.
 	/// -or-
 	/// <paramref name="accessMode"/> is read-only, which cannot be used for creating new ZIP file.</exception>
-	public ZipArchive(string zipFilePath, FlushMode2 openMode, AccessMode2 accessMode) : this(zipFilePath, openMode, accessMode, ArchiveOptions.DefaultFlags()) { }
+	public ZipArchive(string zipFilePath, ArchiveOpenMode openMode, AccessMode2 accessMode) : this(zipFilePath, openMode, accessMode, ArchiveOptions.DefaultFlags()) { }
 
 	/// <summary>
 	/// <para>Creates a zip archive within file with specified <paramref name="openMode"/> and <paramref name="accessMode"/>, using the specified creation options.</para>
@@ -63,7 +63,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <exception cref="ArgumentException"><paramref name="zipFilePath"/> is an empty string ("") or contains only whitespace.
 	/// -or-
 	/// <paramref name="accessMode"/> is read-only, which cannot be used for creating new ZIP file.</exception>
-	private ZipArchive(string zipFilePath, FlushMode2 openMode, AccessMode2 accessMode, CreationOptions creationOptions) {
+	private ZipArchive(string zipFilePath, ArchiveOpenMode openMode, AccessMode2 accessMode, CreationOptions creationOptions) {
 	// Arguments are checked in order: null path, blank path, modes, then the read-only/create
 	// conflict. The path is normalized only after all checks pass.
 	ArgumentValidator.Enter();
@@ -75,7 +75,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	// A read-only handle cannot create, replace or truncate a file. Read access is therefore
 	// rejected up front for every open mode that yields an empty, new archive.
 	if (accessMode == AccessMode2.Read) {
-		if (openMode == FlushMode2.Create || openMode == FlushMode2.CreateNew || openMode == FlushMode2.Truncate)
+		if (openMode == ArchiveOpenMode.Create || openMode == ArchiveOpenMode.CreateNew || openMode == ArchiveOpenMode.Truncate)
 			throw new System.ArgumentException("Unable to create ZIP archive within read-only file (specify ReadWrite access permission instead).");
 	}
 	zipFilePath = ArgumentFormatter.NormalizePath(zipFilePath);
@@ -95,27 +95,27 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	System.IO.Stream src;
 	bool isNew;
 	switch (openMode) {
-	case FlushMode2.OpenOrCreate:
+	case ArchiveOpenMode.OpenOrCreate:
 		src = OpenFileStream(zipFilePath, System.IO.FileMode.OpenOrCreate, fileAccess);
 		// For OpenOrCreate and Open, an existing zero-length file counts as a new archive. It is
 		// initialized as empty and not parsed as a ZIP.
 		isNew = (GetStreamLength(src, true) == 0);
 		break;
-	case FlushMode2.Open:
+	case ArchiveOpenMode.Open:
 		src = OpenFileStream(zipFilePath, System.IO.FileMode.Open, fileAccess);
 		isNew = (GetStreamLength(src, true) == 0);
 		break;
-	case FlushMode2.Create:
+	case ArchiveOpenMode.Create:
 		src = OpenFileStream(zipFilePath, System.IO.FileMode.Create, fileAccess);
 		// Create, CreateNew and Truncate always start from an empty file, so the length does not
 		// need to be checked.
 		isNew = true;
 		break;
-	case FlushMode2.CreateNew:
+	case ArchiveOpenMode.CreateNew:
 		src = OpenFileStream(zipFilePath, System.IO.FileMode.CreateNew, fileAccess);
 		isNew = true;
 		break;
-	case FlushMode2.Truncate:
+	case ArchiveOpenMode.Truncate:
 		src = OpenFileStream(zipFilePath, System.IO.FileMode.Truncate, fileAccess);
 		isNew = true;
 		break;

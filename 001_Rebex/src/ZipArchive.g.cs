@@ -10,7 +10,7 @@ using Rebex.IO.Compression;
 internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerable
 {
 	[Obsolete("This method overload has been deprecated and will be removed. Use Extract(Rebex.IO.FileSet, string, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true), Browsable(false), EditorBrowsable(EditorBrowsableState.Never)]
-	public ArchiveOperationResult ExtractFileSet(ArchiveFileList source, string targetDirectory, CopyMode copyMode)
+	public ArchiveOperationResult ExtractFileSet(ArchiveFileList source, string targetDirectory, LegacyActionOnExisting copyMode)
 	{
 		ExtractFiles(source, targetDirectory, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
 		ItemList items = CreateEntriesFromPaths(source, ArchiveOperation.Extract);
@@ -19,7 +19,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	[Browsable(false), EditorBrowsable(EditorBrowsableState.Never)]
 	[Obsolete("This method overload has been deprecated and will be removed. Use Extract(string, string, Rebex.IO.TraversalMode, Rebex.IO.TransferMethod, Rebex.IO.ActionOnExistingFiles) method instead.", true)]
-	public ArchiveOperationResult ExtractWithTraversal(string search, string targetDirectory, CompressionMode options, CopyMode copyMode)
+	public ArchiveOperationResult ExtractWithTraversal(string search, string targetDirectory, LegacyTraversalMode options, LegacyActionOnExisting copyMode)
 	{
 		return ExtractCore(search, targetDirectory, ArgumentValidator2.ConvertFileMode(options), TransferMethod.Copy, (ActionOnExistingFiles)copyMode, true);
 	}

@@ -22,7 +22,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 	{
 		Transfer(ToTransferAction(soperation), ssourceItem, sdestinationDirectoryPath, sscanMode, archive.Options.Charset, archive.Options.HostSystem, solfScanMode, null);
 	}
-	public ZipItemCollection GetItemsOfKind(ItemList ssourcePattern, ArchiveItemFlags sitemType)
+	public ZipItemCollection GetItemsOfKind(ItemList ssourcePattern, ItemTypeFilter sitemType)
 	{
 		Transfer(TransferAction.Listing, ssourcePattern, null, TransferMethod.Copy, CharsetMode.None, archive.Options.HostSystem, ActionOnExistingFiles.ThrowException, null);
 

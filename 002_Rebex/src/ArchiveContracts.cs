@@ -5,6 +5,7 @@ internal enum CloseMode : int
 {
 	Signal0 = 0,
 	Signal1 = 1,
+	ish = Signal1,
 }
 
 internal enum ArchiveOpenMode : int
@@ -17,6 +18,10 @@ internal enum ArchiveOpenMode : int
 	/// There is no member with the value 4, so a cast of 4 has no name.
 	/// </summary>
 	Code5 = 5,
+	qeb = Code1,
+	jiu = Create,
+	jit = Code3,
+	jis = Code5,
 }
 
 internal enum AccessMode2 : int
@@ -24,12 +29,15 @@ internal enum AccessMode2 : int
 	State0 = 0,
 	State1 = 1,
 	State2 = 2,
+	jdf = State1,
+	jdd = State2,
 }
 
 internal enum ArchiveState : int
 {
 	Direction0 = 0,
 	Direction1 = 1,
+	jic = Direction1,
 }
 
 /// <summary>
@@ -66,6 +74,10 @@ public enum LegacyActionOnExisting : int
 	Status2 = 2,
 	Status3 = 3,
 	Status4 = 4,
+	jkt = Status1,
+	jkr = Status2,
+	jkq = Status3,
+	jjv = Status4,
 }
 
 [EditorBrowsable(EditorBrowsableState.Never)]
@@ -75,6 +87,9 @@ public enum LegacyTraversalMode : int
 	Mode0 = 0,
 	Mode1 = 1,
 	Mode8 = 8,
+	jig = Mode0,
+	jih = Mode1,
+	jii = Mode8,
 }
 
 [Flags]
@@ -91,6 +106,7 @@ internal enum ItemTypeFilter : int
 	/// 15 = 1 | 2 | 4 | 8, every flag above.
 	/// </summary>
 	All = 15,
+	ktk = All,
 }
 
 public enum AccessMode3 : int
@@ -98,6 +114,7 @@ public enum AccessMode3 : int
 	Level0 = 0,
 	Level1 = 1,
 	Level2 = 2,
+	jii = Level1,
 }
 
 internal enum ItemStatus : int

@@ -1,0 +1,11 @@
+internal enum ActionOnExistingFiles : int
+{
+	vkc = 0,
+	vkd = 1,
+	vke = 2,
+	vkf = 3,
+	vkg = 4,
+	vkh = 5,
+	vki = 6,
+	vkj = 7,
+}

@@ -1,0 +1,5 @@
+internal enum ArchiveAction : int
+{
+	jix = 1,
+	jiy = 2,
+}

@@ -1,0 +1,7 @@
+internal enum ArchiveMode : int
+{
+	frj = 0,
+	frk = 1,
+	frl = 2,
+	frm = 3,
+}

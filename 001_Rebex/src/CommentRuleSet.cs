@@ -1,0 +1,5 @@
+internal enum CommentRuleSet : int
+{
+	jil = 1,
+	jim = 2,
+}

@@ -1,0 +1,5 @@
+internal enum LegacyLinkAction : int
+{
+	jie = 1,
+	jif = 2,
+}
