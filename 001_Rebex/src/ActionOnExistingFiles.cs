@@ -1,4 +1,4 @@
-internal enum ActionOnExistingFiles : int
+public enum ActionOnExistingFiles : int
 {
 	vkc = 0,
 	vkd = 1,
@@ -8,4 +8,5 @@ internal enum ActionOnExistingFiles : int
 	vkh = 5,
 	vki = 6,
 	vkj = 7,
+	ThrowException = vkc,
 }

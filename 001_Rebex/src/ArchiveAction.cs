@@ -1,5 +1,6 @@
-internal enum ArchiveAction : int
+public enum ArchiveAction : int
 {
 	jix = 1,
 	jiy = 2,
+	Auto = 0,
 }
