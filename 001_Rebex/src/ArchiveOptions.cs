@@ -278,7 +278,7 @@ internal class ArchiveOptions
 
 	#region constructor
 
-	private ArchiveOptions(HostSystemKind hostSystem, CharsetMode targetMode, CodePage dateHandling, bool leaveOpen, bool overwrite, bool autoFlush, CreationOptions flags, int compressionLevel, Encoding encoding, AccessMode3 nameRule, CommentRuleSet commentRule)
+	private ArchiveOptions(HostSystemKind hostSystem, CharsetMode targetMode, CodePage dateHandling, bool leaveOpen, bool overwrite, bool autoFlush, IArchiveOptions flags, int compressionLevel, Encoding encoding, AccessMode3 nameRule, CommentRuleSet commentRule)
 	{
 		// Runs on every construction, which overwrites the static OemEncoding.
 		OemEncoding = CodePageProvider.nlk(437);
@@ -292,10 +292,10 @@ internal class ArchiveOptions
 		Overwrite = overwrite;
 		// The order matters here: NormalizeSeparators must be set before PreferForwardSlash, since
 		// the latter fixes TrimChars and PrimarySeparator based on it.
-		TrimLeadingSeparators = (flags & CreationOptions.icx) != 0;
-		ValidateNames = (flags & CreationOptions.icy) != 0;
-		NormalizeSeparators = (flags & CreationOptions.icz) != 0;
-		PreferForwardSlash = (flags & CreationOptions.ida) != 0;
+		TrimLeadingSeparators = (flags & IArchiveOptions.icx) != 0;
+		ValidateNames = (flags & IArchiveOptions.icy) != 0;
+		NormalizeSeparators = (flags & IArchiveOptions.icz) != 0;
+		PreferForwardSlash = (flags & IArchiveOptions.ida) != 0;
 		CompressionLevel = compressionLevel;
 		Encoding = encoding;
 		NameRule = nameRule;
@@ -303,13 +303,13 @@ internal class ArchiveOptions
 
 	#endregion
 
-	internal static CreationOptions DefaultFlags()
+	internal static IArchiveOptions DefaultFlags()
 	{
 		// Name validation and separator normalization are on by default. Backslash-first
 		// separators are added when gtg or gth is a backslash.
-		CreationOptions flags = CreationOptions.icy | CreationOptions.icz;
+		IArchiveOptions flags = IArchiveOptions.icy | IArchiveOptions.icz;
 		if (ArgumentValidator.gtg == '\\' || ArgumentValidator.gth == '\\')
-			flags |= CreationOptions.ida;
+			flags |= IArchiveOptions.ida;
 		return flags;
 	}
 
@@ -318,7 +318,7 @@ internal class ArchiveOptions
 		return Create(DefaultFlags());
 	}
 
-	internal static ArchiveOptions Create(CreationOptions flags)
+	internal static ArchiveOptions Create(IArchiveOptions flags)
 	{
 		// Uses npr only when neither gtt nor gtv is set, and otherwise nps.
 		CodePage dateHandling = (!ArgumentValidator.gtt && !ArgumentValidator.gtv) ? CodePage.npr : CodePage.nps;

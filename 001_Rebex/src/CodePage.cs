@@ -5,4 +5,5 @@ internal enum CodePage : int
 	npp = 2,
 	npq = 3,
 	npr = 4,
+	nps = npn,
 }

@@ -63,7 +63,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <exception cref="ArgumentException"><paramref name="zipFilePath"/> is an empty string ("") or contains only whitespace.
 	/// -or-
 	/// <paramref name="accessMode"/> is read-only, which cannot be used for creating new ZIP file.</exception>
-	private ZipArchive(string zipFilePath, ArchiveOpenMode openMode, AccessMode2 accessMode, CreationOptions creationOptions) {
+	private ZipArchive(string zipFilePath, ArchiveOpenMode openMode, AccessMode2 accessMode, IArchiveOptions creationOptions) {
 	// Arguments are checked in order: null path, blank path, modes, then the read-only/create
 	// conflict. The path is normalized only after all checks pass.
 	ArgumentValidator.Enter();
@@ -216,7 +216,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <param name="creationOptions">The options used to initialize this instance.</param>
 	/// <exception cref="ArgumentNullException"><paramref name="zipStream"/> is <c>null</c> reference.</exception>
 	/// <exception cref="ArgumentException"><paramref name="zipStream"/> is not readable or seekable.</exception>
-	private ZipArchive(System.IO.Stream zipStream, CloseMode closeMode, CreationOptions creationOptions) {
+	private ZipArchive(System.IO.Stream zipStream, CloseMode closeMode, IArchiveOptions creationOptions) {
 	ArgumentValidator.Enter();
 	//
 	if (zipStream == null) throw new System.ArgumentNullException("zipStream", "Stream cannot be null.");
@@ -235,7 +235,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	/// <summary>
 	/// <para>Internal method that executes all initialization stuff common for all constructors.</para>
 	/// </summary>
-	private void InitializeArchive(System.IO.Stream stream, bool isNew, CloseMode closeMode, CreationOptions creationOptions) {
+	private void InitializeArchive(System.IO.Stream stream, bool isNew, CloseMode closeMode, IArchiveOptions creationOptions) {
 	encryptionAlgorithm = EncryptionAlgorithm.Aes256;
 	compressionFlags = 6;
 	compressionMethod = CompressionMethod.Deflate;

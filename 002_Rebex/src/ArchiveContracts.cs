@@ -115,6 +115,7 @@ public enum AccessMode3 : int
 	Level1 = 1,
 	Level2 = 2,
 	jii = Level1,
+	iws = Level0,
 }
 
 internal enum ItemStatus : int
@@ -228,6 +229,10 @@ internal enum IArchiveOptions : int
 	Usage2 = 2,
 	Usage4 = 4,
 	Usage8 = 8,
+	icx = Usage1,
+	icy = Usage2,
+	icz = Usage4,
+	ida = Usage8,
 }
 
 internal enum EntryOptions : int

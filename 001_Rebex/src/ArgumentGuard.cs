@@ -1,0 +1,23 @@
+using System;
+
+/// <summary>
+/// Checks of the archive options' enum arguments.
+/// </summary>
+internal static class ArgumentGuard
+{
+	public static void qdc(HostSystemKind value, string paramName)
+	{
+		if (!Enum.IsDefined(typeof(HostSystemKind), value))
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void qde(CharsetMode value, string paramName)
+	{
+		if (!Enum.IsDefined(typeof(CharsetMode), value))
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+}

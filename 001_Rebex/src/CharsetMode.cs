@@ -1,0 +1,5 @@
+internal enum CharsetMode : int
+{
+	None = 0,
+	rvu = 1,
+}

@@ -1,0 +1,4 @@
+internal enum HostSystemKind : int
+{
+	shq = 0,
+}

@@ -1,0 +1,4 @@
+internal enum ItemType2 : int
+{
+	Verified = 0,
+}
