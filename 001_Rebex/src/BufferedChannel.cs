@@ -38,14 +38,14 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
     return latch.TryAcquire();
   }
 
-  public System.Threading.Tasks.Task<int> WriteAsync(ArraySegment<byte> target)
+  public System.Threading.Tasks.Task<int> ReadAsync(ArraySegment<byte> target)
   {
     bool flag = target.Count == 0;
     if (flag)
       return CompletedTasks.qyy;
     bool flag2 = buffer.kro;
     if (flag2)
-      return realChannel.WriteAsync(target);
+      return realChannel.ReadAsync(target);
     // Copies at most what the target can hold. For example, with 10 bytes buffered and an 4-byte
     // target, 4 are copied and 6 remain.
     int num = Math.Min(buffer.tod, target.Count);
@@ -55,7 +55,7 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
     return CompletedTasks.pyh<int>(num);
   }
 
-  public System.Threading.Tasks.Task<int> WriteBufferedAsync(ArraySegment<byte> data)
+  public System.Threading.Tasks.Task<int> WriteAsync(ArraySegment<byte> data)
   {
     bool flag = !this.HasBufferedData();
     bool flag2 = !flag;
@@ -63,11 +63,11 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
     // reaches the real channel.
     if (flag2)
       return CompletedTasks.pyh<int>(data.Count);
-    return realChannel.WriteBufferedAsync(data);
+    return realChannel.WriteAsync(data);
   }
 
-  public System.Threading.Tasks.Task FlushAsync()
+  public System.Threading.Tasks.Task ShutdownAsync()
   {
-    return realChannel.FlushAsync();
+    return realChannel.ShutdownAsync();
   }
 }

@@ -85,11 +85,11 @@ internal class DeferredChannel : ChannelBase, IChannelReader, IChannelLifetime, 
 		return lazy.Value.WriteAsync(data);
 	}
 
-	public Task CloseAsync()
+	public Task ShutdownAsync()
 	{
 		// Closing never creates the inner channel, unlike Dispose when DisposeOnClose is set.
 		if (IsChannelCreated is false) return Task.CompletedTask;
-		return lazy.Value.CloseAsync();
+		return lazy.Value.ShutdownAsync();
 	}
 
 	/// <summary>

@@ -1,0 +1,11 @@
+using System;
+using System.Threading.Tasks;
+
+/// <summary>
+/// The sending side of a channel: WriteAsync sends from the buffer and gives the count of bytes
+/// it took (possibly fewer than given).
+/// </summary>
+internal interface IChannelReader : IDisposable
+{
+	Task<int> WriteAsync(ArraySegment<byte> buffer);
+}
