@@ -11,7 +11,7 @@ internal sealed class DetachedNode2 : IVfsProvider, IPropertyStore, IChangeTrack
 {
 	public const string OperationOnDetachedMessage = "Operation on detached (lazy) node is not valid.";
 	/// <summary>
-	/// Label returns this marker so a detached provider can be told apart by its label.
+	/// Description returns this marker so a detached provider can be told apart by its name.
 	/// </summary>
 	public const string DetachedMarker = "!!DETACHED!!";
 
@@ -21,9 +21,9 @@ internal sealed class DetachedNode2 : IVfsProvider, IPropertyStore, IChangeTrack
 	/// </summary>
 	private readonly ConcurrentQueue<Tuple<VfsNode, VfsNode>> pendingChildren = new ConcurrentQueue<Tuple<VfsNode, VfsNode>>();
 
-	public T GetAttribute<T>(object owner, string name) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public T ReadExtendedProperty<T>(object owner, string name) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public void SetAttribute<T>(object owner, string name, T value) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public void WriteExtendedProperty<T>(object owner, string name, T value) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	public DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore properties) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
@@ -31,21 +31,21 @@ internal sealed class DetachedNode2 : IVfsProvider, IPropertyStore, IChangeTrack
 
 	public Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore properties) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public string Label => DetachedMarker;
+	public string Description => DetachedMarker;
 
-	public INodeInfo Parent => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public INodeInfo Children => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	public object Tag { get; set; }
 
-	public Attachment GetRootFolder() => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public Attachment Root() => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	public IEnumerable<VfsNode> GetChildren(IEnumerable<NodePath> paths) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public VfsNode ResolveNode(NodePath path) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public VfsNode ExtractNode(NodePath path) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public bool ContainsPath(NodePath path) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public bool CanAdoptPath(NodePath path) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public bool ContainsNode(VfsNode node) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public bool CanAdoptNode(VfsNode node) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	/// <summary>
 	/// Nothing is created here. The child is handed back right away so callers can keep using it
@@ -89,9 +89,9 @@ internal sealed class DetachedNode2 : IVfsProvider, IPropertyStore, IChangeTrack
 
 	public FileContent Lookup(VfsNode node, AccessOptions access) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public VfsNode WriteContent(NodePath path, FileContent content) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public VfsNode SetContent(NodePath path, FileContent content) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public VfsNode WriteContent(VfsNode node, FileContent content) => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public VfsNode SetContent(VfsNode node, FileContent content) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	public VfsNode Insert(VfsNode node, NodeAttributes attributes) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
@@ -113,15 +113,15 @@ internal sealed class DetachedNode2 : IVfsProvider, IPropertyStore, IChangeTrack
 
 	public VfsNode Attach(NodePath path, FileTimes times) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public IEnumerable<T> GetDescendantsOfNode<T>(VfsNode node, NodeKind kind = NodeKind.Any) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public IEnumerable<T> GetChildren<T>(VfsNode node, NodeKind kind = NodeKind.All) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public IEnumerable<T> GetDescendantsOfPath<T>(NodePath path, NodeKind kind = NodeKind.Any) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public IEnumerable<T> GetChildrenByPath<T>(NodePath path, NodeKind kind = NodeKind.All) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	public NodePath ToNode(VfsNode node) => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	public IEnumerable<T> GetChildren<T>(IEnumerable<NodePath> paths) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
 
-	public T ResolveNode<T>(NodePath path) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
+	public T ExtractNode<T>(NodePath path) where T : class, VfsNode => throw new DetachedNodeException(OperationOnDetachedMessage);
 
 	/// <summary>
 	/// Dispose creates the queued nodes. The queue is emptied as it goes, so a second Dispose does

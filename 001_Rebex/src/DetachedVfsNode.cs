@@ -17,7 +17,7 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
 
     private readonly FileTimes timestamps;
 
-    private readonly PropertyStore metadata;
+    private PropertyStore metadata;
 
     private IVfsProvider provider;
 
@@ -45,11 +45,11 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         }
     }
 
-    public string DisplayName => path.DisplayName;
+    public string ProviderName => path.Protocol;
 
     public string Name => path.Name;
 
-    public string Description => path.Description;
+    public string FullPath => path.FullPath;
 
     public NodePath Path => path;
 
@@ -71,9 +71,9 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
     /// These flags map kinds crosswise: File reports as directory, Directory as link, and Link as
     /// read-only.
     /// </summary>
-    public bool IsDirectory => kind == NodeKind.File;
+    public bool IsFile => kind == NodeKind.File;
 
-    public bool IsExpanded
+    public bool IsMissing
     {
         get
         {
@@ -85,12 +85,12 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         }
     }
 
-    public bool IsLink => kind == NodeKind.Directory;
+    public bool IsDirectory => kind == NodeKind.Directory;
 
     /// <summary>
     /// Link nodes report read-only. Mount code and ReadOnlyLinkNode treat read-only nodes as links.
     /// </summary>
-    public bool IsReadOnly => kind == NodeKind.Link;
+    public bool IsLink => kind == NodeKind.Link;
 
     public long Size
     {
@@ -118,7 +118,7 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
 
     public FileTimes Timestamps => timestamps;
 
-    public bool IsLoaded
+    public bool IsLazy
     {
         get
         {
@@ -130,7 +130,7 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         }
     }
 
-    public object CachedValue
+    public object UserData
     {
         get
         {
@@ -142,18 +142,18 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         }
     }
 
-    public IEnumerable<VfsNode> GetChildren()
+    public IEnumerable<VfsNode> EnumerateChildren()
     {
         // A detached node never has children, so enumeration and kind filters yield nothing.
         return Enumerable.Empty<VfsNode>();
     }
 
-    public IEnumerable<VfsNode> GetChildrenOfKind(NodeKind childKind)
+    public IEnumerable<VfsNode> EnumerateChildren(NodeKind childKind)
     {
-        return GetChildren();
+        return EnumerateChildren();
     }
 
-    public FileContent OpenStream(AccessOptions access)
+    public FileContent OpenContent(AccessOptions access)
     {
         throw new DetachedNodeException();
     }
@@ -163,12 +163,12 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         throw new DetachedNodeException();
     }
 
-    public VfsNode CreateChild()
+    public VfsNode ResolveTarget()
     {
         throw new DetachedNodeException();
     }
 
-    public VfsNode CreateNamedChild(string name)
+    public VfsNode GetChild(string name)
     {
         throw new DetachedNodeException();
     }
@@ -198,25 +198,25 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         throw new DetachedNodeException();
     }
 
-    public bool Delete()
+    public bool Exists()
     {
         throw new DetachedNodeException();
     }
 
-    public VfsNode FindChild(Attachment attachment)
+    public VfsNode Navigate(Attachment attachment)
     {
         // Lookups throw too, unlike enumeration, which just comes back empty.
         throw new DetachedNodeException();
     }
 
-    public bool FindChildren(Func<VfsNode, bool> predicate)
+    public bool AllDescendantsMatch(Func<VfsNode, bool> predicate)
     {
         throw new DetachedNodeException();
     }
 
     public IEnumerator<VfsNode> GetEnumerator()
     {
-        return GetChildren().GetEnumerator();
+        return EnumerateChildren().GetEnumerator();
     }
 
     IEnumerator IEnumerable.GetEnumerator()
@@ -237,5 +237,15 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         metadata = new PropertyStore();
     }
 
-    public PropertyStore Metadata => metadata;
+    public PropertyStore ExtendedProperties
+    {
+        get
+        {
+            return metadata;
+        }
+        set
+        {
+            metadata = value;
+        }
+    }
 }

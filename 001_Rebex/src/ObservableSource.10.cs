@@ -10,24 +10,24 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     public virtual VfsNode SetContent(VfsNode node, FileContent content)
     {
         var state = new OperationState();
-        state.Owner = this;
+        state.Tree = this;
         state.Node = node;
-        state.Content = content;
+        state.Stream = content;
         // The node being changed is also the operation's target and its returned value.
-        state.Target = state.Node;
+        state.Parent = state.Node;
 
         return NodeOperation.Create<Tuple<VfsNode, FileContent>, Tuple<VfsNode, FileContent>, VfsNode, VfsNode>(
-                state.Target,
-                state.Prepare,
-                new ActivatableHolder<Tuple<VfsNode, FileContent>>(Tuple.Create(state.Target, state.Content)),
-                state.CreateChange,
+                state.Parent,
+                state.ApplyStream,
+                new ActivatableHolder<Tuple<VfsNode, FileContent>>(Tuple.Create(state.Parent, state.Stream)),
+                state.CreateStreamPair,
                 FuncCache.Instance.NodeFirstOfFieldPair,
                 FuncCache.Instance.WrapNodeFourth,
                 FuncCache.Instance.UnwrapNodeFourth,
                 RaiseBoundPairChanged,
                 RaiseBoundPairSet,
                 RaiseTermCleared,
-                state.Complete,
+                state.ComputeStream,
                 null)
             .Execute(this);
     }
@@ -45,31 +45,31 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     public virtual DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore properties)
     {
         var state = new DirectoryState();
-        state.Owner = this;
+        state.Tree = this;
         state.Name = name;
-        state.Parent = parent;
-        state.Properties = properties;
-        return NodeOperation.RunWithErrorCheck<DirectoryNode>(this, state.Create);
+        state.Options = parent;
+        state.Mode = properties;
+        return NodeOperation.RunWithErrorCheck<DirectoryNode>(this, state.LookupEntry);
     }
 
     public virtual DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore properties)
     {
         var state = new FileState();
-        state.Owner = this;
+        state.Tree = this;
         state.Name = name;
-        state.Parent = parent;
-        state.Properties = properties;
-        return NodeOperation.RunWithErrorCheck<DirectoryHandle>(this, state.Create);
+        state.Options = parent;
+        state.Mode = properties;
+        return NodeOperation.RunWithErrorCheck<DirectoryHandle>(this, state.LookupItem);
     }
 
     public virtual Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore properties)
     {
         var state = new LinkState();
-        state.Owner = this;
+        state.Tree = this;
         state.Name = name;
-        state.Parent = parent;
-        state.Properties = properties;
-        return NodeOperation.RunWithErrorCheck<Attachment>(this, state.Create);
+        state.Options = parent;
+        state.Mode = properties;
+        return NodeOperation.RunWithErrorCheck<Attachment>(this, state.LookupNode);
     }
 
     #region Parameters
@@ -82,22 +82,22 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     {
         T result = default(T);
         var state = new ExtendedPropertyState<T>();
-        state.Owner = this;
-        state.Key = key;
+        state.Tree = this;
+        state.AttributeName = key;
         state.Node = target as VfsNode;
 
         return (T)NodeOperation.Create<Tuple<VfsNode, string>, Tuple<VfsNode, string, object>, Tuple<VfsNode, string, object>, object>(
                 result,
-                state.Prepare,
-                new ActivatableHolder<Tuple<VfsNode, string>>(Tuple.Create(state.Node, state.Key)),
-                state.CreateChange,
-                ExtendedPropertyCallbacks<T>.Instance.ReadValue,
-                state.CreateUndo,
-                ExtendedPropertyCallbacks<T>.Instance.ReadUndoValue,
+                state.WriteAttribute,
+                new ActivatableHolder<Tuple<VfsNode, string>>(Tuple.Create(state.Node, state.AttributeName)),
+                state.CreateAttributeTriple,
+                ExtendedPropertyCallbacks<T>.FirstAttributeSelector ??= ExtendedPropertyCallbacks<T>.Instance.SelectFirstAttribute,
+                state.CreateAttributeTripleWithValue,
+                ExtendedPropertyCallbacks<T>.SecondAttributeSelector ??= ExtendedPropertyCallbacks<T>.Instance.SelectSecondAttribute,
                 RaiseNameChanged,
                 OnAttributeChanged,
                 OnExtendedAttributeChanged,
-                state.Complete,
+                state.ReadAttribute,
                 null)
             .Execute(this);
     }
@@ -106,24 +106,24 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     {
         var state = new ExtendedPropertyWriteState<T>();
         state.Owner = this;
-        state.Key = key;
+        state.AttributeName = key;
         state.Value = value;
         state.Node = target as VfsNode;
         // The value is boxed once, so the operation and the change tuple share the same object.
-        state.BoxedValue = state.Value;
+        state.StoredValue = state.Value;
 
         NodeOperation.Create<Tuple<VfsNode, string, object>, Tuple<VfsNode, string, object>, Tuple<VfsNode, string>, object>(
-                state.BoxedValue,
-                state.Prepare,
-                new ActivatableHolder<Tuple<VfsNode, string, object>>(Tuple.Create(state.Node, state.Key, state.BoxedValue)),
-                state.CreateChange,
-                state.ReadResult,
-                state.CreateUndo,
-                state.ReadUndo,
+                state.StoredValue,
+                state.WriteStoredAttribute,
+                new ActivatableHolder<Tuple<VfsNode, string, object>>(Tuple.Create(state.Node, state.AttributeName, state.StoredValue)),
+                state.CreateStoredAttributeTriple,
+                state.ReadStoredAttribute,
+                state.CreateAttributePair,
+                state.GetStoredValue,
                 OnContentChanged,
                 OnMetadataChanged,
                 OnNameChanged,
-                state.Complete,
+                state.LoadAttribute,
                 null)
             .Execute(this);
     }
@@ -152,8 +152,8 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
         where T : class, VfsNode
     {
         var state = new ChildrenState<T>();
-        state.Paths = paths.ToArray();
-        return GetChildren((IEnumerable<NodePath>)state.Paths).Select<VfsNode, T>(state.Convert).ToArray();
+        state.Nodes = paths.ToArray();
+        return GetChildren((IEnumerable<NodePath>)state.Nodes).Select<VfsNode, T>(state.ResolveNamedNode).ToArray();
     }
 
     /// <summary>
@@ -174,11 +174,11 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     void IBatchUpdate.Attach(INodeContainer container)
     {
         var state = new AttachState();
-        state.Owner = this;
-        state.Container = container;
-        if (state.Container != null)
+        state.Tree = this;
+        state.Root = container;
+        if (state.Root != null)
         {
-            RunInFileSystemContext(state.Run);
+            RunInFileSystemContext(state.LinkParent);
         }
     }
 
@@ -187,22 +187,22 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     void IIdentified.SetOwner(IFilterStage stage)
     {
         var state = new OwnerState();
-        state.Owner = this;
-        state.Stage = stage;
-        if (state.Stage != null)
+        state.Tree = this;
+        state.Replacement = stage;
+        if (state.Replacement != null)
         {
-            RunInFileSystemContext(state.Run);
+            RunInFileSystemContext(state.InitializeNode);
         }
     }
 
     void IIdentified.ReleaseOwner(IFilterStage stage)
     {
         var state = new OwnerLinkState();
-        state.Owner = this;
-        state.Stage = stage;
-        if (state.Stage != null)
+        state.Tree = this;
+        state.Child = stage;
+        if (state.Child != null)
         {
-            RunInFileSystemContext(state.Run);
+            RunInFileSystemContext(state.AppendChild);
         }
     }
 
@@ -215,14 +215,14 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     void IIdentified.TransformOwner(Func<IFilterStage, IFilterStage> transformFunc)
     {
         var state = new OwnerTransformState();
-        state.Owner = this;
+        state.Tree = this;
         state.Transform = transformFunc;
         if (state.Transform == null)
         {
             throw new ArgumentNullException(nameof(transformFunc));
         }
 
-        RunInFileSystemContext(state.Run);
+        RunInFileSystemContext(state.TransformChild);
     }
 
     NodeRegistry2 IIdentified.GetBackend() => Backend;
@@ -240,12 +240,12 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
                                           PropertyStore properties)
     {
         var state = new ChildNodeState();
-        state.Owner = this;
-        state.Kind = kind;
+        state.Tree = this;
+        state.Key = kind;
         state.Name = name;
-        state.Parent = parent;
-        state.Properties = properties;
-        return NodeOperation.RunWithErrorCheck<VfsNode>(this, state.Create);
+        state.Options = parent;
+        state.Mode = properties;
+        return NodeOperation.RunWithErrorCheck<VfsNode>(this, state.InvokeLookup);
     }
 
     public override bool Equals(object obj)
@@ -320,7 +320,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     protected virtual VfsNode ResolveWithContext(NodePath path)
     {
-        using (FspOperationContext.opl())
+        using (FspOperationContext.Begin())
         {
             return ExtractNode(path);
         }
@@ -379,7 +379,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
         // segment is resolved again from the root.
         if (!options.AllowOverwrite)
         {
-            VfsNode registered = div.GetNode(path);
+            VfsNode registered = Backend.GetNode(path);
             if (registered != null)
             {
                 return registered;
@@ -392,7 +392,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
         // The first segment of the directory path stands for the root, which is already in
         // current, so it is skipped.
-        foreach (string segment in PathHelpers.SplitSegments(path.DirectoryPath))
+        foreach (string segment in PathHelpers.SplitSegments((string)path.Parent))
         {
             if (!skippedFirst)
             {
@@ -411,7 +411,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
             nodes.Add((VfsNode)current);
         }
 
-        string name = path.FileName;
+        string name = path.Name;
         VfsNode node = GetOrCreateNode(name, current);
         if (node == null)
         {

@@ -103,8 +103,8 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		state.owner = this;
 		state.request = parentPath;
 		// An empty path is rejected before alias resolution or any ownership lookup.
-		if (state.request.IsEmpty) throw new ArgumentException( "parentPath" );
-		var alias = div.ResolveAliasPath( state.request );
+		if (state.request.IsRoot) throw new ArgumentException( "parentPath" );
+		var alias = Backend.ResolveAliasPath( state.request );
 		// A resolved alias restarts the whole overload with the target path, so the ownership and
 		// match checks run on the real path.
 		if (alias.Item1) return Create( alias.Item2, childNode );
@@ -116,7 +116,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		// ResolveOrCreate runs inside both operation contexts and fills resolvedNode. The node
 		// overload is called only after both scopes have been disposed.
 		using (Rebex.IO.FileSystem.Internal.FspOperationContext.Begin())
-		using (Rebex.IO.FileSystem.Internal.FspOperationContext.BeginNested()) {
+		using (Rebex.IO.FileSystem.Internal.FspOperationContext.CreateWithoutThrow()) {
 			NodeOperation.RunInContext<VfsNode>( this, state.ResolveOrCreate );
 		}
 		return Create( state.resolvedNode, childNode );
@@ -170,7 +170,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 	}
 
 	public virtual bool CanAdoptPath( NodePath nodePath ) {
-		if (nodePath.IsEmpty) throw new ArgumentException( "nodePath" );
+		if (nodePath.IsRoot) throw new ArgumentException( "nodePath" );
 		// Item2 is used whether or not an alias matched, so a non-alias path passes through as-is.
 		var path = Backend.ResolveAliasPath( nodePath ).Item2;
 		if (!IsOwnedByRoot( path )) return (( INodeQuery ) activeOwner.GetProvider( path )).CanAdoptPath( path );
@@ -194,14 +194,14 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 			null,
 			state.Apply,
 			new ActivatableHolder<VfsNode>( state.node ),
-			state.WrapInput,
-			NodeEnumDelegates<T>.ChildrenSelectorA ??= NodeEnumDelegates<T>.Instance.ChildrenOfFirstTuple,
-			state.WrapOutput,
-			NodeEnumDelegates<T>.ChildrenSelectorB ??= NodeEnumDelegates<T>.Instance.ChildrenOfSecondTuple,
+			state.CreateWithNoChildren,
+			NodeEnumDelegates<T>.FirstSelector ??= NodeEnumDelegates<T>.Instance.SelectFirstChildren,
+			state.CreateWithChildren,
+			NodeEnumDelegates<T>.SecondSelector ??= NodeEnumDelegates<T>.Instance.SelectSecondChildren,
 			RaiseTermMoved,
 			RaiseTripleListAdded,
 			RaiseTripleListSet,
-			state.Complete,
+			state.GetChildren,
 			null ).Execute( this );
 		// Callers never receive null. An operation that yields nothing becomes an empty list.
 		if (children == null) {
@@ -214,48 +214,48 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 	public virtual VfsNode ExtractNode( NodePath nodePath ) {
 		var state = new ExtractNodeState();
-		state.path = nodePath;
-		state.owner = this;
+		state.Key = nodePath;
+		state.Tree = this;
 		// Unlike Create, this method checks ownership before resolving an alias, so a foreign path
 		// goes to its provider without alias lookup.
-		if (state.path.IsEmpty) throw new ArgumentNullException( "nodePath" );
-		if (!IsOwnedByRoot( state.path )) return (( INodeQuery ) activeOwner.GetProvider( state.path )).ExtractNode( state.path );
-		var alias = Backend.ResolveAliasPath( state.path );
+		if (state.Key.IsEmpty) throw new ArgumentNullException( "nodePath" );
+		if (!IsOwnedByRoot( state.Key )) return (( INodeQuery ) activeOwner.GetProvider( state.Key )).ExtractNode( state.Key );
+		var alias = Backend.ResolveAliasPath( state.Key );
 		if (alias.Item1) return ExtractNode( alias.Item2 );
-		state.node = null;
+		state.Node = null;
 		// The no-op action leaves all the work to the wrap and complete callbacks.
 		return NodeOperation.Create<NodePath, Tuple<NodePath, VfsNode>, Tuple<NodePath, VfsNode>, VfsNode>(
-			state.node,
+			state.Node,
 			FuncCache.ActionNoop ??= FuncCache.Instance.DoNothing,
-			new ActivatableHolder<NodePath>( state.path ),
-			state.WrapInput,
+			new ActivatableHolder<NodePath>( state.Key ),
+			state.CreatePairWithStoredNode,
 			FuncCache.TupleNodeFirstA ??= FuncCache.Instance.NodeOfFirstPair,
-			state.WrapOutput,
+			state.CreatePairWithNode,
 			FuncCache.TupleNodeFirstB ??= FuncCache.Instance.NodeOfSecondPair,
 			RaiseLabelChanged,
 			RaiseLabelAssigned,
 			RaiseLabelCleared,
-			state.Complete,
+			state.ResolveNode,
 			null ).Execute( this );
 	}
 
 	public virtual long GetLength( VfsNode node ) {
 		var state = new GetLengthState();
-		state.owner = this;
-		state.node = node;
+		state.Tree = this;
+		state.Node = node;
 		// long.MinValue is the starting result value for the operation.
 		return NodeOperation.Create<VfsNode, Tuple<VfsNode, long>, Tuple<VfsNode, long>, long>(
 			long.MinValue,
-			state.Apply,
-			new ActivatableHolder<VfsNode>( state.node ),
-			state.WrapInput,
+			state.ClearEntry,
+			new ActivatableHolder<VfsNode>( state.Node ),
+			state.CreateMinimalPair,
 			FuncCache.TupleLongSelectorA ??= FuncCache.Instance.LongOfFirstTuple,
-			state.WrapOutput,
+			state.CreateOffsetPair,
 			FuncCache.TupleLongSelectorB ??= FuncCache.Instance.LongOfSecondTuple,
 			RaiseTermRenamed,
 			RaiseCountChanged,
 			RaiseCountSet,
-			state.Complete,
+			state.MeasureEntry,
 			null ).Execute( this );
 	}
 
@@ -266,22 +266,22 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 	public virtual NodeAttributes GetAttributes( VfsNode node ) {
 		var state = new GetAttributesState();
-		state.owner = this;
-		state.node = node;
+		state.Tree = this;
+		state.Node = node;
 		// The attributes start as Normal and serve as the starting result value for the operation.
-		state.attributes = new NodeAttributes( System.IO.FileAttributes.Normal );
+		state.Extent = new NodeAttributes( System.IO.FileAttributes.Normal );
 		return NodeOperation.Create<VfsNode, Tuple<VfsNode, NodeAttributes>, Tuple<VfsNode, NodeAttributes>, NodeAttributes>(
-			state.attributes,
-			state.Apply,
-			new ActivatableHolder<VfsNode>( state.node ),
-			state.WrapInput,
+			state.Extent,
+			state.RemoveEntry,
+			new ActivatableHolder<VfsNode>( state.Node ),
+			state.CreatePairWithExtent,
 			FuncCache.TupleSizeSelectorA ??= FuncCache.Instance.SizeOfFirstTuple,
-			state.WrapOutput,
+			state.CreatePairWithExtentValue,
 			FuncCache.TupleSizeSelectorB ??= FuncCache.Instance.SizeOfSecondTuple,
 			OnNodeRemoved,
 			RaiseEntrySignaled,
 			RaiseEntryToggled,
-			state.Complete,
+			state.GetExtent,
 			null ).Execute( this );
 	}
 

@@ -212,24 +212,24 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
         return Equals(nodeCarrier.Item, other.nodeCarrier.Item);
     }
 
-    void IChangeNotifiable.TakeFileSystemReference()
+    void IChangeNotifiable.OnClose()
     {
-        ((IChangeNotifiable)CurrentNode).TakeFileSystemReference();
+        ((IChangeNotifiable)CurrentNode).OnClose();
     }
 
-    void IChangeNotifiable.ReleaseFileSystemReference()
+    void IChangeNotifiable.OnReset()
     {
-        ((IChangeNotifiable)CurrentNode).ReleaseFileSystemReference();
+        ((IChangeNotifiable)CurrentNode).OnReset();
     }
 
-    void IChangeNotifiable.InitializeFileSystem(IVfsProvider fileSystem)
+    void IChangeNotifiable.OnSetProvider(IVfsProvider fileSystem)
     {
-        ((IChangeNotifiable)CurrentNode).InitializeFileSystem(fileSystem);
+        ((IChangeNotifiable)CurrentNode).OnSetProvider(fileSystem);
     }
 
-    void IChangeNotifiable.RemoveFileSystem()
+    void IChangeNotifiable.OnInvalidate()
     {
-        ((IChangeNotifiable)CurrentNode).RemoveFileSystem();
+        ((IChangeNotifiable)CurrentNode).OnInvalidate();
     }
 
     /// <inheritdoc/>
