@@ -1,0 +1,6 @@
+public enum ArchiveAction : int
+{
+	jix = 1,
+	jiy = 2,
+	Auto = 0,
+}
