@@ -154,9 +154,9 @@ internal class AsymmetricKeySize : System.IComparable, System.IComparable<Asymme
 		System.Func<string, AsymmetricKeySize> dhSizeParser = Rebex.Utils.Functional.FuncUtils.Apply<System.Func<int, bool>, string, AsymmetricKeySize>(Rebex.Utils.Functional.FuncUtils.Apply<System.Func<string, string>, System.Func<int, bool>, string, AsymmetricKeySize>(parseSize, StripDhPrefix), IsValidDsaKeySize);
 		resolver = ResolverFactory2.Create<AsymmetricKeySize>(new System.Func<string, System.Func<string, AsymmetricKeySize>>[3]
 		{
-			(string name) => AlgorithmNameMatchers.prn(name) ? rsaSizeParser : null,
-			(string name) => AlgorithmNameMatchers.pro(name) ? dsaSizeParser : null,
-			(string name) => AlgorithmNameMatchers.prp(name) ? dhSizeParser : null
+			(string name) => AlgorithmNameMatcher.IsRsa(name) ? rsaSizeParser : null,
+			(string name) => AlgorithmNameMatcher.IsDsa(name) ? dsaSizeParser : null,
+			(string name) => AlgorithmNameMatcher.IsDh(name) ? dhSizeParser : null
 		});
 	}
 

@@ -61,6 +61,8 @@ internal struct NativeBuffer : IDisposable
 
     public IntPtr cwp() => GetPointer();
 
+    public void WriteInt32(int position, int value) => Marshal.WriteInt32(GetPointer(), position, value);
+
     public void WriteIntPtr(int position, IntPtr value) => Marshal.WriteIntPtr(GetPointer(), position, value);
 
     public void WriteBytes(byte[] source, int sourceOffset, int count, int position)

@@ -39,18 +39,18 @@ namespace Rebex.Security.Certificates
 			_dn = new X500DistinguishedName(_dn.RawData);
 		}
 
-		internal NativeBuffer2 ToNativeBuffer()
+		internal NativeBuffer ToNativeBuffer()
 		{
 			var raw = _dn.RawData;
 			// Layout: a 32-bit length at 0, a data pointer at IntPtr.Size, and the name bytes from
 			// 2 * IntPtr.Size. A 100-byte name on 64-bit takes 116 bytes.
-			var data = new NativeBuffer2(raw.Length + (2 * IntPtr.Size));
+			var data = new NativeBuffer(raw.Length + (2 * IntPtr.Size));
 
 			data.WriteInt32(0, raw.Length);
 			// The pointer is absolute and points into this same buffer, so it holds only while the
 			// buffer stays at this address.
-			data.Write(IntPtr.Size, new IntPtr(data.Memory().ToInt64() + (2 * IntPtr.Size)));
-			data.Write(raw, 0, raw.Length, 2 * IntPtr.Size);
+			data.WriteIntPtr(IntPtr.Size, new IntPtr(data.GetPointer().ToInt64() + (2 * IntPtr.Size)));
+			data.WriteBytes(raw, 0, raw.Length, 2 * IntPtr.Size);
 
 			return data;
 		}

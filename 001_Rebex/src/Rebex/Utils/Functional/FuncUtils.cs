@@ -54,6 +54,10 @@ namespace Rebex.Utils.Functional
             };
         }
 
+        /// <summary>A predicate that holds where both hold; the second is asked only when the first holds.</summary>
+        public static Func<T, bool> And<T>(this Func<T, bool> first, Func<T, bool> second)
+            => arg => first(arg) && second(arg);
+
         public static Func<TResult> Apply<T1, TResult>(Func<T1, TResult> func, T1 arg1)
             => () => func(arg1);
 

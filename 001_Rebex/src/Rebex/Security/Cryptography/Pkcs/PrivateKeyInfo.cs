@@ -198,5 +198,30 @@ namespace Rebex.Security.Cryptography.Pkcs
 			Buffer.BlockCopy(value, 0, result, length - value.Length, value.Length);
 			return result;
 		}
+
+		/// <summary>
+		/// Reads an SSH string (RFC 4251): a 32-bit big-endian length and that many bytes.
+		/// </summary>
+		internal static byte[] ReadBlob(BinaryReader reader)
+		{
+			byte[] length = reader.ReadBytes(4);
+			if (length.Length != 4)
+				throw new CryptographicException("Unexpected end of key data.");
+			uint count = (uint)(length[0] << 24 | length[1] << 16 | length[2] << 8 | length[3]);
+			if (count > reader.BaseStream.Length - reader.BaseStream.Position)
+				throw new CryptographicException("Unexpected end of key data.");
+			return reader.ReadBytes((int)count);
+		}
+
+		/// <summary>
+		/// The DER forms of a key blob that PrivateKeyInfoReader tells apart by its outer sequence.
+		/// </summary>
+		internal enum PrivateKeyFormat
+		{
+			PublicKey,
+			Traditional,
+			Pkcs8,
+			EncryptedPkcs8,
+		}
 	}
 }

@@ -26,6 +26,24 @@ namespace Rebex.Security.Cryptography.Pkcs
 			Decode(encoded);
 		}
 
+		public PublicKeyInfo(RSAParameters parameters)
+		{
+			using (var rsa = RSA.Create())
+			{
+				rsa.ImportParameters(parameters);
+				Decode(rsa.ExportSubjectPublicKeyInfo());
+			}
+		}
+
+		public PublicKeyInfo(DSAParameters parameters)
+		{
+			using (var dsa = DSA.Create())
+			{
+				dsa.ImportParameters(parameters);
+				Decode(dsa.ExportSubjectPublicKeyInfo());
+			}
+		}
+
 		internal PublicKeyInfo(string oid, byte[] parameters, byte[] publicKey)
 		{
 			var writer = new AsnWriter(AsnEncodingRules.DER);
