@@ -35,7 +35,7 @@ namespace Pritemex.Tests.Ssh
             return s;
         }
 
-        private static ConnectionInfo Password_(ServerFixture server, string password = Password)
+        private static Renci.SshNet.ConnectionInfo Password_(ServerFixture server, string password = Password)
             => server.Connection(password);
 
         private static string OpenSshPublicKey(SshPrivateKey key)
@@ -92,13 +92,13 @@ namespace Pritemex.Tests.Ssh
             var otherKey = SshPrivateKey.Generate(SshHostKeyAlgorithm.ECDsaNistP256);
             using var server = await StartAsync(OpenSshPublicKey(userKey));
 
-            using (var client = new SshClient(new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(userKey))) { Timeout = TimeSpan.FromSeconds(20) }))
+            using (var client = new SshClient(new Renci.SshNet.ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(userKey))) { Timeout = TimeSpan.FromSeconds(20) }))
             {
                 client.Connect();
                 Assert.True(client.IsConnected);
             }
 
-            using (var client = new SshClient(new ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(otherKey))) { Timeout = TimeSpan.FromSeconds(20) }))
+            using (var client = new SshClient(new Renci.SshNet.ConnectionInfo("127.0.0.1", server.Port, UserName, new PrivateKeyAuthenticationMethod(UserName, OpenSshPrivateKey(otherKey))) { Timeout = TimeSpan.FromSeconds(20) }))
                 Assert.Throws<SshAuthenticationException>(() => client.Connect());
         }
 
@@ -106,7 +106,7 @@ namespace Pritemex.Tests.Ssh
         public async Task UnknownUser_IsRefused()
         {
             using var server = await StartAsync();
-            var info = new ConnectionInfo("127.0.0.1", server.Port, "nobody", new PasswordAuthenticationMethod("nobody", Password)) { Timeout = TimeSpan.FromSeconds(20) };
+            var info = new Renci.SshNet.ConnectionInfo("127.0.0.1", server.Port, "nobody", new PasswordAuthenticationMethod("nobody", Password)) { Timeout = TimeSpan.FromSeconds(20) };
             using var client = new SshClient(info);
             Assert.Throws<SshAuthenticationException>(() => client.Connect());
         }
