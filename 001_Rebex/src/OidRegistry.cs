@@ -1,14 +1,46 @@
 using System.Formats.Asn1;
 
 /// <summary>
-/// Reads the values of the attribute types that a distinguished name holds.
+/// Reads the values of distinguished name attributes.
 /// </summary>
 internal static class OidRegistry
 {
-	/// <summary>The text of an attribute value; Value is null when the value is no string.</summary>
-	internal struct TextValue
+	/// <summary>
+	/// Decodes a DER-encoded directory string (X.520 DirectoryString, IA5String or another
+	/// character string); the result holds null when the value is no character string.
+	/// </summary>
+	public static DirectoryString ExtractString(byte[] encoded)
 	{
-		public TextValue(string value)
+		try
+		{
+			Asn1Tag tag = Asn1Tag.Decode(encoded, out _);
+			if (tag.TagClass == TagClass.Universal && !tag.IsConstructed)
+			{
+				switch ((UniversalTagNumber)tag.TagValue)
+				{
+					case UniversalTagNumber.UTF8String:
+					case UniversalTagNumber.PrintableString:
+					case UniversalTagNumber.T61String:
+					case UniversalTagNumber.IA5String:
+					case UniversalTagNumber.VisibleString:
+					case UniversalTagNumber.NumericString:
+					case UniversalTagNumber.BMPString:
+						return new DirectoryString(AsnDecoder.ReadCharacterString(encoded, AsnEncodingRules.BER, (UniversalTagNumber)tag.TagValue, out _));
+				}
+			}
+		}
+		catch (AsnContentException)
+		{
+		}
+		return new DirectoryString(null);
+	}
+
+	/// <summary>
+	/// The text of a directory string, or null.
+	/// </summary>
+	internal sealed class DirectoryString
+	{
+		public DirectoryString(string value)
 		{
 			Value = value;
 		}
@@ -16,39 +48,5 @@ internal static class OidRegistry
 		public string Value { get; }
 
 		public override string ToString() => Value;
-	}
-
-	/// <summary>
-	/// Decodes a DirectoryString or IA5String value (UTF8String, PrintableString, TeletexString,
-	/// BMPString, UniversalString, IA5String).
-	/// </summary>
-	public static TextValue ExtractString(byte[] value)
-	{
-		try
-		{
-			AsnReader reader = new AsnReader(value, AsnEncodingRules.BER);
-			Asn1Tag tag = reader.PeekTag();
-			if (tag.TagClass != TagClass.Universal)
-				return new TextValue(null);
-
-			switch ((UniversalTagNumber)tag.TagValue)
-			{
-				case UniversalTagNumber.UTF8String:
-				case UniversalTagNumber.PrintableString:
-				case UniversalTagNumber.T61String:
-				case UniversalTagNumber.BMPString:
-				case UniversalTagNumber.UniversalString:
-				case UniversalTagNumber.IA5String:
-				case UniversalTagNumber.VisibleString:
-				case UniversalTagNumber.NumericString:
-					return new TextValue(reader.ReadCharacterString((UniversalTagNumber)tag.TagValue));
-				default:
-					return new TextValue(null);
-			}
-		}
-		catch (AsnContentException)
-		{
-			return new TextValue(null);
-		}
 	}
 }
