@@ -62,11 +62,10 @@ internal partial class StateTransition
 	}
 
 	/// <summary>
-	/// A single message is turned into a one-element segment. This relies on a conversion from an
-	/// array of HandshakeMessage to Segment&lt;HandshakeContext&gt; that is not shown.
+	/// A single message is turned into a one-element segment, with no key schedule.
 	/// </summary>
 	public StateTransition(ConnectionState nextState, HandshakeMessage handshakeMessage)
-		: this(nextState, new HandshakeMessage[1] { handshakeMessage })
+		: this(nextState, new HandshakeContext[1] { new HandshakeContext(handshakeMessage, Optional<ChannelStateBase>.None) })
 	{
 	}
 

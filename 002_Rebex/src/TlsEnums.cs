@@ -68,6 +68,10 @@ internal enum AlertLevel : byte
 	Kind0 = 0,
 	Kind1 = 1,
 	Kind2 = 2,
+
+	// The TLS states name the values by the end of the connection they stand for.
+	Client = Kind1,
+	Server = Kind2,
 }
 
 internal enum Endpoint : int

@@ -1,0 +1,14 @@
+using Rebex.Net;
+
+/// <summary>
+/// What a TLS connection negotiated, as the handshake states record it: the cipher and the
+/// certificate chains of both ends.
+/// </summary>
+internal class TlsConnectionInfo
+{
+	/// <summary>The negotiated cipher.</summary>
+	public Optional<TlsCipher> vej { get; set; } = Optional<TlsCipher>.None;
+
+	/// <summary>The certificate chains of both ends.</summary>
+	public Optional<ChainHolder> vei { get; set; } = Optional<ChainHolder>.None;
+}
