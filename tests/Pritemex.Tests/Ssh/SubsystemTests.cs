@@ -189,7 +189,7 @@ namespace Pritemex.Tests.Ssh
             });
 
             using var server = await StartAsync(tunneling: true);
-            var info = new ConnectionInfo("127.0.0.1", server.TunnelPort, UserName, new PasswordAuthenticationMethod(UserName, Password));
+            var info = new Renci.SshNet.ConnectionInfo("127.0.0.1", server.TunnelPort, UserName, new PasswordAuthenticationMethod(UserName, Password));
             using var client = new SshClient(info);
             client.Connect();
             var forward = new ForwardedPortLocal("127.0.0.1", 0, "127.0.0.1", (uint)targetPort);
