@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 /// The sending side of a channel: WriteAsync sends from the buffer and gives the count of bytes
 /// it took (possibly fewer than given).
 /// </summary>
-internal interface IChannelReader : IDisposable
+internal interface IChannelReader : IDisposable, IAsyncDisposable
 {
 	Task<int> WriteAsync(ArraySegment<byte> buffer);
 }

@@ -231,4 +231,13 @@ internal class DataFlowConnection
 
 	int CallOptions.GetRank() => Increment();
 	int CallOptions.GetDepth() => Decrement();
+	int CallOptions.Priority => ConnectionId;
+	string CallOptions.Label => NetworkProtocol;
+	ILogSink CallOptions.Options => Log;
+	DataRequestBase CallOptions.Node => Request;
+	bool CallOptions.IsRunning => DataFlowHistoryEnabled;
+	bool CallOptions.IsReady => IsFaulted;
+	void CallOptions.Accept(NodeValue value) => RecordPair(value);
+	void CallOptions.AcceptWith(IDataFlowNode node, object value) => RecordPair(node, value);
+	string CallOptions.GetName() => FormatHistory();
 }

@@ -1,0 +1,31 @@
+using System.Threading.Tasks;
+
+/// <summary>
+/// The TLS data flow channel: a channel whose actor takes the visitable items (received flights,
+/// send requests, steps) through AcceptVisitor, sends records under the current or a given key
+/// schedule, and passes its output items to Outputs.
+/// </summary>
+internal interface IVisitor : ChannelBase
+{
+	Task AcceptVisitor(IFlight flight);
+
+	Task AcceptVisitor(IProtocolPeer peer);
+
+	Task AcceptVisitor(IAsyncStep step);
+
+	Task<int> SendAsync(RecordPayload payload, Optional<ChannelStateBase> currentState, Optional<ChannelStateBase> nextState);
+
+	Task<int> SendAsync(RecordPayload payload, Optional<ChannelStateBase> currentState, Optional<ChannelStateBase> nextState, bool flush);
+
+	Task<CallOptions> GetResultAsync();
+
+	Hook<AsyncResult<IVisitable>> Outputs { get; }
+
+	Task ProcessAsync(Optional<ChannelStateBase> state);
+
+	Task Visit(IProtocolPeer peer) => AcceptVisitor(peer);
+
+	Task<int> xot(RecordPayload payload, Optional<ChannelStateBase> currentState, Optional<ChannelStateBase> nextState) => SendAsync(payload, currentState, nextState);
+
+	Task<int> xot(RecordPayload payload, Optional<ChannelStateBase> currentState, Optional<ChannelStateBase> nextState, bool flush) => SendAsync(payload, currentState, nextState, flush);
+}
