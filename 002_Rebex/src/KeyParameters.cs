@@ -18,6 +18,20 @@ internal class KeyParameters
 	}
 
 	/// <summary>
+	/// Initializes a new instance of the <see cref="KeyParameters"/> class for the named curve.
+	/// </summary>
+	public KeyParameters(string curve)
+		: this()
+	{
+		this.Curve = curve;
+	}
+
+	/// <summary>
+	/// The name of the curve.
+	/// </summary>
+	public static explicit operator string(KeyParameters parameters) => parameters.Curve;
+
+	/// <summary>
 	/// Gets or sets the asymmetric key algorithm identifier.
 	/// </summary>
 	/// <value>The asymmetric key algorithm identifier.</value>
