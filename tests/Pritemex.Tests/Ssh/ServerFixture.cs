@@ -120,8 +120,8 @@ namespace Pritemex.Tests.Ssh
         }
 
         /// <summary>A password login of the user, with the password given or the user's own.</summary>
-        public ConnectionInfo Connection(string password = null)
-            => new ConnectionInfo("127.0.0.1", Port, userName, new PasswordAuthenticationMethod(userName, password ?? this.password)) { Timeout = TimeSpan.FromSeconds(20) };
+        public Renci.SshNet.ConnectionInfo Connection(string password = null)
+            => new Renci.SshNet.ConnectionInfo("127.0.0.1", Port, userName, new PasswordAuthenticationMethod(userName, password ?? this.password)) { Timeout = TimeSpan.FromSeconds(20) };
 
         public void Dispose()
         {
