@@ -75,6 +75,18 @@ internal class RecordCounter2 : RecordCounter, IWriteRecordCounter, IDisposable
 	{
 	}
 
+	/// <summary>
+	/// The counter after new read keys are installed (a key update of the peer): the read count
+	/// starts over.
+	/// </summary>
+	public RecordCounter2 SplitRead() => WithCounters(0, null, null);
+
+	/// <summary>
+	/// The counter after new write keys are installed (an own key update): the write count starts
+	/// over.
+	/// </summary>
+	public RecordCounter2 SplitWrite() => WithCounters(null, 0, null);
+
 	public override string ToString() => StringFormatter.Invariant("ReadCount: {0}, WriteCount: {1}, Limit: {2}", new object[] { ReadCount, WriteCount, limit });
 
 	private static ulong Next(ulong count)
