@@ -22,8 +22,46 @@ internal class FileContent : IDisposable
 
     public Stream GetStream() => stream;
 
+    /// <summary>
+    /// The same content for reading only: its stream refuses writes.
+    /// </summary>
+    public FileContent AsReadOnly() => new FileContent(new ReadOnlyContentStream(stream), OwnsStream);
+
     public void Dispose()
     {
         if (OwnsStream) stream.Dispose();
+    }
+
+    private class ReadOnlyContentStream : Stream
+    {
+        private readonly Stream inner;
+
+        public ReadOnlyContentStream(Stream inner) => this.inner = inner;
+
+        public override bool CanRead => inner.CanRead;
+
+        public override bool CanSeek => inner.CanSeek;
+
+        public override bool CanWrite => false;
+
+        public override long Length => inner.Length;
+
+        public override long Position { get => inner.Position; set => inner.Position = value; }
+
+        public override void Flush() { }
+
+        public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
+
+        public override long Seek(long offset, SeekOrigin origin) => inner.Seek(offset, origin);
+
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

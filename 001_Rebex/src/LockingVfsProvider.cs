@@ -15,21 +15,21 @@ internal class LockingVfsProvider : ProviderWrapper
 
     public LockingVfsProvider(INodeContainer vfsLayer) : base(vfsLayer) => @lock = new object();
 
-    public override INodeInfo ProviderInfo
+    public override INodeInfo Children
     {
         get
         {
             // Even the read-only properties take the lock, so they never observe the wrapped
             // provider partway through another operation.
-            lock (@lock) return base.ProviderInfo;
+            lock (@lock) return base.Children;
         }
     }
 
-    public override string ProviderName
+    public override string Description
     {
         get
         {
-            lock (@lock) return base.ProviderName;
+            lock (@lock) return base.Description;
         }
     }
 
@@ -43,171 +43,171 @@ internal class LockingVfsProvider : ProviderWrapper
         lock (@lock) return base.Create(parentPath, childNode);
     }
 
-    public override VfsNode FindNode(NodePath path)
+    public override VfsNode ExtractNode(NodePath path)
     {
-        lock (@lock) return base.FindNode(path);
+        lock (@lock) return base.ExtractNode(path);
     }
 
-    public override TNode FindNode<TNode>(NodePath path)
+    public override TNode ExtractNode<TNode>(NodePath path)
     {
-        lock (@lock) return base.FindNode<TNode>(path);
+        lock (@lock) return base.ExtractNode<TNode>(path);
     }
 
-    public override VfsNode Link(VfsNode sourceNode, VfsNode targetNode)
+    public override VfsNode Join(VfsNode sourceNode, VfsNode targetNode)
     {
-        lock (@lock) return base.Link(sourceNode, targetNode);
+        lock (@lock) return base.Join(sourceNode, targetNode);
     }
 
-    public override VfsNode Link(VfsNode sourceNode, NodePath targetPath)
+    public override VfsNode Join(VfsNode sourceNode, NodePath targetPath)
     {
-        lock (@lock) return base.Link(sourceNode, targetPath);
+        lock (@lock) return base.Join(sourceNode, targetPath);
     }
 
-    public override VfsNode Link(NodePath sourcePath, VfsNode targetNode)
+    public override VfsNode Join(NodePath sourcePath, VfsNode targetNode)
     {
-        lock (@lock) return base.Link(sourcePath, targetNode);
+        lock (@lock) return base.Join(sourcePath, targetNode);
     }
 
-    public override NodePath GetPath(VfsNode node)
+    public override NodePath ToNode(VfsNode node)
     {
-        lock (@lock) return base.GetPath(node);
+        lock (@lock) return base.ToNode(node);
     }
 
-    public override VfsNode Detach(VfsNode node)
+    public override VfsNode DetachNode(VfsNode node)
     {
-        lock (@lock) return base.Detach(node);
+        lock (@lock) return base.DetachNode(node);
     }
 
-    public override VfsNode Detach(NodePath path)
+    public override VfsNode DetachByPath(NodePath path)
     {
-        lock (@lock) return base.Detach(path);
+        lock (@lock) return base.DetachByPath(path);
     }
 
-    public override bool HasNode(VfsNode node)
+    public override bool CanAdoptNode(VfsNode node)
     {
-        lock (@lock) return base.HasNode(node);
+        lock (@lock) return base.CanAdoptNode(node);
     }
 
-    public override bool HasPath(NodePath path)
+    public override bool CanAdoptPath(NodePath path)
     {
-        lock (@lock) return base.HasPath(path);
+        lock (@lock) return base.CanAdoptPath(path);
     }
 
-    public override IEnumerable<TNode> Scan<TNode>(VfsNode node, NodeKind kind = NodeKind.All)
+    public override IEnumerable<TNode> GetChildren<TNode>(VfsNode node, NodeKind kind = NodeKind.All)
     {
         // The lock is held only while the base call returns its sequence. Any work done later,
         // while the caller enumerates, runs after the lock is released.
-        lock (@lock) return base.Scan<TNode>(node, kind);
+        lock (@lock) return base.GetChildren<TNode>(node, kind);
     }
 
-    public override IEnumerable<TNode> Scan<TNode>(NodePath path, NodeKind kind = NodeKind.All)
+    public override IEnumerable<TNode> GetChildrenByPath<TNode>(NodePath path, NodeKind kind = NodeKind.All)
     {
-        lock (@lock) return base.Scan<TNode>(path, kind);
+        lock (@lock) return base.GetChildrenByPath<TNode>(path, kind);
     }
 
-    public override NodeAttributes Describe(VfsNode node)
+    public override NodeAttributes GetAttributes(VfsNode node)
     {
-        lock (@lock) return base.Describe(node);
+        lock (@lock) return base.GetAttributes(node);
     }
 
-    public override NodeAttributes Describe(NodePath path)
+    public override NodeAttributes GetAttributesByPath(NodePath path)
     {
-        lock (@lock) return base.Describe(path);
+        lock (@lock) return base.GetAttributesByPath(path);
     }
 
-    public override FileTimes Inspect(VfsNode node)
+    public override FileTimes Resolve(VfsNode node)
     {
-        lock (@lock) return base.Inspect(node);
+        lock (@lock) return base.Resolve(node);
     }
 
-    public override FileTimes Inspect(NodePath path)
+    public override FileTimes Resolve(NodePath path)
     {
-        lock (@lock) return base.Inspect(path);
+        lock (@lock) return base.Resolve(path);
     }
 
-    public override long Measure(VfsNode node)
+    public override long GetLength(VfsNode node)
     {
-        lock (@lock) return base.Measure(node);
+        lock (@lock) return base.GetLength(node);
     }
 
-    public override long Measure(NodePath path)
+    public override long GetLengthByPath(NodePath path)
     {
-        lock (@lock) return base.Measure(path);
+        lock (@lock) return base.GetLengthByPath(path);
     }
 
-    public override IEnumerable<VfsNode> QueryNodes(IEnumerable<NodePath> paths)
+    public override IEnumerable<VfsNode> GetChildren(IEnumerable<NodePath> paths)
     {
         // As with Scan, only the call that produces the sequence is serialised, not its later
         // enumeration.
-        lock (@lock) return base.QueryNodes(paths);
+        lock (@lock) return base.GetChildren(paths);
     }
 
-    public override IEnumerable<TNode> QueryNodes<TNode>(IEnumerable<NodePath> paths)
+    public override IEnumerable<TNode> GetChildren<TNode>(IEnumerable<NodePath> paths)
     {
-        lock (@lock) return base.QueryNodes<TNode>(paths);
+        lock (@lock) return base.GetChildren<TNode>(paths);
     }
 
     /// <summary>
     /// Keyed per-owner reads share the same lock as writes, so a Read never interleaves with a
     /// Write on this wrapper.
     /// </summary>
-    public override T Read<T>(object owner, string key)
+    public override T ReadExtendedProperty<T>(object owner, string key)
     {
-        lock (@lock) return base.Read<T>(owner, key);
+        lock (@lock) return base.ReadExtendedProperty<T>(owner, key);
     }
 
-    public override FileContent Bind(VfsNode node, AccessOptions options)
+    public override FileContent Lookup(VfsNode node, AccessOptions options)
     {
-        lock (@lock) return base.Bind(node, options);
+        lock (@lock) return base.Lookup(node, options);
     }
 
-    public override FileContent Bind(NodePath path, AccessOptions options)
+    public override FileContent Lookup(NodePath path, AccessOptions options)
     {
-        lock (@lock) return base.Bind(path, options);
+        lock (@lock) return base.Lookup(path, options);
     }
 
     /// <summary>
     /// Context creation and the Prepare, Evaluate and Execute steps are each locked separately. A
     /// caller running them in sequence can therefore see other operations interleave between steps.
     /// </summary>
-    public override Attachment OpenContext()
+    public override Attachment Root()
     {
-        lock (@lock) return base.OpenContext();
+        lock (@lock) return base.Root();
     }
 
-    public override Attachment Prepare(string name, Attachment attachment, PropertyStore properties)
+    public override Attachment CreateFolderEntry(string name, Attachment attachment, PropertyStore properties)
     {
-        lock (@lock) return base.Prepare(name, attachment, properties);
+        lock (@lock) return base.CreateFolderEntry(name, attachment, properties);
     }
 
-    public override DirectoryHandle Evaluate(string name, Attachment attachment, PropertyStore properties)
+    public override DirectoryHandle CreateFileNode(string name, Attachment attachment, PropertyStore properties)
     {
-        lock (@lock) return base.Evaluate(name, attachment, properties);
+        lock (@lock) return base.CreateFileNode(name, attachment, properties);
     }
 
-    public override DirectoryNode Execute(string name, Attachment attachment, PropertyStore properties)
+    public override DirectoryNode CreateDirectoryNode(string name, Attachment attachment, PropertyStore properties)
     {
-        lock (@lock) return base.Execute(name, attachment, properties);
+        lock (@lock) return base.CreateDirectoryNode(name, attachment, properties);
     }
 
-    public override VfsNode Connect(VfsNode newNode, VfsNode oldNode)
+    public override VfsNode Move(VfsNode newNode, VfsNode oldNode)
     {
-        lock (@lock) return base.Connect(newNode, oldNode);
+        lock (@lock) return base.Move(newNode, oldNode);
     }
 
-    public override VfsNode Connect(NodePath newNodePath, NodePath oldNodePath)
+    public override VfsNode Move(NodePath newNodePath, NodePath oldNodePath)
     {
-        lock (@lock) return base.Connect(newNodePath, oldNodePath);
+        lock (@lock) return base.Move(newNodePath, oldNodePath);
     }
 
-    public override VfsNode Connect(VfsNode newNode, NodePath oldNodePath)
+    public override VfsNode Move(VfsNode newNode, NodePath oldNodePath)
     {
-        lock (@lock) return base.Connect(newNode, oldNodePath);
+        lock (@lock) return base.Move(newNode, oldNodePath);
     }
 
-    public override VfsNode Connect(NodePath newNodePath, VfsNode oldNode)
+    public override VfsNode Move(NodePath newNodePath, VfsNode oldNode)
     {
-        lock (@lock) return base.Connect(newNodePath, oldNode);
+        lock (@lock) return base.Move(newNodePath, oldNode);
     }
 
     public override void Attach(INodeContainer container)
@@ -226,52 +226,52 @@ internal class LockingVfsProvider : ProviderWrapper
         return new LockingVfsProvider(layer);
     }
 
-    public override VfsNode AddNamed(VfsNode node, string name)
+    public override VfsNode Child(VfsNode node, string name)
     {
-        lock (@lock) return base.AddNamed(node, name);
+        lock (@lock) return base.Child(node, name);
     }
 
-    public override VfsNode AddNamed(NodePath path, string name)
+    public override VfsNode Child(NodePath path, string name)
     {
-        lock (@lock) return base.AddNamed(path, name);
+        lock (@lock) return base.Child(path, name);
     }
 
-    public override VfsNode Transform(VfsNode node, NodeAttributes attributes)
+    public override VfsNode Insert(VfsNode node, NodeAttributes attributes)
     {
-        lock (@lock) return base.Transform(node, attributes);
+        lock (@lock) return base.Insert(node, attributes);
     }
 
-    public override VfsNode Transform(NodePath path, NodeAttributes attributes)
+    public override VfsNode Insert(NodePath path, NodeAttributes attributes)
     {
-        lock (@lock) return base.Transform(path, attributes);
+        lock (@lock) return base.Insert(path, attributes);
     }
 
-    public override VfsNode Apply(VfsNode node, FileTimes times)
+    public override VfsNode Attach(VfsNode node, FileTimes times)
     {
-        lock (@lock) return base.Apply(node, times);
+        lock (@lock) return base.Attach(node, times);
     }
 
-    public override VfsNode Apply(NodePath path, FileTimes times)
+    public override VfsNode Attach(NodePath path, FileTimes times)
     {
-        lock (@lock) return base.Apply(path, times);
+        lock (@lock) return base.Attach(path, times);
     }
 
     /// <summary>
     /// Writes hold the same lock as every read and mutation, so a value stored here becomes visible
     /// to the next locked call on any thread.
     /// </summary>
-    public override void Write<T>(object owner, string key, T value)
+    public override void WriteExtendedProperty<T>(object owner, string key, T value)
     {
-        lock (@lock) base.Write<T>(owner, key, value);
+        lock (@lock) base.WriteExtendedProperty<T>(owner, key, value);
     }
 
-    public override VfsNode Resolve(VfsNode node, FileContent content)
+    public override VfsNode SetContent(VfsNode node, FileContent content)
     {
-        lock (@lock) return base.Resolve(node, content);
+        lock (@lock) return base.SetContent(node, content);
     }
 
-    public override VfsNode Resolve(NodePath path, FileContent content)
+    public override VfsNode SetContent(NodePath path, FileContent content)
     {
-        lock (@lock) return base.Resolve(path, content);
+        lock (@lock) return base.SetContent(path, content);
     }
 }

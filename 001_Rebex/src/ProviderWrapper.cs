@@ -48,17 +48,17 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
     }
   }
 
-  public virtual string ProviderName {
+  public virtual string Description {
     get {
       EnsureNotDisposed();
-      return WrappedProvider.ProviderName;
+      return WrappedProvider.Description;
     }
   }
 
-  public virtual INodeInfo ProviderInfo {
+  public virtual INodeInfo Children {
     get {
       EnsureNotDisposed();
-      return WrappedProvider.ProviderInfo;
+      return WrappedProvider.Children;
     }
   }
 
@@ -77,46 +77,46 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
     }
   }
 
-  public virtual Attachment OpenContext() {
+  public virtual Attachment Root() {
     EnsureNotDisposed();
-    return WrappedProvider.OpenContext();
+    return WrappedProvider.Root();
   }
 
   /// <summary>
   /// The paths sequence is passed through as given. Whether it is enumerated now or later is up to
   /// the inner provider.
   /// </summary>
-  public virtual System.Collections.Generic.IEnumerable<VfsNode> QueryNodes(System.Collections.Generic.IEnumerable<NodePath> paths) {
+  public virtual System.Collections.Generic.IEnumerable<VfsNode> GetChildren(System.Collections.Generic.IEnumerable<NodePath> paths) {
     EnsureNotDisposed();
-    return ((INodeQuery)WrappedProvider).QueryNodes(paths);
+    return ((INodeQuery)WrappedProvider).GetChildren(paths);
   }
 
   /// <summary>
   /// Same as the non-generic overload. TNode filtering is done by the inner provider, not here.
   /// </summary>
-  public virtual System.Collections.Generic.IEnumerable<TNode> QueryNodes<TNode>(System.Collections.Generic.IEnumerable<NodePath> paths) where TNode : class, VfsNode {
+  public virtual System.Collections.Generic.IEnumerable<TNode> GetChildren<TNode>(System.Collections.Generic.IEnumerable<NodePath> paths) where TNode : class, VfsNode {
     EnsureNotDisposed();
-    return ((INodeQuery)WrappedProvider).QueryNodes<TNode>(paths);
+    return ((INodeQuery)WrappedProvider).GetChildren<TNode>(paths);
   }
 
-  public virtual VfsNode FindNode(NodePath path) {
+  public virtual VfsNode ExtractNode(NodePath path) {
     EnsureNotDisposed();
-    return ((INodeQuery)WrappedProvider).FindNode(path);
+    return ((INodeQuery)WrappedProvider).ExtractNode(path);
   }
 
-  public virtual TNode FindNode<TNode>(NodePath path) where TNode : class, VfsNode {
+  public virtual TNode ExtractNode<TNode>(NodePath path) where TNode : class, VfsNode {
     EnsureNotDisposed();
-    return ((INodeQuery)WrappedProvider).FindNode<TNode>(path);
+    return ((INodeQuery)WrappedProvider).ExtractNode<TNode>(path);
   }
 
-  public virtual bool HasPath(NodePath path) {
+  public virtual bool CanAdoptPath(NodePath path) {
     EnsureNotDisposed();
-    return ((INodeQuery)WrappedProvider).HasPath(path);
+    return ((INodeQuery)WrappedProvider).CanAdoptPath(path);
   }
 
-  public virtual bool HasNode(VfsNode node) {
+  public virtual bool CanAdoptNode(VfsNode node) {
     EnsureNotDisposed();
-    return ((INodeQuery)WrappedProvider).HasNode(node);
+    return ((INodeQuery)WrappedProvider).CanAdoptNode(node);
   }
 
   /// <summary>
@@ -133,160 +133,160 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
     return ((IVfsProvider)WrappedProvider).Create(parentPath, childNode);
   }
 
-  public virtual VfsNode AddNamed(VfsNode parentNode, string name) {
+  public virtual VfsNode Child(VfsNode parentNode, string name) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).AddNamed(parentNode, name);
+    return ((IVfsProvider)WrappedProvider).Child(parentNode, name);
   }
 
-  public virtual VfsNode AddNamed(NodePath parentPath, string name) {
+  public virtual VfsNode Child(NodePath parentPath, string name) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).AddNamed(parentPath, name);
+    return ((IVfsProvider)WrappedProvider).Child(parentPath, name);
   }
 
-  public virtual VfsNode Link(VfsNode parentNode, VfsNode childNode) {
+  public virtual VfsNode Join(VfsNode parentNode, VfsNode childNode) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Link(parentNode, childNode);
+    return ((IVfsProvider)WrappedProvider).Join(parentNode, childNode);
   }
 
-  public virtual VfsNode Link(VfsNode parentNode, NodePath childPath) {
+  public virtual VfsNode Join(VfsNode parentNode, NodePath childPath) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Link(parentNode, childPath);
+    return ((IVfsProvider)WrappedProvider).Join(parentNode, childPath);
   }
 
-  public virtual VfsNode Link(NodePath parentPath, VfsNode childNode) {
+  public virtual VfsNode Join(NodePath parentPath, VfsNode childNode) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Link(parentPath, childNode);
+    return ((IVfsProvider)WrappedProvider).Join(parentPath, childNode);
   }
 
-  public virtual VfsNode Connect(VfsNode sourceNode, VfsNode destinationNode) {
+  public virtual VfsNode Move(VfsNode sourceNode, VfsNode destinationNode) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Connect(sourceNode, destinationNode);
+    return ((IVfsProvider)WrappedProvider).Move(sourceNode, destinationNode);
   }
 
-  public virtual VfsNode Connect(NodePath sourcePath, NodePath destinationPath) {
+  public virtual VfsNode Move(NodePath sourcePath, NodePath destinationPath) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Connect(sourcePath, destinationPath);
+    return ((IVfsProvider)WrappedProvider).Move(sourcePath, destinationPath);
   }
 
-  public virtual VfsNode Connect(NodePath sourcePath, VfsNode destinationNode) {
+  public virtual VfsNode Move(NodePath sourcePath, VfsNode destinationNode) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Connect(sourcePath, destinationNode);
+    return ((IVfsProvider)WrappedProvider).Move(sourcePath, destinationNode);
   }
 
-  public virtual VfsNode Connect(VfsNode sourceNode, NodePath destinationPath) {
+  public virtual VfsNode Move(VfsNode sourceNode, NodePath destinationPath) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Connect(sourceNode, destinationPath);
+    return ((IVfsProvider)WrappedProvider).Move(sourceNode, destinationPath);
   }
 
-  public virtual VfsNode Detach(VfsNode node) {
+  public virtual VfsNode DetachNode(VfsNode node) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Detach(node);
+    return ((IVfsProvider)WrappedProvider).DetachNode(node);
   }
 
-  public virtual VfsNode Detach(NodePath path) {
+  public virtual VfsNode DetachByPath(NodePath path) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Detach(path);
+    return ((IVfsProvider)WrappedProvider).DetachByPath(path);
   }
 
   /// <summary>
   /// The FileContent returned belongs to the caller as the inner provider hands it over. The
   /// wrapper does not track or close it on Dispose.
   /// </summary>
-  public virtual FileContent Bind(NodePath path, AccessOptions options) {
+  public virtual FileContent Lookup(NodePath path, AccessOptions options) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Bind(path, options);
+    return ((IVfsProvider)WrappedProvider).Lookup(path, options);
   }
 
-  public virtual FileContent Bind(VfsNode node, AccessOptions options) {
+  public virtual FileContent Lookup(VfsNode node, AccessOptions options) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Bind(node, options);
+    return ((IVfsProvider)WrappedProvider).Lookup(node, options);
   }
 
-  public virtual VfsNode Resolve(NodePath path, FileContent content) => ((IVfsProvider)WrappedProvider).Resolve(path, content);
+  public virtual VfsNode SetContent(NodePath path, FileContent content) => ((IVfsProvider)WrappedProvider).SetContent(path, content);
 
-  public virtual VfsNode Resolve(VfsNode node, FileContent content) {
+  public virtual VfsNode SetContent(VfsNode node, FileContent content) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Resolve(node, content);
+    return ((IVfsProvider)WrappedProvider).SetContent(node, content);
   }
 
-  public virtual VfsNode Transform(VfsNode node, NodeAttributes attributes) {
+  public virtual VfsNode Insert(VfsNode node, NodeAttributes attributes) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Transform(node, attributes);
+    return ((IVfsProvider)WrappedProvider).Insert(node, attributes);
   }
 
-  public virtual VfsNode Transform(NodePath path, NodeAttributes attributes) {
+  public virtual VfsNode Insert(NodePath path, NodeAttributes attributes) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Transform(path, attributes);
+    return ((IVfsProvider)WrappedProvider).Insert(path, attributes);
   }
 
-  public virtual long Measure(VfsNode node) {
+  public virtual long GetLength(VfsNode node) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Measure(node);
+    return ((IVfsProvider)WrappedProvider).GetLength(node);
   }
 
-  public virtual long Measure(NodePath path) {
+  public virtual long GetLengthByPath(NodePath path) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Measure(path);
+    return ((IVfsProvider)WrappedProvider).GetLengthByPath(path);
   }
 
-  public virtual NodeAttributes Describe(VfsNode node) {
+  public virtual NodeAttributes GetAttributes(VfsNode node) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Describe(node);
+    return ((IVfsProvider)WrappedProvider).GetAttributes(node);
   }
 
-  public virtual NodeAttributes Describe(NodePath path) {
+  public virtual NodeAttributes GetAttributesByPath(NodePath path) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Describe(path);
+    return ((IVfsProvider)WrappedProvider).GetAttributesByPath(path);
   }
 
-  public virtual FileTimes Inspect(VfsNode node) {
+  public virtual FileTimes Resolve(VfsNode node) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Inspect(node);
+    return ((IVfsProvider)WrappedProvider).Resolve(node);
   }
 
-  public virtual FileTimes Inspect(NodePath path) => ((IVfsProvider)WrappedProvider).Inspect(path);
+  public virtual FileTimes Resolve(NodePath path) => ((IVfsProvider)WrappedProvider).Resolve(path);
 
-  public virtual VfsNode Apply(VfsNode node, FileTimes times) {
+  public virtual VfsNode Attach(VfsNode node, FileTimes times) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Apply(node, times);
+    return ((IVfsProvider)WrappedProvider).Attach(node, times);
   }
 
-  public virtual VfsNode Apply(NodePath path, FileTimes times) {
+  public virtual VfsNode Attach(NodePath path, FileTimes times) {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Apply(path, times);
+    return ((IVfsProvider)WrappedProvider).Attach(path, times);
   }
 
   /// <summary>
   /// The kind default of NodeKind.All is declared here too. Callers that go through the wrapper
   /// without a kind get the same default as direct callers.
   /// </summary>
-  public virtual System.Collections.Generic.IEnumerable<TNode> Scan<TNode>(VfsNode node, NodeKind kind = NodeKind.All) where TNode : class, VfsNode {
+  public virtual System.Collections.Generic.IEnumerable<TNode> GetChildren<TNode>(VfsNode node, NodeKind kind = NodeKind.All) where TNode : class, VfsNode {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Scan<TNode>(node, kind);
+    return ((IVfsProvider)WrappedProvider).GetChildren<TNode>(node, kind);
   }
 
-  public virtual System.Collections.Generic.IEnumerable<TNode> Scan<TNode>(NodePath path, NodeKind kind = NodeKind.All) where TNode : class, VfsNode {
+  public virtual System.Collections.Generic.IEnumerable<TNode> GetChildrenByPath<TNode>(NodePath path, NodeKind kind = NodeKind.All) where TNode : class, VfsNode {
     EnsureNotDisposed();
-    return ((IVfsProvider)WrappedProvider).Scan<TNode>(path, kind);
+    return ((IVfsProvider)WrappedProvider).GetChildrenByPath<TNode>(path, kind);
   }
 
-  public virtual NodePath GetPath(VfsNode node) {
+  public virtual NodePath ToNode(VfsNode node) {
     EnsureNotDisposed();
-    return WrappedProvider.GetPath(node);
+    return WrappedProvider.ToNode(node);
   }
 
   /// <summary>
   /// Property reads and writes are keyed by an opaque node identifier and property name, both
   /// handed through untouched.
   /// </summary>
-  public virtual TType Read<TType>(object nodeIdentifier, string propertyName) {
+  public virtual TType ReadExtendedProperty<TType>(object nodeIdentifier, string propertyName) {
     EnsureNotDisposed();
-    return ((IPropertyStore)WrappedProvider).Read<TType>(nodeIdentifier, propertyName);
+    return ((IPropertyStore)WrappedProvider).ReadExtendedProperty<TType>(nodeIdentifier, propertyName);
   }
 
-  public virtual void Write<TType>(object nodeIdentifier, string propertyName, TType propertyValue) {
+  public virtual void WriteExtendedProperty<TType>(object nodeIdentifier, string propertyName, TType propertyValue) {
     EnsureNotDisposed();
-    ((IPropertyStore)WrappedProvider).Write<TType>(nodeIdentifier, propertyName, propertyValue);
+    ((IPropertyStore)WrappedProvider).WriteExtendedProperty<TType>(nodeIdentifier, propertyName, propertyValue);
   }
 
   /// <summary>
@@ -295,7 +295,128 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
   /// inner provider itself. Removing one that was never added is left to the inner provider's event
   /// semantics.
   /// </summary>
-  public event System.EventHandler<ActivatableHolder<object>> ValueChanged {
+  public event System.EventHandler<ActivatableHolder<object>> Changed {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.Changed += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.Changed -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<Attachment>> Resolving {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.Resolving += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.Resolving -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<Attachment>> Resolved {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.Resolved += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.Resolved -= value;
+    }
+  }
+
+  public event System.EventHandler<ActivatableHolder<System.Collections.Generic.IEnumerable<NodePath>>> ChildrenListed {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.ChildrenListed += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.ChildrenListed -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<System.Tuple<System.Collections.Generic.IEnumerable<NodePath>, System.Collections.Generic.IEnumerable<VfsNode>>>> ChildrenSorted {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.ChildrenSorted += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.ChildrenSorted -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<System.Tuple<System.Collections.Generic.IEnumerable<NodePath>, System.Collections.Generic.IEnumerable<VfsNode>>>> BatchChanged {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.BatchChanged += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.BatchChanged -= value;
+    }
+  }
+
+  public event System.EventHandler<ActivatableHolder<NodePath>> KeyAdded {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.KeyAdded += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.KeyAdded -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<System.Tuple<NodePath, VfsNode>>> EntryAdded {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.EntryAdded += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.EntryAdded -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<System.Tuple<NodePath, VfsNode>>> EntryRemoved {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.EntryRemoved += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.EntryRemoved -= value;
+    }
+  }
+
+  public event System.EventHandler<ActivatableHolder<VfsNode>> ValueAdded {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.ValueAdded += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.ValueAdded -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, bool>>> ValueChanging {
+    add {
+      EnsureNotDisposed();
+      WrappedProvider.ValueChanging += value;
+    }
+    remove {
+      EnsureNotDisposed();
+      WrappedProvider.ValueChanging -= value;
+    }
+  }
+
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, bool>>> ValueChanged {
     add {
       EnsureNotDisposed();
       WrappedProvider.ValueChanged += value;
@@ -306,442 +427,321 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
     }
   }
 
-  public event System.EventHandler<ChangeArgs<Attachment>> ContextOpening {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> ValueRemoved {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ContextOpening += value;
+      WrappedProvider.ValueRemoved += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ContextOpening -= value;
+      WrappedProvider.ValueRemoved -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<Attachment>> ContextClosing {
+  public event System.EventHandler<ChangeArgs<VfsNode>> ValuesReset {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ContextClosing += value;
+      WrappedProvider.ValuesReset += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ContextClosing -= value;
+      WrappedProvider.ValuesReset -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Collections.Generic.IEnumerable<NodePath>>> PathsQueried {
+  public event System.EventHandler<ChangeArgs<VfsNode>> ItemAdded {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PathsQueried += value;
+      WrappedProvider.ItemAdded += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PathsQueried -= value;
+      WrappedProvider.ItemAdded -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<System.Collections.Generic.IEnumerable<NodePath>, System.Collections.Generic.IEnumerable<VfsNode>>>> PathsResolving {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<string, VfsNode>>> EntryChanged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PathsResolving += value;
+      WrappedProvider.EntryChanged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PathsResolving -= value;
+      WrappedProvider.EntryChanged -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<System.Collections.Generic.IEnumerable<NodePath>, System.Collections.Generic.IEnumerable<VfsNode>>>> PathsResolved {
+  public event System.EventHandler<ChangeArgs<System.Tuple<string, VfsNode>>> EntryRenamed {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PathsResolved += value;
+      WrappedProvider.EntryRenamed += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PathsResolved -= value;
+      WrappedProvider.EntryRenamed -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<NodePath>> PathAdded {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> PairAdded {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PathAdded += value;
+      WrappedProvider.PairAdded += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PathAdded -= value;
+      WrappedProvider.PairAdded -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<NodePath, VfsNode>>> PathBinding {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> ItemRemoved {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PathBinding += value;
+      WrappedProvider.ItemRemoved += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PathBinding -= value;
+      WrappedProvider.ItemRemoved -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<NodePath, VfsNode>>> PathBound {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodePath>>> RecordUpdated {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PathBound += value;
+      WrappedProvider.RecordUpdated += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PathBound -= value;
+      WrappedProvider.RecordUpdated -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeAdded {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodePath>>> RecordDeleted {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeAdded += value;
+      WrappedProvider.RecordDeleted += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeAdded -= value;
+      WrappedProvider.RecordDeleted -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, bool>>> NodeUpdating {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, VfsNode>>> PairChanged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeUpdating += value;
+      WrappedProvider.PairChanged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeUpdating -= value;
+      WrappedProvider.PairChanged -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, bool>>> NodeUpdated {
+  public event System.EventHandler<ChangeArgs<System.Tuple<NodePath, VfsNode, VfsNode>>> TripleChanged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeUpdated += value;
+      WrappedProvider.TripleChanged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeUpdated -= value;
+      WrappedProvider.TripleChanged -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeRemoving {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> PairAdded2 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeRemoving += value;
+      WrappedProvider.PairAdded2 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeRemoving -= value;
+      WrappedProvider.PairAdded2 -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeRemoved {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, VfsNode>>> PairRemoved {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeRemoved += value;
+      WrappedProvider.PairRemoved += value;
     }
     remove {
-      EnsureNotDisposed();
-      WrappedProvider.NodeRemoved -= value;
+      WrappedProvider.PairRemoved -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeCleared {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> PairReplaced {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeCleared += value;
+      WrappedProvider.PairReplaced += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeCleared -= value;
+      WrappedProvider.PairReplaced -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Tuple<string, VfsNode>>> PropertyChanged {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> PairCleared {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PropertyChanged += value;
+      WrappedProvider.PairCleared += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PropertyChanged -= value;
+      WrappedProvider.PairCleared -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<string, VfsNode>>> PropertyChanging {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> ItemAdded2 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.PropertyChanging += value;
+      WrappedProvider.ItemAdded2 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.PropertyChanging -= value;
+      WrappedProvider.ItemAdded2 -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> NodeMoving {
+  public event System.EventHandler<ChangeArgs<VfsNode>> ItemRemoved2 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeMoving += value;
+      WrappedProvider.ItemRemoved2 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeMoving -= value;
+      WrappedProvider.ItemRemoved2 -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeMoved {
+  public event System.EventHandler<ChangeArgs<VfsNode>> ItemChanged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeMoved += value;
+      WrappedProvider.ItemChanged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeMoved -= value;
+      WrappedProvider.ItemChanged -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodePath>>> NodeLinking {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, FileContent>>> EntryAdded2 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeLinking += value;
+      WrappedProvider.EntryAdded2 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeLinking -= value;
+      WrappedProvider.EntryAdded2 -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodePath>>> NodeLinked {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileContent>>> EntryRemoved2 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeLinked += value;
+      WrappedProvider.EntryRemoved2 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeLinked -= value;
+      WrappedProvider.EntryRemoved2 -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, VfsNode>>> NodesConnected {
+  public event System.EventHandler<ChangeArgs<VfsNode>> StateChanged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodesConnected += value;
+      WrappedProvider.StateChanged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodesConnected -= value;
+      WrappedProvider.StateChanged -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<NodePath, VfsNode, VfsNode>>> NodesConnecting {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, NodeAttributes>>> Completed {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodesConnecting += value;
+      WrappedProvider.Completed += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodesConnecting -= value;
+      WrappedProvider.Completed -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> LinkCreating {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeAttributes>>> Progressed {
     add {
       EnsureNotDisposed();
-      WrappedProvider.LinkCreating += value;
+      WrappedProvider.Progressed += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.LinkCreating -= value;
+      WrappedProvider.Progressed -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, VfsNode>>> LinkCreated {
+  public event System.EventHandler<ChangeArgs<VfsNode>> Started {
     add {
       EnsureNotDisposed();
-      WrappedProvider.LinkCreated += value;
+      WrappedProvider.Started += value;
     }
     remove {
-      WrappedProvider.LinkCreated -= value;
+      EnsureNotDisposed();
+      WrappedProvider.Started -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> NodeReplacing {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, FileTimes>>> ItemAdded3 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeReplacing += value;
+      WrappedProvider.ItemAdded3 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeReplacing -= value;
+      WrappedProvider.ItemAdded3 -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, VfsNode>>> NodeReplaced {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileTimes>>> ItemUpdated {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeReplaced += value;
+      WrappedProvider.ItemUpdated += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeReplaced -= value;
+      WrappedProvider.ItemUpdated -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeScanned {
+  public event System.EventHandler<ChangeArgs<VfsNode>> ItemRemoved3 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeScanned += value;
+      WrappedProvider.ItemRemoved3 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeScanned -= value;
+      WrappedProvider.ItemRemoved3 -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeScanning {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> BatchCompleted {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeScanning += value;
+      WrappedProvider.BatchCompleted += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeScanning -= value;
+      WrappedProvider.BatchCompleted -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeDescribing {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, long>>> ProgressChanged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeDescribing += value;
+      WrappedProvider.ProgressChanged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeDescribing -= value;
-    }
-  }
-
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, FileContent>>> BindingCreated {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.BindingCreated += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.BindingCreated -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileContent>>> BindingCreating {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.BindingCreating += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.BindingCreating -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeResolving {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.NodeResolving += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.NodeResolving -= value;
-    }
-  }
-
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, NodeAttributes>>> TypeAssigned {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.TypeAssigned += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.TypeAssigned -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeAttributes>>> TypeAssigning {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.TypeAssigning += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.TypeAssigning -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeTransforming {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.NodeTransforming += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.NodeTransforming -= value;
-    }
-  }
-
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, FileTimes>>> InspectionCompleted {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.InspectionCompleted += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.InspectionCompleted -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileTimes>>> InspectionStarting {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.InspectionStarting += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.InspectionStarting -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<VfsNode>> NodeApplying {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.NodeApplying += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.NodeApplying -= value;
-    }
-  }
-
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeApplied {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.NodeApplied += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.NodeApplied -= value;
-    }
-  }
-
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, long>>> CountChanging {
-    add {
-      EnsureNotDisposed();
-      WrappedProvider.CountChanging += value;
-    }
-    remove {
-      EnsureNotDisposed();
-      WrappedProvider.CountChanging -= value;
+      WrappedProvider.ProgressChanged -= value;
     }
   }
 
@@ -756,200 +756,200 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeMeasured {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> Faulted {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeMeasured += value;
+      WrappedProvider.Faulted += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeMeasured -= value;
+      WrappedProvider.Faulted -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeAttributes>>> DescriptionChanging {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeAttributes>>> StateChanged2 {
     add {
       EnsureNotDisposed();
-      WrappedProvider.DescriptionChanging += value;
+      WrappedProvider.StateChanged2 += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.DescriptionChanging -= value;
+      WrappedProvider.StateChanged2 -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeAttributes>>> DescriptionChanged {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeAttributes>>> Opened {
     add {
       EnsureNotDisposed();
-      WrappedProvider.DescriptionChanged += value;
+      WrappedProvider.Opened += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.DescriptionChanged -= value;
+      WrappedProvider.Opened -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeDescribed {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> Closed {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeDescribed += value;
+      WrappedProvider.Closed += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeDescribed -= value;
+      WrappedProvider.Closed -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileTimes>>> InspectionBegun {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileTimes>>> Renamed {
     add {
-      WrappedProvider.InspectionBegun += value;
+      WrappedProvider.Renamed += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.InspectionBegun -= value;
+      WrappedProvider.Renamed -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileTimes>>> InspectionEnding {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, FileTimes>>> Moved {
     add {
       EnsureNotDisposed();
-      WrappedProvider.InspectionEnding += value;
+      WrappedProvider.Moved += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.InspectionEnding -= value;
+      WrappedProvider.Moved -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<VfsNode>> NodeInspected {
+  public event System.EventHandler<ActivatableHolder<VfsNode>> Deleted {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NodeInspected += value;
+      WrappedProvider.Deleted += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NodeInspected -= value;
+      WrappedProvider.Deleted -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeKind, System.Collections.Generic.IEnumerable<VfsNode>>>> ScanStarting {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeKind, System.Collections.Generic.IEnumerable<VfsNode>>>> Copied {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ScanStarting += value;
+      WrappedProvider.Copied += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ScanStarting -= value;
+      WrappedProvider.Copied -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeKind, System.Collections.Generic.IEnumerable<VfsNode>>>> ScanCompleting {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, NodeKind, System.Collections.Generic.IEnumerable<VfsNode>>>> Shared {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ScanCompleting += value;
+      WrappedProvider.Shared += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ScanCompleting -= value;
+      WrappedProvider.Shared -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, AccessOptions>>> BindOptionsSet {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, AccessOptions>>> Flagged {
     add {
       EnsureNotDisposed();
-      WrappedProvider.BindOptionsSet += value;
+      WrappedProvider.Flagged += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.BindOptionsSet -= value;
+      WrappedProvider.Flagged -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, AccessOptions, FileContent>>> BindingResolving {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, AccessOptions, FileContent>>> NodeAdded {
     add {
       EnsureNotDisposed();
-      WrappedProvider.BindingResolving += value;
+      WrappedProvider.NodeAdded += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.BindingResolving -= value;
+      WrappedProvider.NodeAdded -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, AccessOptions, FileContent>>> BindingResolved {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, AccessOptions, FileContent>>> NodeRemoved {
     add {
       EnsureNotDisposed();
-      WrappedProvider.BindingResolved += value;
+      WrappedProvider.NodeRemoved += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.BindingResolved -= value;
+      WrappedProvider.NodeRemoved -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, string>>> NameAssigned {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, string>>> Failed {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NameAssigned += value;
+      WrappedProvider.Failed += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NameAssigned -= value;
+      WrappedProvider.Failed -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string, object>>> ValueWriting {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string, object>>> ValueSet {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ValueWriting += value;
+      WrappedProvider.ValueSet += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ValueWriting -= value;
+      WrappedProvider.ValueSet -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string, object>>> ValueWritten {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string, object>>> ValueUpdated {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ValueWritten += value;
+      WrappedProvider.ValueUpdated += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ValueWritten -= value;
+      WrappedProvider.ValueUpdated -= value;
     }
   }
 
-  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, string, object>>> ValueWriteCompleted {
+  public event System.EventHandler<ActivatableHolder<System.Tuple<VfsNode, string, object>>> Rejected {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ValueWriteCompleted += value;
+      WrappedProvider.Rejected += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ValueWriteCompleted -= value;
+      WrappedProvider.Rejected -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string, object>>> ValueWriteAborting {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string, object>>> Cancelled {
     add {
       EnsureNotDisposed();
-      WrappedProvider.ValueWriteAborting += value;
+      WrappedProvider.Cancelled += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.ValueWriteAborting -= value;
+      WrappedProvider.Cancelled -= value;
     }
   }
 
-  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string>>> NameAssigning {
+  public event System.EventHandler<ChangeArgs<System.Tuple<VfsNode, string>>> MessageReceived {
     add {
       EnsureNotDisposed();
-      WrappedProvider.NameAssigning += value;
+      WrappedProvider.MessageReceived += value;
     }
     remove {
       EnsureNotDisposed();
-      WrappedProvider.NameAssigning -= value;
+      WrappedProvider.MessageReceived -= value;
     }
   }
 
@@ -957,19 +957,19 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
   /// The three mount-point operations forward the same mountPoint, context and property store.
   /// Their results come from the inner provider unchanged.
   /// </summary>
-  public virtual DirectoryNode Execute(string mountPoint, Attachment context, PropertyStore properties) {
+  public virtual DirectoryNode CreateDirectoryNode(string mountPoint, Attachment context, PropertyStore properties) {
     EnsureNotDisposed();
-    return WrappedProvider.Execute(mountPoint, context, properties);
+    return WrappedProvider.CreateDirectoryNode(mountPoint, context, properties);
   }
 
-  public virtual DirectoryHandle Evaluate(string mountPoint, Attachment context, PropertyStore properties) {
+  public virtual DirectoryHandle CreateFileNode(string mountPoint, Attachment context, PropertyStore properties) {
     EnsureNotDisposed();
-    return WrappedProvider.Evaluate(mountPoint, context, properties);
+    return WrappedProvider.CreateFileNode(mountPoint, context, properties);
   }
 
-  public virtual Attachment Prepare(string mountPoint, Attachment context, PropertyStore properties) {
+  public virtual Attachment CreateFolderEntry(string mountPoint, Attachment context, PropertyStore properties) {
     EnsureNotDisposed();
-    return WrappedProvider.Prepare(mountPoint, context, properties);
+    return WrappedProvider.CreateFolderEntry(mountPoint, context, properties);
   }
 
   /// <summary>
@@ -991,7 +991,7 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
   /// <summary>
   /// Null when the inner provider does not implement IEventHost. Callers must check for null.
   /// </summary>
-  public IEventHost HostAccess {
+  public IEventHost EventHost {
     get {
       EnsureNotDisposed();
       return WrappedProvider as IEventHost;
@@ -1011,56 +1011,56 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
   /// Explicit implementation, so reachable only through an IIdentified reference. It does nothing
   /// when the inner provider is not IIdentified.
   /// </summary>
-  void IIdentified.FreeVfs() {
+  void IIdentified.MarkDisposed() {
     EnsureNotDisposed();
     IIdentified vfs = GetDecoratedVfs();
     if (vfs != null)
-      vfs.FreeVfs();
+      vfs.MarkDisposed();
   }
 
   /// <summary>
   /// Filter-stage registration, like the other IIdentified members below, is silently skipped when
   /// the inner provider does not implement IIdentified.
   /// </summary>
-  public virtual void Register(IFilterStage stage) {
+  public virtual void SetOwner(IFilterStage stage) {
     EnsureNotDisposed();
     IIdentified vfs = GetDecoratedVfs();
     if (vfs != null)
-      vfs.Register(stage);
+      vfs.SetOwner(stage);
   }
 
-  public virtual void Unregister(IFilterStage stage) {
+  public virtual void ReleaseOwner(IFilterStage stage) {
     EnsureNotDisposed();
     IIdentified vfs = GetDecoratedVfs();
     if (vfs != null)
-      vfs.Unregister(stage);
+      vfs.ReleaseOwner(stage);
   }
 
   /// <summary>
   /// Null either when the inner provider is not IIdentified or when it reports no current stage.
   /// Callers cannot tell the two apart.
   /// </summary>
-  public IFilterStage Current() {
+  public IFilterStage GetOwner() {
     EnsureNotDisposed();
     IIdentified vfs = GetDecoratedVfs();
-    return vfs != null ? vfs.Current() : null;
+    return vfs != null ? vfs.GetOwner() : null;
   }
 
-  public void Filter(System.Func<IFilterStage, IFilterStage> filter) {
+  public void TransformOwner(System.Func<IFilterStage, IFilterStage> filter) {
     EnsureNotDisposed();
     IIdentified vfs = GetDecoratedVfs();
     if (vfs != null)
-      vfs.Filter(filter);
+      vfs.TransformOwner(filter);
   }
 
   /// <summary>
   /// Without an IIdentified inner provider, a fresh empty NodeRegistry2 is returned each call, so
   /// results from separate calls are never the same instance.
   /// </summary>
-  public virtual NodeRegistry2 NewCollection() {
+  public virtual NodeRegistry2 GetBackend() {
     EnsureNotDisposed();
     IIdentified vfs = GetDecoratedVfs();
-    return vfs != null ? vfs.NewCollection() : new NodeRegistry2();
+    return vfs != null ? vfs.GetBackend() : new NodeRegistry2();
   }
 
   /// <summary>

@@ -55,135 +55,135 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	}
 
 	/// <inheritdoc />
-	public override VfsNode Link(VfsNode sourceNode, VfsNode destinationParentNode) {
+	public override VfsNode Join(VfsNode sourceNode, VfsNode destinationParentNode) {
 		EnsureNotDisposed();
 		// Link, Connect, AddNamed, Transform, Apply, Write and Evaluate have no predicate and
 		// always throw once the disposal check passes.
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
-	public override VfsNode Link(VfsNode sourceNode, NodePath destinationParentPath) {
+	public override VfsNode Join(VfsNode sourceNode, NodePath destinationParentPath) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
-	public override VfsNode Link(NodePath sourcePath, VfsNode destinationParentNode) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	/// <inheritdoc />
-	public override VfsNode Connect(VfsNode sourceNode, VfsNode destinationParentNode) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	public override VfsNode Connect(NodePath sourcePath, NodePath destinationParentPath) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	public override VfsNode Connect(NodePath sourcePath, VfsNode destinationParentNode) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	public override VfsNode Connect(VfsNode sourceNode, NodePath destinationParentPath) {
+	public override VfsNode Join(NodePath sourcePath, VfsNode destinationParentNode) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
 	/// <inheritdoc />
-	public override VfsNode Detach(VfsNode node) {
+	public override VfsNode Move(VfsNode sourceNode, VfsNode destinationParentNode) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Move(NodePath sourcePath, NodePath destinationParentPath) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Move(NodePath sourcePath, VfsNode destinationParentNode) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Move(VfsNode sourceNode, NodePath destinationParentPath) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode DetachNode(VfsNode node) {
 		EnsureNotDisposed();
 		// Throws when CanDelete returns true for the node's path. With the default behavior that
 		// is every path.
 		CheckNoPreviewMode(node.Path);
-		return ((IVfsProvider)this.WrappedProvider).Detach(node);
+		return ((IVfsProvider)this.WrappedProvider).DetachNode(node);
 	}
 
-	public override VfsNode Detach(NodePath path) {
+	public override VfsNode DetachByPath(NodePath path) {
 		EnsureNotDisposed();
-		return ((IVfsProvider)this.WrappedProvider).Detach(path);
+		return ((IVfsProvider)this.WrappedProvider).DetachByPath(path);
 	}
 
 	/// <inheritdoc />
-	public override VfsNode AddNamed(VfsNode node, string newName) {
+	public override VfsNode Child(VfsNode node, string newName) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
-	public override VfsNode AddNamed(NodePath node, string newName) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	/// <inheritdoc />
-	public override VfsNode Transform(VfsNode parentNode, NodeAttributes properties) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	public override VfsNode Transform(NodePath parentPath, NodeAttributes properties) {
+	public override VfsNode Child(NodePath node, string newName) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
 	/// <inheritdoc />
-	public override VfsNode Apply(VfsNode parentNode, FileTimes properties) {
+	public override VfsNode Insert(VfsNode parentNode, NodeAttributes properties) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
-	public override VfsNode Apply(NodePath parentPath, FileTimes properties) {
-		EnsureNotDisposed();
-		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-	}
-
-	/// <inheritdoc />
-	public override void Write<T>(object context, string name, T properties) {
+	public override VfsNode Insert(NodePath parentPath, NodeAttributes properties) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
 	/// <inheritdoc />
-	public override VfsNode Resolve(VfsNode node, FileContent properties) {
+	public override VfsNode Attach(VfsNode parentNode, FileTimes properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	public override VfsNode Attach(NodePath parentPath, FileTimes properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override void WriteExtendedProperty<T>(object context, string name, T properties) {
+		EnsureNotDisposed();
+		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
+	}
+
+	/// <inheritdoc />
+	public override VfsNode SetContent(VfsNode node, FileContent properties) {
 		EnsureNotDisposed();
 		// Throws when CanOpen returns true for this path and content. Under the default behavior
 		// every call is refused.
 		CheckArgument2(node.Path, properties);
-		return ((IVfsProvider)this.WrappedProvider).Resolve(node, properties);
+		return ((IVfsProvider)this.WrappedProvider).SetContent(node, properties);
 	}
 
-	public override VfsNode Resolve(NodePath path, FileContent properties) {
+	public override VfsNode SetContent(NodePath path, FileContent properties) {
 		EnsureNotDisposed();
 		CheckArgument2(path, properties);
-		return ((IVfsProvider)this.WrappedProvider).Resolve(path, properties);
+		return ((IVfsProvider)this.WrappedProvider).SetContent(path, properties);
 	}
 
 	/// <inheritdoc />
-	public override Attachment Prepare(string name, Attachment parameters, PropertyStore context) {
+	public override Attachment CreateFolderEntry(string name, Attachment parameters, PropertyStore context) {
 		EnsureNotDisposed();
 		// Throws when CanConnect returns true. The default returns true, so Prepare is refused
 		// unless a custom behavior supplies a predicate that returns false.
 		if (behavior.CanConnect())
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-		return base.WrappedProvider.Prepare(name, parameters, context);
+		return base.WrappedProvider.CreateFolderEntry(name, parameters, context);
 	}
 
 	/// <inheritdoc />
-	public override DirectoryHandle Evaluate(string name, Attachment parameters, PropertyStore context) {
+	public override DirectoryHandle CreateFileNode(string name, Attachment parameters, PropertyStore context) {
 		EnsureNotDisposed();
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
 	/// <inheritdoc />
-	public override DirectoryNode Execute(string name, Attachment parameters, PropertyStore context) {
+	public override DirectoryNode CreateDirectoryNode(string name, Attachment parameters, PropertyStore context) {
 		EnsureNotDisposed();
 		// Same rule as Prepare, but driven by CanListen.
 		if (behavior.CanListen())
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
-		return base.WrappedProvider.Execute(name, parameters, context);
+		return base.WrappedProvider.CreateDirectoryNode(name, parameters, context);
 	}
 
 	/// <inheritdoc />
@@ -198,12 +198,12 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	#region helper methods
 
 	/// <inheritdoc />
-	public override FileContent Bind(VfsNode node, AccessOptions options) {
+	public override FileContent Lookup(VfsNode node, AccessOptions options) {
 		EnsureNotDisposed();
 		CheckAccessMode(options);
 		// Write access is refused before the wrapped provider opens anything, and the returned
 		// content is then made read-only as well.
-		return base.Bind(node, options).AsReadOnly();
+		return base.Lookup(node, options).AsReadOnly();
 	}
 
 	static void CheckAccessMode(AccessOptions options) {
@@ -214,14 +214,14 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	static bool IsWriteRequested(AccessOptions options) {
 		// Only the Write bit is tested. A mode that combines read and write is therefore refused
 		// too.
-		var rslt = (options.Mode & AccessMode.Write) == AccessMode.Write;
+		var rslt = (options & AccessOptions.Write) == AccessOptions.Write;
 		return rslt;
 	}
 
 	/// <inheritdoc />
-	public override FileContent Bind(NodePath path, AccessOptions options) {
+	public override FileContent Lookup(NodePath path, AccessOptions options) {
 		CheckAccessMode(options);
-		return base.Bind(path, options).AsReadOnly();
+		return base.Lookup(path, options).AsReadOnly();
 	}
 
 	#endregion helper methods
@@ -258,15 +258,15 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// the wrapped provider keeps this instance alive and keeps raising exceptions from it.
 	/// </summary>
 	private void MakeFullyReadOnly() {
-		WrappedProvider.NodeRemoved += OnNodeRemoved;
-		WrappedProvider.NodeReplacing += ThrowReadOnly;
-		WrappedProvider.NodesConnecting += ThrowReadOnly;
-		WrappedProvider.NodeScanning += OnNodeScanning;
-		WrappedProvider.PropertyChanging += ThrowReadOnly;
-		WrappedProvider.TypeAssigning += ThrowReadOnly;
-		WrappedProvider.InspectionStarting += ThrowReadOnly;
-		WrappedProvider.ValueWriteCompleted += ThrowReadOnly;
-		WrappedProvider.BindingCreating += OnBindingCreating;
+		WrappedProvider.ValuesReset += OnNodeRemoved;
+		WrappedProvider.PairReplaced += ThrowReadOnly;
+		WrappedProvider.TripleChanged += ThrowReadOnly;
+		WrappedProvider.ItemRemoved2 += OnNodeScanning;
+		WrappedProvider.EntryRenamed += ThrowReadOnly;
+		WrappedProvider.Progressed += ThrowReadOnly;
+		WrappedProvider.ItemUpdated += ThrowReadOnly;
+		WrappedProvider.Rejected += ThrowReadOnly;
+		WrappedProvider.EntryRemoved2 += OnBindingCreating;
 	}
 
 	private void OnNodeScanning(object sender, ChangeArgs<VfsNode> args) {
@@ -293,15 +293,15 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	}
 
 	private void UnregisterEventHandlers() {
-		WrappedProvider.NodeRemoved -= OnNodeRemoved;
-		WrappedProvider.NodeReplacing -= ThrowReadOnly;
-		WrappedProvider.NodesConnecting -= ThrowReadOnly;
-		WrappedProvider.NodeScanning -= OnNodeScanning;
-		WrappedProvider.PropertyChanging -= ThrowReadOnly;
-		WrappedProvider.TypeAssigning -= ThrowReadOnly;
-		WrappedProvider.InspectionStarting -= ThrowReadOnly;
-		WrappedProvider.ValueWriteCompleted -= ThrowReadOnly;
-		WrappedProvider.BindingCreating -= OnBindingCreating;
+		WrappedProvider.ValuesReset -= OnNodeRemoved;
+		WrappedProvider.PairReplaced -= ThrowReadOnly;
+		WrappedProvider.TripleChanged -= ThrowReadOnly;
+		WrappedProvider.ItemRemoved2 -= OnNodeScanning;
+		WrappedProvider.EntryRenamed -= ThrowReadOnly;
+		WrappedProvider.Progressed -= ThrowReadOnly;
+		WrappedProvider.ItemUpdated -= ThrowReadOnly;
+		WrappedProvider.Rejected -= ThrowReadOnly;
+		WrappedProvider.EntryRemoved2 -= OnBindingCreating;
 	}
 
 	private void OnBindingCreating(object sender, ChangeArgs<Tuple<VfsNode, FileContent>> args) {

@@ -22,9 +22,9 @@ internal partial class ReadOnlyLinkNode : ProviderWrapper
         // into this object.
         if (disposing)
         {
-            WrappedProvider.NodeScanned -= OnNodeScanned;
-            WrappedProvider.NodesConnected -= OnNodesConnected;
-            WrappedProvider.PropertyChanged -= OnPropertyChanged;
+            WrappedProvider.ItemAdded2 -= OnNodeScanned;
+            WrappedProvider.PairChanged -= OnNodesConnected;
+            WrappedProvider.EntryChanged -= OnPropertyChanged;
         }
         base.Dispose(disposing);
     }
