@@ -14,22 +14,22 @@ internal class RoutingVfsProvider : ProviderWrapper
         if (!(vfsLayer is IIdentified lifecycleLayer)) throw new ArgumentException(exceptionMessage);
         // A null collection becomes an empty registry, so alias resolution never needs a null
         // check later.
-        config = lifecycleLayer.NewCollection() ?? new NodeRegistry2();
+        config = lifecycleLayer.GetBackend() ?? new NodeRegistry2();
         // A null resolver falls back to DefaultResolver, so vfsHandler is never null after
         // construction.
-        vfsHandler = lifecycleLayer.Current() ?? new DefaultResolver();
+        vfsHandler = lifecycleLayer.GetOwner() ?? new DefaultResolver();
     }
 
-    public override VfsNode FindNode(NodePath path)
+    public override VfsNode ExtractNode(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).FindNode(path);
+        return VfsHandler(path).ExtractNode(path);
     }
 
-    public override TNode FindNode<TNode>(NodePath path)
+    public override TNode ExtractNode<TNode>(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).FindNode<TNode>(path);
+        return VfsHandler(path).ExtractNode<TNode>(path);
     }
 
     /// <summary>
@@ -61,18 +61,18 @@ internal class RoutingVfsProvider : ProviderWrapper
         return res;
     }
 
-    public override bool HasPath(NodePath path)
+    public override bool CanAdoptPath(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).HasPath(path);
+        return VfsHandler(path).CanAdoptPath(path);
     }
 
-    public override bool HasNode(VfsNode node)
+    public override bool CanAdoptNode(VfsNode node)
     {
         EnsureNotDisposed();
         // Node-based overloads route by the node's full path, so a node reached through an alias
         // goes to the same provider as its path overload.
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).HasNode(node);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).CanAdoptNode(node);
     }
 
     public override VfsNode Create(VfsNode parentNode, VfsNode childNode)
@@ -83,200 +83,200 @@ internal class RoutingVfsProvider : ProviderWrapper
 
     public override VfsNode Create(NodePath parentPath, VfsNode childNode) => VfsHandler(parentPath).Create(parentPath, childNode);
 
-    public override VfsNode AddNamed(VfsNode node, string name)
+    public override VfsNode Child(VfsNode node, string name)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).AddNamed(node, name);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Child(node, name);
     }
 
-    public override VfsNode AddNamed(NodePath path, string name)
+    public override VfsNode Child(NodePath path, string name)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).AddNamed(path, name);
+        return VfsHandler(path).Child(path, name);
     }
 
-    public override VfsNode Link(VfsNode sourceNode, VfsNode targetNode)
+    public override VfsNode Join(VfsNode sourceNode, VfsNode targetNode)
     {
         EnsureNotDisposed();
         // Links are routed by the target's location, not the source's, so the provider owning the
         // destination performs the link.
-        return VfsHandler(VfsNodeExtensions.GetFullPath(targetNode)).Link(sourceNode, targetNode);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(targetNode)).Join(sourceNode, targetNode);
     }
 
-    public override VfsNode Link(VfsNode sourceNode, NodePath targetPath)
+    public override VfsNode Join(VfsNode sourceNode, NodePath targetPath)
     {
         EnsureNotDisposed();
-        return VfsHandler(targetPath).Link(sourceNode, targetPath);
+        return VfsHandler(targetPath).Join(sourceNode, targetPath);
     }
 
-    public override VfsNode Link(NodePath sourcePath, VfsNode targetNode)
+    public override VfsNode Join(NodePath sourcePath, VfsNode targetNode)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(targetNode)).Link(sourcePath, targetNode);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(targetNode)).Join(sourcePath, targetNode);
     }
 
-    public override VfsNode Connect(VfsNode newNode, VfsNode oldNode)
+    public override VfsNode Move(VfsNode newNode, VfsNode oldNode)
     {
         EnsureNotDisposed();
         // Routing uses the path where the new node will appear, the old node's path plus the new
         // node's name, rather than either node's own path.
-        return VfsHandler(oldNode.Path.Combine(newNode.Name)).Connect(newNode, oldNode);
+        return VfsHandler(oldNode.Path.Combine(newNode.Name)).Move(newNode, oldNode);
     }
 
-    public override VfsNode Connect(NodePath newNodePath, NodePath oldNodePath)
+    public override VfsNode Move(NodePath newNodePath, NodePath oldNodePath)
     {
         EnsureNotDisposed();
-        return VfsHandler(oldNodePath.Combine(newNodePath.Name)).Connect(newNodePath, oldNodePath);
+        return VfsHandler(oldNodePath.Combine(newNodePath.Name)).Move(newNodePath, oldNodePath);
     }
 
-    public override VfsNode Connect(NodePath newNodePath, VfsNode oldNode)
+    public override VfsNode Move(NodePath newNodePath, VfsNode oldNode)
     {
         EnsureNotDisposed();
-        return VfsHandler(oldNode.Path.Combine(newNodePath.Name)).Connect(newNodePath, oldNode);
+        return VfsHandler(oldNode.Path.Combine(newNodePath.Name)).Move(newNodePath, oldNode);
     }
 
-    public override VfsNode Connect(VfsNode newNode, NodePath oldNodePath)
+    public override VfsNode Move(VfsNode newNode, NodePath oldNodePath)
     {
         EnsureNotDisposed();
         // Unlike the other Connect overloads, this one passes the new node's mount source to the
         // chosen provider instead of the node itself.
-        return VfsHandler(oldNodePath.Combine(newNode.Name)).Connect(VfsNodeExtensions.GetMountSource(newNode), oldNodePath);
+        return VfsHandler(oldNodePath.Combine(newNode.Name)).Move(VfsNodeExtensions.GetMountSource(newNode), oldNodePath);
     }
 
-    public override VfsNode Detach(VfsNode node)
+    public override VfsNode DetachNode(VfsNode node)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Detach(node);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).DetachNode(node);
     }
 
-    public override VfsNode Detach(NodePath path)
+    public override VfsNode DetachByPath(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Detach(path);
+        return VfsHandler(path).DetachByPath(path);
     }
 
-    public override FileContent Bind(NodePath path, AccessOptions options)
+    public override FileContent Lookup(NodePath path, AccessOptions options)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Bind(path, options);
+        return VfsHandler(path).Lookup(path, options);
     }
 
-    public override FileContent Bind(VfsNode node, AccessOptions options)
+    public override FileContent Lookup(VfsNode node, AccessOptions options)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Bind(node, options);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Lookup(node, options);
     }
 
-    public override VfsNode Resolve(NodePath path, FileContent content)
+    public override VfsNode SetContent(NodePath path, FileContent content)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Resolve(path, content);
+        return VfsHandler(path).SetContent(path, content);
     }
 
-    public override VfsNode Resolve(VfsNode node, FileContent content)
+    public override VfsNode SetContent(VfsNode node, FileContent content)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Resolve(node, content);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).SetContent(node, content);
     }
 
-    public override VfsNode Transform(VfsNode node, NodeAttributes attributes)
+    public override VfsNode Insert(VfsNode node, NodeAttributes attributes)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Transform(node, attributes);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Insert(node, attributes);
     }
 
-    public override VfsNode Transform(NodePath path, NodeAttributes attributes)
+    public override VfsNode Insert(NodePath path, NodeAttributes attributes)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Transform(path, attributes);
+        return VfsHandler(path).Insert(path, attributes);
     }
 
-    public override long Measure(VfsNode node)
+    public override long GetLength(VfsNode node)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Measure(node);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).GetLength(node);
     }
 
-    public override long Measure(NodePath path)
+    public override long GetLengthByPath(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Measure(path);
+        return VfsHandler(path).GetLengthByPath(path);
     }
 
-    public override NodeAttributes Describe(VfsNode node)
+    public override NodeAttributes GetAttributes(VfsNode node)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Describe(node);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).GetAttributes(node);
     }
 
-    public override NodeAttributes Describe(NodePath path)
+    public override NodeAttributes GetAttributesByPath(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Describe(path);
+        return VfsHandler(path).GetAttributesByPath(path);
     }
 
-    public override FileTimes Inspect(VfsNode node)
+    public override FileTimes Resolve(VfsNode node)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Inspect(node);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Resolve(node);
     }
 
-    public override FileTimes Inspect(NodePath path)
+    public override FileTimes Resolve(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Inspect(path);
+        return VfsHandler(path).Resolve(path);
     }
 
-    public override VfsNode Apply(VfsNode node, FileTimes times)
+    public override VfsNode Attach(VfsNode node, FileTimes times)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Apply(node, times);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Attach(node, times);
     }
 
-    public override VfsNode Apply(NodePath path, FileTimes times)
+    public override VfsNode Attach(NodePath path, FileTimes times)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Apply(path, times);
+        return VfsHandler(path).Attach(path, times);
     }
 
-    public override IEnumerable<TNode> Scan<TNode>(VfsNode node, NodeKind kind = NodeKind.All)
+    public override IEnumerable<TNode> GetChildren<TNode>(VfsNode node, NodeKind kind = NodeKind.All)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).Scan<TNode>(node, kind);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).GetChildren<TNode>(node, kind);
     }
 
-    public override IEnumerable<TNode> Scan<TNode>(NodePath path, NodeKind kind = NodeKind.All)
+    public override IEnumerable<TNode> GetChildrenByPath<TNode>(NodePath path, NodeKind kind = NodeKind.All)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).Scan<TNode>(path, kind);
+        return VfsHandler(path).GetChildrenByPath<TNode>(path, kind);
     }
 
-    public override NodePath GetPath(VfsNode node)
+    public override NodePath ToNode(VfsNode node)
     {
         EnsureNotDisposed();
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).GetPath(node);
+        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).ToNode(node);
     }
 
     /// <summary>
     /// Replaces the resolver outright, so any stage registered earlier stops being consulted for
     /// routing. The base class is also told, keeping both views in step.
     /// </summary>
-    public override void Register(IFilterStage stage)
+    public override void SetOwner(IFilterStage stage)
     {
         EnsureNotDisposed();
         vfsHandler = stage;
-        base.Register(stage);
+        base.SetOwner(stage);
     }
 
     /// <summary>
     /// Remove returns the resolver to keep using, and its result replaces the field. The base
     /// unregistration runs afterwards.
     /// </summary>
-    public override void Unregister(IFilterStage stage)
+    public override void ReleaseOwner(IFilterStage stage)
     {
         EnsureNotDisposed();
         vfsHandler = vfsHandler.Remove(stage);
-        base.Unregister(stage);
+        base.ReleaseOwner(stage);
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ internal class StrictNodeProvider : ProviderWrapper
         var result = base.Create(parentNode, childNode);
         // The check compares the mount sources of the requested and returned nodes, not the nodes
         // themselves; the parent path is passed along but not used.
-        VerifyBeforeCreate(parentNode.tzd, VfsNodeExtensions.GetMountSource(childNode), VfsNodeExtensions.GetMountSource(result));
+        VerifyBeforeCreate(parentNode.Path, VfsNodeExtensions.GetMountSource(childNode), VfsNodeExtensions.GetMountSource(result));
 
         return result;
     }
@@ -80,14 +80,14 @@ internal class StrictNodeProvider : ProviderWrapper
     #endregion
 
     #region Get operations
-    public override NodeAttributes Describe(VfsNode node)
+    public override NodeAttributes GetAttributes(VfsNode node)
     {
         EnsureExistsCheck(node);
 
-        var result = base.Describe(node);
+        var result = base.GetAttributes(node);
 
         if (result == null)
-            throw new FileSystemException(StringFormatter.usy(NullAttributeReturned, new object[] { node.tzd }));
+            throw new FileSystemException(StringFormatter.usy(NullAttributeReturned, new object[] { node.Path }));
 
         return result;
     }
@@ -96,10 +96,10 @@ internal class StrictNodeProvider : ProviderWrapper
     /// The existence check runs before scanning, so a missing directory throws here rather than
     /// yielding an empty sequence.
     /// </summary>
-    public override IEnumerable<T> Scan<T>(VfsNode node, NodeKind options = NodeKind.nnq)
+    public override IEnumerable<T> GetChildren<T>(VfsNode node, NodeKind options = NodeKind.All)
     {
         EnsureExistsCheck(node);
-        IEnumerable<T> result = base.Scan<T>(node, options);
+        IEnumerable<T> result = base.GetChildren<T>(node, options);
 
         // The duplicate check enumerates the whole result once, and callers enumerate it again; a
         // lazy sequence is produced twice.
@@ -111,21 +111,21 @@ internal class StrictNodeProvider : ProviderWrapper
     /// <summary>
     /// Unlike the node overload, this path overload skips the existence check.
     /// </summary>
-    public override IEnumerable<T> Scan<T>(NodePath path, NodeKind options = NodeKind.nnq)
+    public override IEnumerable<T> GetChildrenByPath<T>(NodePath path, NodeKind options = NodeKind.All)
     {
-        IEnumerable<T> result = base.Scan<T>(path, options);
+        IEnumerable<T> result = base.GetChildrenByPath<T>(path, options);
         CheckNoDuplicateNodesNames(result);
         return result;
     }
 
-    public override long Measure(VfsNode node)
+    public override long GetLength(VfsNode node)
     {
         EnsureExistsCheck(node);
-        long result = base.Measure(node);
+        long result = base.GetLength(node);
 
         // Zero is accepted; only negative lengths fail.
         if (result < 0)
-            throw new FileSystemException(StringFormatter.usy(NegativeLength, new object[] { node.tzd, result }));
+            throw new FileSystemException(StringFormatter.usy(NegativeLength, new object[] { node.Path, result }));
 
         return result;
     }
@@ -133,33 +133,33 @@ internal class StrictNodeProvider : ProviderWrapper
     /// <summary>
     /// Opens node content and verifies the returned content.
     /// </summary>
-    public override FileContent Bind(VfsNode node, AccessOptions options)
+    public override FileContent Lookup(VfsNode node, AccessOptions options)
     {
         EnsureExistsCheck(node);
 
-        FileContent result = base.Bind(node, options);
+        FileContent result = base.Lookup(node, options);
 
         if (result == null)
-            throw new FileSystemException(StringFormatter.usy(NullContentReturned, new object[] { node.tzd }));
+            throw new FileSystemException(StringFormatter.usy(NullContentReturned, new object[] { node.Path }));
         //content requested for write access must not be read-only
         if (CheckWriteAccess(options) && result.ltk)
-            throw new FileSystemException(StringFormatter.usy(ReadOnlyContentReturned, new object[] { node.tzd }));
+            throw new FileSystemException(StringFormatter.usy(ReadOnlyContentReturned, new object[] { node.Path }));
 
         return result;
     }
 
-    public override FileTimes Inspect(VfsNode node)
+    public override FileTimes Resolve(VfsNode node)
     {
         EnsureExistsCheck(node);
-        return base.Inspect(node);
+        return base.Resolve(node);
     }
     #endregion
 
     #region Set operations
-    public override VfsNode Transform(VfsNode node, NodeAttributes attributes)
+    public override VfsNode Insert(VfsNode node, NodeAttributes attributes)
     {
         EnsureExistsCheck(node);
-        var result = base.Transform(node, attributes);
+        var result = base.Insert(node, attributes);
 
         // The returned node must be the same instance or match path and tze, unless tzj is set on
         // it.
@@ -171,10 +171,10 @@ internal class StrictNodeProvider : ProviderWrapper
         return result;
     }
 
-    public override VfsNode Apply(VfsNode node, FileTimes timeInfo)
+    public override VfsNode Attach(VfsNode node, FileTimes timeInfo)
     {
         EnsureExistsCheck(node);
-        var result = base.Apply(node, timeInfo);
+        var result = base.Attach(node, timeInfo);
 
         CompareReturnedNodeWithWriteable(SetNodeTimeInfo, node, result);
         CheckNodeTimeInfo(node, timeInfo);
@@ -182,10 +182,10 @@ internal class StrictNodeProvider : ProviderWrapper
         return result;
     }
 
-    public override VfsNode Resolve(VfsNode node, FileContent content)
+    public override VfsNode SetContent(VfsNode node, FileContent content)
     {
         EnsureExistsCheck(node);
-        var result = base.Resolve(node, content);
+        var result = base.SetContent(node, content);
 
         // Reports under the SetNodeTimeInfo name although content was set; content is not compared
         // afterwards.
@@ -197,44 +197,44 @@ internal class StrictNodeProvider : ProviderWrapper
 
     void CheckNodeTimeInfo(VfsNode node, FileTimes expected)
     {
-        if (!node.tzm.Equals(expected))
-            throw new FileSystemException(StringFormatter.usy(UnexpectedTimeInfoReturned, new object[] { SetNodeTimeInfo, node.tzd.wwr }));
+        if (!node.Timestamps.Equals(expected))
+            throw new FileSystemException(StringFormatter.usy(UnexpectedTimeInfoReturned, new object[] { SetNodeTimeInfo, node.Path.FullPath }));
     }
 
     void VerifyAttributes(VfsNode node, NodeAttributes expected)
     {
-        var attributes = node.tzl;
+        var attributes = node.Attributes;
 
         if (attributes == null || !attributes.Equals(expected))
-            throw new FileSystemException(StringFormatter.usy(UnexpectedAttributesErrorReturned, new object[] { SetNodeAttributes, node.tzd.wwr }));
+            throw new FileSystemException(StringFormatter.usy(UnexpectedAttributesErrorReturned, new object[] { SetNodeAttributes, node.Path.FullPath }));
     }
 
     #region Rename
     /// <summary>
     /// Renames a given node to a new name. Returned node must have the new name.
     /// </summary>
-    public override VfsNode AddNamed(VfsNode node, string newName)
+    public override VfsNode Child(VfsNode node, string newName)
     {
         EnsureExistsCheck(node);
 
-        var result = base.AddNamed(node, newName);
+        var result = base.Child(node, newName);
 
         // The renamed node must exist and carry exactly the new name; the comparison is ordinal
         // and case-sensitive, so "A.txt" and "a.txt" differ.
         EnsureExistsCheck(result);
-        if (result.tzb != newName)
-            throw new FileSystemException(StringFormatter.usy(RenameWrongNewName, new object[] { newName, result.tzb }));
+        if (result.Name != newName)
+            throw new FileSystemException(StringFormatter.usy(RenameWrongNewName, new object[] { newName, result.Name }));
 
         return result;
     }
     #endregion
 
     #region Verify Exist
-    public override bool HasPath(NodePath path)
+    public override bool CanAdoptPath(NodePath path)
     {
         // Every existence answer is cross-checked against FindNode, so each call performs a second
         // lookup.
-        bool result = base.HasPath(path);
+        bool result = base.CanAdoptPath(path);
         VerifyExistsConsistency(path, result);
         return result;
     }
@@ -242,24 +242,24 @@ internal class StrictNodeProvider : ProviderWrapper
     /// <summary>
     /// Only the node's path is used; the node instance itself is not consulted.
     /// </summary>
-    public override bool HasNode(VfsNode node) => HasPath(node.tzd);
+    public override bool CanAdoptNode(VfsNode node) => CanAdoptPath(node.Path);
     #endregion
 
     #region Delete
-    public override VfsNode Detach(VfsNode node)
+    public override VfsNode DetachNode(VfsNode node)
     {
         EnsureExistsCheck(node);
-        var result = base.Detach(node);
+        var result = base.DetachNode(node);
 
         return ApplyPostOperationCheck(node, result);
     }
 
-    public override VfsNode Detach(NodePath path)
+    public override VfsNode DetachByPath(NodePath path)
     {
         // A missing path either throws from FindNode or yields null, which the existence check
         // then rejects.
-        var node = FindNode(path);
-        return this.Detach(node);
+        var node = ExtractNode(path);
+        return this.DetachNode(node);
     }
     #endregion
 
@@ -282,7 +282,7 @@ internal class StrictNodeProvider : ProviderWrapper
 
         try
         {
-            resultNode = FindNode(path);
+            resultNode = ExtractNode(path);
             nodeIsMissing = resultNode == null;
         }
         catch (MissingNodeException)
@@ -300,8 +300,8 @@ internal class StrictNodeProvider : ProviderWrapper
 
         // A node found under a different path, such as one reached through an alias, counts as
         // inconsistent even when existence agrees.
-        if (resultNode.tzd != path)
-            throw new FileSystemException(StringFormatter.usy(InconsistentExistDifferentNode, new object[] { path, resultNode.tzd }));
+        if (resultNode.Path != path)
+            throw new FileSystemException(StringFormatter.usy(InconsistentExistDifferentNode, new object[] { path, resultNode.Path }));
     }
 
     /// <summary>
@@ -321,8 +321,8 @@ internal class StrictNodeProvider : ProviderWrapper
 
         // The returned node must report itself as gone; if it still exists, the delete counts as
         // failed.
-        if (resultNode.uoq())
-            throw new FileSystemException(StringFormatter.usy(NonDeletedPath, new object[] { resultNode.tzd }));
+        if (resultNode.Exists())
+            throw new FileSystemException(StringFormatter.usy(NonDeletedPath, new object[] { resultNode.Path }));
 
         return resultNode;
     }
@@ -337,23 +337,23 @@ internal class StrictNodeProvider : ProviderWrapper
         // A null nodeWritable with a non-null result would throw a NullReferenceException here
         // rather than a FileSystemException.
         if (nodeSealed == null)
-            throw new FileSystemException(StringFormatter.usy(ExpectedNullButWas, new object[] { opName, nodeWritable.tzd.wwr, WrongNodeMessage }));
+            throw new FileSystemException(StringFormatter.usy(ExpectedNullButWas, new object[] { opName, nodeWritable.Path.FullPath, WrongNodeMessage }));
 
         // A differing path or tze is tolerated only when the returned node has tzj set.
-        if (nodeWritable.tzd != nodeSealed.tzd && !nodeSealed.tzj)
-            throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.tzd.wwr, nodeSealed.tzd.wwr }));
+        if (nodeWritable.Path != nodeSealed.Path && !nodeSealed.IsLink)
+            throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.Path.FullPath, nodeSealed.Path.FullPath }));
 
-        if (nodeWritable.tze != nodeSealed.tze && !nodeSealed.tzj)
-            throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.tzd, nodeSealed.tzd }));
+        if (nodeWritable.Kind != nodeSealed.Kind && !nodeSealed.IsLink)
+            throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.Path, nodeSealed.Path }));
     }
 
     void EnsureExistsCheck(VfsNode node)
     {
         // Null and non-existing nodes are both rejected with the same message.
-        if (node != null && node.uoq())
+        if (node != null && node.Exists())
             return;
 
-        var nodeName = node == null ? WrongNodeMessage : node.tzd.wwr;
+        var nodeName = node == null ? WrongNodeMessage : node.Path.FullPath;
         throw new FileSystemException(StringFormatter.usy(NonExistingPath, new object[] { nodeName }));
     }
 
@@ -366,7 +366,7 @@ internal class StrictNodeProvider : ProviderWrapper
     {
         // Grouping is by tzb with default string equality, so names differing only in case are not
         // treated as duplicates.
-        var duplicateNode = nodes.GroupBy(x => x.tzb).Where(g => g.Count() > 1);
+        var duplicateNode = nodes.GroupBy(x => x.Name).Where(g => g.Count() > 1);
 
         if (duplicateNode.Any())
         {

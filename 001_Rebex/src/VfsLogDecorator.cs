@@ -79,341 +79,341 @@ internal class VfsLogDecorator : ProviderWrapper
     }
 
     /// <inheritdoc />
-    public override VfsNode Link(VfsNode sourceNode, VfsNode destinationNode)
+    public override VfsNode Join(VfsNode sourceNode, VfsNode destinationNode)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Link(sourceNode, destinationNode),
+            () => ((IVfsProvider)WrappedProvider).Join(sourceNode, destinationNode),
             VfsNodeExtensions.GetFullPath(sourceNode), VfsNodeExtensions.GetFullPath(destinationNode));
     }
 
     /// <inheritdoc />
-    public override VfsNode Link(VfsNode sourceNode, NodePath destinationPath)
+    public override VfsNode Join(VfsNode sourceNode, NodePath destinationPath)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Link(sourceNode, destinationPath),
+            () => ((IVfsProvider)WrappedProvider).Join(sourceNode, destinationPath),
             VfsNodeExtensions.GetFullPath(sourceNode), destinationPath);
     }
 
     /// <inheritdoc />
-    public override VfsNode Link(NodePath sourcePath, VfsNode destinationNode)
+    public override VfsNode Join(NodePath sourcePath, VfsNode destinationNode)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Link(sourcePath, destinationNode),
+            () => ((IVfsProvider)WrappedProvider).Join(sourcePath, destinationNode),
             sourcePath, VfsNodeExtensions.GetFullPath(destinationNode));
     }
 
     /// <inheritdoc />
-    public override VfsNode FindNode(NodePath path)
+    public override VfsNode ExtractNode(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).FindNode(path),
+            () => ((INodeQuery)WrappedProvider).ExtractNode(path),
             path);
     }
 
     /// <inheritdoc />
-    public override T FindNode<T>(NodePath path)
+    public override T ExtractNode<T>(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).FindNode<T>(path),
+            () => ((INodeQuery)WrappedProvider).ExtractNode<T>(path),
             path);
     }
 
     /// <inheritdoc />
-    public override VfsNode Detach(VfsNode node)
+    public override VfsNode DetachNode(VfsNode node)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Detach(node),
+            () => ((IVfsProvider)WrappedProvider).DetachNode(node),
             VfsNodeExtensions.GetFullPath(node));
     }
 
     /// <inheritdoc />
-    public override VfsNode Detach(NodePath path)
+    public override VfsNode DetachByPath(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Detach(path),
+            () => ((IVfsProvider)WrappedProvider).DetachByPath(path),
             path);
     }
 
     /// <inheritdoc />
-    public override bool HasNode(VfsNode node)
+    public override bool CanAdoptNode(VfsNode node)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).HasNode(node),
+            () => ((INodeQuery)WrappedProvider).CanAdoptNode(node),
             VfsNodeExtensions.GetFullPath(node));
     }
 
     /// <inheritdoc />
-    public override bool HasPath(NodePath path)
+    public override bool CanAdoptPath(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).HasPath(path),
+            () => ((INodeQuery)WrappedProvider).CanAdoptPath(path),
             path);
     }
 
     /// <inheritdoc />
     public override IEnumerable<T>
-        Scan<T>(VfsNode parentNode, NodeKind option = NodeKind.All)
+        GetChildren<T>(VfsNode parentNode, NodeKind option = NodeKind.All)
     {
         // The result is passed through DoInvoke as IEnumerable<object> so that the returned
         // sequence, which the logging replaces with a wrapping sequence, can still be cast back.
         // The outer Cast<T>() turns it into IEnumerable<T> again; each item is cast only as it is
         // read.
         return DoInvoke<IEnumerable<object>>(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Scan<T>(parentNode, option).Cast<object>(),
+            () => ((IVfsProvider)WrappedProvider).GetChildren<T>(parentNode, option).Cast<object>(),
             VfsNodeExtensions.GetFullPath(parentNode), option).Cast<T>();
     }
 
     /// <inheritdoc />
     public override IEnumerable<T>
-        Scan<T>(NodePath parentPath, NodeKind option = NodeKind.All)
+        GetChildrenByPath<T>(NodePath parentPath, NodeKind option = NodeKind.All)
     {
         // Same object round trip as the node overload: the provider's sequence is cast to object
         // for logging and back to T for the caller.
         return DoInvoke<IEnumerable<object>>(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Scan<T>(parentPath, option).Cast<object>(),
+            () => ((IVfsProvider)WrappedProvider).GetChildrenByPath<T>(parentPath, option).Cast<object>(),
             parentPath, option).Cast<T>();
     }
 
     /// <inheritdoc />
-    public override NodeAttributes Describe(VfsNode node)
+    public override NodeAttributes GetAttributes(VfsNode node)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Describe(node),
+            () => ((IVfsProvider)WrappedProvider).GetAttributes(node),
             VfsNodeExtensions.GetFullPath(node));
     }
 
     /// <inheritdoc />
-    public override NodeAttributes Describe(NodePath path)
+    public override NodeAttributes GetAttributesByPath(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Describe(path),
+            () => ((IVfsProvider)WrappedProvider).GetAttributesByPath(path),
             path);
     }
 
     /// <inheritdoc />
-    public override FileTimes Inspect(VfsNode node)
+    public override FileTimes Resolve(VfsNode node)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Inspect(node),
+            () => ((IVfsProvider)WrappedProvider).Resolve(node),
             VfsNodeExtensions.GetFullPath(node));
     }
 
     /// <inheritdoc />
-    public override FileTimes Inspect(NodePath path)
+    public override FileTimes Resolve(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Inspect(path),
+            () => ((IVfsProvider)WrappedProvider).Resolve(path),
             path);
     }
 
     /// <inheritdoc />
-    public override long Measure(VfsNode node)
+    public override long GetLength(VfsNode node)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Measure(node),
+            () => ((IVfsProvider)WrappedProvider).GetLength(node),
             VfsNodeExtensions.GetFullPath(node));
     }
 
     /// <inheritdoc />
-    public override long Measure(NodePath path)
+    public override long GetLengthByPath(NodePath path)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Measure(path),
+            () => ((IVfsProvider)WrappedProvider).GetLengthByPath(path),
             path);
     }
 
     /// <inheritdoc />
     public override IEnumerable<VfsNode>
-        QueryNodes(IEnumerable<NodePath> paths)
+        GetChildren(IEnumerable<NodePath> paths)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).QueryNodes(paths),
+            () => ((INodeQuery)WrappedProvider).GetChildren(paths),
             paths);
     }
 
     /// <inheritdoc />
     public override IEnumerable<T>
-        QueryNodes<T>(IEnumerable<NodePath> paths)
+        GetChildren<T>(IEnumerable<NodePath> paths)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).QueryNodes<T>(paths),
+            () => ((INodeQuery)WrappedProvider).GetChildren<T>(paths),
             paths);
     }
 
     /// <inheritdoc />
-    public override T Read<T>(object obj, string methodName)
+    public override T ReadExtendedProperty<T>(object obj, string methodName)
     {
         // obj is logged as a path only when it is a VfsNode; for any other object the as cast
         // gives null to GetFullPath.
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IPropertyStore)WrappedProvider).Read<T>(obj, methodName),
+            () => ((IPropertyStore)WrappedProvider).ReadExtendedProperty<T>(obj, methodName),
             VfsNodeExtensions.GetFullPath(obj as VfsNode), methodName);
     }
 
     /// <inheritdoc />
-    public override FileContent Bind(VfsNode node, AccessOptions options)
+    public override FileContent Lookup(VfsNode node, AccessOptions options)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Bind(node, options),
+            () => ((IVfsProvider)WrappedProvider).Lookup(node, options),
             VfsNodeExtensions.GetFullPath(node), options);
     }
 
     /// <inheritdoc />
-    public override FileContent Bind(NodePath path, AccessOptions options)
+    public override FileContent Lookup(NodePath path, AccessOptions options)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Bind(path, options),
+            () => ((IVfsProvider)WrappedProvider).Lookup(path, options),
             path, options);
     }
 
     /// <inheritdoc />
-    public override Attachment OpenContext()
+    public override Attachment Root()
     {
         // The method info is taken here, inside the override, because GetCurrentMethod must run in
         // the method being logged; taken inside DoInvoke it would name DoInvoke.
         MethodInfo mi = MethodBase.GetCurrentMethod() as MethodInfo;
-        return DoInvoke(mi, () => WrappedProvider.OpenContext());
+        return DoInvoke(mi, () => WrappedProvider.Root());
     }
 
     /// <inheritdoc />
-    public override Attachment Prepare(string name, Attachment parent, PropertyStore options)
+    public override Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore options)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => WrappedProvider.Prepare(name, parent, options),
+            () => WrappedProvider.CreateFolderEntry(name, parent, options),
             name, VfsNodeExtensions.GetFullPath(parent), options);
     }
 
     /// <inheritdoc />
-    public override DirectoryHandle Evaluate(string name, Attachment parent, PropertyStore options)
+    public override DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore options)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => WrappedProvider.Evaluate(name, parent, options),
+            () => WrappedProvider.CreateFileNode(name, parent, options),
             name, VfsNodeExtensions.GetFullPath(parent), options);
     }
 
     /// <inheritdoc />
-    public override DirectoryNode Execute(string name, Attachment parent, PropertyStore options)
+    public override DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore options)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => WrappedProvider.Execute(name, parent, options),
+            () => WrappedProvider.CreateDirectoryNode(name, parent, options),
             name, VfsNodeExtensions.GetFullPath(parent), options);
     }
 
     /// <inheritdoc />
-    public override VfsNode Connect(VfsNode node, VfsNode destination)
+    public override VfsNode Move(VfsNode node, VfsNode destination)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Connect(node, destination),
+            () => ((IVfsProvider)WrappedProvider).Move(node, destination),
             VfsNodeExtensions.GetFullPath(node), VfsNodeExtensions.GetFullPath(destination));
     }
 
     /// <inheritdoc />
-    public override VfsNode Connect(VfsNode node, NodePath newPath)
+    public override VfsNode Move(VfsNode node, NodePath newPath)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Connect(node, newPath),
+            () => ((IVfsProvider)WrappedProvider).Move(node, newPath),
             VfsNodeExtensions.GetFullPath(node), newPath);
     }
 
     /// <inheritdoc />
-    public override VfsNode Connect(NodePath path, VfsNode destination)
+    public override VfsNode Move(NodePath path, VfsNode destination)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Connect(path, destination),
+            () => ((IVfsProvider)WrappedProvider).Move(path, destination),
             path, VfsNodeExtensions.GetFullPath(destination));
     }
 
     /// <inheritdoc />
-    public override VfsNode Connect(NodePath path, NodePath newPath)
+    public override VfsNode Move(NodePath path, NodePath newPath)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Connect(path, newPath),
+            () => ((IVfsProvider)WrappedProvider).Move(path, newPath),
             path, newPath);
     }
 
     /// <inheritdoc />
-    public override NodePath GetPath(VfsNode node)
+    public override NodePath ToNode(VfsNode node)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => WrappedProvider.GetPath(node),
+            () => WrappedProvider.ToNode(node),
             VfsNodeExtensions.GetFullPath(node));
     }
 
     /// <inheritdoc />
-    public override VfsNode AddNamed(VfsNode node, string name)
+    public override VfsNode Child(VfsNode node, string name)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).AddNamed(node, name),
+            () => ((IVfsProvider)WrappedProvider).Child(node, name),
             VfsNodeExtensions.GetFullPath(node), name);
     }
 
     /// <inheritdoc />
-    public override VfsNode AddNamed(NodePath path, string name)
+    public override VfsNode Child(NodePath path, string name)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).AddNamed(path, name),
+            () => ((IVfsProvider)WrappedProvider).Child(path, name),
             path, name);
     }
 
     /// <inheritdoc />
-    public override VfsNode Transform(VfsNode node, NodeAttributes attributes)
+    public override VfsNode Insert(VfsNode node, NodeAttributes attributes)
     {
         // Only the attribute flags are logged for the node overload, while the path overload logs
         // the whole attributes object.
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Transform(node, attributes),
+            () => ((IVfsProvider)WrappedProvider).Insert(node, attributes),
             VfsNodeExtensions.GetFullPath(node), attributes.Flags);
     }
 
     /// <inheritdoc />
-    public override VfsNode Transform(NodePath path, NodeAttributes attributes)
+    public override VfsNode Insert(NodePath path, NodeAttributes attributes)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Transform(path, attributes),
+            () => ((IVfsProvider)WrappedProvider).Insert(path, attributes),
             path, attributes);
     }
 
     /// <inheritdoc />
-    public override VfsNode Apply(VfsNode node, FileTimes times)
+    public override VfsNode Attach(VfsNode node, FileTimes times)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Apply(node, times),
+            () => ((IVfsProvider)WrappedProvider).Attach(node, times),
             VfsNodeExtensions.GetFullPath(node), times);
     }
 
     /// <inheritdoc />
-    public override VfsNode Apply(NodePath path, FileTimes times)
+    public override VfsNode Attach(NodePath path, FileTimes times)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Apply(path, times),
+            () => ((IVfsProvider)WrappedProvider).Attach(path, times),
             path, times);
     }
 
     /// <inheritdoc />
-    public override void Write<T>(object obj, string methodName, T value)
+    public override void WriteExtendedProperty<T>(object obj, string methodName, T value)
     {
         // Write has no result, so the call is wrapped to return null and is logged with the null
         // text.
         DoInvoke<object>(MethodBase.GetCurrentMethod() as MethodInfo,
             () => {
-                ((IPropertyStore)WrappedProvider).Write<T>(obj, methodName, value); return null;
+                ((IPropertyStore)WrappedProvider).WriteExtendedProperty<T>(obj, methodName, value); return null;
             },
             VfsNodeExtensions.GetFullPath(obj as VfsNode), methodName, value);
     }
 
     /// <inheritdoc />
-    public override VfsNode Resolve(VfsNode node, FileContent content)
+    public override VfsNode SetContent(VfsNode node, FileContent content)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Resolve(node, content),
+            () => ((IVfsProvider)WrappedProvider).SetContent(node, content),
             VfsNodeExtensions.GetFullPath(node), content);
     }
 
     /// <inheritdoc />
-    public override VfsNode Resolve(NodePath path, FileContent content)
+    public override VfsNode SetContent(NodePath path, FileContent content)
     {
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((IVfsProvider)WrappedProvider).Resolve(path, content),
+            () => ((IVfsProvider)WrappedProvider).SetContent(path, content),
             path, content);
     }
 
@@ -551,7 +551,7 @@ internal class VfsLogDecorator : ProviderWrapper
     /// <param name="msg">msg.</param>
     /// <param name="aLevel">A level.</param>
     private void LogMessage(string msg, LogLevel aLevel = LogLevel.Info) 
-        => txtLogFile.Write(aLevel, WrappedProvider.GetType(), WrappedProvider.GetHashCode(), logHeader, msg);
+        => txtLogFile.WriteExtendedProperty(aLevel, WrappedProvider.GetType(), WrappedProvider.GetHashCode(), logHeader, msg);
 
 
     /// <summary>
