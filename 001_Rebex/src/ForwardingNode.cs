@@ -11,7 +11,7 @@ internal class ForwardingNode : NodeBase, DirectoryNode, VfsNode, IEnumerable<Vf
 	{
 		this.link = link;
 	}
-	public VfsNode Target
+	public VfsNode ResolvedTarget
 	{
 		get
 		{

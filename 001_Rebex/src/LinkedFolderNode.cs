@@ -11,16 +11,16 @@ internal class LinkedFolderNode : NodeBase, Attachment, VfsNode, IEnumerable<Vfs
 	public LinkedFolderNode(Attachment target, NodePath path, VfsNode parent, IVfsProvider provider = null)
 		: base(target, path, parent, provider) => this.target = target;
 
-	public IEnumerable<Attachment> GetFolderChildren() => Store.GetChildren<Attachment>(target, NodeKind.Directory);
+	public IEnumerable<Attachment> GetFolderChildren() => Provider.GetChildren<Attachment>(target, NodeKind.Directory);
 
-	public IEnumerable<DirectoryHandle> GetFileChildren() => Store.GetChildren<DirectoryHandle>(target, NodeKind.File);
+	public IEnumerable<DirectoryHandle> GetFileChildren() => Provider.GetChildren<DirectoryHandle>(target, NodeKind.File);
 
 	public VfsNode AddChild(VfsNode newNode)
 	{
 		// The mount source of the new node is added to the target, then the node is looked up
 		// again by its path so the caller gets the store's view of it.
 		target.AddChild(VfsNodeExtensions.GetMountSource(newNode));
-		return ((INodeQuery)Store).ExtractNode(newNode.Path);
+		return ((INodeQuery)Provider).ExtractNode(newNode.Path);
 	}
 
 	public IVfsProvider CreateWrapper() => target.CreateWrapper();

@@ -15,15 +15,15 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 		NodeBase.factories = new Dictionary<NodeKind, Func<VfsNode, NodePath, VfsNode, IVfsProvider, VfsNode>>
 		{
 			{
-				NodeKind.nno,
+				NodeKind.Directory,
 				(node, aliasPath, parent, fileSystem) => new LinkedFolderNode(node as Attachment, aliasPath, parent, fileSystem)
 			},
 			{
-				NodeKind.nnn,
+				NodeKind.File,
 				(node, aliasPath, parent, fileSystem) => new LinkedFileNode(node as DirectoryHandle, aliasPath, parent, fileSystem)
 			},
 			{
-				NodeKind.nnp,
+				NodeKind.Link,
 				(node, aliasPath, parent, fileSystem) => new ForwardingNode(node as DirectoryNode, aliasPath, parent, fileSystem)
 			}
 		};
@@ -39,17 +39,17 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 			throw new ArgumentNullException("aliasPath");
 		}
 		this.node = node;
-		this.Path = aliasPath;
+		this.AliasPath = aliasPath;
 		this.parent = parent;
 		// With no provider given, the parent's store is used, so parent must then be non-null.
-		this.store = (fileSystem ?? parent.Store);
-		// Falls back to a no-op notifier so that Prepare, Commit, Bind and Seal never need a null
+		this.store = (fileSystem ?? parent.Provider);
+		// Falls back to a no-op notifier so that OnClose, OnReset, OnSetProvider and OnInvalidate never need a null
 		// check.
 		this.notifiable = (node as IChangeNotifiable) ?? NullVisitor.Instance;
 		this.extended = node as ExtendedNode;
 		this.pathDirty = false;
 	}
-	public NodePath Path
+	public NodePath AliasPath
 	{
 		get
 		{
@@ -63,7 +63,7 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 	/// <summary>
 	/// Returns the parent passed at construction, not the wrapped node.
 	/// </summary>
-	public VfsNode BaseNode
+	public VfsNode Parent
 	{
 		get
 		{
@@ -81,25 +81,25 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 			return true;
 		}
 		// Two wrappers are equal when their alias paths are equal, whatever nodes they wrap.
-		return object.Equals(this.Path, other.Path);
+		return object.Equals(this.AliasPath, other.AliasPath);
 	}
-	public void Prepare()
+	public void OnClose()
 	{
-		this.notifiable.Prepare();
+		this.notifiable.OnClose();
 	}
-	public void Commit()
+	public void OnReset()
 	{
-		this.notifiable.Commit();
+		this.notifiable.OnReset();
 	}
-	public void Bind(IVfsProvider fileSystem)
+	public void OnSetProvider(IVfsProvider fileSystem)
 	{
-		this.notifiable.Bind(fileSystem);
+		this.notifiable.OnSetProvider(fileSystem);
 	}
-	public void Seal()
+	public void OnInvalidate()
 	{
-		// Marks the path stale, so the next CurrentPath read asks the store for it again.
+		// Marks the path stale, so the next Path read asks the store for it again.
 		this.pathDirty = true;
-		this.notifiable.Seal();
+		this.notifiable.OnInvalidate();
 	}
 	public IEnumerator<VfsNode> GetEnumerator()
 	{
@@ -109,46 +109,46 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 	{
 		return ((IEnumerable)this.node).GetEnumerator();
 	}
-	public IVfsProvider Store
+	public IVfsProvider Provider
 	{
 		get
 		{
 			return this.store;
 		}
 	}
-	public string StoreName
+	public string ProviderName
 	{
 		get
 		{
-			return this.store.yvn;
+			return this.store.Description;
 		}
 	}
 	public string Name
 	{
 		get
 		{
-			return this.Path.wwf;
+			return this.AliasPath.Name;
 		}
 	}
-	public string Location
+	public string FullPath
 	{
 		get
 		{
-			return this.Path.wwl;
+			return this.AliasPath.FullPath;
 		}
 	}
-	public NodePath CurrentPath
+	public NodePath Path
 	{
 		get
 		{
-			// The flag is cleared before the store call, so a reentrant read during uxw sees the
+			// The flag is cleared before the store call, so a reentrant read during ToNode sees the
 			// old path.
 			if (this.pathDirty)
 			{
 				this.pathDirty = false;
-				this.Path = this.Store.uxw(this);
+				this.AliasPath = this.Provider.ToNode(this);
 			}
-			return this.Path;
+			return this.AliasPath;
 		}
 	}
 	public NodeKind Kind
@@ -162,66 +162,66 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 	{
 		get
 		{
-			return this.BaseNode;
+			return this.Parent;
 		}
 	}
-	public bool IsHidden
+	public bool IsDirectory
 	{
 		get
 		{
-			return this.node.IsHidden;
+			return this.node.IsDirectory;
 		}
 	}
-	public bool IsVirtual
+	public bool IsLazy
 	{
 		get
 		{
-			return this.Path.wwq;
+			return this.AliasPath.IsFolder;
 		}
 	}
-	public bool IsDeleted
+	public bool IsFile
 	{
 		get
 		{
-			return this.node.IsDeleted;
+			return this.node.IsFile;
 		}
 	}
-	public bool IsContainer
+	public bool IsLink
 	{
 		get
 		{
-			return this.node.IsContainer;
+			return this.node.IsLink;
 		}
 	}
 	public long Size
 	{
 		get
 		{
-			return this.Store.uxn(this);
+			return this.Provider.GetLength(this);
 		}
 	}
-	public NodeAttributes Options
+	public NodeAttributes Attributes
 	{
 		get
 		{
-			return this.Store.uxp(this);
+			return this.Provider.GetAttributes(this);
 		}
 	}
-	public FileTimes Attributes
+	public FileTimes Timestamps
 	{
 		get
 		{
-			return this.Store.uxr(this);
+			return this.Provider.Resolve(this);
 		}
 	}
-	public bool IsNotEmpty
+	public bool IsMissing
 	{
 		get
 		{
-			return !this.IsEmpty();
+			return !this.Exists();
 		}
 	}
-	public object Tag
+	public object UserData
 	{
 		get
 		{
@@ -232,88 +232,88 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 			this.tag = value;
 		}
 	}
-	public IEnumerable<VfsNode> GetChildren()
+	public IEnumerable<VfsNode> EnumerateChildren()
 	{
-		return this.Store.uxv<VfsNode>(this, NodeKind.nnq);
+		return this.Provider.GetChildren<VfsNode>(this, NodeKind.All);
 	}
-	public IEnumerable<VfsNode> GetChildren(NodeKind type)
+	public IEnumerable<VfsNode> EnumerateChildren(NodeKind type)
 	{
-		return this.Store.uxv<VfsNode>(this, type);
+		return this.Provider.GetChildren<VfsNode>(this, type);
 	}
-	public FileContent OpenStream(AccessOptions kinds)
+	public FileContent OpenContent(AccessOptions kinds)
 	{
-		return this.Store.uxh(this, kinds);
+		return this.Provider.Lookup(this, kinds);
 	}
 	public VfsNode Create()
 	{
-		return this.Store.Create(this.BaseNode, this);
+		return this.Provider.Create(this.Parent, this);
 	}
-	public VfsNode GetRoot()
+	public VfsNode ResolveTarget()
 	{
-		return this.Store.xdq(this);
+		return this.Provider.DetachNode(this);
 	}
 	public VfsNode GetChild(string name)
 	{
-		return this.Store.xdo(this, name);
+		return this.Provider.Child(this, name);
 	}
-	public VfsNode Append(VfsNode alias)
+	public VfsNode MoveTo(VfsNode alias)
 	{
-		return this.Store.xdp(this, alias);
+		return this.Provider.Move(this, alias);
 	}
-	public VfsNode Replace(VfsNode collectionNode)
+	public VfsNode CopyTo(VfsNode collectionNode)
 	{
-		return this.Store.uwz(this, collectionNode);
+		return this.Provider.Join(this, collectionNode);
 	}
-	public VfsNode WithContent(FileContent file)
+	public VfsNode SetContent(FileContent file)
 	{
-		return this.Store.uxj(this, file);
+		return this.Provider.SetContent(this, file);
 	}
-	public VfsNode WithOptions(NodeAttributes directory)
+	public VfsNode SetAttributes(NodeAttributes directory)
 	{
-		return this.Store.uxl(this, directory);
+		return this.Provider.Insert(this, directory);
 	}
-	public VfsNode WithAttributes(FileTimes collection)
+	public VfsNode SetTimestamps(FileTimes collection)
 	{
-		return this.Store.uxt(this, collection);
+		return this.Provider.Attach(this, collection);
 	}
-	public bool IsEmpty()
+	public bool Exists()
 	{
-		return ((INodeQuery)this.Store).uyf(this);
+		return ((INodeQuery)this.Provider).CanAdoptNode(this);
 	}
-	public VfsNode Detach(Attachment autoCommit)
+	public VfsNode Navigate(Attachment autoCommit)
 	{
 		return this;
 	}
-	public bool HasMatch(Func<VfsNode, bool> predicate)
+	public bool AllDescendantsMatch(Func<VfsNode, bool> predicate)
 	{
-		return this.node.HasMatch(predicate);
+		return this.node.AllDescendantsMatch(predicate);
 	}
-	public NodePath GetRawPath()
+	public NodePath GetResolvedPath()
 	{
-		return NodeUtilities.cjb(this);
+		return NodeUtilities.ComputePath(this);
 	}
-	public IPropertyStore Owner
+	public IPropertyStore CacheStore
 	{
 		get
 		{
 			ExtendedNode extendedNode = this.extended;
 			if (extendedNode != null)
 			{
-				return extendedNode.Owner;
+				return extendedNode.CacheStore;
 			}
 			return null;
 		}
 	}
-	public VfsNode GetUnderlyingNode()
+	public VfsNode GetNode()
 	{
 		ExtendedNode extendedNode = this.extended;
 		if (extendedNode != null)
 		{
-			return extendedNode.GetUnderlyingNode();
+			return extendedNode.GetNode();
 		}
 		return this.node;
 	}
-	public VfsNode GetVfsNode()
+	public VfsNode GetTarget()
 	{
 		return this.node;
 	}
@@ -337,14 +337,14 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 	}
 	public override string ToString()
 	{
-		return StringFormatter.usy("Path: {0}, Type: {1}", new object[] { this.Path, this.Kind });
+		return StringFormatter.Format("Path: {0}, Type: {1}", new object[] { this.AliasPath, this.Kind });
 	}
 	public override int GetHashCode()
 	{
-		// Hashes on Path alone, matching Equals.
-		if (this.Path != null)
+		// Hashes on AliasPath alone, matching Equals.
+		if (this.AliasPath != null)
 		{
-			return this.Path.GetHashCode();
+			return this.AliasPath.GetHashCode();
 		}
 		return 0;
 	}
@@ -366,26 +366,30 @@ internal abstract class NodeBase : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 		{
 			throw new ArgumentNullException("aliasPath");
 		}
-		// Rejects the pvk path as an alias target.
-		if (aliasPath == NodePath.pvk)
+		// Rejects the empty path as an alias target.
+		if (aliasPath == NodePath.Root)
 		{
 			throw new ArgumentException("aliasPath");
 		}
 		// A node already at the alias path is returned as it is unless wrapping is forced.
-		if (!forceWrap && node.CurrentPath == aliasPath)
+		if (!forceWrap && node.Path == aliasPath)
 		{
 			return node;
 		}
 		ExtendedNode extendedNode = node as ExtendedNode;
 		// Unwraps one level first, so wrapping an alias does not stack a second wrapper on top.
-		VfsNode source = extendedNode != null ? extendedNode.GetUnderlyingNode() : node;
+		VfsNode source = extendedNode != null ? extendedNode.GetNode() : node;
 		return NodeBase.factories[node.Kind](source, aliasPath, parent, fileSystem);
 	}
-	public PropertyStore Metadata
+	public PropertyStore ExtendedProperties
 	{
 		get
 		{
-			return this.node.Metadata;
+			return this.node.ExtendedProperties;
+		}
+		set
+		{
+			this.node.ExtendedProperties = value;
 		}
 	}
 	private static readonly Dictionary<NodeKind, Func<VfsNode, NodePath, VfsNode, IVfsProvider, VfsNode>> factories;

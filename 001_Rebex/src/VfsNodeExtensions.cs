@@ -28,7 +28,7 @@ internal static class VfsNodeExtensions
                 // A link node is cast to DirectoryNode to reach its target, and the handler is
                 // built for the target's kind. The handler still receives the link node and its
                 // name.
-                VfsNode target = ((DirectoryNode)node).ResolveTarget();
+                VfsNode target = ((DirectoryNode)node).GetResolvedTarget();
                 // A target that is itself a link recurses through this same entry. A chain of
                 // links that loops back never ends.
                 return NodeFactories[target.Kind](node, scope, name);
@@ -45,16 +45,16 @@ internal static class VfsNodeExtensions
         {
             throw new ArgumentNullException("vfsNode");
         }
-        object cached = node.CachedValue;
+        object cached = node.UserData;
         if (cached == null)
         {
             // If the created handler is not a TNode, the "as" cast yields null, so null is cached
             // and returned. The next call tries to create it again.
             cached = CreateNode(node, scope) as TNode;
         }
-        node.CachedValue = cached;
+        node.UserData = cached;
         // A cached value of another handler type also comes back as null rather than throwing.
-        return node.CachedValue as TNode;
+        return node.UserData as TNode;
     }
 
     public static TNode GetCachedFor<TNode>(this VfsNode node) where TNode : VfsNode2
@@ -94,7 +94,7 @@ internal static class VfsNodeExtensions
         }
         // The result is placed under the source's current path, for example "/a" plus "b" gives
         // "/a/b", and is marked as already resolved.
-        NodePath fullPath = sourceFileSystem.CurrentPath.Combine(node.Name);
+        NodePath fullPath = sourceFileSystem.Path.Combine(node.Name);
         return NodeBase.WrapNode(node, fullPath, sourceFileSystem, null, true);
     }
 
@@ -110,7 +110,7 @@ internal static class VfsNodeExtensions
         {
             return node;
         }
-        return extended.GetUnderlyingNode();
+        return extended.GetNode();
     }
 
     public static VfsNode GetMountTarget(this VfsNode node)
@@ -123,7 +123,7 @@ internal static class VfsNodeExtensions
         {
             return node;
         }
-        return extended.GetVfsNode();
+        return extended.GetTarget();
     }
 
     private static VfsNode2 CreateNode(VfsNode node, NodeScope scope)
@@ -146,20 +146,20 @@ internal static class VfsNodeExtensions
             return null;
         }
         Attachment parent = null;
-        NodePath parentPath = path.ParentPath;
+        NodePath parentPath = path.Parent;
         // Sub-path i of the parent path is resolved in order, so each step is attached under the
         // one before it.
-        for (int i = 0; i < parentPath.GetSegmentCount(); i++)
+        for (int i = 0; i < parentPath.PartCount(); i++)
         {
             NodePath stepPath = parentPath.GetSubPath(i);
-            // The lookup is deferred into the selector. Read-only steps are followed to their link
+            // The lookup is deferred into the selector. Link steps are followed to their link
             // target before use as the parent.
             Func<Attachment> resolveStep = delegate
             {
-                VfsNode found = ((INodeQuery)provider).FindNode(stepPath);
-                if (found.IsReadOnly)
+                VfsNode found = ((INodeQuery)provider).ExtractNode(stepPath);
+                if (found.IsLink)
                 {
-                    found = ((DirectoryNode)found).ResolveTarget();
+                    found = ((DirectoryNode)found).GetResolvedTarget();
                 }
                 // A step whose node is not an Attachment becomes a null parent.
                 return found as Attachment;
@@ -196,7 +196,7 @@ internal static class VfsNodeExtensions
             return false;
         }
         // A node counts as mounted only if its owner holds a true value under this key.
-        return extended.Owner.Read<bool>(node, "___Rebex.MountContext");
+        return extended.CacheStore.ReadExtendedProperty<bool>(node, "___Rebex.MountContext");
     }
 
     public static NodePath GetFullPath(this VfsNode node)
@@ -204,8 +204,8 @@ internal static class VfsNodeExtensions
         ExtendedNode extended = node as ExtendedNode;
         if (extended == null)
         {
-            return NodeUtilities.GetPath(node);
+            return NodeUtilities.ComputePath(node);
         }
-        return extended.GetRawPath();
+        return extended.GetResolvedPath();
     }
 }

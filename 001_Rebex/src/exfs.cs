@@ -306,19 +306,19 @@ internal class NullVisitor : IChangeNotifiable
         }
     }
 
-    public void Begin()
+    public void OnClose()
     {
     }
 
-    public void End()
+    public void OnReset()
     {
     }
 
-    public void Handle(IVfsProvider provider)
+    public void OnSetProvider(IVfsProvider provider)
     {
     }
 
-    public void Reset()
+    public void OnInvalidate()
     {
     }
 
