@@ -8,4 +8,7 @@ internal static class ExtensionFlags2
 
 	/// <summary>No record compression: TLS 1.3 allows only the null method (RFC 8446 section 4.1.2).</summary>
 	public static readonly bool IsCompressionSupported = false;
+
+	/// <summary>Whether the data flow reuses its pooled objects; off, each one is made anew.</summary>
+	public static readonly bool PoolingEnabled = false;
 }

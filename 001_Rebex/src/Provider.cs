@@ -1,3 +1,5 @@
+using Rebex.Security.Certificates;
+
 /// <summary>
 /// The TLS parameters of a connection, as the handshake reads them.
 /// </summary>
@@ -5,4 +7,10 @@ internal class Provider
 {
 	/// <summary>Whether the server asks the client for a certificate; None unless set.</summary>
 	public xjv ixj { get; set; }
+
+	/// <summary>The certificate chains this end may present.</summary>
+	public Segment<CertificateChain> ixe { get; set; }
+
+	/// <summary>The handler that answers a server's certificate request.</summary>
+	public ExtensionHandlerBase ixc { get; set; }
 }
