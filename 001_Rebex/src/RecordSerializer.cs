@@ -91,9 +91,9 @@ internal class RecordSerializer :
         do
         {
             remaining = CreateHeaderFunc.Invoke(remaining.Value, contentType, protocolVersionForRecords)
-                .Then(CreateLocationFunc, this.randomBytesGenerator)
-                .Then(WriteRecordFunc, writeRecordCipher, writeRecordCounter, writer)
-                .Then(GetRemainingDataFunc, remaining.Value);
+                .Bind(header => CreateLocationFunc(header, this.randomBytesGenerator))
+                .Bind(location => WriteRecordFunc(location, writeRecordCipher, writeRecordCounter, writer))
+                .Bind(location => GetRemainingDataFunc(location, remaining.Value));
 
             // One sequence number is used per record written.
             if (remaining.IsSuccess)

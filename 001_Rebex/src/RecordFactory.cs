@@ -1,0 +1,15 @@
+/// <summary>
+/// Writes the header of a protected record (RFC 8446 section 5.2), which is also the additional
+/// data of its AEAD encryption: opaque_type, legacy_record_version 0x0303 and the length.
+/// </summary>
+internal static class RecordFactory
+{
+	public static Segment<byte> WriteRecord(int length, ContentType contentType, BigEndianWriter writer)
+	{
+		int start = writer.Position;
+		writer.WriteByte((byte)contentType);
+		writer.WriteUInt16((ushort)ProtocolVersion.Tls12);
+		writer.WriteUInt16((ushort)length);
+		return new Segment<byte>(writer.GetBuffer(), start, writer.Position - start);
+	}
+}
