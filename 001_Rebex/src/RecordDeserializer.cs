@@ -213,9 +213,9 @@ internal class RecordDeserializer : RecordDeserializerBase
 
         var remaining = payloadRaw.Slice(header.Length);
         var result = this.processRecord.Invoke(payloadRaw.Slice(0, header.Length), readRecordCipher, readRecordCounter, header.ContentType)
-            .Then(CheckMaxPlainTextSizeFunc)
-            .Then(CheckRecordRulesFunc)
-            .Then(CreateResultFunc, header, remaining, rawData);
+            .Bind(CheckMaxPlainTextSizeFunc)
+            .Bind(CheckRecordRulesFunc)
+            .Bind(record => CreateResultFunc(record, header, remaining, rawData));
 
         // The read sequence number advances only after a successful non-ChangeCipherSpec record,
         // which keeps it in step with the sender.

@@ -8,6 +8,23 @@ namespace Pritemex.Tests.Tls
     // a 2-byte length before each fragment, and no fragment longer than 2^14 bytes.
     public class TlsRecordTests
     {
+        private static readonly byte[] Key = Enumerable.Range(0, 16).Select(i => (byte)i).ToArray();
+        private static readonly byte[] Iv = Enumerable.Range(0x40, 12).Select(i => (byte)i).ToArray();
+
+        private static byte[] WriteProtected(byte[] data)
+        {
+            var encryptor = new ClientEncryptor(CipherSuite.Aes128GcmSha256, new ClientWriteKey(Key, new CipherSettings(128)));
+            encryptor.Initialize(Iv);
+            return new RecordSerializer(new RandomSource()).Serialize(data, ContentType.Handshake, encryptor, new RecordCounter2()).Value.Payload.ToArray();
+        }
+
+        private static ClientDecryptor CreateDecryptor()
+        {
+            var decryptor = new ClientDecryptor(CipherSuite.Aes128GcmSha256, new ClientWriteKey(Key, new CipherSettings(128)));
+            decryptor.Initialize(Iv);
+            return decryptor;
+        }
+
         [Fact]
         public void PlainDataIsSplitIntoRecordsOfAtMost16384Bytes()
         {
@@ -31,21 +48,51 @@ namespace Pritemex.Tests.Tls
         {
             // RFC 8446 section 5.2: TLSInnerPlaintext is the content and then its real type; the
             // outer header says application_data and is the AEAD's additional data; the nonce is
-            // the write IV XOR the sequence number.
-            var key = Enumerable.Range(0, 16).Select(i => (byte)i).ToArray();
-            var iv = Enumerable.Range(0x40, 12).Select(i => (byte)i).ToArray();
-            var encryptor = new ClientEncryptor(CipherSuite.Aes128GcmSha256, new ClientWriteKey(key, new CipherSettings(128)));
-            encryptor.Initialize(iv);
-            var data = new byte[] { 1, 2, 3, 4, 5 };
+            // the write IV XOR the sequence number (0 here).
+            var wire = WriteProtected(new byte[] { 1, 2, 3, 4, 5 });
 
-            var result = new RecordSerializer(new RandomSource()).Serialize(data, ContentType.Handshake, encryptor, new RecordCounter2());
-
-            var wire = result.Value.Payload.ToArray();
             Assert.Equal(new byte[] { 23, 0x03, 0x03, 0x00, 6 + 16 }, wire.Take(5).ToArray());
             var plain = new byte[6];
-            using (var aes = new AesGcm(key, 16))
-                aes.Decrypt(iv, wire.Skip(5).Take(6).ToArray(), wire.Skip(11).ToArray(), plain, wire.Take(5).ToArray());
+            using (var aes = new AesGcm(Key, 16))
+                aes.Decrypt(Iv, wire.Skip(5).Take(6).ToArray(), wire.Skip(11).ToArray(), plain, wire.Take(5).ToArray());
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 22 }, plain);
+        }
+
+        [Fact]
+        public void ProtectedRecordIsReadBackAndTheBytesAfterItKept()
+        {
+            var decryptor = CreateDecryptor();
+            var written = WriteProtected(new byte[] { 1, 2, 3 });
+            var input = written.Concat(new byte[] { 23, 3, 3 }).ToArray();
+            var reader = new RecordDeserializer(new BigEndianReaderPool());
+            var counter = new RecordCounter2();
+
+            var result = reader.Deserialize(input, Optional<FragmentInfo>.None, decryptor, counter);
+
+            Assert.True(result.IsSuccess);
+            Assert.Equal(ProtectionKind.Parsed, result.Value.RecordType);
+            Assert.Equal(ContentType.Handshake, result.Value.ContentType);
+            Assert.Equal(new byte[] { 1, 2, 3 }, result.Value.Remaining.ToArray());
+            Assert.Equal(new byte[] { 23, 3, 3 }, result.Value.FragmentStart.ToArray());
+            Assert.Equal(1ul, counter.Current);
+
+            // The three bytes left are a header cut short: nothing is read until more arrive.
+            var rest = reader.Deserialize(result.Value.FragmentStart, Optional<FragmentInfo>.None, decryptor, counter);
+            Assert.Equal(ProtectionKind.NeedMoreData, rest.Value.RecordType);
+            Assert.Equal(new byte[] { 23, 3, 3 }, rest.Value.FragmentStart.ToArray());
+        }
+
+        [Fact]
+        public void TamperedProtectedRecordFailsWithBadRecordMac()
+        {
+            var decryptor = CreateDecryptor();
+            var written = WriteProtected(new byte[] { 1, 2, 3 });
+            written[6] ^= 1;
+
+            var result = new RecordDeserializer(new BigEndianReaderPool()).Deserialize(written, Optional<FragmentInfo>.None, decryptor, new RecordCounter2());
+
+            Assert.True(result.IsError);
+            Assert.Equal(AlertDescription3.BadRecordMac, result.Error.Alert.GetValue().Description);
         }
     }
 }
