@@ -160,7 +160,7 @@ internal class SendRequest : DataRequest, IProtocolPeer, IVisitable
 		Buffer2 = Segment<byte>.Empty;
 	}
 
-	sys::Threading.Tasks.Task IVisitable.Accept(IVisitor visitor)
+	sys::Threading.Tasks.Task IVisitable.AcceptVisitor(IVisitor visitor)
 	{
 		return visitor.Visit(this);
 	}
