@@ -38,20 +38,20 @@ internal class LazyDataflowChannel : IVisitor, ChannelBase, IChannelReader, ICha
         return sslDataflowWrapper.Value.DisposeAsync();
     }
 
-    public Task<int> WriteAsync(ArraySegment<byte> data)
+    public Task<int> ReadAsync(ArraySegment<byte> data)
     {
-        return sslDataflowWrapper.Value.WriteAsync(data);
+        return sslDataflowWrapper.Value.ReadAsync(data);
     }
 
-    public Task<int> SendAsync(ArraySegment<byte> source)
+    public Task<int> WriteAsync(ArraySegment<byte> source)
     {
         // The cast selects the reader's send overload of the inner channel.
-        return ((IChannelReader)sslDataflowWrapper.Value).SendAsync(source);
+        return ((IChannelReader)sslDataflowWrapper.Value).WriteAsync(source);
     }
 
-    public Task FlushAsync()
+    public Task ShutdownAsync()
     {
-        return sslDataflowWrapper.Value.FlushAsync();
+        return sslDataflowWrapper.Value.ShutdownAsync();
     }
 
     public Task<int> ReceiveAsync(

@@ -189,19 +189,19 @@ internal class SuppressibleCleanupChannel : ChannelBase, IChannelReader, IChanne
         return (!suppressCleanupSwitch.IsLocked) ? innerChannel.DisposeAsync() : CompletedTasks.CompletedValueTask;
     }
 
-    public Task<int> SendAsync(ArraySegment<byte> buffer)
+    public Task<int> WriteAsync(ArraySegment<byte> buffer)
     {
-        return innerChannel.SendAsync(buffer);
+        return innerChannel.WriteAsync(buffer);
     }
 
-    public Task<int> ReceiveAsync(ArraySegment<byte> buffer)
+    public Task<int> ReadAsync(ArraySegment<byte> buffer)
     {
-        return innerChannel.ReceiveAsync(buffer);
+        return innerChannel.ReadAsync(buffer);
     }
 
-    public Task CloseAsync()
+    public Task ShutdownAsync()
     {
-        return (!suppressCleanupSwitch.IsLocked) ? innerChannel.CloseAsync() : CompletedTasks.CompletedTask;
+        return (!suppressCleanupSwitch.IsLocked) ? innerChannel.ShutdownAsync() : CompletedTasks.CompletedTask;
     }
 }
 
