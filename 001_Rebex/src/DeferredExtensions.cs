@@ -53,6 +53,17 @@ internal static class DeferredExtensions
 
 	public static AsyncResult<TResult> Then<T, TResult>(this AsyncResult<T> source, Func<T, TResult> selector) => Select(source, selector);
 
+	/// <summary>The next step run on the value, or the error (a step that returns a result is chained, not wrapped).</summary>
+	public static AsyncResult<TResult> Then<T, TResult>(this AsyncResult<T> source, Func<T, AsyncResult<TResult>> next) => Bind(source, next);
+
+	public static AsyncResult<TResult> Then<T, TArg, TResult>(this AsyncResult<T> source, Func<T, TArg, AsyncResult<TResult>> next, TArg argument) => fpa(source, next, argument);
+
+	public static AsyncResult<TResult> Then<T, TArg1, TArg2, TArg3, TResult>(this AsyncResult<T> source, Func<T, TArg1, TArg2, TArg3, AsyncResult<TResult>> next, TArg1 argument1, TArg2 argument2, TArg3 argument3)
+	{
+		if (next == null) throw new ArgumentNullException(nameof(next));
+		return Bind(source, value => next(value, argument1, argument2, argument3));
+	}
+
 	/// <summary>The next step run on the value, both values joined by the projection; or the first error.</summary>
 	public static AsyncResult<TResult> SelectMany<T, TNext, TResult>(this AsyncResult<T> source, Func<T, AsyncResult<TNext>> next, Func<T, TNext, TResult> projection)
 	{

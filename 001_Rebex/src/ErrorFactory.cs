@@ -36,7 +36,10 @@ internal sealed class ErrorFactory
 	public bool IsFinal { get; }
 
 	/// <summary>Data the failed step leaves behind (for example the bytes it did not use).</summary>
-	public object Data { get; set; }
+	public object Data { get; private set; }
+
+	/// <summary>The same error carrying the given data.</summary>
+	public ErrorFactory WithData(object data) => new ErrorFactory(Alert, Exception, Message, IsFinal) { Data = data };
 
 	public string bka => Message;
 
