@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Pritemex.Tests.Tls
+{
+	/// <summary>
+	/// Part 7: the data flow under the TLS channel (request contexts, nodes, step results).
+	/// </summary>
+	public class DataflowTests
+	{
+		// A request's context is pooled and counts the nodes that hold it: only the release of the
+		// last reference dispatches the request and hands the context back to its pool, cleared.
+		[Fact]
+		public void ConnectionGoesBackToItsPoolWhenTheLastReferenceIsReleased()
+		{
+			var pool = new DelegatePool<DataFlowConnection>(5, DataFlowConnection.CreateForPool);
+			DataFlowConnection connection = pool.Rent();
+			var request = new DataRequest(DataRequestKind.Write, Segment<byte>.Empty, 1, 7, new CancellationTokenSource());
+			connection.Initialize(1, "TLS 1.3", request, false, LogDefaults.Null, 2, pool);
+			CallOptions options = connection;
+
+			options.GetDepth();
+			Assert.Same(request, options.Node);
+
+			options.GetDepth();
+			Assert.Null(options.Node);
+			Assert.Same(connection, pool.Rent());
+		}
+
+		// A sink node takes only what its filter accepts, runs its action on the items in the order
+		// they came, and completes once the queued items are done.
+		[Fact]
+		public async Task ActionNodeRunsFilteredItemsInOrderAndCompletesAfterThem()
+		{
+			var seen = new List<int>();
+			var node = new AsyncActionNode<int>(async (item, options) => { await Task.Yield(); seen.Add(item); }, Defaults2.Standard, (item, options) => item % 2 == 0);
+
+			Assert.False(node.Offer(1, CompletionStatus.Pending));
+			Assert.True(node.Offer(2, CompletionStatus.Pending));
+			foreach (int item in new[] { 2, 4, 6 })
+				await node.SendAsync(item, CompletionStatus.Pending);
+			node.CompleteNode();
+
+			await node.InnerCompletion.WaitAsync(TimeSpan.FromSeconds(10));
+			Assert.Equal(new[] { 2, 4, 6 }, seen);
+		}
+
+		// While its latch is held, a surrogate node answers completion with its own action and does
+		// not pass it to the node it wraps.
+		[Fact]
+		public async Task SurrogateRunsItsOwnCompletionWhileTheLatchIsHeld()
+		{
+			var inner = new AsyncActionNode<int>((item, options) => Task.CompletedTask, Defaults2.Standard, DefaultFilters.FilterDefaults<int>.AcceptAll);
+			var latch = new AtomicLatch();
+			latch.TryAcquire();
+			int surrogateRuns = 0;
+			var node = DataFlowNodes.CreateSurrogate<int>(inner, () => { surrogateRuns++; return Task.CompletedTask; }, e => Task.CompletedTask, latch);
+
+			node.OnCompleted();
+
+			await node.Completion.WaitAsync(TimeSpan.FromSeconds(10));
+			Assert.Equal(1, surrogateRuns);
+			Assert.False(inner.InnerCompletion.IsCompleted);
+		}
+
+		// The handshake steps are chained in query syntax: the first error ends the chain, is the
+		// result, and no later step runs.
+		[Fact]
+		public void FirstErrorEndsAChainOfSteps()
+		{
+			int laterSteps = 0;
+			Func<int, AsyncResult<int>> later = value => { laterSteps++; return value; };
+
+			AsyncResult<int> result =
+				from a in DeferredExtensions.FromResult(1)
+				from b in DeferredExtensions.Fail<int>(ErrorFactory.IllegalParameter("step 2"))
+				from c in later(a)
+				select a + b + c;
+
+			Assert.True(result.IsFailure);
+			Assert.Equal(AlertDescription3.IllegalParameter, result.Error.Alert.GetValue().Description);
+			Assert.Equal(0, laterSteps);
+			Assert.Equal(6, (from a in DeferredExtensions.FromResult(1) from b in later(2) let c = 3 select a + b + c).Value);
+		}
+	}
+}
