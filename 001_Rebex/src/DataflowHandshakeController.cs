@@ -94,12 +94,12 @@ if (_handshakeSource.TrySet(
   return RunStartHandshakeAsync(handshakeSettings) ;
 return _handshakeSource.Value !.Task ;
 }
-public virtual void Complete()
+public virtual void CompleteNode()
 {
 EnsureStarted() ;
 _node.CompleteNode();
 }
-public virtual void CompleteSafely()
+public virtual void OnCompleted()
 {
 EnsureStarted() ;
 try
@@ -108,14 +108,14 @@ try
   // not left hanging.
   FailHandshake(null);
   // The completion latch ensures the node is completed or faulted only once, whichever of
-  // CompleteSafely and Fault comes first.
+  // OnCompleted and OnFaulted comes first.
   if (_completionLatch.TryAcquire())
     _node.OnCompleted();
   }
 catch (Exception e)
   { FailHandshake(e); }
 }
-public virtual void Fault(Exception exception)
+public virtual void OnFaulted(Exception exception)
 {
 EnsureStarted() ;
 try
@@ -126,17 +126,17 @@ try
 catch (Exception e)
   { FailHandshake(e); }
 }
-public virtual Task ProcessAsync(AsyncResult<StateTransition> item, CallOptions options)
+public virtual Task SendAsync(AsyncResult<StateTransition> item, CallOptions options)
 {
 EnsureStarted() ;
 return _node.SendAsync(item, options);
 }
-public void Send(AsyncResult<StateTransition> item, CallOptions options)
+public void Post(AsyncResult<StateTransition> item, CallOptions options)
 {
 EnsureStarted() ;
 _node.Post(item, options);
 }
-public virtual bool TryReceive(AsyncResult<StateTransition> item, CallOptions options)
+public virtual bool Offer(AsyncResult<StateTransition> item, CallOptions options)
 {
 EnsureStarted() ;
 return _node.Offer(item, options);
@@ -145,7 +145,7 @@ public async ValueTask DisposeAsync()
 {
 await ShutdownAsync().ConfigureAwait(false);
 }
-public void Link(Hook<Unit> target)
+public void LinkTo(Hook<Unit> target)
 {
 EnsureStarted() ;
 }
@@ -185,7 +185,8 @@ get
   return _node.Completion;
   }
 }
-public IEnumerable<IDataFlowNode> Links
+public Task InnerCompletion => Completion;
+public IEnumerable<IDataFlowNode> Targets
 {
 get
   {
@@ -207,7 +208,7 @@ protected virtual async ValueTask ShutdownAsync()
 {
 // Completion errors are guarded here so shutdown still releases the latch, completes the node and
 // cancels key updates.
-Rebex.Utils.Functional.FuncUtils.WithExceptionGuard(CompleteSafely);
+Rebex.Utils.Functional.FuncUtils.WithExceptionGuard(OnCompleted);
 _nodeLatch.TryRelease();
 await Rebex.Utils.Functional.FuncUtils.WithTaskExceptionGuard(_node.CompleteAsync).ConfigureAwait(false);
 if (_keyUpdateCancellation != null) _keyUpdateCancellation.Cancel();
