@@ -8,9 +8,10 @@ using System.Threading.Tasks;
 
 /// <summary>
 /// The node the data flow is built of. Items that pass the filter are queued; the node takes them
-/// one by one, makes its output of each (Process or ProcessAsync, with the node state that the
-/// previous item left) and, unless it is a sink, offers every output item to the linked nodes,
-/// each of which takes it when its own filter does. An item's call options count the nodes that
+/// one by one (ordered) or as they come, makes its output of each with ProcessAsync (Process is the
+/// synchronous form each node also gives) and the node state that the previous item left and,
+/// unless it is a sink, offers every output item to the linked nodes, each of which takes it when
+/// its own filter does. An item's call options count the nodes that
 /// hold it: one more for every further node that takes an output, one less when no node takes any.
 /// When the input ends (CompleteNode, OnCompleted) the queued items are still processed, then the
 /// node completes and tells its targets; a failure of the node faults it and its targets.
@@ -155,7 +156,7 @@ internal abstract class TransformNode<TIn, TOut, TState> : NodeBase2, DataFlowBl
 					else
 					{
 						running.RemoveAll(t => t.IsCompleted);
-						running.Add(HandleAsync(input));
+						running.Add(HandleUnorderedAsync(input));
 					}
 				}
 			}
@@ -170,6 +171,19 @@ internal abstract class TransformNode<TIn, TOut, TState> : NodeBase2, DataFlowBl
 		if (!completion.TrySetResult(null)) return;
 		foreach (Hook<TOut> target in Targets.Cast<Hook<TOut>>())
 			FuncUtilsGuard(target.OnCompleted);
+	}
+
+	/// <summary>An unordered item that fails faults the node at once, not only when the input ends.</summary>
+	private async Task HandleUnorderedAsync(DataFlowInput<TIn> input)
+	{
+		try
+		{
+			await HandleAsync(input).ConfigureAwait(false);
+		}
+		catch (Exception e)
+		{
+			OnFaulted(e);
+		}
 	}
 
 	private async Task HandleAsync(DataFlowInput<TIn> input)
