@@ -132,7 +132,7 @@ internal class CryptoProvider : IDisposable
 				_key = ECDsa.Create(GetCurve(curve));
 				break;
 			case AsymmetricKeyAlgorithmId.ECDH:
-				if (curve == Curve25519.Oid)
+				if (curve == Curve25519.Oid || curve == "curve25519")
 				{
 					_curve25519 = CreatePlugin(curve) as Curve25519 ?? throw new NotSupportedException("Curve25519 is only supported with a plugin.");
 					_curve25519.GenerateKey();
@@ -155,9 +155,9 @@ internal class CryptoProvider : IDisposable
 	{
 		switch (curve)
 		{
-			case OidP256: return ECCurve.NamedCurves.nistP256;
-			case OidP384: return ECCurve.NamedCurves.nistP384;
-			case OidP521: return ECCurve.NamedCurves.nistP521;
+			case OidP256: case "secp256r1": return ECCurve.NamedCurves.nistP256;
+			case OidP384: case "secp384r1": return ECCurve.NamedCurves.nistP384;
+			case OidP521: case "secp521r1": return ECCurve.NamedCurves.nistP521;
 		}
 		if (CreatePlugin(curve) is EllipticCurveAlgorithm ec)
 			return ec.Curve;
@@ -344,6 +344,8 @@ internal class CryptoProvider : IDisposable
 	{
 		if (_curve25519 != null)
 			return _curve25519.GetPublicKey();
+		if (_dh.P != null)
+			return PadToPrimeLength(_dh.Y);
 		if (_key is ECDiffieHellman ecdh)
 			return EncodePoint(ecdh.ExportParameters(false).Q);
 		if (_key is ECDsa ecdsa)
@@ -430,6 +432,21 @@ internal class CryptoProvider : IDisposable
 	}
 
 	public void rei(DiffieHellmanParameters parameters) => ImportParameters(parameters);
+
+	public void GenerateDhKey(DiffieHellmanParameters parameters) => ImportParameters(parameters);
+
+	public AsymmetricKeyAlgorithmId AlgorithmId => _algorithm;
+
+	/// <summary>
+	/// A value of the group left-padded with zeros to the length of the prime (as TLS 1.3 sends
+	/// the public value and uses the shared secret, RFC 8446 sections 4.2.8.1 and 7.4.1).
+	/// </summary>
+	internal byte[] PadToPrimeLength(byte[] value)
+	{
+		var padded = new byte[Math.Max(_dh.P.Length, value.Length)];
+		value.CopyTo(padded, padded.Length - value.Length);
+		return padded;
+	}
 
 	public int gbw => KeySize;
 

@@ -40,6 +40,11 @@ internal sealed class KeyAgreement : IDisposable
 		}
 
 		byte[] sharedSecret = provider.ComputeSecret(peerPublicKey.ToArray());
+		if (provider.Algorithm == AsymmetricKeyAlgorithmId.DiffieHellman)
+		{
+			sharedSecret = provider.PadToPrimeLength(sharedSecret);
+		}
+
 		try
 		{
 			using (var hmac = new HashProvider(parameters.HashAlgorithm))
