@@ -77,6 +77,52 @@ namespace Pritemex.Tests.Tls
 			Assert.Equal(AlertDescription.DecryptionFailed, error.Alert);
 		}
 
+		// RFC 5246 section 6.2.3.2: a CBC record is IV || E(plaintext || MAC || padding), the MAC
+		// over seq_num || header || plaintext, every padding byte equal to the padding length; the
+		// sequence number advances per accepted record, and a bad padding or MAC is bad_record_mac.
+		[Fact]
+		public void BlockCipherRecordsCheckPaddingAndMacUnderTheSequenceNumber()
+		{
+			byte[] macKey = Enumerable.Range(0x40, 20).Select(i => (byte)i).ToArray();
+			var decryptor = NewBlockDecryptor(macKey);
+
+			for (long sequence = 0; sequence < 2; sequence++)
+			{
+				byte[] record = CbcRecord(macKey, sequence);
+				int end = decryptor.DecryptBlockRecord(record, record.Length);
+				Assert.Equal(Plaintext, record.Skip(5).Take(end - 5));
+			}
+
+			byte[] tampered = CbcRecord(macKey, 0);
+			tampered[tampered.Length - 20] ^= 1;
+			var error = Assert.Throws<TlsException>(() => NewBlockDecryptor(macKey).DecryptBlockRecord(tampered, tampered.Length));
+			Assert.Equal(AlertDescription.BadRecordMac, error.Alert);
+		}
+
+		private static BlockCipherDecryptor NewBlockDecryptor(byte[] macKey)
+		{
+			var mac = new Rebex.Security.Cryptography.HashProvider(Rebex.Security.Cryptography.HashingAlgorithmId.SHA1);
+			mac.SetKey(macKey);
+			var aes = Aes.Create();
+			aes.Key = Key;
+			aes.Mode = CipherMode.CBC;
+			aes.Padding = PaddingMode.None;
+			return new BlockCipherDecryptor(mac.CreateHashAlgorithm(), aes.CreateDecryptor(Key, new byte[16]), true, TlsProtocol.TLS12);
+		}
+
+		private static byte[] CbcRecord(byte[] macKey, long sequence)
+		{
+			byte[] macInput = AdditionalData(sequence).Concat(Plaintext).ToArray();
+			byte[] mac = new HMACSHA1(macKey).ComputeHash(macInput);
+			int padding = 15 - (Plaintext.Length + mac.Length) % 16;
+			byte[] content = Plaintext.Concat(mac).Concat(Enumerable.Repeat((byte)padding, padding + 1)).ToArray();
+			byte[] iv = Enumerable.Range(0x70 + (int)sequence, 16).Select(i => (byte)i).ToArray();
+			var aes = Aes.Create();
+			aes.Key = Key;
+			byte[] fragment = iv.Concat(aes.EncryptCbc(content, iv, PaddingMode.None)).ToArray();
+			return new byte[] { 23, 3, 3, (byte)(fragment.Length >> 8), (byte)fragment.Length }.Concat(fragment).ToArray();
+		}
+
 		// RFC 5246 section 5, published TLS 1.2 PRF test vector (P_SHA256, "test label").
 		[Fact]
 		public void Tls12PrfMatchesTheSha256Vector()
