@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using Rebex.Security.Cryptography;
 
 /// <summary>
