@@ -9,4 +9,9 @@ internal interface IHashServiceProvider : IDisposable
 	HashProvider CreateHash(HashingAlgorithmId algorithm);
 
 	HashProvider CreateHashProvider(HashingAlgorithmId algorithm) => CreateHash(algorithm);
+
+	/// <summary>
+	/// A new transcript hash under the algorithm.
+	/// </summary>
+	HandshakeContext2 GetHashService(HashingAlgorithmId algorithm) => new HandshakeContext2(algorithm);
 }

@@ -43,19 +43,19 @@ internal class PskSessionStore : IPskServiceCore, IPskTicketService, AeadCipher,
 		}
 	}
 
-	public SessionTicket CreateTicket(NewSessionTicket newTicket, ChannelStateBase keySchedule, SessionId sessionId)
+	public SessionTicket CreateSession(NewSessionTicket newTicket, ChannelStateBase keySchedule, SessionId sessionId)
 	{
 		ThrowIfDisposed();
 		return ticketService.CreateTicket(newTicket, keySchedule, sessionId);
 	}
 
-	public IEnumerable<PskTicketWithKeySchedule> ProtectSessions(IEnumerable<SessionTicket> tickets, Segment<byte> data, RecordCounter2 recordCounter)
+	public IEnumerable<PskTicketWithKeySchedule> BuildKeySchedules(IEnumerable<SessionTicket> tickets, Segment<byte> data, RecordCounter2 recordCounter)
 	{
 		ThrowIfDisposed();
 		return ticketService.ProtectSessions(tickets, data, recordCounter);
 	}
 
-	public SessionTicket StoreNewSession(SessionId sessionId, ChannelStateBase keySchedule)
+	public SessionTicket StoreSession(SessionId sessionId, ChannelStateBase keySchedule)
 	{
 		ThrowIfDisposed();
 		if (sessionId == null)
@@ -84,9 +84,9 @@ internal class PskSessionStore : IPskServiceCore, IPskTicketService, AeadCipher,
 			ageAdd,
 			nonce,
 			id.ToByteArray());
-		// The ticket is built before it is stored, so a failing CreateTicket leaves the dictionary
+		// The ticket is built before it is stored, so a failing CreateSession leaves the dictionary
 		// unchanged.
-		SessionTicket ticket = CreateTicket(newTicket, keySchedule, sessionId);
+		SessionTicket ticket = CreateSession(newTicket, keySchedule, sessionId);
 		// A fresh GUID is used as the key, so TryAdd's result is ignored.
 		sessions.TryAdd(id, ticket);
 		return ticket;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Rebex.Security.Cryptography;
 
 /// <summary>
 /// Creates PSK session tickets and the key schedules of offered session tickets.

@@ -46,6 +46,40 @@ namespace Pritemex.Tests.Tls
 			Assert.False(schedule.VerifyServerFinished(secret, transcript, (Segment<byte>)wrong, HashingAlgorithmId.SHA256));
 		}
 
+		// RFC 8446 sections 7.1, 7.3 and 5.3 through TlsKeySchedule: a client without PSK or
+		// (EC)DHE input gets handshake secret = HKDF-Extract(Derive-Secret(early, "derived", ""),
+		// 0), client_handshake_traffic_secret over the transcript, and the AES-128-GCM write key and
+		// IV expanded from it; its first record is sealed under nonce = IV XOR 0 with the record
+		// header as additional data. The expected values are computed independently with HMAC-SHA256.
+		[Fact]
+		public void HandshakeTrafficKeysProtectTheClientsFirstRecord()
+		{
+			var schedule = new TlsKeySchedule(new KeyFactory(), new Nonce(), new HashServices(), new LogSink());
+			using var transcript = new HandshakeContext2(HashingAlgorithmId.SHA256);
+			transcript.Update((Segment<byte>)System.Text.Encoding.ASCII.GetBytes("ClientHello...ServerHello"));
+
+			ChannelStateBase early = schedule.DeriveHandshakeSecrets(AlertLevel.Client, new InputKeyingMaterial((Segment<byte>)new byte[32]), transcript);
+			Assert.Equal("33ad0a1c607ec03b09e6cd9893680ce210adf300aa1f2660e1b22e10f170f92a", Hex(early.Keys.BaseSecret.SecretBytes));
+
+			ChannelStateBase handshake = schedule.DeriveClientSecrets(early, transcript, Optional<KeyMaterial2>.None, null, CipherSuite.Aes128GcmSha256);
+			Assert.Equal("c449cc6d058030c1cffb39ba327d51903db0a636facf13ec5a32336e7c7fe579", Hex(handshake.Keys.ClientSecret.ClientBytes));
+
+			// The client's write keys wait in the pending slot until its second flight.
+			Assert.False(handshake.ReceiveSlot.HasValue);
+			CipherParameters2 encryptor = handshake.PendingReceiveSlot.GetValue();
+			byte[] header = { 23, 3, 3, 0, 21 };
+			byte[] plaintext = System.Text.Encoding.ASCII.GetBytes("finished\u0016");
+			byte[] sealedRecord = new byte[plaintext.Length];
+			encryptor.SetSequenceNumber(RecordCounter2.NullCounter);
+			encryptor.SetNonce((Segment<byte>)header);
+			encryptor.Transform((Segment<byte>)plaintext, (Segment<byte>)sealedRecord);
+
+			using var gcm = new AesGcm(Convert.FromHexString("e9b411601c7d88931aea0a231ad3e9b6"), 16);
+			byte[] expected = new byte[plaintext.Length];
+			gcm.Encrypt(Convert.FromHexString("05643d1af77537ee4e27910c"), plaintext, expected, new byte[16], header);
+			Assert.Equal(expected, sealedRecord);
+		}
+
 		private static byte[] CreateBytes(int count)
 		{
 			var bytes = new byte[count];
