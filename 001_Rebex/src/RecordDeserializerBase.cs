@@ -1,0 +1,6 @@
+/// <summary>
+/// The base of the record layer's readers.
+/// </summary>
+internal abstract class RecordDeserializerBase
+{
+}
