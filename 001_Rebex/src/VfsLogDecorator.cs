@@ -551,7 +551,7 @@ internal class VfsLogDecorator : ProviderWrapper
     /// <param name="msg">msg.</param>
     /// <param name="aLevel">A level.</param>
     private void LogMessage(string msg, LogLevel aLevel = LogLevel.Info) 
-        => txtLogFile.WriteExtendedProperty(aLevel, WrappedProvider.GetType(), WrappedProvider.GetHashCode(), logHeader, msg);
+        => txtLogFile.Write(aLevel, WrappedProvider.GetType(), WrappedProvider.GetHashCode(), logHeader, msg);
 
 
     /// <summary>
