@@ -54,6 +54,10 @@ namespace Rebex.Utils.Functional
             };
         }
 
+        /// <summary>A predicate that holds where both hold; the second is asked only when the first holds.</summary>
+        public static Func<T, bool> And<T>(this Func<T, bool> first, Func<T, bool> second)
+            => arg => first(arg) && second(arg);
+
         public static Func<TResult> Apply<T1, TResult>(Func<T1, TResult> func, T1 arg1)
             => () => func(arg1);
 
@@ -152,5 +156,8 @@ namespace Rebex.Utils.Functional
             {
             }
         }
+
+        /// <summary>Awaits the task the function gives for the argument and drops any exception of either.</summary>
+        public static Task WithTaskExceptionGuard<TArg>(Func<TArg, Task> func, TArg arg) => WithTaskExceptionGuard(() => func(arg));
     }
 }

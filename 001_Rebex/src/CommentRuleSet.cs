@@ -1,0 +1,6 @@
+internal enum CommentRuleSet : int
+{
+	jil = 1,
+	jim = 2,
+	ogo = 0,
+}
