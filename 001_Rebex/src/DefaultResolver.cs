@@ -38,7 +38,7 @@ internal class DefaultResolver : IFilterStage
 		return this;
 	}
 
-	public IFilterStage wrd(IFilterStage other) => other ?? this;
+	public IFilterStage wrd(IFilterStage other) => new MergedResolver(this, other);
 
 	public IFilterStage wre(Func<IFilterStage, IFilterStage> transform)
 	{

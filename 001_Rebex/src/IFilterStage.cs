@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Finds the provider of a protocol, a node or a path. Save and Release register and drop a
-/// provider and return the resolver to use afterwards; wrd combines two resolvers, wre applies a
+/// provider and return the resolver to use afterwards; wrd combines two resolvers (MergedResolver), wre applies a
 /// transform.
 /// </summary>
 internal interface IFilterStage

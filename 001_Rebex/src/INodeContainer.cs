@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 /// <summary>
 /// A provider together with its node factory, extended properties and lookups: what a provider
-/// that hosts nodes offers its nodes and the providers that wrap it. Each operation raises an event
-/// before it runs (ActivatableHolder, which a handler may answer in its place) and events after it.
+/// that hosts nodes offers its nodes and the providers that wrap it, with the events its operations
+/// raise (ObservableSource's order and names), which wrappers such as ProviderWrapper pass on.
 /// </summary>
 internal interface INodeContainer : IVfsProvider, IPropertyStore, IChangeTracker, IDisposable, INodeQuery
 {
