@@ -67,10 +67,6 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
         }
     }
 
-    /// <summary>
-    /// These flags map kinds crosswise: File reports as directory, Directory as link, and Link as
-    /// read-only.
-    /// </summary>
     public bool IsFile => kind == NodeKind.File;
 
     public bool IsMissing
@@ -87,9 +83,6 @@ internal class DetachedVfsNode : VfsNode, IEnumerable<VfsNode>, IEnumerable
 
     public bool IsDirectory => kind == NodeKind.Directory;
 
-    /// <summary>
-    /// Link nodes report read-only. Mount code and ReadOnlyLinkNode treat read-only nodes as links.
-    /// </summary>
     public bool IsLink => kind == NodeKind.Link;
 
     public long Size

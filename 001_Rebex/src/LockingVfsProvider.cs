@@ -167,7 +167,7 @@ internal class LockingVfsProvider : ProviderWrapper
     }
 
     /// <summary>
-    /// Context creation and the Prepare, Evaluate and Execute steps are each locked separately. A
+    /// Root and the CreateFolderEntry, CreateFileNode and CreateDirectoryNode steps are each locked separately. A
     /// caller running them in sequence can therefore see other operations interleave between steps.
     /// </summary>
     public override Attachment Root()

@@ -57,7 +57,7 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// <inheritdoc />
 	public override VfsNode Join(VfsNode sourceNode, VfsNode destinationParentNode) {
 		EnsureNotDisposed();
-		// Link, Connect, AddNamed, Transform, Apply, Write and Evaluate have no predicate and
+		// Join, Move, Child, Insert, Attach, WriteExtendedProperty and CreateFileNode have no predicate and
 		// always throw once the disposal check passes.
 		throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
@@ -164,7 +164,7 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// <inheritdoc />
 	public override Attachment CreateFolderEntry(string name, Attachment parameters, PropertyStore context) {
 		EnsureNotDisposed();
-		// Throws when CanConnect returns true. The default returns true, so Prepare is refused
+		// Throws when CanConnect returns true. The default returns true, so CreateFolderEntry is refused
 		// unless a custom behavior supplies a predicate that returns false.
 		if (behavior.CanConnect())
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
@@ -270,14 +270,14 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	}
 
 	private void OnNodeScanning(object sender, ChangeArgs<VfsNode> args) {
-		// Scanning is gated by the same CanDelete predicate that Detach uses.
+		// The event of DetachNode is gated by the same CanDelete predicate that DetachNode uses.
 		var isCheckMyOpe = behavior.CanDelete(args.Value.Path);
 		if (isCheckMyOpe) ThrowReadOnly(sender, args);
 	}
 
 	void OnNodeRemoved(object sender, ChangeArgs<VfsNode> args) {
 		var parentNode = args.Value.Parent;
-		// The removal passes silently only when the node has a parent and CanCreate returns false
+		// The creation passes silently only when the node has a parent and CanCreate returns false
 		// for that parent path. A node without a parent always throws.
 		if (parentNode != null && !behavior.CanCreate(args.Value.Parent.Path, args.Value))
 			return;
