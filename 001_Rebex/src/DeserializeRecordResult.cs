@@ -1,44 +1,46 @@
 /// <summary>
-/// One step of the record reader: the record it read (or that it needs more bytes), its content
-/// and the bytes after it.
+/// One record read from the received bytes: the record as received, its content (decrypted when it
+/// was protected), the bytes after it, or, when the record is not complete yet, how many bytes are
+/// missing.
 /// </summary>
-internal class DeserializeRecordResult
+internal sealed class DeserializeRecordResult
 {
-	private static readonly DeserializeRecordResult empty = new DeserializeRecordResult(ProtectionKind.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, Segment<byte>.Empty, default(ContentType), null, Optional<FragmentInfo>.None, 0);
+	public static readonly DeserializeRecordResult Empty = new DeserializeRecordResult(ProtectionKind.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, Segment<byte>.Empty, default(ContentType), null, Optional<FragmentInfo>.None, 0);
 
-	private readonly int missingOctets;
-
-	public DeserializeRecordResult(ProtectionKind recordType, Segment<byte> data, Segment<byte> content, Segment<byte> rest, ContentType contentType, bool? decryptable, Optional<FragmentInfo> fragments, int missingOctets)
+	public DeserializeRecordResult(ProtectionKind recordType, Segment<byte> record, Segment<byte> data, Segment<byte> remaining, ContentType contentType, bool? decrypted, Optional<FragmentInfo> fragment, int missingOctets)
 	{
 		RecordType = recordType;
+		Record = record;
 		Data = data;
-		Remaining = content;
-		FragmentStart = rest;
+		Remaining = remaining;
 		ContentType = contentType;
-		Decryptable = decryptable;
-		Fragments = fragments ?? Optional<FragmentInfo>.None;
-		this.missingOctets = missingOctets;
+		Decrypted = decrypted;
+		Fragment = fragment;
+		MissingOctets = missingOctets;
 	}
-
-	/// <summary>No input, no record.</summary>
-	public static DeserializeRecordResult Empty => empty;
 
 	public ProtectionKind RecordType { get; }
 
-	/// <summary>The record as received: header and fragment.</summary>
+	/// <summary>
+	/// The record as received, header included.
+	/// </summary>
+	public Segment<byte> Record { get; }
+
 	public Segment<byte> Data { get; }
 
-	/// <summary>The record's content (decrypted, without its inner type and padding).</summary>
 	public Segment<byte> Remaining { get; }
-
-	/// <summary>The input not yet read: after the record, or all of it when more bytes are needed.</summary>
-	public Segment<byte> FragmentStart { get; }
 
 	public ContentType ContentType { get; }
 
-	/// <summary>Whether the record was protected; null when no record was read.</summary>
-	public bool? Decryptable { get; }
+	/// <summary>
+	/// Whether the content was decrypted; null when no record was read.
+	/// </summary>
+	public bool? Decrypted { get; }
 
-	/// <summary>The header of a record still missing bytes, read once.</summary>
-	public Optional<FragmentInfo> Fragments { get; }
+	/// <summary>
+	/// The header of the record, once read.
+	/// </summary>
+	public Optional<FragmentInfo> Fragment { get; }
+
+	public int MissingOctets { get; }
 }

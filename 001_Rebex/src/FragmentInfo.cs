@@ -1,24 +1,26 @@
 /// <summary>
-/// The 5-byte header of a received TLS record (RFC 8446 section 5.1): content type, legacy record
-/// version and the length of the fragment that follows.
+/// The header of a received TLS record (RFC 8446 section 5.1): content type, legacy version and
+/// the length of the fragment that follows.
 /// </summary>
-internal class FragmentInfo
+internal readonly struct FragmentInfo
 {
-	/// <summary>2^14 + 256, the most a protected record's fragment may hold (RFC 8446 section 5.2).</summary>
-	private const int MaxLength = 16640;
+	/// <summary>
+	/// 2^14 + 256, the longest fragment a record may carry (a protected one, section 5.2).
+	/// </summary>
+	private const int MaxLength = 16384 + 256;
 
-	public FragmentInfo(ContentType contentType, ProtocolVersion version, ushort length)
+	public FragmentInfo(ContentType contentType, ProtocolVersion protocolVersion, ushort length)
 	{
 		ContentType = contentType;
-		Version = version;
+		ProtocolVersion = protocolVersion;
 		Length = length;
 	}
 
 	public ContentType ContentType { get; }
 
-	public ProtocolVersion Version { get; }
+	public ProtocolVersion ProtocolVersion { get; }
 
 	public ushort Length { get; }
 
-	public static bool IsValidLength(int length) => length >= 0 && length <= MaxLength;
+	public static bool IsValidLength(ushort length) => length <= MaxLength;
 }

@@ -1,5 +1,5 @@
 /// <summary>
-/// What the record reader made of its input: a whole record, or a record still missing bytes.
+/// What the record layer made of the bytes it was given: a whole record, or too few bytes for one.
 /// </summary>
 internal enum ProtectionKind
 {

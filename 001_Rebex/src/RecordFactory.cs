@@ -1,6 +1,7 @@
 /// <summary>
-/// Writes the header of a protected record (RFC 8446 section 5.2), which is also the additional
-/// data of its AEAD encryption: opaque_type, legacy_record_version 0x0303 and the length.
+/// Writes the header of a protected TLS 1.3 record, the additional data of its AEAD protection
+/// (RFC 8446 section 5.2): opaque_type, legacy_record_version 0x0303 and the
+/// length of the ciphertext with its tag.
 /// </summary>
 internal static class RecordFactory
 {

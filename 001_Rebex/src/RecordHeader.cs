@@ -1,8 +1,8 @@
 /// <summary>
-/// One TLS record to be written (RFC 8446 section 5.1): its content type, the record version on
-/// the wire and the payload, whose length is at most 2^14 bytes.
+/// One TLS record to be sent (RFC 8446 section 5.1): its content type, legacy version and the
+/// fragment of at most 2^14 bytes it carries.
 /// </summary>
-internal class RecordHeader
+internal sealed class RecordHeader
 {
 	public RecordHeader(ContentType contentType, Segment<byte> payload, ProtocolVersion version)
 	{
@@ -17,6 +17,5 @@ internal class RecordHeader
 
 	public ProtocolVersion Version { get; }
 
-	/// <summary>The length of the payload.</summary>
 	public ushort Length => (ushort)Payload.Count;
 }

@@ -1,8 +1,8 @@
 /// <summary>
-/// The layout of a record's TLSInnerPlaintext (RFC 8446 section 5.2): the content, then its
-/// content type byte at EndOffset, then Offset zero bytes of padding.
+/// Where a record's content lies in its TLSInnerPlaintext (RFC 8446 section 5.2): the content,
+/// then the content type byte at EndOffset, then Offset zero bytes of padding.
 /// </summary>
-internal class RecordLocation
+internal sealed class RecordLocation
 {
 	public RecordLocation(RecordHeader header, int paddingLength)
 	{
@@ -16,9 +16,13 @@ internal class RecordLocation
 
 	public ContentType ContentType => Header.ContentType;
 
-	/// <summary>The number of zero bytes of padding after the content type.</summary>
+	/// <summary>
+	/// The number of zero padding bytes.
+	/// </summary>
 	public int Offset { get; }
 
-	/// <summary>Where the content type byte stands: after the content, before the padding.</summary>
+	/// <summary>
+	/// The length of the content and its padding; the inner plaintext is one byte longer.
+	/// </summary>
 	public int EndOffset => Header.Payload.Count + Offset;
 }
