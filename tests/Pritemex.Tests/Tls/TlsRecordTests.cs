@@ -72,14 +72,14 @@ namespace Pritemex.Tests.Tls
             Assert.True(result.IsSuccess);
             Assert.Equal(ProtectionKind.Parsed, result.Value.RecordType);
             Assert.Equal(ContentType.Handshake, result.Value.ContentType);
-            Assert.Equal(new byte[] { 1, 2, 3 }, result.Value.Remaining.ToArray());
-            Assert.Equal(new byte[] { 23, 3, 3 }, result.Value.FragmentStart.ToArray());
+            Assert.Equal(new byte[] { 1, 2, 3 }, result.Value.Data.ToArray());
+            Assert.Equal(new byte[] { 23, 3, 3 }, result.Value.Remaining.ToArray());
             Assert.Equal(1ul, counter.Current);
 
             // The three bytes left are a header cut short: nothing is read until more arrive.
-            var rest = reader.Deserialize(result.Value.FragmentStart, Optional<FragmentInfo>.None, decryptor, counter);
+            var rest = reader.Deserialize(result.Value.Remaining, Optional<FragmentInfo>.None, decryptor, counter);
             Assert.Equal(ProtectionKind.NeedMoreData, rest.Value.RecordType);
-            Assert.Equal(new byte[] { 23, 3, 3 }, rest.Value.FragmentStart.ToArray());
+            Assert.Equal(new byte[] { 23, 3, 3 }, rest.Value.Remaining.ToArray());
         }
 
         [Fact]
