@@ -44,18 +44,18 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         disposed = true;
     }
 
-    public bool Poll(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
+    public bool vlr(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
 
     public int Read(byte[] buffer, int offset, int count)
     {
         CheckDisposed();
-        return Read(buffer, offset, count, SocketFlags.None);
+        return Receive(buffer, offset, count, SocketFlags.None);
     }
 
     public int Write(byte[] buffer, int offset, int count)
     {
         CheckDisposed();
-        return Write(buffer, offset, count, SocketFlags.None);
+        return Send(buffer, offset, count, SocketFlags.None);
     }
 
     public int Timeout
@@ -82,6 +82,12 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
             return true;
         }
     }
+
+    /// <summary>
+    /// The channel is open when the adapter is made and cannot be reconnected, so it counts as
+    /// connected until it is closed.
+    /// </summary>
+    public bool Connected => !disposed;
 
     public EndPoint LocalEndPoint
     {
@@ -145,7 +151,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         ThrowReconnectNotSupported();
     }
 
-    public int Write(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+    public int Send(byte[] buffer, int offset, int count, SocketFlags socketFlags)
     {
         CheckDisposed();
         var segment = new ArraySegment<byte>(buffer, offset, count);
@@ -154,7 +160,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         return task.Result;
     }
 
-    public int Read(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+    public int Receive(byte[] buffer, int offset, int count, SocketFlags socketFlags)
     {
         CheckDisposed();
         Segment<byte> target = ArrayExtensions2.AsSegment(buffer, offset, count);

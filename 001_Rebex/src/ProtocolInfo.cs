@@ -7,9 +7,9 @@ public class ProtocolInfo
     /// </summary>
     private readonly Endpoint              endpoint;
     /// <summary>Gets the local endpoint settings of this connection.</summary>
-    public System.Net.EndPoint             LocalEndPoint { get { return endpoint.xhg; } }
+    public System.Net.EndPoint             LocalEndPoint { get { return endpoint.LocalEndPoint; } }
     /// <summary>Gets the remote endpoint settings of this connection.</summary>
-    public System.Net.EndPoint             RemoteEndPoint { get { return endpoint.xhh; } }
+    public System.Net.EndPoint             RemoteEndPoint { get { return endpoint.RemoteEndPoint; } }
     /// <summary>Initializes a new instance of the <see cref="ProtocolInfo" /> class.</summary>
     public ProtocolInfo(Endpoint endpoint)
       :

@@ -50,7 +50,7 @@ internal sealed class SocketChannel2 : ChannelBase, IChannelReader, IChannelLife
         return DisposeCoreAsync();
     }
 
-    public Task<int> SendAsync(ArraySegment<byte> buffer)
+    public Task<int> WriteAsync(ArraySegment<byte> buffer)
     {
         _semaphore.ThrowIfDisposed();
         _semaphore.ThrowIfShutdown();
@@ -72,7 +72,7 @@ internal sealed class SocketChannel2 : ChannelBase, IChannelReader, IChannelLife
         });
     }
 
-    public Task<int> ReceiveAsync(ArraySegment<byte> bufferSegment)
+    public Task<int> ReadAsync(ArraySegment<byte> bufferSegment)
     {
         _semaphore.ThrowIfDisposed();
         // There is no shutdown check here because shutdown closes only the sending side, so reads
@@ -114,7 +114,7 @@ internal sealed class SocketChannel2 : ChannelBase, IChannelReader, IChannelLife
         });
     }
 
-    public Task ShutdownWriteAsync()
+    public Task ShutdownAsync()
     {
         _semaphore.ThrowIfDisposed();
 
@@ -153,9 +153,9 @@ internal sealed class SocketChannel2 : ChannelBase, IChannelReader, IChannelLife
         return _semaphore.RunShutdown(ShutdownSocketAsync);
     }
 
-    public Optional<Endpoint> WrappedSocket => MaybeFactory.From<Endpoint>(_socket);
+    public Optional<Endpoint> Endpoint => MaybeFactory.From<Endpoint>(_socket);
 
-    public Optional<Socket> EmptySocket => Optional<Socket>.None;
+    public Optional<Socket> Socket => Optional<Socket>.None;
 
     private Task DisposeSocketAsync()
     {

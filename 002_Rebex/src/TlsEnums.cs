@@ -70,13 +70,6 @@ internal enum AlertLevel : byte
 	Kind2 = 2,
 }
 
-internal enum Endpoint : int
-{
-	Phase0 = 0,
-	Phase1 = 1,
-	Phase2 = 2,
-}
-
 internal enum ResponseKind : byte
 {
 	Kind1 = 1,

@@ -1,0 +1,8 @@
+/// <summary>
+/// A socket that can be polled for readable data.
+/// </summary>
+internal interface ISelectable
+{
+	/// <summary>Waits up to the given number of microseconds for data to read.</summary>
+	bool vlr(int microSeconds);
+}

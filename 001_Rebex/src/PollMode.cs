@@ -1,0 +1,9 @@
+/// <summary>
+/// What Endpoint.Poll waits for. Only readability is asked for: the TLS layer polls before it reads.
+/// </summary>
+public enum PollMode
+{
+	SelectRead = 0,
+
+	xqw = SelectRead,
+}
