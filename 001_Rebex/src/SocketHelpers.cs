@@ -26,9 +26,9 @@ internal static class SocketHelpers {
 	public static ISocketStream GetOperationResult(Endpoint endpoint) {
 		IAsyncSocket socket = endpoint as IAsyncSocket;
 		if (socket != null) {
-			return socket.vlz();
+			return socket.GetStream();
 		}
-		if (endpoint.xhf) {
+		if (endpoint.Connected) {
 			return ISocketStream.cuv;
 		}
 		return ISocketStream.cuu;

@@ -77,7 +77,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             if (_receiveClosedLatch.IsLocked)
                 return true;
 
-            return _socket.vlr(microSeconds, mode);
+            return _socket.Poll(microSeconds, mode);
         }
         catch (InternalTlsException ex)
         {
@@ -216,13 +216,13 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     public void Connect(EndPoint remoteEP)
     {
         SetServerNameFromEndPoint(remoteEP);
-        _socket.vlx(remoteEP);
+        _socket.Connect(remoteEP);
     }
 
     public void Connect(string host, int port)
     {
         _serverName = new ServerName2(host);
-        _socket.vlx(host, port);
+        _socket.Connect(host, port);
     }
 
     public object GetService(object serviceType) => null;
@@ -328,13 +328,13 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         }
     }
 
-    public EndPoint LocalEndPoint => _socket.xhh;
+    public EndPoint LocalEndPoint => _socket.LocalEndPoint;
 
-    public EndPoint RemoteEndPoint => _socket.xhg;
+    public EndPoint RemoteEndPoint => _socket.RemoteEndPoint;
 
     public ProtocolInfo SocketAccessor => new ProtocolInfo(_socket);
 
-    public bool Connected => _socket.xhf;
+    public bool Connected => _socket.Connected;
 
     public Rebex.Net.TlsSession Session
     {
@@ -572,18 +572,18 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     public IAsyncResult BeginConnect(EndPoint remoteEP, AsyncCallback callback, object state)
     {
         SetServerNameFromEndPoint(remoteEP);
-        return WithAsyncSocket<IAsyncResult>(socket => socket.vmb(remoteEP, callback, state));
+        return WithAsyncSocket<IAsyncResult>(socket => socket.BeginConnect(remoteEP, callback, state));
     }
 
     public IAsyncResult BeginConnect(string host, int port, AsyncCallback callback, object state)
     {
         _serverName = new ServerName2(host);
-        return WithAsyncSocket<IAsyncResult>(socket => socket.vmb(host, port, callback, state));
+        return WithAsyncSocket<IAsyncResult>(socket => socket.BeginConnect(host, port, callback, state));
     }
 
     public void EndConnect(IAsyncResult asyncResult)
     {
-        Action<IAsyncSocket> endConnect = socket => socket.vmf(asyncResult);
+        Action<IAsyncSocket> endConnect = socket => socket.EndConnect(asyncResult);
         WithAsyncSocket<Unit>(FuncUtils.ToFunc<IAsyncSocket>(endConnect));
     }
 
@@ -751,7 +751,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     {
         Task<int> read = _tlsChannel.aeg
             ? _tlsChannel.ssk().xoq((ArraySegment<byte>)segment)
-            : TaskExtensions2.WrapInTask<int>(_socket.vlt(buffer, offset, count, SocketFlags.None));
+            : TaskExtensions2.WrapInTask<int>(_socket.Receive(buffer, offset, count, SocketFlags.None));
 
         int result = await read.ConfigureAwait(false);
         // Zero bytes marks end of stream, and later reads short-circuit on the latch.
@@ -791,7 +791,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             }
 
             // Exceptions thrown by the raw socket shutdown are guarded instead of propagating.
-            FuncUtils.WithExceptionGuard(() => _socket.vly(how));
+            FuncUtils.WithExceptionGuard(() => _socket.Shutdown(how));
         }
         finally
         {
