@@ -113,7 +113,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
 
         // Leftover bytes from an earlier poll-driven read make the socket readable at once, with
         // no channel call.
-        if (!buffered.IsEmpty && buffered.Count != 0)
+        if (pendingRead == null && !buffered.IsEmpty && buffered.Count != 0)
             return true;
 
         if (pendingRead != null)
@@ -173,7 +173,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
             return 0;
 
         // Buffered bytes always go out before any new channel read, which keeps stream order.
-        if (buffered.Count != 0)
+        if (pendingRead == null && buffered.Count != 0)
             return CopyBuffered(target);
 
         if (pendingRead == null)
