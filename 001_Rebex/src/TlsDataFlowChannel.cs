@@ -553,7 +553,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 		}, HandshakeMode.FireAndForget);
 	}
 
-	Task<int> ILayerProvider.ReceiveBufferedAsync() {
+	Task<int> ILayerProvider.GetLayerInfoAsync() {
 		var resultSource = new ResultSource<int>();
 		ThrowIfDisposed();
 
