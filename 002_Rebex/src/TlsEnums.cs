@@ -79,13 +79,6 @@ internal enum AlertLevel : byte
 	Fatal = Kind2,
 }
 
-internal enum Endpoint : int
-{
-	Phase0 = 0,
-	Phase1 = 1,
-	Phase2 = 2,
-}
-
 internal enum ResponseKind : byte
 {
 	Kind1 = 1,
