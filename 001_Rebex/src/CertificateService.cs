@@ -1,9 +1,10 @@
-using System;
+using Rebex.Security.Certificates;
 
 /// <summary>
-/// Gives a server the certificate authorities it names in a CertificateRequest. A ResourceSet
-/// slot (Signer) that it releases.
+/// A CertificateSelector that also names the certificate authorities this end accepts, which a
+/// server lists in its CertificateRequest (RFC 8446 4.2.4).
 /// </summary>
-internal interface CertificateService : IDisposable
+internal interface CertificateService : CertificateSelector
 {
+	Segment<DistinguishedName> ymk(ServerName2 serverName);
 }
