@@ -1,0 +1,7 @@
+/// <summary>
+/// Decides whether the state machine may move from one state to the next on a handshake message.
+/// </summary>
+internal interface ExtensionComparerBase
+{
+	bool xgx(ConnectionState currentState, ConnectionState nextState, HandshakeMessage message);
+}
