@@ -26,6 +26,8 @@ internal sealed class HandshakeContext2 : IDisposable
 
 	public HashingAlgorithmId HashAlgorithmId => algorithm;
 
+	public HashingAlgorithmId HashAlgorithm => algorithm;
+
 	/// <summary>The length of the hash in bytes.</summary>
 	public HashAlgorithm2 HashSize => hashSize;
 

@@ -7,7 +7,7 @@ namespace Rebex.Security.Certificates
 	/// A certificate chain as TLS sends it: the leaf (end-entity) certificate first, each following
 	/// certificate the issuer of the one before it (RFC 5246 7.4.2, RFC 8446 4.4.2).
 	/// </summary>
-	public class CertificateChain
+	public class CertificateChain : IDisposable
 	{
 		private readonly List<Certificate> _certificates;
 
@@ -30,5 +30,10 @@ namespace Rebex.Security.Certificates
 		public CertificateChain Duplicate() => Clone();
 
 		internal CertificateChain moo() => Clone();
+
+		/// <summary>
+		/// Drops this chain's certificates. Clones share the certificates, so they stay usable there.
+		/// </summary>
+		public void Dispose() => _certificates.Clear();
 	}
 }
