@@ -81,7 +81,7 @@ internal static class CertificateAuthLogic
 		if (role == AlertLevel.Client)
 		{
 			Enumerables.Where(selectedChain, chain => chain.LeafCertificate != null).Switch(
-				chain => LogHelper.WriteFormat(logger, LogLevel.Debug, "TLS", "Suitable client certificate is available ('{0}').", new object[] { chain.LeafCertificate.ToDisplayString() }),
+				chain => LogHelper.WriteFormat(logger, LogLevel.Debug, "TLS", "Suitable client certificate is available ('{0}').", new object[] { chain.LeafCertificate.ToString() }),
 				() => logger.Write(LogLevel.Debug, "TLS", "No suitable client certificate is available."));
 		}
 		else if (selectedChain.IsEmpty)

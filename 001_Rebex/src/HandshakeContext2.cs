@@ -43,6 +43,8 @@ internal sealed class HandshakeContext2 : IDisposable
 			hash.AppendData(message.Array, message.Offset, message.Count);
 	}
 
+	public void AddToTranscript(Segment<byte> message) => Update(message);
+
 	/// <summary>The hash of the messages added so far.</summary>
 	public Segment<byte> Hash
 	{
