@@ -115,7 +115,7 @@ internal class PskServerHandshake : HandshakeConnectionStateBase
 		// carry distinct tickets but share the same channel.
 		return DeferredExtensions.Return(Enumerable.Range(0, 2).Select(index =>
 		{
-			var ticket = new NewSessionTicketMessage(_pskTicketService.IssueTicket(Context, channel).Ticket);
+			var ticket = new NewSessionTicketMessage(_pskTicketService.IssueTicket(Context, channel).NewSessionTicket);
 			return new HandshakeContext(
 				DeferredExtensions.Bind<HandshakeMessage, HandshakeMessage>(SerializeMessage(ticket), ProcessHandshakeMessage).Result,
 				(Optional<ChannelStateBase>)channel,
