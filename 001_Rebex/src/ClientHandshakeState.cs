@@ -213,7 +213,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             return context.messages;
         }
 
-        ClientHandshakeSettings settings = message.HandshakeStart.cay;
+        ClientHandshakeSettings settings = message.HandshakeStart.HandshakeSettings;
         var signatureAlgorithms = new SignatureSchemeListExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms, settings.SignatureAlgorithms);
         var certificateAuthorities = new CertificateAuthoritiesExtension(_certificateService.ymk(settings.Protocol));
         // The request context is empty, the value used for a request sent during the handshake.
@@ -267,7 +267,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
     private AsyncResult<HandshakeContext2> CreateTranscriptHash(HashingAlgorithmId algorithm)
     {
-        HandshakeContext2 hash = _hashServiceProvider.vlg(algorithm);
+        HandshakeContext2 hash = _hashServiceProvider.GetHashService(algorithm);
         // The hash is kept on the state because key derivation and the application secrets read it
         // in later steps.
         TranscriptHash = MaybeFactory.nkp(hash);
@@ -284,11 +284,11 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // With a pre-shared key the input keying material is the ticket's key. Without one it is a
         // zero-filled block whose length is the hash output length.
         var keyingMaterial = message.CertificateRequest.ssp<InputKeyingMaterial>(
-            psk => new InputKeyingMaterial(psk.SessionTicket.Psk.ajn),
+            psk => new InputKeyingMaterial(psk.SessionTicket.Psk.Secret),
             new Func<InputKeyingMaterial>(context.CreateZeroVerifyData));
         // The early secret depends on the endpoint role, the keying material, the transcript hash
         // and the client's settings.
-        return _keyScheduleService.qmt(EndPointRole, keyingMaterial, context.hashAlgorithm, message.HandshakeStart.cay.CreateParameters());
+        return _keyScheduleService.qmt(EndPointRole, keyingMaterial, context.hashAlgorithm, message.HandshakeStart.HandshakeSettings.CreateParameters());
     }
 
     private AsyncResult<Unit> ValidatePskBinder(ServerNegotiatedParamsMessage message, ChannelStateBase secrets)
@@ -303,7 +303,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // bytes in place of that message.
         Segment<byte> transcript = ComputeBinderTranscript(message);
 
-        BinderResult computed = _binderEntryService.wnu((Secret)secrets.Keys.mwo, transcript, message.HashAlgorithm);
+        BinderResult computed = _binderEntryService.ComputeBinder((Secret)secrets.Keys.PrivateKey, transcript, message.HashAlgorithm);
         BinderResult expected = message.CertificateRequest.ssk().BinderResult;
 
         // The byte comparison below runs over the computed length, so the lengths must match first
@@ -352,7 +352,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             // group. Otherwise an empty value reaches the key schedule.
             if (message.HasExtension(group))
             {
-                keyMaterial = new KeyMaterial2(NamedGroupTable.GetGroupParameters(group).gkv, message.GetExtension(group).Certificates, message.KeyShares.ssk().KeyExchange);
+                keyMaterial = new KeyMaterial2(NamedGroupTable.GetGroupParameters(group).AlgorithmId, message.GetExtension(group).Certificates, message.KeyShares.ssk().KeyExchange);
             }
             else
             {
@@ -489,7 +489,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             return CertificateAuthLogic.BuildCertificateEntries(
                 stage.Previous.Previous.Previous.Previous.Previous.Previous.fen.dkc.lmo,
                 false,
-                new Func<Secret, TranscriptHash, HashingAlgorithmId, Segment<byte>>(owner._serverVerifyFinishedDataService.kfq),
+                new Func<Secret, TranscriptHash, HashingAlgorithmId, Segment<byte>>(owner._serverVerifyFinishedDataService.DeriveExpandedSecret),
                 stage.Previous.Previous.Previous.HandshakeSecrets,
                 false,
                 stage.Previous.Previous.Previous.Previous.Previous.Previous.fen.dkd,
@@ -601,7 +601,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         internal Segment<byte> ComputeBinderHash(Segment<byte> hash, HandshakeMessage handshakeMessage)
         {
-            HandshakeType type = handshakeMessage.Header.isw;
+            HandshakeType type = handshakeMessage.Header.MessageType;
             if (type == HandshakeType.ClientHello && handshakeMessage.Equals((object)pskIdentity))
             {
                 return vwk.vod(hash, binderKey);
