@@ -20,8 +20,9 @@ internal readonly struct AuthenticationTag : System.IEquatable<AuthenticationTag
 		var icvBodyLength = (int)sequence;
 		if (value.Count != icvBodyLength)
 			throw new System.ArgumentException(nameof(value));
-		// Data holds a clone of the segment, so the tag keeps its own copy of the bytes.
-		Data         = value.Clone();
+		// Data is the segment itself, so a tag written into Data lands where the segment lies (the
+		// record writer hands the free space after the ciphertext).
+		Data         = value;
 		Sequence     = sequence;
 		IsValid      = true;
 	}
