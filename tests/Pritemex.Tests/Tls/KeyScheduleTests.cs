@@ -33,7 +33,7 @@ namespace Pritemex.Tests.Tls
 		[Fact]
 		public void FinishedVerifyDataIsTheHmacOfTheTranscriptAndAWrongOneIsRejected()
 		{
-			var schedule = new KeyScheduleDeriver(new KeyFactory(), new HashServices());
+			var schedule = new KeyScheduleDeriver(new KeyFactory(), new RandomBytes());
 			var secret = new Secret((Segment<byte>)CreateBytes(32));
 			var transcript = new TranscriptHash((Segment<byte>)SHA256.HashData("abc"u8.ToArray()), HashingAlgorithmId.SHA256);
 
@@ -54,7 +54,7 @@ namespace Pritemex.Tests.Tls
 		[Fact]
 		public void HandshakeTrafficKeysProtectTheClientsFirstRecord()
 		{
-			var schedule = new TlsKeySchedule(new KeyFactory(), new Nonce(), new HashServices(), new LogSink());
+			var schedule = new TlsKeySchedule(new KeyFactory(), new Nonce(), new RandomBytes(), new LogSink());
 			using var transcript = new HandshakeContext2(HashingAlgorithmId.SHA256);
 			transcript.Update((Segment<byte>)System.Text.Encoding.ASCII.GetBytes("ClientHello...ServerHello"));
 
@@ -88,14 +88,5 @@ namespace Pritemex.Tests.Tls
 		}
 
 		private static string Hex(Segment<byte> bytes) => Convert.ToHexString(bytes.ToArray()).ToLowerInvariant();
-
-		private sealed class HashServices : IHashServiceProvider
-		{
-			public HashProvider CreateHash(HashingAlgorithmId algorithm) => new HashProvider(algorithm);
-
-			public void Dispose()
-			{
-			}
-		}
 	}
 }
