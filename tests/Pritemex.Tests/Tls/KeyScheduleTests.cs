@@ -80,6 +80,26 @@ namespace Pritemex.Tests.Tls
 			Assert.Equal(expected, sealedRecord);
 		}
 
+		// RFC 8446 section 4.2.11.2: the binder of a PSK is HMAC(finished key of binder_key,
+		// Transcript-Hash(truncated ClientHello)), binder_key = Derive-Secret(early secret,
+		// "res binder", "") from the key schedule of that PSK (expected values computed
+		// independently with HMAC-SHA256).
+		[Fact]
+		public void PskBinderIsTheFinishedMacOfTheBinderKey()
+		{
+			var hashes = new RandomBytes();
+			var deriver = new KeyFactory();
+			var schedule = new TlsKeySchedule(deriver, new Nonce(), hashes, new LogSink());
+			using var transcript = new HandshakeContext2(HashingAlgorithmId.SHA256);
+			byte[] psk = new byte[32];
+			for (int i = 0; i < psk.Length; i++) psk[i] = (byte)(0x50 + i);
+
+			ChannelStateBase early = schedule.DeriveHandshakeSecrets(AlertLevel.Client, new InputKeyingMaterial((Segment<byte>)psk), transcript);
+
+			BinderResult binder = new PskBinderCalculator(hashes, deriver).ComputeBinder(early.Keys.PrivateKey, (Segment<byte>)System.Text.Encoding.ASCII.GetBytes("truncated ClientHello"), HashingAlgorithmId.SHA256);
+			Assert.Equal("791eef3cae53f7925f1e0fc73c573eda7a6e18f3e28d933f3c3bcad4f8c10499", Hex(binder.Value));
+		}
+
 		private static byte[] CreateBytes(int count)
 		{
 			var bytes = new byte[count];
