@@ -44,18 +44,18 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         disposed = true;
     }
 
-    public bool Poll(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
+    public bool vlr(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
 
     public int Read(byte[] buffer, int offset, int count)
     {
         CheckDisposed();
-        return Read(buffer, offset, count, SocketFlags.None);
+        return Receive(buffer, offset, count, SocketFlags.None);
     }
 
     public int Write(byte[] buffer, int offset, int count)
     {
         CheckDisposed();
-        return Write(buffer, offset, count, SocketFlags.None);
+        return Send(buffer, offset, count, SocketFlags.None);
     }
 
     public int Timeout
@@ -83,6 +83,12 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         }
     }
 
+    /// <summary>
+    /// The channel is open when the adapter is made and cannot be reconnected, so it counts as
+    /// connected until it is closed.
+    /// </summary>
+    public bool Connected => !disposed;
+
     public EndPoint LocalEndPoint
     {
         get
@@ -107,7 +113,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
 
         // Leftover bytes from an earlier poll-driven read make the socket readable at once, with
         // no channel call.
-        if (!buffered.IsEmpty && buffered.Count != 0)
+        if (pendingRead == null && !buffered.IsEmpty && buffered.Count != 0)
             return true;
 
         if (pendingRead != null)
@@ -145,7 +151,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         ThrowReconnectNotSupported();
     }
 
-    public int Write(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+    public int Send(byte[] buffer, int offset, int count, SocketFlags socketFlags)
     {
         CheckDisposed();
         var segment = new ArraySegment<byte>(buffer, offset, count);
@@ -154,7 +160,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         return task.Result;
     }
 
-    public int Read(byte[] buffer, int offset, int count, SocketFlags socketFlags)
+    public int Receive(byte[] buffer, int offset, int count, SocketFlags socketFlags)
     {
         CheckDisposed();
         Segment<byte> target = ArrayExtensions2.AsSegment(buffer, offset, count);
@@ -167,7 +173,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
             return 0;
 
         // Buffered bytes always go out before any new channel read, which keeps stream order.
-        if (buffered.Count != 0)
+        if (pendingRead == null && buffered.Count != 0)
             return CopyBuffered(target);
 
         if (pendingRead == null)
