@@ -19,6 +19,8 @@ internal class SessionTicket
         private set => this._identity = value;
     }
 
+    public NewSessionTicket Ticket => this._identity;
+
     private SessionId _data;
     public SessionId SessionData
     {
