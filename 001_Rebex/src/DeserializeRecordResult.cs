@@ -1,46 +1,70 @@
 /// <summary>
-/// One record read from the received bytes: the record as received, its content (decrypted when it
-/// was protected), the bytes after it, or, when the record is not complete yet, how many bytes are
-/// missing.
+/// One record read from the received bytes: the record as received (Data), its content, decrypted
+/// when it was protected (Remaining), and the bytes after it (FragmentStart); when the record is
+/// not complete yet, FragmentStart holds the partial record, Fragments its header and
+/// MissingOctets the number of bytes still to come.
 /// </summary>
 internal sealed class DeserializeRecordResult
 {
-	public static readonly DeserializeRecordResult Empty = new DeserializeRecordResult(ProtectionKind.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, Segment<byte>.Empty, default(ContentType), null, Optional<FragmentInfo>.None, 0);
+	public static readonly DeserializeRecordResult Empty = FromPayload(Segment<byte>.Empty);
 
-	public DeserializeRecordResult(ProtectionKind recordType, Segment<byte> record, Segment<byte> data, Segment<byte> remaining, ContentType contentType, bool? decrypted, Optional<FragmentInfo> fragment, int missingOctets)
+	public DeserializeRecordResult(ProtectionKind recordType, Segment<byte> data, Segment<byte> remaining, Segment<byte> fragmentStart, ContentType contentType, bool? decryptable, Optional<FragmentInfo> fragments, int missingOctets)
 	{
 		RecordType = recordType;
-		Record = record;
 		Data = data;
 		Remaining = remaining;
+		FragmentStart = fragmentStart;
 		ContentType = contentType;
-		Decrypted = decrypted;
-		Fragment = fragment;
+		Decryptable = decryptable;
+		Fragments = fragments;
 		MissingOctets = missingOctets;
 	}
+
+	/// <summary>
+	/// No record, only the bytes still to be read.
+	/// </summary>
+	public static DeserializeRecordResult FromPayload(Segment<byte> data)
+		=> new DeserializeRecordResult(ProtectionKind.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, data, default(ContentType), null, Optional<FragmentInfo>.None, 0);
 
 	public ProtectionKind RecordType { get; }
 
 	/// <summary>
-	/// The record as received, header included.
+	/// The record as received, from its header.
 	/// </summary>
-	public Segment<byte> Record { get; }
-
 	public Segment<byte> Data { get; }
 
+	/// <summary>
+	/// The content of the record.
+	/// </summary>
 	public Segment<byte> Remaining { get; }
+
+	/// <summary>
+	/// The bytes after the record, or the partial record.
+	/// </summary>
+	public Segment<byte> FragmentStart { get; }
 
 	public ContentType ContentType { get; }
 
 	/// <summary>
 	/// Whether the content was decrypted; null when no record was read.
 	/// </summary>
-	public bool? Decrypted { get; }
+	public bool? Decryptable { get; }
 
 	/// <summary>
 	/// The header of the record, once read.
 	/// </summary>
-	public Optional<FragmentInfo> Fragment { get; }
+	public Optional<FragmentInfo> Fragments { get; }
 
 	public int MissingOctets { get; }
+
+	/// <summary>
+	/// Set when a handshake message goes on past this record, so the next record must carry
+	/// handshake data too (RFC 8446 section 5.1).
+	/// </summary>
+	public bool IsKnownFragmentedHandshake { get; private set; }
+
+	public void MarkKnownFragmentedHandshake()
+	{
+		IsKnownFragmentedHandshake = true;
+	}
 }

@@ -5,4 +5,8 @@ internal enum ProtectionKind
 {
 	NeedMoreData = 0,
 	Parsed = 1,
+
+	Fragmented = NeedMoreData,
+	Complete = Parsed,
+	Plaintext = Parsed,
 }

@@ -56,7 +56,7 @@ namespace Pritemex.Tests.Tls
 				AsyncResult<DeserializeRecordResult> read = deserializer.Deserialize((Segment<byte>)record, Optional<FragmentInfo>.None, (RecordCipherContext)decryptor, readCounter);
 				Assert.True(read.IsSuccess);
 				Assert.Equal(ContentType.Handshake, read.Value.ContentType);
-				Assert.Equal(Message, read.Value.Data.ToArray());
+				Assert.Equal(Message, read.Value.Remaining.ToArray());
 			}
 
 			byte[] tampered = (byte[])first.Clone();
