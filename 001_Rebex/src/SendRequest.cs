@@ -167,7 +167,7 @@ internal class SendRequest : DataRequest, IProtocolPeer, IVisitable
 
 	SendRequest IProtocolPeer.Self => this;
 
-	int IProtocolPeer.Version2 => Data.Version;
+	int IProtocolPeer.Version2 => Data.Count;
 
 	public static SendRequest Create()
 	{
