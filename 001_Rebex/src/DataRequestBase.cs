@@ -16,6 +16,8 @@ internal interface DataRequestBase
 
 	CancellationToken CancellationToken { get; }
 
+	bool HasData { get; }
+
 	void SetError(Exception exception);
 
 	int AddRefs(int count);

@@ -1,9 +1,22 @@
+using System.Threading.Tasks;
+
 /// <summary>
-/// A node the TLS channel sends its items to; the channel starts it before the first item.
+/// A node that takes items of type <typeparamref name="T"/>, each with the call options of the
+/// request it belongs to. Offer (and Accepts) tells whether the node takes the item (its filter),
+/// without queueing it; SendAsync and Post queue it. The nodes of this data flow start with their
+/// first item, so Start has nothing to do.
 /// </summary>
-internal interface ITargetNode<in T> : Hook<T>
+internal interface ITargetNode<in T> : IDataFlowNode
 {
-	void Start();
+	Task SendAsync(T item, CallOptions options);
+
+	void Post(T item, CallOptions options);
+
+	bool Offer(T item, CallOptions options);
+
+	void Start()
+	{
+	}
 
 	bool Accepts(T item, CallOptions options) => Offer(item, options);
 }

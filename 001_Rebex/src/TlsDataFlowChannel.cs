@@ -21,7 +21,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 		public CancellationTokenSource LinkedSource { get; }
 	}
 
-	private class SendDataRequest : IChannelMessage, IVisitable {
+	private class SendDataRequest : IAsyncStep, IVisitable {
 		private TlsDataFlowChannel Channel;
 		private RecordPayload Payload;
 		private Optional<ChannelStateBase> Schedule;
@@ -29,29 +29,29 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 		private bool IsShutdown;
 		private ExecutionOptions<SendDataRequest> Owner;
 
-		public Task Accept(IVisitor visitor) => visitor.VisitAsync((IChannelMessage)this);
+		public Task AcceptVisitor(IVisitor visitor) => visitor.AcceptVisitor((IAsyncStep)this);
 
-		public ChannelMessageKind MessageKind => ChannelMessageKind.Send;
+		public StepRole Role => StepRole.Send;
 
-		public ResultSource<int> ResultSource2 { get; private set; }
+		public ResultSource<int> Completion { get; private set; }
 
 		/// <summary>
 		/// The nested try makes sure the shutdown request marks the channel closed even when the
 		/// send fails or the channel is already disposed.
 		/// </summary>
-		public async Task ProcessAsync() {
+		public async Task RunAsync() {
 			try {
 				try {
 					Channel.ThrowIfDisposed();
 					Channel.ThrowIfStopped();
 					// A request without its own schedule uses the channel's current schedule.
 					Optional<ChannelStateBase> schedule = Schedule.OrElse(Channel.ProtectedSchedule);
-					await Channel.SendDataAsync(Payload, schedule, ResultSource2, CancellationToken.None).ConfigureAwait(false);
+					await Channel.SendDataAsync(Payload, schedule, Completion, CancellationToken.None).ConfigureAwait(false);
 					// The channel schedule moves on only after the send succeeded; on failure it
 					// stays as it was.
 					Channel._Schedule = NextSchedule.OrElse(Channel._Schedule);
 				} catch (Exception e) {
-					ResultSource2.TrySetException(e);
+					Completion.TrySetException(e);
 				}
 			} finally {
 				if (IsShutdown)
@@ -64,7 +64,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			Payload = payload;
 			Schedule = schedule;
 			NextSchedule = nextSchedule;
-			ResultSource2 = resultSource;
+			Completion = resultSource;
 			IsShutdown = isShutdown;
 			Owner = owner;
 		}
@@ -85,23 +85,23 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			Owner = null;
 		}
 
-		public CallOptions GetResultState() => CompletionStatus.Succeeded;
+		public CallOptions GetStatus() => CompletionStatus.Succeeded;
 	}
 
-	private class ReceiveDataRequest : IChannelMessage, IVisitable {
+	private class ReceiveDataRequest : IAsyncStep, IVisitable {
 		private TlsDataFlowChannel Channel;
 		private Segment<byte> Buffer;
 		private CancellationToken CancellationToken;
 		private TimeSpan Timeout;
 		private ExecutionOptions<ReceiveDataRequest> Owner;
 
-		public Task Accept(IVisitor visitor) => visitor.VisitAsync((IChannelMessage)this);
+		public Task AcceptVisitor(IVisitor visitor) => visitor.AcceptVisitor((IAsyncStep)this);
 
-		public ChannelMessageKind MessageKind => ChannelMessageKind.Receive;
+		public StepRole Role => StepRole.Receive;
 
-		public ResultSource<int> ResultSource2 { get; private set; }
+		public ResultSource<int> Completion { get; private set; }
 
-		public Task ProcessAsync() {
+		public Task RunAsync() {
 			Task task;
 			try {
 				Channel.ThrowIfDisposed();
@@ -110,14 +110,14 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 				// served later by DrainReceiveQueueAsync, so only one read at a time reaches the
 				// receive node.
 				if (Channel._ReceivePending) {
-					var options = new SendOptions(Buffer, ResultSource2, CancellationToken, Timeout);
+					var options = new SendOptions(Buffer, Completion, CancellationToken, Timeout);
 					Channel._ReceiveQueue.Enqueue(options);
 					task = CompletedTasks.Completed;
 				} else {
-					task = Channel.ProcessReceivedDataAsync(Buffer, Channel._Schedule, ResultSource2, CancellationToken, Timeout);
+					task = Channel.ProcessReceivedDataAsync(Buffer, Channel._Schedule, Completion, CancellationToken, Timeout);
 				}
 			} catch (Exception e) {
-				ResultSource2.TrySetException(e);
+				Completion.TrySetException(e);
 				// The result source is failed first so the caller sees the error even though the
 				// exception is also rethrown to the visitor.
 				throw;
@@ -131,7 +131,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			Buffer = buffer;
 			CancellationToken = cancellationToken;
 			Timeout = timeout;
-			ResultSource2 = resultSource;
+			Completion = resultSource;
 			Owner = owner;
 		}
 
@@ -145,7 +145,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			Owner = null;
 		}
 
-		public CallOptions GetResultState() => CompletionStatus.Cancelled;
+		public CallOptions GetStatus() => CompletionStatus.Cancelled;
 	}
 
 	private const string ChannelTypeName = nameof(TlsDataFlowChannel);
@@ -317,7 +317,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	}
 
 	public virtual Task<int> WriteAsync(ArraySegment<byte> data) =>
-		WriteAsync(new RecordPayload(data, ContentType.ApplicationData),
+		SendAsync(new RecordPayload(data, ContentType.ApplicationData),
 			Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None, false);
 
 	/// <summary>
@@ -355,7 +355,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 		}
 	}
 
-	public virtual Task<int> SendAsync(ArraySegment<byte> buffer) {
+	public virtual Task<int> ReadAsync(ArraySegment<byte> buffer) {
 		ThrowIfDisposed();
 
 		// An empty buffer completes at once with 0 and never reaches the actor.
@@ -376,7 +376,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 		await TaskExtensions2.WithTimeout2(pending, _Timeouts.ReceiveTimeout).ConfigureAwait(false);
 	}
 
-	public virtual async Task VisitAsync(IReceivedRecord receivedMessage) {
+	public virtual async Task AcceptVisitor(IFlight receivedMessage) {
 		ThrowIfDisposed();
 		ThrowIfNotStarted();
 
@@ -384,22 +384,22 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			throw new ArgumentNullException(nameof(receivedMessage));
 
 		// An abort request completes with -1 and skips all payload handling.
-		if (receivedMessage.Request.RequestType == DataRequestKind.Abort) {
-			receivedMessage.Request.PushValue(-1);
+		if (receivedMessage.Flight.RequestType == DataRequestKind.Abort) {
+			receivedMessage.Flight.PushValue(-1);
 			return;
 		}
 
-		BufferedFlight flight = receivedMessage.Flight;
+		BufferedFlight flight = receivedMessage.Owner;
 		// Remembered so that the next receive request is created with the same awaiting-input
 		// state.
 		_AwaitingInput = flight.IsAwaitingInput;
 		Exception error = null;
 		try {
 			_State.HasActivity = true;
-			Segment<byte> payload = receivedMessage.Payload;
+			Segment<byte> payload = receivedMessage.LastPayload;
 			int result = 0;
 
-			if (receivedMessage.ContentType == ContentType.ApplicationData) {
+			if (receivedMessage.RecordType == ContentType.ApplicationData) {
 				// Empty application data carries nothing for the reader, so the flight is posted
 				// again as a new read instead of completing it.
 				if (payload.IsEmpty) {
@@ -411,7 +411,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 				EnqueueBuffer(payload);
 				// When the request has a buffer but nothing has been read yet and data is
 				// buffered, the result is 1 instead of the byte count.
-				result = ShouldSkipRead(flight, result) ? 1 : ReadAvailableBytes(receivedMessage.Request.Data);
+				result = ShouldSkipRead(flight, result) ? 1 : ReadAvailableBytes(receivedMessage.Flight.Data);
 				flight.Dispatch();
 			} else {
 				result = GetFlightResult(flight);
@@ -436,7 +436,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			await HandleErrorAsync(error, flight.Buffer, null).ConfigureAwait(false);
 	}
 
-	public virtual async Task VisitAsync(IProtocolPeer sendMessage) {
+	public virtual async Task AcceptVisitor(IProtocolPeer sendMessage) {
 		ThrowIfDisposed();
 		ThrowIfNotStarted();
 
@@ -456,7 +456,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			await HandleErrorAsync(error, request.Buffer, null).ConfigureAwait(false);
 	}
 
-	public virtual async Task VisitAsync(IChannelMessage message) {
+	public virtual async Task AcceptVisitor(IAsyncStep message) {
 		ThrowIfDisposed();
 		ThrowIfNotStarted();
 		Exception error = null;
@@ -489,7 +489,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	/// The shutdown write uses the shared shutdown result so ShutdownAsync callers see its outcome.
 	/// If posting fails, shutdown is completed here because no request will run to mark it.
 	/// </summary>
-	public virtual Task<int> WriteAsync(RecordPayload payload, Optional<ChannelStateBase> schedule, Optional<ChannelStateBase> nextSchedule, bool isShutdown) {
+	public virtual Task<int> SendAsync(RecordPayload payload, Optional<ChannelStateBase> schedule, Optional<ChannelStateBase> nextSchedule, bool isShutdown) {
 		ThrowIfDisposed();
 		ThrowIfStopped();
 
@@ -511,17 +511,17 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 		}
 	}
 
-	public Task<int> WriteAsync(RecordPayload payload, Optional<ChannelStateBase> schedule, Optional<ChannelStateBase> nextSchedule) =>
-		WriteAsync(payload, schedule, nextSchedule, false);
+	public Task<int> SendAsync(RecordPayload payload, Optional<ChannelStateBase> schedule, Optional<ChannelStateBase> nextSchedule) =>
+		SendAsync(payload, schedule, nextSchedule, false);
 
-	public virtual Task<int> WaitForDataAsync(HandshakeMode mode) => WaitForDataAsync(mode, _Timeouts.ConnectTimeout);
+	public virtual Task<int> ReceiveAsync(HandshakeMode mode) => ReceiveAsync(mode, _Timeouts.ConnectTimeout);
 
-	public Task<int> WaitForDataAsync(HandshakeMode mode, TimeSpan timeout) {
+	public Task<int> ReceiveAsync(HandshakeMode mode, TimeSpan timeout) {
 		ThrowIfDisposed();
 		return EnqueueReceiveAsync(Segment<byte>.Empty, mode, CancellationToken.None, timeout);
 	}
 
-	public virtual async Task<CallOptions> GetRecordAsync() {
+	public virtual async Task<CallOptions> GetResultAsync() {
 		CallOptions result = null;
 		ThrowIfDisposed();
 		ThrowIfNotStarted();
@@ -539,7 +539,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	/// A replaced schedule is disposed only when no send can still use it; otherwise the current
 	/// send is cancelled.
 	/// </summary>
-	public virtual Task ProcessScheduleAsync(Optional<ChannelStateBase> schedule) {
+	public virtual Task ProcessAsync(Optional<ChannelStateBase> schedule) {
 		return PostAsync(() => {
 			if (_Schedule.HasValue) {
 				if (_Handlers.Count == 0 || _CurrentSendRequest == null)
@@ -569,6 +569,8 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	}
 
 	public string ChannelNameValue => ChannelTypeName;
+
+	Hook<AsyncResult<IVisitable>> IVisitor.Outputs => _ActorNode;
 
 	public ITargetNode<AsyncResult<IVisitable>> ActorNodeView {
 		get {
@@ -1033,7 +1035,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 			}
 		} finally {
 			// The current send request is cleared once its own message is handled, so
-			// ProcessScheduleAsync does not cancel a finished request.
+			// ProcessAsync does not cancel a finished request.
 			if (_CurrentSendRequest != null && _CurrentSendRequest.Id == request.Id)
 				_CurrentSendRequest = null;
 		}

@@ -157,6 +157,13 @@ namespace Rebex.Utils.Functional
             }
         }
 
+        /// <summary>The function that awaits the given one's task and drops any exception of either.</summary>
+        public static Func<T1, T2, Task> ToTaskExceptionGuardFunc<T1, T2>(this Func<T1, T2, Task> func)
+        {
+            if (func == null) throw new ArgumentNullException(nameof(func));
+            return (arg1, arg2) => WithTaskExceptionGuard(() => func(arg1, arg2));
+        }
+
         /// <summary>Awaits the task the function gives for the argument and drops any exception of either.</summary>
         public static Task WithTaskExceptionGuard<TArg>(Func<TArg, Task> func, TArg arg) => WithTaskExceptionGuard(() => func(arg));
     }
