@@ -14,4 +14,7 @@ internal static class SecureMemory
 
 		Array.Clear(data.Array, data.Offset, data.Count);
 	}
+
+	/// <summary>Gives up a buffer that held received plaintext: it is wiped.</summary>
+	public static void Release(Segment<byte> data) => Clear(data);
 }
