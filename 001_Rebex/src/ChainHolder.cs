@@ -1,24 +1,24 @@
 using Rebex.Security.Certificates;
 
 /// <summary>
-/// The certificate chains of a connection: the one the peer sent and the one this end sent.
+/// The certificate chains of one TLS connection: the peer's chain (on a server, the client's
+/// certificates) and this side's own chain. Either may be absent.
 /// </summary>
 internal class ChainHolder
 {
-	private readonly Optional<CertificateChain> remoteChain;
-	private readonly Optional<CertificateChain> localChain;
-
-	public ChainHolder(Optional<CertificateChain> remoteChain, Optional<CertificateChain> localChain)
+	public ChainHolder(Optional<CertificateChain> peerChain, Optional<CertificateChain> localChain)
 	{
-		this.remoteChain = remoteChain ?? Optional<CertificateChain>.None;
-		this.localChain = localChain ?? Optional<CertificateChain>.None;
+		wof = peerChain ?? Optional<CertificateChain>.None;
+		wog = localChain ?? Optional<CertificateChain>.None;
 	}
 
-	/// <summary>The chain the peer sent.</summary>
-	public Optional<CertificateChain> wof => remoteChain;
+	/// <summary>The peer's chain.</summary>
+	public Optional<CertificateChain> wof { get; }
 
-	/// <summary>The chain this end sent.</summary>
-	public Optional<CertificateChain> wog => localChain;
+	/// <summary>This side's own chain.</summary>
+	public Optional<CertificateChain> wog { get; }
 
-	public Optional<CertificateChain> Chain => localChain;
+	public Optional<CertificateChain> ClientCertificateChain => wof;
+
+	public Optional<CertificateChain> Chain => wog;
 }
