@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 /// <summary>
 /// A two-way byte channel (a socket, or a layer such as TLS over one): it reads, writes, shuts
@@ -6,4 +7,9 @@ using System;
 /// </summary>
 internal interface ChannelBase : IChannelReader, IChannelLifetime, IDisposable, IAsyncDisposable, IAsyncDisposableChannel
 {
+	Task<int> xot(ArraySegment<byte> buffer) => WriteAsync(buffer);
+
+	Task<int> xoq(ArraySegment<byte> buffer) => ReadAsync(buffer);
+
+	Task xou() => ShutdownAsync();
 }

@@ -2,10 +2,10 @@ using System;
 using System.Threading.Tasks;
 
 /// <summary>
-/// The receiving side of a TLS channel: ReceiveAsync asks it to receive (or, in KeyUpdate mode, to
-/// update its keys), within the connect timeout or the given one.
+/// The receiving side of a TLS channel: it reads the received data, and ReceiveAsync asks it to
+/// receive (or, in KeyUpdate mode, to update its keys), within the connect timeout or the given one.
 /// </summary>
-internal interface IMessageReceiver : IAsyncDisposable
+internal interface IMessageReceiver : IAsyncDisposableChannel
 {
 	Task<int> ReceiveAsync(HandshakeMode mode);
 

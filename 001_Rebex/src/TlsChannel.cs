@@ -78,36 +78,36 @@ internal class TlsChannel :
         return handshake.SendMessage(handshakeSettings);
     }
 
-    public async Task<int> WriteAsync(HandshakeMode mode)
+    public async Task<int> ReceiveAsync(HandshakeMode mode)
     {
         ThrowIfDisposed();
         // Writes wait for the handshake to finish. If the handshake task faults or is cancelled,
         // this await rethrows and nothing is written.
         await handshake.Completion.ConfigureAwait(false);
-        return await receiver.WriteAsync(mode).ConfigureAwait(false);
+        return await receiver.ReceiveAsync(mode).ConfigureAwait(false);
     }
 
-    public async Task<int> WriteAsync(HandshakeMode mode, TimeSpan timeout)
+    public async Task<int> ReceiveAsync(HandshakeMode mode, TimeSpan timeout)
     {
         ThrowIfDisposed();
         await handshake.Completion.ConfigureAwait(false);
-        return await receiver.WriteAsync(mode, timeout).ConfigureAwait(false);
+        return await receiver.ReceiveAsync(mode, timeout).ConfigureAwait(false);
     }
 
-    public virtual async Task<int> ReceiveBytesAsync(ArraySegment<byte> buffer)
+    public virtual async Task<int> ReadAsync(ArraySegment<byte> buffer)
     {
         ThrowIfDisposed();
         // Reads also wait for the handshake, so data is never read from the receiver before keys
         // are in place.
         await handshake.Completion.ConfigureAwait(false);
-        return await receiver.ReceiveBytesAsync(buffer).ConfigureAwait(false);
+        return await receiver.ReadAsync(buffer).ConfigureAwait(false);
     }
 
-    public virtual async Task<int> SendBytesAsync(ArraySegment<byte> buffer)
+    public virtual async Task<int> WriteAsync(ArraySegment<byte> buffer)
     {
         ThrowIfDisposed();
         await handshake.Completion.ConfigureAwait(false);
-        return await sender.SendBytesAsync(buffer).ConfigureAwait(false);
+        return await sender.WriteAsync(buffer).ConfigureAwait(false);
     }
 
     public virtual async Task ShutdownAsync()

@@ -603,8 +603,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             // Before securing, the lower-layer channel is used directly and bounded by Timeout;
             // once secured, the TLS channel applies its own timeouts.
             Task task = _tlsChannel.aeg
-                ? _tlsChannel.ssk().xot((ArraySegment<byte>)segment)
-                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xot((ArraySegment<byte>)segment), Timeout);
+                ? _tlsChannel.ssk().xoq((ArraySegment<byte>)segment)
+                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xoq((ArraySegment<byte>)segment), Timeout);
             return AsyncResults.fxo(callback, state, task);
         }
         catch (InternalTlsException ex)
@@ -631,8 +631,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         try
         {
             Task task = _tlsChannel.aeg
-                ? _tlsChannel.ssk().xoq((ArraySegment<byte>)segment)
-                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xoq((ArraySegment<byte>)segment), Timeout);
+                ? _tlsChannel.ssk().xot((ArraySegment<byte>)segment)
+                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xot((ArraySegment<byte>)segment), Timeout);
             return AsyncResults.fxo(callback, state, task);
         }
         catch (InternalTlsException ex)
