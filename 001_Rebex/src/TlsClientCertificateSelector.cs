@@ -24,7 +24,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     this.parameters = parameters;
   }
 
-  public override Optional<CertificateChain> SelectCertificateChain(Segment<DistinguishedName> issuers)
+  public override Optional<CertificateChain> SelectByAuthorities(Segment<DistinguishedName> issuers)
   {
     CertificateChain certificateChain = parameters.ixf.qxh(socket, issuers.thh());
     bool flag = certificateChain != null && certificateChain.LeafCertificate != null;
@@ -33,7 +33,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     return Optional<CertificateChain>.fsk;
   }
 
-  public override Segment<CertificateEntry> GetSupportedSignatures(CertificateChain chain)
+  public override Segment<CertificateEntry> GetCertificateEntries(CertificateChain chain)
   {
     return ymd(chain, parameters.ixp);
   }
@@ -43,7 +43,7 @@ internal class TlsClientCertificateSelector : SettingsStore
   /// only the leaf, then any leaf whose scheme is known and passes the yma check. Returns empty
   /// when no chain qualifies.
   /// </summary>
-  public override Optional<CertificateChain> FilterCertificateChains(Segment<CertificateChain> chains, Segment<SignatureScheme> signatureSchemes, Segment<SignatureScheme> certificateSchemes)
+  public override Optional<CertificateChain> SelectChain(Segment<CertificateChain> chains, Segment<SignatureScheme> signatureSchemes, Segment<SignatureScheme> certificateSchemes)
   {
     SignatureScheme[] localSchemes = TlsCapabilityExtensions.GetSignatureAlgorithms(parameters);
     // Local schemes intersected with the schemes the peer offered. Each link's scheme is checked
@@ -120,14 +120,14 @@ internal class TlsClientCertificateSelector : SettingsStore
     return supported.thl((SignatureScheme candidate) => candidate == signatureScheme);
   }
 
-  public override HashAlgorithmType CreateSignature(CertificateChain chain, ServerName2 serverName)
+  public override HashAlgorithmType ValidateCertificateChain(CertificateChain chain, ServerName2 serverName)
   {
     this.ylp();
     string name = serverName.HasHostName ? (string)serverName : null;
     return parameters.ixb.wez(socket, name, chain);
   }
 
-  public override Segment<DistinguishedName> GetDistinguishedNames(ServerName2 serverName)
+  public override Segment<DistinguishedName> ymk(ServerName2 serverName)
   {
     this.ylp();
     // A null list of names is sent as an empty list, never as null.

@@ -54,6 +54,11 @@ namespace Rebex.Security.Certificates
 
 		public byte[] GetRawCertData() => _certificate.RawData;
 
+		public string GetSubjectName() => _certificate.Subject;
+
+		/// <summary>Whether the certificate is self-issued (its issuer is its subject), as a root's is.</summary>
+		internal bool vjm => _certificate.SubjectName.RawData.AsSpan().SequenceEqual(_certificate.IssuerName.RawData);
+
 		public PublicKeyInfo GetPublicKeyInfo() => new PublicKeyInfo(_certificate.PublicKey.ExportSubjectPublicKeyInfo());
 
 		public X509Certificate2 ToX509Certificate2() => _certificate;
