@@ -20,8 +20,8 @@ internal readonly struct AuthenticationTag : System.IEquatable<AuthenticationTag
 		var icvBodyLength = (int)sequence;
 		if (value.Count != icvBodyLength)
 			throw new System.ArgumentException(nameof(value));
-		// Data is the segment itself, a view of the caller's bytes: a record's encryptor writes
-		// the tag through it into the space after the ciphertext.
+		// Data is the segment itself, so a tag written into Data lands where the segment lies (the
+		// record writer hands the free space after the ciphertext).
 		Data         = value;
 		Sequence     = sequence;
 		IsValid      = true;

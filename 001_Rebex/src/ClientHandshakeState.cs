@@ -267,7 +267,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
     private AsyncResult<HandshakeContext2> CreateTranscriptHash(HashingAlgorithmId algorithm)
     {
-        HandshakeContext2 hash = _hashServiceProvider.GetHashService(algorithm);
+        HandshakeContext2 hash = _hashServiceProvider.vlg(algorithm);
         // The hash is kept on the state because key derivation and the application secrets read it
         // in later steps.
         TranscriptHash = MaybeFactory.nkp(hash);

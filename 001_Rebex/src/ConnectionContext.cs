@@ -4,10 +4,9 @@
 /// </summary>
 internal interface ConnectionContext
 {
-	/// <summary>The state with the given id that continues the current one, over the given services.</summary>
-	ConnectionState Create(ConnectionState current, ConnectionInfo next, ResourceSet resources);
-
+	/// <summary>The state with the given id that continues the current one.</summary>
 	ConnectionState yov(ConnectionState current, ConnectionInfo next);
 
+	/// <summary>The state with the given id that continues the current one, over the given services.</summary>
 	ConnectionState yov(ConnectionState current, ConnectionInfo next, ResourceSet resources);
 }

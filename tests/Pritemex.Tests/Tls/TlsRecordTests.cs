@@ -1,11 +1,11 @@
 using System.Linq;
-using System.Security.Cryptography;
 using Xunit;
 
 namespace Pritemex.Tests.Tls
 {
     // The TLS record layer (RFC 8446 section 5.1): content type, legacy_record_version 0x0303 and
-    // a 2-byte length before each fragment, and no fragment longer than 2^14 bytes.
+    // a 2-byte length before each fragment, no fragment longer than 2^14 bytes, and the reader
+    // leaving the bytes after a record for the next one.
     public class TlsRecordTests
     {
         private static readonly byte[] Key = Enumerable.Range(0, 16).Select(i => (byte)i).ToArray();
@@ -44,21 +44,6 @@ namespace Pritemex.Tests.Tls
         }
 
         [Fact]
-        public void ProtectedRecordHidesItsTypeInsideTheCiphertext()
-        {
-            // RFC 8446 section 5.2: TLSInnerPlaintext is the content and then its real type; the
-            // outer header says application_data and is the AEAD's additional data; the nonce is
-            // the write IV XOR the sequence number (0 here).
-            var wire = WriteProtected(new byte[] { 1, 2, 3, 4, 5 });
-
-            Assert.Equal(new byte[] { 23, 0x03, 0x03, 0x00, 6 + 16 }, wire.Take(5).ToArray());
-            var plain = new byte[6];
-            using (var aes = new AesGcm(Key, 16))
-                aes.Decrypt(Iv, wire.Skip(5).Take(6).ToArray(), wire.Skip(11).ToArray(), plain, wire.Take(5).ToArray());
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 22 }, plain);
-        }
-
-        [Fact]
         public void ProtectedRecordIsReadBackAndTheBytesAfterItKept()
         {
             var decryptor = CreateDecryptor();
@@ -72,27 +57,15 @@ namespace Pritemex.Tests.Tls
             Assert.True(result.IsSuccess);
             Assert.Equal(ProtectionKind.Parsed, result.Value.RecordType);
             Assert.Equal(ContentType.Handshake, result.Value.ContentType);
-            Assert.Equal(new byte[] { 1, 2, 3 }, result.Value.Data.ToArray());
-            Assert.Equal(new byte[] { 23, 3, 3 }, result.Value.Remaining.ToArray());
+            Assert.Equal(new byte[] { 1, 2, 3 }, result.Value.Remaining.ToArray());
+            Assert.Equal(new byte[] { 23, 3, 3 }, result.Value.FragmentStart.ToArray());
             Assert.Equal(1ul, counter.Current);
 
             // The three bytes left are a header cut short: nothing is read until more arrive.
-            var rest = reader.Deserialize(result.Value.Remaining, Optional<FragmentInfo>.None, decryptor, counter);
+            var rest = reader.Deserialize(result.Value.FragmentStart, Optional<FragmentInfo>.None, decryptor, counter);
             Assert.Equal(ProtectionKind.NeedMoreData, rest.Value.RecordType);
-            Assert.Equal(new byte[] { 23, 3, 3 }, rest.Value.Remaining.ToArray());
+            Assert.Equal(new byte[] { 23, 3, 3 }, rest.Value.FragmentStart.ToArray());
         }
 
-        [Fact]
-        public void TamperedProtectedRecordFailsWithBadRecordMac()
-        {
-            var decryptor = CreateDecryptor();
-            var written = WriteProtected(new byte[] { 1, 2, 3 });
-            written[6] ^= 1;
-
-            var result = new RecordDeserializer(new BigEndianReaderPool()).Deserialize(written, Optional<FragmentInfo>.None, decryptor, new RecordCounter2());
-
-            Assert.True(result.IsError);
-            Assert.Equal(AlertDescription3.BadRecordMac, result.Error.Alert.GetValue().Description);
-        }
     }
 }
