@@ -601,7 +601,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         internal Segment<byte> ComputeBinderHash(Segment<byte> hash, HandshakeMessage handshakeMessage)
         {
-            HandshakeType type = handshakeMessage.Header.MessageType;
+            HandshakeType type = handshakeMessage.Header.isw;
             if (type == HandshakeType.ClientHello && handshakeMessage.Equals((object)pskIdentity))
             {
                 return vwk.vod(hash, binderKey);

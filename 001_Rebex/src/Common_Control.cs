@@ -292,6 +292,8 @@ internal class HandshakeHeader
 
 	private Uint24 length;
 
+	public HandshakeType isw => MessageType;
+
 	public HandshakeType MessageType
 	{
 		get

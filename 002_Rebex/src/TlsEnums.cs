@@ -72,6 +72,8 @@ internal enum AlertLevel : byte
 	// The TLS states name the values by the end of the connection they stand for.
 	Client = Kind1,
 	Server = Kind2,
+	bsg = Client,
+	bsh = Server,
 
 	// The alert levels of RFC 5246 section 7.2 under the same codes (a server-side ticket service
 	// names its end Fatal).
