@@ -4,4 +4,5 @@
 /// </summary>
 internal interface Digest
 {
+	void HandleExtension(ConnectionSettings settings);
 }

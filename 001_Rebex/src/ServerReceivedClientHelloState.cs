@@ -47,7 +47,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
     protected override AsyncResult<StateTransition> ProcessMessage(EntryNewStateMessage message) {
         return from transition in base.ProcessMessage(message)
                let clientHello = GetOutgoingMessages<ClientHelloMessage>().Last()
-               from result in HandleMessage(clientHello)
+               from result in ond(clientHello)
                select result;
     }
     protected override AsyncResult<StateTransition> ProcessMessage(ClientHelloMessage clientHello) {
@@ -130,7 +130,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
         if (modesExtensions.Count != 1) return ErrorFactory.HandshakeFailure("ServerReceivedClientHelloState/trySelectPskSessionTicket - " + PskKeyExchangeModesCountMessage);
         var keyExchangeModes = modesExtensions.Single().As<PskKeyExchangeModesExtension>();
         var pskExtension = pskExtensions.Single().As<PreSharedKeyExtension>();
-        var hashAlgorithm = this.hashService.GetHashAlgorithm(cipherSuite);
+        var hashAlgorithm = this.hashService.GetHashAlgorithmId(cipherSuite);
         var offeredPsks = pskExtension.Psks;
         // Identities are scanned in the client's order and the first one that yields a usable
         // ticket wins. The index keeps the identity paired with the binder at the same position in
@@ -147,7 +147,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
         // again.
         return Enumerables.Select(candidate is object ? candidate : Optional<OfferedPsk>.None, psk => {
             this.pskTicketService.RemoveTicket(psk.SessionTicket.NewSessionTicket.Ticket);
-            if (psk.SessionTicket.SessionData.ServerNames.Intersect(serverNames.Names).Any()) return psk;
+            if (psk.SessionTicket.SessionData.PeerCertificates.Intersect(serverNames.Names).Any()) return psk;
             return null;
         });
     }
@@ -191,8 +191,8 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
         // Observers are notified before the negotiated message is built, and the expected chain
         // and alias are read back from the settings afterwards.
         var settings = CreateConnectionSettings(sniExtension, alpnExtension, psk);
-        clientHelloNotifyService.Notify(settings);
-        var message = new ServerNegotiatedParamsMessage(version, cipherSuite, hashService.GetHashAlgorithm(cipherSuite), keyShare.OfferedShares, psk, signatureAlgorithms, signatureAlgorithmsCert, startMessage, sniExtension, settings.ExpectedChain, settings.Alias);
+        clientHelloNotifyService.HandleExtension(settings);
+        var message = new ServerNegotiatedParamsMessage(version, cipherSuite, hashService.GetHashAlgorithmId(cipherSuite), keyShare.OfferedShares, psk, signatureAlgorithms, signatureAlgorithmsCert, startMessage, sniExtension, settings.ExpectedChain, settings.Alias);
         return new StateTransition(StateFactory.yov(this, ConnectionInfo.ServerNegotiated, MessageFlags), message);
     }
     private static ConnectionSettings CreateConnectionSettings(Optional<ServerNameExtension> sniExtension, Optional<AppLayerProtocolNegotiationExtension> alpnExtension, Optional<OfferedPsk> psk) {
@@ -233,14 +233,14 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
             new SupportedVersionsExtension(ProtocolVersion.Tls13, HandshakeType.ServerHello),
             new KeyShareHelloRetryRequestExtension(namedGroup)
         });
-        return ErrorFactory.UnexpectedMessage();
+        return ErrorFactory.UnexpectedMessage(null);
     }
     /// <summary>
     /// The binders are computed with the hash of the suite fixed by the retry, and the hash
     /// provider is disposed once they are computed.
     /// </summary>
     private AsyncResult<ClientHelloMessage> CalculateBinders(ClientHelloMessage clientHello, CipherSuite cipherSuite) {
-        var hashAlgorithm = hashService.GetHashAlgorithm(cipherSuite);
+        var hashAlgorithm = hashService.GetHashAlgorithmId(cipherSuite);
         using (var hashProvider = hashService.CreateHashProvider(hashAlgorithm)) {
             return clientHello.CalculateBinders(hashProvider);
         }
