@@ -67,6 +67,32 @@ namespace Pritemex.Tests.Tls
 			Assert.False(inner.InnerCompletion.IsCompleted);
 		}
 
+		// A processor passes an error on as it is, without running its handler, and makes its
+		// output of every value; the linked node gets both, in order.
+		[Fact]
+		public async Task ProcessorPassesErrorsOnAndTransformsValues()
+		{
+			int calls = 0;
+			var processor = new DataflowProcessor<int, int, Unit>((item, state) =>
+			{
+				calls++;
+				return Task.FromResult(OutputBuilder.CreateSingle<AsyncResult<int>, Unit>(state, DeferredExtensions.fou(item.Value * 2)));
+			});
+			var received = new List<AsyncResult<int>>();
+			var sink = new AsyncActionNode<AsyncResult<int>>((item, options) => { received.Add(item); return Task.CompletedTask; }, Defaults2.Sink, DefaultFilters.FilterDefaults<AsyncResult<int>>.AcceptAll);
+			processor.LinkTo(sink);
+
+			await processor.SendAsync(ErrorFactory.IllegalParameter("bad"), CompletionStatus.Pending);
+			await processor.SendAsync(21, CompletionStatus.Pending);
+			processor.CompleteNode();
+			await sink.InnerCompletion.WaitAsync(TimeSpan.FromSeconds(10));
+
+			Assert.Equal(1, calls);
+			Assert.Equal(2, received.Count);
+			Assert.Equal(AlertDescription3.IllegalParameter, received[0].Error.Alert.GetValue().Description);
+			Assert.Equal(42, received[1].Value);
+		}
+
 		// The handshake steps are chained in query syntax: the first error ends the chain, is the
 		// result, and no later step runs.
 		[Fact]
