@@ -59,7 +59,7 @@ internal static class HandshakeFlow
 		{
 			// With a pending header the deserializer continues that message; otherwise, or on the
 			// first call, it starts reading a new one from the buffer.
-			messagesData = ((messagesData != null) ? messagesData.Header.ssp((HandshakeHeader messageData) => deserializer.shb(buffer, messageData), () => deserializer.sgy(buffer)) : deserializer.sgy(buffer));
+			messagesData = ((messagesData != null) ? messagesData.Header.ssp((HandshakeHeader messageData) => deserializer.Deserialize(buffer, messageData), () => deserializer.Parse(buffer)) : deserializer.Parse(buffer));
 			bool handled = messagesData.Message.ssp(delegate(HandshakeMessage hsm)
 			{
 				LogMessage(log, hsm);
