@@ -604,10 +604,10 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             HandshakeType type = handshakeMessage.Header.isw;
             if (type == HandshakeType.ClientHello && handshakeMessage.Equals((object)pskIdentity))
             {
-                return vwk.vod(hash, binderKey);
+                return SegmentExtensions.Concat(hash, binderKey);
             }
 
-            return vwk.vod(hash, message.EncodedBytes);
+            return SegmentExtensions.Concat(hash, message.EncodedBytes);
         }
     }
 

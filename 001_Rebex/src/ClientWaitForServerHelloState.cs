@@ -96,7 +96,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
             let @group = keys.KeyShareEntries.Match(share => share.ServerShare.Group, () => NamedGroup.None)
             let logged = LogPskResumption(keys, version, @group, cipherSuite)
             from cipherStored in StoreTlsCipher(version, @group, cipherSuite)
-            select new StateTransition(StateFactory.CreateState(this, ConnectionInfo.WaitForEncryptedExtensions, MessageFlags));
+            select new StateTransition(StateFactory.yov(this, ConnectionInfo.WaitForEncryptedExtensions, MessageFlags));
     }
 
     protected virtual AsyncResult<StateTransition> HandleHelloRetryRequest(ServerHelloMessage helloRetryRequest)
@@ -507,21 +507,21 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
 
         // Binders for the retry hello cover the earlier client hello followed by the retry
         // request, in that order.
-        Segment<byte> transcript = Segments.Concat<byte>(clientHello.EncodedBytes, helloRetryRequest.EncodedBytes);
+        Segment<byte> transcript = SegmentExtensions.Concat<byte>(clientHello.EncodedBytes, helloRetryRequest.EncodedBytes);
         return PskExtensionFactory.ComputeBinders(retryHello, tickets, preSharedKey.Psks.Identities, transcript, m_binderEntryService);
     }
 
     private AsyncResult<Unit> StoreSessionTickets(Optional<PskTicketWithKeySchedule> pskIdentity)
     {
         // Holds zero or one ticket, depending on whether the server chose a PSK.
-        SessionTickets = Enumerables.ToEnumerable(pskIdentity, ticket => ticket.SessionTicket);
+        SessionTickets = Enumerables.Map(pskIdentity, ticket => ticket.SessionTicket);
         return Unit.Value;
     }
 
     private AsyncResult<Unit> StoreTlsCipher(ProtocolVersion version, NamedGroup group, CipherSuite cipherSuite)
     {
         TlsCipher cipher = TlsHelpers.CreateCipher(version, group, cipherSuite);
-        m_tlsConnectionInfo.Cipher = cipher;
+        m_tlsConnectionInfo.vej = cipher;
         return Unit.Value;
     }
 

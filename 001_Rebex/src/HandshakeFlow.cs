@@ -123,7 +123,7 @@ internal static class HandshakeFlow
 	{
 		if (messagesData != null && !messagesData.RawBytes.kro)
 		{
-			return vwk.vod(messagesData.RawBytes, rec.Remaining);
+			return SegmentExtensions.Concat(messagesData.RawBytes, rec.Remaining);
 		}
 		return rec.Remaining;
 	}

@@ -36,12 +36,12 @@ internal static class PskExtensionFactory
 	{
 		// Every binder is computed over the same transcript: the prefix followed by the hello's
 		// binder bytes.
-		Segment<byte> transcriptHash = SegmentHelper.Concat<byte>(transcriptPrefix, clientHello.BinderBytes);
+		Segment<byte> transcriptHash = SegmentExtensions.Concat<byte>(transcriptPrefix, clientHello.BinderBytes);
 
 		// Binders are produced in ticket order, so they line up one to one with the identities
 		// only if both come from the same ticket order.
 		BinderResult[] binders = tickets
-			.Select(t => new Pair<BinderSecret, HashingAlgorithmId>(t.KeyScheduleResult.Keys.BinderKey, t.RequiredHashAlgorithmId))
+			.Select(t => new Pair<BinderSecret, HashingAlgorithmId>(t.KeyScheduleResult.Keys.PrivateKey, t.RequiredHashAlgorithmId))
 			.Select(p => binderCalculator.ComputeBinder((Secret)p.First, transcriptHash, p.Second))
 			.ToArray();
 
