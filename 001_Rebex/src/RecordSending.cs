@@ -21,7 +21,7 @@ internal static class RecordSending
                 // Logging happens before the send checks, so a request that fails them is still
                 // logged.
                 LogSentRecord(log, request);
-                ProtocolVersion version = RecordSendChecks.CheckSendDataRequest(request, channelSettings);
+                ProtocolVersion version = TlsConvert.CheckSendDataRequest(request, channelSettings);
                 return DeferredExtensions.Map<SerializedRecord, SendRequest>(
                     recordSerializer.Serialize(request.Data, request.Status, version, request.Chunks, request.Destination),
                     serialized => request.WithBuffer(serialized.Payload));

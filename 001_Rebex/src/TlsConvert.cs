@@ -16,7 +16,7 @@ internal
 		// The first version is returned only when both conditions hold; any other combination gets
 		// the second.
 		if
-			(sendDataRequest.Request.jad &&
+			(sendDataRequest.Request.IsEarlyData &&
 			 settings.mws == AlertLevel.bsg)
 		{
 			return ProtocolVersion.lhw;
