@@ -111,7 +111,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         provider = vfsProvider;
         this.pathMapping = pathMapping;
         identified = provider as IIdentified;
-        aliasRootNode = vfsProvider.GetRootNode();
+        aliasRootNode = vfsProvider.Root();
         linkedRoot = new LinkedFolderNode(aliasRootNode, pathMapping.AliasPath.Name, null, this);
         callDepth = new ReentrancyCounter<int>(() => 0);
         handlers = new EventHandlerRegistry();
@@ -160,7 +160,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         }
     }
 
-    public virtual T ReadValue<T>(object target, string name)
+    public virtual T ReadExtendedProperty<T>(object target, string name)
     {
         ThrowIfDisposed();
         // Mount-source translation is applied before the store sees the target. A target that is
@@ -168,18 +168,18 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         VfsNode source = VfsNodeExtensions.GetMountSource(target as VfsNode);
         // The cast throws InvalidCastException when the inner provider does not implement
         // IPropertyStore.
-        return Guard(() => ((IPropertyStore)Provider).ReadValue<T>(source, name));
+        return Guard(() => ((IPropertyStore)Provider).ReadExtendedProperty<T>(source, name));
     }
 
-    public virtual void WriteValue<T>(object target, string name, T value)
+    public virtual void WriteExtendedProperty<T>(object target, string name, T value)
     {
         ThrowIfDisposed();
         VfsNode source = VfsNodeExtensions.GetMountSource(target as VfsNode);
         // ToFunc turns the void call into a function so it can pass through Guard.
-        Guard(FuncUtils.ToFunc(() => ((IPropertyStore)Provider).WriteValue<T>(source, name, value)));
+        Guard(FuncUtils.ToFunc(() => ((IPropertyStore)Provider).WriteExtendedProperty<T>(source, name, value)));
     }
 
-    public virtual DirectoryNode OpenReader(string name, Attachment parent, PropertyStore properties)
+    public virtual DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore properties)
     {
         ThrowIfDisposed();
         return Guard(() =>
@@ -187,29 +187,29 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             // The parent is translated to its mount target before the inner call. MapChild still
             // receives the original alias parent so the result is re-parented on the alias side.
             Attachment target = ResolveTarget(parent);
-            DirectoryNode node = Provider.OpenReader(name, target, properties);
+            DirectoryNode node = Provider.CreateDirectoryNode(name, target, properties);
             return (DirectoryNode)MapChild(node, parent);
         });
     }
 
-    public virtual DirectoryHandle OpenWriter(string name, Attachment parent, PropertyStore properties)
+    public virtual DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore properties)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             Attachment target = ResolveTarget(parent);
-            DirectoryHandle node = Provider.OpenWriter(name, target, properties);
+            DirectoryHandle node = Provider.CreateFileNode(name, target, properties);
             return (DirectoryHandle)MapChild(node, parent);
         });
     }
 
-    public virtual Attachment GetNode(string name, Attachment parent, PropertyStore properties)
+    public virtual Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore properties)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             Attachment target = ResolveTarget(parent);
-            Attachment node = Provider.GetNode(name, target, properties);
+            Attachment node = Provider.CreateFolderEntry(name, target, properties);
             return (Attachment)MapChild(node, parent);
         });
     }
@@ -225,34 +225,34 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         disposed = true;
     }
 
-    public virtual IEnumerable<VfsNode> EnumerateNodes(IEnumerable<NodePath> paths)
+    public virtual IEnumerable<VfsNode> GetChildren(IEnumerable<NodePath> paths)
     {
         ThrowIfDisposed();
         // ToArray forces the query and the node mapping, so the caller gets a fixed snapshot
         // instead of a sequence that re-runs against the inner provider.
-        return Guard(() => MapNodes<VfsNode>(paths, ((INodeQuery)Provider).EnumerateNodes)).ToArray();
+        return Guard(() => MapNodes<VfsNode>(paths, ((INodeQuery)Provider).GetChildren)).ToArray();
     }
 
-    public IEnumerable<T> EnumerateNodes<T>(IEnumerable<NodePath> paths) where T : class, VfsNode
+    public IEnumerable<T> GetChildren<T>(IEnumerable<NodePath> paths) where T : class, VfsNode
     {
         ThrowIfDisposed();
         // Cast<T> throws InvalidCastException if MapNode returns a node that is not a T.
-        return Guard(() => MapNodes<T>(paths, ((INodeQuery)Provider).EnumerateNodes<T>)).Cast<T>().ToArray();
+        return Guard(() => MapNodes<T>(paths, ((INodeQuery)Provider).GetChildren<T>)).Cast<T>().ToArray();
     }
 
-    public virtual VfsNode GetNodeByPath(NodePath path)
+    public virtual VfsNode ExtractNode(NodePath path)
     {
         ThrowIfDisposed();
-        return Guard(() => ResolveNode<VfsNode>(path, ((INodeQuery)Provider).GetNodeByPath));
+        return Guard(() => ResolveNode<VfsNode>(path, ((INodeQuery)Provider).ExtractNode));
     }
 
-    public T GetNodeByPath<T>(NodePath path) where T : class, VfsNode
+    public T ExtractNode<T>(NodePath path) where T : class, VfsNode
     {
         ThrowIfDisposed();
-        return Guard(() => ResolveNode<T>(path, ((INodeQuery)Provider).GetNodeByPath<T>));
+        return Guard(() => ResolveNode<T>(path, ((INodeQuery)Provider).ExtractNode<T>));
     }
 
-    public virtual bool HasPath(NodePath path)
+    public virtual bool CanAdoptPath(NodePath path)
     {
         ThrowIfDisposed();
         return Guard(() =>
@@ -260,27 +260,27 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             // Only the translated path reaches the inner provider, which knows nothing of the
             // alias.
             NodePath realPath = ToRealPath(path);
-            return ((INodeQuery)Provider).HasPath(realPath);
+            return ((INodeQuery)Provider).CanAdoptPath(realPath);
         });
     }
 
-    public virtual bool HasNode(VfsNode node)
+    public virtual bool CanAdoptNode(VfsNode node)
     {
         ThrowIfDisposed();
-        return Guard(() => ((INodeQuery)Provider).HasNode(VfsNodeExtensions.GetMountSource(node)));
+        return Guard(() => ((INodeQuery)Provider).CanAdoptNode(VfsNodeExtensions.GetMountSource(node)));
     }
 
-    public virtual Attachment GetRootNode()
+    public virtual Attachment Root()
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
-            Attachment root = Provider.GetRootNode();
+            Attachment root = Provider.Root();
             return ReferenceEquals(root, AliasRootNode) ? GetLinkedRoot() : root;
         });
     }
 
-    public virtual string Protocol
+    public virtual string Description
     {
         get
         {
@@ -289,26 +289,26 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         }
     }
 
-    public virtual INodeInfo Info
+    public virtual INodeInfo Children
     {
         get
         {
             ThrowIfDisposed();
-            return Provider.Info;
+            return Provider.Children;
         }
     }
 
-    public virtual object Value
+    public virtual object Tag
     {
         get
         {
             ThrowIfDisposed();
-            return Provider.Value;
+            return Provider.Tag;
         }
         set
         {
             ThrowIfDisposed();
-            Provider.Value = value;
+            Provider.Tag = value;
         }
     }
 
@@ -333,64 +333,64 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         });
     }
 
-    public virtual VfsNode AddNamed(VfsNode parentNode, string name)
+    public virtual VfsNode Child(VfsNode parentNode, string name)
     {
         ThrowIfDisposed();
         // Here the parent's path is tested, so naming a new node directly under the root is
         // refused.
         ThrowIfRoot(parentNode.Path);
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).AddNamed(VfsNodeExtensions.GetMountSource(parentNode), name)));
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Child(VfsNodeExtensions.GetMountSource(parentNode), name)));
     }
 
-    public virtual VfsNode AddNamed(NodePath parentPath, string name)
+    public virtual VfsNode Child(NodePath parentPath, string name)
     {
         ThrowIfDisposed();
         ThrowIfRoot(parentPath);
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(parentPath);
-            return MapResult(() => ((IVfsProvider)Provider).AddNamed(realPath, name));
+            return MapResult(() => ((IVfsProvider)Provider).Child(realPath, name));
         });
     }
 
-    public virtual VfsNode Link(VfsNode node, VfsNode target)
+    public virtual VfsNode Join(VfsNode node, VfsNode target)
     {
         ThrowIfDisposed();
         ThrowIfRoot(node.Path);
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Link(
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Join(
             VfsNodeExtensions.GetMountSource(node), VfsNodeExtensions.GetMountSource(target))));
     }
 
-    public virtual VfsNode Link(VfsNode node, NodePath targetPath)
+    public virtual VfsNode Join(VfsNode node, NodePath targetPath)
     {
         ThrowIfRoot(node.Path);
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(targetPath);
-            return MapResult(() => ((IVfsProvider)Provider).Link(VfsNodeExtensions.GetMountSource(node), realPath));
+            return MapResult(() => ((IVfsProvider)Provider).Join(VfsNodeExtensions.GetMountSource(node), realPath));
         });
     }
 
-    public virtual VfsNode Link(NodePath path, VfsNode target)
+    public virtual VfsNode Join(NodePath path, VfsNode target)
     {
         ThrowIfDisposed();
         ThrowIfRoot(path);
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return MapResult(() => ((IVfsProvider)Provider).Link(realPath, VfsNodeExtensions.GetMountSource(target)));
+            return MapResult(() => ((IVfsProvider)Provider).Join(realPath, VfsNodeExtensions.GetMountSource(target)));
         });
     }
 
-    public virtual VfsNode Connect(VfsNode node, VfsNode target)
+    public virtual VfsNode Move(VfsNode node, VfsNode target)
     {
         ThrowIfDisposed();
         ThrowIfRoot(node.Path);
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Connect(
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Move(
             VfsNodeExtensions.GetMountSource(node), VfsNodeExtensions.GetMountSource(target))));
     }
 
-    public virtual VfsNode Connect(NodePath path, NodePath targetPath)
+    public virtual VfsNode Move(NodePath path, NodePath targetPath)
     {
         ThrowIfDisposed();
         ThrowIfRoot(path);
@@ -400,193 +400,193 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             // Both ends are translated independently. Either may lie outside the alias and pass
             // through unchanged.
             NodePath realTargetPath = ToRealPath(targetPath);
-            return MapResult(() => ((IVfsProvider)Provider).Connect(realPath, realTargetPath));
+            return MapResult(() => ((IVfsProvider)Provider).Move(realPath, realTargetPath));
         });
     }
 
-    public virtual VfsNode Connect(NodePath path, VfsNode target)
+    public virtual VfsNode Move(NodePath path, VfsNode target)
     {
         ThrowIfDisposed();
         ThrowIfRoot(path);
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return MapResult(() => ((IVfsProvider)Provider).Connect(realPath, VfsNodeExtensions.GetMountSource(target)));
+            return MapResult(() => ((IVfsProvider)Provider).Move(realPath, VfsNodeExtensions.GetMountSource(target)));
         });
     }
 
-    public virtual VfsNode Connect(VfsNode node, NodePath targetPath)
+    public virtual VfsNode Move(VfsNode node, NodePath targetPath)
     {
         ThrowIfDisposed();
         ThrowIfRoot(node.Path);
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(targetPath);
-            return MapResult(() => ((IVfsProvider)Provider).Connect(VfsNodeExtensions.GetMountSource(node), realPath));
+            return MapResult(() => ((IVfsProvider)Provider).Move(VfsNodeExtensions.GetMountSource(node), realPath));
         });
     }
 
-    public virtual VfsNode Detach(VfsNode node)
+    public virtual VfsNode DetachNode(VfsNode node)
     {
         ThrowIfDisposed();
         ThrowIfRoot(node.Path);
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Detach(VfsNodeExtensions.GetMountSource(node))));
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).DetachNode(VfsNodeExtensions.GetMountSource(node))));
     }
 
-    public virtual VfsNode Detach(NodePath path)
+    public virtual VfsNode DetachByPath(NodePath path)
     {
         ThrowIfDisposed();
         ThrowIfRoot(path);
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return MapResult(() => ((IVfsProvider)Provider).Detach(realPath));
+            return MapResult(() => ((IVfsProvider)Provider).DetachByPath(realPath));
         });
     }
 
     /// <summary>
     /// The content handle comes back from the inner provider as it is, with no node mapping.
     /// </summary>
-    public virtual FileContent Bind(NodePath path, AccessOptions options)
+    public virtual FileContent Lookup(NodePath path, AccessOptions options)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return ((IVfsProvider)Provider).Bind(realPath, options);
+            return ((IVfsProvider)Provider).Lookup(realPath, options);
         });
     }
 
-    public virtual FileContent Bind(VfsNode node, AccessOptions options)
+    public virtual FileContent Lookup(VfsNode node, AccessOptions options)
     {
         ThrowIfDisposed();
-        return Guard(() => ((IVfsProvider)Provider).Bind(VfsNodeExtensions.GetMountSource(node), options));
+        return Guard(() => ((IVfsProvider)Provider).Lookup(VfsNodeExtensions.GetMountSource(node), options));
     }
 
-    public virtual VfsNode Resolve(NodePath path, FileContent content)
+    public virtual VfsNode SetContent(NodePath path, FileContent content)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return MapResult(() => ((IVfsProvider)Provider).Resolve(realPath, content));
+            return MapResult(() => ((IVfsProvider)Provider).SetContent(realPath, content));
         });
     }
 
-    public virtual VfsNode Resolve(VfsNode node, FileContent content)
+    public virtual VfsNode SetContent(VfsNode node, FileContent content)
     {
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Resolve(VfsNodeExtensions.GetMountSource(node), content)));
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).SetContent(VfsNodeExtensions.GetMountSource(node), content)));
     }
 
-    public virtual VfsNode Transform(VfsNode node, NodeAttributes attributes)
+    public virtual VfsNode Insert(VfsNode node, NodeAttributes attributes)
     {
         ThrowIfDisposed();
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Transform(VfsNodeExtensions.GetMountSource(node), attributes)));
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Insert(VfsNodeExtensions.GetMountSource(node), attributes)));
     }
 
-    public virtual VfsNode Transform(NodePath path, NodeAttributes attributes)
+    public virtual VfsNode Insert(NodePath path, NodeAttributes attributes)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return MapResult(() => ((IVfsProvider)Provider).Transform(realPath, attributes));
+            return MapResult(() => ((IVfsProvider)Provider).Insert(realPath, attributes));
         });
     }
 
-    public virtual long Measure(VfsNode node)
+    public virtual long GetLength(VfsNode node)
     {
         ThrowIfDisposed();
-        return Guard(() => ((IVfsProvider)Provider).Measure(VfsNodeExtensions.GetMountSource(node)));
+        return Guard(() => ((IVfsProvider)Provider).GetLength(VfsNodeExtensions.GetMountSource(node)));
     }
 
-    public virtual long Measure(NodePath path)
+    public virtual long GetLengthByPath(NodePath path)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return ((IVfsProvider)Provider).Measure(realPath);
+            return ((IVfsProvider)Provider).GetLengthByPath(realPath);
         });
     }
 
-    public virtual NodeAttributes Describe(VfsNode node)
+    public virtual NodeAttributes GetAttributes(VfsNode node)
     {
         ThrowIfDisposed();
-        return Guard(() => ((IVfsProvider)Provider).Describe(VfsNodeExtensions.GetMountSource(node)));
+        return Guard(() => ((IVfsProvider)Provider).GetAttributes(VfsNodeExtensions.GetMountSource(node)));
     }
 
-    public virtual NodeAttributes Describe(NodePath path)
+    public virtual NodeAttributes GetAttributesByPath(NodePath path)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return ((IVfsProvider)Provider).Describe(realPath);
+            return ((IVfsProvider)Provider).GetAttributesByPath(realPath);
         });
     }
 
-    public virtual FileTimes Inspect(VfsNode node)
+    public virtual FileTimes Resolve(VfsNode node)
     {
         ThrowIfDisposed();
-        return Guard(() => ((IVfsProvider)Provider).Inspect(VfsNodeExtensions.GetMountSource(node)));
+        return Guard(() => ((IVfsProvider)Provider).Resolve(VfsNodeExtensions.GetMountSource(node)));
     }
 
-    public virtual FileTimes Inspect(NodePath path)
+    public virtual FileTimes Resolve(NodePath path)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return ((IVfsProvider)Provider).Inspect(realPath);
+            return ((IVfsProvider)Provider).Resolve(realPath);
         });
     }
 
-    public virtual VfsNode Apply(VfsNode node, FileTimes times)
+    public virtual VfsNode Attach(VfsNode node, FileTimes times)
     {
         ThrowIfDisposed();
-        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Apply(VfsNodeExtensions.GetMountSource(node), times)));
+        return Guard(() => MapResult(() => ((IVfsProvider)Provider).Attach(VfsNodeExtensions.GetMountSource(node), times)));
     }
 
-    public virtual VfsNode Apply(NodePath path, FileTimes times)
+    public virtual VfsNode Attach(NodePath path, FileTimes times)
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return MapResult(() => ((IVfsProvider)Provider).Apply(realPath, times));
+            return MapResult(() => ((IVfsProvider)Provider).Attach(realPath, times));
         });
     }
 
-    public virtual IEnumerable<T> Scan<T>(VfsNode node, NodeKind kind = NodeKind.All) where T : class, VfsNode
+    public virtual IEnumerable<T> GetChildren<T>(VfsNode node, NodeKind kind = NodeKind.All) where T : class, VfsNode
     {
         ThrowIfDisposed();
         // The result is deferred. Each child is mapped when the caller enumerates it, and the cast
         // throws InvalidCastException if the mapped node is not a T.
-        return Guard(() => ((IVfsProvider)Provider).Scan<T>(VfsNodeExtensions.GetMountSource(node), kind)
+        return Guard(() => ((IVfsProvider)Provider).GetChildren<T>(VfsNodeExtensions.GetMountSource(node), kind)
             .Select(child => (T)MapResult(() => child)));
     }
 
-    public virtual IEnumerable<T> Scan<T>(NodePath path, NodeKind kind = NodeKind.All) where T : class, VfsNode
+    public virtual IEnumerable<T> GetChildrenByPath<T>(NodePath path, NodeKind kind = NodeKind.All) where T : class, VfsNode
     {
         ThrowIfDisposed();
         return Guard(() =>
         {
             NodePath realPath = ToRealPath(path);
-            return ((IVfsProvider)Provider).Scan<T>(realPath, kind)
+            return ((IVfsProvider)Provider).GetChildrenByPath<T>(realPath, kind)
                 .Select(child => (T)MapResult(() => child));
         });
     }
 
-    public virtual NodePath GetPath(VfsNode node)
+    public virtual NodePath ToNode(VfsNode node)
     {
         ThrowIfDisposed();
         // The inner provider returns a real-side path, which is rewritten so callers never see the
         // real location.
-        return Guard(() => ToAliasPath(Provider.GetPath(VfsNodeExtensions.GetMountSource(node))));
+        return Guard(() => ToAliasPath(Provider.ToNode(VfsNodeExtensions.GetMountSource(node))));
     }
 
-    public event EventHandler<ActivatableHolder<object>> NodeChanged
+    public event EventHandler<ActivatableHolder<object>> Changed
     {
         add
         {
@@ -594,7 +594,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             // Registers the caller's handler under this key. The lambda attaches this instance's
             // forwarder to the inner provider; the registry decides when it runs. The same key is
             // used by the raise path and by the dispose-time detach.
-            handlers.AddHandler(SentinelKeys.LookupKey01, value, () => Provider.NodeChanged += ForwardNodeChanged);
+            handlers.AddHandler(SentinelKeys.LookupKey01, value, () => Provider.Changed += ForwardNodeChanged);
         }
 
         remove
@@ -602,653 +602,653 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             ThrowIfDisposed();
             // Must pass the same key and forwarder method as add, or the inner subscription is
             // left behind.
-            handlers.RemoveHandler(SentinelKeys.LookupKey01, value, () => Provider.NodeChanged -= ForwardNodeChanged);
+            handlers.RemoveHandler(SentinelKeys.LookupKey01, value, () => Provider.Changed -= ForwardNodeChanged);
         }
     }
 
-    public event EventHandler<ChangeArgs<Attachment>> ContainerResolving
+    public event EventHandler<ChangeArgs<Attachment>> Resolving
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey03, value, () => Provider.ContainerResolving += ForwardContainerResolving);
+            handlers.AddHandler(SentinelKeys.LookupKey03, value, () => Provider.Resolving += ForwardContainerResolving);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey03, value, () => Provider.ContainerResolving -= ForwardContainerResolving);
+            handlers.RemoveHandler(SentinelKeys.LookupKey03, value, () => Provider.Resolving -= ForwardContainerResolving);
         }
     }
 
-    public event EventHandler<ChangeArgs<Attachment>> ContainerResolved
+    public event EventHandler<ChangeArgs<Attachment>> Resolved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey02, value, () => Provider.ContainerResolved += ForwardContainerResolved);
+            handlers.AddHandler(SentinelKeys.LookupKey02, value, () => Provider.Resolved += ForwardContainerResolved);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey02, value, () => Provider.ContainerResolved -= ForwardContainerResolved);
+            handlers.RemoveHandler(SentinelKeys.LookupKey02, value, () => Provider.Resolved -= ForwardContainerResolved);
         }
     }
 
-    public event EventHandler<ActivatableHolder<IEnumerable<NodePath>>> ChildrenListing
+    public event EventHandler<ActivatableHolder<IEnumerable<NodePath>>> ChildrenListed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey04, value, () => Provider.ChildrenListing += ForwardChildrenListing);
+            handlers.AddHandler(SentinelKeys.LookupKey04, value, () => Provider.ChildrenListed += ForwardChildrenListing);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey04, value, () => Provider.ChildrenListing -= ForwardChildrenListing);
+            handlers.RemoveHandler(SentinelKeys.LookupKey04, value, () => Provider.ChildrenListed -= ForwardChildrenListing);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> ChildrenListed
+    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> ChildrenSorted
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey05, value, () => Provider.ChildrenListed += ForwardChildrenListed);
+            handlers.AddHandler(SentinelKeys.LookupKey05, value, () => Provider.ChildrenSorted += ForwardChildrenListed);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey05, value, () => Provider.ChildrenListed -= ForwardChildrenListed);
+            handlers.RemoveHandler(SentinelKeys.LookupKey05, value, () => Provider.ChildrenSorted -= ForwardChildrenListed);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> ChildrenLoaded
+    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> BatchChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey06, value, () => Provider.ChildrenLoaded += ForwardChildrenLoaded);
+            handlers.AddHandler(SentinelKeys.LookupKey06, value, () => Provider.BatchChanged += ForwardChildrenLoaded);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey06, value, () => Provider.ChildrenLoaded -= ForwardChildrenLoaded);
+            handlers.RemoveHandler(SentinelKeys.LookupKey06, value, () => Provider.BatchChanged -= ForwardChildrenLoaded);
         }
     }
 
-    public event EventHandler<ActivatableHolder<NodePath>> NodeCreating
+    public event EventHandler<ActivatableHolder<NodePath>> KeyAdded
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey07, value, () => Provider.NodeCreating += ForwardNodeCreating);
+            handlers.AddHandler(SentinelKeys.LookupKey07, value, () => Provider.KeyAdded += ForwardNodeCreating);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey07, value, () => Provider.NodeCreating -= ForwardNodeCreating);
+            handlers.RemoveHandler(SentinelKeys.LookupKey07, value, () => Provider.KeyAdded -= ForwardNodeCreating);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> NodeCreated
+    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> EntryAdded
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey08, value, () => Provider.NodeCreated += ForwardNodeCreated);
+            handlers.AddHandler(SentinelKeys.LookupKey08, value, () => Provider.EntryAdded += ForwardNodeCreated);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey08, value, () => Provider.NodeCreated -= ForwardNodeCreated);
+            handlers.RemoveHandler(SentinelKeys.LookupKey08, value, () => Provider.EntryAdded -= ForwardNodeCreated);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> NodeCreatedAsync
+    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> EntryRemoved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey09, value, () => Provider.NodeCreatedAsync += ForwardNodeCreatedAsync);
+            handlers.AddHandler(SentinelKeys.LookupKey09, value, () => Provider.EntryRemoved += ForwardNodeCreatedAsync);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey09, value, () => Provider.NodeCreatedAsync -= ForwardNodeCreatedAsync);
+            handlers.RemoveHandler(SentinelKeys.LookupKey09, value, () => Provider.EntryRemoved -= ForwardNodeCreatedAsync);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeRemoving
+    public event EventHandler<ActivatableHolder<VfsNode>> ValueAdded
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey10, value, () => Provider.NodeRemoving += ForwardNodeRemoving);
+            handlers.AddHandler(SentinelKeys.LookupKey10, value, () => Provider.ValueAdded += ForwardNodeRemoving);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey10, value, () => Provider.NodeRemoving -= ForwardNodeRemoving);
+            handlers.RemoveHandler(SentinelKeys.LookupKey10, value, () => Provider.ValueAdded -= ForwardNodeRemoving);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> NodeMoving
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> ValueChanging
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey11, value, () => Provider.NodeMoving += ForwardNodeMoving);
+            handlers.AddHandler(SentinelKeys.LookupKey11, value, () => Provider.ValueChanging += ForwardNodeMoving);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey11, value, () => Provider.NodeMoving -= ForwardNodeMoving);
+            handlers.RemoveHandler(SentinelKeys.LookupKey11, value, () => Provider.ValueChanging -= ForwardNodeMoving);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> NodeMoved
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> ValueChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey12, value, () => Provider.NodeMoved += ForwardNodeMoved);
+            handlers.AddHandler(SentinelKeys.LookupKey12, value, () => Provider.ValueChanged += ForwardNodeMoved);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey12, value, () => Provider.NodeMoved -= ForwardNodeMoved);
+            handlers.RemoveHandler(SentinelKeys.LookupKey12, value, () => Provider.ValueChanged -= ForwardNodeMoved);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeRenaming
+    public event EventHandler<ActivatableHolder<VfsNode>> ValueRemoved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey13, value, () => Provider.NodeRenaming += ForwardNodeRenaming);
+            handlers.AddHandler(SentinelKeys.LookupKey13, value, () => Provider.ValueRemoved += ForwardNodeRenaming);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey13, value, () => Provider.NodeRenaming -= ForwardNodeRenaming);
+            handlers.RemoveHandler(SentinelKeys.LookupKey13, value, () => Provider.ValueRemoved -= ForwardNodeRenaming);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeRenamed
+    public event EventHandler<ChangeArgs<VfsNode>> ValuesReset
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey14, value, () => Provider.NodeRenamed += ForwardNodeRenamed);
+            handlers.AddHandler(SentinelKeys.LookupKey14, value, () => Provider.ValuesReset += ForwardNodeRenamed);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey14, value, () => Provider.NodeRenamed -= ForwardNodeRenamed);
+            handlers.RemoveHandler(SentinelKeys.LookupKey14, value, () => Provider.ValuesReset -= ForwardNodeRenamed);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeCopying
+    public event EventHandler<ChangeArgs<VfsNode>> ItemAdded
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey15, value, () => Provider.NodeCopying += ForwardNodeCopying);
+            handlers.AddHandler(SentinelKeys.LookupKey15, value, () => Provider.ItemAdded += ForwardNodeCopying);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey15, value, () => Provider.NodeCopying -= ForwardNodeCopying);
+            handlers.RemoveHandler(SentinelKeys.LookupKey15, value, () => Provider.ItemAdded -= ForwardNodeCopying);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<string, VfsNode>>> NodeCopied
+    public event EventHandler<ActivatableHolder<Tuple<string, VfsNode>>> EntryChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey16, value, () => Provider.NodeCopied += ForwardNodeCopied);
+            handlers.AddHandler(SentinelKeys.LookupKey16, value, () => Provider.EntryChanged += ForwardNodeCopied);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey16, value, () => Provider.NodeCopied -= ForwardNodeCopied);
+            handlers.RemoveHandler(SentinelKeys.LookupKey16, value, () => Provider.EntryChanged -= ForwardNodeCopied);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<string, VfsNode>>> NodeLinking
+    public event EventHandler<ChangeArgs<Tuple<string, VfsNode>>> EntryRenamed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey17, value, () => Provider.NodeLinking += ForwardNodeLinking);
+            handlers.AddHandler(SentinelKeys.LookupKey17, value, () => Provider.EntryRenamed += ForwardNodeLinking);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey17, value, () => Provider.NodeLinking -= ForwardNodeLinking);
+            handlers.RemoveHandler(SentinelKeys.LookupKey17, value, () => Provider.EntryRenamed -= ForwardNodeLinking);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> NodeLinked
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairAdded
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey18, value, () => Provider.NodeLinked += ForwardNodeLinked);
+            handlers.AddHandler(SentinelKeys.LookupKey18, value, () => Provider.PairAdded += ForwardNodeLinked);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey18, value, () => Provider.NodeLinked -= ForwardNodeLinked);
+            handlers.RemoveHandler(SentinelKeys.LookupKey18, value, () => Provider.PairAdded -= ForwardNodeLinked);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeDeleting
+    public event EventHandler<ActivatableHolder<VfsNode>> ItemRemoved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey19, value, () => Provider.NodeDeleting += ForwardNodeDeleting);
+            handlers.AddHandler(SentinelKeys.LookupKey19, value, () => Provider.ItemRemoved += ForwardNodeDeleting);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey19, value, () => Provider.NodeDeleting -= ForwardNodeDeleting);
+            handlers.RemoveHandler(SentinelKeys.LookupKey19, value, () => Provider.ItemRemoved -= ForwardNodeDeleting);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> NodeDeleted
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> RecordUpdated
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey20, value, () => Provider.NodeDeleted += ForwardNodeDeleted);
+            handlers.AddHandler(SentinelKeys.LookupKey20, value, () => Provider.RecordUpdated += ForwardNodeDeleted);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey20, value, () => Provider.NodeDeleted -= ForwardNodeDeleted);
+            handlers.RemoveHandler(SentinelKeys.LookupKey20, value, () => Provider.RecordUpdated -= ForwardNodeDeleted);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> NodeUpdating
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> RecordDeleted
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey21, value, () => Provider.NodeUpdating += ForwardNodeUpdating);
+            handlers.AddHandler(SentinelKeys.LookupKey21, value, () => Provider.RecordDeleted += ForwardNodeUpdating);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey21, value, () => Provider.NodeUpdating -= ForwardNodeUpdating);
+            handlers.RemoveHandler(SentinelKeys.LookupKey21, value, () => Provider.RecordDeleted -= ForwardNodeUpdating);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> NodeUpdated
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> PairChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey22, value, () => Provider.NodeUpdated += ForwardNodeUpdated);
+            handlers.AddHandler(SentinelKeys.LookupKey22, value, () => Provider.PairChanged += ForwardNodeUpdated);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey22, value, () => Provider.NodeUpdated -= ForwardNodeUpdated);
+            handlers.RemoveHandler(SentinelKeys.LookupKey22, value, () => Provider.PairChanged -= ForwardNodeUpdated);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>>> NodeReading
+    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>>> TripleChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey23, value, () => Provider.NodeReading += ForwardNodeReading);
+            handlers.AddHandler(SentinelKeys.LookupKey23, value, () => Provider.TripleChanged += ForwardNodeReading);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey23, value, () => Provider.NodeReading -= ForwardNodeReading);
+            handlers.RemoveHandler(SentinelKeys.LookupKey23, value, () => Provider.TripleChanged -= ForwardNodeReading);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> NodeRead
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairAdded2
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey24, value, () => Provider.NodeRead += ForwardNodeRead);
+            handlers.AddHandler(SentinelKeys.LookupKey24, value, () => Provider.PairAdded2 += ForwardNodeRead);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey24, value, () => Provider.NodeRead -= ForwardNodeRead);
+            handlers.RemoveHandler(SentinelKeys.LookupKey24, value, () => Provider.PairAdded2 -= ForwardNodeRead);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> NodeWriting
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> PairRemoved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey25, value, () => Provider.NodeWriting += ForwardNodeWriting);
+            handlers.AddHandler(SentinelKeys.LookupKey25, value, () => Provider.PairRemoved += ForwardNodeWriting);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey25, value, () => Provider.NodeWriting -= ForwardNodeWriting);
+            handlers.RemoveHandler(SentinelKeys.LookupKey25, value, () => Provider.PairRemoved -= ForwardNodeWriting);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> NodeWritten
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairReplaced
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey26, value, () => Provider.NodeWritten += ForwardNodeWritten);
+            handlers.AddHandler(SentinelKeys.LookupKey26, value, () => Provider.PairReplaced += ForwardNodeWritten);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey26, value, () => Provider.NodeWritten -= ForwardNodeWritten);
+            handlers.RemoveHandler(SentinelKeys.LookupKey26, value, () => Provider.PairReplaced -= ForwardNodeWritten);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> NodeOpening
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairCleared
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey27, value, () => Provider.NodeOpening += ForwardNodeOpening);
+            handlers.AddHandler(SentinelKeys.LookupKey27, value, () => Provider.PairCleared += ForwardNodeOpening);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey27, value, () => Provider.NodeOpening -= ForwardNodeOpening);
+            handlers.RemoveHandler(SentinelKeys.LookupKey27, value, () => Provider.PairCleared -= ForwardNodeOpening);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeOpened
+    public event EventHandler<ActivatableHolder<VfsNode>> ItemAdded2
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey28, value, () => Provider.NodeOpened += ForwardNodeOpened);
+            handlers.AddHandler(SentinelKeys.LookupKey28, value, () => Provider.ItemAdded2 += ForwardNodeOpened);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey28, value, () => Provider.NodeOpened -= ForwardNodeOpened);
+            handlers.RemoveHandler(SentinelKeys.LookupKey28, value, () => Provider.ItemAdded2 -= ForwardNodeOpened);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeClosing
+    public event EventHandler<ChangeArgs<VfsNode>> ItemRemoved2
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey29, value, () => Provider.NodeClosing += ForwardNodeClosing);
+            handlers.AddHandler(SentinelKeys.LookupKey29, value, () => Provider.ItemRemoved2 += ForwardNodeClosing);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey29, value, () => Provider.NodeClosing -= ForwardNodeClosing);
+            handlers.RemoveHandler(SentinelKeys.LookupKey29, value, () => Provider.ItemRemoved2 -= ForwardNodeClosing);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeClosed
+    public event EventHandler<ChangeArgs<VfsNode>> ItemChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey30, value, () => Provider.NodeClosed += ForwardNodeClosed);
+            handlers.AddHandler(SentinelKeys.LookupKey30, value, () => Provider.ItemChanged += ForwardNodeClosed);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey30, value, () => Provider.NodeClosed -= ForwardNodeClosed);
+            handlers.RemoveHandler(SentinelKeys.LookupKey30, value, () => Provider.ItemChanged -= ForwardNodeClosed);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileContent>>> NodeLocking
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileContent>>> EntryAdded2
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey31, value, () => Provider.NodeLocking += ForwardNodeLocking);
+            handlers.AddHandler(SentinelKeys.LookupKey31, value, () => Provider.EntryAdded2 += ForwardNodeLocking);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey31, value, () => Provider.NodeLocking -= ForwardNodeLocking);
+            handlers.RemoveHandler(SentinelKeys.LookupKey31, value, () => Provider.EntryAdded2 -= ForwardNodeLocking);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileContent>>> NodeLocked
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileContent>>> EntryRemoved2
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey33, value, () => Provider.NodeLocked += ForwardNodeLocked);
+            handlers.AddHandler(SentinelKeys.LookupKey33, value, () => Provider.EntryRemoved2 += ForwardNodeLocked);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey33, value, () => Provider.NodeLocked -= ForwardNodeLocked);
+            handlers.RemoveHandler(SentinelKeys.LookupKey33, value, () => Provider.EntryRemoved2 -= ForwardNodeLocked);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeUnlocking
+    public event EventHandler<ChangeArgs<VfsNode>> StateChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey35, value, () => Provider.NodeUnlocking += ForwardNodeUnlocking);
+            handlers.AddHandler(SentinelKeys.LookupKey35, value, () => Provider.StateChanged += ForwardNodeUnlocking);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey35, value, () => Provider.NodeUnlocking -= ForwardNodeUnlocking);
+            handlers.RemoveHandler(SentinelKeys.LookupKey35, value, () => Provider.StateChanged -= ForwardNodeUnlocking);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, NodeAttributes>>> NodeUnlocked
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, NodeAttributes>>> Completed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey36, value, () => Provider.NodeUnlocked += ForwardNodeUnlocked);
+            handlers.AddHandler(SentinelKeys.LookupKey36, value, () => Provider.Completed += ForwardNodeUnlocked);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey36, value, () => Provider.NodeUnlocked -= ForwardNodeUnlocked);
+            handlers.RemoveHandler(SentinelKeys.LookupKey36, value, () => Provider.Completed -= ForwardNodeUnlocked);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> NodeFlushing
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> Progressed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey37, value, () => Provider.NodeFlushing += ForwardNodeFlushing);
+            handlers.AddHandler(SentinelKeys.LookupKey37, value, () => Provider.Progressed += ForwardNodeFlushing);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey37, value, () => Provider.NodeFlushing -= ForwardNodeFlushing);
+            handlers.RemoveHandler(SentinelKeys.LookupKey37, value, () => Provider.Progressed -= ForwardNodeFlushing);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeFlushed
+    public event EventHandler<ChangeArgs<VfsNode>> Started
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey38, value, () => Provider.NodeFlushed += ForwardNodeFlushed);
+            handlers.AddHandler(SentinelKeys.LookupKey38, value, () => Provider.Started += ForwardNodeFlushed);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey38, value, () => Provider.NodeFlushed -= ForwardNodeFlushed);
+            handlers.RemoveHandler(SentinelKeys.LookupKey38, value, () => Provider.Started -= ForwardNodeFlushed);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string>>> NodeSearching
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string>>> Failed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey57, value, () => Provider.NodeSearching += ForwardNodeSearching);
+            handlers.AddHandler(SentinelKeys.LookupKey57, value, () => Provider.Failed += ForwardNodeSearching);
         }
 
         remove
         {
             // Optional capability. When the inner provider does not implement IIdentified, the
-            // Register, Unregister, Current, Filter and NewCollection methods become no-ops or
+            // SetOwner, ReleaseOwner, GetOwner, TransformOwner and GetBackend methods become no-ops or
             // return null.
             ThrowIfDisposed();
-            // Keeps the root node obtained at construction. GetRootNode and
+            // Keeps the root node obtained at construction. Root and
             // ForwardContainerResolved compare by reference against it to decide when to
             // substitute the linked root.
-            handlers.RemoveHandler(SentinelKeys.LookupKey57, value, () => Provider.NodeSearching -= ForwardNodeSearching);
+            handlers.RemoveHandler(SentinelKeys.LookupKey57, value, () => Provider.Failed -= ForwardNodeSearching);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> NodeSearched
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> ValueSet
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey58, value, () => Provider.NodeSearched += ForwardNodeSearched);
+            handlers.AddHandler(SentinelKeys.LookupKey58, value, () => Provider.ValueSet += ForwardNodeSearched);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey58, value, () => Provider.NodeSearched -= ForwardNodeSearched);
+            handlers.RemoveHandler(SentinelKeys.LookupKey58, value, () => Provider.ValueSet -= ForwardNodeSearched);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> NodeSearchCompleted
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> ValueUpdated
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey59, value, () => Provider.NodeSearchCompleted += ForwardNodeSearchCompleted);
+            handlers.AddHandler(SentinelKeys.LookupKey59, value, () => Provider.ValueUpdated += ForwardNodeSearchCompleted);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey59, value, () => Provider.NodeSearchCompleted -= ForwardNodeSearchCompleted);
+            handlers.RemoveHandler(SentinelKeys.LookupKey59, value, () => Provider.ValueUpdated -= ForwardNodeSearchCompleted);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string, object>>> NodeSeeking
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string, object>>> Rejected
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey60, value, () => Provider.NodeSeeking += ForwardNodeSeeking);
+            handlers.AddHandler(SentinelKeys.LookupKey60, value, () => Provider.Rejected += ForwardNodeSeeking);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey60, value, () => Provider.NodeSeeking -= ForwardNodeSeeking);
+            handlers.RemoveHandler(SentinelKeys.LookupKey60, value, () => Provider.Rejected -= ForwardNodeSeeking);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> NodeSeeked
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> Cancelled
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey61, value, () => Provider.NodeSeeked += ForwardNodeSeeked);
+            handlers.AddHandler(SentinelKeys.LookupKey61, value, () => Provider.Cancelled += ForwardNodeSeeked);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey61, value, () => Provider.NodeSeeked -= ForwardNodeSeeked);
+            handlers.RemoveHandler(SentinelKeys.LookupKey61, value, () => Provider.Cancelled -= ForwardNodeSeeked);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string>>> NodeAttributeChanging
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string>>> MessageReceived
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey62, value, () => Provider.NodeAttributeChanging += ForwardNodeAttributeChanging);
+            handlers.AddHandler(SentinelKeys.LookupKey62, value, () => Provider.MessageReceived += ForwardNodeAttributeChanging);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey62, value, () => Provider.NodeAttributeChanging -= ForwardNodeAttributeChanging);
+            handlers.RemoveHandler(SentinelKeys.LookupKey62, value, () => Provider.MessageReceived -= ForwardNodeAttributeChanging);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileTimes>>> NodeSizing
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileTimes>>> ItemAdded3
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey39, value, () => Provider.NodeSizing += ForwardNodeSizing);
+            handlers.AddHandler(SentinelKeys.LookupKey39, value, () => Provider.ItemAdded3 += ForwardNodeSizing);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey39, value, () => Provider.NodeSizing -= ForwardNodeSizing);
+            handlers.RemoveHandler(SentinelKeys.LookupKey39, value, () => Provider.ItemAdded3 -= ForwardNodeSizing);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> NodeSized
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> ItemUpdated
     {
         // Idempotent: a second call returns without disposing anything again.
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey40, value, () => Provider.NodeSized += ForwardNodeSized);
+            handlers.AddHandler(SentinelKeys.LookupKey40, value, () => Provider.ItemUpdated += ForwardNodeSized);
         }
 
         remove
@@ -1257,247 +1257,247 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             // ThrowIfDisposed. It also means the flag stays false if cleanup throws, and a later
             // Dispose retries.
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey40, value, () => Provider.NodeSized -= ForwardNodeSized);
+            handlers.RemoveHandler(SentinelKeys.LookupKey40, value, () => Provider.ItemUpdated -= ForwardNodeSized);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> NodeExpanding
+    public event EventHandler<ChangeArgs<VfsNode>> ItemRemoved3
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey41, value, () => Provider.NodeExpanding += ForwardNodeExpanding);
+            handlers.AddHandler(SentinelKeys.LookupKey41, value, () => Provider.ItemRemoved3 += ForwardNodeExpanding);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey41, value, () => Provider.NodeExpanding -= ForwardNodeExpanding);
+            handlers.RemoveHandler(SentinelKeys.LookupKey41, value, () => Provider.ItemRemoved3 -= ForwardNodeExpanding);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeExpanded
+    public event EventHandler<ActivatableHolder<VfsNode>> BatchCompleted
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey42, value, () => Provider.NodeExpanded += ForwardNodeExpanded);
+            handlers.AddHandler(SentinelKeys.LookupKey42, value, () => Provider.BatchCompleted += ForwardNodeExpanded);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey42, value, () => Provider.NodeExpanded -= ForwardNodeExpanded);
+            handlers.RemoveHandler(SentinelKeys.LookupKey42, value, () => Provider.BatchCompleted -= ForwardNodeExpanded);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> NodeTruncating
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> ProgressChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey43, value, () => Provider.NodeTruncating += ForwardNodeTruncating);
+            handlers.AddHandler(SentinelKeys.LookupKey43, value, () => Provider.ProgressChanged += ForwardNodeTruncating);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey43, value, () => Provider.NodeTruncating -= ForwardNodeTruncating);
+            handlers.RemoveHandler(SentinelKeys.LookupKey43, value, () => Provider.ProgressChanged -= ForwardNodeTruncating);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> NodeTruncated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> CountChanged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey44, value, () => Provider.NodeTruncated += ForwardNodeTruncated);
+            handlers.AddHandler(SentinelKeys.LookupKey44, value, () => Provider.CountChanged += ForwardNodeTruncated);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey44, value, () => Provider.NodeTruncated -= ForwardNodeTruncated);
+            handlers.RemoveHandler(SentinelKeys.LookupKey44, value, () => Provider.CountChanged -= ForwardNodeTruncated);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeWatching
+    public event EventHandler<ActivatableHolder<VfsNode>> Faulted
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey45, value, () => Provider.NodeWatching += ForwardNodeWatching);
+            handlers.AddHandler(SentinelKeys.LookupKey45, value, () => Provider.Faulted += ForwardNodeWatching);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey45, value, () => Provider.NodeWatching -= ForwardNodeWatching);
+            handlers.RemoveHandler(SentinelKeys.LookupKey45, value, () => Provider.Faulted -= ForwardNodeWatching);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> NodeSetting
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> StateChanged2
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey46, value, () => Provider.NodeSetting += ForwardNodeSetting);
+            handlers.AddHandler(SentinelKeys.LookupKey46, value, () => Provider.StateChanged2 += ForwardNodeSetting);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey46, value, () => Provider.NodeSetting -= ForwardNodeSetting);
+            handlers.RemoveHandler(SentinelKeys.LookupKey46, value, () => Provider.StateChanged2 -= ForwardNodeSetting);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> NodeSet
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> Opened
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey47, value, () => Provider.NodeSet += ForwardNodeSet);
+            handlers.AddHandler(SentinelKeys.LookupKey47, value, () => Provider.Opened += ForwardNodeSet);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey47, value, () => Provider.NodeSet -= ForwardNodeSet);
+            handlers.RemoveHandler(SentinelKeys.LookupKey47, value, () => Provider.Opened -= ForwardNodeSet);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeReset
+    public event EventHandler<ActivatableHolder<VfsNode>> Closed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey48, value, () => Provider.NodeReset += ForwardNodeReset);
+            handlers.AddHandler(SentinelKeys.LookupKey48, value, () => Provider.Closed += ForwardNodeReset);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey48, value, () => Provider.NodeReset -= ForwardNodeReset);
+            handlers.RemoveHandler(SentinelKeys.LookupKey48, value, () => Provider.Closed -= ForwardNodeReset);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> NodeMounting
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> Renamed
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey49, value, () => Provider.NodeMounting += ForwardNodeMounting);
+            handlers.AddHandler(SentinelKeys.LookupKey49, value, () => Provider.Renamed += ForwardNodeMounting);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey49, value, () => Provider.NodeMounting -= ForwardNodeMounting);
+            handlers.RemoveHandler(SentinelKeys.LookupKey49, value, () => Provider.Renamed -= ForwardNodeMounting);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> NodeMounted
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> Moved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey50, value, () => Provider.NodeMounted += ForwardNodeMounted);
+            handlers.AddHandler(SentinelKeys.LookupKey50, value, () => Provider.Moved += ForwardNodeMounted);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey50, value, () => Provider.NodeMounted -= ForwardNodeMounted);
+            handlers.RemoveHandler(SentinelKeys.LookupKey50, value, () => Provider.Moved -= ForwardNodeMounted);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeUnmounting
+    public event EventHandler<ActivatableHolder<VfsNode>> Deleted
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey51, value, () => Provider.NodeUnmounting += ForwardNodeUnmounting);
+            handlers.AddHandler(SentinelKeys.LookupKey51, value, () => Provider.Deleted += ForwardNodeUnmounting);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey51, value, () => Provider.NodeUnmounting -= ForwardNodeUnmounting);
+            handlers.RemoveHandler(SentinelKeys.LookupKey51, value, () => Provider.Deleted -= ForwardNodeUnmounting);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> NodeTransferring
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> Copied
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey52, value, () => Provider.NodeTransferring += ForwardNodeTransferring);
+            handlers.AddHandler(SentinelKeys.LookupKey52, value, () => Provider.Copied += ForwardNodeTransferring);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey52, value, () => Provider.NodeTransferring -= ForwardNodeTransferring);
+            handlers.RemoveHandler(SentinelKeys.LookupKey52, value, () => Provider.Copied -= ForwardNodeTransferring);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> NodeTransferred
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> Shared
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey53, value, () => Provider.NodeTransferred += ForwardNodeTransferred);
+            handlers.AddHandler(SentinelKeys.LookupKey53, value, () => Provider.Shared += ForwardNodeTransferred);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey53, value, () => Provider.NodeTransferred -= ForwardNodeTransferred);
+            handlers.RemoveHandler(SentinelKeys.LookupKey53, value, () => Provider.Shared -= ForwardNodeTransferred);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, AccessOptions>>> NodeRefreshing
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, AccessOptions>>> Flagged
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey54, value, () => Provider.NodeRefreshing += ForwardNodeRefreshing);
+            handlers.AddHandler(SentinelKeys.LookupKey54, value, () => Provider.Flagged += ForwardNodeRefreshing);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey54, value, () => Provider.NodeRefreshing -= ForwardNodeRefreshing);
+            handlers.RemoveHandler(SentinelKeys.LookupKey54, value, () => Provider.Flagged -= ForwardNodeRefreshing);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> NodeValidating
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> NodeAdded
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey55, value, () => Provider.NodeValidating += ForwardNodeValidating);
+            handlers.AddHandler(SentinelKeys.LookupKey55, value, () => Provider.NodeAdded += ForwardNodeValidating);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey55, value, () => Provider.NodeValidating -= ForwardNodeValidating);
+            handlers.RemoveHandler(SentinelKeys.LookupKey55, value, () => Provider.NodeAdded -= ForwardNodeValidating);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> NodeValidated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> NodeRemoved
     {
         add
         {
             ThrowIfDisposed();
-            handlers.AddHandler(SentinelKeys.LookupKey56, value, () => Provider.NodeValidated += ForwardNodeValidated);
+            handlers.AddHandler(SentinelKeys.LookupKey56, value, () => Provider.NodeRemoved += ForwardNodeValidated);
         }
 
         remove
         {
             ThrowIfDisposed();
-            handlers.RemoveHandler(SentinelKeys.LookupKey56, value, () => Provider.NodeValidated -= ForwardNodeValidated);
+            handlers.RemoveHandler(SentinelKeys.LookupKey56, value, () => Provider.NodeRemoved -= ForwardNodeValidated);
         }
     }
 
@@ -1510,47 +1510,47 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
     /// <summary>
     /// Deliberately empty here. Derived classes may override it.
     /// </summary>
-    public virtual void Refresh()
+    public virtual void MarkDisposed()
     {
     }
 
-    public virtual void Register(IFilterStage stage)
+    public virtual void SetOwner(IFilterStage stage)
     {
         if (identified != null)
-            identified.Register(stage);
+            identified.SetOwner(stage);
     }
 
-    public virtual void Unregister(IFilterStage stage)
+    public virtual void ReleaseOwner(IFilterStage stage)
     {
         if (identified != null)
-            identified.Unregister(stage);
+            identified.ReleaseOwner(stage);
     }
 
     /// <summary>
     /// Returns null rather than throwing when no IIdentified is available, so callers must handle
     /// null.
     /// </summary>
-    public virtual IFilterStage Current()
+    public virtual IFilterStage GetOwner()
     {
         if (identified == null)
             return null;
-        return identified.Current();
+        return identified.GetOwner();
     }
 
-    public virtual void Filter(Func<IFilterStage, IFilterStage> filter)
+    public virtual void TransformOwner(Func<IFilterStage, IFilterStage> filter)
     {
         if (identified != null)
-            identified.Filter(filter);
+            identified.TransformOwner(filter);
     }
 
     /// <summary>
     /// Returns null rather than throwing when the inner provider lacks IIdentified.
     /// </summary>
-    public virtual NodeRegistry2 NewCollection()
+    public virtual NodeRegistry2 GetBackend()
     {
         if (identified == null)
             return null;
-        return identified.NewCollection();
+        return identified.GetBackend();
     }
 
     public override string ToString()
@@ -1559,7 +1559,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         // instance is disposed.
         return StringFormatter.Format(
             "Vfs(AliasPath)Provider: {0} Protocol: {1}, AliasProtocol: {2}, PathMapping: {3}",
-            new object[] { GetType().Name, Protocol, AliasProtocol, PathMapping });
+            new object[] { GetType().Name, Description, AliasProtocol, PathMapping });
     }
 
     /// <summary>
@@ -2332,7 +2332,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
     /// </summary>
     private static bool IsDetached(VfsNode node)
     {
-        return node.Provider.Protocol == "!!DETACHED!!";
+        return node.Provider.Description == "!!DETACHED!!";
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
 
     /// <summary>
     /// This constructor builds no container, so members that use _Container, such as NodeKind, Tag
-    /// and GetPath, cannot be used on an instance made this way.
+    /// and Root, cannot be used on an instance made this way.
     /// </summary>
     public ShellNamespace(IFilterStage resolver)
     {
@@ -68,7 +68,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         BuildContainer();
         // The resolver that is finally stored is the child resolver derived from the caller's
         // resolver and the built container, not the caller's resolver itself.
-        var childResolver = resolver.CreateChildResolver(ProtocolName, _Container);
+        var childResolver = resolver.CreateChildResolver(Description, _Container);
         ApplyResolver(childResolver);
     }
 
@@ -106,7 +106,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         get { return _ChildContainers.Value; }
     }
 
-    public string ProtocolName
+    public string Description
     {
         get { return _Name; }
     }
@@ -115,9 +115,9 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     /// These forward to _Container and so require a container built by the protocol-name
     /// constructor.
     /// </summary>
-    public INodeInfo NodeKind
+    public INodeInfo Children
     {
-        get { return _Container.NodeKind; }
+        get { return _Container.Children; }
     }
 
     public object Tag
@@ -132,118 +132,118 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     /// Only VfsNode values are accepted. The owning provider must also implement IPropertyStore, or
     /// the cast throws InvalidCastException.
     /// </summary>
-    public T ReadValue<T>(object obj, string name)
+    public T ReadExtendedProperty<T>(object obj, string name)
     {
         if (!(obj is VfsNode node))
             throw new ArgumentException("obj");
-        return ((IPropertyStore)Resolver.ProviderFor(node)).ReadValue<T>(obj, name);
+        return ((IPropertyStore)Resolver.ProviderFor(node)).ReadExtendedProperty<T>(obj, name);
     }
 
-    public void WriteValue<T>(object obj, string name, T value)
+    public void WriteExtendedProperty<T>(object obj, string name, T value)
     {
         if (!(obj is VfsNode node))
             throw new ArgumentException("obj");
-        ((IPropertyStore)Resolver.ProviderFor(node)).WriteValue<T>(obj, name, value);
+        ((IPropertyStore)Resolver.ProviderFor(node)).WriteExtendedProperty<T>(obj, name, value);
     }
 
     /// <summary>
     /// parent must be a VfsNode, or the cast throws InvalidCastException. Routing uses the parent,
     /// so the child is created by the parent's provider.
     /// </summary>
-    public DirectoryNode CreateChild(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ProviderFor((VfsNode)parent).CreateChild(name, parent, properties);
+    public DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore properties)
+        => Resolver.ProviderFor((VfsNode)parent).CreateDirectoryNode(name, parent, properties);
 
-    public DirectoryHandle OpenChild(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ProviderFor((VfsNode)parent).OpenChild(name, parent, properties);
+    public DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore properties)
+        => Resolver.ProviderFor((VfsNode)parent).CreateFileNode(name, parent, properties);
 
-    public Attachment RenameNode(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ProviderFor((VfsNode)parent).RenameNode(name, parent, properties);
+    public Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore properties)
+        => Resolver.ProviderFor((VfsNode)parent).CreateFolderEntry(name, parent, properties);
 
-    public Attachment GetPath() => _Container.GetPath();
+    public Attachment Root() => _Container.Root();
 
     /// <summary>
     /// Paths are grouped by protocol so each provider resolves its own batch in a single call.
     /// ToArray runs the query once, right away. An empty input gives an empty array.
     /// </summary>
-    public IEnumerable<VfsNode> ResolveNodes(IEnumerable<NodePath> paths)
+    public IEnumerable<VfsNode> GetChildren(IEnumerable<NodePath> paths)
         => paths.GroupBy(p => p.Protocol).SelectMany(ResolveGroup).ToArray();
 
-    public IEnumerable<T> ResolveNodes<T>(IEnumerable<NodePath> paths) where T : class, VfsNode
+    public IEnumerable<T> GetChildren<T>(IEnumerable<NodePath> paths) where T : class, VfsNode
         => paths.GroupBy(p => p.Protocol).SelectMany(g => ResolveGroup<T>(g)).ToArray();
 
-    public VfsNode ResolveNode(NodePath path) => ((INodeQuery)Resolver.ProviderForPath(path)).ResolveNode(path);
+    public VfsNode ExtractNode(NodePath path) => ((INodeQuery)Resolver.ProviderForPath(path)).ExtractNode(path);
 
-    public T ResolveNode<T>(NodePath path) where T : class, VfsNode => ((INodeQuery)Resolver.ProviderForPath(path)).ResolveNode<T>(path);
+    public T ExtractNode<T>(NodePath path) where T : class, VfsNode => ((INodeQuery)Resolver.ProviderForPath(path)).ExtractNode<T>(path);
 
-    public bool IsFolder(NodePath path) => ((INodeQuery)Resolver.ProviderForPath(path)).IsFolder(path);
+    public bool CanAdoptPath(NodePath path) => ((INodeQuery)Resolver.ProviderForPath(path)).CanAdoptPath(path);
 
-    public bool IsFolderNode(VfsNode node) => ((INodeQuery)Resolver.ProviderFor(node)).IsFolderNode(node);
+    public bool CanAdoptNode(VfsNode node) => ((INodeQuery)Resolver.ProviderFor(node)).CanAdoptNode(node);
 
     public VfsNode Create(VfsNode parentNode, VfsNode childNode) => Resolver.ProviderFor(parentNode).Create(parentNode, childNode);
 
     public VfsNode Create(NodePath parentPath, VfsNode childNode) => Resolver.ProviderForPath(parentPath).Create(parentPath, childNode);
 
-    public VfsNode SetLabel(VfsNode node, string label) => Resolver.ProviderFor(node).SetLabel(node, label);
+    public VfsNode Child(VfsNode node, string label) => Resolver.ProviderFor(node).Child(node, label);
 
-    public VfsNode SetPathLabel(NodePath path, string label) => Resolver.ProviderForPath(path).SetPathLabel(path, label);
+    public VfsNode Child(NodePath path, string label) => Resolver.ProviderForPath(path).Child(path, label);
 
-    public VfsNode LinkNode(VfsNode source, VfsNode target) => Resolver.ProviderFor(source).LinkNode(source, target);
+    public VfsNode Join(VfsNode source, VfsNode target) => Resolver.ProviderFor(source).Join(source, target);
 
-    public VfsNode LinkNodeToPath(VfsNode source, NodePath target) => Resolver.ProviderFor(source).LinkNodeToPath(source, target);
+    public VfsNode Join(VfsNode source, NodePath target) => Resolver.ProviderFor(source).Join(source, target);
 
-    public VfsNode LinkPathToNode(NodePath source, VfsNode target) => Resolver.ProviderForPath(source).LinkPathToNode(source, target);
+    public VfsNode Join(NodePath source, VfsNode target) => Resolver.ProviderForPath(source).Join(source, target);
 
     /// <summary>
     /// Moves are routed by the destination, so the destination's provider also handles sources that
     /// belong to other providers.
     /// </summary>
-    public VfsNode MoveNode(VfsNode source, VfsNode destination) => Resolver.ProviderFor(destination).MoveNode(source, destination);
+    public VfsNode Move(VfsNode source, VfsNode destination) => Resolver.ProviderFor(destination).Move(source, destination);
 
-    public VfsNode MovePath(NodePath source, NodePath destination) => Resolver.ProviderForPath(destination).MovePath(source, destination);
+    public VfsNode Move(NodePath source, NodePath destination) => Resolver.ProviderForPath(destination).Move(source, destination);
 
-    public VfsNode MovePathToNode(NodePath source, VfsNode destination) => Resolver.ProviderFor(destination).MovePathToNode(source, destination);
+    public VfsNode Move(NodePath source, VfsNode destination) => Resolver.ProviderFor(destination).Move(source, destination);
 
-    public VfsNode MoveNodeToPath(VfsNode source, NodePath destination) => Resolver.ProviderForPath(destination).MoveNodeToPath(source, destination);
+    public VfsNode Move(VfsNode source, NodePath destination) => Resolver.ProviderForPath(destination).Move(source, destination);
 
-    public VfsNode DeleteNode(VfsNode node) => Resolver.ProviderFor(node).DeleteNode(node);
+    public VfsNode DetachNode(VfsNode node) => Resolver.ProviderFor(node).DetachNode(node);
 
-    public VfsNode DeletePath(NodePath path) => Resolver.ProviderForPath(path).DeletePath(path);
+    public VfsNode DetachByPath(NodePath path) => Resolver.ProviderForPath(path).DetachByPath(path);
 
-    public FileContent GetEntryByPath(NodePath path, AccessOptions options) => Resolver.ProviderForPath(path).GetEntryByPath(path, options);
+    public FileContent Lookup(NodePath path, AccessOptions options) => Resolver.ProviderForPath(path).Lookup(path, options);
 
-    public FileContent GetEntryByNode(VfsNode node, AccessOptions options) => Resolver.ProviderFor(node).GetEntryByNode(node, options);
+    public FileContent Lookup(VfsNode node, AccessOptions options) => Resolver.ProviderFor(node).Lookup(node, options);
 
-    public VfsNode SetEntryByPath(NodePath path, FileContent content) => Resolver.ProviderForPath(path).SetEntryByPath(path, content);
+    public VfsNode SetContent(NodePath path, FileContent content) => Resolver.ProviderForPath(path).SetContent(path, content);
 
-    public VfsNode SetEntryByNode(VfsNode node, FileContent content) => Resolver.ProviderFor(node).SetEntryByNode(node, content);
+    public VfsNode SetContent(VfsNode node, FileContent content) => Resolver.ProviderFor(node).SetContent(node, content);
 
-    public VfsNode SetAttributeByNode(VfsNode node, NodeAttributes attributes) => Resolver.ProviderFor(node).SetAttributeByNode(node, attributes);
+    public VfsNode Insert(VfsNode node, NodeAttributes attributes) => Resolver.ProviderFor(node).Insert(node, attributes);
 
-    public VfsNode SetAttributeByPath(NodePath path, NodeAttributes attributes) => Resolver.ProviderForPath(path).SetAttributeByPath(path, attributes);
+    public VfsNode Insert(NodePath path, NodeAttributes attributes) => Resolver.ProviderForPath(path).Insert(path, attributes);
 
-    public long GetSizeByNode(VfsNode node) => Resolver.ProviderFor(node).GetSizeByNode(node);
+    public long GetLength(VfsNode node) => Resolver.ProviderFor(node).GetLength(node);
 
-    public long GetSizeByPath(NodePath path) => Resolver.ProviderForPath(path).GetSizeByPath(path);
+    public long GetLengthByPath(NodePath path) => Resolver.ProviderForPath(path).GetLengthByPath(path);
 
-    public NodeAttributes GetAttributesByNode(VfsNode node) => Resolver.ProviderFor(node).GetAttributesByNode(node);
+    public NodeAttributes GetAttributes(VfsNode node) => Resolver.ProviderFor(node).GetAttributes(node);
 
     public NodeAttributes GetAttributesByPath(NodePath path) => Resolver.ProviderForPath(path).GetAttributesByPath(path);
 
-    public FileTimes GetSecurityByNode(VfsNode node) => Resolver.ProviderFor(node).GetSecurityByNode(node);
+    public FileTimes Resolve(VfsNode node) => Resolver.ProviderFor(node).Resolve(node);
 
-    public FileTimes GetSecurityByPath(NodePath path) => Resolver.ProviderForPath(path).GetSecurityByPath(path);
+    public FileTimes Resolve(NodePath path) => Resolver.ProviderForPath(path).Resolve(path);
 
-    public VfsNode SetSecurityByNode(VfsNode node, FileTimes times) => Resolver.ProviderFor(node).SetSecurityByNode(node, times);
+    public VfsNode Attach(VfsNode node, FileTimes times) => Resolver.ProviderFor(node).Attach(node, times);
 
-    public VfsNode SetSecurityByPath(NodePath path, FileTimes times) => Resolver.ProviderForPath(path).SetSecurityByPath(path, times);
+    public VfsNode Attach(NodePath path, FileTimes times) => Resolver.ProviderForPath(path).Attach(path, times);
 
-    public IEnumerable<T> GetChildrenOfType<T>(VfsNode parentNode, NodeKind kind = global::NodeKind.All) where T : class, VfsNode
-        => Resolver.ProviderFor(parentNode).GetChildrenOfType<T>(parentNode, kind);
+    public IEnumerable<T> GetChildren<T>(VfsNode parentNode, NodeKind kind = global::NodeKind.All) where T : class, VfsNode
+        => Resolver.ProviderFor(parentNode).GetChildren<T>(parentNode, kind);
 
-    public IEnumerable<T> GetChildrenOfTypeByPath<T>(NodePath parentPath, NodeKind kind = global::NodeKind.All) where T : class, VfsNode
-        => Resolver.ProviderForPath(parentPath).GetChildrenOfTypeByPath<T>(parentPath, kind);
+    public IEnumerable<T> GetChildrenByPath<T>(NodePath parentPath, NodeKind kind = global::NodeKind.All) where T : class, VfsNode
+        => Resolver.ProviderForPath(parentPath).GetChildrenByPath<T>(parentPath, kind);
 
-    public NodePath GetPathOf(VfsNode node) => Resolver.ProviderFor(node).GetPathOf(node);
+    public NodePath ToNode(VfsNode node) => Resolver.ProviderFor(node).ToNode(node);
 
     #endregion
 
@@ -260,301 +260,301 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
 
     #region Events ==================================================================================================
 
-    public event EventHandler<ActivatableHolder<object>> ValueChanged
+    public event EventHandler<ActivatableHolder<object>> Changed
     {
         add
         {
             // Handlers added here are never invoked by this class directly. They run only when a
             // child container raises the event.
             _Handlers.AddHandler(SentinelKeys.LookupKey01, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Changed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey01, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Changed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Attachment>> ItemCreated
+    public event EventHandler<ChangeArgs<Attachment>> Resolving
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey03, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemCreated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Resolving += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey03, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemCreated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Resolving -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Attachment>> ItemDeleted
+    public event EventHandler<ChangeArgs<Attachment>> Resolved
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey02, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemDeleted += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Resolved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey02, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemDeleted -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Resolved -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<IEnumerable<NodePath>>> PathsChanged
+    public event EventHandler<ActivatableHolder<IEnumerable<NodePath>>> ChildrenListed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey04, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PathsChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenListed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey04, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PathsChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenListed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> ItemMoved
+    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> ChildrenSorted
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey08, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemMoved += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenSorted += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey08, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemMoved -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenSorted -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> ItemCopied
+    public event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> BatchChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey09, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemCopied += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.BatchChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey09, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemCopied -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.BatchChanged -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<NodePath>> ItemLinked
+    public event EventHandler<ActivatableHolder<NodePath>> KeyAdded
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey07, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemLinked += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.KeyAdded += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey07, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemLinked -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.KeyAdded -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> ChildAdded
+    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> EntryAdded
     {
         add
         {
-            // ChildAdded uses the same key as ItemMoved, LookupKey08.
+            // EntryAdded uses the same key as ChildrenSorted, LookupKey08.
             _Handlers.AddHandler(SentinelKeys.LookupKey08, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildAdded += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey08, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildAdded -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> ChildRemoved
+    public event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> EntryRemoved
     {
         add
         {
-            // ChildRemoved uses the same key as ItemCopied, LookupKey09.
+            // EntryRemoved uses the same key as BatchChanged, LookupKey09.
             _Handlers.AddHandler(SentinelKeys.LookupKey09, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildRemoved += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRemoved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey09, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildRemoved -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRemoved -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> NodeUpdated
+    public event EventHandler<ActivatableHolder<VfsNode>> ValueAdded
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey10, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NodeUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueAdded += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey10, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NodeUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueAdded -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> FlagChanged
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> ValueChanging
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey11, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.FlagChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueChanging += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey11, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.FlagChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueChanging -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> DeletePending
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> ValueChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey12, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.DeletePending += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey12, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.DeletePending -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueChanged -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemOpened
+    public event EventHandler<ActivatableHolder<VfsNode>> ValueRemoved
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey13, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemOpened += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueRemoved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey13, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemOpened -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueRemoved -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemClosed
+    public event EventHandler<ChangeArgs<VfsNode>> ValuesReset
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey14, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemClosed += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValuesReset += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey14, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemClosed -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValuesReset -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemLocked
+    public event EventHandler<ChangeArgs<VfsNode>> ItemAdded
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey15, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemLocked += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemAdded += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey15, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemLocked -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemAdded -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<string, VfsNode>>> ItemUnlocked
+    public event EventHandler<ActivatableHolder<Tuple<string, VfsNode>>> EntryChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey16, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemUnlocked += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey16, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemUnlocked -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryChanged -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<string, VfsNode>>> ItemSecured
+    public event EventHandler<ChangeArgs<Tuple<string, VfsNode>>> EntryRenamed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey17, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemSecured += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRenamed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey17, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemSecured -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRenamed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> ItemReady
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairAdded
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey18, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemReady += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairAdded += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey18, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemReady -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairAdded -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemSaved
+    public event EventHandler<ActivatableHolder<VfsNode>> ItemRemoved
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey19, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemSaved += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRemoved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey19, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemSaved -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRemoved -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> ItemLoaded
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> RecordUpdated
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey20, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemLoaded += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.RecordUpdated += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey20, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemLoaded -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.RecordUpdated -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> ItemUnloaded
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> RecordDeleted
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey21, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemUnloaded += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.RecordDeleted += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey21, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemUnloaded -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.RecordDeleted -= value);
         }
     }
 
@@ -586,497 +586,497 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairCreated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairAdded2
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey24, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairCreated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairAdded2 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey24, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairCreated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairAdded2 -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> PairDeleted
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> PairRemoved
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey25, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairDeleted += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairRemoved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey25, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairDeleted -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairRemoved -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairMoved
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairReplaced
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey26, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairMoved += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairReplaced += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey26, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairMoved -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairReplaced -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairCopied
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> PairCleared
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey27, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairCopied += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairCleared += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey27, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.PairCopied -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.PairCleared -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemTouched
+    public event EventHandler<ActivatableHolder<VfsNode>> ItemAdded2
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey28, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemTouched += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemAdded2 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey28, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemTouched -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemAdded2 -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemHidden
+    public event EventHandler<ChangeArgs<VfsNode>> ItemRemoved2
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey29, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemHidden += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRemoved2 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey29, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemHidden -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRemoved2 -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemShown
+    public event EventHandler<ChangeArgs<VfsNode>> ItemChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey30, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemShown += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey30, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemShown -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemChanged -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileContent>>> TupleChanged
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileContent>>> EntryAdded2
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey31, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.TupleChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded2 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey31, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.TupleChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded2 -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileContent>>> TupleUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileContent>>> EntryRemoved2
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey33, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.TupleUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRemoved2 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey33, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.TupleUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRemoved2 -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemExpired
+    public event EventHandler<ChangeArgs<VfsNode>> StateChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey35, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemExpired += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.StateChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey35, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemExpired -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.StateChanged -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, NodeAttributes>>> EntryChanged
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, NodeAttributes>>> Completed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey36, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Completed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey36, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Completed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> EntryUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> Progressed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey37, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Progressed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey37, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Progressed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemRestored
+    public event EventHandler<ChangeArgs<VfsNode>> Started
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey38, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRestored += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Started += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey38, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRestored -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Started -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string>>> NamedChanged
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string>>> Failed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey57, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Failed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey57, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Failed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> NamedAdded
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> ValueSet
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey58, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedAdded += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueSet += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey58, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedAdded -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueSet -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> NamedSet
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> ValueUpdated
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey59, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedSet += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueUpdated += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey59, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedSet -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ValueUpdated -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string, object>>> NamedRemoved
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, string, object>>> Rejected
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey60, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedRemoved += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Rejected += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey60, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedRemoved -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Rejected -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> NamedUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> Cancelled
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey61, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Cancelled += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey61, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Cancelled -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, string>>> NamedRenamed
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, string>>> MessageReceived
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey62, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedRenamed += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.MessageReceived += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey62, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.NamedRenamed -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.MessageReceived -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileTimes>>> SecurityChanged
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, FileTimes>>> ItemAdded3
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey39, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SecurityChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemAdded3 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey39, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SecurityChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemAdded3 -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> SecurityUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> ItemUpdated
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey40, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SecurityUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemUpdated += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey40, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SecurityUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemUpdated -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<VfsNode>> ItemQueued
+    public event EventHandler<ChangeArgs<VfsNode>> ItemRemoved3
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey41, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemQueued += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRemoved3 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey41, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemQueued -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemRemoved3 -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemDequeued
+    public event EventHandler<ActivatableHolder<VfsNode>> BatchCompleted
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey42, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemDequeued += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.BatchCompleted += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey42, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemDequeued -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.BatchCompleted -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> SizeChanged
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> ProgressChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey43, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SizeChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ProgressChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey43, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SizeChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.ProgressChanged -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> SizeUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> CountChanged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey44, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SizeUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.CountChanged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey44, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SizeUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.CountChanged -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemStarted
+    public event EventHandler<ActivatableHolder<VfsNode>> Faulted
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey45, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemStarted += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Faulted += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey45, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemStarted -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Faulted -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> AttributeChanged
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> StateChanged2
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey46, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.AttributeChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.StateChanged2 += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey46, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.AttributeChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.StateChanged2 -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> AttributeUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> Opened
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey47, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.AttributeUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Opened += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey47, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.AttributeUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Opened -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemStopped
+    public event EventHandler<ActivatableHolder<VfsNode>> Closed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey48, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemStopped += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Closed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey48, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemStopped -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Closed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> ItemPaused
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> Renamed
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey49, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemPaused += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Renamed += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey49, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemPaused -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Renamed -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> SecurityAdded
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> Moved
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey50, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SecurityAdded += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Moved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey50, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.SecurityAdded -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Moved -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<VfsNode>> ItemResumed
+    public event EventHandler<ActivatableHolder<VfsNode>> Deleted
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey51, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemResumed += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Deleted += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey51, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ItemResumed -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Deleted -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> ChildrenChanged
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> Copied
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey52, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Copied += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey52, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Copied -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> ChildrenUpdated
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> Shared
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey53, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenUpdated += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Shared += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey53, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenUpdated -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Shared -= value);
         }
     }
 
-    public event EventHandler<ActivatableHolder<Tuple<VfsNode, AccessOptions>>> EntryAdded
+    public event EventHandler<ActivatableHolder<Tuple<VfsNode, AccessOptions>>> Flagged
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey54, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Flagged += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey54, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.Flagged -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> EntryTagged
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> NodeAdded
     {
         // Every event below follows one pattern. The handler is kept in _Handlers under its key,
         // so containers that join later receive it in AttachHandlers, and it is also added
@@ -1084,26 +1084,26 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey55, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryTagged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.NodeAdded += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey55, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryTagged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.NodeAdded -= value);
         }
     }
 
-    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> EntryTagChanged
+    public event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> NodeRemoved
     {
         add
         {
             _Handlers.AddHandler(SentinelKeys.LookupKey56, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryTagChanged += value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.NodeRemoved += value);
         }
         remove
         {
             _Handlers.RemoveHandler(SentinelKeys.LookupKey56, value, null);
-            EnumerableExtensions.ForEach(ChildContainers, c => c.EntryTagChanged -= value);
+            EnumerableExtensions.ForEach(ChildContainers, c => c.NodeRemoved -= value);
         }
     }
 
@@ -1112,35 +1112,35 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     #region Resolver ================================================================================================
 
     /// <summary>
-    /// This does nothing. The container's Flush is called directly during construction instead.
+    /// This does nothing. The container's MarkDisposed is called directly during construction instead.
     /// </summary>
-    public void Flush()
+    public void MarkDisposed()
     {
     }
 
-    public void AttachResolver(IFilterStage resolver) => ((IIdentified)_Container).AttachResolver(resolver);
+    public void SetOwner(IFilterStage resolver) => ((IIdentified)_Container).SetOwner(resolver);
 
     /// <summary>
     /// The container is updated first. Resolver.Swap then gives the resolver that ApplyResolver
     /// installs and pushes down to the providers.
     /// </summary>
-    public void SwapResolver(IFilterStage resolver)
+    public void ReleaseOwner(IFilterStage resolver)
     {
-        ((IIdentified)_Container).SwapResolver(resolver);
+        ((IIdentified)_Container).ReleaseOwner(resolver);
         var swapped = Resolver.Swap(resolver);
         ApplyResolver(swapped);
     }
 
-    public IFilterStage GetResolver() => Resolver;
+    public IFilterStage GetOwner() => Resolver;
 
-    public void TransformResolver(Func<IFilterStage, IFilterStage> transform)
+    public void TransformOwner(Func<IFilterStage, IFilterStage> transform)
     {
-        ((IIdentified)_Container).TransformResolver(transform);
+        ((IIdentified)_Container).TransformOwner(transform);
         var transformed = Resolver.Transform(transform);
         ApplyResolver(transformed);
     }
 
-    public NodeRegistry2 GetView() => ((IIdentified)_Container).GetView();
+    public NodeRegistry2 GetBackend() => ((IIdentified)_Container).GetBackend();
 
     #endregion
 
@@ -1173,7 +1173,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
 
     private void PropagateResolver(IFilterStage resolver)
     {
-        EnumerableExtensions.ForEach(resolver.GetProviders().OfType<IIdentified>(), p => p.SwapResolver(resolver));
+        EnumerableExtensions.ForEach(resolver.GetProviders().OfType<IIdentified>(), p => p.ReleaseOwner(resolver));
     }
 
     /// <summary>
@@ -1224,12 +1224,12 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     /// </summary>
     private void BuildContainer()
     {
-        _Container = new MemoryFileSystem(ProtocolName);
-        ((IIdentified)_Container).Flush();
+        _Container = new MemoryFileSystem(Description);
+        ((IIdentified)_Container).MarkDisposed();
         ApplyReadOnlyBehavior();
         // This runs while Resolver still holds the caller's resolver, because the constructor only
         // applies the child resolver after BuildContainer returns.
-        LinkProviders(_Container.GetPath(), Resolver.GetProviders());
+        LinkProviders(_Container.Root(), Resolver.GetProviders());
         // The router is built over the finished, filtered tree, so every call that reaches
         // _Container after construction passes through the read-only filters and the linked
         // provider nodes.
@@ -1253,10 +1253,10 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         _Container = VfsProviderExtensions.WrapWithFilters(_Container, behavior);
     }
 
-    private bool IsMounted(NodePath path) => VfsNodeExtensions.IsMounted(ResolveNode(path));
+    private bool IsMounted(NodePath path) => VfsNodeExtensions.IsMounted(ExtractNode(path));
 
     /// <summary>
-    /// One child link node is created under root for each provider, named after its ProtocolName
+    /// One child link node is created under root for each provider, named after its Description
     /// and pointing at that provider's path. Aggregate always returns root as the parent, so the
     /// tree stays flat and every link is a direct child of the root.
     /// </summary>
@@ -1267,10 +1267,10 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         var target = root.Provider;
         providers.Aggregate(root, (parent, provider) =>
         {
-            var name = provider.ProtocolName;
+            var name = provider.Description;
             var properties = new PropertyStore();
-            properties.Set("Extended property - link node target", provider.GetPath());
-            target.CreateChild(name, parent, properties).Create();
+            properties.Set("Extended property - link node target", provider.Root());
+            target.CreateDirectoryNode(name, parent, properties).Create();
             return parent;
         });
     }
@@ -1283,17 +1283,17 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         var drives = DriveInfo.GetDrives()
             .Select(drive => LinkFileSystem.CreateInMemory(drive.Name.First().ToString(), drive.Name))
             .ToArray();
-        var container = VfsProviderExtensions.WrapProviderLayer2(new MemoryFileSystem(RootName, drives.Select(d => d.GetPath()).Cast<VfsNode>().ToArray()));
+        var container = VfsProviderExtensions.WrapProviderLayer2(new MemoryFileSystem(RootName, drives.Select(d => d.Root()).Cast<VfsNode>().ToArray()));
         // SetIf only stores the candidate while no value is held, so concurrent or repeated
         // callers all see the same Roots instance.
         _Roots.SetIf(container, (current, candidate) => current == null);
     }
 
     private IEnumerable<VfsNode> ResolveGroup(IGrouping<string, NodePath> group)
-        => ((INodeQuery)Resolver.ProviderForProtocol(group.Key)).ResolveNodes(group);
+        => ((INodeQuery)Resolver.ProviderForProtocol(group.Key)).GetChildren(group);
 
     private IEnumerable<T> ResolveGroup<T>(IGrouping<string, NodePath> group) where T : class, VfsNode
-        => ((INodeQuery)Resolver.ProviderForProtocol(group.Key)).ResolveNodes<T>(group);
+        => ((INodeQuery)Resolver.ProviderForProtocol(group.Key)).GetChildren<T>(group);
 
     /// <summary>
     /// Creation is refused for a protected or mounted node, and for a path outside this namespace's
@@ -1303,15 +1303,15 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     private bool CanCreate(NodePath path, VfsNode node)
     {
         bool denied;
-        if (node.IsProtected || VfsNodeExtensions.IsMounted(node) || !path.IsUnder(GetPath().Path))
+        if (node.IsProtected || VfsNodeExtensions.IsMounted(node) || !path.IsUnder(Root().Path))
             denied = true;
         else
-            denied = GetView().ContainsPath(path);
+            denied = GetBackend().ContainsPath(path);
         return !denied;
     }
 
     /// <summary>
-    /// ResolveNode goes through the resolver, so a path whose provider cannot resolve it fails here
+    /// ExtractNode goes through the resolver, so a path whose provider cannot resolve it fails here
     /// rather than being allowed.
     /// </summary>
     private bool CanDelete(NodePath path) => !IsMounted(path);
@@ -1319,7 +1319,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     /// <summary>
     /// Opening is blocked only by the node's IsProtected flag. Mounted nodes can still be opened.
     /// </summary>
-    private bool CanOpen(NodePath path, FileContent content) => !ResolveNode(path).IsProtected;
+    private bool CanOpen(NodePath path, FileContent content) => !ExtractNode(path).IsProtected;
 
     #endregion
 }
