@@ -19,12 +19,12 @@ internal class FsToVfsAdapter : IFileSystem
         _rootPath = _originalFileSystem.Provider.GetSettings().RootPath;
     }
 
-    public EntryEnumerator GetEntry(string path, string mask)
+    public EntryEnumerator EnumerateItems(string path, string mask)
     {
         // Each path is resolved against the root before it reaches the wrapped file system, so
         // callers can pass relative paths.
         string normalizedPath = this.ResolvePath(path);
-        return _originalFileSystem.EnumerateDirectory(normalizedPath, mask);
+        return _originalFileSystem.EnumerateItems(normalizedPath, mask);
     }
 
     public FileHandle OpenFile(string path, FileOpenMode mode, FileAccessOptions access)
@@ -33,51 +33,51 @@ internal class FsToVfsAdapter : IFileSystem
         return _originalFileSystem.OpenFile(normalizedPath, mode, access);
     }
 
-    public void RemoveFile(string path)
+    public void CreateDirectory(string path)
     {
         string normalizedPath = this.ResolvePath(path);
         _originalFileSystem.CreateDirectory(normalizedPath);
     }
 
-    public void RemoveDirectory(string path)
+    public void DeleteFile(string path)
     {
         string normalizedPath = this.ResolvePath(path);
         _originalFileSystem.DeleteFile(normalizedPath);
     }
 
-    public void CreateDirectory(string path)
+    public void DeleteDirectory(string path)
     {
         string normalizedPath = this.ResolvePath(path);
         _originalFileSystem.DeleteDirectory(normalizedPath);
     }
 
-    public ItemInfo GetMetadata(string path)
+    public ItemInfo GetItemInfo(string path)
     {
         string normalizedPath = this.ResolvePath(path);
         return _originalFileSystem.GetItemInfo(normalizedPath);
     }
 
-    public void SetMetadata(string path, ItemInfo info)
+    public void SetItemInfo(string path, ItemInfo info)
     {
         string normalizedPath = this.ResolvePath(path);
         _originalFileSystem.SetItemInfo(normalizedPath, info);
     }
 
-    public void MoveEntry(string sourceName, string destName)
+    public void CopyFile(string sourceName, string destName)
     {
         string normalizedSourceName = this.ResolvePath(sourceName);
         string normalizedDestName = this.ResolvePath(destName);
         _originalFileSystem.CopyFile(normalizedSourceName, normalizedDestName);
     }
 
-    public void CopyEntry(string sourceName, string destName)
+    public void MoveDirectory(string sourceName, string destName)
     {
         string normalizedSourceName = this.ResolvePath(sourceName);
         string normalizedDestName = this.ResolvePath(destName);
-        _originalFileSystem.MoveItem(normalizedSourceName, normalizedDestName);
+        _originalFileSystem.MoveDirectory(normalizedSourceName, normalizedDestName);
     }
 
-    public IItemEnumerator2 GetRoot() => _originalFileSystem.GetPathFormat();
+    public IItemEnumerator2 GetPathSettings() => _originalFileSystem.GetPathSettings();
 
     /// <summary>
     /// Only the resolved full path is handed on, never the caller's raw string.

@@ -48,7 +48,7 @@ internal class OriginalFileSystem : FileSystemBase
         set => filterStage = value;
     }
 
-    public override EntryEnumerator EnumerateDirectory(string path, string pattern)
+    public override EntryEnumerator EnumerateItems(string path, string pattern)
     {
         if (string.IsNullOrEmpty(path))
         {
@@ -320,7 +320,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
     }
 
-    public override void MoveItem(string sourcePath, string targetPath)
+    public override void MoveDirectory(string sourcePath, string targetPath)
     {
         var text = sourcePath;
         if (string.IsNullOrEmpty(text))
@@ -378,7 +378,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
     }
 
-    public override IItemEnumerator2 GetPathFormat()
+    public override IItemEnumerator2 GetPathSettings()
     {
         return new IItemEnumerator2('/', '/', ':', false, false, new char[0]);
     }
@@ -808,7 +808,7 @@ internal class OriginalFileSystem : FileSystemBase
         /// Only the first dispose runs DisposeCore. The flag is set after it returns, so a throwing
         /// DisposeCore can run again.
         /// </summary>
-        void IItemEnumerator.DisposeCore(bool disposing)
+        void IItemEnumerator.Close(bool disposing)
         {
             if (!disposed)
             {
@@ -817,7 +817,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        void IItemEnumerator.ApplyItemInfo(ItemInfo info)
+        void IItemEnumerator.SetItemInfo(ItemInfo info)
         {
             ThrowIfDisposed();
             ApplyItemInfo(info);
@@ -870,7 +870,7 @@ internal class OriginalFileSystem : FileSystemBase
             entries = enumerable.GetEnumerator();
         }
 
-        ItemInfo EntryEnumerator.MoveNext2()
+        ItemInfo EntryEnumerator.NextItem()
         {
             ThrowIfDisposed();
             if (!entries.MoveNext())
@@ -926,7 +926,7 @@ internal class OriginalFileSystem : FileSystemBase
             private set => content = value;
         }
 
-        long global::FileHandle.Seek2(SeekMode mode, long offset)
+        long global::FileHandle.Seek(SeekMode mode, long offset)
         {
             try
             {
@@ -943,7 +943,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        int global::FileHandle.Read2(byte[] buffer, int offset, int count)
+        int global::FileHandle.Read(byte[] buffer, int offset, int count)
         {
             ArgumentValidator.CheckBuffer(buffer, offset, count);
             StreamBase.EnsureReadable(access);
@@ -961,7 +961,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        void global::FileHandle.Write2(byte[] buffer, int offset, int count)
+        void global::FileHandle.Write(byte[] buffer, int offset, int count)
         {
             ArgumentValidator.CheckBuffer(buffer, offset, count);
             StreamBase.EnsureWritable(access);
@@ -986,7 +986,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        void global::FileHandle.Lock()
+        void global::FileHandle.Flush()
         {
             throw new NotSupportedException();
         }
@@ -1023,7 +1023,7 @@ internal class OriginalFileSystem : FileSystemBase
                 // explicit Dispose passes false.
                 var flush = !disposing;
                 current.Complete(flush);
-                // Content is stored back only if Write2 ran since the last save. SaveContent
+                // Content is stored back only if Write ran since the last save. SaveContent
                 // clears the flag, so the same data is not stored twice.
                 if (modified)
                 {
