@@ -352,7 +352,7 @@ internal class DetachedNode : Attachment,
     /// <summary>
     /// Tag is the only member that works, so callers can still attach data to the placeholder.
     /// </summary>
-    public object Tag { get; set; }
+    public object UserData { get; set; }
 
     public IEnumerator<VfsNode> GetEnumerator()
     {
@@ -364,7 +364,7 @@ internal class DetachedNode : Attachment,
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
-    public IVfsProvider Document
+    public IVfsProvider Provider
     {
         get
         {
@@ -380,7 +380,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public string Value
+    public string FullPath
     {
         get
         {
@@ -388,7 +388,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public string Prefix
+    public string ProviderName
     {
         get
         {
@@ -396,7 +396,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public NodePath Kind
+    public NodePath Path
     {
         get
         {
@@ -404,7 +404,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public NodeKind Owner
+    public NodeKind Kind
     {
         get
         {
@@ -420,7 +420,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public bool IsReadOnly
+    public bool IsMissing
     {
         get
         {
@@ -428,7 +428,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public bool IsEmpty
+    public bool IsFile
     {
         get
         {
@@ -436,7 +436,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public bool IsHidden
+    public bool IsLink
     {
         get
         {
@@ -444,7 +444,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public bool IsDeleted
+    public bool IsLazy
     {
         get
         {
@@ -452,7 +452,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public long Length
+    public long Size
     {
         get
         {
@@ -468,7 +468,7 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public FileTimes Filter
+    public FileTimes Timestamps
     {
         get
         {
@@ -484,26 +484,30 @@ internal class DetachedNode : Attachment,
         }
     }
 
-    public PropertyStore Settings
+    public PropertyStore ExtendedProperties
     {
         get
         {
             throw new DetachedNodeException(DetachedNode.DetachedMessage);
         }
+        set
+        {
+            throw new DetachedNodeException(DetachedNode.DetachedMessage);
+        }
     }
 
-    public IEnumerable<VfsNode> GetChildren()
+    public IEnumerable<VfsNode> EnumerateChildren()
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
-    public IEnumerable<VfsNode> GetChildrenFiltered(
+    public IEnumerable<VfsNode> EnumerateChildren(
         NodeKind kind)
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
-    public FileContent Find(
+    public FileContent OpenContent(
         AccessOptions options)
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
@@ -514,7 +518,7 @@ internal class DetachedNode : Attachment,
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
-    public VfsNode Clone()
+    public VfsNode ResolveTarget()
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
@@ -525,70 +529,70 @@ internal class DetachedNode : Attachment,
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
-    public VfsNode Append(
+    public VfsNode MoveTo(
         VfsNode node)
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public VfsNode Prepend(
-        VfsNode node)
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public VfsNode Select(
-        FileContent content)
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public VfsNode Remove(
-        NodeAttributes attributes)
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
     public VfsNode CopyTo(
-        FileTimes times)
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public bool IsValid()
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public VfsNode Move(
-        Attachment attachment)
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public bool Exists(
-        Func<VfsNode, bool> predicate)
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public IEnumerable<Attachment> GetAncestors()
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public IEnumerable<DirectoryHandle> GetProperties()
-    {
-        throw new DetachedNodeException(DetachedNode.DetachedMessage);
-    }
-
-    public VfsNode Replace(
         VfsNode node)
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
 
-    public IVfsProvider GetDocument()
+    public VfsNode SetContent(
+        FileContent content)
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public VfsNode SetAttributes(
+        NodeAttributes attributes)
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public VfsNode SetTimestamps(
+        FileTimes times)
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public bool Exists()
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public VfsNode Navigate(
+        Attachment attachment)
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public bool AllDescendantsMatch(
+        Func<VfsNode, bool> predicate)
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public IEnumerable<Attachment> GetFolderChildren()
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public IEnumerable<DirectoryHandle> GetFileChildren()
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public VfsNode AddChild(
+        VfsNode node)
+    {
+        throw new DetachedNodeException(DetachedNode.DetachedMessage);
+    }
+
+    public IVfsProvider CreateWrapper()
     {
         throw new DetachedNodeException(DetachedNode.DetachedMessage);
     }
