@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Rebex.IO.FileSystem;
+using Pritemex;
 
 internal static class FileFacade
 {
@@ -125,7 +126,7 @@ internal static class FileFacade
     /// </summary>
     public static ProviderStubOne GetAccessControl(string path) => throw new PlatformNotSupportedException();
 
-    public static ProviderStubOne GetAccessControlFor(string path, wto includeSections) => throw new PlatformNotSupportedException();
+    public static ProviderStubOne GetAccessControlFor(string path, AccessSections includeSections) => throw new PlatformNotSupportedException();
 
     /// <summary>
     /// There is no current directory concept here, so relative lookups cannot be resolved against
@@ -369,7 +370,7 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
 
         public ProviderStubTwo GetAccessControl() => FileOperations.GetAccessControl(PathRef.wws);
 
-        public ProviderStubTwo GetAccessControlFor(wto includeSections) => FileOperations.GetAccessControlWithSections(PathRef.wws, includeSections);
+        public ProviderStubTwo GetAccessControlFor(AccessSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.wws, includeSections);
 
         public void SetOwner(string destFileName) => FileOperations.Move(PathRef.wws, destFileName);
 
