@@ -19,8 +19,8 @@ internal static class FileFacade
     public static VirtualDirectory OpenDirectory(string path)
     {
         FileTimeHelper.lcq(path);
-        if (((INodeQuery)Provider).IsFolder(path))
-            return new VirtualDirectory(((INodeQuery)Provider).ResolveNode(path) as Attachment ?? throw new IOException());
+        if (((INodeQuery)Provider).CanAdoptPath(path))
+            return new VirtualDirectory(((INodeQuery)Provider).ExtractNode(path) as Attachment ?? throw new IOException());
         return new VirtualDirectory(CreateDirectoryPath(path));
     }
 
@@ -87,7 +87,7 @@ internal static class FileFacade
         VfsNode node;
         try
         {
-            node = ((INodeQuery)Provider).ResolveNode(path);
+            node = ((INodeQuery)Provider).ExtractNode(path);
         }
         catch (Exception _)
         {
@@ -174,7 +174,7 @@ internal static class FileFacade
         FileTimeHelper.lcq(path);
         try
         {
-            var node = ((INodeQuery)Provider).ResolveNode(path);
+            var node = ((INodeQuery)Provider).ExtractNode(path);
             // This returns null rather than throwing when the resolved node has no tzf. A missing
             // path becomes DirectoryNotFoundException.
             return node.tzf == null ? null : new VirtualDirectory((Attachment)node.tzf);
@@ -195,21 +195,21 @@ internal static class FileFacade
             throw new IOException();
         // The destination must not already be a folder. Without this check the source would be
         // moved into it instead of taking its name.
-        if (((INodeQuery)Provider).IsFolder(destinationPath))
+        if (((INodeQuery)Provider).CanAdoptPath(destinationPath))
             throw new IOException();
-        if (!((INodeQuery)Provider).IsFolder(sourcePath))
+        if (!((INodeQuery)Provider).CanAdoptPath(sourcePath))
             throw new DirectoryNotFoundException();
         var destinationParent = PathHelpers.GetParentPath(destinationPath);
         // The destination's parent must already exist, because MoveNode never creates intermediate
         // folders.
-        if (!((INodeQuery)Provider).IsFolder(destinationParent))
+        if (!((INodeQuery)Provider).CanAdoptPath(destinationParent))
             throw new DirectoryNotFoundException();
         try
         {
-            var source = ((INodeQuery)Provider).ResolveNode(sourcePath);
+            var source = ((INodeQuery)Provider).ExtractNode(sourcePath);
             // The move keeps the source's name. Renaming happens afterwards and only if the name
             // actually differs, compared ignoring case.
-            var movedNode = source.uol(((INodeQuery)Provider).ResolveNode(destinationParent));
+            var movedNode = source.uol(((INodeQuery)Provider).ExtractNode(destinationParent));
             var destinationName = PathHelpers.GetLastSegment(destinationPath);
             if (!source.tzb.Equals(destinationName, StringComparison.OrdinalIgnoreCase))
                 movedNode.uok(destinationName);
@@ -257,7 +257,7 @@ internal static class FileFacade
     private static IEnumerable<string> EnumerateMatching(string path, string searchPattern, Func<Attachment, IEnumerable<VfsNode>> selector)
     {
         FileTimeHelper.lcq(path);
-        if (!((INodeQuery)Provider).IsFolder(path)) throw new DirectoryNotFoundException(path);
+        if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
         Attachment output = GetDirectory(path);
         IEnumerable<VfsNode> source = null;
         // "*" skips name matching entirely. Any other pattern, including "*.*", goes through
@@ -286,7 +286,7 @@ internal static class FileFacade
         {
             // A node that resolves but is not an Attachment raises IOException rather than
             // DirectoryNotFoundException.
-            return ((INodeQuery)Provider).ResolveNode(path) as Attachment ?? throw new IOException();
+            return ((INodeQuery)Provider).ExtractNode(path) as Attachment ?? throw new IOException();
         }
         catch (MissingNodeException _)
         {
@@ -297,8 +297,8 @@ internal static class FileFacade
     private static void DeleteNode(string path, bool requireEmpty)
     {
         FileTimeHelper.lcq(path);
-        if (!((INodeQuery)Provider).IsFolder(path)) throw new DirectoryNotFoundException(path);
-        var node = ((INodeQuery)Provider).ResolveNode(path);
+        if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
+        var node = ((INodeQuery)Provider).ExtractNode(path);
         // The node must pass the tzg check before deletion. When requireEmpty is set, any child at
         // all causes an IOException.
         if (!node.tzg || requireEmpty && node.uoh().Any()) throw new IOException();
@@ -346,11 +346,11 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
             }
         }
 
-        public StreamWriter CreateText() => FileOperations.AppendText(PathRef.wws);
+        public StreamWriter CreateText() => FileOperations.AppendText(PathRef.FullPath);
 
         public NodeFileInfo CopyTo(string destFileName, bool overwrite)
         {
-            FileOperations.CopyFile(PathRef.wws, destFileName, overwrite);
+            FileOperations.CopyFile(PathRef.FullPath, destFileName, overwrite);
             // The returned info is built from the destination path as given, so relative paths
             // stay relative.
             return new NodeFileInfo(destFileName);
@@ -358,46 +358,46 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
 
         public NodeFileInfo CopyTo(string destFileName) => CopyTo(destFileName, false);
 
-        public Stream Create() => FileOperations.Create(PathRef.wws);
+        public Stream Create() => FileOperations.Create(PathRef.FullPath);
 
-        public StreamWriter AppendText() => FileOperations.CreateText(PathRef.wws);
+        public StreamWriter AppendText() => FileOperations.CreateText(PathRef.FullPath);
 
-        public void Delete() => FileOperations.NoOp(PathRef.wws);
+        public void Delete() => FileOperations.NoOp(PathRef.FullPath);
 
-        public void ClearFlags() => FileOperations.DeleteFile(PathRef.wws);
+        public void ClearFlags() => FileOperations.DeleteFile(PathRef.FullPath);
 
-        public void SetFlags() => FileOperations.NoOpFolder(PathRef.wws);
+        public void SetFlags() => FileOperations.NoOpFolder(PathRef.FullPath);
 
-        public ProviderStubTwo GetAccessControl() => FileOperations.GetAccessControl(PathRef.wws);
+        public ProviderStubTwo GetAccessControl() => FileOperations.GetAccessControl(PathRef.FullPath);
 
-        public ProviderStubTwo GetAccessControlFor(AccessSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.wws, includeSections);
+        public ProviderStubTwo GetAccessControlFor(AccessSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.FullPath, includeSections);
 
-        public void SetOwner(string destFileName) => FileOperations.Move(PathRef.wws, destFileName);
+        public void SetOwner(string destFileName) => FileOperations.Move(PathRef.FullPath, destFileName);
 
-        public Stream Open(FileMode mode) => FileOperations.OpenWithMode(PathRef.wws, mode);
+        public Stream Open(FileMode mode) => FileOperations.OpenWithMode(PathRef.FullPath, mode);
 
-        public Stream OpenWithAccess(FileMode mode, FileAccess access) => FileOperations.OpenStream(PathRef.wws, mode, access);
+        public Stream OpenWithAccess(FileMode mode, FileAccess access) => FileOperations.OpenStream(PathRef.FullPath, mode, access);
 
         public Stream OpenWithShare(FileMode mode, FileAccess access, FileShare share) =>
-            FileOperations.OpenShared(PathRef.wws, mode, access, share);
+            FileOperations.OpenShared(PathRef.FullPath, mode, access, share);
 
-        public Stream OpenRead() => FileOperations.OpenRead(PathRef.wws);
+        public Stream OpenRead() => FileOperations.OpenRead(PathRef.FullPath);
 
-        public StreamReader OpenText() => FileOperations.OpenText(PathRef.wws);
+        public StreamReader OpenText() => FileOperations.OpenText(PathRef.FullPath);
 
-        public Stream OpenWrite() => FileOperations.OpenWrite(PathRef.wws);
+        public Stream OpenWrite() => FileOperations.OpenWrite(PathRef.FullPath);
 
         public NodeFileInfo Replace(string destinationFileName, string destinationBackupFileName)
         {
-            FileOperations.Replace(PathRef.wws, destinationFileName, destinationBackupFileName);
+            FileOperations.Replace(PathRef.FullPath, destinationFileName, destinationBackupFileName);
             return new NodeFileInfo(destinationFileName);
         }
 
         public NodeFileInfo Replace(string destinationFileName, string destinationBackupFileName, bool ignoreMetadataErrors)
         {
-            FileOperations.ReplaceWithBackup(PathRef.wws, destinationFileName, destinationBackupFileName, ignoreMetadataErrors);
+            FileOperations.ReplaceWithBackup(PathRef.FullPath, destinationFileName, destinationBackupFileName, ignoreMetadataErrors);
             return new NodeFileInfo(destinationFileName);
         }
 
-        public void SetAccessControl(ProviderStubTwo fileSecurity) => FileOperations.SetAccessControl(PathRef.wws, fileSecurity);
+        public void SetAccessControl(ProviderStubTwo fileSecurity) => FileOperations.SetAccessControl(PathRef.FullPath, fileSecurity);
     }

@@ -101,7 +101,7 @@ internal static class FileOperations
         FileTimeHelper.ValidatePath(sourcePath);
         FileTimeHelper.ValidatePath(destPath);
 
-        if (!((INodeQuery)_fileSystem).IsFolder((NodePath)sourcePath))
+        if (!((INodeQuery)_fileSystem).CanAdoptPath((NodePath)sourcePath))
             throw new FileNotFoundException(sourcePath);
 
         var srcFile = GetNode(sourcePath, false, false);
@@ -112,10 +112,10 @@ internal static class FileOperations
         var destDirectory = PathHelpers.GetParentPath(destPath);
         var destFileName = PathHelpers.GetLastSegment(destPath);
 
-        if (!((INodeQuery)_fileSystem).IsFolder((NodePath)destDirectory))
+        if (!((INodeQuery)_fileSystem).CanAdoptPath((NodePath)destDirectory))
             throw new DirectoryNotFoundException(destDirectory);
 
-        if (((INodeQuery)_fileSystem).IsFolder((NodePath)destPath))
+        if (((INodeQuery)_fileSystem).CanAdoptPath((NodePath)destPath))
         {
             if (overwrite)
                 GetNode(destPath, false, true).Delete();
@@ -123,7 +123,7 @@ internal static class FileOperations
                 throw new IOException(destFileName);
         }
 
-        var destNodeDirectory = ((INodeQuery)_fileSystem).ResolveNode((NodePath)destDirectory);
+        var destNodeDirectory = ((INodeQuery)_fileSystem).ExtractNode((NodePath)destDirectory);
         if (!destNodeDirectory.IsDirectory)
             throw new DirectoryNotFoundException(destDirectory);
 
@@ -147,13 +147,13 @@ internal static class FileOperations
         FileTimeHelper.ValidatePath(path);
 
         var parentPath = PathHelpers.GetParentPath(path);
-        if (!((INodeQuery)_fileSystem).IsFolder((NodePath)parentPath))
+        if (!((INodeQuery)_fileSystem).CanAdoptPath((NodePath)parentPath))
             throw new DirectoryNotFoundException(path);
 
-        if (!((INodeQuery)_fileSystem).IsFolder((NodePath)path))
+        if (!((INodeQuery)_fileSystem).CanAdoptPath((NodePath)path))
             return;
 
-        var file = ((INodeQuery)_fileSystem).ResolveNode((NodePath)path);
+        var file = ((INodeQuery)_fileSystem).ExtractNode((NodePath)path);
         // Read-only files and non-file nodes raise UnauthorizedAccessException instead of being
         // deleted.
         if (!file.IsFile || IsReadOnly(file))
@@ -171,7 +171,7 @@ internal static class FileOperations
         VfsNode file;
         try
         {
-            file = ((INodeQuery)_fileSystem).ResolveNode((NodePath)path);
+            file = ((INodeQuery)_fileSystem).ExtractNode((NodePath)path);
         }
         catch (Exception)
         {
@@ -228,7 +228,7 @@ internal static class FileOperations
 
         if (mode == FileMode.CreateNew)
         {
-            if (((INodeQuery)_fileSystem).IsFolder((NodePath)path))
+            if (((INodeQuery)_fileSystem).CanAdoptPath((NodePath)path))
                 throw new IOException(path);
         }
 
@@ -580,7 +580,7 @@ internal static class FileOperations
         {
             // Only a missing parent is mapped to DirectoryNotFoundException. Other resolve
             // failures propagate unchanged.
-            parentNode = ((INodeQuery)_fileSystem).ResolveNode((NodePath)PathHelpers.GetParentPath(path)) as Attachment;
+            parentNode = ((INodeQuery)_fileSystem).ExtractNode((NodePath)PathHelpers.GetParentPath(path)) as Attachment;
         }
         catch (Rebex.IO.FileSystem.MissingNodeException)
         {

@@ -45,7 +45,7 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return this.PathRef.wws;
+			return this.PathRef.FullPath;
 		}
 	}
 
@@ -53,7 +53,7 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return this.PathRef.wwf;
+			return this.PathRef.Name;
 		}
 	}
 
@@ -115,11 +115,11 @@ internal abstract class FileSystemInfoBase
 		get
 		{
 			// Timestamps always go to the helper by full path and never use the cached node.
-			return FileTimeHelper.lcr(this.PathRef.wws);
+			return FileTimeHelper.lcr(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lcx(this.PathRef.wws, value);
+			FileTimeHelper.lcx(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -127,11 +127,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcs(this.PathRef.wws);
+			return FileTimeHelper.lcs(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lcy(this.PathRef.wws, value);
+			FileTimeHelper.lcy(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -139,11 +139,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lct(this.PathRef.wws);
+			return FileTimeHelper.lct(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lcz(this.PathRef.wws, value);
+			FileTimeHelper.lcz(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -151,11 +151,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcu(this.PathRef.wws);
+			return FileTimeHelper.lcu(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lda(this.PathRef.wws, value);
+			FileTimeHelper.lda(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -163,11 +163,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcv(this.PathRef.wws);
+			return FileTimeHelper.lcv(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.ldb(this.PathRef.wws, value);
+			FileTimeHelper.ldb(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -175,11 +175,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcw(this.PathRef.wws);
+			return FileTimeHelper.lcw(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.ldc(this.PathRef.wws, value);
+			FileTimeHelper.ldc(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -195,7 +195,7 @@ internal abstract class FileSystemInfoBase
 
 	public override string ToString()
 	{
-		return this.PathRef.wws;
+		return this.PathRef.FullPath;
 	}
 
 	protected void EnsureNode()
@@ -221,7 +221,7 @@ internal abstract class FileSystemInfoBase
 		}
 		catch (Exception)
 		{
-			throw new FileNotFoundException(this.PathRef.wws);
+			throw new FileNotFoundException(this.PathRef.FullPath);
 		}
 	}
 

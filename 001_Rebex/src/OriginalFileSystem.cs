@@ -65,7 +65,7 @@ internal class OriginalFileSystem : FileSystemBase
             VfsNode node;
             using (FspOperationContext.Enter())
             {
-                node = Provider.GetNode(path);
+                node = ((INodeQuery)Provider).ExtractNode(path);
             }
             if (node == null)
             {
@@ -202,7 +202,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             using (FspOperationContext.Enter())
             {
-                node = Provider.GetNode(path);
+                node = ((INodeQuery)Provider).ExtractNode(path);
             }
             if (node == null)
             {
@@ -241,7 +241,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
         try
         {
-            var node = Provider.GetNode(path);
+            var node = ((INodeQuery)Provider).ExtractNode(path);
             ApplyTimes(node, info);
             ApplyLength(node, info);
         }
@@ -293,11 +293,11 @@ internal class OriginalFileSystem : FileSystemBase
         {
             ThrowAlreadyExists();
         }
-        if (!(Provider.GetNode(parentPath) is Attachment directory))
+        if (!(((INodeQuery)Provider).ExtractNode(parentPath) is Attachment directory))
         {
             throw new FileSystemException(StringFormatter.Format(InvalidPathMessage, target.FullPath));
         }
-        var node = Provider.GetNode(sourcePath);
+        var node = ((INodeQuery)Provider).ExtractNode(sourcePath);
         if (node == null || !node.IsFile)
         {
             throw new FileSystemException(StringFormatter.Format(InvalidPathMessage, source.FullPath));
@@ -354,7 +354,7 @@ internal class OriginalFileSystem : FileSystemBase
             else
             {
                 // The node's mount source is what gets moved, not the node returned for the path.
-                var node = VfsNodeExtensions.GetMountSource(Provider.GetNode(text));
+                var node = VfsNodeExtensions.GetMountSource(((INodeQuery)Provider).ExtractNode(text));
                 var moved = Provider.Move(node, targetParent);
                 // The name comparison ignores case, so a move that changes only letter case keeps
                 // the old name.
@@ -539,7 +539,7 @@ internal class OriginalFileSystem : FileSystemBase
         VfsNode node;
         using (FspOperationContext.Enter())
         {
-            node = Provider.GetNode(path);
+            node = ((INodeQuery)Provider).ExtractNode(path);
         }
         if (node == null)
         {
@@ -575,7 +575,7 @@ internal class OriginalFileSystem : FileSystemBase
 
     private OpenTarget OpenAndTruncate(string path, FileAccessOptions access)
     {
-        var node = Provider.GetNode(path);
+        var node = ((INodeQuery)Provider).ExtractNode(path);
         if (node.IsLink)
         {
             node = ((DirectoryNode)node).GetTarget();
@@ -614,7 +614,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         var text = PathHelpers.GetLastSegment(path);
         var parentPath = PathHelpers.GetParentPath(path);
-        var parent = Provider.GetNode(parentPath);
+        var parent = ((INodeQuery)Provider).ExtractNode(parentPath);
         // A link parent is followed to its target, and the new node is built by the target's own
         // provider.
         var directory = (!parent.IsLink) ? parent : ((DirectoryNode)parent).GetTarget();
@@ -714,7 +714,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
         try
         {
-            var node = Provider.GetNode(path);
+            var node = ((INodeQuery)Provider).ExtractNode(path);
             // The kind is checked on the link target. A mismatch, such as deleting a directory as
             // a file, reports not found.
             EnsureNodeKind(node, kind);

@@ -68,7 +68,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         BuildContainer();
         // The resolver that is finally stored is the child resolver derived from the caller's
         // resolver and the built container, not the caller's resolver itself.
-        var childResolver = resolver.CreateChildResolver(Description, _Container);
+        var childResolver = resolver.Save(Description, _Container);
         ApplyResolver(childResolver);
     }
 
@@ -136,14 +136,14 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     {
         if (!(obj is VfsNode node))
             throw new ArgumentException("obj");
-        return ((IPropertyStore)Resolver.ProviderFor(node)).ReadExtendedProperty<T>(obj, name);
+        return ((IPropertyStore)Resolver.ResolveProvider(node)).ReadExtendedProperty<T>(obj, name);
     }
 
     public void WriteExtendedProperty<T>(object obj, string name, T value)
     {
         if (!(obj is VfsNode node))
             throw new ArgumentException("obj");
-        ((IPropertyStore)Resolver.ProviderFor(node)).WriteExtendedProperty<T>(obj, name, value);
+        ((IPropertyStore)Resolver.ResolveProvider(node)).WriteExtendedProperty<T>(obj, name, value);
     }
 
     /// <summary>
@@ -151,13 +151,13 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     /// so the child is created by the parent's provider.
     /// </summary>
     public DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ProviderFor((VfsNode)parent).CreateDirectoryNode(name, parent, properties);
+        => Resolver.ResolveProvider((VfsNode)parent).CreateDirectoryNode(name, parent, properties);
 
     public DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ProviderFor((VfsNode)parent).CreateFileNode(name, parent, properties);
+        => Resolver.ResolveProvider((VfsNode)parent).CreateFileNode(name, parent, properties);
 
     public Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ProviderFor((VfsNode)parent).CreateFolderEntry(name, parent, properties);
+        => Resolver.ResolveProvider((VfsNode)parent).CreateFolderEntry(name, parent, properties);
 
     public Attachment Root() => _Container.Root();
 
@@ -171,79 +171,79 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     public IEnumerable<T> GetChildren<T>(IEnumerable<NodePath> paths) where T : class, VfsNode
         => paths.GroupBy(p => p.Protocol).SelectMany(g => ResolveGroup<T>(g)).ToArray();
 
-    public VfsNode ExtractNode(NodePath path) => ((INodeQuery)Resolver.ProviderForPath(path)).ExtractNode(path);
+    public VfsNode ExtractNode(NodePath path) => ((INodeQuery)Resolver.GetProvider(path)).ExtractNode(path);
 
-    public T ExtractNode<T>(NodePath path) where T : class, VfsNode => ((INodeQuery)Resolver.ProviderForPath(path)).ExtractNode<T>(path);
+    public T ExtractNode<T>(NodePath path) where T : class, VfsNode => ((INodeQuery)Resolver.GetProvider(path)).ExtractNode<T>(path);
 
-    public bool CanAdoptPath(NodePath path) => ((INodeQuery)Resolver.ProviderForPath(path)).CanAdoptPath(path);
+    public bool CanAdoptPath(NodePath path) => ((INodeQuery)Resolver.GetProvider(path)).CanAdoptPath(path);
 
-    public bool CanAdoptNode(VfsNode node) => ((INodeQuery)Resolver.ProviderFor(node)).CanAdoptNode(node);
+    public bool CanAdoptNode(VfsNode node) => ((INodeQuery)Resolver.ResolveProvider(node)).CanAdoptNode(node);
 
-    public VfsNode Create(VfsNode parentNode, VfsNode childNode) => Resolver.ProviderFor(parentNode).Create(parentNode, childNode);
+    public VfsNode Create(VfsNode parentNode, VfsNode childNode) => Resolver.ResolveProvider(parentNode).Create(parentNode, childNode);
 
-    public VfsNode Create(NodePath parentPath, VfsNode childNode) => Resolver.ProviderForPath(parentPath).Create(parentPath, childNode);
+    public VfsNode Create(NodePath parentPath, VfsNode childNode) => Resolver.GetProvider(parentPath).Create(parentPath, childNode);
 
-    public VfsNode Child(VfsNode node, string label) => Resolver.ProviderFor(node).Child(node, label);
+    public VfsNode Child(VfsNode node, string label) => Resolver.ResolveProvider(node).Child(node, label);
 
-    public VfsNode Child(NodePath path, string label) => Resolver.ProviderForPath(path).Child(path, label);
+    public VfsNode Child(NodePath path, string label) => Resolver.GetProvider(path).Child(path, label);
 
-    public VfsNode Join(VfsNode source, VfsNode target) => Resolver.ProviderFor(source).Join(source, target);
+    public VfsNode Join(VfsNode source, VfsNode target) => Resolver.ResolveProvider(source).Join(source, target);
 
-    public VfsNode Join(VfsNode source, NodePath target) => Resolver.ProviderFor(source).Join(source, target);
+    public VfsNode Join(VfsNode source, NodePath target) => Resolver.ResolveProvider(source).Join(source, target);
 
-    public VfsNode Join(NodePath source, VfsNode target) => Resolver.ProviderForPath(source).Join(source, target);
+    public VfsNode Join(NodePath source, VfsNode target) => Resolver.GetProvider(source).Join(source, target);
 
     /// <summary>
     /// Moves are routed by the destination, so the destination's provider also handles sources that
     /// belong to other providers.
     /// </summary>
-    public VfsNode Move(VfsNode source, VfsNode destination) => Resolver.ProviderFor(destination).Move(source, destination);
+    public VfsNode Move(VfsNode source, VfsNode destination) => Resolver.ResolveProvider(destination).Move(source, destination);
 
-    public VfsNode Move(NodePath source, NodePath destination) => Resolver.ProviderForPath(destination).Move(source, destination);
+    public VfsNode Move(NodePath source, NodePath destination) => Resolver.GetProvider(destination).Move(source, destination);
 
-    public VfsNode Move(NodePath source, VfsNode destination) => Resolver.ProviderFor(destination).Move(source, destination);
+    public VfsNode Move(NodePath source, VfsNode destination) => Resolver.ResolveProvider(destination).Move(source, destination);
 
-    public VfsNode Move(VfsNode source, NodePath destination) => Resolver.ProviderForPath(destination).Move(source, destination);
+    public VfsNode Move(VfsNode source, NodePath destination) => Resolver.GetProvider(destination).Move(source, destination);
 
-    public VfsNode DetachNode(VfsNode node) => Resolver.ProviderFor(node).DetachNode(node);
+    public VfsNode DetachNode(VfsNode node) => Resolver.ResolveProvider(node).DetachNode(node);
 
-    public VfsNode DetachByPath(NodePath path) => Resolver.ProviderForPath(path).DetachByPath(path);
+    public VfsNode DetachByPath(NodePath path) => Resolver.GetProvider(path).DetachByPath(path);
 
-    public FileContent Lookup(NodePath path, AccessOptions options) => Resolver.ProviderForPath(path).Lookup(path, options);
+    public FileContent Lookup(NodePath path, AccessOptions options) => Resolver.GetProvider(path).Lookup(path, options);
 
-    public FileContent Lookup(VfsNode node, AccessOptions options) => Resolver.ProviderFor(node).Lookup(node, options);
+    public FileContent Lookup(VfsNode node, AccessOptions options) => Resolver.ResolveProvider(node).Lookup(node, options);
 
-    public VfsNode SetContent(NodePath path, FileContent content) => Resolver.ProviderForPath(path).SetContent(path, content);
+    public VfsNode SetContent(NodePath path, FileContent content) => Resolver.GetProvider(path).SetContent(path, content);
 
-    public VfsNode SetContent(VfsNode node, FileContent content) => Resolver.ProviderFor(node).SetContent(node, content);
+    public VfsNode SetContent(VfsNode node, FileContent content) => Resolver.ResolveProvider(node).SetContent(node, content);
 
-    public VfsNode Insert(VfsNode node, NodeAttributes attributes) => Resolver.ProviderFor(node).Insert(node, attributes);
+    public VfsNode Insert(VfsNode node, NodeAttributes attributes) => Resolver.ResolveProvider(node).Insert(node, attributes);
 
-    public VfsNode Insert(NodePath path, NodeAttributes attributes) => Resolver.ProviderForPath(path).Insert(path, attributes);
+    public VfsNode Insert(NodePath path, NodeAttributes attributes) => Resolver.GetProvider(path).Insert(path, attributes);
 
-    public long GetLength(VfsNode node) => Resolver.ProviderFor(node).GetLength(node);
+    public long GetLength(VfsNode node) => Resolver.ResolveProvider(node).GetLength(node);
 
-    public long GetLengthByPath(NodePath path) => Resolver.ProviderForPath(path).GetLengthByPath(path);
+    public long GetLengthByPath(NodePath path) => Resolver.GetProvider(path).GetLengthByPath(path);
 
-    public NodeAttributes GetAttributes(VfsNode node) => Resolver.ProviderFor(node).GetAttributes(node);
+    public NodeAttributes GetAttributes(VfsNode node) => Resolver.ResolveProvider(node).GetAttributes(node);
 
-    public NodeAttributes GetAttributesByPath(NodePath path) => Resolver.ProviderForPath(path).GetAttributesByPath(path);
+    public NodeAttributes GetAttributesByPath(NodePath path) => Resolver.GetProvider(path).GetAttributesByPath(path);
 
-    public FileTimes Resolve(VfsNode node) => Resolver.ProviderFor(node).Resolve(node);
+    public FileTimes Resolve(VfsNode node) => Resolver.ResolveProvider(node).Resolve(node);
 
-    public FileTimes Resolve(NodePath path) => Resolver.ProviderForPath(path).Resolve(path);
+    public FileTimes Resolve(NodePath path) => Resolver.GetProvider(path).Resolve(path);
 
-    public VfsNode Attach(VfsNode node, FileTimes times) => Resolver.ProviderFor(node).Attach(node, times);
+    public VfsNode Attach(VfsNode node, FileTimes times) => Resolver.ResolveProvider(node).Attach(node, times);
 
-    public VfsNode Attach(NodePath path, FileTimes times) => Resolver.ProviderForPath(path).Attach(path, times);
+    public VfsNode Attach(NodePath path, FileTimes times) => Resolver.GetProvider(path).Attach(path, times);
 
     public IEnumerable<T> GetChildren<T>(VfsNode parentNode, NodeKind kind = global::NodeKind.All) where T : class, VfsNode
-        => Resolver.ProviderFor(parentNode).GetChildren<T>(parentNode, kind);
+        => Resolver.ResolveProvider(parentNode).GetChildren<T>(parentNode, kind);
 
     public IEnumerable<T> GetChildrenByPath<T>(NodePath parentPath, NodeKind kind = global::NodeKind.All) where T : class, VfsNode
-        => Resolver.ProviderForPath(parentPath).GetChildrenByPath<T>(parentPath, kind);
+        => Resolver.GetProvider(parentPath).GetChildrenByPath<T>(parentPath, kind);
 
-    public NodePath ToNode(VfsNode node) => Resolver.ProviderFor(node).ToNode(node);
+    public NodePath ToNode(VfsNode node) => Resolver.ResolveProvider(node).ToNode(node);
 
     #endregion
 
@@ -1290,10 +1290,10 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     }
 
     private IEnumerable<VfsNode> ResolveGroup(IGrouping<string, NodePath> group)
-        => ((INodeQuery)Resolver.ProviderForProtocol(group.Key)).GetChildren(group);
+        => ((INodeQuery)Resolver.GetProvider(group.Key)).GetChildren(group);
 
     private IEnumerable<T> ResolveGroup<T>(IGrouping<string, NodePath> group) where T : class, VfsNode
-        => ((INodeQuery)Resolver.ProviderForProtocol(group.Key)).GetChildren<T>(group);
+        => ((INodeQuery)Resolver.GetProvider(group.Key)).GetChildren<T>(group);
 
     /// <summary>
     /// Creation is refused for a protected or mounted node, and for a path outside this namespace's
