@@ -23,13 +23,13 @@ internal class RoutingVfsProvider : ProviderWrapper
     public override VfsNode ExtractNode(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).ExtractNode(path);
+        return ((INodeQuery)VfsHandler(path)).ExtractNode(path);
     }
 
     public override TNode ExtractNode<TNode>(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).ExtractNode<TNode>(path);
+        return ((INodeQuery)VfsHandler(path)).ExtractNode<TNode>(path);
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ internal class RoutingVfsProvider : ProviderWrapper
     public override bool CanAdoptPath(NodePath path)
     {
         EnsureNotDisposed();
-        return VfsHandler(path).CanAdoptPath(path);
+        return ((INodeQuery)VfsHandler(path)).CanAdoptPath(path);
     }
 
     public override bool CanAdoptNode(VfsNode node)
@@ -72,7 +72,7 @@ internal class RoutingVfsProvider : ProviderWrapper
         EnsureNotDisposed();
         // Node-based overloads route by the node's full path, so a node reached through an alias
         // goes to the same provider as its path overload.
-        return VfsHandler(VfsNodeExtensions.GetFullPath(node)).CanAdoptNode(node);
+        return ((INodeQuery)VfsHandler(VfsNodeExtensions.GetFullPath(node))).CanAdoptNode(node);
     }
 
     public override VfsNode Create(VfsNode parentNode, VfsNode childNode)

@@ -436,7 +436,7 @@ internal static class VfsProviderExtensions
             for (var i = 0; i < fullPath.GetSegmentCount(); i++)
             {
                 var subPath = fullPath.GetPrefix(i);
-                var node = ((INodeQuery)vfsProvider).FindNode(subPath);
+                var node = ((INodeQuery)vfsProvider).ExtractNode(subPath);
 
                 // A link along the path is replaced by its resolved target, so the next segment is
                 // looked up under the real directory and not under the link.
@@ -448,7 +448,7 @@ internal static class VfsProviderExtensions
                 // An existing node is reused. Only missing segments are prepared, each under the
                 // directory from the previous step (none for the first segment), and the last one
                 // is returned.
-                current = (Attachment)node ?? vfsProvider.Prepare(subPath.Name, current, new PropertyStore());
+                current = (Attachment)node ?? ((IChangeTracker)vfsProvider).CreateFolderEntry(subPath.Name, current, new PropertyStore());
             }
         }
 

@@ -230,7 +230,7 @@ internal static class FileSystemExtensions
         // The requested AccessMode must be one of the three keys in optionsByAccess, or the lookup
         // throws KeyNotFoundException.
         var fileRecord = fileSystem.OpenFile(filePath, FileOpenMode.Open, FileSystemExtensions.AccessOf(access));
-        var attributesRecord = fileSystem.GetMetadata(filePath);
+        var attributesRecord = fileSystem.GetItemInfo(filePath);
         long position = 0L;
 
         // Position is tracked in this closure, not queried from the handle: reads advance it by
