@@ -152,7 +152,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         NodePath nodePath = path;
         var parent = VfsProviderExtensions.ResolveDirectory(Provider, nodePath);
-        Attachment directory = Provider.CreateDirectoryNode(nodePath.FileName, parent, new PropertyStore());
+        Attachment directory = ((IChangeTracker)Provider).CreateDirectoryNode(nodePath.FileName, parent, new PropertyStore());
         try
         {
             Provider.Create(parent, directory);
@@ -289,7 +289,7 @@ internal class OriginalFileSystem : FileSystemBase
         var parentPath = target.Parent;
         // These checks run outside the try block, so their exceptions are not mapped to server
         // error codes.
-        if (Provider.Exists(target))
+        if (((INodeQuery)Provider).CanAdoptPath(target))
         {
             ThrowAlreadyExists();
         }
@@ -332,11 +332,11 @@ internal class OriginalFileSystem : FileSystemBase
         {
             throw new ArgumentException("targetPath");
         }
-        if (!Provider.Exists(sourcePath))
+        if (!((INodeQuery)Provider).CanAdoptPath(sourcePath))
         {
             ThrowNotFound();
         }
-        if (Provider.Exists(text2))
+        if (((INodeQuery)Provider).CanAdoptPath(text2))
         {
             ThrowAlreadyExists();
         }
@@ -566,7 +566,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         // Create on a missing path makes a new file. On an existing path it truncates the file
         // instead.
-        if (!Provider.Exists(path))
+        if (!((INodeQuery)Provider).CanAdoptPath(path))
         {
             return CreateFile(path);
         }
@@ -603,7 +603,7 @@ internal class OriginalFileSystem : FileSystemBase
     private OpenTarget CreateNewFile(string path, FileOpenMode mode, FileAccessOptions access)
     {
         // CreateNew on an existing path is reported as a generic I/O error, not as AlreadyExists.
-        if (Provider.Exists(path))
+        if (((INodeQuery)Provider).CanAdoptPath(path))
         {
             ThrowIOError(null);
         }

@@ -151,13 +151,13 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     /// so the child is created by the parent's provider.
     /// </summary>
     public DirectoryNode CreateDirectoryNode(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ResolveProvider((VfsNode)parent).CreateDirectoryNode(name, parent, properties);
+        => ((IChangeTracker)Resolver.ResolveProvider((VfsNode)parent)).CreateDirectoryNode(name, parent, properties);
 
     public DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ResolveProvider((VfsNode)parent).CreateFileNode(name, parent, properties);
+        => ((IChangeTracker)Resolver.ResolveProvider((VfsNode)parent)).CreateFileNode(name, parent, properties);
 
     public Attachment CreateFolderEntry(string name, Attachment parent, PropertyStore properties)
-        => Resolver.ResolveProvider((VfsNode)parent).CreateFolderEntry(name, parent, properties);
+        => ((IChangeTracker)Resolver.ResolveProvider((VfsNode)parent)).CreateFolderEntry(name, parent, properties);
 
     public Attachment Root() => _Container.Root();
 
@@ -253,7 +253,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         // are disposed, so if one of them throws, a later call tries again.
         if (_Disposed)
             return;
-        EnumerableExtensions.ForEach(Resolver.GetProviders(), p => p.Dispose());
+        EnumerableExtensions.ForEach(Resolver.GetProviders(), p => ((IDisposable)p).Dispose());
         _Handlers.Dispose();
         _Disposed = true;
     }
@@ -1269,8 +1269,8 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         {
             var name = provider.Description;
             var properties = new PropertyStore();
-            properties.Set("Extended property - link node target", provider.Root());
-            target.CreateDirectoryNode(name, parent, properties).Create();
+            properties.Set("Extended property - link node target", ((INodeQuery)provider).Root());
+            ((IChangeTracker)target).CreateDirectoryNode(name, parent, properties).Create();
             return parent;
         });
     }

@@ -433,7 +433,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         // Only the winner of the swap disposes the provider it replaced, so the previous provider
         // is disposed once even when attach calls race.
         if (result)
-            current.Provider.Dispose();
+            ((IDisposable)current.Provider).Dispose();
 
         return result;
     }
