@@ -40,7 +40,7 @@ internal static class FileFacade
     public static IEnumerable<string> EnumerateEntries(string path) => EnumerateEntriesMatching(path, "*");
 
     public static IEnumerable<string> EnumerateEntriesMatching(string path, string searchPattern) =>
-        EnumerateMatching(path, searchPattern, (directory) => directory.tux().Cast<VfsNode>());
+        EnumerateMatching(path, searchPattern, (directory) => directory.GetFolderChildren().Cast<VfsNode>());
 
     public static IEnumerable<string> EnumerateEntriesRecursive(string path, string searchPattern, SearchOption searchOption)
     {
@@ -49,22 +49,22 @@ internal static class FileFacade
         // The delegate is declared as null first so the lambda can refer to itself. It yields the
         // current directory's nodes first, then recurses into each subdirectory, depth-first and
         // in pre-order.
-        selector = (Attachment directory) => directory.tux().Cast<VfsNode>().Concat(
-            directory.tux().SelectMany(selector));
+        selector = (Attachment directory) => directory.GetFolderChildren().Cast<VfsNode>().Concat(
+            directory.GetFolderChildren().SelectMany(selector));
         return EnumerateMatching(path, searchPattern, selector);
     }
 
     public static IEnumerable<string> EnumerateFiles(string path) => EnumerateFilesMatching(path, "*");
 
     public static IEnumerable<string> EnumerateFilesMatching(string path, string searchPattern) =>
-        EnumerateMatching(path, searchPattern, (Attachment directory) => directory.tuy().Cast<VfsNode>());
+        EnumerateMatching(path, searchPattern, (Attachment directory) => directory.GetFileChildren().Cast<VfsNode>());
 
     public static IEnumerable<string> EnumerateFilesRecursive(string path, string searchPattern, SearchOption searchOption)
     {
         if (searchOption == SearchOption.TopDirectoryOnly) return EnumerateFilesMatching(path, searchPattern);
         Func<Attachment, IEnumerable<VfsNode>> selector = null;
-        selector = (directory) => directory.tuy().Cast<VfsNode>().Concat(
-            directory.tux().SelectMany(selector));
+        selector = (directory) => directory.GetFileChildren().Cast<VfsNode>().Concat(
+            directory.GetFolderChildren().SelectMany(selector));
         return EnumerateMatching(path, searchPattern, selector);
     }
 
@@ -78,7 +78,7 @@ internal static class FileFacade
         if (searchOption == SearchOption.TopDirectoryOnly) return EnumerateDirectoriesMatching(path, searchPattern);
         Func<Attachment, IEnumerable<VfsNode>> selector = null;
         selector = (directory) => ((VfsNode)directory).uoh().Where((node) => !node.tzj).Concat(
-            directory.tux().SelectMany(selector));
+            directory.GetFolderChildren().SelectMany(selector));
         return EnumerateMatching(path, searchPattern, selector);
     }
 
@@ -228,7 +228,7 @@ internal static class FileFacade
 
     private static Attachment CreateDirectoryPath(string path)
     {
-        var output = ProviderRegistry.GetProvider(PathHelpers.GetDriveName(path)).GetPath();
+        var output = ((INodeQuery)ProviderRegistry.GetProvider(PathHelpers.GetDriveName(path))).Root();
         var name = PathHelpers.GetLastSegment(path);
         // SplitSegments' first segment is skipped because the walk already starts at the drive's
         // root, taken from the provider registered for that drive name.
@@ -237,7 +237,7 @@ internal static class FileFacade
             // Each segment reuses an existing child whose name matches case-insensitively, so
             // "Data" and "data" resolve to the same folder. A new node is made only when no child
             // matches.
-            var folder = output.tux().FirstOrDefault((child) => child.tzb.Equals(segment, StringComparison.OrdinalIgnoreCase)) ?? Provider.RenameNode(segment, output, new PropertyStore());
+            var folder = output.GetFolderChildren().FirstOrDefault((child) => child.tzb.Equals(segment, StringComparison.OrdinalIgnoreCase)) ?? ((IChangeTracker)Provider).CreateFolderEntry(segment, output, new PropertyStore());
             output = folder;
             // Nodes that report themselves as already present are not created again, which lets
             // this walk run over a path that partly exists.
@@ -245,7 +245,7 @@ internal static class FileFacade
             output.Create();
         }
 
-        Attachment directory = Provider.RenameNode(name, output, new PropertyStore());
+        Attachment directory = ((IChangeTracker)Provider).CreateFolderEntry(name, output, new PropertyStore());
         directory.Create();
         return directory;
     }

@@ -9,6 +9,6 @@ internal class DirectoryNodeHandler : VfsNode2
 		var node = GetVfsNode();
 		// A link is followed to its target; the result is null if the node or target is not a
 		// DirectoryHandle.
-		return node.IsLink ? ((DirectoryNode)node).GetTarget() as DirectoryHandle : node as DirectoryHandle;
+		return node.IsLink ? ((DirectoryNode)node).GetResolvedTarget() as DirectoryHandle : node as DirectoryHandle;
 	}
 }

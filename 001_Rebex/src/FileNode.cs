@@ -22,7 +22,7 @@ internal class FileNode : VfsNode2
 	{
 		var target = ResolveTarget();
 		// Attachments are listed first, then subdirectories.
-		var attachments = target.GetAttachments().Select(attachment => VfsNodeExtensions.GetCachedFor<FileNode>(attachment));
+		var attachments = target.GetFolderChildren().Select(attachment => VfsNodeExtensions.GetCachedFor<FileNode>(attachment));
 		var directories = ((VfsNode)target).GetChildren(NodeKind.Contains)
 			.Select(node => VfsNodeExtensions.GetCachedFor<VfsNode2>(node))
 			.Where(node => node.IsDirectory)
@@ -32,7 +32,7 @@ internal class FileNode : VfsNode2
 
 	public IEnumerable<DirectoryNodeHandler> ChildItems()
 	{
-		return ResolveTarget().GetDirectoryHandles().Select(handle => VfsNodeExtensions.GetCachedFor<DirectoryNodeHandler>(handle));
+		return ResolveTarget().GetFileChildren().Select(handle => VfsNodeExtensions.GetCachedFor<DirectoryNodeHandler>(handle));
 	}
 
 	internal VfsNode2 ResolveNode(VfsNode2 node)

@@ -597,7 +597,7 @@ internal static class FileOperations
             if (!create)
                 throw new FileNotFoundException(path);
 
-            node = _fileSystem.OpenChild(name, parentNode, new PropertyStore());
+            node = ((IChangeTracker)_fileSystem).CreateFileNode(name, parentNode, new PropertyStore());
             node = node.Create();
         }
 

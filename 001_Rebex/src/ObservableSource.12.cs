@@ -553,7 +553,7 @@ internal abstract partial class ObservableSource
     {
         return IsRootNode(node)
             ? SetNodeContentInternal(node, content)
-            : node.Provider.WriteContent(node, content);
+            : node.Provider.SetContent(node, content);
     }
     private VfsNode SetNodeContentInternal(VfsNode node, FileContent content)
     {

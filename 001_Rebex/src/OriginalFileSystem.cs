@@ -73,7 +73,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
             // A link is followed one level to its target. Anything that does not resolve to an
             // Attachment is reported as not found.
-            var directory = (node.IsLink ? ((DirectoryNode)node).GetTarget() : node) as Attachment;
+            var directory = (node.IsLink ? ((DirectoryNode)node).GetResolvedTarget() : node) as Attachment;
             if (directory == null)
             {
                 ThrowNotFound();
@@ -387,7 +387,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         DirectoryHandle fileNode = new FileNode2(name, directory, null, null, null, null);
         fileNode = Provider.Create(directory, fileNode) as DirectoryHandle;
-        var stream = Provider.GetContent(source, AccessOptions.Read).GetStream();
+        var stream = Provider.Lookup(source, AccessOptions.Read).GetStream();
         try
         {
             Provider.SetContent(fileNode, FileContent.CreateFrom(stream));
@@ -453,7 +453,7 @@ internal class OriginalFileSystem : FileSystemBase
                     throw new FileSystemException(IOErrorMessage);
                 }
                 var options = new AccessOptions(FileSystemExtensions.KindOf(access));
-                content = Provider.GetContent(target.FileNode, options);
+                content = Provider.Lookup(target.FileNode, options);
                 value = content.GetStream();
             }
             // With AllowWrites set, the handle works on an in-memory copy instead of the provider
@@ -488,7 +488,7 @@ internal class OriginalFileSystem : FileSystemBase
         var target = node;
         if (node.IsLink)
         {
-            target = ((DirectoryNode)node).GetTarget();
+            target = ((DirectoryNode)node).GetResolvedTarget();
         }
         // Type and attributes come from the link target, while the name, size and times come from
         // the link node itself.
@@ -547,7 +547,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
         if (node.IsLink)
         {
-            node = ((DirectoryNode)node).GetTarget();
+            node = ((DirectoryNode)node).GetResolvedTarget();
         }
         var fileNode = node as DirectoryHandle;
         return new OpenTarget
@@ -578,7 +578,7 @@ internal class OriginalFileSystem : FileSystemBase
         var node = ((INodeQuery)Provider).ExtractNode(path);
         if (node.IsLink)
         {
-            node = ((DirectoryNode)node).GetTarget();
+            node = ((DirectoryNode)node).GetResolvedTarget();
         }
         var fileNode = node as DirectoryHandle;
         // Opening for Read with a truncating mode first replaces the content with an empty one, so
@@ -587,7 +587,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             Provider.SetContent(fileNode, FileContent.Empty());
         }
-        var content = Provider.GetContent(node, new AccessOptions(FileSystemExtensions.KindOf(access)));
+        var content = Provider.Lookup(node, new AccessOptions(FileSystemExtensions.KindOf(access)));
         var stream = content.GetStream();
         // The length is set to 0 and saved before the handle is returned, so the file reads as
         // empty even if no write follows.
@@ -617,8 +617,8 @@ internal class OriginalFileSystem : FileSystemBase
         var parent = ((INodeQuery)Provider).ExtractNode(parentPath);
         // A link parent is followed to its target, and the new node is built by the target's own
         // provider.
-        var directory = (!parent.IsLink) ? parent : ((DirectoryNode)parent).GetTarget();
-        var fileNode = directory.Provider.CreateFileNode(text, directory as Attachment, new PropertyStore());
+        var directory = (!parent.IsLink) ? parent : ((DirectoryNode)parent).GetResolvedTarget();
+        var fileNode = ((IChangeTracker)directory.Provider).CreateFileNode(text, directory as Attachment, new PropertyStore());
         fileNode = (DirectoryHandle)Provider.Create((NodePath)parentPath, fileNode);
         return new OpenTarget
         {
@@ -640,7 +640,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
         // The content is opened ReadWrite, resized and saved only when AllowWrites is set. It is
         // always disposed.
-        FileContent content = Provider.GetContent(node, AccessOptions.ReadWrite);
+        FileContent content = Provider.Lookup(node, AccessOptions.ReadWrite);
         try
         {
             var stream = content.GetStream();
@@ -686,7 +686,7 @@ internal class OriginalFileSystem : FileSystemBase
         var dateTime2 = (info.Fields & ItemFields.LastWriteTime) != ItemFields.LastWriteTime ? node.Timestamps.LastWriteTime : info.LastWriteTime;
         var dateTime3 = (info.Fields & ItemFields.CreationTime) != ItemFields.CreationTime ? node.Timestamps.CreateTime : info.CreationTime;
         var times = new FileTimes(dateTime3, dateTime, dateTime2);
-        Provider.SetTimes(node, times);
+        Provider.Attach(node, times);
     }
 
     private static bool HasTimes(ItemInfo info)
@@ -721,7 +721,7 @@ internal class OriginalFileSystem : FileSystemBase
             // A directory with any children is refused with DirectoryNotEmpty. This check applies
             // to the node itself, not to its link target.
             EnsureDirectoryEmpty(node);
-            Provider.Delete(node);
+            Provider.DetachNode(node);
         }
         catch (MissingNodeException)
         {
@@ -761,7 +761,7 @@ internal class OriginalFileSystem : FileSystemBase
         var target = node;
         if (node.IsLink)
         {
-            target = ((DirectoryNode)node).GetTarget();
+            target = ((DirectoryNode)node).GetResolvedTarget();
         }
         if (target.Kind != kind)
         {

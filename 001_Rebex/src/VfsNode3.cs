@@ -73,7 +73,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             throw new ArgumentException(InvalidNodeTypeMessage, nameof(nodeType));
 
         // A missing provider label is treated as an empty string for name validation.
-        string label = provider != null ? provider.Label : null;
+        string label = provider != null ? provider.Description : null;
         if (label == null)
             label = string.Empty;
         if (!PathHelpers.IsSimpleName(nodeName, label))
@@ -193,7 +193,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             if (!_path.Value.IsEmpty)
                 return _path.Value;
 
-            NodePath path = Provider.GetPath(this);
+            NodePath path = Provider.ToNode(this);
             SetPath(path);
             return _path.Value;
         }
@@ -247,7 +247,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
     /// <summary>
     /// Gets the name of the provider the node is bound to.
     /// </summary>
-    public string ProviderName => Provider.Label;
+    public string ProviderName => Provider.Description;
 
     /// <summary>
     /// Gets the type of the node.
@@ -306,13 +306,13 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         return this;
     }
 
-    public FileContent OpenContent(AccessOptions options) => Provider.OpenContent(this, options);
+    public FileContent OpenContent(AccessOptions options) => Provider.Lookup(this, options);
 
     public VfsNode MoveTo(VfsNode target) => Provider.MoveTo(this, target);
 
     public VfsNode CopyTo(VfsNode target) => Provider.CopyTo(this, target);
 
-    public VfsNode GetChild(string name) => Provider.GetChild(this, name);
+    public VfsNode GetChild(string name) => Provider.Child(this, name);
 
     public VfsNode SetAttributes(NodeAttributes attributes)
     {
@@ -349,13 +349,13 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         return EnumerateChildren().All(child => child.AllDescendantsMatch(visitor));
     }
 
-    public IEnumerable<VfsNode> EnumerateChildren() => Provider.GetDescendantsOfNode<VfsNode>(this, NodeKind.All);
+    public IEnumerable<VfsNode> EnumerateChildren() => Provider.GetChildren<VfsNode>(this, NodeKind.All);
 
     /// <summary>
     /// Enumerates the children of the node.
     /// </summary>
     /// <param name="filter">Specifies the kind of nodes to be enumerated.</param>
-    public IEnumerable<VfsNode> EnumerateChildren(NodeKind filter) => Provider.GetDescendantsOfNode<VfsNode>(this, filter);
+    public IEnumerable<VfsNode> EnumerateChildren(NodeKind filter) => Provider.GetChildren<VfsNode>(this, filter);
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -535,7 +535,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             if (key == AttributesKey)
                 return provider.GetAttributes(node);
             if (key == TimestampsKey)
-                return provider.GetTimestamps(node);
+                return provider.Resolve(node);
 
             return ((IPropertyStore)provider).ReadExtendedProperty<T>(node, key);
         }
@@ -546,9 +546,9 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
             // provider's property store and return null.
             IVfsProvider provider = (node as VfsNode3).Provider;
             if (key == AttributesKey)
-                return provider.SetAttributes(node, (NodeAttributes)value);
+                return provider.Insert(node, (NodeAttributes)value);
             if (key == TimestampsKey)
-                return provider.SetTimestamps(node, (FileTimes)value);
+                return provider.Attach(node, (FileTimes)value);
 
             ((IPropertyStore)provider).WriteExtendedProperty<object>(node, key, value);
             return null;
