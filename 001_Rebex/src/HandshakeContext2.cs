@@ -26,6 +26,8 @@ internal sealed class HandshakeContext2 : IDisposable
 
 	public HashingAlgorithmId HashAlgorithmId => algorithm;
 
+	public HashingAlgorithmId HashAlgorithm => algorithm;
+
 	/// <summary>The length of the hash in bytes.</summary>
 	public HashAlgorithm2 HashSize => hashSize;
 
@@ -40,6 +42,8 @@ internal sealed class HandshakeContext2 : IDisposable
 		if (message.Count > 0)
 			hash.AppendData(message.Array, message.Offset, message.Count);
 	}
+
+	public void AddToTranscript(Segment<byte> message) => Update(message);
 
 	/// <summary>The hash of the messages added so far.</summary>
 	public Segment<byte> Hash
