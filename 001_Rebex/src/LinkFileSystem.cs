@@ -356,16 +356,16 @@ internal class LinkFileSystem : ObservableSource
         if (item.Name.Equals("..", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        if (item.Type == ItemType.Directory && (flags & NodeKind.Directories) != 0)
+        if (item.Type == ItemType.Directory && (flags & NodeKind.Directory) != 0)
             return true;
 
-        if (isLink && (flags & NodeKind.Links) != 0)
+        if (isLink && (flags & NodeKind.Link) != 0)
             return true;
 
         if (isLink || item.Type != ItemType.File)
             return false;
 
-        return (flags & NodeKind.Files) != 0;
+        return (flags & NodeKind.File) != 0;
     }
 
     private string GetLinkName(string name)

@@ -132,7 +132,7 @@ internal class MemoryFileSystem : ObservableSource
 
 		// return active items of the requested kind only
 
-		if (kind != NodeKind.Any)
+		if (kind != NodeKind.All)
 		{
 			return folder.Children
 				.Where(delegate(DisposableNode x) { return x.IsActive && (x.Source.Kind & kind) != 0; })

@@ -81,7 +81,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 	{
 		if (!IsRootNode(node))
 			return GetNodeProvider(node).DetachNode(node);
-		foreach (var child in this.GetChildren<VfsNode>(node, NodeKind.Any))
+		foreach (var child in this.GetChildren<VfsNode>(node, NodeKind.All))
 			this.DetachNode(child);
 		var ret = node;
 		if (IsSpecialNode(ret))

@@ -78,7 +78,7 @@ internal class OriginalFileSystem : FileSystemBase
             {
                 ThrowNotFound();
             }
-            var enumerable = Provider.GetChildren<VfsNode>(directory, NodeKind.Any);
+            var enumerable = Provider.GetChildren<VfsNode>(directory, NodeKind.All);
             // A pattern of "*", or an empty one (which becomes "*" above), skips name matching
             // completely.
             var source = IsMatchAll(text) ? enumerable : PathHelpers.WhereNameMatches(enumerable, child => child.Name, text);

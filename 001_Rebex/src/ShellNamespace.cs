@@ -1127,7 +1127,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     public void ReleaseOwner(IFilterStage resolver)
     {
         ((IIdentified)_Container).ReleaseOwner(resolver);
-        var swapped = Resolver.Swap(resolver);
+        var swapped = Resolver.wrd(resolver);
         ApplyResolver(swapped);
     }
 
@@ -1136,7 +1136,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     public void TransformOwner(Func<IFilterStage, IFilterStage> transform)
     {
         ((IIdentified)_Container).TransformOwner(transform);
-        var transformed = Resolver.Transform(transform);
+        var transformed = Resolver.wre(transform);
         ApplyResolver(transformed);
     }
 

@@ -292,7 +292,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         if (IsLazy)
             return true;
 
-        return ((INodeQuery)Provider).ContainsNode(this);
+        return ((INodeQuery)Provider).CanAdoptNode(this);
     }
 
     public VfsNode Navigate(Attachment attachment)
@@ -319,9 +319,9 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         // When the cache is the active store the value is written to it twice; when the provider
         // is active the cache also receives a copy, keeping it in step.
         if (IsPropertyStoreCurrent())
-            _cacheStore.Set(this, AttributesKey, attributes);
+            _cacheStore.WriteExtendedProperty(this, AttributesKey, attributes);
 
-        return ActivePropertyStore.Set(this, AttributesKey, attributes);
+        return ActivePropertyStore.WriteExtendedProperty(this, AttributesKey, attributes);
     }
 
     public VfsNode SetContent(FileContent content) => Provider.SetContent(this, content);
@@ -329,9 +329,9 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
     public VfsNode SetTimestamps(FileTimes timestamps)
     {
         if (IsPropertyStoreCurrent())
-            _cacheStore.Set(this, TimestampsKey, timestamps);
+            _cacheStore.WriteExtendedProperty(this, TimestampsKey, timestamps);
 
-        return ActivePropertyStore.Set(this, TimestampsKey, timestamps);
+        return ActivePropertyStore.WriteExtendedProperty(this, TimestampsKey, timestamps);
     }
 
     /// <summary>
