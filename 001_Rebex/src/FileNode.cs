@@ -23,7 +23,7 @@ internal class FileNode : VfsNode2
 		var target = ResolveTarget();
 		// Attachments are listed first, then subdirectories.
 		var attachments = target.GetFolderChildren().Select(attachment => VfsNodeExtensions.GetCachedFor<FileNode>(attachment));
-		var directories = ((VfsNode)target).GetChildren(NodeKind.Contains)
+		var directories = ((VfsNode)target).EnumerateChildren(NodeKind.Contains)
 			.Select(node => VfsNodeExtensions.GetCachedFor<VfsNode2>(node))
 			.Where(node => node.IsDirectory)
 			.Cast<FileNode>();

@@ -62,7 +62,7 @@ internal static class FileOperations
         // Any existing content is replaced with an empty body before the stream is opened.
         node.SetContent(FileContent.CreateEmpty());
 
-        var content = node.GetContent(AccessOptions.ReadWriteAccess);
+        var content = node.OpenContent(AccessOptions.ReadWriteAccess);
 
         return StreamWrapper.Wrap(content.GetStream(), node, content);
     }
@@ -132,7 +132,7 @@ internal static class FileOperations
         // CopyTo keeps the source name, so a rename is needed only when the target name differs by
         // more than case.
         if (!srcFile.Name.Equals(destFileName, StringComparison.OrdinalIgnoreCase))
-            destFile = destFile.Rename(destFileName);
+            destFile = destFile.GetChild(destFileName);
 
         // Attributes are copied last, after the rename, so the copy carries the source's flags.
         destFile.SetAttributes(srcFile.Attributes);
@@ -238,7 +238,7 @@ internal static class FileOperations
         var node = GetNode(path, writing && AllowsFileMode(mode), writing);
 
         var options = new AccessOptions(FileSystemExtensions.AccessKindOf(access));
-        var content = node.GetContent(options);
+        var content = node.OpenContent(options);
         var stream = content.GetStream();
 
         switch (mode)
@@ -280,7 +280,7 @@ internal static class FileOperations
         var node = GetNode(path, false, false);
 
         // The reader always decodes as UTF-8, and no path validation runs before the lookup.
-        return new StreamReader(new NodeStream(node.GetContent(AccessOptions.ReadAccess).GetStream(), node), System.Text.Encoding.UTF8);
+        return new StreamReader(new NodeStream(node.OpenContent(AccessOptions.ReadAccess).GetStream(), node), System.Text.Encoding.UTF8);
     }
 
     public static Stream OpenWrite(string path)
@@ -505,7 +505,7 @@ internal static class FileOperations
         FileTimeHelper.ValidatePath(path);
 
         var node = GetNode(path, true, true);
-        var content = node.GetContent(AccessOptions.WriteAccess);
+        var content = node.OpenContent(AccessOptions.WriteAccess);
         var stream = content.GetStream();
 
         if (append)
@@ -590,7 +590,7 @@ internal static class FileOperations
         var name = PathHelpers.GetLastSegment(path);
 
         // Names match ignoring case, so "A.txt" and "a.txt" resolve to the same node.
-        var node = ((VfsNode)parentNode).GetChildren().FirstOrDefault(child => child.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        var node = ((VfsNode)parentNode).EnumerateChildren().FirstOrDefault(child => child.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
         if (node == null)
         {
@@ -613,7 +613,7 @@ internal static class FileOperations
         Stream stream = null;
         try
         {
-            stream = file.GetContent(AccessOptions.WriteAccess).GetStream();
+            stream = file.OpenContent(AccessOptions.WriteAccess).GetStream();
 
             if (options.Append)
             {

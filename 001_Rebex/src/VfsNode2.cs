@@ -137,7 +137,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public VirtualPath Path => CurrentNode.Path.ToVirtualPath();
 
-    public NodeKind Type => ActiveNode.Type;
+    public NodeKind Type => ActiveNode.Kind;
 
     public FileNode Parent
     {
@@ -287,12 +287,12 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public IEnumerable<VfsNode2> GetChildren()
     {
-        return ActiveNode.GetChildren().Select(insideNode => VfsNodeExtensions.GetCachedFor<VfsNode2>(insideNode));
+        return ActiveNode.EnumerateChildren().Select(insideNode => VfsNodeExtensions.GetCachedFor<VfsNode2>(insideNode));
     }
 
     public IEnumerable<VfsNode2> GetChildrenByKind(NodeKind type)
     {
-        return ActiveNode.GetChildren(type).Select(insideNode => VfsNodeExtensions.GetCachedFor<VfsNode2>(insideNode));
+        return ActiveNode.EnumerateChildren(type).Select(insideNode => VfsNodeExtensions.GetCachedFor<VfsNode2>(insideNode));
     }
 
     public FileContent Search(AccessOptions name)
@@ -327,7 +327,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public VfsNode2 OpenStream(FileContent content)
     {
-        return CreateDerivedEntry(() => CurrentNode.OpenStream(content));
+        return CreateDerivedEntry(() => CurrentNode.SetContent(content));
     }
 
     public VfsNode2 SetAttributes(NodeAttributes newAttributes)
@@ -358,7 +358,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
     public VfsNode2 GetTarget()
     {
         // The wrapper is found through the Tag that SetNode stores on the underlying node.
-        if (VfsNodeExtensions.GetMountSource(CurrentNode).Tag is VfsNode2 wrapper)
+        if (VfsNodeExtensions.GetMountSource(CurrentNode).UserData is VfsNode2 wrapper)
         {
             return wrapper;
         }
@@ -465,7 +465,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
         // replaces this wrapper's node.
         if (ItemFromOtherRoot(wrapped))
         {
-            wrapped.Tag = null;
+            wrapped.UserData = null;
         }
         else
         {
@@ -522,7 +522,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
             customAttributes.HasParent ? null : customAttributes.ParentValue.GetVfsNode());
 
         // Lets GetCachedFor and GetTarget find this wrapper from the underlying node.
-        newNode.Tag = this;
+        newNode.UserData = this;
 
         nodeCarrier = new ValueHolder<VfsNode>(newNode);
 
