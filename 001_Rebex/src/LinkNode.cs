@@ -70,7 +70,7 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 		{
 			return LinkNode.InvalidLinkResult;
 		}
-		this.target = ((INodeQuery)base.Provider).uyd((NodePath)targetPath);
+		this.target = ((INodeQuery)base.Provider).ExtractNode((NodePath)targetPath);
 		if (this.target == null)
 		{
 			return LinkNode.InvalidLinkResult;

@@ -152,7 +152,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         NodePath nodePath = path;
         var parent = VfsProviderExtensions.ResolveDirectory(Provider, nodePath);
-        Attachment directory = ((IChangeTracker)Provider).CreateDirectoryNode(nodePath.FileName, parent, new PropertyStore());
+        Attachment directory = ((IChangeTracker)Provider).CreateDirectoryNode(nodePath.Name, parent, new PropertyStore());
         try
         {
             Provider.Create(parent, directory);
@@ -285,7 +285,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             throw new FileSystemException(SamePathMessage);
         }
-        var value = target.FileName;
+        var value = target.Name;
         var parentPath = target.Parent;
         // These checks run outside the try block, so their exceptions are not mapped to server
         // error codes.
@@ -349,7 +349,7 @@ internal class OriginalFileSystem : FileSystemBase
             // node is moved and then renamed if its name differs.
             if (SamePath(targetParent, sourceParent))
             {
-                Provider.Rename(text, value);
+                Provider.Child(text, value);
             }
             else
             {
@@ -360,7 +360,7 @@ internal class OriginalFileSystem : FileSystemBase
                 // the old name.
                 if (!moved.Name.Equals(value, StringComparison.OrdinalIgnoreCase))
                 {
-                    Provider.Rename(moved, value);
+                    Provider.Child(moved, value);
                 }
             }
         }
