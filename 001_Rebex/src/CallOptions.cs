@@ -43,6 +43,8 @@ internal interface CallOptions
 
 	DataRequestBase mwb => Node;
 
+	DataRequestBase Context => Node;
+
 	bool mwf => IsRunning;
 
 	string fkl() => GetName();

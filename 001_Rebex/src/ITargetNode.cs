@@ -19,4 +19,8 @@ internal interface ITargetNode<in T> : IDataFlowNode
 	}
 
 	bool Accepts(T item, CallOptions options) => Offer(item, options);
+
+	bool TryReceive(T item, CallOptions options) => Offer(item, options);
+
+	Task ProcessAsync(T item, CallOptions options) => SendAsync(item, options);
 }

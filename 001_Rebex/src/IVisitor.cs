@@ -19,6 +19,8 @@ internal interface IVisitor : ChannelBase
 
 	Task<CallOptions> GetResultAsync();
 
+	Task<CallOptions> CreateCallOptionsAsync() => GetResultAsync();
+
 	Hook<AsyncResult<IVisitable>> Outputs { get; }
 
 	Task ProcessAsync(Optional<ChannelStateBase> state);
