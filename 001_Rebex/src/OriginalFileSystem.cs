@@ -48,7 +48,7 @@ internal class OriginalFileSystem : FileSystemBase
         set => filterStage = value;
     }
 
-    public override EntryEnumerator EnumerateDirectory(string path, string pattern)
+    public override EntryEnumerator EnumerateItems(string path, string pattern)
     {
         if (string.IsNullOrEmpty(path))
         {
@@ -65,7 +65,7 @@ internal class OriginalFileSystem : FileSystemBase
             VfsNode node;
             using (FspOperationContext.Enter())
             {
-                node = Provider.GetNode(path);
+                node = ((INodeQuery)Provider).ExtractNode(path);
             }
             if (node == null)
             {
@@ -202,7 +202,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             using (FspOperationContext.Enter())
             {
-                node = Provider.GetNode(path);
+                node = ((INodeQuery)Provider).ExtractNode(path);
             }
             if (node == null)
             {
@@ -241,7 +241,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
         try
         {
-            var node = Provider.GetNode(path);
+            var node = ((INodeQuery)Provider).ExtractNode(path);
             ApplyTimes(node, info);
             ApplyLength(node, info);
         }
@@ -293,11 +293,11 @@ internal class OriginalFileSystem : FileSystemBase
         {
             ThrowAlreadyExists();
         }
-        if (!(Provider.GetNode(parentPath) is Attachment directory))
+        if (!(((INodeQuery)Provider).ExtractNode(parentPath) is Attachment directory))
         {
             throw new FileSystemException(StringFormatter.Format(InvalidPathMessage, target.FullPath));
         }
-        var node = Provider.GetNode(sourcePath);
+        var node = ((INodeQuery)Provider).ExtractNode(sourcePath);
         if (node == null || !node.IsFile)
         {
             throw new FileSystemException(StringFormatter.Format(InvalidPathMessage, source.FullPath));
@@ -320,7 +320,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
     }
 
-    public override void MoveItem(string sourcePath, string targetPath)
+    public override void MoveDirectory(string sourcePath, string targetPath)
     {
         var text = sourcePath;
         if (string.IsNullOrEmpty(text))
@@ -354,7 +354,7 @@ internal class OriginalFileSystem : FileSystemBase
             else
             {
                 // The node's mount source is what gets moved, not the node returned for the path.
-                var node = VfsNodeExtensions.GetMountSource(Provider.GetNode(text));
+                var node = VfsNodeExtensions.GetMountSource(((INodeQuery)Provider).ExtractNode(text));
                 var moved = Provider.Move(node, targetParent);
                 // The name comparison ignores case, so a move that changes only letter case keeps
                 // the old name.
@@ -378,7 +378,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
     }
 
-    public override IItemEnumerator2 GetPathFormat()
+    public override IItemEnumerator2 GetPathSettings()
     {
         return new IItemEnumerator2('/', '/', ':', false, false, new char[0]);
     }
@@ -539,7 +539,7 @@ internal class OriginalFileSystem : FileSystemBase
         VfsNode node;
         using (FspOperationContext.Enter())
         {
-            node = Provider.GetNode(path);
+            node = ((INodeQuery)Provider).ExtractNode(path);
         }
         if (node == null)
         {
@@ -575,7 +575,7 @@ internal class OriginalFileSystem : FileSystemBase
 
     private OpenTarget OpenAndTruncate(string path, FileAccessOptions access)
     {
-        var node = Provider.GetNode(path);
+        var node = ((INodeQuery)Provider).ExtractNode(path);
         if (node.IsLink)
         {
             node = ((DirectoryNode)node).GetTarget();
@@ -614,7 +614,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         var text = PathHelpers.GetLastSegment(path);
         var parentPath = PathHelpers.GetParentPath(path);
-        var parent = Provider.GetNode(parentPath);
+        var parent = ((INodeQuery)Provider).ExtractNode(parentPath);
         // A link parent is followed to its target, and the new node is built by the target's own
         // provider.
         var directory = (!parent.IsLink) ? parent : ((DirectoryNode)parent).GetTarget();
@@ -714,7 +714,7 @@ internal class OriginalFileSystem : FileSystemBase
         }
         try
         {
-            var node = Provider.GetNode(path);
+            var node = ((INodeQuery)Provider).ExtractNode(path);
             // The kind is checked on the link target. A mismatch, such as deleting a directory as
             // a file, reports not found.
             EnsureNodeKind(node, kind);
@@ -808,7 +808,7 @@ internal class OriginalFileSystem : FileSystemBase
         /// Only the first dispose runs DisposeCore. The flag is set after it returns, so a throwing
         /// DisposeCore can run again.
         /// </summary>
-        void IItemEnumerator.DisposeCore(bool disposing)
+        void IItemEnumerator.Close(bool disposing)
         {
             if (!disposed)
             {
@@ -817,7 +817,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        void IItemEnumerator.ApplyItemInfo(ItemInfo info)
+        void IItemEnumerator.SetItemInfo(ItemInfo info)
         {
             ThrowIfDisposed();
             ApplyItemInfo(info);
@@ -870,7 +870,7 @@ internal class OriginalFileSystem : FileSystemBase
             entries = enumerable.GetEnumerator();
         }
 
-        ItemInfo EntryEnumerator.MoveNext2()
+        ItemInfo EntryEnumerator.NextItem()
         {
             ThrowIfDisposed();
             if (!entries.MoveNext())
@@ -926,7 +926,7 @@ internal class OriginalFileSystem : FileSystemBase
             private set => content = value;
         }
 
-        long global::FileHandle.Seek2(SeekMode mode, long offset)
+        long global::FileHandle.Seek(SeekMode mode, long offset)
         {
             try
             {
@@ -943,7 +943,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        int global::FileHandle.Read2(byte[] buffer, int offset, int count)
+        int global::FileHandle.Read(byte[] buffer, int offset, int count)
         {
             ArgumentValidator.CheckBuffer(buffer, offset, count);
             StreamBase.EnsureReadable(access);
@@ -961,7 +961,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        void global::FileHandle.Write2(byte[] buffer, int offset, int count)
+        void global::FileHandle.Write(byte[] buffer, int offset, int count)
         {
             ArgumentValidator.CheckBuffer(buffer, offset, count);
             StreamBase.EnsureWritable(access);
@@ -986,7 +986,7 @@ internal class OriginalFileSystem : FileSystemBase
             }
         }
 
-        void global::FileHandle.Lock()
+        void global::FileHandle.Flush()
         {
             throw new NotSupportedException();
         }
@@ -1023,7 +1023,7 @@ internal class OriginalFileSystem : FileSystemBase
                 // explicit Dispose passes false.
                 var flush = !disposing;
                 current.Complete(flush);
-                // Content is stored back only if Write2 ran since the last save. SaveContent
+                // Content is stored back only if Write ran since the last save. SaveContent
                 // clears the flag, so the same data is not stored twice.
                 if (modified)
                 {
