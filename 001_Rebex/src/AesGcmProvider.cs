@@ -99,6 +99,26 @@ internal class AesGcmProvider : ICipherFactory
             return tag.Length;
         }
 
+        /// <summary>
+        /// As the record ciphers call it: SetKey gives the nonce and SetIv the additional data. The
+        /// decryptor seals and hands the tag out through Decrypt; the encryptor opens and checks the
+        /// tag given to Encrypt, throwing if it does not match.
+        /// </summary>
+        public int TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset)
+        {
+            EnsureNotDisposed();
+
+            // The record ciphers read and write the same buffer at shifted offsets.
+            byte[] input = new byte[inputCount];
+            Array.Copy(inputBuffer, inputOffset, input, 0, inputCount);
+            Span<byte> output = new Span<byte>(outputBuffer, outputOffset, inputCount);
+            if (isDecryptor)
+                aesGcm.Encrypt(key, input, output, tag, iv);
+            else
+                aesGcm.Decrypt(key, input, tag, output, iv);
+            return inputCount;
+        }
+
         public void SetKey(byte[] value)
         {
             EnsureNotDisposed();

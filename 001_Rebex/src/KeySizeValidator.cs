@@ -1,0 +1,16 @@
+using System;
+
+internal static class KeySizeValidator
+{
+	/// <summary>
+	/// Checks an AES-GCM authentication tag size given in bits: 96 to 128 in steps of 8, the sizes
+	/// the platform's AesGcm takes.
+	/// </summary>
+	public static void Check(int size, string paramName)
+	{
+		if (size < 96 || size > 128 || size % 8 != 0)
+		{
+			throw ArgumentChecks.ArgumentOutOfRange(paramName, size, "Unsupported authentication tag size.");
+		}
+	}
+}
