@@ -67,6 +67,8 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 	/// </returns>
 	public long ChunkCapacity => _chunks.Count * _chunkSize;
 
+	long IBufferStream.Capacity => ChunkCapacity;
+
 	/// <summary>
 	/// Gets or sets the position within the current stream.
 	/// </summary>
