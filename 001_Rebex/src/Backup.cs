@@ -71,13 +71,13 @@ internal static class FileFacade
     public static IEnumerable<string> EnumerateDirectories(string path) => EnumerateDirectoriesMatching(path, "*");
 
     public static IEnumerable<string> EnumerateDirectoriesMatching(string path, string searchPattern) =>
-        EnumerateMatching(path, searchPattern, (Attachment directory) => ((VfsNode)directory).uoh().Where((node) => !node.tzj));
+        EnumerateMatching(path, searchPattern, (Attachment directory) => ((VfsNode)directory).EnumerateChildren().Where((node) => !node.IsLink));
 
     public static IEnumerable<string> EnumerateDirectoriesRecursive(string path, string searchPattern, SearchOption searchOption)
     {
         if (searchOption == SearchOption.TopDirectoryOnly) return EnumerateDirectoriesMatching(path, searchPattern);
         Func<Attachment, IEnumerable<VfsNode>> selector = null;
-        selector = (directory) => ((VfsNode)directory).uoh().Where((node) => !node.tzj).Concat(
+        selector = (directory) => ((VfsNode)directory).EnumerateChildren().Where((node) => !node.IsLink).Concat(
             directory.GetFolderChildren().SelectMany(selector));
         return EnumerateMatching(path, searchPattern, selector);
     }
@@ -94,7 +94,7 @@ internal static class FileFacade
             return false;
         }
             
-        return node.tzg;
+        return node.IsDirectory;
     }
 
     public static DateTime GetCreationTime(string path) => FileTimeHelper.lcr(path);
@@ -175,9 +175,9 @@ internal static class FileFacade
         try
         {
             var node = ((INodeQuery)Provider).ExtractNode(path);
-            // This returns null rather than throwing when the resolved node has no tzf. A missing
+            // This returns null rather than throwing when the resolved node has no Parent. A missing
             // path becomes DirectoryNotFoundException.
-            return node.tzf == null ? null : new VirtualDirectory((Attachment)node.tzf);
+            return node.Parent == null ? null : new VirtualDirectory((Attachment)node.Parent);
         }
         catch (MissingNodeException _)
         {
@@ -209,10 +209,10 @@ internal static class FileFacade
             var source = ((INodeQuery)Provider).ExtractNode(sourcePath);
             // The move keeps the source's name. Renaming happens afterwards and only if the name
             // actually differs, compared ignoring case.
-            var movedNode = source.uol(((INodeQuery)Provider).ExtractNode(destinationParent));
+            var movedNode = source.MoveTo(((INodeQuery)Provider).ExtractNode(destinationParent));
             var destinationName = PathHelpers.GetLastSegment(destinationPath);
-            if (!source.tzb.Equals(destinationName, StringComparison.OrdinalIgnoreCase))
-                movedNode.uok(destinationName);
+            if (!source.Name.Equals(destinationName, StringComparison.OrdinalIgnoreCase))
+                movedNode.GetChild(destinationName);
         }
         catch (FileSystemException _)
         {
@@ -237,11 +237,11 @@ internal static class FileFacade
             // Each segment reuses an existing child whose name matches case-insensitively, so
             // "Data" and "data" resolve to the same folder. A new node is made only when no child
             // matches.
-            var folder = output.GetFolderChildren().FirstOrDefault((child) => child.tzb.Equals(segment, StringComparison.OrdinalIgnoreCase)) ?? ((IChangeTracker)Provider).CreateFolderEntry(segment, output, new PropertyStore());
+            var folder = output.GetFolderChildren().FirstOrDefault((child) => child.Name.Equals(segment, StringComparison.OrdinalIgnoreCase)) ?? ((IChangeTracker)Provider).CreateFolderEntry(segment, output, new PropertyStore());
             output = folder;
             // Nodes that report themselves as already present are not created again, which lets
             // this walk run over a path that partly exists.
-            if (output.uoq()) continue;
+            if (output.Exists()) continue;
             output.Create();
         }
 
@@ -267,14 +267,14 @@ internal static class FileFacade
         {
             // The selector runs twice, once to collect the matching names and once to pick the
             // nodes. A recursive search therefore walks the tree twice.
-            var names = PathHelpers.WhereNodeNamesMatch(selector(output).Select((VfsNode node) => node.tzb), searchPattern);
+            var names = PathHelpers.WhereNodeNamesMatch(selector(output).Select((VfsNode node) => node.Name), searchPattern);
             // Filtering is by name alone. Every node whose name is in the matched set is returned,
             // including same-named nodes in different subdirectories.
-            source = selector(output).Where((node) => names.Contains(node.tzb));
+            source = selector(output).Where((node) => names.Contains(node.Name));
         }
 
         foreach (var item in source)
-            yield return item.tzd.wws;
+            yield return item.Path.wws;
     }
 
     private static bool IsMatchAll(string searchPattern) => "*"
@@ -299,9 +299,9 @@ internal static class FileFacade
         FileTimeHelper.lcq(path);
         if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
         var node = ((INodeQuery)Provider).ExtractNode(path);
-        // The node must pass the tzg check before deletion. When requireEmpty is set, any child at
+        // The node must pass the IsDirectory check before deletion. When requireEmpty is set, any child at
         // all causes an IOException.
-        if (!node.tzg || requireEmpty && node.uoh().Any()) throw new IOException();
+        if (!node.IsDirectory || requireEmpty && node.EnumerateChildren().Any()) throw new IOException();
         node.uoj();
     }
 }
@@ -326,14 +326,14 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
                 // The node is ensured before the attribute is read, so the value reflects the
                 // current node rather than a stale one.
                 EnsureNode();
-                return Node.tzl.uxi;
+                return Node.Attributes.uxi;
             }
             set
             {
                 EnsureNode();
                 // Only the ReadOnly bit is set or cleared, and all other attribute bits are kept.
-                // Node is reassigned because uoo returns the updated node.
-                Node = value ? Node.uoo(new NodeAttributes(Node.tzl.uxh | FileAttributes.ReadOnly)) : Node.uoo(new NodeAttributes(Node.tzl.uxh & ~FileAttributes.ReadOnly));
+                // Node is reassigned because SetAttributes returns the updated node.
+                Node = value ? Node.SetAttributes(new NodeAttributes(Node.Attributes.uxh | FileAttributes.ReadOnly)) : Node.SetAttributes(new NodeAttributes(Node.Attributes.uxh & ~FileAttributes.ReadOnly));
             }
         }
 
@@ -342,7 +342,7 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
             get
             {
                 EnsureNode();
-                return Node.tzk;
+                return Node.Size;
             }
         }
 

@@ -24,7 +24,7 @@ internal abstract class FileSystemInfoBase
 		}
 		this.Node = node;
 		// The resolved path is kept in both fields, so both start equal.
-		this.OriginalPathRef = (this.PathRef = node.tzd);
+		this.OriginalPathRef = (this.PathRef = node.Path);
 	}
 
 	protected FileSystemInfoBase(string path)
@@ -69,14 +69,14 @@ internal abstract class FileSystemInfoBase
 		get
 		{
 			this.EnsureNode();
-			return this.Node.tzl.uxh;
+			return this.Node.Attributes.uxh;
 		}
 		set
 		{
 			this.EnsureNode();
 			// The node's setter returns a node, and that result replaces the held one, so later
 			// reads see the new attributes.
-			this.Node = this.Node.uoo(new NodeAttributes(value));
+			this.Node = this.Node.SetAttributes(new NodeAttributes(value));
 		}
 	}
 
@@ -106,7 +106,7 @@ internal abstract class FileSystemInfoBase
 					return false;
 				}
 			}
-			return this.Node.uoq();
+			return this.Node.Exists();
 		}
 	}
 

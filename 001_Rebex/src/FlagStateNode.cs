@@ -12,7 +12,7 @@ internal class FlagStateNode : TrackedEventArgs
     internal FlagStateNode(Tuple<VfsNode, bool> original)
     {
         this.original = original;
-        lookup = original.Item1.tzd.gbp();
+        lookup = original.Item1.Path.gbp();
         flag = original.Item2;
     }
 

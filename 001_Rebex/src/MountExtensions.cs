@@ -186,7 +186,7 @@ internal static class MountExtensions
             targetProvider = VfsProviderExtensions.WrapProviderLayer4(targetProvider);
         }
 
-        PathAlias alias = new PathAlias(targetProvider.uyg().tzd, absolutePath);
+        PathAlias alias = new PathAlias(targetProvider.uyg().Path, absolutePath);
         wub resolver = new wub(targetProvider, alias);
         Attachment attachment = VfsProviderExtensions.ResolveDirectory(vfsProvider, absolutePath);
 
@@ -194,7 +194,7 @@ internal static class MountExtensions
         // The target's descriptor is stored on the new node under this fixed property name. Any
         // code that reads the link target must use the exact same key.
         properties.Set("Extended property - link node target", targetProvider.uyg());
-        DirectoryNode linkNode = attachment.tyz.uxx(link.Root, attachment, properties);
+        DirectoryNode linkNode = attachment.Provider.uxx(link.Root, attachment, properties);
 
         // All checks above run outside the lock. Two callers can both pass the existence check, so
         // the lock serializes only the creation and the resolver attachment.
@@ -208,7 +208,7 @@ internal static class MountExtensions
             // The resolver goes on both the mounting provider and the link node's own provider.
             // AttachResolver skips a provider whose base path equals the resolver's.
             AttachResolver(vfsProvider, resolver);
-            AttachResolver(linkNode.tyz, resolver);
+            AttachResolver(linkNode.Provider, resolver);
 
             return VfsNodeExtensions.GetCachedFor<FileNode>(linkNode);
         }
@@ -310,9 +310,9 @@ internal static class MountExtensions
 
         VfsNode targetDirectory = mountedDirectory.GetVfsNode();
 
-        // Only nodes that report tzj can be unmounted. Any other existing directory is rejected
+        // Only nodes that report IsLink can be unmounted. Any other existing directory is rejected
         // here.
-        if (!targetDirectory.tzj)
+        if (!targetDirectory.IsLink)
         {
             throw new FileSystemException(FormatExn_CouldNotUnmountDirectory);
         }
@@ -322,9 +322,9 @@ internal static class MountExtensions
         {
             // Both providers are read before the node is removed inside the mount context, because
             // the removal may change what these nodes report.
-            IVfsProvider sourcePath = VfsNodeExtensions.GetMountSource(mountedDirectory.CurrentNode).tyz;
+            IVfsProvider sourcePath = VfsNodeExtensions.GetMountSource(mountedDirectory.CurrentNode).Provider;
 
-            IVfsProvider linkPath = mountedDirectory.ActiveNode.tyz;
+            IVfsProvider linkPath = mountedDirectory.ActiveNode.Provider;
 
             RunInMountContext(
                 targetDirectory,
@@ -452,7 +452,7 @@ internal static class MountExtensions
     }
 
     /// <summary>
-    /// This walks upward from the link while each ancestor is neither root (tzh) nor a link (tzj),
+    /// This walks upward from the link while each ancestor is neither root (tzh) nor a link (IsLink),
     /// and holds nothing but the node just left. The topmost such ancestor is then removed.
     /// </summary>
     private static void ReleaseParentMount(NodeScope fileSystem, FileNode link)
@@ -462,17 +462,17 @@ internal static class MountExtensions
         VfsNode storageDirectory = fileSystem.sxi(link.Parent.Path).GetVfsNode();
 
         while (!storageDirectory.tzh
-               && !storageDirectory.tzj
-               && !storageDirectory.uoh().Any(node => !node.Equals(mountedAt)))
+               && !storageDirectory.IsLink
+               && !storageDirectory.EnumerateChildren().Any(node => !node.Equals(mountedAt)))
         {
             mountedSubTree = storageDirectory;
             mountedAt = storageDirectory;
-            storageDirectory = fileSystem.sxi((VirtualPath)storageDirectory.tzf.tzd.wwr).GetVfsNode();
+            storageDirectory = fileSystem.sxi((VirtualPath)storageDirectory.Parent.Path.wwr).GetVfsNode();
         }
 
         // If the walk stopped at a link, nothing is removed, so intermediate directories under
         // another mount are kept.
-        if (storageDirectory.tzj)
+        if (storageDirectory.IsLink)
         {
             mountedSubTree = null;
         }

@@ -21,16 +21,16 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 		PropertyStore properties = CreateFrame(node);
 		// The as cast yields null when target is not an Attachment, so CreateChildNode must accept
 		// a null attachment.
-		result = CreateChildNode(node.tze, node.tzb, target as Attachment, properties);
+		result = CreateChildNode(node.Kind, node.Name, target as Attachment, properties);
 		// Validation runs on the freshly created node, before GetOrCreateNode can swap it for an
 		// existing node.
 		ValidateNewNode(result);
 		// The ref result is overwritten here, so the caller sees the node that is actually used,
 		// which may be an existing one.
 		result = GetOrCreateNode(result);
-		// binaryOperators must hold an entry for every node.tze that reaches this line, otherwise
+		// binaryOperators must hold an entry for every node.Kind that reaches this line, otherwise
 		// the dictionary lookup throws.
-		return binaryOperators[node.tze](node, result);
+		return binaryOperators[node.Kind](node, result);
 	}
 	
 	/* Copies the content of special nodes, otherwise returns the source. */
@@ -48,8 +48,8 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 	protected virtual VfsNode CopyResource(VfsNode source, VfsNode target) {
 		// The input stream is opened before the target content, so a failed lookup leaves the
 		// target unopened.
-		using (System.IO.Stream input = source.tyz.Lookup(source, AccessOptions.kpt).osv())
-		using (FileContent content = target.uoi(AccessOptions.kpu)) {
+		using (System.IO.Stream input = source.Provider.Lookup(source, AccessOptions.kpt).osv())
+		using (FileContent content = target.OpenContent(AccessOptions.kpu)) {
 			// The output stream is disposed before the FileContent that produced it, since the
 			// using blocks unwind from the inside out.
 			using (System.IO.Stream output = content.osv()) {
@@ -67,7 +67,7 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 	protected virtual VfsNode ForEachApply(VfsNode node, VfsNode other) {
 		// Only children of kind nnq are joined; an empty child list leaves the node as it was and
 		// still returns it.
-		foreach (VfsNode child in node.tyz.GetChildren<VfsNode>(node, NodeKind.nnq)) {
+		foreach (VfsNode child in node.Provider.GetChildren<VfsNode>(node, NodeKind.nnq)) {
 			// Join the child
 			Join(child, other);
 		}
@@ -79,9 +79,9 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 	protected virtual PropertyStore CreateFrame(VfsNode node) {
 		PropertyStore properties = new PropertyStore();
 		
-		// When node.tzj is false the link target is stored as null. When it is true, node must be
+		// When node.IsLink is false the link target is stored as null. When it is true, node must be
 		// a DirectoryNode, because a failed as cast would throw NullReferenceException on qol.
-		properties.Set(LinkTargetPropertyName, (!node.tzj ? 0 : 1) != 0 ? (node as DirectoryNode).qol : null);
+		properties.Set(LinkTargetPropertyName, (!node.IsLink ? 0 : 1) != 0 ? (node as DirectoryNode).qol : null);
 		
 		return properties;
 	}
@@ -90,8 +90,8 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 		// The other node is replaced by its stored counterpart before the transform, so the
 		// transform never receives an unregistered node.
 		other = GetOrCreateNode(other);
-		// nodeTransforms needs an entry for node.tze; a missing kind throws on lookup.
-		return nodeTransforms[node.tze](node, other);
+		// nodeTransforms needs an entry for node.Kind; a missing kind throws on lookup.
+		return nodeTransforms[node.Kind](node, other);
 	}
 	
 	protected virtual VfsNode ReduceLeft(VfsNode left, VfsNode right) {

@@ -148,7 +148,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 		/// <summary>
 		/// Source is taken out of the tree before the target is checked, so a throw from the checks
-		/// below leaves it already removed. When Target.tzj holds, the check and later dispatch use
+		/// below leaves it already removed. When Target.IsLink holds, the check and later dispatch use
 		/// the node from ytp() instead of Target itself.
 		/// </summary>
 		internal void ValidateTarget()
@@ -156,13 +156,13 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 			RequireMoveArguments(Source, Target);
 			Tree.RemoveNodeFromTree(Source);
 			Link = Target;
-			if (Target.tzj)
+			if (Target.IsLink)
 			{
 				Link = (Target as DirectoryNode).ytp();
 			}
-			// Whichever node Link ends up as must have tzg set, or an ArgumentException names
+			// Whichever node Link ends up as must have IsDirectory set, or an ArgumentException names
 			// "targetNode" as the bad argument.
-			if (!Link.tzg)
+			if (!Link.IsDirectory)
 			{
 				throw new ArgumentException(ChildrenNotDirectoryMessage, "targetNode");
 			}
@@ -183,10 +183,10 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		public NodePath Link;
 
 		/// <summary>
-		/// The path is built after MoveNode, combining the target's tzd with the source's tzb, so
+		/// The path is built after MoveNode, combining the target's Path with the source's Name, so
 		/// it reflects the node's place once moved.
 		/// </summary>
-		internal void LinkNodes() { Tree.MoveNode(Source, Target); Link = Target.tzd.Combine(Source.tzb); }
+		internal void LinkNodes() { Tree.MoveNode(Source, Target); Link = Target.Path.Combine(Source.Name); }
 		internal ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>> CreateLinkTriple(Tuple<VfsNode, VfsNode> o) { return new ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>>(Tuple.Create(Link, Source, Target)); }
 		internal ChangeArgs<Tuple<VfsNode, VfsNode>> CreateNodePair(VfsNode np) { return new ChangeArgs<Tuple<VfsNode, VfsNode>>(Tuple.Create(np, Source)); }
 		internal VfsNode ComputeLink(VfsNode ex) { return Tree.InvokeWith(Source, Target); }
@@ -219,10 +219,10 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		internal ChangeArgs<Tuple<VfsNode, VfsNode>> CreateNamePair(VfsNode o) { return new ChangeArgs<Tuple<VfsNode, VfsNode>>(Tuple.Create(o, Node)); }
 		internal VfsNode ComputeName(VfsNode o) { return Tree.GetOrCreateChild(o, Name); }
 		/// <summary>
-		/// A node that is not the root always yields false; for the root the answer is its tzj
+		/// A node that is not the root always yields false; for the root the answer is its IsLink
 		/// flag.
 		/// </summary>
-		internal bool HasName() { if (!Tree.IsRootNode(Node)) { return false; } return Node.tzj; }
+		internal bool HasName() { if (!Tree.IsRootNode(Node)) { return false; } return Node.IsLink; }
 	}
 
 	private sealed class MarkCapture
@@ -501,16 +501,16 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		public Attachment Options;
 
 		/// <summary>
-		/// A detached node is given the options through uor. An attached node is rejected if
+		/// A detached node is given the options through Navigate. An attached node is rejected if
 		/// deletable, and otherwise replaced by its resolved link target. Either way, Create() runs
-		/// only when uoq() reports false.
+		/// only when Exists() reports false.
 		/// </summary>
 		internal void EnsureDirectory(VfsNode n)
 		{
 			var dir = n;
 			if (Tree.IsDetached(n))
 			{
-				dir.uor(this.Options);
+				dir.Navigate(this.Options);
 			}
 			else
 			{
@@ -521,7 +521,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 				}
 				dir = Tree.ResolveLinkTarget(dir, this.Options);
 			}
-			if (!dir.uoq())
+			if (!dir.Exists())
 			{
 				dir.Create();
 			}

@@ -16,7 +16,7 @@ internal class PairStateNode : TrackedEventArgs
         this.original = original;
         // Cleared before the cached wrappers are fetched, so FirstItem is derived from the reset
         // node.
-        original.Item1.tzo = null;
+        original.Item1.UserData = null;
         firstItem = VfsNodeExtensions.GetCachedFor<VfsNode2>(original.Item1);
         secondItem = VfsNodeExtensions.GetCachedFor<VfsNode2>(original.Item2);
     }

@@ -161,7 +161,7 @@ internal class StrictNodeProvider : ProviderWrapper
         EnsureExistsCheck(node);
         var result = base.Insert(node, attributes);
 
-        // The returned node must be the same instance or match path and tze, unless tzj is set on
+        // The returned node must be the same instance or match path and Kind, unless IsLink is set on
         // it.
         CompareReturnedNodeWithWriteable(SetNodeAttributes, node, result);
         // The values are read back from the input node, not from the returned one, so the check
@@ -339,7 +339,7 @@ internal class StrictNodeProvider : ProviderWrapper
         if (nodeSealed == null)
             throw new FileSystemException(StringFormatter.usy(ExpectedNullButWas, new object[] { opName, nodeWritable.Path.FullPath, WrongNodeMessage }));
 
-        // A differing path or tze is tolerated only when the returned node has tzj set.
+        // A differing path or Kind is tolerated only when the returned node has IsLink set.
         if (nodeWritable.Path != nodeSealed.Path && !nodeSealed.IsLink)
             throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.Path.FullPath, nodeSealed.Path.FullPath }));
 
@@ -364,7 +364,7 @@ internal class StrictNodeProvider : ProviderWrapper
     /// </summary>
     private void CheckNoDuplicateNodesNames<TNode>(IEnumerable<TNode> nodes) where TNode : class, VfsNode
     {
-        // Grouping is by tzb with default string equality, so names differing only in case are not
+        // Grouping is by Name with default string equality, so names differing only in case are not
         // treated as duplicates.
         var duplicateNode = nodes.GroupBy(x => x.Name).Where(g => g.Count() > 1);
 
