@@ -60,9 +60,9 @@ internal static class FileOperations
 
         var node = GetNode(path, true, true);
         // Any existing content is replaced with an empty body before the stream is opened.
-        node.SetContent(FileContent.CreateEmpty());
+        node.SetContent(FileContent.Empty());
 
-        var content = node.OpenContent(AccessOptions.ReadWriteAccess);
+        var content = node.OpenContent(AccessOptions.ReadWrite);
 
         return StreamWrapper.Wrap(content.GetStream(), node, content);
     }
@@ -250,7 +250,7 @@ internal static class FileOperations
                 if (stream.Length > 0)
                 {
                     stream = new MemoryStream();
-                    node.SetContent(FileContent.CreateEmpty());
+                    node.SetContent(FileContent.Empty());
                 }
                 stream.Position = 0;
                 return FileContent.FromStream(stream, node, true).GetStream();
@@ -280,7 +280,7 @@ internal static class FileOperations
         var node = GetNode(path, false, false);
 
         // The reader always decodes as UTF-8, and no path validation runs before the lookup.
-        return new StreamReader(new NodeStream(node.OpenContent(AccessOptions.ReadAccess).GetStream(), node), System.Text.Encoding.UTF8);
+        return new StreamReader(new NodeStream(node.OpenContent(AccessOptions.Read).GetStream(), node), System.Text.Encoding.UTF8);
     }
 
     public static Stream OpenWrite(string path)
@@ -505,7 +505,7 @@ internal static class FileOperations
         FileTimeHelper.ValidatePath(path);
 
         var node = GetNode(path, true, true);
-        var content = node.OpenContent(AccessOptions.WriteAccess);
+        var content = node.OpenContent(AccessOptions.Write);
         var stream = content.GetStream();
 
         if (append)
@@ -613,7 +613,7 @@ internal static class FileOperations
         Stream stream = null;
         try
         {
-            stream = file.OpenContent(AccessOptions.WriteAccess).GetStream();
+            stream = file.OpenContent(AccessOptions.Write).GetStream();
 
             if (options.Append)
             {

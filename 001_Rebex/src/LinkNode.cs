@@ -60,9 +60,9 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 		string targetPath = null;
 		if (content != null)
 		{
-			using (Stream stream = content.osv())
+			using (Stream stream = content.GetStream())
 			{
-				targetPath = stream != null ? PathHelpers.ReadStreamText(content.osv()) : null;
+				targetPath = stream != null ? PathHelpers.ReadStreamText(content.GetStream()) : null;
 			}
 		}
 		// A missing stream, missing content or empty path text all count as an invalid link.
@@ -112,7 +112,7 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 	protected override void OnReset()
 	{
 		// Throws when the link cannot be resolved, because ResolvedTarget throws on failure.
-		this.SetContent(FileContent.osp(PathHelpers.OpenStream(this.ResolvedTarget.CurrentPath)));
+		this.SetContent(FileContent.FromStream(PathHelpers.OpenStream(this.ResolvedTarget.CurrentPath)));
 		base.OnReset();
 	}
 	protected override bool TryAttach(VfsNode parent)
@@ -131,6 +131,6 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 	private static readonly Guid BreakerKey = Guid.NewGuid();
 	private FileContent OpenLinkContent()
 	{
-		return this.OpenContent(AccessOptions.kpt);
+		return this.OpenContent(AccessOptions.Read);
 	}
 }

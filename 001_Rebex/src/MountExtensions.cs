@@ -137,10 +137,10 @@ internal static class MountExtensions
         }
 
         INodeContainer vfsProvider = fileSystem.ihe;
-        INodeInfo providerInfo = vfsProvider.yvo;
+        INodeInfo providerInfo = vfsProvider.Children;
         // The link path loses its leading slash so it can be joined under the provider's own base
         // path. For example, "/a/b" becomes "a/b".
-        NodePath absolutePath = NodePath.Create(vfsProvider.yvn, new[] { PathHelpers.TrimLeadingSlash(link.FullPath) });
+        NodePath absolutePath = NodePath.Create(vfsProvider.Description, new[] { PathHelpers.TrimLeadingSlash(link.FullPath) });
 
         if (!providerInfo.cvg)
         {
@@ -186,14 +186,14 @@ internal static class MountExtensions
             targetProvider = VfsProviderExtensions.WrapProviderLayer4(targetProvider);
         }
 
-        PathAlias alias = new PathAlias(targetProvider.uyg().Path, absolutePath);
+        PathAlias alias = new PathAlias(targetProvider.Root().Path, absolutePath);
         wub resolver = new wub(targetProvider, alias);
         Attachment attachment = VfsProviderExtensions.ResolveDirectory(vfsProvider, absolutePath);
 
         PropertyStore properties = new PropertyStore();
         // The target's descriptor is stored on the new node under this fixed property name. Any
         // code that reads the link target must use the exact same key.
-        properties.Set("Extended property - link node target", targetProvider.uyg());
+        properties.Set("Extended property - link node target", targetProvider.Root());
         DirectoryNode linkNode = attachment.Provider.uxx(link.Root, attachment, properties);
 
         // All checks above run outside the lock. Two callers can both pass the existence check, so
@@ -298,7 +298,7 @@ internal static class MountExtensions
 
         INodeContainer vfsProvider = fileSystem.ihe;
 
-        if (!vfsProvider.yvo.cvg)
+        if (!vfsProvider.Children.cvg)
         {
             throw new FileSystemException(FormatExn_LinkNotSupported);
         }
@@ -408,7 +408,7 @@ internal static class MountExtensions
     /// </summary>
     private static void ReleaseFirstMount(IEnumerable<IVfsProvider> mounts, IVfsProvider path)
     {
-        string tmpPath = path.yvn;
+        string tmpPath = path.Description;
 
         ConcurrentBag<IVfsProvider> bag = new ConcurrentBag<IVfsProvider>();
 
@@ -429,7 +429,7 @@ internal static class MountExtensions
     {
         // A provider whose base path equals the released path is skipped, matching the same-path
         // skip in AttachResolver. The comparison ignores case.
-        if (path.Equals(mount.yvn, StringComparison.OrdinalIgnoreCase))
+        if (path.Equals(mount.Description, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -440,7 +440,7 @@ internal static class MountExtensions
             return;
         }
 
-        IVfsProvider found = current.tjp().wqu(path, default(IVfsProvider));
+        IVfsProvider found = current.GetOwner().GetProvider(path, default(IVfsProvider));
         if (found != null)
         {
             dest.Add(found);
@@ -448,7 +448,7 @@ internal static class MountExtensions
 
         // The path is removed from every stage of this provider even when no mapping for it was
         // found.
-        current.tjq(stage => stage.wrc(path));
+        current.TransformOwner(stage => stage.Release(path));
     }
 
     /// <summary>
@@ -546,7 +546,7 @@ internal static class MountExtensions
     {
         // A provider is never given a resolver pointing at itself, compared by base path ignoring
         // case.
-        if (link.yvn.Equals(target.yvn, StringComparison.OrdinalIgnoreCase))
+        if (link.Description.Equals(target.Description, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -555,7 +555,7 @@ internal static class MountExtensions
         if (first != null)
         {
             IEnumerable<IVfsProvider> links = new[] { link };
-            first.tjo(new DefaultResolver(links));
+            first.ReleaseOwner(new DefaultResolver(links));
         }
     }
 

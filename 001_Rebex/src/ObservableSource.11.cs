@@ -48,11 +48,11 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 	protected virtual VfsNode CopyResource(VfsNode source, VfsNode target) {
 		// The input stream is opened before the target content, so a failed lookup leaves the
 		// target unopened.
-		using (System.IO.Stream input = source.Provider.Lookup(source, AccessOptions.kpt).osv())
-		using (FileContent content = target.OpenContent(AccessOptions.kpu)) {
+		using (System.IO.Stream input = source.Provider.Lookup(source, AccessOptions.Read).GetStream())
+		using (FileContent content = target.OpenContent(AccessOptions.Write)) {
 			// The output stream is disposed before the FileContent that produced it, since the
 			// using blocks unwind from the inside out.
-			using (System.IO.Stream output = content.osv()) {
+			using (System.IO.Stream output = content.GetStream()) {
 				// Copy the data to the result
 				input.CopyTo(output);
 			}
