@@ -326,14 +326,14 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
                 // The node is ensured before the attribute is read, so the value reflects the
                 // current node rather than a stale one.
                 EnsureNode();
-                return Node.Attributes.uxi;
+                return Node.Attributes.IsReadOnly;
             }
             set
             {
                 EnsureNode();
                 // Only the ReadOnly bit is set or cleared, and all other attribute bits are kept.
                 // Node is reassigned because SetAttributes returns the updated node.
-                Node = value ? Node.SetAttributes(new NodeAttributes(Node.Attributes.uxh | FileAttributes.ReadOnly)) : Node.SetAttributes(new NodeAttributes(Node.Attributes.uxh & ~FileAttributes.ReadOnly));
+                Node = value ? Node.SetAttributes(new NodeAttributes(Node.Attributes.FileAttributes | FileAttributes.ReadOnly)) : Node.SetAttributes(new NodeAttributes(Node.Attributes.FileAttributes & ~FileAttributes.ReadOnly));
             }
         }
 

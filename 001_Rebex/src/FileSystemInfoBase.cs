@@ -69,7 +69,7 @@ internal abstract class FileSystemInfoBase
 		get
 		{
 			this.EnsureNode();
-			return this.Node.Attributes.uxh;
+			return this.Node.Attributes.FileAttributes;
 		}
 		set
 		{

@@ -286,7 +286,7 @@ internal class LinkFileSystem : ObservableSource
     protected override VfsNode SetAttributes(VfsNode node, NodeAttributes attributes)
     {
         ItemInfo info = GetLinkItemInfo(node);
-        ItemFlags flags = FileSystemExtensions.ToAttributeFlags(attributes.Value);
+        ItemFlags flags = FileSystemExtensions.ToAttributeFlags(attributes.FileAttributes);
 
         // ItemInfo is built with CreationTime, LastWriteTime, LastAccessTime order here, while
         // ReadInfo reads creation, access, write.

@@ -11,7 +11,7 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 	public const string InvalidLinkMessage = "Invalid link. TargetNode is unavailable";
 	public const string RedirectLimitMessage = "Link {0} Maximum {1} redirects exceeded.";
 	private VfsNode target;
-	public LinkNode(string name, VfsNode target, VfsNode parent = null, IVfsProvider provider = null, NodeAttributes attributes = null, FileTimes timestamps = null, object userData = null) : base (name, NodeKind.nnp, parent, provider, attributes, false, timestamps, userData)
+	public LinkNode(string name, VfsNode target, VfsNode parent = null, IVfsProvider provider = null, NodeAttributes attributes = null, FileTimes timestamps = null, object userData = null) : base (name, NodeKind.Link, parent, provider, attributes, false, timestamps, userData)
 	{
 		this.target = target;
 	}

@@ -67,7 +67,7 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 	protected virtual VfsNode ForEachApply(VfsNode node, VfsNode other) {
 		// Only children of kind nnq are joined; an empty child list leaves the node as it was and
 		// still returns it.
-		foreach (VfsNode child in node.Provider.GetChildren<VfsNode>(node, NodeKind.nnq)) {
+		foreach (VfsNode child in node.Provider.GetChildren<VfsNode>(node, NodeKind.All)) {
 			// Join the child
 			Join(child, other);
 		}

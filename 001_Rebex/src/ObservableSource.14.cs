@@ -540,15 +540,15 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// </summary>
 		internal bool CheckAccess(ObservableSource.NodeLookupResult record)
 		{
-			if (Tree.CreateChildNode(this.Name, record.Node, NodeKind.nnn))
+			if (Tree.CreateChildNode(this.Name, record.Node, NodeKind.File))
 			{
 				return true;
 			}
-			if (Tree.CreateChildNode(this.Name, record.Node, NodeKind.nno))
+			if (Tree.CreateChildNode(this.Name, record.Node, NodeKind.Directory))
 			{
 				return true;
 			}
-			return Tree.CreateChildNode(this.Name, record.Node, NodeKind.nnp);
+			return Tree.CreateChildNode(this.Name, record.Node, NodeKind.Link);
 		}
 	}
 

@@ -493,7 +493,7 @@ internal class OriginalFileSystem : FileSystemBase
         // Type and attributes come from the link target, while the name, size and times come from
         // the link node itself.
         var times = node.Timestamps;
-        return new ItemInfo(target.IsDirectory ? ItemType.Directory : ItemType.File, FileSystemExtensions.ToAttributeFlags(target.Attributes.Value), node.Name, node.Size, times.CreateTime, times.LastWriteTime, times.LastAccessTime);
+        return new ItemInfo(target.IsDirectory ? ItemType.Directory : ItemType.File, FileSystemExtensions.ToAttributeFlags(target.Attributes.FileAttributes), node.Name, node.Size, times.CreateTime, times.LastWriteTime, times.LastAccessTime);
     }
 
     private OpenTarget ResolveOpenTarget(string path, FileOpenMode mode, FileAccessOptions access)

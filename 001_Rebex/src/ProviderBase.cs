@@ -131,8 +131,8 @@ internal abstract class ProviderBase : VfsProviderBase
         return result;
     }
 
-    protected static bool ExcludesFiles(NodeKind kind) => (kind & NodeKind.nno) == NodeKind.nno;
-    protected static bool ExcludesDirectories(NodeKind kind) => (kind & NodeKind.nnn) == NodeKind.nnn;
+    protected static bool ExcludesFiles(NodeKind kind) => (kind & NodeKind.Directory) == NodeKind.Directory;
+    protected static bool ExcludesDirectories(NodeKind kind) => (kind & NodeKind.File) == NodeKind.File;
 
     /// <inheritdoc/>
     protected override long GetItemLength(VfsNode2 item)

@@ -362,7 +362,7 @@ internal class VfsLogDecorator : ProviderWrapper
         // the whole attributes object.
         return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
             () => ((IVfsProvider)WrappedProvider).Insert(node, attributes),
-            VfsNodeExtensions.GetFullPath(node), attributes.Flags);
+            VfsNodeExtensions.GetFullPath(node), attributes.FileAttributes);
     }
 
     /// <inheritdoc />
