@@ -52,7 +52,7 @@ internal class VfsLogDecorator : ProviderWrapper
         // is read.
         if (logWriter == null) throw new ArgumentNullException(nameof(logWriter));
 
-        ProviderName2 = provider.ProviderName;
+        ProviderName2 = provider.Description;
         // The header is fixed at construction, so a later change to ProviderName2 does not change
         // the logged header.
         logHeader = StringFormatter.Format(HeaderFormat, new object[] { ProviderName2 });
