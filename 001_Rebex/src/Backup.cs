@@ -274,7 +274,7 @@ internal static class FileFacade
         }
 
         foreach (var item in source)
-            yield return item.Path.wws;
+            yield return item.Path.FullPath;
     }
 
     private static bool IsMatchAll(string searchPattern) => "*"

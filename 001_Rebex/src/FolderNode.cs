@@ -41,7 +41,7 @@ internal class FolderNode : VfsNode3, Attachment, VfsNode, IEnumerable<VfsNode>,
 		var registry = new NodeRegistry();
 		// Each call makes a new registry, so wrappers from separate calls do not share
 		// registrations.
-		return new NodeScopeProvider(this, registry.Register<FolderNode.ChildKindMarker>(FolderNode.ChildKindMarker.Instance));
+		return new NodeScopeProvider(this, registry.GetUniqueName<FolderNode.ChildKindMarker>(FolderNode.ChildKindMarker.Instance));
 	}
 
 	/// <summary>

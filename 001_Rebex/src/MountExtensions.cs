@@ -540,7 +540,7 @@ internal static class MountExtensions
     /// Resolved again on every call. The default source follows whatever the registry currently
     /// holds for the key.
     /// </summary>
-    private static string GetDefaultSource() => s_Registry.xul<ResourceKey>(s_ResourceKey);
+    private static string GetDefaultSource() => s_Registry.GetUniqueName<ResourceKey>(s_ResourceKey);
 
     private static void AttachResolver(IVfsProvider target, IVfsProvider link)
     {

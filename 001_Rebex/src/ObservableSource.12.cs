@@ -239,7 +239,7 @@ internal abstract partial class ObservableSource
     /// </summary>
     private void SetNodeOwner(VfsNode node, INodeContainer owner)
     {
-        if (owner != null) if (node is IChangeNotifiable notifiable) notifiable.SetOwner(owner);
+        if (owner != null) if (node is IChangeNotifiable notifiable) notifiable.OnSetProvider(owner);
     }
     private bool IsRootPath(NodePath path)
     {

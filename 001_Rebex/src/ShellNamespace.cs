@@ -46,7 +46,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         Initialize();
         // The name comes from the registry rather than from a protocol name, so each such instance
         // gets a name generated at registration.
-        _Name = _Registry.Register(this);
+        _Name = _Registry.GetUniqueName(this);
         _Resolver.Set(resolver);
     }
 
