@@ -76,17 +76,17 @@ internal abstract class FileOperationProvider : VfsProviderBase
     internal override DelegatingNode.FunctionMapping CreateCallbacks()
     {
         DelegatingNode.FunctionMapping callbacks = base.CreateCallbacks();
-        callbacks.CreateDirectory = CreateDirectory;
-        callbacks.CreateFile = CreateFile;
-        callbacks.CreateLink = (context, item) => throw new NotSupportedException();
+        callbacks.LinkNodeFunc = CreateDirectory;
+        callbacks.CreateNodeFunc = CreateFile;
+        callbacks.CreateExtendedNodeFunc = (context, item) => throw new NotSupportedException();
         // Delete is wrapped once here, when the callbacks are built. The other operations build
         // their guard on each call.
-        callbacks.Delete = RecursionGuards.WithRecursionGuardKey<VfsNode>(Delete, DeleteKey);
-        callbacks.Rename = Rename;
-        callbacks.SaveContent = SaveContent;
-        callbacks.SetAttributes = SetAttributes;
-        callbacks.SetDateTimeInfo = SetDateTimeInfo;
-        callbacks.Move = Move;
+        callbacks.GetParentNodeFunc = RecursionGuards.WithRecursionGuardKey<VfsNode>(Delete, DeleteKey);
+        callbacks.RenameNodeFunc = Rename;
+        callbacks.SetAccessFunc = SaveContent;
+        callbacks.SetAttributesFunc = SetAttributes;
+        callbacks.SetInfoFunc = SetDateTimeInfo;
+        callbacks.InvokeWithFunc = Move;
 
         return callbacks;
     }
@@ -133,7 +133,7 @@ internal abstract class FileOperationProvider : VfsProviderBase
     {
         // Read-only nodes are returned unchanged unless the settings allow changes.
         // SaveContentCore is then never called.
-        if (item.IsReadOnly && !Settings.AllowReadOnlyChanges)
+        if (item.IsDirectory && !Settings.AllowReadOnlyChanges)
         {
             return item;
         }

@@ -487,7 +487,7 @@ internal abstract partial class ObservableSource
     /// </summary>
     private bool IsSpecialNode(VfsNode node)
     {
-        if (node.IsReadOnly)
+        if (node.IsDirectory)
         {
             return options.SkipNodeTree;
         }
@@ -654,7 +654,7 @@ internal abstract partial class ObservableSource
     /// </summary>
     private VfsNode GetParentFolder(VfsNode node)
     {
-        return node.IsReadOnly
+        return node.IsDirectory
             ? (node as DirectoryNode).GetFolder()
             : node;
     }

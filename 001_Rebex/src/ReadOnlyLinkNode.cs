@@ -43,7 +43,7 @@ internal partial class ReadOnlyLinkNode : ProviderWrapper
     {
         VfsNode node = e.Value;
         // A scan of a mounted link is allowed. Any other read-only node fails the scan.
-        if (node.IsReadOnly && node.IsMounted())
+        if (node.IsDirectory && node.IsMounted())
         {
             return;
         }
@@ -52,7 +52,7 @@ internal partial class ReadOnlyLinkNode : ProviderWrapper
 
     private void ThrowIfLink(VfsNode node)
     {
-        if (node.IsReadOnly)
+        if (node.IsDirectory)
         {
             throw new FileSystemIsReadOnlyException(StringFormatter.Format(ReadOnlyErrorFormat, node.Path.Text));
         }

@@ -162,7 +162,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public bool IsFile => ActiveNode.IsFile;
 
-    public bool IsReadOnly => ActiveNode.IsReadOnly;
+    public bool IsReadOnly => ActiveNode.IsDirectory;
 
     public long Size => CurrentNode.Size;
 
