@@ -302,7 +302,7 @@ internal static class FileFacade
         // The node must pass the IsDirectory check before deletion. When requireEmpty is set, any child at
         // all causes an IOException.
         if (!node.IsDirectory || requireEmpty && node.EnumerateChildren().Any()) throw new IOException();
-        node.uoj();
+        node.ResolveTarget();
     }
 }
 internal sealed class NodeFileInfo : FileSystemInfoBase

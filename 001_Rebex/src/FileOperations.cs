@@ -118,7 +118,7 @@ internal static class FileOperations
         if (((INodeQuery)_fileSystem).CanAdoptPath((NodePath)destPath))
         {
             if (overwrite)
-                GetNode(destPath, false, true).Delete();
+                GetNode(destPath, false, true).ResolveTarget();
             else
                 throw new IOException(destFileName);
         }
@@ -159,7 +159,7 @@ internal static class FileOperations
         if (!file.IsFile || IsReadOnly(file))
             throw new UnauthorizedAccessException();
 
-        file.Delete();
+        file.ResolveTarget();
     }
 
     public static void NoOpFolder(string path)
@@ -366,9 +366,9 @@ internal static class FileOperations
             CopyFile(destinationPath, destinationBackupPath, true);
         }
 
-        destination.Delete();
+        destination.ResolveTarget();
         Move(sourcePath, destinationPath);
-        source.Delete();
+        source.ResolveTarget();
     }
 
     public static void ReplaceWithBackup(string sourcePath, string destinationPath, string destinationBackupPath, bool ignoreMetadataErrors)

@@ -330,7 +330,7 @@ internal static class MountExtensions
                 targetDirectory,
                 () =>
                 {
-                    targetDirectory.uoj();
+                    targetDirectory.ResolveTarget();
                     // The parent release runs inside the same mount context as the removal, so the
                     // marks stay set until both steps finish.
                     ReleaseParentMount(fileSystem, mountedDirectory);
@@ -479,7 +479,7 @@ internal static class MountExtensions
 
         if (mountedSubTree != null)
         {
-            mountedSubTree.uoj();
+            mountedSubTree.ResolveTarget();
         }
     }
 

@@ -27,7 +27,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 			return node;
 		var properties = new PropertyStore();
 		properties.Set(LinkTargetPropertyName, node);
-		return CreateDirectoryNode(PathHelpers.TrimDriveSeparator(node.FullName), parent, properties);
+		return CreateDirectoryNode(PathHelpers.TrimDriveSeparator(node.FullPath), parent, properties);
 	}
 
 	/// <summary>

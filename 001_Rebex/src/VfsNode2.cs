@@ -129,11 +129,11 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
         }
     }
 
-    internal string DisplayName => CurrentNode.DisplayName;
+    internal string DisplayName => CurrentNode.ProviderName;
 
     public string Name => rootName ?? CurrentNode.Name;
 
-    public string FileName => ActiveNode.FileName;
+    public string FileName => ActiveNode.Name;
 
     public VirtualPath Path => CurrentNode.Path.ToVirtualPath();
 
@@ -297,7 +297,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public FileContent Search(AccessOptions name)
     {
-        return ActiveNode.Search(name);
+        return ActiveNode.OpenContent(name);
     }
 
     public VfsNode2 Create()
@@ -307,7 +307,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public VfsNode2 CreateCopy()
     {
-        return CreateDerivedEntry(CurrentNode.CreateCopy);
+        return CreateDerivedEntry(CurrentNode.ResolveTarget);
     }
 
     public VfsNode2 GetChild(string newName)

@@ -278,7 +278,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         return created;
     }
 
-    public VfsNode ResolveTarget() => Provider.ResolveTarget(this);
+    public VfsNode ResolveTarget() => Provider.DetachNode(this);
 
     /// <summary>
     /// Gets the value indicating whether the node exists in the file system.
@@ -308,9 +308,9 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
 
     public FileContent OpenContent(AccessOptions options) => Provider.Lookup(this, options);
 
-    public VfsNode MoveTo(VfsNode target) => Provider.MoveTo(this, target);
+    public VfsNode MoveTo(VfsNode target) => Provider.Move(this, target);
 
-    public VfsNode CopyTo(VfsNode target) => Provider.CopyTo(this, target);
+    public VfsNode CopyTo(VfsNode target) => Provider.Join(this, target);
 
     public VfsNode GetChild(string name) => Provider.Child(this, name);
 
