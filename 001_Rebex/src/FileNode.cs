@@ -23,7 +23,7 @@ internal class FileNode : VfsNode2
 		var target = ResolveTarget();
 		// Attachments are listed first, then subdirectories.
 		var attachments = target.GetFolderChildren().Select(attachment => VfsNodeExtensions.GetCachedFor<FileNode>(attachment));
-		var directories = ((VfsNode)target).EnumerateChildren(NodeKind.Contains)
+		var directories = ((VfsNode)target).EnumerateChildren(NodeKind.Directory)
 			.Select(node => VfsNodeExtensions.GetCachedFor<VfsNode2>(node))
 			.Where(node => node.IsDirectory)
 			.Cast<FileNode>();
@@ -42,12 +42,12 @@ internal class FileNode : VfsNode2
 		if (node == null) throw new ArgumentNullException(nameof(node));
 		var target = ResolveTarget();
 		var vfsNode = node.GetVfsNode();
-		return VfsNodeExtensions.GetCachedFor<VfsNode2>(target.FindNode(vfsNode));
+		return VfsNodeExtensions.GetCachedFor<VfsNode2>(target.AddChild(vfsNode));
 	}
 
 	public FileSystemBase2 CreateLazyView()
 	{
-		var container = ResolveTarget().GetContainer() as INodeContainer;
+		var container = ResolveTarget().CreateWrapper() as INodeContainer;
 		// The scope is built only on first use of the wrapper; the container is taken now, so the
 		// view is bound to the container at creation time.
 		return new LazyProviderWrapper(new Lazy<NodeScope>(() => NodeScope.Create(container)));

@@ -152,7 +152,7 @@ internal class OriginalFileSystem : FileSystemBase
     {
         NodePath nodePath = path;
         var parent = VfsProviderExtensions.ResolveDirectory(Provider, nodePath);
-        Attachment directory = ((IChangeTracker)Provider).CreateDirectoryNode(nodePath.Name, parent, new PropertyStore());
+        Attachment directory = ((IChangeTracker)Provider).CreateFolderEntry(nodePath.Name, parent, new PropertyStore());
         try
         {
             Provider.Create(parent, directory);
