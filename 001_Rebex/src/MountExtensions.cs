@@ -137,10 +137,10 @@ internal static class MountExtensions
         }
 
         INodeContainer vfsProvider = fileSystem.ihe;
-        INodeInfo providerInfo = vfsProvider.yvo;
+        INodeInfo providerInfo = vfsProvider.Children;
         // The link path loses its leading slash so it can be joined under the provider's own base
         // path. For example, "/a/b" becomes "a/b".
-        NodePath absolutePath = NodePath.Create(vfsProvider.yvn, new[] { PathHelpers.TrimLeadingSlash(link.FullPath) });
+        NodePath absolutePath = NodePath.Create(vfsProvider.Description, new[] { PathHelpers.TrimLeadingSlash(link.FullPath) });
 
         if (!providerInfo.cvg)
         {
@@ -186,15 +186,15 @@ internal static class MountExtensions
             targetProvider = VfsProviderExtensions.WrapProviderLayer4(targetProvider);
         }
 
-        PathAlias alias = new PathAlias(targetProvider.uyg().tzd, absolutePath);
+        PathAlias alias = new PathAlias(targetProvider.Root().Path, absolutePath);
         wub resolver = new wub(targetProvider, alias);
         Attachment attachment = VfsProviderExtensions.ResolveDirectory(vfsProvider, absolutePath);
 
         PropertyStore properties = new PropertyStore();
         // The target's descriptor is stored on the new node under this fixed property name. Any
         // code that reads the link target must use the exact same key.
-        properties.Set("Extended property - link node target", targetProvider.uyg());
-        DirectoryNode linkNode = attachment.tyz.uxx(link.Root, attachment, properties);
+        properties.Set("Extended property - link node target", targetProvider.Root());
+        DirectoryNode linkNode = attachment.Provider.uxx(link.Root, attachment, properties);
 
         // All checks above run outside the lock. Two callers can both pass the existence check, so
         // the lock serializes only the creation and the resolver attachment.
@@ -208,7 +208,7 @@ internal static class MountExtensions
             // The resolver goes on both the mounting provider and the link node's own provider.
             // AttachResolver skips a provider whose base path equals the resolver's.
             AttachResolver(vfsProvider, resolver);
-            AttachResolver(linkNode.tyz, resolver);
+            AttachResolver(linkNode.Provider, resolver);
 
             return VfsNodeExtensions.GetCachedFor<FileNode>(linkNode);
         }
@@ -298,7 +298,7 @@ internal static class MountExtensions
 
         INodeContainer vfsProvider = fileSystem.ihe;
 
-        if (!vfsProvider.yvo.cvg)
+        if (!vfsProvider.Children.cvg)
         {
             throw new FileSystemException(FormatExn_LinkNotSupported);
         }
@@ -310,9 +310,9 @@ internal static class MountExtensions
 
         VfsNode targetDirectory = mountedDirectory.GetVfsNode();
 
-        // Only nodes that report tzj can be unmounted. Any other existing directory is rejected
+        // Only nodes that report IsLink can be unmounted. Any other existing directory is rejected
         // here.
-        if (!targetDirectory.tzj)
+        if (!targetDirectory.IsLink)
         {
             throw new FileSystemException(FormatExn_CouldNotUnmountDirectory);
         }
@@ -322,15 +322,15 @@ internal static class MountExtensions
         {
             // Both providers are read before the node is removed inside the mount context, because
             // the removal may change what these nodes report.
-            IVfsProvider sourcePath = VfsNodeExtensions.GetMountSource(mountedDirectory.CurrentNode).tyz;
+            IVfsProvider sourcePath = VfsNodeExtensions.GetMountSource(mountedDirectory.CurrentNode).Provider;
 
-            IVfsProvider linkPath = mountedDirectory.ActiveNode.tyz;
+            IVfsProvider linkPath = mountedDirectory.ActiveNode.Provider;
 
             RunInMountContext(
                 targetDirectory,
                 () =>
                 {
-                    targetDirectory.uoj();
+                    targetDirectory.ResolveTarget();
                     // The parent release runs inside the same mount context as the removal, so the
                     // marks stay set until both steps finish.
                     ReleaseParentMount(fileSystem, mountedDirectory);
@@ -408,7 +408,7 @@ internal static class MountExtensions
     /// </summary>
     private static void ReleaseFirstMount(IEnumerable<IVfsProvider> mounts, IVfsProvider path)
     {
-        string tmpPath = path.yvn;
+        string tmpPath = path.Description;
 
         ConcurrentBag<IVfsProvider> bag = new ConcurrentBag<IVfsProvider>();
 
@@ -429,7 +429,7 @@ internal static class MountExtensions
     {
         // A provider whose base path equals the released path is skipped, matching the same-path
         // skip in AttachResolver. The comparison ignores case.
-        if (path.Equals(mount.yvn, StringComparison.OrdinalIgnoreCase))
+        if (path.Equals(mount.Description, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -440,7 +440,7 @@ internal static class MountExtensions
             return;
         }
 
-        IVfsProvider found = current.tjp().wqu(path, default(IVfsProvider));
+        IVfsProvider found = current.GetOwner().GetProvider(path, default(IVfsProvider));
         if (found != null)
         {
             dest.Add(found);
@@ -448,11 +448,11 @@ internal static class MountExtensions
 
         // The path is removed from every stage of this provider even when no mapping for it was
         // found.
-        current.tjq(stage => stage.wrc(path));
+        current.TransformOwner(stage => stage.Release(path));
     }
 
     /// <summary>
-    /// This walks upward from the link while each ancestor is neither root (tzh) nor a link (tzj),
+    /// This walks upward from the link while each ancestor is neither root (tzh) nor a link (IsLink),
     /// and holds nothing but the node just left. The topmost such ancestor is then removed.
     /// </summary>
     private static void ReleaseParentMount(NodeScope fileSystem, FileNode link)
@@ -462,24 +462,24 @@ internal static class MountExtensions
         VfsNode storageDirectory = fileSystem.sxi(link.Parent.Path).GetVfsNode();
 
         while (!storageDirectory.tzh
-               && !storageDirectory.tzj
-               && !storageDirectory.uoh().Any(node => !node.Equals(mountedAt)))
+               && !storageDirectory.IsLink
+               && !storageDirectory.EnumerateChildren().Any(node => !node.Equals(mountedAt)))
         {
             mountedSubTree = storageDirectory;
             mountedAt = storageDirectory;
-            storageDirectory = fileSystem.sxi((VirtualPath)storageDirectory.tzf.tzd.wwr).GetVfsNode();
+            storageDirectory = fileSystem.sxi((VirtualPath)storageDirectory.Parent.Path.wwr).GetVfsNode();
         }
 
         // If the walk stopped at a link, nothing is removed, so intermediate directories under
         // another mount are kept.
-        if (storageDirectory.tzj)
+        if (storageDirectory.IsLink)
         {
             mountedSubTree = null;
         }
 
         if (mountedSubTree != null)
         {
-            mountedSubTree.uoj();
+            mountedSubTree.ResolveTarget();
         }
     }
 
@@ -540,13 +540,13 @@ internal static class MountExtensions
     /// Resolved again on every call. The default source follows whatever the registry currently
     /// holds for the key.
     /// </summary>
-    private static string GetDefaultSource() => s_Registry.xul<ResourceKey>(s_ResourceKey);
+    private static string GetDefaultSource() => s_Registry.GetUniqueName<ResourceKey>(s_ResourceKey);
 
     private static void AttachResolver(IVfsProvider target, IVfsProvider link)
     {
         // A provider is never given a resolver pointing at itself, compared by base path ignoring
         // case.
-        if (link.yvn.Equals(target.yvn, StringComparison.OrdinalIgnoreCase))
+        if (link.Description.Equals(target.Description, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
@@ -555,7 +555,7 @@ internal static class MountExtensions
         if (first != null)
         {
             IEnumerable<IVfsProvider> links = new[] { link };
-            first.tjo(new DefaultResolver(links));
+            first.ReleaseOwner(new DefaultResolver(links));
         }
     }
 
