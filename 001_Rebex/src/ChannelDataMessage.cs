@@ -1,7 +1,7 @@
 /// <summary>
 /// SSH_MSG_CHANNEL_DATA message.
 /// </summary>
-internal class ChannelDataMessage : SshMessage
+internal class ChannelDataMessage : BinaryWriterBase
 {
 	uint recipientChannel;
 
@@ -14,13 +14,13 @@ internal class ChannelDataMessage : SshMessage
 	/// <summary>
 	/// Writes this message.
 	/// </summary>
-	public override void WriteTo(EncodingMemoryStream sb)
+	public override void WritePayload(EncodingMemoryStream sb)
 	{
-		SshMessage.nnh(sb, 94);
-		SshMessage.nnj(sb, recipientChannel);
+		PutByte(sb, 94);
+		PutUInt32(sb, recipientChannel);
 		// Only the slice from index for count bytes is written; the array is referenced, not
 		// copied, so it must stay unchanged until written.
-		SshMessage.nnn(sb, data, index, count, false);
+		PutByteRange(sb, data, index, count, false);
 	}
 
 	/// <summary>

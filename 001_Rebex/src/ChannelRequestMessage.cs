@@ -3,7 +3,7 @@ using System.Text;
 /// <summary>
 /// SSH_MSG_CHANNEL_REQUEST message.
 /// </summary>
-internal class ChannelRequestMessage : SshMessage
+internal class ChannelRequestMessage : BinaryWriterBase
 {
 	uint recipientChannel;
 	string requestType;
@@ -21,22 +21,22 @@ internal class ChannelRequestMessage : SshMessage
 	public void Dispatch(IChannelRequestHandler handler)
 	{
 		// The payload is parsed with a fixed encoding, not the one the message was read with.
-		SshReader bp = new SshReader(data, 0, data.Length, CodePageProvider.nwv);
+		DataReader bp = new DataReader(data, 0, data.Length, CodePageProvider.nwv);
 		string type = requestType;
 
 		// Request types other than these two are ignored without error.
 		if (type == "exit-status")
 		{
-			uint exitStatus = bp.pgo();
+			uint exitStatus = bp.ReadUInt32();
 			handler.aeh(exitStatus);
 			return;
 		}
 
 		if (type == "exit-signal")
 		{
-			string signalName = bp.pgu();
-			bool coreDumped = bp.pgm();
-			string errorMessage = bp.pgu();
+			string signalName = bp.ReadString();
+			bool coreDumped = bp.ReadBool();
+			string errorMessage = bp.ReadString();
 			handler.aei(signalName, coreDumped, errorMessage);
 		}
 	}
@@ -44,15 +44,15 @@ internal class ChannelRequestMessage : SshMessage
 	/// <summary>
 	/// Writes this message.
 	/// </summary>
-	public override void WriteTo(EncodingMemoryStream sb)
+	public override void WritePayload(EncodingMemoryStream sb)
 	{
-		SshMessage.nnh(sb, 98);
-		SshMessage.nnj(sb, recipientChannel);
-		SshMessage.nnp(sb, requestType);
-		SshMessage.nni(sb, wantReply);
+		PutByte(sb, 98);
+		PutUInt32(sb, recipientChannel);
+		PutString(sb, requestType);
+		PutBool(sb, wantReply);
 		// The payload is written only when the constructor received arguments or a parsed payload
 		// was present.
-		if (data != null) SshMessage.nnm(sb, data, true);
+		if (data != null) PutBinary(sb, data, true);
 	}
 
 	/// <summary>
@@ -78,8 +78,8 @@ internal class ChannelRequestMessage : SshMessage
 
 					// Only string and uint arguments are encoded; any other type fails the whole
 					// message.
-					if (o is string) SshMessage.nnp(sb, (string)o);
-					else if (o is uint) SshMessage.nnj(sb, (uint)o);
+					if (o is string) PutString(sb, (string)o);
+					else if (o is uint) PutUInt32(sb, (uint)o);
 					else throw new System.NotSupportedException();
 				}
 
@@ -93,16 +93,16 @@ internal class ChannelRequestMessage : SshMessage
 	/// </summary>
 	public ChannelRequestMessage(byte[] data, int position, int count, Encoding encoding)
 	{
-		SshReader bp = new SshReader(data, position, count, encoding);
+		DataReader bp = new DataReader(data, position, count, encoding);
 
-		byte messageType = bp.pgl();
+		byte messageType = bp.ReadByte();
 		// A buffer holding a different message type is rejected rather than misread.
 		if (messageType != 98) throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.usy("Unexpected packet {0}.", new object[] { messageType }));
 
-		recipientChannel = bp.pgo();
-		requestType = bp.pgu();
-		wantReply = bp.pgm();
+		recipientChannel = bp.ReadUInt32();
+		requestType = bp.ReadString();
+		wantReply = bp.ReadBool();
 		// Everything after the reply flag is kept unparsed until Dispatch reads it.
-		this.data = bp.pgw();
+		this.data = bp.ReadRemainingBytes();
 	}
 }

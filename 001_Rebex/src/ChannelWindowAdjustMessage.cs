@@ -3,7 +3,7 @@ using System.Text;
 /// <summary>
 /// SSH_MSG_CHANNEL_WINDOW_ADJUST message.
 /// </summary>
-internal class ChannelWindowAdjustMessage : SshMessage
+internal class ChannelWindowAdjustMessage : BinaryWriterBase
 {
 	uint recipientChannel;
 	/// <summary>
@@ -24,12 +24,12 @@ internal class ChannelWindowAdjustMessage : SshMessage
 	/// <summary>
 	/// Writes this message.
 	/// </summary>
-	public override void WriteTo(EncodingMemoryStream sb)
+	public override void WritePayload(EncodingMemoryStream sb)
 	{
 		// Fields follow the message type byte in this order: channel, then byte count.
-		SshMessage.nnh(sb, 93);
-		SshMessage.nnj(sb, recipientChannel);
-		SshMessage.nnj(sb, bytesToAdd);
+		PutByte(sb, 93);
+		PutUInt32(sb, recipientChannel);
+		PutUInt32(sb, bytesToAdd);
 	}
 
 	/// <summary>
@@ -46,13 +46,13 @@ internal class ChannelWindowAdjustMessage : SshMessage
 	/// </summary>
 	public ChannelWindowAdjustMessage(byte[] data, int position, int count, Encoding encoding)
 	{
-		SshReader bp = new SshReader(data, position, count, encoding);
+		DataReader bp = new DataReader(data, position, count, encoding);
 
-		byte messageType = bp.pgl();
+		byte messageType = bp.ReadByte();
 		// The first byte must be the window-adjust type, otherwise the packet is rejected.
 		if (messageType != 93) throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.usy("Unexpected packet {0}.", new object[] { messageType }));
 
-		recipientChannel = bp.pgo();
-		bytesToAdd = bp.pgo();
+		recipientChannel = bp.ReadUInt32();
+		bytesToAdd = bp.ReadUInt32();
 	}
 }

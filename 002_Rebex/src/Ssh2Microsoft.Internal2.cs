@@ -139,10 +139,10 @@ internal abstract class BinaryWriterBase
 	public static void PutByteRange(EncodingMemoryStream mw, byte[] value, int offset, int count, bool raw)
 	{
 		if (offset < 0)
-			throw ArgumentHelper.CreateArgumentOutOfRangeException("offset", offset, StringFormatter.Format("Negative offset ({0}).", offset));
+			throw ArgumentChecks.CreateArgumentOutOfRangeException("offset", offset, StringFormatter.Format("Negative offset ({0}).", offset));
 
 		if (count < 0)
-			throw ArgumentHelper.CreateArgumentOutOfRangeException("count", count, StringFormatter.Format("Negative byte count ({0}).", count));
+			throw ArgumentChecks.CreateArgumentOutOfRangeException("count", count, StringFormatter.Format("Negative byte count ({0}).", count));
 
 		// The prefix is the count, not the array length, so only the slice is described.
 		if (!raw)
@@ -159,7 +159,7 @@ internal abstract class BinaryWriterBase
 	public static void PutString(EncodingMemoryStream mw, string value)
 	{
 		// Uses the stream's own encoding, so reader and writer must be built with the same one.
-		byte[] bytes = mw.TextEncoding.GetBytes(value);
+		byte[] bytes = mw.Encoding.GetBytes(value);
 		PutBinary(mw, bytes, false);
 	}
 
