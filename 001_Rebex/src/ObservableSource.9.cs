@@ -10,24 +10,24 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual FileTimes Resolve(VfsNode node)
     {
-        var state = new ResolveState();
-        state.Owner = this;
+        var state = new IndexCapture();
+        state.Tree = this;
         state.Node = node;
-        state.Result = null;
-        // The initial result passed here is null because state.Result has just been cleared. No
+        state.Index = null;
+        // The initial result passed here is null because state.Index has just been cleared. No
         // ShouldRun predicate is given (last argument null), unlike Child.
         return NodeOperation.Create<VfsNode, Tuple<VfsNode, FileTimes>, Tuple<VfsNode, FileTimes>, FileTimes>(
-            state.Result,
-            state.Validate,
+            state.Index,
+            state.SetIndex,
             new ActivatableHolder<VfsNode>(state.Node),
-            state.CreateBeforeArgs,
+            state.CreateIndexPair,
             FuncCache.Instance.TimeOfFirstTuple,
-            state.CreateAfterArgs,
+            state.CreatePairWithIndexValue,
             FuncCache.Instance.TimeOfSecondTuple,
             OnNodeDetached,
             OnTimesChanged,
             OnTimeInfoChanged,
-            state.Apply,
+            state.ReadIndex,
             null).Execute(this);
     }
 
@@ -46,46 +46,46 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual IEnumerable<VfsNode> GetChildren(IEnumerable<NodePath> paths)
     {
-        var state = new PathListState();
-        state.Owner = this;
-        state.Paths = paths;
-        state.Result = null;
+        var state = new EnumerableCapture();
+        state.Tree = this;
+        state.Files = paths;
+        state.Nodes = null;
         return NodeOperation.Create<IEnumerable<NodePath>, Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>, Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>, IEnumerable<VfsNode>>(
-            state.Result,
-            state.Validate,
-            new ActivatableHolder<IEnumerable<NodePath>>(state.Paths),
-            state.CreateBeforeArgs,
+            state.Nodes,
+            state.ApplyEnumerables,
+            new ActivatableHolder<IEnumerable<NodePath>>(state.Files),
+            state.CreateEnumerablePair,
             FuncCache.Instance.EnumerableOfFirstTuple,
-            state.CreateAfterArgs,
+            state.CreateEnumerablePairWithNodes,
             FuncCache.Instance.EnumerableOfSecondTuple,
             RaiseChildrenChanged,
             RaiseLinksAdded,
             RaiseLinksRemoved,
-            state.Apply,
+            state.EnumerateChildren,
             null).Execute(this);
     }
 
     public virtual FileContent Lookup(VfsNode node, AccessOptions options)
     {
-        var state = new LookupState();
-        state.Owner = this;
+        var state = new HandleCapture();
+        state.Tree = this;
         state.Node = node;
-        state.Options = options;
-        state.Result = null;
+        state.Handle = options;
+        state.Info = null;
         // Node and options are packed into one tuple because the holder takes a single input. The
         // before and after args are triples that also carry the FileContent.
         return NodeOperation.Create<Tuple<VfsNode, AccessOptions>, Tuple<VfsNode, AccessOptions, FileContent>, Tuple<VfsNode, AccessOptions, FileContent>, FileContent>(
-            state.Result,
-            state.Validate,
-            new ActivatableHolder<Tuple<VfsNode, AccessOptions>>(Tuple.Create(state.Node, state.Options)),
-            state.CreateBeforeArgs,
+            state.Info,
+            state.ApplyHandle,
+            new ActivatableHolder<Tuple<VfsNode, AccessOptions>>(Tuple.Create(state.Node, state.Handle)),
+            state.CreateHandleTriple,
             FuncCache.Instance.FieldOfFirstTriple,
-            state.CreateAfterArgs,
+            state.CreateHandleTripleWithInfo,
             FuncCache.Instance.FieldOfSecondTriple,
             RaiseHandleChanged,
             RaiseHandleTripleChanged,
             RaiseHandleTripleSet,
-            state.Apply,
+            state.ResolveHandle,
             null).Execute(this);
     }
 
@@ -101,21 +101,21 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual Attachment Root()
     {
-        var state = new RootState();
-        state.Owner = this;
+        var state = new ResultCapture();
+        state.Tree = this;
         state.Result = null;
         return NodeOperation.Create<object, Attachment, Attachment, Attachment>(
             state.Result,
             FuncCache.Instance.DoNothingAlt,
             new ActivatableHolder<object>(DefaultSentinel),
-            state.CreateBeforeArgs,
+            state.CreateResultWrapper,
             FuncCache.Instance.UnwrapTarget,
             FuncCache.Instance.WrapTarget,
             FuncCache.Instance.UnwrapTargetAlt,
             RaiseStateChanged,
             RaiseItemAdded,
             RaiseItemRemoved,
-            state.Apply,
+            state.ComputeResult,
             null).Execute(this);
     }
 
@@ -125,27 +125,27 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual VfsNode Join(VfsNode first, VfsNode second)
     {
-        var state = new JoinState();
-        state.First = first;
-        state.Second = second;
-        state.Owner = this;
-        state.PendingNode = null;
-        state.Result = state.Second;
-        state.Replaced = null;
-        // The input pair is built from state.Result rather than state.Second. These are the same
+        var state = new TargetResolver();
+        state.Source = first;
+        state.Target = second;
+        state.Tree = this;
+        state.Link = null;
+        state.Parent = state.Target;
+        state.Found = null;
+        // The input pair is built from state.Parent rather than state.Target. These are the same
         // node only because Result was just set to Second, so keep both assignments in that order.
         return NodeOperation.Create<Tuple<VfsNode, VfsNode>, Tuple<VfsNode, VfsNode>, Tuple<VfsNode, VfsNode>, VfsNode>(
-            state.Result,
-            state.Validate,
-            new ActivatableHolder<Tuple<VfsNode, VfsNode>>(Tuple.Create(state.First, state.Result)),
-            state.CreateBeforeArgs,
+            state.Parent,
+            state.ValidateTarget,
+            new ActivatableHolder<Tuple<VfsNode, VfsNode>>(Tuple.Create(state.Source, state.Parent)),
+            state.CreateLinkPair,
             FuncCache.Instance.NodeSecondOfPair,
-            state.CreateAfterArgs,
+            state.CreateReversedLinkPair,
             FuncCache.Instance.NodeFirstOfPair,
             RaisePairRemoved,
             RaisePairReplaced,
             RaisePairSwapped,
-            state.Apply,
+            state.FindLinkTarget,
             null).Execute(this);
     }
 
@@ -167,25 +167,25 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual VfsNode Move(VfsNode nodeToMove, VfsNode newParentNode)
     {
-        var state = new MoveState();
-        state.Owner = this;
-        state.Node = nodeToMove;
-        state.NewParent = newParentNode;
+        var state = new LinkResolver();
+        state.Tree = this;
+        state.Source = nodeToMove;
+        state.Target = newParentNode;
         // The original path starts as NodePath.Empty. The before-args are a triple (NodePath,
         // VfsNode, VfsNode), while the after-args are only the node pair.
-        state.OriginalPath = NodePath.Empty;
+        state.Link = NodePath.Empty;
         return NodeOperation.Create<Tuple<VfsNode, VfsNode>, Tuple<NodePath, VfsNode, VfsNode>, Tuple<VfsNode, VfsNode>, VfsNode>(
             null,
-            state.Validate,
-            new ActivatableHolder<Tuple<VfsNode, VfsNode>>(Tuple.Create(state.Node, state.NewParent)),
-            state.CreateBeforeArgs,
+            state.LinkNodes,
+            new ActivatableHolder<Tuple<VfsNode, VfsNode>>(Tuple.Create(state.Source, state.Target)),
+            state.CreateLinkTriple,
             FuncCache.Instance.NodeSecondOfTriple,
-            state.CreateAfterArgs,
+            state.CreateNodePair,
             FuncCache.Instance.NodeFirstOfPairAlt,
             RaisePairUpdated,
             RaiseTripleAdded,
             RaisePairAdded,
-            state.Apply,
+            state.ComputeLink,
             null).Execute(this);
     }
 
@@ -222,22 +222,22 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
     public virtual NodePath ToNode(VfsNode node)
     {
-        var state = new ToNodeState();
-        state.Owner = this;
+        var state = new FlagCapture();
+        state.Tree = this;
         state.Node = node;
-        // The initial result is null; the path is produced by state.Apply.
+        // The initial result is null; the path is produced by state.ComputeFlag.
         return NodeOperation.Create<VfsNode, Tuple<VfsNode, NodePath>, Tuple<VfsNode, NodePath>, NodePath>(
             null,
-            state.Validate,
+            state.ApplyFlag,
             new ActivatableHolder<VfsNode>(state.Node),
-            state.CreateBeforeArgs,
+            state.CreateFlagPair,
             FuncCache.Instance.KindOfFirstPair,
-            state.CreateAfterArgs,
+            state.CreateFlagPairWithName,
             FuncCache.Instance.KindOfSecondPair,
             RaiseTermUpdated,
             RaiseLabelledTermAdded,
             RaiseLabelledTermRemoved,
-            state.Apply,
+            state.ComputeFlag,
             null).Execute(this);
     }
 
@@ -247,25 +247,25 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual VfsNode Child(VfsNode parent, string name)
     {
-        var state = new ChildLookupState();
-        state.Owner = this;
-        state.Parent = parent;
+        var state = new NameCapture();
+        state.Tree = this;
+        state.Node = parent;
         state.Name = name;
         // The input tuple is ordered (name, parent). The before-args reuse the input shape through
         // WrapNamedTuple, but the after-args are a node pair, so the two sides differ in type.
         return NodeOperation.Create<Tuple<string, VfsNode>, Tuple<string, VfsNode>, Tuple<VfsNode, VfsNode>, VfsNode>(
-            state.Parent,
-            state.Validate,
-            new ActivatableHolder<Tuple<string, VfsNode>>(Tuple.Create(state.Name, state.Parent)),
+            state.Node,
+            state.ApplyName,
+            new ActivatableHolder<Tuple<string, VfsNode>>(Tuple.Create(state.Name, state.Node)),
             FuncCache.Instance.WrapNamedTuple,
             FuncCache.Instance.NodeOfNamedTuple,
-            state.CreateAfterArgs,
+            state.CreateNamePair,
             FuncCache.Instance.NodeFirstOfPairTwo,
             RaiseNamedTermChanged,
             RaiseNamedTermSet,
             RaisePairChanged,
-            state.Apply,
-            state.ShouldRun).Execute(this);
+            state.ComputeName,
+            state.HasName).Execute(this);
     }
 
     public virtual VfsNode Child(NodePath parentPath, string name)
@@ -280,25 +280,25 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual VfsNode Insert(VfsNode node, NodeAttributes attributes)
     {
-        var state = new InsertState();
-        state.Owner = this;
+        var state = new MarkCapture();
+        state.Tree = this;
         state.Node = node;
-        state.Attributes = attributes;
-        state.Target = state.Node;
+        state.Extent = attributes;
+        state.Parent = state.Node;
         // Only the before-args get a state-specific factory. The after side wraps and unwraps the
         // resulting node with cached functions.
         return NodeOperation.Create<Tuple<VfsNode, NodeAttributes>, Tuple<VfsNode, NodeAttributes>, VfsNode, VfsNode>(
-            state.Target,
-            state.Validate,
-            new ActivatableHolder<Tuple<VfsNode, NodeAttributes>>(Tuple.Create(state.Target, state.Attributes)),
-            state.CreateBeforeArgs,
+            state.Parent,
+            state.ApplyMark,
+            new ActivatableHolder<Tuple<VfsNode, NodeAttributes>>(Tuple.Create(state.Parent, state.Extent)),
+            state.CreateMarkPair,
             FuncCache.Instance.NodeFirstOfSizePair,
             FuncCache.Instance.WrapNodeOtherValue,
             FuncCache.Instance.UnwrapNodeOtherValue,
             RaiseEntryChanged,
             RaiseEntrySet,
             RaiseEntryCleared,
-            state.Apply,
+            state.ComputeMark,
             null).Execute(this);
     }
 
@@ -314,23 +314,23 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     /// </summary>
     public virtual VfsNode Attach(VfsNode node, FileTimes times)
     {
-        var state = new AttachTimesState();
-        state.Owner = this;
-        state.Node = node;
-        state.Times = times;
-        state.Target = state.Node;
+        var state = new PathCapture();
+        state.Tree = this;
+        state.Source = node;
+        state.Path = times;
+        state.Node = state.Source;
         return NodeOperation.Create<Tuple<VfsNode, FileTimes>, Tuple<VfsNode, FileTimes>, VfsNode, VfsNode>(
-            state.Target,
-            state.Validate,
-            new ActivatableHolder<Tuple<VfsNode, FileTimes>>(Tuple.Create(state.Target, state.Times)),
-            state.CreateBeforeArgs,
+            state.Node,
+            state.ApplyPath,
+            new ActivatableHolder<Tuple<VfsNode, FileTimes>>(Tuple.Create(state.Node, state.Path)),
+            state.CreatePathPair,
             FuncCache.Instance.NodeFirstOfTimePair,
             FuncCache.Instance.WrapNodeThird,
             FuncCache.Instance.UnwrapNodeThird,
             RaisePathChanged,
             RaisePathSet,
             RaisePathCleared,
-            state.Apply,
+            state.ComputePath,
             null).Execute(this);
     }
 
