@@ -1679,7 +1679,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
     {
         // IsWithin is assumed to include the path itself, which is why IsRealRoot is tested
         // separately after this check.
-        return path.IsWithin(PathMapping.RealPath);
+        return path.IsUnder(PathMapping.RealPath);
     }
 
     /// <summary>
@@ -1821,7 +1821,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
 
     protected virtual bool IsAliasPath(NodePath path)
     {
-        return path.IsWithin(PathMapping.AliasPath);
+        return path.IsUnder(PathMapping.AliasPath);
     }
 
     /// <summary>
@@ -1840,7 +1840,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             return path;
         // Skip uses GetDepth of the alias path, so the segment count and the depth must be
         // measured the same way for the prefix to be removed exactly.
-        return NodePath.Combine(PathMapping.RealPath, path.Segments.Skip(PathMapping.AliasPath.GetDepth()).ToArray());
+        return NodePath.Combine(PathMapping.RealPath, path.Parts.Skip(PathMapping.AliasPath.PartCount()).ToArray());
     }
 
     /// <summary>

@@ -86,7 +86,7 @@ internal class MemoryFileSystem : ObservableSource
 		DisposableNode current = FindItem(node, false);
 		if (current == null)
 		{
-			throw new MissingNodeException(node.Path.StringPath);
+			throw new MissingNodeException(node.Path.FullPath);
 		}
 
 		VfsNode moved = node.Navigate(target as Attachment);
@@ -202,7 +202,7 @@ internal class MemoryFileSystem : ObservableSource
 		DisposableNode current = FindItem(node, false);
 		if (current == null)
 		{
-			throw new MissingNodeException(node.Path.StringPath);
+			throw new MissingNodeException(node.Path.FullPath);
 		}
 
 		VfsNode renamed = CreateRenamedNode(node, newName);

@@ -208,7 +208,7 @@ internal abstract partial class ObservableSource
     {
         var name = path.Name;
 
-        return PathHelpers.SplitSegments(path.Value)
+        return PathHelpers.SplitSegments(path.FullPath)
             .Skip(1)
             .Aggregate(
                 new NodeLookupResult(Root(), false),
@@ -369,7 +369,7 @@ internal abstract partial class ObservableSource
     }
     private bool IsOwnedByRoot(NodePath path)
     {
-        return path.SourceName == Description;
+        return path.Protocol == Description;
     }
     private long GetNodeSize(VfsNode node)
     {
@@ -636,7 +636,7 @@ internal abstract partial class ObservableSource
 
         if (!parent.IsDirectory)
         {
-            throw new ArgumentException(ChildrenNotDirectoryMessage, parentNode.Path.Value);
+            throw new ArgumentException(ChildrenNotDirectoryMessage, parentNode.Path.FullPath);
         }
 
         // Checked after the directory check, so a file parent reports that error first.

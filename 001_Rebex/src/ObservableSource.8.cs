@@ -218,7 +218,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		state.Tree = this;
 		// Unlike Create, this method checks ownership before resolving an alias, so a foreign path
 		// goes to its provider without alias lookup.
-		if (state.Key.IsEmpty) throw new ArgumentNullException( "nodePath" );
+		if (state.Key.IsRoot) throw new ArgumentNullException( "nodePath" );
 		if (!IsOwnedByRoot( state.Key )) return (( INodeQuery ) activeOwner.GetProvider( state.Key )).ExtractNode( state.Key );
 		var alias = Backend.ResolveAliasPath( state.Key );
 		if (alias.Item1) return ExtractNode( alias.Item2 );

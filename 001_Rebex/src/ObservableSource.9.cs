@@ -171,9 +171,9 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
         state.Tree = this;
         state.Source = nodeToMove;
         state.Target = newParentNode;
-        // The original path starts as NodePath.Empty. The before-args are a triple (NodePath,
+        // The original path starts as NodePath.Root. The before-args are a triple (NodePath,
         // VfsNode, VfsNode), while the after-args are only the node pair.
-        state.Link = NodePath.Empty;
+        state.Link = NodePath.Root;
         return NodeOperation.Create<Tuple<VfsNode, VfsNode>, Tuple<NodePath, VfsNode, VfsNode>, Tuple<VfsNode, VfsNode>, VfsNode>(
             null,
             state.LinkNodes,

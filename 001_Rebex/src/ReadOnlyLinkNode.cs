@@ -54,7 +54,7 @@ internal partial class ReadOnlyLinkNode : ProviderWrapper
     {
         if (node.IsDirectory)
         {
-            throw new FileSystemIsReadOnlyException(StringFormatter.Format(ReadOnlyErrorFormat, node.Path.Text));
+            throw new FileSystemIsReadOnlyException(StringFormatter.Format(ReadOnlyErrorFormat, node.Path.FullPath));
         }
     }
 }

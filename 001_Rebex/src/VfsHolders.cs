@@ -288,7 +288,7 @@ class ValueLookupArgs : TrackedEventArgs
         this.value = VfsNodeExtensions.GetCachedFor<VfsNode2>(originalValue.Item2);
     }
 
-    public VirtualPath Lookup => originalValue.Item1.ToVirtualPath();
+    public VirtualPath Lookup => originalValue.Item1.GetInfo();
 
     public VfsNode2 Current
     {
@@ -326,7 +326,7 @@ class CollectionPairArgs : TrackedEventArgs
     /// <summary>
     /// Deferred: path conversion runs on each enumeration.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<VirtualPath> Paths => originalTuple.Item1.Select(p => p.ToVirtualPath());
+    public System.Collections.Generic.IEnumerable<VirtualPath> Paths => originalTuple.Item1.Select(p => p.GetInfo());
 
     public System.Collections.Generic.IEnumerable<VfsNode2> Items
     {
@@ -459,7 +459,7 @@ class PathArgs : FlaggedEventArgs
 
     internal PathArgs(NodePath path)
     {
-        Path = path.ToVirtualPath();
+        Path = path.GetInfo();
         if (path == null) throw new ArgumentNullException(nameof(path));
     }
 
@@ -479,7 +479,7 @@ class NodePathsArgs : FlaggedEventArgs
         if (nodePaths == null) throw new ArgumentNullException(nameof(nodePaths));
 
         // Deferred: each enumeration of Paths re-reads nodePaths and converts again.
-        Paths = nodePaths.Select(p => p.ToVirtualPath());
+        Paths = nodePaths.Select(p => p.GetInfo());
     }
 
     public System.Collections.Generic.IEnumerable<VirtualPath> Paths

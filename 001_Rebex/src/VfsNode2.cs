@@ -135,7 +135,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
 
     public string FileName => ActiveNode.Name;
 
-    public VirtualPath Path => CurrentNode.Path.ToVirtualPath();
+    public VirtualPath Path => CurrentNode.Path.GetInfo();
 
     public NodeKind Type => ActiveNode.Kind;
 

@@ -112,7 +112,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         TrySetBinding(new NodeBinding(actualProvider, mountSource), null);
 
         _timestamps = new ValueHolder<FileTimes>(timestamps ?? new FileTimes(null, null, null));
-        _path = new ValueHolder<NodePath>(NodePath.Empty);
+        _path = new ValueHolder<NodePath>(NodePath.Root);
         // The property store is chosen on first access, not here, because Exists needs the binding
         // and provider set above.
         _needsRefresh = true;
@@ -164,7 +164,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
     {
         OnInvalidate();
         // An empty path makes the Path getter ask the provider again on the next read.
-        _path.Reset(NodePath.Empty);
+        _path.Reset(NodePath.Root);
     }
 
     /// <summary>
@@ -190,7 +190,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         get
         {
             // The path is resolved lazily from the provider and cached until it is reset to empty.
-            if (!_path.Value.IsEmpty)
+            if (!_path.Value.IsRoot)
                 return _path.Value;
 
             NodePath path = Provider.ToNode(this);
@@ -364,7 +364,7 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
     NodePath ExtendedNode.GetResolvedPath()
     {
         NodePath path = _path.Value;
-        if (path.IsEmpty)
+        if (path.IsRoot)
             return NodeUtilities.ComputePath(this);
 
         return path;

@@ -416,14 +416,14 @@ internal static class VfsProviderExtensions
 
         // An empty path or the root has no directory to create, so both are rejected instead of
         // returning null.
-        if (NodePath.IsNullOrEmpty(newDirectoryPath) || newDirectoryPath.IsRoot)
+        if (NodePath.IsRootOrNull(newDirectoryPath) || newDirectoryPath.IsRoot)
         {
             throw new ArgumentException(nameof(newDirectoryPath));
         }
 
         // The path is normalized before it is split into segments, so prefixes are taken from a
         // normalized path.
-        var fullPath = newDirectoryPath.Normalized;
+        var fullPath = newDirectoryPath.NormalizedPath;
         Attachment current = null;
 
         // Both operation contexts stay open for the whole walk, and all lookups and creations run
