@@ -18,7 +18,7 @@ internal static class FileFacade
 
     public static VirtualDirectory OpenDirectory(string path)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         if (((INodeQuery)Provider).CanAdoptPath(path))
             return new VirtualDirectory(((INodeQuery)Provider).ExtractNode(path) as Attachment ?? throw new IOException());
         return new VirtualDirectory(CreateDirectoryPath(path));
@@ -97,29 +97,29 @@ internal static class FileFacade
         return node.IsDirectory;
     }
 
-    public static DateTime GetCreationTime(string path) => FileTimeHelper.lcr(path);
+    public static DateTime GetCreationTime(string path) => FileTimeHelper.GetCreationTime(path);
 
-    public static DateTime GetLastWriteTime(string path) => FileTimeHelper.lcs(path);
+    public static DateTime GetLastWriteTime(string path) => FileTimeHelper.GetLastWriteTime(path);
 
-    public static DateTime GetLastAccessTime(string path) => FileTimeHelper.lct(path);
+    public static DateTime GetLastAccessTime(string path) => FileTimeHelper.GetLastAccessTime(path);
 
-    public static DateTime GetCreationTimeUtc(string path) => FileTimeHelper.lcu(path);
+    public static DateTime GetCreationTimeUtc(string path) => FileTimeHelper.GetCreationTimeUtc(path);
 
-    public static DateTime GetLastWriteTimeUtc(string path) => FileTimeHelper.lcv(path);
+    public static DateTime GetLastWriteTimeUtc(string path) => FileTimeHelper.GetLastWriteTimeUtc(path);
 
-    public static DateTime GetLastAccessTimeUtc(string path) => FileTimeHelper.lcw(path);
+    public static DateTime GetLastAccessTimeUtc(string path) => FileTimeHelper.GetLastAccessTimeUtc(path);
 
-    public static void SetCreationTime(string path, DateTime creationTime) => FileTimeHelper.lcx(path, creationTime);
+    public static void SetCreationTime(string path, DateTime creationTime) => FileTimeHelper.SetCreationTime(path, creationTime);
 
-    public static void SetLastWriteTime(string path, DateTime lastWriteTime) => FileTimeHelper.lcy(path, lastWriteTime);
+    public static void SetLastWriteTime(string path, DateTime lastWriteTime) => FileTimeHelper.SetLastWriteTime(path, lastWriteTime);
 
-    public static void SetLastAccessTime(string path, DateTime lastAccessTime) => FileTimeHelper.lcz(path, lastAccessTime);
+    public static void SetLastAccessTime(string path, DateTime lastAccessTime) => FileTimeHelper.SetLastAccessTime(path, lastAccessTime);
 
-    public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => FileTimeHelper.lda(path, creationTimeUtc);
+    public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => FileTimeHelper.SetCreationTimeUtc(path, creationTimeUtc);
 
-    public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => FileTimeHelper.ldb(path, lastWriteTimeUtc);
+    public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => FileTimeHelper.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
 
-    public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => FileTimeHelper.ldc(path, lastAccessTimeUtc);
+    public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => FileTimeHelper.SetLastAccessTimeUtc(path, lastAccessTimeUtc);
 
     /// <summary>
     /// Access control is not available on this file system, so reading it always throws.
@@ -143,7 +143,7 @@ internal static class FileFacade
 
     public static string CreateUniqueName(string path)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         // Only the drive name plus the root separator is returned. The rest of the path is
         // validated but otherwise ignored.
         return PathHelpers.GetDriveName(path) + PathHelpers.DriveRootSeparator;
@@ -171,7 +171,7 @@ internal static class FileFacade
 
     public static VirtualDirectory GetDirectoryNode(string path)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         try
         {
             var node = ((INodeQuery)Provider).ExtractNode(path);
@@ -187,8 +187,8 @@ internal static class FileFacade
 
     public static void MoveNode(string sourcePath, string destinationPath)
     {
-        FileTimeHelper.lcq(sourcePath);
-        FileTimeHelper.lcq(destinationPath);
+        FileTimeHelper.ValidatePath(sourcePath);
+        FileTimeHelper.ValidatePath(destinationPath);
         // Paths that differ only in letter case count as the same path and are rejected. A
         // case-only rename cannot be done through this method.
         if (sourcePath.Equals(destinationPath, StringComparison.OrdinalIgnoreCase))
@@ -256,7 +256,7 @@ internal static class FileFacade
     /// </summary>
     private static IEnumerable<string> EnumerateMatching(string path, string searchPattern, Func<Attachment, IEnumerable<VfsNode>> selector)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
         Attachment output = GetDirectory(path);
         IEnumerable<VfsNode> source = null;
@@ -296,7 +296,7 @@ internal static class FileFacade
 
     private static void DeleteNode(string path, bool requireEmpty)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
         var node = ((INodeQuery)Provider).ExtractNode(path);
         // The node must pass the IsDirectory check before deletion. When requireEmpty is set, any child at

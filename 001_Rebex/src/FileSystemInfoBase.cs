@@ -29,7 +29,7 @@ internal abstract class FileSystemInfoBase
 
 	protected FileSystemInfoBase(string path)
 	{
-		FileTimeHelper.lcq(path);
+		FileTimeHelper.ValidatePath(path);
 		this.OriginalPathRef = (this.PathRef = (NodePath)path);
 	}
 
@@ -115,11 +115,11 @@ internal abstract class FileSystemInfoBase
 		get
 		{
 			// Timestamps always go to the helper by full path and never use the cached node.
-			return FileTimeHelper.lcr(this.PathRef.FullPath);
+			return FileTimeHelper.GetCreationTime(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lcx(this.PathRef.FullPath, value);
+			FileTimeHelper.SetCreationTime(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -127,11 +127,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcs(this.PathRef.FullPath);
+			return FileTimeHelper.GetCreationTimeUtc(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lcy(this.PathRef.FullPath, value);
+			FileTimeHelper.SetCreationTimeUtc(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -139,11 +139,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lct(this.PathRef.FullPath);
+			return FileTimeHelper.GetLastAccessTime(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lcz(this.PathRef.FullPath, value);
+			FileTimeHelper.SetLastAccessTime(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -151,11 +151,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcu(this.PathRef.FullPath);
+			return FileTimeHelper.GetLastAccessTimeUtc(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.lda(this.PathRef.FullPath, value);
+			FileTimeHelper.SetLastAccessTimeUtc(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -163,11 +163,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcv(this.PathRef.FullPath);
+			return FileTimeHelper.GetLastWriteTime(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.ldb(this.PathRef.FullPath, value);
+			FileTimeHelper.SetLastWriteTime(this.PathRef.FullPath, value);
 		}
 	}
 
@@ -175,11 +175,11 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return FileTimeHelper.lcw(this.PathRef.FullPath);
+			return FileTimeHelper.GetLastWriteTimeUtc(this.PathRef.FullPath);
 		}
 		set
 		{
-			FileTimeHelper.ldc(this.PathRef.FullPath, value);
+			FileTimeHelper.SetLastWriteTimeUtc(this.PathRef.FullPath, value);
 		}
 	}
 
