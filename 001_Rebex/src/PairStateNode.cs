@@ -35,5 +35,5 @@ internal class PairStateNode : TrackedEventArgs
     }
 
     internal override TrackedEventArgs.SnapshotBase CreateSnapshot() =>
-        TrackedEventArgs.SnapshotBase.Create(Tuple.Create<VfsNode, VfsNode>(ItemFactory.fau(FirstItem), original.Item2));
+        TrackedEventArgs.SnapshotBase.Create(Tuple.Create<VfsNode, VfsNode>(ItemFactory.ToVfsNode(FirstItem), original.Item2));
 }

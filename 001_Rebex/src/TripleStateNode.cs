@@ -42,5 +42,5 @@ internal class TripleStateNode : TrackedEventArgs
     public FileNode Third => third;
 
     internal override TrackedEventArgs.SnapshotBase CreateSnapshot() =>
-        TrackedEventArgs.SnapshotBase.Create(Tuple.Create<NodePath, VfsNode, VfsNode>(original.Item1, ItemFactory.fau(Value), original.Item3));
+        TrackedEventArgs.SnapshotBase.Create(Tuple.Create<NodePath, VfsNode, VfsNode>(original.Item1, ItemFactory.ToVfsNode(Value), original.Item3));
 }

@@ -175,7 +175,7 @@ class TripleSelectArgs : TrackedEventArgs
         var n = this.items;
         // Also deferred. ItemFactory.ToNode runs when the consumer enumerates the result, against
         // whatever sequence Items held at snapshot time.
-        return SnapshotBase.Create(Tuple.Create(node, kind, n.Select(i => ItemFactory.ToNode(i))));
+        return SnapshotBase.Create(Tuple.Create(node, kind, n.Select(i => ItemFactory.ToVfsNode(i))));
     }
 }
 
@@ -304,7 +304,7 @@ class ValueLookupArgs : TrackedEventArgs
     {
         // Current is converted back to a VfsNode. The path stays the original NodePath, not the
         // VirtualPath exposed by Lookup.
-        return SnapshotBase.Create(Tuple.Create(originalValue.Item1, ItemFactory.ToNode(Current)));
+        return SnapshotBase.Create(Tuple.Create(originalValue.Item1, ItemFactory.ToVfsNode(Current)));
     }
 }
 
@@ -344,7 +344,7 @@ class CollectionPairArgs : TrackedEventArgs
         var n = this.value;
         // Paths go back as the original NodePath sequence. Only the node list reflects handler
         // changes.
-        return SnapshotBase.Create(Tuple.Create(t, n.Select(i => ItemFactory.ToNode(i))));
+        return SnapshotBase.Create(Tuple.Create(t, n.Select(i => ItemFactory.ToVfsNode(i))));
     }
 }
 
@@ -624,7 +624,7 @@ class BaseKeyPairArgs : NodeValueArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Value), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Value), originalValue.Item2));
     }
 }
 
@@ -680,7 +680,7 @@ class NamedNodeArgs : TrackedEventArgs
     internal override SnapshotBase CreateSnapshot()
     {
         // Pairs the original name with Current, never with Node.
-        return SnapshotBase.Create(Tuple.Create(this.Name, ItemFactory.ToNode(this.Current)));
+        return SnapshotBase.Create(Tuple.Create(this.Name, ItemFactory.ToVfsNode(this.Current)));
     }
 }
 
@@ -727,7 +727,7 @@ class ResolvedPathArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2));
     }
 }
 
@@ -771,7 +771,7 @@ class ObjectNodeArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2));
     }
 }
 
@@ -814,7 +814,7 @@ class ResolvedFileArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2));
     }
 }
 
@@ -861,7 +861,7 @@ class ResolvedJobArgs : TrackedEventArgs
         // this tuple type.
         return new SnapshotHolder<Tuple<VfsNode, FileTimes>>
         {
-            Value = Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2)
+            Value = Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2)
         };
     }
 }
@@ -895,7 +895,7 @@ class NodeValueArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(ItemFactory.ToNode(Value));
+        return SnapshotBase.Create(ItemFactory.ToVfsNode(Value));
     }
 }
 
