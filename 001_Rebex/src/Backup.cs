@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
 using Rebex.IO.FileSystem;
 using Pritemex;
 
@@ -24,7 +25,7 @@ internal static class FileFacade
         return new VirtualDirectory(CreateDirectoryPath(path));
     }
 
-    public static VirtualDirectory OpenDirectoryWith(string path, ProviderStubOne security) => OpenDirectory(path);
+    public static VirtualDirectory OpenDirectoryWith(string path, DirectorySecurity security) => OpenDirectory(path);
 
     /// <summary>
     /// This always requires the directory to be empty.
@@ -124,9 +125,9 @@ internal static class FileFacade
     /// <summary>
     /// Access control is not available on this file system, so reading it always throws.
     /// </summary>
-    public static ProviderStubOne GetAccessControl(string path) => throw new PlatformNotSupportedException();
+    public static DirectorySecurity GetAccessControl(string path) => throw new PlatformNotSupportedException();
 
-    public static ProviderStubOne GetAccessControlFor(string path, AccessSections includeSections) => throw new PlatformNotSupportedException();
+    public static DirectorySecurity GetAccessControlFor(string path, AccessControlSections includeSections) => throw new PlatformNotSupportedException();
 
     /// <summary>
     /// There is no current directory concept here, so relative lookups cannot be resolved against
@@ -222,7 +223,7 @@ internal static class FileFacade
         }
     }
 
-    public static void SetAccessControl(string path, ProviderStubOne directorySecurity) => throw new PlatformNotSupportedException();
+    public static void SetAccessControl(string path, DirectorySecurity directorySecurity) => throw new PlatformNotSupportedException();
 
     public static void GetLinkTarget(string path) => throw new NotSupportedException();
 
@@ -368,9 +369,9 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
 
         public void SetFlags() => FileOperations.NoOpFolder(PathRef.FullPath);
 
-        public ProviderStubTwo GetAccessControl() => FileOperations.GetAccessControl(PathRef.FullPath);
+        public FileSecurity GetAccessControl() => FileOperations.GetAccessControl(PathRef.FullPath);
 
-        public ProviderStubTwo GetAccessControlFor(AccessSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.FullPath, includeSections);
+        public FileSecurity GetAccessControlFor(AccessControlSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.FullPath, includeSections);
 
         public void SetOwner(string destFileName) => FileOperations.Move(PathRef.FullPath, destFileName);
 
@@ -399,5 +400,5 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
             return new NodeFileInfo(destinationFileName);
         }
 
-        public void SetAccessControl(ProviderStubTwo fileSecurity) => FileOperations.SetAccessControl(PathRef.FullPath, fileSecurity);
+        public void SetAccessControl(FileSecurity fileSecurity) => FileOperations.SetAccessControl(PathRef.FullPath, fileSecurity);
     }

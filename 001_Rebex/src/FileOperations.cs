@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
 
 internal static class FileOperations
 {
@@ -86,7 +87,7 @@ internal static class FileOperations
     /// <summary>
     /// bufferSize, options and fileSecurity have no effect here.
     /// </summary>
-    public static Stream Create(string path, int bufferSize, FileOptions options, ProviderStubTwo fileSecurity)
+    public static Stream Create(string path, int bufferSize, FileOptions options, FileSecurity fileSecurity)
     {
         return Create(path);
     }
@@ -181,12 +182,12 @@ internal static class FileOperations
         return file.IsFile;
     }
 
-    public static ProviderStubTwo GetAccessControl(string path)
+    public static FileSecurity GetAccessControl(string path)
     {
         throw new PlatformNotSupportedException();
     }
 
-    public static ProviderStubTwo GetAccessControlWithSections(string path, AccessSections includeSections)
+    public static FileSecurity GetAccessControlWithSections(string path, AccessControlSections includeSections)
     {
         throw new PlatformNotSupportedException();
     }
@@ -376,7 +377,7 @@ internal static class FileOperations
         Replace(sourcePath, destinationPath, destinationBackupPath);
     }
 
-    public static void SetAccessControl(string path, ProviderStubTwo fileSecurity)
+    public static void SetAccessControl(string path, FileSecurity fileSecurity)
     {
         throw new PlatformNotSupportedException();
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
 #nullable enable
 
 namespace Pritemex
@@ -40,7 +41,7 @@ namespace Pritemex
 
         public void Create() => FileFacade.OpenDirectory(this.PathRef.FullPath);
 
-        public void Create(ProviderStubOne directorySecurity) => FileFacade.OpenDirectoryWith(this.PathRef.FullPath, directorySecurity);
+        public void Create(DirectorySecurity directorySecurity) => FileFacade.OpenDirectoryWith(this.PathRef.FullPath, directorySecurity);
 
         /// <summary>
         /// The given path is joined onto this folder's full path, so it is meant to be relative to
@@ -48,7 +49,7 @@ namespace Pritemex
         /// </summary>
         public VirtualDirectory CreateSubdirectory(string path) => FileFacade.OpenDirectory(PathHelpers.CombinePaths(new[] { this.PathRef.FullPath, path }));
 
-        public VirtualDirectory CreateSubdirectory(string path, ProviderStubOne directorySecurity) => this.CreateSubdirectory(path);
+        public VirtualDirectory CreateSubdirectory(string path, DirectorySecurity directorySecurity) => this.CreateSubdirectory(path);
 
         /// <summary>
         /// Defaults to non-recursive removal.
@@ -86,9 +87,9 @@ namespace Pritemex
         public IEnumerable<FileSystemInfoBase> EnumerateFileSystemInfos(string searchPattern, SearchOption searchOption) => this.EnumerateDirectories(searchPattern, searchOption).Cast<FileSystemInfoBase>()
               .Concat(this.EnumerateFiles(searchPattern, searchOption).Cast<FileSystemInfoBase>());
 
-        public ProviderStubOne GetAccessControl() => FileFacade.GetAccessControl(this.PathRef.FullPath);
+        public DirectorySecurity GetAccessControl() => FileFacade.GetAccessControl(this.PathRef.FullPath);
 
-        public ProviderStubOne GetAccessControl(AccessSections includeSections) => FileFacade.GetAccessControlFor(this.PathRef.FullPath, includeSections);
+        public DirectorySecurity GetAccessControl(AccessControlSections includeSections) => FileFacade.GetAccessControlFor(this.PathRef.FullPath, includeSections);
 
         /// <summary>
         /// ToArray takes a snapshot. Later changes to the store do not show up in the returned
@@ -118,6 +119,6 @@ namespace Pritemex
         /// </summary>
         public void Move(string destDirName) => FileFacade.MoveNode(this.PathRef.FullPath, destDirName);
 
-        public void SetAccessControl(ProviderStubOne directorySecurity) => FileFacade.SetAccessControl(this.PathRef.FullPath, directorySecurity);
+        public void SetAccessControl(DirectorySecurity directorySecurity) => FileFacade.SetAccessControl(this.PathRef.FullPath, directorySecurity);
     }
 }
