@@ -238,7 +238,7 @@ internal static class FileOperations
         // Read-only attributes are enforced only when writing.
         var node = GetNode(path, writing && AllowsFileMode(mode), writing);
 
-        var options = new AccessOptions(FileSystemExtensions.AccessKindOf(access));
+        var options = FileSystemExtensions.AccessKindOf(access);
         var content = node.OpenContent(options);
         var stream = content.GetStream();
 

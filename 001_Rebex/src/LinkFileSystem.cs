@@ -239,7 +239,7 @@ internal class LinkFileSystem : ObservableSource
 
         // When buffering is on, the whole file is copied into memory, so the requested access mode
         // is not used and the returned stream is read-only in effect.
-        Stream stream = BufferStreams ? GetBufferedStream(path) : FileSystemExtensions.OpenFile(fileSystem, path, options.Mode);
+        Stream stream = BufferStreams ? GetBufferedStream(path) : FileSystemExtensions.OpenFile(fileSystem, path, options);
 
         return FileContent.FromStream(stream);
     }

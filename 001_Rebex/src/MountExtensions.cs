@@ -71,19 +71,19 @@ internal static class MountExtensions
     }
 
     public static FileOperationProvider CreateLinkProvider(string name)
-        => CreateLinkProviderWithMode(name, wpd.shq);
+        => CreateLinkProviderWithMode(name, FileSystemKind.shq);
 
-    public static FileOperationProvider CreateLinkProviderWithMode(string name, wpd mode)
+    public static FileOperationProvider CreateLinkProviderWithMode(string name, FileSystemKind mode)
         => CreateProviderCore(GetDefaultSource(), name, mode);
 
     public static FileOperationProvider CreateNamedProvider(string source, string name)
-        => CreateProviderCore(source, name, wpd.shq);
+        => CreateProviderCore(source, name, FileSystemKind.shq);
 
     /// <summary>
     /// The storage factory is chosen per call from ArgumentValidator.gtk. Providers created at
     /// different times can therefore rest on different factories if that flag changes.
     /// </summary>
-    public static FileOperationProvider CreateProviderCore(string source, string name, wpd mode)
+    public static FileOperationProvider CreateProviderCore(string source, string name, FileSystemKind mode)
     {
         IFileSystem factory;
         if (!ArgumentValidator.gtk)
@@ -102,7 +102,7 @@ internal static class MountExtensions
     /// </summary>
     public static VfsProviderBase OpenProviderWithMode(string source, string name)
     {
-        FileOperationProvider provider = CreateProviderCore(source, name, wpd.shp);
+        FileOperationProvider provider = CreateProviderCore(source, name, FileSystemKind.shp);
         ((IInstanceFactory)provider).Create<NodeScope>();
         return provider;
     }

@@ -452,7 +452,7 @@ internal class OriginalFileSystem : FileSystemBase
                 {
                     throw new FileSystemException(IOErrorMessage);
                 }
-                var options = new AccessOptions(FileSystemExtensions.KindOf(access));
+                var options = FileSystemExtensions.KindOf(access);
                 content = Provider.Lookup(target.FileNode, options);
                 value = content.GetStream();
             }
@@ -587,7 +587,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             Provider.SetContent(fileNode, FileContent.Empty());
         }
-        var content = Provider.Lookup(node, new AccessOptions(FileSystemExtensions.KindOf(access)));
+        var content = Provider.Lookup(node, FileSystemExtensions.KindOf(access));
         var stream = content.GetStream();
         // The length is set to 0 and saved before the handle is returned, so the file reads as
         // empty even if no write follows.

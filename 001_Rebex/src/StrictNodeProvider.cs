@@ -309,7 +309,7 @@ internal class StrictNodeProvider : ProviderWrapper
     /// </summary>
     static bool CheckWriteAccess(AccessOptions options)
     {
-        return options.udy != AccessMode.ljz;
+        return options != AccessOptions.Read;
     }
 
     /// <summary>

@@ -50,21 +50,21 @@ internal static class FileSystemExtensions
 
     private static void InitializeAccessMaps()
     {
-        FileSystemExtensions.accessByFileAccess = new Dictionary<FileAccess, AccessMode>
+        FileSystemExtensions.accessByFileAccess = new Dictionary<FileAccess, AccessOptions>
         {
-            { FileAccess.Read, AccessMode.Read },
-            { FileAccess.Write, AccessMode.Write },
-            { FileAccess.ReadWrite, AccessMode.ReadWrite },
+            { FileAccess.Read, AccessOptions.Read },
+            { FileAccess.Write, AccessOptions.Write },
+            { FileAccess.ReadWrite, AccessOptions.ReadWrite },
         };
 
-        FileSystemExtensions.accessByOptions = new Dictionary<FileAccessOptions, AccessMode>
+        FileSystemExtensions.accessByOptions = new Dictionary<FileAccessOptions, AccessOptions>
         {
-            { FileAccessOptions.Read, AccessMode.Read },
-            { FileAccessOptions.Write, AccessMode.Write },
-            { FileAccessOptions.ReadWrite, AccessMode.ReadWrite },
+            { FileAccessOptions.Read, AccessOptions.Read },
+            { FileAccessOptions.Write, AccessOptions.Write },
+            { FileAccessOptions.ReadWrite, AccessOptions.ReadWrite },
         };
 
-        // The inverse is built from the FileAccessOptions table only. Each AccessMode appears once
+        // The inverse is built from the FileAccessOptions table only. Each AccessOptions appears once
         // there, so the swap cannot collide.
         FileSystemExtensions.optionsByAccess = FileSystemExtensions.accessByOptions.ToDictionary(x => x.Value, x => x.Key);
     }
@@ -104,7 +104,7 @@ internal static class FileSystemExtensions
     /// Only Read, Write and ReadWrite are keys, so any other value, including a combined flag
     /// value, throws KeyNotFoundException.
     /// </summary>
-    public static AccessMode AccessKindOf(FileAccess access)
+    public static AccessOptions AccessKindOf(FileAccess access)
     {
         return FileSystemExtensions.accessByFileAccess[access];
     }
@@ -113,12 +113,12 @@ internal static class FileSystemExtensions
     /// Only the three single access options are mapped. Other combinations throw
     /// KeyNotFoundException.
     /// </summary>
-    public static AccessMode KindOf(FileAccessOptions options)
+    public static AccessOptions KindOf(FileAccessOptions options)
     {
         return FileSystemExtensions.accessByOptions[options];
     }
 
-    public static FileAccessOptions AccessOf(AccessMode access)
+    public static FileAccessOptions AccessOf(AccessOptions access)
     {
         return FileSystemExtensions.optionsByAccess[access];
     }
@@ -127,11 +127,11 @@ internal static class FileSystemExtensions
 
     private static Dictionary<SeekOrigin, SeekMode> seekModes;
 
-    private static Dictionary<FileAccessOptions, AccessMode> accessByOptions;
+    private static Dictionary<FileAccessOptions, AccessOptions> accessByOptions;
 
-    private static Dictionary<FileAccess, AccessMode> accessByFileAccess;
+    private static Dictionary<FileAccess, AccessOptions> accessByFileAccess;
 
-    private static Dictionary<AccessMode, FileAccessOptions> optionsByAccess;
+    private static Dictionary<AccessOptions, FileAccessOptions> optionsByAccess;
 
     public static FileSystemBase2 OpenArchive(
         IFileSystem originalFileSystem,
@@ -214,7 +214,7 @@ internal static class FileSystemExtensions
     public static Stream OpenFile(
         this IFileSystem fileSystem,
         string filePath,
-        AccessMode access)
+        AccessOptions access)
     {
         if (fileSystem == null)
         {
@@ -227,7 +227,7 @@ internal static class FileSystemExtensions
         }
 
         // The handle is opened before the metadata is read, so a missing file fails in OpenFile.
-        // The requested AccessMode must be one of the three keys in optionsByAccess, or the lookup
+        // The requested AccessOptions must be one of the three keys in optionsByAccess, or the lookup
         // throws KeyNotFoundException.
         var fileRecord = fileSystem.OpenFile(filePath, FileOpenMode.Open, FileSystemExtensions.AccessOf(access));
         var attributesRecord = fileSystem.GetItemInfo(filePath);
