@@ -294,6 +294,8 @@ internal class HandshakeHeader
 
 	public HandshakeType isw => MessageType;
 
+	public Uint24 isx => Length;
+
 	public HandshakeType MessageType
 	{
 		get

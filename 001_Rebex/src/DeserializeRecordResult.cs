@@ -2,7 +2,7 @@
 /// One record read from the received bytes: the record as received (Data), its content, decrypted
 /// when it was protected (Remaining), and the bytes after it (FragmentStart); when the record is
 /// not complete yet, FragmentStart holds the partial record, Fragments its header and
-/// MissingOctets the number of bytes still to come.
+/// Consumed the number of bytes still to come.
 /// </summary>
 internal sealed class DeserializeRecordResult
 {
@@ -17,14 +17,14 @@ internal sealed class DeserializeRecordResult
 		ContentType = contentType;
 		Decryptable = decryptable;
 		Fragments = fragments;
-		MissingOctets = missingOctets;
+		Consumed = missingOctets;
 	}
 
 	/// <summary>
 	/// No record, only the bytes still to be read.
 	/// </summary>
 	public static DeserializeRecordResult FromPayload(Segment<byte> data)
-		=> new DeserializeRecordResult(ProtectionKind.NeedMoreData, Segment<byte>.Empty, Segment<byte>.Empty, data, default(ContentType), null, Optional<FragmentInfo>.None, 0);
+		=> new DeserializeRecordResult(ProtectionKind.PayloadOnly, Segment<byte>.Empty, Segment<byte>.Empty, data, default(ContentType), null, Optional<FragmentInfo>.None, 0);
 
 	public ProtectionKind RecordType { get; }
 
@@ -55,7 +55,7 @@ internal sealed class DeserializeRecordResult
 	/// </summary>
 	public Optional<FragmentInfo> Fragments { get; }
 
-	public int MissingOctets { get; }
+	public int Consumed { get; }
 
 	/// <summary>
 	/// Set when a handshake message goes on past this record, so the next record must carry

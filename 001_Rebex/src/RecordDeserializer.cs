@@ -33,7 +33,7 @@ internal class RecordDeserializer : RecordDeserializerBase
         this.bigEndianReaderPool = bigEndianReaderPool;
     }
 
-    public AsyncResult<DeserializeRecordResult> Deserialize(
+    public override AsyncResult<DeserializeRecordResult> Deserialize(
         Segment<byte> rawData,
         Optional<FragmentInfo> fragmentInfo,
         Optional<RecordCipherContext> readRecordCipher,

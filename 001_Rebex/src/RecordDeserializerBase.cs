@@ -3,4 +3,5 @@
 /// </summary>
 internal abstract class RecordDeserializerBase
 {
+	public abstract AsyncResult<DeserializeRecordResult> Deserialize(Segment<byte> rawData, Optional<FragmentInfo> fragmentInfo, Optional<RecordCipherContext> readRecordCipher, RecordCounter readRecordCounter);
 }
