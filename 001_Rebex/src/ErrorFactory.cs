@@ -76,6 +76,10 @@ internal sealed class ErrorFactory
 
 	public static ErrorFactory CertificateValidationFailed(string message) => Fatal(AlertDescription3.BadCertificate, message);
 
+	/// <summary>A peer certificate was rejected: the alert its validation status maps to, with an exception carrying the details.</summary>
+	public static ErrorFactory CertificateValidationFailed(string message, AlertDescription3 description, string details)
+		=> Fatal(description, message, new TlsProtocolException(details ?? message));
+
 	public static ErrorFactory IllegalParameter(string message) => Fatal(AlertDescription3.IllegalParameter, message);
 
 	/// <summary>A handshake cryptographic check failed: a signature, a Finished message or a PSK binder.</summary>

@@ -14,4 +14,6 @@ internal class TlsConnectionInfo
 
 	/// <summary>The certificate chains of both ends.</summary>
 	public Optional<ChainHolder> vei { get; set; } = Optional<ChainHolder>.None;
+
+	public Optional<ChainHolder> CertificateChains { get => vei; set => vei = value; }
 }
