@@ -9,4 +9,12 @@ internal static partial class ArgumentFormatter
 	{
 		return Directory.Exists(path);
 	}
+
+	/// <summary>
+	/// Creates (or overwrites) the file and opens it for writing.
+	/// </summary>
+	internal static Stream Create(string path)
+	{
+		return File.Create(path);
+	}
 }

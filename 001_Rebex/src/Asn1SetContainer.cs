@@ -27,6 +27,11 @@ internal class Asn1SetContainer : IAsn1Node
 		Asn1Codec.Decode(this, encoded);
 	}
 
+	/// <summary>
+	/// The DER encoding of the value (for a decoded value, the bytes it was decoded from).
+	/// </summary>
+	public byte[] RawData => Asn1Visitor.Write(this);
+
 	void IAsn1Node.Begin(Asn1Type type, bool constructed, int length)
 	{
 		this.type = type;

@@ -20,6 +20,8 @@ internal class Asn1Visitor
 
 	public static byte[] ysi(IAsn1Node node) => Write(node);
 
+	public static byte[] Encode(IAsn1Node node) => Write(node);
+
 	/// <summary>
 	/// Returns what has been written.
 	/// </summary>

@@ -348,12 +348,12 @@ internal class CertificateRequest :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		return Asn1Visitor.Encode(this);
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.BeginDecode(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int tag)
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.Begin(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int tag)
 	{
 		Asn1Codec.CheckType(Rebex.Security.Cryptography.Asn1.Asn1Type.Sequence, type, isConstructed);
 	}
 
-	Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.CreateChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
+	Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.GetChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
 	{
 		// The children are the three fields of the request in order: body, signature algorithm and
 		// signature.
@@ -373,11 +373,11 @@ internal class CertificateRequest :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		}
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.ReadContent(byte[] buffer, int offset, int count)
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.ReadValue(byte[] buffer, int offset, int count)
 	{
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.EndDecode()
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.End()
 	{
 		if (requestInfoData == null)
 		{
@@ -416,8 +416,8 @@ internal class CertificateRequest :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		extensions = extensions ?? new Rebex.Security.Certificates.CertificateExtensionCollection();
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.Encode(Asn1Visitor visitor)
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.Accept(Asn1Visitor visitor)
 	{
-		visitor.Write(requestInfoData, signatureAlgorithm, signatureValue);
+		visitor.WriteSequence(requestInfoData, signatureAlgorithm, signatureValue);
 	}
 }

@@ -4,6 +4,7 @@ using System.Formats.Asn1;
 using System.Numerics;
 using System.Security.Cryptography;
 using Rebex.Security.Cryptography;
+using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography.Pkcs;
 
 /// <summary>
@@ -29,8 +30,11 @@ internal class CryptoProvider : IDisposable
 	private Ed25519 _ed25519;
 	private Curve25519 _curve25519;
 	private DiffieHellmanParameters _dh;
+	private bool _keyNotOwned;
 
 	public AsymmetricKeyAlgorithmId Algorithm => _algorithm;
+
+	public AsymmetricKeyAlgorithmId KeyAlgorithm => _algorithm;
 
 	/// <summary>OID of the curve for ECDSA, ECDH, Ed25519 and Curve25519 keys.</summary>
 	public string Curve => _curve;
@@ -314,6 +318,78 @@ internal class CryptoProvider : IDisposable
 		throw new CryptographicException("The key cannot sign.");
 	}
 
+	/// <summary>
+	/// Signs the data with the hash and the DSA/ECDSA signature encoding the parameters give.
+	/// </summary>
+	public byte[] SignMessage(byte[] data, SignatureParameters parameters) => SignMessage(data, HashProvider.GetName(parameters.HashAlgorithm), GetSignatureFormat(parameters));
+
+	public bool VerifyMessage(byte[] data, byte[] signature, SignatureParameters parameters) => VerifyMessage(data, signature, HashProvider.GetName(parameters.HashAlgorithm), GetSignatureFormat(parameters));
+
+	private static DSASignatureFormat GetSignatureFormat(SignatureParameters parameters)
+		=> parameters.Format == SignatureFormat.Pkcs ? DSASignatureFormat.Rfc3279DerSequence : DSASignatureFormat.IeeeP1363FixedFieldConcatenation;
+
+	/// <summary>
+	/// The X.509 signatureAlgorithm of this key with the given hash (RFC 3279, RFC 4055, RFC 5758,
+	/// RFC 8410); RSA takes NULL parameters, the others none.
+	/// </summary>
+	public AlgorithmIdentifier GetSignatureAlgorithm(SignatureHashAlgorithm hashAlgorithm)
+	{
+		string oid = null;
+		switch (_algorithm)
+		{
+			case AsymmetricKeyAlgorithmId.RSA:
+				switch (hashAlgorithm)
+				{
+					case SignatureHashAlgorithm.MD5: oid = "1.2.840.113549.1.1.4"; break;
+					case SignatureHashAlgorithm.SHA1: oid = "1.2.840.113549.1.1.5"; break;
+					case SignatureHashAlgorithm.SHA256: oid = "1.2.840.113549.1.1.11"; break;
+					case SignatureHashAlgorithm.SHA384: oid = "1.2.840.113549.1.1.12"; break;
+					case SignatureHashAlgorithm.SHA512: oid = "1.2.840.113549.1.1.13"; break;
+				}
+				if (oid != null)
+					return new AlgorithmIdentifier(oid, new byte[] { 0x05, 0x00 });
+				break;
+			case AsymmetricKeyAlgorithmId.DSA:
+				switch (hashAlgorithm)
+				{
+					case SignatureHashAlgorithm.SHA1: oid = "1.2.840.10040.4.3"; break;
+					case SignatureHashAlgorithm.SHA256: oid = "2.16.840.1.101.3.4.3.2"; break;
+				}
+				break;
+			case AsymmetricKeyAlgorithmId.ECDsa:
+				switch (hashAlgorithm)
+				{
+					case SignatureHashAlgorithm.SHA1: oid = "1.2.840.10045.4.1"; break;
+					case SignatureHashAlgorithm.SHA256: oid = "1.2.840.10045.4.3.2"; break;
+					case SignatureHashAlgorithm.SHA384: oid = "1.2.840.10045.4.3.3"; break;
+					case SignatureHashAlgorithm.SHA512: oid = "1.2.840.10045.4.3.4"; break;
+				}
+				break;
+		}
+		if (oid == null)
+			throw new CryptographicException("Unsupported signature algorithm: " + _algorithm + " with " + hashAlgorithm + ".");
+		return new AlgorithmIdentifier(oid, null);
+	}
+
+	/// <summary>
+	/// A provider over the given RSA, DSA or ECDSA key; unless it owns the key, disposing the
+	/// provider leaves the key to the caller.
+	/// </summary>
+	public static CryptoProvider Wrap(AsymmetricAlgorithm key, bool ownsKey)
+	{
+		if (key == null) throw new ArgumentNullException(nameof(key));
+		var provider = new CryptoProvider();
+		switch (key)
+		{
+			case RSA rsa: provider.ImportKey(rsa, AsymmetricKeyAlgorithmId.RSA, null); break;
+			case DSA dsa: provider.ImportKey(dsa, AsymmetricKeyAlgorithmId.DSA, null); break;
+			case ECDsa ec: provider.ImportKey(ec, AsymmetricKeyAlgorithmId.ECDsa, GetCurveOid(ec.ExportParameters(false).Curve)); break;
+			default: throw new CryptographicException("Unsupported key algorithm " + key.GetType().Name + ".");
+		}
+		provider._keyNotOwned = !ownsKey;
+		return provider;
+	}
+
 	internal bool VerifyMessage(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
 	{
 		try
@@ -483,7 +559,9 @@ internal class CryptoProvider : IDisposable
 
 	private void Reset()
 	{
-		_key?.Dispose();
+		if (!_keyNotOwned)
+			_key?.Dispose();
+		_keyNotOwned = false;
 		_key = null;
 		_ed25519 = null;
 		_curve25519 = null;

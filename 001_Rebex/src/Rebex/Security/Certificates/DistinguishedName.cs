@@ -224,6 +224,8 @@ namespace Rebex.Security.Certificates
 		/// <returns>DER encoded X.501 distinguished name stored in a byte array.</returns>
 		public byte[] CopyRawBytes() => (byte[])RawData.Clone();
 
+		public DistinguishedName CreateCopy() => new DistinguishedName(CopyRawBytes());
+
 		/// <summary>
 		/// Returns name in X.509 format (CN=valid.example.com, O=Dummy Corp, C=US).
 		/// </summary>

@@ -27,6 +27,34 @@ namespace Rebex.Security.Cryptography.Pkcs
 
 		public override string ToString() => Oid.Value;
 
+		/// <summary>
+		/// The hash of a signature algorithm (RSA PKCS#1, DSA, ECDSA); for any other algorithm None,
+		/// or a CryptographicException when it is required.
+		/// </summary>
+		internal HashingAlgorithmId GetHashAlgorithm(bool required)
+		{
+			switch (Oid.Value)
+			{
+				case "1.2.840.113549.1.1.4": return HashingAlgorithmId.MD5;
+				case "1.2.840.113549.1.1.5":
+				case "1.2.840.10040.4.3":
+				case "1.2.840.10045.4.1": return HashingAlgorithmId.SHA1;
+				case "1.2.840.113549.1.1.14":
+				case "2.16.840.1.101.3.4.3.1":
+				case "1.2.840.10045.4.3.1": return HashingAlgorithmId.SHA224;
+				case "1.2.840.113549.1.1.11":
+				case "2.16.840.1.101.3.4.3.2":
+				case "1.2.840.10045.4.3.2": return HashingAlgorithmId.SHA256;
+				case "1.2.840.113549.1.1.12":
+				case "1.2.840.10045.4.3.3": return HashingAlgorithmId.SHA384;
+				case "1.2.840.113549.1.1.13":
+				case "1.2.840.10045.4.3.4": return HashingAlgorithmId.SHA512;
+			}
+			if (required)
+				throw new CryptographicException("Unsupported signature algorithm " + Oid.Value + ".");
+			return HashingAlgorithmId.None;
+		}
+
 		void IAsn1Node.Begin(Asn1Type type, bool constructed, int length)
 		{
 			Asn1Codec.CheckType(Asn1Type.Sequence, type, constructed);
