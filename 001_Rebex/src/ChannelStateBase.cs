@@ -29,6 +29,9 @@ internal abstract class ChannelStateBase : IDisposable
 
     public abstract RecordCounter2 RandomSource { get; }
 
+    /// <summary>The record counter of these keys.</summary>
+    public RecordCounter2 RecordCounter => RandomSource;
+
     public abstract KeySet Keys { get; }
 
     public abstract AlertLevel Settings { get; }

@@ -18,6 +18,9 @@ internal interface DataRequestBase
 
 	bool HasData { get; }
 
+	/// <summary>The most flow items that worked on the request at once (the handshake messages its data held).</summary>
+	int ResultCode { get; }
+
 	void SetError(Exception exception);
 
 	int AddRefs(int count);
@@ -26,6 +29,8 @@ internal interface DataRequestBase
 	void Dispatch();
 
 	DataRequestKind Kind => RequestType;
+
+	int Limit => ResultCode;
 
 	long rev => Id;
 

@@ -17,6 +17,16 @@ internal static class EndPointResolver
 		return (int)error.SocketErrorCode;
 	}
 
+	public static int hxk(SocketException error) => GetErrorCode(error);
+
+	/// <summary>
+	/// Resolves a host name (or a literal address) to its addresses.
+	/// </summary>
+	public static IPHostEntry hxt(string host)
+	{
+		return Dns.GetHostEntry(host);
+	}
+
 	public static string GetLocalHostName()
 	{
 		return Dns.GetHostName();

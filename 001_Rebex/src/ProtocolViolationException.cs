@@ -1,3 +1,5 @@
+using System;
+
 /// <summary>
 /// The peer broke the order or framing of the protocol; carries the alert to send back, if any.
 /// </summary>
@@ -16,5 +18,20 @@ internal class ProtocolViolationException : TlsProtocolException
 		this.alert = alert ?? Optional<Alert>.None;
 	}
 
+	public ProtocolViolationException(string message, Exception innerException)
+		: base(message, innerException)
+	{
+		alert = Optional<Alert>.None;
+	}
+
+	/// <summary>A failure of the given kind (a timeout...).</summary>
+	public ProtocolViolationException(string message, Exception innerException, ErrorKind kind)
+		: this(message, innerException)
+	{
+		Kind = kind;
+	}
+
 	public Optional<Alert> Alert => alert;
+
+	public ErrorKind Kind { get; }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 /// <summary>
 /// Counts the records read and written under the current traffic keys. Each count starts at 0 when
@@ -12,6 +13,7 @@ internal class RecordCounter2 : RecordCounter, IWriteRecordCounter, IDisposable
 	private ulong readCount;
 	private ulong writeCount;
 	private readonly ulong limit;
+	private readonly TaskCompletionSource<DataRequestKind> limitReached = new TaskCompletionSource<DataRequestKind>(TaskCreationOptions.RunContinuationsAsynchronously);
 
 	public RecordCounter2()
 		: this(0, 0, ulong.MaxValue)
@@ -41,6 +43,12 @@ internal class RecordCounter2 : RecordCounter, IWriteRecordCounter, IDisposable
 
 	public ulong Limit => limit;
 
+	/// <summary>
+	/// Completes when the read or the write count reaches the limit (with Read or Write), so that
+	/// new keys are due (RFC 8446 section 5.5); a counter with new counts starts a new wait.
+	/// </summary>
+	public Task<DataRequestKind> Completion => limitReached.Task;
+
 	public override ulong Current => ReadCount;
 
 	ulong IRecordCounterSplit.Current => WriteCount;
@@ -48,6 +56,8 @@ internal class RecordCounter2 : RecordCounter, IWriteRecordCounter, IDisposable
 	public override void Increment()
 	{
 		readCount = Next(readCount);
+		if (readCount >= limit)
+			limitReached.TrySetResult(DataRequestKind.Read);
 	}
 
 	void IWriteRecordCounter.Increment()
@@ -58,6 +68,8 @@ internal class RecordCounter2 : RecordCounter, IWriteRecordCounter, IDisposable
 	protected virtual void IncrementWrite()
 	{
 		writeCount = Next(writeCount);
+		if (writeCount >= limit)
+			limitReached.TrySetResult(DataRequestKind.Write);
 	}
 
 	public virtual RecordCounter2 Clone() => new RecordCounter2(readCount, writeCount, limit);

@@ -16,4 +16,18 @@ internal class TlsConnectionInfo
 	public Optional<ChainHolder> vei { get; set; } = Optional<ChainHolder>.None;
 
 	public Optional<ChainHolder> CertificateChains { get => vei; set => vei = value; }
+
+	/// <summary>Whether the handshake has completed, so that what it negotiated is in force.</summary>
+	public bool vel { get; private set; }
+
+	public void OnHandshakeCompleted()
+	{
+		vel = true;
+	}
+
+	/// <summary>A handshake that failed after it had completed once (a later key update) withdraws what it negotiated.</summary>
+	public void OnHandshakeAborted()
+	{
+		vel = false;
+	}
 }

@@ -117,4 +117,10 @@ internal enum ErrorKind : byte
 	Kind6 = 6,
 	Kind7 = 7,
 	Kind8 = 8,
+
+	// The kind a timed-out operation reports: DataflowHandshakeController gives it to the
+	// exception of a handshake that timed out, SocketHelpers reads it as bvx. No caller gives
+	// its number.
+	Timeout = Kind8,
+	bvx = Timeout,
 }
