@@ -4,8 +4,8 @@
 internal static class ErrorHelpers
 {
 	/// <summary>
-	/// A TLS 1.3 handshake that turns to TLS 1.2 fails with the downgrade alert; the records
-	/// already on their way are flushed (the request completes) before the handshake task fails.
+	/// Whether the error is the downgrade of a TLS 1.3 handshake to TLS 1.2 (Tls13DowngradeAlert),
+	/// after which the handshake controller lets the request finish before it fails the handshake.
 	/// </summary>
 	public static bool RequiresFlush(ErrorFactory error)
 		=> error.Exception.Match(exception => exception is Tls13DowngradeAlert, () => false);
