@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// Builds per-record nonces: the counter goes into the last eight bytes, the rest is zeroed, then
-/// the block is AES-encrypted in place.
+/// Builds per-record nonces (RFC 8446 section 5.3): the counter goes big-endian into the last eight
+/// bytes, the rest is zeroed, then the block is XORed in place with the IV.
 /// </summary>
 internal static class AeadNonceCipher {
     public static Segment<byte> EncryptWithNonce(Segment<byte> currentIv, Segment<byte> iv, ulong extraValue) {
@@ -18,7 +18,7 @@ internal static class AeadNonceCipher {
         WriteExtraValue(extraValue, offsetIv);
         SecureMemory.Clear(iv.Slice(0, count));
         // The buffer is both input and output, so callers' data in it is overwritten.
-        AesBlock.Encrypt(currentIv, iv, iv);
+        BitUtils.Xor(currentIv, iv, iv);
         return iv;
     }
 
