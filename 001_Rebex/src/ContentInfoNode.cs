@@ -55,18 +55,18 @@ internal class ContentInfoNode :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		return clone;
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.BeginDecode(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int tag)
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.Begin(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int tag)
 	{
 		Asn1Codec.CheckType(Rebex.Security.Cryptography.Asn1.Asn1Type.Sequence, type, isConstructed);
 	}
 
-	Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.CreateChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
+	Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.GetChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
 	{
 		if (index != 0)
 		{
-			// Index 65536 is how the codec passes the [0] context-tagged child here. The proxy
+			// The codec passes the [0] context-tagged child with its tag as the type. The proxy
 			// takes off and puts back the EXPLICIT [0] wrapper around the content.
-			if (index == 65536)
+			if (type == Rebex.Security.Cryptography.Asn1.Asn1Type.Context0)
 			{
 				content = new ContentData();
 				return new Asn1NodeProxy(content, 0);
@@ -77,11 +77,11 @@ internal class ContentInfoNode :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		return contentType;
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.ReadContent(byte[] buffer, int offset, int count)
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.ReadValue(byte[] buffer, int offset, int count)
 	{
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.EndDecode()
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.End()
 	{
 		if (contentType == null)
 		{
@@ -89,15 +89,15 @@ internal class ContentInfoNode :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		}
 	}
 
-	void Rebex.Security.Cryptography.Asn1.IAsn1Node.Encode(Asn1Visitor visitor)
+	void Rebex.Security.Cryptography.Asn1.IAsn1Node.Accept(Asn1Visitor visitor)
 	{
 		if (content == null)
 		{
-			visitor.Write(contentType);
+			visitor.WriteSequence(contentType);
 		}
 		else
 		{
-			visitor.Write(contentType, new Asn1NodeProxy(content, 0));
+			visitor.WriteSequence(contentType, new Asn1NodeProxy(content, 0));
 		}
 	}
 }
