@@ -121,11 +121,37 @@ internal static partial class ArgumentValidator
 
 	internal static char ForwardDirectorySeparatorChar => '/';
 
-	internal static char[] InvalidPathChars => Path.GetInvalidPathChars();
+	/// <summary>
+	/// The wildcard characters, which a path given to the archive may hold only where a mask is
+	/// meant (the web part's copies call them WildcardChars).
+	/// </summary>
+	internal static char[] InvalidPathChars => new[] { '*', '?' };
 
 	internal static char[] GetInvalidPathChars() => Path.GetInvalidPathChars();
 
 	internal static char[] GetInvalidFileNameChars() => Path.GetInvalidFileNameChars();
+
+	/// <summary>
+	/// The separators ArchiveFileList trims a local path at (the web part's copy names them
+	/// DirectorySeparators).
+	/// </summary>
+	internal static char[] DefaultPathOptions => PathNormalizer.Separators;
+
+	/// <summary>
+	/// The full local path of path, leading separators taken off first when trimStart is set and
+	/// trailing ones after when trimEnd is set; a root such as "C:\" or "/" keeps its own, so
+	/// "C:\data\" gives "C:\data".
+	/// </summary>
+	internal static string GetFullPath(string path, char[] separators, bool trimEnd, bool trimStart)
+	{
+		string fullPath = Path.GetFullPath(trimStart ? path.TrimStart(separators) : path);
+		if (trimEnd)
+		{
+			string root = Path.GetPathRoot(fullPath) ?? string.Empty;
+			fullPath = root + fullPath.Substring(root.Length).TrimEnd(separators);
+		}
+		return fullPath;
+	}
 
 	/// <summary>The line end of this platform, announced to SFTP clients.</summary>
 	internal static string NewLine => Environment.NewLine;

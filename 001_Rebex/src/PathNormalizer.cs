@@ -271,7 +271,7 @@ internal static partial class PathNormalizer
 
 	private static char GetCharacter(ArchiveOptions encoder, char c, bool user_pos_sensitive)
 	{
-		// When the flag is set, invalid path characters pass through unchanged, even if they are
+		// When the flag is set, the wildcard characters pass through unchanged, even if they are
 		// trim characters too.
 		if (user_pos_sensitive && Array.IndexOf<char>(ArgumentValidator.InvalidPathChars, c) >= 0)
 		{
