@@ -92,18 +92,18 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 		VfsNode node = result.Node;
 		// Each container along the chain is followed through its own ResolvedTarget, so a failing
 		// inner link throws rather than returning an error.
-		while (node.IsContainer)
+		while (node.IsLink)
 		{
 			node = ((DirectoryNode)node).ResolvedTarget;
 			redirects++;
-			if (node.IsContainer && redirects == 20)
+			if (node.IsLink && redirects == 20)
 			{
 				return NodeResult.CreateError(StringFormatter.usy(LinkNode.RedirectLimitMessage, new object[] { base.Name, 20 }));
 			}
 		}
-		// The chain's end counts as valid only when the store reports it empty; anything else
+		// The chain's end counts as valid only when it exists; anything else
 		// yields the invalid-link result.
-		if (node.IsEmpty())
+		if (node.Exists())
 		{
 			return NodeResult.CreateNode(node);
 		}
@@ -112,7 +112,7 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 	protected override void OnReset()
 	{
 		// Throws when the link cannot be resolved, because ResolvedTarget throws on failure.
-		this.SetContent(FileContent.FromStream(PathHelpers.OpenStream(this.ResolvedTarget.CurrentPath)));
+		this.SetContent(FileContent.FromStream(PathHelpers.OpenStream(this.ResolvedTarget.Path)));
 		base.OnReset();
 	}
 	protected override bool TryAttach(VfsNode parent)

@@ -86,7 +86,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		var ret = node;
 		if (IsSpecialNode(ret))
 			ret = GetParentNode(node);
-		if (node.IsTracked)
+		if (node.IsLink)
 			Backend.RemoveNode(ret);
 		return ret;
 	}
@@ -184,7 +184,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 	private bool RemoveFromBackend(VfsNode node)
 	{
-		if (!node.IsTracked)
+		if (!node.IsLink)
 			Backend.AddNode(node);
 		return true;
 	}
@@ -434,7 +434,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// <summary>
 		/// Only tracked nodes of this source count as links.
 		/// </summary>
-		internal bool IsLinkNode() => owner.IsRootNode(target) ? target.IsTracked : false;
+		internal bool IsLinkNode() => owner.IsRootNode(target) ? target.IsLink : false;
 	}
 
 	private sealed class CreatePathState
@@ -463,7 +463,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 		internal void Remove() => owner.DeleteNode(node);
 
-		internal bool IsRemovable() => owner.IsRootNode(node) ? node.IsTracked : false;
+		internal bool IsRemovable() => owner.IsRootNode(node) ? node.IsLink : false;
 	}
 
 	private sealed class CanAdoptState

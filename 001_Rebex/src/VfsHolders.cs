@@ -923,7 +923,7 @@ class DisposableNode : IDisposable
     {
         this.source = source;
         this.isActive = isActive;
-        options = source.Times;
+        options = source.Timestamps;
         payload = source.Attributes;
         // Key is the full path without a trailing slash. For example, "/a/b/" and "/a/b" give the
         // same key.
