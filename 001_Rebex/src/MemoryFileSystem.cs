@@ -240,7 +240,7 @@ internal class MemoryFileSystem : ObservableSource
 		}
 		else
 		{
-			Stream stream = content.ContentStream;
+			Stream stream = content.GetStream();
 			stream.Position = 0;
 			item.Content = stream;
 		}
@@ -428,7 +428,7 @@ internal class MemoryFileSystem : ObservableSource
 
 	private bool NeedsCopy(FileContent content, DisposableNode item)
 	{
-		if (item.HasContent) return !object.ReferenceEquals(item.Content, content.ContentStream);
+		if (item.HasContent) return !object.ReferenceEquals(item.Content, content.GetStream());
 
 		return true;
 	}

@@ -90,7 +90,7 @@ internal abstract partial class ObservableSource
     /// </summary>
     private VfsNode FindNodeByPath(NodePath path)
     {
-        return options.SkipNodeTree ? null : Backend.Find(path);
+        return options.SkipNodeTree ? null : Backend.GetNode(path);
     }
     private bool IsPathFiltered(NodePath path)
     {
@@ -351,7 +351,7 @@ internal abstract partial class ObservableSource
         // the node tree is in use. For example, asking for File alone never returns them.
         if (!options.SkipNodeTree && HasRecursiveFlag(kind))
         {
-            children = children.Concat(Backend.GetAttachedNodes(node));
+            children = children.Concat(Backend.GetChildren(node));
         }
 
         return children;
@@ -477,7 +477,7 @@ internal abstract partial class ObservableSource
             NotifyNodes(new[] { result });
         }
 
-        Backend.Relocate(node, oldPath, result);
+        Backend.ReplaceNode(node, oldPath, result);
 
         return result;
     }

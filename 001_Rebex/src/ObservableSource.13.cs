@@ -338,7 +338,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		{
 			NodeOperation.ThrowIfDisposed(owner);
 			var queue = owner.actionQueue;
-			var mainCtx = FspOperationContext.Enter();
+			var mainCtx = FspOperationContext.Begin();
 			try
 			{
 				var isRootOperation = FspOperationContext.Current.IsRootOperation;
@@ -481,7 +481,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// Paths absent from the registry are always detachable. Registered paths require an access
 		/// check.
 		/// </summary>
-		internal bool CanDetach(bool flag) => owner.registry.ContainsPath(node.Path) ? owner.CheckNodeAccess(node) : true;
+		internal bool CanDetach(bool flag) => owner.nodeRegistry.ContainsPath(node.Path) ? owner.CheckNodeAccess(node) : true;
 	}
 
 	private sealed partial class GetChildrenState<TNode> where TNode : class, VfsNode

@@ -63,7 +63,7 @@ internal class OriginalFileSystem : FileSystemBase
         try
         {
             VfsNode node;
-            using (FspOperationContext.Enter())
+            using (FspOperationContext.Begin())
             {
                 node = ((INodeQuery)Provider).ExtractNode(path);
             }
@@ -200,7 +200,7 @@ internal class OriginalFileSystem : FileSystemBase
         VfsNode node = null;
         try
         {
-            using (FspOperationContext.Enter())
+            using (FspOperationContext.Begin())
             {
                 node = ((INodeQuery)Provider).ExtractNode(path);
             }
@@ -390,7 +390,7 @@ internal class OriginalFileSystem : FileSystemBase
         var stream = Provider.Lookup(source, AccessOptions.Read).GetStream();
         try
         {
-            Provider.SetContent(fileNode, FileContent.CreateFrom(stream));
+            Provider.SetContent(fileNode, FileContent.FromStream(stream));
         }
         finally
         {
@@ -537,7 +537,7 @@ internal class OriginalFileSystem : FileSystemBase
     private OpenTarget OpenExisting(string path, FileOpenMode mode, FileAccessOptions access)
     {
         VfsNode node;
-        using (FspOperationContext.Enter())
+        using (FspOperationContext.Begin())
         {
             node = ((INodeQuery)Provider).ExtractNode(path);
         }

@@ -428,8 +428,8 @@ internal static class VfsProviderExtensions
 
         // Both operation contexts stay open for the whole walk, and all lookups and creations run
         // inside them. They close in reverse order, even when a step throws.
-        using (FspOperationContext.Enter())
-        using (FspOperationContext.EnterNested())
+        using (FspOperationContext.Begin())
+        using (FspOperationContext.CreateWithoutThrow())
         {
             // Walks from the top segment down, so each directory's parent already exists or was
             // just created. With "a/b/c", "a" is found or made first, then "b" under it, then "c".
