@@ -102,7 +102,7 @@ internal class MemoryFileSystem : ObservableSource
 	protected override VfsNode CreateExtendedNode(Attachment parent, DirectoryNode source)
 	{
 		VfsNode node = CreateItem(source);
-		FindItem(node, false).Content = PathHelpers.OpenStream(source.SourceNode.Path);
+		FindItem(node, false).Content = PathHelpers.OpenStream(source.ResolvedTarget.Path);
 		return node;
 	}
 

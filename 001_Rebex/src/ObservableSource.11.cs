@@ -80,8 +80,8 @@ internal abstract partial class ObservableSource: INodeContainer, IVfsProvider, 
 		PropertyStore properties = new PropertyStore();
 		
 		// When node.IsLink is false the link target is stored as null. When it is true, node must be
-		// a DirectoryNode, because a failed as cast would throw NullReferenceException on qol.
-		properties.Set(LinkTargetPropertyName, (!node.IsLink ? 0 : 1) != 0 ? (node as DirectoryNode).qol : null);
+		// a DirectoryNode, because a failed as cast would throw NullReferenceException on ResolvedTarget.
+		properties.Set(LinkTargetPropertyName, (!node.IsLink ? 0 : 1) != 0 ? (node as DirectoryNode).ResolvedTarget : null);
 		
 		return properties;
 	}

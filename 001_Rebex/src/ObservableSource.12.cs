@@ -408,7 +408,7 @@ internal abstract partial class ObservableSource
     {
         return IsSpecialNode(node)
             ? GetAccess(node, access)
-            : FileContent.FromStream(PathHelpers.OpenStream((node as DirectoryNode).LinkTarget.Path));
+            : FileContent.FromStream(PathHelpers.OpenStream((node as DirectoryNode).ResolvedTarget.Path));
     }
     private void RequireContentParameters(VfsNode node, AccessOptions contentParameters)
     {

@@ -149,7 +149,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// <summary>
 		/// Source is taken out of the tree before the target is checked, so a throw from the checks
 		/// below leaves it already removed. When Target.IsLink holds, the check and later dispatch use
-		/// the node from ytp() instead of Target itself.
+		/// the node from GetResolvedTarget() instead of Target itself.
 		/// </summary>
 		internal void ValidateTarget()
 		{
@@ -158,7 +158,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 			Link = Target;
 			if (Target.IsLink)
 			{
-				Link = (Target as DirectoryNode).ytp();
+				Link = (Target as DirectoryNode).GetResolvedTarget();
 			}
 			// Whichever node Link ends up as must have IsDirectory set, or an ArgumentException names
 			// "targetNode" as the bad argument.
