@@ -187,7 +187,7 @@ internal static class MountExtensions
         }
 
         PathAlias alias = new PathAlias(targetProvider.Root().Path, absolutePath);
-        wub resolver = new wub(targetProvider, alias);
+        AliasedNodeProvider resolver = new AliasedNodeProvider(targetProvider, alias);
         Attachment attachment = VfsProviderExtensions.ResolveDirectory(vfsProvider, absolutePath);
 
         PropertyStore properties = new PropertyStore();
