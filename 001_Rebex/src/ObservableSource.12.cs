@@ -41,7 +41,7 @@ internal abstract partial class ObservableSource
     {
         if (!disposing) return;
         NotifyRootChanged();
-        dispatcher.Dispose();
+        actionQueue.Dispose();
     }
     protected virtual void OnNodeRemoved(ActivatableHolder<VfsNode> args)
     {
@@ -119,7 +119,7 @@ internal abstract partial class ObservableSource
             .Aggregate(
                 new NodeLookupResult(Root(), false),
                 CreateSegmentAccumulator(),
-                lookup => lookup.Target);
+                lookup => lookup.Node);
     }
     /// <summary>
     /// A non-hosted owner always counts as interactive. A hosted one follows Options.Interactive.
@@ -143,7 +143,7 @@ internal abstract partial class ObservableSource
     {
         if (!disposed)
         {
-            dispatcher.Post(ProcessDeferredWork);
+            actionQueue.Enqueue(ProcessDeferredWork);
             return;
         }
 
@@ -179,7 +179,7 @@ internal abstract partial class ObservableSource
             // The flag is cleared and the work re-queued on failure, so a later pass retries the
             // whole setup. The original exception is kept as the inner exception.
             cacheEnabled = false;
-            dispatcher.Post(ProcessDeferredWork);
+            actionQueue.Enqueue(ProcessDeferredWork);
             throw new FileSystemException(RootInitError, ex);
         }
     }
@@ -213,7 +213,7 @@ internal abstract partial class ObservableSource
             .Aggregate(
                 new NodeLookupResult(Root(), false),
                 CreateSegmentAccumulator(),
-                lookup => lookup.Target != null && Child(lookup.Target, name) != null);
+                lookup => lookup.Node != null && Child(lookup.Node, name) != null);
     }
     private Func<NodeLookupResult, string, NodeLookupResult> CreateSegmentAccumulator()
     {
@@ -221,17 +221,17 @@ internal abstract partial class ObservableSource
     }
     /// <summary>
     /// Inside an operation context the action is invoked directly through the dispatcher. Otherwise
-    /// it is run through dispatcher.Run with false.
+    /// it is run through actionQueue.InvokeGuarded with false.
     /// </summary>
     private void RunInFileSystemContext(Action action)
     {
         if (FspOperationContext.RunningInContext)
         {
-            dispatcher.Invoke(action);
+            actionQueue.InvokeGuarded(action);
             return;
         }
 
-        dispatcher.Run(action, false);
+        actionQueue.InvokeGuarded(action, false);
     }
     /// <summary>
     /// The owner is set only when it is non-null and the node can take change notifications. Other
