@@ -12,7 +12,7 @@ internal class FlagStateNode : TrackedEventArgs
     internal FlagStateNode(Tuple<VfsNode, bool> original)
     {
         this.original = original;
-        lookup = original.Item1.Path.gbp();
+        lookup = original.Item1.Path.GetInfo();
         flag = original.Item2;
     }
 

@@ -19,7 +19,7 @@ internal class PairedLinkNode : TrackedEventArgs
         ResolvedNode = VfsNodeExtensions.GetCachedFor<VfsNode2>(original.Item1);
         // If the original path is null, LinkPath starts as null. CreateSnapshot would then fail on
         // it until LinkPath is set.
-        m_LinkPath = original.Item2?.gbp();
+        m_LinkPath = original.Item2?.GetInfo();
     }
 
     /// <summary>

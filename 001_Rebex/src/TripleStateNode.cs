@@ -13,7 +13,7 @@ internal class TripleStateNode : TrackedEventArgs
         if (original == null) throw new ArgumentNullException(nameof(original));
         this.original = original;
         // The lookup path is computed once at construction and is not refreshed if Value changes.
-        lookup = original.Item1.gbp();
+        lookup = original.Item1.GetInfo();
         Second = VfsNodeExtensions.GetCachedFor<VfsNode2>(original.Item2);
         // Value starts out null whatever Item2 held, so a snapshot taken before any assignment
         // stores a null middle node.
