@@ -94,7 +94,7 @@ internal class LinkFileSystem : ObservableSource
         if (Options.Mode == MountMode.ReadWrite)
             return flags;
 
-        return flags.WithWritable(false);
+        return flags.WithValue(false);
     }
 
     protected override FileTimes ReadInfo(VfsNode node)

@@ -142,7 +142,7 @@ internal static class MountExtensions
         // path. For example, "/a/b" becomes "a/b".
         NodePath absolutePath = NodePath.Create(vfsProvider.Description, new[] { PathHelpers.TrimLeadingSlash(link.FullPath) });
 
-        if (!providerInfo.cvg)
+        if (!providerInfo.Flag)
         {
             throw new FileSystemException(FormatExn_LinkNotSupported);
         }
@@ -180,7 +180,7 @@ internal static class MountExtensions
 
         // If the resolved target is not an INodeContainer, the as-cast yields null. The uyg() call
         // below then throws NullReferenceException.
-        INodeContainer targetProvider = target.ResolveTarget().tva() as INodeContainer;
+        INodeContainer targetProvider = target.ResolveTarget().CreateWrapper() as INodeContainer;
         if (wrapTarget)
         {
             targetProvider = VfsProviderExtensions.WrapProviderLayer4(targetProvider);
@@ -298,7 +298,7 @@ internal static class MountExtensions
 
         INodeContainer vfsProvider = fileSystem.ihe;
 
-        if (!vfsProvider.Children.cvg)
+        if (!vfsProvider.Children.Flag)
         {
             throw new FileSystemException(FormatExn_LinkNotSupported);
         }
@@ -528,7 +528,7 @@ internal static class MountExtensions
                 ExtendedNode lockObj = node as ExtendedNode;
                 if (lockObj != null)
                 {
-                    lockObj.uso.uwu<bool>(
+                    lockObj.CacheStore.WriteExtendedProperty<bool>(
                         node,
                         "___Rebex.MountContext",
                         mounting);

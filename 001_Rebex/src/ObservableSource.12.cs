@@ -301,7 +301,7 @@ internal abstract partial class ObservableSource
     {
         return IsSpecialNode(node)
             ? ReadAttributes(node)
-            : CastToExtended(node).Properties.ReadExtendedProperty<NodeAttributes>(node, "___Rebex.Vfs_Attributes___");
+            : CastToExtended(node).CacheStore.ReadExtendedProperty<NodeAttributes>(node, "___Rebex.Vfs_Attributes___");
     }
     private static ExtendedNode CastToExtended(VfsNode node)
     {
@@ -317,7 +317,7 @@ internal abstract partial class ObservableSource
     {
         return IsSpecialNode(node)
             ? ReadInfo(node)
-            : CastToExtended(node).Properties.ReadExtendedProperty<FileTimes>(node, "___Rebex.Vfs____DateTimeInfo");
+            : CastToExtended(node).CacheStore.ReadExtendedProperty<FileTimes>(node, "___Rebex.Vfs____DateTimeInfo");
     }
     private void DeleteNode(VfsNode nodeToDelete)
     {
@@ -421,7 +421,7 @@ internal abstract partial class ObservableSource
     }
     private void DetachAllChildren()
     {
-        Root().FindChildren(RemoveFromBackend);
+        Root().AllDescendantsMatch(RemoveFromBackend);
     }
     /// <summary>
     /// Detached nodes are recognised only by this provider description string.
