@@ -65,7 +65,7 @@ internal static class FileOperations
 
         var content = node.OpenContent(AccessOptions.ReadWrite);
 
-        return StreamWrapper.Wrap(content.GetStream(), node, content);
+        return StreamWrapper.WrapNodeStream(content.GetStream(), node, content);
     }
 
     /// <summary>
@@ -260,7 +260,7 @@ internal static class FileOperations
                 break;
         }
 
-        return StreamWrapper.Wrap(stream, node, content);
+        return StreamWrapper.WrapNodeStream(stream, node, content);
     }
 
     /// <summary>
@@ -516,7 +516,7 @@ internal static class FileOperations
             stream.Seek(0, SeekOrigin.End);
         }
 
-        return new StreamWriter(StreamWrapper.Wrap(stream, node, content));
+        return new StreamWriter(StreamWrapper.WrapNodeStream(stream, node, content));
     }
 
     private static byte[] ReadToEnd(Stream stream)
