@@ -250,8 +250,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
     private int Transform(ref NativeBuffer input, ref NativeBuffer output)
     {
         EnsureCipher();
-        // qym turns a failing native status into an exception, so result is only read on success.
-        BCryptNative.qym(
+        // CheckStatus turns a failing native status into an exception, so result is only read on success.
+        BCryptNative.CheckStatus(
             TransformDelegate(
                 KeyHandle,
                 input.cwp(), input.mbv,

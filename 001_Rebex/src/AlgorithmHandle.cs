@@ -14,10 +14,10 @@ internal sealed class AlgorithmHandle : IDisposable
     public AlgorithmHandle(CngAlgorithm algorithm, uint flags)
     {
         _algorithm = algorithm;
-        // qym throws if opening the provider fails, so SetCurveName never runs on an unopened
+        // CheckStatus throws if opening the provider fails, so SetCurveName never runs on an unopened
         // handle.
-        BCryptNative.qym(
-        BCryptNative.qxn(out _handle, algorithm.AlgorithmName, null, flags));
+        BCryptNative.CheckStatus(
+        BCryptNative.BCryptOpenAlgorithmProvider(out _handle, algorithm.AlgorithmName, null, flags));
         SetCurveName();
         _disposed = false;
     }
@@ -40,8 +40,8 @@ internal sealed class AlgorithmHandle : IDisposable
         if (_algorithm.HasProvider())
         {
             var curveNameBuffer = Encoding.Unicode.GetBytes(_algorithm.NullTerminatedProvider);
-            BCryptNative.qym(
-            BCryptNative.qyg(_handle, "ECCCurveName", curveNameBuffer, curveNameBuffer.Length, 0));
+            BCryptNative.CheckStatus(
+            BCryptNative.SetProperty(_handle, "ECCCurveName", curveNameBuffer, curveNameBuffer.Length, 0));
         }
     }
 

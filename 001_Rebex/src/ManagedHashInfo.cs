@@ -191,7 +191,7 @@ internal sealed class ManagedHashInfo : IDisposable
 
     private void CreateNativeStructs()
     {
-        this.algorithmIdBuffer = new BCryptNative.BCryptNativeHandle(NativeStringAllocator.Allocate(this.HashAlgorithm.ToString()));
+        this.algorithmIdBuffer = new BCryptNative.BCryptNativeHandle(NativeStringHelper.ToUnmanagedString(this.HashAlgorithm.ToString()));
     }
 
 

@@ -163,6 +163,6 @@ internal class ManagedKeyInfo : IDisposable
 
     private void CreateNativeStructs()
     {
-        this.algorithmNameBuffer = new BCryptNative.BCryptNativeHandle(NativeStringAllocator.Allocate(this.SignatureHashAlgorithm.ToString()));
+        this.algorithmNameBuffer = new BCryptNative.BCryptNativeHandle(NativeStringHelper.ToUnmanagedString(this.SignatureHashAlgorithm.ToString()));
     }
 }

@@ -159,6 +159,6 @@ internal class ManagedSignatureInfo : IDisposable
 
     private void CreateNativeStructs()
     {
-        this.algorithmIdBuffer = new BCryptNative.BCryptNativeHandle(NativeStringAllocator.Allocate(this.SignatureHashAlgorithm.ToString()));
+        this.algorithmIdBuffer = new BCryptNative.BCryptNativeHandle(NativeStringHelper.ToUnmanagedString(this.SignatureHashAlgorithm.ToString()));
     }
 }

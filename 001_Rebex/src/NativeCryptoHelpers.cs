@@ -39,7 +39,7 @@ internal static class NativeCryptoHelpers
 		// is little-endian on Windows.
 		ulongBuffer = new byte[4];
 		requiredValueSize = 0;
-		BCryptNative.ThrowOnError(BCryptNative.BCryptGetProperty(objHandle, propertyName, ulongBuffer, ulongBuffer.Length, ref requiredValueSize, 0));
+		BCryptNative.CheckStatus(BCryptNative.BCryptGetProperty(objHandle, propertyName, ulongBuffer, ulongBuffer.Length, ref requiredValueSize, 0));
 		return BitConverter.ToInt32(ulongBuffer, 0);
 	}
 
@@ -116,7 +116,7 @@ internal static class NativeCryptoHelpers
 		{
 			int requiredValueSize = 0;
 
-			BCryptNative.ThrowOnError(BCryptNative.BCryptGetPropertyPointer(algHandle, propertyName, buffer.DangerousGetHandle(), bufferSize, ref requiredValueSize, 0));
+			BCryptNative.CheckStatus(BCryptNative.BCryptGetPropertyPointer(algHandle, propertyName, buffer.DangerousGetHandle(), bufferSize, ref requiredValueSize, 0));
 			return (T)Marshal.PtrToStructure(buffer.DangerousGetHandle(), typeof(T));
 		}
 	}

@@ -41,24 +41,24 @@ internal class NativeHashComputer : IDisposable
 			try
 			{
 				BCryptNative.NativeKeyHandle hashHandle;
-				BCryptNative.ThrowOnError(BCryptNative.BCryptCreateHash(algHandle, out hashHandle, hashObject, hashObjectLength, null, 0, 0u));
+				BCryptNative.CheckStatus(BCryptNative.BCryptCreateHash(algHandle, out hashHandle, hashObject, hashObjectLength, null, 0, 0u));
 				try
 				{
 					int resultLength;
 					int hashValueLength;
 
 					// compute the hash according to inputData
-					BCryptNative.ThrowOnError(BCryptNative.BCryptHashData(hashHandle, inputData, inputData.Length, 0u));
+					BCryptNative.CheckStatus(BCryptNative.BCryptHashData(hashHandle, inputData, inputData.Length, 0u));
 
 					// read the "HashDigestLength" property
 					propertyBuffer = new byte[4];
 					resultLength = 0;
 					// The digest length is read from the hash handle, so the output buffer fits
 					// whatever algorithm was passed in, for example 32 bytes for SHA-256.
-					BCryptNative.ThrowOnError(BCryptNative.BCryptGetProperty(hashHandle, "HashDigestLength", propertyBuffer, propertyBuffer.Length, ref resultLength, 0));
+					BCryptNative.CheckStatus(BCryptNative.BCryptGetProperty(hashHandle, "HashDigestLength", propertyBuffer, propertyBuffer.Length, ref resultLength, 0));
 					hashValueLength = BitConverter.ToInt32(propertyBuffer, 0);
 					hashValue = new byte[hashValueLength];
-					BCryptNative.ThrowOnError(BCryptNative.BCryptFinishHash(hashHandle, hashValue, hashValueLength, 0u));
+					BCryptNative.CheckStatus(BCryptNative.BCryptFinishHash(hashHandle, hashValue, hashValueLength, 0u));
 				}
 				finally
 				{

@@ -189,7 +189,7 @@ internal class NativeKeyDerivation : KeyDerivationBase
 
 	private static void ExecutKDFOperationWithThrow(uint status)
 	{
-		BCryptNative.ThrowOnError(status);
+		BCryptNative.CheckStatus(status);
 	}
 
 	/// <summary>

@@ -9,10 +9,10 @@ using Microsoft.Win32.SafeHandles;
 /// CNG (bcrypt) interop: algorithm and property names, native calls and handle types.
 /// </summary>
 [SuppressUnmanagedCodeSecurity]
-internal partial class BCryptInterop
+internal partial class BCryptNative
 {
     /// <summary>
-    /// ThrowOnNtStatusError throws exactly this text for the authentication tag status, so callers
+    /// CheckStatus throws exactly this text for the authentication tag status, so callers
     /// matching on it depend on this wording.
     /// </summary>
     public const string AuthTagMismatchMessage = "Authentication tag check failed.";
@@ -110,8 +110,8 @@ internal partial class BCryptInterop
 
     public const string DhParametersProperty = "DHParameters";
 
-    public static string KeyLengthsProperty = "KeyLengths";
-    public static string ObjectLengthProperty = "ObjectLength";
+    public static string KeyLengths = "KeyLengths";
+    public static string ObjectLength = "ObjectLength";
 
     /// <summary>
     /// Takes a raw IntPtr because it is called from inside ReleaseHandle, where the safe handle
@@ -125,7 +125,7 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptOpenAlgorithmProvider", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptOpenAlgorithmProvider(
-        out SafeAlgorithmHandle phAlgorithm,
+        out IBCryptHandle phAlgorithm,
         string pszAlgId,
         string pszImplementation,
         uint dwFlags);
@@ -139,7 +139,7 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptFinalizeKeyPair", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptFinalizeKeyPair(
-        SafeKeyHandle hKey,
+        BCryptKeyHandle hKey,
         uint dwFlags);
 
     /// <summary>
@@ -148,8 +148,8 @@ internal partial class BCryptInterop
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptExportKey", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptExportKey(
-        SafeKeyHandle hKey,
-        SafeKeyHandle hExportKey,
+        BCryptKeyHandle hKey,
+        BCryptKeyHandle hExportKey,
         [MarshalAs(UnmanagedType.LPWStr)] string pszBlobType,
         [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pbOutput,
         uint cbOutput,
@@ -158,10 +158,10 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptImportKey", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptImportKey(
-        SafeAlgorithmHandle hAlgorithm,
-        SafeKeyHandle hImportKey,
+        IBCryptHandle hAlgorithm,
+        BCryptKeyHandle hImportKey,
         [MarshalAs(UnmanagedType.LPWStr)] string pszBlobType,
-        out SafeKeyHandle phKey,
+        out BCryptKeyHandle phKey,
         byte[] pbInput,
         int cbInput,
         byte[] pbKeyData,
@@ -170,10 +170,10 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptImportKeyPair", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptImportKeyPair(
-        SafeAlgorithmHandle hAlgorithm,
-        SafeKeyHandle hImportKey,
+        IBCryptHandle hAlgorithm,
+        BCryptKeyHandle hImportKey,
         [MarshalAs(UnmanagedType.LPWStr)] string pszBlobType,
-        out SafeKeyHandle phKey,
+        out BCryptKeyHandle phKey,
         byte[] pbInput,
         int cbInput,
         uint dwFlags);
@@ -182,9 +182,9 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptSecretAgreement", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptSecretAgreement(
-        SafeKeyHandle hPrivKey,
-        SafeKeyHandle hPubKey,
-        out SafeSecretHandle phAgreedSecret,
+        BCryptKeyHandle hPrivKey,
+        BCryptKeyHandle hPubKey,
+        out NativeResultHandle phAgreedSecret,
         uint dwFlags);
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptDestroySecret", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -193,7 +193,7 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptDeriveKey", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptDeriveKey(
-        SafeSecretHandle hSharedSecret,
+        NativeResultHandle hSharedSecret,
         string pwszKDF,
         [In] ref DeriveParams pParameterList,
         [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pbDerivedKey,
@@ -203,8 +203,8 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptGenerateKeyPair", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptGenerateKeyPair(
-        SafeAlgorithmHandle hAlgorithm,
-        out SafeKeyHandle phKey,
+        IBCryptHandle hAlgorithm,
+        out BCryptKeyHandle phKey,
         int dwLength,
         uint dwFlags);
 
@@ -214,9 +214,9 @@ internal partial class BCryptInterop
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptCreateHash", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptCreateHash(
-        SafeAlgorithmHandle hAlgorithm,
-        out SafeHashHandle phHash,
-        SafeBufferHandle pbHashObject,
+        IBCryptHandle hAlgorithm,
+        out NativeKeyHandle phHash,
+        BCryptNativeHandle pbHashObject,
         int dwHashObjectLength,
         byte[] pbSecret,
         int cbSecret,
@@ -224,16 +224,16 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptHashData", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptHashData(
-        SafeHashHandle hHash,
+        NativeKeyHandle hHash,
         byte[] pbInput,
         int cbInput,
         uint dwFlags);
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptDuplicateHash", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptDuplicateHash(
-        SafeHashHandle hHash,
-        SafeHashHandle phNewHash,
-        SafeBufferHandle pbHashObject,
+        NativeKeyHandle hHash,
+        NativeKeyHandle phNewHash,
+        BCryptNativeHandle pbHashObject,
         int cbHashObject,
         uint dwFlags);
 
@@ -242,7 +242,7 @@ internal partial class BCryptInterop
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptFinishHash", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptFinishHash(
-        SafeHashHandle hHash,
+        NativeKeyHandle hHash,
         [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] pbOutput,
         int cbOutput,
         uint dwFlags);
@@ -251,7 +251,7 @@ internal partial class BCryptInterop
     /// Same native entry as BCryptGetPropertyPointer; this overload reads into a managed array.
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptGetProperty", SetLastError = true, CharSet = CharSet.Unicode)]
-    internal static extern uint BCryptGetPropertyBytes(
+    internal static extern uint BCryptGetProperty(
         SafeHandle hObject,
         string pszProperty,
         [MarshalAs(UnmanagedType.LPArray)] byte[] pbOutput,
@@ -260,7 +260,7 @@ internal partial class BCryptInterop
         int dwFlags);
 
     /// <summary>
-    /// Same native entry as BCryptGetPropertyBytes; this overload writes to caller-owned unmanaged
+    /// Same native entry as BCryptGetProperty; this overload writes to caller-owned unmanaged
     /// memory.
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptGetProperty", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -278,7 +278,7 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptSignHash", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptSignHash(
-        SafeKeyHandle hKey,
+        BCryptKeyHandle hKey,
         IntPtr pPaddingInfo,
         byte[] pbInput,
         int cbInput,
@@ -289,7 +289,7 @@ internal partial class BCryptInterop
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptVerifySignature", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptVerifySignature(
-        SafeKeyHandle hKey,
+        BCryptKeyHandle hKey,
         IntPtr pPaddingInfo,
         byte[] pbHash,
         int cbHash,
@@ -301,8 +301,8 @@ internal partial class BCryptInterop
     /// Used, for example, to set ChainingModeProperty to ChainingModeGcmValue; the value is passed
     /// as raw bytes.
     /// </summary>
-    [DllImport("Bcrypt.dll", EntryPoint = "BCryptSetProperty", SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern uint BCryptSetProperty(
+    [DllImport("Bcrypt.dll", EntryPoint = "SetProperty", SetLastError = true, CharSet = CharSet.Unicode)]
+    public static extern uint SetProperty(
         SafeBCryptHandle hObject,
         string pszProperty,
         byte[] pbInput,
@@ -310,15 +310,15 @@ internal partial class BCryptInterop
         uint dwFlags);
 
     /// <summary>
-    /// Array overload of BCryptDecrypt; BCryptDecryptPointer is the unmanaged-memory variant. For
+    /// Array overload of BCryptDecrypt; Decrypt is the unmanaged-memory variant. For
     /// authenticated modes, pPaddingInfo points at a KeyBlobLayout.
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptDecrypt", SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern uint BCryptDecryptBuffer(
-        SafeKeyHandle hKey,
+    public static extern uint BCryptDecrypt(
+        BCryptKeyHandle hKey,
         byte[] pbInput,
         int cbInput,
-        [In] SafeBufferHandle pPaddingInfo,
+        [In] BCryptNativeHandle pPaddingInfo,
         byte[] pbIV,
         int cbIV,
         [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7)] byte[] pbOutput,
@@ -327,11 +327,11 @@ internal partial class BCryptInterop
         uint dwFlags);
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptDecrypt", SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern uint BCryptDecryptPointer(
-        SafeKeyHandle hKey,
+    public static extern uint Decrypt(
+        BCryptKeyHandle hKey,
         IntPtr pbInput,
         int cbInput,
-        [In] SafeBufferHandle pPaddingInfo,
+        [In] BCryptNativeHandle pPaddingInfo,
         byte[] pbIV,
         int cbIV,
         [Out] IntPtr pbOutput,
@@ -340,15 +340,15 @@ internal partial class BCryptInterop
         uint dwFlags);
 
     /// <summary>
-    /// Array overload of BCryptEncrypt; BCryptEncryptPointer takes unmanaged pointers for input and
+    /// Array overload of BCryptEncrypt; Encrypt takes unmanaged pointers for input and
     /// output.
     /// </summary>
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptEncrypt", SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern uint BCryptEncryptBuffer(
-        SafeKeyHandle hKey,
+    public static extern uint BCryptEncrypt(
+        BCryptKeyHandle hKey,
         byte[] pbInput,
         int cbInput,
-        [In] SafeBufferHandle pPaddingInfo,
+        [In] BCryptNativeHandle pPaddingInfo,
         byte[] pbIV,
         int cbIV,
         [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7)] byte[] pbOutput,
@@ -357,11 +357,11 @@ internal partial class BCryptInterop
         uint dwFlags);
 
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptEncrypt", SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern uint BCryptEncryptPointer(
-        SafeKeyHandle hKey,
+    public static extern uint Encrypt(
+        BCryptKeyHandle hKey,
         IntPtr pbInput,
         int cbInput,
-        [In] SafeBufferHandle pPaddingInfo,
+        [In] BCryptNativeHandle pPaddingInfo,
         byte[] pbIV,
         int cbIV,
         [Out] IntPtr pbOutput,
@@ -369,11 +369,11 @@ internal partial class BCryptInterop
         out int pcbResult,
         uint dwFlags);
 
-    [DllImport("Bcrypt.dll", EntryPoint = "BCryptGenerateSymmetricKey", SetLastError = true, CharSet = CharSet.Unicode)]
-    public static extern uint BCryptGenerateSymmetricKey(
-        SafeAlgorithmHandle hAlgorithm,
-        out SafeKeyHandle phKey,
-        SafeBufferHandle pbKeyObject,
+    [DllImport("Bcrypt.dll", EntryPoint = "GenerateSymmetricKey", SetLastError = true, CharSet = CharSet.Unicode)]
+    public static extern uint GenerateSymmetricKey(
+        IBCryptHandle hAlgorithm,
+        out BCryptKeyHandle phKey,
+        BCryptNativeHandle pbKeyObject,
         int cbKeyObject,
         byte[] pbSecret,
         int cbSecret,
@@ -384,7 +384,7 @@ internal partial class BCryptInterop
     /// digits wide, so 0xC0000225 becomes "CNG error (0xC0000225).", which CngFeatureProbe finds by
     /// substring.
     /// </summary>
-    public static void ThrowOnNtStatusError(uint result)
+    public static void CheckStatus(uint result)
     {
         if (result == 0)
             return;
@@ -415,7 +415,7 @@ internal partial class BCryptInterop
         }
 
         /// <summary>
-        /// Only zero counts as invalid here; SafeBufferHandle also rejects -1.
+        /// Only zero counts as invalid here; BCryptNativeHandle also rejects -1.
         /// </summary>
         public override bool IsInvalid
         {
@@ -428,7 +428,7 @@ internal partial class BCryptInterop
     /// Safe handle for algorithm providers.
     /// </summary>
     [SecurityCritical]
-    public sealed class SafeAlgorithmHandle : SafeBCryptHandle
+    public sealed class IBCryptHandle : SafeBCryptHandle
     {
         /// <summary>
         /// Returns false when the close call reports a nonzero status, so the runtime sees the
@@ -444,7 +444,7 @@ internal partial class BCryptInterop
     /// Safe handle for keys.
     /// </summary>
     [SecurityCritical]
-    public sealed partial class SafeKeyHandle : SafeBCryptHandle
+    public sealed partial class BCryptKeyHandle : SafeBCryptHandle
     {
         /// <summary>
         /// Unmanaged memory the key object lives in. It is freed with FreeHGlobal when the key is
@@ -452,7 +452,7 @@ internal partial class BCryptInterop
         /// </summary>
         private IntPtr keyObject;
 
-        public SafeKeyHandle()
+        public BCryptKeyHandle()
         {
             keyObject = IntPtr.Zero;
         }
@@ -461,7 +461,7 @@ internal partial class BCryptInterop
         /// Takes ownership of the buffer's memory. The handle is then marked invalid so its own
         /// ReleaseHandle never frees the same block a second time.
         /// </summary>
-        public void SetKeyObject(SafeBufferHandle keyObject)
+        public void SetKeyObject(BCryptNativeHandle keyObject)
         {
             if (keyObject == null)
                 throw new ArgumentNullException(nameof(keyObject));
@@ -486,13 +486,19 @@ internal partial class BCryptInterop
             }
             return success;
         }
+
+        /// <summary>
+        /// A handle that got no key object through SetKeyObject (generated or imported key pairs,
+        /// handles taken over from another key) has no buffer of its own to free.
+        /// </summary>
+        private bool IsDerivedHandle() => keyObject == IntPtr.Zero;
     }
 
     /// <summary>
     /// Safe handle for secret material.
     /// </summary>
     [SecurityCritical]
-    public sealed class SafeSecretHandle : SafeBCryptHandle
+    public sealed class NativeResultHandle : SafeBCryptHandle
     {
         [SuppressUnmanagedCodeSecurity]
         [SecurityCritical]
@@ -504,13 +510,13 @@ internal partial class BCryptInterop
     /// Safe handle for data buffers.
     /// </summary>
     [SecurityCritical]
-    public sealed class SafeBufferHandle : SafeHandleZeroOrMinusOneIsInvalid
+    public sealed class BCryptNativeHandle : SafeHandleZeroOrMinusOneIsInvalid
     {
         /// <summary>
         /// Owns the pointer by default and frees it with FreeHGlobal, so the memory must come from
         /// AllocHGlobal.
         /// </summary>
-        public SafeBufferHandle(IntPtr ptr)
+        public BCryptNativeHandle(IntPtr ptr)
             : base(true)
         {
             SetHandle(ptr);
@@ -520,7 +526,7 @@ internal partial class BCryptInterop
         /// Pass ownsHandle false for memory that something else frees; ReleaseHandle is then not
         /// called.
         /// </summary>
-        public SafeBufferHandle(IntPtr ptr, bool ownsHandle)
+        public BCryptNativeHandle(IntPtr ptr, bool ownsHandle)
             : base(ownsHandle)
         {
             SetHandle(ptr);
@@ -540,7 +546,7 @@ internal partial class BCryptInterop
     /// Safe handle for hash sessions.
     /// </summary>
     [SecurityCritical]
-    public sealed class SafeHashHandle : SafeBCryptHandle
+    public sealed class NativeKeyHandle : SafeBCryptHandle
     {
         [SecurityCritical]
         [SuppressUnmanagedCodeSecurity]
@@ -548,16 +554,16 @@ internal partial class BCryptInterop
         protected override bool ReleaseHandle() => BCryptDestroyHash(handle) == 0;
     }
 
-    public enum StatusCodeKind
+    public enum NativeAttributeKind
     {
-        Code0 = 0,
-        Code1 = 1,
-        Code2 = 2,
-        Code3 = 3,
-        Code4 = 4,
-        Code5 = 5,
+        HashAlgorithm = 0,
+        SecretPrepend = 1,
+        SecretAppend = 2,
+        HmacKey = 3,
+        TlsPrfLabel = 4,
+        TlsPrfSeed = 5,
         Code6 = 6,
-        Code7 = 7,
+        TlsPrfProtocol = 7,
         Code8 = 8,
         Code9 = 9,
         Code10 = 10,
@@ -582,11 +588,11 @@ internal partial class BCryptInterop
         Value65279 = 65279,
     }
 
-    public delegate uint DecryptCallback(
-        SafeKeyHandle hKey,
+    public delegate uint EncryptionFunction(
+        BCryptKeyHandle hKey,
         byte[] pbInput,
         int cbInput,
-        [In] SafeBufferHandle pPaddingInfo,
+        [In] BCryptNativeHandle pPaddingInfo,
         byte[] pbIV,
         int cbIV,
         [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7)] byte[] pbOutput,
@@ -594,11 +600,11 @@ internal partial class BCryptInterop
         out int pcbResult,
         uint dwFlags);
 
-    public delegate uint EncryptCallback(
-        SafeKeyHandle hKey,
+    public delegate uint BCryptTransformDelegate(
+        BCryptKeyHandle hKey,
         IntPtr pbInput,
         int cbInput,
-        [In] SafeBufferHandle pPaddingInfo,
+        [In] BCryptNativeHandle pPaddingInfo,
         byte[] pbIV,
         int cbIV,
         [Out] IntPtr pbOutput,
@@ -628,24 +634,24 @@ internal partial class BCryptInterop
         }
     }
 
-    public struct KeyHeaderPair
+    public struct DhPublicKeyBlobHeader
     {
         public uint Magic;
         public int Length;
     }
 
-    public struct BufferDescriptor
+    public struct DhKeyBlobHeader
     {
         public int Size;
         public uint Type;
         public int Count;
     }
 
-    public enum ChainingModeKind
+    public enum DsaHashAlgorithm
     {
-        Mode0 = 0,
-        Mode1 = 1,
-        Mode2 = 2,
+        Sha1 = 0,
+        Sha256 = 1,
+        Sha512 = 2,
     }
 
     public enum ToggleFlag
@@ -664,26 +670,26 @@ internal partial class BCryptInterop
     public struct KeyGenParams
     {
         public int Length;
-        public StatusCodeKind Type;
+        public NativeAttributeKind Type;
         public IntPtr Buffer;
     }
 
-    public struct KeyDataInfo
+    public struct NativeHashInfo
     {
-        public IntPtr Data;
-        public IntPtr Context;
-        public int Length;
+        public IntPtr hashAlgorithm;
+        public IntPtr secretKey;
+        public int secretKeyLength;
     }
 
-    public struct HandleHolder
+    public struct NativeSignatureInfo
     {
-        internal IntPtr Handle;
+        internal IntPtr pszAlgId;
     }
 
-    public struct PointerSize
+    public struct NativeKeyInfo
     {
-        public IntPtr Pointer;
-        public int Size;
+        public IntPtr pszAlgId;
+        public int keySize;
     }
 
     /// <summary>
@@ -712,21 +718,21 @@ internal partial class BCryptInterop
         public int dwFlags;
     }
 
-    public struct TripleCounter
+    public struct AuthTagLengths
     {
         public int MinimumLength;
         public int MaximumLength;
         public int Increment;
     }
 
-    public struct TripleOffsets
+    public struct NativeKeySizes
     {
-        public int cbMinimum;
-        public int cbMaximum;
-        public int cbIncrement;
+        public int MinLength;
+        public int MaxLength;
+        public int Increment;
     }
 
-    public struct SixIntRecord
+    public struct BCryptRsaKeyBlobHeader
     {
         public int Value1;
         public int Value2;
@@ -736,7 +742,7 @@ internal partial class BCryptInterop
         public int Value6;
     }
 
-    public struct DigestPair
+    public struct DsaKeyBlobHeader
     {
         public int Magic;
         public int KeyLength;
@@ -751,11 +757,11 @@ internal partial class BCryptInterop
         public byte[] Q;
     }
 
-    public struct DsaKeyHeader
+    public struct DsaV2KeyBlobHeader
     {
         public int Magic;
         public int KeyLength;
-        public ChainingModeKind Mode;
+        public DsaHashAlgorithm Mode;
         public ToggleFlag Flag;
         public int SeedLength;
         public int GroupSize;
