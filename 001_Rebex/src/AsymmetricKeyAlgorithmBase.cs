@@ -615,7 +615,7 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 				byte[] publicKey = second.ExportPublicKey().Encode();
 				using (KeyDerivationBase derivation = first.CreateTransform(publicKey))
 				{
-					var parameters = new KeyDerivationParameters { KdfName = "TRUNCATE" };
+					var parameters = new KeyDerivationParameters { MacAlgorithm = "TRUNCATE" };
 					derivation.DeriveKey(parameters);
 					return true;
 				}
@@ -636,7 +636,7 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 
 		using (KeyDerivationBase derivation = DeriveSharedKey(otherRawPublicKey))
 		{
-			var parameters = new KeyDerivationParameters { KdfName = "TRUNCATE" };
+			var parameters = new KeyDerivationParameters { MacAlgorithm = "TRUNCATE" };
 			byte[] secret = derivation.DeriveKey(parameters);
 			// The derived secret's byte order is reversed before it is returned. Callers receive
 			// the reversed order.

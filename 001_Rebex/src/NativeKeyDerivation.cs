@@ -31,7 +31,7 @@ internal class NativeKeyDerivation : KeyDerivationBase
 	// Derives the key material.
 	public override byte[] DeriveKey(KeyDerivationParameters kdf)
 	{
-		var kdfName = kdf.Name;
+		var kdfName = kdf.MacAlgorithm;
 
 		switch (kdfName)
 		{
@@ -74,8 +74,8 @@ internal class NativeKeyDerivation : KeyDerivationBase
 
 			// An HMAC key that is null or empty is left out of the parameters entirely, not passed
 			// as a zero-length value.
-			if (kdf.HmacKey != null && kdf.HmacKey.Length != 0)
-				parameters.Add(new NativeAttribute(BCryptNative.NativeAttributeKind.HmacKey, kdf.HmacKey));
+			if (kdf.Salt != null && kdf.Salt.Length != 0)
+				parameters.Add(new NativeAttribute(BCryptNative.NativeAttributeKind.HmacKey, kdf.Salt));
 
 			return DeriveKeyMaterialInternal(parameters, nativeParamList, "HMAC");
 		}

@@ -8,45 +8,45 @@ using System.Security;
 /// Represents a list of managed buffers that can be converted into an unmanaged buffer descriptor.
 /// </summary>
 [SecuritySafeCritical]
-internal sealed class BufferList
+internal sealed class NativeAttributeList
     : IDisposable
 {
     /// <summary>
     /// The empty descriptor has a null buffer pointer and a count of zero.
     /// </summary>
-    private static readonly BCryptInterop.DeriveParams emptyDescriptor;
+    private static readonly BCryptNative.DeriveParams emptyDescriptor;
 
     private bool isBuilt;
-    private BCryptInterop.DeriveParams descriptor;
+    private BCryptNative.DeriveParams descriptor;
 
-    private readonly List<ManagedBuffer> managedBuffers;
-    private BCryptInterop.SafeBufferHandle buffersHandle;
+    private readonly List<NativeAttribute> managedBuffers;
+    private BCryptNative.BCryptNativeHandle buffersHandle;
     private bool isDisposed;
 
-    static BufferList()
+    static NativeAttributeList()
     {
-        emptyDescriptor = new BCryptInterop.DeriveParams { pvj = IntPtr.Zero, pvi = 0 };
+        emptyDescriptor = new BCryptNative.DeriveParams { Buffers = IntPtr.Zero, BufferCount = 0 };
     }
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="BufferList"/> class. 
+    /// Initializes a new instance of the <see cref="NativeAttributeList"/> class. 
     /// With specified managed buffers.
     /// </summary>
-    public BufferList(IEnumerable<ManagedBuffer> buffers)
+    public NativeAttributeList(IEnumerable<NativeAttribute> buffers)
     {
         if (buffers == null)
         {
             throw new ArgumentNullException(nameof(buffers));
         }
 
-        managedBuffers = new List<ManagedBuffer>(buffers);
+        managedBuffers = new List<NativeAttribute>(buffers);
         isDisposed = false;
     }
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="BufferList"/> class.
+    /// Initializes a new instance of the <see cref="NativeAttributeList"/> class.
     /// </summary>
-    public BufferList() : this(new ManagedBuffer[0])
+    public NativeAttributeList() : this(new NativeAttribute[0])
     {
     }
     
@@ -54,13 +54,13 @@ internal sealed class BufferList
     /// <summary>
     /// Gets the descriptor of an empty buffer list.
     /// </summary>
-    public static BCryptInterop.DeriveParams EmptyDescriptor => emptyDescriptor;
+    public static BCryptNative.DeriveParams Empty => emptyDescriptor;
 
     /// <summary>
     /// Returns an initialized unmanaged C object.
     /// Do not forget to call the <see cref="IDisposable.Dispose"/> method.
     /// </summary>
-    public BCryptInterop.DeriveParams BuildDescriptor()
+    public BCryptNative.DeriveParams ToDescriptor()
     {
         EnsureNotDisposed();
 
@@ -69,26 +69,26 @@ internal sealed class BufferList
             return descriptor;
         }
 
-        descriptor.pvh = 0;
+        descriptor.Version = 0;
 
         // With no buffers, nothing is allocated. The shared empty descriptor is returned, while
-        // the cached field keeps only pvh set.
+        // the cached field keeps only Version set.
         if (managedBuffers.Count == 0)
         {
             isBuilt = true;
             return emptyDescriptor;
         }
 
-        descriptor.pvi = managedBuffers.Count;
+        descriptor.BufferCount = managedBuffers.Count;
 
-        var width = Marshal.SizeOf<BCryptInterop.KeyGenParams>();
+        var width = Marshal.SizeOf<BCryptNative.KeyGenParams>();
 
         // One contiguous native array holds a copy of each buffer's descriptor, in list order.
-        buffersHandle = new BCryptInterop.SafeBufferHandle(Marshal.AllocHGlobal(width * managedBuffers.Count));
+        buffersHandle = new BCryptNative.BCryptNativeHandle(Marshal.AllocHGlobal(width * managedBuffers.Count));
 
         IntPtr currentOffset = buffersHandle.DangerousGetHandle();
 
-        descriptor.pvj = currentOffset;
+        descriptor.Buffers = currentOffset;
     
         foreach (var managedBuffer in managedBuffers)
         {
@@ -111,7 +111,7 @@ internal sealed class BufferList
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(typeof(BufferList).FullName);
+            throw new ObjectDisposedException(typeof(NativeAttributeList).FullName);
         }
     }
     /// <summary>

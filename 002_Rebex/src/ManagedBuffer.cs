@@ -8,31 +8,31 @@ using System.Text;
 /// Represents a managed buffer that can be converted into its unmanaged representation.
 /// </summary>
 [SecuritySafeCritical]
-internal sealed class ManagedBuffer
+internal sealed class NativeAttribute
     : IDisposable
 {
     /// <summary>
     /// Cached native descriptor; it is filled once by ToDescriptor and reused after isInitialized
     /// is set.
     /// </summary>
-    private BCryptInterop.KeyGenParams descriptor;
+    private BCryptNative.KeyGenParams descriptor;
 
     private bool isInitialized;
 
     private bool isDisposed;
 
-    private BCryptInterop.SafeBufferHandle dataHandle;
+    private BCryptNative.BCryptNativeHandle dataHandle;
 
     private int dataLength;
 
-    private readonly BCryptInterop.StatusCodeKind dataType;
+    private readonly BCryptNative.NativeAttributeKind dataType;
 
     private readonly object bufferValue;
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="ManagedBuffer"/> class. 
+    /// Initializes a new instance of the <see cref="NativeAttribute"/> class. 
     /// </summary>
-    public ManagedBuffer(BCryptInterop.StatusCodeKind objectType, object objectValue)
+    public NativeAttribute(BCryptNative.NativeAttributeKind objectType, object objectValue)
     {
         dataType = objectType;
         bufferValue = objectValue;
@@ -41,7 +41,7 @@ internal sealed class ManagedBuffer
     /// <summary>
     /// Gets the object type.
     /// </summary>
-    public BCryptInterop.StatusCodeKind DataType
+    public BCryptNative.NativeAttributeKind DataType
     {
         get
         {
@@ -67,7 +67,7 @@ internal sealed class ManagedBuffer
     /// <summary>
     /// Serializes the current object into a unmanaged initialized structure.
     /// </summary>
-    internal BCryptInterop.KeyGenParams ToDescriptor()
+    internal BCryptNative.KeyGenParams ToDescriptor()
     {
         EnsureNotDisposed();
 
@@ -78,23 +78,23 @@ internal sealed class ManagedBuffer
             return descriptor;
         }
 
-        descriptor.bkx = DataType;
+        descriptor.Type = DataType;
 
         switch (DataType)
         {
-            case BCryptInterop.StatusCodeKind.Code0:
-            case BCryptInterop.StatusCodeKind.Code45:
+            case BCryptNative.NativeAttributeKind.HashAlgorithm:
+            case BCryptNative.NativeAttributeKind.Code45:
 
                 // The value is written as a native Unicode string, so any object works here
                 // through its ToString.
                 SetString(Value.ToString());
                 break;
 
-            case BCryptInterop.StatusCodeKind.Code1:
-            case BCryptInterop.StatusCodeKind.Code2:
-            case BCryptInterop.StatusCodeKind.Code3:
-            case BCryptInterop.StatusCodeKind.Code4:
-            case BCryptInterop.StatusCodeKind.Code5:
+            case BCryptNative.NativeAttributeKind.SecretPrepend:
+            case BCryptNative.NativeAttributeKind.SecretAppend:
+            case BCryptNative.NativeAttributeKind.HmacKey:
+            case BCryptNative.NativeAttributeKind.TlsPrfLabel:
+            case BCryptNative.NativeAttributeKind.TlsPrfSeed:
 
                 // A value that is not a byte array becomes null here, and SetBytes then throws a
                 // NullReferenceException.
@@ -102,7 +102,7 @@ internal sealed class ManagedBuffer
                 SetBytes(buffer);
                 break;
 
-            case BCryptInterop.StatusCodeKind.Code7:
+            case BCryptNative.NativeAttributeKind.TlsPrfProtocol:
 
                 // This unboxing cast throws InvalidCastException unless the value is a boxed int.
                 var dword = (int)Value;
@@ -115,9 +115,9 @@ internal sealed class ManagedBuffer
 
         // The pointer stays owned by dataHandle, so the descriptor is valid only until this buffer
         // is disposed.
-        descriptor.bky = dataHandle.DangerousGetHandle();
+        descriptor.Buffer = dataHandle.DangerousGetHandle();
 
-        descriptor.bkw = dataLength;
+        descriptor.Length = dataLength;
 
         isInitialized = true;
 
@@ -129,7 +129,7 @@ internal sealed class ManagedBuffer
     {
         if (isDisposed)
         {
-            throw new ObjectDisposedException(typeof(ManagedBuffer).FullName);
+            throw new ObjectDisposedException(typeof(NativeAttribute).FullName);
         }
     }
 
@@ -143,7 +143,7 @@ internal sealed class ManagedBuffer
 
     private void SetBytes(byte[] value)
     {
-        dataHandle = new BCryptInterop.SafeBufferHandle(Marshal.AllocHGlobal(value.Length));
+        dataHandle = new BCryptNative.BCryptNativeHandle(Marshal.AllocHGlobal(value.Length));
 
         Marshal.Copy(value, 0, dataHandle.DangerousGetHandle(), value.Length);
 
@@ -152,14 +152,14 @@ internal sealed class ManagedBuffer
 
     private void SetString(string value)
     {
-        dataHandle = new BCryptInterop.SafeBufferHandle(NativeStringHelper.ToUnmanagedString(value));
+        dataHandle = new BCryptNative.BCryptNativeHandle(NativeStringHelper.ToUnmanagedString(value));
         // The length counts the terminating null character. For example, "AES" is 6 bytes plus 2,
         // which gives 8.
         dataLength = Encoding.Unicode.GetByteCount(value) + sizeof(char);
     }
 
 
-    public static implicit operator BCryptInterop.KeyGenParams(ManagedBuffer managedBuffer)
+    public static implicit operator BCryptNative.KeyGenParams(NativeAttribute managedBuffer)
     {
         return managedBuffer.ToDescriptor();
     }
