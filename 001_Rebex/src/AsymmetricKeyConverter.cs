@@ -24,7 +24,7 @@ internal class AsymmetricKeyConverter : IKeyBlobConverter, IKeyInfoPackager, IKe
 	/// Throws ArgumentNullException for a null blob, and CryptographicException for any key
 	/// algorithm other than ECDH or ECDsa.
 	/// </summary>
-	public PrivateKeyInfo ImportPrivateKey(byte[] keyBlob)
+	public PrivateKeyInfo DecodePrivateKey(byte[] keyBlob)
 	{
 		if (keyBlob == null)
 			throw new ArgumentNullException("keyBlob");
@@ -66,7 +66,7 @@ internal class AsymmetricKeyConverter : IKeyBlobConverter, IKeyInfoPackager, IKe
 	/// Only Curve25519 keys carry their public bytes into the blob; other curves are built from the
 	/// private bytes alone.
 	/// </summary>
-	public byte[] ExportPrivateKey(PrivateKeyInfo privateKeyInfo)
+	public byte[] EncodePrivateKey(PrivateKeyInfo privateKeyInfo)
 	{
 		if (privateKeyInfo == null)
 			throw new ArgumentNullException("privateKeyInfo");
@@ -87,7 +87,7 @@ internal class AsymmetricKeyConverter : IKeyBlobConverter, IKeyInfoPackager, IKe
 		}
 	}
 
-	public PublicKeyInfo ImportPublicKey(byte[] keyBlob)
+	public PublicKeyInfo DecodePublicKey(byte[] keyBlob)
 	{
 		if (keyBlob == null)
 			throw new ArgumentNullException("keyBlob");
@@ -102,14 +102,14 @@ internal class AsymmetricKeyConverter : IKeyBlobConverter, IKeyInfoPackager, IKe
 		return new PublicKeyInfo(algorithm, q);
 	}
 
-	public byte[] ExportPublicKey(PublicKeyInfo publicKeyInfo)
+	public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
 	{
 		if (publicKeyInfo == null)
 			throw new ArgumentNullException("publicKeyInfo");
 
 		var isCurve25519 = publicKeyInfo.KeyAlgorithm.Oid.Value == "1.3.101.110";
 
-		// The curve is looked up with ToPrivateCurve here, while ExportPrivateKey uses
+		// The curve is looked up with ToPrivateCurve here, while EncodePrivateKey uses
 		// ToPublicCurve.
 		CurveKind namedCurve = EcKeyBlobs.ToPrivateCurve(_complexName.Key);
 

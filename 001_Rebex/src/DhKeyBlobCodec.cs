@@ -15,25 +15,25 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 	private const string ExpectedPublicKeyMessage = "Expected BCRYPT_DH_KEYBLOB with public key.";
 	private const string InvalidParametersMessage = "Invalid Diffie-Hellman parameters.";
 
-	public PrivateKeyInfo DecodeDhPrivateKeyInfo(byte[] keyBlob)
+	public PrivateKeyInfo DecodePrivateKey(byte[] keyBlob)
 	{
 		// UNSUPPORTED
 		throw new NotSupportedException();
 	}
 
-	public byte[] EncodeDhPrivateKeyInfo(PrivateKeyInfo privateKeyInfo)
+	public byte[] EncodePrivateKey(PrivateKeyInfo privateKeyInfo)
 	{
 		// UNSUPPORTED
 		throw new NotSupportedException();
 	}
 
-	public PublicKeyInfo DecodeDhPublicKeyInfo(byte[] keyBlob)
+	public PublicKeyInfo DecodePublicKey(byte[] keyBlob)
 	{
 		// UNSUPPORTED
 		throw new NotSupportedException();
 	}
 
-	public byte[] EncodeDhPublicKeyInfo(PublicKeyInfo publicKeyInfo)
+	public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
 	{
 		// UNSUPPORTED
 		throw new NotSupportedException();

@@ -9,12 +9,12 @@ using Rebex.Security.Cryptography.Pkcs;
 /// </summary>
 internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFormat
 {
-	public PrivateKeyInfo DecodeDsaPrivateKeyInfo(byte[] keyBlob)
+	public PrivateKeyInfo DecodePrivateKey(byte[] keyBlob)
 	{
 		return new PrivateKeyInfo(ReadKeyBlob(keyBlob, true));
 	}
 
-	public byte[] EncodeDsaPrivateKeyInfo(PrivateKeyInfo privateKeyInfo)
+	public byte[] EncodePrivateKey(PrivateKeyInfo privateKeyInfo)
 	{
 		if (privateKeyInfo == null) throw new ArgumentNullException("privateKeyInfo");
 
@@ -23,12 +23,12 @@ internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 		return WriteKeyBlob(ref parameters, true);
 	}
 
-	public PublicKeyInfo DecodeDsaPublicKeyInfo(byte[] keyBlob)
+	public PublicKeyInfo DecodePublicKey(byte[] keyBlob)
 	{
 		return new PublicKeyInfo(ReadKeyBlob(keyBlob, false));
 	}
 
-	public byte[] EncodeDsaPublicKeyInfo(PublicKeyInfo publicKeyInfo)
+	public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
 	{
 		if (publicKeyInfo == null) throw new ArgumentNullException("publicKeyInfo");
 

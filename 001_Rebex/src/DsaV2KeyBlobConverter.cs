@@ -10,12 +10,12 @@ using Rebex.Security.Cryptography.Pkcs;
 /// </summary>
 internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFormat
 {
-	public PrivateKeyInfo DecodeDsaV2PrivateKeyInfo(byte[] keyBlob)
+	public PrivateKeyInfo DecodePrivateKey(byte[] keyBlob)
 	{
 		return new PrivateKeyInfo(ReadKeyBlob(keyBlob, true));
 	}
 
-	public byte[] EncodeDsaV2PrivateKeyInfo(PrivateKeyInfo privateKeyInfo)
+	public byte[] EncodePrivateKey(PrivateKeyInfo privateKeyInfo)
 	{
 		if (privateKeyInfo == null) throw new ArgumentNullException("privateKeyInfo");
 		var parameters = privateKeyInfo.nfs(); //parameters
@@ -23,12 +23,12 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 		return WriteKeyBlob(ref parameters, true);
 	}
 
-	public PublicKeyInfo DecodeDsaV2PublicKeyInfo(byte[] keyBlob)
+	public PublicKeyInfo DecodePublicKey(byte[] keyBlob)
 	{
 		return new PublicKeyInfo(ReadKeyBlob(keyBlob, false));
 	}
 
-	public byte[] EncodeDsaV2PublicKeyInfo(PublicKeyInfo publicKeyInfo)
+	public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
 	{
 		if (publicKeyInfo == null) throw new ArgumentNullException("publicKeyInfo");
 		var parameters = publicKeyInfo.ljk();

@@ -45,6 +45,6 @@ internal abstract class EcCngKeyBase : AlgorithmKeyWrapper
 		var eccParameters = GetEcParameters(true);
 		// The private export is built from the same key blob helper as the public export and is
 		// tagged with this key's algorithm id.
-		return new PrivateKeyInfo(EcCurveHelper.GetPublicKeyBlob(eccParameters), new AsymmetricKeyAlgorithmId?(this.algorithmId));
+		return new PrivateKeyInfo(EcCurveHelper.GetPublicKeyBlob(eccParameters), new AsymmetricKeyAlgorithmId?(this.AlgorithmId));
 	}
 }

@@ -126,12 +126,12 @@ internal class EcdsaAlgorithm : EcCngKeyBase
 	/// </summary>
 	public override bool SupportsPadding(SignaturePadding padding)
 	{
-		return padding.Mode == PaddingMode2.None;
+		return padding.Padding == PaddingMode2.None;
 	}
 
 	public override byte[] SignHash2(byte[] hash, SignaturePadding padding)
 	{
-		if (padding.Mode != PaddingMode2.None)
+		if (padding.Padding != PaddingMode2.None)
 		{
 			throw new CryptographicException("Padding scheme is not supported for this algorithm.");
 		}
@@ -142,7 +142,7 @@ internal class EcdsaAlgorithm : EcCngKeyBase
 
 	public override bool VerifyHash2(byte[] hash, byte[] signature, SignaturePadding padding)
 	{
-		if (padding.Mode != PaddingMode2.None)
+		if (padding.Padding != PaddingMode2.None)
 		{
 			throw new CryptographicException("Padding scheme is not supported for this algorithm.");
 		}

@@ -13,7 +13,7 @@ internal class HashedSignatureEngine : AbstractSignatureEngine, IPrehashSigner
 
     public override bool CanSign(SignaturePadding padding)
     {
-        var mode = padding.Mode;
+        var mode = padding.Padding;
 
         // PKCS#1 accepts any hash except MD5SHA1.
         if (mode == PaddingMode2.Pkcs1)

@@ -25,21 +25,21 @@ internal class PkcsKeyConverter : IKeyFactory
 		this.descriptor = descriptor;
 	}
 
-	IPkcsKeyResult IKeyFactory.xtr(Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo privateKeyInfo)
+	IPkcsKeyResult IKeyFactory.CreateFromPrivateKey(Rebex.Security.Cryptography.Pkcs.PrivateKeyInfo privateKeyInfo)
 	{
 		AsymmetricKeyAlgorithmBase key = descriptor.CreateFactory();
 		key.ImportPrivateKey(privateKeyInfo);
 		return key;
 	}
 
-	IPkcsKeyResult IKeyFactory.xts(Rebex.Security.Cryptography.Pkcs.PublicKeyInfo publicKeyInfo)
+	IPkcsKeyResult IKeyFactory.CreateFromPublicKey(Rebex.Security.Cryptography.Pkcs.PublicKeyInfo publicKeyInfo)
 	{
 		AsymmetricKeyAlgorithmBase key = descriptor.CreateFactory();
 		key.SetPublicKey(publicKeyInfo);
 		return key;
 	}
 
-	IPkcsKeyResult IKeyFactory.xtt()
+	IPkcsKeyResult IKeyFactory.CreateKey()
 	{
 		AsymmetricKeyAlgorithmBase key = descriptor.CreateFactory();
 		key.ExportPublicKey();

@@ -16,9 +16,9 @@ internal class RsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
     private const int RsaPrivateMagic = 0x32415352;
     private const int RsaFullPrivateMagic = 0x33415352;
 
-    public PrivateKeyInfo CreatePrivateKeyInfo(byte[] keyBlob) => new PrivateKeyInfo(ImportRsaParameters(keyBlob, true));
+    public PrivateKeyInfo DecodePrivateKey(byte[] keyBlob) => new PrivateKeyInfo(ImportRsaParameters(keyBlob, true));
 
-    public byte[] ExportPrivateKeyBlob(PrivateKeyInfo privateKeyInfo)
+    public byte[] EncodePrivateKey(PrivateKeyInfo privateKeyInfo)
     {
         if (privateKeyInfo == null)
             throw new ArgumentNullException("privateKeyInfo");
@@ -27,9 +27,9 @@ internal class RsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
         return ExportRsaParameters(ref parameters, true);
     }
 
-    public PublicKeyInfo CreatePublicKeyInfo(byte[] keyBlob) => new PublicKeyInfo(ImportRsaParameters(keyBlob, false));
+    public PublicKeyInfo DecodePublicKey(byte[] keyBlob) => new PublicKeyInfo(ImportRsaParameters(keyBlob, false));
 
-    public byte[] ExportPublicKeyBlob(PublicKeyInfo publicKeyInfo)
+    public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
     {
         if (publicKeyInfo == null)
             throw new ArgumentNullException("publicKeyInfo");
@@ -133,7 +133,7 @@ internal class RsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 
     /// <summary>
     /// Private import accepts only the full-private magic, so a blob written by
-    /// ExportPrivateKeyBlob with the plain private magic is rejected here.
+    /// EncodePrivateKey with the plain private magic is rejected here.
     /// </summary>
     private void ValidateMagic(BigEndianWriter reader, bool includePrivate)
     {

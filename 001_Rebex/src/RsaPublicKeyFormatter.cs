@@ -4,10 +4,10 @@ using Rebex.Security.Cryptography.Pkcs;
 // Formats RSA public keys as native key blobs.
 internal class RsaPublicKeyFormatter : IKeyInfoFormat
 {
-	public PublicKeyInfo ImportPublicKey(byte[] keyBlob)
+	public PublicKeyInfo DecodePublicKey(byte[] keyBlob)
 		=> throw new NotSupportedException();
 
-	public byte[] ExportPublicKey(PublicKeyInfo publicKeyInfo)
+	public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
 	{
 		if (publicKeyInfo == null)
 			throw new ArgumentNullException("publicKeyInfo");

@@ -1,0 +1,6 @@
+/// <summary>
+/// A CNG block cipher in one chaining mode.
+/// </summary>
+internal interface IChainingModeProvider
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A key exchange key (Diffie-Hellman or ECDH).
+/// </summary>
+internal interface IKeyExchange
+{
+}

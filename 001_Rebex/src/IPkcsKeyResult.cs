@@ -1,0 +1,6 @@
+/// <summary>
+/// An asymmetric key a key factory gives.
+/// </summary>
+internal interface IPkcsKeyResult
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A key that signs data already hashed.
+/// </summary>
+internal interface IPrehashSigner
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A key that signs hashes.
+/// </summary>
+internal interface ISigner
+{
+}

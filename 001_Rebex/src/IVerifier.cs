@@ -1,0 +1,6 @@
+/// <summary>
+/// A key that checks signatures.
+/// </summary>
+internal interface IVerifier
+{
+}
