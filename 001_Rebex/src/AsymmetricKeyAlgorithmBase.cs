@@ -50,8 +50,8 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 
 		_algorithmDescriptor = algorithmDescriptor;
 		_algorithmName = algorithmDescriptor.Identity.Name;
-		_keySize = algorithmDescriptor.KeyInfo.Parameters.KeySize;
-		_keyFormatter = algorithmDescriptor.KeyInfo.KeyFormatter;
+		_keySize = algorithmDescriptor.KeyInfo.KeySize.SizeInBits;
+		_keyFormatter = algorithmDescriptor.KeyInfo.Specification;
 	}
 
 	public SshAlgorithmDescriptor AlgorithmDescriptor
@@ -519,9 +519,9 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 	/// <exception cref="InvalidOperationException">Thrown when there is already a key present</exception>
 	protected static void ThrowKeyAlreadyPresent() => throw new InvalidOperationException("Key already present.");
 
-	private string GetPrivateExportBlobType() => AlgorithmDescriptor.KeyInfo.PrivateExportBlobType;
+	private string GetPrivateExportBlobType() => AlgorithmDescriptor.KeyInfo.ExportPrivateBlobId;
 
-	private string GetPrivateImportBlobType() => AlgorithmDescriptor.KeyInfo.PrivateImportBlobType;
+	private string GetPrivateImportBlobType() => AlgorithmDescriptor.KeyInfo.ImportPrivateBlobId;
 
 	private void MarkKeyPairLoaded()
 	{
@@ -529,9 +529,9 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 		HasPrivateKey = true;
 	}
 
-	private string GetPublicExportBlobType() => AlgorithmDescriptor.KeyInfo.PublicExportBlobType;
+	private string GetPublicExportBlobType() => AlgorithmDescriptor.KeyInfo.ExportPublicBlobId;
 
-	private string GetPublicImportBlobType() => AlgorithmDescriptor.KeyInfo.PublicImportBlobType;
+	private string GetPublicImportBlobType() => AlgorithmDescriptor.KeyInfo.ImportPublicBlobId;
 
 	private byte[] ExportNativePrivateKey()
 	{
@@ -612,7 +612,7 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 			using (var first = new EcdhKeyExchange(descriptor))
 			using (var second = new EcdhKeyExchange(descriptor))
 			{
-				byte[] publicKey = second.ExportPublicKey().Encode();
+				byte[] publicKey = second.ExportPublicKey().GetPublicKeyBytes();
 				using (KeyDerivationBase derivation = first.CreateTransform(publicKey))
 				{
 					var parameters = new KeyDerivationParameters { MacAlgorithm = "TRUNCATE" };

@@ -25,7 +25,7 @@ internal class BCryptSymmetricAlgorithmDescriptor
     /// </summary>
     static BCryptSymmetricAlgorithmDescriptor()
     {
-        if (!ConfigWarnings.IsAvailable)
+        if (!ConfigWarnings.nvc)
             return;
 
         // Keys are the algorithm name joined with the mode text, so GCM is looked up by its native
@@ -98,7 +98,7 @@ internal class BCryptSymmetricAlgorithmDescriptor
     public void ValidateKeySize(int keySize)
     {
         if (!IsValidKeySize(keySize))
-            throw new CryptographicException(StringFormatter.Format(KeyLengthErrorFormat, new object[] { AlgorithmName.Algorithm, keySize }));
+            throw new CryptographicException(StringFormatter.Format(KeyLengthErrorFormat, new object[] { AlgorithmName.AlgorithmName, keySize }));
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ internal class BCryptSymmetricAlgorithmDescriptor
         if (algName == null)
             throw new ArgumentNullException("algName");
 
-        if (!ConfigWarnings.IsAvailable)
+        if (!ConfigWarnings.nvc)
             return null;
 
         string key = MakeKey(algName, chainMode);
@@ -143,7 +143,7 @@ internal class BCryptSymmetricAlgorithmDescriptor
         return handle;
     }
 
-    private static string MakeKey(CngAlgorithm algName, string chainMode) => algName.Algorithm + chainMode;
+    private static string MakeKey(CngAlgorithm algName, string chainMode) => algName.AlgorithmName + chainMode;
 
     private void InitializeBlockSizes()
     {

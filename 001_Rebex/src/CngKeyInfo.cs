@@ -16,9 +16,9 @@ internal class CngKeyInfo
 		// factory. Order matters if two matchers could accept the same name.
 		resolver = ResolverFactory2.Create<CngKeyInfo>(new System.Func<string, System.Func<string, CngKeyInfo>>[3]
 		{
-			(string name) => (!AlgorithmNameMatchers.prn(name)) ? null : new System.Func<string, CngKeyInfo>(FromRsaName),
-			(string name) => (!AlgorithmNameMatchers.pro(name)) ? null : new System.Func<string, CngKeyInfo>(FromDsaName),
-			(string name) => (!AlgorithmNameMatchers.prp(name)) ? null : new System.Func<string, CngKeyInfo>(FromDhName)
+			(string name) => (!AlgorithmNameMatcher.IsRsa(name)) ? null : new System.Func<string, CngKeyInfo>(FromRsaName),
+			(string name) => (!AlgorithmNameMatcher.IsDsa(name)) ? null : new System.Func<string, CngKeyInfo>(FromDsaName),
+			(string name) => (!AlgorithmNameMatcher.IsDh(name)) ? null : new System.Func<string, CngKeyInfo>(FromDhName)
 		});
 	}
 

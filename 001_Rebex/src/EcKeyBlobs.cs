@@ -141,7 +141,7 @@ internal static class EcKeyBlobs
 
         // The incoming private key is unwrapped from its key blob wrapper before its length is
         // compared with size.
-        privateKey = KeyBlob.Parse(privateKey).Value;
+        privateKey = KeyBlob.Parse(privateKey).Data;
         zeros = new byte[size];
 
         // A missing public key is written as zeros of the full key size so the layout stays
@@ -226,7 +226,7 @@ internal static class EcKeyBlobs
         info = new AsnKeyInfo();
         Asn1Codec.Decode(info, data);
 
-        privateKey = info.PrivateKey.Value;
+        privateKey = info.PrivateKey;
         size = privateKey.Length;
         // Known curve kinds always get a zero marker; only other kinds get a size marker, which
         // also throws for any size other than 32, 48 or 66 before the size check runs.
@@ -235,7 +235,7 @@ internal static class EcKeyBlobs
         if (size != expectedSize)
             throw new CryptographicException("Unsupported EC key size.");
 
-        publicKey = info.PublicKey.Data;
+        publicKey = info.PublicKey;
 
         if (publicKey.Length == 0)
             throw new CryptographicException("Invalid EC public key.");
@@ -317,7 +317,7 @@ internal static class EcKeyBlobs
         if (reader.Position != reader.Length)
             throw new CryptographicException("Unexpected EC private key blob data.");
 
-        return Asn1Visitor.Encode(new AsnKeyInfo(privateKey, publicKey, (ObjectIdentifier)oid));
+        return Asn1Visitor.Write(new AsnKeyInfo(privateKey, publicKey, (ObjectIdentifier)oid));
     }
 
     /// <summary>

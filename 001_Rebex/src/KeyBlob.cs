@@ -21,6 +21,21 @@ internal class KeyBlob : IAsn1Node
 
 	public byte[] Data => data;
 
+	/// <summary>
+	/// Decodes an encoded OCTET STRING.
+	/// </summary>
+	public static KeyBlob Parse(byte[] encoded)
+	{
+		var blob = new KeyBlob();
+		Asn1Codec.Decode(blob, encoded);
+		return blob;
+	}
+
+	/// <summary>
+	/// The DER encoding of the OCTET STRING.
+	/// </summary>
+	public byte[] ToArray() => Asn1Visitor.Write(this);
+
 	void IAsn1Node.Begin(Asn1Type type, bool constructed, int length)
 	{
 		Asn1Codec.CheckType(Asn1Type.OctetString, type, constructed);

@@ -267,7 +267,7 @@ internal class EcdhKeyExchange : AsymmetricKeyAlgorithmBase, IKeyExchange, IKeyA
 	}
 	
 	protected override byte[] DeriveKey(byte[] privateValue) {
-		CurveKind dgu = EcKeyBlobs.ToPrivateCurve(AlgorithmDescriptor.Identity.Curve);
+		CurveKind dgu = EcKeyBlobs.ToPrivateCurve(AlgorithmDescriptor.Identity.Key);
 		// The name comparison is exact and case-sensitive. Any other spelling takes the
 		// non-curve25519 encoding.
 		bool dgv = AlgorithmDescriptor.Identity.Name == "ecdh-sha2-curve25519";

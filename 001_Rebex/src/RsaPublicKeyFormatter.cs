@@ -21,7 +21,7 @@ internal class RsaPublicKeyFormatter : IKeyInfoFormat
 	{
 		byte[] publicExponent;
 
-		RsaParametersValidator.Validate(ref parameters);
+		RsaParameterValidator.ValidateRsaParameters(ref parameters);
 
 		// The buffer is sized to the fixed header struct plus the modulus bytes.
 		BigEndianWriter blob = new BigEndianWriter(new byte[System.Runtime.InteropServices.Marshal.SizeOf(typeof(RsaKeyStructure.PublicKeyBlob)) + parameters.Modulus.Length]);
@@ -47,7 +47,7 @@ internal class RsaPublicKeyFormatter : IKeyInfoFormat
 		blob.Write(publicExponent);
 
 		// write the modulus in reversed byte order, copy the parameter array so we don't modify it
-		var modulus = ArrayCopier.CopyRange(parameters.Modulus, 0, parameters.Modulus.Length);
+		var modulus = ArrayCopier.Get(parameters.Modulus, 0, parameters.Modulus.Length);
 
 		Array.Reverse(modulus, 0, modulus.Length);
 		blob.Write(modulus);

@@ -15,6 +15,11 @@ internal partial class SshAlgorithmDescriptor
 		}
 	}
 
+	public SshAlgorithmDescriptor(CngKeyDescriptor complexName, CngKeyInfo keyInfo, Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> algFactory)
+		: this(complexName, keyInfo, algFactory, () => true)
+	{
+	}
+
 	public SshAlgorithmDescriptor(CngKeyDescriptor complexName, CngKeyInfo keyInfo, Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> algFactory, Func<bool> aesniIsOptimalFunc)
 	{
 		if (complexName is null)
@@ -160,9 +165,9 @@ internal partial class SshAlgorithmDescriptor
 
 		factoryResolver = new FactoryResolver<SshAlgorithmDescriptor>(new Func<string, Func<string, SshAlgorithmDescriptor>>[]
 		{
-			name => AlgorithmNameMatchers.prn(name) ? rsaResolver : null,
-			name => AlgorithmNameMatchers.pro(name) ? dsaResolver : null,
-			name => AlgorithmNameMatchers.prp(name) ? dhResolver : null
+			name => AlgorithmNameMatcher.IsRsa(name) ? rsaResolver : null,
+			name => AlgorithmNameMatcher.IsDsa(name) ? dsaResolver : null,
+			name => AlgorithmNameMatcher.IsDh(name) ? dhResolver : null
 		});
 	}
 

@@ -4,11 +4,11 @@ using System.Security.Cryptography;
 /// The parameterless form fixes AES with CBC chaining. The other form takes a descriptor the caller
 /// has already chosen.
 /// </summary>
-internal class CbcCipher : BCryptSymmetricAlgorithm {
-    internal CbcCipher()
-        : base(BCryptAlgorithmName.Aes, CipherMode.CBC) {
+internal class CbcChainingMode : BCryptSymmetricAlgorithm {
+    internal CbcChainingMode()
+        : base(CngAlgorithm.Aes, CipherMode.CBC) {
     }
-    internal CbcCipher(BCryptAlgorithmDescriptor descriptor)
+    internal CbcChainingMode(BCryptSymmetricAlgorithmDescriptor descriptor)
         : base(descriptor) {
     }
 }

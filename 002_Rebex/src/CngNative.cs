@@ -3,7 +3,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
-internal sealed class CngNative
+internal sealed class RsaKeyStructure
 {
     /// <summary>
     /// Computed once per process under the lock and then served from the cached field. Later reads
@@ -159,7 +159,7 @@ internal sealed class CngNative
       IntPtr hProvider,
       IntPtr hImportKey,
       string pszBlobType,
-      [In] ref BCryptInterop.DeriveParams pParameterList,
+      [In] ref BCryptNative.DeriveParams pParameterList,
       out IntPtr ppKey,
       byte[] pbData,
       int cbData,
@@ -483,7 +483,7 @@ internal sealed class CngNative
         public BinaryBlob Parameters;
     }
 
-    public struct PublicKeyBlobHeader
+    public struct PublicKeyBlob
     {
         public byte Major;
         public byte Minor;
@@ -582,9 +582,9 @@ internal sealed class CngNative
     [SecuritySafeCritical]
     private static bool CapiAvailableAtRuntime()
     {
-        // When ArgumentValidator.anx is true, the check reports false without calling into native
+        // On Mono the check reports false without calling into native
         // code.
-        if (ArgumentValidator.anx)
+        if (ArgumentValidator.IsMono)
         {
             return false;
         }

@@ -1,18 +1,18 @@
 using System;
 using System.Security.Cryptography;
 
-internal class GcmCipher : BCryptSymmetricAlgorithm, ICipherFactory {
+internal class GcmChainingMode : BCryptSymmetricAlgorithm, ICipherFactory {
     public const string InvalidNonceSizeMessage = "AesGcmBcryptAlgorithm  - Nonce (IV) should have size 12 bytes.";
     private int tagSize;
     private byte[] tag;
     private byte[] associatedData;
 
-    public GcmCipher()
-        : base(BCryptAlgorithmDescriptor.LookupDescriptor(BCryptAlgorithmName.Aes, "ChainingModeGCM")) {
+    public GcmChainingMode()
+        : base(BCryptSymmetricAlgorithmDescriptor.FindDescriptor(CngAlgorithm.Aes, "ChainingModeGCM")) {
         ResetDefaults();
     }
 
-    public GcmCipher(BCryptAlgorithmDescriptor descriptor)
+    public GcmChainingMode(BCryptSymmetricAlgorithmDescriptor descriptor)
         : base(descriptor) {
         ResetDefaults();
     }
@@ -38,27 +38,27 @@ internal class GcmCipher : BCryptSymmetricAlgorithm, ICipherFactory {
     }
 
     /// <summary>
-    /// Decryptors use ReadPartial and encryptors use ReadAll.
+    /// Decryptors run in the Decrypt direction and encryptors in the Encrypt direction.
     /// </summary>
-    public virtual IDecryptor CreateDecryptor(byte[] key, AeadParameters parameters) => CreateAeadTransform(ReadMode.ReadPartial, key, parameters);
-    public virtual IEncryptor CreateEncryptor(byte[] key, AeadParameters parameters) => CreateAeadTransform(ReadMode.ReadAll, key, parameters);
+    public virtual IDecryptor CreateDecryptor(byte[] key, CipherParameters parameters) => CreateAeadTransform(CipherDirection.Decrypt, key, parameters);
+    public virtual IEncryptor CreateEncryptor(byte[] key, CipherParameters parameters) => CreateAeadTransform(CipherDirection.Encrypt, key, parameters);
 
-    public override void GenerateKey() => Key = Descriptor.GenerateBytes(12);
+    public override void GenerateKey() => Key = Descriptor.GenerateKey(12);
 
     /// <summary>
     /// A null IV is accepted. Otherwise only a 12-byte nonce passes.
     /// </summary>
-    protected override bool IsValidIvSize(byte[] iv) => iv == null || iv.Length == 12;
+    protected override bool IsValidIV(byte[] iv) => iv == null || iv.Length == 12;
 
-    internal override ICryptoTransform CreateTransform(ReadMode mode, byte[] key, byte[] iv) {
+    internal override ICryptoTransform CreateTransform(CipherDirection mode, byte[] key, byte[] iv) {
         byte[] nonce = Tag ?? ResolveTag(mode);
         return CreateGcmTransform(mode, key, iv, TagSize, nonce, AssociatedData);
     }
 
-    private byte[] ResolveTag(ReadMode mode) {
-        // Encryption (ReadAll) keeps a null tag. Other modes get 16 random bytes when no tag is
+    private byte[] ResolveTag(CipherDirection mode) {
+        // Encryption keeps a null tag. Other modes get 16 random bytes when no tag is
         // set.
-        if (Tag != null || mode == ReadMode.ReadAll) return Tag;
+        if (Tag != null || mode == CipherDirection.Encrypt) return Tag;
         return Descriptor.GenerateRandomBytes(16);
     }
 
@@ -70,16 +70,16 @@ internal class GcmCipher : BCryptSymmetricAlgorithm, ICipherFactory {
         TagSize = 16;
     }
 
-    private BCryptAesGcmTransform CreateAeadTransform(ReadMode mode, byte[] rgbKey, AeadParameters parameters) {
+    private AesGcmTransform CreateAeadTransform(CipherDirection mode, byte[] rgbKey, CipherParameters parameters) {
         if (rgbKey == null) throw new ArgumentNullException(nameof(rgbKey));
         if (parameters == null) throw new ArgumentNullException(nameof(parameters));
 
         // The key length is checked in bits, so a 16-byte key is tested as 128.
-        Descriptor.ValidateKeySize(CryptoNativeHelpers.BytesToBits(rgbKey.Length));
+        Descriptor.ValidateKeySize(NativeCryptoHelpers.BitsFromBytes(rgbKey.Length));
 
-        return CreateGcmTransform(mode, rgbKey, null, parameters.sgf, null, null);
+        return CreateGcmTransform(mode, rgbKey, null, parameters.TagSize, null, null);
     }
 
-    private BCryptAesGcmTransform CreateGcmTransform(ReadMode mode, byte[] key, byte[] iv, int authTagSize, byte[] authTag, byte[] data) =>
-        new BCryptAesGcmTransform(new BCryptAesGcmTransformParams(new CipherTransformContext(Descriptor.CreateModeHandle(), mode, key, key.Length, iv, 16), authTag, authTagSize, data));
+    private AesGcmTransform CreateGcmTransform(CipherDirection mode, byte[] key, byte[] iv, int authTagSize, byte[] authTag, byte[] data) =>
+        new AesGcmTransform(new AesGcmTransformParams(new CipherContext(Descriptor.CreateChainedHandle(), mode, key, key.Length, iv, 16), authTag, authTagSize, data));
 }

@@ -11,7 +11,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// PKCS#8 PrivateKeyInfo: an algorithm identifier and the private key. Loads DER or PEM, plain or
 	/// password-encrypted PKCS#8, the older PKCS#1 RSA, SEC1 EC and OpenSSL DSA forms, and OpenSSH keys.
 	/// </summary>
-	public class PrivateKeyInfo
+	public partial class PrivateKeyInfo
 	{
 		private byte[] _encoded;
 		private AlgorithmIdentifier _algorithm;

@@ -11,7 +11,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// X.509 SubjectPublicKeyInfo: an algorithm identifier and the public key bits. Loads DER or PEM
 	/// ("PUBLIC KEY", "RSA PUBLIC KEY").
 	/// </summary>
-	public class PublicKeyInfo
+	public partial class PublicKeyInfo
 	{
 		private byte[] _encoded;
 		private AlgorithmIdentifier _algorithm;

@@ -1,0 +1,20 @@
+using System;
+
+/// <summary>
+/// Whether the Windows CNG layer (bcrypt) serves keys and ciphers; elsewhere they take the managed
+/// path.
+/// </summary>
+internal static partial class ConfigWarnings
+{
+	/// <summary>
+	/// The bcrypt provider exists only on Windows.
+	/// </summary>
+	public static bool nvc => OperatingSystem.IsWindows();
+
+	/// <summary>
+	/// Whether keys may use the native provider; part of the key-type cache key.
+	/// </summary>
+	public static bool NativeProvider => nvc;
+
+	public static bool ManagedOnly => !NativeProvider;
+}
