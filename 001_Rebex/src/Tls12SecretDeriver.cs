@@ -14,17 +14,17 @@ internal class Tls12SecretDeriver : SecretDeriver
 	{
 		KeyDerivationParameters obj = new KeyDerivationParameters
 		{
-			uve = "TLS_PRF",
-			dmu = CodePageProvider.nwv.GetBytes("master secret"),
-			dmv = seed,
-			dmw = (int)protocol
+			MacAlgorithm = "TLS_PRF",
+			Label = CodePageProvider.nwv.GetBytes("master secret"),
+			Seed = seed,
+			Protocol = (int)protocol
 		};
 		// A PRF hash is set only for TLS 1.2 and later. Older protocol values go without one.
 		if ((int)protocol >= 771)
 		{
-			obj.uvf = AlgorithmIdentifierFactory.mxd(hashAlgorithm.ToString());
+			obj.HashAlgorithm = AlgorithmIdentifierFactory.Parse(hashAlgorithm.ToString().ToLowerInvariant());
 		}
-		return this.keyDerivation.yig(obj);
+		return this.keyDerivation.DeriveKey(obj);
 	}
 
 	public override void Dispose()
