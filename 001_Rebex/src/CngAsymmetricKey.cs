@@ -89,7 +89,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 				// For RSA only PKCS#1 v1.5, or PSS whose mask generation hash matches the digest,
 				// is accepted. SignHash rejects a mismatched PSS pair for the same reason.
 				if (!(digest.Padding == PaddingMode2.PKCS
-					|| digest.Padding == PaddingMode2.PKCS_PSS && digest.DigestAlgorithmId == digest.MaskGenAlgorithmId))
+					|| digest.Padding == PaddingMode2.PKCS_PSS && digest.HashAlgorithm == digest.MgfHashAlgorithm))
 					return false;
 				break;
 			case AsymmetricKeyAlgorithmId.ECDsa:
@@ -97,7 +97,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 					return false;
 				// ECDSA signatures are limited to real digests; MD5SHA1 is a TLS-style
 				// concatenation that SignHash refuses for CNG keys.
-				if (digest.DigestAlgorithmId == SignatureHashAlgorithm.MD5SHA1)
+				if (digest.HashAlgorithm == SignatureHashAlgorithm.MD5SHA1)
 					return false;
 				break;
 			default:
@@ -105,7 +105,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 		}
 
 		// check whether the hash algorithm is supported
-		var hashAlg = digest.DigestAlgorithmId;
+		var hashAlg = digest.HashAlgorithm;
 		switch (hashAlg)
 		{
 			case SignatureHashAlgorithm.MD5SHA1:
@@ -125,7 +125,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 		ThrowIfDisposed();
 
 		// the algorithm is not supported for CNG
-		if (digest.DigestAlgorithmId == SignatureHashAlgorithm.MD5SHA1)
+		if (digest.HashAlgorithm == SignatureHashAlgorithm.MD5SHA1)
 			throw new CryptographicException("MD5SHA1 signatures are not supported for CNG keys.");
 
 		// Holds whichever padding structure was allocated so the finally block frees it even when
@@ -143,7 +143,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 				if (padding == PaddingMode2.PKCS)
 				{
 					// the padding info holds a pointer to the hash algorithm name, followed by the name itself
-					byte[] hashAlgorithm = Encoding.Unicode.GetBytes(digest.DigestAlgorithmId.ToString() + "\0");
+					byte[] hashAlgorithm = Encoding.Unicode.GetBytes(digest.HashAlgorithm.ToString() + "\0");
 					var buffer = new NativeBuffer(IntPtr.Size + hashAlgorithm.Length);
 					toDispose = buffer;
 					buffer.WriteIntPtr(0, new IntPtr(buffer.GetPointer().ToInt64() + IntPtr.Size));
@@ -156,10 +156,10 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 				else if (padding == PaddingMode2.PKCS_PSS)
 				{
 					// see https://msdn.microsoft.com/en-us/library/windows/desktop/bb931421.aspx
-					if (digest.DigestAlgorithmId != digest.MaskGenAlgorithmId)
+					if (digest.HashAlgorithm != digest.MgfHashAlgorithm)
 						throw new CryptographicException("RSA/PSS with mismatched hash algorithms is not supported for this key.");
 
-					var pssInfo = new ManagedKeyInfo(digest.DigestAlgorithmId, digest.SaltLength);
+					var pssInfo = new ManagedKeyInfo(digest.HashAlgorithm, digest.SaltLength);
 					toDispose = pssInfo;
 					paddingInfo = (IntPtr)pssInfo;
 					// The value 8 selects PSS padding, with pssInfo carrying the hash and salt
@@ -221,7 +221,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 				return false;
 		}
 
-		if (asymmetric.MaskGenAlgorithmId != asymmetric.DigestAlgorithmId)
+		if (asymmetric.MgfHashAlgorithm != asymmetric.HashAlgorithm)
 			return false;
 
 		return true;
@@ -237,17 +237,17 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 
 		ManagedHashInfo disposable;
 		int flag;
-		switch (asymmetric.EncryptionAlgorithmId)
+		switch (asymmetric.Padding)
 		{
-			case EncryptionAlgorithmId.RSA_PKCS1:
+			case EncryptionPadding.Pkcs1:
 				disposable = null;
 				// NCRYPT_PAD_PKCS1_FLAG
 				flag = 2;
 				break;
-			case EncryptionAlgorithmId.RSA_OAEP:
-				if (asymmetric.MaskGenAlgorithmId != asymmetric.DigestAlgorithmId)
+			case EncryptionPadding.Oaep:
+				if (asymmetric.MgfHashAlgorithm != asymmetric.HashAlgorithm)
 					throw new CryptographicException("RSA/OAEP with mismatched hash algorithms is not supported for this key.");
-				disposable = new ManagedHashInfo(asymmetric.DigestAlgorithmId, asymmetric.Label);
+				disposable = new ManagedHashInfo(asymmetric.HashAlgorithm, asymmetric.Label);
 				// NCRYPT_PAD_OAEP_FLAG
 				flag = 4;
 				break;
@@ -353,10 +353,10 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 		ImportECDomainParameters(blob, asnObject);
 
 		SshAlgorithmDescriptor descriptor = SshAlgorithmDescriptor.FromBCryptTraits(asnObject);
-		if (descriptor == null || !descriptor.KeyInfo.HasParser)
+		if (descriptor == null || !descriptor.KeyInfo.HasSpecification)
 			throw new CryptographicException(StringFormatter.Format(invalidKeyMessage, new object[] { asnObject }));
 
-		return descriptor.KeyInfo.Parser.ParsePublicKey(blob);
+		return descriptor.KeyInfo.Specification.DecodePublicKey(blob);
 	}
 
 	private void ImportECDomainParameters(byte[] blob, AsymmetricKeyInfo asnObject)
@@ -394,7 +394,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 
 		var privateKey = new PrivateKeyInfo();
 
-		privateKey.ReadPrivateKeyInfo(blob, null);
+		privateKey.Load(blob, null);
 
 		return privateKey;
 	}
@@ -402,7 +402,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 	private PrivateKeyInfo ExportV1PrivateKey(bool exportParameters)
 	{
 		byte[] blob = Export(exportParameters, "RSAFULLPRIVATEBLOB");
-		RSAParameters parameters = ExchangeAlgorithms.PrimaryKeyExchange.DecodeFromBlob(blob).ToRSAParameters();
+		RSAParameters parameters = ExchangeAlgorithms.PrimaryKeyExchange.DecodePrivateKey(blob).GetRSAParameters();
 
 		// D is cleared before import, so the managed RSA instance has to work from the remaining
 		// CRT parameters.
@@ -436,14 +436,14 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 
 	private static void FreeProvider(IntPtr providerHandle)
 	{
-		RsaKeyStructure.ThrowIfError(
+		RsaKeyStructure.ThrowCngError(
 			RsaKeyStructure.NCryptFreeObject(providerHandle));
 	}
 
 	private static IntPtr OpenSoftwareCngProvider()
 	{
 		IntPtr providerHandle;
-		RsaKeyStructure.ThrowIfError(
+		RsaKeyStructure.ThrowCngError(
 			RsaKeyStructure.NCryptOpenStorageProvider(
 				out providerHandle, "Microsoft Software Key Storage Provider", 0));
 		return providerHandle;
@@ -468,7 +468,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 
 	private static void FinalizeKey(IntPtr keyHandle)
 	{
-		RsaKeyStructure.ThrowIfError(
+		RsaKeyStructure.ThrowCngError(
 			RsaKeyStructure.NCryptFinalizeKey(keyHandle, 0u));
 	}
 
@@ -477,7 +477,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 		// https://msdn.microsoft.com/en-us/library/windows/desktop/aa376322(v=vs.85).aspx
 		// allow export and plaintext export
 		byte[] policy = BitConverter.GetBytes(3);
-		RsaKeyStructure.ThrowIfError(
+		RsaKeyStructure.ThrowCngError(
 			RsaKeyStructure.NCryptSetProperty(
 				keyHandle, "Export Policy",
 				policy, policy.Length, 0u));
@@ -486,7 +486,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 	private static byte[] Serialize(PrivateKeyInfo privateKey)
 	{
 		var s = new MemoryStream();
-		privateKey.Write(s, null, PrivateKeyFormat.RawPkcs8);
+		privateKey.Save(s);
 		return s.ToArray();
 	}
 

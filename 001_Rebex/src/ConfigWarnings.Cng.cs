@@ -17,4 +17,9 @@ internal static partial class ConfigWarnings
 	public static bool NativeProvider => nvc;
 
 	public static bool ManagedOnly => !NativeProvider;
+
+	/// <summary>
+	/// Windows Vista (NT 6.0), whose CNG cannot export RSA keys in FIPS-only mode.
+	/// </summary>
+	public static bool IsWindowsVista => OperatingSystem.IsWindows() && Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 0;
 }

@@ -573,7 +573,7 @@ internal partial class BCryptNative
         Code14 = 14,
         Code15 = 15,
         Code16 = 16,
-        Code45 = 45,
+        PkcsKeyName = 45,
     }
 
     public enum ProtocolVersionCode

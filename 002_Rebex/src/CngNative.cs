@@ -48,6 +48,11 @@ internal sealed class RsaKeyStructure
     }
 
     /// <summary>
+    /// Windows before Vista (NT 5.x), which has no CNG.
+    /// </summary>
+    public static bool IsWindows2000AndMinimal => Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major < 6;
+
+    /// <summary>
     /// Null means the check has not run yet. True and false are both final answers.
     /// </summary>
     private static bool? isOnWindowsPlatform = null;

@@ -83,7 +83,7 @@ internal sealed class NativeAttribute
         switch (DataType)
         {
             case BCryptNative.NativeAttributeKind.HashAlgorithm:
-            case BCryptNative.NativeAttributeKind.Code45:
+            case BCryptNative.NativeAttributeKind.PkcsKeyName:
 
                 // The value is written as a native Unicode string, so any object works here
                 // through its ToString.
