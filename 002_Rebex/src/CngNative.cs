@@ -3,7 +3,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 
-internal sealed class CngNative
+internal sealed class RsaKeyStructure
 {
     /// <summary>
     /// Computed once per process under the lock and then served from the cached field. Later reads
@@ -46,6 +46,11 @@ internal sealed class CngNative
             return (bool)isOnWindowsPlatform;
         }
     }
+
+    /// <summary>
+    /// Windows before Vista (NT 5.x), which has no CNG.
+    /// </summary>
+    public static bool IsWindows2000AndMinimal => Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major < 6;
 
     /// <summary>
     /// Null means the check has not run yet. True and false are both final answers.
@@ -159,7 +164,7 @@ internal sealed class CngNative
       IntPtr hProvider,
       IntPtr hImportKey,
       string pszBlobType,
-      [In] ref BCryptInterop.DeriveParams pParameterList,
+      [In] ref BCryptNative.DeriveParams pParameterList,
       out IntPtr ppKey,
       byte[] pbData,
       int cbData,
@@ -483,7 +488,7 @@ internal sealed class CngNative
         public BinaryBlob Parameters;
     }
 
-    public struct PublicKeyBlobHeader
+    public struct PublicKeyBlob
     {
         public byte Major;
         public byte Minor;
@@ -582,9 +587,9 @@ internal sealed class CngNative
     [SecuritySafeCritical]
     private static bool CapiAvailableAtRuntime()
     {
-        // When ArgumentValidator.anx is true, the check reports false without calling into native
+        // On Mono the check reports false without calling into native
         // code.
-        if (ArgumentValidator.anx)
+        if (ArgumentValidator.IsMono)
         {
             return false;
         }
