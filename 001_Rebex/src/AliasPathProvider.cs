@@ -1607,7 +1607,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         // The test is on the parent's path, so a parent located exactly at the alias path also
         // counts.
         if (IsAliasPath(parent.Path))
-            return VfsNodeExtensions.ResolveChild(node, parent.Path.Append(node.Name), parent);
+            return VfsNodeExtensions.ResolveChild(node, parent.Path.Combine(node.Name), parent);
         return node;
     }
 
@@ -1664,7 +1664,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
         // Character-based removal is correct only because IsRealPath has already established that
         // FullPath starts with the real path.
         string relativePath = PathHelpers.TrimLeadingSlash(path.FullPath.Remove(0, PathMapping.RealPath.FullPath.Length));
-        return NodePath.Create(AliasProtocol, new string[] { PathMapping.AliasPath.GetLocalPath(), relativePath });
+        return NodePath.Create(AliasProtocol, new string[] { PathMapping.AliasPath.GetRootedPath(), relativePath });
     }
 
     /// <summary>
@@ -1840,7 +1840,7 @@ internal abstract class AliasPathProvider : INodeContainer, IVfsProvider, IPrope
             return path;
         // Skip uses GetDepth of the alias path, so the segment count and the depth must be
         // measured the same way for the prefix to be removed exactly.
-        return NodePath.Combine(PathMapping.RealPath, path.Parts.Skip(PathMapping.AliasPath.PartCount()).ToArray());
+        return NodePath.CombineWith(PathMapping.RealPath, path.Parts.Skip(PathMapping.AliasPath.PartCount()).ToArray());
     }
 
     /// <summary>

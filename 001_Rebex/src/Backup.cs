@@ -318,7 +318,7 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
 
         public VirtualDirectory Directory => new VirtualDirectory(FullPath);
 
-        public string FullPath => PathRef.wwk.wws;
+        public string FullPath => PathRef.GetInfo().FullPath;
 
         public bool IsReadOnly
         {

@@ -4,6 +4,11 @@ internal class DirectoryNodeHandler : VfsNode2
 	{
 	}
 
+	internal DirectoryNodeHandler(string name, FileNode parent, FileTimes timestamps = null, NodeAttributes attributes = null)
+		: base(name, NodeKind.File, parent, timestamps, attributes)
+	{
+	}
+
 	internal DirectoryHandle GetItem()
 	{
 		var node = GetVfsNode();

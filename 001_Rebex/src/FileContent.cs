@@ -18,9 +18,33 @@ internal class FileContent : IDisposable
 
     public static FileContent FromStream(Stream stream) => new FileContent(stream, true);
 
+    /// <summary>
+    /// The content of the given node; the stream is closed with the content only when it is owned.
+    /// </summary>
+    public static FileContent FromStream(Stream stream, VfsNode node, bool ownsStream) => new FileContent(stream, ownsStream) { akr = node };
+
     public static FileContent Empty() => new FileContent(new MemoryStream(), true);
 
     public Stream GetStream() => stream;
+
+    /// <summary>
+    /// The node the content belongs to, or null.
+    /// </summary>
+    public VfsNode akr { get; set; }
+
+    /// <summary>
+    /// Whether the content refuses writes.
+    /// </summary>
+    public bool ltk => !stream.CanWrite;
+
+    /// <summary>
+    /// Ends the use of the content by a handle; with <paramref name="flush"/> its buffered data is
+    /// flushed to the stream first.
+    /// </summary>
+    public void Complete(bool flush)
+    {
+        if (flush) stream.Flush();
+    }
 
     /// <summary>
     /// The same content for reading only: its stream refuses writes.

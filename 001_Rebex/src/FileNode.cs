@@ -9,6 +9,14 @@ internal class FileNode : VfsNode2
 	}
 
 	/// <summary>
+	/// A new directory under the parent; with no parent, the root of a new tree.
+	/// </summary>
+	internal FileNode(string name, FileNode parent, FileTimes timestamps = null, NodeAttributes attributes = null)
+		: base(name, NodeKind.Directory, parent, timestamps, attributes, parent == null)
+	{
+	}
+
+	/// <summary>
 	/// For a link, ActiveNode is used instead of the link node itself; the result is null if
 	/// neither is an Attachment.
 	/// </summary>

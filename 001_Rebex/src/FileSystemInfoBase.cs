@@ -37,7 +37,7 @@ internal abstract class FileSystemInfoBase
 	{
 		get
 		{
-			return this.PathRef.wwl;
+			return this.PathRef.GetInfo().Parent.FullPath;
 		}
 	}
 

@@ -16,7 +16,7 @@ internal class FsToVfsAdapter : IFileSystem
         _originalFileSystem = originalFsToVfsAdapter;
         // The root is read once here, so later changes to the provider settings do not affect this
         // adapter.
-        _rootPath = _originalFileSystem.Provider.GetSettings().RootPath;
+        _rootPath = ((INodeQuery)_originalFileSystem.Provider).Root().Path;
     }
 
     public EntryEnumerator EnumerateItems(string path, string mask)

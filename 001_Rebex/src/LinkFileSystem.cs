@@ -150,7 +150,7 @@ internal class LinkFileSystem : ObservableSource
     protected override IEnumerable<VfsNode> EnumerateChildren(Attachment directory, NodeKind filter)
     {
         NodePath directoryPath = directory.Path;
-        string itemPath = directoryPath.IsRoot ? directoryPath.GetRootString() : PathHelpers.StripDriveRoot(directoryPath.FullPath);
+        string itemPath = directoryPath.IsRoot ? directoryPath.GetRootedPath() : PathHelpers.StripDriveRoot(directoryPath.FullPath);
 
         // Enumeration happens lazily inside the iterator, and the enumerator is closed in finally
         // even if the caller stops early.

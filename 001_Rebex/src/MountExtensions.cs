@@ -194,7 +194,7 @@ internal static class MountExtensions
         // The target's descriptor is stored on the new node under this fixed property name. Any
         // code that reads the link target must use the exact same key.
         properties.Set("Extended property - link node target", targetProvider.Root());
-        DirectoryNode linkNode = attachment.Provider.uxx(link.Root, attachment, properties);
+        DirectoryNode linkNode = ((IChangeTracker)attachment.Provider).CreateDirectoryNode(link.Root, attachment, properties);
 
         // All checks above run outside the lock. Two callers can both pass the existence check, so
         // the lock serializes only the creation and the resolver attachment.
@@ -461,13 +461,13 @@ internal static class MountExtensions
         VfsNode mountedAt = link.GetVfsNode();
         VfsNode storageDirectory = fileSystem.sxi(link.Parent.Path).GetVfsNode();
 
-        while (!storageDirectory.tzh
+        while (storageDirectory.Parent != null
                && !storageDirectory.IsLink
                && !storageDirectory.EnumerateChildren().Any(node => !node.Equals(mountedAt)))
         {
             mountedSubTree = storageDirectory;
             mountedAt = storageDirectory;
-            storageDirectory = fileSystem.sxi((VirtualPath)storageDirectory.Parent.Path.wwr).GetVfsNode();
+            storageDirectory = fileSystem.sxi(storageDirectory.Parent.Path.GetInfo()).GetVfsNode();
         }
 
         // If the walk stopped at a link, nothing is removed, so intermediate directories under

@@ -94,7 +94,7 @@ internal abstract partial class ObservableSource
     }
     private bool IsPathFiltered(NodePath path)
     {
-        return pathFilter.IsMatch(path) || locationFilter(path);
+        return Backend.ContainsPath(path) || locationFilter(path);
     }
     /// <summary>
     /// This is only true for root-handled nodes, either when they have no parent or when the path
@@ -655,7 +655,7 @@ internal abstract partial class ObservableSource
     private VfsNode GetParentFolder(VfsNode node)
     {
         return node.IsDirectory
-            ? (node as DirectoryNode).GetFolder()
+            ? (node as DirectoryNode).GetResolvedTarget()
             : node;
     }
 }

@@ -25,7 +25,7 @@ internal class OriginalFileSystem : FileSystemBase
         Provider = vfsProvider;
         if (vfsProvider is IIdentified identified)
         {
-            FilterStage = identified.CreateFilterStage();
+            FilterStage = identified.GetOwner();
         }
         AllowWrites = false;
     }
@@ -114,7 +114,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             throw new ArgumentException("path");
         }
-        CheckOpenArguments(mode, access);
+        validateArguments(mode, access);
         FileHandle handle = null;
         try
         {
@@ -473,7 +473,7 @@ internal class OriginalFileSystem : FileSystemBase
                     value = new MemoryStream();
                 }
                 replaced = content;
-                content = FileContent.Wrap(value);
+                content = FileContent.FromStream(value);
             }
             return content;
         }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// String helpers for the paths of the virtual file system. A full path starts with a drive
@@ -136,5 +138,112 @@ internal static class PathHelpers
 	{
 		if (parts == null || parts.Length == 0) throw new ArgumentException(nameof(parts));
 		return parts[0] + DriveSeparator + "/" + TrimLeadingSlash(CombinePaths(parts.Skip(1).ToArray()));
+	}
+
+	/// <summary>
+	/// Separator between a drive name and its root, ":/".
+	/// </summary>
+	public static readonly string DriveRootSeparator = StringFormatter.Format("{0}{1}", new object[] { DriveSeparator, '/' });
+
+	private const string Wildcard = "*";
+
+	// A simple name holds none of these; the drive separator counts here as well.
+	private static readonly char[] NameSeparators = { '/', ':', '\\' };
+
+	private static readonly string escQmark = Regex.Escape("?");
+	private static readonly string escWildCard = Regex.Escape("*");
+
+	/// <summary>
+	/// Filters items whose name matches the file system mask ("*" and "?"). "*" and the empty mask
+	/// return the source itself.
+	/// </summary>
+	public static IEnumerable<T> WhereNameMatches<T>(IEnumerable<T> source, Func<T, string> nameSelector, string mask)
+	{
+		if (null == source) throw new ArgumentNullException(nameof(source));
+		if (null == nameSelector) throw new ArgumentNullException(nameof(nameSelector));
+		if (null == mask) throw new ArgumentNullException(nameof(mask));
+		if (mask == Wildcard || mask.Equals(string.Empty)) return source;
+		// The checks above run eagerly; only the filtering is deferred.
+		return IterateItemsByMask(source, nameSelector, mask);
+	}
+
+	public static IEnumerable<string> WhereNodeNamesMatch(IEnumerable<string> nodeNames, string mask)
+	{
+		if (null == nodeNames) throw new ArgumentNullException(nameof(nodeNames));
+		if (null == mask) throw new ArgumentNullException(nameof(mask));
+		if (mask == Wildcard || mask.Equals(string.Empty)) return nodeNames;
+		return IterateItemsByMask(nodeNames, name => name, mask);
+	}
+
+	private static IEnumerable<T> IterateItemsByMask<T>(IEnumerable<T> source, Func<T, string> nameSelector, string mask)
+	{
+		var visitor = CreateRegexForMask(mask);
+		foreach (var item in source)
+		{
+			if (visitor.IsMatch(nameSelector(item))) yield return item;
+		}
+	}
+
+	// "a?.txt" becomes "^a.\.txt$"; the match is case-sensitive.
+	private static Regex CreateRegexForMask(string mask)
+		=> new Regex("^" + Regex.Escape(mask).Replace(escQmark, ".").Replace(escWildCard, ".*") + "$");
+
+	/// <summary>
+	/// True if the name equals the accessor with ':' or has no separators.
+	/// </summary>
+	public static bool IsSimpleName(string name, string accessor = null)
+	{
+		if (string.IsNullOrEmpty(name)) return false;
+		if (null != accessor && name.Equals(accessor + ":", StringComparison.OrdinalIgnoreCase)) return true;
+		return name.IndexOfAny(NameSeparators) == -1;
+	}
+
+	/// <summary>
+	/// Makes the path absolute against the root if it is relative; a path with ':' is already
+	/// absolute, and "" or "/" is the root itself.
+	/// </summary>
+	public static NodePath ResolveAgainst(string path, NodePath rootPath)
+	{
+		if (null == path) throw new ArgumentNullException(nameof(path));
+		if (rootPath == null) throw new ArgumentNullException(nameof(rootPath));
+		if (path == string.Empty || path == "/") return (NodePath)rootPath.FullPath;
+		return (NodePath)(path.IndexOf(DriveSeparator) > -1 ? path : rootPath.Combine(path.TrimStart('/')).FullPath);
+	}
+
+	/// <summary>
+	/// Removes trailing ':' characters from the name, so "c::" gives "c".
+	/// </summary>
+	public static string TrimDriveSeparator(string name)
+	{
+		if (string.IsNullOrEmpty(name)) throw new ArgumentNullException(nameof(name));
+		return name.TrimEnd(DriveSeparator);
+	}
+
+	public static string NormalizeSeparators(string originalPath)
+	{
+		if (null == originalPath) throw new ArgumentNullException(nameof(originalPath));
+		return originalPath.Replace('\\', '/');
+	}
+
+	/// <summary>
+	/// A link's target path as stream content: UTF-8 without a byte-order mark, so ReadStreamText
+	/// gets back exactly the original string.
+	/// </summary>
+	public static Stream OpenStream(NodePath path)
+	{
+		if (null == path) throw new ArgumentNullException(nameof(path));
+		return new MemoryStream(Encoding.UTF8.GetBytes(path.FullPath));
+	}
+
+	/// <summary>
+	/// Reads the whole stream from offset 0, whatever its position; the stream must be seekable.
+	/// </summary>
+	public static string ReadStreamText(Stream pathStream)
+	{
+		if (null == pathStream) throw new ArgumentNullException(nameof(pathStream));
+		if (pathStream.Position != 0) pathStream.Position = 0;
+		var buffer = new byte[pathStream.Length];
+		pathStream.Read(buffer, 0, (int)pathStream.Length);
+		return Encoding.UTF8.GetString(buffer);
 	}
 }

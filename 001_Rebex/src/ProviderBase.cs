@@ -168,5 +168,5 @@ internal abstract class ProviderBase : VfsProviderBase
     protected FileContent GetDirectoryAttributes(
         FileNode directory,
         AccessOptions access)
-        => FileContent.osr();
+        => FileContent.Empty();
 }

@@ -9,6 +9,14 @@ internal partial class ReadOnlyLinkNode : ProviderWrapper
     /// </summary>
     public const string ReadOnlyErrorFormat = "Could not change mount point (link)  - {0}.";
 
+    public ReadOnlyLinkNode(INodeContainer provider) : base(provider)
+    {
+        // Dispose detaches these handlers again.
+        WrappedProvider.ItemAdded2 += OnNodeScanned;
+        WrappedProvider.PairChanged += OnNodesConnected;
+        WrappedProvider.EntryChanged += OnPropertyChanged;
+    }
+
     public override INodeContainer WrapProvider(INodeContainer provider)
     {
         EnsureNotDisposed();

@@ -269,13 +269,13 @@ internal class RoutingVfsProvider : ProviderWrapper
     }
 
     /// <summary>
-    /// Remove returns the resolver to keep using, and its result replaces the field. The base
-    /// unregistration runs afterwards.
+    /// The stage is merged with the current resolver (wrd), and the result replaces the field. The
+    /// base unregistration runs afterwards with the stage alone.
     /// </summary>
     public override void ReleaseOwner(IFilterStage stage)
     {
         EnsureNotDisposed();
-        vfsHandler = vfsHandler.Remove(stage);
+        vfsHandler = vfsHandler.wrd(stage);
         base.ReleaseOwner(stage);
     }
 

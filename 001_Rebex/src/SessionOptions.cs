@@ -58,6 +58,22 @@ internal class SessionOptions
 		set {this.keepOpen = value;}
 	}
 
+	/// <summary>
+	/// Whether a hosted tree releases its name from the owner and attaches its root when the root
+	/// changes.
+	/// </summary>
+	public bool Interactive { get; set; }
+
+	/// <summary>
+	/// Whether paths and children bypass the tree's own node registry.
+	/// </summary>
+	public bool SkipNodeTree { get; set; }
+
+	/// <summary>
+	/// Whether the initial nodes are detached again once added under a new root.
+	/// </summary>
+	public bool DetachChildren { get; set; }
+
 	public IFilterStage Session {
 		get {return this.session;}
 		set {this.session = value;}

@@ -1303,7 +1303,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     private bool CanCreate(NodePath path, VfsNode node)
     {
         bool denied;
-        if (node.IsProtected || VfsNodeExtensions.IsMounted(node) || !path.IsUnder(Root().Path))
+        if (node.IsLink || VfsNodeExtensions.IsMounted(node) || !path.IsUnder(Root().Path))
             denied = true;
         else
             denied = GetBackend().ContainsPath(path);
@@ -1317,9 +1317,9 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     private bool CanDelete(NodePath path) => !IsMounted(path);
 
     /// <summary>
-    /// Opening is blocked only by the node's IsProtected flag. Mounted nodes can still be opened.
+    /// Opening is blocked only for a link node (IsLink). Mounted nodes can still be opened.
     /// </summary>
-    private bool CanOpen(NodePath path, FileContent content) => !ExtractNode(path).IsProtected;
+    private bool CanOpen(NodePath path, FileContent content) => !ExtractNode(path).IsLink;
 
     #endregion
 }

@@ -1010,7 +1010,7 @@ class DisposableNode : IDisposable
     /// </summary>
     public bool IsMarked()
     {
-        return Source.IsMarked;
+        return Source.IsLink;
     }
 
     /// <summary>

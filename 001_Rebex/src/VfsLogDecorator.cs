@@ -507,7 +507,7 @@ internal class VfsLogDecorator : ProviderWrapper
         // as returns null for results that are not enumerable, and for null results, which then go
         // to the single-value branch.
         var anEnumerable = doAsString ? null : returnValue as System.Collections.IEnumerable;
-        if (anEnumerable != null) returnValue = EnumerableExtensions.LogEach(anEnumerable.Cast<object>(), txtLogFile, "VfsProviderLogDecorator  - enumerating object: ");
+        if (anEnumerable != null) returnValue = EnumerableExtensions.TraceWithPrefix(anEnumerable.Cast<object>(), txtLogFile, "VfsProviderLogDecorator  - enumerating object: ");
         string decoratedReturnType = (anEnumerable != null ? "IEnumerable - attached WithLog() extension method" : LogReturnType(returnValue));
         endMessage = "Return Value - " + decoratedReturnType;
 
@@ -520,8 +520,8 @@ internal class VfsLogDecorator : ProviderWrapper
 
     private string LogReturnType(object value)
     {
-        // A VfsNode result is logged by the FileSystem part of its full path, not by ToString().
-        if (value is VfsNode i) return VfsNodeExtensions.GetFullPath(i).FileSystem;
+        // A VfsNode result is logged by its full path, not by ToString().
+        if (value is VfsNode i) return VfsNodeExtensions.GetFullPath(i).FullPath;
         // A null result is written as the null text so the END line always has a value.
         return value != null ? value.ToString() : NullText;
     }

@@ -425,9 +425,9 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
         if (node.IsLink)
         {
             // CurrentNode is expected to be a DirectoryNode here, otherwise the cast throws.
-            var rootNode = ((DirectoryNode)CurrentNode).GetRoot();
+            var rootNode = ((DirectoryNode)CurrentNode).GetResolvedTarget();
             var alias = new PathAlias(rootNode.Path, node.Path);
-            var provider = new AliasedNodeProvider((INodeContainer)rootNode.Container, alias);
+            var provider = new AliasedNodeProvider((INodeContainer)rootNode.Provider, alias);
 
             localNode = VfsNodeExtensions.ResolveMountChain(rootNode, alias.AliasPath, provider);
         }
@@ -505,7 +505,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
             }
         }
 
-        var newNode = VfsProviderExtensions.CreateNode(
+        VfsNode newNode = VfsProviderExtensions.CreateNode(
             FileSystem,
             customAttributes.Kind,
             nodeName,

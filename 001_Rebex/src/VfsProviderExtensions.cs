@@ -423,7 +423,7 @@ internal static class VfsProviderExtensions
 
         // The path is normalized before it is split into segments, so prefixes are taken from a
         // normalized path.
-        var fullPath = newDirectoryPath.NormalizedPath;
+        NodePath fullPath = newDirectoryPath.NormalizedPath;
         Attachment current = null;
 
         // Both operation contexts stay open for the whole walk, and all lookups and creations run
@@ -433,9 +433,9 @@ internal static class VfsProviderExtensions
         {
             // Walks from the top segment down, so each directory's parent already exists or was
             // just created. With "a/b/c", "a" is found or made first, then "b" under it, then "c".
-            for (var i = 0; i < fullPath.GetSegmentCount(); i++)
+            for (var i = 0; i < fullPath.PartCount(); i++)
             {
-                var subPath = fullPath.GetPrefix(i);
+                var subPath = fullPath.GetSubPath(i);
                 var node = ((INodeQuery)vfsProvider).ExtractNode(subPath);
 
                 // A link along the path is replaced by its resolved target, so the next segment is

@@ -193,7 +193,7 @@ internal static class FileSystemExtensions
                 // when there is one.
                 lazyUnsecuredFileSystem = VfsProviderExtensions2.WrapVfsProvider(providerOptions, lazyUnsecuredFileSystem);
 
-                ((IIdentified)lazyUnsecuredFileSystem).Initialize();
+                ((IIdentified)lazyUnsecuredFileSystem).MarkDisposed();
 
                 return lazyUnsecuredFileSystem;
             };
@@ -243,7 +243,7 @@ internal static class FileSystemExtensions
             CanSeek = () => true,
             Flush = () =>
             {
-                fileRecord.Flush(true);
+                fileRecord.Flush();
             },
             Seek = (offset, origin) =>
             {
@@ -268,7 +268,7 @@ internal static class FileSystemExtensions
             {
                 // Only the length slot of the ItemInfo is filled. The other slots are passed as
                 // null.
-                fileRecord.SetInfo(new ItemInfo(null, null, null, value, null, null, null));
+                fileRecord.SetItemInfo(new ItemInfo(null, null, null, value, null, null, null));
             },
             Write = (buffer, offset, count) =>
             {

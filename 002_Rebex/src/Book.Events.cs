@@ -15,24 +15,24 @@ internal sealed class FileSystemNotifier : IDisposable
     /// Holds every subscriber list, keyed by sentinel. This instance owns it and releases it in
     /// Dispose.
     /// </summary>
-    private readonly HandlerRegistry _eventHolder;
+    private readonly EventHandlerRegistry _eventHolder;
     /// <summary>
     /// The storage tree whose notifications are relayed. It is passed in by the caller and is not
     /// disposed here.
     /// </summary>
-    private readonly ReadOnlyFileSystem _fileSystem;
+    private readonly NodeScope _fileSystem;
 
-    internal FileSystemNotifier(ReadOnlyFileSystem rFileSystem)
+    internal FileSystemNotifier(NodeScope rFileSystem)
     {
         // A notifier with no storage tree cannot hook anything, so a null tree fails at
         // construction rather than at the first subscription.
         if (rFileSystem == null) throw new ArgumentNullException(nameof(rFileSystem));
 
-        _eventHolder = new HandlerRegistry();
+        _eventHolder = new EventHandlerRegistry();
         _fileSystem = rFileSystem;
     }
 
-    internal ReadOnlyFileSystem Storage => _fileSystem;
+    internal NodeScope Storage => _fileSystem;
 
     /// <summary>
     /// Only the handler registry is disposed. The storage tree was passed in by the caller and
@@ -47,178 +47,178 @@ internal sealed class FileSystemNotifier : IDisposable
     /// is changed in one accessor, the Handle method and the On…Subscribed/On…Unsubscribed pair for
     /// that event must be changed with it, or subscribers silently stop being called.
     /// </summary>
-    public event EventHandler<PathListArgs> EntriesListed
+    public event EventHandler<NodePathsArgs> EntriesListed
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel04, value, OnEntriesListedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel04, value, OnEntriesListedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey04, value, OnEntriesListedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey04, value, OnEntriesListedUnsubscribed);
     }
 
-    public event EventHandler<PathListState> EntryPairsRead
+    public event EventHandler<CollectionPairArgs> EntryPairsRead
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel05, value, OnEntryPairsReadSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel05, value, OnEntryPairsReadUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey05, value, OnEntryPairsReadSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey05, value, OnEntryPairsReadUnsubscribed);
     }
 
-    public event EventHandler<PathListState> EntryPairsWritten
+    public event EventHandler<CollectionPairArgs> EntryPairsWritten
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel06, value, OnEntryPairsWrittenSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel06, value, OnEntryPairsWrittenUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey06, value, OnEntryPairsWrittenSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey06, value, OnEntryPairsWrittenUnsubscribed);
     }
 
     public event EventHandler<PathArgs> EntryCreated
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel07, value, OnEntryCreatedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel07, value, OnEntryCreatedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey07, value, OnEntryCreatedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey07, value, OnEntryCreatedUnsubscribed);
     }
 
-    public event EventHandler<PathItemState> EntryMoved
+    public event EventHandler<ValueLookupArgs> EntryMoved
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel08, value, OnEntryMovedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel08, value, OnEntryMovedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey08, value, OnEntryMovedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey08, value, OnEntryMovedUnsubscribed);
     }
 
-    public event EventHandler<PathItemState> EntryCopied
+    public event EventHandler<ValueLookupArgs> EntryCopied
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel09, value, OnEntryCopiedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel09, value, OnEntryCopiedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey09, value, OnEntryCopiedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey09, value, OnEntryCopiedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntryRemoved
+    public event EventHandler<NodeArgs> EntryRemoved
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel13, value, OnEntryRemovedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel13, value, OnEntryRemovedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey13, value, OnEntryRemovedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey13, value, OnEntryRemovedUnsubscribed);
     }
 
-    public event EventHandler<TargetState> EntryLinked
+    public event EventHandler<NodeValueArgs> EntryLinked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel14, value, OnEntryLinkedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel14, value, OnEntryLinkedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey14, value, OnEntryLinkedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey14, value, OnEntryLinkedUnsubscribed);
     }
 
-    public event EventHandler<TargetState> EntryUnlinked
+    public event EventHandler<NodeValueArgs> EntryUnlinked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel15, value, OnEntryUnlinkedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel15, value, OnEntryUnlinkedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey15, value, OnEntryUnlinkedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey15, value, OnEntryUnlinkedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntryTouched
+    public event EventHandler<NodeArgs> EntryTouched
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel10, value, OnEntryTouchedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel10, value, OnEntryTouchedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey10, value, OnEntryTouchedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey10, value, OnEntryTouchedUnsubscribed);
     }
 
-    public event EventHandler<FlaggedNode> EntryFlagged
+    public event EventHandler<FlagStateNode> EntryFlagged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel11, value, OnEntryFlaggedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel11, value, OnEntryFlaggedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey11, value, OnEntryFlaggedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey11, value, OnEntryFlaggedUnsubscribed);
     }
 
-    public event EventHandler<FlaggedNode> EntryUnflagged
+    public event EventHandler<FlagStateNode> EntryUnflagged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel12, value, OnEntryUnflaggedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel12, value, OnEntryUnflaggedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey12, value, OnEntryUnflaggedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey12, value, OnEntryUnflaggedUnsubscribed);
     }
 
     /// <summary>
     /// Internal, like the two watch events after it. Its Handle method passes no filter, so it is
     /// raised for mount points as well.
     /// </summary>
-    internal event EventHandler<TargetArgs> EntryLocked
+    internal event EventHandler<NodeArgs> EntryLocked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel19, value, OnEntryLockedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel19, value, OnEntryLockedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey19, value, OnEntryLockedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey19, value, OnEntryLockedUnsubscribed);
     }
 
-    internal event EventHandler<MountedNodeSource> EntryWatched
+    internal event EventHandler<PairedLinkNode> EntryWatched
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel20, value, OnEntryWatchedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel20, value, OnEntryWatchedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey20, value, OnEntryWatchedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey20, value, OnEntryWatchedUnsubscribed);
     }
 
-    internal event EventHandler<MountedNodeSource> EntryUnwatched
+    internal event EventHandler<PairedLinkNode> EntryUnwatched
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel21, value, OnEntryUnwatchedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel21, value, OnEntryUnwatchedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey21, value, OnEntryUnwatchedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey21, value, OnEntryUnwatchedUnsubscribed);
     }
 
     /// <summary>
     /// The label events, EntryReplaced, the creation, move and copy events and the bulk path events
     /// pass no filter. They reach subscribers whatever the mount state of the nodes involved.
     /// </summary>
-    public event EventHandler<NamedItemArgs> LabelChanged
+    public event EventHandler<NamedValueArgs> LabelChanged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel16, value, OnLabelChangedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel16, value, OnLabelChangedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey16, value, OnLabelChangedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey16, value, OnLabelChangedUnsubscribed);
     }
 
-    public event EventHandler<NamedTargetState> LabelRemoved
+    public event EventHandler<NamedNodeArgs> LabelRemoved
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel17, value, OnLabelRemovedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel17, value, OnLabelRemovedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey17, value, OnLabelRemovedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey17, value, OnLabelRemovedUnsubscribed);
     }
 
-    public event EventHandler<ItemPairSnapshot> EntryReplaced
+    public event EventHandler<BaseKeyPairArgs> EntryReplaced
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel18, value, OnEntryReplacedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel18, value, OnEntryReplacedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey18, value, OnEntryReplacedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey18, value, OnEntryReplacedUnsubscribed);
     }
 
-    public event EventHandler<ItemPair> EntryPairLinked
+    public event EventHandler<ReadOnlyPairArgs> EntryPairLinked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel22, value, OnEntryPairLinkedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel22, value, OnEntryPairLinkedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey22, value, OnEntryPairLinkedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey22, value, OnEntryPairLinkedUnsubscribed);
     }
 
-    public event EventHandler<TripleNode> EntryTripleMerged
+    public event EventHandler<TripleStateNode> EntryTripleMerged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel23, value, OnEntryTripleMergedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel23, value, OnEntryTripleMergedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey23, value, OnEntryTripleMergedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey23, value, OnEntryTripleMergedUnsubscribed);
     }
 
-    public event EventHandler<TuplePairNode> EntryPairSwapped
+    public event EventHandler<PairStateNode> EntryPairSwapped
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel24, value, OnEntryPairSwappedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel24, value, OnEntryPairSwappedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey24, value, OnEntryPairSwappedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey24, value, OnEntryPairSwappedUnsubscribed);
     }
 
-    public event EventHandler<ItemPair> EntryPairUnlinked
+    public event EventHandler<ReadOnlyPairArgs> EntryPairUnlinked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel25, value, OnEntryPairUnlinkedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel25, value, OnEntryPairUnlinkedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey25, value, OnEntryPairUnlinkedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey25, value, OnEntryPairUnlinkedUnsubscribed);
     }
 
-    public event EventHandler<TripleNode> EntryTripleUnlinked
+    public event EventHandler<TripleStateNode> EntryTripleUnlinked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel26, value, OnEntryTripleUnlinkedSubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey26, value, OnEntryTripleUnlinkedSubscribed);
         remove =>
-            _eventHolder.RemoveHandler(SentinelRegistry.Sentinel26, value,
+            _eventHolder.RemoveHandler(SentinelKeys.LookupKey26, value,
                 OnEntryTripleUnlinkedUnsubscribed);
     }
 
-    public event EventHandler<TuplePairNode> EntryPairReordered
+    public event EventHandler<PairStateNode> EntryPairReordered
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel27, value, OnEntryPairReorderedSubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey27, value, OnEntryPairReorderedSubscribed);
         remove =>
-            _eventHolder.RemoveHandler(SentinelRegistry.Sentinel27, value,
+            _eventHolder.RemoveHandler(SentinelKeys.LookupKey27, value,
                 OnEntryPairReorderedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntryArchived
+    public event EventHandler<NodeArgs> EntryArchived
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel28, value, OnEntryArchivedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel28, value, OnEntryArchivedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey28, value, OnEntryArchivedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey28, value, OnEntryArchivedUnsubscribed);
     }
 
-    public event EventHandler<TargetState> EntryStored
+    public event EventHandler<NodeValueArgs> EntryStored
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel29, value, OnEntryStoredSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel29, value, OnEntryStoredUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey29, value, OnEntryStoredSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey29, value, OnEntryStoredUnsubscribed);
     }
 
-    public event EventHandler<TargetState> EntryDiscarded
+    public event EventHandler<NodeValueArgs> EntryDiscarded
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel30, value, OnEntryDiscardedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel30, value, OnEntryDiscardedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey30, value, OnEntryDiscardedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey30, value, OnEntryDiscardedUnsubscribed);
     }
 
     /// <summary>
@@ -227,10 +227,10 @@ internal sealed class FileSystemNotifier : IDisposable
     /// subscribers.
     /// </summary>
     [Obsolete("SetContentPreview event is obsolete. Use SaveContentPreview event instead.")]
-    public event EventHandler<SettingHolderArgs> ContentPreviewSet
+    public event EventHandler<TaggedOptionArgs> ContentPreviewSet
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel31, value, OnContentPreviewSetSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel31, value, OnContentPreviewSetUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey31, value, OnContentPreviewSetSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey31, value, OnContentPreviewSetUnsubscribed);
     }
 
     /// <summary>
@@ -238,10 +238,10 @@ internal sealed class FileSystemNotifier : IDisposable
     /// ContentSurrogated.
     /// </summary>
     [Obsolete("SetContentSurrogate event is obsolete. Use SaveContentSurrogate event instead.")]
-    public event EventHandler<TargetSettingSnapshot> ContentSurrogateSet
+    public event EventHandler<ResolvedFileArgs> ContentSurrogateSet
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel33, value, OnContentSurrogateSetSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel33, value, OnContentSurrogateSetUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey33, value, OnContentSurrogateSetSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey33, value, OnContentSurrogateSetUnsubscribed);
     }
 
     /// <summary>
@@ -249,170 +249,170 @@ internal sealed class FileSystemNotifier : IDisposable
     /// ContentFinalized.
     /// </summary>
     [Obsolete("SetContentCompleted event is obsolete. Use SaveContentCompleted event instead.")]
-    public event EventHandler<TargetState> ContentCompleted
+    public event EventHandler<NodeValueArgs> ContentCompleted
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel35, value, OnContentCompletedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel35, value, OnContentCompletedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey35, value, OnContentCompletedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey35, value, OnContentCompletedUnsubscribed);
     }
 
-    public event EventHandler<SettingArgs> ContentPreviewed
+    public event EventHandler<TaggedFileArgs> ContentPreviewed
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel32, value, OnContentPreviewedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel32, value, OnContentPreviewedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey32, value, OnContentPreviewedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey32, value, OnContentPreviewedUnsubscribed);
     }
 
-    public event EventHandler<TargetSettingState> ContentSurrogated
+    public event EventHandler<ResolvedPathArgs> ContentSurrogated
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel34, value, OnContentSurrogatedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel34, value, OnContentSurrogatedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey34, value, OnContentSurrogatedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey34, value, OnContentSurrogatedUnsubscribed);
     }
 
     /// <summary>
     /// Registered under the same sentinel key as the obsolete ContentCompleted event.
     /// </summary>
-    public event EventHandler<TargetState> ContentFinalized
+    public event EventHandler<NodeValueArgs> ContentFinalized
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel35, value, OnContentFinalizedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel35, value, OnContentFinalizedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey35, value, OnContentFinalizedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey35, value, OnContentFinalizedUnsubscribed);
     }
 
-    public event EventHandler<SettingValueArgs> EntryAudited
+    public event EventHandler<TaggedEndpointArgs> EntryAudited
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel36, value, OnEntryAuditedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel36, value, OnEntryAuditedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey36, value, OnEntryAuditedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey36, value, OnEntryAuditedUnsubscribed);
     }
 
-    public event EventHandler<ObjectOptionState> EntryMarked
+    public event EventHandler<ObjectNodeArgs> EntryMarked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel37, value, OnEntryMarkedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel37, value, OnEntryMarkedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey37, value, OnEntryMarkedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey37, value, OnEntryMarkedUnsubscribed);
     }
 
-    public event EventHandler<TargetState> EntryEvicted
+    public event EventHandler<NodeValueArgs> EntryEvicted
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel38, value, OnEntryEvictedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel38, value, OnEntryEvictedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey38, value, OnEntryEvictedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey38, value, OnEntryEvictedUnsubscribed);
     }
 
-    public event EventHandler<OptionArgs> EntryPinned
+    public event EventHandler<TaggedJobArgs> EntryPinned
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel39, value, OnEntryPinnedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel39, value, OnEntryPinnedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey39, value, OnEntryPinnedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey39, value, OnEntryPinnedUnsubscribed);
     }
 
-    public event EventHandler<TargetOptionSnapshot> EntryUnpinned
+    public event EventHandler<ResolvedJobArgs> EntryUnpinned
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel40, value, OnEntryUnpinnedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel40, value, OnEntryUnpinnedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey40, value, OnEntryUnpinnedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey40, value, OnEntryUnpinnedUnsubscribed);
     }
 
-    public event EventHandler<TargetState> EntryRevoked
+    public event EventHandler<NodeValueArgs> EntryRevoked
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel41, value, OnEntryRevokedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel41, value, OnEntryRevokedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey41, value, OnEntryRevokedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey41, value, OnEntryRevokedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntryExpired
+    public event EventHandler<NodeArgs> EntryExpired
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel42, value, OnEntryExpiredSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel42, value, OnEntryExpiredUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey42, value, OnEntryExpiredSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey42, value, OnEntryExpiredUnsubscribed);
     }
 
-    public event EventHandler<ItemCounterState> KeyTimestamped
+    public event EventHandler<OffsetArgs> KeyTimestamped
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel43, value, OnKeyTimestampedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel43, value, OnKeyTimestampedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey43, value, OnKeyTimestampedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey43, value, OnKeyTimestampedUnsubscribed);
     }
 
-    public event EventHandler<ItemCounterState> KeyTimestampCleared
+    public event EventHandler<OffsetArgs> KeyTimestampCleared
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel44, value, OnKeyTimestampClearedSubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey44, value, OnKeyTimestampClearedSubscribed);
         remove =>
-            _eventHolder.RemoveHandler(SentinelRegistry.Sentinel44, value,
+            _eventHolder.RemoveHandler(SentinelKeys.LookupKey44, value,
                 OnKeyTimestampClearedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntrySealed
+    public event EventHandler<NodeArgs> EntrySealed
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel45, value, OnEntrySealedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel45, value, OnEntrySealedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey45, value, OnEntrySealedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey45, value, OnEntrySealedUnsubscribed);
     }
 
-    public event EventHandler<ItemSettingState> EntryTagged
+    public event EventHandler<PairSnapshotArgs> EntryTagged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel46, value, OnEntryTaggedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel46, value, OnEntryTaggedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey46, value, OnEntryTaggedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey46, value, OnEntryTaggedUnsubscribed);
     }
 
-    public event EventHandler<ItemSettingState> EntryUntagged
+    public event EventHandler<PairSnapshotArgs> EntryUntagged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel47, value, OnEntryUntaggedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel47, value, OnEntryUntaggedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey47, value, OnEntryUntaggedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey47, value, OnEntryUntaggedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntryFrozen
+    public event EventHandler<NodeArgs> EntryFrozen
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel48, value, OnEntryFrozenSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel48, value, OnEntryFrozenUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey48, value, OnEntryFrozenSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey48, value, OnEntryFrozenUnsubscribed);
     }
 
-    public event EventHandler<ItemOptionState> EntryAnnotated
+    public event EventHandler<KeyPairArgs> EntryAnnotated
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel49, value, OnEntryAnnotatedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel49, value, OnEntryAnnotatedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey49, value, OnEntryAnnotatedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey49, value, OnEntryAnnotatedUnsubscribed);
     }
 
-    public event EventHandler<ItemOptionState> EntryUnannotated
+    public event EventHandler<KeyPairArgs> EntryUnannotated
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel50, value, OnEntryUnannotatedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel50, value, OnEntryUnannotatedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey50, value, OnEntryUnannotatedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey50, value, OnEntryUnannotatedUnsubscribed);
     }
 
-    public event EventHandler<TargetArgs> EntryPurged
+    public event EventHandler<NodeArgs> EntryPurged
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel51, value, OnEntryPurgedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel51, value, OnEntryPurgedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey51, value, OnEntryPurgedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey51, value, OnEntryPurgedUnsubscribed);
     }
 
-    public event EventHandler<ItemSourceState> EntryCloned
+    public event EventHandler<TripleSelectArgs> EntryCloned
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel52, value, OnEntryClonedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel52, value, OnEntryClonedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey52, value, OnEntryClonedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey52, value, OnEntryClonedUnsubscribed);
     }
 
-    public event EventHandler<ItemSourceState> EntryDuplicated
+    public event EventHandler<TripleSelectArgs> EntryDuplicated
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel53, value, OnEntryDuplicatedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel53, value, OnEntryDuplicatedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey53, value, OnEntryDuplicatedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey53, value, OnEntryDuplicatedUnsubscribed);
     }
 
-    public event EventHandler<ValueWithSettingArgs> EntryRelabeled
+    public event EventHandler<TaggedNodeArgs> EntryRelabeled
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel54, value, OnEntryRelabeledSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel54, value, OnEntryRelabeledUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey54, value, OnEntryRelabeledSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey54, value, OnEntryRelabeledUnsubscribed);
     }
 
-    public event EventHandler<OptionSettingState> EntryRestored
+    public event EventHandler<TripleKeyArgs> EntryRestored
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel55, value, OnEntryRestoredSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel55, value, OnEntryRestoredUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey55, value, OnEntryRestoredSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey55, value, OnEntryRestoredUnsubscribed);
     }
 
-    public event EventHandler<OptionSettingState> EntryReverted
+    public event EventHandler<TripleKeyArgs> EntryReverted
     {
-        add => _eventHolder.AddHandler(SentinelRegistry.Sentinel56, value, OnEntryRevertedSubscribed);
-        remove => _eventHolder.RemoveHandler(SentinelRegistry.Sentinel56, value, OnEntryRevertedUnsubscribed);
+        add => _eventHolder.AddHandler(SentinelKeys.LookupKey56, value, OnEntryRevertedSubscribed);
+        remove => _eventHolder.RemoveHandler(SentinelKeys.LookupKey56, value, OnEntryRevertedUnsubscribed);
     }
 
     /// <summary>
     /// Builds a filter that is evaluated lazily, at the moment the event is raised, not when the
     /// filter is created. Mount-point state is therefore read at raise time. A node that is not a
-    /// mount point always passes. A mount point passes only if it is an IParentNode whose link
+    /// mount point always passes. A mount point passes only if it is an DirectoryNode whose link
     /// state reports connected. Every node must pass, so one inactive mount point among two nodes
     /// suppresses the whole notification. An empty array passes, because All on an empty sequence
     /// is true.
     /// </summary>
-    private Func<bool> CreateNodeFilter(params INode[] nodes)
+    private Func<bool> CreateNodeFilter(params VfsNode[] nodes)
     {
         // A null array, as opposed to a null element, means there is nothing to check. The filter
         // then lets every notification through.
@@ -422,167 +422,167 @@ internal sealed class FileSystemNotifier : IDisposable
         // The && binds tighter than ||. This reads as "not a mount point, or (a parent node and
         // connected)".
         return () => nodes.All(node =>
-            !node.IsMountPoint || node is IParentNode parent && parent.GetLinkState().IsConnected);
+            !node.IsLink || node is DirectoryNode parent && parent.FollowRedirects().HasNode);
     }
 
     /// <summary>
     /// The value handed to the args comes from eventArgs directly. The lambda ignores its
     /// parameter, so the args are built from the same tuple either way.
     /// </summary>
-    private void HandleEntryRelabeled(object sender, CompletableItem<Tuple<INode, AccessOptions>> eventArgs)
+    private void HandleEntryRelabeled(object sender, ActivatableHolder<Tuple<VfsNode, AccessOptions>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, AccessOptions>, ValueWithSettingArgs>(SentinelRegistry.Sentinel54,
-            _ => new ValueWithSettingArgs(eventArgs.Value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseCompletableEvent<Tuple<VfsNode, AccessOptions>, TaggedNodeArgs>(SentinelKeys.LookupKey54,
+            _ => new TaggedNodeArgs(eventArgs.Value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     private void HandleEntryRestored(object sender,
-        ValueChangedEventArgs<Tuple<INode, AccessOptions, NodeInfo>> eventArgs)
+        ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>> eventArgs)
     {
-        RaiseValueEvent<OptionSettingState, Tuple<INode, AccessOptions, NodeInfo>>(SentinelRegistry.Sentinel55,
-            value => new OptionSettingState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<TripleKeyArgs, Tuple<VfsNode, AccessOptions, FileContent>>(SentinelKeys.LookupKey55,
+            value => new TripleKeyArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     private void HandleEntryReverted(object sender,
-        ValueChangedEventArgs<Tuple<INode, AccessOptions, NodeInfo>> eventArgs)
+        ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>> eventArgs)
     {
-        RaiseValueEvent<OptionSettingState, Tuple<INode, AccessOptions, NodeInfo>>(SentinelRegistry.Sentinel56,
-            value => new OptionSettingState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<TripleKeyArgs, Tuple<VfsNode, AccessOptions, FileContent>>(SentinelKeys.LookupKey56,
+            value => new TripleKeyArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     /// <summary>
     /// Completable single-node notifications go through RaiseNodeEvent, which wraps the node in
-    /// TargetArgs.
+    /// NodeArgs.
     /// </summary>
-    private void HandleEntryPurged(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel51, eventArgs, CreateNodeFilter(eventArgs.Value));
+    private void HandleEntryPurged(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey51, eventArgs, CreateNodeFilter(eventArgs.Value));
 
     /// <summary>
     /// Only the first tuple item is checked against the mount-point filter. The nodes in the
     /// enumerable are not checked.
     /// </summary>
     private void HandleEntryCloned(object sender,
-        ValueChangedEventArgs<Tuple<INode, SearchScope, IEnumerable<INode>>> eventArgs)
+        ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>> eventArgs)
     {
-        RaiseValueEvent<ItemSourceState, Tuple<INode, SearchScope, IEnumerable<INode>>>(SentinelRegistry.Sentinel52,
-            value => new ItemSourceState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<TripleSelectArgs, Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>(SentinelKeys.LookupKey52,
+            value => new TripleSelectArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     private void HandleEntryDuplicated(object sender,
-        ValueChangedEventArgs<Tuple<INode, SearchScope, IEnumerable<INode>>> eventArgs)
+        ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>> eventArgs)
     {
-        RaiseValueEvent<ItemSourceState, Tuple<INode, SearchScope, IEnumerable<INode>>>(SentinelRegistry.Sentinel53,
-            value => new ItemSourceState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<TripleSelectArgs, Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>(SentinelKeys.LookupKey53,
+            value => new TripleSelectArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryFrozen(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel48, eventArgs, CreateNodeFilter(eventArgs.Value));
+    private void HandleEntryFrozen(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey48, eventArgs, CreateNodeFilter(eventArgs.Value));
 
-    private void HandleEntryAnnotated(object sender, ValueChangedEventArgs<Tuple<INode, FileTimes>> eventArgs)
+    private void HandleEntryAnnotated(object sender, ChangeArgs<Tuple<VfsNode, FileTimes>> eventArgs)
     {
-        RaiseValueEvent<ItemOptionState, Tuple<INode, FileTimes>>(SentinelRegistry.Sentinel49,
-            value => new ItemOptionState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<KeyPairArgs, Tuple<VfsNode, FileTimes>>(SentinelKeys.LookupKey49,
+            value => new KeyPairArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryUnannotated(object sender, ValueChangedEventArgs<Tuple<INode, FileTimes>> eventArgs)
+    private void HandleEntryUnannotated(object sender, ChangeArgs<Tuple<VfsNode, FileTimes>> eventArgs)
     {
-        RaiseValueEvent<ItemOptionState, Tuple<INode, FileTimes>>(SentinelRegistry.Sentinel50,
-            value => new ItemOptionState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<KeyPairArgs, Tuple<VfsNode, FileTimes>>(SentinelKeys.LookupKey50,
+            value => new KeyPairArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntrySealed(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel45, eventArgs, CreateNodeFilter(eventArgs.Value));
+    private void HandleEntrySealed(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey45, eventArgs, CreateNodeFilter(eventArgs.Value));
 
-    private void HandleEntryTagged(object sender, ValueChangedEventArgs<Tuple<INode, NodeAttributes>> eventArgs)
+    private void HandleEntryTagged(object sender, ChangeArgs<Tuple<VfsNode, NodeAttributes>> eventArgs)
     {
-        RaiseValueEvent<ItemSettingState, Tuple<INode, NodeAttributes>>(SentinelRegistry.Sentinel46,
-            value => new ItemSettingState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<PairSnapshotArgs, Tuple<VfsNode, NodeAttributes>>(SentinelKeys.LookupKey46,
+            value => new PairSnapshotArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryUntagged(object sender, ValueChangedEventArgs<Tuple<INode, NodeAttributes>> eventArgs)
+    private void HandleEntryUntagged(object sender, ChangeArgs<Tuple<VfsNode, NodeAttributes>> eventArgs)
     {
-        RaiseValueEvent<ItemSettingState, Tuple<INode, NodeAttributes>>(SentinelRegistry.Sentinel47,
-            value => new ItemSettingState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<PairSnapshotArgs, Tuple<VfsNode, NodeAttributes>>(SentinelKeys.LookupKey47,
+            value => new PairSnapshotArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryExpired(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel42, eventArgs, CreateNodeFilter(eventArgs.Value));
+    private void HandleEntryExpired(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey42, eventArgs, CreateNodeFilter(eventArgs.Value));
 
-    private void HandleKeyTimestamped(object sender, ValueChangedEventArgs<Tuple<INode, long>> eventArgs)
+    private void HandleKeyTimestamped(object sender, ChangeArgs<Tuple<VfsNode, long>> eventArgs)
     {
-        RaiseValueEvent<ItemCounterState, Tuple<INode, long>>(SentinelRegistry.Sentinel43,
-            value => new ItemCounterState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<OffsetArgs, Tuple<VfsNode, long>>(SentinelKeys.LookupKey43,
+            value => new OffsetArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleKeyTimestampCleared(object sender, ValueChangedEventArgs<Tuple<INode, long>> eventArgs)
+    private void HandleKeyTimestampCleared(object sender, ChangeArgs<Tuple<VfsNode, long>> eventArgs)
     {
-        RaiseValueEvent<ItemCounterState, Tuple<INode, long>>(SentinelRegistry.Sentinel44,
-            value => new ItemCounterState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<OffsetArgs, Tuple<VfsNode, long>>(SentinelKeys.LookupKey44,
+            value => new OffsetArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryPinned(object sender, CompletableItem<Tuple<INode, FileTimes>> eventArgs)
+    private void HandleEntryPinned(object sender, ActivatableHolder<Tuple<VfsNode, FileTimes>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, FileTimes>, OptionArgs>(SentinelRegistry.Sentinel39,
-            value => new OptionArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseCompletableEvent<Tuple<VfsNode, FileTimes>, TaggedJobArgs>(SentinelKeys.LookupKey39,
+            value => new TaggedJobArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryUnpinned(object sender, ValueChangedEventArgs<Tuple<INode, FileTimes>> eventArgs)
+    private void HandleEntryUnpinned(object sender, ChangeArgs<Tuple<VfsNode, FileTimes>> eventArgs)
     {
-        RaiseValueEvent<TargetOptionSnapshot, Tuple<INode, FileTimes>>(SentinelRegistry.Sentinel40,
-            value => new TargetOptionSnapshot(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<ResolvedJobArgs, Tuple<VfsNode, FileTimes>>(SentinelKeys.LookupKey40,
+            value => new ResolvedJobArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryRevoked(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleEntryRevoked(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel41,
-            node => new TargetState(node), eventArgs, CreateNodeFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey41,
+            node => new NodeValueArgs(node), eventArgs, CreateNodeFilter(eventArgs.Value));
     }
 
-    private void HandleEntryAudited(object sender, CompletableItem<Tuple<INode, NodeAttributes>> eventArgs)
+    private void HandleEntryAudited(object sender, ActivatableHolder<Tuple<VfsNode, NodeAttributes>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, NodeAttributes>, SettingValueArgs>(SentinelRegistry.Sentinel36,
-            value => new SettingValueArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseCompletableEvent<Tuple<VfsNode, NodeAttributes>, TaggedEndpointArgs>(SentinelKeys.LookupKey36,
+            value => new TaggedEndpointArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryMarked(object sender, ValueChangedEventArgs<Tuple<INode, NodeAttributes>> eventArgs)
+    private void HandleEntryMarked(object sender, ChangeArgs<Tuple<VfsNode, NodeAttributes>> eventArgs)
     {
-        RaiseValueEvent<ObjectOptionState, Tuple<INode, NodeAttributes>>(SentinelRegistry.Sentinel37,
-            value => new ObjectOptionState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<ObjectNodeArgs, Tuple<VfsNode, NodeAttributes>>(SentinelKeys.LookupKey37,
+            value => new ObjectNodeArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryEvicted(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleEntryEvicted(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel38,
-            node => new TargetState(node), eventArgs, CreateNodeFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey38,
+            node => new NodeValueArgs(node), eventArgs, CreateNodeFilter(eventArgs.Value));
     }
 
-    private void HandleContentPreviewSet(object sender, CompletableItem<Tuple<INode, NodeInfo>> eventArgs)
+    private void HandleContentPreviewSet(object sender, ActivatableHolder<Tuple<VfsNode, FileContent>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, NodeInfo>, SettingHolderArgs>(SentinelRegistry.Sentinel31,
-            value => new SettingHolderArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseCompletableEvent<Tuple<VfsNode, FileContent>, TaggedOptionArgs>(SentinelKeys.LookupKey31,
+            value => new TaggedOptionArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleContentSurrogateSet(object sender, ValueChangedEventArgs<Tuple<INode, NodeInfo>> eventArgs)
+    private void HandleContentSurrogateSet(object sender, ChangeArgs<Tuple<VfsNode, FileContent>> eventArgs)
     {
-        RaiseValueEvent<TargetSettingSnapshot, Tuple<INode, NodeInfo>>(SentinelRegistry.Sentinel33,
-            value => new TargetSettingSnapshot(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<ResolvedFileArgs, Tuple<VfsNode, FileContent>>(SentinelKeys.LookupKey33,
+            value => new ResolvedFileArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleContentCompleted(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleContentCompleted(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel35,
-            node => new TargetState(node), eventArgs, CreateNodeFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey35,
+            node => new NodeValueArgs(node), eventArgs, CreateNodeFilter(eventArgs.Value));
     }
 
-    private void HandleContentPreviewed(object sender, CompletableItem<Tuple<INode, NodeInfo>> eventArgs)
+    private void HandleContentPreviewed(object sender, ActivatableHolder<Tuple<VfsNode, FileContent>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, NodeInfo>, SettingArgs>(SentinelRegistry.Sentinel32,
-            value => new SettingArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseCompletableEvent<Tuple<VfsNode, FileContent>, TaggedFileArgs>(SentinelKeys.LookupKey32,
+            value => new TaggedFileArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleContentSurrogated(object sender, ValueChangedEventArgs<Tuple<INode, NodeInfo>> eventArgs)
+    private void HandleContentSurrogated(object sender, ChangeArgs<Tuple<VfsNode, FileContent>> eventArgs)
     {
-        RaiseValueEvent<TargetSettingState, Tuple<INode, NodeInfo>>(SentinelRegistry.Sentinel34,
-            value => new TargetSettingState(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<ResolvedPathArgs, Tuple<VfsNode, FileContent>>(SentinelKeys.LookupKey34,
+            value => new ResolvedPathArgs(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     /// <summary>
@@ -590,32 +590,32 @@ internal sealed class FileSystemNotifier : IDisposable
     /// suppressed even when it is connected, unlike CreateNodeFilter, which lets connected mount
     /// points through.
     /// </summary>
-    private void HandleEntryArchived(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel28, eventArgs, CreateNotMountPointFilter(eventArgs.Value));
+    private void HandleEntryArchived(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey28, eventArgs, CreateNotMountPointFilter(eventArgs.Value));
 
     /// <summary>
     /// The args are built from eventArgs.Value, captured from the enclosing call, rather than from
     /// the lambda parameter. Both are the same value at that point.
     /// </summary>
-    private void HandleEntryStored(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleEntryStored(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel29,
-            _ => new TargetState(eventArgs.Value), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey29,
+            _ => new NodeValueArgs(eventArgs.Value), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
     }
 
-    private void HandleEntryDiscarded(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleEntryDiscarded(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel30,
-            _ => new TargetState(eventArgs.Value), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey30,
+            _ => new NodeValueArgs(eventArgs.Value), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
     }
 
     /// <summary>
     /// Both nodes of the pair must pass the filter for subscribers to be called.
     /// </summary>
-    private void HandleEntryPairLinked(object sender, CompletableItem<Tuple<INode, INode>> eventArgs)
+    private void HandleEntryPairLinked(object sender, ActivatableHolder<Tuple<VfsNode, VfsNode>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, INode>, ItemPair>(SentinelRegistry.Sentinel22,
-            value => new ItemPair(value), eventArgs,
+        RaiseCompletableEvent<Tuple<VfsNode, VfsNode>, ReadOnlyPairArgs>(SentinelKeys.LookupKey22,
+            value => new ReadOnlyPairArgs(value), eventArgs,
             CreateNodeFilter(eventArgs.Value.Item1, eventArgs.Value.Item2));
     }
 
@@ -623,17 +623,17 @@ internal sealed class FileSystemNotifier : IDisposable
     /// The path in the first tuple item is not filtered. Only the two nodes are.
     /// </summary>
     private void HandleEntryTripleMerged(object sender,
-        ValueChangedEventArgs<Tuple<INodePath, INode, INode>> eventArgs)
+        ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<TripleNode, Tuple<INodePath, INode, INode>>(SentinelRegistry.Sentinel23,
-            value => new TripleNode(value), eventArgs,
+        RaiseValueEvent<TripleStateNode, Tuple<NodePath, VfsNode, VfsNode>>(SentinelKeys.LookupKey23,
+            value => new TripleStateNode(value), eventArgs,
             CreateNodeFilter(eventArgs.Value.Item2, eventArgs.Value.Item3));
     }
 
-    private void HandleEntryPairUnlinked(object sender, CompletableItem<Tuple<INode, INode>> eventArgs)
+    private void HandleEntryPairUnlinked(object sender, ActivatableHolder<Tuple<VfsNode, VfsNode>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<INode, INode>, ItemPair>(SentinelRegistry.Sentinel25,
-            value => new ItemPair(value), eventArgs,
+        RaiseCompletableEvent<Tuple<VfsNode, VfsNode>, ReadOnlyPairArgs>(SentinelKeys.LookupKey25,
+            value => new ReadOnlyPairArgs(value), eventArgs,
             CreateNodeFilter(eventArgs.Value.Item1, eventArgs.Value.Item2));
     }
 
@@ -643,28 +643,28 @@ internal sealed class FileSystemNotifier : IDisposable
     /// node's file name. For example, a second node at /a/b and a first node named c.txt give
     /// /a/b/c.txt.
     /// </summary>
-    private void HandleEntryTripleUnlinked(object sender, ValueChangedEventArgs<Tuple<INode, INode>> eventArgs)
+    private void HandleEntryTripleUnlinked(object sender, ChangeArgs<Tuple<VfsNode, VfsNode>> eventArgs)
     {
-        Tuple<INode, INode> pair = eventArgs.Value;
+        Tuple<VfsNode, VfsNode> pair = eventArgs.Value;
         // This is a separate args object, so handler changes land here and not on the storage
         // notification. They are copied back only if a handler changed something.
-        var tripleArgs = new ValueChangedEventArgs<Tuple<INodePath, INode, INode>>(
-            Tuple.Create<INodePath, INode, INode>(pair.Item2.FullPath.Combine(eventArgs.Value.Item1.FileName),
+        var tripleArgs = new ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>>(
+            Tuple.Create<NodePath, VfsNode, VfsNode>(pair.Item2.Path.Combine(eventArgs.Value.Item1.Name),
                 pair.Item1, pair.Item2));
 
-        RaiseValueEvent<TripleNode, Tuple<INodePath, INode, INode>>(SentinelRegistry.Sentinel26,
-            value => new TripleNode(value), tripleArgs, CreateNodeFilter(pair.Item1, pair.Item2));
+        RaiseValueEvent<TripleStateNode, Tuple<NodePath, VfsNode, VfsNode>>(SentinelKeys.LookupKey26,
+            value => new TripleStateNode(value), tripleArgs, CreateNodeFilter(pair.Item1, pair.Item2));
 
         // The write-back keeps only the two nodes from the triple. A path replaced by a handler is
         // not carried back, because the pair has no slot for it.
-        if (tripleArgs.Changed)
-            eventArgs.Value = Tuple.Create<INode, INode>(tripleArgs.Value.Item3, tripleArgs.Value.Item2);
+        if (tripleArgs.IsChanged)
+            eventArgs.Value = Tuple.Create<VfsNode, VfsNode>(tripleArgs.Value.Item3, tripleArgs.Value.Item2);
     }
 
-    private void HandleEntryPairReordered(object sender, ValueChangedEventArgs<Tuple<INode, INode>> eventArgs)
+    private void HandleEntryPairReordered(object sender, ChangeArgs<Tuple<VfsNode, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<TuplePairNode, Tuple<INode, INode>>(SentinelRegistry.Sentinel27,
-            value => new TuplePairNode(value), eventArgs,
+        RaiseValueEvent<PairStateNode, Tuple<VfsNode, VfsNode>>(SentinelKeys.LookupKey27,
+            value => new PairStateNode(value), eventArgs,
             CreateNodeFilter(eventArgs.Value.Item1, eventArgs.Value.Item2));
     }
 
@@ -672,128 +672,128 @@ internal sealed class FileSystemNotifier : IDisposable
     /// Only the first node is passed to the filter, so the second node's mount state does not
     /// suppress this notification.
     /// </summary>
-    private void HandleEntryPairSwapped(object sender, ValueChangedEventArgs<Tuple<INode, INode>> eventArgs)
+    private void HandleEntryPairSwapped(object sender, ChangeArgs<Tuple<VfsNode, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<TuplePairNode, Tuple<INode, INode>>(SentinelRegistry.Sentinel24,
-            value => new TuplePairNode(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<PairStateNode, Tuple<VfsNode, VfsNode>>(SentinelKeys.LookupKey24,
+            value => new PairStateNode(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     /// <summary>
     /// A null condition makes the raise unconditional. See RaiseNodeEvent's default.
     /// </summary>
-    private void HandleEntryLocked(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel19, eventArgs, null);
+    private void HandleEntryLocked(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey19, eventArgs, null);
 
-    private void HandleEntryWatched(object sender, ValueChangedEventArgs<Tuple<INode, INodePath>> eventArgs)
+    private void HandleEntryWatched(object sender, ChangeArgs<Tuple<VfsNode, NodePath>> eventArgs)
     {
-        RaiseValueEvent<MountedNodeSource, Tuple<INode, INodePath>>(SentinelRegistry.Sentinel20,
-            value => new MountedNodeSource(value), eventArgs, null);
+        RaiseValueEvent<PairedLinkNode, Tuple<VfsNode, NodePath>>(SentinelKeys.LookupKey20,
+            value => new PairedLinkNode(value), eventArgs, null);
     }
 
-    private void HandleEntryUnwatched(object sender, ValueChangedEventArgs<Tuple<INode, INodePath>> eventArgs)
+    private void HandleEntryUnwatched(object sender, ChangeArgs<Tuple<VfsNode, NodePath>> eventArgs)
     {
-        RaiseValueEvent<MountedNodeSource, Tuple<INode, INodePath>>(SentinelRegistry.Sentinel21,
-            value => new MountedNodeSource(value), eventArgs, null);
+        RaiseValueEvent<PairedLinkNode, Tuple<VfsNode, NodePath>>(SentinelKeys.LookupKey21,
+            value => new PairedLinkNode(value), eventArgs, null);
     }
 
-    private void HandleLabelChanged(object sender, CompletableItem<Tuple<string, INode>> eventArgs)
+    private void HandleLabelChanged(object sender, ActivatableHolder<Tuple<string, VfsNode>> eventArgs)
     {
-        RaiseCompletableEvent<Tuple<string, INode>, NamedItemArgs>(SentinelRegistry.Sentinel16,
-            value => new NamedItemArgs(value), eventArgs, null);
+        RaiseCompletableEvent<Tuple<string, VfsNode>, NamedValueArgs>(SentinelKeys.LookupKey16,
+            value => new NamedValueArgs(value), eventArgs, null);
     }
 
-    private void HandleLabelRemoved(object sender, ValueChangedEventArgs<Tuple<string, INode>> eventArgs)
+    private void HandleLabelRemoved(object sender, ChangeArgs<Tuple<string, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<NamedTargetState, Tuple<string, INode>>(SentinelRegistry.Sentinel17,
-            value => new NamedTargetState(value), eventArgs, null);
+        RaiseValueEvent<NamedNodeArgs, Tuple<string, VfsNode>>(SentinelKeys.LookupKey17,
+            value => new NamedNodeArgs(value), eventArgs, null);
     }
 
-    private void HandleEntryReplaced(object sender, ValueChangedEventArgs<Tuple<INode, INode>> eventArgs)
+    private void HandleEntryReplaced(object sender, ChangeArgs<Tuple<VfsNode, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<ItemPairSnapshot, Tuple<INode, INode>>(SentinelRegistry.Sentinel18,
-            value => new ItemPairSnapshot(value), eventArgs, null);
+        RaiseValueEvent<BaseKeyPairArgs, Tuple<VfsNode, VfsNode>>(SentinelKeys.LookupKey18,
+            value => new BaseKeyPairArgs(value), eventArgs, null);
     }
 
-    private void HandleEntryRemoved(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel13, eventArgs, CreateNotMountPointFilter(eventArgs.Value));
+    private void HandleEntryRemoved(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey13, eventArgs, CreateNotMountPointFilter(eventArgs.Value));
 
     /// <summary>
-    /// Reads IsMountPoint when the event is raised, not when the filter is built.
+    /// Reads IsLink when the event is raised, not when the filter is built.
     /// </summary>
-    private Func<bool> CreateNotMountPointFilter(INode node) => () => !node.IsMountPoint;
+    private Func<bool> CreateNotMountPointFilter(VfsNode node) => () => !node.IsLink;
 
-    private void HandleEntryLinked(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleEntryLinked(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel14,
-            node => new TargetState(node), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey14,
+            node => new NodeValueArgs(node), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
     }
 
-    private void HandleEntryUnlinked(object sender, ValueChangedEventArgs<INode> eventArgs)
+    private void HandleEntryUnlinked(object sender, ChangeArgs<VfsNode> eventArgs)
     {
-        RaiseValueEvent<TargetState, INode>(SentinelRegistry.Sentinel15,
-            node => new TargetState(node), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
+        RaiseValueEvent<NodeValueArgs, VfsNode>(SentinelKeys.LookupKey15,
+            node => new NodeValueArgs(node), eventArgs, CreateNotMountPointFilter(eventArgs.Value));
     }
 
-    private void HandleEntryTouched(object sender, CompletableItem<INode> eventArgs) =>
-        RaiseNodeEvent(SentinelRegistry.Sentinel10, eventArgs, CreateNodeFilter(eventArgs.Value));
+    private void HandleEntryTouched(object sender, ActivatableHolder<VfsNode> eventArgs) =>
+        RaiseNodeEvent(SentinelKeys.LookupKey10, eventArgs, CreateNodeFilter(eventArgs.Value));
 
     /// <summary>
     /// Common path for completable notifications that carry a single node. The condition defaults
     /// to null, which means always raise.
     /// </summary>
-    private void RaiseNodeEvent(object key, CompletableItem<INode> eventArgs, Func<bool> condition = null)
+    private void RaiseNodeEvent(object key, ActivatableHolder<VfsNode> eventArgs, Func<bool> condition = null)
     {
-        RaiseCompletableEvent<INode, TargetArgs>(key, node => new TargetArgs(node), eventArgs, condition);
+        RaiseCompletableEvent<VfsNode, NodeArgs>(key, node => new NodeArgs(node), eventArgs, condition);
     }
 
-    private void HandleEntryFlagged(object sender, ValueChangedEventArgs<Tuple<INode, bool>> eventArgs)
+    private void HandleEntryFlagged(object sender, ChangeArgs<Tuple<VfsNode, bool>> eventArgs)
     {
-        RaiseValueEvent<FlaggedNode, Tuple<INode, bool>>(SentinelRegistry.Sentinel11,
-            value => new FlaggedNode(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<FlagStateNode, Tuple<VfsNode, bool>>(SentinelKeys.LookupKey11,
+            value => new FlagStateNode(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
-    private void HandleEntryUnflagged(object sender, ValueChangedEventArgs<Tuple<INode, bool>> eventArgs)
+    private void HandleEntryUnflagged(object sender, ChangeArgs<Tuple<VfsNode, bool>> eventArgs)
     {
-        RaiseValueEvent<FlaggedNode, Tuple<INode, bool>>(SentinelRegistry.Sentinel12,
-            value => new FlaggedNode(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
+        RaiseValueEvent<FlagStateNode, Tuple<VfsNode, bool>>(SentinelKeys.LookupKey12,
+            value => new FlagStateNode(value), eventArgs, CreateNodeFilter(eventArgs.Value.Item1));
     }
 
     /// <summary>
     /// Path-only notifications have no node to inspect, so they are never filtered.
     /// </summary>
-    private void HandleEntryCreated(object sender, CompletableItem<INodePath> eventArgs)
+    private void HandleEntryCreated(object sender, ActivatableHolder<NodePath> eventArgs)
     {
-        RaiseCompletableEvent<INodePath, PathArgs>(SentinelRegistry.Sentinel07,
+        RaiseCompletableEvent<NodePath, PathArgs>(SentinelKeys.LookupKey07,
             path => new PathArgs(path), eventArgs, null);
     }
 
-    private void HandleEntryMoved(object sender, ValueChangedEventArgs<Tuple<INodePath, INode>> eventArgs)
+    private void HandleEntryMoved(object sender, ChangeArgs<Tuple<NodePath, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<PathItemState, Tuple<INodePath, INode>>(SentinelRegistry.Sentinel08,
-            value => new PathItemState(value), eventArgs, null);
+        RaiseValueEvent<ValueLookupArgs, Tuple<NodePath, VfsNode>>(SentinelKeys.LookupKey08,
+            value => new ValueLookupArgs(value), eventArgs, null);
     }
 
-    private void HandleEntryCopied(object sender, ValueChangedEventArgs<Tuple<INodePath, INode>> eventArgs)
+    private void HandleEntryCopied(object sender, ChangeArgs<Tuple<NodePath, VfsNode>> eventArgs)
     {
-        RaiseValueEvent<PathItemState, Tuple<INodePath, INode>>(SentinelRegistry.Sentinel09,
-            value => new PathItemState(value), eventArgs, null);
+        RaiseValueEvent<ValueLookupArgs, Tuple<NodePath, VfsNode>>(SentinelKeys.LookupKey09,
+            value => new ValueLookupArgs(value), eventArgs, null);
     }
 
     /// <summary>
     /// Bulk notifications carry enumerables and are raised without a filter.
     /// </summary>
     private void HandleEntryPairsWritten(object sender,
-        ValueChangedEventArgs<Tuple<IEnumerable<INodePath>, IEnumerable<INode>>> eventArgs)
+        ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>> eventArgs)
     {
-        RaiseValueEvent<PathListState, Tuple<IEnumerable<INodePath>, IEnumerable<INode>>>(
-            SentinelRegistry.Sentinel06, value => new PathListState(value), eventArgs, null);
+        RaiseValueEvent<CollectionPairArgs, Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>(
+            SentinelKeys.LookupKey06, value => new CollectionPairArgs(value), eventArgs, null);
     }
 
     private void HandleEntryPairsRead(object sender,
-        ValueChangedEventArgs<Tuple<IEnumerable<INodePath>, IEnumerable<INode>>> eventArgs)
+        ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>> eventArgs)
     {
-        RaiseValueEvent<PathListState, Tuple<IEnumerable<INodePath>, IEnumerable<INode>>>(
-            SentinelRegistry.Sentinel05, value => new PathListState(value), eventArgs, null);
+        RaiseValueEvent<CollectionPairArgs, Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>(
+            SentinelKeys.LookupKey05, value => new CollectionPairArgs(value), eventArgs, null);
     }
 
     /// <summary>
@@ -805,7 +805,7 @@ internal sealed class FileSystemNotifier : IDisposable
     /// value instance.
     /// </summary>
     private void RaiseValueEvent<TArgs, TValue>(object key, Func<TValue, TArgs> createArgs,
-        ValueChangedEventArgs<TValue> eventArgs, Func<bool> condition = null) where TArgs : DirtyEventArgs
+        ChangeArgs<TValue> eventArgs, Func<bool> condition = null) where TArgs : TrackedEventArgs
     {
         if (condition != null && !condition())
             return;
@@ -817,19 +817,19 @@ internal sealed class FileSystemNotifier : IDisposable
         handler(this, args);
 
         if (args.IsDirty)
-            eventArgs.Value = (TValue)(args.TakeSnapshot() as DirtyEventArgs.ValueHolder<TValue>);
+            eventArgs.Value = (TValue)(args.TakeSnapshot() as TrackedEventArgs.SnapshotHolder<TValue>);
     }
 
     /// <summary>
     /// Exposes the storage tree through its notification interface. All the subscription callbacks
     /// below attach to it.
     /// </summary>
-    private IDocumentEvents Events => _fileSystem;
+    private INodeContainer Events => _fileSystem;
 
-    private void HandleEntriesListed(object sender, CompletableItem<IEnumerable<INodePath>> eventArgs)
+    private void HandleEntriesListed(object sender, ActivatableHolder<IEnumerable<NodePath>> eventArgs)
     {
-        RaiseCompletableEvent<IEnumerable<INodePath>, PathListArgs>(SentinelRegistry.Sentinel04,
-            paths => new PathListArgs(paths), eventArgs, null);
+        RaiseCompletableEvent<IEnumerable<NodePath>, NodePathsArgs>(SentinelKeys.LookupKey04,
+            paths => new NodePathsArgs(paths), eventArgs, null);
     }
 
     /// <summary>
@@ -839,7 +839,7 @@ internal sealed class FileSystemNotifier : IDisposable
     /// storage notification.
     /// </summary>
     private void RaiseCompletableEvent<TValue, TArgs>(object key, Func<TValue, TArgs> createArgs,
-        CompletableItem<TValue> eventArgs, Func<bool> condition = null) where TArgs : CompletableArgs
+        ActivatableHolder<TValue> eventArgs, Func<bool> condition = null) where TArgs : FlaggedEventArgs
     {
         if (condition != null && !condition())
             return;
@@ -850,8 +850,8 @@ internal sealed class FileSystemNotifier : IDisposable
 
         // Any handler setting the flag on the shared args is enough. Later handlers in the list
         // still run.
-        if (args.IsComplete)
-            eventArgs.MarkCompleted();
+        if (args.IsFlagged)
+            eventArgs.Activate();
     }
 
     /// <summary>
@@ -859,227 +859,227 @@ internal sealed class FileSystemNotifier : IDisposable
     /// methods of a pair must name the same event and the same handler. Otherwise removal leaves
     /// the handler attached, and it keeps raising into the registry.
     /// </summary>
-    private void OnEntriesListedSubscribed() => Events.PathsChanged += HandleEntriesListed;
+    private void OnEntriesListedSubscribed() => Events.ChildrenListed += HandleEntriesListed;
 
-    private void OnEntriesListedUnsubscribed() => Events.PathsChanged -= HandleEntriesListed;
+    private void OnEntriesListedUnsubscribed() => Events.ChildrenListed -= HandleEntriesListed;
 
-    private void OnEntryPairsReadSubscribed() => Events.MappingsChanged += HandleEntryPairsRead;
+    private void OnEntryPairsReadSubscribed() => Events.ChildrenSorted += HandleEntryPairsRead;
 
-    private void OnEntryPairsReadUnsubscribed() => Events.MappingsChanged -= HandleEntryPairsRead;
+    private void OnEntryPairsReadUnsubscribed() => Events.ChildrenSorted -= HandleEntryPairsRead;
 
-    private void OnEntryPairsWrittenSubscribed() => Events.MappingsUpdated += HandleEntryPairsWritten;
+    private void OnEntryPairsWrittenSubscribed() => Events.BatchChanged += HandleEntryPairsWritten;
 
-    private void OnEntryPairsWrittenUnsubscribed() => Events.MappingsUpdated -= HandleEntryPairsWritten;
+    private void OnEntryPairsWrittenUnsubscribed() => Events.BatchChanged -= HandleEntryPairsWritten;
 
-    private void OnEntryCreatedSubscribed() => Events.PathChanged += HandleEntryCreated;
+    private void OnEntryCreatedSubscribed() => Events.KeyAdded += HandleEntryCreated;
 
-    private void OnEntryCreatedUnsubscribed() => Events.PathChanged -= HandleEntryCreated;
+    private void OnEntryCreatedUnsubscribed() => Events.KeyAdded -= HandleEntryCreated;
 
-    private void OnEntryMovedSubscribed() => Events.PathNodeAdded += HandleEntryMoved;
+    private void OnEntryMovedSubscribed() => Events.EntryAdded += HandleEntryMoved;
 
-    private void OnEntryMovedUnsubscribed() => Events.PathNodeAdded -= HandleEntryMoved;
+    private void OnEntryMovedUnsubscribed() => Events.EntryAdded -= HandleEntryMoved;
 
-    private void OnEntryCopiedSubscribed() => Events.PathNodeRemoved += HandleEntryCopied;
+    private void OnEntryCopiedSubscribed() => Events.EntryRemoved += HandleEntryCopied;
 
-    private void OnEntryCopiedUnsubscribed() => Events.PathNodeRemoved -= HandleEntryCopied;
+    private void OnEntryCopiedUnsubscribed() => Events.EntryRemoved -= HandleEntryCopied;
 
-    private void OnEntryRemovedSubscribed() => Events.NodeCreated += HandleEntryRemoved;
+    private void OnEntryRemovedSubscribed() => Events.ValueRemoved += HandleEntryRemoved;
 
-    private void OnEntryRemovedUnsubscribed() => Events.NodeCreated -= HandleEntryRemoved;
+    private void OnEntryRemovedUnsubscribed() => Events.ValueRemoved -= HandleEntryRemoved;
 
-    private void OnEntryLinkedSubscribed() => Events.NodeDeleted += HandleEntryLinked;
+    private void OnEntryLinkedSubscribed() => Events.ValuesReset += HandleEntryLinked;
 
-    private void OnEntryLinkedUnsubscribed() => Events.NodeDeleted -= HandleEntryLinked;
+    private void OnEntryLinkedUnsubscribed() => Events.ValuesReset -= HandleEntryLinked;
 
-    private void OnEntryUnlinkedSubscribed() => Events.NodeRenamed += HandleEntryUnlinked;
+    private void OnEntryUnlinkedSubscribed() => Events.ItemAdded += HandleEntryUnlinked;
 
-    private void OnEntryUnlinkedUnsubscribed() => Events.NodeRenamed -= HandleEntryUnlinked;
+    private void OnEntryUnlinkedUnsubscribed() => Events.ItemAdded -= HandleEntryUnlinked;
 
-    private void OnEntryTouchedSubscribed() => Events.NodeChanged += HandleEntryTouched;
+    private void OnEntryTouchedSubscribed() => Events.ValueAdded += HandleEntryTouched;
 
-    private void OnEntryTouchedUnsubscribed() => Events.NodeChanged -= HandleEntryTouched;
+    private void OnEntryTouchedUnsubscribed() => Events.ValueAdded -= HandleEntryTouched;
 
-    private void OnEntryFlaggedSubscribed() => Events.NodeFlagChanged += HandleEntryFlagged;
+    private void OnEntryFlaggedSubscribed() => Events.ValueChanging += HandleEntryFlagged;
 
-    private void OnEntryFlaggedUnsubscribed() => Events.NodeFlagChanged -= HandleEntryFlagged;
+    private void OnEntryFlaggedUnsubscribed() => Events.ValueChanging -= HandleEntryFlagged;
 
-    private void OnEntryUnflaggedSubscribed() => Events.NodeFlagUpdated += HandleEntryUnflagged;
+    private void OnEntryUnflaggedSubscribed() => Events.ValueChanged += HandleEntryUnflagged;
 
-    private void OnEntryUnflaggedUnsubscribed() => Events.NodeFlagUpdated -= HandleEntryUnflagged;
+    private void OnEntryUnflaggedUnsubscribed() => Events.ValueChanged -= HandleEntryUnflagged;
 
-    private void OnEntryLockedSubscribed() => Events.NodeMoved += HandleEntryLocked;
+    private void OnEntryLockedSubscribed() => Events.ItemRemoved += HandleEntryLocked;
 
-    private void OnEntryLockedUnsubscribed() => Events.NodeMoved -= HandleEntryLocked;
+    private void OnEntryLockedUnsubscribed() => Events.ItemRemoved -= HandleEntryLocked;
 
-    private void OnEntryWatchedSubscribed() => Events.NodePathLinked += HandleEntryWatched;
+    private void OnEntryWatchedSubscribed() => Events.RecordUpdated += HandleEntryWatched;
 
-    private void OnEntryWatchedUnsubscribed() => Events.NodePathLinked -= HandleEntryWatched;
+    private void OnEntryWatchedUnsubscribed() => Events.RecordUpdated -= HandleEntryWatched;
 
-    private void OnEntryUnwatchedSubscribed() => Events.NodePathUnlinked += HandleEntryUnwatched;
+    private void OnEntryUnwatchedSubscribed() => Events.RecordDeleted += HandleEntryUnwatched;
 
-    private void OnEntryUnwatchedUnsubscribed() => Events.NodePathUnlinked -= HandleEntryUnwatched;
+    private void OnEntryUnwatchedUnsubscribed() => Events.RecordDeleted -= HandleEntryUnwatched;
 
-    private void OnLabelChangedSubscribed() => Events.NamedNodeAdded += HandleLabelChanged;
+    private void OnLabelChangedSubscribed() => Events.EntryChanged += HandleLabelChanged;
 
-    private void OnLabelChangedUnsubscribed() => Events.NamedNodeAdded -= HandleLabelChanged;
+    private void OnLabelChangedUnsubscribed() => Events.EntryChanged -= HandleLabelChanged;
 
-    private void OnLabelRemovedSubscribed() => Events.NamedNodeRemoved += HandleLabelRemoved;
+    private void OnLabelRemovedSubscribed() => Events.EntryRenamed += HandleLabelRemoved;
 
-    private void OnLabelRemovedUnsubscribed() => Events.NamedNodeRemoved -= HandleLabelRemoved;
+    private void OnLabelRemovedUnsubscribed() => Events.EntryRenamed -= HandleLabelRemoved;
 
-    private void OnEntryReplacedSubscribed() => Events.NodeLinked += HandleEntryReplaced;
+    private void OnEntryReplacedSubscribed() => Events.PairAdded += HandleEntryReplaced;
 
-    private void OnEntryReplacedUnsubscribed() => Events.NodeLinked -= HandleEntryReplaced;
+    private void OnEntryReplacedUnsubscribed() => Events.PairAdded -= HandleEntryReplaced;
 
-    private void OnEntryPairLinkedSubscribed() => Events.NodeTargetsChanged += HandleEntryPairLinked;
+    private void OnEntryPairLinkedSubscribed() => Events.PairChanged += HandleEntryPairLinked;
 
-    private void OnEntryPairLinkedUnsubscribed() => Events.NodeTargetsChanged -= HandleEntryPairLinked;
+    private void OnEntryPairLinkedUnsubscribed() => Events.PairChanged -= HandleEntryPairLinked;
 
-    private void OnEntryTripleMergedSubscribed() => Events.LinkChanged += HandleEntryTripleMerged;
+    private void OnEntryTripleMergedSubscribed() => Events.TripleChanged += HandleEntryTripleMerged;
 
-    private void OnEntryTripleMergedUnsubscribed() => Events.LinkChanged -= HandleEntryTripleMerged;
+    private void OnEntryTripleMergedUnsubscribed() => Events.TripleChanged -= HandleEntryTripleMerged;
 
-    private void OnEntryPairSwappedSubscribed() => Events.LinkAdded += HandleEntryPairSwapped;
+    private void OnEntryPairSwappedSubscribed() => Events.PairAdded2 += HandleEntryPairSwapped;
 
-    private void OnEntryPairSwappedUnsubscribed() => Events.LinkAdded -= HandleEntryPairSwapped;
+    private void OnEntryPairSwappedUnsubscribed() => Events.PairAdded2 -= HandleEntryPairSwapped;
 
-    private void OnEntryPairUnlinkedSubscribed() => Events.LinkUpdated += HandleEntryPairUnlinked;
+    private void OnEntryPairUnlinkedSubscribed() => Events.PairRemoved += HandleEntryPairUnlinked;
 
-    private void OnEntryPairUnlinkedUnsubscribed() => Events.LinkUpdated -= HandleEntryPairUnlinked;
+    private void OnEntryPairUnlinkedUnsubscribed() => Events.PairRemoved -= HandleEntryPairUnlinked;
 
-    private void OnEntryTripleUnlinkedSubscribed() => Events.LinkRemoved += HandleEntryTripleUnlinked;
+    private void OnEntryTripleUnlinkedSubscribed() => Events.PairReplaced += HandleEntryTripleUnlinked;
 
-    private void OnEntryTripleUnlinkedUnsubscribed() => Events.LinkRemoved -= HandleEntryTripleUnlinked;
+    private void OnEntryTripleUnlinkedUnsubscribed() => Events.PairReplaced -= HandleEntryTripleUnlinked;
 
-    private void OnEntryPairReorderedSubscribed() => Events.LinkSet += HandleEntryPairReordered;
+    private void OnEntryPairReorderedSubscribed() => Events.PairCleared += HandleEntryPairReordered;
 
-    private void OnEntryPairReorderedUnsubscribed() => Events.LinkSet -= HandleEntryPairReordered;
+    private void OnEntryPairReorderedUnsubscribed() => Events.PairCleared -= HandleEntryPairReordered;
 
-    private void OnEntryArchivedSubscribed() => Events.NodeStateChanged += HandleEntryArchived;
+    private void OnEntryArchivedSubscribed() => Events.ItemAdded2 += HandleEntryArchived;
 
-    private void OnEntryArchivedUnsubscribed() => Events.NodeStateChanged -= HandleEntryArchived;
+    private void OnEntryArchivedUnsubscribed() => Events.ItemAdded2 -= HandleEntryArchived;
 
-    private void OnEntryStoredSubscribed() => Events.NodeUpdated += HandleEntryStored;
+    private void OnEntryStoredSubscribed() => Events.ItemRemoved2 += HandleEntryStored;
 
-    private void OnEntryStoredUnsubscribed() => Events.NodeUpdated -= HandleEntryStored;
+    private void OnEntryStoredUnsubscribed() => Events.ItemRemoved2 -= HandleEntryStored;
 
-    private void OnEntryDiscardedSubscribed() => Events.NodeRefreshed += HandleEntryDiscarded;
+    private void OnEntryDiscardedSubscribed() => Events.ItemChanged += HandleEntryDiscarded;
 
-    private void OnEntryDiscardedUnsubscribed() => Events.NodeRefreshed -= HandleEntryDiscarded;
+    private void OnEntryDiscardedUnsubscribed() => Events.ItemChanged -= HandleEntryDiscarded;
 
     /// <summary>
     /// ContentPreviewSet and ContentPreviewed both attach to EntryChanged with different handlers,
     /// so each one receives every EntryChanged notification independently.
     /// </summary>
-    private void OnContentPreviewSetSubscribed() => Events.EntryChanged += HandleContentPreviewSet;
+    private void OnContentPreviewSetSubscribed() => Events.EntryAdded2 += HandleContentPreviewSet;
 
-    private void OnContentPreviewSetUnsubscribed() => Events.EntryChanged -= HandleContentPreviewSet;
+    private void OnContentPreviewSetUnsubscribed() => Events.EntryAdded2 -= HandleContentPreviewSet;
 
-    private void OnContentSurrogateSetSubscribed() => Events.EntryUpdated += HandleContentSurrogateSet;
+    private void OnContentSurrogateSetSubscribed() => Events.EntryRemoved2 += HandleContentSurrogateSet;
 
-    private void OnContentSurrogateSetUnsubscribed() => Events.EntryUpdated -= HandleContentSurrogateSet;
+    private void OnContentSurrogateSetUnsubscribed() => Events.EntryRemoved2 -= HandleContentSurrogateSet;
 
-    private void OnContentCompletedSubscribed() => Events.NodeStored += HandleContentCompleted;
+    private void OnContentCompletedSubscribed() => Events.StateChanged += HandleContentCompleted;
 
-    private void OnContentCompletedUnsubscribed() => Events.NodeStored -= HandleContentCompleted;
+    private void OnContentCompletedUnsubscribed() => Events.StateChanged -= HandleContentCompleted;
 
-    private void OnContentPreviewedSubscribed() => Events.EntryChanged += HandleContentPreviewed;
+    private void OnContentPreviewedSubscribed() => Events.EntryAdded2 += HandleContentPreviewed;
 
-    private void OnContentPreviewedUnsubscribed() => Events.EntryChanged -= HandleContentPreviewed;
+    private void OnContentPreviewedUnsubscribed() => Events.EntryAdded2 -= HandleContentPreviewed;
 
-    private void OnContentSurrogatedSubscribed() => Events.EntryUpdated += HandleContentSurrogated;
+    private void OnContentSurrogatedSubscribed() => Events.EntryRemoved2 += HandleContentSurrogated;
 
-    private void OnContentSurrogatedUnsubscribed() => Events.EntryUpdated -= HandleContentSurrogated;
+    private void OnContentSurrogatedUnsubscribed() => Events.EntryRemoved2 -= HandleContentSurrogated;
 
     /// <summary>
     /// ContentFinalized attaches the same handler, HandleContentCompleted, that ContentCompleted
     /// uses. Subscribing to both attaches that handler to NodeStored twice.
     /// </summary>
-    private void OnContentFinalizedSubscribed() => Events.NodeStored += HandleContentCompleted;
+    private void OnContentFinalizedSubscribed() => Events.StateChanged += HandleContentCompleted;
 
-    private void OnContentFinalizedUnsubscribed() => Events.NodeStored -= HandleContentCompleted;
+    private void OnContentFinalizedUnsubscribed() => Events.StateChanged -= HandleContentCompleted;
 
-    private void OnEntryAuditedSubscribed() => Events.PropertyStored += HandleEntryAudited;
+    private void OnEntryAuditedSubscribed() => Events.Completed += HandleEntryAudited;
 
-    private void OnEntryAuditedUnsubscribed() => Events.PropertyStored -= HandleEntryAudited;
+    private void OnEntryAuditedUnsubscribed() => Events.Completed -= HandleEntryAudited;
 
-    private void OnEntryMarkedSubscribed() => Events.PropertyUpdated += HandleEntryMarked;
+    private void OnEntryMarkedSubscribed() => Events.Progressed += HandleEntryMarked;
 
-    private void OnEntryMarkedUnsubscribed() => Events.PropertyUpdated -= HandleEntryMarked;
+    private void OnEntryMarkedUnsubscribed() => Events.Progressed -= HandleEntryMarked;
 
-    private void OnEntryEvictedSubscribed() => Events.NodeLoaded += HandleEntryEvicted;
+    private void OnEntryEvictedSubscribed() => Events.Started += HandleEntryEvicted;
 
-    private void OnEntryEvictedUnsubscribed() => Events.NodeLoaded -= HandleEntryEvicted;
+    private void OnEntryEvictedUnsubscribed() => Events.Started -= HandleEntryEvicted;
 
-    private void OnEntryPinnedSubscribed() => Events.ExtentChanged += HandleEntryPinned;
+    private void OnEntryPinnedSubscribed() => Events.ItemAdded3 += HandleEntryPinned;
 
-    private void OnEntryPinnedUnsubscribed() => Events.ExtentChanged -= HandleEntryPinned;
+    private void OnEntryPinnedUnsubscribed() => Events.ItemAdded3 -= HandleEntryPinned;
 
-    private void OnEntryUnpinnedSubscribed() => Events.ExtentUpdated += HandleEntryUnpinned;
+    private void OnEntryUnpinnedSubscribed() => Events.ItemUpdated += HandleEntryUnpinned;
 
-    private void OnEntryUnpinnedUnsubscribed() => Events.ExtentUpdated -= HandleEntryUnpinned;
+    private void OnEntryUnpinnedUnsubscribed() => Events.ItemUpdated -= HandleEntryUnpinned;
 
-    private void OnEntryRevokedSubscribed() => Events.NodeSynced += HandleEntryRevoked;
+    private void OnEntryRevokedSubscribed() => Events.ItemRemoved3 += HandleEntryRevoked;
 
-    private void OnEntryRevokedUnsubscribed() => Events.NodeSynced -= HandleEntryRevoked;
+    private void OnEntryRevokedUnsubscribed() => Events.ItemRemoved3 -= HandleEntryRevoked;
 
-    private void OnEntryExpiredSubscribed() => Events.NodeImported += HandleEntryExpired;
+    private void OnEntryExpiredSubscribed() => Events.BatchCompleted += HandleEntryExpired;
 
-    private void OnEntryExpiredUnsubscribed() => Events.NodeImported -= HandleEntryExpired;
+    private void OnEntryExpiredUnsubscribed() => Events.BatchCompleted -= HandleEntryExpired;
 
-    private void OnKeyTimestampedSubscribed() => Events.SizeChanged += HandleKeyTimestamped;
+    private void OnKeyTimestampedSubscribed() => Events.ProgressChanged += HandleKeyTimestamped;
 
-    private void OnKeyTimestampedUnsubscribed() => Events.SizeChanged -= HandleKeyTimestamped;
+    private void OnKeyTimestampedUnsubscribed() => Events.ProgressChanged -= HandleKeyTimestamped;
 
-    private void OnKeyTimestampClearedSubscribed() => Events.SizeUpdated += HandleKeyTimestampCleared;
+    private void OnKeyTimestampClearedSubscribed() => Events.CountChanged += HandleKeyTimestampCleared;
 
-    private void OnKeyTimestampClearedUnsubscribed() => Events.SizeUpdated -= HandleKeyTimestampCleared;
+    private void OnKeyTimestampClearedUnsubscribed() => Events.CountChanged -= HandleKeyTimestampCleared;
 
-    private void OnEntrySealedSubscribed() => Events.NodeExported += HandleEntrySealed;
+    private void OnEntrySealedSubscribed() => Events.Faulted += HandleEntrySealed;
 
-    private void OnEntrySealedUnsubscribed() => Events.NodeExported -= HandleEntrySealed;
+    private void OnEntrySealedUnsubscribed() => Events.Faulted -= HandleEntrySealed;
 
-    private void OnEntryTaggedSubscribed() => Events.TimeChanged += HandleEntryTagged;
+    private void OnEntryTaggedSubscribed() => Events.StateChanged2 += HandleEntryTagged;
 
-    private void OnEntryTaggedUnsubscribed() => Events.TimeChanged -= HandleEntryTagged;
+    private void OnEntryTaggedUnsubscribed() => Events.StateChanged2 -= HandleEntryTagged;
 
-    private void OnEntryUntaggedSubscribed() => Events.TimeUpdated += HandleEntryUntagged;
+    private void OnEntryUntaggedSubscribed() => Events.Opened += HandleEntryUntagged;
 
-    private void OnEntryUntaggedUnsubscribed() => Events.TimeUpdated -= HandleEntryUntagged;
+    private void OnEntryUntaggedUnsubscribed() => Events.Opened -= HandleEntryUntagged;
 
-    private void OnEntryFrozenSubscribed() => Events.NodeReset += HandleEntryFrozen;
+    private void OnEntryFrozenSubscribed() => Events.Closed += HandleEntryFrozen;
 
-    private void OnEntryFrozenUnsubscribed() => Events.NodeReset -= HandleEntryFrozen;
+    private void OnEntryFrozenUnsubscribed() => Events.Closed -= HandleEntryFrozen;
 
-    private void OnEntryAnnotatedSubscribed() => Events.AttributeChanged += HandleEntryAnnotated;
+    private void OnEntryAnnotatedSubscribed() => Events.Renamed += HandleEntryAnnotated;
 
-    private void OnEntryAnnotatedUnsubscribed() => Events.AttributeChanged -= HandleEntryAnnotated;
+    private void OnEntryAnnotatedUnsubscribed() => Events.Renamed -= HandleEntryAnnotated;
 
-    private void OnEntryUnannotatedSubscribed() => Events.AttributeUpdated += HandleEntryUnannotated;
+    private void OnEntryUnannotatedSubscribed() => Events.Moved += HandleEntryUnannotated;
 
-    private void OnEntryUnannotatedUnsubscribed() => Events.AttributeUpdated -= HandleEntryUnannotated;
+    private void OnEntryUnannotatedUnsubscribed() => Events.Moved -= HandleEntryUnannotated;
 
-    private void OnEntryPurgedSubscribed() => Events.NodeRenewed += HandleEntryPurged;
+    private void OnEntryPurgedSubscribed() => Events.Deleted += HandleEntryPurged;
 
-    private void OnEntryPurgedUnsubscribed() => Events.NodeRenewed -= HandleEntryPurged;
+    private void OnEntryPurgedUnsubscribed() => Events.Deleted -= HandleEntryPurged;
 
-    private void OnEntryClonedSubscribed() => Events.ChildrenChanged += HandleEntryCloned;
+    private void OnEntryClonedSubscribed() => Events.Copied += HandleEntryCloned;
 
-    private void OnEntryClonedUnsubscribed() => Events.ChildrenChanged -= HandleEntryCloned;
+    private void OnEntryClonedUnsubscribed() => Events.Copied -= HandleEntryCloned;
 
-    private void OnEntryDuplicatedSubscribed() => Events.ChildrenUpdated += HandleEntryDuplicated;
+    private void OnEntryDuplicatedSubscribed() => Events.Shared += HandleEntryDuplicated;
 
-    private void OnEntryDuplicatedUnsubscribed() => Events.ChildrenUpdated -= HandleEntryDuplicated;
+    private void OnEntryDuplicatedUnsubscribed() => Events.Shared -= HandleEntryDuplicated;
 
-    private void OnEntryRelabeledSubscribed() => Events.OwnerChanged += HandleEntryRelabeled;
+    private void OnEntryRelabeledSubscribed() => Events.Flagged += HandleEntryRelabeled;
 
-    private void OnEntryRelabeledUnsubscribed() => Events.OwnerChanged -= HandleEntryRelabeled;
+    private void OnEntryRelabeledUnsubscribed() => Events.Flagged -= HandleEntryRelabeled;
 
-    private void OnEntryRestoredSubscribed() => Events.OwnerDetailsChanged += HandleEntryRestored;
+    private void OnEntryRestoredSubscribed() => Events.NodeAdded += HandleEntryRestored;
 
-    private void OnEntryRestoredUnsubscribed() => Events.OwnerDetailsChanged -= HandleEntryRestored;
+    private void OnEntryRestoredUnsubscribed() => Events.NodeAdded -= HandleEntryRestored;
 
-    private void OnEntryRevertedSubscribed() => Events.OwnerDetailsUpdated += HandleEntryReverted;
+    private void OnEntryRevertedSubscribed() => Events.NodeRemoved += HandleEntryReverted;
 
-    private void OnEntryRevertedUnsubscribed() => Events.OwnerDetailsUpdated -= HandleEntryReverted;
+    private void OnEntryRevertedUnsubscribed() => Events.NodeRemoved -= HandleEntryReverted;
 }

@@ -9,7 +9,7 @@ using Rebex.Utils.Functional;
 /// <summary>
 /// Base class for virtual file system providers.
 /// </summary>
-internal abstract class FileSystemProviderBase : EntryFilter
+internal abstract class VfsProviderBase : FileSystemBase2, IDisposable
 {
     private const string GetAttributesKey = "GetAttributes";
     private const string GetDateTimeInfoKey = "GetDateTimeInfo";
@@ -19,82 +19,81 @@ internal abstract class FileSystemProviderBase : EntryFilter
     private const string GetContentKey = "GetContent";
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="FileSystemProviderBase"/> class.
+    /// Initializes a new instance of the <see cref="VfsProviderBase"/> class.
     /// </summary>
-    protected FileSystemProviderBase() : this(ProfileSet.sdb)
+    protected VfsProviderBase() : this(ProviderOptions.Default)
     {
     }
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="FileSystemProviderBase"/> class.
+    /// Initializes a new instance of the <see cref="VfsProviderBase"/> class.
     /// </summary>
     /// <param name="options">The file system options.</param>
-    protected FileSystemProviderBase(ProfileSet options) : this((Lazy<ReadOnlyFileSystem>)null)
+    protected VfsProviderBase(ProviderOptions options) : this((Lazy<NodeScope>)null)
     {
         // A null argument falls back first to the default options and then to the context
         // settings.
-        options = options ?? ProfileSet.sdb ?? contextLazy.Value.Settings;
-        this.resolvedOptions = options.dpk();
+        options = options ?? ProviderOptions.Default ?? contextLazy.Value.Settings;
+        this.resolvedOptions = options.Clone();
     }
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="FileSystemProviderBase"/> class.
+    /// Initializes a new instance of the <see cref="VfsProviderBase"/> class.
     /// </summary>
     /// <param name="valueFactory">The lazily created file system context.</param>
-    internal FileSystemProviderBase(Lazy<ReadOnlyFileSystem> valueFactory)
+    internal VfsProviderBase(Lazy<NodeScope> valueFactory)
     {
-        // This validation and the build info registration run before any field is set, so a
-        // failure leaves no partly built provider.
-        ArgumentValidator.ujk();
+        // The licence check runs before any field is set, so a failure leaves no partly built
+        // provider.
         try
         {
-            AlgorithmResolver.btc(BuildInfoFactory.CreateFileSystemBuildInfo());
+            LicenseChecker.Verify(ProductInfoFactory.Create());
         }
-        catch (InitializationException ex)
+        catch (LicenseException ex)
         {
-            // Only the message is kept; the original InitializationException is not attached as
-            // the inner exception.
+            // Only the message is kept; the original LicenseException is not attached as the
+            // inner exception.
             throw new FileSystemException(ex.Message);
         }
 
-        rootFactory = new Func<DirectoryNode>(CreateRoot);
+        rootFactory = new Func<FileNode>(CreateRoot);
         // Memoizing makes CreateRoot run at most once per provider, so every caller shares one
         // root directory.
         rootFactory = FuncUtils.Memoize(rootFactory);
         this.root = null;
-        Func<ReadOnlyFileSystem> func = new Func<ReadOnlyFileSystem>(CreateContext);
-        // The context factory is memoized as well as wrapped in a Lazy, so CreateContext runs at
+        Func<NodeScope> func = new Func<NodeScope>(CreateFileSystem);
+        // The context factory is memoized as well as wrapped in a Lazy, so CreateFileSystem runs at
         // most once even outside the Lazy.
         func = FuncUtils.Memoize(func);
-        // A context factory passed in by the caller replaces the one built from CreateContext.
+        // A context factory passed in by the caller replaces the one built from CreateFileSystem.
         contextLazy = valueFactory ?? CreateLazy(func);
     }
 
     #region Fields
 
-    private static readonly ITextFormatter2 nameGenerator = new ProtocolNameGenerator();
+    private static readonly IVfsFactory nameGenerator = new NodeRegistry();
 
-    private readonly Func<DirectoryNode> rootFactory;
-    private readonly Lazy<ReadOnlyFileSystem> contextLazy;
-    private readonly ProfileSet resolvedOptions;
-    private IGroupNode root;
+    private readonly Func<FileNode> rootFactory;
+    private readonly Lazy<NodeScope> contextLazy;
+    private readonly ProviderOptions resolvedOptions;
+    private Attachment root;
     private DelegatingNode.FunctionMapping hooks;
 
     #endregion
 
     #region Abstract members
 
-    protected abstract FileTimes GetDateTimeInfoCore(VfsNode node);
+    protected abstract FileTimes ReadDateTimeInfo(VfsNode2 node);
 
-    protected abstract VfsNode CreateEntryCore(string name, DirectoryNode parent);
+    protected abstract VfsNode2 CreateItem(string name, FileNode parent);
 
-    protected abstract IEnumerable<VfsNode> GetChildrenCore(DirectoryNode parent, SearchScope scope);
+    protected abstract IEnumerable<VfsNode2> EnumerateChildren(FileNode parent, NodeKind scope);
 
-    protected abstract bool ExistsCore(NodePath path, SearchScope scope);
+    protected abstract bool ItemExists(VirtualPath path, NodeKind scope);
 
-    protected abstract long GetLengthCore(VfsNode node);
+    protected abstract long GetItemLength(VfsNode2 node);
 
-    protected abstract NodeInfo GetContentCore(VfsNode node, AccessOptions options);
+    protected abstract FileContent OpenItemContent(VfsNode2 node, AccessOptions options);
 
     #endregion
 
@@ -103,17 +102,17 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// <summary>
     /// Gets the filesystem options this file system was created with.
     /// </summary>
-    public ProfileSet Options => GetContext().Settings;
+    public ProviderOptions Settings => GetContext().Settings;
 
     /// <summary>
     /// Gets the root directory node of this file system.
     /// </summary>
-    public DirectoryNode RootNode => contextLazy.Value.GetRootDirectory();
+    public FileNode RootNode => contextLazy.Value.sxl();
 
     /// <summary>
     /// Gets the filesystem options used for this file system.
     /// </summary>
-    protected ProfileSet ResolvedOptions => resolvedOptions;
+    protected ProviderOptions Options => resolvedOptions;
 
     /// <summary>
     /// Gets or sets the node hooks.
@@ -127,7 +126,7 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// <summary>
     /// Gets the root value factory function.
     /// </summary>
-    internal Func<DirectoryNode> RootFactory => rootFactory;
+    internal Func<FileNode> RootFactory => rootFactory;
 
     /// <summary>
     /// Gets a value determining whether the file system context has been created.
@@ -137,29 +136,36 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// <summary>
     /// Gets a <see cref="Action{T}"/> that sets the root node of this file system.
     /// </summary>
-    internal Action<INode> RootSetter => node =>
+    internal Action<VfsNode> RootSetter => node =>
     {
-        // A null root is rejected; a node that is not an IGroupNode fails at the cast below.
+        // A null root is rejected; a node that is not an Attachment fails at the cast below.
         if (node == null)
             throw new ArgumentException("root");
-        root = (IGroupNode)node;
+        root = (Attachment)node;
     };
 
     /// <summary>
     /// Gets the lazily created file system context.
     /// </summary>
-    internal Lazy<ReadOnlyFileSystem> ContextLazy => contextLazy;
+    internal Lazy<NodeScope> ContextLazy => contextLazy;
 
     #endregion
 
     #region Methods
 
-    internal ReadOnlyFileSystem GetContext() => ContextLazy.Value;
+    internal NodeScope GetContext() => ContextLazy.Value;
 
-    internal override IEnumerable<IObjectFactory2> EnumerateNodes()
+    public void Dispose() => Dispose(true);
+
+    protected virtual void Dispose(bool disposing)
     {
-        // The context is the single node this provider yields.
-        yield return GetContext();
+    }
+
+    internal override object GetPart(Type type)
+    {
+        // The context is the single part this provider holds.
+        NodeScope context = GetContext();
+        return type.IsInstanceOfType(context) ? context : null;
     }
 
     /// <summary>
@@ -167,13 +173,13 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// </summary>
     /// <param name="path">The normalized, absolute path to the file or directory of interest.</param>
     /// <returns></returns>
-    public sealed override EntryFilter OpenNode(NodePath path)
+    public FileSystemBase2 OpenNode(VirtualPath path)
     {
-        ReadOnlyFileSystem entry = GetContext().OpenDirectory(path);
+        NodeScope entry = GetContext().OpenDirectory(path);
         // The directory is opened right away; the Lazy only hands back that already opened
         // instance.
-        Lazy<ReadOnlyFileSystem> valueFactory = new Lazy<ReadOnlyFileSystem>(() => entry);
-        return new LazyFileSystem(valueFactory);
+        Lazy<NodeScope> valueFactory = new Lazy<NodeScope>(() => entry);
+        return new LazyProviderWrapper(valueFactory);
     }
 
     #endregion
@@ -184,22 +190,22 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// ExecutionAndPublication lets only one thread run the factory; other threads wait and receive
     /// the same instance.
     /// </summary>
-    private static Lazy<ReadOnlyFileSystem> CreateLazy(Func<ReadOnlyFileSystem> valueFactory) => new Lazy<ReadOnlyFileSystem>(valueFactory, LazyThreadSafetyMode.ExecutionAndPublication);
+    private static Lazy<NodeScope> CreateLazy(Func<NodeScope> valueFactory) => new Lazy<NodeScope>(valueFactory, LazyThreadSafetyMode.ExecutionAndPublication);
 
-    private static IGenericAccessor GetLinkTarget(INode node) => ((INodeBuilder)node).LinkTarget;
+    private static IPropertyStore GetLinkTarget(VfsNode node) => ((ExtendedNode)node).CacheStore;
 
     #endregion
 
     #region Provider members
 
-    internal virtual string GetName() => nameGenerator.GenerateName<FileSystemProviderBase>(this);
+    internal virtual string GetName() => nameGenerator.GetUniqueName<VfsProviderBase>(this);
 
     /// <summary>
     /// Gets file or directory attributes for the node that represents the specified file or directory.
     /// </summary>
     /// <param name="node">The node that represents the file or directory of interest.</param>
     /// <returns></returns>
-    protected virtual NodeAttributes ReadAttributes(VfsNode node) => node.Attributes;
+    protected virtual NodeAttributes GetItemAttributes(VfsNode2 node) => node.Attributes;
 
     /// <summary>
     /// Creates a directory node with the specified name and parent.
@@ -207,9 +213,9 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// <param name="name">The name of the directory.</param>
     /// <param name="parent">The parent directory.</param>
     /// <returns></returns>
-    protected virtual DirectoryNode CreateFolder(string name, DirectoryNode parent) => new DirectoryNode(name, parent, null, null);
+    protected virtual FileNode CreateFolder(string name, FileNode parent) => new FileNode(name, parent, null, null);
 
-    protected NodeInfo LoadFromStream(Stream stream) => ParseStream(stream);
+    protected FileContent LoadFromStream(Stream stream) => CreateContent(stream);
 
     /// <summary>
     /// Creates a file node with the specified name and parent.
@@ -217,47 +223,47 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// <param name="name">The name of the file.</param>
     /// <param name="parent">The parent directory.</param>
     /// <returns></returns>
-    protected virtual FileNode CreateFile(string name, DirectoryNode parent) => new FileNode(name, parent, null, null);
+    protected virtual DirectoryNodeHandler CreateFile(string name, FileNode parent) => new DirectoryNodeHandler(name, parent, null, null);
 
     /// <summary>
     /// Creates the root directory node.
     /// </summary>
     /// <returns></returns>
-    internal virtual DirectoryNode CreateRoot() => this.CreateFolder("/", null);
+    internal virtual FileNode CreateRoot() => this.CreateFolder("/", null);
 
-    internal virtual NodeInfo ParseStream(Stream stream) => NodeInfo.kto(stream);
+    internal virtual FileContent CreateContent(Stream stream) => FileContent.FromStream(stream);
 
     /// <summary>
-    /// Returns a <see cref="ReadOnlyFileSystem"/> object for the current file system.
+    /// Returns a <see cref="NodeScope"/> object for the current file system.
     /// </summary>
     /// <returns></returns>
-    internal virtual ReadOnlyFileSystem CreateContext() => ReadOnlyFileSystem.Create4(this, resolvedOptions);
+    internal virtual NodeScope CreateFileSystem() => NodeScope.Create(this, resolvedOptions);
 
     /// <summary>
     /// Builds the root node, applies the callback builders and refreshes the resulting context.
     /// </summary>
     /// <param name="callbackBuilders">Callback builders.</param>
     /// <returns></returns>
-    internal IDocumentEvents ApplyFilters(params Func<IDocumentEvents, IDocumentEvents>[] callbackBuilders)
+    internal INodeContainer ApplyFilters(params Func<INodeContainer, INodeContainer>[] callbackBuilders)
     {
         // Hooks must be assigned before the DelegatingNode is built, because that node receives
         // the mapping at construction.
-        Hooks = CreateHooks();
-        ProcessingOptions executionOptions = new ProcessingOptions()
+        Hooks = CreateCallbacks();
+        SessionOptions executionOptions = new SessionOptions()
         {
             Verbose = true,
-            DefaultFlags = LookupMode.hvx,
-            LogErrors = ResolvedOptions.scw,
+            Mode = MountMode.ReadWrite,
+            Recursive = Options.scw,
         };
-        IDocumentEvents target = new DelegatingNode(GetName(), executionOptions, Hooks);
+        INodeContainer target = new DelegatingNode(GetName(), executionOptions, Hooks);
         // Builders wrap in array order, so the first builder wraps the target directly and the
         // last one becomes the outermost layer.
-        IDocumentEvents result = callbackBuilders.Aggregate(target, (current, builder) => builder(current));
-        result = ProviderExtensions.ResolveRoot(ResolvedOptions, result);
+        INodeContainer result = callbackBuilders.Aggregate(target, (current, builder) => builder(current));
+        result = VfsProviderExtensions2.WrapVfsProvider(Options, result);
         // Refresh runs on the outermost wrapper when it is a script context; otherwise it falls
         // back to the inner DelegatingNode.
-        IScriptContext context = result as IScriptContext ?? (IScriptContext)target;
-        context.Refresh();
+        IIdentified context = result as IIdentified ?? (IIdentified)target;
+        context.MarkDisposed();
         return result;
     }
 
@@ -265,120 +271,120 @@ internal abstract class FileSystemProviderBase : EntryFilter
     /// Creates the hooks through which nodes query this file system.
     /// </summary>
     /// <returns></returns>
-    internal virtual DelegatingNode.FunctionMapping CreateHooks()
+    internal virtual DelegatingNode.FunctionMapping CreateCallbacks()
     {
         DelegatingNode.FunctionMapping mapping = new DelegatingNode.FunctionMapping()
         {
-            GetKind = GetAttributesForNode,
-            GetValue = GetDateTimeInfoForNode,
-            FindChildByName = FindChild,
-            SelectChildren = GetChildrenForNode,
-            IsEmpty = NodeExists,
-            GetLength = RecursionGuardExtensions.GuardByKey<long>(GetLengthForNode, GetLengthKey),
-            GetProperty = GetContentForNode,
-            CreateRoot = GetRoot,
-            CreateElementFactory = CreateFolderNode,
-            CreateAttributeFactory = CreateFileNode,
-            CreateTextFactory = (name, parent, store) => VfsProviderExtensions.CreateNode(parent.Provider, SearchScope.tna, name, parent, new NodeAttributes(FileAttributes.Normal), null, store, null) as IParentNode,
+            ReadAttributesFunc = GetAttributesForNode,
+            ReadInfoFunc = GetDateTimeInfoForNode,
+            CreateNamedNodeFunc = FindChild,
+            EnumerateChildrenFunc = GetChildrenForNode,
+            IsDirectoryNodeFunc = NodeExists,
+            GetNodeSizeFunc = RecursionGuards.WithRecursionGuardKey<long>(GetLengthForNode, GetLengthKey),
+            GetAccessFunc = GetContentForNode,
+            GetRootPathFunc = GetRoot,
+            CreateAttributeFunc = CreateFolderNode,
+            CreateAttachmentFunc = CreateFileNode,
+            CreateLinkNodeFunc = (name, parent, store) => VfsProviderExtensions.CreateNode(parent.Provider, NodeKind.Link, name, parent, new NodeAttributes(FileAttributes.Normal), null, store, null) as DirectoryNode,
         };
         // Disposal of the mapping is tied to this provider's recursion breaker.
-        mapping.OnDispose = CreateDisposeAction();
+        mapping.DisposeAction = CreateDisposeAction();
         return mapping;
     }
 
-    private Action CreateDisposeAction() => RecursionBreakerExtensions.ToDisposableAction(this);
+    private Action CreateDisposeAction() => RecursionBreakerExtensions.ToDisposeAction(this);
 
-    private NodeAttributes GetAttributesForNode(INode node)
+    private NodeAttributes GetAttributesForNode(VfsNode node)
     {
         // If this lookup re-enters itself for the same node, the guard stops the recursion and
         // returns the attribute value stored on the link target instead of asking the provider
         // again.
-        return RecursionGuardExtensions.GuardWithFallback<NodeAttributes>(
-            _ => ReadAttributes(VfsNodeExtensions.GetProviderCache<VfsNode>(node)),
+        return RecursionGuards.WithRecursionGuardFallback<NodeAttributes>(
+            _ => GetItemAttributes(VfsNodeExtensions.GetCachedFor<VfsNode2>(node)),
             GetAttributesKey,
-            () => GetLinkTarget(node).GetValue<NodeAttributes>(node, "___Rebex.Vfs_Attributes___")).Invoke(node);
+            () => GetLinkTarget(node).ReadExtendedProperty<NodeAttributes>(node, "___Rebex.Vfs_Attributes___")).Invoke(node);
     }
 
-    private FileTimes GetDateTimeInfoForNode(INode node)
+    private FileTimes GetDateTimeInfoForNode(VfsNode node)
     {
         // Same guard as for attributes: on re-entry the stored date and time values are read from
-        // the link target rather than from GetDateTimeInfoCore.
-        return RecursionGuardExtensions.GuardWithFallback<FileTimes>(
-            _ => GetDateTimeInfoCore(VfsNodeExtensions.GetProviderCache<VfsNode>(node)),
+        // the link target rather than from ReadDateTimeInfo.
+        return RecursionGuards.WithRecursionGuardFallback<FileTimes>(
+            _ => ReadDateTimeInfo(VfsNodeExtensions.GetCachedFor<VfsNode2>(node)),
             GetDateTimeInfoKey,
-            () => GetLinkTarget(node).GetValue<FileTimes>(node, "___Rebex.Vfs____DateTimeInfo")).Invoke(node);
+            () => GetLinkTarget(node).ReadExtendedProperty<FileTimes>(node, "___Rebex.Vfs____DateTimeInfo")).Invoke(node);
     }
 
-    private INode FindChild(string name, IGroupNode parent) => NullSafeExtensions.GetEntryHandle(this.CreateEntryCore(name, VfsNodeExtensions.GetProviderCache<DirectoryNode>(parent)));
+    private VfsNode FindChild(string name, Attachment parent) => ItemFactory.ToVfsNode(this.CreateItem(name, VfsNodeExtensions.GetCachedFor<FileNode>(parent)));
 
-    private IEnumerable<INode> GetChildrenForNode(IGroupNode parent, SearchScope scope)
+    private IEnumerable<VfsNode> GetChildrenForNode(Attachment parent, NodeKind scope)
     {
-        // The children are copied to an array inside the guard, so GetChildrenCore is fully
+        // The children are copied to an array inside the guard, so EnumerateChildren is fully
         // enumerated while the re-entry key is held, not later by the caller.
-        return RecursionGuardExtensions.GuardByKey<INode[]>(
-            _ => GetChildrenCore(VfsNodeExtensions.GetProviderCache<DirectoryNode>(parent), scope).Select(child => child.GetBackend()).ToArray(),
+        return RecursionGuards.WithRecursionGuardKey<VfsNode[]>(
+            _ => EnumerateChildren(VfsNodeExtensions.GetCachedFor<FileNode>(parent), scope).Select(child => child.GetVfsNode()).ToArray(),
             GetChildrenKey).Invoke(parent);
     }
 
-    private bool NodeExists(INode node)
+    private bool NodeExists(VfsNode node)
     {
-        return RecursionGuardExtensions.GuardByKey<bool>(_ =>
+        return RecursionGuards.WithRecursionGuardKey<bool>(_ =>
         {
             // A node that is already loaded counts as existing without asking the back end, and a
-            // mount point is always reported as not existing; only other nodes reach ExistsCore.
-            if (node.IsLoaded)
+            // mount point is always reported as not existing; only other nodes reach ItemExists.
+            if (node.IsLazy)
                 return true;
-            if (node.IsMountPoint)
+            if (node.IsLink)
                 return false;
-            return ExistsCore(node.FullPath.efs(), node.Kind);
+            return ItemExists(node.Path.GetInfo(), node.Kind);
         }, ExistsKey).Invoke(node);
     }
 
-    private long GetLengthForNode(INode node)
+    private long GetLengthForNode(VfsNode node)
     {
-        // Directories report a length of 0 unless the option allows a real size, so GetLengthCore
+        // Directories report a length of 0 unless the option allows a real size, so GetItemLength
         // is asked only for files or when that option is on.
-        if (node.IsDirectory && !Options.scv)
+        if (node.IsDirectory && !Settings.scv)
             return 0L;
 
-        return this.GetLengthCore(VfsNodeExtensions.GetProviderCache<VfsNode>(node));
+        return this.GetItemLength(VfsNodeExtensions.GetCachedFor<VfsNode2>(node));
     }
 
-    private NodeInfo GetContentForNode(INode node, AccessOptions options)
+    private FileContent GetContentForNode(VfsNode node, AccessOptions options)
     {
-        return RecursionGuardExtensions.GuardByKey<NodeInfo>(_ =>
+        return RecursionGuards.WithRecursionGuardKey<FileContent>(_ =>
         {
-            VfsNode entry = VfsNodeExtensions.GetProviderCache<VfsNode>(node);
-            NodeInfo info;
-            // Directories get an empty result unless the option allows content, so GetContentCore
+            VfsNode2 entry = VfsNodeExtensions.GetCachedFor<VfsNode2>(node);
+            FileContent info;
+            // Directories get an empty result unless the option allows content, so OpenItemContent
             // is not called for them in that case.
-            if (node.IsDirectory && !Options.scx)
+            if (node.IsDirectory && !Settings.AllowReadOnlyChanges)
             {
-                info = NodeInfo.ktq();
+                info = FileContent.Empty();
             }
             else
             {
-                info = GetContentCore(entry, options);
+                info = OpenItemContent(entry, options);
             }
 
             // A result with no back end reference gets the entry's own back end, so callers always
             // receive one, even from an empty directory result.
             if (info.akr == null)
-                info.akr = entry.GetBackend();
+                info.akr = entry.GetVfsNode();
             return info;
         }, GetContentKey).Invoke(node);
     }
 
-    private IGroupNode GetRoot()
+    private Attachment GetRoot()
     {
         // A root set through RootSetter takes precedence; otherwise the memoized factory builds
         // the root once and every later call reuses it.
-        return root ?? rootFactory.Invoke().GetDirectory();
+        return root ?? rootFactory.Invoke().ResolveTarget();
     }
 
-    private IGroupNode CreateFolderNode(string name, IGroupNode parent, NodeAttributeStore store) => this.CreateFolder(name, VfsNodeExtensions.GetProviderCache<DirectoryNode>(parent)).GetDirectory();
+    private Attachment CreateFolderNode(string name, Attachment parent, PropertyStore store) => this.CreateFolder(name, VfsNodeExtensions.GetCachedFor<FileNode>(parent)).ResolveTarget();
 
-    private FileHandle CreateFileNode(string name, IGroupNode parent, NodeAttributeStore store) => this.CreateFile(name, VfsNodeExtensions.GetProviderCache<DirectoryNode>(parent)).GetFile();
+    private DirectoryHandle CreateFileNode(string name, Attachment parent, PropertyStore store) => this.CreateFile(name, VfsNodeExtensions.GetCachedFor<FileNode>(parent)).GetItem();
 
     #endregion
 }

@@ -5,22 +5,22 @@ using System.Threading;
 
 /// <summary>Represents a way to lazily, safely and thread-safely initialize directory.</summary>
 /// <remarks>
-/// An instance of this class is suitable to provide both <see cref="INodeBuilder"/> and <see cref="IPipeline"/> instances.
+/// An instance of this class is suitable to provide both <see cref="ExtendedNode"/> and <see cref="IChangeNotifiable"/> instances.
 /// </remarks>
-internal partial class LazyDirectory : IGroupNode, INode, IEnumerable<INode>, IEnumerable, INodeBuilder, IPipeline
+internal partial class NodeSelector : Attachment, VfsNode, IEnumerable<VfsNode>, IEnumerable, ExtendedNode, IChangeNotifiable
 {
-    private readonly Func<IGroupNode> _realDirectoryFactory;
+    private readonly Func<Attachment> _realDirectoryFactory;
 
-    private readonly Func<IDocument> _providerFactory;
+    private readonly Func<IVfsProvider> _providerFactory;
 
     private readonly ValueHolder<ProviderState> _state;
 
-    private readonly ValueHolder<LazyDirectory> _targetNode;
+    private readonly ValueHolder<NodeSelector> _targetNode;
 
-    private IDocument _provider;
+    private IVfsProvider _provider;
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="LazyDirectory"/> class.
+    /// Initializes a new instance of the <see cref="NodeSelector"/> class.
     /// </summary>
     /// <param name="realDirectoryFactory">Function which creates real directory.</param>
     /// <param name="vfsProviderFactory">Function which creates VFS provider.</param>
@@ -28,7 +28,7 @@ internal partial class LazyDirectory : IGroupNode, INode, IEnumerable<INode>, IE
     /// <paramref name="realDirectoryFactory"/> is <b>null</b> or
     /// <paramref name="vfsProviderFactory"/> is <b>null</b>.
     /// </exception>
-    public LazyDirectory(Func<IGroupNode> realDirectoryFactory, Func<IDocument> vfsProviderFactory)
+    public NodeSelector(Func<Attachment> realDirectoryFactory, Func<IVfsProvider> vfsProviderFactory)
     {
         if (realDirectoryFactory == null) { throw new ArgumentNullException(nameof(realDirectoryFactory)); }
         if (vfsProviderFactory == null) { throw new ArgumentNullException(nameof(vfsProviderFactory)); }
@@ -36,69 +36,69 @@ internal partial class LazyDirectory : IGroupNode, INode, IEnumerable<INode>, IE
         _realDirectoryFactory = realDirectoryFactory;
         _providerFactory = vfsProviderFactory;
         _state = new ValueHolder<ProviderState>(null);
-        _targetNode = new ValueHolder<LazyDirectory>(null);
+        _targetNode = new ValueHolder<NodeSelector>(null);
     }
 
     /// <summary>
-    /// Gets a <see cref="IGroupNode"/> used by the object.
+    /// Gets a <see cref="Attachment"/> used by the object.
     /// </summary>
-    public IGroupNode ResolvedDirectory
+    public Attachment ResolvedDirectory
     {
         // Every member that forwards to ResolvedDirectory forces the real directory factory to run
         // first.
-        get { EnsureInitialized(); return _state.rtt.Directory; }
+        get { Start(); return _state.Item.Directory; }
     }
 
     /// <inherited/>
-    public void Flush() => GetPipeline().Flush();
+    public void OnClose() => GetPipeline().OnClose();
 
     /// <inherited/>
-    public void Reset() => GetPipeline().Reset();
+    public void OnReset() => GetPipeline().OnReset();
 
     /// <inherited/>
-    public void Apply(IDocument document) => GetPipeline().Apply(document);
+    public void OnSetProvider(IVfsProvider document) => GetPipeline().OnSetProvider(document);
 
     /// <inherited/>
-    public void Commit() => GetPipeline().Commit();
+    public void OnInvalidate() => GetPipeline().OnInvalidate();
 
     /// <inherited/>
-    public IEnumerator<INode> GetEnumerator() => ResolvedDirectory.GetEnumerator();
+    public IEnumerator<VfsNode> GetEnumerator() => ResolvedDirectory.GetEnumerator();
 
     /// <inherited/>
     IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable)ResolvedDirectory).GetEnumerator();
 
     /// <inherited/>
-    public IDocument Provider => GetProvider();
+    public IVfsProvider Provider => GetProvider();
 
     /// <inherited/>
-    public string DisplayName => ResolvedDirectory.DisplayName;
+    public string ProviderName => ResolvedDirectory.ProviderName;
 
     /// <inherited/>
-    public string FileName => ResolvedDirectory.FileName;
+    public string Name => ResolvedDirectory.Name;
 
     /// <inherited/>
-    public string Alias => ResolvedDirectory.Alias;
+    public string FullPath => ResolvedDirectory.FullPath;
 
     /// <inherited/>
-    public INodePath FullPath => ResolvedDirectory.FullPath;
+    public NodePath Path => ResolvedDirectory.Path;
 
     /// <inherited/>
-    public SearchScope Kind => SearchScope.tmz;
+    public NodeKind Kind => NodeKind.Directory;
 
     /// <inherited/>
-    public INode NextSibling => ResolvedDirectory.NextSibling;
+    public VfsNode Parent => ResolvedDirectory.Parent;
 
     /// <inherited/>
     public bool IsDirectory => true;
 
     /// <inherited/>
-    public bool IsLoaded => ResolvedDirectory.IsLoaded;
+    public bool IsLazy => ResolvedDirectory.IsLazy;
 
     /// <inherited/>
     public bool IsFile => false;
 
     /// <inherited/>
-    public bool IsMountPoint => false;
+    public bool IsLink => false;
 
     /// <inherited/>
     public long Size => ResolvedDirectory.Size;
@@ -110,115 +110,115 @@ internal partial class LazyDirectory : IGroupNode, INode, IEnumerable<INode>, IE
     public FileTimes Timestamps => ResolvedDirectory.Timestamps;
 
     /// <inherited/>
-    public bool IsDirty => ResolvedDirectory.IsDirty;
+    public bool IsMissing => ResolvedDirectory.IsMissing;
 
     /// <inherited/>
-    public object CacheValue { get => ResolvedDirectory.CacheValue; set => ResolvedDirectory.CacheValue = value; }
+    public object UserData { get => ResolvedDirectory.UserData; set => ResolvedDirectory.UserData = value; }
 
     /// <inherited/>
-    public IEnumerable<INode> GetChildren() => ((INode)ResolvedDirectory).GetChildren();
+    public IEnumerable<VfsNode> EnumerateChildren() => ((VfsNode)ResolvedDirectory).EnumerateChildren();
 
     /// <inherited/>
-    public IEnumerable<INode> GetChildrenOfKind(SearchScope kind) => ((INode)ResolvedDirectory).GetChildrenOfKind(kind);
+    public IEnumerable<VfsNode> EnumerateChildren(NodeKind kind) => ((VfsNode)ResolvedDirectory).EnumerateChildren(kind);
 
     /// <inherited/>
-    public NodeInfo OpenStream(AccessOptions options) => ResolvedDirectory.OpenStream(options);
+    public FileContent OpenContent(AccessOptions options) => ResolvedDirectory.OpenContent(options);
 
     /// <inherited/>
-    public INode Create() => ResolvedDirectory.Create();
+    public VfsNode Create() => ResolvedDirectory.Create();
 
     /// <inherited/>
-    public INode Clone() => ResolvedDirectory.Clone();
+    public VfsNode ResolveTarget() => ResolvedDirectory.ResolveTarget();
 
     /// <inherited/>
-    public INode Rename(string newName) => ResolvedDirectory.Rename(newName);
+    public VfsNode GetChild(string newName) => ResolvedDirectory.GetChild(newName);
 
     /// <inherited/>
-    public INode MoveTo(INode target) => ResolvedDirectory.MoveTo(target);
+    public VfsNode MoveTo(VfsNode target) => ResolvedDirectory.MoveTo(target);
 
     /// <inherited/>
-    public INode CopyTo(INode target) => ResolvedDirectory.CopyTo(target);
+    public VfsNode CopyTo(VfsNode target) => ResolvedDirectory.CopyTo(target);
 
     /// <inherited/>
-    public INode CreateFromStream(NodeInfo content) => ResolvedDirectory.CreateFromStream(content);
+    public VfsNode SetContent(FileContent content) => ResolvedDirectory.SetContent(content);
 
     /// <inherited/>
-    public INode SetAttributes(NodeAttributes attributes) => ResolvedDirectory.SetAttributes(attributes);
+    public VfsNode SetAttributes(NodeAttributes attributes) => ResolvedDirectory.SetAttributes(attributes);
 
     /// <inherited/>
-    public INode SetTimestamps(FileTimes times) => ResolvedDirectory.SetTimestamps(times);
+    public VfsNode SetTimestamps(FileTimes times) => ResolvedDirectory.SetTimestamps(times);
 
     /// <inherited/>
-    public bool IsEmpty() => ResolvedDirectory.IsEmpty();
+    public bool Exists() => ResolvedDirectory.Exists();
 
     /// <inherited/>
-    public INode Mount(IGroupNode directory) => ResolvedDirectory.Mount(directory);
+    public VfsNode Navigate(Attachment directory) => ResolvedDirectory.Navigate(directory);
 
     /// <inherited/>
-    public bool Search(Func<INode, bool> predicate) => ResolvedDirectory.Search(predicate);
+    public bool AllDescendantsMatch(Func<VfsNode, bool> predicate) => ResolvedDirectory.AllDescendantsMatch(predicate);
 
     /// <inherited/>
-    public IDocument GetOwnerKind() => ResolvedDirectory.GetOwnerKind();
+    public IVfsProvider CreateWrapper() => ResolvedDirectory.CreateWrapper();
 
     /// <inherited/>
-    public IEnumerable<IGroupNode> GetNodes() => ResolvedDirectory.GetNodes();
+    public IEnumerable<Attachment> GetFolderChildren() => ResolvedDirectory.GetFolderChildren();
 
     /// <inherited/>
-    public IEnumerable<FileHandle> GetLinks() => ResolvedDirectory.GetLinks();
+    public IEnumerable<DirectoryHandle> GetFileChildren() => ResolvedDirectory.GetFileChildren();
 
     /// <inherited/>
-    public INode ReplaceChild(INode child) => ResolvedDirectory.ReplaceChild(child);
+    public VfsNode AddChild(VfsNode child) => ResolvedDirectory.AddChild(child);
 
     /// <inherited/>
-    public INodePath ResolveFullPath() => GetNodeBuilder().ResolveFullPath();
+    public NodePath GetResolvedPath() => GetNodeBuilder().GetResolvedPath();
 
     /// <inherited/>
-    public IGenericAccessor LinkTarget => GetNodeBuilder().LinkTarget;
+    public IPropertyStore CacheStore => GetNodeBuilder().CacheStore;
 
     /// <inherited/>
-    public INode GetTargetNode()
+    public VfsNode GetNode()
     {
         // A quick check with no lock. Two threads may both build a candidate here; only the first
         // stored one is kept.
-        if (_targetNode.rtt == null)
+        if (_targetNode.Item == null)
         {
-            LazyDirectory newDirectory = new LazyDirectory(this);
+            NodeSelector newDirectory = new NodeSelector(this);
             // Stores newDirectory only while the slot is still null, so every caller gets the same
             // instance from the re-read below.
-            _targetNode.xlb(newDirectory, (current, _) => current == null);
+            _targetNode.SetIf(newDirectory, (current, _) => current == null);
         }
 
-        return _targetNode.rtt;
+        return _targetNode.Item;
     }
 
     /// <inherited/>
-    public INode GetBaseNode() => GetTargetNode();
+    public VfsNode GetTarget() => GetNode();
 
     /// <summary>
     /// Sets the <see cref="_state"/> if it hasn't been set already.
     /// </summary>
-    public void EnsureInitialized()
+    public void Start()
     {
         // Once set, the state never changes, so later calls return early without running the
         // factory again.
-        if (_state.rtt != null)
+        if (_state.Item != null)
         {
             return;
         }
 
         // This runs outside any lock, so under a race the factory may be called more than once;
         // its extra results are dropped, and the factory must tolerate that.
-        IGroupNode realFolder = _realDirectoryFactory();
-        IPipeline observer = realFolder as IPipeline;
-        // A directory that is not an IPipeline gets a no-op sink, so Flush, Reset, Apply and
-        // Commit never see null.
+        Attachment realFolder = _realDirectoryFactory();
+        IChangeNotifiable observer = realFolder as IChangeNotifiable;
+        // A directory that is not an IChangeNotifiable gets a no-op sink, so OnClose, OnReset, OnSetProvider and
+        // OnInvalidate never see null.
         if (observer == null)
         {
-            observer = NoOpSink.Instance;
+            observer = NullVisitor.Instance;
         }
 
-        // May be null. ResolveFullPath and LinkTarget then fail with a NullReferenceException.
-        INodeBuilder connections = realFolder as INodeBuilder;
+        // May be null. GetResolvedPath and CacheStore then fail with a NullReferenceException.
+        ExtendedNode connections = realFolder as ExtendedNode;
 
         ProviderState state = new ProviderState
         {
@@ -228,17 +228,17 @@ internal partial class LazyDirectory : IGroupNode, INode, IEnumerable<INode>, IE
         };
         // Directory and both views are published together as one object, so readers never see a
         // directory paired with another's pipeline.
-        _state.xlb(state, (current, _) => current == null);
+        _state.SetIf(state, (current, _) => current == null);
     }
 
     /// <summary>Safely gets the <see cref="_provider"/>.</summary>
-    private IDocument GetProvider()
+    private IVfsProvider GetProvider()
     {
         // The same race as the state: the factory may run on several threads, and CompareExchange
         // keeps the first provider stored.
         if (_provider == null)
         {
-            IDocument provider = _providerFactory();
+            IVfsProvider provider = _providerFactory();
             Interlocked.CompareExchange(ref _provider, provider, null);
         }
 
@@ -247,49 +247,54 @@ internal partial class LazyDirectory : IGroupNode, INode, IEnumerable<INode>, IE
         return _provider;
     }
 
-    /// <summary>Safely gets the <see cref="_state"/>.<see cref="IPipeline"/>.</summary>
-    private IPipeline GetPipeline()
+    /// <summary>Safely gets the <see cref="_state"/>.<see cref="IChangeNotifiable"/>.</summary>
+    private IChangeNotifiable GetPipeline()
     {
-        EnsureInitialized();
-        return _state.rtt.ProviderInfo;
+        Start();
+        return _state.Item.ProviderInfo;
     }
 
-    /// <summary>Safely gets the <see cref="_state"/>.<see cref="INodeBuilder"/>.</summary>
-    private INodeBuilder GetNodeBuilder()
+    /// <summary>Safely gets the <see cref="_state"/>.<see cref="ExtendedNode"/>.</summary>
+    private ExtendedNode GetNodeBuilder()
     {
-        EnsureInitialized();
-        return _state.rtt.ProtocolInfo;
+        Start();
+        return _state.Item.ProtocolInfo;
     }
 
     /// <inherited/>
-    public NodeAttributeStore Extras
+    public PropertyStore ExtendedProperties
     {
         get
         {
-            EnsureInitialized();
-            return _state.rtt.Directory.Extras;
+            Start();
+            return _state.Item.Directory.ExtendedProperties;
+        }
+        set
+        {
+            Start();
+            _state.Item.Directory.ExtendedProperties = value;
         }
     }
 
-    /// <summary>Synchronized together: <see cref="IGroupNode"/>, <see cref="INodeBuilder"/> and <see cref="IPipeline"/>.</summary>
+    /// <summary>Synchronized together: <see cref="Attachment"/>, <see cref="ExtendedNode"/> and <see cref="IChangeNotifiable"/>.</summary>
     private class ProviderState
     {
-        /// <summary>Gets or sets a <see cref="IGroupNode"/>.</summary>
-        public IGroupNode Directory { get => _directory; set => _directory = value; }
+        /// <summary>Gets or sets a <see cref="Attachment"/>.</summary>
+        public Attachment Directory { get => _directory; set => _directory = value; }
 
-        /// <summary>Gets or sets a <see cref="INodeBuilder"/>.</summary>
-        public INodeBuilder ProtocolInfo { get => _protocolInfo; set => _protocolInfo = value; }
+        /// <summary>Gets or sets a <see cref="ExtendedNode"/>.</summary>
+        public ExtendedNode ProtocolInfo { get => _protocolInfo; set => _protocolInfo = value; }
 
-        /// <summary>Gets or sets a <see cref="IPipeline"/>.</summary>
-        public IPipeline ProviderInfo { get => _providerInfo; set => _providerInfo = value; }
+        /// <summary>Gets or sets a <see cref="IChangeNotifiable"/>.</summary>
+        public IChangeNotifiable ProviderInfo { get => _providerInfo; set => _providerInfo = value; }
 
         /// <summary>Container for property <see cref="Directory"/>.</summary>
-        private IGroupNode _directory;
+        private Attachment _directory;
 
         /// <summary>Container for property <see cref="ProtocolInfo"/>.</summary>
-        private INodeBuilder _protocolInfo;
+        private ExtendedNode _protocolInfo;
 
         /// <summary>Container for property <see cref="ProviderInfo"/>.</summary>
-        private IPipeline _providerInfo;
+        private IChangeNotifiable _providerInfo;
     }
 }

@@ -3,18 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// An extended version of <see cref="FileOperationsBase"/> backed by a lazily created <see cref="ReadOnlyFileSystem"/>.
+/// An extended version of <see cref="FileOperationProvider"/> backed by a lazily created <see cref="NodeScope"/>.
 /// </summary>
-internal class LazyFileSystem : FileOperationsBase
+internal class LazyProviderWrapper : FileOperationProvider
 {
     /// <summary>
     /// Value is read only on first use, so the read-only file system is built when a node, check or
     /// root is first needed, not at construction.
     /// </summary>
-    private readonly Lazy<ReadOnlyFileSystem> _fileSystem;
+    private readonly Lazy<NodeScope> _fileSystem;
 
-    /// <summary>Initializes a new instance of the <see cref="LazyFileSystem"/> class.</summary>
-    public LazyFileSystem(Lazy<ReadOnlyFileSystem> fileSystem) : base(fileSystem)
+    /// <summary>Initializes a new instance of the <see cref="LazyProviderWrapper"/> class.</summary>
+    public LazyProviderWrapper(Lazy<NodeScope> fileSystem) : base(fileSystem)
     {
         // The message names usedRFileSystem, not the parameter. The base constructor has already
         // received the same argument by the time this runs.
@@ -24,55 +24,55 @@ internal class LazyFileSystem : FileOperationsBase
     }
 
     /// <inherited/>
-    internal override IEnumerable<IObjectFactory2> EnumerateNodes() => base.EnumerateNodes().Prepend((IObjectFactory2)GetFileSystem());
+    internal override object GetPart(Type type) => type.IsInstanceOfType(GetFileSystem()) ? GetFileSystem() : base.GetPart(type);
 
-    /// <summary>Gets a <see cref="ReadOnlyFileSystem"/>.</summary>
-    private ReadOnlyFileSystem GetFileSystem() => _fileSystem.Value;
-
-    /// <inherited/>
-    protected override NodeAttributes ReadAttributes(VfsNode node) => node.Attributes;
+    /// <summary>Gets a <see cref="NodeScope"/>.</summary>
+    private NodeScope GetFileSystem() => _fileSystem.Value;
 
     /// <inherited/>
-    protected override FileTimes GetDateTimeInfoCore(VfsNode node) => node.Times;
+    protected override NodeAttributes GetItemAttributes(VfsNode2 node) => node.Attributes;
 
     /// <inherited/>
-    protected override VfsNode CreateEntryCore(string name, DirectoryNode parent) => parent.GetChildren().SingleOrDefault(child => child.Name == name);
+    protected override FileTimes ReadDateTimeInfo(VfsNode2 node) => node.Timestamps;
 
     /// <inherited/>
-    protected override IEnumerable<VfsNode> GetChildrenCore(DirectoryNode directory, SearchScope scope) => directory.GetChildren();
+    protected override VfsNode2 CreateItem(string name, FileNode parent) => parent.GetChildren().SingleOrDefault(child => child.Name == name);
 
     /// <inherited/>
-    protected override bool ExistsCore(NodePath path, SearchScope kind) => GetFileSystem().Exists(path) ? GetFileSystem().GetEntry(path).Kind == kind : false;
+    protected override IEnumerable<VfsNode2> EnumerateChildren(FileNode directory, NodeKind scope) => directory.GetChildren();
 
     /// <inherited/>
-    protected override long GetLengthCore(VfsNode node) => node.Size;
+    protected override bool ItemExists(VirtualPath path, NodeKind kind) => GetFileSystem().sxj(path) ? GetFileSystem().sxi(path).Type == kind : false;
 
     /// <inherited/>
-    protected override NodeInfo GetContentCore(VfsNode node, AccessOptions options) => node.Enumerate(options);
+    protected override long GetItemLength(VfsNode2 node) => node.Size;
 
     /// <inherited/>
-    protected override DirectoryNode MergeNodes(DirectoryNode target, DirectoryNode source) => (DirectoryNode)source.Create();
+    protected override FileContent OpenItemContent(VfsNode2 node, AccessOptions options) => node.Search(options);
 
     /// <inherited/>
-    protected override FileNode MergeEntry(DirectoryNode target, FileNode source) => (FileNode)source.Create();
+    protected override FileNode CreateDirectoryCore(FileNode target, FileNode source) => (FileNode)source.Create();
 
     /// <inherited/>
-    protected override VfsNode ApplyDelete(VfsNode node) => node.CreateTemporary();
+    protected override DirectoryNodeHandler CreateFileCore(FileNode target, DirectoryNodeHandler source) => (DirectoryNodeHandler)source.Create();
 
     /// <inherited/>
-    protected override VfsNode ApplyRename(VfsNode node, string newName) => node.GetChild(newName);
+    protected override VfsNode2 DeleteCore(VfsNode2 node) => node.CreateCopy();
 
     /// <inherited/>
-    protected override VfsNode ApplySaveContent(VfsNode node, NodeInfo content) => node.LinkTo(content);
+    protected override VfsNode2 RenameCore(VfsNode2 node, string newName) => node.GetChild(newName);
 
     /// <inherited/>
-    protected override VfsNode ApplySetAttributes(VfsNode node, NodeAttributes attributes) => node.SetAttributes(attributes);
+    protected override VfsNode2 SaveContentCore(VfsNode2 node, FileContent content) => node.OpenStream(content);
 
     /// <inherited/>
-    protected override VfsNode ApplySetDateTimeInfo(VfsNode node, FileTimes times) => node.SetTimes(times);
+    protected override VfsNode2 SetAttributesCore(VfsNode2 node, NodeAttributes attributes) => node.SetAttributes(attributes);
 
     /// <inherited/>
-    internal override DirectoryNode CreateRoot() => GetFileSystem().GetRootDirectory();
+    protected override VfsNode2 SetDateTimeInfoCore(VfsNode2 node, FileTimes times) => node.SetTimestamps(times);
+
+    /// <inherited/>
+    internal override FileNode CreateRoot() => GetFileSystem().sxl();
 
     /// <inherited/>
     protected override void Dispose(bool disposing) => GetFileSystem().Dispose();

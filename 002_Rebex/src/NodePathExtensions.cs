@@ -2,32 +2,32 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Contains shortcut extensions methods for <see cref="INodePath"/> and <see cref="INode" />.
+/// Contains shortcut extensions methods for <see cref="NodePath"/> and <see cref="VfsNode" />.
 /// </summary>
-internal static class NodePathExtensions
+internal static class NodeUtilities
 {
     /// <summary>
-    /// Gets a <see cref="INodePath" /> of the <paramref name="node"/>.
+    /// Gets a <see cref="NodePath" /> of the <paramref name="node"/>.
     /// </summary>
     /// <remarks>
-    /// The path is built from the <see cref="INode.FileName"/> of every node in the chain and the
-    /// <see cref="INode.DisplayName"/> of the last one.
+    /// The path is built from the <see cref="VfsNode.Name"/> of every node in the chain and the
+    /// <see cref="VfsNode.ProviderName"/> of the last one.
     /// </remarks>
     /// <param name="node">Source node.</param>
     /// <exception cref="ArgumentNullException"><paramref name="node"/> is <b>null</b>.</exception>
-    public static INodePath GetNodePath(this INode node)
+    public static NodePath ComputePath(this VfsNode node)
     {
-        // Walks NextSibling to its end. A cycle in that chain would never end.
+        // Walks Parent to its end. A cycle in that chain would never end.
         if (node == null) { throw new ArgumentNullException(nameof(node)); }
         var names = new Stack<string>();
-        for (INode current = node; current != null; current = current.NextSibling)
+        for (VfsNode current = node; current != null; current = current.Parent)
         {
-            // Every link gives its FileName; only the last one reached gives its DisplayName.
-            names.Push(current.NextSibling != null ? current.FileName : current.DisplayName);
+            // Every link gives its Name; only the last one reached gives its ProviderName.
+            names.Push(current.Parent != null ? current.Name : current.ProviderName);
         }
 
         // The last name pushed (the end of the chain) becomes the first argument; the rest follow
         // in reverse order of the walk, starting from node.
-        return INodePath.Create(names.Pop(), names.ToArray());
+        return NodePath.Create(names.Pop(), names.ToArray());
     }
 }

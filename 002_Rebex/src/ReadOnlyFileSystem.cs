@@ -6,7 +6,7 @@ using Rebex.Utils.Functional;
 /// <summary>
 /// Read-only virtual file system implementation with caching.
 /// </summary>
-internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocumentEvents, IDocument, IGenericAccessor, INodeFactory, IDisposable, INodeResolver, IClientProvider
+internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvider, IPropertyStore, IChangeTracker, IDisposable, INodeQuery, FileSystemRootProvider
 {
 	/// <summary>
 	/// Message of the exception, which is thrown when the root directory is null.
@@ -20,17 +20,17 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	private static readonly RootFactoryToken rootFactoryToken = new RootFactoryToken();
 	private static readonly ProviderToken providerToken = new ProviderToken();
 
-	private static readonly ITextFormatter2 nameGenerator = new ProtocolNameGenerator();
+	private static readonly IVfsFactory nameGenerator = new NodeRegistry();
 
-	private static readonly PerThreadValue<PendingCreation2> pendingCreation = new PerThreadValue<PendingCreation2>();
+	private static readonly ReentrancyCounter<PendingCreation2> pendingCreation = new ReentrancyCounter<PendingCreation2>();
 
 	private readonly Guid id;
 
 	private readonly ValueHolder<FileSystemNotifier> notifier;
 
-	private readonly ValueHolder<ISessionClient> rootNode;
+	private readonly ValueHolder<IFileSystem> rootNode;
 
-	private readonly Lazy<IDocumentEvents> source;
+	private readonly Lazy<INodeContainer> source;
 
 	#endregion
 
@@ -40,7 +40,7 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// The chained constructor runs before this null check. Settings are cloned so that later
 	/// changes the caller makes to the passed set do not reach this instance.
 	/// </summary>
-	internal ReadOnlyFileSystem(Func<IDocumentEvents> sourceFileSystemProvider, EntryFilter provider, ProfileSet settings)
+	internal NodeScope(Func<INodeContainer> sourceFileSystemProvider, FileSystemBase2 provider, ProviderOptions settings)
 		: this(sourceFileSystemProvider, provider)
 	{
 		if (settings == null)
@@ -54,7 +54,7 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 
 	public string Uri
 	{
-		get { return Source.DetachedName2; }
+		get { return ihe.Description; }
 	}
 
 	/// <summary>
@@ -63,7 +63,7 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// <remarks>
 	/// It is a lazy loading property.
 	/// </remarks>
-	internal IDocumentEvents Source
+	internal INodeContainer ihe
 	{
 		get { return source.Value; }
 	}
@@ -86,14 +86,14 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 		}
 	}
 
-	public ProfileSet Settings { get; private set; }
+	public ProviderOptions Settings { get; private set; }
 
 	/// <summary>
 	/// The getter consumes the value: it returns the value stored for the current thread and then
 	/// clears it. A second read on the same thread gives null. Storage is per thread, so builds
 	/// running on other threads do not see each other's value.
 	/// </summary>
-	internal static PendingCreation2 PendingCreation
+	internal static PendingCreation2 Current
 	{
 		get
 		{
@@ -104,615 +104,615 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 		set { pendingCreation.Value = value; }
 	}
 
-	internal EntryFilter Provider { get; set; }
+	internal FileSystemBase2 Owner { get; set; }
 
 	/// <summary>
 	/// The root node is built lazily the same way as RootDirectory. Only the first value stored is
 	/// kept, and every caller gets that value.
 	/// </summary>
-	ISessionClient IClientProvider.RootNode
+	IFileSystem FileSystemRootProvider.ihj
 	{
 		get
 		{
 			if (rootNode.Value == null)
 			{
-				ISessionClient created = FileSystemExtensions.AsFileSystem(new NodeFileSystemProvider(Source));
+				IFileSystem created = FileSystemExtensions.AsFileSystem(new OriginalFileSystem(ihe));
 				rootNode.SetIf(created, (current, candidate) => current == null);
 			}
 			return rootNode.Value;
 		}
 	}
 
-	string IDocument.DetachedName2
+	string IVfsProvider.Description
 	{
-		get { return Source.DetachedName2; }
+		get { return ihe.Description; }
 	}
 
-	ChildCollection IDocument.Document
+	INodeInfo IVfsProvider.Children
 	{
-		get { return Source.Document; }
+		get { return ihe.Children; }
 	}
 
-	object IDocument.Tag
+	object IVfsProvider.Tag
 	{
-		get { return Source.Tag; }
-		set { Source.Tag = value; }
+		get { return ihe.Tag; }
+		set { ihe.Tag = value; }
 	}
 
 	#endregion
 	#region Forwarded members
 
-	T IGenericAccessor.GetValue<T>(object target, string name)
+	T IPropertyStore.ReadExtendedProperty<T>(object target, string name)
 	{
-		return ((IGenericAccessor)Source).GetValue<T>(target, name);
+		return ((IPropertyStore)ihe).ReadExtendedProperty<T>(target, name);
 	}
 
-	void IGenericAccessor.SetValue<T>(object target, string name, T value)
+	void IPropertyStore.WriteExtendedProperty<T>(object target, string name, T value)
 	{
-		((IGenericAccessor)Source).SetValue<T>(target, name, value);
+		((IPropertyStore)ihe).WriteExtendedProperty<T>(target, name, value);
 	}
 
-	IParentNode INodeFactory.CreateTextNode(string name, IGroupNode parent, NodeAttributeStore attributes)
+	DirectoryNode IChangeTracker.CreateDirectoryNode(string name, Attachment parent, PropertyStore attributes)
 	{
-		return Source.CreateTextNode(name, parent, attributes);
+		return ihe.CreateDirectoryNode(name, parent, attributes);
 	}
 
-	FileHandle INodeFactory.CreateAttributeNode(string name, IGroupNode parent, NodeAttributeStore attributes)
+	DirectoryHandle IChangeTracker.CreateFileNode(string name, Attachment parent, PropertyStore attributes)
 	{
-		return Source.CreateAttributeNode(name, parent, attributes);
+		return ihe.CreateFileNode(name, parent, attributes);
 	}
 
-	IGroupNode INodeFactory.CreateElementNode(string name, IGroupNode parent, NodeAttributeStore attributes)
+	Attachment IChangeTracker.CreateFolderEntry(string name, Attachment parent, PropertyStore attributes)
 	{
-		return Source.CreateElementNode(name, parent, attributes);
+		return ihe.CreateFolderEntry(name, parent, attributes);
 	}
 
-	IEnumerable<INode> INodeResolver.SelectNodes(IEnumerable<INodePath> paths)
+	IEnumerable<VfsNode> INodeQuery.GetChildren(IEnumerable<NodePath> paths)
 	{
-		return ((INodeResolver)Source).SelectNodes(paths);
+		return ((INodeQuery)ihe).GetChildren(paths);
 	}
 
-	IEnumerable<T> INodeResolver.SelectNodes<T>(IEnumerable<INodePath> paths)
+	IEnumerable<T> INodeQuery.GetChildren<T>(IEnumerable<NodePath> paths)
 	{
-		return ((INodeResolver)Source).SelectNodes<T>(paths);
+		return ((INodeQuery)ihe).GetChildren<T>(paths);
 	}
 
-	INode INodeResolver.SelectNode(INodePath path)
+	VfsNode INodeQuery.ExtractNode(NodePath path)
 	{
-		return ((INodeResolver)Source).SelectNode(path);
+		return ((INodeQuery)ihe).ExtractNode(path);
 	}
 
-	T INodeResolver.SelectNode<T>(INodePath path)
+	T INodeQuery.ExtractNode<T>(NodePath path)
 	{
-		return ((INodeResolver)Source).SelectNode<T>(path);
+		return ((INodeQuery)ihe).ExtractNode<T>(path);
 	}
 
-	bool INodeResolver.HasPath(INodePath path)
+	bool INodeQuery.CanAdoptPath(NodePath path)
 	{
-		return ((INodeResolver)Source).HasPath(path);
+		return ((INodeQuery)ihe).CanAdoptPath(path);
 	}
 
-	bool INodeResolver.HasNode(INode node)
+	bool INodeQuery.CanAdoptNode(VfsNode node)
 	{
-		return ((INodeResolver)Source).HasNode(node);
+		return ((INodeQuery)ihe).CanAdoptNode(node);
 	}
 
-	IGroupNode INodeResolver.GetRoot()
+	Attachment INodeQuery.Root()
 	{
-		return Source.GetRoot();
+		return ihe.Root();
 	}
 
-	INode IDocument.Create(INode node, INode target)
+	VfsNode IVfsProvider.Create(VfsNode node, VfsNode target)
 	{
-		return ((IDocument)Source).Create(node, target);
+		return ((IVfsProvider)ihe).Create(node, target);
 	}
 
-	INode IDocument.Create(INodePath path, INode target)
+	VfsNode IVfsProvider.Create(NodePath path, VfsNode target)
 	{
-		return ((IDocument)Source).Create(path, target);
+		return ((IVfsProvider)ihe).Create(path, target);
 	}
 
-	INode IDocument.FindChild(INode node, string name)
+	VfsNode IVfsProvider.Child(VfsNode node, string name)
 	{
-		return ((IDocument)Source).FindChild(node, name);
+		return ((IVfsProvider)ihe).Child(node, name);
 	}
 
-	INode IDocument.FindChildByPath(INodePath path, string name)
+	VfsNode IVfsProvider.Child(NodePath path, string name)
 	{
-		return ((IDocument)Source).FindChildByPath(path, name);
+		return ((IVfsProvider)ihe).Child(path, name);
 	}
 
-	INode IDocument.AddChild(INode node, INode target)
+	VfsNode IVfsProvider.Join(VfsNode node, VfsNode target)
 	{
-		return ((IDocument)Source).AddChild(node, target);
+		return ((IVfsProvider)ihe).Join(node, target);
 	}
 
-	INode IDocument.AddChildPath(INode node, INodePath target)
+	VfsNode IVfsProvider.Join(VfsNode node, NodePath target)
 	{
-		return ((IDocument)Source).AddChildPath(node, target);
+		return ((IVfsProvider)ihe).Join(node, target);
 	}
 
-	INode IDocument.AddChildByPath(INodePath path, INode target)
+	VfsNode IVfsProvider.Join(NodePath path, VfsNode target)
 	{
-		return ((IDocument)Source).AddChildByPath(path, target);
+		return ((IVfsProvider)ihe).Join(path, target);
 	}
 
-	INode IDocument.MoveNode(INode node, INode target)
+	VfsNode IVfsProvider.Move(VfsNode node, VfsNode target)
 	{
-		return ((IDocument)Source).MoveNode(node, target);
+		return ((IVfsProvider)ihe).Move(node, target);
 	}
 
-	INode IDocument.MoveNodePath(INodePath path, INodePath target)
+	VfsNode IVfsProvider.Move(NodePath path, NodePath target)
 	{
-		return ((IDocument)Source).MoveNodePath(path, target);
+		return ((IVfsProvider)ihe).Move(path, target);
 	}
 
-	INode IDocument.MoveNodeFromPath(INodePath path, INode target)
+	VfsNode IVfsProvider.Move(NodePath path, VfsNode target)
 	{
-		return ((IDocument)Source).MoveNodeFromPath(path, target);
+		return ((IVfsProvider)ihe).Move(path, target);
 	}
 
-	INode IDocument.MoveNodeToPath(INode node, INodePath target)
+	VfsNode IVfsProvider.Move(VfsNode node, NodePath target)
 	{
-		return ((IDocument)Source).MoveNodeToPath(node, target);
+		return ((IVfsProvider)ihe).Move(node, target);
 	}
 
-	INode IDocument.RemoveNode(INode node)
+	VfsNode IVfsProvider.DetachNode(VfsNode node)
 	{
-		return ((IDocument)Source).RemoveNode(node);
+		return ((IVfsProvider)ihe).DetachNode(node);
 	}
 
-	INode IDocument.RemoveNodePath(INodePath path)
+	VfsNode IVfsProvider.DetachByPath(NodePath path)
 	{
-		return ((IDocument)Source).RemoveNodePath(path);
+		return ((IVfsProvider)ihe).DetachByPath(path);
 	}
 
-	NodeInfo IDocument.GetEntry(INodePath path, AccessOptions options)
+	FileContent IVfsProvider.Lookup(NodePath path, AccessOptions options)
 	{
-		return ((IDocument)Source).GetEntry(path, options);
+		return ((IVfsProvider)ihe).Lookup(path, options);
 	}
 
-	NodeInfo IDocument.GetNodeEntry(INode node, AccessOptions options)
+	FileContent IVfsProvider.Lookup(VfsNode node, AccessOptions options)
 	{
-		return ((IDocument)Source).GetNodeEntry(node, options);
+		return ((IVfsProvider)ihe).Lookup(node, options);
 	}
 
-	INode IDocument.SetEntry(INodePath path, NodeInfo info)
+	VfsNode IVfsProvider.SetContent(NodePath path, FileContent info)
 	{
-		return ((IDocument)Source).SetEntry(path, info);
+		return ((IVfsProvider)ihe).SetContent(path, info);
 	}
 
-	INode IDocument.SetNodeEntry(INode node, NodeInfo info)
+	VfsNode IVfsProvider.SetContent(VfsNode node, FileContent info)
 	{
-		return ((IDocument)Source).SetNodeEntry(node, info);
+		return ((IVfsProvider)ihe).SetContent(node, info);
 	}
 
-	INode IDocument.SetProperty(INode node, NodeAttributes attributes)
+	VfsNode IVfsProvider.Insert(VfsNode node, NodeAttributes attributes)
 	{
-		return ((IDocument)Source).SetProperty(node, attributes);
+		return ((IVfsProvider)ihe).Insert(node, attributes);
 	}
 
-	INode IDocument.SetPropertyByPath(INodePath path, NodeAttributes attributes)
+	VfsNode IVfsProvider.Insert(NodePath path, NodeAttributes attributes)
 	{
-		return ((IDocument)Source).SetPropertyByPath(path, attributes);
+		return ((IVfsProvider)ihe).Insert(path, attributes);
 	}
 
-	long IDocument.GetSize(INode node)
+	long IVfsProvider.GetLength(VfsNode node)
 	{
-		return ((IDocument)Source).GetSize(node);
+		return ((IVfsProvider)ihe).GetLength(node);
 	}
 
-	long IDocument.GetSizeByPath(INodePath path)
+	long IVfsProvider.GetLengthByPath(NodePath path)
 	{
-		return ((IDocument)Source).GetSizeByPath(path);
+		return ((IVfsProvider)ihe).GetLengthByPath(path);
 	}
 
-	NodeAttributes IDocument.GetProperty(INode node)
+	NodeAttributes IVfsProvider.GetAttributes(VfsNode node)
 	{
-		return ((IDocument)Source).GetProperty(node);
+		return ((IVfsProvider)ihe).GetAttributes(node);
 	}
 
-	NodeAttributes IDocument.GetPropertyByPath(INodePath path)
+	NodeAttributes IVfsProvider.GetAttributesByPath(NodePath path)
 	{
-		return ((IDocument)Source).GetPropertyByPath(path);
+		return ((IVfsProvider)ihe).GetAttributesByPath(path);
 	}
 
-	FileTimes IDocument.GetAttribute(INode node)
+	FileTimes IVfsProvider.Resolve(VfsNode node)
 	{
-		return ((IDocument)Source).GetAttribute(node);
+		return ((IVfsProvider)ihe).Resolve(node);
 	}
 
-	FileTimes IDocument.GetAttributeByPath(INodePath path)
+	FileTimes IVfsProvider.Resolve(NodePath path)
 	{
-		return ((IDocument)Source).GetAttributeByPath(path);
+		return ((IVfsProvider)ihe).Resolve(path);
 	}
 
-	INode IDocument.SetAttribute(INode node, FileTimes times)
+	VfsNode IVfsProvider.Attach(VfsNode node, FileTimes times)
 	{
-		return ((IDocument)Source).SetAttribute(node, times);
+		return ((IVfsProvider)ihe).Attach(node, times);
 	}
 
-	INode IDocument.SetAttributeByPath(INodePath path, FileTimes times)
+	VfsNode IVfsProvider.Attach(NodePath path, FileTimes times)
 	{
-		return ((IDocument)Source).SetAttributeByPath(path, times);
+		return ((IVfsProvider)ihe).Attach(path, times);
 	}
 
-	IEnumerable<T> IDocument.GetChildren<T>(INode node, SearchScope scope)
+	IEnumerable<T> IVfsProvider.GetChildren<T>(VfsNode node, NodeKind scope)
 	{
-		return ((IDocument)Source).GetChildren<T>(node, scope);
+		return ((IVfsProvider)ihe).GetChildren<T>(node, scope);
 	}
 
-	IEnumerable<T> IDocument.GetChildrenByPath<T>(INodePath path, SearchScope scope)
+	IEnumerable<T> IVfsProvider.GetChildrenByPath<T>(NodePath path, NodeKind scope)
 	{
-		return ((IDocument)Source).GetChildrenByPath<T>(path, scope);
+		return ((IVfsProvider)ihe).GetChildrenByPath<T>(path, scope);
 	}
 
-	INodePath IDocument.GetPath(INode node)
+	NodePath IVfsProvider.ToNode(VfsNode node)
 	{
-		return Source.GetPath(node);
+		return ihe.ToNode(node);
 	}
 
 	#endregion
 	#region Forwarded events
 
-	event EventHandler<CompletableItem<object>> IDocumentEvents.ValueChanged
+	event EventHandler<ActivatableHolder<object>> INodeContainer.Changed
 	{
-		add { Source.ValueChanged += value; }
-		remove { Source.ValueChanged -= value; }
+		add { ihe.Changed += value; }
+		remove { ihe.Changed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<IGroupNode>> IDocumentEvents.NodeAdded
+	event EventHandler<ChangeArgs<Attachment>> INodeContainer.Resolving
 	{
-		add { Source.NodeAdded += value; }
-		remove { Source.NodeAdded -= value; }
+		add { ihe.Resolving += value; }
+		remove { ihe.Resolving -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<IGroupNode>> IDocumentEvents.NodeRemoved
+	event EventHandler<ChangeArgs<Attachment>> INodeContainer.Resolved
 	{
-		add { Source.NodeRemoved += value; }
-		remove { Source.NodeRemoved -= value; }
+		add { ihe.Resolved += value; }
+		remove { ihe.Resolved -= value; }
 	}
 
-	event EventHandler<CompletableItem<IEnumerable<INodePath>>> IDocumentEvents.PathsChanged
+	event EventHandler<ActivatableHolder<IEnumerable<NodePath>>> INodeContainer.ChildrenListed
 	{
-		add { Source.PathsChanged += value; }
-		remove { Source.PathsChanged -= value; }
+		add { ihe.ChildrenListed += value; }
+		remove { ihe.ChildrenListed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<IEnumerable<INodePath>, IEnumerable<INode>>>> IDocumentEvents.MappingsChanged
+	event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> INodeContainer.ChildrenSorted
 	{
-		add { Source.MappingsChanged += value; }
-		remove { Source.MappingsChanged -= value; }
+		add { ihe.ChildrenSorted += value; }
+		remove { ihe.ChildrenSorted -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<IEnumerable<INodePath>, IEnumerable<INode>>>> IDocumentEvents.MappingsUpdated
+	event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> INodeContainer.BatchChanged
 	{
-		add { Source.MappingsUpdated += value; }
-		remove { Source.MappingsUpdated -= value; }
+		add { ihe.BatchChanged += value; }
+		remove { ihe.BatchChanged -= value; }
 	}
 
-	event EventHandler<CompletableItem<INodePath>> IDocumentEvents.PathChanged
+	event EventHandler<ActivatableHolder<NodePath>> INodeContainer.KeyAdded
 	{
-		add { Source.PathChanged += value; }
-		remove { Source.PathChanged -= value; }
+		add { ihe.KeyAdded += value; }
+		remove { ihe.KeyAdded -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INodePath, INode>>> IDocumentEvents.PathNodeAdded
+	event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> INodeContainer.EntryAdded
 	{
-		add { Source.PathNodeAdded += value; }
-		remove { Source.PathNodeAdded -= value; }
+		add { ihe.EntryAdded += value; }
+		remove { ihe.EntryAdded -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INodePath, INode>>> IDocumentEvents.PathNodeRemoved
+	event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> INodeContainer.EntryRemoved
 	{
-		add { Source.PathNodeRemoved += value; }
-		remove { Source.PathNodeRemoved -= value; }
+		add { ihe.EntryRemoved += value; }
+		remove { ihe.EntryRemoved -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeChanged
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ValueAdded
 	{
-		add { Source.NodeChanged += value; }
-		remove { Source.NodeChanged -= value; }
+		add { ihe.ValueAdded += value; }
+		remove { ihe.ValueAdded -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, bool>>> IDocumentEvents.NodeFlagChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> INodeContainer.ValueChanging
 	{
-		add { Source.NodeFlagChanged += value; }
-		remove { Source.NodeFlagChanged -= value; }
+		add { ihe.ValueChanging += value; }
+		remove { ihe.ValueChanging -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, bool>>> IDocumentEvents.NodeFlagUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> INodeContainer.ValueChanged
 	{
-		add { Source.NodeFlagUpdated += value; }
-		remove { Source.NodeFlagUpdated -= value; }
+		add { ihe.ValueChanged += value; }
+		remove { ihe.ValueChanged -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeCreated
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ValueRemoved
 	{
-		add { Source.NodeCreated += value; }
-		remove { Source.NodeCreated -= value; }
+		add { ihe.ValueRemoved += value; }
+		remove { ihe.ValueRemoved -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeDeleted
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ValuesReset
 	{
-		add { Source.NodeDeleted += value; }
-		remove { Source.NodeDeleted -= value; }
+		add { ihe.ValuesReset += value; }
+		remove { ihe.ValuesReset -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeRenamed
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemAdded
 	{
-		add { Source.NodeRenamed += value; }
-		remove { Source.NodeRenamed -= value; }
+		add { ihe.ItemAdded += value; }
+		remove { ihe.ItemAdded -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<string, INode>>> IDocumentEvents.NamedNodeAdded
+	event EventHandler<ActivatableHolder<Tuple<string, VfsNode>>> INodeContainer.EntryChanged
 	{
-		add { Source.NamedNodeAdded += value; }
-		remove { Source.NamedNodeAdded -= value; }
+		add { ihe.EntryChanged += value; }
+		remove { ihe.EntryChanged -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<string, INode>>> IDocumentEvents.NamedNodeRemoved
+	event EventHandler<ChangeArgs<Tuple<string, VfsNode>>> INodeContainer.EntryRenamed
 	{
-		add { Source.NamedNodeRemoved += value; }
-		remove { Source.NamedNodeRemoved -= value; }
+		add { ihe.EntryRenamed += value; }
+		remove { ihe.EntryRenamed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, INode>>> IDocumentEvents.NodeLinked
+	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairAdded
 	{
-		add { Source.NodeLinked += value; }
-		remove { Source.NodeLinked -= value; }
+		add { ihe.PairAdded += value; }
+		remove { ihe.PairAdded -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeMoved
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ItemRemoved
 	{
-		add { Source.NodeMoved += value; }
-		remove { Source.NodeMoved -= value; }
+		add { ihe.ItemRemoved += value; }
+		remove { ihe.ItemRemoved -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, INodePath>>> IDocumentEvents.NodePathLinked
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> INodeContainer.RecordUpdated
 	{
-		add { Source.NodePathLinked += value; }
-		remove { Source.NodePathLinked -= value; }
+		add { ihe.RecordUpdated += value; }
+		remove { ihe.RecordUpdated -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, INodePath>>> IDocumentEvents.NodePathUnlinked
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> INodeContainer.RecordDeleted
 	{
-		add { Source.NodePathUnlinked += value; }
-		remove { Source.NodePathUnlinked -= value; }
+		add { ihe.RecordDeleted += value; }
+		remove { ihe.RecordDeleted -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, INode>>> IDocumentEvents.NodeTargetsChanged
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> INodeContainer.PairChanged
 	{
-		add { Source.NodeTargetsChanged += value; }
-		remove { Source.NodeTargetsChanged -= value; }
+		add { ihe.PairChanged += value; }
+		remove { ihe.PairChanged -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INodePath, INode, INode>>> IDocumentEvents.LinkChanged
+	event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>>> INodeContainer.TripleChanged
 	{
-		add { Source.LinkChanged += value; }
-		remove { Source.LinkChanged -= value; }
+		add { ihe.TripleChanged += value; }
+		remove { ihe.TripleChanged -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, INode>>> IDocumentEvents.LinkAdded
+	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairAdded2
 	{
-		add { Source.LinkAdded += value; }
-		remove { Source.LinkAdded -= value; }
+		add { ihe.PairAdded2 += value; }
+		remove { ihe.PairAdded2 -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, INode>>> IDocumentEvents.LinkUpdated
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> INodeContainer.PairRemoved
 	{
-		add { Source.LinkUpdated += value; }
-		remove { Source.LinkUpdated -= value; }
+		add { ihe.PairRemoved += value; }
+		remove { ihe.PairRemoved -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, INode>>> IDocumentEvents.LinkRemoved
+	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairReplaced
 	{
-		add { Source.LinkRemoved += value; }
-		remove { Source.LinkRemoved -= value; }
+		add { ihe.PairReplaced += value; }
+		remove { ihe.PairReplaced -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, INode>>> IDocumentEvents.LinkSet
+	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairCleared
 	{
-		add { Source.LinkSet += value; }
-		remove { Source.LinkSet -= value; }
+		add { ihe.PairCleared += value; }
+		remove { ihe.PairCleared -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeStateChanged
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ItemAdded2
 	{
-		add { Source.NodeStateChanged += value; }
-		remove { Source.NodeStateChanged -= value; }
+		add { ihe.ItemAdded2 += value; }
+		remove { ihe.ItemAdded2 -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeUpdated
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemRemoved2
 	{
-		add { Source.NodeUpdated += value; }
-		remove { Source.NodeUpdated -= value; }
+		add { ihe.ItemRemoved2 += value; }
+		remove { ihe.ItemRemoved2 -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeRefreshed
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemChanged
 	{
-		add { Source.NodeRefreshed += value; }
-		remove { Source.NodeRefreshed -= value; }
+		add { ihe.ItemChanged += value; }
+		remove { ihe.ItemChanged -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, NodeInfo>>> IDocumentEvents.EntryChanged
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, FileContent>>> INodeContainer.EntryAdded2
 	{
-		add { Source.EntryChanged += value; }
-		remove { Source.EntryChanged -= value; }
+		add { ihe.EntryAdded2 += value; }
+		remove { ihe.EntryAdded2 -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, NodeInfo>>> IDocumentEvents.EntryUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, FileContent>>> INodeContainer.EntryRemoved2
 	{
-		add { Source.EntryUpdated += value; }
-		remove { Source.EntryUpdated -= value; }
+		add { ihe.EntryRemoved2 += value; }
+		remove { ihe.EntryRemoved2 -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeStored
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.StateChanged
 	{
-		add { Source.NodeStored += value; }
-		remove { Source.NodeStored -= value; }
+		add { ihe.StateChanged += value; }
+		remove { ihe.StateChanged -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, NodeAttributes>>> IDocumentEvents.PropertyStored
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, NodeAttributes>>> INodeContainer.Completed
 	{
-		add { Source.PropertyStored += value; }
-		remove { Source.PropertyStored -= value; }
+		add { ihe.Completed += value; }
+		remove { ihe.Completed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, NodeAttributes>>> IDocumentEvents.PropertyUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> INodeContainer.Progressed
 	{
-		add { Source.PropertyUpdated += value; }
-		remove { Source.PropertyUpdated -= value; }
+		add { ihe.Progressed += value; }
+		remove { ihe.Progressed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeLoaded
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.Started
 	{
-		add { Source.NodeLoaded += value; }
-		remove { Source.NodeLoaded -= value; }
+		add { ihe.Started += value; }
+		remove { ihe.Started -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, string>>> IDocumentEvents.NameChanged
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, string>>> INodeContainer.Failed
 	{
-		add { Source.NameChanged += value; }
-		remove { Source.NameChanged -= value; }
+		add { ihe.Failed += value; }
+		remove { ihe.Failed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, string, object>>> IDocumentEvents.NamedValueChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> INodeContainer.ValueSet
 	{
-		add { Source.NamedValueChanged += value; }
-		remove { Source.NamedValueChanged -= value; }
+		add { ihe.ValueSet += value; }
+		remove { ihe.ValueSet -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, string, object>>> IDocumentEvents.NamedValueUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> INodeContainer.ValueUpdated
 	{
-		add { Source.NamedValueUpdated += value; }
-		remove { Source.NamedValueUpdated -= value; }
+		add { ihe.ValueUpdated += value; }
+		remove { ihe.ValueUpdated -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, string, object>>> IDocumentEvents.NamedValueSet
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, string, object>>> INodeContainer.Rejected
 	{
-		add { Source.NamedValueSet += value; }
-		remove { Source.NamedValueSet -= value; }
+		add { ihe.Rejected += value; }
+		remove { ihe.Rejected -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, string, object>>> IDocumentEvents.NamedValueStored
+	event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> INodeContainer.Cancelled
 	{
-		add { Source.NamedValueStored += value; }
-		remove { Source.NamedValueStored -= value; }
+		add { ihe.Cancelled += value; }
+		remove { ihe.Cancelled -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, string>>> IDocumentEvents.NameUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, string>>> INodeContainer.MessageReceived
 	{
-		add { Source.NameUpdated += value; }
-		remove { Source.NameUpdated -= value; }
+		add { ihe.MessageReceived += value; }
+		remove { ihe.MessageReceived -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, FileTimes>>> IDocumentEvents.ExtentChanged
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, FileTimes>>> INodeContainer.ItemAdded3
 	{
-		add { Source.ExtentChanged += value; }
-		remove { Source.ExtentChanged -= value; }
+		add { ihe.ItemAdded3 += value; }
+		remove { ihe.ItemAdded3 -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, FileTimes>>> IDocumentEvents.ExtentUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> INodeContainer.ItemUpdated
 	{
-		add { Source.ExtentUpdated += value; }
-		remove { Source.ExtentUpdated -= value; }
+		add { ihe.ItemUpdated += value; }
+		remove { ihe.ItemUpdated -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<INode>> IDocumentEvents.NodeSynced
+	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemRemoved3
 	{
-		add { Source.NodeSynced += value; }
-		remove { Source.NodeSynced -= value; }
+		add { ihe.ItemRemoved3 += value; }
+		remove { ihe.ItemRemoved3 -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeImported
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.BatchCompleted
 	{
-		add { Source.NodeImported += value; }
-		remove { Source.NodeImported -= value; }
+		add { ihe.BatchCompleted += value; }
+		remove { ihe.BatchCompleted -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, long>>> IDocumentEvents.SizeChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> INodeContainer.ProgressChanged
 	{
-		add { Source.SizeChanged += value; }
-		remove { Source.SizeChanged -= value; }
+		add { ihe.ProgressChanged += value; }
+		remove { ihe.ProgressChanged -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, long>>> IDocumentEvents.SizeUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> INodeContainer.CountChanged
 	{
-		add { Source.SizeUpdated += value; }
-		remove { Source.SizeUpdated -= value; }
+		add { ihe.CountChanged += value; }
+		remove { ihe.CountChanged -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeExported
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.Faulted
 	{
-		add { Source.NodeExported += value; }
-		remove { Source.NodeExported -= value; }
+		add { ihe.Faulted += value; }
+		remove { ihe.Faulted -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, NodeAttributes>>> IDocumentEvents.TimeChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> INodeContainer.StateChanged2
 	{
-		add { Source.TimeChanged += value; }
-		remove { Source.TimeChanged -= value; }
+		add { ihe.StateChanged2 += value; }
+		remove { ihe.StateChanged2 -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, NodeAttributes>>> IDocumentEvents.TimeUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> INodeContainer.Opened
 	{
-		add { Source.TimeUpdated += value; }
-		remove { Source.TimeUpdated -= value; }
+		add { ihe.Opened += value; }
+		remove { ihe.Opened -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeReset
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.Closed
 	{
-		add { Source.NodeReset += value; }
-		remove { Source.NodeReset -= value; }
+		add { ihe.Closed += value; }
+		remove { ihe.Closed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, FileTimes>>> IDocumentEvents.AttributeChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> INodeContainer.Renamed
 	{
-		add { Source.AttributeChanged += value; }
-		remove { Source.AttributeChanged -= value; }
+		add { ihe.Renamed += value; }
+		remove { ihe.Renamed -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, FileTimes>>> IDocumentEvents.AttributeUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> INodeContainer.Moved
 	{
-		add { Source.AttributeUpdated += value; }
-		remove { Source.AttributeUpdated -= value; }
+		add { ihe.Moved += value; }
+		remove { ihe.Moved -= value; }
 	}
 
-	event EventHandler<CompletableItem<INode>> IDocumentEvents.NodeRenewed
+	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.Deleted
 	{
-		add { Source.NodeRenewed += value; }
-		remove { Source.NodeRenewed -= value; }
+		add { ihe.Deleted += value; }
+		remove { ihe.Deleted -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, SearchScope, IEnumerable<INode>>>> IDocumentEvents.ChildrenChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> INodeContainer.Copied
 	{
-		add { Source.ChildrenChanged += value; }
-		remove { Source.ChildrenChanged -= value; }
+		add { ihe.Copied += value; }
+		remove { ihe.Copied -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, SearchScope, IEnumerable<INode>>>> IDocumentEvents.ChildrenUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> INodeContainer.Shared
 	{
-		add { Source.ChildrenUpdated += value; }
-		remove { Source.ChildrenUpdated -= value; }
+		add { ihe.Shared += value; }
+		remove { ihe.Shared -= value; }
 	}
 
-	event EventHandler<CompletableItem<Tuple<INode, AccessOptions>>> IDocumentEvents.OwnerChanged
+	event EventHandler<ActivatableHolder<Tuple<VfsNode, AccessOptions>>> INodeContainer.Flagged
 	{
-		add { Source.OwnerChanged += value; }
-		remove { Source.OwnerChanged -= value; }
+		add { ihe.Flagged += value; }
+		remove { ihe.Flagged -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, AccessOptions, NodeInfo>>> IDocumentEvents.OwnerDetailsChanged
+	event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> INodeContainer.NodeAdded
 	{
-		add { Source.OwnerDetailsChanged += value; }
-		remove { Source.OwnerDetailsChanged -= value; }
+		add { ihe.NodeAdded += value; }
+		remove { ihe.NodeAdded -= value; }
 	}
 
-	event EventHandler<ValueChangedEventArgs<Tuple<INode, AccessOptions, NodeInfo>>> IDocumentEvents.OwnerDetailsUpdated
+	event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> INodeContainer.NodeRemoved
 	{
-		add { Source.OwnerDetailsUpdated += value; }
-		remove { Source.OwnerDetailsUpdated -= value; }
+		add { ihe.NodeRemoved += value; }
+		remove { ihe.NodeRemoved -= value; }
 	}
 
 	#endregion
@@ -724,30 +724,30 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// </summary>
 	public void Dispose()
 	{
-		RecursionBreakerExtensions.WithRecursionGuard<Unit>(FuncUtils.ToFunc(new Action(DisposeCore)), (object)id).Invoke();
+		RecursionBreakerExtensions.WithBreakerKey<Unit>(FuncUtils.ToFunc(new Action(DisposeCore)), (object)id).Invoke();
 	}
 
 	/// <summary>
-	/// A null or root path is rejected, and so is a path whose entry is not a DirectoryNode.
+	/// A null or root path is rejected, and so is a path whose entry is not a FileNode.
 	/// </summary>
-	public ReadOnlyFileSystem OpenDirectory(NodePath directory)
+	public NodeScope OpenDirectory(VirtualPath directory)
 	{
-		if (NodePath.IsNullOrRoot(directory))
+		if (VirtualPath.IsNullOrRoot(directory))
 			throw new ArgumentException("directory");
 
-		DirectoryNode usedDirectory = GetEntry(directory) as DirectoryNode;
+		FileNode usedDirectory = sxi(directory) as FileNode;
 
 		if (usedDirectory == null)
 			throw new Rebex.IO.FileSystem.MissingNodeException(directory.FullPath);
 
-		return ((IObjectFactory2)usedDirectory.GetFolder()).Create3<ReadOnlyFileSystem>();
+		return ((IInstanceFactory)usedDirectory.CreateLazyView()).Create<NodeScope>();
 	}
 
 	/// <summary>
 	/// The paths are copied to an array once, because the lambda pairs each result with its path by
 	/// index. This assumes SelectNodes returns one node per path, in the same order.
 	/// </summary>
-	public IEnumerable<VfsNode> GetEntries(IEnumerable<INodePath> paths)
+	public IEnumerable<VfsNode2> GetEntries(IEnumerable<NodePath> paths)
 	{
 		if (paths == null)
 			throw new ArgumentNullException("paths");
@@ -755,11 +755,11 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 		var usedPaths = paths.ToArray();
 		// An empty input returns at once, without reaching the wrapped system.
 		if (!usedPaths.Any())
-			return Enumerable.Empty<VfsNode>();
+			return Enumerable.Empty<VfsNode2>();
 
 		// The final ToArray resolves every entry now, so cache updates in ResolveEntry happen
 		// during this call and not when the caller enumerates.
-		return ((INodeResolver)Source).SelectNodes(usedPaths)
+		return ((INodeQuery)ihe).GetChildren(usedPaths)
 			.Select((node, index) => ResolveEntry(usedPaths[index], node))
 			.ToArray();
 	}
@@ -768,7 +768,7 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// Each string is combined with the wrapped system's root path before lookup, so relative names
 	/// resolve under that root.
 	/// </summary>
-	public IEnumerable<VfsNode> GetEntriesByPath(IEnumerable<string> paths)
+	public IEnumerable<VfsNode2> GetEntriesByPath(IEnumerable<string> paths)
 	{
 		if (paths == null)
 			throw new ArgumentNullException("paths");
@@ -780,79 +780,79 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// The path is first rebased onto this system's Uri, so the lookup goes through the wrapped
 	/// system with an internal path.
 	/// </summary>
-	public VfsNode GetEntry(NodePath path)
+	public VfsNode2 sxi(VirtualPath path)
 	{
 		var usedPath = ToInternalPath(path);
-		INode node = ((INodeResolver)Source).SelectNode(usedPath);
+		VfsNode node = ((INodeQuery)ihe).ExtractNode(usedPath);
 		return ResolveEntry(usedPath, node);
 	}
 
 	/// <summary>
 	/// Existence is checked by path alone, without building or caching an entry.
 	/// </summary>
-	public bool Exists(NodePath path)
+	public bool sxj(VirtualPath path)
 	{
 		var usedPath = ToInternalPath(path);
-		return ((INodeResolver)Source).HasPath(usedPath);
+		return ((INodeQuery)ihe).CanAdoptPath(usedPath);
 	}
 
-	public bool ContainsEntry(VfsNode node)
+	public bool ContainsEntry(VfsNode2 node)
 	{
-		return ((INodeResolver)Source).HasNode(node.GetBackend());
+		return ((INodeQuery)ihe).CanAdoptNode(node.GetVfsNode());
 	}
 
-	public DirectoryNode GetRootDirectory()
+	public FileNode sxl()
 	{
-		return VfsNodeExtensions.GetProviderCache<DirectoryNode>(Source.GetRoot());
+		return VfsNodeExtensions.GetCachedFor<FileNode>(ihe.Root());
 	}
 
 	/// <summary>
 	/// This returns the provider's lazily created context, so repeated calls for one provider give
 	/// the same instance.
 	/// </summary>
-	public static ReadOnlyFileSystem FromProvider(FileSystemProviderBase provider)
+	public static NodeScope FromProvider(VfsProviderBase provider)
 	{
 		return provider.ContextLazy.Value;
 	}
 
-	public static ReadOnlyFileSystem FromRawProvider(FileOperationsBase provider)
+	public static NodeScope FromRawProvider(FileOperationProvider provider)
 	{
 		return provider.ContextLazy.Value;
 	}
 
-	public static ReadOnlyFileSystem FromFileSystem(IDocumentEvents fileSystem)
+	public static NodeScope Create(INodeContainer fileSystem)
 	{
-		return new ReadOnlyFileSystem(() => fileSystem, (EntryFilter)null);
+		return new NodeScope(() => fileSystem, (FileSystemBase2)null);
 	}
 
 	/// <summary>
 	/// Default names come from the shared generator and are keyed on a private token type.
-	/// CreateDefault and CreateTemporary use different tokens, and the two token types are never
+	/// sxp and CreateTemporary use different tokens, and the two token types are never
 	/// instantiated anywhere else.
 	/// </summary>
-	public static ReadOnlyFileSystem CreateDefault()
+	public static NodeScope sxp()
 	{
-		return CreateFromRootPath(nameGenerator.GenerateName<ProviderToken>(providerToken));
+		return CreateFromRootPath(nameGenerator.GetUniqueName<ProviderToken>(providerToken));
 	}
 
-	public static ReadOnlyFileSystem CreateFromRoot(string absolutePath)
+	public static NodeScope CreateFromRoot(string absolutePath)
 	{
 		return CreateFromRootPath(absolutePath);
 	}
 
-	public static ReadOnlyFileSystem CreateDefaultFactory()
+	public static NodeScope sxr()
 	{
-		return CreateFromSettings(nameGenerator.GenerateName<RootFactoryToken>(rootFactoryToken));
+		return CreateFromSettings(nameGenerator.GetUniqueName<RootFactoryToken>(rootFactoryToken));
 	}
 
-	public static ReadOnlyFileSystem CreateFromSettings(string fileSystemRoot)
+	public static NodeScope CreateFromSettings(string fileSystemRoot)
 	{
 		return CreateNodeFileSystem(fileSystemRoot, false);
 	}
 
-	public static ReadOnlyFileSystem CreateTemporary()
+	public static NodeScope CreateTemporary()
 	{
-		return CreateNodeFileSystem(nameGenerator.GenerateName<RootFactoryToken>(rootFactoryToken), true);
+		return CreateNodeFileSystem(nameGenerator.GetUniqueName<RootFactoryToken>(rootFactoryToken), true);
 	}
 
 	/// <summary>
@@ -860,30 +860,30 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// resolve the root and is handed to the constructor, which clones it again. The enabled flag
 	/// decides the FlagHolder state of the created node.
 	/// </summary>
-	private static ReadOnlyFileSystem CreateNodeFileSystem(string fileSystemRoot, bool enabled = false)
+	private static NodeScope CreateNodeFileSystem(string fileSystemRoot, bool enabled = false)
 	{
-		ProfileSet settings = ProfileSet.Default.Clone();
+		ProviderOptions settings = ProviderOptions.Default.Clone();
 
-		return new ReadOnlyFileSystem(() =>
+		return new NodeScope(() =>
 		{
-			FlagHolder flag = new FlagHolder { IsEnabled = enabled };
+			FlagHolder flag = new FlagHolder { Enabled = enabled };
 			// The resolver starts with an empty provider list.
-			IDocumentEvents fileSystem = new ThisPcNode(fileSystemRoot, (INodeQuery)new ProviderResolver(Enumerable.Empty<IDocument>()), flag);
-			fileSystem = ProviderExtensions.ResolveRoot(settings, fileSystem);
+			INodeContainer fileSystem = new ShellNamespace(fileSystemRoot, (IFilterStage)new DefaultResolver(Enumerable.Empty<IVfsProvider>()), flag);
+			fileSystem = VfsProviderExtensions2.WrapVfsProvider(settings, fileSystem);
 			return fileSystem;
-		}, (EntryFilter)null, settings);
+		}, (FileSystemBase2)null, settings);
 	}
 
 	/// <summary>
 	/// A request for FileSystemNotifier returns the single shared RootDirectory instance instead of
 	/// a new object. Every other type goes to the base class.
 	/// </summary>
-	public override T Create3<T>()
+	public override T Create<T>()
 	{
 		if (typeof(T) == typeof(FileSystemNotifier))
 			return (T)(object)RootDirectory;
 
-		return base.Create3<T>();
+		return base.Create<T>();
 	}
 
 	#endregion
@@ -891,15 +891,15 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	#region Internal constructors
 
 	/// <summary>
-	/// This variant wraps the provider's source with caching. CreateReadOnly builds the same way
+	/// This variant wraps the provider's source with caching. Create builds the same way
 	/// without the caching wrapper.
 	/// </summary>
-	internal static ReadOnlyFileSystem Create4(FileSystemProviderBase source, ProfileSet settings)
+	internal static NodeScope Create(VfsProviderBase source, ProviderOptions settings)
 	{
 		return CreateFromProvider(source, true, settings);
 	}
 
-	internal static ReadOnlyFileSystem CreateReadOnly(FileOperationsBase source, ProfileSet settings)
+	internal static NodeScope Create(FileOperationProvider source, ProviderOptions settings)
 	{
 		return CreateFromProvider(source, false, settings);
 	}
@@ -909,42 +909,42 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// <summary>
 	/// The node's path string becomes the single segment under this system's Uri.
 	/// </summary>
-	private INodePath ToInternalPath(NodePath path)
+	private NodePath ToInternalPath(VirtualPath path)
 	{
-		return INodePath.Create(Uri, new string[] { path.GetNode().ToPathString() });
+		return NodePath.Create(Uri, new string[] { path.FullPath });
 	}
 
 	/// <summary>
-	/// Reading Source here forces the lazy source to be created if it never was, and then disposes
+	/// Reading ihe here forces the lazy source to be created if it never was, and then disposes
 	/// it. The notifier is disposed only if it was ever created.
 	/// </summary>
 	private void DisposeCore()
 	{
-		Source.Dispose();
+		ihe.Dispose();
 
 		if (notifier.Value != null)
 			notifier.Value.Dispose();
 	}
 
-	private INodePath GetRootPath()
+	private NodePath GetRootPath()
 	{
-		return Source.GetRoot().FullPath;
+		return ihe.Root().FullPath;
 	}
 
-	private VfsNode ResolveEntry(INodePath path, INode node)
+	private VfsNode2 ResolveEntry(NodePath path, VfsNode node)
 	{
 		// A mount point is first followed along its mount chain, so the entry returned belongs to
 		// the node the path finally reaches and not to the mount point.
-		if (node.IsMountPoint)
+		if (node.IsLink)
 			node = VfsNodeExtensions.ResolveMountChain(node, path, this);
 
-		// This is read before GetOrCreateCache runs, because that call fills the cache. Reading it
+		// This is read before GetOrCreateCached runs, because that call fills the cache. Reading it
 		// afterwards would make every entry look cached, and a fresh entry would be compared
 		// against its own path.
-		bool hasCache = node.CacheValue != null;
-		VfsNode entry = VfsNodeExtensions.GetOrCreateCache<VfsNode>(node, this);
-		NodePath cachedPath = entry.Path;
-		NodePath actualPath = path.ToNodePath();
+		bool hasCache = node.UserData != null;
+		VfsNode2 entry = VfsNodeExtensions.GetOrCreateCached<VfsNode2>(node, this);
+		VirtualPath cachedPath = entry.Path;
+		VirtualPath actualPath = path.GetInfo();
 
 		// A cached entry is rebuilt only when its path no longer matches and the directory part is
 		// still the same. For example, if /a/x.txt is cached and /a/y.txt is requested, the cache
@@ -953,10 +953,10 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 		if (IsPathChanged(hasCache, cachedPath, actualPath) && !IsDirectoryDifferent(cachedPath, actualPath))
 		{
 			node = VfsNodeExtensions.ResolveMountChain(node, path, this);
-			// The cache must be cleared before the next call, or GetOrCreateCache would hand back
+			// The cache must be cleared before the next call, or GetOrCreateCached would hand back
 			// the same stale entry.
-			node.CacheValue = null;
-			entry = VfsNodeExtensions.GetOrCreateCache<VfsNode>(node, this);
+			node.UserData = null;
+			entry = VfsNodeExtensions.GetOrCreateCached<VfsNode2>(node, this);
 		}
 
 		return entry;
@@ -966,7 +966,7 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// A node with no cache before this lookup never counts as changed, because its new entry
 	/// already carries the requested path.
 	/// </summary>
-	private static bool IsPathChanged(bool hasCache, NodePath cachedPath, NodePath actualPath)
+	private static bool IsPathChanged(bool hasCache, VirtualPath cachedPath, VirtualPath actualPath)
 	{
 		if (hasCache)
 			return !cachedPath.Equals(actualPath);
@@ -978,79 +978,79 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// Directories are compared ordinal and case-insensitive, so /A/x and /a/x count as the same
 	/// directory.
 	/// </summary>
-	private static bool IsDirectoryDifferent(NodePath cachedPath, NodePath actualPath)
+	private static bool IsDirectoryDifferent(VirtualPath cachedPath, VirtualPath actualPath)
 	{
-		return !cachedPath.Directory.Equals(actualPath.Directory, StringComparison.OrdinalIgnoreCase);
+		return !cachedPath.Parent.FullPath.Equals(actualPath.Parent.FullPath, StringComparison.OrdinalIgnoreCase);
 	}
 
-	private static ProcessingOptions CreateOptions(ProfileSet settings)
+	private static SessionOptions CreateOptions(ProviderOptions settings)
 	{
-		return new ProcessingOptions { DefaultFlags = LookupMode.Default, LogErrors = settings.LogErrors };
+		return new SessionOptions { Mode = MountMode.Default, Recursive = settings.Recursive };
 	}
 
 	/// <summary>
 	/// The RAM file system is refreshed before the root is resolved, so resolution sees its loaded
 	/// content.
 	/// </summary>
-	private static ReadOnlyFileSystem CreateFromRootPath(string fileSystemRoot)
+	private static NodeScope CreateFromRootPath(string fileSystemRoot)
 	{
-		ProfileSet settings = ProfileSet.Default.Clone();
-		ProcessingOptions options = CreateOptions(settings);
+		ProviderOptions settings = ProviderOptions.Default.Clone();
+		SessionOptions options = CreateOptions(settings);
 
-		IDocumentEvents readOnlyFileSystem = new RamFileSystem(fileSystemRoot, options);
+		INodeContainer readOnlyFileSystem = new MemoryFileSystem(fileSystemRoot, options);
 
-		((IScriptContext)readOnlyFileSystem).Refresh();
+		((IIdentified)readOnlyFileSystem).MarkDisposed();
 
-		readOnlyFileSystem = ProviderExtensions.ResolveRoot(settings, readOnlyFileSystem);
+		readOnlyFileSystem = VfsProviderExtensions2.WrapVfsProvider(settings, readOnlyFileSystem);
 
 		return WrapReadOnly(readOnlyFileSystem);
 	}
 
 	/// <summary>
-	/// The wrapping happens eagerly, so every access to Source returns this same wrapped instance.
+	/// The wrapping happens eagerly, so every access to ihe returns this same wrapped instance.
 	/// </summary>
-	private static ReadOnlyFileSystem WrapReadOnly(IDocumentEvents fileSystem)
+	private static NodeScope WrapReadOnly(INodeContainer fileSystem)
 	{
-		IDocumentEvents wrapped = VfsProviderExtensions.WrapReadOnly(fileSystem);
-		return new ReadOnlyFileSystem(() => wrapped, (EntryFilter)null);
+		INodeContainer wrapped = VfsProviderExtensions.WrapProviderLayer2(fileSystem);
+		return new NodeScope(() => wrapped, (FileSystemBase2)null);
 	}
 
-	private static ReadOnlyFileSystem CreateFromProvider(FileSystemProviderBase provider, bool caching, ProfileSet settings)
+	private static NodeScope CreateFromProvider(VfsProviderBase provider, bool caching, ProviderOptions settings)
 	{
-		// This factory runs only on the first access to Source, so the provider's filters are
+		// This factory runs only on the first access to ihe, so the provider's filters are
 		// applied lazily and at most once per instance.
-		Func<IDocumentEvents> sourceFactory = () =>
+		Func<INodeContainer> sourceFactory = () =>
 		{
-			Func<IDocumentEvents, IDocumentEvents> filter;
+			Func<INodeContainer, INodeContainer> filter;
 			// When caching is on, a caching wrapper is inserted as the only filter. Otherwise the
 			// identity filter passes the file system through unchanged.
 			if (caching)
-				filter = fileSystem => VfsProviderExtensions.WrapCaching(fileSystem);
+				filter = fileSystem => VfsProviderExtensions.WrapProvider(fileSystem);
 			else
 				filter = fileSystem => fileSystem;
 
-			return provider.ApplyFilters(new Func<IDocumentEvents, IDocumentEvents>[] { filter });
+			return provider.ApplyFilters(new Func<INodeContainer, INodeContainer>[] { filter });
 		};
 
-		ReadOnlyFileSystem result = new ReadOnlyFileSystem(sourceFactory, (EntryFilter)provider, settings.Clone());
+		NodeScope result = new NodeScope(sourceFactory, (FileSystemBase2)provider, settings.Clone());
 
 		// The new instance is published for this thread only while the provider's root factory
 		// runs, so code it calls can pick up the system being built.
-		PendingCreation = new PendingCreation2 { FileSystem = result, RootSetter = provider.RootSetter };
+		Current = new PendingCreation2 { Scope = result, Commit = provider.RootSetter };
 
 		// The finally block clears the per-thread value even when the root factory throws, so a
 		// failed build cannot leak the instance into a later build on the same thread.
 		try
 		{
-			DirectoryNode root = CreateRootDirectory(provider);
+			FileNode root = CreateRootDirectory(provider);
 			// A root that has no file system yet is tied to the instance published above. A root
 			// the factory already tied elsewhere is left unchanged.
 			if (root.FileSystem == null)
-				root.FileSystem = PendingCreation.FileSystem;
+				root.FileSystem = Current.Scope;
 		}
 		finally
 		{
-			PendingCreation = null;
+			Current = null;
 		}
 
 		return result;
@@ -1060,12 +1060,12 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 	/// A root factory that returns null fails with RootNullMessage, not with a later null
 	/// dereference.
 	/// </summary>
-	private static DirectoryNode CreateRootDirectory(FileSystemProviderBase provider)
+	private static FileNode CreateRootDirectory(VfsProviderBase provider)
 	{
 		if (provider == null)
 			throw new ArgumentNullException("readOnlyFileSystemProvider");
 
-		DirectoryNode root = provider.RootFactory.Invoke();
+		FileNode root = provider.RootFactory.Invoke();
 
 		if (root == null)
 			throw new Rebex.IO.FileSystem.FileSystemException(RootNullMessage);
@@ -1073,9 +1073,9 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 		return root;
 	}
 
-	private INodePath CombineWithRootPath(string path)
+	private NodePath CombineWithRootPath(string path)
 	{
-		return PathUtil.CombineWithRoot(path, GetRootPath());
+		return PathHelpers.ResolveAgainst(path, GetRootPath());
 	}
 
 	private class RootFactoryToken
@@ -1088,8 +1088,8 @@ internal sealed partial class ReadOnlyFileSystem : FileSystemNodeBase, IDocument
 
 	internal class PendingCreation2
 	{
-		public ReadOnlyFileSystem FileSystem { get; set; }
+		public NodeScope Scope { get; set; }
 
-		public Action<INode> RootSetter { get; set; }
+		public Action<VfsNode> Commit { get; set; }
 	}
 }

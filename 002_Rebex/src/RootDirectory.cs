@@ -5,12 +5,12 @@ using System.Linq;
 /// <summary>
 /// Represents the root directory of a protocol, based on a used directory.
 /// </summary>
-internal sealed class RootDirectory : AliasVfsProvider
+internal sealed class NodeScopeProvider : AliasPathProvider
 {
     /// <summary>
     /// Gets the directory this root is based on.
     /// </summary>
-    public IGroupNode UsedDirectory => _usedDirectory;
+    public Attachment UsedDirectory => _usedDirectory;
 
     /// <summary>
     /// Format of the root directory name.
@@ -20,19 +20,19 @@ internal sealed class RootDirectory : AliasVfsProvider
     /// <summary>
     /// Kept apart from the base class so UsedDirectory returns the exact instance passed in.
     /// </summary>
-    private readonly IGroupNode _usedDirectory;
+    private readonly Attachment _usedDirectory;
 
     /// <summary>
-    /// Compared by reference in ResolveNode, so it must stay the single root instance.
+    /// Compared by reference in MapNode, so it must stay the single root instance.
     /// </summary>
-    private readonly WrappedNode _root;
+    private readonly LinkedFolderNode _root;
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="RootDirectory"/> class.
+    /// Initializes a new instance of the <see cref="NodeScopeProvider"/> class.
     /// </summary>
     /// <param name="usedDirectory">Directory to use</param>
     /// <param name="protocol">Protocol name</param>
-    public RootDirectory(IGroupNode usedDirectory, string protocol) : base(usedDirectory.Provider as IDocumentEvents, new PathAliasPair(usedDirectory.FullPath, (INodePath)(protocol + ":")))
+    public NodeScopeProvider(Attachment usedDirectory, string protocol) : base(usedDirectory.Provider as INodeContainer, new PathAlias(usedDirectory.Path, (NodePath)(protocol + ":")))
     {
         // The base constructor reads usedDirectory.Provider and FullPath before this body runs, so
         // a null usedDirectory fails there with a NullReferenceException and this check is never
@@ -42,32 +42,32 @@ internal sealed class RootDirectory : AliasVfsProvider
 
         _usedDirectory = usedDirectory;
         // The root node gets the protocol followed by the scheme separator as its alias path and
-        // has no parent; ResolveNode returns this same instance wherever the chain reaches the
+        // has no parent; MapNode returns this same instance wherever the chain reaches the
         // root.
-        _root = new WrappedNode(UsedDirectory, (INodePath)(protocol + PathUtil.SchemeSeparator), null, this);
+        _root = new LinkedFolderNode(UsedDirectory, (NodePath)(protocol + PathHelpers.DriveRootSeparator), null, this);
     }
 
     #region Protected methods
 
     /// <inherited/>
-    protected override IGroupNode GetRootNode() => _root;
+    protected override Attachment GetLinkedRoot() => _root;
 
     /// <inherited/>
-    protected override INode ResolveNode(INode node, INodePath path)
+    protected override VfsNode MapNode(VfsNode node, NodePath path)
     {
         // The first thing to do is to create a sequence containing all nodes on the path.
 
-        IEnumerable<INode> sequence = VfsNodeExtensions.EnumerateSiblings(node, RootFolder.FullPath)
+        IEnumerable<VfsNode> sequence = VfsNodeExtensions.EnumerateChildren(node, AliasRootNode.Path)
                                       .Concat(CreatePathNodes(node, path));
 
         // Generate hierarchic structure of nodes using the sequence we just created.
 
         return sequence.Reverse()
-                       .Zip(Enumerable.Range(0, path.efi()), (item, index) => new NodeAliasPair<INode, INodePath>(item, path.efj(index)))
+                       .Zip(Enumerable.Range(0, path.PartCount()), (item, index) => new NodeAliasPair<VfsNode, NodePath>(item, path.GetSubPath(index)))
                        // Use aggregation to create a chained (nested) structure of nodes from the sequence.
-                       .Aggregate(default(INode), (parent, pair) => ReferenceEquals(pair.Node, _root)
+                       .Aggregate(default(VfsNode), (parent, pair) => ReferenceEquals(pair.Node, _root)
                                 ? _root
-                                : VfsNodeBase.CreateChecked(pair.Node, pair.AliasPath, parent as IGroupNode, this, false));
+                                : NodeBase.WrapNode(pair.Node, pair.AliasPath, parent as Attachment, this, false));
     }
 
     #endregion
@@ -81,11 +81,11 @@ internal sealed class RootDirectory : AliasVfsProvider
     /// <param name="node">Node (file or directory).</param>
     /// <param name="path">Path to the node.</param>
     /// <returns>Coroutine representing the created nodes.</returns>
-    private IEnumerable<INode> CreatePathNodes(INode node, INodePath path)
+    private IEnumerable<VfsNode> CreatePathNodes(VfsNode node, NodePath path)
     {
         // Yields the root only for a path with exactly as many segments as the node's full path,
         // so the zipped chain always starts at the root; otherwise nothing is appended.
-        if (!node.FullPath.vbz && path.efi() == node.FullPath.efi())
+        if (!node.Path.IsRoot && path.PartCount() == node.Path.PartCount())
         {
             yield return _root;
         }
