@@ -8,7 +8,7 @@ internal static class SelectModeExtensions
 	/// <summary>
 	/// The mode value is ignored; every read mode maps to SelectRead.
 	/// </summary>
-	public static SelectMode ReadSelectMode(this ReadMode2 mode)
+	public static SelectMode ReadSelectMode(this PollMode mode)
 	{
 		return SelectMode.SelectRead;
 	}

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 /// <summary>
 /// Job that always reports zero available data.
 /// </summary>
-internal class ZeroDataProvider : IJob
+internal class ZeroDataProvider : ILayerProvider
 {
 	private const string LabelText = "ZeroDataAvailableProvider";
 
@@ -15,7 +15,7 @@ internal class ZeroDataProvider : IJob
 	/// <summary>
 	/// The job does no work of its own. The result task comes straight from CompletedTasks.
 	/// </summary>
-	public Task<int> ExecuteAsync() => CompletedTasks.tmh;
+	public Task<int> GetLayerInfoAsync() => CompletedTasks.Zero;
 
 	public string Label => LabelText;
 
