@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
 using Rebex.IO.FileSystem;
 using Pritemex;
 
@@ -18,13 +19,13 @@ internal static class FileFacade
 
     public static VirtualDirectory OpenDirectory(string path)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         if (((INodeQuery)Provider).CanAdoptPath(path))
             return new VirtualDirectory(((INodeQuery)Provider).ExtractNode(path) as Attachment ?? throw new IOException());
         return new VirtualDirectory(CreateDirectoryPath(path));
     }
 
-    public static VirtualDirectory OpenDirectoryWith(string path, ProviderStubOne security) => OpenDirectory(path);
+    public static VirtualDirectory OpenDirectoryWith(string path, DirectorySecurity security) => OpenDirectory(path);
 
     /// <summary>
     /// This always requires the directory to be empty.
@@ -97,36 +98,36 @@ internal static class FileFacade
         return node.IsDirectory;
     }
 
-    public static DateTime GetCreationTime(string path) => FileTimeHelper.lcr(path);
+    public static DateTime GetCreationTime(string path) => FileTimeHelper.GetCreationTime(path);
 
-    public static DateTime GetLastWriteTime(string path) => FileTimeHelper.lcs(path);
+    public static DateTime GetLastWriteTime(string path) => FileTimeHelper.GetLastWriteTime(path);
 
-    public static DateTime GetLastAccessTime(string path) => FileTimeHelper.lct(path);
+    public static DateTime GetLastAccessTime(string path) => FileTimeHelper.GetLastAccessTime(path);
 
-    public static DateTime GetCreationTimeUtc(string path) => FileTimeHelper.lcu(path);
+    public static DateTime GetCreationTimeUtc(string path) => FileTimeHelper.GetCreationTimeUtc(path);
 
-    public static DateTime GetLastWriteTimeUtc(string path) => FileTimeHelper.lcv(path);
+    public static DateTime GetLastWriteTimeUtc(string path) => FileTimeHelper.GetLastWriteTimeUtc(path);
 
-    public static DateTime GetLastAccessTimeUtc(string path) => FileTimeHelper.lcw(path);
+    public static DateTime GetLastAccessTimeUtc(string path) => FileTimeHelper.GetLastAccessTimeUtc(path);
 
-    public static void SetCreationTime(string path, DateTime creationTime) => FileTimeHelper.lcx(path, creationTime);
+    public static void SetCreationTime(string path, DateTime creationTime) => FileTimeHelper.SetCreationTime(path, creationTime);
 
-    public static void SetLastWriteTime(string path, DateTime lastWriteTime) => FileTimeHelper.lcy(path, lastWriteTime);
+    public static void SetLastWriteTime(string path, DateTime lastWriteTime) => FileTimeHelper.SetLastWriteTime(path, lastWriteTime);
 
-    public static void SetLastAccessTime(string path, DateTime lastAccessTime) => FileTimeHelper.lcz(path, lastAccessTime);
+    public static void SetLastAccessTime(string path, DateTime lastAccessTime) => FileTimeHelper.SetLastAccessTime(path, lastAccessTime);
 
-    public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => FileTimeHelper.lda(path, creationTimeUtc);
+    public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => FileTimeHelper.SetCreationTimeUtc(path, creationTimeUtc);
 
-    public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => FileTimeHelper.ldb(path, lastWriteTimeUtc);
+    public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => FileTimeHelper.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
 
-    public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => FileTimeHelper.ldc(path, lastAccessTimeUtc);
+    public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => FileTimeHelper.SetLastAccessTimeUtc(path, lastAccessTimeUtc);
 
     /// <summary>
     /// Access control is not available on this file system, so reading it always throws.
     /// </summary>
-    public static ProviderStubOne GetAccessControl(string path) => throw new PlatformNotSupportedException();
+    public static DirectorySecurity GetAccessControl(string path) => throw new PlatformNotSupportedException();
 
-    public static ProviderStubOne GetAccessControlFor(string path, AccessSections includeSections) => throw new PlatformNotSupportedException();
+    public static DirectorySecurity GetAccessControlFor(string path, AccessControlSections includeSections) => throw new PlatformNotSupportedException();
 
     /// <summary>
     /// There is no current directory concept here, so relative lookups cannot be resolved against
@@ -143,7 +144,7 @@ internal static class FileFacade
 
     public static string CreateUniqueName(string path)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         // Only the drive name plus the root separator is returned. The rest of the path is
         // validated but otherwise ignored.
         return PathHelpers.GetDriveName(path) + PathHelpers.DriveRootSeparator;
@@ -171,7 +172,7 @@ internal static class FileFacade
 
     public static VirtualDirectory GetDirectoryNode(string path)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         try
         {
             var node = ((INodeQuery)Provider).ExtractNode(path);
@@ -187,8 +188,8 @@ internal static class FileFacade
 
     public static void MoveNode(string sourcePath, string destinationPath)
     {
-        FileTimeHelper.lcq(sourcePath);
-        FileTimeHelper.lcq(destinationPath);
+        FileTimeHelper.ValidatePath(sourcePath);
+        FileTimeHelper.ValidatePath(destinationPath);
         // Paths that differ only in letter case count as the same path and are rejected. A
         // case-only rename cannot be done through this method.
         if (sourcePath.Equals(destinationPath, StringComparison.OrdinalIgnoreCase))
@@ -222,7 +223,7 @@ internal static class FileFacade
         }
     }
 
-    public static void SetAccessControl(string path, ProviderStubOne directorySecurity) => throw new PlatformNotSupportedException();
+    public static void SetAccessControl(string path, DirectorySecurity directorySecurity) => throw new PlatformNotSupportedException();
 
     public static void GetLinkTarget(string path) => throw new NotSupportedException();
 
@@ -256,7 +257,7 @@ internal static class FileFacade
     /// </summary>
     private static IEnumerable<string> EnumerateMatching(string path, string searchPattern, Func<Attachment, IEnumerable<VfsNode>> selector)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
         Attachment output = GetDirectory(path);
         IEnumerable<VfsNode> source = null;
@@ -296,7 +297,7 @@ internal static class FileFacade
 
     private static void DeleteNode(string path, bool requireEmpty)
     {
-        FileTimeHelper.lcq(path);
+        FileTimeHelper.ValidatePath(path);
         if (!((INodeQuery)Provider).CanAdoptPath(path)) throw new DirectoryNotFoundException(path);
         var node = ((INodeQuery)Provider).ExtractNode(path);
         // The node must pass the IsDirectory check before deletion. When requireEmpty is set, any child at
@@ -368,9 +369,9 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
 
         public void SetFlags() => FileOperations.NoOpFolder(PathRef.FullPath);
 
-        public ProviderStubTwo GetAccessControl() => FileOperations.GetAccessControl(PathRef.FullPath);
+        public FileSecurity GetAccessControl() => FileOperations.GetAccessControl(PathRef.FullPath);
 
-        public ProviderStubTwo GetAccessControlFor(AccessSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.FullPath, includeSections);
+        public FileSecurity GetAccessControlFor(AccessControlSections includeSections) => FileOperations.GetAccessControlWithSections(PathRef.FullPath, includeSections);
 
         public void SetOwner(string destFileName) => FileOperations.Move(PathRef.FullPath, destFileName);
 
@@ -399,5 +400,5 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
             return new NodeFileInfo(destinationFileName);
         }
 
-        public void SetAccessControl(ProviderStubTwo fileSecurity) => FileOperations.SetAccessControl(PathRef.FullPath, fileSecurity);
+        public void SetAccessControl(FileSecurity fileSecurity) => FileOperations.SetAccessControl(PathRef.FullPath, fileSecurity);
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
 
 internal static class FileOperations
 {
@@ -64,7 +65,7 @@ internal static class FileOperations
 
         var content = node.OpenContent(AccessOptions.ReadWrite);
 
-        return StreamWrapper.Wrap(content.GetStream(), node, content);
+        return StreamWrapper.WrapNodeStream(content.GetStream(), node, content);
     }
 
     /// <summary>
@@ -86,7 +87,7 @@ internal static class FileOperations
     /// <summary>
     /// bufferSize, options and fileSecurity have no effect here.
     /// </summary>
-    public static Stream Create(string path, int bufferSize, FileOptions options, ProviderStubTwo fileSecurity)
+    public static Stream Create(string path, int bufferSize, FileOptions options, FileSecurity fileSecurity)
     {
         return Create(path);
     }
@@ -181,12 +182,12 @@ internal static class FileOperations
         return file.IsFile;
     }
 
-    public static ProviderStubTwo GetAccessControl(string path)
+    public static FileSecurity GetAccessControl(string path)
     {
         throw new PlatformNotSupportedException();
     }
 
-    public static ProviderStubTwo GetAccessControlWithSections(string path, AccessSections includeSections)
+    public static FileSecurity GetAccessControlWithSections(string path, AccessControlSections includeSections)
     {
         throw new PlatformNotSupportedException();
     }
@@ -237,7 +238,7 @@ internal static class FileOperations
         // Read-only attributes are enforced only when writing.
         var node = GetNode(path, writing && AllowsFileMode(mode), writing);
 
-        var options = new AccessOptions(FileSystemExtensions.AccessKindOf(access));
+        var options = FileSystemExtensions.AccessKindOf(access);
         var content = node.OpenContent(options);
         var stream = content.GetStream();
 
@@ -259,7 +260,7 @@ internal static class FileOperations
                 break;
         }
 
-        return StreamWrapper.Wrap(stream, node, content);
+        return StreamWrapper.WrapNodeStream(stream, node, content);
     }
 
     /// <summary>
@@ -376,7 +377,7 @@ internal static class FileOperations
         Replace(sourcePath, destinationPath, destinationBackupPath);
     }
 
-    public static void SetAccessControl(string path, ProviderStubTwo fileSecurity)
+    public static void SetAccessControl(string path, FileSecurity fileSecurity)
     {
         throw new PlatformNotSupportedException();
     }
@@ -515,7 +516,7 @@ internal static class FileOperations
             stream.Seek(0, SeekOrigin.End);
         }
 
-        return new StreamWriter(StreamWrapper.Wrap(stream, node, content));
+        return new StreamWriter(StreamWrapper.WrapNodeStream(stream, node, content));
     }
 
     private static byte[] ReadToEnd(Stream stream)

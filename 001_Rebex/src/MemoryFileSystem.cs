@@ -86,7 +86,7 @@ internal class MemoryFileSystem : ObservableSource
 		DisposableNode current = FindItem(node, false);
 		if (current == null)
 		{
-			throw new MissingNodeException(node.Path.StringPath);
+			throw new MissingNodeException(node.Path.FullPath);
 		}
 
 		VfsNode moved = node.Navigate(target as Attachment);
@@ -102,7 +102,7 @@ internal class MemoryFileSystem : ObservableSource
 	protected override VfsNode CreateExtendedNode(Attachment parent, DirectoryNode source)
 	{
 		VfsNode node = CreateItem(source);
-		FindItem(node, false).Content = PathHelpers.OpenStream(source.SourceNode.Path);
+		FindItem(node, false).Content = PathHelpers.OpenStream(source.ResolvedTarget.Path);
 		return node;
 	}
 
@@ -202,7 +202,7 @@ internal class MemoryFileSystem : ObservableSource
 		DisposableNode current = FindItem(node, false);
 		if (current == null)
 		{
-			throw new MissingNodeException(node.Path.StringPath);
+			throw new MissingNodeException(node.Path.FullPath);
 		}
 
 		VfsNode renamed = CreateRenamedNode(node, newName);
@@ -240,7 +240,7 @@ internal class MemoryFileSystem : ObservableSource
 		}
 		else
 		{
-			Stream stream = content.ContentStream;
+			Stream stream = content.GetStream();
 			stream.Position = 0;
 			item.Content = stream;
 		}
@@ -428,7 +428,7 @@ internal class MemoryFileSystem : ObservableSource
 
 	private bool NeedsCopy(FileContent content, DisposableNode item)
 	{
-		if (item.HasContent) return !object.ReferenceEquals(item.Content, content.ContentStream);
+		if (item.HasContent) return !object.ReferenceEquals(item.Content, content.GetStream());
 
 		return true;
 	}

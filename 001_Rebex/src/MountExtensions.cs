@@ -71,19 +71,19 @@ internal static class MountExtensions
     }
 
     public static FileOperationProvider CreateLinkProvider(string name)
-        => CreateLinkProviderWithMode(name, wpd.shq);
+        => CreateLinkProviderWithMode(name, FileSystemKind.shq);
 
-    public static FileOperationProvider CreateLinkProviderWithMode(string name, wpd mode)
+    public static FileOperationProvider CreateLinkProviderWithMode(string name, FileSystemKind mode)
         => CreateProviderCore(GetDefaultSource(), name, mode);
 
     public static FileOperationProvider CreateNamedProvider(string source, string name)
-        => CreateProviderCore(source, name, wpd.shq);
+        => CreateProviderCore(source, name, FileSystemKind.shq);
 
     /// <summary>
     /// The storage factory is chosen per call from ArgumentValidator.gtk. Providers created at
     /// different times can therefore rest on different factories if that flag changes.
     /// </summary>
-    public static FileOperationProvider CreateProviderCore(string source, string name, wpd mode)
+    public static FileOperationProvider CreateProviderCore(string source, string name, FileSystemKind mode)
     {
         IFileSystem factory;
         if (!ArgumentValidator.gtk)
@@ -102,7 +102,7 @@ internal static class MountExtensions
     /// </summary>
     public static VfsProviderBase OpenProviderWithMode(string source, string name)
     {
-        FileOperationProvider provider = CreateProviderCore(source, name, wpd.shp);
+        FileOperationProvider provider = CreateProviderCore(source, name, FileSystemKind.shp);
         ((IInstanceFactory)provider).Create<NodeScope>();
         return provider;
     }
@@ -142,7 +142,7 @@ internal static class MountExtensions
         // path. For example, "/a/b" becomes "a/b".
         NodePath absolutePath = NodePath.Create(vfsProvider.Description, new[] { PathHelpers.TrimLeadingSlash(link.FullPath) });
 
-        if (!providerInfo.cvg)
+        if (!providerInfo.Flag)
         {
             throw new FileSystemException(FormatExn_LinkNotSupported);
         }
@@ -180,14 +180,14 @@ internal static class MountExtensions
 
         // If the resolved target is not an INodeContainer, the as-cast yields null. The uyg() call
         // below then throws NullReferenceException.
-        INodeContainer targetProvider = target.ResolveTarget().tva() as INodeContainer;
+        INodeContainer targetProvider = target.ResolveTarget().CreateWrapper() as INodeContainer;
         if (wrapTarget)
         {
             targetProvider = VfsProviderExtensions.WrapProviderLayer4(targetProvider);
         }
 
         PathAlias alias = new PathAlias(targetProvider.Root().Path, absolutePath);
-        wub resolver = new wub(targetProvider, alias);
+        AliasedNodeProvider resolver = new AliasedNodeProvider(targetProvider, alias);
         Attachment attachment = VfsProviderExtensions.ResolveDirectory(vfsProvider, absolutePath);
 
         PropertyStore properties = new PropertyStore();
@@ -298,7 +298,7 @@ internal static class MountExtensions
 
         INodeContainer vfsProvider = fileSystem.ihe;
 
-        if (!vfsProvider.Children.cvg)
+        if (!vfsProvider.Children.Flag)
         {
             throw new FileSystemException(FormatExn_LinkNotSupported);
         }
@@ -528,7 +528,7 @@ internal static class MountExtensions
                 ExtendedNode lockObj = node as ExtendedNode;
                 if (lockObj != null)
                 {
-                    lockObj.uso.uwu<bool>(
+                    lockObj.CacheStore.WriteExtendedProperty<bool>(
                         node,
                         "___Rebex.MountContext",
                         mounting);

@@ -41,7 +41,7 @@ internal abstract partial class ObservableSource
     {
         if (!disposing) return;
         NotifyRootChanged();
-        dispatcher.Dispose();
+        actionQueue.Dispose();
     }
     protected virtual void OnNodeRemoved(ActivatableHolder<VfsNode> args)
     {
@@ -90,7 +90,7 @@ internal abstract partial class ObservableSource
     /// </summary>
     private VfsNode FindNodeByPath(NodePath path)
     {
-        return options.SkipNodeTree ? null : Backend.Find(path);
+        return options.SkipNodeTree ? null : Backend.GetNode(path);
     }
     private bool IsPathFiltered(NodePath path)
     {
@@ -119,7 +119,7 @@ internal abstract partial class ObservableSource
             .Aggregate(
                 new NodeLookupResult(Root(), false),
                 CreateSegmentAccumulator(),
-                lookup => lookup.Target);
+                lookup => lookup.Node);
     }
     /// <summary>
     /// A non-hosted owner always counts as interactive. A hosted one follows Options.Interactive.
@@ -143,7 +143,7 @@ internal abstract partial class ObservableSource
     {
         if (!disposed)
         {
-            dispatcher.Post(ProcessDeferredWork);
+            actionQueue.Enqueue(ProcessDeferredWork);
             return;
         }
 
@@ -179,7 +179,7 @@ internal abstract partial class ObservableSource
             // The flag is cleared and the work re-queued on failure, so a later pass retries the
             // whole setup. The original exception is kept as the inner exception.
             cacheEnabled = false;
-            dispatcher.Post(ProcessDeferredWork);
+            actionQueue.Enqueue(ProcessDeferredWork);
             throw new FileSystemException(RootInitError, ex);
         }
     }
@@ -208,12 +208,12 @@ internal abstract partial class ObservableSource
     {
         var name = path.Name;
 
-        return PathHelpers.SplitSegments(path.Value)
+        return PathHelpers.SplitSegments(path.FullPath)
             .Skip(1)
             .Aggregate(
                 new NodeLookupResult(Root(), false),
                 CreateSegmentAccumulator(),
-                lookup => lookup.Target != null && Child(lookup.Target, name) != null);
+                lookup => lookup.Node != null && Child(lookup.Node, name) != null);
     }
     private Func<NodeLookupResult, string, NodeLookupResult> CreateSegmentAccumulator()
     {
@@ -221,17 +221,17 @@ internal abstract partial class ObservableSource
     }
     /// <summary>
     /// Inside an operation context the action is invoked directly through the dispatcher. Otherwise
-    /// it is run through dispatcher.Run with false.
+    /// it is run through actionQueue.InvokeGuarded with false.
     /// </summary>
     private void RunInFileSystemContext(Action action)
     {
         if (FspOperationContext.RunningInContext)
         {
-            dispatcher.Invoke(action);
+            actionQueue.InvokeGuarded(action);
             return;
         }
 
-        dispatcher.Run(action, false);
+        actionQueue.InvokeGuarded(action, false);
     }
     /// <summary>
     /// The owner is set only when it is non-null and the node can take change notifications. Other
@@ -301,7 +301,7 @@ internal abstract partial class ObservableSource
     {
         return IsSpecialNode(node)
             ? ReadAttributes(node)
-            : CastToExtended(node).Properties.ReadExtendedProperty<NodeAttributes>(node, "___Rebex.Vfs_Attributes___");
+            : CastToExtended(node).CacheStore.ReadExtendedProperty<NodeAttributes>(node, "___Rebex.Vfs_Attributes___");
     }
     private static ExtendedNode CastToExtended(VfsNode node)
     {
@@ -317,7 +317,7 @@ internal abstract partial class ObservableSource
     {
         return IsSpecialNode(node)
             ? ReadInfo(node)
-            : CastToExtended(node).Properties.ReadExtendedProperty<FileTimes>(node, "___Rebex.Vfs____DateTimeInfo");
+            : CastToExtended(node).CacheStore.ReadExtendedProperty<FileTimes>(node, "___Rebex.Vfs____DateTimeInfo");
     }
     private void DeleteNode(VfsNode nodeToDelete)
     {
@@ -351,7 +351,7 @@ internal abstract partial class ObservableSource
         // the node tree is in use. For example, asking for File alone never returns them.
         if (!options.SkipNodeTree && HasRecursiveFlag(kind))
         {
-            children = children.Concat(Backend.GetAttachedNodes(node));
+            children = children.Concat(Backend.GetChildren(node));
         }
 
         return children;
@@ -369,7 +369,7 @@ internal abstract partial class ObservableSource
     }
     private bool IsOwnedByRoot(NodePath path)
     {
-        return path.SourceName == Description;
+        return path.Protocol == Description;
     }
     private long GetNodeSize(VfsNode node)
     {
@@ -408,7 +408,7 @@ internal abstract partial class ObservableSource
     {
         return IsSpecialNode(node)
             ? GetAccess(node, access)
-            : FileContent.FromStream(PathHelpers.OpenStream((node as DirectoryNode).LinkTarget.Path));
+            : FileContent.FromStream(PathHelpers.OpenStream((node as DirectoryNode).ResolvedTarget.Path));
     }
     private void RequireContentParameters(VfsNode node, AccessOptions contentParameters)
     {
@@ -421,7 +421,7 @@ internal abstract partial class ObservableSource
     }
     private void DetachAllChildren()
     {
-        Root().FindChildren(RemoveFromBackend);
+        Root().AllDescendantsMatch(RemoveFromBackend);
     }
     /// <summary>
     /// Detached nodes are recognised only by this provider description string.
@@ -477,7 +477,7 @@ internal abstract partial class ObservableSource
             NotifyNodes(new[] { result });
         }
 
-        Backend.Relocate(node, oldPath, result);
+        Backend.ReplaceNode(node, oldPath, result);
 
         return result;
     }
@@ -636,7 +636,7 @@ internal abstract partial class ObservableSource
 
         if (!parent.IsDirectory)
         {
-            throw new ArgumentException(ChildrenNotDirectoryMessage, parentNode.Path.Value);
+            throw new ArgumentException(ChildrenNotDirectoryMessage, parentNode.Path.FullPath);
         }
 
         // Checked after the directory check, so a file parent reports that error first.

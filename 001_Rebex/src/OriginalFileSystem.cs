@@ -63,7 +63,7 @@ internal class OriginalFileSystem : FileSystemBase
         try
         {
             VfsNode node;
-            using (FspOperationContext.Enter())
+            using (FspOperationContext.Begin())
             {
                 node = ((INodeQuery)Provider).ExtractNode(path);
             }
@@ -200,7 +200,7 @@ internal class OriginalFileSystem : FileSystemBase
         VfsNode node = null;
         try
         {
-            using (FspOperationContext.Enter())
+            using (FspOperationContext.Begin())
             {
                 node = ((INodeQuery)Provider).ExtractNode(path);
             }
@@ -390,7 +390,7 @@ internal class OriginalFileSystem : FileSystemBase
         var stream = Provider.Lookup(source, AccessOptions.Read).GetStream();
         try
         {
-            Provider.SetContent(fileNode, FileContent.CreateFrom(stream));
+            Provider.SetContent(fileNode, FileContent.FromStream(stream));
         }
         finally
         {
@@ -452,7 +452,7 @@ internal class OriginalFileSystem : FileSystemBase
                 {
                     throw new FileSystemException(IOErrorMessage);
                 }
-                var options = new AccessOptions(FileSystemExtensions.KindOf(access));
+                var options = FileSystemExtensions.KindOf(access);
                 content = Provider.Lookup(target.FileNode, options);
                 value = content.GetStream();
             }
@@ -537,7 +537,7 @@ internal class OriginalFileSystem : FileSystemBase
     private OpenTarget OpenExisting(string path, FileOpenMode mode, FileAccessOptions access)
     {
         VfsNode node;
-        using (FspOperationContext.Enter())
+        using (FspOperationContext.Begin())
         {
             node = ((INodeQuery)Provider).ExtractNode(path);
         }
@@ -587,7 +587,7 @@ internal class OriginalFileSystem : FileSystemBase
         {
             Provider.SetContent(fileNode, FileContent.Empty());
         }
-        var content = Provider.Lookup(node, new AccessOptions(FileSystemExtensions.KindOf(access)));
+        var content = Provider.Lookup(node, FileSystemExtensions.KindOf(access));
         var stream = content.GetStream();
         // The length is set to 0 and saved before the handle is returned, so the file reads as
         // empty even if no write follows.

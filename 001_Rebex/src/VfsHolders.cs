@@ -175,7 +175,7 @@ class TripleSelectArgs : TrackedEventArgs
         var n = this.items;
         // Also deferred. ItemFactory.ToNode runs when the consumer enumerates the result, against
         // whatever sequence Items held at snapshot time.
-        return SnapshotBase.Create(Tuple.Create(node, kind, n.Select(i => ItemFactory.ToNode(i))));
+        return SnapshotBase.Create(Tuple.Create(node, kind, n.Select(i => ItemFactory.ToVfsNode(i))));
     }
 }
 
@@ -288,7 +288,7 @@ class ValueLookupArgs : TrackedEventArgs
         this.value = VfsNodeExtensions.GetCachedFor<VfsNode2>(originalValue.Item2);
     }
 
-    public VirtualPath Lookup => originalValue.Item1.ToVirtualPath();
+    public VirtualPath Lookup => originalValue.Item1.GetInfo();
 
     public VfsNode2 Current
     {
@@ -304,7 +304,7 @@ class ValueLookupArgs : TrackedEventArgs
     {
         // Current is converted back to a VfsNode. The path stays the original NodePath, not the
         // VirtualPath exposed by Lookup.
-        return SnapshotBase.Create(Tuple.Create(originalValue.Item1, ItemFactory.ToNode(Current)));
+        return SnapshotBase.Create(Tuple.Create(originalValue.Item1, ItemFactory.ToVfsNode(Current)));
     }
 }
 
@@ -326,7 +326,7 @@ class CollectionPairArgs : TrackedEventArgs
     /// <summary>
     /// Deferred: path conversion runs on each enumeration.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<VirtualPath> Paths => originalTuple.Item1.Select(p => p.ToVirtualPath());
+    public System.Collections.Generic.IEnumerable<VirtualPath> Paths => originalTuple.Item1.Select(p => p.GetInfo());
 
     public System.Collections.Generic.IEnumerable<VfsNode2> Items
     {
@@ -344,7 +344,7 @@ class CollectionPairArgs : TrackedEventArgs
         var n = this.value;
         // Paths go back as the original NodePath sequence. Only the node list reflects handler
         // changes.
-        return SnapshotBase.Create(Tuple.Create(t, n.Select(i => ItemFactory.ToNode(i))));
+        return SnapshotBase.Create(Tuple.Create(t, n.Select(i => ItemFactory.ToVfsNode(i))));
     }
 }
 
@@ -459,7 +459,7 @@ class PathArgs : FlaggedEventArgs
 
     internal PathArgs(NodePath path)
     {
-        Path = path.ToVirtualPath();
+        Path = path.GetInfo();
         if (path == null) throw new ArgumentNullException(nameof(path));
     }
 
@@ -479,7 +479,7 @@ class NodePathsArgs : FlaggedEventArgs
         if (nodePaths == null) throw new ArgumentNullException(nameof(nodePaths));
 
         // Deferred: each enumeration of Paths re-reads nodePaths and converts again.
-        Paths = nodePaths.Select(p => p.ToVirtualPath());
+        Paths = nodePaths.Select(p => p.GetInfo());
     }
 
     public System.Collections.Generic.IEnumerable<VirtualPath> Paths
@@ -624,7 +624,7 @@ class BaseKeyPairArgs : NodeValueArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Value), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Value), originalValue.Item2));
     }
 }
 
@@ -680,7 +680,7 @@ class NamedNodeArgs : TrackedEventArgs
     internal override SnapshotBase CreateSnapshot()
     {
         // Pairs the original name with Current, never with Node.
-        return SnapshotBase.Create(Tuple.Create(this.Name, ItemFactory.ToNode(this.Current)));
+        return SnapshotBase.Create(Tuple.Create(this.Name, ItemFactory.ToVfsNode(this.Current)));
     }
 }
 
@@ -727,7 +727,7 @@ class ResolvedPathArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2));
     }
 }
 
@@ -771,7 +771,7 @@ class ObjectNodeArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2));
     }
 }
 
@@ -814,7 +814,7 @@ class ResolvedFileArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2));
+        return SnapshotBase.Create(Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2));
     }
 }
 
@@ -861,7 +861,7 @@ class ResolvedJobArgs : TrackedEventArgs
         // this tuple type.
         return new SnapshotHolder<Tuple<VfsNode, FileTimes>>
         {
-            Value = Tuple.Create(ItemFactory.ToNode(Current), originalValue.Item2)
+            Value = Tuple.Create(ItemFactory.ToVfsNode(Current), originalValue.Item2)
         };
     }
 }
@@ -895,7 +895,7 @@ class NodeValueArgs : TrackedEventArgs
 
     internal override SnapshotBase CreateSnapshot()
     {
-        return SnapshotBase.Create(ItemFactory.ToNode(Value));
+        return SnapshotBase.Create(ItemFactory.ToVfsNode(Value));
     }
 }
 
@@ -923,7 +923,7 @@ class DisposableNode : IDisposable
     {
         this.source = source;
         this.isActive = isActive;
-        options = source.Times;
+        options = source.Timestamps;
         payload = source.Attributes;
         // Key is the full path without a trailing slash. For example, "/a/b/" and "/a/b" give the
         // same key.

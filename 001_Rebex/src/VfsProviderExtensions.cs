@@ -416,20 +416,20 @@ internal static class VfsProviderExtensions
 
         // An empty path or the root has no directory to create, so both are rejected instead of
         // returning null.
-        if (NodePath.IsNullOrEmpty(newDirectoryPath) || newDirectoryPath.IsRoot)
+        if (NodePath.IsRootOrNull(newDirectoryPath) || newDirectoryPath.IsRoot)
         {
             throw new ArgumentException(nameof(newDirectoryPath));
         }
 
         // The path is normalized before it is split into segments, so prefixes are taken from a
         // normalized path.
-        var fullPath = newDirectoryPath.Normalized;
+        var fullPath = newDirectoryPath.NormalizedPath;
         Attachment current = null;
 
         // Both operation contexts stay open for the whole walk, and all lookups and creations run
         // inside them. They close in reverse order, even when a step throws.
-        using (FspOperationContext.Enter())
-        using (FspOperationContext.EnterNested())
+        using (FspOperationContext.Begin())
+        using (FspOperationContext.CreateWithoutThrow())
         {
             // Walks from the top segment down, so each directory's parent already exists or was
             // just created. With "a/b/c", "a" is found or made first, then "b" under it, then "c".
