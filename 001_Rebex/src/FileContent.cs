@@ -19,9 +19,14 @@ internal class FileContent : IDisposable
     public static FileContent FromStream(Stream stream) => new FileContent(stream, true);
 
     /// <summary>
-    /// The content of the given node; the stream is closed with the content only when it is owned.
+    /// The content of the given node. Its stream stores what is written through it in the node when
+    /// it is closed, and closes the given stream only when the content owns it.
     /// </summary>
-    public static FileContent FromStream(Stream stream, VfsNode node, bool ownsStream) => new FileContent(stream, ownsStream) { akr = node };
+    public static FileContent FromStream(Stream stream, VfsNode node, bool ownsStream)
+    {
+        var data = new FileContent(stream, ownsStream) { akr = node };
+        return new FileContent(new NodeStream(stream, data, node), ownsStream) { akr = node };
+    }
 
     public static FileContent Empty() => new FileContent(new MemoryStream(), true);
 

@@ -143,7 +143,7 @@ internal abstract partial class ObservableSource
     {
         if (!disposed)
         {
-            actionQueue.Enqueue(ProcessDeferredWork);
+            actionQueue.EnqueueDeferred(ProcessDeferredWork);
             return;
         }
 
@@ -179,7 +179,7 @@ internal abstract partial class ObservableSource
             // The flag is cleared and the work re-queued on failure, so a later pass retries the
             // whole setup. The original exception is kept as the inner exception.
             cacheEnabled = false;
-            actionQueue.Enqueue(ProcessDeferredWork);
+            actionQueue.EnqueueDeferred(ProcessDeferredWork);
             throw new FileSystemException(RootInitError, ex);
         }
     }
@@ -201,8 +201,8 @@ internal abstract partial class ObservableSource
         return CanAdoptNode(new DetachedVfsNode(path, kind) { Provider = this });
     }
     /// <summary>
-    /// Every step of the walk is seeded at the root, but the final check only looks up the path's
-    /// last name under the resolved target.
+    /// Every step of the walk is seeded at the root, but the final check only asks whether a node of
+    /// any kind with the path's last name could be adopted under the resolved target.
     /// </summary>
     private bool ResolvePathNode(NodePath path)
     {
@@ -213,7 +213,10 @@ internal abstract partial class ObservableSource
             .Aggregate(
                 new NodeLookupResult(Root(), false),
                 CreateSegmentAccumulator(),
-                lookup => lookup.Node != null && Child(lookup.Node, name) != null);
+                lookup => lookup.Node != null
+                    && (CanAdoptNode(CreateChildNode(NodeKind.Directory, name, lookup.Node as Attachment, new PropertyStore()))
+                        || CanAdoptNode(CreateChildNode(NodeKind.File, name, lookup.Node as Attachment, new PropertyStore()))
+                        || CanAdoptNode(CreateChildNode(NodeKind.Link, name, lookup.Node as Attachment, new PropertyStore()))));
     }
     private Func<NodeLookupResult, string, NodeLookupResult> CreateSegmentAccumulator()
     {
@@ -606,17 +609,17 @@ internal abstract partial class ObservableSource
     {
         nodeFactories = new Dictionary<NodeKind, Func<string, Attachment, PropertyStore, VfsNode>>();
 
-        nodeFactories[NodeKind.Directory] = CreateDirectoryNode;
+        nodeFactories[NodeKind.Directory] = CreateFolderEntry;
         nodeFactories[NodeKind.File] = CreateFileNode;
-        nodeFactories[NodeKind.Link] = CreateFolderEntry;
+        nodeFactories[NodeKind.Link] = CreateDirectoryNode;
     }
     private void InitializeNodeFactories()
     {
         operatorTable = new Dictionary<NodeKind, Func<VfsNode, VfsNode, VfsNode>>();
 
         operatorTable[NodeKind.File] = CreateLinkFromTarget;
-        operatorTable[NodeKind.Directory] = CreateDirectoryNode;
-        operatorTable[NodeKind.Link] = CreateCopy;
+        operatorTable[NodeKind.Directory] = CreateCopy;
+        operatorTable[NodeKind.Link] = CreateDirectoryNode;
     }
     /// <summary>
     /// Both arguments are checked before anything else. If the resolved parent belongs to another
@@ -650,11 +653,11 @@ internal abstract partial class ObservableSource
         return parentNode;
     }
     /// <summary>
-    /// For a read-only node, the node is cast to DirectoryNode and its folder is used.
+    /// For a link node, the node is cast to DirectoryNode and its resolved target is used.
     /// </summary>
     private VfsNode GetParentFolder(VfsNode node)
     {
-        return node.IsDirectory
+        return node.IsLink
             ? (node as DirectoryNode).GetResolvedTarget()
             : node;
     }

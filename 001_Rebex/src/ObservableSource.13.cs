@@ -481,7 +481,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// Paths absent from the registry are always detachable. Registered paths require an access
 		/// check.
 		/// </summary>
-		internal bool CanDetach(bool flag) => owner.nodeRegistry.ContainsPath(node.Path) ? owner.CheckNodeAccess(node) : true;
+		internal bool CanDetach(bool flag) => owner.nodeRegistry.ContainsPath(node.Path) || owner.CheckNodeAccess(node);
 	}
 
 	private sealed partial class GetChildrenState<TNode> where TNode : class, VfsNode

@@ -1,6 +1,6 @@
 /// <summary>
-/// Holds session defaults. Every flag starts false, Session starts as a DefaultResolver, and Mode
-/// starts as MountMode.Default.
+/// Holds session defaults. Every flag but Interactive starts false, Session starts as a
+/// DefaultResolver, and Mode starts as MountMode.Default.
 /// </summary>
 internal class SessionOptions
 {
@@ -26,6 +26,9 @@ internal class SessionOptions
 		Mode = MountMode.Default;
 		Recursive = false;
 		UseCache = false;
+		// A tree hosted by the registry resolver registers itself there under its name, so its
+		// paths ("name:/...") resolve.
+		Interactive = true;
 	}
 
 	public bool UseCache {
@@ -59,8 +62,8 @@ internal class SessionOptions
 	}
 
 	/// <summary>
-	/// Whether a hosted tree releases its name from the owner and attaches its root when the root
-	/// changes.
+	/// Whether a tree hosted by its owner (IsHosted) registers itself with the owner under its name
+	/// when its root is attached.
 	/// </summary>
 	public bool Interactive { get; set; }
 

@@ -15,11 +15,11 @@ internal static class VfsNodeExtensions
     {
         {
             NodeKind.File,
-            (VfsNode node, NodeScope scope, string name) => new FileNode(node, scope, name)
+            (VfsNode node, NodeScope scope, string name) => new DirectoryNodeHandler(node, scope, name)
         },
         {
             NodeKind.Directory,
-            (VfsNode node, NodeScope scope, string name) => new DirectoryNodeHandler(node, scope, name)
+            (VfsNode node, NodeScope scope, string name) => new FileNode(node, scope, name)
         },
         {
             NodeKind.Link,
