@@ -8,7 +8,6 @@ using Rebex.IO.Compression;
 
 internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 {
-	private LittleEndianStream archiveStream;
 
 	[Obsolete("This event has been deprecated. Use Task API instead.", false)]
 	[Browsable(false)]
@@ -354,7 +353,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		}
 		try
 		{
-			return this.archiveContext.Items.FindItem(archivePath);
+			return this.archiveContext.Items.GetItemByPath(archivePath);
 		}
 		finally
 		{
@@ -446,7 +445,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		this.EnsureNotBusy();
 		try
 		{
-			ZipItem item = this.archiveContext.Items.FindItem(archiveFilePath);
+			ZipItem item = this.archiveContext.Items.GetItemByPath(archiveFilePath);
 			// A path that exists but names a directory returns false, not an error.
 			return item != null && item.IsFile;
 		}
@@ -467,7 +466,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		this.EnsureNotBusy();
 		try
 		{
-			ZipItem item = this.archiveContext.Items.FindItem(archiveDirectoryPath);
+			ZipItem item = this.archiveContext.Items.GetItemByPath(archiveDirectoryPath);
 			// A path that exists but names a file returns false.
 			return item != null && item.IsDirectory;
 		}
@@ -502,7 +501,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			ZipItem item = this.CreateDirectoryCore(archiveDirectoryPath, null, ZipUpdateKind.Append);
 			// After an append, the stream is cut back to the length the context reports, so no
 			// bytes remain past the archive end.
-			this.archiveStream.SetLength(this.archiveContext.Info.Length);
+			this.archiveStream.SetLength(this.archiveContext.Info.ArchiveLength);
 			return item;
 		}
 		finally
@@ -513,7 +512,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
 	internal ZipItem CreateDirectoryCore(string archivePath, string unixPermissions, ZipUpdateKind updateKind)
 	{
-		ZipItem existing = this.archiveContext.Items.FindItem(archivePath);
+		ZipItem existing = this.archiveContext.Items.GetItemByPath(archivePath);
 
 		// Any existing item with the same path, whether the root, a directory or a file, makes the
 		// call throw, so duplicates are never added.
@@ -552,7 +551,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			// error messages.
 			archiveFilePath = this.NormalizeDirectoryPath(archiveFilePath);
 
-			ZipItem item = this.archiveContext.Items.FindItem(archiveFilePath);
+			ZipItem item = this.archiveContext.Items.GetItemByPath(archiveFilePath);
 			if (item == null)
 				throw new ZipException(StringFormatter.Format("Could not find a part of the archive path ('{0}').", new object[] { archiveFilePath }), ArchiveProblemType.ItemNotFound, archiveFilePath, null);
 

@@ -89,7 +89,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                     else
                         throw;
                 }
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
             }
             throw;
         }
@@ -106,7 +106,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         {
             saved = SaveInternal(ArchiveOperation.Delete, action, false);
             if (IsNewArchive && !saved)
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
         }
         return operationResult;
     }
@@ -161,7 +161,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                     else
                         throw;
                 }
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
             }
             throw;
         }
@@ -175,7 +175,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         {
             bool saved = SaveInternal(ArchiveOperation.Delete, action, false);
             if (IsNewArchive && !saved)
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
         }
     }
 
@@ -191,7 +191,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         EnsureNotBusy();
         try
         {
-            var item = archiveContext.Items.Find(fromPath);
+            var item = archiveContext.Items.GetItemByPath(fromPath);
             if (item is null)
             {
                 throw new ZipException(StringFormatter.Format("Could not find a part of the archive path ('{0}').", new object[] {

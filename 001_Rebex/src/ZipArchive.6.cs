@@ -94,7 +94,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		{
 			// With a header present, existing entries are never looked up, so no conflict rule
 			// applies and the loop ends at once.
-			ZipItem existingZipItem = this.HasHeader ? null : archiveContext.Items.Find(zipPath);
+			ZipItem existingZipItem = this.HasHeader ? null : archiveContext.Items.GetItemByPath(zipPath);
 			if (existingZipItem == null)
 				break;
 
@@ -588,7 +588,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
 			// clean tailing content from the path
 			archiveFilePath = this.NormalizeDirectoryPath(archiveFilePath);
-			ZipItem existingZipItem = archiveContext.Items.Find(archiveFilePath);
+			ZipItem existingZipItem = archiveContext.Items.GetItemByPath(archiveFilePath);
 			if (existingZipItem == null)
 				throw new ZipException(
 					StringFormatter.Format("Could not find a part of the archive path ('{0}').", new object[] { archiveFilePath }),
@@ -662,7 +662,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		try
 		{
 			archiveFilePath = this.NormalizeDirectoryPath(archiveFilePath);
-			ZipItem existingZipItem = archiveContext.Items.Find(archiveFilePath);
+			ZipItem existingZipItem = archiveContext.Items.GetItemByPath(archiveFilePath);
 			if (existingZipItem == null)
 				throw new ZipException(
 					StringFormatter.Format("Could not find a part of the archive path ('{0}').", new object[] { archiveFilePath }),

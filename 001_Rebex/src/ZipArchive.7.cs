@@ -13,7 +13,6 @@ using Rebex.IO.Compression;
 
 internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 {
-    private LittleEndianStream archiveStream;
 
     private void WriteEncryptedCopy(string encryptedZipFile)
     {
@@ -79,7 +78,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
             archive.Options.CommentRule = Options.CommentRule;
             archive.CurrentState = ArchiveState.Delayed;
 
-            foreach (ZipItem item in archiveContext.Items.GetZipItems())
+            foreach (ZipItem item in archiveContext.Items.GetItems())
             {
                 if (item.FileHeader.IsVirtual && !item.IsDeleted)
                 {
@@ -194,7 +193,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         // The path is normalized first so lookups match however the caller wrote the directory
         // path.
         string normalizedPath = NormalizeDirectoryPath(path);
-        return archiveContext.Items.GetChildItems(normalizedPath);
+        return archiveContext.Items.GetItemsByPath(normalizedPath);
     }
 
 
@@ -584,11 +583,11 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
     IEnumerator IEnumerable.GetEnumerator()
     {
         // The non-generic enumerator returns the same sequence as the generic one.
-        return archiveContext.Items.GetZipItems().GetEnumerator();
+        return archiveContext.Items.GetItems().GetEnumerator();
     }
 
     public IEnumerator<ZipItem> GetEnumerator()
     {
-        return archiveContext.Items.GetZipItems().GetEnumerator();
+        return archiveContext.Items.GetItems().GetEnumerator();
     }
 }

@@ -705,7 +705,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		{
 			if (sizeChanged)
 			{
-				m_archive.Items.OnEntryHeaderChanged(this, sizeChanged, oldSize);
+				m_archive.Items.UpdateHeader(this, sizeChanged, oldSize);
 				m_archive.Items.Invalidate(ZipUpdateKind.Resized);
 			}
 			else
@@ -716,7 +716,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 			return;
 		}
 
-		m_archive.Items.OnEntryHeaderChanged(this, sizeChanged, oldSize);
+		m_archive.Items.UpdateHeader(this, sizeChanged, oldSize);
 		m_isModified = true;
 	}
 
@@ -932,7 +932,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		// In Deferred mode, space for Zip64 is reserved in the local header so that sizes can be
 		// widened later without moving the data.
 		bool reserveZip64 = false;
-		long offset = m_archive.Info.DataEndOffset;
+		long offset = m_archive.Info.CentralDirectoryOffset;
 		bool useZip64;
 		switch (zip64Mode)
 		{
@@ -985,7 +985,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		m_extraLength = m_extras.TotalLength;
 		m_commentLength = (ushort)NameEncoding.GetByteCount(m_comment);
 		m_externalAttributes = (uint)attributes;
-		m_localHeaderOffset = m_archive.Info.DataEndOffset;
+		m_localHeaderOffset = m_archive.Info.CentralDirectoryOffset;
 		// A new writer is assigned here. Going through the getter would try to read a local header
 		// that does not exist yet.
 		DataWriter = new ZipEntry2(this);
@@ -1102,7 +1102,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 
 	public bool UpdateHeaderOffset(long offset)
 	{
-		DataWriter.StartOffset = m_archive.Info.StartOffset + offset;
+		DataWriter.StartOffset = m_archive.Info.ArchiveStart + offset;
 		m_localHeaderOffset = offset;
 
 		// Below the 32-bit limit, any Zip64 offset is removed. The return value tells whether the
@@ -1182,28 +1182,33 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 			});
 	}
 
-	bool IZipRecord.IsCentralDirectoryRecord
+	bool IZipRecord.IsCentralHeader
 	{
 		get { return true; }
 	}
 
-	uint IZipRecord.CompressedSize32
+	uint IZipRecord.CompressedSize
 	{
 		get { return HeaderCompressedSize; }
 	}
 
-	uint IZipRecord.UncompressedSize32
+	uint IZipRecord.UncompressedSize
 	{
 		get { return HeaderUncompressedSize; }
 	}
 
-	uint IZipRecord.LocalHeaderOffset32
+	uint IZipRecord.LocalHeaderOffset
 	{
 		get { return HeaderLocalOffset; }
 	}
 
-	ushort IZipRecord.DiskNumber
+	ushort IZipRecord.DiskNumberStart
 	{
 		get { return (ushort)m_diskStart; }
+	}
+
+	Encoding IZipRecord.Encoding
+	{
+		get { return NameEncoding; }
 	}
 }

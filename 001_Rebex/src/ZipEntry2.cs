@@ -280,7 +280,7 @@ internal class ZipEntry2 : IZipRecord
 		this.entry = entry;
 		// Archive offsets are relative to the archive region, so the region offset is added to get
 		// an absolute stream position.
-		this.headerOffset = entry.Archive.Region.Offset + entry.LocalHeaderOffset;
+		this.headerOffset = entry.Archive.Info.ArchiveStart + entry.LocalHeaderOffset;
 		this.StartOffset = this.headerOffset;
 	}
 
@@ -296,7 +296,7 @@ internal class ZipEntry2 : IZipRecord
 	/// </summary>
 	public void ReadLocalHeader(long limit)
 	{
-		LittleEndianStream stream = this.entry.Archive.DataStream;
+		LittleEndianStream stream = this.entry.Archive.ArchiveStream;
 		long position = stream.Position;
 		try
 		{
@@ -444,8 +444,8 @@ internal class ZipEntry2 : IZipRecord
 		}
 		// The descriptor goes straight after the compressed data, at the stored header length plus
 		// the compressed size.
-		this.entry.Archive.DataStream.Seek(this.DataEndOffset, SeekOrigin.Begin);
-		this.dataDescriptor.WriteDescriptor(this.entry.Archive.DataStream);
+		this.entry.Archive.ArchiveStream.Seek(this.DataEndOffset, SeekOrigin.Begin);
+		this.dataDescriptor.WriteDescriptor(this.entry.Archive.ArchiveStream);
 	}
 
 	public void SeekAndWriteHeader()
@@ -456,7 +456,7 @@ internal class ZipEntry2 : IZipRecord
 		{
 			throw new ZipException("Cannot perform operation. Header is corrupted.", ArchiveProblemType.InternalError);
 		}
-		this.entry.Archive.DataStream.Seek(this.headerOffset, SeekOrigin.Begin);
+		this.entry.Archive.ArchiveStream.Seek(this.headerOffset, SeekOrigin.Begin);
 		this.WriteHeader();
 	}
 
@@ -470,7 +470,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 		this.headerOffset = offset;
 		this.storedHeaderLength = this.HeaderLength;
-		this.entry.Archive.DataStream.Seek(offset, SeekOrigin.Begin);
+		this.entry.Archive.ArchiveStream.Seek(offset, SeekOrigin.Begin);
 		this.WriteHeader();
 	}
 
@@ -484,7 +484,7 @@ internal class ZipEntry2 : IZipRecord
 		{
 			throw new ZipException("Cannot perform operation. Unexpected extra field length.", ArchiveProblemType.InternalError);
 		}
-		LittleEndianStream stream = this.entry.Archive.DataStream;
+		LittleEndianStream stream = this.entry.Archive.ArchiveStream;
 		stream.WriteUInt32(67324752u);
 		stream.WriteUInt16((ushort)this.version);
 		stream.WriteUInt16((ushort)this.flags);
@@ -520,7 +520,7 @@ internal class ZipEntry2 : IZipRecord
 		return this.entry.Path;
 	}
 
-	bool IZipRecord.IsZip64Forced
+	bool IZipRecord.IsCentralHeader
 	{
 		get
 		{
@@ -528,7 +528,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	uint IZipRecord.CompressedSizeOrMax
+	uint IZipRecord.CompressedSize
 	{
 		get
 		{
@@ -536,7 +536,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	uint IZipRecord.UncompressedSizeOrMax
+	uint IZipRecord.UncompressedSize
 	{
 		get
 		{
@@ -544,7 +544,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	uint IZipRecord.LocalHeaderOffsetUnavailable
+	uint IZipRecord.LocalHeaderOffset
 	{
 		get
 		{
@@ -552,7 +552,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	ushort IZipRecord.DiskNumberUnavailable
+	ushort IZipRecord.DiskNumberStart
 	{
 		get
 		{
@@ -614,4 +614,9 @@ internal class ZipEntry2 : IZipRecord
 	private bool isDirty;
 
 	public long StartOffset;
+
+	Encoding IZipRecord.Encoding
+	{
+		get { return TextEncoding; }
+	}
 }

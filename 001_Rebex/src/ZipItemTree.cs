@@ -132,7 +132,7 @@ internal class ZipItemTree
             // SafeName is cut at the index found in SafeFileName, so both must share the same
             // prefix length.
             string abspath = entry.SafeName.Substring(0, separator);
-            ZipEntry folderEntry = this.session.Context.cka(abspath, new ItemTimestamps(dateTime));
+            ZipEntry folderEntry = this.session.Context.AddEntry(abspath, new ItemTimestamps(dateTime));
             this.session.ResolveItem(folderEntry);
             return folderEntry.Handler as ZipItemTree.ZipFolderNode;
         }

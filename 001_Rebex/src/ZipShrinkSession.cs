@@ -80,9 +80,9 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         }
         // Subtracting the current count brings it to zero through the same adjustment path used
         // for single entries.
-        this.Context.Info.AdjustEntryCount((long)(-(long)this.Context.Info.EntryCount));
+        this.Context.Info.ShiftEntries((long)(-(long)this.Context.Info.TotalEntries));
         this.tree.Reset();
-        this.Context.Info.DataLength = 0L;
+        this.Context.Info.CentralDirectoryOffset = 0L;
         this.Modified = true;
         this.items.ClearInternal();
         this.Context.Info.CentralDirectorySize = 0L;
@@ -110,7 +110,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         int num = this.entries.Count - 1;
         for (int i = 0; i < num; i++)
         {
-            this.entries[i].SetDataOffset(this.Context.Info.StartOffset + this.entries[i + 1].LocalHeaderOffset);
+            this.entries[i].SetDataOffset(this.Context.Info.ArchiveStart + this.entries[i + 1].LocalHeaderOffset);
         }
         if (num >= 0)
         {
@@ -122,14 +122,14 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
             long num2 = 0L;
             if (num >= 0)
             {
-                num2 = this.entries[num].DataWriter.EndOffset;
+                num2 = this.entries[num].DataWriter.RecordEndOffset;
             }
             // If the recorded totals don't match the headers that were actually read, the archive
             // info is corrected and every central header is marked for rewriting.
-            if (this.Context.Info.DataLength != num2 || this.Context.Info.EntryCount != this.entries.Count)
+            if (this.Context.Info.CentralDirectoryOffset != num2 || this.Context.Info.TotalEntries != this.entries.Count)
             {
-                this.Context.Info.DataLength = num2;
-                this.Context.Info.AdjustEntryCount((long)this.entries.Count - (long)this.Context.Info.EntryCount);
+                this.Context.Info.CentralDirectoryOffset = num2;
+                this.Context.Info.ShiftEntries((long)this.entries.Count - (long)this.Context.Info.TotalEntries);
                 this.Context.Info.CentralDirectorySize = (long)((ulong)this.initialDirectorySize);
                 this.MarkDirtyFrom(0);
             }
@@ -179,8 +179,8 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         }
         if (this.headersRead)
         {
-            this.Context.Info.DataLength += entry.DataWriter.Size;
-            this.Context.Info.AdjustEntryCount(1L);
+            this.Context.Info.CentralDirectoryOffset += entry.DataWriter.TotalEntryLength;
+            this.Context.Info.ShiftEntries(1L);
             this.Context.Info.CentralDirectorySize += entry.CentralHeaderSize;
             this.MarkDirtyFrom(0);
         }
@@ -279,7 +279,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         if (entry.IsVirtual)
         {
             this.Context.Info.CentralDirectorySize -= entry.CentralHeaderSize;
-            this.Context.Info.AdjustEntryCount(-1L);
+            this.Context.Info.ShiftEntries(-1L);
             int num = this.entries.BinarySearch(entry);
             this.entries.RemoveAt(num);
             // Removing an entry from the middle leaves a gap. The return value true tells the
@@ -295,11 +295,11 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
                 {
                     // Removing the last entry just shortens the data to the end of the previous
                     // entry, so nothing has to be moved.
-                    this.Context.Info.DataLength = this.entries[num - 1].DataWriter.EndOffset;
+                    this.Context.Info.CentralDirectoryOffset = this.entries[num - 1].DataWriter.RecordEndOffset;
                 }
                 else
                 {
-                    this.Context.Info.DataLength = 0L;
+                    this.Context.Info.CentralDirectoryOffset = 0L;
                 }
                 this.MarkDirtyFrom(0);
             }
@@ -356,17 +356,17 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
             {
                 this.MarkModifiedFrom(i);
             }
-            if (this.entries[i].DataWriter.NeedsMove)
+            if (this.entries[i].DataWriter.HasNonStandardHeader)
             {
                 num4++;
-                num += this.entries[i].DataWriter.Length;
+                num += this.entries[i].DataWriter.TotalEntryLength;
             }
-            num2 += this.entries[i].DataWriter.Length;
+            num2 += this.entries[i].DataWriter.TotalEntryLength;
             num3 += this.entries[i].CentralHeaderSize;
         }
-        if (this.Context.Info.DataLength != num2)
+        if (this.Context.Info.CentralDirectoryOffset != num2)
         {
-            this.Context.Info.DataLength = num2;
+            this.Context.Info.CentralDirectoryOffset = num2;
             this.MarkDirtyFrom(0);
         }
         // The directory size is always recomputed from the entries, so earlier incremental changes
@@ -404,15 +404,15 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
     private bool MoveEntry(int index, ZipShrinkProgressEventArgs args)
     {
         ZipEntry entry = this.entries[index];
-        if (entry.DataWriter.NeedsMove)
+        if (entry.DataWriter.HasNonStandardHeader)
         {
             bool valid = this.CanMoveEntry(index);
             if (valid)
             {
-                args.StartItem(entry.DataWriter.Length);
-                this.Host.EntryStream.CopyRange<ZipShrinkProgressEventArgs>(this, args, entry.DataWriter.CopySource, entry.DataWriter.CopyTarget, entry.DataWriter.CopyLength);
-                entry.DataWriter.MoveTo(entry.DataWriter.TargetOffset, entry.DataWriter.CopyTarget);
-                args.CompleteItem(entry.DataWriter.ProcessedLength);
+                args.StartItem(entry.DataWriter.TotalEntryLength);
+                this.Host.EntryStream.CopyRange<ZipShrinkProgressEventArgs>(this, args, entry.DataWriter.HeaderEndOffset, entry.DataWriter.DataStartOffset, entry.DataWriter.CompressedSizeWithDescriptor);
+                entry.DataWriter.RelocateHeader(entry.DataWriter.StartOffset, entry.DataWriter.DataStartOffset);
+                args.CompleteItem(entry.DataWriter.TotalEntryLength);
                 if (this.Host.HasShrinkProgressHandler)
                 {
                     this.Host.RunOnContextAsync<ZipShrinkProgressEventArgs>(new Action<ZipShrinkProgressEventArgs>(this.Host.OnShrinkProgress), args.Clone());
@@ -439,11 +439,11 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
     /// </summary>
     private bool CanMoveEntry(int index)
     {
-        if (index > 0 && this.entries[index - 1].DataWriter.EndOffset > this.entries[index].DataWriter.TargetOffset)
+        if (index > 0 && this.entries[index - 1].DataWriter.RecordEndOffset > this.entries[index].DataWriter.StartOffset)
         {
             return false;
         }
-        if (index + 1 < this.entries.Count && this.entries[index].DataWriter.TargetEndOffset > this.entries[index + 1].DataWriter.Offset)
+        if (index + 1 < this.entries.Count && this.entries[index].DataWriter.EntryEndOffset > this.entries[index + 1].DataWriter.LocalHeaderOffset)
         {
             return false;
         }
@@ -490,7 +490,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         {
             this.entries[j].WriteHeaderHere();
         }
-        this.Context.Info.Save(true);
+        this.Context.Info.WriteCentralDirectory(true);
         int num2;
 
         if (updateKind == ZipUpdateKind.Immediate)
@@ -500,9 +500,9 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
             int num = Math.Min(this.firstModifiedIndex, this.firstDirtyIndex);
             while (num < this.entries.Count)
             {
-                if (!this.entries[num].DataWriter.IsFlushed)
+                if (this.entries[num].DataWriter.IsDirty)
                 {
-                    this.entries[num].DataWriter.Flush();
+                    this.entries[num].DataWriter.SeekAndWriteHeader();
                 }
                 num++;
             }

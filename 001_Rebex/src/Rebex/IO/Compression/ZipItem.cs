@@ -75,7 +75,7 @@ namespace Rebex.IO.Compression
          }
 
          _fileHeader.MakeVirtualDirectory();
-         if (_fileHeader.Archive.Core.AutoSave)
+         if (_fileHeader.Archive.Context.AutoSave)
          {
             _fileHeader.Archive.Changes.Record(ZipUpdateKind.Attributes);
          }
@@ -87,12 +87,12 @@ namespace Rebex.IO.Compression
       /// </summary>
       void EnsureSettable(string propertyName)
       {
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
 
-         if (_fileHeader.Archive.Core.IsReadOnly)
+         if (!_fileHeader.Archive.Context.IsWritable)
          {
             throw new System.InvalidOperationException(StringFormatter.Format("Cannot set the {0} property because the ZIP archive is not open for writing.", propertyName));
          }
@@ -305,7 +305,7 @@ namespace Rebex.IO.Compression
             // EnterSetterOperation fails with the given message if another operation is already
             // pending. ExitOperation in finally releases the operation even when validation
             // throws.
-            _fileHeader.Archive.Core.EnterSetterOperation(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "LastWriteTime"));
+            _fileHeader.Archive.Context.EnsureNotBusyWithMessage(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "LastWriteTime"));
             try
             {
                EnsureSettable("LastWriteTime");
@@ -316,7 +316,7 @@ namespace Rebex.IO.Compression
             }
             finally
             {
-               _fileHeader.Archive.Core.ExitOperation();
+               _fileHeader.Archive.Context.EndOperation();
             }
          }
       }
@@ -331,7 +331,7 @@ namespace Rebex.IO.Compression
          }
          set
          {
-            _fileHeader.Archive.Core.EnterSetterOperation(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "LastAccessTime"));
+            _fileHeader.Archive.Context.EnsureNotBusyWithMessage(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "LastAccessTime"));
             try
             {
                EnsureSettable("LastAccessTime");
@@ -342,7 +342,7 @@ namespace Rebex.IO.Compression
             }
             finally
             {
-               _fileHeader.Archive.Core.ExitOperation();
+               _fileHeader.Archive.Context.EndOperation();
             }
          }
       }
@@ -357,7 +357,7 @@ namespace Rebex.IO.Compression
          }
          set
          {
-            _fileHeader.Archive.Core.EnterSetterOperation(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "CreationTime"));
+            _fileHeader.Archive.Context.EnsureNotBusyWithMessage(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "CreationTime"));
             try
             {
                EnsureSettable("CreationTime");
@@ -368,7 +368,7 @@ namespace Rebex.IO.Compression
             }
             finally
             {
-               _fileHeader.Archive.Core.ExitOperation();
+               _fileHeader.Archive.Context.EndOperation();
             }
          }
       }
@@ -381,7 +381,7 @@ namespace Rebex.IO.Compression
          }
          set
          {
-            _fileHeader.Archive.Core.EnterSetterOperation(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "Comment"));
+            _fileHeader.Archive.Context.EnsureNotBusyWithMessage(StringFormatter.Format("Cannot set the {0} property because another operation is pending.", "Comment"));
             try
             {
                EnsureSettable("Comment");
@@ -392,7 +392,7 @@ namespace Rebex.IO.Compression
             }
             finally
             {
-               _fileHeader.Archive.Core.ExitOperation();
+               _fileHeader.Archive.Context.EndOperation();
             }
          }
       }
@@ -411,7 +411,7 @@ namespace Rebex.IO.Compression
             throw new InvalidOperationException("Output stream is not opened for writing.");
          }
 
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
@@ -435,14 +435,14 @@ namespace Rebex.IO.Compression
 
          ThrowIfNotExtractable(null);
 
-         _fileHeader.Archive.Core.EnterOperation();
+         _fileHeader.Archive.Context.EnsureNotBusy();
          try
          {
-            return _fileHeader.Archive.Core.ExtractItemToStream(this, outputStream);
+            return _fileHeader.Archive.Context.ExtractToStream(this, outputStream);
          }
          finally
          {
-            _fileHeader.Archive.Core.ExitOperation();
+            _fileHeader.Archive.Context.EndOperation();
          }
       }
 
@@ -450,7 +450,7 @@ namespace Rebex.IO.Compression
       {
          byte[] b = null;
 
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
@@ -483,10 +483,10 @@ namespace Rebex.IO.Compression
          // int. Math.Max keeps a negative size from reaching the MemoryStream constructor.
          using (MemoryStream m = new MemoryStream((System.Int32)(System.Math.Max(0, _fileHeader.UncompressedSize))))
          {
-            _fileHeader.Archive.Core.EnterOperation();
+            _fileHeader.Archive.Context.EnsureNotBusy();
             try
             {
-               _fileHeader.Archive.Core.ExtractItemToStream(this, m);
+               _fileHeader.Archive.Context.ExtractToStream(this, m);
 
                // When the buffer is exactly filled, which happens when the extracted data matches
                // the preallocated UncompressedSize, it is returned without copying. Otherwise
@@ -502,7 +502,7 @@ namespace Rebex.IO.Compression
             }
             finally
             {
-               _fileHeader.Archive.Core.ExitOperation();
+               _fileHeader.Archive.Context.EndOperation();
             }
          }
          return b;
@@ -527,7 +527,7 @@ namespace Rebex.IO.Compression
 
          ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
@@ -550,14 +550,14 @@ namespace Rebex.IO.Compression
 
          ThrowIfNotExtractable(targetFilePath);
 
-         _fileHeader.Archive.Core.EnterOperation();
+         _fileHeader.Archive.Context.EnsureNotBusy();
          try
          {
-            return _fileHeader.Archive.Core.ExtractItemToFile(this, ref targetFilePath, defaultActionOnExistingFiles);
+            return _fileHeader.Archive.Context.ExtractFile(this, ref targetFilePath, defaultActionOnExistingFiles);
          }
          finally
          {
-            _fileHeader.Archive.Core.ExitOperation();
+            _fileHeader.Archive.Context.EndOperation();
          }
       }
 
@@ -578,7 +578,7 @@ namespace Rebex.IO.Compression
          ArgumentGuard.NotNull(mode, "mode");
          ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
@@ -592,14 +592,14 @@ namespace Rebex.IO.Compression
 
          ThrowIfNotExtractable(targetDirectoryPath);
 
-         _fileHeader.Archive.Core.EnterOperation();
+         _fileHeader.Archive.Context.EnsureNotBusy();
          try
          {
-            return _fileHeader.Archive.Core.ExtractItemToDirectory(this, targetDirectoryPath, mode, defaultActionOnExistingFiles);
+            return _fileHeader.Archive.Context.ExtractTo(this, targetDirectoryPath, mode, defaultActionOnExistingFiles);
          }
          finally
          {
-            _fileHeader.Archive.Core.ExitOperation();
+            _fileHeader.Archive.Context.EndOperation();
          }
       }
 
@@ -612,11 +612,11 @@ namespace Rebex.IO.Compression
          ArgumentGuard.NotNull(mode, "mode");
          ArgumentValidator2.ValidateSeekMode(action, "action");
 
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new System.ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
-         if (_fileHeader.Archive.Core.IsReadOnly)
+         if (!_fileHeader.Archive.Context.IsWritable)
          {
             throw new System.InvalidOperationException("Cannot delete items because the ZIP archive is not open for writing.");
          }
@@ -625,14 +625,14 @@ namespace Rebex.IO.Compression
             throw new System.InvalidOperationException("Item is already deleted.");
          }
 
-         _fileHeader.Archive.Core.EnterOperation();
+         _fileHeader.Archive.Context.EnsureNotBusy();
          try
          {
-            return _fileHeader.Archive.Core.DeleteItem(this, mode, action);
+            return _fileHeader.Archive.Context.DeleteItem(this, mode, action);
          }
          finally
          {
-            _fileHeader.Archive.Core.ExitOperation();
+            _fileHeader.Archive.Context.EndOperation();
          }
       }
 
@@ -654,17 +654,17 @@ namespace Rebex.IO.Compression
          }
 
          //cannot contain invalid chars
-         int iPos = newName.IndexOfAny(_fileHeader.Archive.Core.Settings.InvalidNameChars);
+         int iPos = newName.IndexOfAny(_fileHeader.Archive.Context.Options.InvalidChars);
          if ((iPos >= 0))
          {
             throw new System.ArgumentException("Name contains invalid character.", "newName");
          }
 
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new System.ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
-         if (_fileHeader.Archive.Core.IsReadOnly)
+         if (!_fileHeader.Archive.Context.IsWritable)
          {
             throw new System.InvalidOperationException("Cannot move or rename items because the ZIP archive is not open for writing.");
          }
@@ -677,7 +677,7 @@ namespace Rebex.IO.Compression
             throw new System.InvalidOperationException("Cannot rename root directory.");
          }
 
-         _fileHeader.Archive.Core.EnterOperation();
+         _fileHeader.Archive.Context.EnsureNotBusy();
          try
          {
             // The rename goes through MoveItem, and the new path is built by combining SafeName
@@ -686,13 +686,13 @@ namespace Rebex.IO.Compression
          }
          finally
          {
-            _fileHeader.Archive.Core.ExitOperation();
+            _fileHeader.Archive.Context.EndOperation();
          }
       }
 
       public override System.IO.Stream Open(string password)
       {
-         if (_fileHeader.Archive.Core.IsDisposed)
+         if (_fileHeader.Archive.Context.IsDisposed)
          {
             throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
          }
@@ -715,7 +715,7 @@ namespace Rebex.IO.Compression
          // released only when opening fails; on success the lock is left held, and releasing it is
          // left to the returned stream or its owner.
          bool disposeLockOnError = true;
-         _fileHeader.Archive.Core.EnterStreamOperation(true);
+         _fileHeader.Archive.Context.EnsureNotBusyOrFail(true);
          try
          {
             Stream s;
@@ -726,10 +726,10 @@ namespace Rebex.IO.Compression
                // An explicit password wins, then the archive-wide password, and only when both are
                // null is the user prompted. An empty string counts as a supplied password and is
                // not replaced.
-               if (ReferenceEquals(password, null)) password = _fileHeader.Archive.Core.Password;
-               if (ReferenceEquals(password, null)) password = _fileHeader.Archive.Core.RequestPassword(null, Path, null, true);
+               if (ReferenceEquals(password, null)) password = _fileHeader.Archive.Context.Password;
+               if (ReferenceEquals(password, null)) password = _fileHeader.Archive.Context.ResolvePassword(null, Path, null, true);
 
-               int retryCount = _fileHeader.Archive.Core.Settings.PasswordRetryCount;
+               int retryCount = _fileHeader.Archive.Context.Settings.PasswordRetryCount;
                // Loops until a stream opens. Each failure whose problem type is incorrect
                // password, corrupted archive or CRC failure uses one retry and asks for a new
                // password; any other error, or a failure once PasswordRetryCount reaches zero, is
@@ -738,7 +738,7 @@ namespace Rebex.IO.Compression
                {
                   try
                   {
-                     s = _fileHeader.Archive.Core.OpenItemStream(this, null, password, true, false, out var l);
+                     s = _fileHeader.Archive.Context.OpenItemStream(this, null, password, true, false, out var l);
                   }
                   catch (ZipException ex)
                   {
@@ -747,7 +747,7 @@ namespace Rebex.IO.Compression
                         if ((ex.ProblemType == ArchiveProblemType.IncorrectPasswordOrCorruptedData || ex.ProblemType == ArchiveProblemType.CorruptedArchive || ex.ProblemType == ArchiveProblemType.CrcCheckFailed))
                         {
                            retryCount--;
-                           password = _fileHeader.Archive.Core.RequestPassword(ex, Path, null, true);
+                           password = _fileHeader.Archive.Context.ResolvePassword(ex, Path, null, true);
 
                            continue;
                         }
@@ -759,7 +759,7 @@ namespace Rebex.IO.Compression
             }
             else
             {
-               s = _fileHeader.Archive.Core.OpenItemStream(this, null, password, true, false, out var l);
+               s = _fileHeader.Archive.Context.OpenItemStream(this, null, password, true, false, out var l);
             }
 
             disposeLockOnError = false;
@@ -769,7 +769,7 @@ namespace Rebex.IO.Compression
          {
             if ((disposeLockOnError))
             {
-               _fileHeader.Archive.Core.ExitOperation();
+               _fileHeader.Archive.Context.EndOperation();
             }
          }
       }
