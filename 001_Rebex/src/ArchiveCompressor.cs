@@ -75,9 +75,9 @@ internal class ArchiveCompressor
                     if (writer == null)
                         writer = new ArchiveWriter(ArgumentFormatter.noi(archivePath, HandleException), ArchiveEncoding.xpn, CompressionLevel, subPath, lastModificationTimestamp, comment);
                     else
-                        writer.cbu(subPath, lastModificationTimestamp, comment);
+                        writer.OpenEntry(subPath, lastModificationTimestamp, comment);
 
-                    using (var fs = ArgumentFormatter.nok(item.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException))
+                    using (var fs = ArgumentFormatter.nok(item.Path, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException))
                     {
                         fs.CopyTo(writer);
                     }
@@ -110,9 +110,9 @@ internal class ArchiveCompressor
 
         using (ArchiveReader reader = new ArchiveReader(ArgumentFormatter.nok(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException), ArchiveEncoding.xpm))
         {
-            while (reader.ett())
+            while (reader.ReadHeader())
             {
-                string name = reader.ddm;
+                string name = reader.FileName;
                 if (string.IsNullOrEmpty(name))
                     name = Path.GetFileNameWithoutExtension(archivePath);
                 if (string.IsNullOrEmpty(name))

@@ -24,7 +24,7 @@ internal class CompressionPipe
 		}
 
 		public CrcSink()
-			: base(Stream.Null)
+			: base(Stream.Null, true)
 		{
 			Hash = new Crc32();
 		}

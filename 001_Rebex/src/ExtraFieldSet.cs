@@ -900,15 +900,15 @@ internal class ExtraFieldSet
 			// format
 			ZipBinaryIO.ReadUInt16(buffer, ref index);
 
-			switch ((StrongAlgorithmId)ZipBinaryIO.ReadUInt16(buffer, ref index))
+			switch ((AesKeyStrength)ZipBinaryIO.ReadUInt16(buffer, ref index))
 			{
-				case StrongAlgorithmId.Aes128:
+				case AesKeyStrength.Code26126:
 					Algorithm = EncryptionAlgorithm.Aes128;
 					break;
-				case StrongAlgorithmId.Aes192:
+				case AesKeyStrength.Code26127:
 					Algorithm = EncryptionAlgorithm.Aes192;
 					break;
-				case StrongAlgorithmId.Aes256:
+				case AesKeyStrength.Code26128:
 					Algorithm = EncryptionAlgorithm.Aes256;
 					break;
 				default:

@@ -71,7 +71,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			return;
 		}
 		this.archiveContext.Release();
-		this.ahde = null;
+		this.archiveStream = null;
 		this.archiveContext = null;
 	}
 

@@ -150,7 +150,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			{
 				// Switching into Streaming is refused while uncommitted item changes exist; moving
 				// between other modes, or leaving Streaming, is not blocked by this check.
-				if ((this.readState != ArchiveState.Streaming) && (value == ArchiveState.Streaming) && this.archiveContext.Items.HasChanges && !this.archiveContext.Items.IsCommitted)
+				if ((this.readState != ArchiveState.Streaming) && (value == ArchiveState.Streaming) && this.archiveContext.Items.Modified && !this.archiveContext.Items.Saved)
 					throw new InvalidOperationException("There are some unsaved changes within the ZIP archive. Please call the Save method first.");
 
 				// Both fields take the new mode together so they cannot disagree after the change.

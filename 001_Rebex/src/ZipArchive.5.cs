@@ -287,7 +287,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             try
             {
                 // The length is read before adding. Timestamps come from the source file on disk.
-                AddStreamEntry(stream, GetStreamLength(stream, false), sourceFilePath, archivePath, new ItemTimestamps(sourceFilePath, true), action);
+                CreateFile(stream, GetStreamLength(stream, false), sourceFilePath, archivePath, new ItemTimestamps(sourceFilePath, true), action);
             }
             finally
             {
@@ -360,7 +360,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                 timestamps.LastAccessTime = fileHeader.CreationTime;
                 timestamps.CreationTime = fileHeader.AccessTime;
             }
-            AddStreamEntry(inputStream, length, null, archivePath, timestamps, action);
+            CreateFile(inputStream, length, null, archivePath, timestamps, action);
             return operationResult;
         }
         finally
@@ -481,7 +481,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         // enums having matching numeric values.
         AddFiles(set, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
         ItemList list = CreateEntriesFromPaths(set, ArchiveOperation.Add);
-        return RunAdd(list, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
+        return AddFile(list, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
     }
 
     [Browsable(false)]
@@ -508,7 +508,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         // the same target and options.
         AddFile(sourcePath, archivePath, mode, method, action);
         ItemList list = CreateEntryList(sourcePath, mode, ArchiveOperation.Add, legacy);
-        return RunAdd(list, archivePath, method, action);
+        return AddFile(list, archivePath, method, action);
     }
 
     [Annotation(Enabled = true)]
@@ -516,6 +516,6 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
     {
         AddSet(set, archivePath, method, action);
         ItemList list = WrapSet(set);
-        return RunAdd(list, archivePath, method, action);
+        return AddFile(list, archivePath, method, action);
     }
 }

@@ -342,8 +342,8 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			if (!this.HasHeader)
 			{
 				CompressionInfo compressionInfo = new CompressionInfo(ArchiveCompressionSettings.Default, method, level, encryptionSettings);
-				compressionInfo.ThreadCount = options.ThreadCount;
-				compressionInfo.BufferSize = options.BufferSize;
+				compressionInfo.DataOffset = options.ThreadCount;
+				compressionInfo.DataSize = options.BufferSize;
 				stream = new CompressionStream(stream, ArchiveEncoding.Default, false, compressionInfo);
 			}
 		}

@@ -253,7 +253,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
                 {
                     // The archive is written only if it was newly created or its items changed; an
                     // opened, unchanged archive is just disposed, so its file is not rewritten.
-                    if (archiveContext.State == ItemState.Created || archiveContext.Items.HasChanges)
+                    if (archiveContext.State == ItemState.Created || archiveContext.Items.Modified)
                         archiveContext.ApplyOperation(ArchiveOperation.Close, ZipUpdateKind.Save);
                 }
                 finally
@@ -302,7 +302,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
                     // The archive stream is shut down on every managed dispose, but the remaining
                     // resources are released only when hasPendingChanges is false, so anything
                     // still pending keeps what it needs.
-                    this.archiveStream.Shutdown();
+                    this.archiveStream.Close();
                     if (!hasPendingChanges)
                     {
                         ReleaseResources();
@@ -345,7 +345,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
         // The algorithm is checked before the source file is opened, so an invalid value fails
         // without touching any file.
-        ValidateAlgorithm(algorithm, "algorithm", false);
+        ValidateEncryption(algorithm, "algorithm", false);
 
         // The source is opened read-only; only the target file is created.
         using (ZipArchive archive = new ZipArchive(zipFileToEncrypt, ArchiveOpenMode.Open, AccessMode2.Read))

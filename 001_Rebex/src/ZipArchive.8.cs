@@ -59,11 +59,11 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 			case OperationKind.ImportStream:
 				return archive.AddStreamInternal((Stream)args[0], (string)args[1], (ActionOnExistingFiles)args[2]);
 			case OperationKind.Add9:
-				return archive.AddItemsCore((ItemList)args[0], (string)args[1], (TransferMethod)args[2], (ActionOnExistingFiles)args[3]);
+				return archive.AddFile((ItemList)args[0], (string)args[1], (TransferMethod)args[2], (ActionOnExistingFiles)args[3]);
 			case OperationKind.MoveFile:
 				return archive.MoveFileCore((string)args[0], (string)args[1], (ActionOnExistingFiles)args[2]);
 			case OperationKind.ExportStream:
-				return archive.ExportStreamCore((string)args[0], (Stream)args[1]);
+				return archive.ExtractStreamCore((string)args[0], (Stream)args[1]);
 			case OperationKind.Extract12:
 				return archive.FinishOperation((ItemList)args[0], (string)args[1], (TransferMethod)args[2], (ActionOnExistingFiles)args[3]);
 			case OperationKind.GetItems6:
@@ -442,7 +442,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	{
 		// The destination stream is written by the background operation, so it must stay open
 		// until the task completes.
-		ValidateExport(sourcePath, destinationStream);
+		ValidateExtractParameters(sourcePath, destinationStream);
 		return InvokeAsync<ArchiveOperationResult>(this, OperationKind.ExportStream, userToken, new object[] { sourcePath, destinationStream });
 	}
 
@@ -565,9 +565,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 
 		if (sourcePath == null)
 		{
-			// Only after the check is a null path replaced with ahcp.PrimarySeparator, and that
+			// Only after the check is a null path replaced with options.PrimarySeparator, and that
 			// separator is what the entry list is built from.
-			sourcePath = ahcp.PrimarySeparator;
+			sourcePath = options.PrimarySeparator;
 		}
 		// ConvertFileMode is applied again here to build the list, with obsoleteApiUsed set to
 		// true.
@@ -591,9 +591,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 
 		if (sourcePath == null)
 		{
-			// Only after the check is a null path replaced with ahcp.PrimarySeparator, and that
+			// Only after the check is a null path replaced with options.PrimarySeparator, and that
 			// separator is what the entry list is built from.
-			sourcePath = ahcp.PrimarySeparator;
+			sourcePath = options.PrimarySeparator;
 		}
 		return InvokeAsync<ZipItemCollection>(this, OperationKind.GetItems6, userToken, new object[] { CreateEntryList(sourcePath, mode, ArchiveOperation.GetItems, false), itemTypes });
 	}

@@ -265,7 +265,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	} catch (System.Exception ex2) {
 	// On any failure, the stream wrapper is closed before rethrowing, so a half-built instance
 	// does not keep the file handle open.
-	archiveStream.CloseStream();
+	archiveStream.Close();
 	if (done) LogException(ex2);
 	throw;
 	}}

@@ -334,7 +334,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			throw new ZipException("Cannot perform operation. Cannot extract item.", ArchiveProblemType.InternalError);
 
 		item.FileHeader.SeekToData();
-		dataStart = ahde.Position;
+		dataStart = archiveStream.Position;
 
 		bool verifyCrc;
 		Stream stream;
@@ -344,7 +344,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		}
 		else
 		{
-			stream = new OffsetStream(ahde, item.CompressedLength, true);
+			stream = new OffsetStream(archiveStream, item.CompressedLength, true);
 			verifyCrc = true;
 		}
 
@@ -367,7 +367,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			bool verifyCrc;
 			return CreateDecryptionStream(item, targetPath, password, out verifyCrc);
 		}
-		return new OffsetStream(ahde, item.CompressedLength, true);
+		return new OffsetStream(archiveStream, item.CompressedLength, true);
 	}
 
 	private Stream CreateDecryptionStream(ZipItem item, string targetPath, string password, out bool verifyCrc)
@@ -380,10 +380,10 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 			if (algorithm == EncryptionAlgorithm.Aes128 || algorithm == EncryptionAlgorithm.Aes192 || algorithm == EncryptionAlgorithm.Aes256)
 			{
-				if (item.FileHeader.Extras.AesField == null)
+				if (item.FileHeader.Extras.Aes == null)
 					throw new ZipException("Cannot perform operation. No encryption extra field.", ArchiveProblemType.InternalError);
-				verifyCrc = item.FileHeader.Extras.AesField.VendorVersion == 1;
-				return new AesDecryptionStream(ahde, ArchiveEncoding.Read, item.EncryptionAlgorithm, key, item.CompressedLength, true);
+				verifyCrc = item.FileHeader.Extras.Aes.Version == 1;
+				return new AesDecryptionStream(archiveStream, ArchiveEncoding.Read, item.EncryptionAlgorithm, key, item.CompressedLength, true);
 			}
 
 			if (algorithm != EncryptionAlgorithm.Zip20)
@@ -392,7 +392,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			uint checkValue = (item.FileHeader.Flags & GeneralPurposeFlags.DataDescriptor) != 0
 				? item.FileHeader.DosTime << 16
 				: item.FileHeader.Crc32;
-			return new ZipCryptoStream(ahde, ArchiveEncoding.Read, key, item.CompressedLength, checkValue, true);
+			return new ZipCryptoStream(archiveStream, ArchiveEncoding.Read, key, item.CompressedLength, checkValue, true);
 		}
 		catch (CryptographicException ex)
 		{
@@ -403,7 +403,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	private Stream OpenRawStream(ZipEntry entry)
 	{
 		entry.SeekToData();
-		return new OffsetStream(ahde, entry.CompressedSize, true);
+		return new OffsetStream(archiveStream, entry.CompressedSize, true);
 	}
 
 	internal static ZipException CreatePasswordError(string message, Exception error, ZipItem item, string targetPath)
@@ -428,7 +428,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 					{
 						CopyStream(extractionStream, targetStream, arguments);
 					}
-					if (ahde.Position - dataStart != item.CompressedLength)
+					if (archiveStream.Position - dataStart != item.CompressedLength)
 						throw CreatePasswordError("Compressed data doesn't end properly or stored compressed length is invalid.", null, item, targetPath);
 					if (bytesProcessed != item.Length)
 						throw CreatePasswordError("Compressed data doesn't end properly or stored uncompressed length is invalid.", null, item, targetPath);

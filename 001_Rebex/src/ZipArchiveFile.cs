@@ -317,7 +317,7 @@ internal class ZipArchiveFile
         if (empty)
         {
             _comment = string.Empty;
-            if (_archive.Context.SaveImmediately && !_archive.Context.IsReadOnly)
+            if (_archive.Context.SaveImmediately && _archive.Context.IsWritable)
             {
                 // A new empty archive begins at the start of the stream, where EndRecordPosition
                 // is 0, so the position check in WriteCentralDirectory passes.

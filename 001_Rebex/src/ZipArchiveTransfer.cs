@@ -39,7 +39,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 				throw new ZipException("A ZipItem expected.", ArchiveProblemType.InternalError);
 		
 			if(ArgumentValidator2.HasItemType(sitemType, svi.ItemType))
-				sitems.AddInternal(svi);
+				sitems.AddItem(svi);
 		}
 
 		return sitems;

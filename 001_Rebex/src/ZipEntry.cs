@@ -217,7 +217,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		{
 			if (!IsEncrypted)
 				throw new ZipException("Cannot perform operation. File is not encrypted.", ArchiveProblemType.InternalError);
-			return m_extras.Aes.VendorVersion;
+			return m_extras.Aes.Version;
 		}
 	}
 
@@ -250,7 +250,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		get
 		{
 			if (IsEncrypted && m_extras.Aes != null)
-				return m_extras.Aes.ActualMethod;
+				return m_extras.Aes.Method;
 			return m_compressionMethod;
 		}
 	}

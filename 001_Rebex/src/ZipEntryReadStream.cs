@@ -66,7 +66,7 @@ internal class ZipEntryReadStream : NonClosingStream
 			}
 			return read;
 		}
-		catch (InvalidCompressedDataException innerException)
+		catch (InvalidDataException innerException)
 		{
 			throw ZipArchive.CreatePasswordError("Compressed data is corrupted.", innerException, item, archivePath);
 		}

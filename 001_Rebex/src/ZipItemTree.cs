@@ -262,7 +262,7 @@ internal class ZipItemTree
     public ZipItemCollection ListDirectory(string wfv)
     {
         // Separators are normalized first; an empty result means the root.
-        string abspath = PathNormalizer.NormalizeSeparators(this.session.Host.rqh, wfv, false);
+        string abspath = PathNormalizer.NormalizeSeparators(this.session.Host.Options, wfv, false);
         if (abspath.Length == 0)
         {
             return this.root.ChildItems;
@@ -289,7 +289,7 @@ internal class ZipItemTree
 
     public ZipItem GetItem(string wfw)
     {
-        string value = PathNormalizer.NormalizeSeparators(this.session.Host.rqh, wfw, false);
+        string value = PathNormalizer.NormalizeSeparators(this.session.Host.Options, wfw, false);
         if (value.Length == 0)
         {
             return this.root.Item;
@@ -408,13 +408,13 @@ internal class ZipItemTree
                 }
                 if (this.children == null)
                 {
-                    this.itemCollection = ZipItemCollection.Create(this.item.FileHeader.Archive.bad.rqh.vjn);
+                    this.itemCollection = ZipItemCollection.Create(this.item.FileHeader.Archive.Context.Options.vjn);
                     return this.itemCollection;
                 }
-                this.itemCollection = ZipItemCollection.Create(this.children.Count, this.item.FileHeader.Archive.bad.rqh.vjn);
+                this.itemCollection = ZipItemCollection.Create(this.children.Count, this.item.FileHeader.Archive.Context.Options.vjn);
                 for (int i = 0; i < this.children.Count; i++)
                 {
-                    this.itemCollection.dtz(this.children[i].Item);
+                    this.itemCollection.AddItem(this.children[i].Item);
                 }
                 return this.itemCollection;
             }
@@ -424,7 +424,7 @@ internal class ZipItemTree
         {
             if (this.itemCollection != null)
             {
-                this.itemCollection.dtz(child.Item);
+                this.itemCollection.AddItem(child.Item);
             }
             if (this.children == null)
             {
@@ -437,7 +437,7 @@ internal class ZipItemTree
         {
             if (this.itemCollection != null)
             {
-                this.itemCollection.dub(child.Item);
+                this.itemCollection.RemoveItem(child.Item);
             }
             this.children.Remove(child);
         }
@@ -466,7 +466,7 @@ internal class ZipItemTree
             }
             if (this.itemCollection != null)
             {
-                this.itemCollection.duc();
+                this.itemCollection.ClearItems();
             }
         }
     }

@@ -84,7 +84,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         this.tree.Reset();
         this.Context.Info.CentralDirectoryOffset = 0L;
         this.Modified = true;
-        this.items.ClearInternal();
+        this.items.ClearItems();
         this.Context.Info.CentralDirectorySize = 0L;
         this.entries.Clear();
         this.firstDirtyIndex = 0;
@@ -157,7 +157,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         ZipItem zipItem = this.tree.AddItem(entry);
         if (zipItem != null)
         {
-            this.items.AddInternal(zipItem);
+            this.items.AddItem(zipItem);
             if (zipItem.FileHeader.IsVirtual)
             {
                 this.AddEntry(zipItem.FileHeader);
@@ -304,7 +304,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
                 this.MarkDirtyFrom(0);
             }
         }
-        this.items.RemoveInternal(entry.Handler.Item);
+        this.items.RemoveItem(entry.Handler.Item);
         entry.Delete();
         return result;
     }
@@ -410,7 +410,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
             if (valid)
             {
                 args.StartItem(entry.DataWriter.TotalEntryLength);
-                this.Host.EntryStream.CopyRange<ZipShrinkProgressEventArgs>(this, args, entry.DataWriter.HeaderEndOffset, entry.DataWriter.DataStartOffset, entry.DataWriter.CompressedSizeWithDescriptor);
+                this.Host.EntryStream.CopyData<ZipShrinkProgressEventArgs>(this, args, entry.DataWriter.HeaderEndOffset, entry.DataWriter.DataStartOffset, entry.DataWriter.CompressedSizeWithDescriptor);
                 entry.DataWriter.RelocateHeader(entry.DataWriter.StartOffset, entry.DataWriter.DataStartOffset);
                 args.CompleteItem(entry.DataWriter.TotalEntryLength);
                 if (this.Host.HasShrinkProgressHandler)

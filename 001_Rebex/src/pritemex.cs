@@ -37,9 +37,9 @@ Items.ResolveItem(entry);
 count++;
 Context.LogFormat(LogLevel.Debug," - item read: [{0}] {1}",new object[]{entry.ItemType,entry.Path});
 Context.LogFormat(LogLevel.Verbose," * {0}",new object[]{new LazyString(entry.ToDebugString)});
-if(entry.Extras!=null && entry.Extras.Length>0)
+if(entry.Extras!=null && entry.Extras.TotalLength>0)
 {
-Context.LogBytes(LogLevel.Verbose," * extra fields:",entry.Extras.GetBuffer(),0,entry.Extras.Length);
+Context.LogBytes(LogLevel.Verbose," * extra fields:",entry.Extras.ToBytes(),0,entry.Extras.TotalLength);
 }
 else
 {
