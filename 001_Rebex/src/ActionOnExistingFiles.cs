@@ -9,4 +9,10 @@ public enum ActionOnExistingFiles : int
 	vki = 6,
 	vkj = 7,
 	ThrowException = vkc,
+	SkipAll = vkd,
+	OverwriteAll = vke,
+	OverwriteOlder = vkf,
+	OverwriteDifferentSize = vkg,
+	Rename = vki,
+	OverwriteDifferentChecksum = vkj,
 }

@@ -16,7 +16,7 @@ internal class ArchiveCompressor
     /// </summary>
     public ArchiveCompressor()
     {
-        ArgumentValidator.wva();
+        ArgumentValidator.Enter();
         compressionLevel = 6;
     }
     

@@ -6,4 +6,7 @@ public enum ArchiveMode : int
 	frm = 3,
 	Recursive = frj,
 	NonRecursive = frk,
+	Shallow = frk,
+	MatchFilesShallow = frk,
+	ContentsOnly = frm,
 }

@@ -179,8 +179,8 @@ internal class ArchiveOptions
 			normalizeSeparators = value;
 			if (value)
 			{
-				InvalidChars = PathNormalizer.InvalidFileNameChars;
-				TrimChars = PathNormalizer.InvalidPathChars;
+				InvalidChars = PathNormalizer.InvalidPathChars;
+				TrimChars = PathNormalizer.InvalidFileNameChars;
 			}
 			else
 			{
@@ -251,6 +251,31 @@ internal class ArchiveOptions
 	}
 
 	#endregion
+
+	/// <summary>
+	/// Whether adding a directory tree gives every directory its own item, also one that holds files.
+	/// </summary>
+	internal bool DeleteImmediately
+	{
+		get { return true; }
+	}
+
+	/// <summary>
+	/// How many more times a wrong password is asked for again when an item is opened.
+	/// </summary>
+	internal int PasswordRetryCount
+	{
+		get { return 2; }
+	}
+
+	/// <summary>
+	/// Whether item paths compare case-sensitively: they do not, as in the ZIP tools of DOS and
+	/// Windows.
+	/// </summary>
+	internal bool PathComparison
+	{
+		get { return false; }
+	}
 
 	internal string PrimarySeparator
 	{

@@ -20,4 +20,20 @@ internal static class ArgumentGuard
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
 	}
+
+	public static void qcz(ArchiveMode value, string paramName)
+	{
+		if (!Enum.IsDefined(typeof(ArchiveMode), value))
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
+
+	public static void qda(TransferMethod value, string paramName)
+	{
+		if (!Enum.IsDefined(typeof(TransferMethod), value))
+		{
+			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		}
+	}
 }

@@ -7,7 +7,7 @@ using Rebex.IO.Compression;
 /// </summary>
 internal class ExtraFieldSet
 {
-	private IZipRecord record;
+	private IZipEntry record;
 	private byte[] data;
 	private ushort totalLength;
 	private bool isModified;
@@ -55,7 +55,7 @@ internal class ExtraFieldSet
 		get { return totalLength; }
 	}
 
-	private ExtraFieldSet(IZipRecord record, ushort length)
+	private ExtraFieldSet(IZipEntry record, ushort length)
 	{
 		this.record = record;
 		totalLength = length;
@@ -64,12 +64,12 @@ internal class ExtraFieldSet
 		fields = new ExtraField[6];
 	}
 
-	public ExtraFieldSet(IZipRecord record)
+	public ExtraFieldSet(IZipEntry record)
 		: this(record, 0)
 	{
 	}
 
-	public ExtraFieldSet(IZipRecord record, LittleEndianStream stream, ushort length)
+	public ExtraFieldSet(IZipEntry record, LittleEndianStream stream, ushort length)
 		: this(record, length)
 	{
 		if (length == 0)
@@ -180,7 +180,7 @@ internal class ExtraFieldSet
 		stream.Write(data, 0, data.Length);
 	}
 
-	public ExtraFieldSet CloneExtraFields(IZipRecord record, bool addPadding)
+	public ExtraFieldSet CloneExtraFields(IZipEntry record, bool addPadding)
 	{
 		ExtraFieldSet result = new ExtraFieldSet(record, 0);
 
@@ -393,7 +393,7 @@ internal class ExtraFieldSet
 		public Zip64ExtraField(ExtraFieldSet container, ref int index, ushort size)
 			: base(container, index - 4, (ushort)(size + 4), false)
 		{
-			IZipRecord record = container.record;
+			IZipEntry record = container.record;
 			if (size == 0)
 				return;
 
@@ -402,7 +402,7 @@ internal class ExtraFieldSet
 			// In the central header the layout depends on which 32-bit header values are
 			// saturated. Full layouts of 28, 24 and 4 bytes are accepted directly before falling
 			// back to the per-field rules.
-			if (record.IsCentralHeader)
+			if (record.IsEntryValid)
 			{
 				if (size == 28)
 				{
@@ -430,7 +430,7 @@ internal class ExtraFieldSet
 				// Each 64-bit value is present only when its 32-bit counterpart holds the
 				// saturated value, and the values are read in this fixed order. The leftover size
 				// must reach zero at the end.
-				if (record.UncompressedSize == uint.MaxValue)
+				if (record.UncompressedSizeLow == uint.MaxValue)
 				{
 					if (size < 8)
 						throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Corrupted extra field in ZIP item header.", ArchiveProblemType.CorruptedArchive));
@@ -438,7 +438,7 @@ internal class ExtraFieldSet
 					size -= 8;
 				}
 
-				if (record.CompressedSize == uint.MaxValue)
+				if (record.CompressedSizeLow == uint.MaxValue)
 				{
 					if (size < 8)
 						throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Corrupted extra field in ZIP item header.", ArchiveProblemType.CorruptedArchive));
@@ -446,7 +446,7 @@ internal class ExtraFieldSet
 					size -= 8;
 				}
 
-				if (record.LocalHeaderOffset == uint.MaxValue)
+				if (record.HeaderOffsetLow == uint.MaxValue)
 				{
 					if (size < 8)
 						throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Corrupted extra field in ZIP item header.", ArchiveProblemType.CorruptedArchive));
@@ -454,7 +454,7 @@ internal class ExtraFieldSet
 					size -= 8;
 				}
 
-				if (record.DiskNumberStart == 65535)
+				if (record.DiskNumberValue == 65535)
 				{
 					if (size < 4)
 						throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Corrupted extra field in ZIP item header.", ArchiveProblemType.CorruptedArchive));
@@ -478,24 +478,24 @@ internal class ExtraFieldSet
 				{
 					long value = ZipBinaryIO.ReadInt64(buffer, ref index);
 
-					if (record.UncompressedSize == uint.MaxValue && record.CompressedSize != uint.MaxValue)
+					if (record.UncompressedSizeLow == uint.MaxValue && record.CompressedSizeLow != uint.MaxValue)
 					{
 						uncompressedSize = value;
 						return;
 					}
 
-					if (record.UncompressedSize != uint.MaxValue && record.CompressedSize == uint.MaxValue)
+					if (record.UncompressedSizeLow != uint.MaxValue && record.CompressedSizeLow == uint.MaxValue)
 					{
 						compressedSize = value;
 						return;
 					}
 
-					if (record.UncompressedSize == uint.MaxValue && record.CompressedSize == uint.MaxValue)
+					if (record.UncompressedSizeLow == uint.MaxValue && record.CompressedSizeLow == uint.MaxValue)
 						throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Corrupted extra field in ZIP item header.", ArchiveProblemType.CorruptedArchive));
 
 					// When neither is saturated, the value is accepted only if it repeats one of
 					// the 32-bit sizes. In that case nothing is stored.
-					if ((long)record.UncompressedSize == value || (long)record.CompressedSize == value)
+					if ((long)record.UncompressedSizeLow == value || (long)record.CompressedSizeLow == value)
 						return;
 
 					throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Corrupted extra field in ZIP item header.", ArchiveProblemType.CorruptedArchive));
@@ -565,7 +565,7 @@ internal class ExtraFieldSet
 				if (emptySpaceLength == value)
 					return;
 
-				if (!container.record.IsCentralHeader)
+				if (!container.record.IsEntryValid)
 					throw new ZipException("Cannot perform operation. Setting EmptySpaceLength is not valid for local headers.", ArchiveProblemType.InternalError);
 
 				isDirty = container.isModified = true;
@@ -696,7 +696,7 @@ internal class ExtraFieldSet
 			{
 				// A local header cannot grow, so only times whose slots already exist may be set
 				// there.
-				if (!container.record.IsCentralHeader && !HasModifiedTime)
+				if (!container.record.IsEntryValid && !HasModifiedTime)
 					throw new ZipException("Cannot perform operation. Last modification date is not present.", ArchiveProblemType.InternalError);
 
 				isDirty = container.isModified = true;
@@ -704,7 +704,7 @@ internal class ExtraFieldSet
 				// as null.
 				lastModifiedTime = value == DateTime.MinValue ? null : value;
 
-				if (container.record.IsCentralHeader)
+				if (container.record.IsEntryValid)
 					EnsureTimeTag();
 			}
 		}
@@ -714,13 +714,13 @@ internal class ExtraFieldSet
 			get { return lastAccessTime; }
 			set
 			{
-				if (!container.record.IsCentralHeader && !HasAccessTime)
+				if (!container.record.IsEntryValid && !HasAccessTime)
 					throw new ZipException("Cannot perform operation. Last access date is not present.", ArchiveProblemType.InternalError);
 
 				isDirty = container.isModified = true;
 				lastAccessTime = value == DateTime.MinValue ? null : value;
 
-				if (container.record.IsCentralHeader)
+				if (container.record.IsEntryValid)
 					EnsureTimeTag();
 			}
 		}
@@ -730,13 +730,13 @@ internal class ExtraFieldSet
 			get { return creationTime; }
 			set
 			{
-				if (!container.record.IsCentralHeader && !HasCreateTime)
+				if (!container.record.IsEntryValid && !HasCreateTime)
 					throw new ZipException("Cannot perform operation. Creation date is not present.", ArchiveProblemType.InternalError);
 
 				isDirty = container.isModified = true;
 				creationTime = value == DateTime.MinValue ? null : value;
 
-				if (container.record.IsCentralHeader)
+				if (container.record.IsEntryValid)
 					EnsureTimeTag();
 			}
 		}
@@ -863,7 +863,7 @@ internal class ExtraFieldSet
 	public class StrongEncryptionExtraField : ExtraField
 	{
 		private EncryptionAlgorithm algorithm;
-		private EncryptionInfo flags;
+		private ArchiveEntryKind flags;
 		private int bitLength;
 
 		public EncryptionAlgorithm Algorithm
@@ -872,7 +872,7 @@ internal class ExtraFieldSet
 			private set { algorithm = value; }
 		}
 
-		public EncryptionInfo Flags
+		public ArchiveEntryKind Flags
 		{
 			get { return flags; }
 			private set { flags = value; }
@@ -917,7 +917,7 @@ internal class ExtraFieldSet
 			}
 
 			BitLength = ZipBinaryIO.ReadUInt16(buffer, ref index);
-			Flags = (EncryptionInfo)ZipBinaryIO.ReadUInt16(buffer, ref index);
+			Flags = (ArchiveEntryKind)ZipBinaryIO.ReadUInt16(buffer, ref index);
 
 			// skip rest of data
 			index = index + (size - 8);

@@ -75,7 +75,7 @@ internal class PathSpec
 
     public bool MatchesWildcard(char[] separators)
     {
-        int index = StringFormatter.usq(this.pattern, separators);
+        int index = this.pattern.LastIndexOfAny(separators);
         if (index <= 0)
             return false;
 

@@ -105,7 +105,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	{
 		if (this.HasPasswordListeners)
 		{
-			ZipPasswordRequiredEventArgs zipPasswordRequiredEventArgs = new ZipPasswordRequiredEventArgs(error == null ? ArchivePasswordReason.Unavailable : ArchivePasswordReason.IncorrectPassword, archivePath, itemPath, flag);
+			ZipPasswordRequiredEventArgs zipPasswordRequiredEventArgs = new ZipPasswordRequiredEventArgs(error == null ? ArchivePasswordReason.PasswordRequired : ArchivePasswordReason.IncorrectPasswordOrCorruptedData, archivePath, itemPath, flag);
 			this.RunOnContext<ZipPasswordRequiredEventArgs>(new Action<ZipPasswordRequiredEventArgs>(this.OnPasswordRequired), zipPasswordRequiredEventArgs);
 			switch (zipPasswordRequiredEventArgs.Action)
 			{
@@ -174,7 +174,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		ArgumentFormatter.nop(text, t, metadataUse);
 		if (this.Options.LeaveOpen)
 		{
-			new FileInfo(path).Attributes = item.FileHeader.sbq;
+			new FileInfo(path).Attributes = item.FileHeader.Attributes;
 		}
 	}
 
@@ -185,10 +185,10 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	internal static bool IsExtendedEncryption(EncryptionAlgorithm algorithm)
 	{
-		return algorithm == EncryptionAlgorithm.Aes128 || algorithm == EncryptionAlgorithm.Aes192 || algorithm == EncryptionAlgorithm.Aes256 || algorithm == EncryptionAlgorithm.Xor;
+		return algorithm == EncryptionAlgorithm.Aes128 || algorithm == EncryptionAlgorithm.Aes192 || algorithm == EncryptionAlgorithm.Aes256 || algorithm == EncryptionAlgorithm.Zip20;
 	}
 
-	internal static bool IsTraditionalEncryption(EncryptionInfo info)
+	internal static bool IsTraditionalEncryption(ArchiveEntryKind info)
 	{
 		return false;
 	}
@@ -395,7 +395,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			throw new ObjectDisposedException("ZipArchive", "ZipArchive object was already disposed.");
 		}
 		ArgumentValidator2.ValidateSeekMode(action, "action");
-		if (this.canWrite)
+		if (!this.canWrite)
 		{
 			throw new InvalidOperationException("Cannot delete items because the ZIP archive is not open for writing.");
 		}
@@ -456,7 +456,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		}
 		ArgumentGuard.qda(transferMethod, "transferMethod");
 		ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
-		if (this.canWrite)
+		if (!this.canWrite)
 		{
 			throw new InvalidOperationException("Cannot add files because the ZIP archive is not open for writing.");
 		}

@@ -39,7 +39,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			{
 				// After a failure, pending item changes are discarded. A full revert happens only
 				// when the archive is in state None and every inner cause is a ZipException.
-				archiveContext.Items.ResetPending();
+				archiveContext.Items.MarkAllDirty();
 				if (this.CurrentState == ArchiveState.None)
 				{
 					while (ex.InnerException != null)
@@ -53,7 +53,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 						throw;
 					}
 
-					archiveContext.Items.Revert(ZipUpdateKind.Complete);
+					archiveContext.Items.CommitArchive(ZipUpdateKind.Complete);
 				}
 				throw;
 			}
@@ -115,7 +115,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 					{
 						// These three rules compare against the local file, so they need a stream
 						// that was opened from a file path.
-						string path = ArgumentFormatter.GetFilePath(sourceStream);
+						string path = ArgumentFormatter.GetStreamPath(sourceStream);
 						if (path == null)
 							throw new ZipException("Invalid ActionOnExistingFiles value - cannot check overwrite condition from a non-file stream.", ArchiveProblemType.InternalError);
 
@@ -220,7 +220,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		catch (ZipException ex)
 		{
 			processException = ex;
-			archiveContext.Items.ResetPending();
+			archiveContext.Items.MarkAllDirty();
 			// A new archive is rolled back only when the innermost cause is itself a ZipException.
 			// A foreign inner exception leaves the pending items reset but not reverted.
 			if (this.IsNewArchive)
@@ -229,7 +229,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 				{
 					if (ex.InnerException == null)
 					{
-						archiveContext.Items.Revert(ZipUpdateKind.Complete);
+						archiveContext.Items.CommitArchive(ZipUpdateKind.Complete);
 						break;
 					}
 					if (!(ex.InnerException is ZipException))
@@ -448,13 +448,13 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 				}
 			}
 
-			GeneralPurposeFlags addItemFlags = 0;
+			EntryFlags addItemFlags = 0;
 			ZipVersion versionNeeded;
 			FileAttributes localFileAttributes;
 			if (this.HasHeader)
 			{
 				// keep the original item flags, except for encryption
-				addItemFlags = fileHeader.Flags & ~GeneralPurposeFlags.Encrypted;
+				addItemFlags = fileHeader.Flags & ~EntryFlags.Encrypted;
 				versionNeeded = fileHeader.VersionNeeded;
 				localFileAttributes = (FileAttributes)(int)fileHeader.ExternalAttributes;
 			}
@@ -527,17 +527,17 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 	/// <summary>
 	/// Determines ZIP compression flags for deflate method compression.
 	/// </summary>
-	private static GeneralPurposeFlags GetDeflateFlags(int compressionLevel)
+	private static EntryFlags GetDeflateFlags(int compressionLevel)
 	{
 		// Levels 0–1 map to both option bits, 2–3 to option 2, 4–7 to none, and 8 or more to
 		// option 1; for example, level 6 gives no flags.
 		if (compressionLevel <= 1)
-			return GeneralPurposeFlags.CompressionOption1 | GeneralPurposeFlags.CompressionOption2;
+			return EntryFlags.CompressionOption1 | EntryFlags.CompressionOption2;
 		if (compressionLevel <= 3)
-			return GeneralPurposeFlags.CompressionOption2;
+			return EntryFlags.CompressionOption2;
 		if (compressionLevel <= 7)
 			return 0;
-		return GeneralPurposeFlags.CompressionOption1;
+		return EntryFlags.CompressionOption1;
 	}
 
 	#endregion // ProcessFileAdd
@@ -584,7 +584,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
 		try
 		{
-			outputFilePath = ArgumentFormatter.NormalizeLocalPath(outputFilePath);
+			outputFilePath = ArgumentFormatter.GetFullPath(outputFilePath);
 
 			// clean tailing content from the path
 			archiveFilePath = this.NormalizeDirectoryPath(archiveFilePath);

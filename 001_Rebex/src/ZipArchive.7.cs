@@ -219,7 +219,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
             case ArchiveAction.Shrink:
             {
-                if (canWrite)
+                if (!canWrite)
                 {
                     throw new InvalidOperationException("Cannot save the ZIP archive because it is not open for writing.");
                 }
@@ -242,7 +242,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
             case ArchiveAction.Auto:
             {
-                if (canWrite)
+                if (!canWrite)
                 {
                     break;
                 }

@@ -61,7 +61,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 			case OperationKind.Add9:
 				return archive.AddFile((ItemList)args[0], (string)args[1], (TransferMethod)args[2], (ActionOnExistingFiles)args[3]);
 			case OperationKind.MoveFile:
-				return archive.MoveFileCore((string)args[0], (string)args[1], (ActionOnExistingFiles)args[2]);
+				return archive.ExtractFileCore((string)args[0], (string)args[1], (ActionOnExistingFiles)args[2]);
 			case OperationKind.ExportStream:
 				return archive.ExtractStreamCore((string)args[0], (Stream)args[1]);
 			case OperationKind.Extract12:
@@ -399,10 +399,10 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	}
 
 	/// <summary>
-	/// Starts asynchronous moving of one item inside the archive.
+	/// Starts asynchronous extraction of one file from the archive into a local file.
 	/// </summary>
 	/// <param name="sourcePath">Path to the item that should be moved.</param>
-	/// <param name="destinationPath">Destination path inside the archive.</param>
+	/// <param name="destinationPath">Path of the local file the item is extracted to.</param>
 	/// <param name="userToken">
 	/// General user context to be passed to the operation-complete event.
 	/// This can be any user-defined object.
@@ -414,10 +414,10 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	}
 
 	/// <summary>
-	/// Starts asynchronous moving of one item inside the archive.
+	/// Starts asynchronous extraction of one file from the archive into a local file.
 	/// </summary>
 	/// <param name="sourcePath">Path to the item that should be moved.</param>
-	/// <param name="destinationPath">Destination path inside the archive.</param>
+	/// <param name="destinationPath">Path of the local file the item is extracted to.</param>
 	/// <param name="actionOnExistingFiles">Action to be performed when source file and destination file are competing.</param>
 	/// <param name="userToken">
 	/// General user context to be passed to the operation-complete event.
@@ -425,7 +425,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, System.Co
 	/// </param>
 	public Task<ArchiveOperationResult> MoveFile(string sourcePath, string destinationPath, ActionOnExistingFiles actionOnExistingFiles, object userToken = null)
 	{
-		ValidateMoveFile(sourcePath, destinationPath, actionOnExistingFiles);
+		ValidateExtractParameters(sourcePath, destinationPath, actionOnExistingFiles);
 		return InvokeAsync<ArchiveOperationResult>(this, OperationKind.MoveFile, userToken, new object[] { sourcePath, destinationPath, actionOnExistingFiles });
 	}
 

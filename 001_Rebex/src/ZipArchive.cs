@@ -78,7 +78,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 		if (openMode == ArchiveOpenMode.Create || openMode == ArchiveOpenMode.CreateNew || openMode == ArchiveOpenMode.Truncate)
 			throw new System.ArgumentException("Unable to create ZIP archive within read-only file (specify ReadWrite access permission instead).");
 	}
-	zipFilePath = ArgumentFormatter.NormalizePath(zipFilePath);
+	zipFilePath = ArgumentFormatter.GetFullPath(zipFilePath);
 	//
 	this.accessMode = accessMode;
 	archiveFilePath = zipFilePath;
@@ -226,7 +226,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	if (zipStream.CanRead == false) throw new System.ArgumentException("Only readable streams are supported.", "zipStream");
 	ArgumentValidator2.ValidateTextMode(closeMode, "closeMode");
 	//
-	archiveFilePath = ArgumentFormatter.GetStreamName(zipStream);
+	archiveFilePath = ArgumentFormatter.GetStreamPath(zipStream);
 	instanceId = System.Threading.Interlocked.Increment(ref instanceCounter);
 	// A zero-length stream is treated as a new, empty archive. A stream of unknown length (-1) is
 	// opened as an existing archive.
@@ -246,17 +246,16 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	// The LeaveOpen flag is passed here, so the caller-owned stream survives Dispose and also
 	// survives the cleanup in the catch block below.
 	archiveStream = new LittleEndianStream(stream, closeMode == CloseMode.LeaveOpen);
-	canWrite = !stream.CanWrite;
+	canWrite = stream.CanWrite;
 	options = ArchiveOptions.Create(creationOptions);
 	//
 	bool done = false;
 	try {
-		Direction direction;
 		// A licensing failure is logged and rethrown as ZipException, so callers see one exception
 		// type for archive setup errors.
-		try { direction = LicenseChecker.Check(ZipInfo.Create()); }
+		try { LicenseChecker.Verify(ZipInfo.Create()); }
 		catch (LicenseException ex) { Log(LogLevel.Error, ex.Message); throw new ZipException(ex.Message); }
-		LogWriterBase.LogStart(LogWriter, ZipInfo.Create(), direction, GetType(), instanceId);
+		LogWriterBase.LogStart(LogWriter, ZipInfo.Create(), GetType(), instanceId);
 		LogFormat(LogLevel.Info, "{0} ZIP archive using {1}.", new object[] { isNew ? "Creating new" : "Opening",
 			archiveFilePath == null ? StringFormatter.Format("stream '{0}'", new object[] { stream.GetType() }) : StringFormatter.Format("file '{0}'", new object[] { archiveFilePath }) });
 		//
@@ -532,12 +531,12 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 		System.Delegate t;
 		if (archive == null) return false;
 		switch (kind) {
-		case (OperationKind.Add): case (OperationKind.AddFiles): case (OperationKind.AddStream): t = archive.addCompletedHandler; break;
-		case (OperationKind.Extract): case (OperationKind.ExtractFiles): case (OperationKind.ExtractStream): t = archive.extractCompletedHandler; break;
-		case (OperationKind.Move): t = archive.moveCompletedHandler; break;
-		case (OperationKind.Delete): case (OperationKind.DeleteItems): t = archive.deleteCompletedHandler; break;
+		case (OperationKind.Add9): case (OperationKind.CopyFile): case (OperationKind.ImportStream): t = archive.addCompletedHandler; break;
+		case (OperationKind.Extract12): case (OperationKind.MoveFile): case (OperationKind.ExportStream): t = archive.extractCompletedHandler; break;
+		case (OperationKind.Rename): t = archive.moveCompletedHandler; break;
+		case (OperationKind.Load): case (OperationKind.Delete23): t = archive.deleteCompletedHandler; break;
 		case (OperationKind.Save): t = archive.saveCompletedHandler; break;
-		case (OperationKind.GetItems): t = archive.getItemsCompletedHandler; break;
+		case (OperationKind.GetItems6): t = archive.getItemsCompletedHandler; break;
 		default: throw new Rebex.IO.Compression.ZipException("Invalid method.", Rebex.IO.Compression.ArchiveProblemType.InternalError);
 		}
 		return (t != null);
@@ -547,7 +546,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 		if (archive != null) return archive.BeginInstanceOperation(synchronous, kind, callback, state, arguments);
 		// Without an archive instance, the operation runs with no context and no completion
 		// events, and it is not limited to one at a time.
-		AsyncOperation o = new AsyncOperation(synchronous, new AsyncOperation.AsyncOperationCallback(ExecuteOperation), null, kind, null, callback, state, arguments);
+		AsyncOperation o = new AsyncOperation(synchronous, new AsyncOperation.AsyncOperationCallback(InvokeOperation), null, kind, null, callback, state, arguments);
 		o.Start();
 		return o;
 	}
@@ -560,7 +559,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 			operationContext = OperationContext.Create(); // signal another concurrent operation
 		}
 		//
-		pendingOperation = new AsyncOperation(synchronous, new AsyncOperation.AsyncOperationCallback(ExecuteOperation), this, kind, null, callback, state, arguments);
+		pendingOperation = new AsyncOperation(synchronous, new AsyncOperation.AsyncOperationCallback(InvokeOperation), this, kind, null, callback, state, arguments);
 		pendingOperation.Start();
 		return pendingOperation;
 	}
@@ -595,30 +594,30 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 			delegateSet = archive.Options.ClosesStream;
 
 			switch (which) {
-			case (OperationKind.Add):
-			case (OperationKind.AddFiles):
-			case (OperationKind.AddStream):
+			case (OperationKind.Add9):
+			case (OperationKind.CopyFile):
+			case (OperationKind.ImportStream):
 				aor = result as Rebex.IO.Compression.ArchiveOperationResult;
 				intAsync.RaiseCompleted(delegateSet, archive.OnAddCompleted, new ZipAddCompletedEventArgs(aor, error, cancelled));
 				break;
-			case (OperationKind.Extract):
-			case (OperationKind.ExtractFiles):
-			case (OperationKind.ExtractStream):
+			case (OperationKind.Extract12):
+			case (OperationKind.MoveFile):
+			case (OperationKind.ExportStream):
 				aor = result as Rebex.IO.Compression.ArchiveOperationResult;
 				intAsync.RaiseCompleted(delegateSet, archive.OnExtractCompleted, new ZipExtractCompletedEventArgs(aor, error, cancelled));
 				break;
-			case (OperationKind.Move):
+			case (OperationKind.Rename):
 				intAsync.RaiseCompleted(delegateSet, archive.OnMoveCompleted, new ZipMoveCompletedEventArgs(error, cancelled));
 				break;
-			case (OperationKind.Delete):
-			case (OperationKind.DeleteItems):
+			case (OperationKind.Load):
+			case (OperationKind.Delete23):
 				aor = result as Rebex.IO.Compression.ArchiveOperationResult;
 				intAsync.RaiseCompleted(delegateSet, archive.OnDeleteCompleted, new ZipDeleteCompletedEventArgs(aor, error, cancelled));
 				break;
 			case (OperationKind.Save):
 				intAsync.RaiseCompleted(delegateSet, archive.OnSaveCompleted, new ZipSaveCompletedEventArgs(error, cancelled));
 				break;
-			case (OperationKind.GetItems):
+			case (OperationKind.GetItems6):
 				zic = result as Rebex.IO.Compression.ZipItemCollection;
 				intAsync.RaiseCompleted(delegateSet, archive.OnGetItemsCompleted, new ZipGetItemsCompletedEventArgs(zic, error, cancelled));
 				break;

@@ -174,7 +174,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	private static ZipException CreatePathError(Exception error, string itemPath, string targetPath)
 	{
-		if (ArgumentFormatter.DirectoryExists(targetPath))
+		if (ArgumentFormatter.nof(targetPath))
 			return new ZipException(StringFormatter.Format("Target path refers to a directory but file path was expected ('{0}').", new object[] { targetPath }), error, ArchiveProblemType.InvalidPath, itemPath, targetPath);
 		if (ArgumentFormatter.FileExists(targetPath))
 			return new ZipException(StringFormatter.Format("Target file already exists ('{0}').", new object[] { targetPath }), error, ArchiveProblemType.FileExists, itemPath, targetPath);
@@ -202,7 +202,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	private void ExtractEntry(ZipItem item, Stream targetStream, string targetPath, string password)
 	{
 		RaiseProgress(ArchiveOperation.Extract, ArchiveOperationStep.FileProcessing, item.Path, targetPath, item.Length, item.LastWriteTime, 0L);
-		ArchiveOperationStep step = ArchiveOperationStep.FileFailed;
+		ArchiveOperationStep step = ArchiveOperationStep.FileProcessingFailed;
 		ZipException error = null;
 		try
 		{
@@ -389,7 +389,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			if (algorithm != EncryptionAlgorithm.Zip20)
 				throw new ZipException("Cannot perform operation. Unsupported encryption algorithm.", ArchiveProblemType.InternalError);
 
-			uint checkValue = (item.FileHeader.Flags & GeneralPurposeFlags.DataDescriptor) != 0
+			uint checkValue = (item.FileHeader.Flags & EntryFlags.DataDescriptor) != 0
 				? item.FileHeader.DosTime << 16
 				: item.FileHeader.Crc32;
 			return new ZipCryptoStream(archiveStream, ArchiveEncoding.Read, key, item.CompressedLength, checkValue, true);

@@ -283,7 +283,7 @@ internal class ZipArchiveFile
             _originalCommentData = null;
             _commentLength = (ushort)length;
 
-            if (_archive.Context.SaveImmediately)
+            if (_archive.Context.IsNewArchive)
             {
                 // Only the comment and its length follow the fixed part of the record, so the rest
                 // of the archive does not need rewriting.
@@ -317,7 +317,7 @@ internal class ZipArchiveFile
         if (empty)
         {
             _comment = string.Empty;
-            if (_archive.Context.SaveImmediately && _archive.Context.IsWritable)
+            if (_archive.Context.IsNewArchive && _archive.Context.IsWritable)
             {
                 // A new empty archive begins at the start of the stream, where EndRecordPosition
                 // is 0, so the position check in WriteCentralDirectory passes.

@@ -20,13 +20,13 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 
 	public void RunOperation(ArchiveOperation soperation, ItemList ssourceItem, string sdestinationDirectoryPath, TransferMethod sscanMode, ActionOnExistingFiles solfScanMode)
 	{
-		Transfer(ToTransferAction(soperation), ssourceItem, sdestinationDirectoryPath, sscanMode, archive.Options.Charset, archive.Options.HostSystem, solfScanMode, null);
+		Transfer(ToTransferAction(soperation), ssourceItem, sdestinationDirectoryPath, sscanMode, archive.Options.TargetMode, archive.Options.HostSystem, solfScanMode, null);
 	}
 	public ZipItemCollection GetItemsOfKind(ItemList ssourcePattern, ItemTypeFilter sitemType)
 	{
 		Transfer(TransferAction.Listing, ssourcePattern, null, TransferMethod.Copy, CharsetMode.None, archive.Options.HostSystem, ActionOnExistingFiles.ThrowException, null);
 
-		ZipItemCollection sitems = ZipItemCollection.Create(archive.Options.ItemComparer);
+		ZipItemCollection sitems = ZipItemCollection.Create(archive.Options.PathComparison);
 		// Walks the scanned entries from last to first, so the collection receives them in reverse
 		// scan order.
 		for (int i = ScannedItems.Count - 1; i >= 0; i--)
@@ -212,7 +212,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 					string dstTargetF;
 
 					// [ISSUE DN65492] Do not extract items having unsupported encryption method.
-					if (CheckUnsupportedItems && !srcGlobItems[i].FileHeader.IsSupported(true))
+					if (CheckUnsupportedItems && !srcGlobItems[i].FileHeader.CanExtract(true))
 					{
 						// raise BatchProblem event
 						dstItemF = GetItemPath(sspec.Path, srcGlobItems[i].Name, true);
@@ -221,7 +221,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 						// problem event report this entry's source and target paths.
 						this.State.SetCurrentItem(srcGlobItems[i], dstItemF, dstTargetF);
 
-						string encryptionNameContainer = srcGlobItems[i].FileHeader.HasProprietaryEncryption
+						string encryptionNameContainer = srcGlobItems[i].FileHeader.VersionNeeded == ZipVersion.ProprietaryEncryption
 							? "This file uses PKWARE's proprietary encryption algorithm."
 							: "Item type or compression method or encryption method is not supported.";
 
@@ -229,7 +229,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 						            null, TransferProblemType.UnsupportedFeature);
 
 						BatchProblemReactions sfileReaction;
-						AccessMode3 extractMetod = archive.Options.UnsupportedFeatureMode;
+						AccessMode3 extractMetod = archive.Options.NameRule;
 						switch (extractMetod)
 						{
 							case AccessMode3.Fail:
@@ -271,7 +271,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 
 	protected override char PrimarySeparator => ArgumentValidator.PathSeparator;
 	protected override char AlternateSeparator => ArgumentValidator.AltPathSeparator;
-	protected override char[] PathSeparators => archive.Options.PathSeparators;
+	protected override char[] PathSeparators => archive.Options.Separators;
 
 	protected override bool CanCreateDirectories()
 	{
@@ -313,7 +313,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 
 	}
 
-	protected override void DeleteItem(string spath)
+	protected override void CreateDirectory(string spath)
 	{
 		if (archive.Options.DeleteImmediately)
 		{
@@ -349,10 +349,10 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 
 			Int64 nchb;
 
-			nchb = this.archive.AddFile(ssourcePath, stargetPath, new ZipProgressChangedEventArgs(
+			nchb = this.archive.ProcessFileAdd(ssourcePath, stargetPath, new ZipProgressChangedEventArgs(
 			                            	ArchiveOperation.Add, ArchiveOperationStep.FileDataBlockProcessed,
-			                            	stargetPath, ssourcePath, ssource.Length, ssource.LastWriteTime, 0, this.State.ProcessedFiles, this.State.TotalFiles,
-			                            	this.State.ProcessedBytes, this.State.TotalBytes, this.State.StartTime));
+			                            	stargetPath, ssourcePath, ssource.Length, ssource.LastWriteTime, 0, this.State.TotalFiles, this.State.ProcessedFiles, this.State.ProcessedFiles,
+			                            	this.State.TotalBytes, this.State.ProcessedBytes));
 
 			return nchb;
 		}
@@ -385,9 +385,8 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 					                                               ArchiveOperationStep.FileDataBlockProcessed,
 					                                               ssourcePath, stargetPath, zi.Length,
 					                                               zi.LastWriteTime ?? DateTime.MinValue, 0,
-					                                               this.State.ProcessedFiles, this.State.TotalFiles,
-					                                               this.State.ProcessedBytes, this.State.TotalBytes,
-					                                               this.State.StartTime));
+					                                               this.State.TotalFiles, this.State.ProcessedFiles, this.State.ProcessedFiles,
+					                                               this.State.TotalBytes, this.State.ProcessedBytes));
 			}
 			throw new ZipException("Invalid item to extract.", ArchiveProblemType.InternalError);
 		}
@@ -510,8 +509,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 			                                             (Rebex.IO.Compression.ArchiveOperationStep)sstep,
 			                                             this.State.ItemPath, this.State.TargetPath, this.State.SourceItem.Length,
 			                                             this.State.SourceItem.LastWriteTime ?? DateTime.MinValue, cTotal,
-			                                             this.State.ProcessedFiles, this.State.TotalFiles, this.State.ProcessedBytes, this.State.TotalBytes,
-			                                             this.State.StartTime);
+			                                             this.State.TotalFiles, this.State.ProcessedFiles, this.State.ProcessedFiles, this.State.TotalBytes, this.State.ProcessedBytes);
 
 			// Progress is raised asynchronously, unlike problems, whose handler's answer is needed
 			// before the transfer continues.

@@ -6,7 +6,7 @@ using Rebex.IO.Compression;
 /// <summary>
 /// Central directory record of one item in a ZIP archive.
 /// </summary>
-internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
+internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 {
 	#region Private Members
 
@@ -14,9 +14,9 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 	private const EncryptionAlgorithm DataDescriptorAlgorithm = (EncryptionAlgorithm)5;
 
 	private ZipVersion m_versionMadeBy;
-	private HostSystem m_hostSystem;
+	private HostSystemCode m_hostSystem;
 	private ZipVersion m_versionNeeded;
-	private GeneralPurposeFlags m_flags;
+	private EntryFlags m_flags;
 	private CompressionMethod m_compressionMethod;
 	private uint m_dosTime;
 	private uint m_crc32;
@@ -107,7 +107,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 	{
 		get
 		{
-			if ((m_flags & GeneralPurposeFlags.Utf8) == 0)
+			if ((m_flags & EntryFlags.Utf8) == 0)
 				return ArchiveOptions.OemEncoding;
 			return Encoding.UTF8;
 		}
@@ -198,7 +198,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 	{
 		get
 		{
-			if ((m_flags & GeneralPurposeFlags.Encrypted) != 0)
+			if ((m_flags & EntryFlags.Encrypted) != 0)
 				return true;
 			if (m_extras != null)
 				return m_extras.Aes != null;
@@ -225,11 +225,11 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 	{
 		get
 		{
-			return (m_flags & GeneralPurposeFlags.StrongEncryption) == GeneralPurposeFlags.StrongEncryption;
+			return (m_flags & EntryFlags.StrongEncryption) == EntryFlags.StrongEncryption;
 		}
 	}
 
-	public GeneralPurposeFlags Flags
+	public EntryFlags Flags
 	{
 		get { return m_flags; }
 	}
@@ -408,7 +408,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 	{
 		get
 		{
-			if (m_hostSystem == HostSystem.MsDos)
+			if (m_hostSystem == HostSystemCode.MsDos)
 				return (FileAttributes)m_externalAttributes;
 			return FileAttributes.None;
 		}
@@ -425,7 +425,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 			}
 
 			// The Unix mode is kept in the upper 16 bits. For example, 0x81A40000 gives 0x81A4.
-			if (m_hostSystem == HostSystem.Unix && m_externalAttributes != 0)
+			if (m_hostSystem == HostSystemCode.Unix && m_externalAttributes != 0)
 				return (int)(m_externalAttributes >> 16) & 0xFFFF;
 
 			return null;
@@ -706,7 +706,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 			if (sizeChanged)
 			{
 				m_archive.Items.UpdateHeader(this, sizeChanged, oldSize);
-				m_archive.Items.Invalidate(ZipUpdateKind.Resized);
+				m_archive.Items.CommitArchive(ZipUpdateKind.Resized);
 			}
 			else
 			{
@@ -754,7 +754,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		return entry;
 	}
 
-	public static ZipEntry CreateVirtualFile(ZipArchive2 archive, string path, Zip64Mode zip64Mode, CompressionMethod method, ItemTimestamps times, GeneralPurposeFlags flags, ZipVersion version, FileAttributes attributes)
+	public static ZipEntry CreateVirtualFile(ZipArchive2 archive, string path, Zip64Mode zip64Mode, CompressionMethod method, ItemTimestamps times, EntryFlags flags, ZipVersion version, FileAttributes attributes)
 	{
 		path = PathNormalizer.NormalizeSeparators(archive.Context.Options, path, false);
 		ZipEntry entry = new ZipEntry(archive, path, false, times);
@@ -803,9 +803,9 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		// four bytes before the current position.
 		m_headerPosition = stream.Position - 4;
 		m_versionMadeBy = (ZipVersion)stream.ReadByte();
-		m_hostSystem = (HostSystem)stream.ReadByte();
+		m_hostSystem = (HostSystemCode)stream.ReadByte();
 		m_versionNeeded = (ZipVersion)stream.ReadUInt16();
-		m_flags = (GeneralPurposeFlags)stream.ReadUInt16();
+		m_flags = (EntryFlags)stream.ReadUInt16();
 		m_compressionMethod = (CompressionMethod)stream.ReadUInt16();
 		m_dosTime = stream.ReadUInt32();
 		global::DosTime.TryFromDosTimestamp(m_dosTime, out m_lastWriteTime);
@@ -863,7 +863,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 			m_encryptionAlgorithm = m_extras.Aes.Algorithm;
 		else if (m_extras.StrongEncryption != null)
 			m_encryptionAlgorithm = m_extras.StrongEncryption.Algorithm;
-		else if ((m_flags & GeneralPurposeFlags.Encrypted) == GeneralPurposeFlags.Encrypted)
+		else if ((m_flags & EntryFlags.Encrypted) == EntryFlags.Encrypted)
 			m_encryptionAlgorithm = EncryptionAlgorithm.Zip20;
 
 		// Data stored without compression must have equal sizes. Encrypted items are exempt, since
@@ -915,7 +915,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		MakeVirtual(Zip64Mode.Auto, CompressionMethod.NoCompression, 0, ZipVersion.Folder, FileAttributes.Directory);
 	}
 
-	public void MakeVirtual(Zip64Mode zip64Mode, CompressionMethod method, GeneralPurposeFlags flags, ZipVersion version, FileAttributes attributes)
+	public void MakeVirtual(Zip64Mode zip64Mode, CompressionMethod method, EntryFlags flags, ZipVersion version, FileAttributes attributes)
 	{
 		if (IsDeleted)
 			throw new ZipException("Cannot perform operation. Item is deleted.", ArchiveProblemType.InternalError);
@@ -969,11 +969,11 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 		}
 
 		m_versionMadeBy = ZipVersion.Zip64;
-		m_hostSystem = HostSystem.MsDos;
+		m_hostSystem = HostSystemCode.MsDos;
 		RaiseVersionNeeded(version);
 		// The UTF-8 flag is set before the name length is measured below, because NameEncoding
 		// depends on this flag.
-		m_flags = flags | GeneralPurposeFlags.Utf8;
+		m_flags = flags | EntryFlags.Utf8;
 		m_compressionMethod = method;
 		m_dosTime = global::DosTime.ToDosTimestamp(m_lastWriteTime);
 
@@ -1000,7 +1000,7 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 
 		DataWriter.SeekAndWriteHeader();
 		if (Handler != null)
-			m_archive.Items.AddDirectory(this);
+			m_archive.Items.AddEntry(this);
 	}
 
 	public void UpdateSizes(Zip64Mode zip64Mode, uint crc32, long compressedSize, long uncompressedSize)
@@ -1034,10 +1034,10 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 	public void SetEncryption(EncryptionAlgorithm algorithm, int keyStrength, CompressionMethod method, CompressionMethod storedMethod)
 	{
 		if (algorithm == DataDescriptorAlgorithm)
-			m_flags |= GeneralPurposeFlags.DataDescriptor;
+			m_flags |= EntryFlags.DataDescriptor;
 		// The Encrypted flag is always set; the DataDescriptor flag is added only for
 		// DataDescriptorAlgorithm.
-		m_flags |= GeneralPurposeFlags.Encrypted;
+		m_flags |= EntryFlags.Encrypted;
 
 		m_compressionMethod = storedMethod;
 		m_encryptionAlgorithm = algorithm;
@@ -1138,9 +1138,9 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 
 		// If the local header no longer uses a data descriptor, the central flag is cleared to
 		// match it, and the entry is marked for rewrite.
-		if ((DataWriter.Flags & GeneralPurposeFlags.DataDescriptor) == 0 && (m_flags & GeneralPurposeFlags.DataDescriptor) != 0)
+		if ((DataWriter.Flags & EntryFlags.DataDescriptor) == 0 && (m_flags & EntryFlags.DataDescriptor) != 0)
 		{
-			m_flags ^= GeneralPurposeFlags.DataDescriptor;
+			m_flags ^= EntryFlags.DataDescriptor;
 			m_isModified = true;
 		}
 
@@ -1182,32 +1182,32 @@ internal class ZipEntry : IZipRecord, IComparable<ZipEntry>
 			});
 	}
 
-	bool IZipRecord.IsCentralHeader
+	bool IZipEntry.IsEntryValid
 	{
 		get { return true; }
 	}
 
-	uint IZipRecord.CompressedSize
+	uint IZipEntry.CompressedSizeLow
 	{
 		get { return HeaderCompressedSize; }
 	}
 
-	uint IZipRecord.UncompressedSize
+	uint IZipEntry.UncompressedSizeLow
 	{
 		get { return HeaderUncompressedSize; }
 	}
 
-	uint IZipRecord.LocalHeaderOffset
+	uint IZipEntry.HeaderOffsetLow
 	{
 		get { return HeaderLocalOffset; }
 	}
 
-	ushort IZipRecord.DiskNumberStart
+	ushort IZipEntry.DiskNumberValue
 	{
 		get { return (ushort)m_diskStart; }
 	}
 
-	Encoding IZipRecord.Encoding
+	Encoding IZipEntry.Encoding
 	{
 		get { return NameEncoding; }
 	}

@@ -7,7 +7,7 @@ using Rebex.IO.Compression;
 /// Tracks one entry's local file header as read from or written to the archive stream; the stored
 /// header length lets the header stay in place while its layout changes.
 /// </summary>
-internal class ZipEntry2 : IZipRecord
+internal class ZipEntry2 : IZipEntry
 {
 	public long CompressedSizeWithDescriptor
 	{
@@ -173,7 +173,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	public GeneralPurposeFlags Flags
+	public EntryFlags Flags
 	{
 		get
 		{
@@ -218,9 +218,9 @@ internal class ZipEntry2 : IZipRecord
 		}
 		// A non-standard header is rewritten with sizes inline, so the descriptor is dropped; Zip
 		// 2.0 encryption keeps it, and its encryption header needs the time or CRC.
-		if ((this.flags & GeneralPurposeFlags.DataDescriptor) != 0 && this.entry.EncryptionMethod != EncryptionAlgorithm.Zip20)
+		if ((this.flags & EntryFlags.DataDescriptor) != 0 && this.entry.EncryptionMethod != EncryptionAlgorithm.Zip20)
 		{
-			this.flags &= ~GeneralPurposeFlags.DataDescriptor;
+			this.flags &= ~EntryFlags.DataDescriptor;
 			this.dataDescriptor = new DataDescriptor();
 			this.isDirty = true;
 		}
@@ -311,7 +311,7 @@ internal class ZipEntry2 : IZipRecord
 				throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Offset to a local file header refers to an invalid position.", ArchiveProblemType.CorruptedArchive));
 			}
 			this.version = (ZipVersion)stream.ReadUInt16();
-			this.flags = (GeneralPurposeFlags)stream.ReadUInt16();
+			this.flags = (EntryFlags)stream.ReadUInt16();
 			this.compressionMethod = (CompressionMethod)stream.ReadUInt16();
 			this.dosTime = stream.ReadUInt32();
 			this.crc32 = stream.ReadUInt32();
@@ -330,7 +330,7 @@ internal class ZipEntry2 : IZipRecord
 				throw new ZipException("Invalid or corrupted ZIP archive.", new ZipException("Extra field length refers beyond the local file header.", ArchiveProblemType.CorruptedArchive));
 			}
 			this.extraFields = new ExtraFieldSet(this, stream, this.extraFieldLength);
-			if ((this.flags & GeneralPurposeFlags.DataDescriptor) != 0)
+			if ((this.flags & EntryFlags.DataDescriptor) != 0)
 			{
 				// With the descriptor flag set, the header's CRC and sizes may be zero, so the
 				// values after the data replace them; the central directory's compressed size
@@ -429,7 +429,7 @@ internal class ZipEntry2 : IZipRecord
 				}
 			}
 		}
-		if ((this.flags & GeneralPurposeFlags.DataDescriptor) == GeneralPurposeFlags.DataDescriptor)
+		if ((this.flags & EntryFlags.DataDescriptor) == EntryFlags.DataDescriptor)
 		{
 			// The Zip64 presence chooses the descriptor with 64-bit sizes.
 			this.dataDescriptor = new DataDescriptor(this.extraFields.Zip64 != null, this.crc32, this.compressedSize, this.uncompressedSize);
@@ -492,7 +492,7 @@ internal class ZipEntry2 : IZipRecord
 		stream.WriteUInt32(this.dosTime);
 		// With a data descriptor, CRC and sizes are written as zero, and the real values follow
 		// the data.
-		if ((this.flags & GeneralPurposeFlags.DataDescriptor) != 0)
+		if ((this.flags & EntryFlags.DataDescriptor) != 0)
 		{
 			stream.WriteUInt32(0u);
 			stream.WriteUInt32(0u);
@@ -520,7 +520,7 @@ internal class ZipEntry2 : IZipRecord
 		return this.entry.Path;
 	}
 
-	bool IZipRecord.IsCentralHeader
+	bool IZipEntry.IsEntryValid
 	{
 		get
 		{
@@ -528,7 +528,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	uint IZipRecord.CompressedSize
+	uint IZipEntry.CompressedSizeLow
 	{
 		get
 		{
@@ -536,7 +536,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	uint IZipRecord.UncompressedSize
+	uint IZipEntry.UncompressedSizeLow
 	{
 		get
 		{
@@ -544,7 +544,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	uint IZipRecord.LocalHeaderOffset
+	uint IZipEntry.HeaderOffsetLow
 	{
 		get
 		{
@@ -552,7 +552,7 @@ internal class ZipEntry2 : IZipRecord
 		}
 	}
 
-	ushort IZipRecord.DiskNumberStart
+	ushort IZipEntry.DiskNumberValue
 	{
 		get
 		{
@@ -569,10 +569,10 @@ internal class ZipEntry2 : IZipRecord
 		// Zip 2.0 encryption gets the descriptor flag set.
 		if (this.entry.EncryptionMethod == EncryptionAlgorithm.Zip20)
 		{
-			this.flags |= GeneralPurposeFlags.DataDescriptor;
+			this.flags |= EntryFlags.DataDescriptor;
 		}
 		// The name is always marked as UTF-8 here, whatever NameEncoding it was read with.
-		this.flags |= GeneralPurposeFlags.Utf8Encoding;
+		this.flags |= EntryFlags.Utf8Encoding;
 		this.compressionMethod = this.entry.StoredMethod;
 		this.extraFields.MergeFrom(extras);
 		this.extraFieldLength = this.extraFields.TotalLength;
@@ -583,7 +583,7 @@ internal class ZipEntry2 : IZipRecord
 
 	private ZipVersion version;
 
-	private GeneralPurposeFlags flags;
+	private EntryFlags flags;
 
 	private CompressionMethod compressionMethod;
 
@@ -615,7 +615,7 @@ internal class ZipEntry2 : IZipRecord
 
 	public long StartOffset;
 
-	Encoding IZipRecord.Encoding
+	Encoding IZipEntry.Encoding
 	{
 		get { return TextEncoding; }
 	}

@@ -25,6 +25,15 @@ internal class ZipItemTree
     /// </summary>
     private Dictionary<string, int> duplicates;
 
+    public ZipItemTree(ZipShrinkSession session)
+    {
+        this.session = session;
+        StringComparer comparer = session.Host.Options.PathComparison ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+        this.nodes = new Dictionary<string, ZipItemTree.ZipNode>(comparer);
+        this.duplicates = new Dictionary<string, int>(comparer);
+        this.root = new ZipItemTree.ZipFolderNode(null, session.RootItem);
+    }
+
     public void Reset()
     {
         this.nodes.Clear();
@@ -408,10 +417,10 @@ internal class ZipItemTree
                 }
                 if (this.children == null)
                 {
-                    this.itemCollection = ZipItemCollection.Create(this.item.FileHeader.Archive.Context.Options.vjn);
+                    this.itemCollection = ZipItemCollection.Create(this.item.FileHeader.Archive.Context.Options.PathComparison);
                     return this.itemCollection;
                 }
-                this.itemCollection = ZipItemCollection.Create(this.children.Count, this.item.FileHeader.Archive.Context.Options.vjn);
+                this.itemCollection = ZipItemCollection.Create(this.children.Count, this.item.FileHeader.Archive.Context.Options.PathComparison);
                 for (int i = 0; i < this.children.Count; i++)
                 {
                     this.itemCollection.AddItem(this.children[i].Item);

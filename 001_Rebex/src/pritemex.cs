@@ -100,7 +100,7 @@ var item=Items.ResolveItem(entry);
 Items.CommitArchive(kind);
 return item;
 }
-public ZipEntry CreateEntry(string path,Zip64Mode zip64Mode,ItemTimestamps timestamps,CompressionMethod method,GeneralPurposeFlags flags,ZipVersion version,System.IO.FileAttributes attributes)
+public ZipEntry CreateEntry(string path,Zip64Mode zip64Mode,ItemTimestamps timestamps,CompressionMethod method,EntryFlags flags,ZipVersion version,System.IO.FileAttributes attributes)
 {
 if(Context.IsNewArchive==true)
 {
@@ -201,7 +201,7 @@ path = string.Concat(path,(entry.SafeName.Substring((oldPrefix.Length))));
 }
 if(entry.NameEncoding.GetByteCount(path)>65535)
 {
-throw ArgumentFormatter.Create(("New path is too long ('{0}')."),new object[]{path});
+throw ArgumentFormatter.CreateException(("New path is too long ('{0}')."),new object[]{path});
 }
 var folder=entry.Handler as ZipItemTree.ZipFolderNode;
 if(folder==null)
@@ -289,7 +289,7 @@ private readonly ZipArchiveFile file;
 public readonly long RecordSize;
 private long recordSizeField;
 private ZipVersion versionMadeBy;
-private HostSystem hostSystem;
+private HostSystemCode hostSystem;
 public ZipVersion VersionNeeded;
 private uint diskNumber;
 private uint directoryDisk;
@@ -340,7 +340,7 @@ if(recordSizeField<44)
 throw new ZipException(("Invalid or corrupted ZIP archive."),(new ZipException(("Size in ZIP64 end-of-central-directory record is invalid."),(ArchiveProblemType.CorruptedArchive))));
 }
 versionMadeBy = (ZipVersion)file.Stream.ReadByte();
-hostSystem = (HostSystem)file.Stream.ReadByte();
+hostSystem = (HostSystemCode)file.Stream.ReadByte();
 VersionNeeded = (ZipVersion)file.Stream.ReadUInt16();
 diskNumber = file.Stream.ReadUInt32();
 directoryDisk = file.Stream.ReadUInt32();

@@ -6,6 +6,8 @@ internal enum CloseMode : int
 	Signal0 = 0,
 	Signal1 = 1,
 	ish = Signal1,
+	Close = Signal0,
+	LeaveOpen = Signal1,
 }
 
 internal enum ArchiveOpenMode : int
@@ -22,6 +24,10 @@ internal enum ArchiveOpenMode : int
 	jiu = Create,
 	jit = Code3,
 	jis = Code5,
+	OpenOrCreate = Code0,
+	CreateNew = Code1,
+	Open = Code3,
+	Truncate = Code5,
 }
 
 internal enum AccessMode2 : int
@@ -31,6 +37,9 @@ internal enum AccessMode2 : int
 	State2 = 2,
 	jdf = State1,
 	jdd = State2,
+	ReadWrite = State0,
+	Read = State1,
+	Restricted = State2,
 }
 
 internal enum ArchiveState : int
@@ -38,6 +47,14 @@ internal enum ArchiveState : int
 	Direction0 = 0,
 	Direction1 = 1,
 	jic = Direction1,
+	Immediate = Direction0,
+	Delayed = Direction1,
+	None = Immediate,
+	Idle = Immediate,
+	New = Immediate,
+	Busy = Delayed,
+	Updating = Delayed,
+	Streaming = 2,
 }
 
 /// <summary>
@@ -78,6 +95,7 @@ public enum LegacyActionOnExisting : int
 	jkr = Status2,
 	jkq = Status3,
 	jjv = Status4,
+	Default = Status0,
 }
 
 [EditorBrowsable(EditorBrowsableState.Never)]
@@ -107,6 +125,7 @@ internal enum ItemTypeFilter : int
 	/// </summary>
 	All = 15,
 	ktk = All,
+	FilesAndDirectories = Flag1 | Flag2,
 }
 
 public enum AccessMode3 : int
@@ -116,6 +135,8 @@ public enum AccessMode3 : int
 	Level2 = 2,
 	jii = Level1,
 	iws = Level0,
+	Fail = Level0,
+	Skip = Level1,
 }
 
 internal enum ItemStatus : int
@@ -176,6 +197,13 @@ internal enum EntryFlags : ushort
 	Option64 = 64,
 	Option2048 = 2048,
 	Option8192 = 8192,
+	Encrypted = Option1,
+	CompressionOption1 = Option2,
+	CompressionOption2 = Option4,
+	DataDescriptor = Option8,
+	StrongEncryption = Option64,
+	Utf8 = Option2048,
+	Utf8Encoding = Option2048,
 }
 
 internal enum HostSystemCode : byte
@@ -200,6 +228,8 @@ internal enum HostSystemCode : byte
 	Code17 = 17,
 	Code18 = 18,
 	Code19 = 19,
+	MsDos = Code0,
+	Unix = Code3,
 }
 
 internal enum ZipVersion : ushort
@@ -220,6 +250,14 @@ internal enum ZipVersion : ushort
 	/// Shares the value 45 with Version45; the same name ambiguity applies.
 	/// </summary>
 	Version45Alt = 45,
+	None2 = Version10,
+	VolumeLabel = Version11,
+	Folder = Version20,
+	Deflate = Version20Alt,
+	Deflate64 = Version21,
+	PatchDataSet = Version27,
+	Zip64 = Version45,
+	ProprietaryEncryption = Version62,
 }
 
 [Flags]

@@ -23,6 +23,15 @@ namespace Rebex
             get { return false; }
         }
 
+        /// <summary>
+        /// Logs that an instance of a library component starts, naming the component.
+        /// </summary>
+        internal static void LogStart(ILogWriter writer, ProductInfo product, Type objectType, int objectId)
+        {
+            if (writer != null)
+                writer.Write(LogLevel.Info, objectType, objectId, "Info", product.Name + " component.");
+        }
+
         public virtual void Write(LogLevel level, Type objectType, int objectId, string area, string message)
         {
             if (level < this.level)

@@ -39,5 +39,21 @@ namespace Rebex.IO
 		protected override DateTime? GetLastAccessTime() => info.Exists ? info.LastAccessTime : (DateTime?)null;
 
 		protected override DateTime? GetCreationTime() => info.Exists ? info.CreationTime : (DateTime?)null;
+
+		/// <summary>
+		/// The CRC-32 of the file's content.
+		/// </summary>
+		public long ComputeCrc32()
+		{
+			Crc32 crc = new Crc32();
+			using (Stream stream = File.OpenRead(info.FullName))
+				crc.AppendStream(stream);
+			return crc.Checksum;
+		}
+
+		public void Delete()
+		{
+			info.Delete();
+		}
 	}
 }

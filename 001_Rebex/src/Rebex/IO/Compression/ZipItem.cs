@@ -75,9 +75,9 @@ namespace Rebex.IO.Compression
          }
 
          _fileHeader.MakeVirtualDirectory();
-         if (_fileHeader.Archive.Context.AutoSave)
+         if (_fileHeader.Archive.Context.IsNewArchive)
          {
-            _fileHeader.Archive.Changes.Record(ZipUpdateKind.Attributes);
+            _fileHeader.Archive.Items.CommitArchive(ZipUpdateKind.Attributes);
          }
       }
 
@@ -546,7 +546,7 @@ namespace Rebex.IO.Compression
 
          // The path is normalized before the extractability check and the extraction, so both see
          // the same path. The core may also update it through ref.
-         targetFilePath = ArgumentFormatter.NormalizePath(targetFilePath);
+         targetFilePath = ArgumentFormatter.GetFullPath(targetFilePath);
 
          ThrowIfNotExtractable(targetFilePath);
 
@@ -575,7 +575,7 @@ namespace Rebex.IO.Compression
 
          // Unlike the file and stream variants, this method accepts directories, so it has no
          // item-type check.
-         ArgumentGuard.NotNull(mode, "mode");
+         ArgumentGuard.qcz(mode, "mode");
          ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 
          if (_fileHeader.Archive.Context.IsDisposed)
@@ -588,7 +588,7 @@ namespace Rebex.IO.Compression
             throw new InvalidOperationException("Item is already deleted.");
          }
 
-         targetDirectoryPath = ArgumentFormatter.NormalizePath(targetDirectoryPath);
+         targetDirectoryPath = ArgumentFormatter.GetFullPath(targetDirectoryPath);
 
          ThrowIfNotExtractable(targetDirectoryPath);
 
@@ -609,7 +609,7 @@ namespace Rebex.IO.Compression
       /// </summary>
       public override ArchiveOperationResult Delete6(ArchiveMode mode, ArchiveAction action)
       {
-         ArgumentGuard.NotNull(mode, "mode");
+         ArgumentGuard.qcz(mode, "mode");
          ArgumentValidator2.ValidateSeekMode(action, "action");
 
          if (_fileHeader.Archive.Context.IsDisposed)
@@ -729,7 +729,7 @@ namespace Rebex.IO.Compression
                if (ReferenceEquals(password, null)) password = _fileHeader.Archive.Context.Password;
                if (ReferenceEquals(password, null)) password = _fileHeader.Archive.Context.ResolvePassword(null, Path, null, true);
 
-               int retryCount = _fileHeader.Archive.Context.Settings.PasswordRetryCount;
+               int retryCount = _fileHeader.Archive.Context.Options.PasswordRetryCount;
                // Loops until a stream opens. Each failure whose problem type is incorrect
                // password, corrupted archive or CRC failure uses one retry and asks for a new
                // password; any other error, or a failure once PasswordRetryCount reaches zero, is

@@ -8,7 +8,7 @@ namespace Rebex.IO.Compression
   /// Read-only list of archive items. Every mutating interface member throws NotSupportedException,
   /// and changes go only through internal members.
   /// </summary>
-  public class ZipItemCollection : ZipItemListBase, IList<ZipItem>, ICollection<ZipItem>, IEnumerable<ZipItem>, IEnumerable, IList, ICollection
+  public class ZipItemCollection : ArchiveItemCollection, IList<ZipItem>, ICollection<ZipItem>, IEnumerable<ZipItem>, IEnumerable, IList, ICollection
   {
     protected internal ZipItemCollection() { }
 
@@ -33,11 +33,11 @@ namespace Rebex.IO.Compression
     {
       if (comparer == null)
       {
-        SortDefault();
+        Sort();
         return;
       }
 
-      Sort(new ComparerHelpers.ComparerAdapter<ZipItem>(comparer));
+      Sort(new ArchiveItemComparer.TypedComparerAdapter<ZipItem>(comparer));
     }
 
     public ZipItem this[string path]
@@ -51,8 +51,8 @@ namespace Rebex.IO.Compression
 
         // The path is normalized with the archive's options before lookup, so different separators
         // or forms can match the same item. The lookup returns null when nothing matches.
-        string archiveName = PathHelper.ToArchiveName(this[0].Header.Archive.Options.PathOptions, path, false);
-        return (ZipItem)FindItem(archiveName);
+        string archiveName = PathNormalizer.NormalizeSeparators(this[0].FileHeader.Archive.Context.Options, path, false);
+        return (ZipItem)FindByName(archiveName);
       }
     }
 
@@ -78,7 +78,7 @@ namespace Rebex.IO.Compression
 
     public IEnumerator<ZipItem> GetEnumerator()
     {
-      return EnumerableExtensions.Cast<ZipItem>(this).GetEnumerator();
+      return System.Linq.Enumerable.Cast<ZipItem>(Items).GetEnumerator();
     }
 
     void IList<ZipItem>.Insert(int index, ZipItem item)
