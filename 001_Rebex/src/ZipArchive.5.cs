@@ -89,7 +89,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                     else
                         throw;
                 }
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
             }
             throw;
         }
@@ -106,7 +106,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         {
             saved = SaveInternal(ArchiveOperation.Delete, action, false);
             if (IsNewArchive && !saved)
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
         }
         return operationResult;
     }
@@ -161,7 +161,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                     else
                         throw;
                 }
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
             }
             throw;
         }
@@ -175,7 +175,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         {
             bool saved = SaveInternal(ArchiveOperation.Delete, action, false);
             if (IsNewArchive && !saved)
-                archiveContext.Items.Apply(ZipUpdateKind.Existing);
+                archiveContext.Items.CommitArchive(ZipUpdateKind.Existing);
         }
     }
 
@@ -191,7 +191,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         EnsureNotBusy();
         try
         {
-            var item = archiveContext.Items.Find(fromPath);
+            var item = archiveContext.Items.GetItemByPath(fromPath);
             if (item is null)
             {
                 throw new ZipException(StringFormatter.Format("Could not find a part of the archive path ('{0}').", new object[] {
@@ -279,7 +279,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             }
             catch (UnauthorizedAccessException e)
             {
-                if (ArgumentFormatter.IsDirectory(sourceFilePath))
+                if (ArgumentFormatter.nof(sourceFilePath))
                     throw new ZipException(StringFormatter.Format("Specified path refers to a directory ('{0}'). Use the ZipArchive.Add method instead.", new object[] {
                         sourceFilePath}), e, ArchiveProblemType.InvalidPath, archivePath, sourceFilePath);
                 throw;
@@ -287,7 +287,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             try
             {
                 // The length is read before adding. Timestamps come from the source file on disk.
-                AddStreamEntry(stream, GetStreamLength(stream, false), sourceFilePath, archivePath, new ItemTimestamps(sourceFilePath, true), action);
+                CreateFile(stream, GetStreamLength(stream, false), sourceFilePath, archivePath, new ItemTimestamps(sourceFilePath, true), action);
             }
             finally
             {
@@ -360,7 +360,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                 timestamps.LastAccessTime = fileHeader.CreationTime;
                 timestamps.CreationTime = fileHeader.AccessTime;
             }
-            AddStreamEntry(inputStream, length, null, archivePath, timestamps, action);
+            CreateFile(inputStream, length, null, archivePath, timestamps, action);
             return operationResult;
         }
         finally
@@ -481,7 +481,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         // enums having matching numeric values.
         AddFiles(set, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
         ItemList list = CreateEntriesFromPaths(set, ArchiveOperation.Add);
-        return RunAdd(list, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
+        return AddFile(list, archivePath, TransferMethod.Copy, (ActionOnExistingFiles)copyMode);
     }
 
     [Browsable(false)]
@@ -508,7 +508,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         // the same target and options.
         AddFile(sourcePath, archivePath, mode, method, action);
         ItemList list = CreateEntryList(sourcePath, mode, ArchiveOperation.Add, legacy);
-        return RunAdd(list, archivePath, method, action);
+        return AddFile(list, archivePath, method, action);
     }
 
     [Annotation(Enabled = true)]
@@ -516,6 +516,6 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
     {
         AddSet(set, archivePath, method, action);
         ItemList list = WrapSet(set);
-        return RunAdd(list, archivePath, method, action);
+        return AddFile(list, archivePath, method, action);
     }
 }

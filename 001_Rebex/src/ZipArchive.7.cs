@@ -13,7 +13,6 @@ using Rebex.IO.Compression;
 
 internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 {
-    private LittleEndianStream archiveStream;
 
     private void WriteEncryptedCopy(string encryptedZipFile)
     {
@@ -79,7 +78,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
             archive.Options.CommentRule = Options.CommentRule;
             archive.CurrentState = ArchiveState.Delayed;
 
-            foreach (ZipItem item in archiveContext.Items.GetZipItems())
+            foreach (ZipItem item in archiveContext.Items.GetItems())
             {
                 if (item.FileHeader.IsVirtual && !item.IsDeleted)
                 {
@@ -194,7 +193,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
         // The path is normalized first so lookups match however the caller wrote the directory
         // path.
         string normalizedPath = NormalizeDirectoryPath(path);
-        return archiveContext.Items.GetChildItems(normalizedPath);
+        return archiveContext.Items.GetItemsByPath(normalizedPath);
     }
 
 
@@ -220,7 +219,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
             case ArchiveAction.Shrink:
             {
-                if (canWrite)
+                if (!canWrite)
                 {
                     throw new InvalidOperationException("Cannot save the ZIP archive because it is not open for writing.");
                 }
@@ -243,7 +242,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
             case ArchiveAction.Auto:
             {
-                if (canWrite)
+                if (!canWrite)
                 {
                     break;
                 }
@@ -254,7 +253,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
                 {
                     // The archive is written only if it was newly created or its items changed; an
                     // opened, unchanged archive is just disposed, so its file is not rewritten.
-                    if (archiveContext.State == ItemState.Created || archiveContext.Items.HasChanges)
+                    if (archiveContext.State == ItemState.Created || archiveContext.Items.Modified)
                         archiveContext.ApplyOperation(ArchiveOperation.Close, ZipUpdateKind.Save);
                 }
                 finally
@@ -303,7 +302,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
                     // The archive stream is shut down on every managed dispose, but the remaining
                     // resources are released only when hasPendingChanges is false, so anything
                     // still pending keeps what it needs.
-                    this.archiveStream.Shutdown();
+                    this.archiveStream.Close();
                     if (!hasPendingChanges)
                     {
                         ReleaseResources();
@@ -346,7 +345,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
         // The algorithm is checked before the source file is opened, so an invalid value fails
         // without touching any file.
-        ValidateAlgorithm(algorithm, "algorithm", false);
+        ValidateEncryption(algorithm, "algorithm", false);
 
         // The source is opened read-only; only the target file is created.
         using (ZipArchive archive = new ZipArchive(zipFileToEncrypt, ArchiveOpenMode.Open, AccessMode2.Read))
@@ -584,11 +583,11 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
     IEnumerator IEnumerable.GetEnumerator()
     {
         // The non-generic enumerator returns the same sequence as the generic one.
-        return archiveContext.Items.GetZipItems().GetEnumerator();
+        return archiveContext.Items.GetItems().GetEnumerator();
     }
 
     public IEnumerator<ZipItem> GetEnumerator()
     {
-        return archiveContext.Items.GetZipItems().GetEnumerator();
+        return archiveContext.Items.GetItems().GetEnumerator();
     }
 }

@@ -25,6 +25,15 @@ internal class ZipItemTree
     /// </summary>
     private Dictionary<string, int> duplicates;
 
+    public ZipItemTree(ZipShrinkSession session)
+    {
+        this.session = session;
+        StringComparer comparer = session.Host.Options.PathComparison ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+        this.nodes = new Dictionary<string, ZipItemTree.ZipNode>(comparer);
+        this.duplicates = new Dictionary<string, int>(comparer);
+        this.root = new ZipItemTree.ZipFolderNode(null, session.RootItem);
+    }
+
     public void Reset()
     {
         this.nodes.Clear();
@@ -132,7 +141,7 @@ internal class ZipItemTree
             // SafeName is cut at the index found in SafeFileName, so both must share the same
             // prefix length.
             string abspath = entry.SafeName.Substring(0, separator);
-            ZipEntry folderEntry = this.session.Context.cka(abspath, new ItemTimestamps(dateTime));
+            ZipEntry folderEntry = this.session.Context.AddEntry(abspath, new ItemTimestamps(dateTime));
             this.session.ResolveItem(folderEntry);
             return folderEntry.Handler as ZipItemTree.ZipFolderNode;
         }
@@ -262,7 +271,7 @@ internal class ZipItemTree
     public ZipItemCollection ListDirectory(string wfv)
     {
         // Separators are normalized first; an empty result means the root.
-        string abspath = PathNormalizer.NormalizeSeparators(this.session.Host.rqh, wfv, false);
+        string abspath = PathNormalizer.NormalizeSeparators(this.session.Host.Options, wfv, false);
         if (abspath.Length == 0)
         {
             return this.root.ChildItems;
@@ -289,7 +298,7 @@ internal class ZipItemTree
 
     public ZipItem GetItem(string wfw)
     {
-        string value = PathNormalizer.NormalizeSeparators(this.session.Host.rqh, wfw, false);
+        string value = PathNormalizer.NormalizeSeparators(this.session.Host.Options, wfw, false);
         if (value.Length == 0)
         {
             return this.root.Item;
@@ -408,13 +417,13 @@ internal class ZipItemTree
                 }
                 if (this.children == null)
                 {
-                    this.itemCollection = ZipItemCollection.Create(this.item.FileHeader.Archive.bad.rqh.vjn);
+                    this.itemCollection = ZipItemCollection.Create(this.item.FileHeader.Archive.Context.Options.PathComparison);
                     return this.itemCollection;
                 }
-                this.itemCollection = ZipItemCollection.Create(this.children.Count, this.item.FileHeader.Archive.bad.rqh.vjn);
+                this.itemCollection = ZipItemCollection.Create(this.children.Count, this.item.FileHeader.Archive.Context.Options.PathComparison);
                 for (int i = 0; i < this.children.Count; i++)
                 {
-                    this.itemCollection.dtz(this.children[i].Item);
+                    this.itemCollection.AddItem(this.children[i].Item);
                 }
                 return this.itemCollection;
             }
@@ -424,7 +433,7 @@ internal class ZipItemTree
         {
             if (this.itemCollection != null)
             {
-                this.itemCollection.dtz(child.Item);
+                this.itemCollection.AddItem(child.Item);
             }
             if (this.children == null)
             {
@@ -437,7 +446,7 @@ internal class ZipItemTree
         {
             if (this.itemCollection != null)
             {
-                this.itemCollection.dub(child.Item);
+                this.itemCollection.RemoveItem(child.Item);
             }
             this.children.Remove(child);
         }
@@ -466,7 +475,7 @@ internal class ZipItemTree
             }
             if (this.itemCollection != null)
             {
-                this.itemCollection.duc();
+                this.itemCollection.ClearItems();
             }
         }
     }
