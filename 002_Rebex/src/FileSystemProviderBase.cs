@@ -43,8 +43,9 @@ internal abstract class VfsProviderBase : FileSystemBase2, IDisposable
     /// <param name="valueFactory">The lazily created file system context.</param>
     internal VfsProviderBase(Lazy<NodeScope> valueFactory)
     {
-        // The licence check runs before any field is set, so a failure leaves no partly built
-        // provider.
+        // This validation and the licence check run before any field is set, so a failure leaves
+        // no partly built provider.
+        ArgumentValidator.Enter();
         try
         {
             LicenseChecker.Verify(ProductInfoFactory.Create());
