@@ -38,13 +38,13 @@ internal class UserAuthRequestPacket : BinaryWriterBase
 		packet._serviceName = serviceName;
 		packet._userName = userName;
 		packet._methodName = "gssapi-with-mic";
-		EncodingMemoryStream stream = new EncodingMemoryStream(TextEncodings.Default);
+		EncodingMemoryStream stream = new EncodingMemoryStream(CodePageProvider.Default);
 		// Each mechanism entry is a length, then a DER OID: tag 6, one length byte, then the
 		// encoded bytes. The single length byte fits only encodings under 256 bytes.
 		PutUInt32(stream, (uint)mechanisms.Length);
 		for (int i = 0; i < mechanisms.Length; i++)
 		{
-			byte[] oid = new ObjectIdentifier(mechanisms[i]).Encode();
+			byte[] oid = new ObjectIdentifier(mechanisms[i]).GetEncoded();
 			PutUInt32(stream, (uint)(oid.Length + 2));
 			PutByte(stream, 6);
 			PutByte(stream, (byte)oid.Length);
@@ -88,7 +88,7 @@ internal class UserAuthRequestPacket : BinaryWriterBase
 		: this(serviceName, userName)
 	{
 		_methodName = "keyboard-interactive";
-		EncodingMemoryStream stream = new EncodingMemoryStream(TextEncodings.Default);
+		EncodingMemoryStream stream = new EncodingMemoryStream(CodePageProvider.Default);
 		// An empty language tag comes before the submethod list.
 		PutString(stream, "");
 		PutNameList(stream, submethods);
@@ -103,16 +103,16 @@ internal class UserAuthRequestPacket : BinaryWriterBase
 		: this(serviceName, userName)
 	{
 		_methodName = "publickey";
-		EncodingMemoryStream stream = new EncodingMemoryStream(TextEncodings.Default);
+		EncodingMemoryStream stream = new EncodingMemoryStream(CodePageProvider.Default);
 		PutBool(stream, sign);
 		PutString(stream, algorithm);
-		PutBinary(stream, privateKey.GetPublicKeyBlob(), false);
+		PutBinary(stream, privateKey.GetPublicKey(), false);
 		if (sign)
 		{
 			// The signed data is the session id, then this request's own header fields, then the
 			// method bytes written so far. It must match what is sent field for field, or the
 			// server will not verify the signature.
-			EncodingMemoryStream signedData = new EncodingMemoryStream(TextEncodings.Default);
+			EncodingMemoryStream signedData = new EncodingMemoryStream(CodePageProvider.Default);
 			PutBinary(signedData, sessionId, false);
 			PutByte(signedData, 50);
 			PutString(signedData, _userName);
@@ -145,7 +145,7 @@ internal class UserAuthBannerPacket : BinaryWriterBase
 		byte b = reader.ReadByte();
 		if (b != 53)
 		{
-			throw new SshException(SshErrorCode.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
+			throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		string message = reader.ReadString();
 		StringBuilder builder = new StringBuilder();
