@@ -7,12 +7,12 @@ using System;
 internal struct AeadAdditionalData2 : IEquatable<AeadAdditionalData2>
 {
     [Persisted]
-    private DataBuffer<byte> _data;
+    private Segment<byte> _data;
 
     [Persisted]
     private bool _hasValue;
 
-    public AeadAdditionalData2(DataBuffer<byte> value)
+    public AeadAdditionalData2(Segment<byte> value)
     {
         // Any other length is rejected, so a value that reports HasValue always holds five bytes.
         if (value.Length != 5)
@@ -27,7 +27,7 @@ internal struct AeadAdditionalData2 : IEquatable<AeadAdditionalData2>
         get => _hasValue;
     }
 
-    public DataBuffer<byte> Data
+    public Segment<byte> Data
     {
         get => _data;
     }
@@ -41,7 +41,7 @@ internal struct AeadAdditionalData2 : IEquatable<AeadAdditionalData2>
     /// <summary>
     /// Converting a default instance throws instead of yielding an empty buffer.
     /// </summary>
-    public static implicit operator DataBuffer<byte>(AeadAdditionalData2 additionalData)
+    public static implicit operator Segment<byte>(AeadAdditionalData2 additionalData)
     {
         additionalData.Validate();
         return additionalData.Data;

@@ -3,12 +3,12 @@ using System;
 internal struct EncryptedRecord : IEquatable<EncryptedRecord>
 {
     [Persisted]
-    private DataBuffer<byte> payload;
+    private Segment<byte> payload;
 
-    public EncryptedRecord(DataBuffer<byte> encryptedRecord)
+    public EncryptedRecord(Segment<byte> encryptedRecord)
     {
         this = default(EncryptedRecord);
-        // Comparing against a null array relies on DataBuffer's equality operator to detect a
+        // Comparing against a null array relies on Segment's equality operator to detect a
         // missing buffer.
         if (encryptedRecord == (byte[])null)
             throw new ArgumentNullException(nameof(encryptedRecord));
@@ -19,9 +19,9 @@ internal struct EncryptedRecord : IEquatable<EncryptedRecord>
     /// Always ApplicationData and Version3: the outer header of every TLS 1.3 encrypted record
     /// carries these fixed values.
     /// </summary>
-    public RecordType2 ContentType => RecordType2.ApplicationData;
+    public ContentType ContentType => ContentType.ApplicationData;
 
-    public ProtocolVersion ProtocolVersion => ProtocolVersion.Version3;
+    public ProtocolVersion ProtocolVersion => ProtocolVersion.Tls12;
 
     /// <summary>
     /// Cast to ushort, so a payload over 65535 bytes wraps; callers keep payloads within the record
@@ -29,7 +29,7 @@ internal struct EncryptedRecord : IEquatable<EncryptedRecord>
     /// </summary>
     public ushort Length => (ushort)Payload.Length;
 
-    public DataBuffer<byte> Payload => payload;
+    public Segment<byte> Payload => payload;
 
     public bool Equals(EncryptedRecord other) => Payload.Equals(other.Payload);
 
