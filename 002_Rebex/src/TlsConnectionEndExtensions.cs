@@ -4,19 +4,19 @@ using Rebex.Net;
 static class TlsConnectionEndExtensions
 {
     /// <summary>
-    /// Maps each connection end to a fixed read phase; any value outside the three listed throws
+    /// Maps each connection end to its role (Kind0 for none); any value outside the three listed throws
     /// instead of picking a default.
     /// </summary>
-    public static ReadPhase ToConnectionRole(this TlsConnectionEnd tlsConnectionEnd)
+    public static AlertLevel ToConnectionRole(this TlsConnectionEnd tlsConnectionEnd)
     {
         switch (tlsConnectionEnd)
         {
             case TlsConnectionEnd.None:
-                return ReadPhase.Initial;
+                return AlertLevel.Kind0;
             case TlsConnectionEnd.Server:
-                return ReadPhase.Body;
+                return AlertLevel.Server;
             case TlsConnectionEnd.Client:
-                return ReadPhase.Header;
+                return AlertLevel.Client;
             default:
                 throw new ArgumentOutOfRangeException("tlsConnectionEnd", tlsConnectionEnd.ToString());
         }
