@@ -45,12 +45,12 @@ internal class HostKeyPacket : BinaryWriterBase
 		{
 			return _publicKey;
 		}
-		string keyType = new DataReader(_hostKey, 0, _hostKey.Length, CodePageProvider.Default).ReadString();
+		string keyType = new DataReader(_hostKey, 0, _hostKey.Length, TextEncodings.Default).ReadString();
 		if (keyType != "ssh-dss")
 		{
 			return _publicKey;
 		}
-		EncodingMemoryStream stream = new EncodingMemoryStream(CodePageProvider.Default);
+		EncodingMemoryStream stream = new EncodingMemoryStream(TextEncodings.Default);
 		PutString(stream, keyType);
 		PutBinary(stream, _publicKey, false);
 		return stream.ToArray();
@@ -70,7 +70,7 @@ internal class HostKeyPacket : BinaryWriterBase
 		byte b = reader.ReadByte();
 		if (b != (byte)expectedType)
 		{
-			throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
+			throw new SshException(SshErrorCode.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		_hostKey = reader.ReadBinary();
 		_signature = reader.ReadBinary();
@@ -169,7 +169,7 @@ internal class KeyExchangeDhReplyPacket : BinaryWriterBase
 		byte b = reader.ReadByte();
 		if (b != 31)
 		{
-			throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
+			throw new SshException(SshErrorCode.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		_hostKey = reader.ReadBinary();
 		_signature = reader.ReadBinary();
@@ -237,7 +237,7 @@ internal class ServerKeyExchangePacket : BinaryWriterBase
 		byte b = reader.ReadByte();
 		if (b != (byte)expectedType)
 		{
-			throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
+			throw new SshException(SshErrorCode.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		_hostKey = reader.ReadBinary();
 		_signature = reader.ReadBinary();

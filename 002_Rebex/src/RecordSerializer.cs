@@ -6,14 +6,14 @@ internal static class RecordSerializer
     private const int HeaderLength = 5;
     private const ushort LegacyRecordVersion = 0x0303;
 
-    public static AeadAdditionalData2 Encode(int length, ContentType contentType) =>
-        Encode(length, contentType, new BigEndianWriter(new byte[HeaderLength]));
+    public static AeadAdditionalData2 Encode(int length, RecordType2 contentType) =>
+        Encode(length, contentType, new PacketWriter(new byte[HeaderLength]));
 
     /// <summary>
     /// Resets the writer to position 0 so a reused writer yields exactly the 5 header bytes, e.g.
     /// ApplicationData, 0x0303, length.
     /// </summary>
-    public static AeadAdditionalData2 Encode(int length, ContentType contentType, BigEndianWriter writer)
+    public static AeadAdditionalData2 Encode(int length, RecordType2 contentType, PacketWriter writer)
     {
         writer.Position = 0;
         writer.WriteByte((byte)contentType);
