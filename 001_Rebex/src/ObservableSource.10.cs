@@ -392,7 +392,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
         // The first segment of the directory path stands for the root, which is already in
         // current, so it is skipped.
-        foreach (string segment in PathHelpers.SplitSegments((string)path.Parent))
+        foreach (string segment in PathHelpers.SplitSegments((string)path))
         {
             if (!skippedFirst)
             {

@@ -601,9 +601,9 @@ internal abstract partial class ObservableSource
     {
         binaryOperators = new Dictionary<NodeKind, Func<VfsNode, VfsNode, VfsNode>>();
 
-        binaryOperators[NodeKind.Directory] = ResolveOrSelf;
+        binaryOperators[NodeKind.Directory] = ForEachApply;
         binaryOperators[NodeKind.File] = CopyResource;
-        binaryOperators[NodeKind.Link] = ForEachApply;
+        binaryOperators[NodeKind.Link] = ResolveOrSelf;
     }
     private void InitializeNameResolvers()
     {

@@ -31,5 +31,32 @@ namespace Pritemex.Tests.FileSystem
 
 			Assert.Throws<FileNotFoundException>(() => FileOperations.ReadAllText(root + "missing.txt"));
 		}
+
+		[Fact]
+		public void FileInNestedDirectoryIsWrittenAndRead()
+		{
+			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			FileFacade.OpenDirectory(root + "a");
+			FileFacade.OpenDirectory(root + "a/b");
+
+			FileOperations.WriteAllText(root + "a/b/c.txt", "deep");
+
+			Assert.Equal("deep", FileOperations.ReadAllText(root + "a/b/c.txt"));
+		}
+
+		[Fact]
+		public void CopiedDirectoryTakesItsFiles()
+		{
+			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			FileFacade.OpenDirectory(root + "src");
+			FileFacade.OpenDirectory(root + "dst");
+			FileOperations.WriteAllText(root + "src/a.txt", "alpha");
+			var tree = (INodeQuery)ShellNamespace.Default;
+
+			tree.ExtractNode((NodePath)(root + "src")).CopyTo(tree.ExtractNode((NodePath)(root + "dst")));
+
+			Assert.Equal("alpha", FileOperations.ReadAllText(root + "dst/src/a.txt"));
+			Assert.Equal("alpha", FileOperations.ReadAllText(root + "src/a.txt"));
+		}
 	}
 }
