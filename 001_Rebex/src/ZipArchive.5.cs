@@ -76,7 +76,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
         }
         catch (ZipException e)
         {
-            archiveContext.Items.Reset();
+            archiveContext.Items.MarkAllDirty();
             if (CurrentState == ArchiveState.Idle)
             {
                 // Walks down the inner exceptions. If any link in the chain is not a ZipException,

@@ -115,5 +115,22 @@ namespace Pritemex.Tests.Zip
 			Assert.Equal(string.Concat(System.Linq.Enumerable.Repeat("hello from another writer ", 100)), File.ReadAllText(Path.Combine(target, "dir", "x.txt")));
 			Assert.Equal(stored, File.ReadAllBytes(Path.Combine(target, "s.bin")));
 		}
+
+		[Fact]
+		public void FailedDeleteLeavesTheArchiveAsItWas()
+		{
+			string source = Path.Combine(dir, "a.txt");
+			File.WriteAllText(source, "alpha");
+			string zip = Path.Combine(dir, "test.zip");
+			using (var archive = new global::ZipArchive(zip))
+				archive.AddFile(source);
+
+			using (var archive = new global::ZipArchive(zip))
+				Assert.Throws<Rebex.IO.Compression.ZipException>(() => archive.Delete2("nodir/x.txt"));
+
+			using (var other = ZipFile.OpenRead(zip))
+			using (var reader = new StreamReader(Assert.Single(other.Entries).Open()))
+				Assert.Equal("alpha", reader.ReadToEnd());
+		}
 	}
 }
