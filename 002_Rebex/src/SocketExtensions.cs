@@ -9,20 +9,20 @@ internal static class SocketExtensions
 	/// Throws on null; a wrapper that does not expose a provider yields a failed result instead of
 	/// throwing.
 	/// </summary>
-	public static SocketResult TryGetSocket(this ISocketWrapper socket)
+	public static SocketResult TryGetSocket(this Endpoint socket)
 	{
 		if (socket == null)
 			throw new ArgumentNullException(nameof(socket));
 
-		if (socket is ISocketProvider provider)
+		if (socket is IEndpointProvider provider)
 		{
-			return new SocketResult(true, provider.SocketHandle2);
+			return new SocketResult(true, provider.Socket);
 		}
 		else
 		{
 			// The failed result carries an empty optional, so callers must check Success before
 			// reading Socket.
-			return new SocketResult(false, ListFactory.tvq<System.Net.Sockets.Socket>());
+			return new SocketResult(false, Optional<System.Net.Sockets.Socket>.None);
 		}
 	}
 
