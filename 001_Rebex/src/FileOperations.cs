@@ -23,7 +23,7 @@ internal static class FileOperations
         WriteLinesWithEncoding(path, contents, encoding);
     }
 
-    public static void WriteLinesWithEncoding(string path, IEnumerable<string> contents, System.Text.Encoding encoding)
+    public static void AppendLinesWithEncoding(string path, IEnumerable<string> contents, System.Text.Encoding encoding)
     {
         if (encoding == null)
             throw new ArgumentNullException(nameof(encoding));
@@ -37,7 +37,7 @@ internal static class FileOperations
         WriteAllTextWithEncoding(path, contents, encoding);
     }
 
-    public static void WriteAllTextWithEncoding(string path, string contents, System.Text.Encoding encoding)
+    public static void AppendAllTextWithEncoding(string path, string contents, System.Text.Encoding encoding)
     {
         if (contents == null)
             throw new ArgumentNullException(nameof(contents));
@@ -475,7 +475,7 @@ internal static class FileOperations
         AppendLinesWithEncoding(path, contents.AsEnumerable(), encoding);
     }
 
-    public static void AppendLinesWithEncoding(string path, IEnumerable<string> contents, System.Text.Encoding encoding)
+    public static void WriteLinesWithEncoding(string path, IEnumerable<string> contents, System.Text.Encoding encoding)
     {
         WriteHelper(path, contents, encoding, new WriteOptions() { Append = false, OmitFinalNewLine = false });
     }
@@ -486,7 +486,7 @@ internal static class FileOperations
         AppendAllTextWithEncoding(path, contents, encoding);
     }
 
-    public static void AppendAllTextWithEncoding(string path, string contents, System.Text.Encoding encoding)
+    public static void WriteAllTextWithEncoding(string path, string contents, System.Text.Encoding encoding)
     {
         // Empty text is rejected just like null.
         if (string.IsNullOrEmpty(contents))

@@ -485,12 +485,12 @@ internal abstract partial class ObservableSource
         return result;
     }
     /// <summary>
-    /// A node that is not read-only always counts as special. A read-only node counts as special
-    /// only when SkipNodeTree is set, and otherwise uses the extended-property store.
+    /// A node that is not a link always counts as special. A link counts as special only when
+    /// SkipNodeTree is set, and otherwise uses the extended-property store.
     /// </summary>
     private bool IsSpecialNode(VfsNode node)
     {
-        if (node.IsDirectory)
+        if (node.IsLink)
         {
             return options.SkipNodeTree;
         }

@@ -58,5 +58,34 @@ namespace Pritemex.Tests.FileSystem
 			Assert.Equal("alpha", FileOperations.ReadAllText(root + "dst/src/a.txt"));
 			Assert.Equal("alpha", FileOperations.ReadAllText(root + "src/a.txt"));
 		}
+
+		[Fact]
+		public void AppendedTextAndLinesGoAfterTheContent()
+		{
+			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "xyz");
+
+			FileOperations.AppendAllText(root + "a.txt", "q");
+			FileOperations.AppendLines(root + "a.txt", new[] { "1", "2" });
+
+			Assert.Equal("xyzq1" + System.Environment.NewLine + "2" + System.Environment.NewLine, FileOperations.ReadAllText(root + "a.txt"));
+		}
+
+		[Fact]
+		public void LinkOnMemoryFileSystemReachesItsTarget()
+		{
+			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "target");
+			var tree = (INodeQuery)ShellNamespace.Default;
+			var target = tree.ExtractNode((NodePath)(root + "a.txt"));
+			var folder = (Attachment)tree.ExtractNode((NodePath)root);
+			var properties = new PropertyStore();
+			properties.Set(ObservableSource.LinkTargetPropertyName, target);
+
+			((IChangeTracker)folder.Provider).CreateDirectoryNode("ln", folder, properties).Create();
+
+			var link = (DirectoryNode)tree.ExtractNode((NodePath)(root + "ln"));
+			Assert.Equal(target.Path.FullPath, link.ResolvedTarget.Path.FullPath);
+		}
 	}
 }
