@@ -14,27 +14,27 @@ internal class RawContentNode : IAsn1Node
         _content = content;
     }
 
-    void IAsn1Node.Initialize(Asn1Type type, bool isConstructed, int length)
+    void IAsn1Node.Begin(Asn1Type type, bool isConstructed, int length)
     {
         throw new NotSupportedException();
     }
 
-    IAsn1Node IAsn1Node.CreateChild(Asn1Type type, bool isConstructed, int index)
+    IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool isConstructed, int index)
     {
         throw new NotSupportedException();
     }
 
-    void IAsn1Node.SetValue(byte[] buffer, int offset, int count)
+    void IAsn1Node.ReadValue(byte[] buffer, int offset, int count)
     {
         throw new NotSupportedException();
     }
 
-    void IAsn1Node.Complete()
+    void IAsn1Node.End()
     {
         throw new NotSupportedException();
     }
 
-    void IAsn1Node.Save(AsnWriter writer)
+    void IAsn1Node.Accept(Asn1Visitor writer)
     {
         writer.WriteSequence(new IAsn1Node[] { _content });
     }
