@@ -5,7 +5,7 @@ using Rebex.Security.Cryptography.Pkcs;
 
 /// <summary>
 /// Issuer name followed by serial number, encoded as a SEQUENCE. When decoding, the fields are
-/// filled through BeginNode, and both must be present by EndNode.
+/// filled through GetChild, and both must be present by End.
 /// </summary>
 internal class IssuerAndSerial : IAsn1Node
 {
@@ -24,7 +24,7 @@ internal class IssuerAndSerial : IAsn1Node
 	public IssuerAndSerial(DistinguishedName issuer, byte[] serialNumber)
 	{
 		this.issuer = new DistinguishedNameValue(issuer);
-		this.serial = new Asn1Integer(serialNumber);
+		this.serial = new IntegerValue(serialNumber);
 	}
 
 	#endregion
@@ -37,12 +37,12 @@ internal class IssuerAndSerial : IAsn1Node
 	/// <summary>
 	/// Gets the serial number.
 	/// </summary>
-	public byte[] SerialNumber => serial.SerialNumber;
+	public byte[] SerialNumber => serial.Data;
 
-	void IAsn1Node.WriteHeader(Asn1Type type, bool context, int mode) =>
-		Asn1Helper.CheckChoice(Asn1Type.Sequence, type, context);
+	void IAsn1Node.Begin(Asn1Type type, bool context, int mode) =>
+		Asn1Codec.CheckType(Asn1Type.Sequence, type, context);
 
-	IAsn1Node IAsn1Node.BeginNode(Asn1Type type, bool context, int mode)
+	IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool context, int mode)
 	{
 		// Mode 0 creates the issuer and mode 1 the serial number. Any other mode returns null and
 		// keeps nothing. A repeated mode replaces the earlier child.
@@ -52,14 +52,14 @@ internal class IssuerAndSerial : IAsn1Node
 				issuer = new DistinguishedNameValue();
 				return issuer;
 			case 1:
-				serial = new Asn1Integer();
+				serial = new IntegerValue();
 				return serial;
 		}
 
 		return null;
 	}
 
-	void IAsn1Node.WriteContent(byte[] content, int offset, int count)
+	void IAsn1Node.ReadValue(byte[] content, int offset, int count)
 	{
 	}
 
@@ -67,7 +67,7 @@ internal class IssuerAndSerial : IAsn1Node
 	/// Both children are required. A SEQUENCE missing either one is rejected here instead of
 	/// failing later, when Issuer or SerialNumber would dereference a null field.
 	/// </summary>
-	void IAsn1Node.EndNode()
+	void IAsn1Node.End()
 	{
 		if (issuer == null)
 			throw new CryptographicException("Subject identifier does not contain an issuer.");
@@ -77,15 +77,15 @@ internal class IssuerAndSerial : IAsn1Node
 	}
 
 	/// <summary>
-	/// The issuer is written before the serial, the same order as modes 0 and 1 in BeginNode.
+	/// The issuer is written before the serial, the same order as modes 0 and 1 in GetChild.
 	/// </summary>
-	void IAsn1Node.Accept(AsnWriter encoder) =>
+	void IAsn1Node.Accept(Asn1Visitor encoder) =>
 		encoder.WriteConstructed(Asn1Type.Sequence, new IAsn1Node[] { issuer, serial });
 
 	#region Private fields
 
 	private DistinguishedNameValue issuer;
-	private Asn1Integer serial;
+	private IntegerValue serial;
 
 	#endregion
 }
@@ -115,12 +115,12 @@ internal class OriginatorPublicKey : IAsn1Node
 	/// <summary>
 	/// Gets the public key.
 	/// </summary>
-	public byte[] PublicKey => publicKey.Key;
+	public byte[] PublicKey => publicKey.Value;
 
-	void IAsn1Node.WriteHeader(Asn1Type type, bool context, int mode) =>
-		Asn1Helper.CheckChoice(Asn1Type.Sequence, type, context);
+	void IAsn1Node.Begin(Asn1Type type, bool context, int mode) =>
+		Asn1Codec.CheckType(Asn1Type.Sequence, type, context);
 
-	IAsn1Node IAsn1Node.BeginNode(Asn1Type type, bool context, int mode)
+	IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool context, int mode)
 	{
 		switch (mode)
 		{
@@ -128,21 +128,21 @@ internal class OriginatorPublicKey : IAsn1Node
 				algorithm = new AlgorithmIdentifier();
 				return algorithm;
 			case 1:
-				publicKey = new EncodedRequestInfo();
+				publicKey = new BitStringValue();
 				return publicKey;
 		}
 
 		return null;
 	}
 
-	void IAsn1Node.WriteContent(byte[] content, int offset, int count)
+	void IAsn1Node.ReadValue(byte[] content, int offset, int count)
 	{
 	}
 
 	/// <summary>
 	/// Both parts are required, so Algorithm and PublicKey never see a half-decoded identifier.
 	/// </summary>
-	void IAsn1Node.EndNode()
+	void IAsn1Node.End()
 	{
 		if (algorithm == null)
 			throw new CryptographicException("Originator identifier does not contain an algorithm.");
@@ -151,13 +151,13 @@ internal class OriginatorPublicKey : IAsn1Node
 			throw new CryptographicException("Originator identifier does not contain a public key.");
 	}
 
-	void IAsn1Node.Accept(AsnWriter encoder) =>
+	void IAsn1Node.Accept(Asn1Visitor encoder) =>
 		encoder.WriteConstructed(Asn1Type.Sequence, new IAsn1Node[] { algorithm, publicKey });
 
 	#region Private fields
 
 	private AlgorithmIdentifier algorithm;
-	private EncodedRequestInfo publicKey;
+	private BitStringValue publicKey;
 
 	#endregion
 }
