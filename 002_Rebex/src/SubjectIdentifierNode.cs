@@ -3,7 +3,7 @@ using Rebex.Security.Cryptography.Asn1;
 using Rebex.Security.Cryptography.Pkcs;
 
 /// <summary>
-/// Decodes a CHOICE. The header's mode picks which identifier form is built, and every later call
+/// Decodes a CHOICE. The header's type picks which identifier form is built, and every later call
 /// is forwarded to that node.
 /// </summary>
 internal class SubjectIdentifierNode : IAsn1Node
@@ -32,25 +32,23 @@ internal class SubjectIdentifierNode : IAsn1Node
 	}
 
 	/// <summary>
-	/// Selects the node for the given mode and passes the header on to it.
+	/// Selects the node for the given type and passes the header on to it.
 	/// </summary>
-	void IAsn1Node.WriteHeader(Asn1Type type, bool context, int mode)
+	void IAsn1Node.Begin(Asn1Type type, bool context, int mode)
 	{
-		Asn1Helper.CheckChoice(Asn1Type.Any, type, context);
-
-		// Mode 0 reads issuer and serial directly, while the other two forms go through
-		// AttributeSetWrapper with their own numbers. Unknown modes get a NullNode, and
-		// ToIdentifier then returns null.
-		switch (mode)
+		// The CHOICE takes any type. A SEQUENCE reads issuer and serial directly, while the other
+		// two forms go through AttributeSetWrapper with their own numbers. Unknown types get a
+		// NullNode, and ToIdentifier then returns null.
+		switch (type)
 		{
-			case 0:
+			case Asn1Type.Sequence:
 				outputNode = issuerSerial = new IssuerAndSerial();
 				break;
-			case 65536:
-				subjectKeyIdentifier = new Asn1OctetString();
+			case Asn1Type.Context0:
+				subjectKeyIdentifier = new KeyBlob();
 				outputNode = new AttributeSetWrapper(subjectKeyIdentifier, 0, Asn1Type.OctetString);
 				break;
-			case 65537:
+			case (Asn1Type)((int)Asn1Type.Context0 | 1):
 				publicKey = new OriginatorPublicKey();
 				outputNode = new AttributeSetWrapper(publicKey, 1, Asn1Type.Sequence);
 				break;
@@ -59,7 +57,7 @@ internal class SubjectIdentifierNode : IAsn1Node
 				break;
 		}
 		// The header is also passed on, so the chosen node performs its own type check.
-		outputNode.WriteHeader(type, context, mode);
+		outputNode.Begin(type, context, mode);
 	}
 
 	#endregion
@@ -67,38 +65,38 @@ internal class SubjectIdentifierNode : IAsn1Node
 	/// <summary>
 	/// Create node according to the selected identifier.
 	/// </summary>
-	IAsn1Node IAsn1Node.BeginNode(Asn1Type type, bool context, int mode)
+	IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool context, int mode)
 	{
-		// outputNode is set only in WriteHeader, so any call made before the header is ignored or
+		// outputNode is set only in Begin, so any call made before the header is ignored or
 		// returns null.
 		if (outputNode != null)
-			return outputNode.BeginNode(type, context, mode);
+			return outputNode.GetChild(type, context, mode);
 		return null;
 	}
 
 	/// <summary>
 	/// Passes decoded content to the selected identifier.
 	/// </summary>
-	void IAsn1Node.WriteContent(byte[] content, int offset, int count)
+	void IAsn1Node.ReadValue(byte[] content, int offset, int count)
 	{
 		if (outputNode != null)
-			outputNode.WriteContent(content, offset, count);
+			outputNode.ReadValue(content, offset, count);
 	}
 
-	void IAsn1Node.EndNode()
+	void IAsn1Node.End()
 	{
 		if (outputNode != null)
-			outputNode.EndNode();
+			outputNode.End();
 	}
 
 	/// <summary>
-	/// Unlike the other members, this has no null check and requires WriteHeader to have run first.
+	/// Unlike the other members, this has no null check and requires Begin to have run first.
 	/// </summary>
-	void IAsn1Node.Accept(AsnWriter encoder) =>
+	void IAsn1Node.Accept(Asn1Visitor encoder) =>
 		outputNode.Accept(encoder);
 
 	private IssuerAndSerial issuerSerial;
-	private Asn1OctetString subjectKeyIdentifier;
+	private KeyBlob subjectKeyIdentifier;
 	private OriginatorPublicKey publicKey;
 
 	private IAsn1Node outputNode;

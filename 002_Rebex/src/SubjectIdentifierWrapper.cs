@@ -24,7 +24,7 @@ internal class SubjectIdentifierWrapper
 	/// Creates a new instance initialized from subject key identifier of 
 	/// a X.509 certificate used in a signed message.
 	/// </summary>
-	public SubjectIdentifierWrapper(Asn1OctetString identifier)
+	public SubjectIdentifierWrapper(KeyBlob identifier)
 	{
 		this.identifier = identifier;
 		this.node = new AttributeSetWrapper(identifier, 2, Asn1Type.OctetString);
@@ -52,13 +52,13 @@ internal class SubjectIdentifierWrapper
 		// GetIdentifier then returns null.
 		switch (mode)
 		{
-			case 65536:
+			case (int)Asn1Type.Context0:
 				this.signer = new IssuerAndSerial();
 				this.node = new AttributeSetWrapper(signer, 0, Asn1Type.Sequence);
 				break;
 
-			case 65538:
-				this.identifier = new Asn1OctetString();
+			case (int)Asn1Type.Context0 | 2:
+				this.identifier = new KeyBlob();
 				this.node = new AttributeSetWrapper(identifier, 2, Asn1Type.OctetString);
 				break;
 
@@ -83,7 +83,7 @@ internal class SubjectIdentifierWrapper
 
 	private IAsn1Node node;
 	private IssuerAndSerial signer;
-	private Asn1OctetString identifier;
+	private KeyBlob identifier;
 
 	#endregion
 }
