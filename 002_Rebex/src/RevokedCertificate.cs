@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 public partial class RevokedCertificate : IAsn1Node
 {
     // Fields
-    private Asn1Integer serialNumber;
+    private IntegerValue serialNumber;
     private TimeValue revocationDate;
     private Rebex.Security.Certificates.CertificateExtensionCollection extensions;
     /// <summary>
@@ -26,8 +26,19 @@ public partial class RevokedCertificate : IAsn1Node
     /// <summary>
     /// The int serial is converted to its ASN.1 INTEGER bytes, so 5 becomes one byte holding 5.
     /// </summary>
-    public RevokedCertificate(int serialNumber, DateTime revocationDate, ErrorCode reason) : this(new Asn1Integer(serialNumber).Data, revocationDate, reason)
+    public RevokedCertificate(int serialNumber, DateTime revocationDate, ErrorCode reason) : this(new IntegerValue(serialNumber).Data, revocationDate, reason)
     {
+    }
+
+    /// <summary>
+    /// The serial is the contents of its ASN.1 INTEGER (two's complement), as GetSerialNumber
+    /// returns it.
+    /// </summary>
+    public RevokedCertificate(byte[] serialNumber, DateTime revocationDate, ErrorCode reason)
+    {
+        this.serialNumber = new IntegerValue(serialNumber, true);
+        this.revocationDate = new TimeValue(revocationDate);
+        this.reasonCode = reason;
     }
 
     public byte[] GetSerialNumber()
@@ -49,7 +60,7 @@ public partial class RevokedCertificate : IAsn1Node
         get
         {
             // The collection is built lazily so that a non-critical reason code pulled out in
-            // Validate reappears on demand.
+            // End reappears on demand.
             if (this.extensions == null)
             {
                 this.extensions = new Rebex.Security.Certificates.CertificateExtensionCollection();
@@ -105,21 +116,21 @@ public partial class RevokedCertificate : IAsn1Node
         return (ErrorCode)value[2];
     }
 
-    void IAsn1Node.AddChildNodes(Asn1Type type, bool tagged, int tag)
+    void IAsn1Node.Begin(Asn1Type type, bool tagged, int tag)
     {
-        Asn1Helper.Validate(Asn1Type.Sequence, type, tagged);
+        Asn1Codec.CheckType(Asn1Type.Sequence, type, tagged);
         // Parsing resets these so a reused instance cannot keep values from a previous record.
         this.serialNumber = null;
         this.revocationDate = null;
         this.extensions = null;
     }
 
-    IAsn1Node IAsn1Node.AddChildNode(Asn1Type type, bool tagged, int tag)
+    IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool tagged, int tag)
     {
         switch (tag)
         {
             case 0:
-                this.serialNumber = new Asn1Integer();
+                this.serialNumber = new IntegerValue();
                 return this.serialNumber;
 
             case 1:
@@ -133,11 +144,11 @@ public partial class RevokedCertificate : IAsn1Node
         return null;
     }
 
-    void IAsn1Node.AddChildValue(byte[] data, int startIndex, int length)
+    void IAsn1Node.ReadValue(byte[] data, int startIndex, int length)
     {
     }
 
-    void IAsn1Node.Validate()
+    void IAsn1Node.End()
     {
         if (this.serialNumber == null)
         {
@@ -172,18 +183,18 @@ public partial class RevokedCertificate : IAsn1Node
         }
     }
 
-    void IAsn1Node.WriteData(AsnWriter writer)
+    void IAsn1Node.Accept(Asn1Visitor writer)
     {
         // The property, not the field, is read so a reason held apart is rebuilt as an extension
         // before writing.
         Rebex.Security.Certificates.CertificateExtensionCollection collection = this.Extensions;
         if (collection.Count != 0)
         {
-            writer.WriteChildNodes(new IAsn1Node[] { this.serialNumber, this.revocationDate, collection });
+            writer.WriteSequence(new IAsn1Node[] { this.serialNumber, this.revocationDate, collection });
         }
         else
         {
-            writer.WriteChildNodes(new IAsn1Node[] { this.serialNumber, this.revocationDate });
+            writer.WriteSequence(new IAsn1Node[] { this.serialNumber, this.revocationDate });
         }
     }
 }

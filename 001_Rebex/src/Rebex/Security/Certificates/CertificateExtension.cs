@@ -10,14 +10,28 @@ namespace Rebex.Security.Certificates
 	public class CertificateExtension : IAsn1Node
 	{
 		private DerOid oidNode;
-		private Asn1SetContainer criticalNode;
+		private BooleanValue criticalNode;
 		private KeyBlob valueNode;
+
+		/// <summary>
+		/// An extension of the given OID, critical flag and value. A false critical flag is left
+		/// out of the encoding (its DEFAULT).
+		/// </summary>
+		public CertificateExtension(string oid, bool critical, byte[] value)
+		{
+			oidNode = new DerOid(oid);
+			if (critical)
+				criticalNode = new BooleanValue(critical);
+			valueNode = new KeyBlob(value);
+		}
 
 		internal CertificateExtension()
 		{
 		}
 
 		public string Oid => oidNode.lvb.Value;
+
+		public bool Critical => criticalNode != null && criticalNode.GetValue();
 
 		public byte[] Value => (byte[])valueNode.Data.Clone();
 
@@ -37,7 +51,7 @@ namespace Rebex.Security.Certificates
 			}
 			if (index == 1 && type == Asn1Type.Boolean)
 			{
-				criticalNode = new Asn1SetContainer();
+				criticalNode = new BooleanValue();
 				return criticalNode;
 			}
 			if (valueNode == null)

@@ -31,6 +31,36 @@ namespace Rebex.Security.Certificates
 
 		public CertificateExtension this[int index] => items[index];
 
+		/// <summary>
+		/// The first extension of the given OID, or null.
+		/// </summary>
+		public CertificateExtension this[string oid]
+		{
+			get
+			{
+				if (oid == null)
+					throw new ArgumentNullException(nameof(oid));
+
+				string value = new Rebex.Security.Cryptography.ObjectIdentifier(oid).Value;
+				foreach (CertificateExtension extension in items)
+				{
+					if (extension.Oid == value)
+						return extension;
+				}
+
+				return null;
+			}
+		}
+
+		public void Add(CertificateExtension item)
+		{
+			if (item == null)
+				throw new ArgumentNullException("item");
+			if (readOnly)
+				throw new InvalidOperationException("The collection is read-only.");
+			items.Add(item);
+		}
+
 		public bool IsReadOnly => readOnly;
 
 		public void SetReadOnly()
