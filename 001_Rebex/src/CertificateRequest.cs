@@ -11,7 +11,7 @@ internal class CertificateRequest :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 
 	private BitStringValue signatureValue;
 
-	private RequestInfoBody requestInfo;
+	private SignedPublicKeyAndChallenge requestInfo;
 
 	private Rebex.Security.Certificates.DistinguishedName subjectName;
 
@@ -29,7 +29,7 @@ internal class CertificateRequest :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		}
 		// A new request starts unsigned with no signed bytes, so GetEncoded, SaveToFile and
 		// VerifySignature throw until one of the Sign methods has run.
-		requestInfo = new RequestInfoBody();
+		requestInfo = new SignedPublicKeyAndChallenge();
 		subjectName = subject;
 		requestInfo.PublicKey = publicKey;
 		extensions = new Rebex.Security.Certificates.CertificateExtensionCollection();
@@ -393,7 +393,7 @@ internal class CertificateRequest :  Rebex.Security.Cryptography.Asn1.IAsn1Node
 		}
 		// The body is parsed from the captured raw bytes. The copied subject is what Subject
 		// returns, so changes to it do not touch requestInfo.
-		requestInfo = new RequestInfoBody();
+		requestInfo = new SignedPublicKeyAndChallenge();
 		Asn1Codec.Decode(requestInfo, requestInfoData.RawData);
 		subjectName = requestInfo.Subject.CreateCopy();
 		using (System.Collections.Generic.IEnumerator<Rebex.Security.Cryptography.Pkcs.CryptographicAttributeNode> enumerator = requestInfo.Attributes.GetNodeEnumerator())

@@ -13,7 +13,7 @@ using System.Security.Cryptography;
 internal class SignedPublicKeyAndChallenge : IAsn1Node
 {
     // Fields
-    private Asn1Integer version;
+    private IntegerValue version;
     private DistinguishedNameValue subject;
     private PublicKeyInfo publicKey;
     private CryptographicAttributeCollection attributes = new CryptographicAttributeCollection();
@@ -22,7 +22,7 @@ internal class SignedPublicKeyAndChallenge : IAsn1Node
     internal SignedPublicKeyAndChallenge()
     {
         // Version defaults to 0 so a newly built request can be written without setting it.
-        this.version = new Asn1Integer(0);
+        this.version = new IntegerValue(0);
     }
 
     // Properties
@@ -64,18 +64,24 @@ internal class SignedPublicKeyAndChallenge : IAsn1Node
         }
     }
 
-    void IAsn1Node.AddChildNodes(Asn1Type type, bool tagged, int tag)
+    void IAsn1Node.Begin(Asn1Type type, bool tagged, int tag)
     {
         // Only a universal, untagged SEQUENCE is accepted as the enclosing type.
-        Asn1Helper.Validate(Asn1Type.Sequence, type, tagged);
+        Asn1Codec.CheckType(Asn1Type.Sequence, type, tagged);
     }
 
-    IAsn1Node IAsn1Node.AddChildNode(Asn1Type type, bool tagged, int tag)
+    IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool tagged, int tag)
     {
+        // The context-specific [0] attribute set fills the shared attributes collection rather
+        // than a new one; the collection reads and writes its [0] tag itself.
+        if (type == Asn1Type.Context0)
+        {
+            return this.attributes;
+        }
         switch (tag)
         {
             case 0:
-                this.version = new Asn1Integer();
+                this.version = new IntegerValue();
                 return this.version;
 
             case 1:
@@ -85,21 +91,16 @@ internal class SignedPublicKeyAndChallenge : IAsn1Node
             case 2:
                 this.publicKey = new PublicKeyInfo();
                 return this.publicKey;
-
-            // Tag 65536 is the context-specific [0] attribute set; it fills the shared attributes
-            // collection rather than a new one.
-            case 65536:
-                return new AttributeSetWrapper(this.attributes, 0, Asn1Type.Set);
         }
         // Unknown tags return null and so are not kept.
         return null;
     }
 
-    void IAsn1Node.AddChildValue(byte[] data, int startIndex, int length)
+    void IAsn1Node.ReadValue(byte[] data, int startIndex, int length)
     {
     }
 
-    void IAsn1Node.Validate()
+    void IAsn1Node.End()
     {
         if (this.version == null)
         {
@@ -113,21 +114,12 @@ internal class SignedPublicKeyAndChallenge : IAsn1Node
         {
             throw new CryptographicException("Public key info not found in public key and challenge.");
         }
-        // Child validation runs only after all three required parts are known to be present, so
-        // these calls never see a null public key.
-        this.publicKey.Validate();
-        this.attributes.Validate();
     }
 
-    void IAsn1Node.WriteData(AsnWriter writer)
+    void IAsn1Node.Accept(Asn1Visitor writer)
     {
-        // An empty attribute collection is left out of the output entirely instead of being
-        // written as an empty [0] set.
-        if (this.attributes.Count == 0)
-        {
-            writer.WriteChildNodes(new IAsn1Node[] { this.version, this.subject, this.publicKey });
-            return;
-        }
-        writer.WriteChildNodes(new IAsn1Node[] { this.version, this.subject, this.publicKey, new AttributeSetWrapper(this.attributes, 0, Asn1Type.Set) });
+        // The [0] attribute set is written even when empty: it is not OPTIONAL (RFC 2986 section
+        // 4.1), and readers reject a request without it.
+        writer.WriteSequence(new IAsn1Node[] { this.version, this.subject, this.publicKey, this.attributes });
     }
 }

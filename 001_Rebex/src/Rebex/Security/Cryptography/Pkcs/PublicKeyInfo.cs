@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Rebex.Security.Cryptography.Asn1;
 
 namespace Rebex.Security.Cryptography.Pkcs
 {
@@ -11,11 +12,12 @@ namespace Rebex.Security.Cryptography.Pkcs
 	/// X.509 SubjectPublicKeyInfo: an algorithm identifier and the public key bits. Loads DER or PEM
 	/// ("PUBLIC KEY", "RSA PUBLIC KEY").
 	/// </summary>
-	public partial class PublicKeyInfo
+	public partial class PublicKeyInfo : IAsn1Node
 	{
 		private byte[] _encoded;
 		private AlgorithmIdentifier _algorithm;
 		private byte[] _publicKey;
+		private Asn1SetContainer _node;
 
 		public PublicKeyInfo()
 		{
@@ -98,6 +100,27 @@ namespace Rebex.Security.Cryptography.Pkcs
 		public override bool Equals(object obj) => obj is PublicKeyInfo other && _encoded != null && other._encoded != null && _encoded.SequenceEqual(other._encoded);
 
 		public override int GetHashCode() => _encoded == null ? 0 : Convert.ToBase64String(_encoded).GetHashCode();
+
+		void IAsn1Node.Begin(Asn1Type type, bool constructed, int length)
+		{
+			Asn1Codec.CheckType(Asn1Type.Sequence, type, constructed);
+			_node = new Asn1SetContainer();
+			((IAsn1Node)_node).Begin(type, constructed, length);
+		}
+
+		IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool constructed, int index) => ((IAsn1Node)_node).GetChild(type, constructed, index);
+
+		void IAsn1Node.ReadValue(byte[] buffer, int offset, int count)
+		{
+		}
+
+		void IAsn1Node.End()
+		{
+			Decode(_node.RawData);
+			_node = null;
+		}
+
+		void IAsn1Node.Accept(Asn1Visitor visitor) => visitor.WriteEncoded(_encoded, 0, _encoded.Length);
 
 		private void Decode(byte[] der)
 		{
