@@ -18,7 +18,7 @@ internal class PublicKeyAndChallenge : Rebex.Security.Cryptography.Asn1.IAsn1Nod
     }
     public System.Security.Cryptography.RSAParameters GetRsaParameters()
     {
-        return publicKeyInfo.wnn();
+        return publicKeyInfo.GetRSAParameters();
     }
     public Rebex.Security.Cryptography.Pkcs.PublicKeyInfo PublicKeyInfo
     {
@@ -27,16 +27,16 @@ internal class PublicKeyAndChallenge : Rebex.Security.Cryptography.Asn1.IAsn1Nod
             return publicKeyInfo;
         }
     }
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yyj(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int length)
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.Begin(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int length)
     {
         // Rejects any outer element that is not a constructed sequence.
-        Asn1Helper.mgr(Rebex.Security.Cryptography.Asn1.Asn1Type.Sequence, type, isConstructed);
+        Asn1Codec.CheckType(Rebex.Security.Cryptography.Asn1.Asn1Type.Sequence, type, isConstructed);
     }
     /// <summary>
     /// Elements are taken by position: index 0 is the public key info, index 1 the challenge; any
     /// further element is ignored by returning null.
     /// </summary>
-    Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.yyk(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
+    Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.GetChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
     {
         switch (index)
         {
@@ -58,14 +58,14 @@ internal class PublicKeyAndChallenge : Rebex.Security.Cryptography.Asn1.IAsn1Nod
                 }
         }
     }
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yyl(byte[] buffer, int offset, int count)
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.ReadValue(byte[] buffer, int offset, int count)
     {
     }
     /// <summary>
     /// Both the public key info and the challenge must be present, or parsing fails with a
     /// CryptographicException.
     /// </summary>
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yym()
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.End()
     {
         if (publicKeyInfo == null)
         {
@@ -81,17 +81,17 @@ internal class PublicKeyAndChallenge : Rebex.Security.Cryptography.Asn1.IAsn1Nod
     /// Writes only the three outer parts; the parsed key and challenge come from the stored request
     /// info bytes.
     /// </summary>
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yyn(AsnWriter writer)
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.Accept(Asn1Visitor writer)
     {
-        writer.axw(new Rebex.Security.Cryptography.Asn1.IAsn1Node[] { publicKeyInfo, challenge });
+        writer.WriteSequence(new Rebex.Security.Cryptography.Asn1.IAsn1Node[] { publicKeyInfo, challenge });
     }
 }
 
 internal class SignedPublicKeyAndChallenge2 : Rebex.Security.Cryptography.Asn1.IAsn1Node
 {
-    EncodedRequestInfo encodedInfo;
+    Asn1SetContainer encodedInfo;
     Rebex.Security.Cryptography.Pkcs.AlgorithmIdentifier signatureAlgorithm;
-    SignatureValue signature;
+    BitStringValue signature;
     PublicKeyAndChallenge publicKeyAndChallenge;
     /// <summary>
     /// Parses the encoded request at construction, so a malformed or incomplete request throws here
@@ -99,21 +99,21 @@ internal class SignedPublicKeyAndChallenge2 : Rebex.Security.Cryptography.Asn1.I
     /// </summary>
     public SignedPublicKeyAndChallenge2(byte[] data)
     {
-        Asn1Helper.mgo(this, data);
+        Asn1Codec.Decode(this, data);
     }
     public bool Verify(string expectedChallenge)
     {
-        using (KeyAgreement keyAgreement = new KeyAgreement())
+        using (CryptoProvider keyAgreement = new CryptoProvider())
         {
-            keyAgreement.mhz(publicKeyAndChallenge.PublicKeyInfo);
+            keyAgreement.ImportPublicKey(publicKeyAndChallenge.PublicKeyInfo);
             SignatureParameters parameters = new SignatureParameters();
             // The hash algorithm comes from the outer signature algorithm, not from the signed
             // request info.
-            parameters.HashAlgorithm = signatureAlgorithm.aby(true);
-            byte[] signedData = encodedInfo.gao;
+            parameters.HashAlgorithm = signatureAlgorithm.GetHashAlgorithm(true);
+            byte[] signedData = encodedInfo.RawData;
             // The signature is checked before the challenge, so a request that fails either check
             // returns false and only a request passing both returns true.
-            if (!keyAgreement.miw(signedData, signature.fnr, parameters))
+            if (!keyAgreement.VerifyMessage(signedData, signature.Value, parameters))
             {
                 return false;
             }
@@ -145,21 +145,21 @@ internal class SignedPublicKeyAndChallenge2 : Rebex.Security.Cryptography.Asn1.I
             throw new NotSupportedException("This property is no longer supported. Use PublicKey property instead.");
         }
     }
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yyj(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int length)
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.Begin(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int length)
     {
-        Asn1Helper.mgr(Rebex.Security.Cryptography.Asn1.Asn1Type.Sequence, type, isConstructed);
+        Asn1Codec.CheckType(Rebex.Security.Cryptography.Asn1.Asn1Type.Sequence, type, isConstructed);
     }
     /// <summary>
     /// Index 0 holds the signed request info, index 1 the signature algorithm, index 2 the
     /// signature; extra elements are ignored.
     /// </summary>
-    Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.yyk(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
+    Rebex.Security.Cryptography.Asn1.IAsn1Node Rebex.Security.Cryptography.Asn1.IAsn1Node.GetChild(Rebex.Security.Cryptography.Asn1.Asn1Type type, bool isConstructed, int index)
     {
         switch (index)
         {
             case 0:
                 {
-                    encodedInfo = new EncodedRequestInfo();
+                    encodedInfo = new Asn1SetContainer();
                     return encodedInfo;
                 }
 
@@ -171,7 +171,7 @@ internal class SignedPublicKeyAndChallenge2 : Rebex.Security.Cryptography.Asn1.I
 
             case 2:
                 {
-                    signature = new SignatureValue();
+                    signature = new BitStringValue();
                     return signature;
                 }
 
@@ -181,14 +181,14 @@ internal class SignedPublicKeyAndChallenge2 : Rebex.Security.Cryptography.Asn1.I
                 }
         }
     }
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yyl(byte[] buffer, int offset, int count)
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.ReadValue(byte[] buffer, int offset, int count)
     {
     }
     /// <summary>
     /// Called after all child elements are read; any of the three required parts being absent makes
     /// the whole request invalid rather than partly usable.
     /// </summary>
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yym()
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.End()
     {
         if (encodedInfo == null)
         {
@@ -209,10 +209,10 @@ internal class SignedPublicKeyAndChallenge2 : Rebex.Security.Cryptography.Asn1.I
         // signature over exactly those bytes while reading the key and challenge from the same
         // data.
         publicKeyAndChallenge = new PublicKeyAndChallenge();
-        Asn1Helper.mgo(publicKeyAndChallenge, encodedInfo.gao);
+        Asn1Codec.Decode(publicKeyAndChallenge, encodedInfo.RawData);
     }
-    void Rebex.Security.Cryptography.Asn1.IAsn1Node.yyn(AsnWriter writer)
+    void Rebex.Security.Cryptography.Asn1.IAsn1Node.Accept(Asn1Visitor writer)
     {
-        writer.axw(new Rebex.Security.Cryptography.Asn1.IAsn1Node[] { encodedInfo, signatureAlgorithm, signature });
+        writer.WriteSequence(new Rebex.Security.Cryptography.Asn1.IAsn1Node[] { encodedInfo, signatureAlgorithm, signature });
     }
 }
