@@ -27,6 +27,18 @@ internal class BitStringValue : IAsn1Node
 
 	public byte[] Value => value;
 
+	/// <summary>
+	/// The named bits of a short bit string (such as ReasonFlags, RFC 5280 section 5.3.1) as flags:
+	/// the first octet is the low byte, its first bit 128, the next octet the byte above it.
+	/// </summary>
+	public int ToInt32()
+	{
+		int result = 0;
+		for (int i = 0; i < value.Length && i < 4; i++)
+			result |= value[i] << (8 * i);
+		return result;
+	}
+
 	void IAsn1Node.Begin(Asn1Type type, bool constructed, int length)
 	{
 		Asn1Codec.CheckType(Asn1Type.BitString, type, constructed);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Rebex.Security.Cryptography.Asn1;
 
 /// <summary>
@@ -7,15 +8,15 @@ using Rebex.Security.Cryptography.Asn1;
 internal class OptionalFieldSet : IAsn1Node
 {
     // Fields
-    private VersionField header;
+    private Asn1SetContainer header;
     private BooleanValue fieldOne;
     private BooleanValue fieldTwo;
-    private SignatureValue selector;
+    private BitStringValue selector;
     private BooleanValue fieldFour;
     private BooleanValue fieldFive;
 
     // Properties
-    public VersionField Header
+    public Asn1SetContainer Header
     {
         get
         {
@@ -89,80 +90,83 @@ internal class OptionalFieldSet : IAsn1Node
     }
 
     // Methods
-    void IAsn1Node.AddChildNodes(Asn1Type type, bool tagged, int tag)
+    void IAsn1Node.Begin(Asn1Type type, bool tagged, int tag)
     {
-        Asn1Helper.Validate(Asn1Type.Sequence, type, tagged);
+        Asn1Codec.CheckType(Asn1Type.Sequence, type, tagged);
     }
 
-    IAsn1Node IAsn1Node.AddChildNode(Asn1Type type, bool tagged, int tag)
+    IAsn1Node IAsn1Node.GetChild(Asn1Type type, bool tagged, int tag)
     {
-        switch (tag)
+        switch (type)
         {
-            // Tags 65536 to 65541 are context-specific [0] to [5]; each child is wrapped so its
-            // explicit tag number matches the field's slot.
-            case 65536:
-                this.header = new VersionField();
-                return new TaggedContentNode(this.header, 0);
+            // Context-specific [0] to [5]; each child is wrapped so its tag number matches the
+            // field's slot. [0] tags a CHOICE, so it is explicit; [1] to [5] are implicit (RFC 5280
+            // section 5.2.5).
+            case Asn1Type.Context0:
+                this.header = new Asn1SetContainer();
+                return new Asn1NodeProxy(this.header, 0);
 
-            case 65537:
+            case (Asn1Type)((int)Asn1Type.Context0 | 1):
                 this.fieldOne = new BooleanValue();
-                return new TaggedContentNode(this.fieldOne, 1);
+                return new AttributeSetWrapper(this.fieldOne, 1, Asn1Type.Boolean);
 
-            case 65538:
+            case (Asn1Type)((int)Asn1Type.Context0 | 2):
                 this.fieldTwo = new BooleanValue();
-                return new TaggedContentNode(this.fieldTwo, 2);
+                return new AttributeSetWrapper(this.fieldTwo, 2, Asn1Type.Boolean);
 
-            case 65539:
-                this.selector = new SignatureValue();
-                return new TaggedContentNode(this.selector, 3);
+            case (Asn1Type)((int)Asn1Type.Context0 | 3):
+                this.selector = new BitStringValue();
+                return new AttributeSetWrapper(this.selector, 3, Asn1Type.BitString);
 
-            case 65540:
+            case (Asn1Type)((int)Asn1Type.Context0 | 4):
                 this.fieldFour = new BooleanValue();
-                return new TaggedContentNode(this.fieldFour, 4);
+                return new AttributeSetWrapper(this.fieldFour, 4, Asn1Type.Boolean);
 
-            case 65541:
+            case (Asn1Type)((int)Asn1Type.Context0 | 5):
                 this.fieldFive = new BooleanValue();
-                return new TaggedContentNode(this.fieldFive, 5);
+                return new AttributeSetWrapper(this.fieldFive, 5, Asn1Type.Boolean);
         }
         // Unknown tags return null and so are not kept.
         return null;
     }
 
-    void IAsn1Node.AddChildValue(byte[] data, int startIndex, int length)
+    void IAsn1Node.ReadValue(byte[] data, int startIndex, int length)
     {
     }
 
-    void IAsn1Node.Validate()
+    void IAsn1Node.End()
     {
     }
 
-    void IAsn1Node.WriteData(AsnWriter writer)
+    void IAsn1Node.Accept(Asn1Visitor writer)
     {
         // Fields are written in ascending tag order and only when present, matching the order they
         // are read in.
+        var children = new List<IAsn1Node>();
         if (this.header != null)
         {
-            writer.WriteChildNode(0, this.header);
+            children.Add(new Asn1NodeProxy(this.header, 0));
         }
         if (this.fieldOne != null)
         {
-            writer.WriteChildNode(1, this.fieldOne);
+            children.Add(new AttributeSetWrapper(this.fieldOne, 1, Asn1Type.Boolean));
         }
         if (this.fieldTwo != null)
         {
-            writer.WriteChildNode(2, this.fieldTwo);
+            children.Add(new AttributeSetWrapper(this.fieldTwo, 2, Asn1Type.Boolean));
         }
         if (this.selector != null)
         {
-            writer.WriteChildNode(3, this.selector);
+            children.Add(new AttributeSetWrapper(this.selector, 3, Asn1Type.BitString));
         }
         if (this.fieldFour != null)
         {
-            writer.WriteChildNode(4, this.fieldFour);
+            children.Add(new AttributeSetWrapper(this.fieldFour, 4, Asn1Type.Boolean));
         }
         if (this.fieldFive != null)
         {
-            writer.WriteChildNode(5, this.fieldFive);
+            children.Add(new AttributeSetWrapper(this.fieldFive, 5, Asn1Type.Boolean));
         }
+        writer.WriteSequence(children.ToArray());
     }
 }
