@@ -91,9 +91,10 @@ internal static partial class AclNativeMethods
 		// Must be set before the CheckRight calls, which read it through the shared state.
 		state.Source = ucc(sid, path);
 		ret |= CheckRight(FileAccessRights.Read, OpenFlags.Read, ref state);
-		// Write is reported only when neither Write nor Append is set, because HasFlag needs every
-		// bit of the combined mask.
-		ret |= CheckRight(FileAccessRights.Write, OpenFlags.Write | OpenFlags.Append, ref state);
+		// Write is reported only when neither Write nor Append is set, so each bit is checked on its
+		// own.
+		ret |= CheckRight(FileAccessRights.Write, OpenFlags.Write, ref state) &
+		       CheckRight(FileAccessRights.Write, OpenFlags.Append, ref state);
 		ret |= CheckRight(FileAccessRights.Delete, OpenFlags.OwnerRead, ref state);
 		return ret;
 	}
