@@ -29,8 +29,8 @@ internal class AesCtrTransform : ICryptoTransform, IDisposable
 		{
 			val.CryptMode = CipherMode.ECB;
 			val.PaddingMode = PaddingMode.None;
-			// The key size is tied to the block size, so a block size of 16 gives a 128-bit key.
-			val.KeySizeInBits = blockSize * 8;
+			// The key size follows the key length, so a 16-byte key gives a 128-bit key.
+			val.KeySizeInBits = key.Length * 8;
 			val.SetKey(key);
 			_encryptor = val.CreateEncryptor();
 		}
