@@ -397,7 +397,7 @@ internal abstract class AsymmetricKeyAlgorithmBase : IDisposable, IPkcsKeyResult
 		if (rgb == null) throw new ArgumentNullException("rgb");
 		if (rgb.Length == 0) return new byte[0];
 
-		var function = new BCryptNative.EncryptionFunction(BCryptNative.BCryptDecrypt);
+		var function = new BCryptNative.EncryptionFunction(BCryptNative.BCryptEncrypt);
 		return RunEncryptionFunction(rgb, request, function);
 	}
 
