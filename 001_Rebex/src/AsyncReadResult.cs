@@ -52,27 +52,30 @@ internal class AsyncReadResult : IAsyncResult
 
 	public int ProcessReceive(byte[] buffer, int offset, int size)
 	{
+		int num2;
+		AsyncCallback callback;
 		lock (_lock)
 		{
 			if (!_finished)
 			{
 				return 0;
 			}
+			// Copies at most what the reader asked for, so with count 10 and size 25 it takes 10 and
+			// the caller keeps the other 15.
+			num2 = Math.Min(_count, size);
+			Array.Copy(buffer, offset, _buffer, _offset, num2);
+			_offset += num2;
+			_count -= num2;
+			_totalBytesWritten += num2;
+			// A single ProcessReceive completes the read, even when fewer bytes than requested
+			// arrived.
+			_finished = false;
+			_waitHandle.Set();
+			callback = _asyncCallback;
 		}
-		// Copies at most what the reader asked for, so with count 10 and size 25 it takes 10 and
-		// the caller keeps the other 15.
-		int num2 = Math.Min(_count, size);
-		Array.Copy(buffer, offset, _buffer, _offset, num2);
-		_offset += num2;
-		_count -= num2;
-		_totalBytesWritten += num2;
-		// A single ProcessReceive completes the read, even when fewer bytes than requested
-		// arrived.
-		_finished = false;
-		_waitHandle.Set();
-		if (_asyncCallback != null)
+		if (callback != null)
 		{
-			_asyncCallback(this);
+			callback(this);
 		}
 		return num2;
 	}
