@@ -360,6 +360,9 @@ internal class AwaitableQueue<T> : IMessageBuffer<T>, IDisposable, INotifyComple
                         return;
                     }
 
+                    self.__continuation = null;
+                    synchronous = false;
+
                     if (self.synchronousContinuations)
                     {
                         var lc = localContinuation;
