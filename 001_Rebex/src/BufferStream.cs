@@ -120,9 +120,10 @@ internal class BufferStream : Stream, IBufferStream
 	/// </summary>
 	public override void Write(byte[] buffer, int offset, int count)
 	{
-		// Resize uses the end of this write, so the store switches before the bytes land, e.g. a
-		// 10-byte write at position 65530 moves the data to chunked storage first.
-		Resize(Position + count);
+		// Resize uses the larger of the current length and the end of this write, so the store
+		// switches before the bytes land, e.g. a 10-byte write at position 65530 moves the data to
+		// chunked storage first.
+		Resize(Math.Max(Length, Position + count));
 		_currentStream.Write(buffer, offset, count);
 	}
 
