@@ -364,6 +364,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 				{
 					switch (this.state)
 					{
+						case SessionState.Started:
 						case SessionState.VersionExchanged:
 							if (type >= SshPacketType.SSH_MSG_USERAUTH_REQUEST)
 								throw new SshException(false, DisconnectReason.ByApplication, "Cannot send high-level protocol packet over unsecure channel.");
@@ -409,7 +410,6 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 					this.transport.Send(sendData, 0, count);
 					bytesSinceKeyExchange += length; // update transmitted data
 
-					if (onSent != null) onSent();
 					lastActivityTick = tick;
 					// After a DISCONNECT the send side is shut down, so nothing else can follow it
 					// on the wire.
@@ -731,8 +731,8 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 
 		try
 		{
-			SendVersion();
 			this.state = SessionState.Started;
+			SendVersion();
 			this.timer.Change(20000, 20000);
 			ReceiveMore(1);
 		}
