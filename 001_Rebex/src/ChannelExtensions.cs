@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -27,9 +28,13 @@ internal static class ChannelExtensions
         int total = data.Count;
         while (total > 0)
         {
-            // A read that returns 0 leaves total unchanged, so the loop keeps reading. The loop
+            // A read that returns 0 means the stream ended early and throws. The loop
             // ends only when the whole buffer has been filled.
             int received = await channel.ReadAsync((ArraySegment<byte>)data.Subsegment(data.Count - total)).ConfigureAwait(false);
+            if (received == 0)
+            {
+                throw new EndOfStreamException();
+            }
             // No check guards against a count larger than requested. Such a count would make total
             // negative and end the loop.
             total -= received;
@@ -212,8 +217,8 @@ internal static class ChannelExtensions
             throw new ArgumentNullException(nameof(channel));
         }
 
-        // The continuation only disposes. The returned task is the continuation, so a timeout or
-        // write failure may not reach the caller through this task.
+        // The continuation disposes on timeout and rethrows. The returned task is the continuation,
+        // so a timeout or write failure reaches the caller through this task.
         return TaskExtensions2.ContinueWithNoAttach(
             TaskExtensions2.WithTimeout2(WriteAllAsync(channel, (Segment<byte>)data), timeout),
             task => DisposeOnTimeout(channel, task));
@@ -545,6 +550,8 @@ internal static class ChannelExtensions
         {
             channel.Dispose();
         }
+
+        TaskExtensions2.WaitRethrowFirst(task);
     }
 
     private static bool IsTimeout(Task task)
