@@ -159,10 +159,9 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 
 		_length = value;
 
-		// The position is pulled back to the last byte, or to 0 for an empty stream. It is not set
-		// to Length.
-		if (Position > Length - 1)
-			Position = Length != 0 ? Length - 1 : 0;
+		// The position is pulled back to the new end of the stream when it lies beyond it.
+		if (Position > Length)
+			Position = Length;
 	}
 
 		private void ClearChunks()
