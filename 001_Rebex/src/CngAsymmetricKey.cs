@@ -109,6 +109,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 		switch (hashAlg)
 		{
 			case SignatureHashAlgorithm.MD5SHA1:
+				return false;
 			case SignatureHashAlgorithm.SHA1:
 			case SignatureHashAlgorithm.SHA256:
 			case SignatureHashAlgorithm.SHA384:
