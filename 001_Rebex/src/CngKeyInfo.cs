@@ -147,7 +147,7 @@ internal class CngKeyInfo
 
 	public static CngKeyInfo FromBlobIdsAndSpec(AsymmetricKeySize keySize, string privateBlobId, string publicBlobId, IKeyBlobConverter specification)
 	{
-		return GetOrCreate(privateBlobId, publicBlobId, keySize, null, null);
+		return GetOrCreate(privateBlobId, publicBlobId, keySize, specification, null);
 	}
 
 	public static CngKeyInfo FromAlgorithmName(string name)
