@@ -143,7 +143,7 @@ internal static class ObjectIds
     public const string Mgf1 = "1.2.840.113549.1.1.8";
     public const string PSpecified = "1.2.840.113549.1.1.9";
     public const string PbeMd5AndDesCbc = "1.2.840.113549.1.5.3";
-    public const string PbeSha1AndDesCbc = "1.2.840.113549.1.5.6";
+    public const string PbeSha1AndDesCbc = "1.2.840.113549.1.5.10";
     public const string PbeSha1Pkcs12 = "1.2.840.113549.1.5.10";
     public const string PbeSha1AndRc2 = "1.2.840.113549.1.5.11";
     /// <summary>
