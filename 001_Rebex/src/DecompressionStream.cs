@@ -193,8 +193,8 @@ internal class DecompressionStream : Stream
 					return YW;
 
 				default:
-					// Any other state loops again without reading input or copying output.
-					continue;
+					// Any other state ends the call with whatever has been copied so far.
+					return YW;
 			}
 			// count shrinks only by what Output returns. The loop leaves through the break below
 			// once the caller's range is full.
