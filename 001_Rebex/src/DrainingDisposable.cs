@@ -83,16 +83,16 @@ class DrainingDisposable : IAsyncDisposable, IDisposable
 
 		lock (syncRoot)
 		{
-			// The returned task is the trigger's completion, not the loop's task, so an in-flight
-			// callback may still be running when it completes.
-			return new ValueTask(trigger.Task);
+			// The returned task is the loop's task, so it completes only after any in-flight
+			// callback has returned and the loop has exited.
+			return new ValueTask(backgroundTask);
 		}
 	}
 
 	/// <inheritdoc />
 	public void Dispose()
 	{
-		// Blocks the calling thread; it returns once the trigger task has completed.
+		// Blocks the calling thread; it returns once the background loop has ended.
 		DisposeAsync().AsTask().Wait();
 	}
 }
