@@ -87,8 +87,12 @@ internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 
 		if (privateKey)
 		{
-			// In a private blob the Y slot is written as keyLength bytes of filler, followed by X.
-			writer.wly(keyLength);
+			// In a private blob the Y slot is written with the public value Y (left as filler when
+			// Y is not given), followed by X.
+			if (parameters.Y != null)
+				writer.wme(parameters.Y);
+			else
+				writer.wly(keyLength);
 			writer.wme(parameters.X);
 		}
 		else
