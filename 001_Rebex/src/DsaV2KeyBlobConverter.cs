@@ -87,9 +87,10 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 		}
 		else
 		{
-			// The seed length is written with a different writer method than the group size.
-			writer.wmb(parameters.Seed.Length);
+			// The counter is written with a different writer method than the header fields.
+			writer.wmc(parameters.Seed.Length);
 			writer.wmc(groupSize);
+			writer.wmb(parameters.Counter);
 			writer.wme(parameters.Seed);
 		}
 
