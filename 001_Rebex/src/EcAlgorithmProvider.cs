@@ -42,7 +42,7 @@ internal class EcAlgorithmProvider : IKeyFactory
 		{
 			return null;
 		}
-		if ((!ArgumentValidator.EcdhSupported || ArgumentValidator.EcdsaSupported))
+		if ((!ArgumentValidator.EcdhSupported || !ArgumentValidator.EcdsaSupported))
 		{
 			return null;
 		}
