@@ -150,10 +150,11 @@ internal abstract class Extension : IEquatable<Extension>
         var writeableOutputBuffer = new BigEndianWriter();
         WriteAction(writeableOutputBuffer);
 
-        // This passes the empty data, so the parser is chosen as for empty data; for KeyShare
-        // outside ClientHello that selects the retry-request parser.
-        var storedExtension = Create(extensionType, extensionData, handshakeMessageType);
-        storedExtension.extensionData = (Segment<byte>)writeableOutputBuffer.ToArray();
+        // This passes the written data, so the parser and length are chosen as for the stored
+        // form.
+        var storedData = (Segment<byte>)writeableOutputBuffer.ToArray();
+        var storedExtension = Create(extensionType, storedData, handshakeMessageType);
+        storedExtension.extensionData = storedData;
         return storedExtension;
     }
 
