@@ -196,7 +196,7 @@ internal class ExtraFieldSet
 
 		if (Aes != null)
 		{
-			result.Aes = Aes;
+			result.Aes = new AesExtraField(result, Aes.Algorithm, Aes.Version, Aes.Method);
 			result.totalLength += result.Aes.length;
 			result.isModified = true;
 		}
@@ -813,6 +813,17 @@ internal class ExtraFieldSet
 			}
 		}
 
+		public override void CopyRawData(byte[] buffer, ref int position)
+		{
+			int shift = position - offset;
+			base.CopyRawData(buffer, ref position);
+			if (otherFields != null)
+			{
+				for (int i = 0; i < otherFields.Count; i++)
+					otherFields[i].offset += shift;
+			}
+		}
+
 		private static DateTime? ReadFileTime(byte[] buffer, ref int index)
 		{
 			long value = ZipBinaryIO.ReadInt64(buffer, ref index);
@@ -1131,9 +1142,9 @@ internal class ExtraFieldSet
 		}
 
 		public UnixSymlinkExtraField(ExtraFieldSet container, int mode, int uid, int gid, int size, string linkTarget)
-			: this(container, (ushort)(14 + linkTarget.Length))
+			: this(container, (ushort)(18 + container.record.Encoding.GetByteCount(linkTarget)))
 		{
-			if (linkTarget.Length + 14 > 65535)
+			if (container.record.Encoding.GetByteCount(linkTarget) + 18 > 65535)
 				throw new ZipException("Cannot perform operation. Symlink path is too long.", ArchiveProblemType.OperationFailure);
 
 			Mode = (ushort)mode;
