@@ -36,10 +36,9 @@ internal class FileTimes : IEquatable<FileTimes>
         switch (time.Kind)
         {
             case DateTimeKind.Unspecified:
-                // Unspecified times are read as UTC without shifting, and sub-second parts are
-                // dropped: 10:00:05.750 becomes 10:00:05 UTC.
-                return new DateTime(time.Year, time.Month, time.Day, time.Hour, time.Minute, time.Second,
-                    DateTimeKind.Utc);
+                // Unspecified times are read as UTC without shifting, keeping all ticks:
+                // 10:00:05.750 becomes 10:00:05.750 UTC.
+                return DateTime.SpecifyKind(time, DateTimeKind.Utc);
 
 
             case DateTimeKind.Local:
