@@ -59,7 +59,7 @@ internal static class HandshakeStateMachine
 				if (!descriptor.xgx(currentState, nextState, message))
 				{
 					result = CreateErrorState(currentState, nextState, message);
-					return GetErrorState(result.pec, transitionStates, nextState);
+					return GetErrorState(result.pec, transitionStates, currentState);
 				}
 				// A state change queues an entry message so the new state runs its entry handling
 				// in the same call.
