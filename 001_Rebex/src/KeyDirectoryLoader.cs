@@ -23,9 +23,13 @@ internal class KeyDirectoryLoader
     }
 
     public KeyDirectoryLoader(ILogger logger, params string[] directories)
-        : this(directories)
     {
         Logger = logger ?? throw new ArgumentNullException(nameof(logger));
+
+        foreach (var directory in directories)
+        {
+            LoadKeys(directory);
+        }
     }
 
     public ILogger Logger { get; set; } = Serilog.Log.Logger;
