@@ -67,9 +67,8 @@ internal class KeyScheduleDeriver : KeyManager, IDisposable, IKeySchedule
 		// The expected verify data is derived from the client handshake traffic secret and the
 		// transcript up to this point.
 		Segment<byte> expected = DeriveKey(clientHandshakeTrafficSecret, transcriptHash, algorithm);
-		// Only expected.Count bytes are compared, so received data longer than expected still
-		// matches if its prefix matches.
-		return ArrayCopier.AreEqual(expected.ToArray(), 0, clientVerifyData.ToArray(), 0, expected.Count);
+		// The received data must have exactly expected.Count bytes, all of which must match.
+		return clientVerifyData.Count == expected.Count && ArrayCopier.AreEqual(expected.ToArray(), 0, clientVerifyData.ToArray(), 0, expected.Count);
 	}
 
 	public Segment<byte> DeriveExpandedSecret(Secret baseKey, TranscriptHash transcriptHash, HashingAlgorithmId algorithm)
@@ -107,9 +106,9 @@ internal class KeyScheduleDeriver : KeyManager, IDisposable, IKeySchedule
 		}
 
 		Segment<byte> expected = DeriveKey(baseKey, transcriptHash, algorithm);
-		// Same prefix-length comparison as the client check, here against the server's verify
+		// Same exact-length comparison as the client check, here against the server's verify
 		// data.
-		return ArrayCopier.AreEqual(expected.ToArray(), 0, serverVerifyData.ToArray(), 0, expected.Count);
+		return serverVerifyData.Count == expected.Count && ArrayCopier.AreEqual(expected.ToArray(), 0, serverVerifyData.ToArray(), 0, expected.Count);
 	}
 
 	public void Dispose()
