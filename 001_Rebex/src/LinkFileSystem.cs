@@ -280,8 +280,8 @@ internal class LinkFileSystem : ObservableSource
     }
 
     /// <summary>
-    /// Attributes are written to the plain path even for links, while the current values are read
-    /// via the link path. info is null if the item is missing.
+    /// For links, attributes are written to and the current values are read from the link path.
+    /// info is null if the item is missing.
     /// </summary>
     protected override VfsNode SetAttributes(VfsNode node, NodeAttributes attributes)
     {
@@ -292,7 +292,7 @@ internal class LinkFileSystem : ObservableSource
         // ReadInfo reads creation, access, write.
         var newInfo = new ItemInfo(info.Type, flags, info.Name, info.Length, info.CreationTime, info.LastWriteTime, info.LastAccessTime);
 
-        fileSystem.SetItemInfo(GetPath(PathHelpers.StripDriveRoot(node.Path.FullPath)), newInfo);
+        fileSystem.SetItemInfo(GetPath(PathHelpers.StripDriveRoot((node.IsLink ? GetLinkPath(node.Path) : node.Path).FullPath)), newInfo);
         return node;
     }
 
@@ -304,7 +304,7 @@ internal class LinkFileSystem : ObservableSource
         // item.
         var newInfo = new ItemInfo(info.Type, info.Flags, info.Name, info.Length, times.CreateTime, times.LastWriteTime, times.LastAccessTime);
 
-        fileSystem.SetItemInfo(GetPath(PathHelpers.StripDriveRoot(node.Path.FullPath)), newInfo);
+        fileSystem.SetItemInfo(GetPath(PathHelpers.StripDriveRoot((node.IsLink ? GetLinkPath(node.Path) : node.Path).FullPath)), newInfo);
         return node;
     }
 
