@@ -365,20 +365,24 @@ internal class LocalFileSystemProvider : FileSystemBase
                 return item;
             }
 
-            string path = null;
-            try
+            while (true)
             {
-                path = GetPath();
-            }
-            catch (Exception x)
-            {
-                throw LocalFileSystemProvider.convertException(x);
-            }
+                string path = null;
+                try
+                {
+                    path = GetPath();
+                }
+                catch (Exception x)
+                {
+                    throw LocalFileSystemProvider.convertException(x);
+                }
 
-            if (path == null) return null;
-            // Each entry is looked up again by its path. An entry deleted since the listing was
-            // taken returns null here, which callers read as the end of the listing.
-            return LocalFileSystemProvider.ReadItemInfo(path);
+                if (path == null) return null;
+                // Each entry is looked up again by its path. An entry deleted since the listing was
+                // taken returns null here and is skipped.
+                item = LocalFileSystemProvider.ReadItemInfo(path);
+                if (item != null) return item;
+            }
         }
 
         public void SetItemInfo(ItemInfo item)
