@@ -66,14 +66,13 @@ internal class LocalHeader
 	}
 
 	/// <summary>
-	/// Always reads the long name, even for version 4 and above, where WriteHeader does not write
-	/// one.
+	/// Reads the long name only below version 4, matching WriteHeader; otherwise the name is used.
 	/// </summary>
 	public LocalHeader(BigEndianWriter reader, int version)
 	{
 		this.version = version;
 		this.name = reader.ReadString();
-		this.longName = reader.ReadString();
+		this.longName = version < 4 ? reader.ReadString() : this.name;
 		this.entry = new FileEntry(reader, version);
 	}
 }
