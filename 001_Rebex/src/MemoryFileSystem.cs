@@ -359,7 +359,7 @@ internal class MemoryFileSystem : ObservableSource
 
 			foreach (DisposableNode child in source.Children)
 			{
-				copy = new DisposableNode(child.Source.Navigate(folder), false);
+				copy = child.CloneNode(child.Source.Navigate(folder), false);
 				target.Children.Add(copy);
 				fileList.Add(copy);
 				folderList.Add(child);
