@@ -77,8 +77,8 @@ internal class NodeValue
 
         if (items.Length == 1)
         {
-            // A single item prints bare. A null item here or in the list below is not guarded.
-            return items[0].ToString();
+            // A single item prints bare; a null item here prints as the null text.
+            return items[0] == null ? NullText : items[0].ToString();
         }
 
         int index = 0;
