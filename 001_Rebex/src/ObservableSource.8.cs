@@ -176,7 +176,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		if (!IsOwnedByRoot( path )) return (( INodeQuery ) activeOwner.GetProvider( path )).CanAdoptPath( path );
 		// The root is decided by CanAdoptNode on the root node, and any other owned path by the
 		// filter.
-		if (!IsRootPath( path )) return IsPathFiltered( nodePath );
+		if (!IsRootPath( path )) return IsPathFiltered( path );
 		return CanAdoptNode( ( VfsNode ) Root() );
 	}
 
