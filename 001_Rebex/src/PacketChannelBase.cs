@@ -348,6 +348,8 @@ internal abstract class PacketChannelBase : Subsystem
 		internal void RunSendLoop(object state)
 		{
 			Tuple<ArraySegment<byte>, Action<Exception>> next = null;
+			Tuple<ArraySegment<byte>, Action<Exception>>[] pending = null;
+			bool closed = false;
 
 			try
 			{
@@ -358,7 +360,10 @@ internal abstract class PacketChannelBase : Subsystem
 					{
 						if (owner._senderClosed)
 						{
-							done = true;
+							closed = true;
+							pending = owner._sendPending.ToArray();
+							owner._sendPending.Clear();
+							owner._busy = false;
 						}
 						else
 						{
@@ -376,6 +381,14 @@ internal abstract class PacketChannelBase : Subsystem
 								else owner._busy = false;
 							}
 						}
+					}
+
+					if (closed)
+					{
+						Exception closedError = new TerminalException("Channel closed.");
+						callback(closedError);
+						foreach (Tuple<ArraySegment<byte>, Action<Exception>> p in pending) p.Item2(closedError);
+						break;
 					}
 
 					if (done)
@@ -399,7 +412,15 @@ internal abstract class PacketChannelBase : Subsystem
 					// timeout.
 					if (Environment.TickCount - start > 180000)
 					{
-						callback(new TerminalException("Timed out while sending data."));
+						Exception timeoutError = new TerminalException("Timed out while sending data.");
+						lock (owner._sendLock)
+						{
+							pending = owner._sendPending.ToArray();
+							owner._sendPending.Clear();
+							owner._busy = false;
+						}
+						callback(timeoutError);
+						foreach (Tuple<ArraySegment<byte>, Action<Exception>> p in pending) p.Item2(timeoutError);
 						break;
 					}
 
