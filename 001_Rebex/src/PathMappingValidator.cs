@@ -23,7 +23,7 @@ class PathMappingValidator : AbstractValidator<PathMapping>
             {
                 // Empty entries are dropped, so "/" gives no segments and a trailing slash adds
                 // none.
-                var ppis = ph.Split('/', System.StringSplitOptions.RemoveEmptyEntries);
+                var ppis = ph?.Split('/', System.StringSplitOptions.RemoveEmptyEntries);
 
                 // A null path is left to the NotEmpty rule above, so it fails once, not twice.
                 if (!string.IsNullOrEmpty(ph) && ppis.Any(pji => pji.Trim('.') == string.Empty))
