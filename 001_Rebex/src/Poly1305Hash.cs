@@ -97,6 +97,7 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
         // Only the accumulator is cleared; r and s stay, so after a reset the same one-time key is
         // reused.
         Array.Clear(h, 0, h.Length);
+        pendingLen = 0;
         finalized = false;
     }
 
@@ -113,10 +114,17 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
         if (finalized)
             throw new InvalidOperationException("HashFinal has already been called");
 
-        // The input is split into 16-byte blocks, the last possibly shorter; blocks are
-        // independent of call boundaries only when every call length is a multiple of 16.
-        for (int i = offset; i < offset + count; i+= InputBlockSize)
-            addblock(array, i, Math.Min(InputBlockSize, offset + count - i));
+        // The input is split into 16-byte blocks, the last possibly shorter; bytes are held
+        // across calls until a full block is available, so blocks do not depend on call boundaries.
+        for (int i = offset; i < offset + count; i++)
+        {
+            pending[pendingLen++] = array[i];
+            if (pendingLen == InputBlockSize)
+            {
+                addblock(pending, 0, InputBlockSize);
+                pendingLen = 0;
+            }
+        }
     }
 
     protected override byte[] HashFinal()
@@ -135,6 +143,12 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
     {
         if (finalized)
             return;
+
+        if (pendingLen > 0)
+        {
+            addblock(pending, 0, pendingLen);
+            pendingLen = 0;
+        }
 
         AccumulatorAdder.awg(h, s);
         
@@ -205,6 +219,11 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
     private readonly uint[] h = new uint[5];
 
     private readonly uint[] tmp = new uint[5];
+
+    // Input bytes not yet forming a full block.
+    private readonly byte[] pending = new byte[16];
+
+    private int pendingLen;
 
     // Buffer holding the product of the accumulator and r before the reduction.
     private readonly uint[] product = new uint[9];
