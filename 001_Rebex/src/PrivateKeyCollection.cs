@@ -52,13 +52,13 @@ internal class PrivateKeyCollection : ICollection<SshPrivateKey>
 			}
 			break;
 		case SshHostKeyAlgorithm.ECDsaNistP384:
-			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.34", 0))
 			{
 				throw new NotSupportedException("NIST P-384 ECDSA keys are not supported on this platform.");
 			}
 			break;
 		case SshHostKeyAlgorithm.ECDsaNistP521:
-			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.35", 0))
 			{
 				throw new NotSupportedException("NIST P-521 ECDSA keys are not supported on this platform.");
 			}
