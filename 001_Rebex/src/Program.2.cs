@@ -181,12 +181,12 @@ internal static class ConsoleHelper
 
     public static void WriteColored(this ConsoleColor color, string message, params object[] args)
     {
-        RunInColor(color, () => Console.Write(message, args));
+        RunInColor(color, () => { if (args == null || args.Length == 0) Console.Write(message); else Console.Write(message, args); });
     }
 
     public static void WriteLineColored(this ConsoleColor color, string message, params object[] args)
     {
-        RunInColor(color, () => Console.WriteLine(message, args));
+        RunInColor(color, () => { if (args == null || args.Length == 0) Console.WriteLine(message); else Console.WriteLine(message, args); });
     }
 
     private static string ReadMasked(char mask)
