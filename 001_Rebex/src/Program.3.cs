@@ -133,9 +133,9 @@ internal static class ConfigPaths
 	public static string AliasesPath => Path.Combine(ConfigFolder, AliasesFolderName);
 
 	/// <summary>
-	///   Full name of the read-only DEFAULT config file.
+	///   Full name of the read-only DEFAULT aliases location.
 	/// </summary>
-	public static string AliasesDefaultPath => Path.Combine(ConfigFolder, ConfigDefaultFileName);
+	public static string AliasesDefaultPath => Path.Combine(ConfigFolder, AliasesDefaultFolderName);
 
 	/// <summary>
 	///   Full name of the user-editable config file.
