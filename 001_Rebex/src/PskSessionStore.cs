@@ -95,9 +95,8 @@ internal class PskSessionStore : IPskServiceCore, IPskTicketService, AeadCipher,
 	public Optional<SessionTicket> RemoveSession(Segment<byte> ticketId)
 	{
 		ThrowIfDisposed();
-		// This reads the whole backing array and ignores the segment's offset, unlike FindSession;
-		// the Guid constructor throws unless that array holds exactly 16 bytes.
-		Guid id = new Guid(ticketId.Array);
+		// Only the segment's own bytes are used here, as in FindSession; they must number exactly 16.
+		Guid id = new Guid(ticketId.ToArray());
 		// An unknown ID leaves ticket null, which is returned as the method's Optional result.
 		sessions.TryRemove(id, out SessionTicket ticket);
 		return ticket;
