@@ -177,18 +177,17 @@ internal class DiffieHellmanKeyExchange : AsymmetricKeyAlgorithmBase, IKeyExchan
 	}
 	
 	public void ImportParameters(Rebex.Security.Cryptography.DiffieHellmanParameters parameters) {
-		// The private blob is imported before the public one so a key that has both is loaded with
-		// its private part. When Y is missing, new key material is created from the same
+		// The private blob is imported when X is present, so a key that has both is loaded with
+		// its private part. When X and Y are both missing, new key material is created from the same
 		// parameters.
 		if (parameters.X != null && parameters.X.Length != 0) {
 			byte[] array2 = DhKeyBlobCodec.ExportDhKeyBlob(parameters, true, true);
 			ImportPrivateKeyData(array2);
-		}
-		if (parameters.Y != null && parameters.Y.Length != 0) {
+		} else if (parameters.Y != null && parameters.Y.Length != 0) {
 			byte[] array = DhKeyBlobCodec.ExportDhKeyBlob(parameters, false, true);
 			LoadKeyData(array);
 		} else {
-			// Only parameters without Y reach this branch, including ones that did carry an X.
+			// Only parameters with neither X nor Y reach this branch.
 			CreateKey(parameters);
 		}
 	}
