@@ -265,9 +265,9 @@ namespace Rebex.IO
 							remainingInput -= (ulong)readCount;
 						}
 
-						// A short read is taken as end of data. Any source plugged in here must
-						// therefore fill the request unless it is at its end.
-						if (readCount < readMax)
+						// A read of zero bytes is taken as end of data; a short read simply
+						// continues with the next piece.
+						if (readCount == 0)
 						{
 							break;
 						}
