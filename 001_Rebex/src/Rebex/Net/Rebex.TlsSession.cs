@@ -166,8 +166,9 @@ namespace Rebex.Net
 
 				// list the entries we want to delete
 				ArrayList delete_list = new ArrayList();
-				foreach (TlsSession session in _cache.Values)
+				foreach (DictionaryEntry entry in _cache)
 				{
+					TlsSession session = (TlsSession)entry.Value;
 					int inactive_time = now - session.LastUsed;
 
 					// A use count of zero means GetSession never handed the entry out, which
@@ -176,18 +177,18 @@ namespace Rebex.Net
 					{
 						// delete entries that have not active for 30 min.
 						if (inactive_time > 1800000)
-							delete_list.Add(session.SessionId);
+							delete_list.Add(entry.Key);
 
 						// delete entries that are older than 24h.
 						else if (now - session.FirstUsed > 86400000)
-							delete_list.Add(session.SessionId);
+							delete_list.Add(entry.Key);
 
-						else if (session.PskTicket.Match<bool>(ticket => ticket.IsValid, () => false))
-							delete_list.Add(session.SessionId);
+						else if (session.PskTicket.Match<bool>(ticket => !ticket.IsValid, () => false))
+							delete_list.Add(entry.Key);
 					}
 					// delete entries that are waiting for session establishment for over 5 min.
 					else if (inactive_time > 300000)
-						delete_list.Add(session.SessionId);
+						delete_list.Add(entry.Key);
 				}
 				// Keys are gathered first because a Hashtable cannot be modified while its values
 				// are being enumerated.
