@@ -88,7 +88,10 @@ namespace Rebex.Net.Servers.Core
 
 		void ICollection<T>.CopyTo(T[] array, int index)
 		{
-			_users.Values.CopyTo(array, index);
+			foreach (T user in this)
+			{
+				array[index++] = user;
+			}
 		}
 
 		public int Count
