@@ -136,7 +136,7 @@ namespace Rebex.Security.Certificates
 		}
 
 		/// <summary>
-		/// Returns a copy of this name without attributes of type 1.2.840.113549.1.9.2.
+		/// Returns a copy of this name without attributes of type 1.2.840.113549.1.9.1.
 		/// </summary>
 		/// <returns>Distinguished name.</returns>
 		internal DistinguishedName WithoutEmailAddresses()
@@ -153,8 +153,8 @@ namespace Rebex.Security.Certificates
 				{
 					var oid = oids[j];
 
-					// Only type 1.2.840.113549.1.9.2 is removed. Every other attribute stays.
-					if (oid.objectID.Value != "1.2.840.113549.1.9.2")
+					// Only type 1.2.840.113549.1.9.1 is removed. Every other attribute stays.
+					if (oid.objectID.Value != "1.2.840.113549.1.9.1")
 						continue;
 
 					oids.RemoveAt(j);
