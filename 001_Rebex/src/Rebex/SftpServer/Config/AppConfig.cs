@@ -195,7 +195,7 @@ namespace Rebex.SftpServer.Config
         private int passwordSaltSize;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool usernameCaseSensitive;
+        private bool usernameCaseSensitive = true;
 
         public HashingAlgorithmId PasswordHashAlgorithm
         {
