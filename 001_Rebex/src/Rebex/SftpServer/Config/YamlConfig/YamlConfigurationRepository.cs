@@ -111,7 +111,7 @@ namespace Rebex.SftpServer.Config.YamlConfig
 
          if (save)
          {
-            File.Copy(ConfigPaths.AliasesDefaultPath, ConfigPaths.ConfigPath, overwrite);
+            File.Copy(Path.Combine(ConfigPaths.ConfigFolder, ConfigPaths.ConfigDefaultFileName), ConfigPaths.ConfigPath, overwrite);
          }
 
          // A copy that leaves the content as it was raises no change, so the wait gives up quietly.
