@@ -189,9 +189,10 @@ namespace Rebex.SftpServer.Users
             }
 
             // Longest matching virtual prefix wins, case-insensitively; mappings "/" and "/data"
-            // with "/data/x" pick "/data". The match is by raw prefix, so "/database" also matches
-            // "/data".
-            var pm = PathMappings.Where(pm => virtualPath.StartsWith(pm.VirtualPath, StringComparison.InvariantCultureIgnoreCase))
+            // with "/data/x" pick "/data". The match ends at a segment boundary, so "/database" does
+            // not match "/data".
+            var pm = PathMappings.Where(pm => virtualPath.StartsWith(pm.VirtualPath, StringComparison.InvariantCultureIgnoreCase)
+                    && (virtualPath.Length == pm.VirtualPath.Length || pm.VirtualPath.EndsWith("/") || virtualPath[pm.VirtualPath.Length] == '/'))
                 .OrderByDescending(pm => pm.VirtualPath.Length)
                 .FirstOrDefault();
 
