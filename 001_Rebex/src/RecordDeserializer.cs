@@ -234,7 +234,7 @@ internal class RecordDeserializer : RecordDeserializerBase
         FragmentInfo fragmentInfo,
         Segment<byte> remaining,
         Segment<byte> rawData)
-        => new DeserializeRecordResult(ProtectionKind.Parsed, rawData.Slice(0, HeaderLength + record.Content.Count), record.Content, remaining, record.ContentType, record.IsDecrypted, fragmentInfo, 0);
+        => new DeserializeRecordResult(ProtectionKind.Parsed, rawData.Slice(0, HeaderLength + fragmentInfo.Length), record.Content, remaining, record.ContentType, record.IsDecrypted, fragmentInfo, 0);
 
     /// <summary>
     /// TLS plain text max size exceeded. The length MUST NOT exceed 16384 bytes.
