@@ -72,9 +72,9 @@ internal static class RecursionBreakerExtensions
         if (originalFunc == null) throw new ArgumentNullException(nameof(originalFunc));
         if (breakerKey == null) throw new ArgumentNullException(nameof(breakerKey));
         if (breakRecursionFunc == null) throw new ArgumentNullException(nameof(breakRecursionFunc));
-        // The breaker is resolved once, when the wrapper is built, not on every call.
-        var breaker = storage.GetOrCreateBreaker(breakerKey, breakRecursionFunc);
-        return () => originalFunc.WithRecursionStorage(DefaultStorage, breakerKey)(breaker);
+        // The breaker is resolved on every call, so a top-level call after the previous one
+        // was dropped gets a fresh breaker.
+        return () => originalFunc.WithRecursionStorage(DefaultStorage, breakerKey)(storage.GetOrCreateBreaker(breakerKey, breakRecursionFunc));
     }
 
     /// <summary>
