@@ -77,8 +77,8 @@ internal class ResultSource<T>
 		{
 			completionSource.TrySetCanceled();
 		}
-		// The new source is always built without RunContinuationsAsynchronously, whatever
-		// AsyncSettings says.
-		completionSource = new TaskCompletionSource<T>();
+		// The new source uses RunContinuationsAsynchronously when AsyncSettings asks for it,
+		// as the constructor does.
+		completionSource = (AsyncSettings.AsyncContinuations ? new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously) : new TaskCompletionSource<T>());
 	}
 }
