@@ -196,6 +196,7 @@ internal class ServerSessionHost : SubsystemBase
         catch (Exception ex)
         {
             _node.WriteLogFormat(LogLevel.Info, "Error while initializing session: {0}", new object[] { ex });
+            socket.Close();
 
             lock (_lock)
             {
