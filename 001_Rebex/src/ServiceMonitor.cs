@@ -256,8 +256,8 @@ internal partial class ServiceMonitor : IDisposable
     }
 
     /// <summary>
-    /// WaitForStatus throws System.ServiceProcess.TimeoutException when the target is not reached
-    /// in time.
+    /// ServiceController.WaitForStatus throws System.ServiceProcess.TimeoutException when the target
+    /// is not reached in time; WaitForStatus catches it and returns the status reached.
     /// </summary>
     /// <summary>
     /// Sends the command to the service, then waits (at most <see cref="Timeout"/>) for the status
@@ -272,7 +272,13 @@ internal partial class ServiceMonitor : IDisposable
 
     private ServiceStatus WaitForStatus(ServiceControllerStatus cls)
     {
-        _controller.WaitForStatus(cls, Timeout);
+        try
+        {
+            _controller.WaitForStatus(cls, Timeout);
+        }
+        catch (System.ServiceProcess.TimeoutException)
+        {
+        }
 
         return CurrentStatus;
     }
