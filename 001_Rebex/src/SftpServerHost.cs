@@ -252,9 +252,9 @@ public class SftpServerHost
 
 	private void onErrorOccurred(object sender, FailureEventArgs e)
 	{
-		// Errors that fail the expected-message check are not logged at all; the rest are logged
+		// Errors that pass the expected-message check are not logged at all; the rest are logged
 		// as a warning or an error.
-		if (!FilteredLogWriter.IsExpectedExceptionMessage(e.Error))
+		if (FilteredLogWriter.IsExpectedExceptionMessage(e.Error))
 			return;
 
 		if (FilteredLogWriter.IsExpectedException(e.Error))
