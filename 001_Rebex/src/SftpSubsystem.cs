@@ -611,24 +611,33 @@ internal class SftpSubsystem : PacketChannelBase
         bool eof = false;
         // The loop keeps reading until the requested count is filled, so a short read from the
         // file system does not shorten the reply unless end of file is reached.
-        while (num2 > 0)
+        try
         {
-            int num4 = file.Read(array, 13 + num3, num2);
-            if (num4 == 0)
+            while (num2 > 0)
             {
-                eof = true;
-                break;
-            }
+                int num4 = file.Read(array, 13 + num3, num2);
+                if (num4 == 0)
+                {
+                    eof = true;
+                    break;
+                }
 
-            num2 -= num4;
-            num3 += num4;
-            handle.Position += num4;
+                num2 -= num4;
+                num3 += num4;
+                handle.Position += num4;
+            }
+        }
+        catch
+        {
+            packet.Dispose();
+            throw;
         }
 
         // End of file is reported only when nothing at all was read. A partial block before end of
         // file is sent as data, and the next read then gets EndOfFile.
         if (eof && num3 == 0)
         {
+            packet.Dispose();
             this.SendStatus(requestId, SftpStatusCode.EndOfFile, "End of file.");
             return;
         }
