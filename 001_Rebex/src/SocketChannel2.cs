@@ -139,8 +139,14 @@ internal sealed class SocketChannel2 : ChannelBase, IChannelReader, IChannelLife
         {
             // Shutdown runs before dispose so the send side is closed before the socket is
             // released.
-            await ShutdownCoreAsync().ConfigureAwait(false);
-            await _semaphore.RunDispose(DisposeSocketAsync).ConfigureAwait(false);
+            try
+            {
+                await ShutdownCoreAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                await _semaphore.RunDispose(DisposeSocketAsync).ConfigureAwait(false);
+            }
         }
         catch (Exception)
         {
