@@ -65,7 +65,7 @@ internal class SshChannel : ChannelBase3, IChannel
       // their names.
       _remoteWindow = confirmation.MaxPacketSize;
       _localChannel = openPacket.SenderChannel;
-      _localWindow = confirmation.MaxPacketSize;
+      _localWindow = openPacket.MaxPacketSize;
       // Clamped to 256..32768. A WindowSize of 100 gives 256, and 1,000,000 gives 32768.
       _maxPacketSize = Math.Min(32768u, Math.Max(confirmation.WindowSize, 256u));
     }
