@@ -309,7 +309,7 @@ public class SshServer : IDisposable
 	internal virtual void AddHandler(SubsystemBase host) { _hosts.Add(host); }
 
 	// Removes a hosted SSH service from this server.
-	internal virtual void RemoveHandler(SubsystemBase host) { _hosts.Remove(host); }
+	internal virtual void RemoveHandler(SubsystemBase host) { lock (_syncRoot) { _hosts.Remove(host); } }
 
 	/// <summary>
 	/// Gets a value that specifies whether the server is currently running.
@@ -708,7 +708,7 @@ public class SshServer : IDisposable
 		// entries are skipped.
 		var result = new List<SubsystemBase>();
 
-		lock (_hosts)
+		lock (_syncRoot)
 		{
 			foreach (SubsystemBase item in _hosts)
 				if (item != null)
