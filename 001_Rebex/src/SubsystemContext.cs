@@ -129,7 +129,7 @@ internal class SubsystemContext : ILogger2
 		=> this.encoding;
 
 	void ILogger2.ReportError(IChannel channel, Exception ex)
-		=> this.options.RaiseErrorOccurred(this.session, this.module.GetType(), ex);
+		=> this.options?.RaiseErrorOccurred(this.session, this.module.GetType(), ex);
 
 	void ILogger2.Log(LogLevel level, string format, params object[] arguments)
 	{
