@@ -201,7 +201,7 @@ class AnsiTerminal
 	{
 		WriteStringToTerminal("\x001b[2J");
 
-		x = 0;
+		x = 1;
 		y = 0;
 	}
 
@@ -336,7 +336,7 @@ class AnsiTerminal
 			// This branch handles negative positions, where integer division truncates toward
 			// zero. For example, with width 80, position -1 gives row 0 and column 80, and
 			// position -81 gives row -1 and column 80.
-			row = position / width;
+			row = (position + 1) / width;
 			column = width - -(position + 1) % width;
 		}
 
