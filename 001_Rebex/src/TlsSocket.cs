@@ -1058,12 +1058,20 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
 
         ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
 
-        // The latch taken here is released only in EndSend, so every BeginSend must be followed by
-        // EndSend or further sends will always throw.
+        // The latch taken here is released in EndSend, or at once if starting the send fails, so
+        // every successful BeginSend must be followed by EndSend or further sends will always throw.
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
 
-        return currentRefactoredSocket.vmi(buffer, offset, size, socketFlags, callback, state);
+        try
+        {
+            return currentRefactoredSocket.vmi(buffer, offset, size, socketFlags, callback, state);
+        }
+        catch
+        {
+            sslSendOpSemaphore.TryRelease();
+            throw;
+        }
     }
 
     /// <summary>
@@ -1096,7 +1104,15 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
 
-        return currentRefactoredSocket.vmk(buffer, offset, size, socketFlags, callback, state);
+        try
+        {
+            return currentRefactoredSocket.vmk(buffer, offset, size, socketFlags, callback, state);
+        }
+        catch
+        {
+            sslReceiveOpSemaphore.TryRelease();
+            throw;
+        }
     }
 
     /// <summary>
