@@ -470,6 +470,7 @@ internal abstract class VfsNode2 : IEnumerable<VfsNode2>, IChangeNotifiable
         else
         {
             nodeCarrier.Replace(wrapped);
+            SetActiveNode(wrapped);
         }
 
         return VfsNodeExtensions.GetCachedFor<VfsNode2>(wrapped);
