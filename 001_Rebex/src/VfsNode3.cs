@@ -423,11 +423,11 @@ internal abstract class VfsNode3 : VfsNode, IEnumerable<VfsNode>, IEnumerable, I
         NodeBinding current = GetBinding();
         // An already attached node is never re-bound; attaching succeeds only when the given node
         // equals the current parent.
-        if (!ReferenceEquals(current.Node, DetachedNode.Instance))
+        if (current.Node != null && !ReferenceEquals(current.Node, DetachedNode.Instance))
             return current.Node.Equals(node);
 
-        // A node whose parent is the detached placeholder is attached by adopting the given node
-        // as parent and taking over that node's provider.
+        // A node whose parent is the detached placeholder, or a lazy node with no parent, is
+        // attached by adopting the given node as parent and taking over that node's provider.
         var updated = new NodeBinding(node.Provider, node);
         bool result = TrySetBinding(updated, current);
         // Only the winner of the swap disposes the provider it replaced, so the previous provider
