@@ -273,9 +273,9 @@ internal static class VfsProviderExtensions
                     target = properties["Extended property - link node target"] as VfsNode;
                 }
 
-                // Unlike files and folders, links are created with the given provider and not with
-                // the parent's provider.
-                return new LinkNode(name, target, parent, provider, attributes, times, tag);
+                // Like files and folders, links are created with the parent's provider when they
+                // have a parent.
+                return new LinkNode(name, target, parent, nodeProvider, attributes, times, tag);
             default:
                 // Any other kind, including a value cast from an undefined number, is rejected.
                 throw new ArgumentException("Invalid node type");
