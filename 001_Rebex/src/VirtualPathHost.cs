@@ -92,9 +92,9 @@ public class VirtualPathHost : ServerUser, IPropertyBag
     internal VirtualPathHost(string userName, string password, FileSystemBase2 fileProvider, string virtualRootPath, string applicationPath, AccessLevel2 shellType)
         : base(userName, password)
     {
-        // Without a virtual root the host has no file system and no application path, so
+        // Without a virtual root or a provider the host has no file system and no application path, so
         // GetApplicationPath falls back to "/" and Shell reports ngy.
-        if(virtualRootPath != null)
+        if(virtualRootPath != null || fileProvider != null)
         {
             Initialize(fileProvider, virtualRootPath);
             // Normalizes the application path to a rooted forward-slash form, e.g. "app\sub"
