@@ -244,7 +244,7 @@ internal class ZipArchiveTransfer : TransferHandlerBase
 								throw new ZipException("Invalid ArchiveUnsupportedFeatureExtractMode.", ArchiveProblemType.InternalError);
 						}
 
-						HandleProblem(ex, TransferProblemType.NotFileOrDirectory,
+						HandleProblem(ex, TransferProblemType.UnsupportedFeature,
 						    sspec.Entry, null,
 						    sfileReaction, BatchProblemReactions.Skip, out _);
 					}
