@@ -117,7 +117,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
             this.entries[num].SetDataOffset(this.Context.Info.CentralDirectoryOffset);
         }
 
-        if (!this.Host.IsWritable)
+        if (this.Host.IsWritable)
         {
             long num2 = 0L;
             if (num >= 0)
@@ -149,7 +149,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
             }
         }
         // An archive that needed corrections while loading counts as not yet saved.
-        this.saved = this.modified;
+        this.saved = !this.modified;
     }
 
     public ZipItem ResolveItem(ZipEntry entry)
