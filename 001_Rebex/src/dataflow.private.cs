@@ -27,10 +27,10 @@ internal partial class AsyncActionNode<TData> : TransformNode<TData, Unit, objec
 		var d = data.Input;
 		var t = _executionAction(d, data.Context);
 
-		// An action that has already finished reuses the shared completed task, so no continuation
-		// is allocated; a faulted or cancelled task also takes this path, so its exception is not
-		// observed here.
-		if (!t.IsCompleted)
+		// An action that has already finished successfully reuses the shared completed task, so no
+		// continuation is allocated; a faulted or cancelled task goes through the continuation so its
+		// outcome is observed.
+		if (t.Status != TaskStatus.RanToCompletion)
 			return TaskExtensions2.ContinueWithFunc(t, _completionTaskToResultTaskContinuation);
 
 		return AsyncActionNode<TData>._completedTask;
