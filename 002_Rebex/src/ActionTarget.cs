@@ -25,9 +25,9 @@ internal partial class ActionTarget<t> : DataflowBlockBase<t, Unit, object>
 	{
 		// The returned task must not be null, or the next line throws.
 		Task task = asyncAction(input.Input, input.Context);
-		// An action that finishes synchronously reuses the cached completed result and allocates
+		// An action that finishes synchronously and successfully reuses the cached completed result and allocates
 		// no continuation.
-		if (task.IsCompleted)
+		if (task.Status == TaskStatus.RanToCompletion)
 			return CompletedResult;
 		return TaskExtensions2.ThenSelect<OutputBatch<object, Unit>>(task, completionSelector);
 	}
