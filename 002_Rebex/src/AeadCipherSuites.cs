@@ -86,11 +86,11 @@ internal class AeadCipherSuites : AeadTransformProvider, HmacKeyFactory, AeadPar
 			},
 			{
 				Tls13CipherSuite.TLS_AES_256_GCM_SHA384,
-				keyLength
+				new KeyLength(32)
 			},
 			{
 				Tls13CipherSuite.TLS_CHACHA20_POLY1305_SHA256,
-				new KeyLength(16)
+				new KeyLength(32)
 			}
 		};
 
