@@ -431,7 +431,7 @@ internal abstract class AlgorithmKeyBase : IDisposable, IKeyAlgorithm
 		if (rgb.Length == 0)
 			return new byte[0];
 
-		var signDelegate = new BCryptInterop.DecryptCallback(BCryptInterop.BCryptDecryptBuffer);
+		var signDelegate = new BCryptInterop.DecryptCallback(BCryptInterop.BCryptEncryptBuffer);
 		return RunPaddedOperation(rgb, parameters, signDelegate);
 	}
 
