@@ -242,9 +242,9 @@ internal static class AppPaths
         // The names collected here are joined into the warning text, e.g. "read, write".
         var lackingAccesses = new List<string>();
 
-        if (userAccess.HasFlag(FileAccessRights.Read)) lackingAccesses.Add("read");
-        if (userAccess.HasFlag(FileAccessRights.Write)) lackingAccesses.Add("write");
-        if (userAccess.HasFlag(FileAccessRights.Delete)) lackingAccesses.Add("delete");
+        if (accessFlags.HasFlag(FileAccessRights.Read) && !userAccess.HasFlag(FileAccessRights.Read)) lackingAccesses.Add("read");
+        if (accessFlags.HasFlag(FileAccessRights.Write) && !userAccess.HasFlag(FileAccessRights.Write)) lackingAccesses.Add("write");
+        if (accessFlags.HasFlag(FileAccessRights.Delete) && !userAccess.HasFlag(FileAccessRights.Delete)) lackingAccesses.Add("delete");
 
         // return if there is nothing to report
         if (lackingAccesses.Count <= 0)
