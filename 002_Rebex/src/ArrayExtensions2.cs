@@ -111,9 +111,9 @@ internal static class ArrayExtensions2
         if (values.Length == 0)
             throw new ArgumentException("At least one argument is required.", nameof(values));
 
-        // Values are tried in the order given, and the first value found anywhere wins. The result
-        // is not the lowest matching index. For example, with array {5, 7} and values {7, 5}, the
-        // result is 1, not 0.
+        // Every value is tried, and the lowest matching index wins. For example, with array {5, 7}
+        // and values {7, 5}, the result is 0.
+        var best = -1;
         foreach (var value in values)
         {
             // Array.IndexOf throws ArgumentOutOfRangeException when startIndex or length falls
@@ -122,11 +122,11 @@ internal static class ArrayExtensions2
             // length and the number of values.
             var index = Array.IndexOf(array, value, startIndex, length);
 
-            if (index >= 0)
-                return index;
+            if (index >= 0 && (best < 0 || index < best))
+                best = index;
         }
 
-        // Reached only when no value occurs anywhere in the range, including when length is zero.
-        return -1;
+        // Stays -1 when no value occurs anywhere in the range, including when length is zero.
+        return best;
     }
 }
