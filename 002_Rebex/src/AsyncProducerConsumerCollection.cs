@@ -229,9 +229,9 @@ internal class AsyncProducerConsumerCollection<T> : IChannelQueue<T>, IDisposabl
                     }
                 }
             }
-            // When true, the continuation runs inline on the producer's thread after the lock is
+            // When false, the continuation runs inline on the producer's thread after the lock is
             // released; otherwise it is posted to the thread pool.
-            if (awaiter._asyncContinuationsEnabled)
+            if (!awaiter._asyncContinuationsEnabled)
             {
                 Action continuation1 = continuation;
                 continuation = null;
@@ -273,7 +273,7 @@ internal class AsyncProducerConsumerCollection<T> : IChannelQueue<T>, IDisposabl
                     if (continuation == null) return;
                     // Unlike the add path, the continuation runs or is posted while the lock is
                     // still held.
-                    if (awaiter._asyncContinuationsEnabled)
+                    if (!awaiter._asyncContinuationsEnabled)
                     {
                         Action continuation1 = continuation;
                         continuation = null;
