@@ -55,28 +55,31 @@ internal class AsyncReadResult : IAsyncResult
 
     public int CopyReceivedData(byte[] source, int sourceOffset, int count)
     {
+        int length;
+        AsyncCallback callback;
         lock (_syncRoot)
         {
             // Returns 0 when no read is pending or the current read was already filled, so the
             // caller keeps the data.
             if (!_waitingForData)
                 return 0;
-        }
 
-        // Copies no more than the caller's buffer can hold; with 10 bytes requested and 25
-        // supplied, 10 are taken and 10 is returned.
-        int length = Math.Min(_count, count);
-        Array.Copy(source, sourceOffset, _buffer, _offset, length);
-        _offset += length;
-        _count -= length;
-        _bytesRead += length;
-        _waitingForData = false;
-        _doneEvent.Set();
+            // Copies no more than the caller's buffer can hold; with 10 bytes requested and 25
+            // supplied, 10 are taken and 10 is returned.
+            length = Math.Min(_count, count);
+            Array.Copy(source, sourceOffset, _buffer, _offset, length);
+            _offset += length;
+            _count -= length;
+            _bytesRead += length;
+            _waitingForData = false;
+            callback = _callback;
+            _doneEvent.Set();
+        }
 
         // The callback runs on the thread that delivered the data, after the wait handle has been
         // signalled.
-        if (_callback != null)
-            _callback(this);
+        if (callback != null)
+            callback(this);
 
         return length;
     }
