@@ -25,7 +25,7 @@ internal class BCryptAesGcmTransform : BCryptTransformBase, IDecryptor, IBlockTr
         blockSize = 16;
         tagSize = bCryptAesGcmTransformParams.TagSize;
         // A missing tag becomes the empty buffer. EnsureTagBuffer then replaces it with a zeroed
-        // buffer of tagSize bytes, except for encryptors.
+        // buffer of tagSize bytes, which an encryptor's native call writes its tag into.
         tag = bCryptAesGcmTransformParams.Tag != null ? (DataBuffer<byte>)bCryptAesGcmTransformParams.Tag : DataBuffer<byte>.Empty2;
         EnsureTagBuffer(ref tag);
         // The transform starts as completed, so the setters work before the first operation and
@@ -165,9 +165,9 @@ internal class BCryptAesGcmTransform : BCryptTransformBase, IDecryptor, IBlockTr
     }
 
     private void FinalizeTag() {
-        // Encryptors return early. Other modes refill an empty tag buffer and then take the tag
-        // from native state.
-        if (IsEncryptor()) {
+        // Decryptors return early and keep the supplied tag. Encryptors refill an empty tag buffer
+        // and then take the tag from native state.
+        if (!IsEncryptor()) {
             return;
         }
 
@@ -196,7 +196,7 @@ internal class BCryptAesGcmTransform : BCryptTransformBase, IDecryptor, IBlockTr
     }
 
     private void EnsureTagBuffer(ref DataBuffer<byte> buffer) {
-        if (IsEncryptor() || IsValidTag(buffer)) {
+        if (IsValidTag(buffer)) {
             return;
         }
         buffer = ArrayExtensions2.AsSegment(new byte[tagSize]);
