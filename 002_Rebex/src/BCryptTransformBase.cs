@@ -24,7 +24,7 @@ internal abstract class BCryptTransformBase : ICryptoTransform, IDisposable
 
 		algorithmHandle = context.AlgorithmHandle;
 		direction = context.TransformMode;
-		cryptFunction = context.TransformMode == ReadMode.ReadPartial
+		cryptFunction = context.TransformMode == ReadMode.ReadAll
 			? new BCryptInterop.EncryptCallback(BCryptInterop.BCryptEncryptPointer)
 			: new BCryptInterop.EncryptCallback(BCryptInterop.BCryptDecryptPointer);
 		disposed = false;
