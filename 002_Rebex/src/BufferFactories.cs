@@ -18,7 +18,7 @@ internal static class BufferFactories
 	/// </summary>
 	public static bool HasZeroEpoch(TlsResult<PendingMessageBuffer> result, IFlowContext context)
 	{
-		if (!result.IsError)
+		if (result.IsError)
 		{
 			return false;
 		}
