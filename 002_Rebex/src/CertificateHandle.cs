@@ -43,7 +43,7 @@ internal struct CertificateHandle
 
 	public bool MatchesHash(byte[] hash)
 	{
-		return Asn1Integer.SecureEquals(hash, _issuerRawData);
+		return Asn1Integer.SecureEquals(hash, _certificate.GetCertHash());
 	}
 
 	public bool MatchesRawData(byte[] data)
