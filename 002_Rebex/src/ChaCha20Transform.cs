@@ -247,9 +247,9 @@ internal class ChaCha20Transform : IBlockTransform, IDisposable
         var cha = new ChaCha20Transform(key, nonce, 0);
         cha.GenerateKeyStreamBlock();
         var subkey = new byte[32];
-        // Copies from the word array `input` after the add-back, not from the byte buffer
-        // `output`, into a 32-byte key.
-        ArrayUtil.CopyTo(cha.input, 0, (DataBuffer<byte>) subkey);
+        // Copies the first 32 bytes of the byte buffer `output`, the serialized keystream block,
+        // into a 32-byte key.
+        Array.Copy(cha.output, 0, subkey, 0, 32);
         return subkey;
     }
 
