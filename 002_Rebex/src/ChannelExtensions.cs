@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -19,6 +20,8 @@ internal static class ChannelExtensions
             // The offset is the number of bytes already consumed. For example, with Count 10 and a
             // first call returning 4, remaining is 6 and the next slice starts at offset 4.
             int count = await channel.WriteAsync((ArraySegment<byte>)buffer.Slice(buffer.Count - remaining)).ConfigureAwait(false);
+            if (count == 0)
+                throw new EndOfStreamException();
             remaining -= count;
         }
     }
