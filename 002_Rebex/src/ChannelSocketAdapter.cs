@@ -189,7 +189,8 @@ internal class ChannelSocketAdapter : ISocketWrapper, IConnection, System.IDispo
             return 0;
         }
         // Buffered bytes are served before any new channel read so the data stays in order.
-        if ((this.readBuffer.Count != 0))
+        if (((this.pendingRead == null) 
+                    && (this.readBuffer.Count != 0)))
         {
             return this.ConsumeBuffered(target);
         }
