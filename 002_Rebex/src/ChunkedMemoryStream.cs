@@ -125,9 +125,9 @@ internal class ChunkedMemoryStream : SeekableStreamBase, IIndexedSource<byte>, I
 		if (value < Capacity) _RemoveChunks((Capacity - value) / chunkSize);
 
 		length = value;
-		// Clamps the position to the last valid byte, or to 0 when the stream is empty, after
+		// Clamps the position to the end of the stream after
 		// truncation.
-		if (Position > Length - 1) Position = Length == 0 ? 0 : Length - 1;
+		if (Position > Length) Position = Length;
 	}
 
 	/// <summary>
