@@ -225,7 +225,7 @@ internal static class ClientAuthMessages {
         FinishedMessage finished = new FinishedMessage(verifyData);
         return ResultMonadExtensions.SelectManyWithResult(
             connection.SerializeMessage(finished),
-            msg => connection.ProcessMessage(finished),
+            msg => connection.ProcessMessage(msg),
             (msg, result) => finished);
     }
 
