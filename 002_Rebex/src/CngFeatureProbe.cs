@@ -63,6 +63,7 @@ internal static class CngFeatureProbe
             {
                 key.ExportParameters(true);
             }
+            return true;
         }
         catch (Exception)
         {
