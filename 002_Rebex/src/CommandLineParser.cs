@@ -241,7 +241,7 @@ internal class IExtensionFilter
 		}
 		// A token still open at the end of input is flushed here. The redirect is set only from
 		// this point.
-		if (token.Length > 0)
+		if (token.Length > 0 || state == TokenState.Word)
 		{
 			if (state == TokenState.Word)
 			{
