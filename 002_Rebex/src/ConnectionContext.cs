@@ -572,7 +572,6 @@ internal abstract class ConnectionContext : SessionTransport, IDisposable
                     transport.Send(encryptedBuffer, 0, count);
                     // The plaintext length is counted toward the rekey byte limit.
                     bytesSinceKeyExchange += length;
-                    if (onSent != null) onSent();
                     lastActivityTicks = tickCount;
                     // After a disconnect packet, the send side is shut down, so nothing more can
                     // follow it.
@@ -1220,7 +1219,7 @@ internal abstract class ConnectionContext : SessionTransport, IDisposable
         {
             // Settings below 10 seconds turn the authentication timeout off. The clock runs from
             // the end of the key exchange.
-            if (authenticator == null || authenticationTimeout < 10 || sinceKeyExchange < authenticationTimeout) return;
+            if (authenticationTimeout < 10 || sinceKeyExchange < authenticationTimeout) return;
             LogFormat(LogLevel.Info, "Closing session because of incomplete authentication after {0} seconds.", sinceKeyExchange);
             Disconnect("Closing session because of incomplete authentication.", DisconnectReason.Code11);
             return;
