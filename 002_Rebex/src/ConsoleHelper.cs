@@ -142,12 +142,12 @@ internal static partial class ConsoleHelper
 
     public static void WriteColored(this ConsoleColor color, String format, params Object?[] args)
     {
-        RunInColor(color, () => { Console.Write(format, args); });
+        RunInColor(color, () => { if (args.Length == 0) Console.Write(format); else Console.Write(format, args); });
     }
 
     public static void WriteLineColored(this ConsoleColor color, String format, params Object?[] args)
     {
-        RunInColor(color, () => { Console.WriteLine(format, args); });
+        RunInColor(color, () => { if (args.Length == 0) Console.WriteLine(format); else Console.WriteLine(format, args); });
     }
 
     private static String ReadMasked(char mask)
