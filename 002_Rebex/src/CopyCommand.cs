@@ -24,6 +24,7 @@ internal class CopyCommand : TerminalSessionBase
     private System.DateTime modifiedTime;
     private System.DateTime accessedTime;
     private bool isWinScp;
+    private string targetName;
 
     /// <summary>
     /// A single path segment from the client must not be empty, "..", or contain separators or
@@ -135,6 +136,7 @@ internal class CopyCommand : TerminalSessionBase
                     if(existing == null || existing.ItemType != Rebex.IO.ItemType.Directory)
                     {
                         currentPath = pathFormat.Combine(currentPath, "..");
+                        targetName = directoryMode ? null : target;
                     }
                 }
                 var targetInfo = client.GetItemInfo(currentPath);
@@ -352,7 +354,7 @@ internal class CopyCommand : TerminalSessionBase
                         break;
                     }
 
-                    var fileName = parts[2];
+                    var fileName = (depth == 0 && targetName != null) ? targetName : parts[2];
                     if(!IsValidName(fileName, false))
                     {
                         SendStatus(1, fileName, "Invalid file name.");
@@ -568,8 +570,9 @@ internal class CopyCommand : TerminalSessionBase
                 pattern = "*";
             }
 
-            // Without -r a directory only produces an empty D/E pair, or nothing when flattened.
-            if(recursive)
+            // Without -r a directory only produces an empty D/E pair, while a flattened wildcard
+            // top level still sends its matches.
+            if(recursive || flatten)
             {
                 var items  = client.EnumerateEntries(path, pattern);
                 try
