@@ -293,10 +293,14 @@ internal class DataflowHandshakeController : IHandshakeChannel, IAsyncDisposable
         }
 
         TlsResult<HandshakeMessage2> handshakeRecord = ResultMonadExtensions.WrapResult<HandshakeMessage2>(startMessage);
-        // The start message is first offered and then sent. A rejected offer throws straight to
-        // the caller and leaves the stored completer pending.
+        // The start message is first offered and then sent. A rejected offer faults the stored
+        // completer and throws to the caller.
         if (!m_handshakeMessageNode.Offer(handshakeRecord, context))
-            throw new TlsErrorException(StartRejectedMessage);
+        {
+            var startRejected = new TlsErrorException(StartRejectedMessage);
+            this.m_handshakeTaskCompletionSource.Result.TrySetException(startRejected);
+            throw startRejected;
+        }
 
         try
         {
