@@ -87,8 +87,9 @@ internal class DsaV2KeyBlobFormat : IBlobKeyFormat, IPrivateKeyCodec, IPublicKey
 		{
 			// In this branch the first field written is the seed length and the second is the
 			// group size, matching the order ParseBlob reads them.
-			writer.mtz(parameters.Seed.Length);
+			writer.mua(parameters.Seed.Length);
 			writer.mua(groupSize);
+			writer.mtz(parameters.Counter);
 			writer.muc(parameters.Seed);
 		}
 		writer.muc(parameters.Q);
