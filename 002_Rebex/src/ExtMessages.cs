@@ -73,7 +73,7 @@ internal class UnimplementedPacket : BinaryWriterBase
 	public override void WritePayload(EncodingMemoryStream writer)
 	{
 		PutByte(writer, 3);
-		PutInt64(writer, _sequenceNumber);
+		PutUInt32(writer, (uint)_sequenceNumber);
 	}
 
 	public UnimplementedPacket(int sequenceNumber)
