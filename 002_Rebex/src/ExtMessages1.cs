@@ -29,7 +29,7 @@ internal class ExtensionInfoPacket : BinaryWriterBase
 	public override void WritePayload(EncodingMemoryStream writer)
 	{
 		PutByte(writer, 7);
-		PutInt64(writer, _extensions.Count);
+		PutUInt32(writer, (uint)_extensions.Count);
 		foreach (KeyValuePair<string, byte[]> extension in _extensions)
 		{
 			PutString(writer, extension.Key);
