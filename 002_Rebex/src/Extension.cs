@@ -124,10 +124,10 @@ internal abstract class Extension : IEquatable<Extension>
         PacketWriter writer = new PacketWriter();
         WriteAction(writer);
 
-        // The factory gets the still-empty stored data, and the rendered bytes are assigned
-        // afterwards. Its parser is memoized and only runs when the value is requested, so it sees
+        // The factory gets the rendered bytes, which are also assigned afterwards. Its parser is
+        // memoized and only runs when the value is requested, so it sees
         // the assigned bytes.
-        Extension retVal = Create(m_extensionType, m_extensionData, m_handshakeMessageType);
+        Extension retVal = Create(m_extensionType, (DataBuffer<byte>)writer.ToArray(), m_handshakeMessageType);
         retVal.m_extensionData = (DataBuffer<byte>)writer.ToArray();
         return retVal;
     }
