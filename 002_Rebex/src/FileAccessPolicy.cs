@@ -77,9 +77,21 @@ class FileAccessPolicy
     private PathMapping FindMatchingMapping(string virtualPath, IList<PathMapping> systemAccessSettingsPathMappings)
     {
         // Sorting by prefix length makes "/data/in" win over "/data" for "/data/in/x". Matching is
-        // by plain string prefix, so "/data" also matches "/database".
-        var possibleMappings = systemAccessSettingsPathMappings.Where(mapping => virtualPath.StartsWith(mapping.VirtualPath, PathMapping.PathComparison)).OrderByDescending(x => x.VirtualPath.Length);
+        // by whole path segments, so "/data" does not match "/database".
+        var possibleMappings = systemAccessSettingsPathMappings.Where(mapping => IsUnderMapping(virtualPath, mapping.VirtualPath)).OrderByDescending(x => x.VirtualPath.Length);
 
         return possibleMappings.FirstOrDefault() ?? EmptyPathMapping;
+    }
+
+    private static bool IsUnderMapping(string virtualPath, string mappingPath)
+    {
+        if (!virtualPath.StartsWith(mappingPath, PathMapping.PathComparison))
+        {
+            return false;
+        }
+
+        return virtualPath.Length == mappingPath.Length
+            || mappingPath.EndsWith("/")
+            || virtualPath[mappingPath.Length] == '/';
     }
 }
