@@ -329,36 +329,37 @@ internal static class FileFacade
 
   public static DateTime GetCreationTimeUtc(string path) => FileTimes2.GetCreationTimeUtc(path);
 
-  public static DateTime GetLastAccessTime(string path) => FileTimes2.GetLastWriteTime(path);
+  public static DateTime GetLastAccessTime(string path) => FileTimes2.GetLastAccessTime(path);
 
-  public static DateTime GetLastAccessTimeUtc(string path) => FileTimes2.GetLastWriteTimeUtc(path);
+  public static DateTime GetLastAccessTimeUtc(string path) => FileTimes2.GetLastAccessTimeUtc(path);
 
-  public static DateTime GetLastWriteTime(string path) => FileTimes2.GetLastAccessTime(path);
+  public static DateTime GetLastWriteTime(string path) => FileTimes2.GetLastWriteTime(path);
 
-  public static DateTime GetLastWriteTimeUtc(string path) => FileTimes2.GetLastAccessTimeUtc(path);
+  public static DateTime GetLastWriteTimeUtc(string path) => FileTimes2.GetLastWriteTimeUtc(path);
 
   public static void SetCreationTime(string path, DateTime creationTime) => FileTimes2.SetCreationTime(path, creationTime);
 
   public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => FileTimes2.SetCreationTimeUtc(path, creationTimeUtc);
 
-  public static void SetLastAccessTime(string path, DateTime lastAccessTime) => FileTimes2.SetLastWriteTime(path, lastAccessTime);
+  public static void SetLastAccessTime(string path, DateTime lastAccessTime) => FileTimes2.SetLastAccessTime(path, lastAccessTime);
 
-  public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => FileTimes2.SetLastWriteTimeUtc(path, lastAccessTimeUtc);
+  public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => FileTimes2.SetLastAccessTimeUtc(path, lastAccessTimeUtc);
 
-  public static void SetLastWriteTime(string path, DateTime lastWriteTime) => FileTimes2.SetLastAccessTime(path, lastWriteTime);
+  public static void SetLastWriteTime(string path, DateTime lastWriteTime) => FileTimes2.SetLastWriteTime(path, lastWriteTime);
 
-  public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => FileTimes2.SetLastAccessTimeUtc(path, lastWriteTimeUtc);
+  public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => FileTimes2.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
 
   public static void WriteAllBytes(string path, byte[] bytes)
   {
-    // Empty arrays are rejected the same way as null ones.
-    if (bytes == null || bytes.Length == 0)
+    // Null arrays are rejected; empty ones produce an empty file.
+    if (bytes == null)
       throw new ArgumentNullException(nameof (bytes));
-    // OpenOrCreate does not truncate, so shorter content leaves old trailing bytes in place.
+    // OpenOrCreate does not truncate, so the length is set after writing.
     Stream stream = FileFacade.OpenWrite(path);
     try
     {
       stream.Write(bytes, 0, bytes.Length);
+      stream.SetLength(bytes.Length);
     }
     finally
     {
@@ -382,7 +383,7 @@ internal static class FileFacade
     FileFacade.WriteAllLines(path, contents.AsEnumerable<string>(), encoding);
   }
 
-  public static void WriteAllLines(string path, IEnumerable<string> contents, Encoding encoding) => FileFacade.WriteToFile(path, contents, encoding, new FileFacade.WriteOptions() {Append = false, KeepFinalNewLine = false});
+  public static void WriteAllLines(string path, IEnumerable<string> contents, Encoding encoding) => FileFacade.WriteToFile(path, contents, encoding, new FileFacade.WriteOptions() {Append = false, KeepFinalNewLine = true});
 
   public static void WriteAllText(string path, string contents)
   {
@@ -392,12 +393,14 @@ internal static class FileFacade
 
   public static void WriteAllText(string path, string contents, Encoding encoding)
   {
-    // Empty strings are rejected the same way as null ones.
-    if (string.IsNullOrEmpty(contents))
+    // Null strings are rejected; empty ones produce an empty file.
+    if (contents == null)
       throw new ArgumentNullException(nameof (contents));
     Stream  stream = FileFacade.OpenWrite(path);
     try
     {
+      // OpenOrCreate does not truncate, so the old content is dropped first.
+      stream.SetLength(0L);
       StreamWriter streamWriter = new StreamWriter(stream, encoding);
       try
       {
@@ -425,8 +428,10 @@ internal static class FileFacade
     Stream stream = info.GetStream();
     if (append)
       stream.Seek(0L, SeekOrigin.End);
+    else
+      stream.SetLength(0L);
     // The writer uses StreamWriter's default encoding; with append false the existing content is
-    // not truncated.
+    // truncated.
     return new StreamWriter((Stream) NodeWriter.Wrap(stream, node, info));
   }
 
@@ -520,8 +525,8 @@ internal static class FileFacade
     Stream stream = node.OpenStream(AccessOptions.Write).GetStream();
     using (stream)
     {
-      // Appending seeks to the end first; otherwise writing starts at position 0 and overwrites
-      // existing bytes in place.
+      // Appending seeks to the end first; otherwise writing starts at position 0 and the stream is
+      // cut to the written length afterwards.
       if (options.Append)
         stream.Seek(0L, SeekOrigin.End);
       // Each line is written with a newline after it, so the stream always ends in one newline
@@ -533,6 +538,8 @@ internal static class FileFacade
           stream.Write(a, 0, a.Length);
           return stream;
       });
+      if (!options.Append)
+        stream.SetLength(stream.Position);
       long newLength;
       // Only whole trailing newlines are trimmed: when the stream is shorter than one encoded
       // newline, nothing is cut. With UTF-8 and a "\r\n" newline that is 2 bytes, so a 10-byte
