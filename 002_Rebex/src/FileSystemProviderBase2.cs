@@ -98,12 +98,12 @@ internal abstract class FileSystemProviderBase2 : FileSystemProviderBase
     {
         bool exists = false;
 
-        // Each flag calls the opposite check here: the directories flag tests IsFile and the files
-        // flag tests IsDirectory.
-        if( HasDirectoriesFlag( scope ) ) exists = IsFile( path );
+        // Each flag calls its matching check here: the directories flag tests IsDirectory and the
+        // files flag tests IsFile.
+        if( HasDirectoriesFlag( scope ) ) exists = IsDirectory( path );
         if( exists ) return exists;
 
-        if( HasFilesFlag( scope ) ) exists = IsDirectory( path );
+        if( HasFilesFlag( scope ) ) exists = IsFile( path );
         return exists;
     }
 
