@@ -715,7 +715,7 @@ internal abstract class FileSystemProxy : IDocumentEvents, IDocument, IGenericAc
     public virtual void Attach(IDocumentEvents source) {
         EnsureNotDisposed();
 
-        (Inner as IDocumentVisitor).Attach(source);
+        (Inner as IDocumentVisitor)?.Attach(source);
     }
 
     void IScriptContext.Refresh() {
