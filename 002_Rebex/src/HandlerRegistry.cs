@@ -121,7 +121,7 @@ internal class HandlerRegistry : IDisposable
         var localResult = Delegate.Remove(v, handler);
         // Delegate.Remove returns null only when no handler remains, e.g. removing the single
         // handler of a one-entry list.
-        removed = localResult == null;
+        removed = v != null && localResult == null;
 
         return localResult;
       });
