@@ -990,7 +990,7 @@ internal abstract class HandshakeConnectionState : IHandshakeMessage,
 	void InitializeState()
 	{
 		_unwrittenMessages = new Queue<HandshakeMessage2>();
-		_currentHandshakeConnectionState = ListFactory.Empty<IHandshakeMessage>();
+		_currentHandshakeConnectionState = Optional<IHandshakeMessage>.None;
 		_handshakeConnectionStateStack = new Stack<IHandshakeMessage>();
 		_handshakeTracker = new Optional<HandshakeStateBase>();
 		_handshakeCount = 0;
