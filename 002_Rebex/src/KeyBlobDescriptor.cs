@@ -150,7 +150,7 @@ internal class KeyBlobDescriptor
 			privateBlobId,
 			publicBlobId,
 			keySize,
-			null,
+			blobFormat,
 			null);
 
 	/// <summary>
