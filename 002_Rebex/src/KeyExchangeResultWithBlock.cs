@@ -34,6 +34,8 @@ internal class KeyExchangeResultWithBlock : KeyExchange
 			int minimumSize = context.ylj.khd;
 			int primeSize = keyAgreement.wmu;
 			context.jyr(LogLevel.Debug, "Using {0}-bit Diffie-Hellman prime (minimum allowed size is {1} bits).", new object[] { primeSize, minimumSize });
+			if (primeSize < minimumSize)
+				throw new InvalidOperationException(string.Format("Diffie-Hellman prime size {0} bits is below the minimum allowed size of {1} bits.", primeSize, minimumSize));
 
 			// Encoded as a positive mpint so the value sent matches the bytes hashed into the
 			// exchange hash below.
