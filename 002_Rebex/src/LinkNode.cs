@@ -98,7 +98,7 @@ internal class LinkNode : VirtualNodeBase, IParentNode, INode, IEnumerable<INode
         if (info != null)
             using (var stream = info.GetStream())
                 if (stream != null)
-                    pathToReference = PathUtil.ReadAllText(info.GetStream());
+                    pathToReference = PathUtil.ReadAllText(stream);
 
         // handle null-references when the target node is not defined yet
         if (string.IsNullOrEmpty(pathToReference))
