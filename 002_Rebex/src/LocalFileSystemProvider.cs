@@ -379,20 +379,23 @@ internal class LocalFileSystemProvider : FileSystemProvider
 			}
 
 			string path = null;
-			try
+			do
 			{
-				path = NextFile();
-			}
-			catch (Exception e)
-			{
-				throw TranslateException(e);
-			}
+				try
+				{
+					path = NextFile();
+				}
+				catch (Exception e)
+				{
+					throw TranslateException(e);
+				}
 
-			if (path == null) return null;
+				if (path == null) return null;
 
-			// An entry deleted after it was listed yields null here, which the caller reads as the
-			// end of the listing.
-			item = GetItemInfo(path);
+				// An entry deleted after it was listed yields null here and is skipped.
+				item = GetItemInfo(path);
+			}
+			while (item == null);
 			return item;
 		}
 
