@@ -55,7 +55,7 @@ internal class MountedNodeSource : DirtyEventArgs
 	/// </summary>
 	internal override DirtyEventArgs.ValueBox CreateSnapshot()
 	{
-		return DirtyEventArgs.ValueBox.Create<Tuple<INode, INodePath>>( Tuple.Create<INode, INodePath>( _original.Item1, LinkNode.GetNode() ) );
+		return DirtyEventArgs.ValueBox.Create<Tuple<INode, INodePath>>( Tuple.Create<INode, INodePath>( _original.Item1, LinkNode == null ? (INodePath)null : LinkNode.GetNode() ) );
 	}
 
 	#endregion
