@@ -33,14 +33,14 @@ internal class MultiLogWriter : Rebex.ILogWriter, IDisposable
         if (writers == null)
             throw new ArgumentNullException(nameof(writers), "At least one writer is required.");
 
-        // The sequence is enumerated twice, once for this copy and once for the loop below, so a
-        // one-shot enumerable would leave the loop empty.
+        // The sequence is enumerated once, for this copy; the loop below works on the stored
+        // writers.
         _writers = new List<ILogWriter>(writers);
         // Starts at Off and lowers to the smallest writer level, so Level reports the most verbose
         // writer. With no writers it stays Off.
         _level = LogLevel.Off;
 
-        foreach (var writer in writers)
+        foreach (var writer in _writers)
         {
             if (writer == null)
                 throw new InvalidOperationException("One of the supplied writers is null.");
