@@ -155,10 +155,10 @@ internal static class NetworkEndPoints
 
 		try
 		{
-			// Outside binding, only IPv6 addresses are returned, which may give an empty array; a
+			// Outside binding, only IPv4 and IPv6 addresses are returned; a
 			// SocketException from this lookup falls back to all addresses from the first lookup.
 			var addressEntry = await Dns.GetHostEntryAsync(dnsEndpoint.Host);
-			return addressEntry.AddressList.Where(address => address.AddressFamily == AddressFamily.InterNetworkV6)
+			return addressEntry.AddressList.Where(address => address.AddressFamily == AddressFamily.InterNetwork || address.AddressFamily == AddressFamily.InterNetworkV6)
 				.Select(address => new IPEndPoint(address, dnsEndpoint.Port)).ToArray();
 		}
 		catch (System.Net.Sockets.SocketException socketException)
