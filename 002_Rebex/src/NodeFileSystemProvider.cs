@@ -260,6 +260,7 @@ internal class NodeFileSystemProvider : FileSystemProvider {
 		INodePath sourceNodePath = (INodePath) sourcePath;
 		INodePath targetNodePath = (INodePath) targetPath;
 
+		try {
 		// error - invalid path
 		if( sourceNodePath == targetNodePath )
 			throw new FileSystemException( sourceAndTargetPathAreSameErrorMessage );
@@ -280,10 +281,13 @@ internal class NodeFileSystemProvider : FileSystemProvider {
 		INode subject = ((INodeResolver) VfsProvider).SelectNode( sourceNodePath );
 		if( subject == null || !subject.IsFile ) throw new FileSystemException( StringFormatter.Format( invalidPathComponentErrorMessage, new object[] { sourceNodePath.OriginalPath } ) );
 
-		try {
 			// The data is moved by creating a new node under the target parent and copying the
 			// source content into it.
 			CopyFileTo( newName, targetParent, subject );
+		} catch( FileSystemException2 ) {
+			throw;
+		} catch( MissingNodeException ) {
+			ThrowNotFound();
 		} catch( FileSystemIsReadOnlyException e ) {
 			ThrowVolumeIsReadOnly( e );
 		} catch( FileSystemOperationCanceledException e ) {
@@ -691,6 +695,8 @@ internal class NodeFileSystemProvider : FileSystemProvider {
 			EnsureKind( node, kind );
 			EnsureDirectoryEmpty( node );
 			VfsProvider.RemoveNode( node );
+		} catch( FileSystemException2 ) {
+			throw;
 		} catch( MissingNodeException ) {
 			ThrowNotFound();
 		} catch( FileSystemIsReadOnlyException e ) {
