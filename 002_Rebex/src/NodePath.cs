@@ -202,7 +202,7 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
 
     public static bool IsNullOrRoot(NodePath path) => path == null || path.IsRoot;
 
-    public override int GetHashCode() => EqualityString.GetHashCode();
+    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(EqualityString);
 
     internal INodePath GetNode() => AbsolutePath;
 
@@ -254,6 +254,6 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
             return string.Equals(firstPath.EqualityString, secondPath.EqualityString, StringComparison.OrdinalIgnoreCase);
         }
 
-        public int GetHashCode(NodePath obj) => obj.EqualityString.GetHashCode();
+        public int GetHashCode(NodePath obj) => StringComparer.OrdinalIgnoreCase.GetHashCode(obj.EqualityString);
     }
 }
