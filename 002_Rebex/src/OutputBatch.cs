@@ -31,9 +31,9 @@ internal struct OutputBatch<TSource, TOutput>
             throw new System.ArgumentNullException("outputs");
         }
         this.source = source;
-        // Also true for the sequence form, so IsSingle cannot tell the two forms apart; Outputs
-        // being null can.
-        this.isSingle = true;
+        // False for the sequence form, so IsSingle tells the two forms apart; Outputs
+        // being null also can.
+        this.isSingle = false;
         this.outputs = outputs;
         this.isDone = false;
         this.item = default(TOutput);
