@@ -12,9 +12,6 @@ using System.ComponentModel;
 /// <threadsafety static="true" instance="false"/>
 internal class Pkcs12KeyGenerator2 : DeriveBytes
 {
-	/// <summary>Number of bytes taken from each derived block.</summary>
-	private const int HashOutputSize = 20;
-
 	/// <summary>H(r), a core hash provider.</summary>
 	private IHashAlgorithm hashAlg;
 
@@ -106,8 +103,8 @@ internal class Pkcs12KeyGenerator2 : DeriveBytes
 	/// </summary>
 	private void Init(string password, byte[] salt, int iterations, int id)
 	{
-		// The block size is fixed at 64 whatever hash is chosen.
-		blockSize = 64;
+		// The block size follows the hash: 128 for hashes wider than 256 bits, otherwise 64.
+		blockSize = hashAlg.HashSize > 256 ? 128 : 64;
 		// Only the low byte of the ID is kept; for example 257 acts as 1.
 		diversifierId = (byte) id;
 		// A trailing zero character is appended before encoding, so an empty password still yields
@@ -136,7 +133,7 @@ internal class Pkcs12KeyGenerator2 : DeriveBytes
 
 		if (B != null)
 			Array.Clear(B, 0, B.Length);
-		// B is sized as D plus I, more than the 20 leftover bytes it ever holds at most.
+		// B is sized as D plus I, more than the leftover bytes of one block it ever holds at most.
 		B = new byte[diversification.Length + uppercase_input.Length];
 
 		outBytesOfs = 0;
@@ -259,21 +256,21 @@ internal class Pkcs12KeyGenerator2 : DeriveBytes
 
 			// copy the block to the output
 			copy = cb - ofs;
-			// Only the first 20 bytes of each block are used, whatever the real hash size.
-			if (copy <= HashOutputSize)
+			// The whole derived block is used, matching the real hash size.
+			if (copy <= dk.Length)
 			{
 				Array.Copy(dk, 0, rkv, ofs, copy);
 				ofs += copy;
 
 				// store the rest of the block in B so that it can be used next time
-				Array.Copy(dk, copy, B, outBytesOfs, HashOutputSize - copy);
-				outBytesMark += (HashOutputSize - copy);
+				Array.Copy(dk, copy, B, outBytesOfs, dk.Length - copy);
+				outBytesMark += (dk.Length - copy);
 				return rkv;
 			}
 			else
 			{
-				Array.Copy(dk, 0, rkv, ofs, HashOutputSize);
-				ofs += HashOutputSize;
+				Array.Copy(dk, 0, rkv, ofs, dk.Length);
+				ofs += dk.Length;
 			}
 		}
 		return rkv;
