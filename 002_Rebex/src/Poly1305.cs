@@ -36,11 +36,12 @@ internal class Poly1305 : System.Security.Cryptography.KeyedHashAlgorithm, IHash
         FinalizeInto(canary, 0);
         return canary;
     }
-    public override void Initialize() { }
+    public override void Initialize() { Reset(); }
     public void Update(byte[] data, int offset, int count) => HashCore(data, offset, count);
     public void Reset()
     {
         System.Array.Clear(h, 0, h.Length);
+        pending_count = 0;
         finalized = false;
     }
     public void FinalizeInto(byte[] dst, int dst_offset)
@@ -56,12 +57,19 @@ internal class Poly1305 : System.Security.Cryptography.KeyedHashAlgorithm, IHash
 
         // Do in 16-byte increments.
         int src_offset = offset;
-        // Each chunk is padded as it comes. A call whose count is not a multiple of 16 ends in a
-        // short padded chunk, so splitting input differently across calls changes the tag.
+        // Bytes are gathered into 16-byte chunks across calls. A short chunk is padded only when
+        // the tag is closed, so splitting input differently across calls keeps the same tag.
         while (src_offset < offset + count)
         {
-            Squeeze_HashBlock(array, src_offset, System.Math.Min(InputBlockSize, offset + count - src_offset));
-            src_offset += InputBlockSize;
+            int take = System.Math.Min(InputBlockSize - pending_count, offset + count - src_offset);
+            System.Array.Copy(array, src_offset, pending, pending_count, take);
+            pending_count += take;
+            src_offset += take;
+            if (pending_count == InputBlockSize)
+            {
+                Squeeze_HashBlock(pending, 0, InputBlockSize);
+                pending_count = 0;
+            }
         }
     }
     protected override byte[] HashFinal()
@@ -80,11 +88,19 @@ internal class Poly1305 : System.Security.Cryptography.KeyedHashAlgorithm, IHash
         // without adding it twice.
         if (finalized) return;
 
+        if (pending_count > 0)
+        {
+            Squeeze_HashBlock(pending, 0, pending_count);
+            pending_count = 0;
+        }
+
         AccumulatorOps.ief(h, pad);
         finalized = true;
     }
 
     private bool finalized;
+    private readonly byte[] pending = new byte[16];
+    private int pending_count;
     private void Squeeze_HashBlock(byte[] src, int src_offset, int bytes)
     {
         System.Array.Clear(block, 0, block.Length);
