@@ -135,7 +135,7 @@ internal class PooledBuffer<T>: IDisposable
 		return sum;
 	}
 
-	public async void ProcessWrittenAsync(SegmentReaderAsync<T> reader)
+	public async Task ProcessWrittenAsync(SegmentReaderAsync<T> reader)
 	{
 		var data = GetWrittenSegment();
 
