@@ -45,10 +45,10 @@ internal class FinishedVerifier : TenthResource, IDisposable, ServerVerifyFinish
             throw new ArgumentException("transcriptHash");
         if (clientVerifyData.IsEmpty)
             throw new ArgumentException("clientVerifyData");
-        // Recomputed from the same inputs the peer should have used. The comparison covers
-        // expected.Length bytes, i.e. the derived length, not the received length.
+        // Recomputed from the same inputs the peer should have used. The received data must have
+        // exactly expected.Length bytes, all of which must match.
         DataBuffer<byte> expected = ComputeFinished(clientHandshakeTrafficSecret, transcriptHash, algorithm);
-        return BufferUtil.AreEqual(expected.ToArray(), 0, clientVerifyData.ToArray(), 0, expected.Length);
+        return clientVerifyData.Length == expected.Length && BufferUtil.AreEqual(expected.ToArray(), 0, clientVerifyData.ToArray(), 0, expected.Length);
     }
 
     public DataBuffer<byte> ComputeServerFinished(Secret baseKey, TranscriptHash transcriptHash, HashingAlgorithmId algorithm)
@@ -71,7 +71,7 @@ internal class FinishedVerifier : TenthResource, IDisposable, ServerVerifyFinish
         if (serverVerifyData.IsEmpty)
             throw new ArgumentException("serverVerifyData");
         DataBuffer<byte> expected = ComputeFinished(baseKey, transcriptHash, algorithm);
-        return BufferUtil.AreEqual(expected.ToArray(), 0, serverVerifyData.ToArray(), 0, expected.Length);
+        return serverVerifyData.Length == expected.Length && BufferUtil.AreEqual(expected.ToArray(), 0, serverVerifyData.ToArray(), 0, expected.Length);
     }
 
     /// <summary>
