@@ -127,9 +127,9 @@ namespace Rebex.Net
                     return;
                 }
                 ArrayList expired = new ArrayList();
-                foreach (object obj in _cache.Values)
+                foreach (DictionaryEntry entry in _cache)
                 {
-                    TlsSession tlsSession = (TlsSession)obj;
+                    TlsSession tlsSession = (TlsSession)entry.Value;
                     // TickCount wraps around, but the wrapped int subtraction still gives the true
                     // elapsed milliseconds as long as under about 24.8 days have passed.
                     int idle = tickCount - tlsSession.LastUsedTime;
@@ -140,20 +140,20 @@ namespace Rebex.Net
                     {
                         if (idle > 300000)
                         {
-                            expired.Add(tlsSession.SessionId);
+                            expired.Add(entry.Key);
                         }
                     }
                     else if (idle > 1800000)
                     {
-                        expired.Add(tlsSession.SessionId);
+                        expired.Add(entry.Key);
                     }
                     else if (tickCount - tlsSession.FirstUsedTime > 86400000)
                     {
-                        expired.Add(tlsSession.SessionId);
+                        expired.Add(entry.Key);
                     }
                     else if (tlsSession.PskSessionTicket.ibq<bool>(ticket => ticket.IsExpired, () => false))
                     {
-                        expired.Add(tlsSession.SessionId);
+                        expired.Add(entry.Key);
                     }
                 }
                 // Keys are collected first and removed afterwards, because a Hashtable cannot be
