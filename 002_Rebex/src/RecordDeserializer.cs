@@ -232,9 +232,9 @@ internal class RecordDeserializer : IKeyScheduler
 
 	private static TlsResult<RecordParseResult> CreateDeserializedRecordWithPendingReadDataForFragmentDeserialization(DecryptedRecord deserializationResult, RecordHeader header, DataBuffer<byte> remaining, DataBuffer<byte> arraySegment)
 	{
-		// The raw span reported covers the 5-byte header plus the payload length, which is the
-		// decrypted length and not the wire length once a record is decrypted.
-		return new RecordParseResult(HandshakeStep.Sent, arraySegment.Slice(0, 5 + deserializationResult.Payload.Count), deserializationResult.Payload, remaining, deserializationResult.ContentType, deserializationResult.IsDecrypted, header, 0);
+		// The raw span reported covers the 5-byte header plus the fragment length from that
+		// header, the wire length of the record.
+		return new RecordParseResult(HandshakeStep.Sent, arraySegment.Slice(0, 5 + header.Length), deserializationResult.Payload, remaining, deserializationResult.ContentType, deserializationResult.IsDecrypted, header, 0);
 	}
 
 	private static TlsResult<DecryptedRecord> CheckNonEmptyRecordForNonApplicationDataRecord(DecryptedRecord deserializationResult)
