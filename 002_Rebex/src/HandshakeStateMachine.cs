@@ -44,11 +44,11 @@ internal static class HandshakeStateMachine
                         var targetState = transition.NextState;
 
                         // A transition the validator rejects becomes an internal error alert, and
-                        // the failure state is derived from the target state.
+                        // the failure state is derived from the current state.
                         if (!handshakeStateMachineDescriptor.IsCompatible(currentState, targetState, incomingMessage))
                         {
                             transmittedMessageAttempt = InvalidTlsState(currentState, targetState, incomingMessage);
-                            return TransformState(transmittedMessageAttempt.Error, stateMachineInformationProvider, targetState);
+                            return TransformState(transmittedMessageAttempt.Error, stateMachineInformationProvider, currentState);
                         }
 
                         // Entering a different state sends that state an entry pseudo-message on
