@@ -67,5 +67,16 @@ namespace Pritemex.Tests.Tls
             Assert.Equal(new byte[] { 23, 3, 3 }, rest.Value.FragmentStart.ToArray());
         }
 
+        [Fact]
+        public void ProtectedRecordIsReportedAsReceived()
+        {
+            var written = WriteProtected(new byte[] { 1, 2, 3 });
+
+            var result = new RecordDeserializer(new BigEndianReaderPool()).Deserialize(written, Optional<FragmentInfo>.None, CreateDecryptor(), new RecordCounter2());
+
+            // The whole record, header and protected fragment, not the header and 3 plaintext bytes.
+            Assert.Equal(written, result.Value.Data.ToArray());
+        }
+
     }
 }
