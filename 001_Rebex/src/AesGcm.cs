@@ -29,7 +29,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         _tagSize = bCryptAesGcmTransformParams.TagSize;
         var authData = bCryptAesGcmTransformParams.AuthData;
         // A null authData becomes the empty segment, which EnsureAuthData then replaces with a
-        // zeroed buffer of _tagSize bytes unless this is an encryptor.
+        // zeroed buffer of _tagSize bytes, which an encryptor's native call writes its tag into.
         _authData = authData != null ? (Segment<byte>)authData : Segment<byte>.kri;
         EnsureAuthData(ref _authData);
         // Starts in the finished state so that setters and the first TransformFinalBlock are
@@ -237,8 +237,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
 
     private void FinishAuthData()
     {
-        // Only the decrypt side pulls the auth data back from the cipher.
-        if (IsEncryptor())
+        // Only the encrypt side pulls the tag back from the cipher.
+        if (!IsEncryptor())
             return;
         // An empty auth segment is replaced by a zeroed tag-sized buffer before the cipher writes
         // into it.
@@ -284,9 +284,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
 
     private void EnsureAuthData(ref Segment<byte> authData)
     {
-        // Encryptors keep their auth data as given, while decryptors need a buffer of 1 to 16
-        // bytes.
-        if (IsEncryptor() || IsSizeValid(authData))
+        // Both sides need a buffer of 1 to 16 bytes: the tag to check, or the room for the tag.
+        if (IsSizeValid(authData))
             return;
         authData = ArrayExtensions2.AsSegment(new byte[_tagSize]);
     }
