@@ -69,9 +69,9 @@ class Pkcs12KeyGenerator2 : DeriveBytes
 
 	private void Initialize(string password, byte[] salt, int iterations, int purpose)
 	{
-		// Block size v of 64 bytes is used for D, for the expansion of S and P, and for the
-		// additions to I.
-		m_hash_block_size = 64;
+		// Block size v follows the hash (RFC 7292 B.2): 128 bytes for hashes wider than 256 bits,
+		// otherwise 64. It is used for D, for the expansion of S and P, and for the additions to I.
+		m_hash_block_size = m_hash_algorithm.HashSize > 256 ? 128 : 64;
 
 		this.m_id = (byte) purpose;
 		// PKCS#12 encodes the password as big-endian UTF-16 with a two-byte zero terminator, so
@@ -101,7 +101,7 @@ class Pkcs12KeyGenerator2 : DeriveBytes
 		if (m_unused_bytes != null)
 			Array.Clear(m_unused_bytes, 0, m_unused_bytes.Length);
 
-		// Sized as D plus I, which is always at least DerivedBlockSize, so a leftover tail always
+		// Sized as D plus I, which is always at least one digest, so a leftover tail always
 		// fits.
 		m_unused_bytes = new byte[m_diversifier.Length + m_input.Length];
 
@@ -170,7 +170,7 @@ class Pkcs12KeyGenerator2 : DeriveBytes
 		for (int j = 0; j < m_input.Length; j += m_hash_block_size)
 			AddBlock(m_input, j, b);
 
-		// The full digest is returned, but GetBytes uses only its first DerivedBlockSize bytes.
+		// The full digest is returned, and GetBytes uses all of it.
 		return digest;
 	}
 
@@ -225,29 +225,25 @@ class Pkcs12KeyGenerator2 : DeriveBytes
 			byte[] block = ComputeBlock();
 			int left = cb - pos;
 
-			// Only 20 bytes per block are consumed regardless of the hash's digest length, so
-			// hashes longer than 20 bytes have their tail ignored.
-			if (left <= DerivedBlockSize)
+			// The whole digest of each block is consumed, whatever the hash's digest length.
+			if (left <= block.Length)
 			{
 				Array.Copy(block, 0, result, pos, left);
 				pos += left;
 
 				// Save the rest to byte pool
-				Array.Copy(block, left, m_unused_bytes, m_unused_bytes_start, DerivedBlockSize - left);
-				m_unused_bytes_end = m_unused_bytes_end + DerivedBlockSize - left;
+				Array.Copy(block, left, m_unused_bytes, m_unused_bytes_start, block.Length - left);
+				m_unused_bytes_end = m_unused_bytes_end + block.Length - left;
 
 				return result;
 			}
 
-			Array.Copy(block, 0, result, pos, DerivedBlockSize);
-			pos += DerivedBlockSize;
+			Array.Copy(block, 0, result, pos, block.Length);
+			pos += block.Length;
 		}
 
 		return result;
 	}
-
-	// The number of bytes taken from each derived block.
-	private const int DerivedBlockSize = 20;
 
 	//size of the hash and update block.
 	private int m_hash_block_size = 64;
