@@ -232,10 +232,14 @@ if (_endPointRole != AlertLevel.Client)
 else
   start = new ClientStartHandshakeMessage( settings );
 message = DeferredExtensions.ToResult<HandshakeMessage>( start ) ;
-// If the handshake node refuses the start message, the caller gets an exception and the handshake
-// source stays unfinished.
+// If the handshake node refuses the start message, the handshake source is faulted and the caller
+// gets the exception.
 if (!_handshakeMessageNode.TryReceive(message, options))
-  throw new ProtocolViolationException(HandshakeStartErrorMessage);
+  {
+  var rejected = new ProtocolViolationException(HandshakeStartErrorMessage);
+  _handshakeSource.Value !.TrySetException(rejected);
+  throw rejected;
+  }
 try
   {
   await _handshakeMessageNode.ProcessAsync(
