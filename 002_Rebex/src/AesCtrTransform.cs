@@ -24,9 +24,8 @@ internal class AesCtrTransform : ICryptoTransform, IDisposable
         {
             algorithm.Mode = CipherMode.ECB;
             algorithm.Padding = PaddingMode.None;
-            // The key size follows blockSize, so the key is expected to be blockSize bytes long;
-            // 16 gives AES-128.
-            algorithm.KeySize = blockSize * 8;
+            // The key size follows the key length, so a 16-byte key gives AES-128.
+            algorithm.KeySize = key.Length * 8;
             algorithm.Key = key;
             this._symmTransform = algorithm.CreateEncryptor();
         }
