@@ -141,7 +141,7 @@ internal static class OidValues
     public const string RsaOaepSha1Oid = "1.2.840.113549.1.1.8";
     public const string RsaOaepSha256Oid = "1.2.840.113549.1.1.9";
     public const string PbeMd5DesOid = "1.2.840.113549.1.5.3";
-    public const string PbeSha1DesOid = "1.2.840.113549.1.5.6";
+    public const string PbeSha1DesOid = "1.2.840.113549.1.5.10";
     public const string PbeRc2Oid = "1.2.840.113549.1.5.10";
     public const string PbeRc4Oid = "1.2.840.113549.1.5.11";
     public const string Pkcs12Rc4Oid = "1.2.840.113549.1.12.1.1";
