@@ -55,11 +55,11 @@ class PrivateKeyCollection : ICollection<SshPrivateKey>
 					break;
 				throw new NotSupportedException("NIST P-256 ECDSA keys are not supported on this platform.");
 			case SshHostKeyAlgorithm.ECDsaNistP384:
-				if (KeyAgreement.mif(Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+				if (KeyAgreement.mif(Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.34", 0))
 					break;
 				throw new NotSupportedException("NIST P-384 ECDSA keys are not supported on this platform.");
 			case SshHostKeyAlgorithm.ECDsaNistP521:
-				if (KeyAgreement.mif(Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+				if (KeyAgreement.mif(Rebex.Security.Cryptography.AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.35", 0))
 					break;
 				throw new NotSupportedException("NIST P-521 ECDSA keys are not supported on this platform.");
 			// Combined RSA and DSS flags are refused as well as any value not listed.
