@@ -156,7 +156,7 @@ namespace Rebex.Security.Certificates
         }
 
         /// <summary>
-        /// Returns a new name without attributes of OID 1.2.840.113549.1.9.2. Any RDN left with no
+        /// Returns a new name without attributes of OID 1.2.840.113549.1.9.1. Any RDN left with no
         /// attributes is removed before re-encoding.
         /// </summary>
         internal DistinguishedName WithoutEmailAddresses()
@@ -176,7 +176,7 @@ namespace Rebex.Security.Certificates
                 while (j < dn.Count)
                 {
                     AttributeEntry dnElement = dn[j];
-                    if (dnElement.Oid.Value == "1.2.840.113549.1.9.2")
+                    if (dnElement.Oid.Value == "1.2.840.113549.1.9.1")
                     {
                         dn.RemoveAt(j);
                         // Step back so the element shifted into slot j is examined after the
