@@ -103,8 +103,11 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 
 		if (privateKey)
 		{
-			// private
-			writer.wly(keyLength);
+			// Y (left as filler when not given), then the private X
+			if (parameters.Y != null)
+				writer.wme(parameters.Y);
+			else
+				writer.wly(keyLength);
 			writer.wme(parameters.X);
 		}
 		else
