@@ -86,9 +86,12 @@ internal class DsaLegacyKeyBlobFormat : IBlobKeyFormat, IPrivateKeyCodec, IPubli
 		writer.muc(parameters.G);
 		if (includePrivate)
 		{
-			// In a private blob, a key-length field is written here before X, taking the slot that
-			// Y occupies in a public blob.
-			writer.mtw(keyLength);
+			// In a private blob the Y slot is written with the public value Y (left as filler when
+			// Y is not given), followed by X.
+			if (parameters.Y != null)
+				writer.muc(parameters.Y);
+			else
+				writer.mtw(keyLength);
 			writer.muc(parameters.X);
 			return blob;
 		}
