@@ -57,5 +57,20 @@ namespace Pritemex.Tests.Crypto
 
 			Assert.Equal(spki, converter.DecodePublicKey(blob).ToBytes());
 		}
+
+		[Fact]
+		public void DsaPrivateKeyBlobCarriesThePublicValue()
+		{
+			DSAParameters parameters;
+			using (var dsa = DSA.Create(1024))
+				parameters = dsa.ExportParameters(true);
+
+			byte[] blob = new DsaKeyBlobConverter().EncodePrivateKey(new PrivateKeyInfo(parameters));
+
+			// BCRYPT_DSA_PRIVATE_BLOB: a 52-byte header, then Modulus, Generator, Public (cbKey
+			// bytes each) and the 20-byte PrivateExponent.
+			Assert.Equal(parameters.Y, blob[(52 + 256)..(52 + 384)]);
+			Assert.Equal(parameters.X, blob[(52 + 384)..]);
+		}
 	}
 }
