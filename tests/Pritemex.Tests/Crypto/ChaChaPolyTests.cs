@@ -25,6 +25,16 @@ namespace Pritemex.Tests.Crypto
 		}
 
 		[Fact]
+		public void Poly1305GivesTheRfc8439TagForAMessageFedInPieces()
+		{
+			var poly = new Poly1305Hash(Hex("85:d6:be:78:57:55:6d:33:7f:44:52:fe:42:d5:06:a8:01:03:80:8a:fb:0d:b2:fd:4a:bf:f6:af:41:49:f5:1b"));
+			byte[] message = Encoding.ASCII.GetBytes("Cryptographic Forum Research Group");
+			poly.Update(message, 0, 5);
+			poly.Update(message, 5, message.Length - 5);
+			Assert.Equal(Hex("a8:06:1d:c1:30:51:36:c6:c2:2b:8b:af:0c:01:27:a9"), poly.ComputeHash());
+		}
+
+		[Fact]
 		public void ChaCha20AndItsPoly1305KeyMatchBouncyCastle()
 		{
 			byte[] key = Enumerable.Range(0, 32).Select(i => (byte)(i * 13 + 5)).ToArray();
