@@ -637,24 +637,33 @@ internal class SftpServer2 : QueuedChannel
         bool eof = false;
         // One read call can return fewer bytes than asked for, so reading repeats until the
         // request is filled or a zero-length read signals end of file.
-        while (size > 0)
+        try
         {
-            int read = handle.Read2(buffer, 13 + count, size);
-            if (read == 0)
+            while (size > 0)
             {
-                eof = true;
-                break;
-            }
+                int read = handle.Read2(buffer, 13 + count, size);
+                if (read == 0)
+                {
+                    eof = true;
+                    break;
+                }
 
-            size -= read;
-            count += read;
-            openHandle.Offset += read;
+                size -= read;
+                count += read;
+                openHandle.Offset += read;
+            }
+        }
+        catch
+        {
+            reply.Dispose();
+            throw;
         }
 
         // Only an empty read is reported as end of file. A short read at the end still returns the
         // bytes that were read.
         if (eof && count == 0)
         {
+            reply.Dispose();
             Reply(id, StatusCode2.Eof, "End of file.");
             return;
         }
