@@ -133,8 +133,14 @@ internal sealed class StreamChannel : IChannel, IAsyncReaderWriter, IAsyncReader
     {
       // Sending is shut down before the socket is closed. Any failure is swallowed so dispose
       // never throws.
-      await ShutdownSendAsyncInternal().ConfigureAwait(false);
-      await dobj.RunDispose(CloseSocket).ConfigureAwait(false);
+      try
+      {
+        await ShutdownSendAsyncInternal().ConfigureAwait(false);
+      }
+      finally
+      {
+        await dobj.RunDispose(CloseSocket).ConfigureAwait(false);
+      }
     }
     catch (Exception)
     {
