@@ -594,7 +594,10 @@ internal class Server3 : IDisposable
     /// </summary>
     internal virtual void RemoveHost(ModuleSession host)
     {
-        _hosts.Remove(host);
+        lock (_syncRoot)
+        {
+            _hosts.Remove(host);
+        }
     }
 
     /// <summary>
@@ -1345,7 +1348,7 @@ internal class Server3 : IDisposable
     internal IEnumerable<ModuleSession> GetHosts()
     {
         List<ModuleSession> hosts = new List<ModuleSession>();
-        lock (_hosts)
+        lock (_syncRoot)
         {
             foreach (ModuleSession host in _hosts)
             {
