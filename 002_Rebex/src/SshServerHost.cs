@@ -219,6 +219,7 @@ internal class SshServerHost : ModuleSession
         catch (Exception x)
         {
             this._server.LogFormat(LogLevel.Info, "Error while initializing session: {0}", new object[] { x });
+            socket.Close();
             lock (this._lock)
             {
                 this._sessions.Remove(num);
