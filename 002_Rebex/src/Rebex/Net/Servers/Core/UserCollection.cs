@@ -69,11 +69,11 @@ namespace Rebex.Net.Servers.Core
 
         void ICollection<T>.CopyTo(T[] array, int index)
         {
-            ICollection<ServerUser> values = _users.Values;
-            // Array covariance makes this assignment compile; if a stored value is not a T, the
-            // copy fails at run time.
-            ServerUser[] target = array;
-            values.CopyTo(target, index);
+            // Each stored user is converted to T, as the enumerator does.
+            foreach (T user in this)
+            {
+                array[index++] = user;
+            }
         }
 
         public int Count => _users.Count;
