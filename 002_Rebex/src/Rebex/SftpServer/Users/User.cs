@@ -166,10 +166,11 @@ namespace Rebex.SftpServer.Users
             if (PathMappings.Count == 0)
                 return null;
             // The longest matching virtual prefix wins, so a mapping for "/data/in" beats one for
-            // "/data" for the path "/data/in/a.txt". Matching ignores case and is plain prefix
-            // matching, so "/data" also matches "/database".
+            // "/data" for the path "/data/in/a.txt". Matching ignores case and ends at a segment
+            // boundary, so "/data" does not match "/database".
             PathMapping pathMapping = PathMappings
-                .Where(pm => virtualPath.StartsWith(pm.VirtualPath, StringComparison.InvariantCultureIgnoreCase))
+                .Where(pm => virtualPath.StartsWith(pm.VirtualPath, StringComparison.InvariantCultureIgnoreCase)
+                    && (virtualPath.Length == pm.VirtualPath.Length || pm.VirtualPath.EndsWith("/") || virtualPath[pm.VirtualPath.Length] == '/'))
                 .OrderByDescending(pm => pm.VirtualPath.Length).FirstOrDefault();
             if (pathMapping == null)
                 return null;
