@@ -60,9 +60,11 @@ public class AccessAuthorizer
     private PathMapping FindPathMapping(string path, IList<PathMapping> pathMappings)
     {
         // The longest matching virtual path wins, so "/data/in" takes precedence over "/data" for
-        // "/data/in/a.txt".
+        // "/data/in/a.txt". The match ends at a segment boundary, so "/data" does not match
+        // "/database".
         var result = pathMappings
-            .Where(m => path.StartsWith(m.VirtualPath, PathMapping.PathComparison))
+            .Where(m => path.StartsWith(m.VirtualPath, PathMapping.PathComparison)
+                && (path.Length == m.VirtualPath.Length || m.VirtualPath.EndsWith("/") || path[m.VirtualPath.Length] == '/'))
             .OrderByDescending(m => m.VirtualPath.Length)
             .FirstOrDefault();
         if (result == null)
