@@ -91,6 +91,16 @@ namespace Pritemex.Tests.FileSystem
 			Assert.Empty(Directory.GetFileSystemEntries(home));
 		}
 
+		[Fact]
+		public void FolderNamedLikeAMappingGetsTheRootRights()
+		{
+			// "/inbox" lies under the "/" mapping, not under "/in".
+			fs.CreateDirectory("/inbox");
+			Write("/inbox/a.txt", "x");
+
+			Assert.Equal("x", File.ReadAllText(Path.Combine(home, "inbox", "a.txt")));
+		}
+
 		private class NullLog : ILogger2
 		{
 			public T GetSetting<T>(ConfigKeys key, T defaultValue) => defaultValue;
