@@ -28,6 +28,8 @@ internal class DiffieHellmanExchange : KeyExchangeAlgorithm2
             int minimumBits = transport.szg.tik;
             int primeBits = provider.gbw;
             transport.qdc(Rebex.LogLevel.Debug, "Using {0}-bit Diffie-Hellman prime (minimum allowed size is {1} bits).", primeBits, minimumBits);
+            if (primeBits < minimumBits)
+                throw new System.InvalidOperationException(string.Format("Diffie-Hellman prime size {0} bits is below the minimum allowed size of {1} bits.", primeBits, minimumBits));
             // These bytes are both sent to the server and hashed below, so the same value must go
             // into both.
             clientPublic = KeyExchangeAlgorithm2.mlt(provider.rec());
