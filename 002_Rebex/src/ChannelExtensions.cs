@@ -266,6 +266,8 @@ internal static class ChannelExtensions
     {
         if (IsTimedOut(task))
             disposable.Dispose();
+
+        TaskExtensions2.ThrowFirstInnerException(task);
     }
 
     /// <summary>
