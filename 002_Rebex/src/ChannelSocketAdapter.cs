@@ -126,8 +126,9 @@ internal class ChannelSocketAdapter : ISocketWrapper, IConnection, System.IDispo
     {
         this.ThrowIfDisposed();
         // Data left from an earlier poll counts as readable without touching the channel.
-        if (!(this.readBuffer.IsEmpty 
-                    || (this.readBuffer.Count == 0)))
+        if (((this.pendingRead == null) 
+                    && !(this.readBuffer.IsEmpty 
+                    || (this.readBuffer.Count == 0))))
         {
             return true;
         }
