@@ -73,5 +73,24 @@ namespace Pritemex.Tests.Tls
 			Assert.Equal(0, channel.ReadAsync(new ArraySegment<byte>(rest)).Result);
 			channel.Dispose();
 		}
+
+		// A peer that closes before the buffer is full ends ReadExactlyAsync with end of stream
+		// instead of leaving it reading zero bytes for ever.
+		[Fact]
+		public void ReadExactlyEndsWhenThePeerClosesEarly()
+		{
+			using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+			listener.Listen(1);
+			using var peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			peer.Connect(listener.LocalEndPoint);
+			using var channel = new SocketChannel(listener.Accept());
+
+			peer.Send(Encoding.ASCII.GetBytes("abc"));
+			peer.Shutdown(SocketShutdown.Send);
+			var task = System.Threading.Tasks.Task.Run(() => channel.ReadExactlyAsync((Segment<byte>)new byte[10]));
+			var error = Assert.Throws<AggregateException>(() => task.Wait(5000));
+			Assert.IsType<System.IO.EndOfStreamException>(error.InnerException);
+		}
 	}
 }
