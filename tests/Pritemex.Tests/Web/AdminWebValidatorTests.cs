@@ -94,5 +94,19 @@ namespace Pritemex.Tests.Web
 			var badPort = new ServerConfigurationModel { AccountLockout = new AccountLockoutPolicyModel(), Bindings = new[] { new SftpBindingSectionModel { Address = "127.0.0.1", Port = 70000 } } };
 			Assert.False(validator.ValidateAsync(badPort).GetAwaiter().GetResult().IsValid);
 		}
+
+		// A host name is resolved to its IPv4 addresses too, so it overlaps the same address given
+		// as a literal.
+		[Fact]
+		public void ServerConfiguration_RefusesHostNameOverlappingAnAddress()
+		{
+			var model = new ServerConfigurationModel
+			{
+				AccountLockout = new AccountLockoutPolicyModel(),
+				Bindings = new[] { new SftpBindingSectionModel { Address = "127.0.0.1", Port = 2222 }, new SftpBindingSectionModel { Address = "localhost", Port = 2222 } },
+			};
+			var result = new ServerConfigurationModelValidator().ValidateAsync(model).GetAwaiter().GetResult();
+			Assert.Contains(result.Errors, e => e.ErrorMessage.Contains("overlaps"));
+		}
 	}
 }
