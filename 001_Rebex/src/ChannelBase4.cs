@@ -1147,7 +1147,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		if (this.service == null)
 		{
 			// authentication timed out
-			if (this.authenticator == null || this.authTimeoutSeconds < 10 || elapsed < this.authTimeoutSeconds)
+			if (this.authTimeoutSeconds < 10 || elapsed < this.authTimeoutSeconds)
 				return;
 
 			LogFormat(LogLevel.Info, "Closing session because of incomplete authentication after {0} seconds.", elapsed);
