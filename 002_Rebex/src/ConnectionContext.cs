@@ -540,6 +540,7 @@ internal abstract class ConnectionContext : SessionTransport, IDisposable
                             if (!cannotReceiveDuringRekey && keyExchange != null && packetType >= SshPacketType.SSH_MSG_USERAUTH_REQUEST) continue;
                             break;
 
+                        case SessionState.ReceivingVersion:
                         case SessionState.Negotiating:
                             if (packetType >= SshPacketType.SSH_MSG_USERAUTH_REQUEST) throw new SshException2(false, DisconnectReason.Code11, "Cannot send high-level protocol packet over unsecure channel.");
                             break;
@@ -862,8 +863,8 @@ internal abstract class ConnectionContext : SessionTransport, IDisposable
         // socket exceptions propagate unwrapped.
         try
         {
-            SendVersion();
             sessionState = SessionState.ReceivingVersion;
+            SendVersion();
             timer.Change(20000, 20000);
             ReceiveData(1);
         }
