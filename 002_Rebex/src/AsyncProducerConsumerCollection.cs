@@ -271,6 +271,8 @@ internal class AsyncProducerConsumerCollection<T> : IChannelQueue<T>, IDisposabl
                     lockTaken = awaiter._waitContinuation != null;
                     continuation = awaiter._waitContinuation;
                     if (continuation == null) return;
+                    awaiter._waitContinuation = null;
+                    lockTaken = false;
                     // Unlike the add path, the continuation runs or is posted while the lock is
                     // still held.
                     if (!awaiter._asyncContinuationsEnabled)
