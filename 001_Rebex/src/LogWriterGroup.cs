@@ -52,7 +52,7 @@ internal class LogWriterGroup : ILogWriter, IDisposable
         // set default log level and ensure none of the writers is null
         m_level = LogLevel.Off;
 
-        foreach (var writer in writers)
+        foreach (var writer in m_collection)
         {
             if (writer == null)
             {
