@@ -74,7 +74,7 @@ internal class EventHandlerRegistry : IDisposable
                 var newHandler = Delegate.Remove(currentHandler, removeMethodHandler);
                 // Delegate.Remove returns null only when the invocation list becomes empty, e.g.
                 // removing A from A+B leaves B and reports false.
-                exists = newHandler == null; // We removed the last handler for this event and have to unhook it.
+                exists = currentHandler != null && newHandler == null; // We removed the last handler for this event and have to unhook it.
                 return newHandler;
             }
         );
