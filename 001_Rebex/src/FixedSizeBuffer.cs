@@ -179,10 +179,9 @@ internal class FixedSizeBuffer<T> : IDisposable
     }
 
     /// <summary>
-    /// Async void: exceptions from consumer are not observable by the caller, and the method
-    /// returns before Consume runs.
+    /// The returned task completes after Consume runs and carries any exception from consumer.
     /// </summary>
-    public async void ConsumeAsync(AsyncSegmentHandler<T> consumer)
+    public async Task ConsumeAsync(AsyncSegmentHandler<T> consumer)
     {
         var arrSegment = GetSegment();
         var length = await consumer(arrSegment).ConfigureAwait(false);
