@@ -123,12 +123,13 @@ internal class SignalLoop : IAsyncDisposable, IDisposable
         // wake up the task, so it notices the cancellation
         Notify();
 
-        // _start is read under the lock because RunAsync replaces it under the same lock.
+        // The loop's task is returned, so it completes only after any running action has
+        // returned and the loop has exited.
         ValueTask result;
 
         // lock instance
         lock (_syncRoot)
-            result = new ValueTask(_start.Task);
+            result = new ValueTask(_task);
 
         return result;
     }
