@@ -95,7 +95,7 @@ internal class ValueDescriptor
         }
         if ((items.Length == 1))
         {
-            return items[0].ToString();
+            return items[0] == null ? NullText : items[0].ToString();
         }
         int index = 0;
         // Produces entries like "Result 0: a;Result 1: b;" with no separator between entries. A
