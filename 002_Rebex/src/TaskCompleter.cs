@@ -57,8 +57,12 @@ internal class TaskCompleter<TResult>
 				break;
 		}
 
-		// The replacement source is created without RunContinuationsAsynchronously, whatever the
-		// flag chose in the constructor.
-		completionSource = new TaskCompletionSource<TResult>();
+		// The replacement source uses RunContinuationsAsynchronously when the flag asks for it, as
+		// the constructor does.
+		completionSource = FeatureFlags.Enabled switch
+		{
+			true => new TaskCompletionSource<TResult>(TaskCreationOptions.RunContinuationsAsynchronously),
+			_ => new TaskCompletionSource<TResult>()
+		};
 	}
 }
