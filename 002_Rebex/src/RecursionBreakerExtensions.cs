@@ -96,11 +96,9 @@ internal static class RecursionBreakerExtensions
     if (breakRecursionFunc == null)
       throw new ArgumentNullException(nameof(breakRecursionFunc));
 
-    // The breaker is fetched once, on the calling thread, and captured; invoking the returned
-    // function on another thread still uses it.
-    var breaker = storage.GetOrCreateBreaker(breakerKey, breakRecursionFunc);
-
-    return () => originalFunc.ToBreakerFunc(DefaultStorage, breakerKey)(breaker);
+    // The breaker is fetched on every call, so a top-level call after the previous one was
+    // dropped gets a fresh breaker.
+    return () => originalFunc.ToBreakerFunc(DefaultStorage, breakerKey)(storage.GetOrCreateBreaker(breakerKey, breakRecursionFunc));
   }
 
   /// <summary>
