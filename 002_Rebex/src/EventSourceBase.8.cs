@@ -204,11 +204,11 @@ internal abstract partial class EventSourceBase :
             return ((INodeResolver)defaultNodeFactory.FindProviderForPath(resolvedPath)).HasPath(resolvedPath);
         }
 
-        // This check uses the original nodePath, not the resolved one. Only a path that matches
-        // the root itself is answered through HasNode on the root node.
+        // Only a path that matches the root itself is answered through HasNode on the root node;
+        // any other is checked on the resolved path.
         if (!MatchesRootPath(resolvedPath))
         {
-            return IsPathAccessible(nodePath);
+            return IsPathAccessible(resolvedPath);
         }
         return HasNode((INode)GetRoot());
     }
