@@ -31,5 +31,19 @@ namespace Pritemex.Tests.Foundation
 			Assert.Equal(data.Take(1000), copy.ToArray());
 			Assert.True(stream.Capacity < 65536);
 		}
+
+		[Fact]
+		public void SmallWriteAtTheStartOfALargeBufferStreamKeepsTheRest()
+		{
+			byte[] data = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
+			var stream = new BufferStream();
+			stream.Write(data, 0, data.Length);
+
+			stream.Position = 0;
+			stream.Write(new byte[] { 9, 9, 9 }, 0, 3);
+
+			Assert.Equal(data.Length, stream.Length);
+			Assert.Equal(data.Skip(3), stream.ToArray().Skip(3));
+		}
 	}
 }
