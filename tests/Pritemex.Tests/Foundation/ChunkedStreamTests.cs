@@ -45,5 +45,17 @@ namespace Pritemex.Tests.Foundation
 			Assert.Equal(data.Length, stream.Length);
 			Assert.Equal(data.Skip(3), stream.ToArray().Skip(3));
 		}
+
+		[Fact]
+		public void WriteAfterTruncatingAChunkedStreamAppends()
+		{
+			var stream = new ChunkedMemoryStream();
+			stream.Write(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, 0, 10);
+
+			stream.SetLength(5);
+			stream.Write(new byte[] { 42 }, 0, 1);
+
+			Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 42 }, stream.ToArray());
+		}
 	}
 }
