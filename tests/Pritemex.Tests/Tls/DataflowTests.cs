@@ -49,6 +49,18 @@ namespace Pritemex.Tests.Tls
 			Assert.Equal(new[] { 2, 4, 6 }, seen);
 		}
 
+		// An action that has already failed when it returns faults the node.
+		[Fact]
+		public async Task ActionNodeFaultsWhenItsActionHasAlreadyFailed()
+		{
+			var node = new AsyncActionNode<int>((item, options) => Task.FromException(new InvalidOperationException("failed")), Defaults2.Standard, DefaultFilters.FilterDefaults<int>.AcceptAll);
+
+			await node.SendAsync(1, CompletionStatus.Pending);
+			node.CompleteNode();
+
+			await Assert.ThrowsAsync<InvalidOperationException>(() => node.InnerCompletion.WaitAsync(TimeSpan.FromSeconds(10)));
+		}
+
 		// While its latch is held, a surrogate node answers completion with its own action and does
 		// not pass it to the node it wraps.
 		[Fact]
