@@ -43,6 +43,8 @@ internal class ScpSink : CommandBase
 
     private bool isWinScp;
 
+    private string targetName;
+
     public ScpSink(IAuthRequest session, IExtensionFilter options)
         : base(session)
     {
@@ -112,13 +114,15 @@ internal class ScpSink : CommandBase
                 {
                     // A bare name with no '/' names the target directory only if it already exists
                     // as one. Otherwise, its parent becomes the target. For example, "scp a.txt
-                    // host:foo" stores into the current directory when "foo" is not a directory.
+                    // host:foo" stores the file as "foo" in the current directory when "foo" is not
+                    // a directory.
                     if (text.IndexOf('/') < 0)
                     {
                         ItemInfo item = fileSystem.GetItemInfo(currentPath);
                         if (item == null || item.Type != ItemType.Directory)
                         {
                             currentPath = paths.Combine(currentPath, "..");
+                            targetName = targetIsDirectory ? null : text;
                         }
                     }
                     ItemInfo target = fileSystem.GetItemInfo(currentPath);
@@ -338,7 +342,7 @@ internal class ScpSink : CommandBase
                             SendResponse(2, null, "Invalid file length.");
                             return false;
                         }
-                        string text2 = array[2];
+                        string text2 = (depth == 0 && targetName != null) ? targetName : array[2];
                         if (!IsValidName(text2, allowDots: false))
                         {
                             SendResponse(1, text2, "Invalid file name.");
@@ -497,8 +501,8 @@ internal class ScpSink : CommandBase
             }
             // Without -r, a directory is announced with D and then immediately closed with E, and
             // none of its entries are sent. The exception is wildcard or contents-only sends,
-            // where no D/E is written at all.
-            if (recursive)
+            // where no D/E is written at all and the matching entries are still sent.
+            if (recursive || contentsOnly)
             {
                 EntryEnumerator entries = fileSystem.EnumerateItems(path, mask);
                 try
