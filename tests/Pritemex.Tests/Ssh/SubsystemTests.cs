@@ -148,6 +148,21 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
+        public async Task Scp_WildcardDownloadWithoutRecursion_SendsTheMatch()
+        {
+            using var server = await StartAsync();
+            using var client = new ScpClient(server.Connection());
+            client.Connect();
+
+            Directory.CreateDirectory(Path.Combine(server.Root, "w"));
+            File.WriteAllText(Path.Combine(server.Root, "w", "e.txt"), "matched");
+            File.WriteAllText(Path.Combine(server.Root, "w", "e.log"), "not matched");
+            var download = new MemoryStream();
+            client.Download("/w/*.txt", download);
+            Assert.Equal("matched", Encoding.UTF8.GetString(download.ToArray()));
+        }
+
+        [Fact]
         public async Task Scp_MissingSource_IsReported()
         {
             using var server = await StartAsync();
