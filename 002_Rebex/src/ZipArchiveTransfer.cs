@@ -216,7 +216,7 @@ internal class ZipArchiveTransfer : TransferProviderBase
                     // The reaction chosen from UnsupportedFeatureExtractMode is passed as the
                     // default, with Skip as the other allowed reaction; the item is never added
                     // either way.
-                    HandleProblem(exception, TransferProblemType.NotFileOrDirectory, node.Entry, null, reaction, BatchProblemReactions.Skip, out actualReaction);
+                    HandleProblem(exception, TransferProblemType.UnsupportedFeature, node.Entry, null, reaction, BatchProblemReactions.Skip, out actualReaction);
                     continue;
                 }
 
