@@ -167,6 +167,19 @@ namespace Pritemex.Tests.Cli
 		}
 
 		[Fact]
+		public void UserListVerbose_PrintsAPathWithBraces()
+		{
+			var name = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			Run("user", "add", name, "--password", "secret");
+			var folder = Path.Combine(temp, "{team}");
+			Directory.CreateDirectory(folder);
+			Run("path", "-u", name, "-v", "/team", "-p", folder, "--fset", "r");
+
+			Assert.Contains(folder, RunAndCapture("user", "list", "-v"));
+			Run("user", "delete", name);
+		}
+
+		[Fact]
 		public void Keygen_WritesKeyOfTheChosenType()
 		{
 			var file = Path.Combine(temp, "key");
