@@ -271,7 +271,7 @@ internal class VfsLinkFileSystem : EventSourceBase {
         updated = new FileEntry2(entry.ItemType, flags,
             entry.Name, entry.Length,
             entry.CreationTime, entry.LastWriteTime, entry.LastAccessTime);
-        this.fileSystem.SetItemInfo(this.MapPath(PathUtil.RemoveScheme(node.FullPath.PathString)), updated);
+        this.fileSystem.SetItemInfo(this.MapPath(PathUtil.RemoveScheme((node.IsMountPoint ? this.GetLinkPath(node.FullPath) : node.FullPath).PathString)), updated);
         return node;
     }
 
@@ -282,7 +282,7 @@ internal class VfsLinkFileSystem : EventSourceBase {
         // Only the times change; note the write time comes before the access time here.
         var updated = new FileEntry2(entry.ItemType, entry.Flags, entry.Name, entry.Length,
             times.CreateTime, times.LastWriteTime, times.LastAccessTime);
-        this.fileSystem.SetItemInfo(this.MapPath(PathUtil.RemoveScheme(node.FullPath.PathString)), updated);
+        this.fileSystem.SetItemInfo(this.MapPath(PathUtil.RemoveScheme((node.IsMountPoint ? this.GetLinkPath(node.FullPath) : node.FullPath).PathString)), updated);
         return node;
     }
 
