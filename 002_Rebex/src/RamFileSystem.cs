@@ -317,7 +317,7 @@ internal class RamFileSystem : EventSourceBase
 
             foreach (ItemSession child in from.Children)
             {
-                ItemSession copy = new ItemSession(child.Item.Mount(directory), false);
+                ItemSession copy = child.SplitOff(child.Item.Mount(directory), false);
                 to.Children.Add(copy);
                 added.Add(copy);
                 removed.Add(child);
