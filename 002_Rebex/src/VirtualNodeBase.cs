@@ -575,11 +575,12 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 		ProviderBinding current = GetBinding();
 
 		// Comparison is by reference to the shared detached instance, not by Equals.
-		if (!ReferenceEquals( current.Node, DetachedNode.Instance ))
+		if (current.Node != null && !ReferenceEquals( current.Node, DetachedNode.Instance ))
 			return current.Node.Equals( target );
 
-		// Only a node still bound to the detached node can take a new target; a node already bound
-		// elsewhere just reports whether that binding equals the target.
+		// Only a node still bound to the detached node, or a content detached node bound to no
+		// node, can take a new target; a node already bound elsewhere just reports whether that
+		// binding equals the target.
 		ProviderBinding newContainer = new ProviderBinding( target.Provider, target );
 		bool result = TrySwapBinding( newContainer, current );
 
