@@ -133,14 +133,14 @@ internal static class VfsProviderExtensions
          case SearchScope.File:
             return new AttributeNode(newItemVirtualPath, plateformLink, baseExposer, itemMetaData, plateformAttributes, userData);
 
-         // Link nodes always get the given provider, never the parent's one.
+         // Link nodes, like files and folders, get the parent's provider when the parent has one.
          case SearchScope.Link:
             INode linkNodeTarget = null;
             // The target is optional. If the store is missing, the key is absent or the stored
             // value is not an INode, the link is created with a null target.
             if (isolatedNodeParameters != null && isolatedNodeParameters.Contains("Extended property - link node target"))
                linkNodeTarget = isolatedNodeParameters["Extended property - link node target"] as INode;
-            return new LinkNode(newItemVirtualPath, linkNodeTarget, plateformLink, provider, itemMetaData, plateformAttributes, userData);
+            return new LinkNode(newItemVirtualPath, linkNodeTarget, plateformLink, baseExposer, itemMetaData, plateformAttributes, userData);
 
          case SearchScope.Directory:
             // A directory without a parent is flagged by passing true for the parent-less
