@@ -389,6 +389,7 @@ internal abstract class VfsNode : IEnumerable<VfsNode>, IPipeline
         if (IsCurrentPath(c))
         {
             backend.Set(c);
+            SetContent(c);
         }
         else
         {
