@@ -21,9 +21,9 @@ internal class FileTimes : IEquatable<FileTimes>
         switch (target.Kind)
         {
             case DateTimeKind.Unspecified:
-                // Unspecified values are taken as already UTC, with no offset applied; sub-second
-                // precision is dropped, so 10:00:00.750 is stored as 10:00:00.
-                return new DateTime(target.Year, target.Month, target.Day, target.Hour, target.Minute, target.Second, DateTimeKind.Utc);
+                // Unspecified values are taken as already UTC, with no offset applied; all ticks
+                // are kept, so 10:00:00.750 is stored as 10:00:00.750.
+                return DateTime.SpecifyKind(target, DateTimeKind.Utc);
 
             case DateTimeKind.Local:
                 // Local values are converted, so the same instant compares equal whatever Kind it
