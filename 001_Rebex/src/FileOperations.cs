@@ -451,12 +451,14 @@ internal static class FileOperations
 
     public static void WriteAllBytes(string path, byte[] bytes)
     {
-        // An empty array is rejected the same way as null, so this call never writes zero bytes.
-        if (bytes == null || bytes.Length == 0)
+        // Null is rejected; an empty array gives an empty file.
+        if (bytes == null)
             throw new ArgumentNullException(nameof(bytes));
 
         using var stream = OpenWrite(path);
         stream.Write(bytes, 0, bytes.Length);
+        // OpenWrite does not truncate, so the length is set after writing.
+        stream.SetLength(bytes.Length);
     }
 
     public static void AppendLines(string path, IEnumerable<string> contents)
@@ -477,7 +479,7 @@ internal static class FileOperations
 
     public static void WriteLinesWithEncoding(string path, IEnumerable<string> contents, System.Text.Encoding encoding)
     {
-        WriteHelper(path, contents, encoding, new WriteOptions() { Append = false, OmitFinalNewLine = false });
+        WriteHelper(path, contents, encoding, new WriteOptions() { Append = false, OmitFinalNewLine = true });
     }
 
     public static void AppendAllText(string path, string contents)
@@ -488,10 +490,12 @@ internal static class FileOperations
 
     public static void WriteAllTextWithEncoding(string path, string contents, System.Text.Encoding encoding)
     {
-        // Empty text is rejected just like null.
-        if (string.IsNullOrEmpty(contents))
+        // Null is rejected; empty text gives an empty file.
+        if (contents == null)
             throw new ArgumentNullException(nameof(contents));
         using var stream = OpenWrite(path);
+        // OpenWrite does not truncate, so the old content is dropped first.
+        stream.SetLength(0);
         using var writer = new StreamWriter(stream, encoding);
         writer.Write(contents);
     }
@@ -514,6 +518,11 @@ internal static class FileOperations
             // Positioned at the end so that writes extend the existing content instead of
             // overwriting it.
             stream.Seek(0, SeekOrigin.End);
+        }
+        else
+        {
+            // Without append the existing content is dropped.
+            stream.SetLength(0);
         }
 
         return new StreamWriter(StreamWrapper.WrapNodeStream(stream, node, content));
@@ -629,6 +638,10 @@ internal static class FileOperations
                 m.Write(writer, 0, writer.Length);
                 return m;
             });
+
+            // Without append, content left over from a longer file is cut off.
+            if (!options.Append)
+                stream.SetLength(stream.Position);
 
             long truncate = 0;
             // truncate holds the byte length of one newline in this encoding, e.g. 2 for "\r\n" in
