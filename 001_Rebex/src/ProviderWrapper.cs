@@ -999,12 +999,12 @@ internal abstract class ProviderWrapper: INodeContainer, IVfsProvider, IProperty
   }
 
   /// <summary>
-  /// The inner provider is cast with as and used at once. Here it must implement IBatchUpdate, or
-  /// the call fails with a NullReferenceException.
+  /// The inner provider is told only when it implements IBatchUpdate, as in the constructor; any
+  /// other provider is skipped.
   /// </summary>
   public virtual void Attach(INodeContainer vfsProvider) {
     EnsureNotDisposed();
-    (WrappedProvider as IBatchUpdate).Attach(vfsProvider);
+    (WrappedProvider as IBatchUpdate)?.Attach(vfsProvider);
   }
 
   /// <summary>
