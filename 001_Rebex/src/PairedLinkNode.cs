@@ -17,8 +17,8 @@ internal class PairedLinkNode : TrackedEventArgs
         // The resolved node is fixed when the node is built and cannot change afterwards. Only the
         // link path can be changed later.
         ResolvedNode = VfsNodeExtensions.GetCachedFor<VfsNode2>(original.Item1);
-        // If the original path is null, LinkPath starts as null. CreateSnapshot would then fail on
-        // it until LinkPath is set.
+        // If the original path is null, LinkPath starts as null, and CreateSnapshot then saves a
+        // null link path.
         m_LinkPath = original.Item2?.GetInfo();
     }
 
@@ -46,5 +46,5 @@ internal class PairedLinkNode : TrackedEventArgs
     }
 
     internal override SnapshotBase CreateSnapshot() => SnapshotBase.Create(Tuple.Create(
-            m_Original.Item1, LinkPath.GetNode()));
+            m_Original.Item1, LinkPath?.GetNode()));
 }
