@@ -280,15 +280,17 @@ internal class OriginalFileSystem : FileSystemBase
         var source = (NodePath)sourcePath;
         var target = (NodePath)targetPath;
         // Paths are compared as NodePath values before any lookup, so copying a file onto itself
-        // fails with a plain FileSystemException.
+        // fails before anything is looked up.
+        try
+        {
         if (source == target)
         {
             throw new FileSystemException(SamePathMessage);
         }
         var value = target.Name;
         var parentPath = target.Parent;
-        // These checks run outside the try block, so their exceptions are not mapped to server
-        // error codes.
+        // These checks run inside the try block, so their exceptions are mapped to server error
+        // codes like those of the copy.
         if (((INodeQuery)Provider).CanAdoptPath(target))
         {
             ThrowAlreadyExists();
@@ -302,9 +304,11 @@ internal class OriginalFileSystem : FileSystemBase
         {
             throw new FileSystemException(StringFormatter.Format(InvalidPathMessage, source.FullPath));
         }
-        try
-        {
             CopyFileContent(value, directory, node);
+        }
+        catch (MissingNodeException)
+        {
+            ThrowNotFound();
         }
         catch (FileSystemIsReadOnlyException ex)
         {
@@ -722,6 +726,10 @@ internal class OriginalFileSystem : FileSystemBase
             // to the node itself, not to its link target.
             EnsureDirectoryEmpty(node);
             Provider.DetachNode(node);
+        }
+        catch (FileSystemException2)
+        {
+            throw;
         }
         catch (MissingNodeException)
         {
