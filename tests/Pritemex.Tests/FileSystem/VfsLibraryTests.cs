@@ -60,6 +60,20 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void MovedDirectoryKeepsItsFiles()
+		{
+			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			FileFacade.OpenDirectory(root + "src");
+			FileFacade.OpenDirectory(root + "dst");
+			FileOperations.WriteAllText(root + "src/a.txt", "alpha");
+			var tree = (INodeQuery)ShellNamespace.Default;
+
+			tree.ExtractNode((NodePath)(root + "src")).MoveTo(tree.ExtractNode((NodePath)(root + "dst")));
+
+			Assert.Equal("alpha", FileOperations.ReadAllText(root + "dst/src/a.txt"));
+		}
+
+		[Fact]
 		public void AppendedTextAndLinesGoAfterTheContent()
 		{
 			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
