@@ -74,6 +74,17 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void WrittenLinesReplaceALongerContent()
+		{
+			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "a longer first content");
+
+			FileOperations.WriteLines(root + "a.txt", new[] { "1", "2" });
+
+			Assert.Equal("1" + System.Environment.NewLine + "2" + System.Environment.NewLine, FileOperations.ReadAllText(root + "a.txt"));
+		}
+
+		[Fact]
 		public void AppendedTextAndLinesGoAfterTheContent()
 		{
 			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
