@@ -85,6 +85,19 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void DirectoryWithAFileIsNotDeleted()
+		{
+			var scope = NodeScope.sxp();
+			string root = ((IVfsProvider)scope).Description + ":/";
+			FileFacade.OpenDirectory(root + "d");
+			FileOperations.WriteAllText(root + "d/a.txt", "x");
+
+			var error = Assert.Throws<FileSystemException2>(() => ((FileSystemRootProvider)scope).ihj.DeleteDirectory(root + "d"));
+
+			Assert.Equal(FileSystemErrorCode.DirectoryNotEmpty, error.ErrorCode);
+		}
+
+		[Fact]
 		public void AppendedTextAndLinesGoAfterTheContent()
 		{
 			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
