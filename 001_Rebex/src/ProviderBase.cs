@@ -40,9 +40,9 @@ internal abstract class ProviderBase : VfsProviderBase
     /// <inheritdoc/>
     protected override NodeAttributes GetItemAttributes(VfsNode2 item)
     {
-        // Dispatch rests on IsReadOnly alone. A non-read-only item must be a FileNode and a
-        // read-only one a DirectoryNodeHandler, or the cast throws.
-        if (!item.IsReadOnly)
+        // Dispatch rests on IsReadOnly, the directory flag, alone. A directory must be a FileNode
+        // and any other item a DirectoryNodeHandler, or the cast throws.
+        if (item.IsReadOnly)
         {
             return GetDirectoryMetadata((FileNode)item);
         }
@@ -59,7 +59,7 @@ internal abstract class ProviderBase : VfsProviderBase
     /// <inheritdoc/>
     protected override FileTimes ReadDateTimeInfo(VfsNode2 item)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return GetDirectoryInfo((FileNode)item);
         }
@@ -137,7 +137,7 @@ internal abstract class ProviderBase : VfsProviderBase
     /// <inheritdoc/>
     protected override long GetItemLength(VfsNode2 item)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return GetDirectorySize((FileNode)item);
         }
@@ -155,7 +155,7 @@ internal abstract class ProviderBase : VfsProviderBase
     /// <inheritdoc/>
     protected override FileContent OpenItemContent(VfsNode2 item, AccessOptions access)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return GetDirectoryAttributes((FileNode)item, access);
         }
