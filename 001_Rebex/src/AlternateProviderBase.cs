@@ -25,7 +25,7 @@ internal abstract class AlternateProviderBase : ProviderBase
 
     protected virtual VfsNode2 TransformNode(VfsNode2 item)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return TransformDirectory((FileNode)item);
         }
@@ -41,7 +41,7 @@ internal abstract class AlternateProviderBase : ProviderBase
 
     protected virtual VfsNode2 GetChildNode(VfsNode2 item, string name)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return GetChildDirectory((FileNode)item, name);
         }
@@ -59,7 +59,7 @@ internal abstract class AlternateProviderBase : ProviderBase
         VfsNode2 item,
         FileContent content)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return ApplyDirectoryAttributes((FileNode)item, content);
         }
@@ -90,7 +90,7 @@ internal abstract class AlternateProviderBase : ProviderBase
         VfsNode2 item,
         NodeAttributes attributes)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return SetDirectoryMetadata((FileNode)item, attributes);
         }
@@ -112,7 +112,7 @@ internal abstract class AlternateProviderBase : ProviderBase
         VfsNode2 item,
         FileTimes times)
     {
-        if (!item.IsReadOnly)
+        if (item.IsReadOnly)
         {
             return SetDirectoryInfo((FileNode)item, times);
         }
