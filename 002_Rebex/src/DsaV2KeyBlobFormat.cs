@@ -97,7 +97,11 @@ internal class DsaV2KeyBlobFormat : IBlobKeyFormat, IPrivateKeyCodec, IPublicKey
 		writer.muc(parameters.G);
 		if (includePrivate)
 		{
-			writer.mtw(keyLength);
+			// Y (left as filler when not given), then the private X
+			if (parameters.Y != null)
+				writer.muc(parameters.Y);
+			else
+				writer.mtw(keyLength);
 			writer.muc(parameters.X);
 		}
 		else
