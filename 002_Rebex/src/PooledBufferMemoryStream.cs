@@ -282,9 +282,10 @@ class PooledBufferMemoryStream : Stream, IBinaryContent
 
     public void Rewind()
     {
-        // Rewind returns the buffer to the pool but leaves m_length unchanged.
+        // Rewind returns the buffer to the pool and empties the stream.
         ResetBuffer();
 
+        m_length = 0;
         m_position = 0;
     }
 
