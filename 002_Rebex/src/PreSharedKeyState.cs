@@ -196,7 +196,7 @@ internal class PreSharedKeyState : HandshakeConnectionState
 		return EnumerateMessages().Aggregate(DataBuffer<byte>.Empty, (transcript, handshakeMessage) =>
 			handshakeMessage.Header.MessageType == AlertDescription2.ClientHello && handshakeMessage.Equals(lastClientHello)
 				? BufferUtil2.Concat<byte>(transcript, truncatedHello)
-				: BufferUtil2.Concat<byte>(transcript, message.Data));
+				: BufferUtil2.Concat<byte>(transcript, handshakeMessage.Data));
 	}
 
 	private TlsResult<HandshakeStateBase> DeriveHandshakeSecrets(ServerNegotiatedMessage message, HandshakeStateBase earlySecrets)
