@@ -72,7 +72,10 @@ internal class Entry
     {
         this.version = version;
         this.name = reader.ReadString();
-        this.longName = reader.ReadString();
+        if (version < 4)
+        {
+            this.longName = reader.ReadString();
+        }
         this.header = new FileHeader(reader, version);
     }
 
