@@ -129,7 +129,7 @@ internal class RamFileSystem : EventSourceBase
         // disposed, so no lookup can return a disposed entry.
         _items.Remove(key);
         DetachFromParent(item);
-        DisposeItem(node);
+        item.Dispose();
 
         return node;
     }
