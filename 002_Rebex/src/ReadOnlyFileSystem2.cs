@@ -295,10 +295,10 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
     private void ExceptionOnCreateEventWrapper(
         object sender,
         ValueChangedEventArgs<INode> e) {
-        INode sibling = e.Value.NextSibling;
-        // A node without a next sibling is refused whatever the policy says; otherwise the create
-        // predicate receives the sibling's path, not a parent path.
-        if (sibling == null || decoratorBehavior.CanCreate(sibling.FullPath, e.Value)) {
+        INode parent = e.Value.NextSibling;
+        // A node without a parent is refused whatever the policy says; otherwise the create
+        // predicate receives the parent path.
+        if (parent == null || decoratorBehavior.CanCreate(parent.FullPath, e.Value)) {
             ExceptionOnWrite(sender, e);
         }
     }
