@@ -118,6 +118,7 @@ internal class AsyncSocketReceiver
 	public void ReceiveAsync(byte[] buffer, int offset, int count, Action<SocketException, int> callback)
 	{
 		SocketException error;
+		bool completedSynchronously = false;
 		// The lock makes the busy check-and-set atomic for concurrent callers.
 		lock (socket)
 		{
@@ -132,11 +133,8 @@ internal class AsyncSocketReceiver
 			try
 			{
 				// A false result means the receive finished synchronously, so completion runs
-				// here, while the lock is still held.
-				if (!socket.ReceiveAsync(asyncOperation))
-				{
-					ReceiveCompletion(socket, asyncOperation);
-				}
+				// below, while the lock is still held.
+				completedSynchronously = !socket.ReceiveAsync(asyncOperation);
 
 				error = null;
 			}
@@ -155,6 +153,9 @@ internal class AsyncSocketReceiver
 				// Any other failure is reported with error code -1.
 				error = new SocketException(-1);
 			}
+
+			if (completedSynchronously)
+				ReceiveCompletion(socket, asyncOperation);
 		}
 
 		// Failures are reported after the lock is released, with 0 bytes transferred, and this
