@@ -333,12 +333,12 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
     public bool IsReadOnly
     {
-        get { return isDisposed; }
+        get { return !isWritable; }
     }
 
     public bool IsDisposed
     {
-        get { return isWritable; }
+        get { return isDisposed; }
     }
 
     public bool HasTempStore
