@@ -28,9 +28,9 @@ internal class EcdhAlgorithm : EcKeyBase, IBlobEncoder
     {
         try
         {
-            // When argument validation is off, nothing is resolved and ECDH is reported as
-            // unavailable.
-            if (!ArgumentValidator.IsEnabled)
+            // Nothing is resolved, and ECDH is reported as unavailable, where the platform cannot
+            // create an ECDiffieHellman key.
+            if (!ArgumentValidator.EcdhSupported)
                 return;
 
             Type ecdh = typeof(System.Security.Cryptography.ECDsa).Assembly.GetType("System.Security.Cryptography.ECDiffieHellman", false);
