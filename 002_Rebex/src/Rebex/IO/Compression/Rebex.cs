@@ -32,15 +32,14 @@ namespace Rebex.IO.Compression
             }
         }
         /// <summary>
-        /// Hides the base property without overriding it, so the value is the one passed to the
-        /// base constructor; the public constructor passes 0 and only Clone computes it from the
-        /// byte counters.
+        /// Hides the base property without overriding it; the value is computed from the byte
+        /// counters, so it matches the one Clone passes to the base constructor.
         /// </summary>
         public int ProgressPercentage
         {
             get
             {
-                return base.ProgressPercentage;
+                return CalculatePercentage(_bytesProcessed, _bytesTotal);
             }
         }
         public int CurrentItemProgressPercentage
