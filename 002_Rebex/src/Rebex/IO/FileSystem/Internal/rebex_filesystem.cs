@@ -47,17 +47,17 @@ static class FileTimes2
 	/// Delegates to the local-time setter; a Utc-kind value passes through ToUniversalTime
 	/// unchanged, so both setters store the same instant.
 	/// </summary>
-	public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => SetCreationTime(path, creationTimeUtc);
+	public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => SetCreationTime(path, creationTimeUtc.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(creationTimeUtc, DateTimeKind.Utc) : creationTimeUtc);
 	public static void SetLastAccessTime(string path, DateTime lastAccessTime)
 	{
 		SetFileTime(path, i => i.SetTimestamps(i.Timestamps.WithAccess(lastAccessTime.ToUniversalTime())));
 	}
-	public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => SetLastAccessTime(path, lastAccessTimeUtc);
+	public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => SetLastAccessTime(path, lastAccessTimeUtc.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(lastAccessTimeUtc, DateTimeKind.Utc) : lastAccessTimeUtc);
 	public static void SetLastWriteTime(string path, DateTime lastWriteTime)
 	{
 		SetFileTime(path, i => i.SetTimestamps(i.Timestamps.WithChange(lastWriteTime.ToUniversalTime())));
 	}
-	public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => SetLastWriteTime(path, lastWriteTimeUtc);
+	public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => SetLastWriteTime(path, lastWriteTimeUtc.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(lastWriteTimeUtc, DateTimeKind.Utc) : lastWriteTimeUtc);
 	private static DateTime GetFileTime(string path, Func<INode, DateTime> fx)
 	{
 		ValidatePath(path);
@@ -148,10 +148,10 @@ class MergedResolver : INodeQuery
 	public IEnumerable<string> GetProtocols() => m_lookup.Select(i => i.Key).ToArray();
 	public IEnumerable<IDocument> GetProviders() => m_lookup.SelectMany(i => i).ToArray();
 	/// <summary>
-	/// Builds a new merge with the given provider placed first, so it wins in lookups; the protocol
-	/// argument is not used, because the fixed list keys the provider by its own DetachedName2.
+	/// Builds a new merge with the given provider placed first, so it wins in lookups; the fixed
+	/// list keys the provider by the given protocol.
 	/// </summary>
-	public INodeQuery WithProvider(string protocol, IDocument fs) => new MergedResolver(m_resolvers.Prepend(new ProviderResolver(new[] { fs })));
+	public INodeQuery WithProvider(string protocol, IDocument fs) => new MergedResolver(m_resolvers.Prepend(new ProviderResolver(new IDocument[0]).WithProvider(protocol, fs)));
 	/// <summary>
 	/// Each source removes the protocol in its own way: registry-backed sources unregister it
 	/// globally, fixed lists remove it from their own dictionary.
