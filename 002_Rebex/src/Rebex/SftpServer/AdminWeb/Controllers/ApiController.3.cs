@@ -16,7 +16,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
 {
     [Authorize(Roles = "webadmin")]
     [ValidateAntiForgeryToken]
-    public class ApiController : Controller
+    public partial class ApiController : Controller
     {
         private readonly UserManager _users;
         private readonly IValidator<UserEditModel> _userValidator;
