@@ -22,7 +22,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
     /// </summary>
     [Authorize(Roles = "webadmin")]
     [ValidateAntiForgeryToken]
-    public class ApiController : Controller
+    public partial class ApiController : Controller
     {
         /// <summary>Creates a new <see cref="ApiController" />.</summary>
         /// <param name="users">Virtual user list.</param>
