@@ -11,7 +11,7 @@ using Rebex.SftpServer.AdminWeb.Models;
 
 namespace Rebex.SftpServer.AdminWeb.Controllers
 {
-    public class AuthController : Controller
+    public partial class AuthController : Controller
     {
         private readonly SignInManager<User> _signInManager;
         private readonly IUserStore _users;
