@@ -14,7 +14,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
 {
 	[Authorize(Roles = "webadmin")] // allow only administrators to make requests
 	[ValidateAntiForgeryToken] // For AJAX
-	public class LogController : Controller
+	public partial class LogController : Controller
 	{
 		/// <summary>
 		/// Each template's {Date} placeholder is replaced by "*" when listing files and by a
