@@ -18,7 +18,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
     /// </summary>
     [Authorize(Roles = "webadmin")]
     [ValidateAntiForgeryToken]
-    public class LogController : Controller
+    public partial class LogController : Controller
     {
         public LogController(ServerConfiguration serverConfiguration, WebConfiguration wc)
         {
