@@ -5,10 +5,10 @@ using Rebex.SftpServer.Config.YamlConfig;
 namespace Rebex.SftpServer.AdminWeb.Models.Configuration {
 	public class ServerConfigurationModel {
 		/// <summary>
-		/// Unlike the other sections, this field has no initial value. FromYamlConfig always
+		/// Like the other sections, this field starts as an empty policy. FromYamlConfig always
 		/// assigns it.
 		/// </summary>
-		private AccountLockoutPolicyModel accountLockout;
+		private AccountLockoutPolicyModel accountLockout = AccountLockoutPolicyModel.FromYaml(null);
 		private SftpBindingSectionModel[] bindings = Array.Empty<SftpBindingSectionModel>();
 		private IPFilterModel iPFilter = new IPFilterModel();
 		private string[] keys = Array.Empty<string>();
