@@ -108,7 +108,7 @@ namespace Rebex.SftpServer.Config.RuntimeConfig
 		{
 			// Group 4 is the base64 key. An optional options prefix that does not start with '#'
 			// comes first, so lines commented out with '#' are skipped.
-			Regex re = new Regex(@"^\s*(([^#].*) +)?(ecdsa-sha2-nistp256|ecdsa-sha2-nistp384|ecdsa-sha2-nistp521|ssh-ed25519|ssh-dss|ssh-rsa) +([a-zA-Z0-9+\/=]+)( +(.*))?$",
+			Regex re = new Regex(@"^\s*(([^#].*) +)?(ecdsa-sha2-nistp256|ecdsa-sha2-nistp384|ecdsa-sha2-nistp521|ssh-ed25519|ssh-dss|ssh-rsa) +([a-zA-Z0-9+\/=]+)( +(.*))?\r?$",
 				RegexOptions.Multiline);
 			return re.Matches(s)
 				.Cast<Match>()
