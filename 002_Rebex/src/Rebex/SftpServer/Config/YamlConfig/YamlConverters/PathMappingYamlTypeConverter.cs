@@ -38,14 +38,14 @@ namespace Rebex.SftpServer.Config.YamlConfig.YamlConverters
             var scalar = parser.Consume<Scalar>();
 
             // Expects 'virtual|physical|rights'; a value with no rights part has only two
-            // elements, so paths[2] throws. Extra '|' characters beyond the third are ignored.
+            // elements and keeps full access. Extra '|' characters beyond the third are ignored.
             var paths = scalar.Value.Split('|');
 
             // Unrecognized rights make ToFileAccessRights return null, and GetValueOrDefault then
             // yields the enum's zero value rather than All.
             var pathMapping = new PathMapping(paths[0], paths[1], FileAccessRights.All)
             {
-                FileAccess = PathMapping.ToFileAccessRights(paths[2]).GetValueOrDefault()
+                FileAccess = paths.Length > 2 ? PathMapping.ToFileAccessRights(paths[2]).GetValueOrDefault() : FileAccessRights.All
             };
 
             return pathMapping;
