@@ -175,9 +175,9 @@ internal class RecordCounter : ISequenceSource, ISequenced, IEpochSequenceSource
             var result = writeSide.NextEpochSequence();
             var completedWithinThisIteration = writeSide.KeyUpdateTask.IsCompleted;
 
-            // This reports Read even when the write side reached its limit.
+            // This reports Write when the write side reached its limit.
             if (completedWithinThisIteration && !previouslyCompleted)
-                combinedKeyUpdateSignal.TrySetResult(MessageDirection.Read);
+                combinedKeyUpdateSignal.TrySetResult(MessageDirection.Write);
 
             return result;
         }
