@@ -49,7 +49,10 @@ internal static class RecursionBreakerExtensions
         var result = breaker.Evaluate();
         // Flag true means recursion was detected and the fallback value replaces the real call.
         if (result.Flag)
+        {
+          breaker.Exit();
           return result.Value;
+        }
 
         try
         {
@@ -57,6 +60,8 @@ internal static class RecursionBreakerExtensions
         }
         finally
         {
+          breaker.Exit();
+
           // Removes the breaker unless recursion was detected here.
           if (!breakFromRecursion)
             storage.RemoveBreaker(breakerKey);

@@ -74,8 +74,6 @@ internal class RecursionBreakerFactory
     /// </summary>
     public void Enter()
     {
-      // Never decremented by the extension wrapper, so the count keeps growing for as long as the
-      // breaker is kept.
       callCount += 1;
     }
 
