@@ -1102,7 +1102,8 @@ internal class Server3 : IDisposable
             }
 
             // Add the module to the list.
-            _modules.Add(module);
+            if (!_modules.Contains(module))
+                _modules.Add(module);
 
             // Add the binding.
             _bindings.AddBinding(target, module);
@@ -1311,6 +1312,10 @@ internal class Server3 : IDisposable
                 // Remove the binding.
                 if (!_bindings.RemoveBinding(binding))
                     throw new InvalidOperationException("Unable to remove binding.");
+
+                // Remove the module from the list if it has no more bindings.
+                if (_bindings.WithModule(binding.Module).Count == 0)
+                    _modules.Remove(binding.Module);
 
                 // Release the host if it isn't used anymore.
                 if (!host.HasModules)
