@@ -115,10 +115,10 @@ internal readonly struct ServerNameExtension2 : IEquatable<ServerNameExtension2>
         if (!this.IsInitialized)
             ExceptionHelper.ThrowInvalidState<ServerNameExtension2>();
 
-        // An empty list is written with zero data length, matching the empty form accepted by the
+        // An empty list is written as a zero overall length, matching the empty form accepted by the
         // parser.
         if (this.Entries.IsEmpty)
-            return new TypedExtension<ServerNameExtension2>(ExtensionType.ServerName, this, writer => { }, 0);
+            return new TypedExtension<ServerNameExtension2>(ExtensionType.ServerName, this, writer => writer.WriteWord(0), 0);
 
         var entries = this.Entries;
         // Each entry costs one type byte, a two-byte length and the name; two names of 11 and 7
