@@ -131,6 +131,8 @@ internal class SubsystemContext : ILogger2
 
 	void ILogger2.OnError(ChannelSession channel, Exception exception)
 	{
+		if (server == null)
+			return;
 		server.RaiseError(session, module.GetType(), exception);
 	}
 
