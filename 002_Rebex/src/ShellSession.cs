@@ -273,8 +273,9 @@ internal class ShellChannel : Subsystem, IAuthRequest
                     if (diff > SendTimeout)
                     {
                         this.service.Log(Rebex.LogLevel.Info, "Timed out while sending data, closing channel.");
-                        sent = true;
-                        break;
+                        source.Close();
+                        channel.Close(this.eofCount);
+                        return;
                     }
 
                     // Zero bytes sent means there is no room yet, so the loop sleeps briefly
