@@ -294,7 +294,7 @@ internal class SshChannel2 : PacketHandler, ChannelSession
 						throw new SshException2(true, DisconnectReason.ProtocolError, "Received data in an unsuitable channel state.");
 					// A peer that sends more than the window it was granted violates flow control,
 					// so the connection is dropped.
-					if (dataLength > localWindowSize)
+					if (dataLength < 0 || dataLength > localWindowSize)
 						throw new SshException2(true, DisconnectReason.ProtocolError, "Received too much data, exceeding the local window size.");
 					// Decrement the client's data quanity from our window.
 					localWindowSize -= dataLength;
