@@ -113,8 +113,8 @@ internal class BindingCollection : ICollection<ServerBinding>
 		if (ipEndPoint == null)
 			return new BindingCollection();
 
-		// The filters are ORed in GetSubset, so this returns bindings sharing either the address
-		// or the port, not only exact matches.
+		// The filters are ANDed in GetSubset, so this returns only bindings sharing both the
+		// address and the port.
 		return GetSubset(ipEndPoint.Address, ipEndPoint.Port, null);
 	}
 
@@ -179,11 +179,11 @@ internal class BindingCollection : ICollection<ServerBinding>
 			int itemPort = item.Port;
 			ProtocolModule itemModule = item.Module;
 
-			// A binding is kept if any supplied criterion matches; null or non-positive arguments
-			// are ignored. With no criteria the result is empty.
-			if (address != null && address.Equals(itemAddress)
-				|| port > 0 && port == itemPort
-				|| module != null && module == itemModule)
+			// A binding is kept if every supplied criterion matches; null or non-positive arguments
+			// are ignored. With no criteria every binding is kept.
+			if ((address == null || address.Equals(itemAddress))
+				&& (port <= 0 || port == itemPort)
+				&& (module == null || module == itemModule))
 			{
 				clone.list.Add(item);
 			}
