@@ -28,7 +28,10 @@ internal class RingBuffer
 	public void Clear()
 	{
 		// Data is not zeroed; resetting the indices discards it.
-		position = count = 0;
+		lock (sync)
+		{
+			position = count = 0;
+		}
 	}
 
 	/// <summary>Gets the buffer capacity.</summary>
