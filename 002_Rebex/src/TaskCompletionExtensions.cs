@@ -35,7 +35,18 @@ static internal class TaskCompletionExtensions
     /// Cached delegates, created once, so that each call does not allocate a new closure for the
     /// dictionary or the thread pool.
     /// </summary>
-    private static readonly WaitCallback _executeCallback = state => ((CompletionOperationBase)state).Execute();
+    private static readonly WaitCallback _executeCallback = state =>
+    {
+        var entry = (CompletionOperationBase)state;
+        try
+        {
+            entry.Execute();
+        }
+        finally
+        {
+            entry.Release();
+        }
+    };
 
     #region TrySetResult
 
@@ -296,11 +307,15 @@ static internal class TaskCompletionExtensions
         // A task that already finished before the first caller arrived is never queued, so the
         // call ends up on the "already completed" path below.
         var transitionQueued = isFirstTransition && !taskCompletionSource.Task.IsCompleted;
+        var entryHandedOff = false;
 
         try
         {
             if (transitionQueued)
+            {
                 ThreadPoolHelper.QueueSafe(_executeCallback, transitEntry);
+                entryHandedOff = true;
+            }
 
             // Wait for the task to complete
             taskCompletionSource.Task.Wait();
@@ -311,9 +326,10 @@ static internal class TaskCompletionExtensions
         }
         finally
         {
-            // The entry goes back to the pool on every path, including for callers whose entry was
-            // never queued, so it must not be touched after this point.
-            transitEntry.Release();
+            // An entry that was queued goes back to the pool from the callback once it has run;
+            // every other entry goes back here. It must not be touched after this point.
+            if (!entryHandedOff)
+                transitEntry.Release();
 
             // Only the caller that added the key removes it, and only once the task has completed,
             // so the counter stays in place for the whole time other callers may still be
@@ -447,7 +463,7 @@ static internal class TaskCompletionExtensions
             TaskCompletionSource<TResult> tcs)
         {
             // Every entry taken here has to be handed back through Release, which
-            // TryTransitionToFinalStateWithPreWait does in its finally block.
+            // TryTransitionToFinalStateWithPreWait or the queued callback does.
             var entry = CompletionOperation<TResult>.Pool.Allocate();
             entry.TaskSource = tcs;
             return entry;
