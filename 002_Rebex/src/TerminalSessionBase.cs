@@ -364,13 +364,21 @@ TerminalSessionBase :
 	private bool			_csiEntered;
 	private bool			_overwrite;
 	private bool			_newLine;
+	private char?			_pendingChar;
 
 
 	public char? ReadChar()
 	{
 		byte[] readBytes = new byte[1];
-		char[] readChar = new char[1];
+		char[] readChar = new char[2];
 		Stream stdinStrm = InputStream;
+
+		if (_pendingChar.HasValue)
+		{
+			char pending = _pendingChar.Value;
+			_pendingChar = null;
+			return pending;
+		}
 
 		while (true)
 		{
@@ -385,11 +393,16 @@ TerminalSessionBase :
 
 			// The decoder keeps state between calls. Returning zero chars means a multi-byte
 			// sequence is still incomplete.
-			if (_decoder.GetChars(readBytes, 0, 1, readChar, 0) == 0)	// non-empty input decodes to no char: this means
+			int count = _decoder.GetChars(readBytes, 0, 1, readChar, 0);
+			if (count == 0)	// non-empty input decodes to no char: this means
 			{								// that it's a multi-byte char and we're missing
 				continue;						// some trailing bytes so we try to read them
 			}
 
+			if (count > 1)
+			{
+				_pendingChar = readChar[1];
+			}
 			return readChar[0];
 		}
 	}
@@ -418,7 +431,10 @@ TerminalSessionBase :
 				// EOF
 				if (_command.Length == 0)
 					return null;
-				return _command.ToString();
+				value = _command.ToString();
+				_command.Length = 0;
+				_cmdBufPointer = 0;
+				return value;
 			}
 
 			// Keeps a single decoder so that a multi-byte character split across reads can still
@@ -467,6 +483,10 @@ TerminalSessionBase :
 							if (_commandsPosition == -1)
 							{
 								AddCommand (_command.ToString());
+								if (_commands.Count < 2)
+								{
+									continue;
+								}
 								_commandsPosition = 1;
 							}
 							else
