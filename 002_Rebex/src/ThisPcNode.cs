@@ -233,22 +233,22 @@ internal sealed class ThisPcNode : IDocumentEvents, IDocument, IGenericAccessor,
 
 	public event EventHandler<ValueChangedEventArgs<Tuple<IEnumerable<INodePath>, IEnumerable<INode>>>> MappingsChanged {
 		add {
-			_handlers.AddHandler(SentinelRegistry.Sentinel08, value, null);
+			_handlers.AddHandler(SentinelRegistry.Sentinel05, value, null);
 			Devices.ForEach(x => x.MappingsChanged += value);
 		}
 		remove {
-			_handlers.RemoveHandler(SentinelRegistry.Sentinel08, value, null);
+			_handlers.RemoveHandler(SentinelRegistry.Sentinel05, value, null);
 			Devices.ForEach(x => x.MappingsChanged -= value);
 		}
 	}
 
 	public event EventHandler<ValueChangedEventArgs<Tuple<IEnumerable<INodePath>, IEnumerable<INode>>>> MappingsUpdated {
 		add {
-			_handlers.AddHandler(SentinelRegistry.Sentinel09, value, null);
+			_handlers.AddHandler(SentinelRegistry.Sentinel06, value, null);
 			Devices.ForEach(x => x.MappingsUpdated += value);
 		}
 		remove {
-			_handlers.RemoveHandler(SentinelRegistry.Sentinel09, value, null);
+			_handlers.RemoveHandler(SentinelRegistry.Sentinel06, value, null);
 			Devices.ForEach(x => x.MappingsUpdated -= value);
 		}
 	}
