@@ -357,7 +357,7 @@ internal class TlsHandshakeMid : CertificateHandlerBase, ICertificateHandler, ID
             case SignatureScheme.RsaPkcs1Sha256:
             case SignatureScheme.RsaPkcs1Sha384:
             case SignatureScheme.RsaPkcs1Sha512:
-                return SignaturePaddingScheme.Pss;
+                return SignaturePaddingScheme.Default;
             case SignatureScheme.EcdsaSha1:
             case SignatureScheme.EcdsaSecp256r1Sha256:
             case SignatureScheme.EcdsaSecp384r1Sha384:
