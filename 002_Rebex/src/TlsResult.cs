@@ -108,8 +108,9 @@ internal struct TlsResult<T> : IEquatable<TlsResult<T>>
 
     public bool Equals(TlsResult<T> other)
     {
-        // Only the other result's state is checked; a value result compared with an error result
-        // falls to the error comparison and is unequal unless both errors are null.
+        // Results in different states are unequal; two error results compare their errors and
+        // two value results compare their values.
+        if (this.isError != other.isError) return false;
         if (!other.HasValue)
             return object.Equals(this.error, other.error);
 
