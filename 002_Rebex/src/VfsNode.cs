@@ -282,9 +282,9 @@ internal abstract class VfsNode : IEnumerable<VfsNode>, IPipeline
 
     public VfsNode GetChild(string childName) => Execute(() => Backend.Rename(childName));
 
-    public VfsNode CopyTo(DirectoryNode target) => Execute(() => Backend.MoveTo(target.GetBackend()));
+    public VfsNode CopyTo(DirectoryNode target) => Execute(() => Backend.CopyTo(target.GetBackend()));
 
-    public VfsNode MoveTo(DirectoryNode target) => Execute(() => Backend.CopyTo(target.GetBackend()));
+    public VfsNode MoveTo(DirectoryNode target) => Execute(() => Backend.MoveTo(target.GetBackend()));
 
     public VfsNode LinkTo(NodeInfo info) => Execute(() => Backend.CreateFromStream(info));
 
