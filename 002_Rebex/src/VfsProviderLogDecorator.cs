@@ -76,9 +76,9 @@ internal class VfsProviderLogDecorator : FileSystemProxy
 
     public override long GetSizeByPath(INodePath path) => this.LogCall(MethodBase.GetCurrentMethod() as MethodInfo, () => ((IDocument)this.Inner).GetSizeByPath(path), path);
 
-    public override IEnumerable<INode> SelectNodes(IEnumerable<INodePath> paths) => this.LogCall(MethodBase.GetCurrentMethod() as MethodInfo, () => ((INodeResolver)this.Inner).SelectNodes(paths), paths);
+    public override IEnumerable<INode> SelectNodes(IEnumerable<INodePath> paths) => this.LogCall<IEnumerable<object>>(MethodBase.GetCurrentMethod() as MethodInfo, () => ((INodeResolver)this.Inner).SelectNodes(paths)?.Cast<object>(), paths)?.Cast<INode>();
 
-    public override IEnumerable<TNode> SelectNodes<TNode>(IEnumerable<INodePath> paths) => this.LogCall<IEnumerable<TNode>>(MethodBase.GetCurrentMethod() as MethodInfo, () => ((INodeResolver)this.Inner).SelectNodes<TNode>(paths), paths);
+    public override IEnumerable<TNode> SelectNodes<TNode>(IEnumerable<INodePath> paths) => this.LogCall<IEnumerable<object>>(MethodBase.GetCurrentMethod() as MethodInfo, () => ((INodeResolver)this.Inner).SelectNodes<TNode>(paths)?.Cast<object>(), paths)?.Cast<TNode>();
 
     public override T GetValue<T>(object target, string name) => this.LogCall(MethodBase.GetCurrentMethod() as MethodInfo, () => ((IGenericAccessor)this.Inner).GetValue<T>(target, name), VfsNodeExtensions.GetNodePath(target as INode), name);
 
