@@ -50,7 +50,7 @@ internal static class VirtualFile
 
 	public static void DeleteTree(string path)
 	{
-		DeleteNode(path, true);
+		DeleteNode(path, false);
 	}
 
 	/// <summary>
