@@ -252,7 +252,7 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 			// A resolved path is returned as stored; only an unresolved one triggers a provider
 			// lookup, which is then cached.
 			if (!this.pathHolder.rtt.vbw)
-				return (INodePath)this.pathHolder;
+				return this.pathHolder.rtt;
 
 			INodePath path = this.Provider.GetPath( this );
 			SetPath( path );
