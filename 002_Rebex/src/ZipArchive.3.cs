@@ -242,7 +242,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 	{
 		if (this.isDisposed) throw new System.ObjectDisposedException(ZipArchive.ArchiveName, "ZipArchive object was already disposed.");
 		EnumValidator.ValidateAccessMode(saveAction, "action");
-		if (this.isWritable) throw new System.InvalidOperationException("Cannot save the ZIP archive because it is not open for writing.");
+		if (!this.isWritable) throw new System.InvalidOperationException("Cannot save the ZIP archive because it is not open for writing.");
 	}
 
 	[InputFlag(Input = true)]
@@ -334,7 +334,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 		if (archiveDirectoryPath == null) throw new ArgumentNullException("archiveDirectoryPath", "Path cannot be null.");
 		if (archiveDirectoryPath.Trim().Length == 0) throw new ArgumentException("Path cannot be empty.", "archiveDirectoryPath");
 		if (archiveDirectoryPath.IndexOfAny(this.settings.InvalidPathChars) >= 0) throw new ArgumentException("Illegal characters in path.", "archiveDirectoryPath");
-		if (this.isWritable)
+		if (!this.isWritable)
 		{
 			throw new System.InvalidOperationException("Cannot create directory because the ZIP archive is not open for writing.");
 		}
