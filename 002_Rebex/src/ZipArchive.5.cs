@@ -31,9 +31,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                 switch ((LevelKind)zip64Mode)
                 {
                     case LevelKind.Auto:
-                        // Here Auto resolves to Never and, unlike the Never case below, skips the
-                        // length check.
-                        zip64Mode = EntryOptions.Never;
+                        // Here Auto resolves to Always when the length would not fit the 32-bit
+                        // header fields, and to Never otherwise.
+                        zip64Mode = (length >= 4294967263L) ? EntryOptions.Always : EntryOptions.Never;
                         break;
                     case LevelKind.Never:
                         // 4294967263 is 0xFFFFFFFF minus 32, so a stored entry this long cannot
