@@ -227,6 +227,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             // Password retries apply only to encrypted items whose result is counted; an
             // unencrypted or suppressed item gets no retry and a ZipException is rethrown at once.
             int attempts = !suppressResult && item.IsEncrypted ? Options.PasswordRetries : 0;
+            long startPosition = dataStream.CanSeek ? dataStream.Position : -1;
 
             while (true)
             {
@@ -261,6 +262,11 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                         if (password == null)
                             return;
                         attempts--;
+                        if (startPosition >= 0)
+                        {
+                            dataStream.Position = startPosition;
+                            dataStream.SetLength(startPosition);
+                        }
                         continue;
                     }
                     throw;
