@@ -264,9 +264,9 @@ internal class ZipItemHeader
         }
         if (this.Aes != null)
         {
-            // The AES field object is shared, not copied. Its owner and offset still point at the
-            // source header.
-            xvt.Aes = this.Aes;
+            // The AES field is recreated for the clone from the source field's settings, so the
+            // clone owns its own field.
+            xvt.Aes = new AesExtraField(xvt, this.Aes.Algorithm, (int)this.Aes.VendorVersion, this.Aes.ActualCompressionMethod);
             xvt.dataLength += xvt.Aes.length;
             xvt.isModified = true;
         }
@@ -290,7 +290,10 @@ internal class ZipItemHeader
         // The old AES length is removed before the replacement is counted, so dataLength does not
         // double-count.
         if (this.Aes != null)
+        {
             this.dataLength -= this.Aes.length;
+            this.Aes = null;
+        }
 
         if (source.Aes != null)
         {
@@ -1461,11 +1464,11 @@ internal class ZipItemHeader
 
 		// constructor used when generating extra field
 		public AsiUnixExtraField(ZipItemHeader owner, int mode, int userId, int groupId, int device, string linkPath)
-			: this(owner, (ushort)(14 + linkPath.Length))
+			: this(owner, (ushort)(18 + linkPath.Length))
 		{
 			// The length is checked after the base constructor has already cast it to ushort. The
 			// check compares characters, while Serialize writes encoded bytes.
-			if (linkPath.Length + 14 > UInt16.MaxValue)
+			if (linkPath.Length + 18 > UInt16.MaxValue)
 				throw new ZipException("Cannot perform operation. Symlink path is too long.", ArchiveProblemType.OperationFailure);
 
 			Mode = (ushort)mode;
