@@ -154,11 +154,9 @@ internal class MemoryFileSystem : ObservableSource
 		DisposableNode item = FindItem(node, false);
 		if (item != null)
 		{
-			// The key is taken before removal because DisposeItem looks the item up again. Since
-			// the entry is already gone, that second lookup finds nothing.
 			storage.Remove(key);
 			RemoveItem(item);
-			DisposeItem(node);
+			item.Dispose();
 		}
 
 		return node;
