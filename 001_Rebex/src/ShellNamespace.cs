@@ -322,12 +322,12 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     {
         add
         {
-            _Handlers.AddHandler(SentinelKeys.LookupKey08, value, null);
+            _Handlers.AddHandler(SentinelKeys.LookupKey05, value, null);
             EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenSorted += value);
         }
         remove
         {
-            _Handlers.RemoveHandler(SentinelKeys.LookupKey08, value, null);
+            _Handlers.RemoveHandler(SentinelKeys.LookupKey05, value, null);
             EnumerableExtensions.ForEach(ChildContainers, c => c.ChildrenSorted -= value);
         }
     }
@@ -336,12 +336,12 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     {
         add
         {
-            _Handlers.AddHandler(SentinelKeys.LookupKey09, value, null);
+            _Handlers.AddHandler(SentinelKeys.LookupKey06, value, null);
             EnumerableExtensions.ForEach(ChildContainers, c => c.BatchChanged += value);
         }
         remove
         {
-            _Handlers.RemoveHandler(SentinelKeys.LookupKey09, value, null);
+            _Handlers.RemoveHandler(SentinelKeys.LookupKey06, value, null);
             EnumerableExtensions.ForEach(ChildContainers, c => c.BatchChanged -= value);
         }
     }
@@ -364,7 +364,6 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     {
         add
         {
-            // EntryAdded uses the same key as ChildrenSorted, LookupKey08.
             _Handlers.AddHandler(SentinelKeys.LookupKey08, value, null);
             EnumerableExtensions.ForEach(ChildContainers, c => c.EntryAdded += value);
         }
@@ -379,7 +378,6 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     {
         add
         {
-            // EntryRemoved uses the same key as BatchChanged, LookupKey09.
             _Handlers.AddHandler(SentinelKeys.LookupKey09, value, null);
             EnumerableExtensions.ForEach(ChildContainers, c => c.EntryRemoved += value);
         }
