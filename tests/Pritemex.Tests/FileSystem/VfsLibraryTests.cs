@@ -125,5 +125,17 @@ namespace Pritemex.Tests.FileSystem
 			var link = (DirectoryNode)tree.ExtractNode((NodePath)(root + "ln"));
 			Assert.Equal(target.Path.FullPath, link.ResolvedTarget.Path.FullPath);
 		}
+
+		[Fact]
+		public void ListingHandlerReachesAProviderThatJoinsLater()
+		{
+			var shell = new ShellNamespace("joinlater", new DefaultResolver(new IVfsProvider[0]));
+			var memory = new MemoryFileSystem("joined");
+			shell.ChildrenSorted += (sender, e) => { };
+
+			shell.ReleaseOwner(new DefaultResolver(new IVfsProvider[] { memory }));
+
+			Assert.Contains(memory, shell.Resolver.GetProviders());
+		}
 	}
 }
