@@ -58,21 +58,21 @@ internal static class FileTimeHelper
 	/// Delegates to the local-time setter; a Utc-kind value passes through ToUniversalTime
 	/// unchanged, so both setters store the same instant.
 	/// </summary>
-	public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => SetCreationTime(path, creationTimeUtc);
+	public static void SetCreationTimeUtc(string path, DateTime creationTimeUtc) => SetCreationTime(path, creationTimeUtc.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(creationTimeUtc, DateTimeKind.Utc) : creationTimeUtc);
 
 	public static void SetLastAccessTime(string path, DateTime lastAccessTime)
 	{
 		SetFileTime(path, i => i.SetTimestamps(i.Timestamps.WithLastAccessTime(lastAccessTime.ToUniversalTime())));
 	}
 
-	public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => SetLastAccessTime(path, lastAccessTimeUtc);
+	public static void SetLastAccessTimeUtc(string path, DateTime lastAccessTimeUtc) => SetLastAccessTime(path, lastAccessTimeUtc.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(lastAccessTimeUtc, DateTimeKind.Utc) : lastAccessTimeUtc);
 
 	public static void SetLastWriteTime(string path, DateTime lastWriteTime)
 	{
 		SetFileTime(path, i => i.SetTimestamps(i.Timestamps.WithLastWriteTime(lastWriteTime.ToUniversalTime())));
 	}
 
-	public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => SetLastWriteTime(path, lastWriteTimeUtc);
+	public static void SetLastWriteTimeUtc(string path, DateTime lastWriteTimeUtc) => SetLastWriteTime(path, lastWriteTimeUtc.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(lastWriteTimeUtc, DateTimeKind.Utc) : lastWriteTimeUtc);
 
 	private static DateTime GetFileTime(string path, Func<VfsNode, DateTime> fx)
 	{
