@@ -226,18 +226,18 @@ internal class VfsLogDecorator : ProviderWrapper
     public override IEnumerable<VfsNode>
         GetChildren(IEnumerable<NodePath> paths)
     {
-        return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).GetChildren(paths),
-            paths);
+        return DoInvoke<IEnumerable<object>>(MethodBase.GetCurrentMethod() as MethodInfo,
+            () => ((INodeQuery)WrappedProvider).GetChildren(paths)?.Cast<object>(),
+            paths)?.Cast<VfsNode>();
     }
 
     /// <inheritdoc />
     public override IEnumerable<T>
         GetChildren<T>(IEnumerable<NodePath> paths)
     {
-        return DoInvoke(MethodBase.GetCurrentMethod() as MethodInfo,
-            () => ((INodeQuery)WrappedProvider).GetChildren<T>(paths),
-            paths);
+        return DoInvoke<IEnumerable<object>>(MethodBase.GetCurrentMethod() as MethodInfo,
+            () => ((INodeQuery)WrappedProvider).GetChildren<T>(paths)?.Cast<object>(),
+            paths)?.Cast<T>();
     }
 
     /// <inheritdoc />
