@@ -137,5 +137,17 @@ namespace Pritemex.Tests.FileSystem
 
 			Assert.Contains(memory, shell.Resolver.GetProviders());
 		}
+
+		[Fact]
+		public void LoggedProviderFindsNodesByPaths()
+		{
+			var memory = new MemoryFileSystem();
+			string root = ((IVfsProvider)memory).Description + ":/";
+			var logged = (INodeQuery)new VfsLogDecorator(memory, new LogWriterGroup());
+
+			var nodes = logged.GetChildren(new[] { (NodePath)root }).ToArray();
+
+			Assert.Single(nodes);
+		}
 	}
 }
