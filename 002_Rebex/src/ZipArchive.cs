@@ -198,8 +198,8 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
             syncLock = new System.Object();
             logger = new ArchiveLogger(GetType(), archiveId, DefaultLogWriter);
             archiveStream = new LittleEndianReader(stream, closeMode == CloseMode.ltd);
-            // The result is true exactly when the stream cannot be written.
-            isWritable = !stream.CanWrite;
+            // The result is true exactly when the stream can be written.
+            isWritable = stream.CanWrite;
             settings = ArchiveSettings.eua(options);
 
             // The exception is logged only after the opening message was written, so a failure
