@@ -435,9 +435,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                 return;
 
             case AccessMode3.Shrink:
-                // Shrink is allowed only when isWritable is false; otherwise it throws before any
+                // Shrink is allowed only when isWritable is true; otherwise it throws before any
                 // operation is marked.
-                if (isWritable)
+                if (!isWritable)
                     throw new InvalidOperationException("Cannot save the ZIP archive because it is not open for writing.");
 
                 MarkOperationStarted("Cannot close the archive with 'Shrink' action, because another operation is pending.");
@@ -455,7 +455,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                 return;
 
             case AccessMode3.Auto:
-                if (isWritable)
+                if (!isWritable)
                 {
                     Dispose(true);
                     return;
