@@ -61,7 +61,7 @@ namespace Rebex.IO.Compression
 		/// </value>
 		public new int ProgressPercentage
 		{
-			get { return base.ProgressPercentage; }
+			get { return ComputeProgressPercentage(_bytesProcessed, _bytesTotal); }
 		}
 
 			
@@ -111,8 +111,8 @@ namespace Rebex.IO.Compression
 			// The percentages are only sampled when the caller asks for change tracking, so the
 			// plain path skips the extra computation and always returns false.
 			int initialPerc = countAsNewItem ? CurrentItemProgressPercentage : 0;
-			// ProgressPercentage is fixed in the base at construction, so on a live instance it
-			// stays 0 until Clone builds a new one from the byte counts.
+			// ProgressPercentage is computed from the byte counts, so it moves on a live instance
+			// as well as in the snapshots Clone builds.
 			int initialTotalPerc = countAsNewItem ? ProgressPercentage : 0;
 
 			_currentItemBytesProcessed += bytesProcessed;
