@@ -216,7 +216,10 @@ internal class ExtraFieldSet
 		// The old AES length comes off first, so replacing the field leaves the total correct and
 		// a missing source field simply drops it.
 		if (Aes != null)
+		{
 			totalLength = (ushort)(totalLength - Aes.length);
+			Aes = null;
+		}
 
 		if (other.Aes != null)
 		{
