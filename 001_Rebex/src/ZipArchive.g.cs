@@ -419,6 +419,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		try
 		{
 			int remainingRetries = (!skipStatistics && item.IsEncrypted) ? Options.CompressionLevel : 0;
+			long startPosition = targetStream.CanSeek ? targetStream.Position : -1;
 			while (true)
 			{
 				try
@@ -441,6 +442,11 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 						if (password == null)
 							return;
 						remainingRetries--;
+						if (startPosition >= 0)
+						{
+							targetStream.Position = startPosition;
+							targetStream.SetLength(startPosition);
+						}
 						continue;
 					}
 					throw;
