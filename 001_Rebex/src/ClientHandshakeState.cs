@@ -334,7 +334,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         // The fold runs over outgoing messages in send order, starting from an empty segment. Only
         // the ClientHello equal to the last one sent contributes its binder bytes; any other
-        // message contributes a different value.
+        // message contributes its own encoded bytes.
         return System.Linq.Enumerable.Aggregate<HandshakeMessage, Segment<byte>>(
             EnumerateOutgoingMessages(),
             Segment<byte>.kri,
@@ -607,7 +607,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
                 return SegmentExtensions.Concat(hash, binderKey);
             }
 
-            return SegmentExtensions.Concat(hash, message.EncodedBytes);
+            return SegmentExtensions.Concat(hash, handshakeMessage.EncodedBytes);
         }
     }
 
