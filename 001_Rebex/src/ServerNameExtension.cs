@@ -119,8 +119,8 @@ internal struct ServerNameExtension : IEquatable<ServerNameExtension>
 
         if (_entries.IsEmpty)
         {
-            // An empty name list is written as a zero-length extension with no body.
-            return new TypedExtension<ServerNameExtension>(ExtensionType.ServerName, this, w => { }, 0);
+            // An empty name list is written as a zero extension length and no body.
+            return new TypedExtension<ServerNameExtension>(ExtensionType.ServerName, this, w => w.WriteUInt16(0), 0);
         }
 
         var entries = Names;
