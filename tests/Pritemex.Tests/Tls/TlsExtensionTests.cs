@@ -57,5 +57,18 @@ namespace Pritemex.Tests.Tls
             var extension = Extension.Create(ExtensionType.KeyShare, data, HandshakeType.ClientHello);
             Assert.Throws<DecodeException>(() => extension.As<KeyShareClientHelloExtension>());
         }
+
+        [Fact]
+        public void EmptyServerNameIsWrittenAndParsedBack()
+        {
+            Extension written = new ServerNameExtension(Segment<ServerName2>.Empty);
+
+            var wire = new BigEndianWriter();
+            written.WriteTo(wire);
+            // type 0, extension length 0.
+            Assert.Equal(new byte[] { 0x00, 0x00, 0x00, 0x00 }, wire.ToArray());
+
+            Assert.True(((ServerNameExtension)written).IsEmpty());
+        }
     }
 }
