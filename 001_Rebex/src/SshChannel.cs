@@ -328,7 +328,7 @@ internal class SshChannel : ChannelBase3, IChannel
               throw new SshException(true, DisconnectReason.sie, "Received data in an unsuitable channel state.");
             // A peer that sends more than the window it was granted breaks flow control, and the
             // connection is dropped.
-            if (length > _localWindow)
+            if (length < 0 || length > _localWindow)
               throw new SshException(true, DisconnectReason.sie, "Received too much data, exceeding the local window size.");
             _localWindow -= length;
             _bytesReceived += length;
