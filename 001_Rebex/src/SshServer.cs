@@ -572,7 +572,7 @@ public class SshServer : IDisposable
 				host.AddModule(module);
 			}
 
-			_modules.Add(module);
+			if (!_modules.Contains(module)) _modules.Add(module);
 			_boundModules.AddBinding(endpoint, module);
 
 			// A new listener starts only after it is registered, and only while the server runs.
@@ -678,6 +678,7 @@ public class SshServer : IDisposable
 				if (host == null) throw new InvalidOperationException("Unsupported host.");
 				if (!host.RemoveModule(binding.Channel)) throw new InvalidOperationException("Module not found.");
 				if (!_boundModules.RemoveBinding(binding)) throw new InvalidOperationException("Unable to remove binding.");
+				if (_boundModules.Bind(binding.Channel).Count == 0) _modules.Remove(binding.Channel);
 				// The listener and host are dropped only when the last module on the endpoint is
 				// gone; other modules keep it listening.
 				if (!host.HasModules)
