@@ -30,7 +30,7 @@ public class BindingCollection : ICollection<RemoteEndpoint>, IEnumerable<Remote
 
   public BindingCollection Bind(int port)
   {
-    // Port 0 is rejected here because Filter treats a port of zero or below as "match no port".
+    // Port 0 is rejected here because Filter treats a port of zero or below as no port test.
     if (port <= 0 || port > 65535)
       throw ArgumentChecks.OutOfRange("port",
           port, "Invalid port.");
@@ -63,19 +63,16 @@ public class BindingCollection : ICollection<RemoteEndpoint>, IEnumerable<Remote
   }
 
   /// <summary>
-  /// The tests are joined by OR, so an endpoint is kept if any one of them matches. For example,
-  /// Filter(addr, 22, null) keeps endpoints on addr with any port as well as endpoints on port 22
-  /// with any address. Addresses are compared by value.
+  /// The tests are joined by AND, so an endpoint is kept only if every given test matches; a null
+  /// address or module, or a port of zero or below, is no test. Addresses are compared by value.
   /// </summary>
   private BindingCollection Filter(IPAddress address, int port, ProtocolBase module)
   {
     BindingCollection res = new BindingCollection();
     foreach (RemoteEndpoint x in bindings)
     {
-      // A null module only matches an endpoint whose own Channel is also null; a null address
-      // matches nothing.
-      if (x.Channel == module || (address != null && address.Equals(x.Address)) ||
-          (x.Port == port && port > 0))
+      if ((module == null || x.Channel == module) && (address == null || address.Equals(x.Address)) &&
+          (port <= 0 || x.Port == port))
         res.bindings.Add(x);
     }
     return res;
