@@ -104,6 +104,30 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
+        public async Task UnbindingAnEndPoint_KeepsTheOtherPortOfItsAddress()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pritemex-layer-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using var server = await StartAsync(new string[0], new PathMapping("/", dir, FileAccessRights.All));
+                var fileServer = ((ServerHost)server.Host).Server;
+                var other = new IPEndPoint(IPAddress.Loopback, ServerFixture.FreePort());
+                fileServer.AddModuleOnEndPoint(other, FileServerProtocol.Sftp);
+
+                fileServer.UnbindEndPoint(other);
+
+                using var sftp = new SftpClient(server.Connection());
+                sftp.Connect();
+                Assert.True(sftp.IsConnected);
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+
+        [Fact]
         public async Task IPFilter_DeniedClientIsDroppedBeforeLogin()
         {
             string dir = Path.Combine(Path.GetTempPath(), "pritemex-layer-data-" + Guid.NewGuid().ToString("N"));
