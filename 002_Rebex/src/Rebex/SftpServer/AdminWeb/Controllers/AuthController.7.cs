@@ -53,10 +53,8 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
         }
 
         [HttpPost]
-        public async void Logout()
+        public async Task Logout()
         {
-            // Because this is async void, the framework does not wait for sign-out to finish, and
-            // exceptions thrown here are not returned to the caller.
             await _signInManager.SignOutAsync();
             HttpContext.User = null;
         } 
