@@ -64,10 +64,8 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
         }
 
         [HttpPost]
-        public async void Logout()
+        public async Task Logout()
         {
-            // Being async void, the caller cannot await this, and the response may start before
-            // sign-out finishes.
             await this._signInManager.SignOutAsync();
             this.HttpContext.User = null;
         }
