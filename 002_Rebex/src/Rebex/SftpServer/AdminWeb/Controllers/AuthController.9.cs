@@ -60,7 +60,7 @@ namespace Rebex.SftpServer.AdminWeb.Controllers
 
 
         [HttpPost]
-        public async void Logout()
+        public async Task Logout()
         {
             await _signInManager.SignOutAsync();
             // Clears the principal so the rest of this request no longer treats the caller as
