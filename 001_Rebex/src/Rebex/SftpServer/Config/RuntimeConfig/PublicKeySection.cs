@@ -83,7 +83,7 @@ namespace Rebex.SftpServer.Config.RuntimeConfig
             // Group 4 is the base64 key; optional options before the algorithm and a comment after
             // it are ignored. Lines starting with "#" match only if nothing precedes the
             // algorithm.
-            var regex = new Regex(@"^\s*(([^#].*) +)?(ecdsa-sha2-nistp256|ecdsa-sha2-nistp384|ecdsa-sha2-nistp521|ssh-ed25519|ssh-dss|ssh-rsa) +([a-zA-Z0-9+\/=]+)( +(.*))?$",
+            var regex = new Regex(@"^\s*(([^#].*) +)?(ecdsa-sha2-nistp256|ecdsa-sha2-nistp384|ecdsa-sha2-nistp521|ssh-ed25519|ssh-dss|ssh-rsa) +([a-zA-Z0-9+\/=]+)( +(.*))?\r?$",
                 RegexOptions.Multiline);
 
             // Duplicate base64 strings are dropped before parsing, so the same key listed twice
