@@ -141,7 +141,7 @@ namespace Rebex.SftpServer.Config
             // Matches one key per line: optional options before the type, the key type, the base64
             // blob in group 4, then an optional comment. Lines starting with # after whitespace
             // are skipped because options must not begin with #.
-            const string pattern = "^\\s*(([^#].*) +)?(ecdsa-sha2-nistp256|ecdsa-sha2-nistp384|ecdsa-sha2-nistp521|ssh-ed25519|ssh-dss|ssh-rsa) +([a-zA-Z0-9+\\/=]+)( +(.*))?$";
+            const string pattern = "^\\s*(([^#].*) +)?(ecdsa-sha2-nistp256|ecdsa-sha2-nistp384|ecdsa-sha2-nistp521|ssh-ed25519|ssh-dss|ssh-rsa) +([a-zA-Z0-9+\\/=]+)( +(.*))?\\r?$";
             var r = new Regex(pattern, RegexOptions.Multiline);
             IEnumerable<Match> matches = r.Matches(s).Cast<Match>();
             // Identical blobs listed on several lines are loaded once.
