@@ -288,6 +288,20 @@ namespace Pritemex.Tests.Web
 		}
 
 		[Fact]
+		public async Task ApiConfiguration_SavesConfigurationWithoutLockoutSection()
+		{
+			using var client = await LoggedInAsync();
+			var config = JsonNode.Parse((await client.JsonAsync(HttpMethod.Get, "Api/GetConfiguration")).GetRawText()).AsObject();
+			foreach (var list in new[] { "encryptionAlgorithms", "hostKeyAlgorithms", "kexAlgorithms", "macAlgorithms" })
+				config["ssh"][list] = new JsonArray("__MODERN");
+			config.Remove("accountLockout");
+
+			var response = await client.SendAsync(HttpMethod.Post, "Api/SaveConfiguration", config);
+			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+			Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(HttpMethod.Post, "Api/ResetConfiguration", true)).StatusCode);
+		}
+
+		[Fact]
 		public async Task License_ReportsMissingLicenseAndRefusesBadOne()
 		{
 			using var client = await LoggedInAsync();
