@@ -302,6 +302,17 @@ namespace Pritemex.Tests.Web
 		}
 
 		[Fact]
+		public async Task ApiConfiguration_ParsesAuthorizedKeysLineEndingInCrLf()
+		{
+			using var client = await LoggedInAsync();
+			var lines = Enumerable.Range(0, 2)
+				.Select(_ => "ecdsa-sha2-nistp256 " + Convert.ToBase64String(Rebex.Net.SshPrivateKey.Generate(Rebex.Net.SshHostKeyAlgorithm.ECDsaNistP256).GetPublicKey()) + "\r\n");
+
+			var parsed = await client.JsonAsync(HttpMethod.Post, "Api/ParsePublicKey", Encoding.ASCII.GetBytes(string.Concat(lines)));
+			Assert.Equal(2, parsed.GetArrayLength());
+		}
+
+		[Fact]
 		public async Task License_ReportsMissingLicenseAndRefusesBadOne()
 		{
 			using var client = await LoggedInAsync();
