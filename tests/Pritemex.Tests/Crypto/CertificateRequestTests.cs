@@ -9,7 +9,7 @@ using Xunit;
 namespace Pritemex.Tests.Crypto
 {
 	/// <summary>
-	/// Part 7: the PKCS #10 certification request (RFC 2986), checked against the platform's own
+	/// The PKCS #10 certification request (RFC 2986), checked against the platform's own
 	/// reader and writer of the format.
 	/// </summary>
 	public class CertificateRequestTests

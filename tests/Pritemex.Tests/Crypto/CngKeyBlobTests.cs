@@ -7,7 +7,7 @@ using Xunit;
 namespace Pritemex.Tests.Crypto
 {
 	/// <summary>
-	/// Part 2, the CNG layer: its key blobs against the layouts of the Windows SDK (bcrypt.h).
+	/// The CNG layer: its key blobs against the layouts of the Windows SDK (bcrypt.h).
 	/// </summary>
 	public class CngKeyBlobTests
 	{

@@ -14,7 +14,7 @@ using Xunit;
 namespace Pritemex.Tests.Crypto
 {
 	/// <summary>
-	/// Part 2: SSH keys as the keygen, init and run jobs use them, checked against OpenSSH's
+	/// SSH keys as the keygen, init and run jobs use them, checked against OpenSSH's
 	/// ssh-keygen (Debian package openssh-client).
 	/// </summary>
 	public class KeyTests : IDisposable

@@ -8,7 +8,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: the data flow under the TLS channel (request contexts, nodes, step results).
+	/// The data flow under the TLS channel (request contexts, nodes, step results).
 	/// </summary>
 	public class DataflowTests
 	{

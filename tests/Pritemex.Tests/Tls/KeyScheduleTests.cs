@@ -6,7 +6,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: the TLS 1.3 key schedule (RFC 8446 section 7.1) through KeyFactory, the deriver the
+	/// The TLS 1.3 key schedule (RFC 8446 section 7.1) through KeyFactory, the deriver the
 	/// handshake state machine builds.
 	/// </summary>
 	public class KeyScheduleTests

@@ -5,7 +5,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: TLS 1.3 key shares (RFC 8446 section 4.2.8) made by KeyExchangeFactory, and the
+	/// TLS 1.3 key shares (RFC 8446 section 4.2.8) made by KeyExchangeFactory, and the
 	/// (EC)DHE agreement of the key schedule's handshake secret over them.
 	/// </summary>
 	public class KeyShareTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: the TLS 1.3 record layer (RFC 8446 section 5) through RecordSerializer and
+	/// The TLS 1.3 record layer (RFC 8446 section 5) through RecordSerializer and
 	/// RecordDeserializer with the record protection the key schedule installs.
 	/// </summary>
 	public class RecordLayerTests

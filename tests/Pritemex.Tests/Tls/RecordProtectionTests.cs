@@ -9,7 +9,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: TLS 1.2 record protection with an AEAD cipher and the TLS PRF (RFC 5246, 5288, 7905).
+	/// TLS 1.2 record protection with an AEAD cipher and the TLS PRF (RFC 5246, 5288, 7905).
 	/// The records are checked against AES-GCM computed here with the nonce and additional data the
 	/// RFCs prescribe.
 	/// </summary>

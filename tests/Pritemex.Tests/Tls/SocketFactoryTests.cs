@@ -6,7 +6,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: the socket factory under the TLS sockets (SocketHelpers over Proxy) connects to a
+	/// The socket factory under the TLS sockets (SocketHelpers over Proxy) connects to a
 	/// host given by name and carries data both ways (loopback only).
 	/// </summary>
 	public class SocketFactoryTests

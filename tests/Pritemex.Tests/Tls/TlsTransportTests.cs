@@ -8,7 +8,7 @@ using Xunit;
 namespace Pritemex.Tests.Tls
 {
 	/// <summary>
-	/// Part 7: the transport under TLS (a socket presented as a channel and a channel presented as
+	/// The transport under TLS (a socket presented as a channel and a channel presented as
 	/// a socket) and the resumption ticket's timing rules (RFC 8446 section 4.6.1).
 	/// </summary>
 	public class TlsTransportTests
