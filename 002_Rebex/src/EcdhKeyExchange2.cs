@@ -28,8 +28,8 @@ internal class EcdhKeyExchange2 : KeyExchange {
 		byte[] reply = context.jzo(ExchangeSettings.plc);
 		ServerKeyExchangePacket replyPacket = new ServerKeyExchangePacket(reply, 0, reply.Length, TextEncodings.bwo);
 		byte[] hostKeyBlob = replyPacket.GetHostKeyBlob();
-		byte[] serverPublicKey = replyPacket.GetSignature();
-		byte[] signature = replyPacket.GetPublicKeyBlob();
+		byte[] serverPublicKey = replyPacket.GetServerPublicValue();
+		byte[] signature = replyPacket.GetSignature();
 		byte[] sharedSecret = agreement.mjb(serverPublicKey);					// now get the big number shared secret
 		// A null shared secret sends the exchange down the CNG deriver path; otherwise the raw
 		// secret is hashed directly.

@@ -26,33 +26,33 @@ internal class HostKeyPacket : BinaryWriterBase
 {
 	private byte[] _hostKey;
 
+	private byte[] _serverPublicKey;
+
 	private byte[] _signature;
 
-	private byte[] _publicKey;
-
-	public byte[] GetSignature()
+	public byte[] GetServerPublicValue()
 	{
-		return _signature;
+		return _serverPublicKey;
 	}
 
 	/// <summary>
-	/// For a 40-byte public key with an "ssh-dss" host key, the blob is rebuilt as the key-type
-	/// string followed by the length-prefixed key bytes. Any other key is returned unchanged.
+	/// For a 40-byte signature with an "ssh-dss" host key, the blob is rebuilt as the key-type
+	/// string followed by the length-prefixed signature bytes. Any other signature is returned unchanged.
 	/// </summary>
-	public byte[] GetPublicKeyBlob()
+	public byte[] GetSignatureBlob()
 	{
-		if (_publicKey.Length != 40)
+		if (_signature.Length != 40)
 		{
-			return _publicKey;
+			return _signature;
 		}
 		string keyType = new DataReader(_hostKey, 0, _hostKey.Length, TextEncodings.Default).ReadString();
 		if (keyType != "ssh-dss")
 		{
-			return _publicKey;
+			return _signature;
 		}
 		EncodingMemoryStream stream = new EncodingMemoryStream(TextEncodings.Default);
 		PutString(stream, keyType);
-		PutBinary(stream, _publicKey, false);
+		PutBinary(stream, _signature, false);
 		return stream.ToArray();
 	}
 
@@ -62,7 +62,7 @@ internal class HostKeyPacket : BinaryWriterBase
 	}
 
 	/// <summary>
-	/// Layout: host key, signature, public key, each length-prefixed, after the expected id byte.
+	/// Layout: host key, server public key, signature, each length-prefixed, after the expected id byte.
 	/// </summary>
 	protected HostKeyPacket(byte[] data, int offset, int count, RecordType expectedType, Encoding recordEncoding)
 	{
@@ -73,8 +73,8 @@ internal class HostKeyPacket : BinaryWriterBase
 			throw new SshException(SshErrorCode.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		_hostKey = reader.ReadBinary();
+		_serverPublicKey = reader.ReadBinary();
 		_signature = reader.ReadBinary();
-		_publicKey = reader.ReadBinary();
 	}
 
 	public HostKeyPacket(byte[] data, int offset, int count, Encoding recordEncoding)
@@ -212,18 +212,18 @@ internal class ServerKeyExchangePacket : BinaryWriterBase
 {
 	private byte[] _hostKey;
 
+	private byte[] _serverPublicKey;
+
 	private byte[] _signature;
 
-	private byte[] _publicKey;
+	public byte[] GetServerPublicValue()
+	{
+		return _serverPublicKey;
+	}
 
 	public byte[] GetSignature()
 	{
 		return _signature;
-	}
-
-	public byte[] GetPublicKeyBlob()
-	{
-		return _publicKey;
 	}
 
 	public byte[] GetHostKeyBlob()
@@ -240,8 +240,8 @@ internal class ServerKeyExchangePacket : BinaryWriterBase
 			throw new SshException(SshErrorCode.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		_hostKey = reader.ReadBinary();
+		_serverPublicKey = reader.ReadBinary();
 		_signature = reader.ReadBinary();
-		_publicKey = reader.ReadBinary();
 	}
 
 	public ServerKeyExchangePacket(byte[] data, int offset, int count, Encoding recordEncoding)

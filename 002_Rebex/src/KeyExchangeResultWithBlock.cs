@@ -45,9 +45,9 @@ internal class KeyExchangeResultWithBlock : KeyExchange
 
 			byte[] reply = context.jzo(ExchangeSettings.plc);
 			HostKeyPacket hostKeyPacket = new HostKeyPacket(reply, 0, reply.Length, TextEncodings.bwo);
-			signature = hostKeyPacket.GetPublicKeyBlob();
+			signature = hostKeyPacket.GetSignatureBlob();
 			hostKeyBlob = hostKeyPacket.GetHostKeyBlob();
-			serverValue = hostKeyPacket.GetSignature();
+			serverValue = hostKeyPacket.GetServerPublicValue();
 
 			// The shared secret gets the same positive mpint form before key material is derived
 			// from it.
