@@ -98,7 +98,7 @@ internal class KexInitPacket : SshPacket
 		get { return _first_kex_follows; }
 	}
 
-	public string FirstCompressionClientToServer 
+	public string FirstKexAlgorithm 
 	{
 		get
 		{
@@ -142,7 +142,7 @@ internal class KexInitPacket : SshPacket
 	/// Each Find method passes the other packet's list first, so the other side's preference order
 	/// decides. Callers must handle a null result.
 	/// </summary>
-	public string FindCompressionClientToServer(KexInitPacket other)
+	public string FindKexAlgorithm(KexInitPacket other)
 	{
 		return GetAvailableAlgorithm(other._kex_algs, _kex_algs);
 	}
@@ -157,12 +157,12 @@ internal class KexInitPacket : SshPacket
 		return GetAvailableAlgorithm(other._client_to_server_enc_algs, _client_to_server_enc_algs);
 	}
 
-	public string FindLanguagesClientToServer(KexInitPacket other)
+	public string FindEncryptionServerToClient(KexInitPacket other)
 	{
 		return GetAvailableAlgorithm(other._server_to_client_enc_algs, _server_to_client_enc_algs);
 	}
 
-	public string FindLanguagesServerToClient(KexInitPacket other)
+	public string FindMacClientToServer(KexInitPacket other)
 	{
 		return GetAvailableAlgorithm(other._client_to_server_mac_algs, _client_to_server_mac_algs);
 	}
@@ -172,12 +172,12 @@ internal class KexInitPacket : SshPacket
 		return GetAvailableAlgorithm(other._server_to_client_mac_algs, _server_to_client_mac_algs);
 	}
 
-	public string FindKexAlgorithm(KexInitPacket other)
+	public string FindCompressionClientToServer(KexInitPacket other)
 	{
 		return GetAvailableAlgorithm(other._client_to_server_comp_algs, _client_to_server_comp_algs);
 	}
 
-	public string FindMacClientToServer(KexInitPacket other)
+	public string FindCompressionServerToClient(KexInitPacket other)
 	{
 		return GetAvailableAlgorithm(other._server_to_client_comp_algs, _server_to_client_comp_algs);
 	}

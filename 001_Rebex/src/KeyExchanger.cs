@@ -107,7 +107,7 @@ internal class KeyExchanger
 		((IPacketWritable)clientInit).Write(writer);
 		_clientKexInit = writer.ToByteArray();
 		writer.Reset();
-		string kexAlgorithm = serverInit.FindCompressionClientToServer(clientInit);
+		string kexAlgorithm = serverInit.FindKexAlgorithm(clientInit);
 		string hostKeyAlgorithm = serverInit.FindServerHostKeyAlgorithm(clientInit);
 		if (hostKeyAlgorithm != null && kexAlgorithm != null)
 		{
@@ -116,8 +116,8 @@ internal class KeyExchanger
 			_keyExchangeHandler = _channel.CreateNegotiator(kexAlgorithm, hostKeyAlgorithm);
 		}
 		string clientToServerCipher = serverInit.FindEncryptionClientToServer(clientInit);
-		string serverToClientCipher = serverInit.FindLanguagesClientToServer(clientInit);
-		string clientToServerMac = serverInit.FindLanguagesServerToClient(clientInit);
+		string serverToClientCipher = serverInit.FindEncryptionServerToClient(clientInit);
+		string clientToServerMac = serverInit.FindMacClientToServer(clientInit);
 		string serverToClientMac = serverInit.FindMacServerToClient(clientInit);
 		// The second argument is true only for the direction this side sends, so each cipher gets
 		// the role it is used for.
@@ -127,8 +127,8 @@ internal class KeyExchanger
 		// ciphers leave it null.
 		_clientToServerMac = (_clientToServerCipher == null || !_clientToServerCipher.IsAuthenticated) ? _catalog.CreateMac(clientToServerMac) : null;
 		_serverToClientMac = (_serverToClientCipher == null || !_serverToClientCipher.IsAuthenticated) ? _catalog.CreateMac(serverToClientMac) : null;
-		_clientToServerCompression = serverInit.FindKexAlgorithm(clientInit);
-		_serverToClientCompression = serverInit.FindMacClientToServer(clientInit);
+		_clientToServerCompression = serverInit.FindCompressionClientToServer(clientInit);
+		_serverToClientCompression = serverInit.FindCompressionServerToClient(clientInit);
 		// Every cipher, MAC and compression object is created before the checks, so one failure
 		// throws without any state being applied.
 		if (hostKeyAlgorithm == null)
@@ -153,7 +153,7 @@ internal class KeyExchanger
 		}
 		// If the peer sent a guessed exchange packet but its first choices differ from the agreed
 		// ones, that packet must be dropped once.
-		bool guessMismatch = serverInit.FirstCompressionClientToServer != clientInit.FirstCompressionClientToServer || serverInit.FirstServerHostKeyAlgorithm != clientInit.FirstServerHostKeyAlgorithm;
+		bool guessMismatch = serverInit.FirstKexAlgorithm != clientInit.FirstKexAlgorithm || serverInit.FirstServerHostKeyAlgorithm != clientInit.FirstServerHostKeyAlgorithm;
 		_ignoreGuessedKexPacket = remoteKexInit.FirstKexPacketFollows & guessMismatch;
 		// A server answers a client's "ext-info-c" with extension info after its first new-keys
 		// only (RFC 8308, section 2.4).
