@@ -68,7 +68,7 @@ internal class KeyExchangeSession
 		KexInitPacket client_algs;
 		// In this role the peer's version string and proposal belong to the client; the other
 		// branch swaps them.
-		if (Role == EndpointRole.yec)
+		if (Role == EndpointRole.Server)
 		{
 			this.client_identification = remoteVersion;
 			this.server_identification = localVersion;
@@ -105,9 +105,9 @@ internal class KeyExchangeSession
 		string client_server_encryption_alg_s = client_algs.NegotiateEncryptionServerToClient(server_algs);
 		string client_server_mac_alg_c = client_algs.NegotiateMacClientToServer(server_algs);
 		string client_server_mac_alg_s = client_algs.NegotiateMacServerToClient(server_algs);
-		// The second argument is true only for the direction this endpoint decrypts.
-		this.encryption_c2s = ServerAlgorithms.rsu(client_server_encryption_alg_c, Role != EndpointRole.yec);
-		this.encryption_s2c = ServerAlgorithms.rsu(client_server_encryption_alg_s, Role == EndpointRole.yec);
+		// The second argument is true only for the direction this endpoint encrypts.
+		this.encryption_c2s = ServerAlgorithms.rsu(client_server_encryption_alg_c, Role != EndpointRole.Server);
+		this.encryption_s2c = ServerAlgorithms.rsu(client_server_encryption_alg_s, Role == EndpointRole.Server);
 
 		// ciphers with integrated authentication need no separate MAC
 		this.mac_c2s = (encryption_c2s == null || !encryption_c2s.fkr) ? ServerAlgorithms.rsw(client_server_mac_alg_c) : null;
@@ -221,7 +221,7 @@ internal class KeyExchangeSession
 
 		// Outgoing traffic uses the server-to-client algorithms in this role and the
 		// client-to-server ones otherwise.
-		if (Role == EndpointRole.yec)
+		if (Role == EndpointRole.Server)
 		{
 			change.CipherName = compression_s2c;
 			change.CompressionName = compression_c2s;
