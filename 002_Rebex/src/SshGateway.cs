@@ -277,8 +277,8 @@ internal class DirectTcpipChannel : ChannelResult {
 
 internal class UserAuthRequestPacket2 : SshPacket {
 
-	string serviceNameS;
 	string userNameS;
+	string serviceNameS;
 	string methodNameS;
 	string passwordS;
 	string newPasswordS;
@@ -289,8 +289,8 @@ internal class UserAuthRequestPacket2 : SshPacket {
 	byte[] gssapiTokenS;
 
 	protected override void WriteBody(PacketWriter writer) {
-		writer.WriteString(serviceNameS);
 		writer.WriteString(userNameS);
+		writer.WriteString(serviceNameS);
 		switch (methodNameS) {
 			case "password":
 				writer.WriteString(methodNameS);
@@ -325,36 +325,36 @@ internal class UserAuthRequestPacket2 : SshPacket {
 		}
 	}
 
-	public UserAuthRequestPacket2(string serviceName, string userName) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
-		serviceNameS = serviceName;
+	public UserAuthRequestPacket2(string userName, string serviceName) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
 		userNameS = userName;
+		serviceNameS = serviceName;
 		methodNameS = "none";
 	}
 
-	public UserAuthRequestPacket2(string serviceName, string userName, string password) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
-		serviceNameS = serviceName;
+	public UserAuthRequestPacket2(string userName, string serviceName, string password) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
 		userNameS = userName;
+		serviceNameS = serviceName;
 		methodNameS = "password";
 		passwordS = password;
 	}
 
-	public UserAuthRequestPacket2(string serviceName, string userName, byte[] gssapiToken) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
-		serviceNameS = serviceName;
+	public UserAuthRequestPacket2(string userName, string serviceName, byte[] gssapiToken) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
 		userNameS = userName;
+		serviceNameS = serviceName;
 		methodNameS = "gssapi-keyex";
 		gssapiTokenS = gssapiToken;
 	}
 
-	public UserAuthRequestPacket2(string serviceName, string userName, string[] languages) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
-		serviceNameS = serviceName;
+	public UserAuthRequestPacket2(string userName, string serviceName, string[] languages) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
 		userNameS = userName;
+		serviceNameS = serviceName;
 		methodNameS = "keyboard-interactive";
 		languagesS = languages;
 	}
 
-	public UserAuthRequestPacket2(string serviceName, string userName, string algorithmName, byte[] key, byte[] keyBlob) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
-		serviceNameS = serviceName;
+	public UserAuthRequestPacket2(string userName, string serviceName, string algorithmName, byte[] key, byte[] keyBlob) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
 		userNameS = userName;
+		serviceNameS = serviceName;
 		methodNameS = "publickey";
 		algorithmNameS = algorithmName;
 		keyS = key;
@@ -367,8 +367,8 @@ internal class UserAuthRequestPacket2 : SshPacket {
 	/// </summary>
 	public UserAuthRequestPacket2(PacketWriter reader) : base(SshPacketType.SSH_MSG_USERAUTH_REQUEST) {
 		try {
-			serviceNameS = reader.ReadString();
 			userNameS = reader.ReadString();
+			serviceNameS = reader.ReadString();
 			methodNameS = reader.ReadString();
 			switch (methodNameS) {
 				case "password":
@@ -393,8 +393,8 @@ internal class UserAuthRequestPacket2 : SshPacket {
 		}
 	}
 
-	public string ServiceName => serviceNameS;
 	public string UserName => userNameS;
+	public string ServiceName => serviceNameS;
 	public string MethodName => methodNameS;
 	public string Password => passwordS;
 	public string NewPassword => newPasswordS;

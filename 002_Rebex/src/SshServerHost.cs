@@ -512,12 +512,12 @@ internal class SshServerHost : ModuleSession
         }
 
         IAuthenticator AuthenticatorFactory.CreateAuthenticator(SessionTransport transport, EndPoint remoteEndpoint,
-            string version, string clientVersion)
+            string serviceName, string userName)
         {
             var session = (SessionContext)transport.Tag;
 
-            return new SshUserAuthenticator(this._server, this._host, session, remoteEndpoint, version,
-                clientVersion);
+            return new SshUserAuthenticator(this._server, this._host, session, remoteEndpoint, serviceName,
+                userName);
         }
 
         IServerAlgorithms AuthenticatorFactory.GetServerAlgorithms() => this;

@@ -96,9 +96,9 @@ internal class UserAuthClient : UserAuthenticator
 		// A new authenticator is created only when the name pair changes. A repeated request with
 		// the same pair keeps the current method list, so methods removed after partial success
 		// stay removed.
-		if (_userName != req.ServiceName || _serviceName != req.UserName)
+		if (_userName != req.UserName || _serviceName != req.ServiceName)
 		{
-			_authenticator = _authenticatorFactory.CreateAuthenticator(_session, remoteEndPoint, req.UserName, req.ServiceName);
+			_authenticator = _authenticatorFactory.CreateAuthenticator(_session, remoteEndPoint, req.ServiceName, req.UserName);
 			if (_authenticator is null)
 			{
 				throw new SshException2(true, DisconnectReason.APPLICATION_ERROR, "Authentication is not possible.");
@@ -106,8 +106,8 @@ internal class UserAuthClient : UserAuthenticator
 
 			// These assignments mirror the comparison above, so an unchanged request does not
 			// reset the authenticator. They must be kept in step with that check.
-			_userName = req.ServiceName;
-			_serviceName = req.UserName;
+			_userName = req.UserName;
+			_serviceName = req.ServiceName;
 
 			// Keyboard-interactive state from the previous name pair is released so that its
 			// stored result cannot carry over to the new authenticator.
