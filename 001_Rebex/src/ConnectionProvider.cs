@@ -5,7 +5,7 @@ using System.Net;
 /// </summary>
 internal interface ConnectionProvider
 {
-	IAuthHandler CreateAuthHandler(SessionCore transport, EndPoint endPoint, string userName, string serviceName);
+	IAuthHandler CreateAuthHandler(SessionCore transport, EndPoint endPoint, string serviceName, string userName);
 
 	AlgorithmProvider GetAlgorithmProvider();
 }

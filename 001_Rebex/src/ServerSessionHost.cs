@@ -499,12 +499,12 @@ internal class ServerSessionHost : SubsystemBase
             return null;
         }
 
-        IAuthHandler ConnectionProvider.CreateAuthHandler(SessionCore transport, EndPoint endPoint, string userName, string serviceName)
+        IAuthHandler ConnectionProvider.CreateAuthHandler(SessionCore transport, EndPoint endPoint, string serviceName, string userName)
         {
             // UserData was set to the ClientSession in ServeCore before Start, so this cast
             // holds for transports created there.
             ClientSession session = (ClientSession)transport.UserData;
-            return new UserAuthHandler2(_node, _host, session, endPoint, userName, serviceName);
+            return new UserAuthHandler2(_node, _host, session, endPoint, serviceName, userName);
         }
 
         global::AlgorithmProvider ConnectionProvider.GetAlgorithmProvider()

@@ -192,7 +192,7 @@ internal interface AuthenticatorFactory
 {
 	IServerAlgorithms GetCatalog();
 
-	IAuthenticator CreateSession(SessionTransport transport, EndPoint remoteEndPoint, string clientVersion, string serverVersion);
+	IAuthenticator CreateSession(SessionTransport transport, EndPoint remoteEndPoint, string serviceName, string userName);
 }
 
 internal interface IAuthenticator
