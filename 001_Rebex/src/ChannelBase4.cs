@@ -440,7 +440,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 				else
 					this.LogFormat(LogLevel.Error, "Error while sending packet data: {0}", ex);
 
-				if (!packet.IsIgnorable) return;
+				if (!packet.ReportsSendFailure) return;
 
 				throw new SshException(false, DisconnectReason.ConnectionLost, "Error while sending packet data.");
 			}
@@ -451,7 +451,7 @@ internal abstract class ChannelBase4 : SessionCore, IDisposable
 		{
 			if (Thread.CurrentThread != this.processingThread)
 			{
-				if (!packet.IsIgnorable)
+				if (!packet.ReportsSendFailure)
 				{
 					if (ex is ObjectDisposedException)
 						return;

@@ -56,7 +56,7 @@ internal class DisconnectPacket : SshPacket
 	public int ReasonCode { get { return _reason_code; } }
 	public string Description { get { return _description; } }
 	/// <summary>
-	/// Never ignorable, unlike the base default.
+	/// A failed send is never reported, unlike the base default.
 	/// </summary>
-	public override bool IsIgnorable { get { return false; } }
+	public override bool ReportsSendFailure { get { return false; } }
 }

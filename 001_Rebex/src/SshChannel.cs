@@ -536,7 +536,7 @@ internal class SshChannel : ChannelBase3, IChannel
     /// Only a ChannelRequest whose WantReply is false reports false here. Data, bare messages and
     /// other messages report true.
     /// </summary>
-    public override bool IsIgnorable
+    public override bool ReportsSendFailure
     {
       get
       {

@@ -24,9 +24,9 @@ internal abstract class SshPacket : IPacketWritable
 	}
 
 	/// <summary>
-	/// Packets count as ignorable unless a subclass overrides this.
+	/// A failed send of a packet is reported unless a subclass overrides this.
 	/// </summary>
-	public virtual bool IsIgnorable
+	public virtual bool ReportsSendFailure
 	{
 		get { return true; }
 	}

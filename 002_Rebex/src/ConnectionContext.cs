@@ -600,9 +600,9 @@ internal abstract class ConnectionContext : SessionTransport, IDisposable
                 if (Defaults2.GetErrorCode(ex) == 10053) LogMessage(LogLevel.Info, ex.Message);
                 else LogFormat(LogLevel.Error, "Error while sending packet data: {0}", ex);
 
-                // When the packet allows no further packets, a send failure off the processing
+                // When the packet reports no send failure, a send failure off the processing
                 // thread is logged and then dropped.
-                if (!packet.AllowsFurtherPackets) return;
+                if (!packet.ReportsSendFailure) return;
                 throw new SshException2(false, DisconnectReason.Code10, "Error while sending packet data.");
             }
             throw;
@@ -611,7 +611,7 @@ internal abstract class ConnectionContext : SessionTransport, IDisposable
         {
             if (processingThread != Thread.CurrentThread)
             {
-                if (!packet.AllowsFurtherPackets && ex2 is ObjectDisposedException) return;
+                if (!packet.ReportsSendFailure && ex2 is ObjectDisposedException) return;
                 LogFormat(LogLevel.Error, "Error while sending packet: {0}", ex2);
             }
             throw new SshException2(false, DisconnectReason.Code11, "Error while sending packet.", ex2);

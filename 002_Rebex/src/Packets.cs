@@ -60,7 +60,7 @@ internal abstract class SshPacket : IPacketHandler
     /// </summary>
     public SshPacketType PacketType { get { return this.packetType; } set { this.packetType = value; } }
 	protected abstract void WriteBody(PacketWriter writer);
-	public virtual bool AllowsFurtherPackets { get { return true; } }
+	public virtual bool ReportsSendFailure { get { return true; } }
     public SshPacket(SshPacketType type) { packetType = type; }
 }
 /// <summary>
@@ -68,7 +68,7 @@ internal abstract class SshPacket : IPacketHandler
 /// then absorbed and a default description with an empty language is used, while any other failure
 /// is still a protocol error.
 /// </summary>
-internal class DisconnectPacket : SshPacket { private readonly int reasonCode; private readonly string description; private readonly string language; protected override void WriteBody(PacketWriter writer) { writer.WriteInt32(reasonCode); writer.WriteString(description); writer.WriteString(language); } public DisconnectPacket(PacketWriter reader) : base(SshPacketType.SSH_MSG_DISCONNECT) { try { reasonCode = reader.ReadInt32(); try { description = reader.ReadString(); language = reader.ReadString(); } catch (PacketEndException) { description = "Disconnecting"; language = ""; } } catch (Exception exc) { throw new SshException2(false, DisconnectReason.ProtocolError, "Error while parsing packet.", exc); } } public DisconnectPacket(DisconnectReason reason, string text) : base(SshPacketType.SSH_MSG_DISCONNECT) { reasonCode = (int)reason; this.language = ""; description = text; } public int ReasonCode { get { return (reasonCode); } } public string Description { get { return description; } } public override bool AllowsFurtherPackets { get { return false; } } }
+internal class DisconnectPacket : SshPacket { private readonly int reasonCode; private readonly string description; private readonly string language; protected override void WriteBody(PacketWriter writer) { writer.WriteInt32(reasonCode); writer.WriteString(description); writer.WriteString(language); } public DisconnectPacket(PacketWriter reader) : base(SshPacketType.SSH_MSG_DISCONNECT) { try { reasonCode = reader.ReadInt32(); try { description = reader.ReadString(); language = reader.ReadString(); } catch (PacketEndException) { description = "Disconnecting"; language = ""; } } catch (Exception exc) { throw new SshException2(false, DisconnectReason.ProtocolError, "Error while parsing packet.", exc); } } public DisconnectPacket(DisconnectReason reason, string text) : base(SshPacketType.SSH_MSG_DISCONNECT) { reasonCode = (int)reason; this.language = ""; description = text; } public int ReasonCode { get { return (reasonCode); } } public string Description { get { return description; } } public override bool ReportsSendFailure { get { return false; } } }
 /// <summary>
 /// A null payload is sent as a zero length, which the receiving side reads as an empty binary
 /// string, so both cases look the same on the wire.

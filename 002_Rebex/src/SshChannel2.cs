@@ -677,7 +677,7 @@ internal class SshChannel2 : PacketHandler, ChannelSession
 				PacketType = SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA;
 		}
 
-		public override bool AllowsFurtherPackets
+		public override bool ReportsSendFailure
 		{
 			get
 			{
@@ -686,8 +686,8 @@ internal class SshChannel2 : PacketHandler, ChannelSession
 				ChannelRequestPacket channelRequest = request as ChannelRequestPacket;
 				if (channelRequest == null)
 					return true;
-				// Requests that expect a reply block further packets until the reply arrives. All
-				// other messages let sending continue.
+				// A request that expects no reply does not report a failed send. All other
+				// messages report it.
 				return channelRequest.WantReply;
 			}
 		}
