@@ -79,16 +79,6 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 		get { return this.error ?? (this.error = this.request.OpenStderr()); }
 	}
 
-	internal Stream ciz
-	{
-		get { return this.InputStream; }
-	}
-
-	internal Stream cja
-	{
-		get { return this.OutputStream; }
-	}
-
 	#region Process
 
 	public void Start()
@@ -108,7 +98,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 		}
 		catch (Exception ex)
 		{
-			lso(ex);
+			ReportError(ex);
 			if (this.exitCode == 0)
 				this.exitCode = 127;
 		}
@@ -130,7 +120,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 	}
 
 	/// <summary>
-	/// Asks the command to end; lsq throws from then on.
+	/// Asks the command to end; ThrowIfShutdown throws from then on.
 	/// </summary>
 	public void Stop()
 	{
@@ -160,15 +150,10 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 		this.exitCode = code;
 	}
 
-	protected void lsn(int code)
-	{
-		this.exitCode = code;
-	}
-
 	/// <summary>
 	/// Reports an error of the command to the server log.
 	/// </summary>
-	protected void lso(Exception ex)
+	protected void ReportError(Exception ex)
 	{
 		this.request.Logger.Log(LogLevel.Debug, "Command '{0}' failed: {1}", GetType().Name, ex.Message);
 	}
@@ -176,7 +161,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 	/// <summary>
 	/// Throws once the channel has asked the command to stop.
 	/// </summary>
-	protected void lsq()
+	protected void ThrowIfShutdown()
 	{
 		if (this.stopping)
 			throw new OperationCanceledException("The channel was closed.");
@@ -185,7 +170,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 	/// <summary>
 	/// Ends the command's output.
 	/// </summary>
-	internal void lsr()
+	internal void CloseOutput()
 	{
 		Stream stream = this.output;
 		if (stream != null)
@@ -210,7 +195,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 	/// <summary>
 	/// Returns the next character without taking it, or null at the end of the input.
 	/// </summary>
-	internal char? lsx()
+	internal char? PeekChar()
 	{
 		if (this.peeked < 0)
 			this.peeked = this.InputStream.ReadByte();
@@ -221,12 +206,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 
 	protected string ReadLine()
 	{
-		return lsz(false);
-	}
-
-	protected string lsy()
-	{
-		return lsz(false);
+		return ReadLine(false);
 	}
 
 	/// <summary>
@@ -234,7 +214,7 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 	/// Returns null at the end of the input when nothing was read. With a terminal the typed
 	/// characters are echoed, unless noEcho is set, and backspace removes the last one.
 	/// </summary>
-	internal string lsz(bool noEcho)
+	internal string ReadLine(bool noEcho)
 	{
 		AnsiTerminal terminal = this.request.Terminal;
 		List<byte> line = new List<byte>();
@@ -353,30 +333,10 @@ internal abstract class CommandBase : IRedirectTarget, ConsoleWriter
 		WriteText("\n");
 	}
 
-	internal void xyy(object value)
-	{
-		Write(value);
-	}
-
-	internal void xyy(string format, params object[] args)
-	{
-		Write(format, args);
-	}
-
-	internal void xzb(object value)
-	{
-		WriteLine(value);
-	}
-
-	internal void xzb(string format, params object[] args)
-	{
-		WriteLine(format, args);
-	}
-
 	/// <summary>
 	/// Sends what was written so far.
 	/// </summary>
-	internal void xzb()
+	internal void Flush()
 	{
 		FlushOutput();
 	}

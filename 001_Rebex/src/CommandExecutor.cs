@@ -103,7 +103,7 @@ class CommandExecutor : CommandBase
 		if (this.errorMessage != null)
 		{
 			// log error
-			xzb(
+			WriteLine(
 				"{0}: {1}",
 				this.commandName, this.errorMessage
 			);
@@ -113,7 +113,7 @@ class CommandExecutor : CommandBase
 		}
 
 		// suggest given exit code to the framework
-		this.lsn(this.exitCode);
+		this.SetExitCode(this.exitCode);
 	}
 
 	/// <summary>
@@ -425,7 +425,7 @@ class CommandExecutor : CommandBase
 			else fileSystem.CopyFile(sourcePath, destination);
 
 			// output progressive information
-			if (verbose) this.xzb(StringFormatter.usy("`{1}' -> `{2}'", operation, sourcePath, destination));
+			if (verbose) this.WriteLine(StringFormatter.usy("`{1}' -> `{2}'", operation, sourcePath, destination));
 		}
 	}
 
@@ -594,7 +594,7 @@ class CommandExecutor : CommandBase
 				fileSystem.DeleteFile(path);
 
 				// output progressive information, if requested
-				if (verbose) this.xzb("removed `" + path + "'");
+				if (verbose) this.WriteLine("removed `" + path + "'");
 				break;
 
 			// directories
@@ -618,7 +618,7 @@ class CommandExecutor : CommandBase
 				fileSystem.DeleteDirectory(path);
 
 				// output progressive information, if requested
-				if (verbose) this.xzb("removed `" + path + "'");
+				if (verbose) this.WriteLine("removed `" + path + "'");
 				break;
 
 			// file type not supported or recognized
@@ -708,7 +708,7 @@ class CommandExecutor : CommandBase
 					buffer.Append('\n');
 
 					// output it
-					this.xyy(buffer.ToString());
+					this.Write(buffer.ToString());
 					continue;
 				}
 
@@ -753,7 +753,7 @@ class CommandExecutor : CommandBase
 					buffer.Append('\n');
 
 					// output it
-					this.xyy(buffer.ToString());
+					this.Write(buffer.ToString());
 				}
 			}
 			finally

@@ -78,7 +78,7 @@ internal class ScpSink : CommandBase
             // rejected before anything touches the file system.
             if (isSink == isSource)
             {
-                lsn(1);
+                SetExitCode(1);
                 if (isSink)
                 {
                     SendResponse(2, null, "Cannot act both as the source and the sink.");
@@ -90,12 +90,12 @@ internal class ScpSink : CommandBase
             }
             else if (commandLine.hin.Count > 1)
             {
-                lsn(1);
+                SetExitCode(1);
                 SendResponse(2, null, "More than one target or source specified.");
             }
             else if (commandLine.hin.Count == 0)
             {
-                lsn(1);
+                SetExitCode(1);
                 SendResponse(2, null, "No target or source specified.");
             }
             else
@@ -105,7 +105,7 @@ internal class ScpSink : CommandBase
                 // the session's current directory.
                 if (text.IndexOfAny(invalidChars) >= 0)
                 {
-                    lsn(1);
+                    SetExitCode(1);
                     SendResponse(2, null, "Invalid path.");
                     return;
                 }
@@ -136,14 +136,14 @@ internal class ScpSink : CommandBase
                         }
                         catch (FileSystemException2 ex3)
                         {
-                            lsn(1);
+                            SetExitCode(1);
                             SendResponse(2, currentPath, ex3.Message);
                             return;
                         }
                     }
                     else if (target.Type != ItemType.Directory)
                     {
-                        lsn(1);
+                        SetExitCode(1);
                         SendResponse(2, null, "Target is a file.");
                         return;
                     }
@@ -178,8 +178,8 @@ internal class ScpSink : CommandBase
         }
         catch (Exception ex4)
         {
-            lso(ex4);
-            lsn(1);
+            ReportError(ex4);
+            SetExitCode(1);
             SendResponse(2, null, "Internal server error.");
         }
     }
@@ -191,7 +191,7 @@ internal class ScpSink : CommandBase
         {
             // A null line ends the upload loop. So does any command that returns false, such as a
             // fatal error or E at depth zero.
-            string text3 = lsy();
+            string text3 = ReadLine();
             if (text3 == null)
             {
                 break;
@@ -380,7 +380,7 @@ internal class ScpSink : CommandBase
                 // Only the announced number of bytes is copied. The terminating zero byte that
                 // follows the data is read separately after the file is closed.
                 int num = (int)Math.Min(length, buffer.Length);
-                int num2 = ciz.Read(buffer, 0, num);
+                int num2 = InputStream.Read(buffer, 0, num);
                 handle.Write(buffer, 0, num2);
                 length -= num2;
             }
@@ -394,7 +394,7 @@ internal class ScpSink : CommandBase
                 fileSystem.SetItemInfo(path, new ItemInfo(null, null, null, null, null, modifiedTime, accessedTime));
                 hasTimes = false;
             }
-            if (ciz.ReadByte() != 0)
+            if (InputStream.ReadByte() != 0)
             {
                 SendResponse(2, null, "Zero byte expected.");
                 return false;
@@ -453,7 +453,7 @@ internal class ScpSink : CommandBase
         }
         catch (ScpException ex2)
         {
-            lso(ex2);
+            ReportError(ex2);
         }
     }
 
@@ -492,7 +492,7 @@ internal class ScpSink : CommandBase
                 string format = (path.EndsWith("/.") ? "." : item.Name);
                 depth++;
                 // The mode is always reported as 0700, and the directory size field is always 0.
-                this.xzb("D0700 0 {0}", format);
+                this.WriteLine("D0700 0 {0}", format);
                 ReadResponse();
             }
             if (mask == null)
@@ -529,7 +529,7 @@ internal class ScpSink : CommandBase
             }
             if (!contentsOnly)
             {
-                this.xzb("E");
+                this.WriteLine("E");
                 ReadResponse();
                 depth--;
             }
@@ -562,7 +562,7 @@ internal class ScpSink : CommandBase
                         accessedTime = accessedTime.AddHours(-1.0);
                     }
                 }
-                this.xzb("T{0} 0 {1} 0", DateTimeUnixConverter.ToUnixSeconds(modifiedTime), DateTimeUnixConverter.ToUnixSeconds(accessedTime));
+                this.WriteLine("T{0} 0 {1} 0", DateTimeUnixConverter.ToUnixSeconds(modifiedTime), DateTimeUnixConverter.ToUnixSeconds(accessedTime));
                 ReadResponse();
             }
             long num2 = item.Length;
@@ -574,19 +574,19 @@ internal class ScpSink : CommandBase
             bool flag = false;
             try
             {
-                this.xzb("C0700 {0} {1}", num2, item.Name);
+                this.WriteLine("C0700 {0} {1}", num2, item.Name);
                 ReadResponse();
                 while (num2 > 0)
                 {
                     // Called before each chunk is written in both loops.
-                    lsq();
+                    ThrowIfShutdown();
                     num = (int)Math.Min(num2, buffer.Length);
                     num = handle.Read(buffer, 0, num);
                     if (num == 0)
                     {
                         break;
                     }
-                    cja.Write(buffer, 0, num);
+                    OutputStream.Write(buffer, 0, num);
                     num2 -= num;
                 }
                 flag = true;
@@ -599,14 +599,14 @@ internal class ScpSink : CommandBase
             Array.Clear(buffer, 0, buffer.Length);
             while (num2 > 0)
             {
-                lsq();
+                ThrowIfShutdown();
                 num = (int)Math.Min(num2, buffer.Length);
-                cja.Write(buffer, 0, num);
+                OutputStream.Write(buffer, 0, num);
                 num2 -= num;
             }
             // The zero byte ends the file's data, and the sink must answer it with its own zero
             // byte.
-            cja.WriteByte(0);
+            OutputStream.WriteByte(0);
             ReadResponse();
             return true;
         }
@@ -623,17 +623,17 @@ internal class ScpSink : CommandBase
     /// </summary>
     private void ReadResponse()
     {
-        int num = ciz.ReadByte();
+        int num = InputStream.ReadByte();
         if (num != 0)
         {
-            string text = lsy();
+            string text = ReadLine();
             throw new ScpException(StringFormatter.usy("Error {0} reported by the SCP sink ({1}).", num, text));
         }
     }
 
     private void SendResponse(byte code, string path, string message)
     {
-        cja.WriteByte(code);
+        OutputStream.WriteByte(code);
         if (code != 0)
         {
             if (message == null)
@@ -647,11 +647,11 @@ internal class ScpSink : CommandBase
             }
             if (path != null)
             {
-                this.xzb("scp: {0}: {1}", path, message);
+                this.WriteLine("scp: {0}: {1}", path, message);
             }
             else
             {
-                this.xzb("scp: {0}", message);
+                this.WriteLine("scp: {0}", message);
             }
         }
     }

@@ -27,24 +27,24 @@ public class VirtualFileContext
     private readonly bool isTransient;
     private readonly string displayName;
 
-    public void Close() => runner.lsr();
+    public void Close() => runner.CloseOutput();
 
-    public void WriteLineFormat(string p0, params object[] p1) => runner.xzb(p0, p1);
+    public void WriteLineFormat(string format, params object[] args) => runner.WriteLine(format, args);
 
-    public void WriteFormat(string p0, params object[] p1) => runner.xyy(p0, p1);
+    public void WriteFormat(string format, params object[] args) => runner.Write(format, args);
 
-    public void WriteLine(object value) => runner.xzb(value);
+    public void WriteLine(object value) => runner.WriteLine(value);
 
-    public void Write(object value) => runner.xyy(value);
+    public void Write(object value) => runner.Write(value);
 
-    public void Flush() => runner.xzb();
+    public void Flush() => runner.Flush();
 
-    public char? PeekChar() => runner.lsx();
+    public char? PeekChar() => runner.PeekChar();
 
-    public string ReadLine() => runner.lsz(false);
+    public string ReadLine() => runner.ReadLine(false);
 
-    /// <param name="errChannel">Determines whether to read from the standard output (<see langword="false" />) or standard error (<see langword="true" />).</param>
-    public string ReadText(bool errChannel) => runner.lsz(errChannel);
+    /// <param name="noEcho">Determines whether the typed characters are echoed (<see langword="false" />) or not (<see langword="true" />).</param>
+    public string ReadText(bool noEcho) => runner.ReadLine(noEcho);
 
     /// <summary>
     /// Returns the runner's standard input: what the client sends.
