@@ -31,7 +31,7 @@ internal class ChannelOpenConfirmationPacket : SshPacket
         }
         catch (Exception ex)
         {
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
     }
 

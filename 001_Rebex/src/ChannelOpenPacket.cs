@@ -58,7 +58,7 @@ internal class ChannelOpenPacket : SshPacket
         {
             // Any read failure, including a truncated payload, is raised as an SshException that
             // wraps the original error.
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
     }
 

@@ -21,7 +21,7 @@ internal class DhInitValuePacket : SshPacket
         }
         catch (Exception ex)
         {
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
     }
 

@@ -20,7 +20,4 @@ internal enum DisconnectReason
 	IllegalUserName = 15,
 	// Internal failures are reported to the peer as an application disconnect.
 	InternalError = ByApplication,
-	// Packet parsing and channel state errors.
-	sie = ProtocolError,
-	sin = ProtocolError,
 }

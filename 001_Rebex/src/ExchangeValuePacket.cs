@@ -25,7 +25,7 @@ internal abstract class ExchangeValuePacket : SshPacket
         }
         catch (Exception ex)
         {
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
     }
 

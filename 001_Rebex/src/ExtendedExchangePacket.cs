@@ -22,7 +22,7 @@ internal class ExtendedExchangePacket : ExchangeValuePacket
         }
         catch (Exception ex)
         {
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
 
         base.ParsePayload(reader);

@@ -27,7 +27,7 @@ internal class KexReplyPacket : SshPacket
         }
         catch (Exception ex)
         {
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
     }
 

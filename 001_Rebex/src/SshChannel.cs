@@ -131,7 +131,7 @@ internal class SshChannel : ChannelBase3, IChannel
         // Sending needs wwh set and wwj clear. Sending before a handler has started, or after our
         // own EOF, is a protocol error.
         if ((_state & (ChannelState2.wwh | ChannelState2.wwj)) != ChannelState2.wwh)
-          throw new SshException(false, DisconnectReason.sin, "Data cannot be sent in the current channel state.");
+          throw new SshException(false, DisconnectReason.ProtocolError, "Data cannot be sent in the current channel state.");
         if (_remoteWindow == 0)
           return sent;
         // The chunk is limited by the packet size, the bytes left and the remote window. With
@@ -292,7 +292,7 @@ internal class SshChannel : ChannelBase3, IChannel
   internal void ProcessPacket(SshPacketType packetType, BigEndianWriter packet, int sequenceNumber)
   {
     if ((_state & ChannelState2.wwi) == ChannelState2.wwi)
-      throw new SshException(true, DisconnectReason.sin, "Received packet in an unsuitable channel state.");
+      throw new SshException(true, DisconnectReason.ProtocolError, "Received packet in an unsuitable channel state.");
 
     switch (packetType)
     {
@@ -305,7 +305,7 @@ internal class SshChannel : ChannelBase3, IChannel
             // The window is kept in a long so that a peer pushing the total past the uint range is
             // caught here rather than wrapping.
             if (_remoteWindow > uint.MaxValue)
-              throw new SshException(true, DisconnectReason.sie, "Remote window size overflow.");
+              throw new SshException(true, DisconnectReason.ProtocolError, "Remote window size overflow.");
           }
           return;
         }
@@ -325,11 +325,11 @@ internal class SshChannel : ChannelBase3, IChannel
             // Incoming data is accepted only after a handler has started and before the peer's EOF
             // (wwl).
             if ((_state & (ChannelState2.wwh | ChannelState2.wwl)) != ChannelState2.wwh)
-              throw new SshException(true, DisconnectReason.sie, "Received data in an unsuitable channel state.");
+              throw new SshException(true, DisconnectReason.ProtocolError, "Received data in an unsuitable channel state.");
             // A peer that sends more than the window it was granted breaks flow control, and the
             // connection is dropped.
             if (length < 0 || length > _localWindow)
-              throw new SshException(true, DisconnectReason.sie, "Received too much data, exceeding the local window size.");
+              throw new SshException(true, DisconnectReason.ProtocolError, "Received too much data, exceeding the local window size.");
             _localWindow -= length;
             _bytesReceived += length;
           }
@@ -344,7 +344,7 @@ internal class SshChannel : ChannelBase3, IChannel
         lock (_sync)
         {
           if ((_state & ChannelState2.wwl) == ChannelState2.wwl)
-            throw new SshException(true, DisconnectReason.sie, "Received EOF in an unsuitable channel state.");
+            throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
           _state |= ChannelState2.wwl;
           // With no handler, the peer's EOF closes the channel at once, since nothing will answer
           // it.
@@ -361,7 +361,7 @@ internal class SshChannel : ChannelBase3, IChannel
         lock (_sync)
         {
           if ((_state & ChannelState2.wwm) == ChannelState2.wwm)
-            throw new SshException(true, DisconnectReason.sie, "Received EOF in an unsuitable channel state.");
+            throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
           _state |= ChannelState2.wwm;
           if (_subsystem == null)
             return;
@@ -418,7 +418,7 @@ internal class SshChannel : ChannelBase3, IChannel
 
       case SshPacketType.SSH_MSG_CHANNEL_SUCCESS:
       case SshPacketType.SSH_MSG_CHANNEL_FAILURE:
-        throw new SshException(true, DisconnectReason.sie, "Unexpected packet received.");
+        throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
 
       default:
         // Unknown channel message types get SSH_MSG_UNIMPLEMENTED with the packet's sequence

@@ -30,7 +30,7 @@ internal class TwoBlobPacket : SshPacket
         }
         catch (Exception ex)
         {
-            throw new SshException(false, DisconnectReason.sie, "Error while parsing packet.", ex);
+            throw new SshException(false, DisconnectReason.ProtocolError, "Error while parsing packet.", ex);
         }
     }
 
