@@ -12,5 +12,5 @@ public enum AuthenticationMethods
 	// Lets the client in without credentials, as the user given by the Connecting handler.
 	NoneAuthentication = 4,
 	Default = PasswordAuthentication | PublicKey,
-	htg = PasswordAuthentication,
+	Password = PasswordAuthentication,
 }

@@ -25,7 +25,7 @@ namespace Rebex.SftpServer.Users
 		}
 
 		public AuthenticationMethods SupportedAuthenticationMethods =>
-			AuthenticationMethods.htg | AuthenticationMethods.PublicKey;
+			AuthenticationMethods.Password | AuthenticationMethods.PublicKey;
 
 		public UserLoginResult Authenticate(string username, string password, SshPublicKey publicKey,
 		                                    IPAddress clientAddress, out User user)
