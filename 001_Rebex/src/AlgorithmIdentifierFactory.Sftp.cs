@@ -42,7 +42,7 @@ internal static partial class AlgorithmIdentifierFactory
 	/// <summary>
 	/// Throws when the value is not one of the named checksum algorithms.
 	/// </summary>
-	internal static void mwq(Rebex.IO.ChecksumAlgorithm algorithm, string paramName)
+	internal static void ValidateChecksumAlgorithm(Rebex.IO.ChecksumAlgorithm algorithm, string paramName)
 	{
 		if (!System.Enum.IsDefined(typeof(Rebex.IO.ChecksumAlgorithm), algorithm))
 			throw new System.ArgumentOutOfRangeException(paramName, "Unsupported checksum algorithm.");

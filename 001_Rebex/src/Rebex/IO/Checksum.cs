@@ -56,7 +56,7 @@ namespace Rebex.IO
 		/// <param name="checksum">Checksum.</param>
 		public Checksum(ChecksumAlgorithm algorithm, byte[] checksum)
 		{
-			AlgorithmIdentifierFactory.mwq(algorithm, "algorithm");
+			AlgorithmIdentifierFactory.ValidateChecksumAlgorithm(algorithm, "algorithm");
 
 			_algorithm = algorithm;
 			_checksum = checksum;
