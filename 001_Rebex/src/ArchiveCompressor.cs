@@ -101,7 +101,7 @@ internal class ArchiveCompressor
         if (archivePath.Length == 0) throw new ArgumentException("Path cannot be empty.", "archivePath");
         if (outputFolder == null) throw new ArgumentNullException("outputFolder", "Path cannot be null.");
         if (outputFolder.Length == 0) throw new ArgumentException("Path cannot be empty.", "outputFolder");
-        if (!ArgumentFormatter.nof(outputFolder))
+        if (!ArgumentFormatter.DirectoryExists(outputFolder))
             throw new ArchiveException(StringFormatter.usy("Could not find target directory ('{0}').", outputFolder));
 
         string rootPath = Path.GetFullPath(outputFolder);
@@ -123,7 +123,7 @@ internal class ArchiveCompressor
                     throw new ArchiveException(StringFormatter.usy("Item '{0}' points outside the target directory.", name));
 
                 string directoryName = Path.GetDirectoryName(outputPath);
-                if (!ArgumentFormatter.nof(directoryName))
+                if (!ArgumentFormatter.DirectoryExists(directoryName))
                     ArgumentFormatter.nog(directoryName);
 
                 using (Stream output = ArgumentFormatter.noi(outputPath, HandleException))

@@ -5,7 +5,7 @@ internal static partial class ArgumentFormatter
 	/// <summary>
 	/// True when the path names an existing directory.
 	/// </summary>
-	internal static bool nof(string path)
+	internal static bool DirectoryExists(string path)
 	{
 		return Directory.Exists(path);
 	}

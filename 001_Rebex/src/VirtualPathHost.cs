@@ -156,7 +156,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
 
         // The root must exist at setup time; a missing directory is reported here rather than at
         // first access.
-        if (!ArgumentFormatter.nof(virtualRootPath)) throw new ArgumentException("Existing path required.", nameof(virtualRootPath));
+        if (!ArgumentFormatter.DirectoryExists(virtualRootPath)) throw new ArgumentException("Existing path required.", nameof(virtualRootPath));
 
         return virtualRootPath;
     }

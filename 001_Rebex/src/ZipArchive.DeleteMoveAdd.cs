@@ -279,7 +279,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             }
             catch (UnauthorizedAccessException e)
             {
-                if (ArgumentFormatter.nof(sourceFilePath))
+                if (ArgumentFormatter.DirectoryExists(sourceFilePath))
                     throw new ZipException(StringFormatter.Format("Specified path refers to a directory ('{0}'). Use the ZipArchive.Add method instead.", new object[] {
                         sourceFilePath}), e, ArchiveProblemType.InvalidPath, archivePath, sourceFilePath);
                 throw;

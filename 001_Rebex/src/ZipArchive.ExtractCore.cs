@@ -174,7 +174,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	private static ZipException CreatePathError(Exception error, string itemPath, string targetPath)
 	{
-		if (ArgumentFormatter.nof(targetPath))
+		if (ArgumentFormatter.DirectoryExists(targetPath))
 			return new ZipException(StringFormatter.Format("Target path refers to a directory but file path was expected ('{0}').", new object[] { targetPath }), error, ArchiveProblemType.InvalidPath, itemPath, targetPath);
 		if (ArgumentFormatter.FileExists(targetPath))
 			return new ZipException(StringFormatter.Format("Target file already exists ('{0}').", new object[] { targetPath }), error, ArchiveProblemType.FileExists, itemPath, targetPath);
