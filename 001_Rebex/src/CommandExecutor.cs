@@ -54,7 +54,7 @@ class CommandExecutor : CommandBase
 	{
 		this.request = request;
 		this.commandName = commandName;
-		this.fileSystem = request.hjt;
+		this.fileSystem = request.FileSystem;
 		this.pathHelper = this.fileSystem.GetPathSettings();
 		this.arguments = arguments;
 
@@ -66,8 +66,8 @@ class CommandExecutor : CommandBase
 		);
 
 		// current directory and server info
-		this.currentDirectory = request.hju;
-		this.serverInfo = request.hjr;
+		this.currentDirectory = request.CurrentDirectory;
+		this.serverInfo = request.Logger;
 	}
 
 	/// <summary>
@@ -645,7 +645,7 @@ class CommandExecutor : CommandBase
 		// detect WinSCP client by its SSH_CLIENT value
 		string sshClient;
 		// WinSCP clients may get a different entry format from AppendListEntry.
-		if (request.hjv.TryGetValue("SSH_CLIENT", out sshClient) && sshClient.StartsWith("WinSCP")) winScpClient = true;
+		if (request.Environment.TryGetValue("SSH_CLIENT", out sshClient) && sshClient.StartsWith("WinSCP")) winScpClient = true;
 
 		// list full yyyy-mm-dd HH:MM:GG date, or use default one
 		int format = 0;

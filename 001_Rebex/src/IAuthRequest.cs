@@ -3,25 +3,17 @@ using System.IO;
 
 /// <summary>
 /// The shell or exec channel a command runs in: its user context, file system, environment,
-/// current directory and streams. Some members are known to callers under a second name.
+/// current directory and streams.
 /// </summary>
 internal interface IAuthRequest
 {
 	ILogger2 Logger { get; }
 
-	ILogger2 hjr { get; }
-
 	IFileSystem FileSystem { get; }
-
-	IFileSystem hjt { get; }
 
 	Dictionary<string, string> Environment { get; }
 
-	Dictionary<string, string> hjv { get; }
-
 	string CurrentDirectory { get; set; }
-
-	string hju { get; }
 
 	/// <summary>
 	/// The command given with an exec request, or null for an interactive shell.

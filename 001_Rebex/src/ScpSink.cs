@@ -48,14 +48,14 @@ internal class ScpSink : CommandBase
     public ScpSink(IAuthRequest session, IExtensionFilter options)
         : base(session)
     {
-        fileSystem = session.hjt;
+        fileSystem = session.FileSystem;
         paths = fileSystem.GetPathSettings();
-        currentPath = session.hju;
+        currentPath = session.CurrentDirectory;
         buffer = new byte[8192];
         commandLine = options;
         // The client's identification string is looked up so that times can be adjusted for
         // WinSCP, which is off by an hour during daylight saving time.
-        session.hjv.TryGetValue("SSH_CLIENT", out string value);
+        session.Environment.TryGetValue("SSH_CLIENT", out string value);
         if (value != null && value.StartsWith("WinSCP"))
         {
             isWinScp = true;

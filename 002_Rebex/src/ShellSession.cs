@@ -93,8 +93,6 @@ internal class ShellChannel : Subsystem, IAuthRequest
 
     ILogger2 IAuthRequest.Logger => service;
 
-    ILogger2 IAuthRequest.hjr => service;
-
     string Subsystem.ChannelType => "shell";
 
     int Subsystem.MaxPacketSize => inputWindow.FreeSpace;
@@ -421,13 +419,7 @@ internal class ShellChannel : Subsystem, IAuthRequest
 
     IFileSystem IAuthRequest.FileSystem => fileSystem;
 
-    IFileSystem IAuthRequest.hjt => fileSystem;
-
-    string IAuthRequest.hju => home;
-
     Dictionary<string, string> IAuthRequest.Environment => env;
-
-    Dictionary<string, string> IAuthRequest.hjv => env;
 
     AnsiTerminal IAuthRequest.Terminal => terminal;
 
