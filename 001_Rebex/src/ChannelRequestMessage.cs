@@ -28,7 +28,7 @@ internal class ChannelRequestMessage : BinaryWriterBase
 		if (type == "exit-status")
 		{
 			uint exitStatus = bp.ReadUInt32();
-			handler.aeh(exitStatus);
+			handler.OnExitStatus(exitStatus);
 			return;
 		}
 
@@ -37,7 +37,7 @@ internal class ChannelRequestMessage : BinaryWriterBase
 			string signalName = bp.ReadString();
 			bool coreDumped = bp.ReadBool();
 			string errorMessage = bp.ReadString();
-			handler.aei(signalName, coreDumped, errorMessage);
+			handler.OnExitSignal(signalName, coreDumped, errorMessage);
 		}
 	}
 

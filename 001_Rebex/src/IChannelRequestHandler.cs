@@ -6,10 +6,10 @@ internal interface IChannelRequestHandler
 	/// <summary>
 	/// An "exit-status" request: the exit code of the remote command.
 	/// </summary>
-	void aeh(uint exitStatus);
+	void OnExitStatus(uint exitStatus);
 
 	/// <summary>
 	/// An "exit-signal" request: the signal that ended the remote command.
 	/// </summary>
-	void aei(string signalName, bool coreDumped, string errorMessage);
+	void OnExitSignal(string signalName, bool coreDumped, string errorMessage);
 }

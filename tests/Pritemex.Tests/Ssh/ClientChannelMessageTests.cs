@@ -55,9 +55,9 @@ namespace Pritemex.Tests.Ssh
             public uint? ExitStatus;
             public (string, bool, string) Signal;
 
-            public void aeh(uint exitStatus) => ExitStatus = exitStatus;
+            public void OnExitStatus(uint exitStatus) => ExitStatus = exitStatus;
 
-            public void aei(string signalName, bool coreDumped, string errorMessage) => Signal = (signalName, coreDumped, errorMessage);
+            public void OnExitSignal(string signalName, bool coreDumped, string errorMessage) => Signal = (signalName, coreDumped, errorMessage);
         }
     }
 }
