@@ -12,10 +12,10 @@ internal class SftpSubsystem : PacketChannelBase
     const string check_file_handle = "check-file-handle";
 
     // large packets being sent
-    readonly BufferPool rcv;
+    readonly BufferPool bufferPool;
 
     // small packets being sent
-    readonly BufferPool snd;
+    readonly BufferPool controlBufferPool;
 
     // login directory
     readonly string basePath;
@@ -39,9 +39,9 @@ internal class SftpSubsystem : PacketChannelBase
 
     public SftpSubsystem(ILogger2 args, IFileSystem fs) : base("sftp")
     {
-        rcv = new BufferPool(65549, 16);
+        bufferPool = new BufferPool(65549, 16);
         basePath = args.GetApplicationPath();
-        snd = new BufferPool(256, 16);
+        controlBufferPool = new BufferPool(256, 16);
         filesystem = fs;
         chroot = args.GetSetting(ConfigKeys.Chroot, false);
         encoding = args.GetEncoding();
@@ -601,10 +601,10 @@ internal class SftpSubsystem : PacketChannelBase
         // is.
         if (!handle.IsPositionFixed && num != handle.Position) handle.Position = file.Seek(SeekMode.Begin, num);
 
-        // A single read is capped at 64 KiB. The receive pool's 65549-byte buffers hold exactly
+        // A single read is capped at 64 KiB. The bufferPool's 65549-byte buffers hold exactly
         // that plus the 13-byte header.
         int num2 = Math.Min(reader.ReadInt32(), 65536);
-        BigEndianWriter packet = this.rcv.Rent();
+        BigEndianWriter packet = this.bufferPool.Rent();
         packet.EnsureCapacity(13 + num2);
         byte[] array = packet.GetBuffer();
         int num3 = 0;
@@ -927,7 +927,7 @@ internal class SftpSubsystem : PacketChannelBase
 
     private void SendHandle(int requestId, int handleId)
     {
-        BigEndianWriter packet = this.snd.Rent();
+        BigEndianWriter packet = this.controlBufferPool.Rent();
         byte[] array = packet.GetBuffer();
         // Fixed 17-byte handle reply: length 13, type 102 (SFTP handle), request id, then a 4-byte
         // handle string that holds the slot index. GetHandle accepts only this 4-byte form.
@@ -942,7 +942,7 @@ internal class SftpSubsystem : PacketChannelBase
 
     private void SendOk(int requestId)
     {
-        BigEndianWriter packet = this.snd.Rent();
+        BigEndianWriter packet = this.controlBufferPool.Rent();
         byte[] array = packet.GetBuffer();
         // Fixed 23-byte OK status: length 19, type 101 (SFTP status), request id, code 0, a 2-byte
         // message and an empty language tag.
@@ -960,7 +960,7 @@ internal class SftpSubsystem : PacketChannelBase
 
     private void SendPacket(int? requestId, RecordBase record)
     {
-        BigEndianWriter packet = this.rcv.Rent();
+        BigEndianWriter packet = this.bufferPool.Rent();
         packet.Encoding = this.encoding;
         byte[] array = packet.GetBuffer();
         // A zero placeholder is written first; the real length is patched in after the record is
