@@ -647,7 +647,7 @@ internal class SftpSubsystem : PacketChannelBase
         // length + data, so 100 bytes read gives 109.
         ArrayCopier.WriteInt32(array, 0, num3 + 9);
         // 103 is the SFTP data packet type.
-        array[4] = 103;
+        array[4] = (byte)SftpPacketType.Data;
         ArrayCopier.WriteInt32(array, 5, requestId);
         ArrayCopier.WriteInt32(array, 9, num3);
 
@@ -932,7 +932,7 @@ internal class SftpSubsystem : PacketChannelBase
         // Fixed 17-byte handle reply: length 13, type 102 (SFTP handle), request id, then a 4-byte
         // handle string that holds the slot index. GetHandle accepts only this 4-byte form.
         ArrayCopier.WriteInt32(array, 0, 13);
-        array[4] = 102;
+        array[4] = (byte)SftpPacketType.Handle;
         ArrayCopier.WriteInt32(array, 5, requestId);
         ArrayCopier.WriteInt32(array, 9, 4);
         ArrayCopier.WriteInt32(array, 13, handleId);
@@ -947,7 +947,7 @@ internal class SftpSubsystem : PacketChannelBase
         // Fixed 23-byte OK status: length 19, type 101 (SFTP status), request id, code 0, a 2-byte
         // message and an empty language tag.
         ArrayCopier.WriteInt32(array, 0, 19);
-        array[4] = 101;
+        array[4] = (byte)SftpPacketType.Status;
         ArrayCopier.WriteInt32(array, 5, requestId);
         ArrayCopier.WriteInt32(array, 9, 0);
         ArrayCopier.WriteInt32(array, 13, 2);
