@@ -6,5 +6,5 @@ internal enum SshErrors
 	/// <summary>
 	/// Protocol error (disconnect reason 2): a packet of another type than expected.
 	/// </summary>
-	mcb = 2,
+	ProtocolError = 2,
 }

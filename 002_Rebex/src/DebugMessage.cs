@@ -21,7 +21,7 @@ internal class DebugMessage : BinaryWriterBase
 		messageID = reader.ReadByte();
 		if (messageID != 4)
 		{
-			throw new Rebex.Net.SshException(SshErrors.mcb, "Unexpected packet " + messageID + ".");
+			throw new Rebex.Net.SshException(SshErrors.ProtocolError, "Unexpected packet " + messageID + ".");
 		}
 		alwaysDisplay = reader.ReadBool();
 		message = reader.ReadString();

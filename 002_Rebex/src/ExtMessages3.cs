@@ -145,7 +145,7 @@ internal class UserAuthBannerPacket : BinaryWriterBase
 		byte b = reader.ReadByte();
 		if (b != 53)
 		{
-			throw new Rebex.Net.SshException(SshErrors.mcb, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
+			throw new Rebex.Net.SshException(SshErrors.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { b }));
 		}
 		string message = reader.ReadString();
 		StringBuilder builder = new StringBuilder();

@@ -27,7 +27,7 @@ internal class IgnoreMessage : BinaryWriterBase
 		// Only message ID 2 is accepted.
 		if (messageID != 2)
 		{
-			throw new Rebex.Net.SshException(SshErrors.mcb, "Unexpected packet " + messageID + ".");
+			throw new Rebex.Net.SshException(SshErrors.ProtocolError, "Unexpected packet " + messageID + ".");
 		}
 		data = message.ReadBinary();
 	}
