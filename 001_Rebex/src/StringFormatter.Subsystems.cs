@@ -21,7 +21,7 @@ internal static partial class StringFormatter
 	/// <summary>
 	/// The bytes as lower-case hexadecimal text, two digits a byte.
 	/// </summary>
-	internal static string utf(byte[] data)
+	internal static string ToHexStringLower(byte[] data)
 	{
 		return System.Convert.ToHexString(data).ToLowerInvariant();
 	}

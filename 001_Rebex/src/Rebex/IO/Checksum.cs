@@ -117,7 +117,7 @@ namespace Rebex.IO
 			// formats itself does not update the cache of the original.
 			if (_value == null)
 			{
-				_value = StringFormatter.utf(_checksum);
+				_value = StringFormatter.ToHexStringLower(_checksum);
 			}
 
 			return _value;

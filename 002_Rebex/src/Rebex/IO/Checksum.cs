@@ -86,7 +86,7 @@ namespace Rebex.IO
 			string ret = _value;
 			if (ret != null) return ret;
 			
-			ret = StringFormatter.eka(_checksum);
+			ret = StringFormatter.ToHexStringLower(_checksum);
 			_value = ret;
 			return ret;
 		}
