@@ -160,7 +160,7 @@ internal class Alert : IEquatable<Alert>
 
   public override string ToString()
   {
-    return StringFormatter.usy("Alert:{0}, Level:{1}, Source:{2}", new object[]
+    return StringFormatter.Format("Alert:{0}, Level:{1}, Source:{2}", new object[]
     {
       TlsHelpers.GetAlertDescriptionName(Description),
       TlsHelpers.GetAlertLevelName(Level),

@@ -102,7 +102,7 @@ internal class ArchiveCompressor
         if (outputFolder == null) throw new ArgumentNullException("outputFolder", "Path cannot be null.");
         if (outputFolder.Length == 0) throw new ArgumentException("Path cannot be empty.", "outputFolder");
         if (!ArgumentFormatter.DirectoryExists(outputFolder))
-            throw new ArchiveException(StringFormatter.usy("Could not find target directory ('{0}').", outputFolder));
+            throw new ArchiveException(StringFormatter.Format("Could not find target directory ('{0}').", outputFolder));
 
         string rootPath = Path.GetFullPath(outputFolder);
         if (!rootPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
@@ -120,7 +120,7 @@ internal class ArchiveCompressor
 
                 string outputPath = Path.GetFullPath(Path.Combine(outputFolder, name));
                 if (!outputPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
-                    throw new ArchiveException(StringFormatter.usy("Item '{0}' points outside the target directory.", name));
+                    throw new ArchiveException(StringFormatter.Format("Item '{0}' points outside the target directory.", name));
 
                 string directoryName = Path.GetDirectoryName(outputPath);
                 if (!ArgumentFormatter.DirectoryExists(directoryName))

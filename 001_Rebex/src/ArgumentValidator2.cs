@@ -176,7 +176,7 @@ internal static class ArgumentValidator2
 		case ActionOnExistingFiles.vkg:
 			break;
 		case ActionOnExistingFiles.vkh:
-			throw new ArgumentException(StringFormatter.usy("Enum value '{0}' is not supported.", value), paramName);
+			throw new ArgumentException(StringFormatter.Format("Enum value '{0}' is not supported.", value), paramName);
 		default:
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}

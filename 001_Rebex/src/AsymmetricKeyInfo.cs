@@ -44,7 +44,7 @@ internal class AsymmetricKeyInfo
 	}
 	public override string ToString()
 	{
-		return StringFormatter.usy("AlgorithmId: {0}, Curve: {1}, KeySizeInBits: {2}", new object[] { AlgorithmId, Curve, KeySizeInBits });
+		return StringFormatter.Format("AlgorithmId: {0}, Curve: {1}, KeySizeInBits: {2}", new object[] { AlgorithmId, Curve, KeySizeInBits });
 	}
 
 	private AsymmetricKeyAlgorithmId algorithmId;

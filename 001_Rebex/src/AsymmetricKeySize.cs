@@ -139,7 +139,7 @@ internal class AsymmetricKeySize : System.IComparable, System.IComparable<Asymme
 
 	public override string ToString()
 	{
-		return StringFormatter.usy("Key SizeInBits: {0}, Key SizeInBytes: {1}", SizeInBits, SizeInBytes);
+		return StringFormatter.Format("Key SizeInBits: {0}, Key SizeInBytes: {1}", SizeInBits, SizeInBytes);
 	}
 
 	private static void InitializeResolver()

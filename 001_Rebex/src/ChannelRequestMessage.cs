@@ -97,7 +97,7 @@ internal class ChannelRequestMessage : BinaryWriterBase
 
 		byte messageType = bp.ReadByte();
 		// A buffer holding a different message type is rejected rather than misread.
-		if (messageType != 98) throw new Rebex.Net.SshException(SshErrors.ProtocolError, StringFormatter.usy("Unexpected packet {0}.", new object[] { messageType }));
+		if (messageType != 98) throw new Rebex.Net.SshException(SshErrors.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { messageType }));
 
 		recipientChannel = bp.ReadUInt32();
 		requestType = bp.ReadString();

@@ -50,7 +50,7 @@ internal class ChannelWindowAdjustMessage : BinaryWriterBase
 
 		byte messageType = bp.ReadByte();
 		// The first byte must be the window-adjust type, otherwise the packet is rejected.
-		if (messageType != 93) throw new Rebex.Net.SshException(SshErrors.ProtocolError, StringFormatter.usy("Unexpected packet {0}.", new object[] { messageType }));
+		if (messageType != 93) throw new Rebex.Net.SshException(SshErrors.ProtocolError, StringFormatter.Format("Unexpected packet {0}.", new object[] { messageType }));
 
 		recipientChannel = bp.ReadUInt32();
 		bytesToAdd = bp.ReadUInt32();

@@ -116,7 +116,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 				Logger.ypo(LogLevel.Debug, "TLS", "No key shares generated.");
 			else if (Logger.Level <= LogLevel.Debug)
 				LogHelper.vqy(Logger, LogLevel.Debug, "TLS", () =>
-					StringFormatter.usy(
+					StringFormatter.Format(
 						"Key shares generated ({0}).",
 						new object[]
 						{

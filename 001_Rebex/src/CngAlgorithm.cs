@@ -257,6 +257,6 @@ internal class CngAlgorithm : IEquatable<CngAlgorithm>
     {
         if (!HasProvider())
             return AlgorithmName;
-        return StringFormatter.usy("{0}-{1}", new object[] { AlgorithmName, ProviderName });
+        return StringFormatter.Format("{0}-{1}", new object[] { AlgorithmName, ProviderName });
     }
 }

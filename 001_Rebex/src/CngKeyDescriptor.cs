@@ -69,5 +69,5 @@ internal class CngKeyDescriptor
         private set => _m_algId = value;
     }
 
-    public override string ToString() => StringFormatter.usy("Name: {0}", new object[] { Name });
+    public override string ToString() => StringFormatter.Format("Name: {0}", new object[] { Name });
 }

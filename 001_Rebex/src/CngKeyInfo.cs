@@ -114,7 +114,7 @@ internal class CngKeyInfo
 
 	public override string ToString()
 	{
-		return StringFormatter.usy("KeySize: {0}, ExportBCryptPublicKeyBlobId: {1}, ExportBCryptPrivateKeyBlobId: {2}, ImportBCryptPrivateKeyBlobId: {3}, ImportBCryptPublicKeyBlobId: {4}", KeySize, ExportPublicBlobId, ExportPrivateBlobId, ImportPrivateBlobId, ImportPublicBlobId);
+		return StringFormatter.Format("KeySize: {0}, ExportBCryptPublicKeyBlobId: {1}, ExportBCryptPrivateKeyBlobId: {2}, ImportBCryptPrivateKeyBlobId: {3}, ImportBCryptPublicKeyBlobId: {4}", KeySize, ExportPublicBlobId, ExportPrivateBlobId, ImportPrivateBlobId, ImportPublicBlobId);
 	}
 
 	public static CngKeyInfo FromEccKey(CngKeyDescriptor descriptor, AsymmetricKeySize keySize)

@@ -303,7 +303,7 @@ class CommandExecutor : CommandBase
 			// already exist as a directory.
 			if (targetInfo == null || targetInfo.Type != ItemType.Directory)
 			{
-				this.errorMessage = StringFormatter.usy(
+				this.errorMessage = StringFormatter.Format(
 					"cannot {0}: Target `{1}' is not a directory",
 					operation, target
 				);
@@ -315,7 +315,7 @@ class CommandExecutor : CommandBase
 		// target of unsupported type?
 		if (targetInfo != null && targetInfo.Type != ItemType.Directory && targetInfo.Type != ItemType.File)
 		{
-			this.errorMessage = StringFormatter.usy(
+			this.errorMessage = StringFormatter.Format(
 				"cannot {0}: Target `{1}' is {2}",
 				operation, target,
 				targetInfo.Type.ToString().ToLower(CultureInfo.InvariantCulture)
@@ -336,7 +336,7 @@ class CommandExecutor : CommandBase
 			// remote path doesn't exist?
 			if (sourceInfo == null)
 			{
-				this.errorMessage = StringFormatter.usy(
+				this.errorMessage = StringFormatter.Format(
 					"cannot {0} `{1}': No such file or directory",
 					operation, sourcePath
 				);
@@ -365,7 +365,7 @@ class CommandExecutor : CommandBase
 					// can't copy file to itself
 					if (sourcePath == destination)
 					{
-						this.errorMessage = StringFormatter.usy(
+						this.errorMessage = StringFormatter.Format(
 							"`{1}' and `{2}' are the same file",
 							operation, source, originalTarget
 						);
@@ -381,7 +381,7 @@ class CommandExecutor : CommandBase
 					{
 						if (targetInfo.Type != ItemType.Directory)
 						{
-							this.errorMessage = StringFormatter.usy(
+							this.errorMessage = StringFormatter.Format(
 								"cannot {0} `{1}': Target is a file", operation,
 								sourcePath
 							);
@@ -396,7 +396,7 @@ class CommandExecutor : CommandBase
 					// can't copy directory to itself
 					if (sourcePath == destination || sourcePath == target)
 					{
-						this.errorMessage = StringFormatter.usy(
+						this.errorMessage = StringFormatter.Format(
 							"cannot {0} a directory `{1}' " +
 							"into itself `{2}'",
 							operation, source, originalTarget
@@ -407,7 +407,7 @@ class CommandExecutor : CommandBase
 
 				// file type not supported or recognized
 				default:
-					this.errorMessage = StringFormatter.usy(
+					this.errorMessage = StringFormatter.Format(
 						"cannot {0} `{1}': Is {2}",
 						operation, sourcePath,
 						sourceInfo.Type.ToString().ToLower(CultureInfo.InvariantCulture)
@@ -425,7 +425,7 @@ class CommandExecutor : CommandBase
 			else fileSystem.CopyFile(sourcePath, destination);
 
 			// output progressive information
-			if (verbose) this.WriteLine(StringFormatter.usy("`{1}' -> `{2}'", operation, sourcePath, destination));
+			if (verbose) this.WriteLine(StringFormatter.Format("`{1}' -> `{2}'", operation, sourcePath, destination));
 		}
 	}
 
@@ -442,7 +442,7 @@ class CommandExecutor : CommandBase
 		 */
 		if (interactive || !force)
 		{
-			this.errorMessage = StringFormatter.usy(
+			this.errorMessage = StringFormatter.Format(
 				"cannot {0} `{1}': Target `{2}' already exists", operation,
 				source, target
 			);

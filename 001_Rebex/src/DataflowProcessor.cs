@@ -172,7 +172,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     {
         if (request.rew.IsCompleted)
         {
-            throw new InternalTlsException(StringFormatter.usy(PartialProcessingMessage, new object[] { qxk }), request.rew.Exception);
+            throw new InternalTlsException(StringFormatter.Format(PartialProcessingMessage, new object[] { qxk }), request.rew.Exception);
         }
 
         CancellationToken token = request.reu;

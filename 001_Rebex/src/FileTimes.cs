@@ -121,5 +121,5 @@ internal class FileTimes : IEquatable<FileTimes>
     }
 
     public override string ToString()
-        => StringFormatter.usy("CreateTime: {0}, LastAccessTime: {1}, LastWriteTime: {2}", new object[] { CreateTime, LastAccessTime, LastWriteTime });
+        => StringFormatter.Format("CreateTime: {0}, LastAccessTime: {1}, LastWriteTime: {2}", new object[] { CreateTime, LastAccessTime, LastWriteTime });
 }

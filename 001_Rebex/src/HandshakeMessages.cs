@@ -61,7 +61,7 @@ class ServerHelloReader2 : MessageDeserializer<ServerHelloMessage> {
             while (enumerator.MoveNext()) {
                 var extensionType = enumerator.Current.Type;
                 if (!Rules.IsAllowedFor(header, extensionType)) {
-                    throw new TlsProtocolException(StringFormatter.usy(UnexpectedExtensionError, new object[] { extensionType }));
+                    throw new TlsProtocolException(StringFormatter.Format(UnexpectedExtensionError, new object[] { extensionType }));
                 }
             }
         } finally {

@@ -98,7 +98,7 @@ internal class LinkNode : VfsNode3, DirectoryNode, VfsNode, IEnumerable<VfsNode>
 			redirects++;
 			if (node.IsLink && redirects == 20)
 			{
-				return NodeResult.CreateError(StringFormatter.usy(LinkNode.RedirectLimitMessage, new object[] { base.Name, 20 }));
+				return NodeResult.CreateError(StringFormatter.Format(LinkNode.RedirectLimitMessage, new object[] { base.Name, 20 }));
 			}
 		}
 		// The chain's end counts as valid only when it exists; anything else

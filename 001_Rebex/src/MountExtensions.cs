@@ -152,7 +152,7 @@ internal static class MountExtensions
         if (fileSystem.sxj(link))
         {
             throw new FileSystemException(
-                StringFormatter.usy(
+                StringFormatter.Format(
                     FormatExn_LinkNodeAlreadyExists,
                     new object[] { link }));
         }
@@ -160,7 +160,7 @@ internal static class MountExtensions
         if (!target.Exists())
         {
             throw new FileSystemException(
-                StringFormatter.usy(
+                StringFormatter.Format(
                     FormatExn_CouldNotMountDeletedDirectory,
                     Array.Empty<object>()));
         }
@@ -172,7 +172,7 @@ internal static class MountExtensions
             if (IsParentNotDirectory(fileSystem, link))
             {
                 throw new FileSystemException(
-                    StringFormatter.usy(
+                    StringFormatter.Format(
                         FormatExn_CouldNotResolvePath,
                         new object[] { link.Parent }));
             }
@@ -379,7 +379,7 @@ internal static class MountExtensions
         if (!node.IsDirectory)
         {
             throw new FileSystemException(
-                StringFormatter.usy(
+                StringFormatter.Format(
                     FormatExn_CouldNotResolvePath,
                     new object[] { link }));
         }

@@ -293,7 +293,7 @@ internal class CipherTransform2 : CompressionTransformBase
 		// This check runs before anything is written to the header.
 		if (packetLength > 16777215)
 		{
-			throw new SshException(false, DisconnectReason.ProtocolError, StringFormatter.usy("Attempt to send a packet that is too long - {0} bytes.", new object[] { packetLength }));
+			throw new SshException(false, DisconnectReason.ProtocolError, StringFormatter.Format("Attempt to send a packet that is too long - {0} bytes.", new object[] { packetLength }));
 		}
 
 		ArrayCopier.kzu(buffer, offset, packetLength);

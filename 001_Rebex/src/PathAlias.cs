@@ -34,6 +34,6 @@ internal class PathAlias
     /// </summary>
     public override string ToString()
     {
-        return StringFormatter.usy("RealPath: {0}, AliasPath: {1}", new object[] { RealPath, AliasPath });
+        return StringFormatter.Format("RealPath: {0}, AliasPath: {1}", new object[] { RealPath, AliasPath });
     }
 }

@@ -77,7 +77,7 @@ internal class PrivateKeyCollection : ICollection<SshPrivateKey>
 		if (this.isReadOnly) throw new InvalidOperationException("Collection is read-only while the server is running.");
 		if (this.keys.ContainsKey(sshHostKeyAlgorithm))
 		{
-			throw new InvalidOperationException(StringFormatter.usy("Already contains a {0} key.", new object[] { sshHostKeyAlgorithm }));
+			throw new InvalidOperationException(StringFormatter.Format("Already contains a {0} key.", new object[] { sshHostKeyAlgorithm }));
 		}
 		// A certificate is accepted only when its private key can be acquired, since a host key
 		// has to sign.

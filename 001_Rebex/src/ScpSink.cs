@@ -627,7 +627,7 @@ internal class ScpSink : CommandBase
         if (num != 0)
         {
             string text = ReadLine();
-            throw new ScpException(StringFormatter.usy("Error {0} reported by the SCP sink ({1}).", num, text));
+            throw new ScpException(StringFormatter.Format("Error {0} reported by the SCP sink ({1}).", num, text));
         }
     }
 

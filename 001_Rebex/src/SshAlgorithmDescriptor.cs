@@ -136,7 +136,7 @@ internal partial class SshAlgorithmDescriptor
 		InitSecondaryGroup();
 	}
 
-	public override string ToString() => StringFormatter.usy("KeyInfo: {0}, BCryptAlgorithmName: {1}", new object[] { KeyInfo, BCryptName });
+	public override string ToString() => StringFormatter.Format("KeyInfo: {0}, BCryptAlgorithmName: {1}", new object[] { KeyInfo, BCryptName });
 
 	private static string BCryptAlgorithmTraitsToAgorithmName(AsymmetricKeyInfo traits)
 	{

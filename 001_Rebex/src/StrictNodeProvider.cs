@@ -87,7 +87,7 @@ internal class StrictNodeProvider : ProviderWrapper
         var result = base.GetAttributes(node);
 
         if (result == null)
-            throw new FileSystemException(StringFormatter.usy(NullAttributeReturned, new object[] { node.Path }));
+            throw new FileSystemException(StringFormatter.Format(NullAttributeReturned, new object[] { node.Path }));
 
         return result;
     }
@@ -125,7 +125,7 @@ internal class StrictNodeProvider : ProviderWrapper
 
         // Zero is accepted; only negative lengths fail.
         if (result < 0)
-            throw new FileSystemException(StringFormatter.usy(NegativeLength, new object[] { node.Path, result }));
+            throw new FileSystemException(StringFormatter.Format(NegativeLength, new object[] { node.Path, result }));
 
         return result;
     }
@@ -140,10 +140,10 @@ internal class StrictNodeProvider : ProviderWrapper
         FileContent result = base.Lookup(node, options);
 
         if (result == null)
-            throw new FileSystemException(StringFormatter.usy(NullContentReturned, new object[] { node.Path }));
+            throw new FileSystemException(StringFormatter.Format(NullContentReturned, new object[] { node.Path }));
         //content requested for write access must not be read-only
         if (CheckWriteAccess(options) && result.ltk)
-            throw new FileSystemException(StringFormatter.usy(ReadOnlyContentReturned, new object[] { node.Path }));
+            throw new FileSystemException(StringFormatter.Format(ReadOnlyContentReturned, new object[] { node.Path }));
 
         return result;
     }
@@ -198,7 +198,7 @@ internal class StrictNodeProvider : ProviderWrapper
     void CheckNodeTimeInfo(VfsNode node, FileTimes expected)
     {
         if (!node.Timestamps.Equals(expected))
-            throw new FileSystemException(StringFormatter.usy(UnexpectedTimeInfoReturned, new object[] { SetNodeTimeInfo, node.Path.FullPath }));
+            throw new FileSystemException(StringFormatter.Format(UnexpectedTimeInfoReturned, new object[] { SetNodeTimeInfo, node.Path.FullPath }));
     }
 
     void VerifyAttributes(VfsNode node, NodeAttributes expected)
@@ -206,7 +206,7 @@ internal class StrictNodeProvider : ProviderWrapper
         var attributes = node.Attributes;
 
         if (attributes == null || !attributes.Equals(expected))
-            throw new FileSystemException(StringFormatter.usy(UnexpectedAttributesErrorReturned, new object[] { SetNodeAttributes, node.Path.FullPath }));
+            throw new FileSystemException(StringFormatter.Format(UnexpectedAttributesErrorReturned, new object[] { SetNodeAttributes, node.Path.FullPath }));
     }
 
     #region Rename
@@ -223,7 +223,7 @@ internal class StrictNodeProvider : ProviderWrapper
         // and case-sensitive, so "A.txt" and "a.txt" differ.
         EnsureExistsCheck(result);
         if (result.Name != newName)
-            throw new FileSystemException(StringFormatter.usy(RenameWrongNewName, new object[] { newName, result.Name }));
+            throw new FileSystemException(StringFormatter.Format(RenameWrongNewName, new object[] { newName, result.Name }));
 
         return result;
     }
@@ -291,9 +291,9 @@ internal class StrictNodeProvider : ProviderWrapper
         }
 
         if (nodeIsMissing && exists)
-            throw new FileSystemException(StringFormatter.usy(InconsistentExistNull, new object[] { path }));
+            throw new FileSystemException(StringFormatter.Format(InconsistentExistNull, new object[] { path }));
         if (!nodeIsMissing && !exists)
-            throw new FileSystemException(StringFormatter.usy(InconsistentNotExistNotNull, new object[] { path }));
+            throw new FileSystemException(StringFormatter.Format(InconsistentNotExistNotNull, new object[] { path }));
 
         if (resultNode == null)
             return;
@@ -301,7 +301,7 @@ internal class StrictNodeProvider : ProviderWrapper
         // A node found under a different path, such as one reached through an alias, counts as
         // inconsistent even when existence agrees.
         if (resultNode.Path != path)
-            throw new FileSystemException(StringFormatter.usy(InconsistentExistDifferentNode, new object[] { path, resultNode.Path }));
+            throw new FileSystemException(StringFormatter.Format(InconsistentExistDifferentNode, new object[] { path, resultNode.Path }));
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ internal class StrictNodeProvider : ProviderWrapper
         // The returned node must report itself as gone; if it still exists, the delete counts as
         // failed.
         if (resultNode.Exists())
-            throw new FileSystemException(StringFormatter.usy(NonDeletedPath, new object[] { resultNode.Path }));
+            throw new FileSystemException(StringFormatter.Format(NonDeletedPath, new object[] { resultNode.Path }));
 
         return resultNode;
     }
@@ -337,14 +337,14 @@ internal class StrictNodeProvider : ProviderWrapper
         // A null nodeWritable with a non-null result would throw a NullReferenceException here
         // rather than a FileSystemException.
         if (nodeSealed == null)
-            throw new FileSystemException(StringFormatter.usy(ExpectedNullButWas, new object[] { opName, nodeWritable.Path.FullPath, WrongNodeMessage }));
+            throw new FileSystemException(StringFormatter.Format(ExpectedNullButWas, new object[] { opName, nodeWritable.Path.FullPath, WrongNodeMessage }));
 
         // A differing path or Kind is tolerated only when the returned node has IsLink set.
         if (nodeWritable.Path != nodeSealed.Path && !nodeSealed.IsLink)
-            throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.Path.FullPath, nodeSealed.Path.FullPath }));
+            throw new FileSystemException(StringFormatter.Format(ExpectedButWasNull, new object[] { opName, nodeWritable.Path.FullPath, nodeSealed.Path.FullPath }));
 
         if (nodeWritable.Kind != nodeSealed.Kind && !nodeSealed.IsLink)
-            throw new FileSystemException(StringFormatter.usy(ExpectedButWasNull, new object[] { opName, nodeWritable.Path, nodeSealed.Path }));
+            throw new FileSystemException(StringFormatter.Format(ExpectedButWasNull, new object[] { opName, nodeWritable.Path, nodeSealed.Path }));
     }
 
     void EnsureExistsCheck(VfsNode node)
@@ -354,7 +354,7 @@ internal class StrictNodeProvider : ProviderWrapper
             return;
 
         var nodeName = node == null ? WrongNodeMessage : node.Path.FullPath;
-        throw new FileSystemException(StringFormatter.usy(NonExistingPath, new object[] { nodeName }));
+        throw new FileSystemException(StringFormatter.Format(NonExistingPath, new object[] { nodeName }));
     }
 
     #endregion
@@ -371,7 +371,7 @@ internal class StrictNodeProvider : ProviderWrapper
         if (duplicateNode.Any())
         {
             // Only the first duplicated name is reported, even when several names repeat.
-            throw new FileSystemException(StringFormatter.usy(DuplicatedNodes, new object[] { duplicateNode.First().Key }));
+            throw new FileSystemException(StringFormatter.Format(DuplicatedNodes, new object[] { duplicateNode.First().Key }));
         }
     }
 }

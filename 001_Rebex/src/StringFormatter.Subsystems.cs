@@ -1,15 +1,5 @@
-using System.Globalization;
-
 internal static partial class StringFormatter
 {
-	/// <summary>
-	/// Formats with the invariant culture, as Format does.
-	/// </summary>
-	internal static string usy(string format, params object[] args)
-	{
-		return string.Format(CultureInfo.InvariantCulture, format, args);
-	}
-
 	/// <summary>
 	/// Lowers only the ASCII letters A to Z; every other character is returned as it is.
 	/// </summary>

@@ -28,15 +28,15 @@ internal static class TlsHelpers
         switch (byteCount)
         {
             case 1:
-                return StringFormatter.usy("0x{0:X2}", value);
+                return StringFormatter.Format("0x{0:X2}", value);
             case 2:
-                return StringFormatter.usy("0x{0:X4}", value);
+                return StringFormatter.Format("0x{0:X4}", value);
             case 3:
-                return StringFormatter.usy("0x{0:X6}", value);
+                return StringFormatter.Format("0x{0:X6}", value);
             case 4:
-                return StringFormatter.usy("0x{0:X8}", value);
+                return StringFormatter.Format("0x{0:X8}", value);
             default:
-                return StringFormatter.usy("0x{0:X4}", value);
+                return StringFormatter.Format("0x{0:X4}", value);
         }
     }
 
@@ -573,7 +573,7 @@ internal static class TlsHelpers
         switch (version)
         {
             default:
-                return StringFormatter.usy("TLS {0}", FormatHex((ushort)version));
+                return StringFormatter.Format("TLS {0}", FormatHex((ushort)version));
             case ProtocolVersion.Tls10:
                 return "TLS 1.0";
             case ProtocolVersion.Tls11:
@@ -616,7 +616,7 @@ internal static class TlsHelpers
             return "PSK with (EC)DHE";
         }
 
-        return StringFormatter.usy("Unknown {0}", FormatHex((byte)mode));
+        return StringFormatter.Format("Unknown {0}", FormatHex((byte)mode));
     }
 
     internal static string GetCertificateTypeName(CertificateType type)
@@ -825,7 +825,7 @@ internal static class TlsHelpers
                     return "CloseNotify";
                 }
 
-                return StringFormatter.usy("Unknown {0}", FormatHex((byte)description, 1));
+                return StringFormatter.Format("Unknown {0}", FormatHex((byte)description, 1));
         }
     }
 
@@ -886,7 +886,7 @@ internal static class TlsHelpers
         switch (group.GetValueOrDefault())
         {
             default:
-                return StringFormatter.usy("Unknown {0}", FormatHex((ushort)group.Value, 2));
+                return StringFormatter.Format("Unknown {0}", FormatHex((ushort)group.Value, 2));
             case NamedGroup.Secp256r1:
                 return "ECDH with secp256r1";
             case NamedGroup.Secp384r1:

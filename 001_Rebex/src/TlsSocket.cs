@@ -66,7 +66,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         // Interlocked gives each instance a distinct id even when sockets are created on several
         // threads; it serves as ToString and as the hash code.
         id = Interlocked.Increment(ref idGenerator);
-        idS = StringFormatter.usy("{0}({1})", new object[] { GetType().Name, id });
+        idS = StringFormatter.Format("{0}({1})", new object[] { GetType().Name, id });
         controlSocket = socket;
         this.useTls12Core = useTls12Core;
         this.tls13EntryNodesFactory = tls13EntryNodesFactory;
@@ -1428,7 +1428,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             throw new TlsException(
                 xii.Fatal,
                 AlertDescription.ProtocolVersion,
-                StringFormatter.usy(
+                StringFormatter.Format(
                     isClientSide
                         ? "Server is trying to use {0} protocol that is not enabled at the client."
                         : "Client is trying to use a version of TLS/SSL protocol that is not enabled at the server.",

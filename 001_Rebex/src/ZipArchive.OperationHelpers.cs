@@ -444,7 +444,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		{
 			if (archiveDirectoryPath.Trim().Length == 0)
 			{
-				throw new ArgumentException(StringFormatter.usy("Path cannot be empty (use '{0}' for the root directory).", new object[]
+				throw new ArgumentException(StringFormatter.Format("Path cannot be empty (use '{0}' for the root directory).", new object[]
 				{
 					this.Options.PrimarySeparator
 				}), "archiveDirectoryPath");

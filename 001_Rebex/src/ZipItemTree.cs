@@ -280,7 +280,7 @@ internal class ZipItemTree
         if (!this.nodes.TryGetValue(abspath, out node))
         {
             // Unknown path throws here, whereas GetItem returns null for it.
-            throw new ZipException(StringFormatter.usy("Could not find a part of the archive path ('{0}').", new object[]
+            throw new ZipException(StringFormatter.Format("Could not find a part of the archive path ('{0}').", new object[]
             {
                 wfv
             }), ArchiveProblemType.ItemNotFound);
@@ -288,7 +288,7 @@ internal class ZipItemTree
         ZipItemTree.ZipFolderNode folder = node as ZipItemTree.ZipFolderNode;
         if (folder == null)
         {
-            throw new ZipException(StringFormatter.usy("Specified path is not a directory '{0}'.", new object[]
+            throw new ZipException(StringFormatter.Format("Specified path is not a directory '{0}'.", new object[]
             {
                 wfv
             }), ArchiveProblemType.InvalidPath);
