@@ -138,12 +138,12 @@ class CommandExecutor : CommandBase
 		 * given.
 		 */
 		bool parents = (
-			(this.arguments.hio.Contains("p")) ||
-			(this.arguments.hio.Contains("parents"))
+			(this.arguments.Options.Contains("p")) ||
+			(this.arguments.Options.Contains("parents"))
 		);
 
 		// for every path specified as an argument
-		foreach (string argument in this.arguments.hin)
+		foreach (string argument in this.arguments.Arguments)
 		{
 			// get normalized path
 			path = this.pathHelper.Combine(this.currentDirectory, argument);
@@ -214,7 +214,7 @@ class CommandExecutor : CommandBase
 	/// </summary>
 	private void RunRmdir()
 	{
-		foreach (string argument in arguments.hin)
+		foreach (string argument in arguments.Arguments)
 		{
 			// remove given directory
 			this.fileSystem.DeleteDirectory(this.pathHelper.Combine(this.currentDirectory, argument));
@@ -243,7 +243,7 @@ class CommandExecutor : CommandBase
 		string sourcePath;
 
 		// check argument count
-		if (this.arguments.hin.Count < 2)
+		if (this.arguments.Arguments.Count < 2)
 		{
 			this.errorMessage = "missing operand";
 			this.exitCode = 1;
@@ -254,8 +254,8 @@ class CommandExecutor : CommandBase
 		string operation = (move ? "move" : "copy");
 
 		// destination directory specified by a switch?
-		string target = arguments.lky("target-directory");
-		if (arguments.lky("t") != null)
+		string target = arguments.GetOptionValue("target-directory");
+		if (arguments.GetOptionValue("t") != null)
 		{
 			// check argument count
 			if (target != null)
@@ -266,10 +266,10 @@ class CommandExecutor : CommandBase
 			}
 
 			// get destination directory from first path
-			target = arguments.hin[0];
+			target = arguments.Arguments[0];
 			// With -t the first path is the target and is removed from the argument list, so every
 			// remaining path is a source.
-			arguments.hin.RemoveAt(0);
+			arguments.Arguments.RemoveAt(0);
 		}
 
 		// destination wasn't specified explicitly? use last path then
@@ -277,15 +277,15 @@ class CommandExecutor : CommandBase
 		{
 			// Without -t the last path is the target; the earlier check guarantees at least two
 			// paths, so at least one source remains.
-			int last = (arguments.hin.Count - 1);
-			target = arguments.hin[last];
-			arguments.hin.RemoveAt(last);
+			int last = (arguments.Arguments.Count - 1);
+			target = arguments.Arguments[last];
+			arguments.Arguments.RemoveAt(last);
 		}
 
 		// get basic options
-		bool verbose = (arguments.lky("v") != null || arguments.lky("verbose") != null);
-		bool force = (arguments.lky("f") != null || arguments.lky("force") != null);
-		bool interactive = (arguments.lky("i") != null || arguments.lky("interactive") != null);
+		bool verbose = (arguments.GetOptionValue("v") != null || arguments.GetOptionValue("verbose") != null);
+		bool force = (arguments.GetOptionValue("f") != null || arguments.GetOptionValue("force") != null);
+		bool interactive = (arguments.GetOptionValue("i") != null || arguments.GetOptionValue("interactive") != null);
 
 		// remember target as specified
 		originalTarget = target;
@@ -297,7 +297,7 @@ class CommandExecutor : CommandBase
 		targetInfo = fileSystem.GetItemInfo(target);
 
 		// multiple sources require an existing target directory
-		if (this.arguments.hin.Count > 1)
+		if (this.arguments.Arguments.Count > 1)
 		{
 			// With several sources each one is placed inside the target, so the target must
 			// already exist as a directory.
@@ -325,7 +325,7 @@ class CommandExecutor : CommandBase
 		}
 
 		// process each specified path
-		foreach (string source in this.arguments.hin)
+		foreach (string source in this.arguments.Arguments)
 		{
 			// combine it with directory
 			sourcePath = pathHelper.Combine(currentDirectory, source);
@@ -461,16 +461,16 @@ class CommandExecutor : CommandBase
 		string path;
 
 		// get basic options
-		bool verbose = (arguments.lky("v") != null || arguments.lky("verbose") != null);
-		bool force = (arguments.lky("f") != null || arguments.lky("force") != null);
+		bool verbose = (arguments.GetOptionValue("v") != null || arguments.GetOptionValue("verbose") != null);
+		bool force = (arguments.GetOptionValue("f") != null || arguments.GetOptionValue("force") != null);
 		bool recursive = (
-			arguments.lky("r") != null ||
-			arguments.lky("R") != null ||
-			arguments.lky("recursive") != null
+			arguments.GetOptionValue("r") != null ||
+			arguments.GetOptionValue("R") != null ||
+			arguments.GetOptionValue("recursive") != null
 		);
 
 		// path(s) must be specified
-		if (arguments.hin.Count == 0)
+		if (arguments.Arguments.Count == 0)
 		{
 			this.errorMessage = "missing operand";
 			this.exitCode = 1;
@@ -478,7 +478,7 @@ class CommandExecutor : CommandBase
 		}
 
 		// destroy all specified paths
-		foreach (string argument in arguments.hin)
+		foreach (string argument in arguments.Arguments)
 		{
 			// combine it with working directory
 			path = this.pathHelper.Combine(this.currentDirectory, argument);
@@ -650,13 +650,13 @@ class CommandExecutor : CommandBase
 		// list full yyyy-mm-dd HH:MM:GG date, or use default one
 		int format = 0;
 		// --full-time wins over -l when both are given.
-		if (arguments.lky("full-time") != null) format = 2;
-		else if (arguments.lky("l") != null) format = 1;
+		if (arguments.GetOptionValue("full-time") != null) format = 2;
+		else if (arguments.GetOptionValue("l") != null) format = 1;
 
 		// specific path(s) specified?
 		// enumerate all paths
 		System.Collections.Generic.IEnumerable<string> paths;
-		if (arguments.hin.Count != 0) paths = arguments.hin;
+		if (arguments.Arguments.Count != 0) paths = arguments.Arguments;
 		else
 		{
 			// enum content of working directory

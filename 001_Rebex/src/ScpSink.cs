@@ -69,11 +69,11 @@ internal class ScpSink : CommandBase
     {
         try
         {
-            bool isSink = commandLine.lky("t") != null;
-            bool isSource = commandLine.lky("f") != null;
-            preserveTimes = commandLine.lky("p") != null;
-            targetIsDirectory = commandLine.lky("d") != null;
-            recursive = commandLine.lky("r") != null;
+            bool isSink = commandLine.GetOptionValue("t") != null;
+            bool isSource = commandLine.GetOptionValue("f") != null;
+            preserveTimes = commandLine.GetOptionValue("p") != null;
+            targetIsDirectory = commandLine.GetOptionValue("d") != null;
+            recursive = commandLine.GetOptionValue("r") != null;
             // Exactly one of -t and -f must be present. Both present or neither present is
             // rejected before anything touches the file system.
             if (isSink == isSource)
@@ -88,19 +88,19 @@ internal class ScpSink : CommandBase
                     SendResponse(2, null, "Client mode is not currently supported.");
                 }
             }
-            else if (commandLine.hin.Count > 1)
+            else if (commandLine.Arguments.Count > 1)
             {
                 SetExitCode(1);
                 SendResponse(2, null, "More than one target or source specified.");
             }
-            else if (commandLine.hin.Count == 0)
+            else if (commandLine.Arguments.Count == 0)
             {
                 SetExitCode(1);
                 SendResponse(2, null, "No target or source specified.");
             }
             else
             {
-                string text = commandLine.hin[0];
+                string text = commandLine.Arguments[0];
                 // The raw argument is checked for invalid characters before it is combined with
                 // the session's current directory.
                 if (text.IndexOfAny(invalidChars) >= 0)

@@ -38,12 +38,6 @@ internal class IExtensionFilter
 
 	public string Redirect => redirect;
 
-	public List<string> hin => arguments;
-
-	public List<string> hio => options;
-
-	public string lky(string name) => GetOptionValue(name);
-
 	/// <summary>
 	/// Matches by prefix. A bare option gives "", and "name=value" gives "value". The first option
 	/// that matches wins, and null means not found.
