@@ -67,7 +67,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateLockMode(CommentRuleSet value, string paramName)
 	{
-		if (value != 0 && value != CommentRuleSet.jim && value != CommentRuleSet.jil)
+		if (value != 0 && value != CommentRuleSet.Always && value != CommentRuleSet.Disabled)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}

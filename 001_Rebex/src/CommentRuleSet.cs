@@ -1,9 +1,6 @@
 internal enum CommentRuleSet : int
 {
-	jil = 1,
-	jim = 2,
-	ogo = 0,
-	Auto = ogo,
-	Disabled = jil,
-	Always = jim,
+	Auto = 0,
+	Disabled = 1,
+	Always = 2,
 }
