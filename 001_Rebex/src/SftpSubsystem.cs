@@ -399,7 +399,7 @@ internal class SftpSubsystem : PacketChannelBase
             {
                 // The fsync extension flushes the file behind a handle and is only advertised when
                 // the file system supports flushing.
-                CheckFileName(reader, requestId);
+                HandleFsync(reader, requestId);
                 return;
             }
 
@@ -852,7 +852,7 @@ internal class SftpSubsystem : PacketChannelBase
         this.SendOk(requestId);
     }
 
-    public void CheckFileName(BigEndianWriter reader, int requestId)
+    public void HandleFsync(BigEndianWriter reader, int requestId)
     {
         FileHandle f = GetFile(reader, requestId, out _);
         if (f == null) return;
