@@ -34,10 +34,6 @@ internal sealed class AsyncResult<T>
 	/// <summary>A value has reached the end of its step.</summary>
 	public bool IsTerminal => IsSuccess;
 
-	public bool pee => IsSuccess;
-
-	public bool ped => IsFailure;
-
 	/// <summary>The value; asking a failed result for it is an error.</summary>
 	public T Value
 	{
@@ -48,8 +44,6 @@ internal sealed class AsyncResult<T>
 			return value;
 		}
 	}
-
-	public T peb => Value;
 
 	public T Result => Value;
 
@@ -64,16 +58,12 @@ internal sealed class AsyncResult<T>
 		}
 	}
 
-	public ErrorFactory pec => Error;
-
 	public TResult Match<TResult>(Func<ErrorFactory, TResult> onError, Func<T, TResult> onValue)
 	{
 		if (onError == null) throw new ArgumentNullException(nameof(onError));
 		if (onValue == null) throw new ArgumentNullException(nameof(onValue));
 		return error != null ? onError(error) : onValue(value);
 	}
-
-	public TResult sfq<TResult>(Func<ErrorFactory, TResult> onError, Func<T, TResult> onValue) => Match(onError, onValue);
 
 	public override string ToString() => error != null ? "Error: " + error : "Value: " + value;
 

@@ -24,7 +24,7 @@ internal static class ChangeCipherSpecHandlers
   /// </summary>
   public static bool IsChangeCipherSpec(AsyncResult<DeserializeRecordResult> record, CallOptions options)
   {
-    bool flag = record.pee;
+    bool flag = record.IsSuccess;
     bool flag2 = !flag;
     bool flag3;
     if (flag2)
@@ -33,11 +33,11 @@ internal static class ChangeCipherSpecHandlers
     }
     else
     {
-      bool flag4 = record.peb.RecordType == ProtectionKind.yur;
+      bool flag4 = record.Value.RecordType == ProtectionKind.yur;
       bool flag5 = flag4;
       if (flag5)
       {
-        return record.peb.ContentType == ContentType.ChangeCipherSpec;
+        return record.Value.ContentType == ContentType.ChangeCipherSpec;
       }
       flag3 = false;
     }

@@ -83,9 +83,9 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
         DataRequestBase request = input.Context.mwb;
         ILogSink logSink = input.Context.mwa;
 
-        if (input.Input.ped)
+        if (input.Input.IsFailure)
         {
-            return ToErrorOutput(input.Input.pec, state);
+            return ToErrorOutput(input.Input.Error, state);
         }
 
         this.EnsureNotCompleted(request);
@@ -110,9 +110,9 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
         DataRequestBase request = input.Context.mwb;
         ILogSink logSink = input.Context.mwa;
 
-        if (input.Input.ped)
+        if (input.Input.IsFailure)
         {
-            return ToErrorOutput(input.Input.pec, state);
+            return ToErrorOutput(input.Input.Error, state);
         }
 
         this.EnsureNotCompleted(request);

@@ -45,7 +45,7 @@ internal static class HandshakeFlow
 	/// </summary>
 	public static bool HasHandshakeRecord(AsyncResult<DeserializeRecordResult> records, CallOptions rq)
 	{
-		return records.sfq((ErrorFactory error) => true, (DeserializeRecordResult record) => record.RecordType == ProtectionKind.Plaintext && record.ContentType == ContentType.Handshake);
+		return records.Match((ErrorFactory error) => true, (DeserializeRecordResult record) => record.RecordType == ProtectionKind.Plaintext && record.ContentType == ContentType.Handshake);
 	}
 
 	private static HandshakeStep GetHandshakeMessages(IMessageDeserializer deserializer, ParseResult<HandshakeMessage> messagesData, DeserializeRecordResult record, CallOptions rq, ILogSink log)

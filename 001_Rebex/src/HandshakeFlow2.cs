@@ -17,7 +17,7 @@ internal static class HandshakeFlow2
       // downgrade error takes its place.
       result = delegate(AsyncResult<HandshakeMessage> message, Unit unit, CallOptions options)
       {
-        bool flag3 = !HandshakeFlow2.TryAdvance(message.peb, state);
+        bool flag3 = !HandshakeFlow2.TryAdvance(message.Value, state);
         OutputMessage<Unit, AsyncResult<HandshakeMessage>> result2;
         if (flag3)
         {
@@ -48,7 +48,7 @@ internal static class HandshakeFlow2
       {
         // Pseudo messages are skipped. The first real message that completes the state replaces
         // the whole transition with the error.
-        Segment<HandshakeContext>.Enumerator2 enumerator = transition.peb.Handshakes.thj();
+        Segment<HandshakeContext>.Enumerator2 enumerator = transition.Value.Handshakes.thj();
         try
         {
           while (enumerator.MoveNext())

@@ -33,9 +33,9 @@ internal static class HandshakeStateMachine
 		// The initial state must accept the entry message; failing that, the factory throws before
 		// any message is handled.
 		AsyncResult<StateTransition> b = initialState.ond(EntryNewStateMessage.Instance);
-		if (b.ped)
+		if (b.IsFailure)
 		{
-			throw new ArgumentException("initialState", b.pec.bka);
+			throw new ArgumentException("initialState", b.Error.bka);
 		}
 		// A null state from the caller means the machine is still in its initial state.
 		return (HandshakeMessage handshakeMessage, ConnectionState state) => HandleMessageTransition(clientHandshakeStateMachine, state ?? initialState, transitionStates, handshakeMessage);
@@ -51,7 +51,7 @@ internal static class HandshakeStateMachine
 		{
 			HandshakeMessage message = pendingMessages.ssk();
 			result = message.AcceptChecked(currentState);
-			currentState = result.sfq((ErrorFactory error) => GetErrorState(error, transitionStates, currentState), delegate(StateTransition transition)
+			currentState = result.Match((ErrorFactory error) => GetErrorState(error, transitionStates, currentState), delegate(StateTransition transition)
 			{
 				ConnectionState nextState = transition.NextState;
 				// A transition the descriptor does not allow becomes a protocol violation and
@@ -59,7 +59,7 @@ internal static class HandshakeStateMachine
 				if (!descriptor.xgx(currentState, nextState, message))
 				{
 					result = CreateErrorState(currentState, nextState, message);
-					return GetErrorState(result.pec, transitionStates, currentState);
+					return GetErrorState(result.Error, transitionStates, currentState);
 				}
 				// A state change queues an entry message so the new state runs its entry handling
 				// in the same call.
@@ -78,7 +78,7 @@ internal static class HandshakeStateMachine
 				return nextState;
 			});
 		}
-		while (pendingMessages.aeg && result.pee);
+		while (pendingMessages.aeg && result.IsSuccess);
 		return OutputBuilder.CreateSingle(currentState, result);
 	}
 
@@ -104,7 +104,7 @@ internal static class HandshakeStateMachine
 	/// <returns></returns>
 	public static bool HasAllowedMessage(AsyncResult<HandshakeMessage> rq, CallOptions options)
 	{
-		return rq.sfq((ErrorFactory error) => true, (HandshakeMessage message) => message.Header.MessageType != HandshakeType.HelloRequest);
+		return rq.Match((ErrorFactory error) => true, (HandshakeMessage message) => message.Header.MessageType != HandshakeType.HelloRequest);
 	}
 
 	private static AsyncResult<StateTransition> CreateErrorState(ConnectionState previousState, ConnectionState currentState, HandshakeMessage handshakeMessage)

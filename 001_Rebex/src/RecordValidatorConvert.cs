@@ -42,14 +42,14 @@ internal
 			var validatorResult =
 				DeferredExtensions.fpa<DeserializeRecordResult, DeserializeRecordResult, DeserializeRecordResult>(
 					DeferredExtensions.fpa<DeserializeRecordResult, Func<Task>, DeserializeRecordResult>(
-						AppDataValidator(input.peb, handshakeTaskFunc),
+						AppDataValidator(input.Value, handshakeTaskFunc),
 						ChangeCipherSpecValidator,
 						handshakeTaskFunc),
 					InterleavingValidator,
 					previousRecord);
 
 			var result =
-				OutputBuilder.CreateSingle(input.peb, validatorResult);
+				OutputBuilder.CreateSingle(input.Value, validatorResult);
 			return result;
 		};
 	}
@@ -100,7 +100,7 @@ internal
 		return
 			result
 
-				.sfq(
+				.Match(
 					error =>
 					false,
 
@@ -120,7 +120,7 @@ internal
 		return
 			result
 
-				.sfq(
+				.Match(
 					error =>
 					true,
 

@@ -16,7 +16,7 @@ internal static class ResponseFilters
     public static bool HasZeroSequenceNumber(AsyncResult<BufferedFlight> clientHello, CallOptions messages)
     {
         // An unset sequence counts as zero. The flight must also be present and awaiting input.
-        return clientHello.ped && clientHello.peb.IsAwaitingInput &&
-               (clientHello.peb.Sequence == null || clientHello.peb.Sequence == 0);
+        return clientHello.IsFailure && clientHello.Value.IsAwaitingInput &&
+               (clientHello.Value.Sequence == null || clientHello.Value.Sequence == 0);
     }
 }

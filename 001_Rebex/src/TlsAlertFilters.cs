@@ -29,12 +29,12 @@ internal static class TlsAlertFilters
     public static bool MatchesAlertFilter(AsyncResult<DeserializeRecordResult> ping, CallOptions messages)
     {
         // Errors never match. Only records of the two listed protection kinds count.
-        return ping.sfq(error => false, record => record.RecordType == ProtectionKind.yus || record.RecordType == ProtectionKind.yut);
+        return ping.Match(error => false, record => record.RecordType == ProtectionKind.yus || record.RecordType == ProtectionKind.yut);
     }
     public static bool HasFatalAlert(AsyncResult<HandshakeMessage> ack, CallOptions messages)
     {
         // Failed results count as not matching.
-        return ack.pee ? HasExpectedType(ack.peb) : false;
+        return ack.IsSuccess ? HasExpectedType(ack.Value) : false;
     }
     static OutputMessage<Unit, AsyncResult<BufferedFlight>> WrapFlight(BufferedFlight ch, CallOptions messages)
     {

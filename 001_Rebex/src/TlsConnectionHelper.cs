@@ -30,8 +30,8 @@ internal static class TlsConnectionHelper
             try
             {
                 // Successful results pass through untouched.
-                if (pipeOut.pee) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
-                var error = pipeOut.pec;
+                if (pipeOut.IsSuccess) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
+                var error = pipeOut.Error;
                 if (!xlg.tbe(error) || !error.jrq())
                     return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
                 LogError(log, error);
