@@ -10,17 +10,17 @@ using System.Collections.Generic;
 internal interface CallOptions
 {
 	/// <summary>The connection id.</summary>
-	int Priority { get; }
+	int ConnectionId { get; }
 
 	/// <summary>The network protocol.</summary>
-	string Label { get; }
+	string NetworkProtocol { get; }
 
-	ILogSink Options { get; }
+	ILogSink Log { get; }
 
-	DataRequestBase Node { get; }
+	DataRequestBase Request { get; }
 
 	/// <summary>Whether the history of node values is recorded.</summary>
-	bool IsRunning { get; }
+	bool DataFlowHistoryEnabled { get; }
 
 	ConcurrentDictionary<object, object> Properties { get; }
 
@@ -31,21 +31,11 @@ internal interface CallOptions
 	void AcceptWith(IDataFlowNode node, object value);
 
 	/// <summary>The recorded history as text.</summary>
-	string GetName();
+	string FormatHistory();
 
 	int GetRank();
 
 	int GetDepth();
 
-	int mvy => Priority;
-
-	ILogSink mwa => Options;
-
-	DataRequestBase mwb => Node;
-
-	DataRequestBase Context => Node;
-
-	bool mwf => IsRunning;
-
-	string fkl() => GetName();
+	DataRequestBase Context => Request;
 }

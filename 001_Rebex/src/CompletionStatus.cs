@@ -25,14 +25,14 @@ internal class CompletionStatus : CallOptions
 
     private CompletionStatus(DataRequestKind requestType)
     {
-        Priority = -1;
-        Label = NoneLabel;
-        Options = LogDefaults.Null;
+        ConnectionId = -1;
+        NetworkProtocol = NoneLabel;
+        Log = LogDefaults.Null;
         ResultSource<int> resultSource = new ResultSource<int>();
         // Each placeholder gets its own result source and cancellation source, so completing one
         // placeholder's request does not affect the others.
-        Node = new DataRequest(requestType, Segment<byte>.Empty, resultSource, -1, -1L, CancellationToken.None, new CancellationTokenSource(), -1);
-        IsRunning = false;
+        Request = new DataRequest(requestType, Segment<byte>.Empty, resultSource, -1, -1L, CancellationToken.None, new CancellationTokenSource(), -1);
+        DataFlowHistoryEnabled = false;
     }
 
     /// <summary>
@@ -58,17 +58,17 @@ internal class CompletionStatus : CallOptions
     {
     }
 
-    public string GetName() => NoneLabel;
+    public string FormatHistory() => NoneLabel;
 
-    public int Priority { get; private set; }
+    public int ConnectionId { get; private set; }
 
-    public string Label { get; private set; }
+    public string NetworkProtocol { get; private set; }
 
-    public ILogSink Options { get; private set; }
+    public ILogSink Log { get; private set; }
 
-    public DataRequestBase Node { get; private set; }
+    public DataRequestBase Request { get; private set; }
 
-    public bool IsRunning { get; private set; }
+    public bool DataFlowHistoryEnabled { get; private set; }
 
     /// <summary>
     /// Placeholders have no property bag; any access throws.

@@ -156,9 +156,9 @@ internal class DataFlowConnection
 	{
 		var empty = CompletionStatus.Pending;
 		DataFlowHistoryEnabled = false;
-		ConnectionId = empty.Priority;
+		ConnectionId = empty.ConnectionId;
 		_dataFlowHistoryQueue = null;
-		NetworkProtocol = empty.Label;
+		NetworkProtocol = empty.NetworkProtocol;
 		Request = null;
 		Log = null;
 		_userDataDictionary = null;
@@ -231,13 +231,13 @@ internal class DataFlowConnection
 
 	int CallOptions.GetRank() => Increment();
 	int CallOptions.GetDepth() => Decrement();
-	int CallOptions.Priority => ConnectionId;
-	string CallOptions.Label => NetworkProtocol;
-	ILogSink CallOptions.Options => Log;
-	DataRequestBase CallOptions.Node => Request;
-	bool CallOptions.IsRunning => DataFlowHistoryEnabled;
+	int CallOptions.ConnectionId => ConnectionId;
+	string CallOptions.NetworkProtocol => NetworkProtocol;
+	ILogSink CallOptions.Log => Log;
+	DataRequestBase CallOptions.Request => Request;
+	bool CallOptions.DataFlowHistoryEnabled => DataFlowHistoryEnabled;
 	bool CallOptions.IsReady => IsFaulted;
 	void CallOptions.Accept(NodeValue value) => RecordPair(value);
 	void CallOptions.AcceptWith(IDataFlowNode node, object value) => RecordPair(node, value);
-	string CallOptions.GetName() => FormatHistory();
+	string CallOptions.FormatHistory() => FormatHistory();
 }

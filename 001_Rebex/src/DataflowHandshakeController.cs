@@ -269,14 +269,14 @@ try
     return;
     }
   await item.Match<Task>(
-      error => OnErrorAsync(error, options.Node)
+      error => OnErrorAsync(error, options.Request)
     , transition => OnTransitionAsync(transition, options)).ConfigureAwait(false);
   if (_handshakeSource.Value.Task.IsCompleted)
     ScheduleKeyUpdate(item);
   }
 catch (Exception e)
   {
-  LogHelper.Write(options.Options, Rebex.LogLevel.Error, "TLS", "An error occurred during handshake:", e);
+  LogHelper.Write(options.Log, Rebex.LogLevel.Error, "TLS", "An error occurred during handshake:", e);
   FailHandshake(e);
   }
 }
@@ -355,7 +355,7 @@ private bool CountDownRecords(CallOptions options)
 // The countdown starts from the node limit on first use; with a limit of 3, the third call returns
 // true and resets the counter to null.
 if (!(_recordsUntilKeyUpdate.HasValue))
-  _recordsUntilKeyUpdate = options.Node.Limit;
+  _recordsUntilKeyUpdate = options.Request.Limit;
 _recordsUntilKeyUpdate  =
     _recordsUntilKeyUpdate.HasValue
       ? _recordsUntilKeyUpdate - 1

@@ -80,8 +80,8 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     protected override async Task<OutputMessage<TState, AsyncResult<TResponse>>> ProcessAsync(
         DataFlowInput<AsyncResult<TContext>> input, TState state)
     {
-        DataRequestBase request = input.Context.mwb;
-        ILogSink logSink = input.Context.mwa;
+        DataRequestBase request = input.Context.Request;
+        ILogSink logSink = input.Context.Log;
 
         if (input.Input.IsFailure)
         {
@@ -107,8 +107,8 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     protected override OutputMessage<TState, AsyncResult<TResponse>> Process(
         DataFlowInput<AsyncResult<TContext>> input, TState state)
     {
-        DataRequestBase request = input.Context.mwb;
-        ILogSink logSink = input.Context.mwa;
+        DataRequestBase request = input.Context.Request;
+        ILogSink logSink = input.Context.Log;
 
         if (input.Input.IsFailure)
         {

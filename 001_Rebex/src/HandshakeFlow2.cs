@@ -87,8 +87,8 @@ internal static class HandshakeFlow2
 
   private static OutputMessage<Unit, AsyncResult<T>> Finish<T>(HandshakeState state, CallOptions options)
   {
-    // If mwb is not a BufferedFlight, flight is null and the state's BuildResult receives null.
-    BufferedFlight flight = options.mwb as BufferedFlight;
+    // If the request is not a BufferedFlight, flight is null and the state's BuildResult receives null.
+    BufferedFlight flight = options.Request as BufferedFlight;
     AsyncResult<T> result = DeferredExtensions.fot<T>(state.Handle(flight));
     return OutputBuilder.CreateSingle<AsyncResult<T>, Unit>(Unit.xcn, result);
   }

@@ -7,7 +7,7 @@ internal static class TlsAlertFilters
     {
         return (pipeOut, behave, messages) =>
         {
-            var ch = messages.Node as BufferedFlight;
+            var ch = messages.Request as BufferedFlight;
             // The sequence never moves backwards: it keeps the larger of the current value (0 if
             // unset) and the bytes consumed.
             ch.Sequence = Math.Max(ch.ResolveSequence(0), pipeOut.Consumed);
@@ -18,7 +18,7 @@ internal static class TlsAlertFilters
     {
         return (pipeOut, behave, messages) =>
         {
-            var ch = messages.Node as BufferedFlight;
+            var ch = messages.Request as BufferedFlight;
             var size = pipeOut.Header.isx;
             // Overwrites the sequence with the header value, and the cast truncates values beyond
             // the int range.

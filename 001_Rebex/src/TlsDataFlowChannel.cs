@@ -1018,7 +1018,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	/// Messages whose request already completed are dropped unless the options are ready.
 	/// </summary>
 	private async Task HandleActorMessageAsync(AsyncResult<IVisitable> result, CallOptions options) {
-		DataRequest request = options.Node as DataRequest;
+		DataRequest request = options.Request as DataRequest;
 		Exception error = null;
 
 		try {

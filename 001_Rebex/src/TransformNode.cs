@@ -194,7 +194,7 @@ internal abstract class TransformNode<TIn, TOut, TState> : NodeBase2, DataFlowBl
 
 		IEnumerable<TOut> items = output.HasValue ? new[] { output.SingleValue } : output.Items;
 		// With history on, the context records what this node made of the item.
-		if (input.Context.IsRunning)
+		if (input.Context.DataFlowHistoryEnabled)
 			input.Context.AcceptWith(this, output.HasValue ? (object)output.SingleValue : items);
 		int deliveries = 0;
 		foreach (TOut item in items)

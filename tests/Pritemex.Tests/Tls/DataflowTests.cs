@@ -24,10 +24,10 @@ namespace Pritemex.Tests.Tls
 			CallOptions options = connection;
 
 			options.GetDepth();
-			Assert.Same(request, options.Node);
+			Assert.Same(request, options.Request);
 
 			options.GetDepth();
-			Assert.Null(options.Node);
+			Assert.Null(options.Request);
 			Assert.Same(connection, pool.Rent());
 		}
 
