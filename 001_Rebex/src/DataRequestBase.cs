@@ -32,17 +32,7 @@ internal interface DataRequestBase
 
 	int Limit => ResultCode;
 
-	long rev => Id;
-
-	Task<int> rew => Completion;
-
 	Task<int> Result => Completion;
-
-	CancellationToken reu => CancellationToken;
-
-	void lfp(Exception exception) => SetError(exception);
-
-	int lfr(int count) => AddRefs(count);
 
 	void OnComplete() => Dispatch();
 }

@@ -143,7 +143,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
         {
             LogError(logSink, ex, request);
             ErrorFactory error = new ErrorFactory(tlsException.scg, tlsException, false);
-            request.lfp(tlsException);
+            request.SetError(tlsException);
             return error;
         }
 
@@ -152,13 +152,13 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
         {
             LogError(logSink, formatException, request);
             ErrorFactory decodeError = (ErrorFactory)new DecodeException(formatException.Message, formatException);
-            request.lfp(formatException);
+            request.SetError(formatException);
             return decodeError;
         }
 
         LogError(logSink, ex, request);
         ErrorFactory otherError = (ErrorFactory)ex;
-        request.lfp(ex);
+        request.SetError(ex);
         return otherError;
     }
 
@@ -170,12 +170,12 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     /// <exception cref="OperationCanceledException">Request was cancelled.</exception>
     private void EnsureNotCompleted(DataRequestBase request)
     {
-        if (request.rew.IsCompleted)
+        if (request.Completion.IsCompleted)
         {
-            throw new InternalTlsException(StringFormatter.Format(PartialProcessingMessage, new object[] { qxk }), request.rew.Exception);
+            throw new InternalTlsException(StringFormatter.Format(PartialProcessingMessage, new object[] { qxk }), request.Completion.Exception);
         }
 
-        CancellationToken token = request.reu;
+        CancellationToken token = request.CancellationToken;
         token.ThrowIfCancellationRequested();
     }
 

@@ -97,7 +97,7 @@ internal static class HandshakeFlow
 		{
 			// The count of extra messages beyond the first is reported to the request context.
 			num = list.Count - 1;
-			rq.Request.lfr(num);
+			rq.Request.AddRefs(num);
 		}
 		return new HandshakeStep(list, messagesData);
 	}
