@@ -44,7 +44,7 @@ internal class ChannelSocketStream : Endpoint, ISelectable, IDisposable
         disposed = true;
     }
 
-    public bool vlr(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
+    public bool Poll(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
 
     public int Read(byte[] buffer, int offset, int count)
     {

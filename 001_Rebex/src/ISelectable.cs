@@ -4,5 +4,5 @@
 internal interface ISelectable
 {
 	/// <summary>Waits up to the given number of microseconds for data to read.</summary>
-	bool vlr(int microSeconds);
+	bool Poll(int microSeconds);
 }

@@ -55,7 +55,7 @@ namespace Pritemex.Tests.Tls
 			var channel = new SocketChannel2(stream);
 
 			peer.Send(Encoding.ASCII.GetBytes("hello world"));
-			Assert.True(((ISelectable)stream).vlr(5000000));
+			Assert.True(((ISelectable)stream).Poll(5000000));
 
 			var buffer = new byte[5];
 			Assert.Equal(5, stream.Receive(buffer, 0, 5, SocketFlags.None));
