@@ -7,9 +7,4 @@ using System.Threading.Tasks;
 /// </summary>
 internal interface ChannelBase : IChannelReader, IChannelLifetime, IDisposable, IAsyncDisposable, IAsyncDisposableChannel
 {
-	Task<int> xot(ArraySegment<byte> buffer) => WriteAsync(buffer);
-
-	Task<int> xoq(ArraySegment<byte> buffer) => ReadAsync(buffer);
-
-	Task xou() => ShutdownAsync();
 }

@@ -17,8 +17,6 @@ internal class ChannelSettings
 
 	public AlertLevel Side { get; }
 
-	public AlertLevel mws => Side;
-
 	public TimeoutOptions Timeouts { get; }
 
 	public Segment<ProtocolVersion> AllowedProtocolVersions { get; }

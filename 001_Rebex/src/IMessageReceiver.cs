@@ -12,6 +12,4 @@ internal interface IMessageReceiver : IAsyncDisposableChannel
 	Task<int> ReceiveAsync(HandshakeMode mode, TimeSpan timeout);
 
 	Task<int> RequestAsync(HandshakeMode mode) => ReceiveAsync(mode);
-
-	Task<int> xox(HandshakeMode mode, TimeSpan timeout) => ReceiveAsync(mode, timeout);
 }

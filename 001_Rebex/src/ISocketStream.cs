@@ -6,7 +6,4 @@ public enum ISocketStream
 {
 	Idle = 0,
 	Readable = 1,
-
-	cuu = Idle,
-	cuv = Readable,
 }

@@ -4,6 +4,4 @@
 public enum PollMode
 {
 	SelectRead = 0,
-
-	xqw = SelectRead,
 }

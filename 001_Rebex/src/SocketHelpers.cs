@@ -29,9 +29,9 @@ internal static class SocketHelpers {
 			return socket.GetStream();
 		}
 		if (endpoint.Connected) {
-			return ISocketStream.cuv;
+			return ISocketStream.Readable;
 		}
-		return ISocketStream.cuu;
+		return ISocketStream.Idle;
 	}
 
 	private static object CreateInstance(global::System.Type type, params object[] args) => System.Activator.CreateInstance(type, args);

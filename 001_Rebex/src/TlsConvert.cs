@@ -17,7 +17,7 @@ internal
 		// the second.
 		if
 			(sendDataRequest.Request.IsEarlyData &&
-			 settings.mws == AlertLevel.bsg)
+			 settings.Side == AlertLevel.bsg)
 		{
 			return ProtocolVersion.lhw;
 		}

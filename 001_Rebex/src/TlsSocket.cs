@@ -156,7 +156,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     public bool Poll(int microSeconds, PollMode mode)
     {
         ThrowIfDisposed();
-        return currentRefactoredSocket.vlr(microSeconds, mode);
+        return currentRefactoredSocket.Poll(microSeconds, mode);
     }
 
     /// <inheritdoc />
@@ -315,10 +315,10 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         }
     }
 
-    bool ISelectable.vlr(int microSeconds)
+    bool ISelectable.Poll(int microSeconds)
     {
         ThrowIfDisposed();
-        return currentRefactoredSocket.vlr(microSeconds, PollMode.xqw);
+        return currentRefactoredSocket.Poll(microSeconds, PollMode.SelectRead);
     }
 
     /// <inheritdoc />
@@ -1172,7 +1172,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     public async Task ShutdownAsync()
     {
         ThrowIfDisposed();
-        await currentRefactoredSocket.xou().ConfigureAwait(false);
+        await currentRefactoredSocket.ShutdownAsync().ConfigureAwait(false);
     }
 
     public async Task<int> ReceiveAsync(ArraySegment<byte> buffer)
@@ -1184,7 +1184,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             throw new InvalidOperationException("Another Receive operation is in progress.");
         try
         {
-            return await currentRefactoredSocket.xoq(buffer).ConfigureAwait(false);
+            return await currentRefactoredSocket.ReadAsync(buffer).ConfigureAwait(false);
         }
         finally
         {
@@ -1201,7 +1201,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             throw new InvalidOperationException("Another Send operation is in progress.");
         try
         {
-            return await currentRefactoredSocket.xot(buffer).ConfigureAwait(false);
+            return await currentRefactoredSocket.WriteAsync(buffer).ConfigureAwait(false);
         }
         finally
         {

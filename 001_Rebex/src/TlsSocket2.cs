@@ -125,7 +125,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
             // Starts the next read and keeps it in _pendingRead, so a timeout here still leaves
             // exactly one read outstanding for the next call.
-            _pendingRead = receiver.xox(HandshakeMode.awi, TimeoutOptions.Infinite.ConnectTimeout);
+            _pendingRead = receiver.ReceiveAsync(HandshakeMode.awi, TimeoutOptions.Infinite.ConnectTimeout);
             if (!IsWithinTimeout(microSeconds, start))
                 return false;
         }
@@ -475,7 +475,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
     public string ServerName => null;
 
-    public bool Poll(int microSeconds) => Poll(microSeconds, PollMode.xqw);
+    public bool Poll(int microSeconds) => Poll(microSeconds, PollMode.SelectRead);
 
     private void SetServerNameFromEndPoint(EndPoint remoteEP)
     {
@@ -603,8 +603,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             // Before securing, the lower-layer channel is used directly and bounded by Timeout;
             // once secured, the TLS channel applies its own timeouts.
             Task task = _tlsChannel.aeg
-                ? _tlsChannel.ssk().xoq((ArraySegment<byte>)segment)
-                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xoq((ArraySegment<byte>)segment), Timeout);
+                ? _tlsChannel.ssk().ReadAsync((ArraySegment<byte>)segment)
+                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.ReadAsync((ArraySegment<byte>)segment), Timeout);
             return AsyncResults.fxo(callback, state, task);
         }
         catch (InternalTlsException ex)
@@ -631,8 +631,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         try
         {
             Task task = _tlsChannel.aeg
-                ? _tlsChannel.ssk().xot((ArraySegment<byte>)segment)
-                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xot((ArraySegment<byte>)segment), Timeout);
+                ? _tlsChannel.ssk().WriteAsync((ArraySegment<byte>)segment)
+                : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.WriteAsync((ArraySegment<byte>)segment), Timeout);
             return AsyncResults.fxo(callback, state, task);
         }
         catch (InternalTlsException ex)
@@ -750,7 +750,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     private async Task<int> ReceiveCoreAsync(byte[] buffer, int offset, int count, Segment<byte> segment)
     {
         Task<int> read = _tlsChannel.aeg
-            ? _tlsChannel.ssk().xoq((ArraySegment<byte>)segment)
+            ? _tlsChannel.ssk().ReadAsync((ArraySegment<byte>)segment)
             : TaskExtensions2.WrapInTask<int>(_socket.Receive(buffer, offset, count, SocketFlags.None));
 
         int result = await read.ConfigureAwait(false);
@@ -766,9 +766,9 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         Segment<byte> segment = ArrayExtensions2.AsSegment<byte>(buffer, offset, count);
 
         if (_tlsChannel.aeg)
-            return _tlsChannel.ssk().xot((ArraySegment<byte>)segment);
+            return _tlsChannel.ssk().WriteAsync((ArraySegment<byte>)segment);
 
-        return TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.xot((ArraySegment<byte>)segment), Timeout);
+        return TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.WriteAsync((ArraySegment<byte>)segment), Timeout);
     }
 
     private async Task ShutdownInternalAsync(SocketShutdown how)
@@ -786,7 +786,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             // touched.
             if (_tlsChannel.aeg)
             {
-                await _tlsChannel.ssk().xou().ConfigureAwait(false);
+                await _tlsChannel.ssk().ShutdownAsync().ConfigureAwait(false);
                 return;
             }
 
