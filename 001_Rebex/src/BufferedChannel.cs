@@ -42,7 +42,7 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
   {
     bool flag = target.Count == 0;
     if (flag)
-      return CompletedTasks.qyy;
+      return CompletedTasks.Zero;
     bool flag2 = buffer.kro;
     if (flag2)
       return realChannel.ReadAsync(target);
@@ -52,7 +52,7 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
     Segment<byte> chunk = buffer.thf(0, num);
     chunk.thi((Segment<byte>)target);
     buffer = buffer.the(num);
-    return CompletedTasks.pyh<int>(num);
+    return CompletedTasks.FromResult<int>(num);
   }
 
   public System.Threading.Tasks.Task<int> WriteAsync(ArraySegment<byte> data)
@@ -62,7 +62,7 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
     // While the latch still reports buffered data, the write is treated as done and nothing
     // reaches the real channel.
     if (flag2)
-      return CompletedTasks.pyh<int>(data.Count);
+      return CompletedTasks.FromResult<int>(data.Count);
     return realChannel.WriteAsync(data);
   }
 

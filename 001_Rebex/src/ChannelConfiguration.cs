@@ -50,9 +50,9 @@ internal class ChannelConfiguration
         GetDataFlowCompletedTaskFunc     = getDataFlowCompletedTaskFunc;
         NetworkContextFactory = networkContextFactory;
         ChannelSettings   = channelSettings;
-        // A missing completion callback becomes a no-op returning CompletedTasks.qyv, so callers
+        // A missing completion callback becomes a no-op returning CompletedTasks.CompletedTask, so callers
         // can always invoke DataFlowCompletedTaskFunc without a null check.
-        DataFlowCompletedTaskFunc          = dataFlowCompletedTaskFunc ?? ((error, options) => CompletedTasks.qyv);
+        DataFlowCompletedTaskFunc          = dataFlowCompletedTaskFunc ?? ((error, options) => CompletedTasks.CompletedTask);
         Log          = log;
     }
 

@@ -259,7 +259,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // yields an empty chain.
         if (message.HasCertificateRequest)
         {
-            return MaybeFactory.nkq<CertificateChain>();
+            return MaybeFactory.None<CertificateChain>();
         }
 
         return CertificateAuthLogic.AuthenticateClientCertificate(Optional<CertificateRequestMessage>.fsk, message.CertificateChain, secrets, false, messages, _certificateService, hashContext, this, message.PskIdentities, message.PskBinders, Logger);
@@ -270,7 +270,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         HandshakeContext2 hash = _hashServiceProvider.vlg(algorithm);
         // The hash is kept on the state because key derivation and the application secrets read it
         // in later steps.
-        TranscriptHash = MaybeFactory.nkp(hash);
+        TranscriptHash = MaybeFactory.Some(hash);
         return DeferredExtensions.fou(hash);
     }
 
@@ -347,7 +347,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         try
         {
             NamedGroup group = message.SelectedKeyShareGroup;
-            Optional<KeyMaterial2> keyMaterial = MaybeFactory.nkq<KeyMaterial2>();
+            Optional<KeyMaterial2> keyMaterial = MaybeFactory.None<KeyMaterial2>();
             // Key material is built only when the message carries an extension for the selected
             // group. Otherwise an empty value reaches the key schedule.
             if (message.HasExtension(group))

@@ -14,18 +14,12 @@ internal static class CompletedTasks
 
 	public static Task CompletedTask => Task.CompletedTask;
 
-	public static Task qyv => Task.CompletedTask;
-
 	public static ValueTask CompletedValueTask => default(ValueTask);
 
 	/// <summary>A finished task with the result 0 (no bytes).</summary>
 	public static Task<int> Zero => zero;
 
-	public static Task<int> qyy => zero;
-
 	public static Task<T> FromResult<T>(T value) => Task.FromResult(value);
-
-	public static Task<T> pyh<T>(T value) => FromResult(value);
 
 	/// <summary>A task that finishes after the given milliseconds (-1 waits for ever) or is cancelled by the token.</summary>
 	public static Task Delay(int millisecondsDelay, CancellationToken cancellationToken) => Task.Delay(millisecondsDelay, cancellationToken);

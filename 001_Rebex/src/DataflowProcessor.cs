@@ -172,7 +172,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     {
         if (request.Completion.IsCompleted)
         {
-            throw new InternalTlsException(StringFormatter.Format(PartialProcessingMessage, new object[] { qxk }), request.Completion.Exception);
+            throw new InternalTlsException(StringFormatter.Format(PartialProcessingMessage, new object[] { Name }), request.Completion.Exception);
         }
 
         CancellationToken token = request.CancellationToken;

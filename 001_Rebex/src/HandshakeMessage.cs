@@ -843,7 +843,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// No version is reported for a retry request, a downgrade, or a hello carrying
 		// SupportedVersions; only a plain hello without that extension yields its legacy
 		// ProtocolVersion.
-		return (IsHelloRetryRequest || IsTls12Downgrade() || HasExtension(ExtensionType.SupportedVersions)) ? Optional<ProtocolVersion>.fsk : MaybeFactory.nkp<ProtocolVersion>(ProtocolVersion);
+		return (IsHelloRetryRequest || IsTls12Downgrade() || HasExtension(ExtensionType.SupportedVersions)) ? Optional<ProtocolVersion>.fsk : MaybeFactory.Some<ProtocolVersion>(ProtocolVersion);
 	}
 
 	public override string GetMessageName()

@@ -40,9 +40,6 @@ internal abstract class ProcessorBase<TIn, TOut, TState> : TransformNode<TIn, TO
 		syncHandler = handler;
 	}
 
-	/// <summary>The node's name, as the messages about it show it.</summary>
-	protected string qxk => Name;
-
 	protected override Task<OutputMessage<TState, TOut>> ProcessAsync(DataFlowInput<TIn> data, TState state)
 		=> handler != null
 			? handler(data.Input, state, data.Context)

@@ -20,7 +20,7 @@ internal static class TlsConnectionHelper
         if (log == null) throw new ArgumentNullException(nameof(log));
         // A missing callback becomes a no-op returning a completed task, so later awaits never see
         // null.
-        errorCallback = errorCallback ?? ((error, options) => CompletedTasks.qyv);
+        errorCallback = errorCallback ?? ((error, options) => CompletedTasks.CompletedTask);
         // The guard wrapper is used for every callback call, including the one from the send
         // continuation.
         var errorCallback1 = errorCallback.ToTaskExceptionGuardFunc();

@@ -16,7 +16,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     /// Starts as a finished read with result 1 rather than 0. A 0 result would make the first
     /// PollChannel treat the connection as closed; 1 makes it start a real read.
     /// </summary>
-    private static readonly Task<int> s_completedRead = CompletedTasks.pyh<int>(1);
+    private static readonly Task<int> s_completedRead = CompletedTasks.FromResult<int>(1);
 
     private readonly IDataFlowFactory _entryNodesFactory;
     private readonly Func<Optional<IAsyncSocket>> _asyncSocketAccessor;
@@ -742,7 +742,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             throw new Rebex.Net.TlsException("Could not receive data. (Receive) channel is invalid/disposed.");
 
         if (_receiveClosedLatch.IsLocked)
-            return CompletedTasks.qyy;
+            return CompletedTasks.Zero;
 
         return ReceiveCoreAsync(buffer, offset, count, segment);
     }
@@ -827,8 +827,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     {
         IAsyncSocket asyncSocket = _socket as IAsyncSocket;
         if (asyncSocket != null)
-            return MaybeFactory.nkp<IAsyncSocket>(asyncSocket);
+            return MaybeFactory.Some<IAsyncSocket>(asyncSocket);
 
-        return MaybeFactory.nkq<IAsyncSocket>();
+        return MaybeFactory.None<IAsyncSocket>();
     }
 }

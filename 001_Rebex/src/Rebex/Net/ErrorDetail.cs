@@ -20,7 +20,5 @@ namespace Rebex.Net
 		}
 
 		public ErrorKind Kind { get; protected set; }
-
-		public ErrorKind jxo => Kind;
 	}
 }
