@@ -108,49 +108,49 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // earlier result. A step runs only after the previous one yields a value, so this order is
         // the order messages are built and keys derived. The new list is shared by every step that
         // emits a message.
-        var transcript = DeferredExtensions.fov<HandshakeMessage, TranscriptStage>(
+        var transcript = DeferredExtensions.Select<HandshakeMessage, TranscriptStage>(
             ProcessHandshakeMessage(context.incomingMessage),
             incoming => new TranscriptStage(incoming, new List<HandshakeContext>()));
         // The transcript hash must exist before the key schedule, the binder check and key
         // derivation, which all read it.
-        var hashed = DeferredExtensions.foz<TranscriptStage, HandshakeContext2, HashStage>(
+        var hashed = DeferredExtensions.SelectMany<TranscriptStage, HandshakeContext2, HashStage>(
             transcript, context.ResolveHashAlgorithm, (stage, hash) => new HashStage(stage, hash));
-        var scheduled = DeferredExtensions.foz<HashStage, ChannelStateBase, KeyScheduleStage>(
+        var scheduled = DeferredExtensions.SelectMany<HashStage, ChannelStateBase, KeyScheduleStage>(
             hashed, context.ComputeKeySchedule, (stage, secrets) => new KeyScheduleStage(stage, secrets));
         // The binder is checked before the server hello is built, so a mismatch ends the handshake
         // before anything is sent.
-        var binderChecked = DeferredExtensions.foz<KeyScheduleStage, Unit, BinderStage>(
+        var binderChecked = DeferredExtensions.SelectMany<KeyScheduleStage, Unit, BinderStage>(
             scheduled, context.ValidateBinderStep, (stage, unit) => new BinderStage(stage, unit));
-        var serverHello = DeferredExtensions.foz<BinderStage, List<HandshakeContext>, ServerHelloStage>(
+        var serverHello = DeferredExtensions.SelectMany<BinderStage, List<HandshakeContext>, ServerHelloStage>(
             binderChecked, context.BuildClientHelloStep, (stage, messages) => new ServerHelloStage(stage, messages));
-        var handshakeSecrets = DeferredExtensions.foz<ServerHelloStage, ChannelStateBase, HandshakeSecretsStage>(
+        var handshakeSecrets = DeferredExtensions.SelectMany<ServerHelloStage, ChannelStateBase, HandshakeSecretsStage>(
             serverHello, context.ProcessServerFinishedStep, (stage, secrets) => new HandshakeSecretsStage(stage, secrets));
-        var encryptedExtensions = DeferredExtensions.foz<HandshakeSecretsStage, List<HandshakeContext>, EncryptedExtensionsStage>(
+        var encryptedExtensions = DeferredExtensions.SelectMany<HandshakeSecretsStage, List<HandshakeContext>, EncryptedExtensionsStage>(
             handshakeSecrets, context.BuildSignatureStep, (stage, messages) => new EncryptedExtensionsStage(stage, messages));
-        var certificateRequest = DeferredExtensions.foz<EncryptedExtensionsStage, List<HandshakeContext>, CertificateRequestStage>(
+        var certificateRequest = DeferredExtensions.SelectMany<EncryptedExtensionsStage, List<HandshakeContext>, CertificateRequestStage>(
             encryptedExtensions, context.BuildCertificateStep, (stage, messages) => new CertificateRequestStage(stage, messages));
-        var clientCertificate = DeferredExtensions.foz<CertificateRequestStage, Optional<CertificateChain>, ClientCertificateStage>(
+        var clientCertificate = DeferredExtensions.SelectMany<CertificateRequestStage, Optional<CertificateChain>, ClientCertificateStage>(
             certificateRequest, context.ProcessCertificateStep, (stage, chain) => new ClientCertificateStage(stage, chain));
         // The Finished entries are built after the optional certificate request, so they cover
         // every message appended before them.
-        var finished = DeferredExtensions.foz<ClientCertificateStage, List<HandshakeContext>, FinishedStage>(
+        var finished = DeferredExtensions.SelectMany<ClientCertificateStage, List<HandshakeContext>, FinishedStage>(
             clientCertificate, context.BuildVerifyStep, (stage, messages) => new FinishedStage(stage, messages));
-        var stored = DeferredExtensions.foz<FinishedStage, Unit, StoredCertificateStage>(
+        var stored = DeferredExtensions.SelectMany<FinishedStage, Unit, StoredCertificateStage>(
             finished, context.ValidateChainStep, (stage, unit) => new StoredCertificateStage(stage, unit));
-        var appSecrets = DeferredExtensions.foz<StoredCertificateStage, ChannelStateBase, AppSecretsStage>(
+        var appSecrets = DeferredExtensions.SelectMany<StoredCertificateStage, ChannelStateBase, AppSecretsStage>(
             stored, context.FinishTranscriptStep, (stage, secrets) => new AppSecretsStage(stage, secrets));
-        var appKeys = DeferredExtensions.foz<AppSecretsStage, ChannelStateBase, AppKeysStage>(
+        var appKeys = DeferredExtensions.SelectMany<AppSecretsStage, ChannelStateBase, AppKeysStage>(
             appSecrets, context.ComputeSecretStep, (stage, keys) => new AppKeysStage(stage, keys));
-        var cipher = DeferredExtensions.foz<AppKeysStage, Unit, CipherStage>(
+        var cipher = DeferredExtensions.SelectMany<AppKeysStage, Unit, CipherStage>(
             appKeys, context.SetCipherStep, (stage, unit) => new CipherStage(stage, unit));
-        var serverName = DeferredExtensions.foz<CipherStage, Unit, ServerNameStage>(
+        var serverName = DeferredExtensions.SelectMany<CipherStage, Unit, ServerNameStage>(
             cipher, context.SetServerNameStep, (stage, unit) => new ServerNameStage(stage, unit));
-        var nextState = DeferredExtensions.fov<ServerNameStage, NextStateStage>(serverName, context.CreateFlowPipeline);
+        var nextState = DeferredExtensions.Select<ServerNameStage, NextStateStage>(serverName, context.CreateFlowPipeline);
 
         // The message list built by the first stage is passed on with the next state. It is
         // reached by stepping back 13 Previous links to the transcript stage, so adding or
         // removing a stage changes that count.
-        return DeferredExtensions.fov<NextStateStage, StateTransition>(nextState, stage => new StateTransition(
+        return DeferredExtensions.Select<NextStateStage, StateTransition>(nextState, stage => new StateTransition(
             stage.NextState,
             stage.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.fen.dkc.lmo.ToArray()));
     }
@@ -223,7 +223,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // Messages are appended before serialization, so list order matches send order.
         context.messages.Add(new HandshakeContext(context.keyPair, secrets, false, false));
 
-        return DeferredExtensions.foz<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
+        return DeferredExtensions.SelectMany<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
             SerializeMessage(context.keyPair),
             context.GetCertificateMessage,
             context.GetCertificateMessages);
@@ -247,7 +247,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // hello.
         context.messages.Add(new HandshakeContext(context.signatureSpec, secrets, false, false));
 
-        return DeferredExtensions.foz<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
+        return DeferredExtensions.SelectMany<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
             SerializeMessage(context.signatureSpec),
             context.GetSignatureMessage,
             context.GetSignatureMessages);
@@ -271,7 +271,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The hash is kept on the state because key derivation and the application secrets read it
         // in later steps.
         TranscriptHash = MaybeFactory.Some(hash);
-        return DeferredExtensions.fou(hash);
+        return DeferredExtensions.Success(hash);
     }
 
     private AsyncResult<ChannelStateBase> CreateHandshakeSecrets(ServerNegotiatedParamsMessage message, HandshakeContext2 hashContext)
@@ -424,7 +424,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // after it is built.
         context.messages.Add(new HandshakeContext(context.finishedMessage, Optional<ChannelStateBase>.fsk, false, false));
 
-        return DeferredExtensions.foz<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
+        return DeferredExtensions.SelectMany<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
             SerializeMessage(context.finishedMessage),
             context.GetFinishedMessage,
             context.GetFinishedMessages);
@@ -435,7 +435,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The application secrets need both Records and the transcript hash. If either is missing
         // the step fails with an error carrying no exception.
         var secrets = Enumerables.hja<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.qmu(records, hash));
-        return secrets.ssp<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.fou(value), () => ErrorFactory.jrs(Optional<Exception>.fsk));
+        return secrets.ssp<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.jrs(Optional<Exception>.fsk));
     }
 
     private sealed class HandshakeStepContext

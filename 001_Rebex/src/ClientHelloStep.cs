@@ -59,27 +59,27 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		// Each stage runs only after the previous deferred result completes: record the start
 		// message, build the hello, serialize it, record the serialized form, then create the next
 		// state.
-		var hello = DeferredExtensions.foz(
+		var hello = DeferredExtensions.SelectMany(
 			ProcessHandshakeMessage(message),
 			_ => BuildClientHello(message),
 			(received, clientHello) => new wxf<HandshakeMessage, ClientHelloMessage>(received, clientHello));
 
-		var sent = DeferredExtensions.foz(
+		var sent = DeferredExtensions.SelectMany(
 			hello,
 			pair => SerializeMessage(pair.xhi),
 			(pair, serialized) => new wxg<wxf<HandshakeMessage, ClientHelloMessage>, HandshakeMessage>(pair, serialized));
 
-		var processed = DeferredExtensions.foz(
+		var processed = DeferredExtensions.SelectMany(
 			sent,
 			triple => ProcessHandshakeMessage(triple.cey.xhi),
 			(triple, received) => new wxh<wxg<wxf<HandshakeMessage, ClientHelloMessage>, HandshakeMessage>, HandshakeMessage>(triple, received));
 
-		var withState = DeferredExtensions.fov(
+		var withState = DeferredExtensions.Select(
 			processed,
 			quad => new wxi<wxh<wxg<wxf<HandshakeMessage, ClientHelloMessage>, HandshakeMessage>, HandshakeMessage>, ConnectionState>(
 				quad, StateFactory.yov((ConnectionState) this, ConnectionInfo.xhw, MessageFlags)));
 
-		return DeferredExtensions.fov(
+		return DeferredExtensions.Select(
 			withState,
 			result => new StateTransition(result.mby, result.mbx.bwj.cez));
 	}
@@ -222,7 +222,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		OfferedPsks offeredPsks = preSharedKey.Psks;
 		Segment<PskIdentity> identities = offeredPsks.Identities;
 
-		return DeferredExtensions.fov(
+		return DeferredExtensions.Select(
 			PskExtensionFactory.CreateClientHelloWithTickets(clientHello, settings, tickets, identities, pskTicketService, pskBinderService),
 			ApplyEarlySecretTickets
 		);

@@ -200,7 +200,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     /// <param name="error">Error.</param>
     /// <param name="state">State.</param>
     private static OutputMessage<TState, AsyncResult<TResponse>> ToErrorOutput(ErrorFactory error, TState state)
-        => OutputBuilder.CreateSingle<AsyncResult<TResponse>, TState>(state, DeferredExtensions.fot<TResponse>(error));
+        => OutputBuilder.CreateSingle<AsyncResult<TResponse>, TState>(state, DeferredExtensions.Failure<TResponse>(error));
 
     /// <summary>
     /// Runs the base processing.
@@ -225,10 +225,10 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
 
         if (output.HasValue)
         {
-            return OutputBuilder.CreateSingle<AsyncResult<TResponse>, TState>(output.Source, DeferredExtensions.fou<TResponse>(output.SingleValue));
+            return OutputBuilder.CreateSingle<AsyncResult<TResponse>, TState>(output.Source, DeferredExtensions.Success<TResponse>(output.SingleValue));
         }
 
         IEnumerable<TResponse> items = output.Items;
-        return OutputBuilder.CreateMany<AsyncResult<TResponse>, TState>(output.Source, items.Select((TResponse item) => DeferredExtensions.fou<TResponse>(item)));
+        return OutputBuilder.CreateMany<AsyncResult<TResponse>, TState>(output.Source, items.Select((TResponse item) => DeferredExtensions.Success<TResponse>(item)));
     }
 }

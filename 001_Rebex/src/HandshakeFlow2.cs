@@ -89,7 +89,7 @@ internal static class HandshakeFlow2
   {
     // If the request is not a BufferedFlight, flight is null and the state's BuildResult receives null.
     BufferedFlight flight = options.Request as BufferedFlight;
-    AsyncResult<T> result = DeferredExtensions.fot<T>(state.Handle(flight));
+    AsyncResult<T> result = DeferredExtensions.Failure<T>(state.Handle(flight));
     return OutputBuilder.CreateSingle<AsyncResult<T>, Unit>(Unit.xcn, result);
   }
 }

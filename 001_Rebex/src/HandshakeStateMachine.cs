@@ -109,6 +109,6 @@ internal static class HandshakeStateMachine
 
 	private static AsyncResult<StateTransition> CreateErrorState(ConnectionState previousState, ConnectionState currentState, HandshakeMessage handshakeMessage)
 	{
-		return DeferredExtensions.fot<StateTransition>(ErrorFactory.jrs(new ProtocolViolationException(StringFormatter.Format(InvalidTransitionMessage, previousState.xkh, currentState.xkh, handshakeMessage.GetMessageName()))));
+		return DeferredExtensions.Failure<StateTransition>(ErrorFactory.jrs(new ProtocolViolationException(StringFormatter.Format(InvalidTransitionMessage, previousState.xkh, currentState.xkh, handshakeMessage.GetMessageName()))));
 	}
 }

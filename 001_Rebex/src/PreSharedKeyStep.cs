@@ -19,28 +19,28 @@ class PreSharedKeyStep : SimpleStep
 	{
 		// The request is checked in order: empty request context, signature algorithms, then
 		// certificate authorities. Any failure stops the chain before the message is recorded.
-		var validated = DeferredExtensions.foz(
+		var validated = DeferredExtensions.SelectMany(
 			CertificateAuthLogic.ValidateEmptyRequestContext(message),
 			_ => CertificateAuthLogic.ValidateSignatureAlgorithms(message),
 			(context, algorithms) => new wxj<Unit, Unit>(context, algorithms));
 
-		var authorized = DeferredExtensions.foz(
+		var authorized = DeferredExtensions.SelectMany(
 			validated,
 			_ => CertificateAuthLogic.ValidateCertificateAuthorities(message),
 			(pair, authorities) => new wxk<wxj<Unit, Unit>, Unit>(pair, authorities));
 
-		var processed = DeferredExtensions.foz(
+		var processed = DeferredExtensions.SelectMany(
 			authorized,
 			_ => ProcessHandshakeMessage(message),
 			(triple, received) => new StoreMessageResultPair<wxk<wxj<Unit, Unit>, Unit>, HandshakeMessage>(triple, received));
 
 		// The next state is created with flag xia, and the transition carries it.
-		var withState = DeferredExtensions.fov(
+		var withState = DeferredExtensions.Select(
 			processed,
 			quad => new WaitForCertificateStatePair<StoreMessageResultPair<wxk<wxj<Unit, Unit>, Unit>, HandshakeMessage>, ConnectionState>(
 				quad, StateFactory.yov((ConnectionState) this, ConnectionInfo.xia, MessageFlags)));
 
-		return DeferredExtensions.fov(
+		return DeferredExtensions.Select(
 			withState,
 			b => new StateTransition(b.WaitForCertificateState));
 	}

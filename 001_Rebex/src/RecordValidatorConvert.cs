@@ -40,8 +40,8 @@ internal
 		return (input, previousRecord, options) =>
 		{
 			var validatorResult =
-				DeferredExtensions.fpa<DeserializeRecordResult, DeserializeRecordResult, DeserializeRecordResult>(
-					DeferredExtensions.fpa<DeserializeRecordResult, Func<Task>, DeserializeRecordResult>(
+				DeferredExtensions.Then<DeserializeRecordResult, DeserializeRecordResult, DeserializeRecordResult>(
+					DeferredExtensions.Then<DeserializeRecordResult, Func<Task>, DeserializeRecordResult>(
 						AppDataValidator(input.Value, handshakeTaskFunc),
 						ChangeCipherSpecValidator,
 						handshakeTaskFunc),

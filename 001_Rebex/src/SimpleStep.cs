@@ -20,8 +20,8 @@ class SimpleStep : HandshakeConnectionStateBase
 	)
 	{
 		// Records the certificate message, then moves to the state built with flag xib.
-		return DeferredExtensions.fov(
-			DeferredExtensions.fov(
+		return DeferredExtensions.Select(
+			DeferredExtensions.Select(
 				ProcessHandshakeMessage(message),
 				received => new WaitForCertificateVerifyStatePair<HandshakeMessage, ConnectionState>(
 					received, StateFactory.yov((ConnectionState) this, ConnectionInfo.xib, MessageFlags))

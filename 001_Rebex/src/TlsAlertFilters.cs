@@ -38,7 +38,7 @@ internal static class TlsAlertFilters
     }
     static OutputMessage<Unit, AsyncResult<BufferedFlight>> WrapFlight(BufferedFlight ch, CallOptions messages)
     {
-        var behave = DeferredExtensions.fou(ch);
+        var behave = DeferredExtensions.Success(ch);
         return OutputBuilder.CreateSingle<AsyncResult<BufferedFlight>, Unit>(Unit.xcn, behave);
     }
     static bool HasExpectedType(HandshakeMessage ack) => ack.Header.isw == HandshakeType.ioi;

@@ -88,7 +88,7 @@ namespace Pritemex.Tests.Tls
 			var processor = new DataflowProcessor<int, int, Unit>((item, state) =>
 			{
 				calls++;
-				return Task.FromResult(OutputBuilder.CreateSingle<AsyncResult<int>, Unit>(state, DeferredExtensions.fou(item.Value * 2)));
+				return Task.FromResult(OutputBuilder.CreateSingle<AsyncResult<int>, Unit>(state, DeferredExtensions.Success(item.Value * 2)));
 			});
 			var received = new List<AsyncResult<int>>();
 			var sink = new AsyncActionNode<AsyncResult<int>>((item, options) => { received.Add(item); return Task.CompletedTask; }, Defaults2.Sink, DefaultFilters.FilterDefaults<AsyncResult<int>>.AcceptAll);
