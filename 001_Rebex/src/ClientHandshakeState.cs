@@ -176,8 +176,8 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The stored certificates are rebuilt from the existing holder's entries plus the new
         // local chain.
         info.vei = new ChainHolder(
-            Enumerables.hix(Enumerables.hiv(_tlsConnectionInfo.vei, (ChainHolder holder) => holder.wof)),
-            Enumerables.hiv(LocalCertificates, (CertificateChain item) => item.moo()));
+            Enumerables.Flatten(Enumerables.Map(_tlsConnectionInfo.vei, (ChainHolder holder) => holder.wof)),
+            Enumerables.Map(LocalCertificates, (CertificateChain item) => item.moo()));
 
         return Unit.xcn;
     }
@@ -434,7 +434,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
     {
         // The application secrets need both Records and the transcript hash. If either is missing
         // the step fails with an error carrying no exception.
-        var secrets = Enumerables.hja<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.qmu(records, hash));
+        var secrets = Enumerables.SelectMany<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.qmu(records, hash));
         return secrets.ssp<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.jrs(Optional<Exception>.fsk));
     }
 

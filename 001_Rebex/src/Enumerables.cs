@@ -14,8 +14,6 @@ internal static class Enumerables
 		return source != null && source.HasValue ? new Optional<TResult>(selector(source.GetValue())) : Optional<TResult>.None;
 	}
 
-	public static Optional<TResult> hiv<T, TResult>(Optional<T> source, Func<T, TResult> selector) => Map(source, selector);
-
 	public static Optional<TResult> Select<T, TResult>(Optional<T> source, Func<T, TResult> selector) => Map(source, selector);
 
 	/// <summary>Keeps the value only when it satisfies the predicate.</summary>
@@ -25,17 +23,13 @@ internal static class Enumerables
 		return source != null && source.HasValue && predicate(source.GetValue()) ? source : Optional<T>.None;
 	}
 
-	public static Optional<T> hiw<T>(Optional<T> source, Func<T, bool> predicate) => Where(source, predicate);
-
 	public static Optional<T> Flatten<T>(Optional<Optional<T>> source)
 	{
 		return source != null && source.HasValue && source.GetValue() != null ? source.GetValue() : Optional<T>.None;
 	}
 
-	public static Optional<T> hix<T>(Optional<Optional<T>> source) => Flatten(source);
-
 	/// <summary>Binds the value to a second optional and combines both values.</summary>
-	public static Optional<TResult> hja<T, TOther, TResult>(Optional<T> source, Func<T, Optional<TOther>> bind, Func<T, TOther, TResult> resultSelector)
+	public static Optional<TResult> SelectMany<T, TOther, TResult>(Optional<T> source, Func<T, Optional<TOther>> bind, Func<T, TOther, TResult> resultSelector)
 	{
 		if (source == null || !source.HasValue) return Optional<TResult>.None;
 		T value = source.GetValue();

@@ -18,7 +18,7 @@ internal class ServerHandshakeState : HandshakeState
       {
         // Unlike the client side, the server normalizes the version read from the received
         // message.
-        result = Enumerables.hiv<ProtocolVersion, ProtocolVersion>(ReceivedMessage.ssk().GetNegotiatedVersion(), (ProtocolVersion version) => TlsVersionExtensions.Normalize(version));
+        result = Enumerables.Map<ProtocolVersion, ProtocolVersion>(ReceivedMessage.ssk().GetNegotiatedVersion(), (ProtocolVersion version) => TlsVersionExtensions.Normalize(version));
       }
       return result;
     }

@@ -342,9 +342,9 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.hiw<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                Optional<SessionTicket> ticket = Enumerables.hiv<TlsConnectionInfo, SessionTicket>(active, info => Enumerable.FirstOrDefault<SessionTicket>(info.vek));
-                return Enumerables.hiv<SessionTicket, Rebex.Net.TlsSession>(ticket, t => new Rebex.Net.TlsSession(t)).sso(null);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                Optional<SessionTicket> ticket = Enumerables.Map<TlsConnectionInfo, SessionTicket>(active, info => Enumerable.FirstOrDefault<SessionTicket>(info.vek));
+                return Enumerables.Map<SessionTicket, Rebex.Net.TlsSession>(ticket, t => new Rebex.Net.TlsSession(t)).sso(null);
             }
             catch (InternalTlsException ex)
             {
@@ -364,8 +364,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
                 if (_connectionInfo.aef)
                     return Rebex.Net.TlsCipher.None;
 
-                Optional<TlsConnectionInfo> active = Enumerables.hiw<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.hix<Rebex.Net.TlsCipher>(Enumerables.hiv<TlsConnectionInfo, Optional<Rebex.Net.TlsCipher>>(active, info => info.vej)).sso(null);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                return Enumerables.Flatten<Rebex.Net.TlsCipher>(Enumerables.Map<TlsConnectionInfo, Optional<Rebex.Net.TlsCipher>>(active, info => info.vej)).sso(null);
             }
             catch (InternalTlsException ex)
             {
@@ -380,8 +380,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.hiw<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                Optional<string> protocol = Enumerables.hiv<TlsConnectionInfo, string>(active, info => string.IsNullOrEmpty(info.vem) ? null : info.vem);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                Optional<string> protocol = Enumerables.Map<TlsConnectionInfo, string>(active, info => string.IsNullOrEmpty(info.vem) ? null : info.vem);
                 return protocol.ssn(() => null);
             }
             catch (InternalTlsException ex)
@@ -397,8 +397,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.hiw<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.hix<CertificateChain>(Enumerables.hiv<TlsConnectionInfo, Optional<CertificateChain>>(active, GetLocalChains)).sso(null);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetLocalChains)).sso(null);
             }
             catch (InternalTlsException ex)
             {
@@ -413,8 +413,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.hiw<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.hix<CertificateChain>(Enumerables.hiv<TlsConnectionInfo, Optional<CertificateChain>>(active, GetPeerChains)).sso(null);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetPeerChains)).sso(null);
             }
             catch (InternalTlsException ex)
             {
@@ -424,10 +424,10 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     }
 
     private static Optional<CertificateChain> GetLocalChains(TlsConnectionInfo info) =>
-        Enumerables.hix<CertificateChain>(Enumerables.hiv<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wog));
+        Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wog));
 
     private static Optional<CertificateChain> GetPeerChains(TlsConnectionInfo info) =>
-        Enumerables.hix<CertificateChain>(Enumerables.hiv<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wof));
+        Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wof));
 
     public bool IsSecured => _tlsChannel.aeg;
 
