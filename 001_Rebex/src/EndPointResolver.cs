@@ -17,12 +17,10 @@ internal static class EndPointResolver
 		return (int)error.SocketErrorCode;
 	}
 
-	public static int hxk(SocketException error) => GetErrorCode(error);
-
 	/// <summary>
 	/// Resolves a host name (or a literal address) to its addresses.
 	/// </summary>
-	public static IPHostEntry hxt(string host)
+	public static IPHostEntry GetHostEntry(string host)
 	{
 		return Dns.GetHostEntry(host);
 	}
@@ -36,7 +34,7 @@ internal static class EndPointResolver
 	/// The end point of a literal IP address, or null when the host is a name that has to be
 	/// resolved first.
 	/// </summary>
-	public static IPEndPoint hxx(string host, int port)
+	public static IPEndPoint ParseEndPoint(string host, int port)
 	{
 		IPAddress address;
 		if (IPAddress.TryParse(host, out address))
@@ -45,14 +43,14 @@ internal static class EndPointResolver
 	}
 
 	/// <summary>
-	/// Starts resolving a host name; the callback ends it with hxv.
+	/// Starts resolving a host name; the callback ends it with EndGetHostEntry.
 	/// </summary>
-	public static IAsyncResult hxu(string host, AsyncCallback callback)
+	public static IAsyncResult BeginGetHostEntry(string host, AsyncCallback callback)
 	{
 		return Dns.BeginGetHostEntry(host, callback, null);
 	}
 
-	public static IPHostEntry hxv(IAsyncResult result)
+	public static IPHostEntry EndGetHostEntry(IAsyncResult result)
 	{
 		return Dns.EndGetHostEntry(result);
 	}
@@ -61,7 +59,7 @@ internal static class EndPointResolver
 	/// The end point of the host's first IPv4 address, or of its first address when it has no
 	/// IPv4 one.
 	/// </summary>
-	public static IPEndPoint hxy(IPHostEntry entry, int port)
+	public static IPEndPoint SelectEndPoint(IPHostEntry entry, int port)
 	{
 		IPAddress address = entry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)
 			?? entry.AddressList.FirstOrDefault();

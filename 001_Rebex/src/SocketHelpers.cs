@@ -60,11 +60,11 @@ internal static class SocketHelpers {
 	public static IList<IPAddress> ResolveHostAddresses(string host, int port) {
 		// When this lookup yields an IPEndPoint, its single address is returned without ordering
 		// or name resolution.
-		if (EndPointResolver.hxx(host, port) is IPEndPoint iPEndPoint) {
+		if (EndPointResolver.ParseEndPoint(host, port) is IPEndPoint iPEndPoint) {
 			return new IPAddress[1] { iPEndPoint.Address };
 		}
 		try {
-			IList<IPAddress> list = OrderAddresses(EndPointResolver.hxt(host));
+			IList<IPAddress> list = OrderAddresses(EndPointResolver.GetHostEntry(host));
 			if (list.Count == 0) {
 				// 11001 is the Winsock "host not found" code; an empty list is raised here so the
 				// catch below wraps it like any other resolution failure.
@@ -106,7 +106,7 @@ internal static class SocketHelpers {
 				break;
 			}
 			// 10060 is the Winsock "connection timed out" code.
-			if (ex is SocketException ex2 && EndPointResolver.hxk(ex2) == 10060) {
+			if (ex is SocketException ex2 && EndPointResolver.GetErrorCode(ex2) == 10060) {
 				return true;
 			}
 			ex = ex.InnerException;

@@ -46,12 +46,12 @@ internal class TunnelRequestHandler
 			connector.State = state;
 			// A null endpoint means the host is not a literal address, so resolution runs
 			// asynchronously and connects from OnHostResolved.
-			connector.ResolvedEndPoint = EndPointResolver.hxx(connector.State.HostName, connector.State.PortNumber);
+			connector.ResolvedEndPoint = EndPointResolver.ParseEndPoint(connector.State.HostName, connector.State.PortNumber);
 			connector.ChannelReady = new Action<Subsystem>(connector.State.InvokeChannelCallback);
 			connector.ConnectOperation = new Func<bool>(connector.TryConnect);
 			if (connector.ResolvedEndPoint == null)
 			{
-				EndPointResolver.hxu(connector.State.HostName, new AsyncCallback(connector.OnHostResolved));
+				EndPointResolver.BeginGetHostEntry(connector.State.HostName, new AsyncCallback(connector.OnHostResolved));
 				return true;
 			}
 			return connector.ConnectOperation();
@@ -104,8 +104,8 @@ internal class TunnelRequestHandler
 		{
 			try
 			{
-				IPHostEntry hostEntry = EndPointResolver.hxv(result);
-				this.ResolvedEndPoint = EndPointResolver.hxy(hostEntry, this.State.PortNumber);
+				IPHostEntry hostEntry = EndPointResolver.EndGetHostEntry(result);
+				this.ResolvedEndPoint = EndPointResolver.SelectEndPoint(hostEntry, this.State.PortNumber);
 			}
 			catch (Exception exception)
 			{
