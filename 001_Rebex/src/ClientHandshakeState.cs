@@ -310,12 +310,12 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // or the two buffers would be compared over different spans.
         if (expected.Value.tod != computed.Value.tod)
         {
-            return ErrorFactory.jsn("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
+            return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }
 
         if (!ArrayCopier.kzk(computed.Value.thh(), 0, expected.Value.thh(), 0, computed.Value.tod))
         {
-            return ErrorFactory.jsn("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
+            return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }
 
         return Unit.xcn;
@@ -435,7 +435,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The application secrets need both Records and the transcript hash. If either is missing
         // the step fails with an error carrying no exception.
         var secrets = Enumerables.SelectMany<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.qmu(records, hash));
-        return secrets.ssp<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.jrs(Optional<Exception>.fsk));
+        return secrets.ssp<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.Create(Optional<Exception>.fsk));
     }
 
     private sealed class HandshakeStepContext

@@ -41,18 +41,10 @@ internal sealed class ErrorFactory
 	/// <summary>The same error carrying the given data.</summary>
 	public ErrorFactory WithData(object data) => new ErrorFactory(Alert, Exception, Message, IsFinal) { Data = data };
 
-	public string bka => Message;
-
-	public Optional<Exception> bjz => Exception;
-
-	public Optional<Alert> bjy => Alert;
-
 	/// <summary>Whether the error still has to be reported (it is not final).</summary>
-	public bool jrq() => !IsFinal;
+	public bool ShouldPropagate() => !IsFinal;
 
 	public static ErrorFactory Create(Optional<Exception> exception) => new ErrorFactory(Optional<Alert>.None, exception, null, false);
-
-	public static ErrorFactory jrs(Optional<Exception> exception) => Create(exception);
 
 	public static ErrorFactory FromException(Exception exception)
 	{
@@ -65,8 +57,6 @@ internal sealed class ErrorFactory
 	public static ErrorFactory BadRecordMac(Exception exception) => Fatal(AlertDescription3.BadRecordMac, null, exception);
 
 	public static ErrorFactory UnexpectedMessage(string message) => Fatal(AlertDescription3.UnexpectedMessage, message);
-
-	public static ErrorFactory jsi(string message) => UnexpectedMessage(message);
 
 	public static ErrorFactory RecordOverflow(string message) => Fatal(AlertDescription3.RecordOverflow, message);
 
@@ -84,8 +74,6 @@ internal sealed class ErrorFactory
 
 	/// <summary>A handshake cryptographic check failed: a signature, a Finished message or a PSK binder.</summary>
 	public static ErrorFactory DecryptError(string message) => Fatal(AlertDescription3.DecryptError, message);
-
-	public static ErrorFactory jsn(string message) => DecryptError(message);
 
 	public static ErrorFactory MissingExtension(string message) => Fatal(AlertDescription3.MissingExtension, message);
 

@@ -8,7 +8,7 @@ internal static class HandshakeStateMachine
 {
 	public const string InvalidTransitionMessage = "Handshake transition is not allowed: Initial state {0} - target state {1} - message {2}.";
 
-	private static readonly AsyncResult<StateTransition> NoTransition = new AsyncResult<StateTransition>(ErrorFactory.jrs(Optional<Exception>.fsk));
+	private static readonly AsyncResult<StateTransition> NoTransition = new AsyncResult<StateTransition>(ErrorFactory.Create(Optional<Exception>.fsk));
 
 	/// <summary>
 	/// Returns the action that is executed by the state machine when a handshake message is processed.
@@ -35,7 +35,7 @@ internal static class HandshakeStateMachine
 		AsyncResult<StateTransition> b = initialState.ond(EntryNewStateMessage.Instance);
 		if (b.IsFailure)
 		{
-			throw new ArgumentException("initialState", b.Error.bka);
+			throw new ArgumentException("initialState", b.Error.Message);
 		}
 		// A null state from the caller means the machine is still in its initial state.
 		return (HandshakeMessage handshakeMessage, ConnectionState state) => HandleMessageTransition(clientHandshakeStateMachine, state ?? initialState, transitionStates, handshakeMessage);
@@ -109,6 +109,6 @@ internal static class HandshakeStateMachine
 
 	private static AsyncResult<StateTransition> CreateErrorState(ConnectionState previousState, ConnectionState currentState, HandshakeMessage handshakeMessage)
 	{
-		return DeferredExtensions.Failure<StateTransition>(ErrorFactory.jrs(new ProtocolViolationException(StringFormatter.Format(InvalidTransitionMessage, previousState.xkh, currentState.xkh, handshakeMessage.GetMessageName()))));
+		return DeferredExtensions.Failure<StateTransition>(ErrorFactory.Create(new ProtocolViolationException(StringFormatter.Format(InvalidTransitionMessage, previousState.xkh, currentState.xkh, handshakeMessage.GetMessageName()))));
 	}
 }

@@ -74,7 +74,7 @@ internal
 			  handshakeTask.IsCompleted))
 		{
 			return
-				ErrorFactory.jsi(
+				ErrorFactory.UnexpectedMessage(
 					"RecordValidatorNode/changeCipherSpecDataAllowed - " +
 					ChangeCipherSpecNotAllowedMessage);
 		}
@@ -142,7 +142,7 @@ internal
 			 record.ContentType != ContentType.Handshake)
 		{
 			return
-				ErrorFactory.jsi(
+				ErrorFactory.UnexpectedMessage(
 					"RecordValidatorNode/isNotHandshakeRecordInterleavedWithOtherProtocolRecord - " +
 					InterleavedHandshakeMessage);
 		}
@@ -170,7 +170,7 @@ internal
 			)
 		{
 			return
-				ErrorFactory.jsi(
+				ErrorFactory.UnexpectedMessage(
 					"RecordValidatorNode/propagationOfTheAppDataAllowed  - " +
 					AppDataNotAllowedMessage);
 		}

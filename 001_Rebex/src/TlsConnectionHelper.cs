@@ -32,7 +32,7 @@ internal static class TlsConnectionHelper
                 // Successful results pass through untouched.
                 if (pipeOut.IsSuccess) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
                 var error = pipeOut.Error;
-                if (!xlg.tbe(error) || !error.jrq())
+                if (!xlg.tbe(error) || !error.ShouldPropagate())
                     return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
                 LogError(log, error);
                 // Errors matching this check are logged but send no alert and skip the callback.
@@ -62,14 +62,14 @@ internal static class TlsConnectionHelper
             // Errors whose alert closes the connection are not logged here.
             if (!xlg.tbc(err))
             {
-                if (!string.IsNullOrEmpty(err.bka))
-                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.bka);
+                if (!string.IsNullOrEmpty(err.Message))
+                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Message);
                 // Only one of the two inner values is logged, and the first takes priority.
-                if (err.bjz.aeg)
-                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.bjz.ssk());
-                else if (err.bjy.aeg)
+                if (err.Exception.aeg)
+                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Exception.ssk());
+                else if (err.Alert.aeg)
                     LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}.",
-                        err.bjy.ssk());
+                        err.Alert.ssk());
             }
         }
     }
