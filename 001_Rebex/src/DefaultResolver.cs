@@ -77,9 +77,9 @@ internal class DefaultResolver : IFilterStage
 		return this;
 	}
 
-	public IFilterStage wrd(IFilterStage other) => new MergedResolver(this, other);
+	public IFilterStage Combine(IFilterStage other) => new MergedResolver(this, other);
 
-	public IFilterStage wre(Func<IFilterStage, IFilterStage> transform)
+	public IFilterStage Transform(Func<IFilterStage, IFilterStage> transform)
 	{
 		if (transform == null) throw new ArgumentNullException(nameof(transform));
 		return transform(this);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Finds the provider of a protocol, a node or a path. Save and Release register and drop a
-/// provider and return the resolver to use afterwards; wrd combines two resolvers (MergedResolver), wre applies a
+/// provider and return the resolver to use afterwards; Combine joins two resolvers (MergedResolver), Transform applies a
 /// transform.
 /// </summary>
 internal interface IFilterStage
@@ -30,7 +30,7 @@ internal interface IFilterStage
 
 	IFilterStage Release(string protocol);
 
-	IFilterStage wrd(IFilterStage other);
+	IFilterStage Combine(IFilterStage other);
 
-	IFilterStage wre(Func<IFilterStage, IFilterStage> transform);
+	IFilterStage Transform(Func<IFilterStage, IFilterStage> transform);
 }

@@ -37,9 +37,9 @@ internal class MergedResolver : IFilterStage
 
 	public IFilterStage Release(string protocol) => new MergedResolver(resolvers.Select(i => i.Release(protocol)).ToArray());
 
-	public IFilterStage wrd(IFilterStage other) => new MergedResolver(this, other);
+	public IFilterStage Combine(IFilterStage other) => new MergedResolver(this, other);
 
-	public IFilterStage wre(Func<IFilterStage, IFilterStage> transform)
+	public IFilterStage Transform(Func<IFilterStage, IFilterStage> transform)
 	{
 		if (transform == null) throw new ArgumentNullException(nameof(transform));
 		return transform(this);

@@ -457,7 +457,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// activeOwner is replaced by whatever wrd returns, so the field holds a new value
 		/// afterwards.
 		/// </summary>
-		internal void AppendChild() { Tree.activeOwner = Tree.activeOwner.wrd(this.Child); }
+		internal void AppendChild() { Tree.activeOwner = Tree.activeOwner.Combine(this.Child); }
 	}
 
 	private sealed class OwnerTransformState
@@ -471,7 +471,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 			// The current owner is read once and replaced by the result of wre with the given
 			// transform.
 			var current = Tree.activeOwner;
-			Tree.activeOwner = current.wre(this.Transform);
+			Tree.activeOwner = current.Transform(this.Transform);
 		}
 	}
 

@@ -275,7 +275,7 @@ internal class RoutingVfsProvider : ProviderWrapper
     public override void ReleaseOwner(IFilterStage stage)
     {
         EnsureNotDisposed();
-        vfsHandler = vfsHandler.wrd(stage);
+        vfsHandler = vfsHandler.Combine(stage);
         base.ReleaseOwner(stage);
     }
 

@@ -1125,7 +1125,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     public void ReleaseOwner(IFilterStage resolver)
     {
         ((IIdentified)_Container).ReleaseOwner(resolver);
-        var swapped = Resolver.wrd(resolver);
+        var swapped = Resolver.Combine(resolver);
         ApplyResolver(swapped);
     }
 
@@ -1134,7 +1134,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     public void TransformOwner(Func<IFilterStage, IFilterStage> transform)
     {
         ((IIdentified)_Container).TransformOwner(transform);
-        var transformed = Resolver.wre(transform);
+        var transformed = Resolver.Transform(transform);
         ApplyResolver(transformed);
     }
 
