@@ -115,7 +115,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 			if (keyShares.tod == 0)
 				Logger.ypo(LogLevel.Debug, "TLS", "No key shares generated.");
 			else if (Logger.Level <= LogLevel.Debug)
-				LogHelper.vqy(Logger, LogLevel.Debug, "TLS", () =>
+				LogHelper.WriteDeferred(Logger, LogLevel.Debug, "TLS", () =>
 					StringFormatter.Format(
 						"Key shares generated ({0}).",
 						new object[]

@@ -186,7 +186,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     /// <param name="ex">Exception.</param>
     /// <param name="request">Request.</param>
     private static void LogError(ILogSink logSink, Exception ex, DataRequestBase request)
-        => LogHelper.vqx(
+        => LogHelper.Write(
             logSink,
             LogLevel.Error,
             "TLS",

@@ -104,11 +104,11 @@ internal static class HandshakeFlow
 
 	private static void LogMessage(ILogSink log, HandshakeMessage handshakeMessage)
 	{
-		if (LogHelper.vqw(log, Rebex.LogLevel.Debug))
+		if (LogHelper.IsEnabled(log, Rebex.LogLevel.Debug))
 		{
-			LogHelper.vqx(log, Rebex.LogLevel.Debug, "TLS", "HandshakeMessage:{0} was received.", handshakeMessage.GetMessageName());
+			LogHelper.Write(log, Rebex.LogLevel.Debug, "TLS", "HandshakeMessage:{0} was received.", handshakeMessage.GetMessageName());
 		}
-		LogHelper.vqx(log, Rebex.LogLevel.Verbose, "TLS", "Received {0}.", handshakeMessage);
+		LogHelper.Write(log, Rebex.LogLevel.Verbose, "TLS", "Received {0}.", handshakeMessage);
 	}
 
 	private static int ComputeActualSerializedMessageLength(ParseResult<HandshakeMessage> messageData)

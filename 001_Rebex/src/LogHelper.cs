@@ -9,8 +9,6 @@ internal static class LogHelper
 {
 	public static bool IsEnabled(ILogSink log, LogLevel level) => log != null && level >= log.Level;
 
-	public static bool vqw(ILogSink log, LogLevel level) => IsEnabled(log, level);
-
 	public static void Write(ILogSink log, LogLevel level, string area, string format, params object[] args)
 	{
 		if (!IsEnabled(log, level)) return;
@@ -19,10 +17,8 @@ internal static class LogHelper
 
 	public static void WriteFormat(ILogSink log, LogLevel level, string area, string format, params object[] args) => Write(log, level, area, format, args);
 
-	public static void vqx(ILogSink log, LogLevel level, string area, string format, params object[] args) => Write(log, level, area, format, args);
-
 	/// <summary>Writes the message the function makes; the function runs only when the level is enabled.</summary>
-	public static void vqy(ILogSink log, LogLevel level, string area, Func<string> message)
+	public static void WriteDeferred(ILogSink log, LogLevel level, string area, Func<string> message)
 	{
 		if (message == null) throw new ArgumentNullException(nameof(message));
 		if (!IsEnabled(log, level)) return;

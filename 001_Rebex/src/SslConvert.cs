@@ -58,7 +58,7 @@ internal
 	{
 		// This early return skips the payload lookups entirely when debug logging is off.
 		if
-			(LogHelper.vqw(logger, Rebex.LogLevel.Debug) == false)
+			(LogHelper.IsEnabled(logger, Rebex.LogLevel.Debug) == false)
 			return;
 
 		// Only ChangeCipherSpec, Alert and Handshake records are logged; other content types, such
@@ -79,7 +79,7 @@ internal
 					if (alert != null)
 					{
 						if (LogHelper
-							.vqw(
+							.IsEnabled(
 								logger,
 								Rebex.LogLevel.Debug) == false)
 						{
@@ -87,7 +87,7 @@ internal
 						}
 
 						LogHelper
-							.vqx(
+							.Write(
 								logger,
 								Rebex.LogLevel.Debug,
 								"TLS",
@@ -108,7 +108,7 @@ internal
 					if (handshakeMessageContent != null)
 					{
 						if (LogHelper
-							.vqw(
+							.IsEnabled(
 								logger,
 								Rebex.LogLevel.Debug) == false)
 						{
@@ -116,7 +116,7 @@ internal
 						}
 
 						LogHelper
-							.vqx(
+							.Write(
 								logger,
 								Rebex.LogLevel.Debug,
 								"TLS",

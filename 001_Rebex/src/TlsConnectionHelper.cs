@@ -57,18 +57,18 @@ internal static class TlsConnectionHelper
     static void LogError(ILogSink log, ErrorFactory err)
     {
         // Messages are built only when error-level logging is enabled.
-        if (LogHelper.vqw(log, LogLevel.Error))
+        if (LogHelper.IsEnabled(log, LogLevel.Error))
         {
             // Errors whose alert closes the connection are not logged here.
             if (!xlg.tbc(err))
             {
                 if (!string.IsNullOrEmpty(err.Message))
-                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Message);
+                    LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Message);
                 // Only one of the two inner values is logged, and the first takes priority.
                 if (err.Exception.aeg)
-                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Exception.ssk());
+                    LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Exception.ssk());
                 else if (err.Alert.aeg)
-                    LogHelper.vqx(log, LogLevel.Error, "TLS", "An error occurred: {0}.",
+                    LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}.",
                         err.Alert.ssk());
             }
         }

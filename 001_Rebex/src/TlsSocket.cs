@@ -1442,7 +1442,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         previousCore.Close();
 
         string requestedVersionName = TlsCipher.qlt(TlsVersionExtensions.ToTlsProtocol(downgrade.ProtocolState));
-        LogHelper.vqx(tlsLogWriter, LogLevel.Info, "TLS", "Preferred TLS version: {0}, {1} is asking for {2}.", new object[] { preferredVersionName, isClientSide ? "server" : "client", requestedVersionName });
+        LogHelper.Write(tlsLogWriter, LogLevel.Info, "TLS", "Preferred TLS version: {0}, {1} is asking for {2}.", new object[] { preferredVersionName, isClientSide ? "server" : "client", requestedVersionName });
 
         // The saved ClientHello and received bytes are handed to the new engine through its
         // settings, letting it resume from the point where the TLS 1.3 engine stopped. Renegotiate

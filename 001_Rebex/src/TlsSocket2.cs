@@ -729,7 +729,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
         await channel.SendMessage(settings).ConfigureAwait(false);
 
-        LogHelper.vqx(_logger, Rebex.LogLevel.Info, "TLS", "Connection secured using cipher: {0}.", Cipher);
+        LogHelper.Write(_logger, Rebex.LogLevel.Info, "TLS", "Connection secured using cipher: {0}.", Cipher);
     }
 
     private Task<int> ReceiveInternalAsync(byte[] buffer, int offset, int count)

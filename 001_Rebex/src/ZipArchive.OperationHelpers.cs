@@ -293,7 +293,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	internal void LogFormat(LogLevel level, string format, params object[] args)
 	{
-		LogHelper.vqx(this.encryptionSettings, level, "ZIP", format, args);
+		LogHelper.Write(this.encryptionSettings, level, "ZIP", format, args);
 	}
 
 	internal void LogBytes(LogLevel level, string message, byte[] data, int offset, int count)
