@@ -19,7 +19,7 @@ internal class CertificateRequestWriter : ExtensionHandlerBase
   /// </summary>
   public override void HandleExtension(ConnectionSettings settings)
   {
-    settings.SetCertificateChain(parameters.ixe);
-    parameters.ixc.HandleExtension(settings);
+    settings.SetCertificateChain(parameters.CertificateChains);
+    parameters.CertificateRequestHandler.HandleExtension(settings);
   }
 }

@@ -668,7 +668,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 	public virtual bool AllowsAnyKeyMode()
 	{
 		EnsureNotDisposed();
-		return HandshakeSettings.Providers.ssp<bool>(provider => provider.ixj == xjv.qml || provider.ixj == xjv.qmm, () => false);
+		return HandshakeSettings.Providers.ssp<bool>(provider => provider.ClientCertificateMode == xjv.qml || provider.ClientCertificateMode == xjv.qmm, () => false);
 	}
 
 	/// <summary>
@@ -677,7 +677,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 	public virtual bool AllowsSpecificKeyMode()
 	{
 		EnsureNotDisposed();
-		return HandshakeSettings.Providers.ssp<bool>(provider => provider.ixj == xjv.qmm, () => false);
+		return HandshakeSettings.Providers.ssp<bool>(provider => provider.ClientCertificateMode == xjv.qmm, () => false);
 	}
 
 	protected override int GetBodyLength()

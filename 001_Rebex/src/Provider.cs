@@ -6,11 +6,11 @@ using Rebex.Security.Certificates;
 internal class Provider
 {
 	/// <summary>Whether the server asks the client for a certificate; None unless set.</summary>
-	public xjv ixj { get; set; }
+	public xjv ClientCertificateMode { get; set; }
 
 	/// <summary>The certificate chains this end may present.</summary>
-	public Segment<CertificateChain> ixe { get; set; }
+	public Segment<CertificateChain> CertificateChains { get; set; }
 
 	/// <summary>The handler that answers a server's certificate request.</summary>
-	public ExtensionHandlerBase ixc { get; set; }
+	public ExtensionHandlerBase CertificateRequestHandler { get; set; }
 }
