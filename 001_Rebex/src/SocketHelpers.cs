@@ -18,7 +18,7 @@ internal static class SocketHelpers {
 		if (proxy == null) {
 			return factory;
 		}
-		proxy = proxy.tos();
+		proxy = proxy.Clone();
 		proxy.LogWriter = logWriter;
 		return proxy;
 	}

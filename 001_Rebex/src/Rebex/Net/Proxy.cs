@@ -16,7 +16,7 @@ namespace Rebex.Net
 		/// <summary>
 		/// A copy of this factory, so a caller can give it its own log writer.
 		/// </summary>
-		internal Proxy tos()
+		internal Proxy Clone()
 		{
 			return new Proxy { LogWriter = LogWriter };
 		}
