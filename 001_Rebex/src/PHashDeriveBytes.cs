@@ -29,7 +29,7 @@ internal class PHashDeriveBytes : DeriveBytes
 
 	public override void Reset()
 	{
-		output.ygr();
+		output.Clear();
 		// Restarts the chain at A(0) = seed and discards buffered output.
 		currentA = seed;
 	}
@@ -51,7 +51,7 @@ internal class PHashDeriveBytes : DeriveBytes
 		}
 		byte[] result = output.GetBytes(0, count);
 		// Drops the returned bytes so that the next call continues the stream.
-		output.ygq(count);
+		output.Discard(count);
 		return result;
 	}
 

@@ -29,7 +29,7 @@ internal class ResultBuffer
     }
 
     /// <summary>Drops the first <paramref name="count"/> bytes.</summary>
-    public void ygq(int count)
+    public void Discard(int count)
     {
         if (count < 0 || count > length)
             throw new ArgumentOutOfRangeException("count");
@@ -38,7 +38,7 @@ internal class ResultBuffer
     }
 
     /// <summary>Drops everything.</summary>
-    public void ygr()
+    public void Clear()
     {
         length = 0;
     }
