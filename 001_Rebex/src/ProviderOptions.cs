@@ -2,7 +2,7 @@ using Rebex;
 
 /// <summary>
 /// The options a virtual file system is created with: which wrappers its provider chain gets
-/// (svo: the strict node layer, svr: logging to svs) and how its providers treat directories.
+/// (UseStrictNodeProvider: the strict node layer, EnableLogging: logging to LogWriter) and how its providers treat directories.
 /// Default is the shared set; a file system keeps its own Clone of the set it was given.
 /// </summary>
 internal class ProviderOptions
@@ -27,18 +27,18 @@ internal class ProviderOptions
 	/// <summary>
 	/// Whether directories report their real length (otherwise 0).
 	/// </summary>
-	public bool scv { get; set; }
+	public bool ReportDirectoryLength { get; set; }
 
 	/// <summary>
 	/// Passed to the session options of a provider's own node tree.
 	/// </summary>
 	public bool scw { get; set; }
 
-	public bool svo { get; set; }
+	public bool UseStrictNodeProvider { get; set; }
 
-	public bool svr { get; set; }
+	public bool EnableLogging { get; set; }
 
-	public ILogWriter svs { get; set; }
+	public ILogWriter LogWriter { get; set; }
 
 	public ProviderOptions Clone()
 	{

@@ -15,14 +15,14 @@ internal static class VfsProviderExtensions2
 
         INodeContainer result = vfsProvider;
 
-        if (factory.svo)
+        if (factory.UseStrictNodeProvider)
         {
             result = VfsProviderExtensions.WrapProviderLayer3(result);
         }
 
-        if (factory.svr)
+        if (factory.EnableLogging)
         {
-            result = VfsProviderExtensions.WrapWithLogWriter(result, factory.svs);
+            result = VfsProviderExtensions.WrapWithLogWriter(result, factory.LogWriter);
         }
 
         return result;

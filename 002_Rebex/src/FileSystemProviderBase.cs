@@ -345,7 +345,7 @@ internal abstract class VfsProviderBase : FileSystemBase2, IDisposable
     {
         // Directories report a length of 0 unless the option allows a real size, so GetItemLength
         // is asked only for files or when that option is on.
-        if (node.IsDirectory && !Settings.scv)
+        if (node.IsDirectory && !Settings.ReportDirectoryLength)
             return 0L;
 
         return this.GetItemLength(VfsNodeExtensions.GetCachedFor<VfsNode2>(node));
