@@ -25,15 +25,15 @@ internal class SettingsStore : CertificateService
 
 	private bool disposed;
 
-	public virtual Segment<CertificateEntry> GetCertificateEntries(CertificateChain chain) => ymd(chain, CertificateChainMode.WithoutRoot);
+	public virtual Segment<CertificateEntry> GetCertificateEntries(CertificateChain chain) => GetCertificateEntries(chain, CertificateChainMode.WithoutRoot);
 
 	/// <summary>The first chain whose leaf key can sign under one of the peer's schemes.</summary>
 	public virtual Optional<CertificateChain> SelectChain(Segment<CertificateChain> chains, Segment<SignatureScheme> signatureSchemes, Segment<SignatureScheme> certificateSignatureSchemes)
 	{
-		ylp();
+		ThrowIfDisposed();
 		foreach (CertificateChain chain in chains)
 		{
-			if (chain != null && chain.LeafCertificate != null && yly(chain.LeafCertificate, false).Intersect(signatureSchemes).Any())
+			if (chain != null && chain.LeafCertificate != null && GetSupportedSignatureSchemes(chain.LeafCertificate, false).Intersect(signatureSchemes).Any())
 				return chain;
 		}
 		return Optional<CertificateChain>.None;
@@ -42,14 +42,14 @@ internal class SettingsStore : CertificateService
 	/// <summary>No chain: without configured certificates a client answers a request with an empty Certificate message.</summary>
 	public virtual Optional<CertificateChain> SelectByAuthorities(Segment<DistinguishedName> authorities)
 	{
-		ylp();
+		ThrowIfDisposed();
 		return Optional<CertificateChain>.None;
 	}
 
 	public virtual SignatureParameters2 CreateSignature(Certificate certificate, IEnumerable<SignatureScheme> signatureSchemes, TranscriptHash transcriptHash, AlertLevel role)
 	{
-		ylp();
-		SignatureScheme[] usable = yly(certificate, false);
+		ThrowIfDisposed();
+		SignatureScheme[] usable = GetSupportedSignatureSchemes(certificate, false);
 		foreach (SignatureScheme scheme in signatureSchemes)
 		{
 			if (usable.Contains(scheme) && IsSignatureSchemeSupported(scheme))
@@ -85,7 +85,7 @@ internal class SettingsStore : CertificateService
 	/// <summary>The X.509 entries in the order received; none when there is none or one does not parse.</summary>
 	public virtual Optional<CertificateChain> BuildCertificateChain(Segment<CertificateEntry> entries)
 	{
-		ylp();
+		ThrowIfDisposed();
 		var certificates = new List<Certificate>();
 		foreach (CertificateEntry entry in entries)
 		{
@@ -106,7 +106,7 @@ internal class SettingsStore : CertificateService
 	}
 
 	public virtual bool IsSignatureSchemeCompatible(CertificateChain chain, SignatureScheme signatureScheme) =>
-		chain.LeafCertificate != null && yly(chain.LeafCertificate, false).Contains(signatureScheme);
+		chain.LeafCertificate != null && GetSupportedSignatureSchemes(chain.LeafCertificate, false).Contains(signatureScheme);
 
 	/// <summary>
 	/// Builds the chain from the leaf with the other certificates as intermediates, against the
@@ -114,7 +114,7 @@ internal class SettingsStore : CertificateService
 	/// </summary>
 	public virtual HashAlgorithmType ValidateCertificateChain(CertificateChain chain, ServerName2 serverName)
 	{
-		ylp();
+		ThrowIfDisposed();
 		if (chain.LeafCertificate == null)
 			return HashAlgorithmType.Incomplete;
 
@@ -145,8 +145,8 @@ internal class SettingsStore : CertificateService
 
 	public virtual bool VerifySignature(Certificate certificate, Segment<byte> signature, SignatureScheme signatureScheme, Segment<byte> transcriptHash, AlertLevel role)
 	{
-		ylp();
-		if (!IsSignatureSchemeSupported(signatureScheme) || !yly(certificate, false).Contains(signatureScheme))
+		ThrowIfDisposed();
+		if (!IsSignatureSchemeSupported(signatureScheme) || !GetSupportedSignatureSchemes(certificate, false).Contains(signatureScheme))
 			return false;
 
 		byte[] content = GetSignedContent(transcriptHash, role);
@@ -181,7 +181,7 @@ internal class SettingsStore : CertificateService
 	/// <summary>No certificate authorities are named unless a subclass names them.</summary>
 	public virtual Segment<DistinguishedName> ymk(ServerName2 serverName)
 	{
-		ylp();
+		ThrowIfDisposed();
 		return Segment<DistinguishedName>.Empty;
 	}
 
@@ -194,7 +194,7 @@ internal class SettingsStore : CertificateService
 	protected virtual void Dispose(bool disposing) => disposed = true;
 
 	/// <summary>Throws once the store is disposed.</summary>
-	protected void ylp()
+	protected void ThrowIfDisposed()
 	{
 		if (disposed)
 			throw new ObjectDisposedException(GetType().Name);
@@ -204,9 +204,9 @@ internal class SettingsStore : CertificateService
 	/// The Certificate message entries of a chain, leaf first: only the leaf, the whole chain, or the
 	/// chain without a self-signed root at its end, which the peer must hold already (RFC 8446 4.4.2).
 	/// </summary>
-	protected Segment<CertificateEntry> ymd(CertificateChain chain, CertificateChainMode mode)
+	protected Segment<CertificateEntry> GetCertificateEntries(CertificateChain chain, CertificateChainMode mode)
 	{
-		ylp();
+		ThrowIfDisposed();
 		int count = chain.Count;
 		if (mode == CertificateChainMode.LeafOnly)
 			count = Math.Min(count, 1);
@@ -224,7 +224,7 @@ internal class SettingsStore : CertificateService
 	/// when legacy schemes are asked for), the scheme of its curve for an EC key, EdDSA for an
 	/// EdDSA key.
 	/// </summary>
-	internal static SignatureScheme[] yly(Certificate certificate, bool includeLegacy)
+	internal static SignatureScheme[] GetSupportedSignatureSchemes(Certificate certificate, bool includeLegacy)
 	{
 		X509Certificate2 x509 = certificate.ToX509Certificate2();
 		switch (x509.PublicKey.Oid.Value)
@@ -254,7 +254,7 @@ internal class SettingsStore : CertificateService
 	/// issuer's key tells rsae from pss, and a certificate with no issuer in the chain is taken as
 	/// signed by its own key. None when the algorithm has no TLS scheme.
 	/// </summary>
-	internal static SignatureScheme ylz(Certificate certificate, Certificate issuer)
+	internal static SignatureScheme GetSignatureScheme(Certificate certificate, Certificate issuer)
 	{
 		X509Certificate2 x509 = certificate.ToX509Certificate2();
 		switch (x509.SignatureAlgorithm.Value)
@@ -284,7 +284,7 @@ internal class SettingsStore : CertificateService
 	}
 
 	/// <summary>Whether the scheme hashes with SHA-1, which RFC 8446 4.2.3 deprecates.</summary>
-	internal static bool yma(SignatureScheme signatureScheme) =>
+	internal static bool IsSha1Signature(SignatureScheme signatureScheme) =>
 		signatureScheme == SignatureScheme.rsa_pkcs1_sha1 || signatureScheme == SignatureScheme.ecdsa_sha1;
 
 	/// <summary>64 spaces, the context string of the signing end, a zero byte and the transcript hash (RFC 8446 4.4.3).</summary>

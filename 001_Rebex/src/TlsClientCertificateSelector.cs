@@ -35,12 +35,12 @@ internal class TlsClientCertificateSelector : SettingsStore
 
   public override Segment<CertificateEntry> GetCertificateEntries(CertificateChain chain)
   {
-    return ymd(chain, parameters.ixp);
+    return GetCertificateEntries(chain, parameters.ixp);
   }
 
   /// <summary>
   /// Tries three passes, strictest first: every link signed with a mutually supported scheme, then
-  /// only the leaf, then any leaf whose scheme is known and passes the yma check. Returns empty
+  /// only the leaf, then any leaf whose scheme is known and passes the IsSha1Signature check. Returns empty
   /// when no chain qualifies.
   /// </summary>
   public override Optional<CertificateChain> SelectChain(Segment<CertificateChain> chains, Segment<SignatureScheme> signatureSchemes, Segment<SignatureScheme> certificateSchemes)
@@ -57,7 +57,7 @@ internal class TlsClientCertificateSelector : SettingsStore
       bool flag = candidate != null && candidate.LeafCertificate != null;
       if (flag)
       {
-        return SettingsStore.yly(candidate.LeafCertificate, false).Intersect(certificateSchemes).Intersect(localSchemes).Any<SignatureScheme>();
+        return SettingsStore.GetSupportedSignatureSchemes(candidate.LeafCertificate, false).Intersect(certificateSchemes).Intersect(localSchemes).Any<SignatureScheme>();
       }
       return false;
     }).ToArray<CertificateChain>();
@@ -90,11 +90,11 @@ internal class TlsClientCertificateSelector : SettingsStore
       CertificateChain certificateChain3 = array[i];
       // A leaf with no issuer in the chain is passed with no issuer certificate.
       Certificate anotherCertificate = certificateChain3.Count > 1 ? certificateChain3[1] : null;
-      SignatureScheme signatureScheme = SettingsStore.ylz(certificateChain3[0], anotherCertificate);
+      SignatureScheme signatureScheme = SettingsStore.GetSignatureScheme(certificateChain3[0], anotherCertificate);
       bool flag12 = signatureScheme == default(SignatureScheme);
       if (!flag12)
       {
-        bool flag14 = SettingsStore.yma(signatureScheme);
+        bool flag14 = SettingsStore.IsSha1Signature(signatureScheme);
         if (!flag14)
           return certificateChain3;
       }
@@ -112,7 +112,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     // derived from the certificate alone.
     index++;
     Certificate anotherCertificate = index < chain.Count ? chain[index] : null;
-    SignatureScheme signatureScheme = SettingsStore.ylz(certificate, anotherCertificate);
+    SignatureScheme signatureScheme = SettingsStore.GetSignatureScheme(certificate, anotherCertificate);
     // A scheme that cannot be determined counts as unsupported, not as a match.
     bool flag5 = signatureScheme == default(SignatureScheme);
     if (flag5)
@@ -122,14 +122,14 @@ internal class TlsClientCertificateSelector : SettingsStore
 
   public override HashAlgorithmType ValidateCertificateChain(CertificateChain chain, ServerName2 serverName)
   {
-    this.ylp();
+    this.ThrowIfDisposed();
     string name = serverName.HasHostName ? (string)serverName : null;
     return parameters.ixb.wez(socket, name, chain);
   }
 
   public override Segment<DistinguishedName> ymk(ServerName2 serverName)
   {
-    this.ylp();
+    this.ThrowIfDisposed();
     // A null list of names is sent as an empty list, never as null.
     DistinguishedName[] array = parameters.ixi;
     bool flag = array == null;
