@@ -16,41 +16,41 @@ internal class CheckedResolver<T> : ICompletionSink<T>
 
 	public bool TrySetResult(T result, TaskCompletionSource<T> completionSource)
 	{
-		return TaskCompletionHelper.esp<T>(completionSource, result);
+		return TaskCompletionHelper.TrySetResult<T>(completionSource, result);
 	}
 
 	public void SetResult(T result, TaskCompletionSource<T> completionSource)
 	{
-		TaskCompletionHelper.esq<T>(completionSource, result);
+		TaskCompletionHelper.SetResult<T>(completionSource, result);
 	}
 
 	public bool TrySetException(IEnumerable<Exception> exceptions, TaskCompletionSource<T> completionSource)
 	{
-		return TaskCompletionHelper.est<T>(completionSource, exceptions);
+		return TaskCompletionHelper.TrySetExceptions<T>(completionSource, exceptions);
 	}
 
 	public bool TrySetException(Exception exception, TaskCompletionSource<T> completionSource)
 	{
-		return TaskCompletionHelper.esr<T>(completionSource, exception);
+		return TaskCompletionHelper.TrySetException<T>(completionSource, exception);
 	}
 
 	public void SetException(IEnumerable<Exception> exceptions, TaskCompletionSource<T> completionSource)
 	{
-		TaskCompletionHelper.esu<T>(completionSource, exceptions);
+		TaskCompletionHelper.SetExceptions<T>(completionSource, exceptions);
 	}
 
 	public void SetException(Exception exception, TaskCompletionSource<T> completionSource)
 	{
-		TaskCompletionHelper.ess<T>(completionSource, exception);
+		TaskCompletionHelper.SetException<T>(completionSource, exception);
 	}
 
 	public void SetCanceled(TaskCompletionSource<T> completionSource)
 	{
-		TaskCompletionHelper.esw<T>(completionSource);
+		TaskCompletionHelper.SetCanceled<T>(completionSource);
 	}
 
 	public bool TrySetCanceled(TaskCompletionSource<T> completionSource)
 	{
-		return TaskCompletionHelper.esv<T>(completionSource);
+		return TaskCompletionHelper.TrySetCanceled<T>(completionSource);
 	}
 }

@@ -9,28 +9,28 @@ using System.Threading.Tasks;
 /// </summary>
 internal static class TaskCompletionHelper
 {
-	public static bool esp<T>(TaskCompletionSource<T> source, T result)
+	public static bool TrySetResult<T>(TaskCompletionSource<T> source, T result)
 		=> TryComplete(source, s => s.TrySetResult(result));
 
-	public static void esq<T>(TaskCompletionSource<T> source, T result)
+	public static void SetResult<T>(TaskCompletionSource<T> source, T result)
 		=> Complete(source, s => s.SetResult(result));
 
-	public static bool esr<T>(TaskCompletionSource<T> source, Exception exception)
+	public static bool TrySetException<T>(TaskCompletionSource<T> source, Exception exception)
 		=> TryComplete(source, s => s.TrySetException(exception));
 
-	public static void ess<T>(TaskCompletionSource<T> source, Exception exception)
+	public static void SetException<T>(TaskCompletionSource<T> source, Exception exception)
 		=> Complete(source, s => s.SetException(exception));
 
-	public static bool est<T>(TaskCompletionSource<T> source, IEnumerable<Exception> exceptions)
+	public static bool TrySetExceptions<T>(TaskCompletionSource<T> source, IEnumerable<Exception> exceptions)
 		=> TryComplete(source, s => s.TrySetException(exceptions));
 
-	public static void esu<T>(TaskCompletionSource<T> source, IEnumerable<Exception> exceptions)
+	public static void SetExceptions<T>(TaskCompletionSource<T> source, IEnumerable<Exception> exceptions)
 		=> Complete(source, s => s.SetException(exceptions));
 
-	public static bool esv<T>(TaskCompletionSource<T> source)
+	public static bool TrySetCanceled<T>(TaskCompletionSource<T> source)
 		=> TryComplete(source, s => s.TrySetCanceled());
 
-	public static void esw<T>(TaskCompletionSource<T> source)
+	public static void SetCanceled<T>(TaskCompletionSource<T> source)
 		=> Complete(source, s => s.SetCanceled());
 
 	private static bool TryComplete<T>(TaskCompletionSource<T> source, Func<TaskCompletionSource<T>, bool> setter)
