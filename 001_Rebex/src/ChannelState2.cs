@@ -7,15 +7,15 @@ using System;
 internal enum ChannelState2
 {
 	// A handler has started.
-	wwh = 1,
+	Started = 1,
 	// The session is gone; nothing more is sent or received.
-	wwi = 2,
+	SessionClosed = 2,
 	// Our EOF was sent.
-	wwj = 4,
+	EofSent = 4,
 	// Our CLOSE was sent.
-	wwk = 8,
+	CloseSent = 8,
 	// The peer's EOF arrived.
-	wwl = 16,
+	EofReceived = 16,
 	// The peer's CLOSE arrived.
-	wwm = 32,
+	CloseReceived = 32,
 }

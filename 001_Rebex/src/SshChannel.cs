@@ -30,7 +30,7 @@ internal class SshChannel : ChannelBase3, IChannel
 
   public int RemoteChannelNumber => _remoteChannel;
 
-  bool IChannel.IsClosed => (_state & ChannelState2.wwm) == ChannelState2.wwm;
+  bool IChannel.IsClosed => (_state & ChannelState2.CloseReceived) == ChannelState2.CloseReceived;
 
   int IChannel.DataTypeCode => _localChannel;
 
@@ -87,11 +87,11 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_sync)
     {
       // Close runs at most once, and never after NotifyRemoteClosed has set wwi.
-      if ((_state & ChannelState2.wwk) == ChannelState2.wwk)
+      if ((_state & ChannelState2.CloseSent) == ChannelState2.CloseSent)
         return;
-      if ((_state & ChannelState2.wwi) == ChannelState2.wwi)
+      if ((_state & ChannelState2.SessionClosed) == ChannelState2.SessionClosed)
         return;
-      _state |= ChannelState2.wwk;
+      _state |= ChannelState2.CloseSent;
       // exit-status goes out before CLOSE, because nothing can be sent on the channel after CLOSE.
       if (exitCode.HasValue)
         SendMessage(new ChannelRequest("exit-status", exitCode.Value));
@@ -104,11 +104,11 @@ internal class SshChannel : ChannelBase3, IChannel
     lock (_sync)
     {
       // EOF is sent at most once. Once it is sent, SendData throws.
-      if ((_state & ChannelState2.wwj) == ChannelState2.wwj)
+      if ((_state & ChannelState2.EofSent) == ChannelState2.EofSent)
         return;
-      if ((_state & ChannelState2.wwi) == ChannelState2.wwi)
+      if ((_state & ChannelState2.SessionClosed) == ChannelState2.SessionClosed)
         return;
-      _state |= ChannelState2.wwj;
+      _state |= ChannelState2.EofSent;
       SendPacket(SshPacketType.SSH_MSG_CHANNEL_EOF);
     }
   }
@@ -126,11 +126,11 @@ internal class SshChannel : ChannelBase3, IChannel
       int chunk;
       lock (_sync)
       {
-        if ((_state & ChannelState2.wwi) == ChannelState2.wwi)
+        if ((_state & ChannelState2.SessionClosed) == ChannelState2.SessionClosed)
           return sent + count;
         // Sending needs wwh set and wwj clear. Sending before a handler has started, or after our
         // own EOF, is a protocol error.
-        if ((_state & (ChannelState2.wwh | ChannelState2.wwj)) != ChannelState2.wwh)
+        if ((_state & (ChannelState2.Started | ChannelState2.EofSent)) != ChannelState2.Started)
           throw new SshException(false, DisconnectReason.ProtocolError, "Data cannot be sent in the current channel state.");
         if (_remoteWindow == 0)
           return sent;
@@ -252,7 +252,7 @@ internal class SshChannel : ChannelBase3, IChannel
     {
       // wwh is set before Start2 starts the handler, so data it sends right away is accepted.
       // UpdateWindow then opens the local window for incoming data.
-      _state |= ChannelState2.wwh;
+      _state |= ChannelState2.Started;
       _subsystem.Start2();
       UpdateWindow();
       if (wantReply)
@@ -282,7 +282,7 @@ internal class SshChannel : ChannelBase3, IChannel
 
     lock (_sync)
     {
-      _state |= ChannelState2.wwh;
+      _state |= ChannelState2.Started;
       _subsystem.Start2();
       UpdateWindow();
     }
@@ -291,7 +291,7 @@ internal class SshChannel : ChannelBase3, IChannel
 
   internal void ProcessPacket(SshPacketType packetType, BigEndianWriter packet, int sequenceNumber)
   {
-    if ((_state & ChannelState2.wwi) == ChannelState2.wwi)
+    if ((_state & ChannelState2.SessionClosed) == ChannelState2.SessionClosed)
       throw new SshException(true, DisconnectReason.ProtocolError, "Received packet in an unsuitable channel state.");
 
     switch (packetType)
@@ -324,7 +324,7 @@ internal class SshChannel : ChannelBase3, IChannel
           {
             // Incoming data is accepted only after a handler has started and before the peer's EOF
             // (wwl).
-            if ((_state & (ChannelState2.wwh | ChannelState2.wwl)) != ChannelState2.wwh)
+            if ((_state & (ChannelState2.Started | ChannelState2.EofReceived)) != ChannelState2.Started)
               throw new SshException(true, DisconnectReason.ProtocolError, "Received data in an unsuitable channel state.");
             // A peer that sends more than the window it was granted breaks flow control, and the
             // connection is dropped.
@@ -343,9 +343,9 @@ internal class SshChannel : ChannelBase3, IChannel
       case SshPacketType.SSH_MSG_CHANNEL_EOF:
         lock (_sync)
         {
-          if ((_state & ChannelState2.wwl) == ChannelState2.wwl)
+          if ((_state & ChannelState2.EofReceived) == ChannelState2.EofReceived)
             throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
-          _state |= ChannelState2.wwl;
+          _state |= ChannelState2.EofReceived;
           // With no handler, the peer's EOF closes the channel at once, since nothing will answer
           // it.
           if (_subsystem == null)
@@ -360,9 +360,9 @@ internal class SshChannel : ChannelBase3, IChannel
       case SshPacketType.SSH_MSG_CHANNEL_CLOSE:
         lock (_sync)
         {
-          if ((_state & ChannelState2.wwm) == ChannelState2.wwm)
+          if ((_state & ChannelState2.CloseReceived) == ChannelState2.CloseReceived)
             throw new SshException(true, DisconnectReason.ProtocolError, "Received EOF in an unsuitable channel state.");
-          _state |= ChannelState2.wwm;
+          _state |= ChannelState2.CloseReceived;
           if (_subsystem == null)
             return;
         }
@@ -451,7 +451,7 @@ internal class SshChannel : ChannelBase3, IChannel
   {
     lock (_sync)
     {
-      _state |= ChannelState2.wwi;
+      _state |= ChannelState2.SessionClosed;
       if (_subsystem == null)
         return;
     }
