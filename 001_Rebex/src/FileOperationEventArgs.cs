@@ -55,13 +55,13 @@ public class FileOperationEventArgs : EventArgs
 		}
 	}
 
-	private bool isCanceled;
+	private bool isAllowed;
 
-	internal bool IsCanceled
+	internal bool IsAllowed
 	{
 		get
 		{
-			return this.isCanceled;
+			return this.isAllowed;
 		}
 	}
 
@@ -96,17 +96,17 @@ public class FileOperationEventArgs : EventArgs
 		this.request = fileRequest;
 		this.operation = fileOperation;
 		this.handler = fileHandler;
-		// isCanceled starts as true. Reset clears it, and the Mark methods recompute it from the
+		// isAllowed starts as true. Deny clears it, and the Mark methods recompute it from the
 		// requested operation.
-		isCanceled = true;
+		isAllowed = true;
 	}
 
 	/// <summary>
 	/// Sets the flag for all file system operations.
 	/// </summary>
-	public void Cancel()
+	public void Allow()
 	{
-		this.isCanceled = true;
+		this.isAllowed = true;
 	}
 
 	/// <summary>
@@ -118,15 +118,15 @@ public class FileOperationEventArgs : EventArgs
 		// Treats operations as bit flags and is true when every requested bit is in the given set.
 		// For example, requested 0b0110 with given 0b1110 gives ~given & requested = 0, so the
 		// result is true. With given 0b0100, bit 0b0010 remains and the result is false.
-		this.isCanceled = (~operation & this.operation) == 0;
+		this.isAllowed = (~operation & this.operation) == 0;
 	}
 
 	/// <summary>
 	/// Clears the flag for all file system operations.
 	/// </summary>
-	public void Reset()
+	public void Deny()
 	{
-		this.isCanceled = false;
+		this.isAllowed = false;
 	}
 
 	/// <summary>
@@ -137,6 +137,6 @@ public class FileOperationEventArgs : EventArgs
 	{
 		// True when no requested bit is present in the given set. For example, 0b0110 & 0b1000 is
 		// 0, so the result is true.
-		this.isCanceled = ((operation & this.operation) == 0);
+		this.isAllowed = ((operation & this.operation) == 0);
 	}
 }

@@ -209,7 +209,7 @@ public class FileServer : SshServer
 		}
 		// Returns the handler's IsCanceled flag, so true means a handler cancelled the operation.
 		// With no subscriber the method returns true, and when a handler throws it returns false.
-		return e.IsCanceled;
+		return e.IsAllowed;
 	}
 
 	internal bool HasAuthorizing

@@ -288,11 +288,11 @@ public class SftpServerHost
 		// A denied operation is reset; an allowed one goes through the Cancel path.
 		if (allowed == false)
 		{
-			e.Reset();
+			e.Deny();
 			return;
 		}
 		
-		e.Cancel();
+		e.Allow();
 	}
 
 	private void onConnected(object sender, CommandContext e)

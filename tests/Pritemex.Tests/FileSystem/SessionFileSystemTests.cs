@@ -35,9 +35,9 @@ namespace Pritemex.Tests.FileSystem
 			server.Authorizing += (sender, e) =>
 			{
 				if (new AccessAuthorizer().Authorize(e.SourcePath, e.Handler, e.Operation, ((UserMountRoot)e.Session).User))
-					e.Cancel();
+					e.Allow();
 				else
-					e.Reset();
+					e.Deny();
 			};
 
 			fs = UserMountRoot.Create(user).CreateFileSystem(server, new ClientSession(null), new NullLog());
