@@ -582,7 +582,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	/// <summary>
 	/// This method starts the nodes; it throws if the channel was already started.
 	/// </summary>
-	public virtual void Stop() {
+	public virtual void StartNodes() {
 		ThrowIfDisposed();
 
 		if (!_State.TryStart())
@@ -719,7 +719,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 				// below.
 				if (!_State.IsStarted) {
 					_Log.Write(LogLevel.Verbose, "TLS", "TlsDataFlowChannel - Start was not called.");
-					Stop();
+					StartNodes();
 				}
 
 				_Log.Write(LogLevel.Verbose, "TLS", "TlsDataFlowChannel - Shutting down.");

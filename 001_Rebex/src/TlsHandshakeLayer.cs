@@ -278,9 +278,9 @@ internal class TlsHandshakeLayer : IDataFlowFactory, System.IAsyncDisposable {
         // The channel object is passed twice, once per role that ChannelSession takes, together
         // with the handshake node.
         ChannelSession session = new ChannelSession(channel, channel, handshake);
-        // The channel is stopped only after every link is in place. Stopping earlier could let
+        // The channel is started only after every link is in place. Starting earlier could let
         // messages flow into a partially linked graph.
-        channel.Stop();
+        channel.StartNodes();
         return session;
     }
     private static System.Func<Hook<AsyncResult<StateTransition>>, System.Func<ErrorFactory, CallOptions, System.Threading.Tasks.Task>> CreateErrorHandler(ILogSink log) {
