@@ -10,7 +10,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
     /// </summary>
     /// <param name="userName">The user name.</param>
     /// <param name="password">The password.</param>
-    public VirtualPathHost(string userName, string password) : this(userName, password, (string)null, null, AccessLevel2.ngx) { }
+    public VirtualPathHost(string userName, string password) : this(userName, password, (string)null, null, AccessLevel2.Default) { }
 
     /// <summary>
     /// Initializes a new instance using the specified user credentials and virtual root path.
@@ -18,7 +18,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
     /// <param name="userName">The user name.</param>
     /// <param name="password">The password.</param>
     /// <param name="virtualRootPath">The virtual root path.</param>
-    public VirtualPathHost(string userName, string password, string virtualRootPath) : this(userName, password, virtualRootPath, null, AccessLevel2.ngx) { }
+    public VirtualPathHost(string userName, string password, string virtualRootPath) : this(userName, password, virtualRootPath, null, AccessLevel2.Default) { }
 
     /// <summary>
     /// Initializes a new instance using the specified user credentials, file system provider and virtual root path.
@@ -27,7 +27,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
     /// <param name="password">The password.</param>
     /// <param name="fileSystem">The file system provider.</param>
     /// <param name="virtualRootPath">The virtual root path within the provider.</param>
-    public VirtualPathHost(string userName, string password, FileSystemBase2 fileSystem, string virtualRootPath) : this(userName, password, fileSystem, virtualRootPath, null, AccessLevel2.ngx) { }
+    public VirtualPathHost(string userName, string password, FileSystemBase2 fileSystem, string virtualRootPath) : this(userName, password, fileSystem, virtualRootPath, null, AccessLevel2.Default) { }
 
     /// <summary>
     /// Initializes a new instance using the specified user credentials, virtual root path and application path.
@@ -36,7 +36,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
     /// <param name="password">The password.</param>
     /// <param name="virtualRootPath">The virtual root path.</param>
     /// <param name="applicationPath">The application path within the virtual root.</param>
-    public VirtualPathHost(string userName, string password, string virtualRootPath, string applicationPath) : this(userName, password, (FileSystemBase2)null, virtualRootPath, applicationPath, AccessLevel2.ngx) { }
+    public VirtualPathHost(string userName, string password, string virtualRootPath, string applicationPath) : this(userName, password, (FileSystemBase2)null, virtualRootPath, applicationPath, AccessLevel2.Default) { }
 
     /// <summary>
     /// Initializes a new instance using the specified user credentials, file system provider, virtual root path and application path.
@@ -46,7 +46,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
     /// <param name="fileSystem">The file system provider.</param>
     /// <param name="virtualRootPath">The virtual root path within the provider.</param>
     /// <param name="applicationPath">The application path within the virtual root.</param>
-    public VirtualPathHost(string userName, string password, FileSystemBase2 fileSystem, string virtualRootPath, string applicationPath) : this(userName, password, fileSystem, virtualRootPath, applicationPath, AccessLevel2.ngx) { }
+    public VirtualPathHost(string userName, string password, FileSystemBase2 fileSystem, string virtualRootPath, string applicationPath) : this(userName, password, fileSystem, virtualRootPath, applicationPath, AccessLevel2.Default) { }
 
     /// <summary>
     /// Initializes a new instance using the specified user credentials and shell type.
@@ -93,7 +93,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
         : base(userName, password)
     {
         // Without a virtual root or a provider the host has no file system and no application path, so
-        // GetApplicationPath falls back to "/" and Shell reports ngy.
+        // GetApplicationPath falls back to "/" and Shell reports LimitedShell.
         if(virtualRootPath != null || fileProvider != null)
         {
             Initialize(fileProvider, virtualRootPath);
@@ -105,13 +105,13 @@ public class VirtualPathHost : ServerUser, IPropertyBag
                 this.applicationPath = "/" + this.applicationPath;
             }
         }
-        // Only ngx, ngy and ngz are accepted; any other value fails construction even when no
+        // Only Default, LimitedShell and FullShell are accepted; any other value fails construction even when no
         // virtual root was given.
         switch (shellType)
         {
-            case AccessLevel2.ngx:
-            case AccessLevel2.ngy:
-            case AccessLevel2.ngz:
+            case AccessLevel2.Default:
+            case AccessLevel2.LimitedShell:
+            case AccessLevel2.FullShell:
                 this.shellType = shellType;
                 break;
             default:
@@ -121,7 +121,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
 
     /// <summary>
     /// Wraps a plain user with no virtual root, so the wrapper exposes no file system and its shell
-    /// kind resolves to ngy.
+    /// kind resolves to LimitedShell.
     /// </summary>
     private VirtualPathHost(ServerUser user) : base(user) { }
 
@@ -289,16 +289,16 @@ public class VirtualPathHost : ServerUser, IPropertyBag
         get
         {
             var shellType = this.shellType;
-            // Without a virtual root the configured shell kind is ignored and ngy is always
+            // Without a virtual root the configured shell kind is ignored and LimitedShell is always
             // reported.
             if (virtualRootPath == null)
             {
-                shellType = AccessLevel2.ngy;
+                shellType = AccessLevel2.LimitedShell;
             }
             else if (shellType == default(AccessLevel2))
             {
-                shellType = AccessLevel2.ngz;
-                if (shellType == default(AccessLevel2)) shellType = AccessLevel2.ngy;
+                shellType = AccessLevel2.FullShell;
+                if (shellType == default(AccessLevel2)) shellType = AccessLevel2.LimitedShell;
             }
             return shellType;
         }

@@ -423,12 +423,12 @@ internal class ShellChannel : Subsystem, IAuthRequest
 
     AnsiTerminal IAuthRequest.Terminal => terminal;
 
-    bool IAuthRequest.IsFullShell => mode == AccessLevel2.ngz;
+    bool IAuthRequest.IsFullShell => mode == AccessLevel2.FullShell;
 
     bool IAuthRequest.IsCommandAllowed(string command)
     {
         // Without the full shell only copying files with scp is allowed.
-        if (mode != AccessLevel2.ngz)
+        if (mode != AccessLevel2.FullShell)
             return command == "scp" || command == "rcp";
 
         return true;
