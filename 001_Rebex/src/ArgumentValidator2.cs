@@ -167,13 +167,13 @@ internal static class ArgumentValidator2
 	{
 		switch (value)
 		{
-		case ActionOnExistingFiles.vki:
-		case ActionOnExistingFiles.vkj:
-		case ActionOnExistingFiles.vkc:
-		case ActionOnExistingFiles.vkd:
-		case ActionOnExistingFiles.vke:
-		case ActionOnExistingFiles.vkf:
-		case ActionOnExistingFiles.vkg:
+		case ActionOnExistingFiles.Rename:
+		case ActionOnExistingFiles.OverwriteDifferentChecksum:
+		case ActionOnExistingFiles.ThrowException:
+		case ActionOnExistingFiles.SkipAll:
+		case ActionOnExistingFiles.OverwriteAll:
+		case ActionOnExistingFiles.OverwriteOlder:
+		case ActionOnExistingFiles.OverwriteDifferentSize:
 			break;
 		case ActionOnExistingFiles.vkh:
 			throw new ArgumentException(StringFormatter.Format("Enum value '{0}' is not supported.", value), paramName);
