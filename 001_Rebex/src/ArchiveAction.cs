@@ -1,12 +1,10 @@
 public enum ArchiveAction : int
 {
-	jix = 1,
-	jiy = 2,
 	Auto = 0,
 	None = Auto,
 	Update = Auto,
-	Rewrite = jix,
-	Shrink = jix,
-	Always = jix,
-	Close = jiy,
+	Rewrite = 1,
+	Shrink = Rewrite,
+	Always = Rewrite,
+	Close = 2,
 }

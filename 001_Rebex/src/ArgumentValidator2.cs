@@ -35,7 +35,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateSeekMode(ArchiveAction value, string paramName)
 	{
-		if (value != 0 && value != ArchiveAction.jix && value != ArchiveAction.jiy)
+		if (value != 0 && value != ArchiveAction.Rewrite && value != ArchiveAction.Close)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
