@@ -73,7 +73,7 @@ internal class ArchiveCompressor
                     DateTime? lastModificationTimestamp = item.LastWriteTime;
                     string comment = null;
                     if (writer == null)
-                        writer = new ArchiveWriter(ArgumentFormatter.noi(archivePath, HandleException), ArchiveEncoding.xpn, CompressionLevel, subPath, lastModificationTimestamp, comment);
+                        writer = new ArchiveWriter(ArgumentFormatter.noi(archivePath, HandleException), ArchiveEncoding.Compress, CompressionLevel, subPath, lastModificationTimestamp, comment);
                     else
                         writer.OpenEntry(subPath, lastModificationTimestamp, comment);
 
@@ -108,7 +108,7 @@ internal class ArchiveCompressor
         if (!rootPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             rootPath += Path.DirectorySeparatorChar;
 
-        using (ArchiveReader reader = new ArchiveReader(ArgumentFormatter.nok(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException), ArchiveEncoding.xpm))
+        using (ArchiveReader reader = new ArchiveReader(ArgumentFormatter.nok(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException), ArchiveEncoding.Decompress))
         {
             while (reader.ReadHeader())
             {

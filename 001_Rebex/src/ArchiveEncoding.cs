@@ -9,6 +9,4 @@ internal enum ArchiveEncoding
 	Read = Decompress,
 	Write = Compress,
 	Default = Compress,
-	xpm = Decompress,
-	xpn = Compress,
 }
