@@ -1,12 +1,10 @@
 public enum ArchiveMode : int
 {
-	frj = 0,
-	frk = 1,
 	frl = 2,
 	frm = 3,
-	Recursive = frj,
-	NonRecursive = frk,
-	Shallow = frk,
-	MatchFilesShallow = frk,
+	Recursive = 0,
+	NonRecursive = 1,
+	Shallow = NonRecursive,
+	MatchFilesShallow = NonRecursive,
 	ContentsOnly = frm,
 }

@@ -11,9 +11,9 @@ internal static class ArgumentValidator2
 		case LegacyTraversalMode.jii:
 			return ArchiveMode.frm;
 		case LegacyTraversalMode.jih:
-			return ArchiveMode.frk;
+			return ArchiveMode.NonRecursive;
 		case LegacyTraversalMode.jig:
-			return ArchiveMode.frj;
+			return ArchiveMode.Recursive;
 		}
 	}
 
