@@ -7,6 +7,4 @@ internal enum ArchiveCompressionSettings
 	Zlib = 1,
 	Gzip = 2,
 	Default = Raw,
-	cxe = Raw,
-	cxf = Zlib,
 }

@@ -55,7 +55,7 @@ internal class CompressionPipe
 			break;
 		case CompressionMethod.Deflate:
 		case CompressionMethod.Deflate64:
-			output = new DecompressionStream(sink, ArchiveEncoding.Compress, ArchiveCompressionSettings.cxe, entry.EffectiveMethod);
+			output = new DecompressionStream(sink, ArchiveEncoding.Compress, ArchiveCompressionSettings.Raw, entry.EffectiveMethod);
 			break;
 		default:
 			// Only Store, Deflate and Deflate64 can be processed here.

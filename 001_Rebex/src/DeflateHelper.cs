@@ -41,7 +41,7 @@ internal static class DeflateHelper
 		if (data == null) throw new ArgumentNullException("data");
 		using (MemoryStream compressedDataStream = new MemoryStream())
 		{
-			using (CompressionStream stream = new CompressionStream(compressedDataStream, ArchiveEncoding.Compress, ArchiveCompressionSettings.cxf, CompressionMethod.Deflate))
+			using (CompressionStream stream = new CompressionStream(compressedDataStream, ArchiveEncoding.Compress, ArchiveCompressionSettings.Zlib, CompressionMethod.Deflate))
 			{
 				stream.Write(data, 0, data.Length);
 			}
@@ -71,7 +71,7 @@ internal static class DeflateHelper
 		StringBuilder str = new StringBuilder();
 		using (MemoryStream compressedDataStream = new MemoryStream(data))
 		{
-			using (DecompressionStream stream = new DecompressionStream(compressedDataStream, ArchiveEncoding.Decompress, ArchiveCompressionSettings.cxf, CompressionMethod.Deflate))
+			using (DecompressionStream stream = new DecompressionStream(compressedDataStream, ArchiveEncoding.Decompress, ArchiveCompressionSettings.Zlib, CompressionMethod.Deflate))
 			{
 				byte[] buffer = new byte[1024];
 				Decoder decoder = null;
@@ -105,7 +105,7 @@ internal static class DeflateHelper
 		List<byte> buffer = new List<byte>(data.Length);
 		using (MemoryStream compressedDataStream = new MemoryStream(data))
 		{
-			using (DecompressionStream stream = new DecompressionStream(compressedDataStream, ArchiveEncoding.Decompress, ArchiveCompressionSettings.cxf, CompressionMethod.Deflate))
+			using (DecompressionStream stream = new DecompressionStream(compressedDataStream, ArchiveEncoding.Decompress, ArchiveCompressionSettings.Zlib, CompressionMethod.Deflate))
 			{
 				byte[] ba = new byte[1024];
 				while (true)
