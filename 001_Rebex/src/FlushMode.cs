@@ -8,6 +8,4 @@ internal enum FlushMode
 	Block = 2,
 	FullFlush = 3,
 	Finish = 4,
-	qtc = None,
-	qkt = Sync,
 }

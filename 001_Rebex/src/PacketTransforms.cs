@@ -183,7 +183,7 @@ internal abstract class CompressionTransformBase : PacketTransformBase
 		{
 			try
 			{
-				compressor.SetInput(payload, 0, length, FlushMode.qkt);
+				compressor.SetInput(payload, 0, length, FlushMode.Sync);
 				if (!headerWritten)
 				{
 					// The first compressed packet of each transform starts with two stream header
@@ -363,12 +363,12 @@ internal abstract class DecompressionTransformBase : PacketTransformBase
 			{
 				// Only the first compressed packet of this transform carries the two stream header
 				// bytes, so they are skipped here and the length shrinks by 2.
-				decompressor.SetInput(packet.Array, packet.Offset + 7, length - 2, FlushMode.qtc);
+				decompressor.SetInput(packet.Array, packet.Offset + 7, length - 2, FlushMode.None);
 				headerSkipped = true;
 			}
 			else
 			{
-				decompressor.SetInput(packet.Array, packet.Offset + 5, length, FlushMode.qtc);
+				decompressor.SetInput(packet.Array, packet.Offset + 5, length, FlushMode.None);
 			}
 
 			int written = 0;
