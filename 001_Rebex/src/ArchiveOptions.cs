@@ -317,10 +317,10 @@ internal class ArchiveOptions
 		Overwrite = overwrite;
 		// The order matters here: NormalizeSeparators must be set before PreferForwardSlash, since
 		// the latter fixes TrimChars and PrimarySeparator based on it.
-		TrimLeadingSeparators = (flags & IArchiveOptions.icx) != 0;
-		ValidateNames = (flags & IArchiveOptions.icy) != 0;
-		NormalizeSeparators = (flags & IArchiveOptions.icz) != 0;
-		PreferForwardSlash = (flags & IArchiveOptions.ida) != 0;
+		TrimLeadingSeparators = (flags & IArchiveOptions.TrimLeadingSeparators) != 0;
+		ValidateNames = (flags & IArchiveOptions.ValidateNames) != 0;
+		NormalizeSeparators = (flags & IArchiveOptions.NormalizeSeparators) != 0;
+		PreferForwardSlash = (flags & IArchiveOptions.PreferForwardSlash) != 0;
 		CompressionLevel = compressionLevel;
 		Encoding = encoding;
 		NameRule = nameRule;
@@ -332,9 +332,9 @@ internal class ArchiveOptions
 	{
 		// Name validation and separator normalization are on by default. Backslash-first
 		// separators are added when gtg or gth is a backslash.
-		IArchiveOptions flags = IArchiveOptions.icy | IArchiveOptions.icz;
+		IArchiveOptions flags = IArchiveOptions.ValidateNames | IArchiveOptions.NormalizeSeparators;
 		if (ArgumentValidator.gtg == '\\' || ArgumentValidator.gth == '\\')
-			flags |= IArchiveOptions.ida;
+			flags |= IArchiveOptions.PreferForwardSlash;
 		return flags;
 	}
 

@@ -267,10 +267,10 @@ internal enum IArchiveOptions : int
 	Usage2 = 2,
 	Usage4 = 4,
 	Usage8 = 8,
-	icx = Usage1,
-	icy = Usage2,
-	icz = Usage4,
-	ida = Usage8,
+	TrimLeadingSeparators = Usage1,
+	ValidateNames = Usage2,
+	NormalizeSeparators = Usage4,
+	PreferForwardSlash = Usage8,
 }
 
 internal enum EntryOptions : int
