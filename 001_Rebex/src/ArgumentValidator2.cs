@@ -8,11 +8,11 @@ internal static class ArgumentValidator2
 		{
 		default:
 			throw ArgumentChecks.ttd("mode", mode, "Invalid enum value.");
-		case LegacyTraversalMode.jii:
+		case LegacyTraversalMode.MatchFilesDeep:
 			return ArchiveMode.frm;
-		case LegacyTraversalMode.jih:
+		case LegacyTraversalMode.NonRecursive:
 			return ArchiveMode.NonRecursive;
-		case LegacyTraversalMode.jig:
+		case LegacyTraversalMode.Recursive:
 			return ArchiveMode.Recursive;
 		}
 	}
@@ -27,7 +27,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateFileMode(LegacyTraversalMode value, string paramName)
 	{
-		if (value != LegacyTraversalMode.jig && value != LegacyTraversalMode.jih && value != LegacyTraversalMode.jii)
+		if (value != LegacyTraversalMode.Recursive && value != LegacyTraversalMode.NonRecursive && value != LegacyTraversalMode.MatchFilesDeep)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -94,7 +94,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateCopyMode(LegacyActionOnExisting value, string paramName)
 	{
-		if (value != 0 && value != LegacyActionOnExisting.jkt && value != LegacyActionOnExisting.jkr && value != LegacyActionOnExisting.jkq && value != LegacyActionOnExisting.jjv)
+		if (value != 0 && value != LegacyActionOnExisting.jkt && value != LegacyActionOnExisting.jkr && value != LegacyActionOnExisting.jkq && value != LegacyActionOnExisting.Rename)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}

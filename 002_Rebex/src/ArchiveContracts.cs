@@ -94,7 +94,7 @@ public enum LegacyActionOnExisting : int
 	jkt = Status1,
 	jkr = Status2,
 	jkq = Status3,
-	jjv = Status4,
+	Rename = Status4,
 	Default = Status0,
 }
 
@@ -105,9 +105,9 @@ public enum LegacyTraversalMode : int
 	Mode0 = 0,
 	Mode1 = 1,
 	Mode8 = 8,
-	jig = Mode0,
-	jih = Mode1,
-	jii = Mode8,
+	Recursive = Mode0,
+	NonRecursive = Mode1,
+	MatchFilesDeep = Mode8,
 }
 
 [Flags]
