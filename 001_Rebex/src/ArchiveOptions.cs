@@ -349,6 +349,6 @@ internal class ArchiveOptions
 		CodePage dateHandling = (!ArgumentValidator.gtt && !ArgumentValidator.gtv) ? CodePage.npr : CodePage.nps;
 		// Defaults are compression level 5, writing left open false, overwrite false, and
 		// auto-flush true, with names encoded in windows-1252.
-		return new ArchiveOptions(HostSystemKind.shq, CharsetMode.rvu, dateHandling, false, false, true, flags, 5, CodePageProvider.nli("windows-1252"), AccessMode3.iws, CommentRuleSet.Auto);
+		return new ArchiveOptions(HostSystemKind.shq, CharsetMode.rvu, dateHandling, false, false, true, flags, 5, CodePageProvider.nli("windows-1252"), AccessMode3.Fail, CommentRuleSet.Auto);
 	}
 }

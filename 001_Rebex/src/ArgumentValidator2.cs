@@ -19,7 +19,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateItemFlags(ItemTypeFilter value, string paramName)
 	{
-		if ((value | ItemTypeFilter.ktk) != ItemTypeFilter.ktk)
+		if ((value | ItemTypeFilter.All) != ItemTypeFilter.All)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -43,7 +43,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateOpenMode(ArchiveState value, string paramName)
 	{
-		if (value != 0 && value != ArchiveState.jic)
+		if (value != 0 && value != ArchiveState.Delayed)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -59,7 +59,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateAccessMode(AccessMode3 value, string paramName)
 	{
-		if (value != 0 && value != AccessMode3.jii)
+		if (value != 0 && value != AccessMode3.Skip)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -102,7 +102,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateFlushMode(ArchiveOpenMode value, string paramName)
 	{
-		if (value != 0 && value != ArchiveOpenMode.qeb && value != ArchiveOpenMode.jiu && value != ArchiveOpenMode.jit && value != ArchiveOpenMode.jis)
+		if (value != 0 && value != ArchiveOpenMode.CreateNew && value != ArchiveOpenMode.Create && value != ArchiveOpenMode.Open && value != ArchiveOpenMode.Truncate)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -110,7 +110,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateBufferMode(AccessMode2 value, string paramName)
 	{
-		if (value != 0 && value != AccessMode2.jdf && value != AccessMode2.jdd)
+		if (value != 0 && value != AccessMode2.Read && value != AccessMode2.Restricted)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}
@@ -142,7 +142,7 @@ internal static class ArgumentValidator2
 
 	public static void ValidateTextMode(CloseMode value, string paramName)
 	{
-		if (value != 0 && value != CloseMode.ish)
+		if (value != 0 && value != CloseMode.LeaveOpen)
 		{
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
 		}

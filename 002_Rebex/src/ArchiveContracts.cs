@@ -5,7 +5,6 @@ internal enum CloseMode : int
 {
 	Signal0 = 0,
 	Signal1 = 1,
-	ish = Signal1,
 	Close = Signal0,
 	LeaveOpen = Signal1,
 }
@@ -20,10 +19,6 @@ internal enum ArchiveOpenMode : int
 	/// There is no member with the value 4, so a cast of 4 has no name.
 	/// </summary>
 	Code5 = 5,
-	qeb = Code1,
-	jiu = Create,
-	jit = Code3,
-	jis = Code5,
 	OpenOrCreate = Code0,
 	CreateNew = Code1,
 	Open = Code3,
@@ -35,8 +30,6 @@ internal enum AccessMode2 : int
 	State0 = 0,
 	State1 = 1,
 	State2 = 2,
-	jdf = State1,
-	jdd = State2,
 	ReadWrite = State0,
 	Read = State1,
 	Restricted = State2,
@@ -46,7 +39,6 @@ internal enum ArchiveState : int
 {
 	Direction0 = 0,
 	Direction1 = 1,
-	jic = Direction1,
 	Immediate = Direction0,
 	Delayed = Direction1,
 	None = Immediate,
@@ -124,7 +116,6 @@ internal enum ItemTypeFilter : int
 	/// 15 = 1 | 2 | 4 | 8, every flag above.
 	/// </summary>
 	All = 15,
-	ktk = All,
 	FilesAndDirectories = Flag1 | Flag2,
 }
 
@@ -133,8 +124,6 @@ public enum AccessMode3 : int
 	Level0 = 0,
 	Level1 = 1,
 	Level2 = 2,
-	jii = Level1,
-	iws = Level0,
 	Fail = Level0,
 	Skip = Level1,
 }
