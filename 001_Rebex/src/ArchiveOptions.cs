@@ -68,10 +68,10 @@ internal class ArchiveOptions
 	[Browsable(false)]
 	public bool RestoreDateTimeFlag
 	{
-		// Reads true only for npr. Setting false selects nps, so any other CodePage value reads
+		// Reads true only for All. Setting false selects None, so any other CodePage value reads
 		// back as false.
-		get { return DateHandling == CodePage.npr; }
-		set { DateHandling = value ? CodePage.npr : CodePage.nps; }
+		get { return DateHandling == CodePage.All; }
+		set { DateHandling = value ? CodePage.All : CodePage.None; }
 	}
 
 	public CodePage DateHandling
@@ -345,8 +345,8 @@ internal class ArchiveOptions
 
 	internal static ArchiveOptions Create(IArchiveOptions flags)
 	{
-		// Uses npr only when neither gtt nor gtv is set, and otherwise nps.
-		CodePage dateHandling = (!ArgumentValidator.gtt && !ArgumentValidator.gtv) ? CodePage.npr : CodePage.nps;
+		// Uses All only when neither gtt nor gtv is set, and otherwise None.
+		CodePage dateHandling = (!ArgumentValidator.gtt && !ArgumentValidator.gtv) ? CodePage.All : CodePage.None;
 		// Defaults are compression level 5, writing left open false, overwrite false, and
 		// auto-flush true, with names encoded in windows-1252.
 		return new ArchiveOptions(HostSystemKind.shq, CharsetMode.rvu, dateHandling, false, false, true, flags, 5, CodePageProvider.nli("windows-1252"), AccessMode3.Fail, CommentRuleSet.Auto);

@@ -40,16 +40,16 @@ internal static partial class ArgumentFormatter
 	}
 
 	/// <summary>
-	/// Gives an extracted file the times of its archive item: none with npn, the last write time
-	/// with the others, and with npr also the creation and last access times.
+	/// Gives an extracted file the times of its archive item: none with None, the last write time
+	/// with the others, and with All also the creation and last access times.
 	/// </summary>
 	internal static void nop(string path, ZipItem item, CodePage mode)
 	{
-		if (mode == CodePage.npn)
+		if (mode == CodePage.None)
 			return;
 		if (item.LastWriteTime.HasValue)
 			File.SetLastWriteTime(path, item.LastWriteTime.Value);
-		if (mode != CodePage.npr)
+		if (mode != CodePage.All)
 			return;
 		if (item.CreationTime.HasValue)
 			File.SetCreationTime(path, item.CreationTime.Value);

@@ -154,11 +154,11 @@ internal static class ArgumentValidator2
 		{
 		default:
 			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
-		case CodePage.npn:
+		case CodePage.None:
 		case CodePage.npo:
 		case CodePage.npp:
 		case CodePage.npq:
-		case CodePage.npr:
+		case CodePage.All:
 			break;
 		}
 	}

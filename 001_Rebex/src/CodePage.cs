@@ -1,9 +1,8 @@
 internal enum CodePage : int
 {
-	npn = 0,
+	None = 0,
 	npo = 1,
 	npp = 2,
 	npq = 3,
-	npr = 4,
-	nps = npn,
+	All = 4,
 }
