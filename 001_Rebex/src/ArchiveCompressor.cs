@@ -73,11 +73,11 @@ internal class ArchiveCompressor
                     DateTime? lastModificationTimestamp = item.LastWriteTime;
                     string comment = null;
                     if (writer == null)
-                        writer = new ArchiveWriter(ArgumentFormatter.noi(archivePath, HandleException), ArchiveEncoding.Compress, CompressionLevel, subPath, lastModificationTimestamp, comment);
+                        writer = new ArchiveWriter(ArgumentFormatter.OpenOutputFile(archivePath, HandleException), ArchiveEncoding.Compress, CompressionLevel, subPath, lastModificationTimestamp, comment);
                     else
                         writer.OpenEntry(subPath, lastModificationTimestamp, comment);
 
-                    using (var fs = ArgumentFormatter.nok(item.Path, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException))
+                    using (var fs = ArgumentFormatter.OpenFile(item.Path, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException))
                     {
                         fs.CopyTo(writer);
                     }
@@ -108,7 +108,7 @@ internal class ArchiveCompressor
         if (!rootPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             rootPath += Path.DirectorySeparatorChar;
 
-        using (ArchiveReader reader = new ArchiveReader(ArgumentFormatter.nok(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException), ArchiveEncoding.Decompress))
+        using (ArchiveReader reader = new ArchiveReader(ArgumentFormatter.OpenFile(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read, HandleException), ArchiveEncoding.Decompress))
         {
             while (reader.ReadHeader())
             {
@@ -124,9 +124,9 @@ internal class ArchiveCompressor
 
                 string directoryName = Path.GetDirectoryName(outputPath);
                 if (!ArgumentFormatter.DirectoryExists(directoryName))
-                    ArgumentFormatter.nog(directoryName);
+                    ArgumentFormatter.CreateDirectory(directoryName);
 
-                using (Stream output = ArgumentFormatter.noi(outputPath, HandleException))
+                using (Stream output = ArgumentFormatter.OpenOutputFile(outputPath, HandleException))
                 {
                     reader.CopyTo(output);
                 }

@@ -7,7 +7,7 @@ internal static partial class ArgumentFormatter
 	/// <summary>
 	/// Creates the directory and any missing parent.
 	/// </summary>
-	internal static void nog(string path)
+	internal static void CreateDirectory(string path)
 	{
 		Directory.CreateDirectory(path);
 	}
@@ -15,15 +15,15 @@ internal static partial class ArgumentFormatter
 	/// <summary>
 	/// Creates (or overwrites) the file for writing; a failure comes back as the caller's error.
 	/// </summary>
-	internal static Stream noi(string path, Func<string, Exception, Exception> error)
+	internal static Stream OpenOutputFile(string path, Func<string, Exception, Exception> error)
 	{
-		return nok(path, FileMode.Create, FileAccess.Write, FileShare.None, error);
+		return OpenFile(path, FileMode.Create, FileAccess.Write, FileShare.None, error);
 	}
 
 	/// <summary>
 	/// Opens the file; a failure comes back as the caller's error.
 	/// </summary>
-	internal static Stream nok(string path, FileMode mode, FileAccess access, FileShare share, Func<string, Exception, Exception> error)
+	internal static Stream OpenFile(string path, FileMode mode, FileAccess access, FileShare share, Func<string, Exception, Exception> error)
 	{
 		try
 		{
@@ -43,7 +43,7 @@ internal static partial class ArgumentFormatter
 	/// Gives an extracted file the times of its archive item: none with None, the last write time
 	/// with the others, and with All also the creation and last access times.
 	/// </summary>
-	internal static void nop(string path, ZipItem item, CodePage mode)
+	internal static void SetFileTimes(string path, ZipItem item, CodePage mode)
 	{
 		if (mode == CodePage.None)
 			return;

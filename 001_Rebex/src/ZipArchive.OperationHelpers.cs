@@ -168,10 +168,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	private void ApplyAttributes(string path, ZipItem item)
 	{
-		string text = path;
-		ZipItem t = item;
-		CodePage metadataUse = this.Options.DateHandling;
-		ArgumentFormatter.nop(text, t, metadataUse);
+		ArgumentFormatter.SetFileTimes(path, item, this.Options.DateHandling);
 		if (this.Options.LeaveOpen)
 		{
 			new FileInfo(path).Attributes = item.FileHeader.Attributes;
