@@ -306,7 +306,7 @@ internal class ArchiveOptions
 	private ArchiveOptions(HostSystemKind hostSystem, CharsetMode targetMode, CodePage dateHandling, bool leaveOpen, bool overwrite, bool autoFlush, IArchiveOptions flags, int compressionLevel, Encoding encoding, AccessMode3 nameRule, CommentRuleSet commentRule)
 	{
 		// Runs on every construction, which overwrites the static OemEncoding.
-		OemEncoding = CodePageProvider.nlk(437);
+		OemEncoding = CodePageProvider.GetCodePageEncoding(437);
 		HostSystem = hostSystem;
 		TargetMode = targetMode;
 		DateHandling = dateHandling;
@@ -349,6 +349,6 @@ internal class ArchiveOptions
 		CodePage dateHandling = (!ArgumentValidator.gtt && !ArgumentValidator.gtv) ? CodePage.All : CodePage.None;
 		// Defaults are compression level 5, writing left open false, overwrite false, and
 		// auto-flush true, with names encoded in windows-1252.
-		return new ArchiveOptions(HostSystemKind.shq, CharsetMode.rvu, dateHandling, false, false, true, flags, 5, CodePageProvider.nli("windows-1252"), AccessMode3.Fail, CommentRuleSet.Auto);
+		return new ArchiveOptions(HostSystemKind.shq, CharsetMode.rvu, dateHandling, false, false, true, flags, 5, CodePageProvider.GetCodePageEncoding("windows-1252"), AccessMode3.Fail, CommentRuleSet.Auto);
 	}
 }

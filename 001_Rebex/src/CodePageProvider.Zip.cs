@@ -6,12 +6,12 @@ internal static partial class CodePageProvider
 	/// The encoding of a Windows or DOS code page (437 for the archive's OEM names), which .NET
 	/// serves through its code page provider.
 	/// </summary>
-	internal static Encoding nlk(int codePage)
+	internal static Encoding GetCodePageEncoding(int codePage)
 	{
 		return CodePagesEncodingProvider.Instance.GetEncoding(codePage) ?? Encoding.GetEncoding(codePage);
 	}
 
-	internal static Encoding nli(string name)
+	internal static Encoding GetCodePageEncoding(string name)
 	{
 		return CodePagesEncodingProvider.Instance.GetEncoding(name) ?? Encoding.GetEncoding(name);
 	}
