@@ -24,8 +24,8 @@ internal class FileContent : IDisposable
     /// </summary>
     public static FileContent FromStream(Stream stream, VfsNode node, bool ownsStream)
     {
-        var data = new FileContent(stream, ownsStream) { akr = node };
-        return new FileContent(new NodeStream(stream, data, node), ownsStream) { akr = node };
+        var data = new FileContent(stream, ownsStream) { Node = node };
+        return new FileContent(new NodeStream(stream, data, node), ownsStream) { Node = node };
     }
 
     public static FileContent Empty() => new FileContent(new MemoryStream(), true);
@@ -35,12 +35,12 @@ internal class FileContent : IDisposable
     /// <summary>
     /// The node the content belongs to, or null.
     /// </summary>
-    public VfsNode akr { get; set; }
+    public VfsNode Node { get; set; }
 
     /// <summary>
     /// Whether the content refuses writes.
     /// </summary>
-    public bool ltk => !stream.CanWrite;
+    public bool IsReadOnly => !stream.CanWrite;
 
     /// <summary>
     /// Ends the use of the content by a handle; with <paramref name="flush"/> its buffered data is

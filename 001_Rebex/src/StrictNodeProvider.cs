@@ -142,7 +142,7 @@ internal class StrictNodeProvider : ProviderWrapper
         if (result == null)
             throw new FileSystemException(StringFormatter.Format(NullContentReturned, new object[] { node.Path }));
         //content requested for write access must not be read-only
-        if (CheckWriteAccess(options) && result.ltk)
+        if (CheckWriteAccess(options) && result.IsReadOnly)
             throw new FileSystemException(StringFormatter.Format(ReadOnlyContentReturned, new object[] { node.Path }));
 
         return result;

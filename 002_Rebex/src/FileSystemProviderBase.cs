@@ -370,8 +370,8 @@ internal abstract class VfsProviderBase : FileSystemBase2, IDisposable
 
             // A result with no back end reference gets the entry's own back end, so callers always
             // receive one, even from an empty directory result.
-            if (info.akr == null)
-                info.akr = entry.GetVfsNode();
+            if (info.Node == null)
+                info.Node = entry.GetVfsNode();
             return info;
         }, GetContentKey).Invoke(node);
     }
