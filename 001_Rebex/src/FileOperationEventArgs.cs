@@ -29,7 +29,7 @@ public class FileOperationEventArgs : EventArgs
 	{
 		get
 		{
-			return this.request.teq;
+			return this.request.VirtualPath;
 		}
 	}
 
@@ -40,7 +40,7 @@ public class FileOperationEventArgs : EventArgs
 	{
 		get
 		{
-			return this.request.ter;
+			return this.request.FullPath;
 		}
 	}
 

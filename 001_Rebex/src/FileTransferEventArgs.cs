@@ -33,7 +33,7 @@ public class FileTransferEventArgs : EventArgs
 	{
 		get
 		{
-			return this.request.teq;
+			return this.request.VirtualPath;
 		}
 	}
 
@@ -44,7 +44,7 @@ public class FileTransferEventArgs : EventArgs
 	{
 		get
 		{
-			return this.request.ter;
+			return this.request.FullPath;
 		}
 	}
 

@@ -142,8 +142,8 @@ namespace Pritemex.Tests.FileSystem
 			Assert.Equal("inside", fs.ReadFile("/../outside.txt"));
 			Assert.Equal("inside", fs.ReadFile("../../outside.txt"));
 			Assert.Equal("inside", fs.ReadFile("/a/../../outside.txt"));
-			Assert.Equal(Path.Combine(root, "outside.txt"), fs.Map("/../../outside.txt").ter);
-			Assert.Equal("/outside.txt", fs.Map("/../../outside.txt").teq);
+			Assert.Equal(Path.Combine(root, "outside.txt"), fs.Map("/../../outside.txt").FullPath);
+			Assert.Equal("/outside.txt", fs.Map("/../../outside.txt").VirtualPath);
 
 			fs.DeleteFile("/../outside.txt");
 			Assert.True(File.Exists(Path.Combine(parent.Path, "outside.txt")));
