@@ -47,7 +47,7 @@ internal class ArchiveCompressor
     public void AddFile(string sourcePath, ArchiveMode setting, string archivePath)
     {
         var settings = new ArchiveOperationContext(ArchiveOptions.CreateDefault(), sourcePath, setting, Rebex.IO.Compression.ArchiveOperation.Add, false);
-        SaveSet(settings.dyj, archivePath);
+        SaveSet(settings.Set, archivePath);
     }
     
     /// <summary>
@@ -65,7 +65,7 @@ internal class ArchiveCompressor
         
         try
         {
-            foreach (Rebex.IO.LocalItem item in set.rpd())
+            foreach (Rebex.IO.LocalItem item in set.EnumerateItems())
             {
                 if (item.IsFile)
                 {

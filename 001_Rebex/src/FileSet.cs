@@ -148,7 +148,7 @@ internal class FileSet
 	/// <summary>
 	/// The local files and directories of the set, a directory before what lies beneath it.
 	/// </summary>
-	public IEnumerable<LocalItem> rpd()
+	public IEnumerable<LocalItem> EnumerateItems()
 	{
 		bool caseSensitive = Path.DirectorySeparatorChar == '/';
 		Stack<string> directories = new Stack<string>();

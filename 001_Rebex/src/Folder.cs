@@ -37,7 +37,7 @@ internal class Folder
 	/// <summary>
 	/// The set this source stands for.
 	/// </summary>
-	public FileSet dyj
+	public FileSet Set
 	{
 		get { return this.settings; }
 	}
@@ -135,7 +135,7 @@ internal class Folder
 		return Includes(path, caseSensitive) || Enters(path, caseSensitive);
 	}
 
-	public bool bbs(string path, char[] separators, MatchOptions options)
+	public bool IsMatch(string path, char[] separators, MatchOptions options)
 	{
 		return IsMatch(path, false, options);
 	}

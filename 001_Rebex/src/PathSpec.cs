@@ -47,7 +47,7 @@ internal class PathSpec
 
     public bool Matches(char[] separators, MatchOptions options)
     {
-        return this.folder.bbs(this.entry.Path, separators, options);
+        return this.folder.IsMatch(this.entry.Path, separators, options);
     }
 
     public void UpdateEntry(FileItem item)

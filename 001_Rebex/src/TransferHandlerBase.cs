@@ -304,7 +304,7 @@ internal abstract class TransferHandlerBase
 		if (!Directory.Exists(basePath))
 			throw CreateNotFoundError(StringFormatter.Format("Path '{0}' not found.", new object[] { basePath }));
 		string targetBase = targetPath == null ? PrimarySeparator.ToString() : targetPath;
-		foreach (LocalItem item in folder.dyj.rpd())
+		foreach (LocalItem item in folder.Set.EnumerateItems())
 		{
 			if (item.IsLink && !SupportsSymlinks)
 				continue;
