@@ -5,5 +5,5 @@ using System;
 /// </summary>
 internal interface FileSystemRootProvider
 {
-	IFileSystem ihj { get; }
+	IFileSystem FileSystem { get; }
 }

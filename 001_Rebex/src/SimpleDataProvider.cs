@@ -142,7 +142,7 @@ internal class SimpleDataProvider : FileSystemBase2
 
 		public string Description => ProviderName;
 
-		public IFileSystem ihj => owner.fileSystem;
+		public IFileSystem FileSystem => owner.fileSystem;
 
 		public bool CanAdoptPath(NodePath path)
 		{
@@ -151,7 +151,7 @@ internal class SimpleDataProvider : FileSystemBase2
 			return owner.fileSystem.GetItemInfo(path.GetRootedPath()) != null;
 		}
 
-		// The tree's files are served through its file system (ihj); it holds no nodes of the node
+		// The tree's files are served through its file system (FileSystem); it holds no nodes of the node
 		// library, so the node operations are not offered.
 		public INodeInfo Children => throw new NotSupportedException();
 		public object Tag { get; set; }

@@ -201,7 +201,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
                 // path.
                 var rootNode = new NodePath(rootDir.Description + ":" + virtualRootPath);
                 if (!((INodeQuery)rootDir).CanAdoptPath(rootNode)) throw new ArgumentException("Existing path required.", nameof(virtualRootPath));
-                fs = ap.ihj;
+                fs = ap.FileSystem;
             }
             // Raised both when the provider lacks either interface and when it yields no file
             // system.

@@ -110,7 +110,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 	/// The root node is built lazily the same way as RootDirectory. Only the first value stored is
 	/// kept, and every caller gets that value.
 	/// </summary>
-	IFileSystem FileSystemRootProvider.ihj
+	IFileSystem FileSystemRootProvider.FileSystem
 	{
 		get
 		{

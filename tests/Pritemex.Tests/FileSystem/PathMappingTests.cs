@@ -36,7 +36,7 @@ namespace Pritemex.Tests.FileSystem
 			IInstanceFactory factory = provider;
 			IVfsProvider tree = factory.Create<IVfsProvider>();
 			Assert.True(((INodeQuery)tree).CanAdoptPath(new NodePath(tree.Description + ":/mount")));
-			fs = new InnerFileSystem("/mount", factory.Create<FileSystemRootProvider>().ihj);
+			fs = new InnerFileSystem("/mount", factory.Create<FileSystemRootProvider>().FileSystem);
 		}
 
 		public void Dispose() => temp.Dispose();

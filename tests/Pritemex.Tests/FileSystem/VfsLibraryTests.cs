@@ -92,7 +92,7 @@ namespace Pritemex.Tests.FileSystem
 			FileFacade.OpenDirectory(root + "d");
 			FileOperations.WriteAllText(root + "d/a.txt", "x");
 
-			var error = Assert.Throws<FileSystemException2>(() => ((FileSystemRootProvider)scope).ihj.DeleteDirectory(root + "d"));
+			var error = Assert.Throws<FileSystemException2>(() => ((FileSystemRootProvider)scope).FileSystem.DeleteDirectory(root + "d"));
 
 			Assert.Equal(FileSystemErrorCode.DirectoryNotEmpty, error.ErrorCode);
 		}
