@@ -9,7 +9,7 @@ internal static class WildcardMatcher
 	/// <summary>
 	/// Whether a segment before the last one holds a wildcard.
 	/// </summary>
-	public static bool wlc(string path, char[] separators)
+	public static bool HasWildcardBeforeLastSegment(string path, char[] separators)
 	{
 		int index = path.TrimEnd(separators).LastIndexOfAny(separators);
 		return index > 0 && path.IndexOfAny(wildcards, 0, index) >= 0;
@@ -18,7 +18,7 @@ internal static class WildcardMatcher
 	/// <summary>
 	/// Whether the last segment holds a wildcard.
 	/// </summary>
-	public static bool wlb(string path, char[] separators)
+	public static bool HasWildcardInLastSegment(string path, char[] separators)
 	{
 		string trimmed = path.TrimEnd(separators);
 		int index = trimmed.LastIndexOfAny(separators);

@@ -321,13 +321,13 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			{
 				throw new ArgumentException("Path cannot be empty.", paramName);
 			}
-			if (WildcardMatcher.wlc(path, separators))
+			if (WildcardMatcher.HasWildcardBeforeLastSegment(path, separators))
 			{
 				throw new ArgumentException("Illegal use of wildcards in path.", paramName);
 			}
-			// For these two modes, a path that wlb flags is rejected as ambiguous, since the path
+			// For these two modes, a path that HasWildcardInLastSegment flags is rejected as ambiguous, since the path
 			// and the mode would conflict.
-			if ((mode == ArchiveMode.frm || mode == ArchiveMode.frl) && WildcardMatcher.wlb(path, separators))
+			if ((mode == ArchiveMode.frm || mode == ArchiveMode.frl) && WildcardMatcher.HasWildcardInLastSegment(path, separators))
 			{
 				throw new ArgumentException("Ambiguous usage of path and mode.", paramName);
 			}
