@@ -29,7 +29,7 @@ internal abstract class ArchiveStreamBase : NonClosingStream
 
     public int ReadInto(byte[] buffer, int offset, int count)
     {
-        return StreamReader2.qpg(this, buffer, offset, count);
+        return StreamReader2.ReadFully(this, buffer, offset, count);
     }
     
     /// <summary>

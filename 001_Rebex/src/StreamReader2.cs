@@ -75,6 +75,4 @@ internal static class StreamReader2
 		}
 		return total;
 	}
-
-	public static int qpg(Stream stream, byte[] buffer, int offset, int count) => ReadFully(stream, buffer, offset, count);
 }
