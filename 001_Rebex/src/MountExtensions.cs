@@ -60,7 +60,7 @@ internal static class MountExtensions
     /// </summary>
     public static FileOperationProvider CreateDefaultProvider()
     {
-        NodeScope root = NodeScope.sxp();
+        NodeScope root = NodeScope.CreateInMemory();
         return new LazyProviderWrapper(new Lazy<NodeScope>(() => root));
     }
 
@@ -136,7 +136,7 @@ internal static class MountExtensions
             throw new ArgumentException(nameof(link));
         }
 
-        INodeContainer vfsProvider = fileSystem.ihe;
+        INodeContainer vfsProvider = fileSystem.Source;
         INodeInfo providerInfo = vfsProvider.Children;
         // The link path loses its leading slash so it can be joined under the provider's own base
         // path. For example, "/a/b" becomes "a/b".
@@ -149,7 +149,7 @@ internal static class MountExtensions
 
         // This fails before anything is created, so an existing node at the link path is never
         // replaced.
-        if (fileSystem.sxj(link))
+        if (fileSystem.EntryExists(link))
         {
             throw new FileSystemException(
                 StringFormatter.Format(
@@ -167,7 +167,7 @@ internal static class MountExtensions
 
         // The parent check runs only when the parent exists. A missing parent is left to
         // ResolveDirectory below.
-        if (fileSystem.sxj(link.Parent))
+        if (fileSystem.EntryExists(link.Parent))
         {
             if (IsParentNotDirectory(fileSystem, link))
             {
@@ -233,7 +233,7 @@ internal static class MountExtensions
             throw new ArgumentNullException(nameof(target));
         }
 
-        return MountLinkCore(fileSystem, link, target.sxl(), wrapTarget);
+        return MountLinkCore(fileSystem, link, target.GetRootNode(), wrapTarget);
     }
 
     public static FileNode MountProviderLink(this FileSystemBase2 fileSystem, VirtualPath link, FileSystemBase2 targetProvider)
@@ -269,7 +269,7 @@ internal static class MountExtensions
 
         // A node that exists but is not a FileNode is reported as missing, the same as an absent
         // node.
-        FileNode directory = ((IInstanceFactory)targetProvider).Create<NodeScope>().sxi(targetDirectory) as FileNode;
+        FileNode directory = ((IInstanceFactory)targetProvider).Create<NodeScope>().GetEntry(targetDirectory) as FileNode;
         if (directory == null)
         {
             throw new MissingNodeException(targetDirectory.FullPath);
@@ -296,7 +296,7 @@ internal static class MountExtensions
             throw new ArgumentNullException(nameof(mountedDirectory));
         }
 
-        INodeContainer vfsProvider = fileSystem.ihe;
+        INodeContainer vfsProvider = fileSystem.Source;
 
         if (!vfsProvider.Children.Flag)
         {
@@ -373,7 +373,7 @@ internal static class MountExtensions
             throw new ArgumentException(nameof(link));
         }
 
-        VfsNode2 node = fileSystem.sxi(link);
+        VfsNode2 node = fileSystem.GetEntry(link);
 
         // A missing node and a file both end up here with the same unresolved-path error.
         if (!node.IsDirectory)
@@ -459,7 +459,7 @@ internal static class MountExtensions
     {
         VfsNode mountedSubTree = null;
         VfsNode mountedAt = link.GetVfsNode();
-        VfsNode storageDirectory = fileSystem.sxi(link.Parent.Path).GetVfsNode();
+        VfsNode storageDirectory = fileSystem.GetEntry(link.Parent.Path).GetVfsNode();
 
         while (storageDirectory.Parent != null
                && !storageDirectory.IsLink
@@ -467,7 +467,7 @@ internal static class MountExtensions
         {
             mountedSubTree = storageDirectory;
             mountedAt = storageDirectory;
-            storageDirectory = fileSystem.sxi(storageDirectory.Parent.Path.GetInfo()).GetVfsNode();
+            storageDirectory = fileSystem.GetEntry(storageDirectory.Parent.Path.GetInfo()).GetVfsNode();
         }
 
         // If the walk stopped at a link, nothing is removed, so intermediate directories under
@@ -562,7 +562,7 @@ internal static class MountExtensions
     private static IIdentified AsIdentified(IVfsProvider provider) => provider as IIdentified;
 
     private static bool IsParentNotDirectory(NodeScope fileSystem, VirtualPath path)
-        => !fileSystem.sxi(path.Parent).IsDirectory;
+        => !fileSystem.GetEntry(path.Parent).IsDirectory;
 
     #endregion
 

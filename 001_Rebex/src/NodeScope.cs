@@ -29,6 +29,6 @@ internal sealed partial class NodeScope
 	/// </summary>
 	internal INodeContainer Provider
 	{
-		get { return ihe; }
+		get { return Source; }
 	}
 }

@@ -108,7 +108,7 @@ internal abstract class VfsProviderBase : FileSystemBase2, IDisposable
     /// <summary>
     /// Gets the root directory node of this file system.
     /// </summary>
-    public FileNode RootNode => contextLazy.Value.sxl();
+    public FileNode RootNode => contextLazy.Value.GetRootNode();
 
     /// <summary>
     /// Gets the filesystem options used for this file system.

@@ -42,7 +42,7 @@ internal class LazyProviderWrapper : FileOperationProvider
     protected override IEnumerable<VfsNode2> EnumerateChildren(FileNode directory, NodeKind scope) => directory.GetChildren();
 
     /// <inherited/>
-    protected override bool ItemExists(VirtualPath path, NodeKind kind) => GetFileSystem().sxj(path) ? GetFileSystem().sxi(path).Type == kind : false;
+    protected override bool ItemExists(VirtualPath path, NodeKind kind) => GetFileSystem().EntryExists(path) ? GetFileSystem().GetEntry(path).Type == kind : false;
 
     /// <inherited/>
     protected override long GetItemLength(VfsNode2 node) => node.Size;
@@ -72,7 +72,7 @@ internal class LazyProviderWrapper : FileOperationProvider
     protected override VfsNode2 SetDateTimeInfoCore(VfsNode2 node, FileTimes times) => node.SetTimestamps(times);
 
     /// <inherited/>
-    internal override FileNode CreateRoot() => GetFileSystem().sxl();
+    internal override FileNode CreateRoot() => GetFileSystem().GetRootNode();
 
     /// <inherited/>
     protected override void Dispose(bool disposing) => GetFileSystem().Dispose();

@@ -54,7 +54,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	public string Uri
 	{
-		get { return ihe.Description; }
+		get { return Source.Description; }
 	}
 
 	/// <summary>
@@ -63,7 +63,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 	/// <remarks>
 	/// It is a lazy loading property.
 	/// </remarks>
-	internal INodeContainer ihe
+	internal INodeContainer Source
 	{
 		get { return source.Value; }
 	}
@@ -116,7 +116,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 		{
 			if (rootNode.Value == null)
 			{
-				IFileSystem created = FileSystemExtensions.AsFileSystem(new OriginalFileSystem(ihe));
+				IFileSystem created = FileSystemExtensions.AsFileSystem(new OriginalFileSystem(Source));
 				rootNode.SetIf(created, (current, candidate) => current == null);
 			}
 			return rootNode.Value;
@@ -125,18 +125,18 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	string IVfsProvider.Description
 	{
-		get { return ihe.Description; }
+		get { return Source.Description; }
 	}
 
 	INodeInfo IVfsProvider.Children
 	{
-		get { return ihe.Children; }
+		get { return Source.Children; }
 	}
 
 	object IVfsProvider.Tag
 	{
-		get { return ihe.Tag; }
-		set { ihe.Tag = value; }
+		get { return Source.Tag; }
+		set { Source.Tag = value; }
 	}
 
 	#endregion
@@ -144,212 +144,212 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	T IPropertyStore.ReadExtendedProperty<T>(object target, string name)
 	{
-		return ((IPropertyStore)ihe).ReadExtendedProperty<T>(target, name);
+		return ((IPropertyStore)Source).ReadExtendedProperty<T>(target, name);
 	}
 
 	void IPropertyStore.WriteExtendedProperty<T>(object target, string name, T value)
 	{
-		((IPropertyStore)ihe).WriteExtendedProperty<T>(target, name, value);
+		((IPropertyStore)Source).WriteExtendedProperty<T>(target, name, value);
 	}
 
 	DirectoryNode IChangeTracker.CreateDirectoryNode(string name, Attachment parent, PropertyStore attributes)
 	{
-		return ihe.CreateDirectoryNode(name, parent, attributes);
+		return Source.CreateDirectoryNode(name, parent, attributes);
 	}
 
 	DirectoryHandle IChangeTracker.CreateFileNode(string name, Attachment parent, PropertyStore attributes)
 	{
-		return ihe.CreateFileNode(name, parent, attributes);
+		return Source.CreateFileNode(name, parent, attributes);
 	}
 
 	Attachment IChangeTracker.CreateFolderEntry(string name, Attachment parent, PropertyStore attributes)
 	{
-		return ihe.CreateFolderEntry(name, parent, attributes);
+		return Source.CreateFolderEntry(name, parent, attributes);
 	}
 
 	IEnumerable<VfsNode> INodeQuery.GetChildren(IEnumerable<NodePath> paths)
 	{
-		return ((INodeQuery)ihe).GetChildren(paths);
+		return ((INodeQuery)Source).GetChildren(paths);
 	}
 
 	IEnumerable<T> INodeQuery.GetChildren<T>(IEnumerable<NodePath> paths)
 	{
-		return ((INodeQuery)ihe).GetChildren<T>(paths);
+		return ((INodeQuery)Source).GetChildren<T>(paths);
 	}
 
 	VfsNode INodeQuery.ExtractNode(NodePath path)
 	{
-		return ((INodeQuery)ihe).ExtractNode(path);
+		return ((INodeQuery)Source).ExtractNode(path);
 	}
 
 	T INodeQuery.ExtractNode<T>(NodePath path)
 	{
-		return ((INodeQuery)ihe).ExtractNode<T>(path);
+		return ((INodeQuery)Source).ExtractNode<T>(path);
 	}
 
 	bool INodeQuery.CanAdoptPath(NodePath path)
 	{
-		return ((INodeQuery)ihe).CanAdoptPath(path);
+		return ((INodeQuery)Source).CanAdoptPath(path);
 	}
 
 	bool INodeQuery.CanAdoptNode(VfsNode node)
 	{
-		return ((INodeQuery)ihe).CanAdoptNode(node);
+		return ((INodeQuery)Source).CanAdoptNode(node);
 	}
 
 	Attachment INodeQuery.Root()
 	{
-		return ihe.Root();
+		return Source.Root();
 	}
 
 	VfsNode IVfsProvider.Create(VfsNode node, VfsNode target)
 	{
-		return ((IVfsProvider)ihe).Create(node, target);
+		return ((IVfsProvider)Source).Create(node, target);
 	}
 
 	VfsNode IVfsProvider.Create(NodePath path, VfsNode target)
 	{
-		return ((IVfsProvider)ihe).Create(path, target);
+		return ((IVfsProvider)Source).Create(path, target);
 	}
 
 	VfsNode IVfsProvider.Child(VfsNode node, string name)
 	{
-		return ((IVfsProvider)ihe).Child(node, name);
+		return ((IVfsProvider)Source).Child(node, name);
 	}
 
 	VfsNode IVfsProvider.Child(NodePath path, string name)
 	{
-		return ((IVfsProvider)ihe).Child(path, name);
+		return ((IVfsProvider)Source).Child(path, name);
 	}
 
 	VfsNode IVfsProvider.Join(VfsNode node, VfsNode target)
 	{
-		return ((IVfsProvider)ihe).Join(node, target);
+		return ((IVfsProvider)Source).Join(node, target);
 	}
 
 	VfsNode IVfsProvider.Join(VfsNode node, NodePath target)
 	{
-		return ((IVfsProvider)ihe).Join(node, target);
+		return ((IVfsProvider)Source).Join(node, target);
 	}
 
 	VfsNode IVfsProvider.Join(NodePath path, VfsNode target)
 	{
-		return ((IVfsProvider)ihe).Join(path, target);
+		return ((IVfsProvider)Source).Join(path, target);
 	}
 
 	VfsNode IVfsProvider.Move(VfsNode node, VfsNode target)
 	{
-		return ((IVfsProvider)ihe).Move(node, target);
+		return ((IVfsProvider)Source).Move(node, target);
 	}
 
 	VfsNode IVfsProvider.Move(NodePath path, NodePath target)
 	{
-		return ((IVfsProvider)ihe).Move(path, target);
+		return ((IVfsProvider)Source).Move(path, target);
 	}
 
 	VfsNode IVfsProvider.Move(NodePath path, VfsNode target)
 	{
-		return ((IVfsProvider)ihe).Move(path, target);
+		return ((IVfsProvider)Source).Move(path, target);
 	}
 
 	VfsNode IVfsProvider.Move(VfsNode node, NodePath target)
 	{
-		return ((IVfsProvider)ihe).Move(node, target);
+		return ((IVfsProvider)Source).Move(node, target);
 	}
 
 	VfsNode IVfsProvider.DetachNode(VfsNode node)
 	{
-		return ((IVfsProvider)ihe).DetachNode(node);
+		return ((IVfsProvider)Source).DetachNode(node);
 	}
 
 	VfsNode IVfsProvider.DetachByPath(NodePath path)
 	{
-		return ((IVfsProvider)ihe).DetachByPath(path);
+		return ((IVfsProvider)Source).DetachByPath(path);
 	}
 
 	FileContent IVfsProvider.Lookup(NodePath path, AccessOptions options)
 	{
-		return ((IVfsProvider)ihe).Lookup(path, options);
+		return ((IVfsProvider)Source).Lookup(path, options);
 	}
 
 	FileContent IVfsProvider.Lookup(VfsNode node, AccessOptions options)
 	{
-		return ((IVfsProvider)ihe).Lookup(node, options);
+		return ((IVfsProvider)Source).Lookup(node, options);
 	}
 
 	VfsNode IVfsProvider.SetContent(NodePath path, FileContent info)
 	{
-		return ((IVfsProvider)ihe).SetContent(path, info);
+		return ((IVfsProvider)Source).SetContent(path, info);
 	}
 
 	VfsNode IVfsProvider.SetContent(VfsNode node, FileContent info)
 	{
-		return ((IVfsProvider)ihe).SetContent(node, info);
+		return ((IVfsProvider)Source).SetContent(node, info);
 	}
 
 	VfsNode IVfsProvider.Insert(VfsNode node, NodeAttributes attributes)
 	{
-		return ((IVfsProvider)ihe).Insert(node, attributes);
+		return ((IVfsProvider)Source).Insert(node, attributes);
 	}
 
 	VfsNode IVfsProvider.Insert(NodePath path, NodeAttributes attributes)
 	{
-		return ((IVfsProvider)ihe).Insert(path, attributes);
+		return ((IVfsProvider)Source).Insert(path, attributes);
 	}
 
 	long IVfsProvider.GetLength(VfsNode node)
 	{
-		return ((IVfsProvider)ihe).GetLength(node);
+		return ((IVfsProvider)Source).GetLength(node);
 	}
 
 	long IVfsProvider.GetLengthByPath(NodePath path)
 	{
-		return ((IVfsProvider)ihe).GetLengthByPath(path);
+		return ((IVfsProvider)Source).GetLengthByPath(path);
 	}
 
 	NodeAttributes IVfsProvider.GetAttributes(VfsNode node)
 	{
-		return ((IVfsProvider)ihe).GetAttributes(node);
+		return ((IVfsProvider)Source).GetAttributes(node);
 	}
 
 	NodeAttributes IVfsProvider.GetAttributesByPath(NodePath path)
 	{
-		return ((IVfsProvider)ihe).GetAttributesByPath(path);
+		return ((IVfsProvider)Source).GetAttributesByPath(path);
 	}
 
 	FileTimes IVfsProvider.Resolve(VfsNode node)
 	{
-		return ((IVfsProvider)ihe).Resolve(node);
+		return ((IVfsProvider)Source).Resolve(node);
 	}
 
 	FileTimes IVfsProvider.Resolve(NodePath path)
 	{
-		return ((IVfsProvider)ihe).Resolve(path);
+		return ((IVfsProvider)Source).Resolve(path);
 	}
 
 	VfsNode IVfsProvider.Attach(VfsNode node, FileTimes times)
 	{
-		return ((IVfsProvider)ihe).Attach(node, times);
+		return ((IVfsProvider)Source).Attach(node, times);
 	}
 
 	VfsNode IVfsProvider.Attach(NodePath path, FileTimes times)
 	{
-		return ((IVfsProvider)ihe).Attach(path, times);
+		return ((IVfsProvider)Source).Attach(path, times);
 	}
 
 	IEnumerable<T> IVfsProvider.GetChildren<T>(VfsNode node, NodeKind scope)
 	{
-		return ((IVfsProvider)ihe).GetChildren<T>(node, scope);
+		return ((IVfsProvider)Source).GetChildren<T>(node, scope);
 	}
 
 	IEnumerable<T> IVfsProvider.GetChildrenByPath<T>(NodePath path, NodeKind scope)
 	{
-		return ((IVfsProvider)ihe).GetChildrenByPath<T>(path, scope);
+		return ((IVfsProvider)Source).GetChildrenByPath<T>(path, scope);
 	}
 
 	NodePath IVfsProvider.ToNode(VfsNode node)
 	{
-		return ihe.ToNode(node);
+		return Source.ToNode(node);
 	}
 
 	#endregion
@@ -357,362 +357,362 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	event EventHandler<ActivatableHolder<object>> INodeContainer.Changed
 	{
-		add { ihe.Changed += value; }
-		remove { ihe.Changed -= value; }
+		add { Source.Changed += value; }
+		remove { Source.Changed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Attachment>> INodeContainer.Resolving
 	{
-		add { ihe.Resolving += value; }
-		remove { ihe.Resolving -= value; }
+		add { Source.Resolving += value; }
+		remove { Source.Resolving -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Attachment>> INodeContainer.Resolved
 	{
-		add { ihe.Resolved += value; }
-		remove { ihe.Resolved -= value; }
+		add { Source.Resolved += value; }
+		remove { Source.Resolved -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<IEnumerable<NodePath>>> INodeContainer.ChildrenListed
 	{
-		add { ihe.ChildrenListed += value; }
-		remove { ihe.ChildrenListed -= value; }
+		add { Source.ChildrenListed += value; }
+		remove { Source.ChildrenListed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> INodeContainer.ChildrenSorted
 	{
-		add { ihe.ChildrenSorted += value; }
-		remove { ihe.ChildrenSorted -= value; }
+		add { Source.ChildrenSorted += value; }
+		remove { Source.ChildrenSorted -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<IEnumerable<NodePath>, IEnumerable<VfsNode>>>> INodeContainer.BatchChanged
 	{
-		add { ihe.BatchChanged += value; }
-		remove { ihe.BatchChanged -= value; }
+		add { Source.BatchChanged += value; }
+		remove { Source.BatchChanged -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<NodePath>> INodeContainer.KeyAdded
 	{
-		add { ihe.KeyAdded += value; }
-		remove { ihe.KeyAdded -= value; }
+		add { Source.KeyAdded += value; }
+		remove { Source.KeyAdded -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> INodeContainer.EntryAdded
 	{
-		add { ihe.EntryAdded += value; }
-		remove { ihe.EntryAdded -= value; }
+		add { Source.EntryAdded += value; }
+		remove { Source.EntryAdded -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode>>> INodeContainer.EntryRemoved
 	{
-		add { ihe.EntryRemoved += value; }
-		remove { ihe.EntryRemoved -= value; }
+		add { Source.EntryRemoved += value; }
+		remove { Source.EntryRemoved -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ValueAdded
 	{
-		add { ihe.ValueAdded += value; }
-		remove { ihe.ValueAdded -= value; }
+		add { Source.ValueAdded += value; }
+		remove { Source.ValueAdded -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> INodeContainer.ValueChanging
 	{
-		add { ihe.ValueChanging += value; }
-		remove { ihe.ValueChanging -= value; }
+		add { Source.ValueChanging += value; }
+		remove { Source.ValueChanging -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, bool>>> INodeContainer.ValueChanged
 	{
-		add { ihe.ValueChanged += value; }
-		remove { ihe.ValueChanged -= value; }
+		add { Source.ValueChanged += value; }
+		remove { Source.ValueChanged -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ValueRemoved
 	{
-		add { ihe.ValueRemoved += value; }
-		remove { ihe.ValueRemoved -= value; }
+		add { Source.ValueRemoved += value; }
+		remove { Source.ValueRemoved -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ValuesReset
 	{
-		add { ihe.ValuesReset += value; }
-		remove { ihe.ValuesReset -= value; }
+		add { Source.ValuesReset += value; }
+		remove { Source.ValuesReset -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemAdded
 	{
-		add { ihe.ItemAdded += value; }
-		remove { ihe.ItemAdded -= value; }
+		add { Source.ItemAdded += value; }
+		remove { Source.ItemAdded -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<string, VfsNode>>> INodeContainer.EntryChanged
 	{
-		add { ihe.EntryChanged += value; }
-		remove { ihe.EntryChanged -= value; }
+		add { Source.EntryChanged += value; }
+		remove { Source.EntryChanged -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<string, VfsNode>>> INodeContainer.EntryRenamed
 	{
-		add { ihe.EntryRenamed += value; }
-		remove { ihe.EntryRenamed -= value; }
+		add { Source.EntryRenamed += value; }
+		remove { Source.EntryRenamed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairAdded
 	{
-		add { ihe.PairAdded += value; }
-		remove { ihe.PairAdded -= value; }
+		add { Source.PairAdded += value; }
+		remove { Source.PairAdded -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ItemRemoved
 	{
-		add { ihe.ItemRemoved += value; }
-		remove { ihe.ItemRemoved -= value; }
+		add { Source.ItemRemoved += value; }
+		remove { Source.ItemRemoved -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> INodeContainer.RecordUpdated
 	{
-		add { ihe.RecordUpdated += value; }
-		remove { ihe.RecordUpdated -= value; }
+		add { Source.RecordUpdated += value; }
+		remove { Source.RecordUpdated -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodePath>>> INodeContainer.RecordDeleted
 	{
-		add { ihe.RecordDeleted += value; }
-		remove { ihe.RecordDeleted -= value; }
+		add { Source.RecordDeleted += value; }
+		remove { Source.RecordDeleted -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> INodeContainer.PairChanged
 	{
-		add { ihe.PairChanged += value; }
-		remove { ihe.PairChanged -= value; }
+		add { Source.PairChanged += value; }
+		remove { Source.PairChanged -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<NodePath, VfsNode, VfsNode>>> INodeContainer.TripleChanged
 	{
-		add { ihe.TripleChanged += value; }
-		remove { ihe.TripleChanged -= value; }
+		add { Source.TripleChanged += value; }
+		remove { Source.TripleChanged -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairAdded2
 	{
-		add { ihe.PairAdded2 += value; }
-		remove { ihe.PairAdded2 -= value; }
+		add { Source.PairAdded2 += value; }
+		remove { Source.PairAdded2 -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, VfsNode>>> INodeContainer.PairRemoved
 	{
-		add { ihe.PairRemoved += value; }
-		remove { ihe.PairRemoved -= value; }
+		add { Source.PairRemoved += value; }
+		remove { Source.PairRemoved -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairReplaced
 	{
-		add { ihe.PairReplaced += value; }
-		remove { ihe.PairReplaced -= value; }
+		add { Source.PairReplaced += value; }
+		remove { Source.PairReplaced -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, VfsNode>>> INodeContainer.PairCleared
 	{
-		add { ihe.PairCleared += value; }
-		remove { ihe.PairCleared -= value; }
+		add { Source.PairCleared += value; }
+		remove { Source.PairCleared -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.ItemAdded2
 	{
-		add { ihe.ItemAdded2 += value; }
-		remove { ihe.ItemAdded2 -= value; }
+		add { Source.ItemAdded2 += value; }
+		remove { Source.ItemAdded2 -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemRemoved2
 	{
-		add { ihe.ItemRemoved2 += value; }
-		remove { ihe.ItemRemoved2 -= value; }
+		add { Source.ItemRemoved2 += value; }
+		remove { Source.ItemRemoved2 -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemChanged
 	{
-		add { ihe.ItemChanged += value; }
-		remove { ihe.ItemChanged -= value; }
+		add { Source.ItemChanged += value; }
+		remove { Source.ItemChanged -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, FileContent>>> INodeContainer.EntryAdded2
 	{
-		add { ihe.EntryAdded2 += value; }
-		remove { ihe.EntryAdded2 -= value; }
+		add { Source.EntryAdded2 += value; }
+		remove { Source.EntryAdded2 -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, FileContent>>> INodeContainer.EntryRemoved2
 	{
-		add { ihe.EntryRemoved2 += value; }
-		remove { ihe.EntryRemoved2 -= value; }
+		add { Source.EntryRemoved2 += value; }
+		remove { Source.EntryRemoved2 -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.StateChanged
 	{
-		add { ihe.StateChanged += value; }
-		remove { ihe.StateChanged -= value; }
+		add { Source.StateChanged += value; }
+		remove { Source.StateChanged -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, NodeAttributes>>> INodeContainer.Completed
 	{
-		add { ihe.Completed += value; }
-		remove { ihe.Completed -= value; }
+		add { Source.Completed += value; }
+		remove { Source.Completed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> INodeContainer.Progressed
 	{
-		add { ihe.Progressed += value; }
-		remove { ihe.Progressed -= value; }
+		add { Source.Progressed += value; }
+		remove { Source.Progressed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.Started
 	{
-		add { ihe.Started += value; }
-		remove { ihe.Started -= value; }
+		add { Source.Started += value; }
+		remove { Source.Started -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, string>>> INodeContainer.Failed
 	{
-		add { ihe.Failed += value; }
-		remove { ihe.Failed -= value; }
+		add { Source.Failed += value; }
+		remove { Source.Failed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> INodeContainer.ValueSet
 	{
-		add { ihe.ValueSet += value; }
-		remove { ihe.ValueSet -= value; }
+		add { Source.ValueSet += value; }
+		remove { Source.ValueSet -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> INodeContainer.ValueUpdated
 	{
-		add { ihe.ValueUpdated += value; }
-		remove { ihe.ValueUpdated -= value; }
+		add { Source.ValueUpdated += value; }
+		remove { Source.ValueUpdated -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, string, object>>> INodeContainer.Rejected
 	{
-		add { ihe.Rejected += value; }
-		remove { ihe.Rejected -= value; }
+		add { Source.Rejected += value; }
+		remove { Source.Rejected -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, string, object>>> INodeContainer.Cancelled
 	{
-		add { ihe.Cancelled += value; }
-		remove { ihe.Cancelled -= value; }
+		add { Source.Cancelled += value; }
+		remove { Source.Cancelled -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, string>>> INodeContainer.MessageReceived
 	{
-		add { ihe.MessageReceived += value; }
-		remove { ihe.MessageReceived -= value; }
+		add { Source.MessageReceived += value; }
+		remove { Source.MessageReceived -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, FileTimes>>> INodeContainer.ItemAdded3
 	{
-		add { ihe.ItemAdded3 += value; }
-		remove { ihe.ItemAdded3 -= value; }
+		add { Source.ItemAdded3 += value; }
+		remove { Source.ItemAdded3 -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> INodeContainer.ItemUpdated
 	{
-		add { ihe.ItemUpdated += value; }
-		remove { ihe.ItemUpdated -= value; }
+		add { Source.ItemUpdated += value; }
+		remove { Source.ItemUpdated -= value; }
 	}
 
 	event EventHandler<ChangeArgs<VfsNode>> INodeContainer.ItemRemoved3
 	{
-		add { ihe.ItemRemoved3 += value; }
-		remove { ihe.ItemRemoved3 -= value; }
+		add { Source.ItemRemoved3 += value; }
+		remove { Source.ItemRemoved3 -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.BatchCompleted
 	{
-		add { ihe.BatchCompleted += value; }
-		remove { ihe.BatchCompleted -= value; }
+		add { Source.BatchCompleted += value; }
+		remove { Source.BatchCompleted -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> INodeContainer.ProgressChanged
 	{
-		add { ihe.ProgressChanged += value; }
-		remove { ihe.ProgressChanged -= value; }
+		add { Source.ProgressChanged += value; }
+		remove { Source.ProgressChanged -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, long>>> INodeContainer.CountChanged
 	{
-		add { ihe.CountChanged += value; }
-		remove { ihe.CountChanged -= value; }
+		add { Source.CountChanged += value; }
+		remove { Source.CountChanged -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.Faulted
 	{
-		add { ihe.Faulted += value; }
-		remove { ihe.Faulted -= value; }
+		add { Source.Faulted += value; }
+		remove { Source.Faulted -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> INodeContainer.StateChanged2
 	{
-		add { ihe.StateChanged2 += value; }
-		remove { ihe.StateChanged2 -= value; }
+		add { Source.StateChanged2 += value; }
+		remove { Source.StateChanged2 -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeAttributes>>> INodeContainer.Opened
 	{
-		add { ihe.Opened += value; }
-		remove { ihe.Opened -= value; }
+		add { Source.Opened += value; }
+		remove { Source.Opened -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.Closed
 	{
-		add { ihe.Closed += value; }
-		remove { ihe.Closed -= value; }
+		add { Source.Closed += value; }
+		remove { Source.Closed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> INodeContainer.Renamed
 	{
-		add { ihe.Renamed += value; }
-		remove { ihe.Renamed -= value; }
+		add { Source.Renamed += value; }
+		remove { Source.Renamed -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, FileTimes>>> INodeContainer.Moved
 	{
-		add { ihe.Moved += value; }
-		remove { ihe.Moved -= value; }
+		add { Source.Moved += value; }
+		remove { Source.Moved -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<VfsNode>> INodeContainer.Deleted
 	{
-		add { ihe.Deleted += value; }
-		remove { ihe.Deleted -= value; }
+		add { Source.Deleted += value; }
+		remove { Source.Deleted -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> INodeContainer.Copied
 	{
-		add { ihe.Copied += value; }
-		remove { ihe.Copied -= value; }
+		add { Source.Copied += value; }
+		remove { Source.Copied -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>> INodeContainer.Shared
 	{
-		add { ihe.Shared += value; }
-		remove { ihe.Shared -= value; }
+		add { Source.Shared += value; }
+		remove { Source.Shared -= value; }
 	}
 
 	event EventHandler<ActivatableHolder<Tuple<VfsNode, AccessOptions>>> INodeContainer.Flagged
 	{
-		add { ihe.Flagged += value; }
-		remove { ihe.Flagged -= value; }
+		add { Source.Flagged += value; }
+		remove { Source.Flagged -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> INodeContainer.NodeAdded
 	{
-		add { ihe.NodeAdded += value; }
-		remove { ihe.NodeAdded -= value; }
+		add { Source.NodeAdded += value; }
+		remove { Source.NodeAdded -= value; }
 	}
 
 	event EventHandler<ChangeArgs<Tuple<VfsNode, AccessOptions, FileContent>>> INodeContainer.NodeRemoved
 	{
-		add { ihe.NodeRemoved += value; }
-		remove { ihe.NodeRemoved -= value; }
+		add { Source.NodeRemoved += value; }
+		remove { Source.NodeRemoved -= value; }
 	}
 
 	#endregion
@@ -735,7 +735,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 		if (VirtualPath.IsNullOrRoot(directory))
 			throw new ArgumentException("directory");
 
-		FileNode usedDirectory = sxi(directory) as FileNode;
+		FileNode usedDirectory = GetEntry(directory) as FileNode;
 
 		if (usedDirectory == null)
 			throw new Rebex.IO.FileSystem.MissingNodeException(directory.FullPath);
@@ -759,7 +759,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 		// The final ToArray resolves every entry now, so cache updates in ResolveEntry happen
 		// during this call and not when the caller enumerates.
-		return ((INodeQuery)ihe).GetChildren(usedPaths)
+		return ((INodeQuery)Source).GetChildren(usedPaths)
 			.Select((node, index) => ResolveEntry(usedPaths[index], node))
 			.ToArray();
 	}
@@ -780,30 +780,30 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 	/// The path is first rebased onto this system's Uri, so the lookup goes through the wrapped
 	/// system with an internal path.
 	/// </summary>
-	public VfsNode2 sxi(VirtualPath path)
+	public VfsNode2 GetEntry(VirtualPath path)
 	{
 		var usedPath = ToInternalPath(path);
-		VfsNode node = ((INodeQuery)ihe).ExtractNode(usedPath);
+		VfsNode node = ((INodeQuery)Source).ExtractNode(usedPath);
 		return ResolveEntry(usedPath, node);
 	}
 
 	/// <summary>
 	/// Existence is checked by path alone, without building or caching an entry.
 	/// </summary>
-	public bool sxj(VirtualPath path)
+	public bool EntryExists(VirtualPath path)
 	{
 		var usedPath = ToInternalPath(path);
-		return ((INodeQuery)ihe).CanAdoptPath(usedPath);
+		return ((INodeQuery)Source).CanAdoptPath(usedPath);
 	}
 
 	public bool ContainsEntry(VfsNode2 node)
 	{
-		return ((INodeQuery)ihe).CanAdoptNode(node.GetVfsNode());
+		return ((INodeQuery)Source).CanAdoptNode(node.GetVfsNode());
 	}
 
-	public FileNode sxl()
+	public FileNode GetRootNode()
 	{
-		return VfsNodeExtensions.GetCachedFor<FileNode>(ihe.Root());
+		return VfsNodeExtensions.GetCachedFor<FileNode>(Source.Root());
 	}
 
 	/// <summary>
@@ -827,10 +827,10 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	/// <summary>
 	/// Default names come from the shared generator and are keyed on a private token type.
-	/// sxp and CreateTemporary use different tokens, and the two token types are never
+	/// CreateInMemory and CreateTemporary use different tokens, and the two token types are never
 	/// instantiated anywhere else.
 	/// </summary>
-	public static NodeScope sxp()
+	public static NodeScope CreateInMemory()
 	{
 		return CreateFromRootPath(nameGenerator.GetUniqueName<ProviderToken>(providerToken));
 	}
@@ -915,12 +915,12 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 	}
 
 	/// <summary>
-	/// Reading ihe here forces the lazy source to be created if it never was, and then disposes
+	/// Reading Source here forces the lazy source to be created if it never was, and then disposes
 	/// it. The notifier is disposed only if it was ever created.
 	/// </summary>
 	private void DisposeCore()
 	{
-		ihe.Dispose();
+		Source.Dispose();
 
 		if (notifier.Value != null)
 			notifier.Value.Dispose();
@@ -928,7 +928,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	private NodePath GetRootPath()
 	{
-		return ihe.Root().FullPath;
+		return Source.Root().FullPath;
 	}
 
 	private VfsNode2 ResolveEntry(NodePath path, VfsNode node)
@@ -1007,7 +1007,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 	}
 
 	/// <summary>
-	/// The wrapping happens eagerly, so every access to ihe returns this same wrapped instance.
+	/// The wrapping happens eagerly, so every access to Source returns this same wrapped instance.
 	/// </summary>
 	private static NodeScope WrapReadOnly(INodeContainer fileSystem)
 	{
@@ -1017,7 +1017,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 
 	private static NodeScope CreateFromProvider(VfsProviderBase provider, bool caching, ProviderOptions settings)
 	{
-		// This factory runs only on the first access to ihe, so the provider's filters are
+		// This factory runs only on the first access to Source, so the provider's filters are
 		// applied lazily and at most once per instance.
 		Func<INodeContainer> sourceFactory = () =>
 		{

@@ -6,14 +6,14 @@ namespace Pritemex.Tests.FileSystem
 {
 	/// <summary>
 	/// The virtual file system library through its System.IO-like facade, over a memory file system
-	/// the facade creates (NodeScope.sxp) and addresses as "name:/path".
+	/// the facade creates (NodeScope.CreateInMemory) and addresses as "name:/path".
 	/// </summary>
 	public class VfsLibraryTests
 	{
 		[Fact]
 		public void MemoryFileSystemWritesReadsAndLists()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 
 			Assert.False(FileOperations.Exists(root + "a.txt"));
 			FileOperations.WriteAllText(root + "a.txt", "hello");
@@ -27,7 +27,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void MissingFileIsNotFound()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 
 			Assert.Throws<FileNotFoundException>(() => FileOperations.ReadAllText(root + "missing.txt"));
 		}
@@ -35,7 +35,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void FileInNestedDirectoryIsWrittenAndRead()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 			FileFacade.OpenDirectory(root + "a");
 			FileFacade.OpenDirectory(root + "a/b");
 
@@ -47,7 +47,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void CopiedDirectoryTakesItsFiles()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 			FileFacade.OpenDirectory(root + "src");
 			FileFacade.OpenDirectory(root + "dst");
 			FileOperations.WriteAllText(root + "src/a.txt", "alpha");
@@ -62,7 +62,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void MovedDirectoryKeepsItsFiles()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 			FileFacade.OpenDirectory(root + "src");
 			FileFacade.OpenDirectory(root + "dst");
 			FileOperations.WriteAllText(root + "src/a.txt", "alpha");
@@ -76,7 +76,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void WrittenLinesReplaceALongerContent()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 			FileOperations.WriteAllText(root + "a.txt", "a longer first content");
 
 			FileOperations.WriteLines(root + "a.txt", new[] { "1", "2" });
@@ -87,7 +87,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void DirectoryWithAFileIsNotDeleted()
 		{
-			var scope = NodeScope.sxp();
+			var scope = NodeScope.CreateInMemory();
 			string root = ((IVfsProvider)scope).Description + ":/";
 			FileFacade.OpenDirectory(root + "d");
 			FileOperations.WriteAllText(root + "d/a.txt", "x");
@@ -100,7 +100,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void AppendedTextAndLinesGoAfterTheContent()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 			FileOperations.WriteAllText(root + "a.txt", "xyz");
 
 			FileOperations.AppendAllText(root + "a.txt", "q");
@@ -112,7 +112,7 @@ namespace Pritemex.Tests.FileSystem
 		[Fact]
 		public void LinkOnMemoryFileSystemReachesItsTarget()
 		{
-			string root = ((IVfsProvider)NodeScope.sxp()).Description + ":/";
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
 			FileOperations.WriteAllText(root + "a.txt", "target");
 			var tree = (INodeQuery)ShellNamespace.Default;
 			var target = tree.ExtractNode((NodePath)(root + "a.txt"));
