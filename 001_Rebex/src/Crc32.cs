@@ -138,7 +138,7 @@ internal sealed class Crc32 : HashAlgorithm, IHashAlgorithm, IDisposable
 	{
 		byte[] array = new byte[4];
 		long num = this.Checksum;
-		ArrayCopier.kzu(array, 0, (int)num);
+		ArrayCopier.WriteInt32(array, 0, (int)num);
 		return array;
 	}
 }

@@ -126,7 +126,7 @@ internal abstract class PacketTransformBase : ProtocolMessage
 		// uses the inherited number plus one. Past int.MaxValue it wraps under default unchecked
 		// arithmetic.
 		sequenceNumber++;
-		ArrayCopier.kzu(sequenceBytes, 0, sequenceNumber);
+		ArrayCopier.WriteInt32(sequenceBytes, 0, sequenceNumber);
 		mac.Reset();
 		mac.Update(sequenceBytes, 0, 4);
 		mac.Update(buffer, offset, count);
@@ -296,7 +296,7 @@ internal class CipherTransform2 : CompressionTransformBase
 			throw new SshException(false, DisconnectReason.ProtocolError, StringFormatter.Format("Attempt to send a packet that is too long - {0} bytes.", new object[] { packetLength }));
 		}
 
-		ArrayCopier.kzu(buffer, offset, packetLength);
+		ArrayCopier.WriteInt32(buffer, offset, packetLength);
 		buffer[offset + 4] = (byte)paddingLength;
 		// Padding bytes are random and follow the payload directly.
 		BinaryHelpers.FillRandomBytes(buffer, offset + payloadLength + 5, paddingLength);
