@@ -37,13 +37,13 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
             {
                 ZipEntry header = archiveContext.Items[i];
 
-                if (header.IsVirtual && !header.IsDeleted)
+                if (header.Exists && !header.IsDeleted)
                 {
                     // fileHeader is set before each AddStream so the new entry takes its metadata
                     // from the source header.
                     archive.fileHeader = header;
                     // Each entry is copied through its raw stream, so stored bytes are copied
-                    // without decompressing; only live entries (virtual and not deleted) are
+                    // without decompressing; only live entries (existing and not deleted) are
                     // copied.
                     archive.AddStream(this.OpenRawStream(header), header.NativePath);
                 }
@@ -80,7 +80,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
             foreach (ZipItem item in archiveContext.Items.GetItems())
             {
-                if (item.FileHeader.IsVirtual && !item.IsDeleted)
+                if (item.FileHeader.Exists && !item.IsDeleted)
                 {
                     archive.fileHeader = item.FileHeader;
                     // Entries are read through OpenDataStream with the source password, so

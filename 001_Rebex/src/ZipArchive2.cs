@@ -143,9 +143,9 @@ return;
 var parent=entry.Handler.Parent;
 if(Items.RemoveEntry(entry)==true)
 state=ItemState.Changed;
-// When the last child goes, a non-root parent that had a real header becomes virtual, so the
-// directory still exists implicitly.
-if(parent.ChildCount==0 && parent.Item.IsRootDirectory==false && parent.Item.FileHeader.IsVirtual==false)
+// When the last child goes, a non-root parent without an entry of its own gets one, so the
+// directory stays in the archive.
+if(parent.ChildCount==0 && parent.Item.IsRootDirectory==false && parent.Item.FileHeader.Exists==false)
 {
 parent.Item.FileHeader.MakeVirtualDirectory();
 }
@@ -181,7 +181,7 @@ if(RenamePaths(entry,entry.SafeName,newPath))
 state=ItemState.Changed;
 }
 Items.AddToMap(entry);
-if(parent.ChildCount==0 && parent.Item.FileHeader.IsVirtual==false)
+if(parent.ChildCount==0 && parent.Item.FileHeader.Exists==false)
 {
 parent.Item.FileHeader.MakeVirtualDirectory();
 }
@@ -217,9 +217,9 @@ private bool RenamePaths(ZipEntry entry,string oldPrefix,string newPrefix)
 {
 bool changed = false;
 ushort writtenNameLength;
-// For virtual entries, the name length already written is captured so a changed length can be
+// For existing entries, the name length already written is captured so a changed length can be
 // reported, which requires rewriting the header.
-if(entry.IsVirtual==true)
+if(entry.Exists==true)
 {
 writtenNameLength=entry.DataWriter.FileNameLengthValue;
 }
@@ -235,7 +235,7 @@ else
 {
 entry.Path=newPrefix;
 }
-if(entry.IsVirtual==true && writtenNameLength!=entry.NameLength)
+if(entry.Exists==true && writtenNameLength!=entry.NameLength)
 {
 changed=true;
 }

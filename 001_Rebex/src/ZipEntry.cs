@@ -286,7 +286,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			m_versionNeeded = version;
 	}
 
-	public bool IsVirtual
+	public bool Exists
 	{
 		get { return m_isVirtual; }
 	}
@@ -315,7 +315,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 	{
 		if (m_isDeleted)
 			throw new ZipException("Cannot perform operation. Item is already deleted.", ArchiveProblemType.InternalError);
-		// A deleted entry is no longer virtual, so its header is not written again.
+		// A deleted entry no longer exists, so its header is not written again.
 		m_isDeleted = true;
 		m_isVirtual = false;
 	}
@@ -488,9 +488,9 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 				m_extras.AddNtfsField();
 			m_extras.Ntfs.LastModifiedTime = value;
 
-			// Entries that are not virtual only update their in-memory state; the header is
+			// Entries that do not exist yet only update their in-memory state; the header is
 			// rebuilt when they are written.
-			if (!IsVirtual)
+			if (!Exists)
 				return;
 
 			m_dosTime = global::DosTime.ToDosTimestamp(value);
@@ -517,7 +517,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 
 			m_extras.Ntfs.LastAccessTime = value;
 
-			if (!IsVirtual)
+			if (!Exists)
 				return;
 
 			DataWriter.SetExtendedLastWriteTime(value);
@@ -543,7 +543,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 
 			m_extras.Ntfs.CreationTime = value;
 
-			if (!IsVirtual)
+			if (!Exists)
 				return;
 
 			DataWriter.SetExtendedCreationTime(value);
@@ -575,7 +575,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			m_nativePath = null;
 			m_archiveDirectory = null;
 
-			if (!IsVirtual)
+			if (!Exists)
 				return;
 
 			DataWriter.SetFileNameBytes(NameBytes, (ushort)length);
@@ -672,7 +672,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			m_comment = value;
 			m_commentBytes = null;
 
-			if (!IsVirtual)
+			if (!Exists)
 				return;
 
 			uint oldSize = 0;
@@ -921,7 +921,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			throw new ZipException("Cannot perform operation. Item is deleted.", ArchiveProblemType.InternalError);
 		if (IsRoot)
 			throw new ZipException("Cannot perform operation. Item is root.", ArchiveProblemType.InternalError);
-		if (IsVirtual)
+		if (Exists)
 			throw new ZipException("Cannot perform operation. Item is not virtual.", ArchiveProblemType.InternalError);
 
 		if (m_extras.Ntfs == null)
@@ -1060,7 +1060,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 
 	private void WriteHeader()
 	{
-		if (!IsVirtual)
+		if (!Exists)
 			throw new ZipException("Cannot perform operation. Item is virtual.", ArchiveProblemType.InternalError);
 		// The stored lengths must match the actual bytes, because they are written into the fixed
 		// header before the variable parts.

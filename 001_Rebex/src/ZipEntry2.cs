@@ -191,9 +191,9 @@ internal class ZipEntry2 : IZipEntry
 
 	public void SetFileNameBytes(byte[] nameBytes, ushort nameLength)
 	{
-		// A virtual entry keeps its name unless the byte length is unchanged, so the header length
+		// An existing entry keeps its name unless the byte length is unchanged, so the header length
 		// cannot shift.
-		if (this.entry.IsVirtual && nameLength != this.fileNameLength)
+		if (this.entry.Exists && nameLength != this.fileNameLength)
 		{
 			return;
 		}

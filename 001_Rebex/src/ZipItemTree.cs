@@ -91,8 +91,8 @@ internal class ZipItemTree
                 parent.AddChild(node);
                 return node.Item;
             }
-            // A virtual folder that already exists is kept as it is and the entry gets no item.
-            if (node.Item.FileHeader.IsVirtual)
+            // A folder whose entry already exists is kept as it is and the entry gets no item.
+            if (node.Item.FileHeader.Exists)
             {
                 return null;
             }
@@ -147,12 +147,12 @@ internal class ZipItemTree
         }
 
         ZipItemTree.ZipFolderNode folder = (ZipItemTree.ZipFolderNode)node;
-        // Newer times climb from the parent toward root, stopping at the first virtual folder or
+        // Newer times climb from the parent toward root, stopping at the first existing folder or
         // the first ancestor already as new. For example, a child written at 10:00 under a folder
         // at 09:00 sets that folder to 10:00 and goes on upward.
         while (node != null)
         {
-            if (node.Item.FileHeader.IsVirtual)
+            if (node.Item.FileHeader.Exists)
             {
                 break;
             }

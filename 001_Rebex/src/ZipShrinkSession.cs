@@ -158,7 +158,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         if (zipItem != null)
         {
             this.items.AddItem(zipItem);
-            if (zipItem.FileHeader.IsVirtual)
+            if (zipItem.FileHeader.Exists)
             {
                 this.AddEntry(zipItem.FileHeader);
             }
@@ -173,7 +173,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
     /// </summary>
     public void AddEntry(ZipEntry entry)
     {
-        if (!entry.IsVirtual)
+        if (!entry.Exists)
         {
             throw new ZipException("Cannot perform operation. Item is virtual.", ArchiveProblemType.InternalError);
         }
@@ -237,7 +237,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
 
     public void UpdateHeader(ZipEntry entry, bool sizeChanged, uint previousSize)
     {
-        if (!entry.IsVirtual)
+        if (!entry.Exists)
         {
             throw new ZipException("Cannot perform operation. Cannot change virtual header.", ArchiveProblemType.InternalError);
         }
@@ -276,7 +276,7 @@ internal class ZipShrinkSession : ItemCallback<ZipShrinkProgressEventArgs>
         }
         this.tree.DeleteItem(entry);
         bool result = false;
-        if (entry.IsVirtual)
+        if (entry.Exists)
         {
             this.Context.Info.CentralDirectorySize -= entry.CentralHeaderSize;
             this.Context.Info.ShiftEntries(-1L);

@@ -74,7 +74,7 @@ internal class ArchiveTree
         }
 
         // Directory already exists
-        if (foundNode.Item.Header.IsVirtual)
+        if (foundNode.Item.Header.Exists)
         {
             return null;
         }
@@ -130,11 +130,11 @@ internal class ArchiveTree
         }
 
         DirectoryNode parent = (DirectoryNode)node;
-        // This walks upward and stamps the newer time on each real ancestor. It stops at the first
-        // ancestor that is already as new or newer, or at a virtual header such as the root, since
+        // This walks upward and stamps the newer time on each implicit ancestor. It stops at the first
+        // ancestor that is already as new or newer, or at an existing header such as the root, since
         // everything above it is already at least that new. Example: a folder at 10:00 and a child
         // at 12:00 set 12:00 on the folder and on each parent until one shows 12:00 or later.
-        while (node != null && !node.Item.Header.IsVirtual)
+        while (node != null && !node.Item.Header.Exists)
         {
             DateTime? lastWrite = node.Item.LastWriteTime;
             if (lastWrite.HasValue && lastWrite.GetValueOrDefault() >= modified)

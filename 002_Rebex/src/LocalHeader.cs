@@ -111,12 +111,12 @@ class LocalHeader : IZipEntry {
   public System.Text.Encoding NameEncoding { get { return this.objEntry.NameEncoding; } }
 
   /// <summary>
-  /// For virtual entries, only a name of the same byte length is accepted. Any other length is
+  /// For existing entries, only a name of the same byte length is accepted. Any other length is
   /// ignored without error, so the header layout stays fixed.
   /// </summary>
   public void SetRawName(byte[] aByteFilename, ushort aUIfilenameLength)
   {
-    if (this.objEntry.IsVirtual && aUIfilenameLength != this.UIfilenameLength)
+    if (this.objEntry.Exists && aUIfilenameLength != this.UIfilenameLength)
       return;
 
     this.ByteFilename = aByteFilename;

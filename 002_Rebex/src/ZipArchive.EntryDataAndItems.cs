@@ -311,7 +311,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
                 ZipEntry entry = archiveCore.Items[i];
                 // Only present, non-deleted entries are copied; their raw compressed data is
                 // passed on with the entry as the header, so it is not recompressed.
-                if (entry.IsVirtual && !entry.IsDeleted)
+                if (entry.Exists && !entry.IsDeleted)
                 {
                     target.archiveHeader = entry;
                     target.AddStream(OpenCompressedStream(entry), entry.NormalizedPath);
@@ -346,7 +346,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
             foreach (ZipItem item in archiveCore.Items.GetZipItems())
             {
-                if (item.Header.IsVirtual && !item.IsDeleted)
+                if (item.Header.Exists && !item.IsDeleted)
                 {
                     target.archiveHeader = item.Header;
                     // Encrypted items are decrypted with the archive password but kept compressed,

@@ -165,8 +165,8 @@ internal class ZipArchiveEditor
 			state = ArchiveCloseReason.RewriteRequired;
 
 		// A parent emptied by this delete gets a real directory header so the folder stays in the
-		// archive; the root and virtual parents are skipped.
-		if (parent.ChildCount == 0 && !parent.Item.IsRootDirectory && !parent.Item.Header.IsVirtual)
+		// archive; the root and existing parents are skipped.
+		if (parent.ChildCount == 0 && !parent.Item.IsRootDirectory && !parent.Item.Header.Exists)
 			parent.Item.Header.InitializeDirectory();
 
 		Items.FlushChanges(access);
@@ -207,7 +207,7 @@ internal class ZipArchiveEditor
 
 		Items.AddToIndex(entry);
 
-		if (parent.ChildCount == 0 && !parent.Item.Header.IsVirtual)
+		if (parent.ChildCount == 0 && !parent.Item.Header.Exists)
 			parent.Item.Header.InitializeDirectory();
 
 		if (Context.IsBusy)
@@ -238,16 +238,16 @@ internal class ZipArchiveEditor
 	private bool UpdatePaths(ZipEntry entry, string oldPath, string newPath)
 	{
 		bool ret = false;
-		// For a virtual entry the stored name length is saved, so a length change can mark the
+		// For an existing entry the stored name length is saved, so a length change can mark the
 		// archive for rewrite.
-		ushort oldLength = entry.IsVirtual ? entry.DataHandler.NameLength : (ushort)0;
+		ushort oldLength = entry.Exists ? entry.DataHandler.NameLength : (ushort)0;
 
 		if (entry.Name.Length != oldPath.Length)
 			entry.Path = newPath + entry.Name.Substring(oldPath.Length);
 		else
 			entry.Path = newPath;
 
-		if (entry.IsVirtual && oldLength != entry.PathLength)
+		if (entry.Exists && oldLength != entry.PathLength)
 			ret = true;
 
 		ArchiveTree.DirectoryNode directory = entry.Settings as ArchiveTree.DirectoryNode;

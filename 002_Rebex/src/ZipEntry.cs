@@ -266,7 +266,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 		if (version > versionNeeded) versionNeeded = version;
 	}
 
-	public bool IsVirtual
+	public bool Exists
 	{
 		get { return isVirtual; }
 	}
@@ -457,9 +457,9 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			lastModified = value;
 			if (extraFields.Ntfs == null) extraFields.SetNtfsField();
 			extraFields.Ntfs.LastModified = value;
-			// Entries that are not yet virtual are written in full later, so only the in-memory
+			// Entries that do not exist yet are written in full later, so only the in-memory
 			// value changes for them. Existing entries also rewrite the local and central headers.
-			if (!IsVirtual) return;
+			if (!Exists) return;
 			dosDateTime = DosDateTimeConverter.ToDosDateTime(value);
 			DataHandler.SetDosDateTime(value, DosLastModified);
 			UpdateExtraFieldLength();
@@ -481,7 +481,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			if (curr == @new) return;
 
 			extraFields.Ntfs.LastAccess = value;
-			if (!IsVirtual) return;
+			if (!Exists) return;
 
 			DataHandler.SetExtendedModifiedTime(value);
 			UpdateExtraFieldLength();
@@ -503,7 +503,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			if (curr == @new) return;
 
 			extraFields.Ntfs.Creation = value;
-			if (!IsVirtual) return;
+			if (!Exists) return;
 
 			DataHandler.SetExtendedAccessTime(value);
 			UpdateExtraFieldLength();
@@ -540,7 +540,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			normalizedPath = null;
 			safeName = null;
 
-			if (!IsVirtual) return;
+			if (!Exists) return;
 			DataHandler.SetRawName(PathBytes, (ushort) len);
 
 			uint extf = 0;
@@ -629,7 +629,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 			comment = value;
 			commentBytes = null;
 
-			if (!IsVirtual) return;
+			if (!Exists) return;
 			uint extf = 0;
 			bool commLenChange = commentLength != len;
 			if (commLenChange)
@@ -906,9 +906,9 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 		if (root) throw new ZipException("Cannot perform operation. Item is root.",
 			ArchiveProblemType.InternalError);
 
-		// Only fresh entries may be initialized; entries read from the archive are already
-		// virtual.
-		if (IsVirtual) throw new ZipException("Cannot perform operation. Item is not virtual.",
+		// Only fresh entries may be initialized; entries read from the archive already
+		// exist.
+		if (Exists) throw new ZipException("Cannot perform operation. Item is not virtual.",
 			ArchiveProblemType.InternalError);
 
 		if (extraFields.Ntfs == null) extraFields.SetNtfsField();
@@ -1039,7 +1039,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 
 	private void WriteCentralHeader()
 	{
-		if (!IsVirtual) throw new ZipException("Cannot perform operation. Item is virtual.",
+		if (!Exists) throw new ZipException("Cannot perform operation. Item is virtual.",
 			ArchiveProblemType.InternalError);
 
 		// The stored lengths must match the current bytes, because readers locate the next record

@@ -38,18 +38,18 @@ namespace Rebex.IO.Compression
       }
 
       /// <summary>
-      /// Swaps in a different header for the same tree node. The current header must not be
-      /// virtual, the new one must be virtual, and both must share the same Handler. Any of these
+      /// Swaps in a different header for the same tree node. The current header must not
+      /// exist, the new one must exist, and both must share the same Handler. Any of these
       /// failing is treated as an internal error.
       /// </summary>
       internal void ReplaceFileHeader(ZipEntry wfh)
       {
-         if (((_fileHeader.IsVirtual ? 1 : 0) != 0))
+         if (((_fileHeader.Exists ? 1 : 0) != 0))
          {
             throw new ZipException("Cannot perform operation. Item already exist.", ArchiveProblemType.InternalError);
          }
 
-         if (((wfh.IsVirtual ? 1 : 0) == 0))
+         if (((wfh.Exists ? 1 : 0) == 0))
          {
             throw new ZipException("Cannot perform operation. Item is virtual.", ArchiveProblemType.InternalError);
          }
@@ -63,13 +63,13 @@ namespace Rebex.IO.Compression
       }
 
       /// <summary>
-      /// Runs after a metadata setter has changed the header. A header that is already virtual
+      /// Runs after a metadata setter has changed the header. A header that already exists
       /// needs no further handling. Otherwise the header is converted, and an attribute change is
       /// recorded only when AutoSave is on.
       /// </summary>
       void MarkModified()
       {
-         if (((_fileHeader.IsVirtual ? 1 : 0) != 0))
+         if (((_fileHeader.Exists ? 1 : 0) != 0))
          {
             return;
          }

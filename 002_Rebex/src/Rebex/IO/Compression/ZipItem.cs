@@ -45,16 +45,16 @@ namespace Rebex.IO.Compression
         }
 
         /// <summary>
-        /// Swaps the header only when the current one is not virtual, the new one is virtual, and
+        /// Swaps the header only when the current one does not exist, the new one exists, and
         /// both share the same Settings object. Any other combination throws and leaves the item
         /// unchanged.
         /// </summary>
         internal void ReplaceHeader(ZipEntry expectedFileHeader)
         {
-            if (_fileHeader.IsVirtual)
+            if (_fileHeader.Exists)
                 throw new ZipException("Cannot perform operation. Item already exist.", ArchiveProblemType.InternalError);
 
-            if (!expectedFileHeader.IsVirtual)
+            if (!expectedFileHeader.Exists)
                 throw new ZipException("Cannot perform operation. Item is virtual.", ArchiveProblemType.InternalError);
 
             // This compares Settings by reference, so two distinct but equal settings objects
@@ -66,12 +66,12 @@ namespace Rebex.IO.Compression
         }
 
         /// <summary>
-        /// Virtual entries are skipped, so editing them never touches directory state or the
+        /// Existing entries are skipped, so editing them never touches directory state or the
         /// compression level.
         /// </summary>
         private void MarkModified()
         {
-            if (_fileHeader.IsVirtual)
+            if (_fileHeader.Exists)
                 return;
 
             _fileHeader.InitializeDirectory();
