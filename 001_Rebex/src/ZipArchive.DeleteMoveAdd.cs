@@ -357,8 +357,8 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             if (HasHeader)
             {
                 timestamps.LastWriteTime = fileHeader.LastWriteTime;
-                timestamps.LastAccessTime = fileHeader.CreationTime;
-                timestamps.CreationTime = fileHeader.AccessTime;
+                timestamps.LastAccessTime = fileHeader.LastAccessTime;
+                timestamps.CreationTime = fileHeader.CreationTime;
             }
             CreateFile(inputStream, length, null, archivePath, timestamps, action);
             return operationResult;

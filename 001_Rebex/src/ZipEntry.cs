@@ -499,7 +499,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 		}
 	}
 
-	public DateTime? CreationTime
+	public DateTime? LastAccessTime
 	{
 		get
 		{
@@ -525,7 +525,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 		}
 	}
 
-	public DateTime? AccessTime
+	public DateTime? CreationTime
 	{
 		get
 		{

@@ -171,8 +171,8 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			if (this.HasReader)
 			{
 				location.qyf = this.archiveHeader.LastModified;
-				location.qyg = this.archiveHeader.NtfsModified;
-				location.qyh = this.archiveHeader.NtfsAccessed;
+				location.qyg = this.archiveHeader.LastAccessTime;
+				location.qyh = this.archiveHeader.CreationTime;
 			}
 			WriteEntry(inputStream, length, null, archiveFilePath, location, actionOnExistingFiles);
 

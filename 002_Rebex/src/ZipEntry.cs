@@ -466,7 +466,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 		}
 	}
 
-	public DateTime? NtfsModified
+	public DateTime? LastAccessTime
 	{
 		get
 		{
@@ -488,7 +488,7 @@ internal class ZipEntry : IZipEntry, IComparable<ZipEntry>
 		}
 	}
 
-	public DateTime? NtfsAccessed
+	public DateTime? CreationTime
 	{
 		get
 		{

@@ -325,9 +325,7 @@ namespace Rebex.IO.Compression
       {
          get
          {
-            // This getter reads CreationTime and its setter writes CreationTime, so LastAccessTime
-            // stays consistent with itself.
-            return _fileHeader.CreationTime;
+            return _fileHeader.LastAccessTime;
          }
          set
          {
@@ -336,7 +334,7 @@ namespace Rebex.IO.Compression
             {
                EnsureSettable("LastAccessTime");
 
-               _fileHeader.CreationTime = value;
+               _fileHeader.LastAccessTime = value;
 
                MarkModified();
             }
@@ -351,9 +349,7 @@ namespace Rebex.IO.Compression
       {
          get
          {
-            // This getter reads AccessTime and its setter writes AccessTime, so CreationTime
-            // round-trips through that header field.
-            return _fileHeader.AccessTime;
+            return _fileHeader.CreationTime;
          }
          set
          {
@@ -362,7 +358,7 @@ namespace Rebex.IO.Compression
             {
                EnsureSettable("CreationTime");
 
-               _fileHeader.AccessTime = value;
+               _fileHeader.CreationTime = value;
 
                MarkModified();
             }

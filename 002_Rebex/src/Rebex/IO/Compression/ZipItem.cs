@@ -306,7 +306,7 @@ namespace Rebex.IO.Compression
         /// </summary>
         public override DateTime? LastAccessTime
         {
-            get { return _fileHeader.NtfsModified; }
+            get { return _fileHeader.LastAccessTime; }
             set
             {
                 // This uses the same lock-then-check order as the LastWriteTime setter.
@@ -317,7 +317,7 @@ namespace Rebex.IO.Compression
 
                     // Null is stored as is here, without the MinValue mapping used for
                     // LastWriteTime.
-                    _fileHeader.NtfsModified = value;
+                    _fileHeader.LastAccessTime = value;
                     MarkModified();
                 }
                 finally
@@ -332,7 +332,7 @@ namespace Rebex.IO.Compression
         /// </summary>
         public override DateTime? CreationTime
         {
-            get { return _fileHeader.NtfsAccessed; }
+            get { return _fileHeader.CreationTime; }
             set
             {
                 // This uses the same lock-then-check order as the other setters.
@@ -341,7 +341,7 @@ namespace Rebex.IO.Compression
                 {
                     CheckCanSetProperty("CreationTime");
 
-                    _fileHeader.NtfsAccessed = value;
+                    _fileHeader.CreationTime = value;
                     MarkModified();
                 }
                 finally
