@@ -280,7 +280,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 
 	internal ZipEntryWriteStream GetCompressStream(ZipEntry entry, bool rawMode, CompressionMethod method, EncryptionAlgorithm encryption, int level, out long headerOffset)
 	{
-		string password = archiveName;
+		string password = operationPassword;
 		bool useCrc = true;
 		Stream stream;
 
@@ -510,7 +510,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			if (options.TempStorage == ItemType2.Verified)
 			{
 				this.Log(LogLevel.Debug, "Checking CRC of newly added file.");
-				this.WriteItemData(addedItem, Stream.Null, sourceFile, archiveName, true, null);
+				this.WriteItemData(addedItem, Stream.Null, sourceFile, operationPassword, true, null);
 			}
 
 			operationResult.FilesAffected++;

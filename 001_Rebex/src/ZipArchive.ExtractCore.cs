@@ -275,7 +275,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	private string ResolvePassword(ZipItem item, string targetPath)
 	{
-		string password = this.archiveName;
+		string password = this.operationPassword;
 		if (item.IsEncrypted && password == null)
 			password = ResolvePassword(null, item.Path, targetPath, false);
 		return password;

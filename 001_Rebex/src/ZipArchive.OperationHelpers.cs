@@ -28,9 +28,9 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			}
 			this.hasPendingChanges = true;
 			this.hasOpenStream = openStream;
-			// Every operation starts with archiveName set to defaultPassword; EndOperation clears
+			// Every operation starts with operationPassword set to defaultPassword; EndOperation clears
 			// it again.
-			this.archiveName = this.defaultPassword;
+			this.operationPassword = this.defaultPassword;
 		}
 	}
 
@@ -51,7 +51,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 				throw new ZipException("No operation is pending.", ArchiveProblemType.InternalError);
 			}
 			this.isBusy = false;
-			this.archiveName = null;
+			this.operationPassword = null;
 			// If Dispose ran while an operation was pending, resources are released here, after
 			// the operation ends, rather than under the running operation.
 			if (this.isDisposed)
@@ -113,16 +113,16 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 				{
 					string password = zipPasswordRequiredEventArgs.Password;
 					// A null password from the listener falls back to defaultPassword. The
-					// password returned is also stored in archiveName.
+					// password returned is also stored in operationPassword.
 					if (password != null)
 					{
-						this.archiveName = password;
+						this.operationPassword = password;
 						return password;
 					}
 					password = this.defaultPassword;
 					if (password != null)
 					{
-						this.archiveName = password;
+						this.operationPassword = password;
 						return password;
 					}
 					// If both passwords are null, control leaves the switch and reaches the throws

@@ -277,7 +277,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			}
 
 			// The password is stored in both fields on every successful set.
-			this.defaultPassword = this.archiveName = value;
+			this.defaultPassword = this.operationPassword = value;
 		}
 	}
 

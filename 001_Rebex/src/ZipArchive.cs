@@ -312,7 +312,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
 	private EncryptionSettings encryptionSettings;
 	private Rebex.IO.Compression.ArchiveOperationResult operationResult;
 	private long bytesProcessed;
-	private string archiveName;
+	private string operationPassword;
 	// -------------------------
 	// event stuff:
 

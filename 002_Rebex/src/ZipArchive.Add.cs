@@ -658,7 +658,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 	{
 		// prepare output stream
 		Stream stream2;
-		string password = this.archivePath2;
+		string password = this.operationPassword;
 
 		bool encryptionCheck = true;
 		// Encryption happens only when an algorithm is chosen and a password is set. With a null

@@ -46,7 +46,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
     private string ResolveTempPath(ZipItem item, string filePath)
     {
-        string password = archivePath2;
+        string password = operationPassword;
         // The stored password is used as is when present; a resolver is asked only for an
         // encrypted item with no stored password.
         if (!item.IsEncrypted || password != null)

@@ -185,7 +185,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
             if (this.settings.CheckMode == ItemStatus.Verify)
             {
                 this.LogMessage(LogLevel.Debug, "Checking CRC of newly added file.");
-                this.WriteItem(item, Stream.Null, localPath, this.archivePath2, true, null);
+                this.WriteItem(item, Stream.Null, localPath, this.operationPassword, true, null);
             }
 
             this.operationResult.FilesAffected++;

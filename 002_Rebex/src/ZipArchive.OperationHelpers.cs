@@ -66,16 +66,16 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 				string password = zipPasswordRequiredEventArgs.Password;
 				if (password != null)
 				{
-					// The password the handler supplies is stored in archivePath2 before being
+					// The password the handler supplies is stored in operationPassword before being
 					// returned, so later calls start from it.
-					return archivePath2 = password;
+					return operationPassword = password;
 				}
 				// The handler asked to use a password but left it null, so this falls back to
 				// defaultPassword. If that is null too, the break leads to the throws below.
 				string text = defaultPassword;
 				if (text != null)
 				{
-					return archivePath2 = text;
+					return operationPassword = text;
 				}
 				break;
 			}

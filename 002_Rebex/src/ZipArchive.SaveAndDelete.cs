@@ -138,7 +138,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>
 			}
 
 			// A null password skips the charset check and is stored in both fields.
-			defaultPassword = archivePath2 = value;
+			defaultPassword = operationPassword = value;
 		}
 	}
 

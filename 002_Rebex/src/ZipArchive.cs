@@ -27,7 +27,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
         private ArchiveLogger logger;
         private Rebex.IO.Compression.ArchiveOperationResult operationResult;
         private long archiveLength;
-        private string archivePath2;
+        private string operationPassword;
         private System.EventHandler<Rebex.IO.Compression.ZipProblemDetectedEventArgs> problemDetected;
         private System.EventHandler<Rebex.IO.Compression.ZipProgressChangedEventArgs> progressChanged;
         private System.EventHandler<Rebex.IO.Compression.ZipShrinkProgressEventArgs> shrinkProgress;
@@ -383,7 +383,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
                 isBusy = true;
                 // The default password is captured for the length of the operation and cleared
                 // again in MarkOperationEnded.
-                archivePath2 = defaultPassword;
+                operationPassword = defaultPassword;
                 hasOpenStreams = streamOpened;
             }
         }
@@ -394,7 +394,7 @@ internal partial class ZipArchive : System.IDisposable, System.Collections.Gener
                 // ignored, so unbalanced calls surface.
                 if (isBusy) isBusy = false; else throw new Rebex.IO.Compression.ZipException("No operation is pending.", Rebex.IO.Compression.ArchiveProblemType.InternalError);
                 cancelRequested = false;
-                archivePath2 = null;
+                operationPassword = null;
                 // A dispose requested while an operation was running is completed here, once the
                 // operation has finished.
                 if (isDisposed) ReleaseResources();
