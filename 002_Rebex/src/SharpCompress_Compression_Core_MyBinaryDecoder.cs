@@ -91,14 +91,14 @@ internal class ZipEntryStream : LeaveOpenStream
 
 /// <summary>
 /// Feeds entry data, either directly or through a DecompressionStream for Deflate and Deflate64,
-/// into a CRC sink. CompressedLength returns that CRC32, not a length.
+/// into a CRC sink. Crc32 returns that CRC-32.
 /// </summary>
 internal class CompressingWriter
 {
     private Stream output;
     private CompressingWriter.CrcSink sink;
 
-    public long CompressedLength
+    public long Crc32
     {
         get { return sink.Calculator.Checksum; }
     }

@@ -157,7 +157,7 @@ internal class EntryWriteStream : LeaveOpenStream
             }
             if (compressor != null)
             {
-                return compressor.CompressedLength;
+                return compressor.Crc32;
             }
             return storedChecksum;
         }
