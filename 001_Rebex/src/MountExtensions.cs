@@ -520,7 +520,7 @@ internal static class MountExtensions
     private static void SetMountContext(VfsNode directory, bool mounting)
     {
         EnumerableExtensions.ForEach<VfsNode>(
-            VfsNodeExtensions.EnumerateChildren(directory, null),
+            VfsNodeExtensions.EnumerateSelfAndAncestors(directory, null),
             node =>
             {
                 // Only ExtendedNode children carry the flag. Other children are passed over and

@@ -174,7 +174,7 @@ internal static class VfsNodeExtensions
     /// Yields the node, then each ancestor, stopping before the node whose path equals stopPath
     /// (the root by default).
     /// </summary>
-    public static IEnumerable<VfsNode> EnumerateChildren(this VfsNode node, NodePath stopPath = null)
+    public static IEnumerable<VfsNode> EnumerateSelfAndAncestors(this VfsNode node, NodePath stopPath = null)
     {
         NodePath endPath = stopPath ?? NodePath.Root;
         VfsNode current = node;

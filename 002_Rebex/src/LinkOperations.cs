@@ -154,7 +154,7 @@ internal static class LinkOperations
 		// mount or unmount never sees a link without its resolvers.
 		lock( PathLocker )
 		{
-			// The mount flag is set on the node's siblings only while the node is created, and
+			// The mount flag is set on the node and its ancestors only while the node is created, and
 			// cleared even if creation throws.
 			RunMounting( linkNode, () => linkNode = linkNode.Create() as IParentNode );
 			RegisterResolver( vfsProvider, protocolDirectory );
@@ -370,8 +370,8 @@ internal static class LinkOperations
 
 	private static void SetMountFlag( INode node, bool mounting )
 	{
-		// The flag is stored on every sibling that is an INodeBuilder; other siblings are skipped.
-		EnumerableExtensions.ForEach( VfsNodeExtensions.EnumerateSiblings( node, null ), sibling =>
+		// The flag is stored on the node and every ancestor that is an INodeBuilder; others are skipped.
+		EnumerableExtensions.ForEach( VfsNodeExtensions.EnumerateSelfAndAncestors( node, null ), sibling =>
 		{
 			INodeBuilder builder = sibling as INodeBuilder;
 			if( builder != null ) builder.LinkTarget.SetValue<bool>( sibling, "___Rebex.MountContext", mounting );

@@ -57,7 +57,7 @@ internal sealed class NodeScopeProvider : AliasPathProvider
     {
         // The first thing to do is to create a sequence containing all nodes on the path.
 
-        IEnumerable<VfsNode> sequence = VfsNodeExtensions.EnumerateChildren(node, AliasRootNode.Path)
+        IEnumerable<VfsNode> sequence = VfsNodeExtensions.EnumerateSelfAndAncestors(node, AliasRootNode.Path)
                                       .Concat(CreatePathNodes(node, path));
 
         // Generate hierarchic structure of nodes using the sequence we just created.

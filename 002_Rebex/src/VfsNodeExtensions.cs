@@ -197,9 +197,9 @@ static class VfsNodeExtensions
     ///     Optional path to end iteration at; the node on this path is not returned.
     ///     The root path is used if not specified.
     /// </param>
-    public static IEnumerable<INode> EnumerateSiblings(this INode node, INodePath endPath = null)
+    public static IEnumerable<INode> EnumerateSelfAndAncestors(this INode node, INodePath endPath = null)
     {
-        // Iteration stops at the first sibling whose full path equals this path; without an end
+        // Iteration stops at the first ancestor whose full path equals this path; without an end
         // path it stops at the root path.
         INodePath target = endPath ?? INodePath.ess;
 
