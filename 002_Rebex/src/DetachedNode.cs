@@ -92,7 +92,7 @@ internal class DetachedNode : IGroupNode, INode, IEnumerable<INode>
         get { throw new DetachedNodeException(DetachedMessage); }
     }
 
-    public INode NextSibling
+    public INode Parent
     {
         get { throw new DetachedNodeException(DetachedMessage); }
     }

@@ -16,7 +16,7 @@ class DetachedNode3 : INode, IEnumerable<INode>
     private readonly FileTimes _timestamps;
     private readonly NodeAttributeStore _extras;
     private IDocument _provider;
-    private INode _nextSibling;
+    private INode _parent;
     private bool _isLoaded;
     private long _size;
     private NodeAttributes _attributes;
@@ -75,10 +75,10 @@ class DetachedNode3 : INode, IEnumerable<INode>
     /// </summary>
     public SearchScope Kind => _kind;
 
-    public INode NextSibling
+    public INode Parent
     {
-        get => _nextSibling;
-        set => _nextSibling = value;
+        get => _parent;
+        set => _parent = value;
     }
 
     /// <summary>

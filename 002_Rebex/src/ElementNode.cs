@@ -34,9 +34,9 @@ internal class ElementNode : VirtualNodeBase, IGroupNode, INode, IEnumerable<INo
         if (newNode == null)
             throw new ArgumentNullException("newNode");
 
-        // Only a node whose NextSibling is the DetachedNode.Instance sentinel counts as
+        // Only a node whose Parent is the DetachedNode.Instance sentinel counts as
         // unattached; any other value means it already belongs to a tree and is rejected.
-        if (!ReferenceEquals(newNode.NextSibling, DetachedNode.Instance))
+        if (!ReferenceEquals(newNode.Parent, DetachedNode.Instance))
             throw new FileSystemException(ParentExistsMessage + newNode.FileName);
 
         // The provider performs the actual attach, so a detached provider may only queue the link

@@ -117,8 +117,8 @@ internal abstract partial class EventSourceBase :
             return defaultNodeFactory.FindProviderForPath(lookup.Key).Create(lookup.Key, childNode);
         }
 
-        // Creation is refused when the child is reported as already bound to the given path.
-        if (IsNodeBoundToPath(lookup.Key, childNode))
+        // Creation is refused when the child's parent is not at the given path.
+        if (IsPathOutsideNode(lookup.Key, childNode))
         {
             throw new Rebex.IO.FileSystem.FileSystemException("parentPath and childNode.Parent.Path does not match!");
         }

@@ -435,13 +435,13 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
     }
 
     /// <summary>
-    /// The node is created next to its sibling only when it is not empty. Empty nodes are returned
+    /// The node is created under its parent only when it is not empty. Empty nodes are returned
     /// untouched.
     /// </summary>
     private INode EnsureCreated(INode node)
     {
         if (!node.IsEmpty())
-            Create(node.NextSibling, node);
+            Create(node.Parent, node);
         return node;
     }
 
@@ -494,7 +494,7 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
     {
         INode result = node;
         if (!HasNode(node))
-            result = Create(node.NextSibling, node);
+            result = Create(node.Parent, node);
         return result;
     }
 

@@ -309,16 +309,16 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
 		return true;
 	}
 
-	private bool IsNodeBoundToPath(INodePath path, INode node)
+	private bool IsPathOutsideNode(INodePath path, INode node)
 	{
 		if (!BelongsToVolume(node))
 		{
 			return false;
 		}
 
-		// A node from this volume is bound to the path unless its next sibling sits at exactly
-		// that path; with no next sibling it is always bound.
-		if (node.NextSibling != null) return path != node.NextSibling.FullPath;
+		// A node from this volume is outside the path unless its parent sits
+		// at exactly that path; with no parent it always is.
+		if (node.Parent != null) return path != node.Parent.FullPath;
 		return true;
 	}
 

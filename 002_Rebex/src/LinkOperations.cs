@@ -344,7 +344,7 @@ internal static class LinkOperations
 		{
 			emptyParent = current;
 			excluded = current;
-			current = fileSystem.GetEntry( ( NodePath )current.NextSibling.FullPath.Value ).GetBackend();
+			current = fileSystem.GetEntry( ( NodePath )current.Parent.FullPath.Value ).GetBackend();
 		}
 
 		// When the walk ends on a mount point, nothing is removed, so a mounted directory is never

@@ -145,7 +145,7 @@ internal interface INode : IEnumerable<INode>, IEnumerable
     {
         get;
     }
-    INode NextSibling
+    INode Parent
     {
         get;
     }

@@ -18,7 +18,7 @@ internal sealed class RamDirectory : VirtualEntry
     public RamDirectory(string path) : base(path)
     { }
 
-    public RamDirectory Parent => VirtualFile.GetLinkTarget(path.vcb);
+    public RamDirectory Parent => VirtualFile.GetDirectoryNode(path.vcb);
 
     public RamDirectory Root => new RamDirectory(VirtualFile.GetDirectoryName(path.vcb));
 

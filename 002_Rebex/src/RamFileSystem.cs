@@ -290,9 +290,9 @@ internal class RamFileSystem : EventSourceBase
         return target;
     }
 
-    private void AttachToParent(ItemSession item) => GetItem(item.Item.NextSibling).Children.Add(item);
+    private void AttachToParent(ItemSession item) => GetItem(item.Item.Parent).Children.Add(item);
 
-    private void DetachFromParent(ItemSession item) => GetItem(item.Item.NextSibling).Children.Remove(item);
+    private void DetachFromParent(ItemSession item) => GetItem(item.Item.Parent).Children.Remove(item);
 
     /// <summary>
     /// The subtree is walked breadth-first; pairs are matched by index, which works because each
@@ -358,7 +358,7 @@ internal class RamFileSystem : EventSourceBase
         return item;
     }
 
-    private INode CreateChild(INode node, string name) => sqn(node.Kind, name, node.NextSibling as IGroupNode, new NodeAttributeStore());
+    private INode CreateChild(INode node, string name) => sqn(node.Kind, name, node.Parent as IGroupNode, new NodeAttributeStore());
 
     private bool NeedsBuffer(NodeInfo info, ItemSession item)
     {

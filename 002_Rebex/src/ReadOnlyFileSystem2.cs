@@ -295,7 +295,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
     private void ExceptionOnCreateEventWrapper(
         object sender,
         ValueChangedEventArgs<INode> e) {
-        INode parent = e.Value.NextSibling;
+        INode parent = e.Value.Parent;
         // A node without a parent is refused whatever the policy says; otherwise the create
         // predicate receives the parent path.
         if (parent == null || decoratorBehavior.CanCreate(parent.FullPath, e.Value)) {

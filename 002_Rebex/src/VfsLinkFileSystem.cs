@@ -247,7 +247,7 @@ internal class VfsLinkFileSystem : EventSourceBase {
         }
         this.fileSystem.MoveItem(this.MapPath(PathUtil.RemoveScheme(sourcePath.PathString)),
             this.MapPath(PathUtil.RemoveScheme(targetPath.PathString)));
-        return CloneNode(node.Kind, newName, (IGroupNode)node.NextSibling, GetNodeOptions(node));
+        return CloneNode(node.Kind, newName, (IGroupNode)node.Parent, GetNodeOptions(node));
     }
 
 

@@ -173,9 +173,9 @@ internal abstract class VfsNode : IEnumerable<VfsNode>, IPipeline
                 return parent;
             }
 
-            if (backend.Value.NextSibling != null)
+            if (backend.Value.Parent != null)
             {
-                return VfsNodeExtensions.GetProviderCache<DirectoryNode>(Backend.NextSibling);
+                return VfsNodeExtensions.GetProviderCache<DirectoryNode>(Backend.Parent);
             }
 
             return null;

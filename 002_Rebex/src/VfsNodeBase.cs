@@ -159,7 +159,7 @@ internal abstract class VfsNodeBase : INode, IEnumerable<INode>, IEnumerable, IP
     public SearchScope Kind => this.node.Kind;
 
     /// <inheritdoc/>
-    public INode NextSibling => ContextNode;
+    public INode Parent => ContextNode;
 
     /// <inheritdoc/>
     public bool IsDirectory => this.node.IsDirectory;

@@ -188,7 +188,7 @@ static class VfsNodeExtensions
 
     /// <summary>
     ///     Enumerates this node followed by the nodes reached through
-    ///     <see cref="INode.NextSibling"/>.
+    ///     <see cref="INode.Parent"/>.
     /// </summary>
     /// <param name="node">
     ///     The first node returned.
@@ -208,7 +208,7 @@ static class VfsNodeExtensions
         // The start node is always yielded, even when its own path equals the end path.
         yield return current;
 
-        for (current = current.NextSibling; current != null; current = current.NextSibling)
+        for (current = current.Parent; current != null; current = current.Parent)
         {
             if (current.FullPath.Equals(target))
                 yield break;

@@ -289,16 +289,16 @@ internal static class VirtualFile
 	}
 
 	/// <summary>
-	/// Returns null when the node has no next sibling. The cast throws when the sibling is not a
+	/// Returns null when the node has no parent. The cast throws when the parent is not a
 	/// group node.
 	/// </summary>
-	public static RamDirectory GetLinkTarget(string path)
+	public static RamDirectory GetDirectoryNode(string path)
 	{
 		FileTimes2.ValidatePath(path);
 		try
 		{
 			INode node = document.SelectNode(path);
-			return (node.NextSibling == null) ? null : new RamDirectory((IGroupNode)node.NextSibling);
+			return (node.Parent == null) ? null : new RamDirectory((IGroupNode)node.Parent);
 		}
 		catch (MissingNodeException)
 		{

@@ -303,7 +303,7 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 	/// <summary>
 	/// Gets the node the current node is bound to.
 	/// </summary>
-	public INode NextSibling => GetBinding().Node;
+	public INode Parent => GetBinding().Node;
 
 	/// <summary>
 	/// Gets a String containing the provider's name.
@@ -334,7 +334,7 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 		// rejected.
 		if( IsDetached() ) throw new FileSystemException("Operation on detached (lazy) node is not valid.");
 
-		INode result = this.Provider.Create( this.NextSibling, this );
+		INode result = this.Provider.Create( this.Parent, this );
 		UpdateAccessor();
 		return result;
 	}
@@ -691,7 +691,7 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 		// the detached node.
 		if (this.IsLoaded) return false;
 
-		return this.NextSibling.Equals( DetachedNode.Instance );
+		return this.Parent.Equals( DetachedNode.Instance );
 	}
 
 	/// <summary>
