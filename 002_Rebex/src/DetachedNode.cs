@@ -212,7 +212,7 @@ internal class DetachedNode : IGroupNode, INode, IEnumerable<INode>
     /// Even this check throws rather than returning true, so emptiness cannot be used to test for
     /// detachment.
     /// </summary>
-    public bool IsEmpty()
+    public bool Exists()
     {
         throw new DetachedNodeException(DetachedMessage);
     }

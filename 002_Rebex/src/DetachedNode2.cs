@@ -129,9 +129,9 @@ internal sealed class DetachedNode2 : IDocument, IGenericAccessor, INodeFactory,
             // Every queued parent must be an IGroupNode; any other node throws
             // InvalidCastException here, and the pairs still queued are not attached.
             childNode.Mount((IGroupNode)parentNode);
-            // Create is called only for a child that is not empty; an empty child is mounted and
+            // Create is called only for a child that does not exist; an existing child is mounted and
             // nothing more.
-            if (!childNode.IsEmpty())
+            if (!childNode.Exists())
                 childNode.Create();
         }
     }

@@ -162,7 +162,7 @@ class DetachedNode3 : INode, IEnumerable<INode>
 
     public INode SetTimestamps(FileTimes timestamps) => throw new DetachedNodeException();
 
-    public bool IsEmpty() => throw new DetachedNodeException();
+    public bool Exists() => throw new DetachedNodeException();
 
     public INode Mount(IGroupNode group) => throw new DetachedNodeException();
 

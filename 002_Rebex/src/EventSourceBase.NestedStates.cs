@@ -120,8 +120,8 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
                 target = Owner.CreateChildNode(target, Options);
             }
 
-            // Create runs only for a non-empty target, whether it was mounted or newly made.
-            if (!target.IsEmpty()) {
+            // Create runs only for a target that does not exist, whether it was mounted or newly made.
+            if (!target.Exists()) {
                 target.Create();
             }
         }

@@ -394,7 +394,7 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
             return resolved;
         if (!resolved.IsDirectory)
             throw new ArgumentException(NotDirectoryMessage, parentNode.FullPath.PathString);
-        // A node from another volume that is not empty cannot be adopted here.
+        // A node from another volume that does not exist cannot be adopted here.
         if (IsOrphan(childNode))
             throw new ArgumentException(AdoptDetachedNodeMessage, nameof(childNode));
 
@@ -425,22 +425,22 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
     }
 
     /// <summary>
-    /// Only foreign, non-empty nodes count as orphans. Local nodes never do.
+    /// Only foreign nodes that do not exist count as orphans. Local nodes never do.
     /// </summary>
     private bool IsOrphan(INode node)
     {
         if (!BelongsToVolume(node))
-            return !node.IsEmpty();
+            return !node.Exists();
         return false;
     }
 
     /// <summary>
-    /// The node is created under its parent only when it is not empty. Empty nodes are returned
-    /// untouched.
+    /// The node is created under its parent only when it does not exist. Existing nodes are
+    /// returned untouched.
     /// </summary>
     private INode EnsureCreated(INode node)
     {
-        if (!node.IsEmpty())
+        if (!node.Exists())
             Create(node.Parent, node);
         return node;
     }

@@ -146,7 +146,7 @@ internal class LinkNode : VirtualNodeBase, IParentNode, INode, IEnumerable<INode
         }
 
         // not found? return quickly
-        if (!node.IsEmpty())
+        if (!node.Exists())
             return InvalidLinkResult;
 
         // Only a final node for which IsEmpty holds is returned; otherwise the result is

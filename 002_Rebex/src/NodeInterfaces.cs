@@ -207,7 +207,7 @@ internal interface INode : IEnumerable<INode>, IEnumerable
     INode CreateFromStream(NodeInfo info);
     INode SetAttributes(NodeAttributes attributes);
     INode SetTimestamps(FileTimes times);
-    bool IsEmpty();
+    bool Exists();
     INode Mount(IGroupNode group);
     bool Search(Func<INode, bool> predicate);
 }

@@ -240,9 +240,9 @@ internal class StrictNodeProvider : FileSystemProxy {
 
     private INode CheckDelete(INode path, INode node) {
         CheckResultNode(DeleteOperation, path, node);
-        // Throws when IsEmpty() is true for the returned node, the same state that CheckNode
+        // Throws when Exists() is true for the returned node, the same state that CheckNode
         // accepts.
-        if (node.IsEmpty()) {
+        if (node.Exists()) {
             throw new FileSystemException(StringFormatter.Format(NodeExistsAfterDelete, node.FullPath));
         }
 
@@ -272,9 +272,9 @@ internal class StrictNodeProvider : FileSystemProxy {
     }
 
     private void CheckNode(INode node) {
-        // Passes only a non-null node for which IsEmpty() returns true; anything else is reported
+        // Passes only a non-null node for which Exists() returns true; anything else is reported
         // as missing.
-        if (node != null && node.IsEmpty()) {
+        if (node != null && node.Exists()) {
             return;
         }
 

@@ -292,7 +292,7 @@ internal abstract class VfsNode : IEnumerable<VfsNode>, IPipeline
 
     public VfsNode SetTimes(FileTimes times) => Execute(() => Backend.SetTimestamps(times));
 
-    public bool CheckExists() => Backend.IsEmpty();
+    public bool CheckExists() => Backend.Exists();
 
     /// <inheritdoc />
     public override string ToString() => StringFormatter.Format("Name: {0}, Path: {1}, Type: {2}, Attributes: {3}, Exists: {4}", Name, Path, Kind, Attributes, !IsMissing);

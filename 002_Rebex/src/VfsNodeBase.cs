@@ -183,7 +183,7 @@ internal abstract class VfsNodeBase : INode, IEnumerable<INode>, IEnumerable, IP
     public FileTimes Timestamps => this.Provider.GetAttribute(this);
 
     /// <inheritdoc/>
-    public bool IsDirty => !this.IsEmpty();
+    public bool IsDirty => !this.Exists();
 
     /// <inheritdoc/>
     public object CacheValue
@@ -226,7 +226,7 @@ internal abstract class VfsNodeBase : INode, IEnumerable<INode>, IEnumerable, IP
     public INode SetTimestamps(FileTimes times) => this.Provider.SetAttribute(this, times);
 
     /// <inheritdoc/>
-    public bool IsEmpty() => ((INodeResolver)this.Provider).HasNode(this);
+    public bool Exists() => ((INodeResolver)this.Provider).HasNode(this);
 
     /// <inheritdoc/>
     public INode Mount(IGroupNode group) => this;

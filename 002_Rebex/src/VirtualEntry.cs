@@ -85,7 +85,7 @@ internal abstract class VirtualEntry
 					return false;
 				}
 			}
-			return node.IsEmpty();
+			return node.Exists();
 		}
 	}
 

@@ -375,7 +375,7 @@ internal static class VirtualFile
 				child = document.CreateElementNode(segment, current, new NodeAttributeStore());
 			}
 			current = child;
-			if (!current.IsEmpty())
+			if (!current.Exists())
 			{
 				current.Create();
 			}

@@ -157,7 +157,7 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 		// FullPath.
 		this.pathHolder = new ValueHolder<INodePath>( INodePath.ess );
 		// The accessor is chosen lazily on first access, because the provider decides whether the
-		// node is empty.
+		// node exists.
 		this.accessorOutdated = true;
 		this.isFlushed = false;
 
@@ -263,7 +263,7 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 	/// <summary>
 	/// Gets a boolean value that is the negation of IsEmpty.
 	/// </summary>
-	public bool IsDirty => !IsEmpty();
+	public bool IsDirty => !Exists();
 
 	/// <summary>
 	/// Returns true if the node is Directory, otherwise false.
@@ -346,12 +346,12 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 	public INode Clone() => this.Provider.RemoveNode( this );
 
 	/// <summary>
-	/// Returns a value indicating whether the node is empty.
+	/// Returns a value indicating whether the node exists.
 	/// </summary>
 	/// <returns>False if node is detached, true if node is content detached, otherwise the provider's answer.</returns>
-	public bool IsEmpty()
+	public bool Exists()
 	{
-		// A detached node is never empty; a content detached node is always empty, which makes
+		// A detached node never exists; a content detached node always does, which makes
 		// IsDirty false for it.
 		if (IsDetached()) return false;
 		else if (this.IsLoaded) return true;
@@ -660,9 +660,9 @@ internal abstract class VirtualNodeBase : INode, IEnumerable<INode>, IPipeline, 
 		if (ReferenceEquals( current, passThroughAccessor ))
 			return;
 
-		// A node that is neither flushed nor empty keeps its values on itself; once flushed, or
-		// when empty, reads and writes go through the provider.
-		IGenericMutator replacement = (!this.isFlushed && !IsEmpty())? cachedAccessor: passThroughAccessor;
+		// A node that is neither flushed nor existing keeps its values on itself; once flushed, or
+		// once it exists, reads and writes go through the provider.
+		IGenericMutator replacement = (!this.isFlushed && !Exists())? cachedAccessor: passThroughAccessor;
 		SwapAccessor( replacement, current );
 		// The flag is cleared only after a swap attempt, so a failed compare-exchange is not
 		// retried until the flag is set again.
