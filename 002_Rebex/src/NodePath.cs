@@ -48,9 +48,9 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
     /// </summary>
     public string Directory
     {
-        // Returns empty when the underlying path has a name, so this only yields a value for paths
-        // without one.
-        get { return AbsolutePath.HasName ? string.Empty : AbsolutePath.Directory; }
+        // Returns empty when the underlying path is empty, so this only yields a value for other
+        // paths.
+        get { return AbsolutePath.IsEmpty ? string.Empty : AbsolutePath.Directory; }
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
     /// </summary>
     public string FileName
     {
-        get { return AbsolutePath.HasName ? string.Empty : AbsolutePath.FileName; }
+        get { return AbsolutePath.IsEmpty ? string.Empty : AbsolutePath.FileName; }
     }
 
     public bool IsAbsolute => AbsolutePath.IsAbsolute;
@@ -76,7 +76,7 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
 
     public string FullPath => AbsolutePath.FullPath;
 
-    public bool HasName => AbsolutePath.HasName;
+    public bool IsEmpty => AbsolutePath.IsEmpty;
 
     /// <summary>
     /// Gets the path component at the specified index.
@@ -107,11 +107,11 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
     {
         get
         {
-            // Root compares as empty and a named path as "/"; every other path gets a leading and
+            // Root compares as empty and an empty path as "/"; every other path gets a leading and
             // a trailing slash, so "a/b" and "/a/b/" compare equal.
             if (IsRoot)
                 return string.Empty;
-            if (AbsolutePath.HasName)
+            if (AbsolutePath.IsEmpty)
                 return "/";
 
             return PathUtil.EnsureLeadingSlash(PathUtil.EnsureTrailingSlash(FullPath));
@@ -163,7 +163,7 @@ internal sealed class NodePath : IEnumerable<string>, IEquatable<NodePath>
 
     public NodePath AsDirectory()
     {
-        if (AbsolutePath.HasName)
+        if (AbsolutePath.IsEmpty)
             return this;
         return new NodePath(AbsolutePath.AsDirectory());
     }
