@@ -94,7 +94,7 @@ internal sealed class INodePath : IEquatable<INodePath>, IEnumerable<string> {
       if (IsEmpty) return string.Empty;
       if (IsRooted) return "/";
 
-      var result = PathUtil.GetPathWithoutExtension(StandardPath);
+      var result = PathUtil.GetFileNameWithoutExtension(StandardPath);
       return result.Equals("*______EOF______*", StringComparison.OrdinalIgnoreCase) ? string.Empty : result;
     }
   }
@@ -283,7 +283,7 @@ internal sealed class INodePath : IEquatable<INodePath>, IEnumerable<string> {
     if (HasExtension && !PathUtil.EndsWithSchemeSeparator(StandardPath))
       return (INodePath)PathUtil.CombinePaths(new[] {
         PathUtil.EnsureTrailingSlash(PathUtil.GetDirectoryName(StandardPath)) +
-        PathUtil.GetPathWithoutExtension(StandardPath)
+        PathUtil.GetFileNameWithoutExtension(StandardPath)
       });
 
     return this;

@@ -589,7 +589,7 @@ internal static class PathUtil
     /// </summary>
     /// <param name="path">The path.</param>
     /// <returns>The name without extension.</returns>
-    public static string GetPathWithoutExtension(this string path)
+    public static string GetFileNameWithoutExtension(this string path)
     {
         var fileName = GetFileName(path);
         if (string.IsNullOrEmpty(fileName)) return string.Empty;
