@@ -96,7 +96,7 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// <inheritdoc />
 	public override VfsNode DetachNode(VfsNode node) {
 		EnsureNotDisposed();
-		// Throws when CanDelete returns true for the node's path. With the default behavior that
+		// Throws when DenyDelete returns true for the node's path. With the default behavior that
 		// is every path.
 		CheckNoPreviewMode(node.Path);
 		return ((IVfsProvider)this.WrappedProvider).DetachNode(node);
@@ -149,7 +149,7 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// <inheritdoc />
 	public override VfsNode SetContent(VfsNode node, FileContent properties) {
 		EnsureNotDisposed();
-		// Throws when CanOpen returns true for this path and content. Under the default behavior
+		// Throws when DenySetContent returns true for this path and content. Under the default behavior
 		// every call is refused.
 		CheckArgument2(node.Path, properties);
 		return ((IVfsProvider)this.WrappedProvider).SetContent(node, properties);
@@ -164,9 +164,9 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// <inheritdoc />
 	public override Attachment CreateFolderEntry(string name, Attachment parameters, PropertyStore context) {
 		EnsureNotDisposed();
-		// Throws when CanConnect returns true. The default returns true, so CreateFolderEntry is refused
+		// Throws when DenyCreateFolder returns true. The default returns true, so CreateFolderEntry is refused
 		// unless a custom behavior supplies a predicate that returns false.
-		if (behavior.CanConnect())
+		if (behavior.DenyCreateFolder())
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 		return base.WrappedProvider.CreateFolderEntry(name, parameters, context);
 	}
@@ -180,8 +180,8 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	/// <inheritdoc />
 	public override DirectoryNode CreateDirectoryNode(string name, Attachment parameters, PropertyStore context) {
 		EnsureNotDisposed();
-		// Same rule as Prepare, but driven by CanListen.
-		if (behavior.CanListen())
+		// Same rule as Prepare, but driven by DenyCreateLink.
+		if (behavior.DenyCreateLink())
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 		return base.WrappedProvider.CreateDirectoryNode(name, parameters, context);
 	}
@@ -239,17 +239,17 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	}
 
 	private void CheckArgument2(NodePath referenceNodePath, FileContent properties) {
-		if (behavior.CanOpen(referenceNodePath, properties))
+		if (behavior.DenySetContent(referenceNodePath, properties))
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
 	private void CheckNoPreviewMode(NodePath aPath) {
-		if (behavior.CanDelete(aPath))
+		if (behavior.DenyDelete(aPath))
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
 	private void CheckOperation(NodePath parentPath, VfsNode newNode) {
-		if (behavior.CanCreate(parentPath, newNode))
+		if (behavior.DenyCreate(parentPath, newNode))
 			throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
 	}
 
@@ -270,16 +270,16 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	}
 
 	private void OnNodeScanning(object sender, ChangeArgs<VfsNode> args) {
-		// The event of DetachNode is gated by the same CanDelete predicate that DetachNode uses.
-		var isCheckMyOpe = behavior.CanDelete(args.Value.Path);
+		// The event of DetachNode is gated by the same DenyDelete predicate that DetachNode uses.
+		var isCheckMyOpe = behavior.DenyDelete(args.Value.Path);
 		if (isCheckMyOpe) ThrowReadOnly(sender, args);
 	}
 
 	void OnNodeRemoved(object sender, ChangeArgs<VfsNode> args) {
 		var parentNode = args.Value.Parent;
-		// The creation passes silently only when the node has a parent and CanCreate returns false
+		// The creation passes silently only when the node has a parent and DenyCreate returns false
 		// for that parent path. A node without a parent always throws.
-		if (parentNode != null && !behavior.CanCreate(args.Value.Parent.Path, args.Value))
+		if (parentNode != null && !behavior.DenyCreate(args.Value.Parent.Path, args.Value))
 			return;
 		ThrowReadOnly(sender, args);
 	}
@@ -305,7 +305,7 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 	}
 
 	private void OnBindingCreating(object sender, ChangeArgs<Tuple<VfsNode, FileContent>> args) {
-		if (behavior.CanOpen(args.Value.Item1.Path, args.Value.Item2))
+		if (behavior.DenySetContent(args.Value.Item1.Path, args.Value.Item2))
 			ThrowReadOnly(sender, args);
 	}
 
@@ -319,11 +319,11 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 		/// refuses all gated operations.
 		/// </summary>
 		public ReadOnlyBehavior() {
-			CanCreate = (path, node) => true;
-			CanDelete = path => true;
-			CanOpen = (path, content) => true;
-			CanListen = () => true;
-			CanConnect = () => true;
+			DenyCreate = (path, node) => true;
+			DenyDelete = path => true;
+			DenySetContent = (path, content) => true;
+			DenyCreateLink = () => true;
+			DenyCreateFolder = () => true;
 		}
 
 		/// <summary>
@@ -334,30 +334,30 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 			if (original == null) {
 				throw new System.ArgumentNullException("originalDecoratorBehavior");
 			}
-			CanCreate = original.CanCreate;
-			CanDelete = original.CanDelete;
-			CanOpen = original.CanOpen;
-			CanListen = original.CanListen;
-			CanConnect = original.CanConnect;
+			DenyCreate = original.DenyCreate;
+			DenyDelete = original.DenyDelete;
+			DenySetContent = original.DenySetContent;
+			DenyCreateLink = original.DenyCreateLink;
+			DenyCreateFolder = original.DenyCreateFolder;
 		}
 
-		public System.Func<NodePath, VfsNode, bool> CanCreate {
+		public System.Func<NodePath, VfsNode, bool> DenyCreate {
 			get; set;
 		}
 
-		public System.Func<NodePath, bool> CanDelete {
+		public System.Func<NodePath, bool> DenyDelete {
 			get; set;
 		}
 
-		public System.Func<bool> CanListen {
+		public System.Func<bool> DenyCreateLink {
 			get; set;
 		}
 
-		public System.Func<bool> CanConnect {
+		public System.Func<bool> DenyCreateFolder {
 			get; set;
 		}
 
-		public System.Func<NodePath, FileContent, bool> CanOpen {
+		public System.Func<NodePath, FileContent, bool> DenySetContent {
 			get; set;
 		}
 

@@ -1242,11 +1242,11 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
             return;
         var behavior = new ReadOnlyFileSystem.ReadOnlyBehavior
         {
-            CanCreate = CanCreate,
-            CanDelete = CanDelete,
-            CanListen = () => false,
-            CanConnect = () => false,
-            CanOpen = CanOpen
+            DenyCreate = DenyCreate,
+            DenyDelete = DenyDelete,
+            DenyCreateLink = () => false,
+            DenyCreateFolder = () => false,
+            DenySetContent = DenySetContent
         };
         _Container = VfsProviderExtensions.WrapWithFilters(_Container, behavior);
     }
@@ -1294,30 +1294,30 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
         => ((INodeQuery)Resolver.GetProvider(group.Key)).GetChildren<T>(group);
 
     /// <summary>
-    /// Creation is refused for a protected or mounted node, and for a path outside this namespace's
-    /// root. Inside the root it is refused only when the view already holds the path, so a
-    /// duplicate create is denied.
+    /// Creation is allowed for a link or mounted node, and under a parent path outside this
+    /// namespace's root. Under the root it is allowed only when the view already holds the parent
+    /// path; any other create is denied.
     /// </summary>
-    private bool CanCreate(NodePath path, VfsNode node)
+    private bool DenyCreate(NodePath path, VfsNode node)
     {
-        bool denied;
+        bool allowed;
         if (node.IsLink || VfsNodeExtensions.IsMounted(node) || !path.IsUnder(Root().Path))
-            denied = true;
+            allowed = true;
         else
-            denied = GetBackend().ContainsPath(path);
-        return !denied;
+            allowed = GetBackend().ContainsPath(path);
+        return !allowed;
     }
 
     /// <summary>
     /// ExtractNode goes through the resolver, so a path whose provider cannot resolve it fails here
     /// rather than being allowed.
     /// </summary>
-    private bool CanDelete(NodePath path) => !IsMounted(path);
+    private bool DenyDelete(NodePath path) => !IsMounted(path);
 
     /// <summary>
-    /// Opening is blocked only for a link node (IsLink). Mounted nodes can still be opened.
+    /// Setting content is denied for every node but a link node (IsLink).
     /// </summary>
-    private bool CanOpen(NodePath path, FileContent content) => !ExtractNode(path).IsLink;
+    private bool DenySetContent(NodePath path, FileContent content) => !ExtractNode(path).IsLink;
 
     #endregion
 }

@@ -392,11 +392,11 @@ internal static class VfsProviderExtensions
         // open content through these operations.
         var behavior = new ReadOnlyFileSystem.ReadOnlyBehavior
         {
-            CanCreate = (path, node) => false,
-            CanDelete = path => false,
-            CanConnect = () => false,
-            CanListen = () => false,
-            CanOpen = (path, content) => false
+            DenyCreate = (path, node) => false,
+            DenyDelete = path => false,
+            DenyCreateFolder = () => false,
+            DenyCreateLink = () => false,
+            DenySetContent = (path, content) => false
         };
 
         // Uses the same read-only layer as WrapWithFilters, with the refusing behavior built

@@ -172,9 +172,9 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
 
     public override IGroupNode CreateElementNode(string name, IGroupNode parent, NodeAttributeStore attributes) {
         EnsureNotDisposed();
-        // CanOpenFile returning true refuses the call, matching the other predicates; with the
+        // DenyCreateFolder returning true refuses the call, matching the other predicates; with the
         // default policy every call throws.
-        if (decoratorBehavior.CanOpenFile()) {
+        if (decoratorBehavior.DenyCreateFolder()) {
             throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
         }
 
@@ -188,9 +188,9 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
 
     public override IParentNode CreateTextNode(string name, IGroupNode parent, NodeAttributeStore attributes) {
         EnsureNotDisposed();
-        // CanOpenStream returning true refuses the call; with the default policy every call
+        // DenyCreateLink returning true refuses the call; with the default policy every call
         // throws.
-        if (decoratorBehavior.CanOpenStream()) {
+        if (decoratorBehavior.DenyCreateLink()) {
             throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
         }
 
@@ -250,19 +250,19 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
     }
 
     private void CheckSetPropertiesAllowed(INodePath path, NodeInfo info) {
-        if (decoratorBehavior.CanSetProperties(path, info)) {
+        if (decoratorBehavior.DenySetContent(path, info)) {
             throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
         }
     }
 
     private void CheckDeleteAllowed(INodePath path) {
-        if (decoratorBehavior.CanDelete(path)) {
+        if (decoratorBehavior.DenyDelete(path)) {
             throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
         }
     }
 
     private void CheckCreateAllowed(INodePath path, INode node) {
-        if (decoratorBehavior.CanCreate(path, node)) {
+        if (decoratorBehavior.DenyCreate(path, node)) {
             throw new FileSystemIsReadOnlyException(ReadOnlyMessage);
         }
     }
@@ -287,7 +287,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         object sender,
         ValueChangedEventArgs<INode> e) {
         // Throws only when the delete predicate refuses the node's full path.
-        if (decoratorBehavior.CanDelete(e.Value.FullPath)) {
+        if (decoratorBehavior.DenyDelete(e.Value.FullPath)) {
             ExceptionOnWrite(sender, e);
         }
     }
@@ -298,7 +298,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         INode parent = e.Value.Parent;
         // A node without a parent is refused whatever the policy says; otherwise the create
         // predicate receives the parent path.
-        if (parent == null || decoratorBehavior.CanCreate(parent.FullPath, e.Value)) {
+        if (parent == null || decoratorBehavior.DenyCreate(parent.FullPath, e.Value)) {
             ExceptionOnWrite(sender, e);
         }
     }
@@ -324,7 +324,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         ValueChangedEventArgs<Tuple<INode, NodeInfo>> e) {
         // Item1 supplies the path and Item2 the new entry, so the same predicate as SetEntry
         // decides.
-        if (decoratorBehavior.CanSetProperties(e.Value.Item1.FullPath, e.Value.Item2)) {
+        if (decoratorBehavior.DenySetContent(e.Value.Item1.FullPath, e.Value.Item2)) {
             ExceptionOnWrite(sender, e);
         }
     }
@@ -352,11 +352,11 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         public ReadOnlyPolicy() {
             // Each predicate returns true, meaning refuse, so a new policy denies everything until
             // predicates are replaced.
-            this.CanCreate = delegate { return true; };
-            this.CanDelete = delegate { return true; };
-            this.CanSetProperties = delegate { return true; };
-            this.CanOpenStream = delegate { return true; };
-            this.CanOpenFile = delegate { return true; };
+            this.DenyCreate = delegate { return true; };
+            this.DenyDelete = delegate { return true; };
+            this.DenySetContent = delegate { return true; };
+            this.DenyCreateLink = delegate { return true; };
+            this.DenyCreateFolder = delegate { return true; };
         }
 
         /// <summary>
@@ -371,18 +371,18 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
 
             // Only delegate references are copied; later assignments on either policy do not
             // affect the other.
-            this.CanCreate = originalDecoratorBehavior.CanCreate;
-            this.CanDelete = originalDecoratorBehavior.CanDelete;
-            this.CanSetProperties = originalDecoratorBehavior.CanSetProperties;
-            this.CanOpenStream = originalDecoratorBehavior.CanOpenStream;
-            this.CanOpenFile = originalDecoratorBehavior.CanOpenFile;
+            this.DenyCreate = originalDecoratorBehavior.DenyCreate;
+            this.DenyDelete = originalDecoratorBehavior.DenyDelete;
+            this.DenySetContent = originalDecoratorBehavior.DenySetContent;
+            this.DenyCreateLink = originalDecoratorBehavior.DenyCreateLink;
+            this.DenyCreateFolder = originalDecoratorBehavior.DenyCreateFolder;
         }
 
         /// <summary>
         /// A function that refuses creating a node within the path specified in the first parameter.
         /// </summary>
         /// <remarks>The first argument is a parent path, the second argument is the node concerned.</remarks>
-        public Func<INodePath, INode, bool> CanCreate {
+        public Func<INodePath, INode, bool> DenyCreate {
             get;
             set;
         }
@@ -390,7 +390,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         /// <summary>
         /// A function that refuses deleting the node at the specified path.
         /// </summary>
-        public Func<INodePath, bool> CanDelete {
+        public Func<INodePath, bool> DenyDelete {
             get;
             set;
         }
@@ -398,7 +398,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         /// <summary>
         /// A function that refuses creating text nodes.
         /// </summary>
-        public Func<bool> CanOpenStream {
+        public Func<bool> DenyCreateLink {
             get;
             set;
         }
@@ -406,7 +406,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         /// <summary>
         /// A function that refuses creating element nodes.
         /// </summary>
-        public Func<bool> CanOpenFile {
+        public Func<bool> DenyCreateFolder {
             get;
             set;
         }
@@ -414,7 +414,7 @@ internal class ReadOnlyFileSystem2 : FileSystemProxy {
         /// <summary>
         /// A function that refuses setting the entry of the node at the specified path.
         /// </summary>
-        public Func<INodePath, NodeInfo, bool> CanSetProperties {
+        public Func<INodePath, NodeInfo, bool> DenySetContent {
             get;
             set;
         }

@@ -972,11 +972,11 @@ internal sealed class ThisPcNode : IDocumentEvents, IDocument, IGenericAccessor,
 	private void ApplyReadOnlyPolicy() {
 		if (!Options.IsEnabled) return;
 		ReadOnlyFileSystem2.ReadOnlyPolicy policy = new ReadOnlyFileSystem2.ReadOnlyPolicy {
-			CanCreate = CanCreateNode,
-			CanDelete = path => !IsMountPath(path),
-			CanOpenStream = () => false,
-			CanOpenFile = () => false,
-			CanSetProperties = (path, info) => !SelectNode(path).IsMountPoint
+			DenyCreate = DenyCreate,
+			DenyDelete = path => !IsMountPath(path),
+			DenyCreateLink = () => false,
+			DenyCreateFolder = () => false,
+			DenySetContent = (path, info) => !SelectNode(path).IsMountPoint
 		};
 		_inner = _inner.WrapWithSettings(policy);
 	}
@@ -1013,15 +1013,15 @@ internal sealed class ThisPcNode : IDocumentEvents, IDocument, IGenericAccessor,
 	}
 
 	/// <summary>
-	/// Any mount point or mount context is refused. Under the root, a path may be created only if
-	/// the extents already contain it, and every path outside the root is refused.
+	/// Any mount point or mount context is allowed. Under the root, a parent path is allowed only
+	/// if the extents already contain it, and every path outside the root is allowed.
 	/// </summary>
-	private bool CanCreateNode(INodePath path, INode node) {
-		bool blocked;
-		if (node.IsMountPoint || node.IsMountContext()) blocked = true;
-		else if (path.IsChildOf(GetRoot().FullPath)) blocked = GetExtents().ContainsPath(path);
-		else blocked = true;
-		return !blocked;
+	private bool DenyCreate(INodePath path, INode node) {
+		bool allowed;
+		if (node.IsMountPoint || node.IsMountContext()) allowed = true;
+		else if (path.IsChildOf(GetRoot().FullPath)) allowed = GetExtents().ContainsPath(path);
+		else allowed = true;
+		return !allowed;
 	}
 
 }

@@ -244,11 +244,11 @@ internal static class VfsProviderExtensions
       // setting properties. Wrapping with it makes the provider reject all changes and all content
       // access.
       var accessPermitters = new ReadOnlyFileSystem2.ReadOnlyPolicy();
-      accessPermitters.CanCreate = delegate { return false; };
-      accessPermitters.CanDelete = delegate { return false; };
-      accessPermitters.CanOpenFile = () => false;
-      accessPermitters.CanOpenStream = () => false;
-      accessPermitters.CanSetProperties = delegate { return false; };
+      accessPermitters.DenyCreate = delegate { return false; };
+      accessPermitters.DenyDelete = delegate { return false; };
+      accessPermitters.DenyCreateFolder = () => false;
+      accessPermitters.DenyCreateLink = () => false;
+      accessPermitters.DenySetContent = delegate { return false; };
 
       return provider.WrapWithSettings(accessPermitters);
    }
