@@ -339,8 +339,8 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
         var segments = new Stack<string>();
         VfsNode current = node;
 
-        // Without caching, every node in this provider reports the root location as its path.
-        if (!cacheEnabled)
+        // Until the root is initialized, every node in this provider reports the root location as its path.
+        if (!rootInitialized)
         {
             return RootLocation;
         }

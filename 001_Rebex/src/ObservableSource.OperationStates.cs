@@ -417,12 +417,12 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		public INodeContainer Root;
 
 		/// <summary>
-		/// Host is always replaced. The root is attached to it only while cacheEnabled is set.
+		/// Host is always replaced. The root is attached to it only while rootInitialized is set.
 		/// </summary>
 		internal void LinkParent()
 		{
 			Tree.Host = Root;
-			if (Tree.cacheEnabled)
+			if (Tree.rootInitialized)
 			{
 				Tree.AttachNode(Tree.Root(), Root);
 			}

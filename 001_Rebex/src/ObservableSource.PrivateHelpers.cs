@@ -147,16 +147,16 @@ internal abstract partial class ObservableSource
             return;
         }
 
-        // cacheEnabled makes the setup one-shot: a second queued call returns here once the first
+        // rootInitialized makes the setup one-shot: a second queued call returns here once the first
         // has set the flag.
-        if (cacheEnabled)
+        if (rootInitialized)
         {
             return;
         }
 
         // The flag is set before the work, so a call made while this one is still running returns
         // at the guard above.
-        cacheEnabled = true;
+        rootInitialized = true;
 
         try
         {
@@ -178,7 +178,7 @@ internal abstract partial class ObservableSource
         {
             // The flag is cleared and the work re-queued on failure, so a later pass retries the
             // whole setup. The original exception is kept as the inner exception.
-            cacheEnabled = false;
+            rootInitialized = false;
             actionQueue.EnqueueDeferred(ProcessDeferredWork);
             throw new FileSystemException(RootInitError, ex);
         }

@@ -41,7 +41,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
     private bool disposing;
     private Dictionary<NodeKind, Func<string, Attachment, PropertyStore, VfsNode>> nodeFactories;
     private Dictionary<NodeKind, Func<VfsNode, VfsNode, VfsNode>> nodeTransforms;
-    private bool cacheEnabled;
+    private bool rootInitialized;
     private IFilterStage activeOwner;
     private INodeContainer host;
     /// <summary>
@@ -208,7 +208,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
         disposing = false;
         disposed = false;
-        cacheEnabled = false;
+        rootInitialized = false;
 
         InitializeNodeFactories();
         InitializeNameResolvers();

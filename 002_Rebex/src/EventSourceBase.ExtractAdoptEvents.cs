@@ -3,7 +3,7 @@ using System.Threading;
 
 internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IGenericAccessor, INodeFactory, IDisposable, INodeResolver, IDocumentVisitor, IScriptContext, IEquatable<EventSourceBase>
 {
-    private bool disposed;
+    private bool rootInitialized;
     /// <summary>
     /// Each event below keeps its invocation list in one of these fields. The fields are written
     /// only through CompareExchange in the add and remove accessors, so an update is either fully

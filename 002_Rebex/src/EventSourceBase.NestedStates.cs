@@ -45,7 +45,7 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
         /// </summary>
         internal void AssignParent() {
             Owner.RootNode = Source;
-            if (Owner.disposed) {
+            if (Owner.rootInitialized) {
                 Owner.AttachAndNotify(Owner.GetRoot(), Source);
             }
         }

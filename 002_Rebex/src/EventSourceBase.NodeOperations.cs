@@ -16,7 +16,7 @@ internal abstract partial class EventSourceBase :
 {
     private readonly NodeCache nodeStore;
     private ChildCollection childCache;
-    private bool disposed;
+    private bool rootInitialized;
     private INodeQuery defaultNodeFactory;
     private EventHandler<ValueChangedEventArgs<Tuple<string, INode>>> childCreatedHandler;
     private EventHandler<CompletableItem<Tuple<INode, string>>> childRenamedHandler;

@@ -362,12 +362,12 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
 			return;
 		}
 
-		// The disposed flag doubles as an "already attached" marker here: once set, later deferred
+		// rootInitialized makes the attach one-shot: once set, later deferred
 		// calls return without attaching the root again.
-		if (this.disposed) return;
+		if (this.rootInitialized) return;
 		// The flag is set before the work starts so a re-entrant call made while attaching sees it
 		// and returns instead of attaching twice.
-		this.disposed = true;
+		this.rootInitialized = true;
 		try
 		{
 			state.Options = GetRoot();
@@ -386,7 +386,7 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
 		{
 			// On failure the flag is cleared and the operation is queued again, so a later pass
 			// retries the attach; the exception is still thrown to the current caller.
-			this.disposed = false;
+			this.rootInitialized = false;
 			this.lifetime.aiw(new Action(RunDeferredOperation));
 			throw new Rebex.IO.FileSystem.FileSystemException(RootInitFailedMessage, ex);
 		}

@@ -3,7 +3,7 @@ using System.Threading;
 
 internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IGenericAccessor, INodeFactory, System.IDisposable, INodeResolver, IDocumentVisitor, IScriptContext, System.IEquatable<EventSourceBase>
 {
-    private bool disposed;
+    private bool rootInitialized;
     private System.EventHandler<ValueChangedEventArgs<System.Tuple<string, INode>>> childCreatedHandler;
     private System.EventHandler<CompletableItem<System.Tuple<INode, FileTimes>>> nodeOwnerHandler;
     /// <summary>

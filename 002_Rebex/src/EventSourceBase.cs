@@ -38,7 +38,7 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
 	private bool isDisposed;
 	private Dictionary<SearchScope, Func<string, IGroupNode, NodeAttributeStore, INode>> nodeFactories;
 	private Dictionary<SearchScope, Func<INode, INode, INode>> renameOperators;
-	private bool disposed;
+	private bool rootInitialized;
 	private INodeQuery defaultNodeFactory;
 	private IDocumentEvents rootNode;
 	private EventHandler<CompletableItem<object>> stateChangedHandler;
@@ -168,7 +168,7 @@ internal abstract partial class EventSourceBase : IDocumentEvents, IDocument, IG
 		this.protocolPrefix = this.DetachedName2 + ":";
 		this.isDisposed = false;
 		this.isInitialized = false;
-		this.disposed = false;
+		this.rootInitialized = false;
 
 		// The handler and factory tables are filled before any node is stored or any deferred work
 		// is queued, so later steps can look them up.
