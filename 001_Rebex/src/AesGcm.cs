@@ -30,7 +30,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         var authData = bCryptAesGcmTransformParams.AuthData;
         // A null authData becomes the empty segment, which EnsureAuthData then replaces with a
         // zeroed buffer of _tagSize bytes, which an encryptor's native call writes its tag into.
-        _authData = authData != null ? (Segment<byte>)authData : Segment<byte>.kri;
+        _authData = authData != null ? (Segment<byte>)authData : Segment<byte>.Empty;
         EnsureAuthData(ref _authData);
         // Starts in the finished state so that setters and the first TransformFinalBlock are
         // accepted; EnsureCipher clears the flag again when work begins.
@@ -157,7 +157,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         // An offset past the end makes this negative, and that is not guarded here.
         var count = Math.Min(buffer.Length - offset, _tagSize);
         Segment<byte> tag = AuthData;
-        tag.thi(ArrayExtensions2.AsSegment(buffer, offset, count));
+        tag.CopyTo(ArrayExtensions2.AsSegment(buffer, offset, count));
         return count;
     }
 
@@ -214,8 +214,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         byte[] output, int outputOffset)
     {
         Segment<byte> outputSegment = GetOutputSegment(input, inputOffset, inputCount, output, outputOffset);
-        byte[] outputArray = outputSegment.krj;
-        int outputCount = outputSegment.krk;
+        byte[] outputArray = outputSegment.Array;
+        int outputCount = outputSegment.Offset;
         var first = new NativeBuffer(input, inputOffset, inputCount);
         var second = new NativeBuffer(outputArray, outputCount);
         try
@@ -242,7 +242,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
             return;
         // An empty auth segment is replaced by a zeroed tag-sized buffer before the cipher writes
         // into it.
-        if (_authData.kro)
+        if (_authData.IsEmpty)
             EnsureAuthData(ref _authData);
         _cipher.wqs(ref _authData);
     }
@@ -292,8 +292,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
 
     private bool IsSizeValid(Segment<byte> value)
     {
-        if (!value.kro)
-            return IsSizeValid(value.tod);
+        if (!value.IsEmpty)
+            return IsSizeValid(value.Count);
         else
             return false;
     }

@@ -43,15 +43,15 @@ internal class BufferedChannel : ChannelBase, IChannelReader, IChannelLifetime, 
     bool flag = target.Count == 0;
     if (flag)
       return CompletedTasks.Zero;
-    bool flag2 = buffer.kro;
+    bool flag2 = buffer.IsEmpty;
     if (flag2)
       return realChannel.ReadAsync(target);
     // Copies at most what the target can hold. For example, with 10 bytes buffered and an 4-byte
     // target, 4 are copied and 6 remain.
-    int num = Math.Min(buffer.tod, target.Count);
-    Segment<byte> chunk = buffer.thf(0, num);
-    chunk.thi((Segment<byte>)target);
-    buffer = buffer.the(num);
+    int num = Math.Min(buffer.Count, target.Count);
+    Segment<byte> chunk = buffer.Slice(0, num);
+    chunk.CopyTo((Segment<byte>)target);
+    buffer = buffer.Slice(num);
     return CompletedTasks.FromResult<int>(num);
   }
 

@@ -14,7 +14,7 @@ internal static class ChangeCipherSpecHandlers
     return delegate(AsyncResult<DeserializeRecordResult> record)
     {
       log.Write(LogLevel.Debug, "TLS", "CipherSpec:ChangeCipherSpec was received.");
-      return TaskExtensions2.WrapInTask<AsyncResult<Segment<byte>>>(DeferredExtensions.Success<Segment<byte>>(Segment<byte>.kri));
+      return TaskExtensions2.WrapInTask<AsyncResult<Segment<byte>>>(DeferredExtensions.Success<Segment<byte>>(Segment<byte>.Empty));
     };
   }
 

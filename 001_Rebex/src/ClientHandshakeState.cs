@@ -218,7 +218,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         var certificateAuthorities = new CertificateAuthoritiesExtension(_certificateService.ymk(settings.Protocol));
         // The request context is empty, the value used for a request sent during the handshake.
         // The extensions list the accepted signature schemes and authorities.
-        context.keyPair = new CertificateRequestMessage(Segment<byte>.kri, new Extension[] { signatureAlgorithms, certificateAuthorities });
+        context.keyPair = new CertificateRequestMessage(Segment<byte>.Empty, new Extension[] { signatureAlgorithms, certificateAuthorities });
 
         // Messages are appended before serialization, so list order matches send order.
         context.messages.Add(new HandshakeContext(context.keyPair, secrets, false, false));
@@ -239,7 +239,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The protocol negotiation extension is added only when ServerName is non-empty; otherwise
         // the encrypted extensions message carries no extensions.
         Segment<Extension> extensions = string.IsNullOrEmpty(message.ServerName)
-            ? Segment<Extension>.kri
+            ? Segment<Extension>.Empty
             : new Extension[] { new AppLayerProtocolNegotiationExtension(message.ServerName, HandshakeType.EncryptedExtensions) };
         context.signatureSpec = new EncryptedExtensionsMessage(extensions);
 
@@ -308,12 +308,12 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         // The byte comparison below runs over the computed length, so the lengths must match first
         // or the two buffers would be compared over different spans.
-        if (expected.Value.tod != computed.Value.tod)
+        if (expected.Value.Count != computed.Value.Count)
         {
             return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }
 
-        if (!ArrayCopier.kzk(computed.Value.thh(), 0, expected.Value.thh(), 0, computed.Value.tod))
+        if (!ArrayCopier.kzk(computed.Value.ToArray(), 0, expected.Value.ToArray(), 0, computed.Value.Count))
         {
             return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }
@@ -337,7 +337,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // message contributes its own encoded bytes.
         return System.Linq.Enumerable.Aggregate<HandshakeMessage, Segment<byte>>(
             EnumerateOutgoingMessages(),
-            Segment<byte>.kri,
+            Segment<byte>.Empty,
             new Func<Segment<byte>, HandshakeMessage, Segment<byte>>(context.ComputeBinderHash));
     }
 

@@ -42,7 +42,7 @@ internal class ClientHandshakeState2 : HandshakeState
     // The alert carries the fragment of the last record in the flight, copied into a new array.
     DeserializeRecordResult lastRecord = flight.Records.Last<DeserializeRecordResult>();
     Segment<byte> fragment = SegmentExtensions.Concat<byte>(lastRecord.Data, lastRecord.FragmentStart);
-    byte[] array = fragment.thg();
+    byte[] array = fragment.GetArray();
     HandshakeMessage pending = PendingMessage.ssk();
     Segment<byte> received = ReceivedMessage.ssk().Bytes;
     Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.ssk(), received, (Segment<byte>)array);

@@ -94,7 +94,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		// The random value and the session id are both 32 fresh bytes from the generator.
 		Segment<byte> random = randomBytesGenerator.GetBytes(32);
 		Segment<byte> sessionId = randomBytesGenerator.GetBytes(32);
-		Segment<KeyShareEntry> keyShares = Segment<KeyShareEntry>.kri;
+		Segment<KeyShareEntry> keyShares = Segment<KeyShareEntry>.Empty;
 
 		// Key shares are produced only when EnableEarlyData is set; otherwise the key-share
 		// extension is sent with the empty segment.
@@ -112,7 +112,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 				.ToArray();
 			// An empty result is logged rather than treated as an error, and the hello is still
 			// built.
-			if (keyShares.tod == 0)
+			if (keyShares.Count == 0)
 				Logger.ypo(LogLevel.Debug, "TLS", "No key shares generated.");
 			else if (Logger.Level <= LogLevel.Debug)
 				LogHelper.WriteDeferred(Logger, LogLevel.Debug, "TLS", () =>
@@ -236,7 +236,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		// absent from them.
 		Segment<ProtocolVersion> versions = settings.PskKeyExchangeModes;
 
-		if (!versions.thy(ProtocolVersion.lhz))
+		if (!versions.Contains(ProtocolVersion.lhz))
 			throw new TlsException("TLS 1.3 was not enabled.");
 
 		return versions;

@@ -9,7 +9,7 @@ internal class ConnectionSettings{
 	/// Initializes a new instance of the <see cref="ConnectionSettings"/> class.
 	/// </summary>
 	public ConnectionSettings(string name,Segment<string> applicationProtocols,bool verifyCertificate):
-		this(name,applicationProtocols,Segment<CertificateChain>.kri,verifyCertificate) {
+		this(name,applicationProtocols,Segment<CertificateChain>.Empty,verifyCertificate) {
 	}
 	/// <summary>
 	/// Initializes a new instance of the <see cref="ConnectionSettings"/> class.

@@ -32,7 +32,7 @@ internal static class HandshakeFlow
 			ParseResult<HandshakeMessage> messagesData = step.NextState;
 			// Bytes still left after parsing mean a handshake message spans more than one record,
 			// so the record is marked as fragmented.
-			if (!messagesData.RawBytes.kro)
+			if (!messagesData.RawBytes.IsEmpty)
 			{
 				record.MarkKnownFragmentedHandshake();
 			}
@@ -79,7 +79,7 @@ internal static class HandshakeFlow
 				// state.
 				break;
 			}
-			if (buffer.kro)
+			if (buffer.IsEmpty)
 			{
 				break;
 			}
@@ -113,7 +113,7 @@ internal static class HandshakeFlow
 
 	private static int ComputeActualSerializedMessageLength(ParseResult<HandshakeMessage> messageData)
 	{
-		int baseOffset = messageData.RawBytes.tod;
+		int baseOffset = messageData.RawBytes.Count;
 		// Without a header the 4 header bytes are assumed; 5 is then added, so an empty parse
 		// gives 9.
 		return messageData.Header.ssp((HandshakeHeader messagePart) => (int)messagePart.Length - baseOffset, () => 4) + 5;
@@ -121,7 +121,7 @@ internal static class HandshakeFlow
 
 	private static Segment<byte> GetAvailableDataBuffer(DeserializeRecordResult rec, ParseResult<HandshakeMessage> messagesData)
 	{
-		if (messagesData != null && !messagesData.RawBytes.kro)
+		if (messagesData != null && !messagesData.RawBytes.IsEmpty)
 		{
 			return SegmentExtensions.Concat(messagesData.RawBytes, rec.Remaining);
 		}

@@ -48,7 +48,7 @@ internal static class HandshakeFlow2
       {
         // Pseudo messages are skipped. The first real message that completes the state replaces
         // the whole transition with the error.
-        Segment<HandshakeContext>.Enumerator2 enumerator = transition.Value.Handshakes.thj();
+        Segment<HandshakeContext>.Enumerator2 enumerator = transition.Value.Handshakes.GetEnumerator();
         try
         {
           while (enumerator.MoveNext())

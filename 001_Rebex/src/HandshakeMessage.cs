@@ -93,7 +93,7 @@ internal class FinishedMessage : HandshakeMessage
 			throw new ArgumentException(nameof(header));
 		}
 		// Empty verify data is rejected, so the body length is never zero.
-		if (verifyData.kro)
+		if (verifyData.IsEmpty)
 		{
 			throw new ArgumentException(nameof(verifyData));
 		}
@@ -119,7 +119,7 @@ internal class FinishedMessage : HandshakeMessage
 
 	protected override int GetBodyLength()
 	{
-		return VerifyData.tod;
+		return VerifyData.Count;
 	}
 
 	protected override HandshakeType GetMessageType()
@@ -271,15 +271,15 @@ internal abstract class HandshakeMessage : IDisposable
 	/// </summary>
 	private void AfterPayloadChanged()
 	{
-		if (bytes.kro)
+		if (bytes.IsEmpty)
 		{
-			Header.Bytes = Segment<byte>.kri;
+			Header.Bytes = Segment<byte>.Empty;
 		}
 		else
 		{
 			// This needs at least 4 payload bytes; HandshakeHeader.Bytes itself accepts only empty
 			// or exactly 4 bytes.
-			Header.Bytes = bytes.thf(0, 4);
+			Header.Bytes = bytes.Slice(0, 4);
 		}
 	}
 }
@@ -329,7 +329,7 @@ internal class HandshakeHeader
 		set
 		{
 			// A header is either empty or exactly 4 bytes; any other length throws.
-			if (!value.kro && value.tod != 4)
+			if (!value.IsEmpty && value.Count != 4)
 			{
 				throw new ArgumentException(nameof(value));
 			}
@@ -505,7 +505,7 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 		}
 		// Only the ticket is required to be non-empty; an empty nonce and an empty extension list
 		// are accepted.
-		if (ticket.kro)
+		if (ticket.IsEmpty)
 		{
 			throw new ArgumentException(nameof(ticket));
 		}
@@ -523,7 +523,7 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 	}
 
 	public NewSessionTicketMessage(NewSessionTicket ticket)
-		: this(ticket.Lifetime, ticket.AgeAdd, ticket.Nonce, ticket.Ticket, Segment<Extension>.kri)
+		: this(ticket.Lifetime, ticket.AgeAdd, ticket.Nonce, ticket.Ticket, Segment<Extension>.Empty)
 	{
 	}
 
@@ -613,7 +613,7 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 		// 9 covers the lifetime (4), the age add (4) and the nonce length byte (1); the two 2s are
 		// the length prefixes of the ticket and of the extension block. Example: an 8-byte nonce,
 		// a 100-byte ticket and no extensions give 9+8+2+100+2+0 = 121.
-		return 9 + TicketNonce.tod + 2 + Ticket.tod + 2 + GetExtensionCount();
+		return 9 + TicketNonce.Count + 2 + Ticket.Count + 2 + GetExtensionCount();
 	}
 
 	protected override HandshakeType GetMessageType()
@@ -864,7 +864,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// id, 2 for the cipher suite, 1 for compression, 2 for the extensions length plus the
 		// extensions. Example: 32-byte random, 32-byte id, 10 bytes of extensions give
 		// 2+32+1+32+2+1+2+10 = 82.
-		return (int)(2U + Random.tod + 1 + SessionId.tod + 2 + 1 + 2 + GetExtensionCount());
+		return (int)(2U + Random.Count + 1 + SessionId.Count + 2 + 1 + 2 + GetExtensionCount());
 	}
 
 	protected override HandshakeType GetMessageType()
@@ -893,7 +893,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		{
 			throw new ArgumentException(nameof(header));
 		}
-		if (random.kro)
+		if (random.IsEmpty)
 		{
 			throw new ArgumentException(nameof(random));
 		}
@@ -907,7 +907,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// A retry request is recognized only by the server random equalling
 		// Tls13Constants.HelloRetryRequestHash, so the flag is fixed at construction and
 		// GetMessageName reports it under the retry name.
-		isHelloRetryRequest = ArrayCopier.kzi(Random.thh(), Tls13Constants.HelloRetryRequestHash);
+		isHelloRetryRequest = ArrayCopier.kzi(Random.ToArray(), Tls13Constants.HelloRetryRequestHash);
 		// The downgrade flag is set when the random's tail matches either marker; both checks read
 		// Random, so the random must be assigned before this line.
 		isTls12Downgrade = MatchesTls12Marker() || MatchesTls11Marker();
@@ -923,12 +923,12 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 	/// </summary>
 	private bool EndsWithMarker(Segment<byte> marker)
 	{
-		int markerLength = marker.tod;
+		int markerLength = marker.Count;
 		Segment<byte> serverRandom = Random;
 		// Example: a 32-byte random and an 8-byte marker give offset 24, so bytes 24..31 are
 		// compared.
-		int offset = serverRandom.tod - markerLength;
-		return ArrayCopier.kzk(serverRandom.thh(), offset, marker.thh(), 0, markerLength);
+		int offset = serverRandom.Count - markerLength;
+		return ArrayCopier.kzk(serverRandom.ToArray(), offset, marker.ToArray(), 0, markerLength);
 	}
 }
 

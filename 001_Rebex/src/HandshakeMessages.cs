@@ -28,9 +28,9 @@ class HelloRetryRequestWriter : MessageSerializer<NewSessionTicketMessage> {
         writer.wlt(message.TicketAgeAdd);
         // The casts truncate, so a nonce longer than 255 bytes or a ticket longer than 65535 bytes
         // would write a length that does not match the written bytes.
-        writer.wlq((byte)message.TicketNonce.tod);
+        writer.wlq((byte)message.TicketNonce.Count);
         PacketWriteExtensions.WriteSegments(writer, message.TicketNonce);
-        writer.wls((ushort)message.Ticket.tod);
+        writer.wls((ushort)message.Ticket.Count);
         PacketWriteExtensions.WriteSegments(writer, message.Ticket);
         WriteExtensions(writer, message);
     }
@@ -56,7 +56,7 @@ class ServerHelloReader2 : MessageDeserializer<ServerHelloMessage> {
             return message;
         }
 
-        var enumerator = message.Extensions.thj();
+        var enumerator = message.Extensions.GetEnumerator();
         try {
             while (enumerator.MoveNext()) {
                 var extensionType = enumerator.Current.Type;
@@ -79,7 +79,7 @@ class ServerHelloWriter : MessageSerializer<ServerHelloMessage> {
         PacketWriteExtensions.WriteSegments(writer, message.Random);
         // The session id length is written as one byte, so the reader's single-byte length matches
         // it.
-        writer.wlq((byte) message.SessionId.tod);
+        writer.wlq((byte) message.SessionId.Count);
         PacketWriteExtensions.WriteSegments(writer, message.SessionId);
         writer.wls(message.CipherSuite);
         writer.wlq(message.CompressionMethod);
@@ -118,7 +118,7 @@ class CertificateMessage : HandshakeMessage {
     protected override int GetBodyLength() {
         // The 1 is the context length byte and the 3 is the 24-bit length of the entry list. For
         // example, a 4-byte context gives 8 plus the entry sizes.
-        return 1 + RequestContext.tod + 3 + SizeCalculator.GetSize(CertificateEntries);
+        return 1 + RequestContext.Count + 3 + SizeCalculator.GetSize(CertificateEntries);
     }
 
     protected override HandshakeType GetMessageType() {
@@ -193,7 +193,7 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
     public bool HasRequestContext() {
         EnsureNotDisposed();
         // True only when the request context segment is not empty.
-        return !requestContext.kro;
+        return !requestContext.IsEmpty;
     }
 
     public override string GetMessageName() {
@@ -213,7 +213,7 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
     protected override int GetBodyLength() {
         // The 1 prefixes the request context and the 2 prefixes the extension list, to which only
         // the extension count is added.
-        return 1 + RequestContext.tod + 2 + GetExtensionCount();
+        return 1 + RequestContext.Count + 2 + GetExtensionCount();
     }
 
     protected override HandshakeType GetMessageType() {
@@ -237,7 +237,7 @@ class CertificateVerifyMessage : HandshakeMessage {
 
         // An empty signature is rejected before the scheme is validated, so both checks run before
         // any field is set.
-        if (signature.kro) {
+        if (signature.IsEmpty) {
             throw new System.ArgumentException(nameof(signature));
         }
 
@@ -275,7 +275,7 @@ class CertificateVerifyMessage : HandshakeMessage {
 
     protected override int GetBodyLength() {
         // The 4 bytes are the 2-byte scheme plus the 2-byte signature length.
-        return 4 + Signature.tod;
+        return 4 + Signature.Count;
     }
 
     protected override HandshakeType GetMessageType() {
@@ -429,11 +429,11 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
             throw new System.ArgumentException(nameof(header));
         }
 
-        if (random.kro) {
+        if (random.IsEmpty) {
             throw new System.ArgumentException(nameof(random));
         }
 
-        if (cipherSuite.kro) {
+        if (cipherSuite.IsEmpty) {
             throw new System.ArgumentException(nameof(cipherSuite));
         }
 
@@ -448,8 +448,8 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         this.preSharedKeys = preSharedKeys ?? Optional<PreSharedKeyExtension>.fsk;
         // Both truncation buffers start empty, so EncodedBytes falls back to the base encoding
         // until CalculateBinders runs.
-        initialBytes = Segment<byte>.kri;
-        binderBytes = Segment<byte>.kri;
+        initialBytes = Segment<byte>.Empty;
+        binderBytes = Segment<byte>.Empty;
         extensionCollection = ExtensionCollection.Create(this.extensions);
     }
 
@@ -526,7 +526,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     }
 
     public bool HasInitialBytes {
-        get => !initialBytes.kro;
+        get => !initialBytes.IsEmpty;
     }
 
     public override Segment<byte> EncodedBytes {
@@ -559,10 +559,10 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
             // When the PreSharedKey extension is last, the truncated bytes are the encoding minus
             // the binders. For example, 300 encoded bytes with a 35-byte binder list give the
             // first 265 bytes.
-            var preSharedKey = extensions[extensions.tod - 1].As<PreSharedKeyExtension>();
+            var preSharedKey = extensions[extensions.Count - 1].As<PreSharedKeyExtension>();
             var bindersLength = preSharedKey.GetBindersLength();
             var encoded = EncodedBytes;
-            return encoded.thf(0, (encoded.tod - bindersLength));
+            return encoded.Slice(0, (encoded.Count - bindersLength));
         }
         set {
             EnsureNotDisposed();
@@ -595,7 +595,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
             if (HasPreSharedKeys) {
                 // Only asked when a pre-shared key is pending, so an empty extension list without
                 // one never indexes at -1.
-                return extensions[extensions.tod - 1].Type == Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.PreSharedKey;
+                return extensions[extensions.Count - 1].Type == Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.PreSharedKey;
             }
 
             return false;
@@ -620,7 +620,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         // here instead of writing a header.
         int headerValue = hashLength.Value;
         PacketWriteExtensions.WriteHeader(hasher, (Uint24)headerValue);
-        var hash = hashingAlgorithm.ComputeHash(Bytes.thh());
+        var hash = hashingAlgorithm.ComputeHash(Bytes.ToArray());
         PacketWriteExtensions.WriteSegments(hasher, (Segment<byte>)hash);
         // The stored result becomes the message's EncodedBytes, and BinderBytes can only be read
         // after this assignment.
@@ -643,7 +643,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
             throw new System.ArgumentException("fullPresharedKeyExtension");
         }
 
-        extensions[extensions.tod - 1] = fullPresharedKeyExtension;
+        extensions[extensions.Count - 1] = fullPresharedKeyExtension;
         // Clearing the optional ends the truncated state, so BinderBytes, EndsWithPreSharedKey and
         // further AddPreSharedKey calls then see no pre-shared keys.
         preSharedKeys = Optional<PreSharedKeyExtension>.fsk;
@@ -686,11 +686,11 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
 
         var versions = supportedVersions.Versions;
-        if (versions.thl(version => version == ProtocolVersion.lhz)) {
+        if (versions.Exists(version => version == ProtocolVersion.lhz)) {
             return Optional<ProtocolVersion>.fsk;
         }
 
-        return (Optional<ProtocolVersion>)versions.thn();
+        return (Optional<ProtocolVersion>)versions.GetFirst();
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
@@ -701,7 +701,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         // The fixed 35 is the 2-byte legacy version plus the 32-byte random plus 1 length byte.
         // The other terms are the length prefixes and contents; each cipher suite takes 2 bytes.
         // The extension part adds only the extension count.
-        return 35 + CompressionMethods.tod + 2 + CipherSuites.tod * 2 + 1 + LegacySessionId.tod + 2 + GetExtensionCount();
+        return 35 + CompressionMethods.Count + 2 + CipherSuites.Count * 2 + 1 + LegacySessionId.Count + 2 + GetExtensionCount();
     }
 
     protected override HandshakeType GetMessageType() {

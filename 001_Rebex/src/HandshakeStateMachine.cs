@@ -68,7 +68,7 @@ internal static class HandshakeStateMachine
 					pendingMessages = new EntryNewStateMessage(transition);
 					return nextState;
 				}
-				HandshakeContext context = transition.Handshakes.tht((HandshakeContext handshake) => handshake.HandshakeMessage.IsPseudoMessage);
+				HandshakeContext context = transition.Handshakes.Find((HandshakeContext handshake) => handshake.HandshakeMessage.IsPseudoMessage);
 				if (context != null)
 				{
 					pendingMessages = context.HandshakeMessage;

@@ -17,16 +17,16 @@ internal static class PacketWriteExtensions
         if (packetStream == null) throw new ArgumentNullException(nameof(packetStream));
 
         // Empty segments write nothing.
-        if (bytes.kro) return;
+        if (bytes.IsEmpty) return;
 
-        if (bytes.krm)
+        if (bytes.IsSingleSegment)
         {
-            packetStream.wlw(bytes.krj, bytes.krk, bytes.tod);
+            packetStream.wlw(bytes.Array, bytes.Offset, bytes.Count);
             return;
         }
 
         // Composite segments are written part by part in order, recursing into nested parts.
-        foreach (var part in bytes.krn)
+        foreach (var part in bytes.Segments)
         {
             WriteSegments(packetStream, part);
         }

@@ -5,7 +5,7 @@ internal static class ResponseFilters
 {
     public static Func<BufferedFlight, AsyncResult<Segment<byte>>> GetPayloadSelector()
     {
-        return clientHello => (AsyncResult<Segment<byte>>)Segment<byte>.kri;
+        return clientHello => (AsyncResult<Segment<byte>>)Segment<byte>.Empty;
     }
 
     public static Func<AsyncResult<BufferedFlight>, AsyncResult<BufferedFlight>> GetIdentityFunc()

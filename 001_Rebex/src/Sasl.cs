@@ -93,19 +93,19 @@ internal class CodeWriter
         {
             case ByteFormat.Summary:
                 _sb.Append("byte[");
-                WriteValue(value.tod);
+                WriteValue(value.Count);
                 _sb.Append(']');
                 return;
             case ByteFormat.Hex:
                 // An empty segment prints the empty marker instead of an empty string, so it stays
                 // visible in the dump.
-                _sb.Append(value.kro ? EmptyText : BitConverter.ToString(value.krj, value.krk, value.tod));
+                _sb.Append(value.IsEmpty ? EmptyText : BitConverter.ToString(value.Array, value.Offset, value.Count));
                 return;
             case ByteFormat.Base64:
-                _sb.Append(value.kro ? EmptyText : Convert.ToBase64String(value.krj, value.krk, value.tod));
+                _sb.Append(value.IsEmpty ? EmptyText : Convert.ToBase64String(value.Array, value.Offset, value.Count));
                 return;
             case ByteFormat.Utf8:
-                _sb.Append(value.kro ? EmptyText : Encoding.UTF8.GetString(value.krj, value.krk, value.tod));
+                _sb.Append(value.IsEmpty ? EmptyText : Encoding.UTF8.GetString(value.Array, value.Offset, value.Count));
                 return;
             default:
                 // Formats outside the handled cases, including None, throw.

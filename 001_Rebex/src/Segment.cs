@@ -50,25 +50,15 @@ internal struct Segment<T> : IEnumerable<T>
         _count = count;
     }
 
-    public static Segment<T> kri => Empty;
-
     public T[] Array => _array;
 
-    public T[] krj => _array;
-
     public int Offset => _offset;
-
-    public int krk => _offset;
 
     public int Count => _count;
 
     public int Length => _count;
 
-    public int tod => _count;
-
     public bool IsEmpty => _count == 0;
-
-    public bool kro => _count == 0;
 
     public bool HasData => _count != 0;
 
@@ -80,10 +70,10 @@ internal struct Segment<T> : IEnumerable<T>
     public bool IsUninitialized => _array == null;
 
     /// <summary>A segment always stands in one array.</summary>
-    public bool krm => true;
+    public bool IsSingleSegment => true;
 
     /// <summary>The contiguous parts of the segment, in order.</summary>
-    public IEnumerable<Segment<T>> krn
+    public IEnumerable<Segment<T>> Segments
     {
         get { yield return this; }
     }
@@ -124,10 +114,6 @@ internal struct Segment<T> : IEnumerable<T>
         return new Segment<T>(_array, _offset + offset, count);
     }
 
-    public Segment<T> the(int offset) => Slice(offset);
-
-    public Segment<T> thf(int offset, int count) => Slice(offset, count);
-
     public Segment<T> Subsegment(int offset) => Slice(offset);
 
     public Segment<T> Subsegment(int offset, int count) => Slice(offset, count);
@@ -142,8 +128,6 @@ internal struct Segment<T> : IEnumerable<T>
         return result;
     }
 
-    public T[] thh() => ToArray();
-
     /// <summary>
     /// Returns the array itself when the segment covers all of it, otherwise a copy of the range.
     /// </summary>
@@ -153,8 +137,6 @@ internal struct Segment<T> : IEnumerable<T>
             return _array;
         return ToArray();
     }
-
-    public T[] thg() => GetArray();
 
     public Segment<T> Clone() => new Segment<T>(ToArray());
 
@@ -190,8 +172,6 @@ internal struct Segment<T> : IEnumerable<T>
             System.Array.Copy(_array, _offset, target._array, target._offset, _count);
     }
 
-    public void thi(Segment<T> target) => CopyTo(target);
-
     public void CopyTo(T[] array, int index)
     {
         if (_count > 0)
@@ -219,15 +199,11 @@ internal struct Segment<T> : IEnumerable<T>
 
     public bool Exists(Predicate<T> match) => IndexOf(match) >= 0;
 
-    public bool thl(Predicate<T> match) => Exists(match);
-
     public T Find(Predicate<T> match)
     {
         int index = IndexOf(match);
         return index < 0 ? default(T) : _array[_offset + index];
     }
-
-    public T tht(Predicate<T> match) => Find(match);
 
     /// <summary>The single element that matches; more than one match is an error.</summary>
     public T FindSingle(Predicate<T> match)
@@ -246,7 +222,7 @@ internal struct Segment<T> : IEnumerable<T>
         return found;
     }
 
-    public T thn()
+    public T GetFirst()
     {
         if (_count == 0)
             throw new InvalidOperationException("The segment is empty.");
@@ -254,8 +230,6 @@ internal struct Segment<T> : IEnumerable<T>
     }
 
     public bool Contains(T item) => IndexOf(x => EqualityComparer<T>.Default.Equals(x, item)) >= 0;
-
-    public bool thy(T item) => Contains(item);
 
     public void ForEach(Action<T> action)
     {
@@ -274,8 +248,6 @@ internal struct Segment<T> : IEnumerable<T>
     }
 
     public Enumerator2 GetEnumerator() => new Enumerator2(this);
-
-    public Enumerator2 thj() => new Enumerator2(this);
 
     IEnumerator<T> IEnumerable<T>.GetEnumerator() => new Enumerator2(this);
 

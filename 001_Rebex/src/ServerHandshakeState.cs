@@ -47,7 +47,7 @@ internal class ServerHandshakeState : HandshakeState
     DeserializeRecordResult lastRecord = flight.Records.Last<DeserializeRecordResult>();
     Segment<byte> received = ReceivedMessage.ssk().Bytes;
     Segment<byte> fragment = SegmentExtensions.Concat<byte>(lastRecord.Data, lastRecord.FragmentStart);
-    byte[] array = fragment.thg();
+    byte[] array = fragment.GetArray();
     Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.ssk(), received, (Segment<byte>)array);
     ErrorFactory result = new ErrorFactory(Optional<Alert>.fsk, (Optional<Exception>)error, true);
     // Disposed last, since received and HandshakeOutput still read from this message above.

@@ -28,7 +28,7 @@ internal
 				// When kro is set, nothing is written and nothing is logged, but the request is
 				// still returned to the caller.
 				if
-					(buffer.kro == false)
+					(buffer.IsEmpty == false)
 				{
 					await
 						sendChannel

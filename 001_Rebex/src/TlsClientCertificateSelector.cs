@@ -26,7 +26,7 @@ internal class TlsClientCertificateSelector : SettingsStore
 
   public override Optional<CertificateChain> SelectByAuthorities(Segment<DistinguishedName> issuers)
   {
-    CertificateChain certificateChain = parameters.ixf.qxh(socket, issuers.thh());
+    CertificateChain certificateChain = parameters.ixf.qxh(socket, issuers.ToArray());
     bool flag = certificateChain != null && certificateChain.LeafCertificate != null;
     if (flag)
       return certificateChain;
@@ -49,7 +49,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     // Local schemes intersected with the schemes the peer offered. Each link's scheme is checked
     // against this set.
     Segment<SignatureScheme> supported = ArrayExtensions2.AsSegment<SignatureScheme>(localSchemes.Intersect(signatureSchemes).ToArray<SignatureScheme>());
-    parameters.wzj(chains.thh());
+    parameters.wzj(chains.ToArray());
     // Only chains with a leaf certificate are kept, and only if that leaf's key can serve a scheme
     // that both the peer lists in certificateSchemes and this side supports.
     CertificateChain[] array = chains.Where(delegate(CertificateChain candidate)
@@ -117,7 +117,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     bool flag5 = signatureScheme == default(SignatureScheme);
     if (flag5)
       return false;
-    return supported.thl((SignatureScheme candidate) => candidate == signatureScheme);
+    return supported.Exists((SignatureScheme candidate) => candidate == signatureScheme);
   }
 
   public override HashAlgorithmType ValidateCertificateChain(CertificateChain chain, ServerName2 serverName)

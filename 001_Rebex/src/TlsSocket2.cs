@@ -506,7 +506,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         if (_parameters.ixh != null && _parameters.ixh.HasTicket)
             tickets = (Segment<SessionTicket>)new SessionTicket[] { _parameters.ixh.PskTicket.ssk() };
         else
-            tickets = Segment<SessionTicket>.kri;
+            tickets = Segment<SessionTicket>.Empty;
 
         TlsClientCertificateSelector selector = new TlsClientCertificateSelector(_oldTlsSocket, _parameters);
         CertificateRequestWriter requestWriter = new CertificateRequestWriter(_parameters);
