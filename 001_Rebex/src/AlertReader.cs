@@ -10,12 +10,12 @@ internal class AlertReader
       throw new ArgumentNullException("bigEndianReader");
     // An alert body is exactly two bytes, level then description. Any other length is a decode
     // error.
-    bool flag3 = reader.joe != 2;
+    bool flag3 = reader.DataLength != 2;
     bool flag4 = flag3;
     if (flag4)
       throw new DecodeException("Unexpected alert size.");
-    byte d = reader.wmr();
-    AlertDescription3 description = (AlertDescription3)reader.wmr();
+    byte d = reader.ReadByte();
+    AlertDescription3 description = (AlertDescription3)reader.ReadByte();
     // Alerts that are read are always marked eev, the remote source.
     return new Alert((AlertLevel2)d, description, EndpointRole.eev);
   }

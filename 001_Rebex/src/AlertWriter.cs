@@ -14,7 +14,7 @@ internal class AlertWriter
       throw new ArgumentNullException("rawPacket");
     // Only level and description are written. The source is not sent, so a read alert gets its
     // source from the reader.
-    rawPacket.wlq((byte)alert.Level);
-    rawPacket.wlq((byte)alert.Description);
+    rawPacket.WriteByte((byte)alert.Level);
+    rawPacket.WriteByte((byte)alert.Description);
   }
 }

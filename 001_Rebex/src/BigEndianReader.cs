@@ -20,7 +20,7 @@ internal class BigEndianReader : BigEndianWriter
     }
 
     /// <summary>Number of bytes in the data.</summary>
-    public int joe => Length - start;
+    public int DataLength => Length - start;
 
     public byte ReadUInt8() => ReadByte();
 
@@ -31,8 +31,6 @@ internal class BigEndianReader : BigEndianWriter
         Skip(count);
         return new Segment<byte>(GetBuffer(), at, count);
     }
-
-    public Segment<byte> wmu(int count) => ReadSegment(count);
 
     public byte[] ReadByteArray(int count) => ReadBytes(count);
 }

@@ -6,8 +6,8 @@ using System.Text;
 
 /// <summary>
 /// A growable byte buffer for SSH and TLS packets. Values are read and written at
-/// <see cref="Position"/> in network byte order (big-endian), except the Word/DWord and the
-/// wmc/wmm members, which serve the little-endian Windows key blobs. <see cref="Length"/> is the
+/// <see cref="Position"/> in network byte order (big-endian), except the WriteWord, WriteDWord and
+/// ReadDWord members, which serve the little-endian Windows key blobs. <see cref="Length"/> is the
 /// end of the data; reads never pass it, writes extend it.
 /// </summary>
 internal class BigEndianWriter : IDisposable
@@ -15,8 +15,8 @@ internal class BigEndianWriter : IDisposable
     private byte[] buffer;
 
     // Read/write position and end of data (reset by the buffer pools).
-    internal int ppr;
-    internal int ppq;
+    internal int position;
+    internal int end;
 
     private Encoding encoding = Encoding.UTF8;
 
@@ -37,7 +37,7 @@ internal class BigEndianWriter : IDisposable
             throw new ArgumentNullException("data");
 
         buffer = data;
-        ppq = data.Length;
+        end = data.Length;
     }
 
     /// <summary>Wraps the first <paramref name="count"/> bytes of the array as the data.</summary>
@@ -60,8 +60,8 @@ internal class BigEndianWriter : IDisposable
             throw new ArgumentOutOfRangeException("offset");
 
         buffer = data;
-        ppr = offset;
-        ppq = offset + count;
+        position = offset;
+        end = offset + count;
     }
 
     public Encoding Encoding
@@ -72,16 +72,14 @@ internal class BigEndianWriter : IDisposable
 
     public int Position
     {
-        get { return ppr; }
+        get { return position; }
         set
         {
-            if (value < 0 || value > ppq)
+            if (value < 0 || value > end)
                 throw new ArgumentOutOfRangeException("value");
-            ppr = value;
+            position = value;
         }
     }
-
-    public int jof => ppr;
 
     public int BytesCapturedSoFar
     {
@@ -91,15 +89,15 @@ internal class BigEndianWriter : IDisposable
 
     public int Length
     {
-        get { return ppq; }
+        get { return end; }
         set
         {
             if (value < 0)
                 throw new ArgumentOutOfRangeException("value");
             EnsureCapacity(value);
-            ppq = value;
-            if (ppr > ppq)
-                ppr = ppq;
+            end = value;
+            if (position > end)
+                position = end;
         }
     }
 
@@ -111,7 +109,7 @@ internal class BigEndianWriter : IDisposable
     }
 
     /// <summary>Number of bytes left to read.</summary>
-    public int Remaining => ppq - ppr;
+    public int Remaining => end - position;
 
     public byte[] GetBuffer() => buffer;
 
@@ -120,13 +118,11 @@ internal class BigEndianWriter : IDisposable
     {
         get
         {
-            if (index < 0 || index >= ppq)
+            if (index < 0 || index >= end)
                 throw new ArgumentOutOfRangeException("index");
             return buffer[index];
         }
     }
-
-    public byte[] wlk() => buffer;
 
     public void EnsureCapacity(int capacity)
     {
@@ -141,8 +137,8 @@ internal class BigEndianWriter : IDisposable
 
     public void Clear()
     {
-        ppr = 0;
-        ppq = 0;
+        position = 0;
+        end = 0;
     }
 
     public void Reset() => Clear();
@@ -150,26 +146,24 @@ internal class BigEndianWriter : IDisposable
     /// <summary>Drops the first <paramref name="count"/> bytes and moves the rest to the front.</summary>
     public void Discard(int count)
     {
-        if (count < 0 || count > ppq)
+        if (count < 0 || count > end)
             throw new ArgumentOutOfRangeException("count");
 
-        Buffer.BlockCopy(buffer, count, buffer, 0, ppq - count);
-        ppq -= count;
-        ppr = Math.Max(0, ppr - count);
+        Buffer.BlockCopy(buffer, count, buffer, 0, end - count);
+        end -= count;
+        position = Math.Max(0, position - count);
     }
 
     public byte[] ToArray()
     {
-        byte[] result = new byte[ppq];
-        Buffer.BlockCopy(buffer, 0, result, 0, ppq);
+        byte[] result = new byte[end];
+        Buffer.BlockCopy(buffer, 0, result, 0, end);
         return result;
     }
 
     public byte[] ToByteArray() => ToArray();
 
-    public byte[] wlh() => ToArray();
-
-    public Segment<byte> ToSegment() => new Segment<byte>(buffer, 0, ppq);
+    public Segment<byte> ToSegment() => new Segment<byte>(buffer, 0, end);
 
     /// <summary>Writes the packet (its type byte and payload) at the position.</summary>
     public void WritePacket(Rebex.Net.Protocols.Ssh.IPacketWritable packet)
@@ -187,11 +181,11 @@ internal class BigEndianWriter : IDisposable
 
     private int Reserve(int count)
     {
-        int at = ppr;
+        int at = position;
         EnsureCapacity(at + count);
-        ppr = at + count;
-        if (ppr > ppq)
-            ppq = ppr;
+        position = at + count;
+        if (position > end)
+            end = position;
         return at;
     }
 
@@ -204,13 +198,9 @@ internal class BigEndianWriter : IDisposable
 
     public void WriteUInt8(byte value) => WriteByte(value);
 
-    public void wlq(byte value) => WriteByte(value);
-
     public void WriteBool(bool value) => WriteByte(value ? (byte)1 : (byte)0);
 
     public void WriteBoolean(bool value) => WriteBool(value);
-
-    public void wlr(bool value) => WriteBool(value);
 
     public void WriteUInt16(ushort value)
     {
@@ -220,8 +210,6 @@ internal class BigEndianWriter : IDisposable
     }
 
     public void WriteUInt16(int value) => WriteUInt16((ushort)value);
-
-    public void wls(ushort value) => WriteUInt16(value);
 
     public void WriteUInt24(int value)
     {
@@ -233,8 +221,6 @@ internal class BigEndianWriter : IDisposable
 
     public void WriteInt32(int value) => WriteUInt32((uint)value);
 
-    public void wmb(int value) => WriteInt32(value);
-
     public void WriteUInt32(uint value)
     {
         int at = Reserve(4);
@@ -243,8 +229,6 @@ internal class BigEndianWriter : IDisposable
         buffer[at + 2] = (byte)(value >> 8);
         buffer[at + 3] = (byte)value;
     }
-
-    public void wlt(uint value) => WriteUInt32(value);
 
     public void WriteUInt64(ulong value)
     {
@@ -271,8 +255,6 @@ internal class BigEndianWriter : IDisposable
         buffer[at + 2] = (byte)(value >> 16);
         buffer[at + 3] = (byte)(value >> 24);
     }
-
-    public void wmc(int value) => WriteDWord(value);
 
     /// <summary>Raw bytes, no length.</summary>
     public void WriteBytes(byte[] data)
@@ -302,22 +284,18 @@ internal class BigEndianWriter : IDisposable
 
     public void Write(Segment<byte> data) => WriteBytes(data);
 
-    public void wme(byte[] data) => WriteBytes(data);
-
-    public void wlw(byte[] data, int offset, int count) => WriteBytes(data, offset, count);
-
     /// <summary>Writes <paramref name="count"/> bytes of <paramref name="value"/>.</summary>
-    public void wlz(int value, int count)
+    public void WriteRepeated(int value, int count)
     {
         int at = Reserve(count);
         for (int i = 0; i < count; i++)
             buffer[at + i] = (byte)value;
     }
 
-    public void WriteZeros(int count) => wlz(0, count);
+    public void WriteZeros(int count) => WriteRepeated(0, count);
 
     /// <summary>Moves the position on, leaving the bytes as they are (zero in a new buffer).</summary>
-    public void wly(int count) => Reserve(count);
+    public void Advance(int count) => Reserve(count);
 
     /// <summary>SSH string: a 32-bit length and the bytes.</summary>
     public void WriteString(byte[] data)
@@ -335,17 +313,11 @@ internal class BigEndianWriter : IDisposable
 
     public void WriteString(string value) => WriteString(encoding.GetBytes(value ?? ""));
 
-    public void wmh(string value) => WriteString(value);
-
     public void WriteBinaryString(byte[] data) => WriteString(data);
 
     public void WriteBinary(byte[] data) => WriteString(data);
 
     public void WriteSshString(byte[] data) => WriteString(data);
-
-    public void wmg(byte[] data) => WriteString(data);
-
-    public void wmf(byte[] data, int offset, int count) => WriteString(data, offset, count);
 
     /// <summary>SSH name-list: the names joined by commas, as a string.</summary>
     public void WriteStringList(string[] values) => WriteString(values == null ? "" : string.Join(",", values));
@@ -378,22 +350,18 @@ internal class BigEndianWriter : IDisposable
 
     public void WriteMpInt(byte[] value) => WriteMpint(value);
 
-    public void wmj(byte[] value) => WriteMpint(value);
-
     // ---- reading ----
 
     private int Take(int count)
     {
-        if (count < 0 || count > ppq - ppr)
+        if (count < 0 || count > end - position)
             throw new EndOfStreamException("Unexpected end of packet.");
-        int at = ppr;
-        ppr += count;
+        int at = position;
+        position += count;
         return at;
     }
 
     public void Skip(int count) => Take(count);
-
-    public void wmq(int count) => Skip(count);
 
     public void SkipString() => Skip(ReadInt32());
 
@@ -410,8 +378,6 @@ internal class BigEndianWriter : IDisposable
 
     public byte ReadByte() => buffer[Take(1)];
 
-    public byte wmr() => ReadByte();
-
     public bool ReadBool() => ReadByte() != 0;
 
     public ushort ReadUInt16()
@@ -420,26 +386,20 @@ internal class BigEndianWriter : IDisposable
         return (ushort)(buffer[at] << 8 | buffer[at + 1]);
     }
 
-    public ushort wnc() => ReadUInt16();
-
     public uint ReadUInt32()
     {
         int at = Take(4);
         return (uint)(buffer[at] << 24 | buffer[at + 1] << 16 | buffer[at + 2] << 8 | buffer[at + 3]);
     }
 
-    public uint wna() => ReadUInt32();
-
     public int ReadInt32() => (int)ReadUInt32();
-
-    public int wmz() => ReadInt32();
 
     public ulong ReadUInt64() => (ulong)ReadUInt32() << 32 | ReadUInt32();
 
     public long ReadInt64() => (long)ReadUInt64();
 
     /// <summary>Little-endian 32-bit value (Windows key blobs).</summary>
-    public int wmm()
+    public int ReadDWord()
     {
         int at = Take(4);
         return buffer[at] | buffer[at + 1] << 8 | buffer[at + 2] << 16 | buffer[at + 3] << 24;
@@ -453,8 +413,6 @@ internal class BigEndianWriter : IDisposable
         Buffer.BlockCopy(buffer, at, result, 0, count);
         return result;
     }
-
-    public byte[] wmt(int count) => ReadBytes(count);
 
     public int Read(byte[] target, int offset, int count)
     {
@@ -470,17 +428,13 @@ internal class BigEndianWriter : IDisposable
 
     public byte[] ReadSshString() => ReadBytes();
 
-    public byte[] wnd() => ReadBytes();
-
     /// <summary>SSH mpint, as its two's complement bytes.</summary>
     public byte[] ReadMpint() => ReadBytes();
-
-    public byte[] wnh() => ReadMpint();
 
     private int ReadLength()
     {
         uint length = ReadUInt32();
-        if (length > (uint)(ppq - ppr))
+        if (length > (uint)(end - position))
             throw new EndOfStreamException("Unexpected end of packet.");
         return (int)length;
     }
@@ -490,8 +444,6 @@ internal class BigEndianWriter : IDisposable
         int count = ReadLength();
         return encoding.GetString(buffer, Take(count), count);
     }
-
-    public string wnf() => ReadString();
 
     public string ReadText() => ReadString();
 

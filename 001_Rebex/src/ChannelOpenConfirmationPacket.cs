@@ -13,10 +13,10 @@ internal class ChannelOpenConfirmationPacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmb(recipientChannel);
-        writer.wmb(senderChannel);
-        writer.wlt(maxPacketSize);
-        writer.wlt(windowSize);
+        writer.WriteInt32(recipientChannel);
+        writer.WriteInt32(senderChannel);
+        writer.WriteUInt32(maxPacketSize);
+        writer.WriteUInt32(windowSize);
     }
 
     public ChannelOpenConfirmationPacket(BigEndianWriter reader) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_CHANNEL_OPEN_CONFIRMATION)
@@ -24,10 +24,10 @@ internal class ChannelOpenConfirmationPacket : SshPacket
         try
         {
             // These reads must keep the order of the writes in WritePayload.
-            recipientChannel = reader.wmz();
-            senderChannel = reader.wmz();
-            maxPacketSize = reader.wna();
-            windowSize = reader.wna();
+            recipientChannel = reader.ReadInt32();
+            senderChannel = reader.ReadInt32();
+            maxPacketSize = reader.ReadUInt32();
+            windowSize = reader.ReadUInt32();
         }
         catch (Exception ex)
         {

@@ -13,22 +13,22 @@ internal class ChannelOpenFailurePacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmb(recipientChannel);
-        writer.wmb((int)reason);
-        writer.wmh(description);
+        writer.WriteInt32(recipientChannel);
+        writer.WriteInt32((int)reason);
+        writer.WriteString(description);
         // The trailing string field is always sent empty.
-        writer.wmh("");
+        writer.WriteString("");
     }
 
     public ChannelOpenFailurePacket(BigEndianWriter reader) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_CHANNEL_OPEN_FAILURE)
     {
         try
         {
-            recipientChannel = reader.wmz();
-            reason = (SSH_OPEN_RESULT)reader.wmz();
-            description = reader.wnf();
+            recipientChannel = reader.ReadInt32();
+            reason = (SSH_OPEN_RESULT)reader.ReadInt32();
+            description = reader.ReadString();
             // This read only consumes the trailing field; its value is not kept.
-            reader.wnf();
+            reader.ReadString();
         }
         catch (Exception ex)
         {

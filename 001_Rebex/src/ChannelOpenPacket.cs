@@ -31,10 +31,10 @@ internal class ChannelOpenPacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmh(channelType);
-        writer.wmb(senderChannel);
-        writer.wlt(maxPacketSize);
-        writer.wlt(windowSize);
+        writer.WriteString(channelType);
+        writer.WriteInt32(senderChannel);
+        writer.WriteUInt32(maxPacketSize);
+        writer.WriteUInt32(windowSize);
     }
 
     public ChannelOpenPacket(BigEndianWriter reader) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_CHANNEL_OPEN)
@@ -42,16 +42,16 @@ internal class ChannelOpenPacket : SshPacket
         try
         {
             // These reads must stay in the same order as the writes in WritePayload.
-            channelType = reader.wnf();
-            senderChannel = reader.wmz();
-            maxPacketSize = reader.wna();
-            windowSize = reader.wna();
+            channelType = reader.ReadString();
+            senderChannel = reader.ReadInt32();
+            maxPacketSize = reader.ReadUInt32();
+            windowSize = reader.ReadUInt32();
             // Only a "direct-tcpip" open carries an origin host and port. For any other type these
             // stay null and zero.
             if (channelType == "direct-tcpip")
             {
-                originHost = reader.wnf();
-                originPort = reader.wmz();
+                originHost = reader.ReadString();
+                originPort = reader.ReadInt32();
             }
         }
         catch (Exception ex)

@@ -14,13 +14,13 @@ internal class DhGexRequestPacket : SshPacket
     {
         if (PacketType == Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_INIT)
         {
-            writer.wmb(preferred);
+            writer.WriteInt32(preferred);
         }
         else
         {
-            writer.wmb(minimum);
-            writer.wmb(preferred);
-            writer.wmb(maximum);
+            writer.WriteInt32(minimum);
+            writer.WriteInt32(preferred);
+            writer.WriteInt32(maximum);
         }
     }
 
@@ -39,15 +39,15 @@ internal class DhGexRequestPacket : SshPacket
         {
             if (PacketType != Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_INIT)
             {
-                minimum = reader.wmz();
-                preferred = reader.wmz();
-                maximum = reader.wmz();
+                minimum = reader.ReadInt32();
+                preferred = reader.ReadInt32();
+                maximum = reader.ReadInt32();
             }
             else
             {
                 // Repeats the size-only constructor's derivation so both paths give the same
                 // bounds.
-                preferred = reader.wmz();
+                preferred = reader.ReadInt32();
                 minimum = Math.Min(512, preferred);
                 maximum = Math.Max(2048, preferred);
             }

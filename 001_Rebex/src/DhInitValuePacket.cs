@@ -10,14 +10,14 @@ internal class DhInitValuePacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmg(value);
+        writer.WriteString(value);
     }
 
     public DhInitValuePacket(BigEndianWriter reader) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_INIT)
     {
         try
         {
-            value = reader.wnd();
+            value = reader.ReadBytes();
         }
         catch (Exception ex)
         {

@@ -50,7 +50,7 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 		BigEndianWriter reader = new BigEndianWriter(keyBlob);
 
 		// magic
-		int magic = reader.wmm();
+		int magic = reader.ReadDWord();
 
 		// The magic must match the requested kind, so a public blob is rejected when a private one
 		// is expected and vice versa.
@@ -61,13 +61,13 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 			throw new CryptographicException(ExpectedPublicKeyMessage);
 
 		// key length
-		int keyLength = reader.wmm();
+		int keyLength = reader.ReadDWord();
 
 		// All values share the one length from the header, so a 256-byte modulus means 256 bytes
 		// each for G and Y.
-		byte[] modulus = reader.wmt(keyLength);
-		byte[] generator = reader.wmt(keyLength);
-		byte[] publicValue = reader.wmt(keyLength);
+		byte[] modulus = reader.ReadBytes(keyLength);
+		byte[] generator = reader.ReadBytes(keyLength);
+		byte[] publicValue = reader.ReadBytes(keyLength);
 
 		modulus = ArrayCopier.kyz(modulus);
 		generator = ArrayCopier.kyz(generator);
@@ -81,7 +81,7 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 		if (privateKey)
 		{
 			// X follows Y, so it is read only after the public part.
-			byte[] privateValue = reader.wmt(keyLength);
+			byte[] privateValue = reader.ReadBytes(keyLength);
 			privateValue = ArrayCopier.kyz(privateValue);
 			parameters.X = privateValue;
 		}
@@ -148,20 +148,20 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 
 		// Only the parameters-only layout starts with the total size, written before the magic.
 		if (parametersOnly)
-			writer.wmc(size);
+			writer.WriteDWord(size);
 
-		writer.wmc(magic);
-		writer.wmc(keyLength);
+		writer.WriteDWord(magic);
+		writer.WriteDWord(keyLength);
 
 		// Write order P, G, Y, X must match the read order in ParseKeyBlob.
-		writer.wme(parameters.P);
-		writer.wme(parameters.G);
+		writer.WriteBytes(parameters.P);
+		writer.WriteBytes(parameters.G);
 
 		if (includePublic)
-			writer.wme(parameters.Y);
+			writer.WriteBytes(parameters.Y);
 
 		if (includePrivate)
-			writer.wme(parameters.X);
+			writer.WriteBytes(parameters.X);
 
 		return blob;
 	}

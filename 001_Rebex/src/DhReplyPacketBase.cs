@@ -12,18 +12,18 @@ internal abstract class DhReplyPacketBase : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmg(hostKey);
-        writer.wmj(serverValue);
-        writer.wmg(signature);
+        writer.WriteString(hostKey);
+        writer.WriteMpint(serverValue);
+        writer.WriteString(signature);
     }
 
     public DhReplyPacketBase(BigEndianWriter reader, Rebex.Net.Protocols.Ssh.Packets.SshPacketType type) : base(type)
     {
         try
         {
-            hostKey = reader.wnd();
-            serverValue = reader.wnh();
-            signature = reader.wnd();
+            hostKey = reader.ReadBytes();
+            serverValue = reader.ReadMpint();
+            signature = reader.ReadBytes();
         }
         catch (Exception ex)
         {

@@ -64,40 +64,40 @@ internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 			0x56505344 : //private
 			0x42505344; //public
 
-		writer.wmc(magic); //magic
+		writer.WriteDWord(magic); //magic
 
-		writer.wmc(parameters.P.Length); //length of P
+		writer.WriteDWord(parameters.P.Length); //length of P
 
 		// counter + seed
 		if (parameters.Counter <= 0 || parameters.Seed == null)
 		{
 			// With no usable seed or counter, 24 bytes of 255 fill the counter and 20-byte seed
 			// slots.
-			writer.wlz(255, 24);
+			writer.WriteRepeated(255, 24);
 		}
 		else
 		{
-			writer.wmc(parameters.Counter);
-			writer.wme(parameters.Seed);
+			writer.WriteDWord(parameters.Counter);
+			writer.WriteBytes(parameters.Seed);
 		}
 
-		writer.wme(parameters.Q);
-		writer.wme(parameters.P);
-		writer.wme(parameters.G);
+		writer.WriteBytes(parameters.Q);
+		writer.WriteBytes(parameters.P);
+		writer.WriteBytes(parameters.G);
 
 		if (privateKey)
 		{
 			// In a private blob the Y slot is written with the public value Y (left as filler when
 			// Y is not given), followed by X.
 			if (parameters.Y != null)
-				writer.wme(parameters.Y);
+				writer.WriteBytes(parameters.Y);
 			else
-				writer.wly(keyLength);
-			writer.wme(parameters.X);
+				writer.Advance(keyLength);
+			writer.WriteBytes(parameters.X);
 		}
 		else
 		{
-			writer.wme(parameters.Y);
+			writer.WriteBytes(parameters.Y);
 		}
 
 		return blob;
@@ -117,26 +117,26 @@ internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 
 		DsaKeyBlobValidator.ValidateDsaKeyBlobHeader(reader, privateKey); //magic
 
-		int keyLength = reader.wmm(); //length of P
-		int counter = reader.wmm(); //counter
+		int keyLength = reader.ReadDWord(); //length of P
+		int counter = reader.ReadDWord(); //counter
 
 		//seed
-		byte[] seed = reader.wmt(20);
+		byte[] seed = reader.ReadBytes(20);
 
 		//Q
-		byte[] Q = reader.wmt(20);
+		byte[] Q = reader.ReadBytes(20);
 
 		//P
-		byte[] P = reader.wmt(keyLength);
+		byte[] P = reader.ReadBytes(keyLength);
 
 		//G
-		byte[] G = reader.wmt(keyLength);
+		byte[] G = reader.ReadBytes(keyLength);
 
 		//Y
-		byte[] Y = reader.wmt(keyLength);
+		byte[] Y = reader.ReadBytes(keyLength);
 
 		//X
-		byte[] X = privateKey ? reader.wmt(20) : null;
+		byte[] X = privateKey ? reader.ReadBytes(20) : null;
 
 		dsap.Counter = counter;
 		dsap.Seed = seed;

@@ -16,7 +16,7 @@ internal static class DsaKeyBlobValidator
 	/// </summary>
 	public static void ValidateDsaKeyBlobHeader(BigEndianWriter reader, bool privateKey)
 	{
-		int magic = reader.wmm(); //magic
+		int magic = reader.ReadDWord(); //magic
 
 		if (privateKey)
 		{

@@ -66,54 +66,54 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 		int magic = (privateKey) ?
 			0x32565044 : 0x32425044;
 
-		writer.wmc(magic);    // magic
-		writer.wmc(keyLength); // length of P
+		writer.WriteDWord(magic);    // magic
+		writer.WriteDWord(keyLength); // length of P
 
 		// hash algorithm
 		BCryptNative.DsaHashAlgorithm hashAlgorithm = NativeCryptoHelpers.ToHashAlgorithm(groupSize);
-		writer.wmc((int)hashAlgorithm);
+		writer.WriteDWord((int)hashAlgorithm);
 
 		// Header version field, written as 1.
-		writer.wmc(1); // version
+		writer.WriteDWord(1); // version
 
 		// seed + counter
 		if (parameters.Counter <= 0 || parameters.Seed == null)
 		{
 			// With no usable seed, the seed length and group size are both written as the Q
 			// length. Then groupSize plus 4 bytes of 255 fill the counter and the seed.
-			writer.wmc(groupSize);
-			writer.wmc(groupSize);
-			writer.wlz(255, groupSize + 4);
+			writer.WriteDWord(groupSize);
+			writer.WriteDWord(groupSize);
+			writer.WriteRepeated(255, groupSize + 4);
 		}
 		else
 		{
 			// The counter is written with a different writer method than the header fields.
-			writer.wmc(parameters.Seed.Length);
-			writer.wmc(groupSize);
-			writer.wmb(parameters.Counter);
-			writer.wme(parameters.Seed);
+			writer.WriteDWord(parameters.Seed.Length);
+			writer.WriteDWord(groupSize);
+			writer.WriteInt32(parameters.Counter);
+			writer.WriteBytes(parameters.Seed);
 		}
 
 		// Q (hash)
-		writer.wme(parameters.Q);
+		writer.WriteBytes(parameters.Q);
 
 		// P G
-		writer.wme(parameters.P);
-		writer.wme(parameters.G);
+		writer.WriteBytes(parameters.P);
+		writer.WriteBytes(parameters.G);
 
 		if (privateKey)
 		{
 			// Y (left as filler when not given), then the private X
 			if (parameters.Y != null)
-				writer.wme(parameters.Y);
+				writer.WriteBytes(parameters.Y);
 			else
-				writer.wly(keyLength);
-			writer.wme(parameters.X);
+				writer.Advance(keyLength);
+			writer.WriteBytes(parameters.X);
 		}
 		else
 		{
 			// Y
-			writer.wme(parameters.Y);
+			writer.WriteBytes(parameters.Y);
 		}
 
 		return blob;
@@ -133,29 +133,29 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 
 		DsaKeyBlobValidator.ValidateDsaKeyBlobHeader(reader, privateKey); //magic
 
-		int keyLength = reader.wmm(); //length of P
+		int keyLength = reader.ReadDWord(); //length of P
 
 		// The hash algorithm and version are read only to advance the reader and are not checked.
-		reader.wmm(); //hash algorithm
-		reader.wmm(); //version
+		reader.ReadDWord(); //hash algorithm
+		reader.ReadDWord(); //version
 
-		int seedLength = reader.wmm();
-		int groupSize = reader.wmm();
+		int seedLength = reader.ReadDWord();
+		int groupSize = reader.ReadDWord();
 		// The counter is read with a different method than the other header fields.
-		int counter = reader.wmz();
+		int counter = reader.ReadInt32();
 
-		byte[] seed = reader.wmt(seedLength);
+		byte[] seed = reader.ReadBytes(seedLength);
 		//Q
-		byte[] Q = reader.wmt(groupSize);
+		byte[] Q = reader.ReadBytes(groupSize);
 		//P
-		byte[] P = reader.wmt(keyLength);
+		byte[] P = reader.ReadBytes(keyLength);
 		//G
-		byte[] G = reader.wmt(keyLength);
+		byte[] G = reader.ReadBytes(keyLength);
 		//Y
-		byte[] Y = reader.wmt(keyLength);
+		byte[] Y = reader.ReadBytes(keyLength);
 
 		//X
-		byte[] X = privateKey ? reader.wmt(groupSize) : null;
+		byte[] X = privateKey ? reader.ReadBytes(groupSize) : null;
 
 		// Counter
 		dsap.Counter = counter;

@@ -10,7 +10,7 @@ internal abstract class ExchangeValuePacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmj(exchangeValue);
+        writer.WriteMpint(exchangeValue);
     }
 
     /// <summary>
@@ -21,7 +21,7 @@ internal abstract class ExchangeValuePacket : SshPacket
     {
         try
         {
-            exchangeValue = reader.wnh();
+            exchangeValue = reader.ReadMpint();
         }
         catch (Exception ex)
         {

@@ -8,7 +8,7 @@ internal class ExtendedExchangePacket : ExchangeValuePacket
     {
         // The extra value comes before the exchange value on the wire, so it is written first and
         // also read first.
-        writer.wmg(extraValue);
+        writer.WriteString(extraValue);
         base.WritePayload(writer);
     }
 
@@ -18,7 +18,7 @@ internal class ExtendedExchangePacket : ExchangeValuePacket
         {
             // This runs inside the base constructor, so extraValue is set before this class's
             // constructor body runs.
-            extraValue = reader.wnd();
+            extraValue = reader.ReadBytes();
         }
         catch (Exception ex)
         {

@@ -10,16 +10,16 @@ internal class GexInitExtendedPacket : SshPacket
     /// </summary>
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmj(exchangeValue);
-        writer.wmg(secondValue);
+        writer.WriteMpint(exchangeValue);
+        writer.WriteString(secondValue);
         if (thirdValue == null)
         {
-            writer.wlr(false);
+            writer.WriteBool(false);
             return;
         }
 
-        writer.wlr(true);
-        writer.wmg(thirdValue);
+        writer.WriteBool(true);
+        writer.WriteString(thirdValue);
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Linq;
 using Rebex.Net.Tls13.HandshakeProtocol.Extensions;
 
 class SingleByteMessageWriter : MessageSerializer<KeyUpdateMessage> {
-    protected override void WriteMessage(BigEndianWriter writer, KeyUpdateMessage message) => writer.wlq((byte)message.KeyUpdate);
+    protected override void WriteMessage(BigEndianWriter writer, KeyUpdateMessage message) => writer.WriteByte((byte)message.KeyUpdate);
 }
 class HelloRetryRequestReader : MessageDeserializer<NewSessionTicketMessage> {
     public HelloRetryRequestReader(ExtensionRules2 rules, BigEndianReaderPool readerPool) : base(rules, readerPool) {
@@ -11,12 +11,12 @@ class HelloRetryRequestReader : MessageDeserializer<NewSessionTicketMessage> {
     protected override NewSessionTicketMessage CreateMessage(BigEndianReader reader, HandshakeHeader header) {
         // Field order must match the writer: lifetime, age add, a nonce with a 1-byte length, a
         // ticket with a 2-byte length, then extensions.
-        uint ticketLifetime = reader.wna();
-        uint ticketAgeAdd = reader.wna();
-        byte nonceLength = reader.wmr();
-        var ticketNonce = reader.wmu(nonceLength);
-        var ticketLength = reader.wnc();
-        var ticket = reader.wmu(ticketLength);
+        uint ticketLifetime = reader.ReadUInt32();
+        uint ticketAgeAdd = reader.ReadUInt32();
+        byte nonceLength = reader.ReadByte();
+        var ticketNonce = reader.ReadSegment(nonceLength);
+        var ticketLength = reader.ReadUInt16();
+        var ticket = reader.ReadSegment(ticketLength);
         var extensions = ReadExtensions(reader, header);
 
         return new NewSessionTicketMessage(header, ticketLifetime, ticketAgeAdd, ticketNonce, ticket, extensions);
@@ -24,13 +24,13 @@ class HelloRetryRequestReader : MessageDeserializer<NewSessionTicketMessage> {
 }
 class HelloRetryRequestWriter : MessageSerializer<NewSessionTicketMessage> {
     protected override void WriteMessage(BigEndianWriter writer, NewSessionTicketMessage message) {
-        writer.wlt(message.TicketLifetime);
-        writer.wlt(message.TicketAgeAdd);
+        writer.WriteUInt32(message.TicketLifetime);
+        writer.WriteUInt32(message.TicketAgeAdd);
         // The casts truncate, so a nonce longer than 255 bytes or a ticket longer than 65535 bytes
         // would write a length that does not match the written bytes.
-        writer.wlq((byte)message.TicketNonce.Count);
+        writer.WriteByte((byte)message.TicketNonce.Count);
         PacketWriteExtensions.WriteSegments(writer, message.TicketNonce);
-        writer.wls((ushort)message.Ticket.Count);
+        writer.WriteUInt16((ushort)message.Ticket.Count);
         PacketWriteExtensions.WriteSegments(writer, message.Ticket);
         WriteExtensions(writer, message);
     }
@@ -39,13 +39,13 @@ class ServerHelloReader2 : MessageDeserializer<ServerHelloMessage> {
     public ServerHelloReader2(ExtensionRules2 rules, BigEndianReaderPool readerPool) : base(rules, readerPool) {
     }
     protected override ServerHelloMessage CreateMessage(BigEndianReader reader, HandshakeHeader header) {
-        var protocolVersion = (ProtocolVersion)reader.wnc();
+        var protocolVersion = (ProtocolVersion)reader.ReadUInt16();
         // The random is always 32 bytes, while the session id carries its own 1-byte length.
-        var random = reader.wmt(32);
-        var sessionIdLength = reader.wmr();
-        var sessionId = reader.wmu(sessionIdLength);
-        var cipherSuite = reader.wnc();
-        var compressionMethod = reader.wmr();
+        var random = reader.ReadBytes(32);
+        var sessionIdLength = reader.ReadByte();
+        var sessionId = reader.ReadSegment(sessionIdLength);
+        var cipherSuite = reader.ReadUInt16();
+        var compressionMethod = reader.ReadByte();
         var extensions = ReadExtensions(reader, header);
 
         var message = new ServerHelloMessage(header, protocolVersion, (Segment<byte>)random, sessionId, compressionMethod, cipherSuite, extensions);
@@ -75,14 +75,14 @@ class ServerHelloReader2 : MessageDeserializer<ServerHelloMessage> {
 }
 class ServerHelloWriter : MessageSerializer<ServerHelloMessage> {
     protected override void WriteMessage(BigEndianWriter writer, ServerHelloMessage message) {
-        writer.wls((ushort) message.ProtocolVersion);
+        writer.WriteUInt16((ushort) message.ProtocolVersion);
         PacketWriteExtensions.WriteSegments(writer, message.Random);
         // The session id length is written as one byte, so the reader's single-byte length matches
         // it.
-        writer.wlq((byte) message.SessionId.Count);
+        writer.WriteByte((byte) message.SessionId.Count);
         PacketWriteExtensions.WriteSegments(writer, message.SessionId);
-        writer.wls(message.CipherSuite);
-        writer.wlq(message.CompressionMethod);
+        writer.WriteUInt16(message.CipherSuite);
+        writer.WriteByte(message.CompressionMethod);
         WriteExtensions(writer, message);
     }
 }
@@ -614,7 +614,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
 
         var hasher = new BigEndianWriter();
-        hasher.wlq(0xfe);
+        hasher.WriteByte(0xfe);
         int? hashLength = HashProvider.GetHashSize(hashingAlgorithm.Algorithm);
         // Value is read without a check, so a hash provider whose algorithm gives no length throws
         // here instead of writing a header.
@@ -624,7 +624,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         PacketWriteExtensions.WriteSegments(hasher, (Segment<byte>)hash);
         // The stored result becomes the message's EncodedBytes, and BinderBytes can only be read
         // after this assignment.
-        initialBytes = (Segment<byte>)hasher.wlh();
+        initialBytes = (Segment<byte>)hasher.ToArray();
 
         return this;
     }

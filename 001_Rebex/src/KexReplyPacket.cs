@@ -12,18 +12,18 @@ internal class KexReplyPacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmg(hostKey);
-        writer.wmg(serverValue);
-        writer.wmg(signature);
+        writer.WriteString(hostKey);
+        writer.WriteString(serverValue);
+        writer.WriteString(signature);
     }
 
     public KexReplyPacket(BigEndianWriter reader) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_REPLY)
     {
         try
         {
-            hostKey = reader.wnd();
-            serverValue = reader.wnd();
-            signature = reader.wnd();
+            hostKey = reader.ReadBytes();
+            serverValue = reader.ReadBytes();
+            signature = reader.ReadBytes();
         }
         catch (Exception ex)
         {

@@ -7,9 +7,9 @@ internal static class PacketWriteExtensions
         if (packetStream == null) throw new ArgumentNullException(nameof(packetStream));
 
         // The three fields are written in this fixed order, which the reader must match.
-        packetStream.wlq(cipherSuite.HighByte);
-        packetStream.wlq(cipherSuite.MiddleByte);
-        packetStream.wlq(cipherSuite.LowByte);
+        packetStream.WriteByte(cipherSuite.HighByte);
+        packetStream.WriteByte(cipherSuite.MiddleByte);
+        packetStream.WriteByte(cipherSuite.LowByte);
     }
 
     public static void WriteSegments(this BigEndianWriter packetStream, Segment<byte> bytes)
@@ -21,7 +21,7 @@ internal static class PacketWriteExtensions
 
         if (bytes.IsSingleSegment)
         {
-            packetStream.wlw(bytes.Array, bytes.Offset, bytes.Count);
+            packetStream.WriteBytes(bytes.Array, bytes.Offset, bytes.Count);
             return;
         }
 

@@ -60,17 +60,17 @@ internal class RsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
         // The exported private blob carries only P and Q, so it is tagged with the plain private
         // magic rather than the full-private one.
         int magic = includePrivate ? RsaPrivateMagic : RsaPublicMagic;
-        writer.wmc(magic);
+        writer.WriteDWord(magic);
         // The bit length is derived from the modulus byte count, so a 256-byte modulus is recorded
         // as 2048 bits even if it has leading zero bytes.
         int bitLength = parameters.Modulus.Length * 8;
-        writer.wmc(bitLength);
-        writer.wmc(parameters.Exponent.Length);
-        writer.wmc(parameters.Modulus.Length);
+        writer.WriteDWord(bitLength);
+        writer.WriteDWord(parameters.Exponent.Length);
+        writer.WriteDWord(parameters.Modulus.Length);
         // The prime length fields must be zero for a public blob, because the layout carries no
         // prime bytes after the modulus.
-        writer.wmc(includePrivate ? parameters.P.Length : 0);
-        writer.wmc(includePrivate ? parameters.Q.Length : 0);
+        writer.WriteDWord(includePrivate ? parameters.P.Length : 0);
+        writer.WriteDWord(includePrivate ? parameters.Q.Length : 0);
         writer.WriteBytes(parameters.Exponent);
         writer.WriteBytes(parameters.Modulus);
         if (includePrivate)
@@ -108,11 +108,11 @@ internal class RsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
         BigEndianWriter reader = new BigEndianWriter(keyBlob);
         ValidateMagic(reader, includePrivate);
         // The bit length is skipped; field sizes come only from the explicit byte-length fields.
-        reader.wmm();
-        int exponentLength = reader.wmm();
-        int modulusLength = reader.wmm();
-        int prime1Length = reader.wmm();
-        int prime2Length = reader.wmm();
+        reader.ReadDWord();
+        int exponentLength = reader.ReadDWord();
+        int modulusLength = reader.ReadDWord();
+        int prime1Length = reader.ReadDWord();
+        int prime2Length = reader.ReadDWord();
         parameters.Exponent = reader.ReadBytes(exponentLength);
         parameters.Modulus = reader.ReadBytes(modulusLength);
 
@@ -137,7 +137,7 @@ internal class RsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
     /// </summary>
     private void ValidateMagic(BigEndianWriter reader, bool includePrivate)
     {
-        int magic = reader.wmm();
+        int magic = reader.ReadDWord();
 
         if (includePrivate && magic != RsaFullPrivateMagic)
             throw new CryptographicException(ExpectedPrivateBlobMessage);

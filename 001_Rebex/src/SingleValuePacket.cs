@@ -10,7 +10,7 @@ internal class SingleValuePacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmg(value);
+        writer.WriteString(value);
     }
 
     public SingleValuePacket(byte[] data) : base(Rebex.Net.Protocols.Ssh.Packets.SshPacketType.SSH_MSG_KEXDH_REPLY)
@@ -22,7 +22,7 @@ internal class SingleValuePacket : SshPacket
     {
         try
         {
-            value = reader.wnd();
+            value = reader.ReadBytes();
         }
         catch (Exception ex)
         {

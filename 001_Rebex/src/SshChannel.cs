@@ -298,7 +298,7 @@ internal class SshChannel : ChannelBase3, IChannel
     {
       case SshPacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST:
         {
-          uint increment = packet.wna();
+          uint increment = packet.ReadUInt32();
           lock (_sync)
           {
             _remoteWindow += increment;
@@ -316,8 +316,8 @@ internal class SshChannel : ChannelBase3, IChannel
           // Extended data has a leading type code, which is read and discarded so the handler gets
           // only the payload.
           if (packetType == SshPacketType.SSH_MSG_CHANNEL_EXTENDED_DATA)
-            packet.wmz();
-          int length = packet.wmz();
+            packet.ReadInt32();
+          int length = packet.ReadInt32();
           if (length == 0)
             return;
           lock (_sync)
@@ -333,10 +333,10 @@ internal class SshChannel : ChannelBase3, IChannel
             _localWindow -= length;
             _bytesReceived += length;
           }
-          OnDataReceived(packet.wlk(), packet.jof, length);
+          OnDataReceived(packet.GetBuffer(), packet.Position, length);
           // Advances the reader past the payload, which was passed to the handler in place without
           // copying.
-          packet.wmq(length);
+          packet.Skip(length);
           return;
         }
 
@@ -474,7 +474,7 @@ internal class SshChannel : ChannelBase3, IChannel
     protected override void WritePayload(BigEndianWriter writer)
     {
       {
-        writer.wmb(_channelNumber);
+        writer.WriteInt32(_channelNumber);
 
         if (_message != null)
         {
@@ -487,10 +487,10 @@ internal class SshChannel : ChannelBase3, IChannel
 
         if (_dataType != -1)
         {
-          writer.wmb(_dataType);
+          writer.WriteInt32(_dataType);
         }
 
-        writer.wmf(_data, _offset, _count);
+        writer.WriteString(_data, _offset, _count);
       }
     }
 

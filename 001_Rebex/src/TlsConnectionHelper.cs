@@ -93,6 +93,6 @@ internal static class TlsConnectionHelper
     {
         var packet = new BigEndianWriter();
         alertSerializer.Write(behave, packet);
-        return (Segment<byte>)packet.wlh();
+        return (Segment<byte>)packet.ToArray();
     }
 }

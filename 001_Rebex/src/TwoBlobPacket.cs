@@ -11,8 +11,8 @@ internal class TwoBlobPacket : SshPacket
 
     protected override void WritePayload(BigEndianWriter writer)
     {
-        writer.wmj(firstBlob);
-        writer.wmj(secondBlob);
+        writer.WriteMpint(firstBlob);
+        writer.WriteMpint(secondBlob);
     }
 
     public TwoBlobPacket(byte[] first, byte[] second, Rebex.Net.Protocols.Ssh.Packets.SshPacketType type) : base(type)
@@ -25,8 +25,8 @@ internal class TwoBlobPacket : SshPacket
     {
         try
         {
-            firstBlob = reader.wnh();
-            secondBlob = reader.wnh();
+            firstBlob = reader.ReadMpint();
+            secondBlob = reader.ReadMpint();
         }
         catch (Exception ex)
         {

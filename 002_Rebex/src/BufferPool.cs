@@ -43,12 +43,12 @@ internal class BufferPool {
 
   private void Return(PooledBuffer buffer) {
     lock (pool) {
-      // Beyond maxCount returned buffers are dropped and left to the garbage collector. The ppr
-      // and ppq fields are reset only for pooled buffers.
+      // Beyond maxCount returned buffers are dropped and left to the garbage collector. The position
+      // and end fields are reset only for pooled buffers.
       if (pool.Count < maxCount) {
         pool.Push(buffer);
-        buffer.ppr = 0;
-        buffer.ppq = 0;
+        buffer.position = 0;
+        buffer.end = 0;
       }
     }
   }

@@ -276,7 +276,7 @@ internal static class CurveValidator
 
         var privateKey = new byte[keySize];
         dataReader.vut(privateKey, 0, keySize);
-        if (dataReader.ppr != dataReader.ppq) throw new CryptographicException("Unexpected EC private key blob data.");
+        if (dataReader.position != dataReader.end) throw new CryptographicException("Unexpected EC private key blob data.");
 
         return AsnWriter.aye(new KeyWrapper(privateKey, publicKey, (Rebex.Security.Cryptography.ObjectIdentifier) curveOid));
     }
@@ -358,7 +358,7 @@ internal static class CurveValidator
             dataReader.vut(publicKey, 1, keySize * 2);
         }
 
-        if (dataReader.ppr != dataReader.ppq) throw new CryptographicException("Unexpected EC public key blob data.");
+        if (dataReader.position != dataReader.end) throw new CryptographicException("Unexpected EC public key blob data.");
 
         return publicKey;
     }

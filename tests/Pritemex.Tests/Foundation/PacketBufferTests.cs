@@ -40,7 +40,7 @@ namespace Pritemex.Tests.Foundation
             writer.WriteWord(0x0102);
 
             Assert.Equal(new byte[] { 0x44, 0x50, 0x42, 0x32, 0x02, 0x01 }, writer.ToArray());
-            Assert.Equal(0x32425044, new BigEndianWriter(writer.ToArray()).wmm());
+            Assert.Equal(0x32425044, new BigEndianWriter(writer.ToArray()).ReadDWord());
         }
 
         [Fact]
@@ -137,10 +137,10 @@ namespace Pritemex.Tests.Foundation
             byte[] record = { 21, 3, 3, 0, 2, 2, 40 };
             var reader = new BigEndianReader(new Segment<byte>(record, 5, 2));
 
-            Assert.Equal(2, reader.joe);
-            Assert.Equal(2, reader.wmr());
-            Assert.Equal(40, reader.wmr());
-            Assert.Throws<EndOfStreamException>(() => reader.wmr());
+            Assert.Equal(2, reader.DataLength);
+            Assert.Equal(2, reader.ReadByte());
+            Assert.Equal(40, reader.ReadByte());
+            Assert.Throws<EndOfStreamException>(() => reader.ReadByte());
         }
     }
 }
