@@ -54,13 +54,13 @@ internal class ArchiveOptions
 	public HostSystemKind HostSystem
 	{
 		get { return hostSystem; }
-		set { ArgumentGuard.qdc(value, "value"); hostSystem = value; }
+		set { ArgumentGuard.ValidateHostSystemKind(value, "value"); hostSystem = value; }
 	}
 
 	public CharsetMode TargetMode
 	{
 		get { return targetMode; }
-		set { ArgumentGuard.qde(value, "value"); targetMode = value; }
+		set { ArgumentGuard.ValidateCharsetMode(value, "value"); targetMode = value; }
 	}
 
 	[Obsolete("The RestoreFileDates property has been deprecated and will be removed. Use RestoreDateTime instead.", true)]

@@ -5,7 +5,7 @@ using System;
 /// </summary>
 internal static class ArgumentGuard
 {
-	public static void qdc(HostSystemKind value, string paramName)
+	public static void ValidateHostSystemKind(HostSystemKind value, string paramName)
 	{
 		if (!Enum.IsDefined(typeof(HostSystemKind), value))
 		{
@@ -13,7 +13,7 @@ internal static class ArgumentGuard
 		}
 	}
 
-	public static void qde(CharsetMode value, string paramName)
+	public static void ValidateCharsetMode(CharsetMode value, string paramName)
 	{
 		if (!Enum.IsDefined(typeof(CharsetMode), value))
 		{
@@ -21,7 +21,7 @@ internal static class ArgumentGuard
 		}
 	}
 
-	public static void qcz(ArchiveMode value, string paramName)
+	public static void ValidateArchiveMode(ArchiveMode value, string paramName)
 	{
 		if (!Enum.IsDefined(typeof(ArchiveMode), value))
 		{
@@ -29,7 +29,7 @@ internal static class ArgumentGuard
 		}
 	}
 
-	public static void qda(TransferMethod value, string paramName)
+	public static void ValidateTransferMethod(TransferMethod value, string paramName)
 	{
 		if (!Enum.IsDefined(typeof(TransferMethod), value))
 		{

@@ -333,7 +333,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 			}
 		}
 		// Runs for every path, including null ones.
-		ArgumentGuard.qcz(mode, "mode");
+		ArgumentGuard.ValidateArchiveMode(mode, "mode");
 	}
 
 	/// <summary>
@@ -451,7 +451,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 				throw new ArgumentException("Illegal characters in path.", "archiveDirectoryPath");
 			}
 		}
-		ArgumentGuard.qda(transferMethod, "transferMethod");
+		ArgumentGuard.ValidateTransferMethod(transferMethod, "transferMethod");
 		ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 		if (!this.canWrite)
 		{
@@ -505,7 +505,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 		{
 			throw new ArgumentException("Path cannot be empty.", "targetDirectoryPath");
 		}
-		ArgumentGuard.qda(transferMethod, "transferMethod");
+		ArgumentGuard.ValidateTransferMethod(transferMethod, "transferMethod");
 		ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 	}
 

@@ -571,7 +571,7 @@ namespace Rebex.IO.Compression
 
          // Unlike the file and stream variants, this method accepts directories, so it has no
          // item-type check.
-         ArgumentGuard.qcz(mode, "mode");
+         ArgumentGuard.ValidateArchiveMode(mode, "mode");
          ArgumentValidator2.ValidateItemKind(defaultActionOnExistingFiles, "defaultActionOnExistingFiles");
 
          if (_fileHeader.Archive.Context.IsDisposed)
@@ -605,7 +605,7 @@ namespace Rebex.IO.Compression
       /// </summary>
       public override ArchiveOperationResult Delete6(ArchiveMode mode, ArchiveAction action)
       {
-         ArgumentGuard.qcz(mode, "mode");
+         ArgumentGuard.ValidateArchiveMode(mode, "mode");
          ArgumentValidator2.ValidateSeekMode(action, "action");
 
          if (_fileHeader.Archive.Context.IsDisposed)
