@@ -75,7 +75,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
     {
         ThrowIfDisposed();
         EnsureFinished();
-        ArgumentValidator.wur(input, inputOffset, inputCount);
+        ArgumentValidator.CheckBuffer(input, inputOffset, inputCount);
         Segment<byte> auth = ArrayExtensions2.AsSegment(input, inputOffset, inputCount);
         // Valid sizes are 1 to 16 bytes; for example, a count of 0 or 17 throws.
         if (IsSizeValid(auth))
@@ -117,8 +117,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
 
         if (outputBuffer == null)
             throw new ArgumentNullException(nameof(outputBuffer));
-        ArgumentValidator.wus(inputBuffer, "inputBuffer", inputOffset, "inputOffset", inputCount, "inputCount");
-        ArgumentValidator.wur(outputBuffer, outputOffset, outputBuffer.Length - outputOffset);
+        ArgumentValidator.CheckBufferRange(inputBuffer, "inputBuffer", inputOffset, "inputOffset", inputCount, "inputCount");
+        ArgumentValidator.CheckBuffer(outputBuffer, outputOffset, outputBuffer.Length - outputOffset);
 
         try
         {

@@ -123,7 +123,7 @@ internal class ArchiveOptions
 		get
 		{
 			if (threadCount == 0)
-				threadCount = ArgumentValidator.wvq();
+				threadCount = ArgumentValidator.GetProcessorCount();
 			return threadCount;
 		}
 		// Clamped to the range 1..ProcessorCount. For example, 0 becomes 1, and 64 on an 8-core
@@ -200,7 +200,7 @@ internal class ArchiveOptions
 			{
 				// When gtg is a backslash, the backslash comes first and so becomes
 				// PrimarySeparator.
-				if (ArgumentValidator.gtg == '\\')
+				if (ArgumentValidator.DirectorySeparator == '\\')
 					Separators = new char[] { '\\', '/' };
 				else
 					Separators = new char[] { '/', '\\' };
@@ -333,7 +333,7 @@ internal class ArchiveOptions
 		// Name validation and separator normalization are on by default. Backslash-first
 		// separators are added when gtg or gth is a backslash.
 		IArchiveOptions flags = IArchiveOptions.ValidateNames | IArchiveOptions.NormalizeSeparators;
-		if (ArgumentValidator.gtg == '\\' || ArgumentValidator.gth == '\\')
+		if (ArgumentValidator.DirectorySeparator == '\\' || ArgumentValidator.AltPathSeparator == '\\')
 			flags |= IArchiveOptions.PreferForwardSlash;
 		return flags;
 	}

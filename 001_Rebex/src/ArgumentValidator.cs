@@ -60,9 +60,7 @@ internal static partial class ArgumentValidator
 			throw new ArgumentNullException(name);
 	}
 
-	internal static void wun(object value, string name) => CheckNotNull(value, name);
-
-	internal static void wuo(string value, string name)
+	internal static void CheckNotNullOrEmpty(string value, string name)
 	{
 		if (value == null)
 			throw new ArgumentNullException(name);
@@ -70,13 +68,13 @@ internal static partial class ArgumentValidator
 			throw new ArgumentException("Argument cannot be empty.", name);
 	}
 
-	internal static void wup(int port, string name)
+	internal static void CheckPort(int port, string name)
 	{
 		if (port < 1 || port > 65535)
 			throw new ArgumentOutOfRangeException(name, port, "Port is out of the range of valid values.");
 	}
 
-	internal static void wuq(ArraySegment<byte> segment, string name)
+	internal static void CheckArraySegment(ArraySegment<byte> segment, string name)
 	{
 		if (segment.Array == null)
 			throw new ArgumentNullException(name);
@@ -93,15 +91,10 @@ internal static partial class ArgumentValidator
 			throw new ArgumentOutOfRangeException(countName, count, "Argument is out of range of valid values.");
 	}
 
-	internal static void wus(byte[] buffer, string bufferName, int offset, string offsetName, int count, string countName)
-		=> CheckBufferRange(buffer, bufferName, offset, offsetName, count, countName);
-
-	internal static void wur(byte[] buffer, int offset, int count) => CheckBuffer(buffer, offset, count);
-
-	internal static bool wvo(string text, out int value)
+	internal static bool TryParseInt32(string text, out int value)
 		=> int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 
-	internal static int wvq() => Environment.ProcessorCount;
+	internal static int GetProcessorCount() => Environment.ProcessorCount;
 
 	internal static Version GetAssemblyVersion(Type type) => type.Assembly.GetName().Version;
 
@@ -112,10 +105,6 @@ internal static partial class ArgumentValidator
 	internal static char DirectorySeparator => Path.DirectorySeparatorChar;
 
 	internal static char AltPathSeparator => Path.AltDirectorySeparatorChar;
-
-	internal static char gtg => Path.DirectorySeparatorChar;
-
-	internal static char gth => Path.AltDirectorySeparatorChar;
 
 	internal static char BackDirectorySeparatorChar => '\\';
 
@@ -168,7 +157,7 @@ internal static partial class ArgumentValidator
 	internal static bool IsCNGSupported => IsWindows;
 
 	/// <summary>The native CNG transforms are used; elsewhere the managed ones are.</summary>
-	internal static bool IsEnabled => IsWindows;
+	internal static bool IsNativeCngEnabled => IsWindows;
 
 	internal static bool IsFallbackEnabled => false;
 

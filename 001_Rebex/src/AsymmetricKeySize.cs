@@ -204,7 +204,7 @@ internal class AsymmetricKeySize : System.IComparable, System.IComparable<Asymme
 	private static System.Tuple<bool, int?> TryParseSize(string text)
 	{
 		int value;
-		bool parsed = ArgumentValidator.wvo(text, out value);
+		bool parsed = ArgumentValidator.TryParseInt32(text, out value);
 		// A parsed value of zero yields a null size.
 		int? size = (value != 0) ? new int?(value) : null;
 		return System.Tuple.Create<bool, int?>(parsed, size);

@@ -76,8 +76,8 @@ internal class ChaCha20Transform : ICipherTransform, IDisposable
                            inputPosition = inputOffset,
                            outputPosition = outputOffset,
                            numBytes;
-        ArgumentValidator.wus(inputBuffer, "inputBuffer", inputOffset, "inputOffset", inputCount, "inputCount");
-        ArgumentValidator.wur(outputBuffer, outputOffset, inputCount);
+        ArgumentValidator.CheckBufferRange(inputBuffer, "inputBuffer", inputOffset, "inputOffset", inputCount, "inputCount");
+        ArgumentValidator.CheckBuffer(outputBuffer, outputOffset, inputCount);
 
         while (inputPosition < inputEndOffset)
         {

@@ -92,7 +92,7 @@ internal static class NativeCryptoHelpers
 
 		// Returns null when both validation switches are off, so callers must check for null
 		// before using the result.
-		if (!ArgumentValidator.IsEnabled && !ArgumentValidator.IsFallbackEnabled)
+		if (!ArgumentValidator.IsNativeCngEnabled && !ArgumentValidator.IsFallbackEnabled)
 			return null;
 
 		outBufferLength = GetIntProperty(BCryptNative.ObjectLength, cipherHandle);

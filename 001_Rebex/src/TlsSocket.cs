@@ -60,8 +60,8 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     /// </summary>
     internal TlsSocket(Endpoint socket, bool useTls12Core, IDataFlowFactory tls13EntryNodesFactory)
     {
-        ArgumentValidator.wun(socket, "socket");
-        ArgumentValidator.wun(tls13EntryNodesFactory, "tls13EntryNodesFactory");
+        ArgumentValidator.CheckNotNull(socket, "socket");
+        ArgumentValidator.CheckNotNull(tls13EntryNodesFactory, "tls13EntryNodesFactory");
 
         // Interlocked gives each instance a distinct id even when sockets are created on several
         // threads; it serves as ToString and as the hash code.
@@ -164,7 +164,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wun(buffer, "buffer");
+        ArgumentValidator.CheckNotNull(buffer, "buffer");
 
         // Only one send may run at a time; a second concurrent send fails at once rather than
         // waiting, and the finally releases the latch whether the send succeeds or throws.
@@ -185,7 +185,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wun(buffer, "buffer");
+        ArgumentValidator.CheckNotNull(buffer, "buffer");
 
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
@@ -204,7 +204,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", 0, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", 0, "offset", size, "size");
 
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
@@ -223,7 +223,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", offset, "offset", size, "size");
 
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
@@ -242,7 +242,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wuq(buffer, "buffer");
+        ArgumentValidator.CheckArraySegment(buffer, "buffer");
 
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
@@ -261,7 +261,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wun(buffer, "buffer");
+        ArgumentValidator.CheckNotNull(buffer, "buffer");
 
         // Same single-caller rule as for Send, applied separately so one send and one receive may
         // overlap.
@@ -282,7 +282,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wun(buffer, "buffer");
+        ArgumentValidator.CheckNotNull(buffer, "buffer");
 
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
@@ -301,7 +301,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", 0, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", 0, "offset", size, "size");
 
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
@@ -326,7 +326,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", offset, "offset", size, "size");
 
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
@@ -345,7 +345,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wuq(buffer, "buffer");
+        ArgumentValidator.CheckArraySegment(buffer, "buffer");
 
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
@@ -409,7 +409,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     internal virtual void ConnectCore(EndPoint remoteEP)
     {
         ThrowIfDisposed();
-        ArgumentValidator.wun(remoteEP, "remoteEP");
+        ArgumentValidator.CheckNotNull(remoteEP, "remoteEP");
         ((ITlsChannel)currentRefactoredSocket).vlx(remoteEP);
     }
 
@@ -418,8 +418,8 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     internal virtual void ConnectCore(string serverName, int serverPort)
     {
         ThrowIfDisposed();
-        ArgumentValidator.wuo(serverName, "serverName");
-        ArgumentValidator.wup(serverPort, "serverPort");
+        ArgumentValidator.CheckNotNullOrEmpty(serverName, "serverName");
+        ArgumentValidator.CheckPort(serverPort, "serverPort");
         ((ITlsChannel)currentRefactoredSocket).vlx(serverName, serverPort);
     }
 
@@ -427,7 +427,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", offset, "offset", size, "size");
 
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
@@ -445,7 +445,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", offset, "offset", size, "size");
 
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
@@ -962,7 +962,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     internal virtual IAsyncResult BeginConnectCore(EndPoint remoteEP, AsyncCallback callback, object state)
     {
         ThrowIfDisposed();
-        ArgumentValidator.wun(remoteEP, "remoteEP");
+        ArgumentValidator.CheckNotNull(remoteEP, "remoteEP");
         return ((ITlsChannel)currentRefactoredSocket).vmb(remoteEP, callback, state);
     }
 
@@ -971,8 +971,8 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     internal virtual IAsyncResult BeginConnectCore(string serverName, int serverPort, AsyncCallback callback, object state)
     {
         ThrowIfDisposed();
-        ArgumentValidator.wuo(serverName, "serverName");
-        ArgumentValidator.wup(serverPort, "serverPort");
+        ArgumentValidator.CheckNotNullOrEmpty(serverName, "serverName");
+        ArgumentValidator.CheckPort(serverPort, "serverPort");
         return ((ITlsChannel)currentRefactoredSocket).vmb(serverName, serverPort, callback, state);
     }
 
@@ -1056,7 +1056,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", offset, "offset", size, "size");
 
         // The latch taken here is released in EndSend, or at once if starting the send fails, so
         // every successful BeginSend must be followed by EndSend or further sends will always throw.
@@ -1097,7 +1097,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ThrowIfDisposed();
 
-        ArgumentValidator.wus(buffer, "buffer", offset, "offset", size, "size");
+        ArgumentValidator.CheckBufferRange(buffer, "buffer", offset, "offset", size, "size");
 
         // Held until EndReceive; a BeginReceive without EndReceive leaves later receives failing
         // with "Another Receive operation is in progress."
@@ -1178,7 +1178,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     public async Task<int> ReceiveAsync(ArraySegment<byte> buffer)
     {
         ThrowIfDisposed();
-        ArgumentValidator.wuq(buffer, "buffer");
+        ArgumentValidator.CheckArraySegment(buffer, "buffer");
 
         if (!sslReceiveOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Receive operation is in progress.");
@@ -1195,7 +1195,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     public async Task<int> SendAsync(ArraySegment<byte> buffer)
     {
         ThrowIfDisposed();
-        ArgumentValidator.wuq(buffer, "buffer");
+        ArgumentValidator.CheckArraySegment(buffer, "buffer");
 
         if (!sslSendOpSemaphore.TryAcquire())
             throw new InvalidOperationException("Another Send operation is in progress.");
