@@ -343,8 +343,8 @@ internal class AesGcmTransformParams
 
         Algorithm = bCryptTransformParams;
         TagSize = tagSize;
-        AuthData = authData == null ? null : ArrayCopier.kzl(authData);
-        Nonce = nonce == null ? new byte[0] : ArrayCopier.kzl(nonce);
+        AuthData = authData == null ? null : ArrayCopier.Copy(authData);
+        Nonce = nonce == null ? new byte[0] : ArrayCopier.Copy(nonce);
     }
 
     public CipherContext Algorithm

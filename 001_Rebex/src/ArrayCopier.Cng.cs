@@ -6,7 +6,7 @@ internal static partial class ArrayCopier
 	/// The value without its leading zero bytes (an unsigned big-endian number); all zeros leave an
 	/// empty array.
 	/// </summary>
-	internal static byte[] kyz(byte[] value)
+	internal static byte[] TrimLeadingZeros(byte[] value)
 	{
 		int start = 0;
 		while (start < value.Length && value[start] == 0)
@@ -23,7 +23,7 @@ internal static partial class ArrayCopier
 	/// <summary>
 	/// The value preceded by zero bytes to the given length (an unsigned big-endian number).
 	/// </summary>
-	internal static byte[] kzd(byte[] value, int length)
+	internal static byte[] PadLeft(byte[] value, int length)
 	{
 		if (value.Length >= length)
 			return value;
@@ -39,13 +39,8 @@ internal static partial class ArrayCopier
 	/// </summary>
 	internal static byte[] Normalize(byte[] secret)
 	{
-		return secret == null ? null : kyz(secret);
+		return secret == null ? null : TrimLeadingZeros(secret);
 	}
-
-	/// <summary>
-	/// A copy of the array, or null for null.
-	/// </summary>
-	internal static byte[] kzl(byte[] source) => Copy(source);
 
 	/// <summary>
 	/// A copy of count bytes of the array from offset.

@@ -29,9 +29,9 @@ internal class ChaCha20Transform : ICipherTransform, IDisposable
         keyStream = new byte[64];
         state = new uint[16] {
             0x61707865, 0x3320646e, 0x79622d32, 0x6b206574, // "expand 32-byte k"
-            ArrayCopier.kyu(key,  0), ArrayCopier.kyu(key,  4), ArrayCopier.kyu(key,  8), ArrayCopier.kyu(key, 12),
-            ArrayCopier.kyu(key, 16), ArrayCopier.kyu(key, 20), ArrayCopier.kyu(key, 24), ArrayCopier.kyu(key, 28),
-            (uint)counter, ArrayCopier.kyu(nonce,  0), ArrayCopier.kyu(nonce,  4), ArrayCopier.kyu(nonce,  8)
+            ArrayCopier.ReadUInt32LittleEndian(key,  0), ArrayCopier.ReadUInt32LittleEndian(key,  4), ArrayCopier.ReadUInt32LittleEndian(key,  8), ArrayCopier.ReadUInt32LittleEndian(key, 12),
+            ArrayCopier.ReadUInt32LittleEndian(key, 16), ArrayCopier.ReadUInt32LittleEndian(key, 20), ArrayCopier.ReadUInt32LittleEndian(key, 24), ArrayCopier.ReadUInt32LittleEndian(key, 28),
+            (uint)counter, ArrayCopier.ReadUInt32LittleEndian(nonce,  0), ArrayCopier.ReadUInt32LittleEndian(nonce,  4), ArrayCopier.ReadUInt32LittleEndian(nonce,  8)
         };
     }
 
@@ -85,7 +85,7 @@ internal class ChaCha20Transform : ICipherTransform, IDisposable
 
             // The last block may be short, e.g. 100 bytes gives 64 then 36.
             numBytes = System.Math.Min(InputBlockSize, inputEndOffset - inputPosition);
-            ArrayCopier.kzp(inputBuffer, inputPosition, keyStream, 0, outputBuffer, outputPosition, numBytes);
+            ArrayCopier.Xor(inputBuffer, inputPosition, keyStream, 0, outputBuffer, outputPosition, numBytes);
 
             // Both positions always step a full block; after a short last block they pass the end,
             // which only ends the loop.
@@ -163,7 +163,7 @@ internal class ChaCha20Transform : ICipherTransform, IDisposable
             workingState[i] += state[i];
 
         for (i = 0; i < 16; i++)
-            ArrayCopier.kyy((int)workingState[i], keyStream, i * 4);
+            ArrayCopier.WriteInt32LittleEndian((int)workingState[i], keyStream, i * 4);
 
         // Each 64-byte block uses the next counter value, so a transform's output is one
         // continuous key stream.

@@ -69,9 +69,9 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 		byte[] generator = reader.ReadBytes(keyLength);
 		byte[] publicValue = reader.ReadBytes(keyLength);
 
-		modulus = ArrayCopier.kyz(modulus);
-		generator = ArrayCopier.kyz(generator);
-		publicValue = ArrayCopier.kyz(publicValue);
+		modulus = ArrayCopier.TrimLeadingZeros(modulus);
+		generator = ArrayCopier.TrimLeadingZeros(generator);
+		publicValue = ArrayCopier.TrimLeadingZeros(publicValue);
 
 		DiffieHellmanParameters parameters = new DiffieHellmanParameters();
 		parameters.P = modulus;
@@ -82,7 +82,7 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 		{
 			// X follows Y, so it is read only after the public part.
 			byte[] privateValue = reader.ReadBytes(keyLength);
-			privateValue = ArrayCopier.kyz(privateValue);
+			privateValue = ArrayCopier.TrimLeadingZeros(privateValue);
 			parameters.X = privateValue;
 		}
 
@@ -173,18 +173,18 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 	private static void NormalizeParameters(ref DiffieHellmanParameters parameters, bool includePrivate, bool includePublic)
 	{
 		// no leading zeroes for P
-		parameters.P = ArrayCopier.kyz(parameters.P);
+		parameters.P = ArrayCopier.TrimLeadingZeros(parameters.P);
 
 		// Every other value is aligned to this length.
 		int keyLength = parameters.P.Length;
 
 		// remove leading zeroes from G
 		if (parameters.G.Length > keyLength)
-			parameters.G = ArrayCopier.kyz(parameters.G);
+			parameters.G = ArrayCopier.TrimLeadingZeros(parameters.G);
 
 		// prepend leading zeroes
 		if (parameters.G.Length < keyLength)
-			parameters.G = ArrayCopier.kzd(parameters.G, keyLength);
+			parameters.G = ArrayCopier.PadLeft(parameters.G, keyLength);
 
 		// X and Y are touched only when they will be written, so a null value that is not needed
 		// is never dereferenced.
@@ -192,22 +192,22 @@ internal class DhKeyBlobCodec : IKeyBlobConverter, IKeyInfoPackager, IKeyInfoFor
 		{
 			// remove leading zeroes from X
 			if (parameters.X.Length > keyLength)
-				parameters.X = ArrayCopier.kyz(parameters.X);
+				parameters.X = ArrayCopier.TrimLeadingZeros(parameters.X);
 
 			// prepend leading zeroes
 			if (parameters.X.Length < keyLength)
-				parameters.X = ArrayCopier.kzd(parameters.X, keyLength);
+				parameters.X = ArrayCopier.PadLeft(parameters.X, keyLength);
 		}
 
 		if (includePublic)
 		{
 			// remove leading zeroes from Y
 			if (parameters.Y.Length > keyLength)
-				parameters.Y = ArrayCopier.kyz(parameters.Y);
+				parameters.Y = ArrayCopier.TrimLeadingZeros(parameters.Y);
 
 			// prepend leading zeroes
 			if (parameters.Y.Length < keyLength)
-				parameters.Y = ArrayCopier.kzd(parameters.Y, keyLength);
+				parameters.Y = ArrayCopier.PadLeft(parameters.Y, keyLength);
 		}
 	}
 }
