@@ -18,8 +18,6 @@ internal class Asn1Visitor
 		return visitor.output.ToArray();
 	}
 
-	public static byte[] ysi(IAsn1Node node) => Write(node);
-
 	public static byte[] Encode(IAsn1Node node) => Write(node);
 
 	/// <summary>

@@ -99,7 +99,7 @@ namespace Rebex.Security.Cryptography
 
 			// With the header the full encoded form is returned; without it only the content
 			// bytes.
-			return Asn1Visitor.ysi(new DerOid(_oid));
+			return Asn1Visitor.Write(new DerOid(_oid));
 		}
 
 		private static void Validate(string oid)
