@@ -25,8 +25,6 @@ internal class ChangeArgs<T> : EventArgs
         }
     }
 
-    public T lwc => value;
-
     public bool IsChanged => isChanged;
 
     public bool Handled { get; set; }

@@ -28,8 +28,8 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		public static Func<ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>>, IEnumerable<VfsNode>> SecondSelector;
 		public static readonly NodeEnumDelegates<TNode> Instance = new NodeEnumDelegates<TNode>();
 
-		internal IEnumerable<VfsNode> SelectFirstChildren(ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>> t) { return t.lwc.Item3; }
-		internal IEnumerable<VfsNode> SelectSecondChildren(ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>> t) { return t.lwc.Item3; }
+		internal IEnumerable<VfsNode> SelectFirstChildren(ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>> t) { return t.Value.Item3; }
+		internal IEnumerable<VfsNode> SelectSecondChildren(ChangeArgs<Tuple<VfsNode, NodeKind, IEnumerable<VfsNode>>> t) { return t.Value.Item3; }
 	}
 
 	private sealed class ExtractNodeState
@@ -360,8 +360,8 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		public static Func<ChangeArgs<Tuple<VfsNode, string, object>>, object> SecondAttributeSelector;
 		public static readonly ExtendedPropertyCallbacks<T> Instance = new ExtendedPropertyCallbacks<T>();
 
-		internal object SelectFirstAttribute(ChangeArgs<Tuple<VfsNode, string, object>> t) { return t.lwc.Item3; }
-		internal object SelectSecondAttribute(ChangeArgs<Tuple<VfsNode, string, object>> t) { return t.lwc.Item3; }
+		internal object SelectFirstAttribute(ChangeArgs<Tuple<VfsNode, string, object>> t) { return t.Value.Item3; }
+		internal object SelectSecondAttribute(ChangeArgs<Tuple<VfsNode, string, object>> t) { return t.Value.Item3; }
 	}
 
 	private sealed class ExtendedPropertyWriteState<T>
@@ -384,7 +384,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		/// </summary>
 		internal object ReadStoredAttribute(ChangeArgs<Tuple<VfsNode, string, object>> t)
 		{
-			this.StoredValue = t.lwc.Item3;
+			this.StoredValue = t.Value.Item3;
 			return this.StoredValue;
 		}
 		internal ChangeArgs<Tuple<VfsNode, string>> CreateAttributePair(object o) { return new ChangeArgs<Tuple<VfsNode, string>>(Tuple.Create(Node, AttributeName)); }
