@@ -159,7 +159,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
     {
         // The server name is recorded only after the keys and cipher are in place.
         _tlsConnectionInfo.vem = serverName;
-        return Unit.xcn;
+        return Unit.Value;
     }
 
     private AsyncResult<Unit> StoreClientCertificate(Optional<CertificateChain> clientCertificate)
@@ -167,7 +167,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // With no chain present nothing is recorded and the step succeeds.
         if (clientCertificate.aef)
         {
-            return Unit.xcn;
+            return Unit.Value;
         }
 
         var chain = clientCertificate.ssk();
@@ -179,7 +179,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             Enumerables.Flatten(Enumerables.Map(_tlsConnectionInfo.vei, (ChainHolder holder) => holder.wof)),
             Enumerables.Map(LocalCertificates, (CertificateChain item) => item.moo()));
 
-        return Unit.xcn;
+        return Unit.Value;
     }
 
     private AsyncResult<Unit> PublishCipher(ServerNegotiatedParamsMessage message)
@@ -187,7 +187,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The cipher info is built from the negotiated version, key share group and cipher suite.
         _tlsConnectionInfo.vej = TlsHelpers.CreateCipher(message.ProtocolVersion, message.SelectedKeyShareGroup, message.CipherSuite);
 
-        return Unit.xcn;
+        return Unit.Value;
     }
 
     private AsyncResult<ChannelStateBase> CreateApplicationKeys(ChannelStateBase handshakeSecrets, ChannelStateBase appSecrets)
@@ -296,7 +296,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // When HasCertificateRequest is false no binder is compared and the step always succeeds.
         if (!message.HasCertificateRequest)
         {
-            return Unit.xcn;
+            return Unit.Value;
         }
 
         // The binder covers the transcript as sent so far, with the last ClientHello's binder
@@ -318,7 +318,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }
 
-        return Unit.xcn;
+        return Unit.Value;
     }
 
     private Segment<byte> ComputeBinderTranscript(ServerNegotiatedParamsMessage message)

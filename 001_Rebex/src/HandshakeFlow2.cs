@@ -21,7 +21,7 @@ internal static class HandshakeFlow2
         OutputMessage<Unit, AsyncResult<HandshakeMessage>> result2;
         if (flag3)
         {
-          result2 = OutputBuilder.CreateSingle<AsyncResult<HandshakeMessage>, Unit>(Unit.xcn, message);
+          result2 = OutputBuilder.CreateSingle<AsyncResult<HandshakeMessage>, Unit>(Unit.Value, message);
         }
         else
         {
@@ -68,7 +68,7 @@ internal static class HandshakeFlow2
         {
           enumerator.Dispose();
         }
-        return OutputBuilder.CreateSingle<AsyncResult<StateTransition>, Unit>(Unit.xcn, transition);
+        return OutputBuilder.CreateSingle<AsyncResult<StateTransition>, Unit>(Unit.Value, transition);
       };
     }
     return result;
@@ -90,6 +90,6 @@ internal static class HandshakeFlow2
     // If the request is not a BufferedFlight, flight is null and the state's BuildResult receives null.
     BufferedFlight flight = options.Request as BufferedFlight;
     AsyncResult<T> result = DeferredExtensions.Failure<T>(state.Handle(flight));
-    return OutputBuilder.CreateSingle<AsyncResult<T>, Unit>(Unit.xcn, result);
+    return OutputBuilder.CreateSingle<AsyncResult<T>, Unit>(Unit.Value, result);
   }
 }

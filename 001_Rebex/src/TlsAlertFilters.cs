@@ -39,7 +39,7 @@ internal static class TlsAlertFilters
     static OutputMessage<Unit, AsyncResult<BufferedFlight>> WrapFlight(BufferedFlight ch, CallOptions messages)
     {
         var behave = DeferredExtensions.Success(ch);
-        return OutputBuilder.CreateSingle<AsyncResult<BufferedFlight>, Unit>(Unit.xcn, behave);
+        return OutputBuilder.CreateSingle<AsyncResult<BufferedFlight>, Unit>(Unit.Value, behave);
     }
     static bool HasExpectedType(HandshakeMessage ack) => ack.Header.isw == HandshakeType.ioi;
 }

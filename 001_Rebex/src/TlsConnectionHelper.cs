@@ -30,13 +30,13 @@ internal static class TlsConnectionHelper
             try
             {
                 // Successful results pass through untouched.
-                if (pipeOut.IsSuccess) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
+                if (pipeOut.IsSuccess) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
                 var error = pipeOut.Error;
                 if (!xlg.tbe(error) || !error.ShouldPropagate())
-                    return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
+                    return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
                 LogError(log, error);
                 // Errors matching this check are logged but send no alert and skip the callback.
-                if (xlg.tbg(error)) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
+                if (xlg.tbg(error)) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
                 var alert = xlg.tbd(error);
                 var closeAfter = xlg.tbc(error);
                 // Sending is not awaited; a failed send reports through the callback later, from
@@ -51,7 +51,7 @@ internal static class TlsConnectionHelper
                 ThrowHelper.mqn(e);
                 await errorCallback1((ErrorFactory)e, context).ConfigureAwait(false);
             }
-            return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.xcn, pipeOut);
+            return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
         };
     }
     static void LogError(ILogSink log, ErrorFactory err)

@@ -7,8 +7,6 @@ internal struct Unit : IEquatable<Unit>
 
     public static Unit Default => Value;
 
-    public static Unit xcn => Value;
-
     public bool Equals(Unit other) => true;
 
     public override bool Equals(object obj) => obj is Unit;
