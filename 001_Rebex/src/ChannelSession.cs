@@ -97,6 +97,6 @@ internal class ChannelSession : IAsyncDisposable, IDisposable
         if (!disposed)
             return;
 
-        ThrowHelper.mql(GetType());
+        ThrowHelper.ThrowObjectDisposed(GetType());
     }
 }

@@ -41,7 +41,7 @@ internal static partial class DataFlowPump
 				// continuation instead of being lost.
 				if (innerTask.IsFaulted)
 				{
-					ThrowHelper.mqn(innerTask.Exception);
+					ThrowHelper.RethrowIfCritical(innerTask.Exception);
 				}
 			});
 			dataFlowChannelState.IsClosed = true;

@@ -261,7 +261,7 @@ internal abstract class HandshakeMessage : IDisposable
 	{
 		if (disposed)
 		{
-			ThrowHelper.mql(GetType());
+			ThrowHelper.ThrowObjectDisposed(GetType());
 		}
 	}
 

@@ -32,8 +32,6 @@ internal static partial class ThrowHelper
 
 	public static void ThrowDisposed(Type type) => ThrowObjectDisposed(type);
 
-	public static void mql(Type type) => ThrowObjectDisposed(type);
-
 	/// <summary>Rethrows, with its original stack, an exception that no handler may swallow.</summary>
 	public static void RethrowIfCritical(Exception exception)
 	{
@@ -41,8 +39,6 @@ internal static partial class ThrowHelper
 			|| exception is ThreadAbortException || exception is AccessViolationException)
 			ExceptionDispatchInfo.Capture(exception).Throw();
 	}
-
-	public static void mqn(Exception exception) => RethrowIfCritical(exception);
 
 	public static void Trace(string message, Exception exception)
 		=> System.Diagnostics.Trace.TraceError("{0}: {1}", message, exception);

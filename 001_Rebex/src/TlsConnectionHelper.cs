@@ -48,7 +48,7 @@ internal static class TlsConnectionHelper
             {
                 // Runs before the exception is cast and handed to the callback, so it may rethrow
                 // instead.
-                ThrowHelper.mqn(e);
+                ThrowHelper.RethrowIfCritical(e);
                 await errorCallback1((ErrorFactory)e, context).ConfigureAwait(false);
             }
             return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
@@ -81,7 +81,7 @@ internal static class TlsConnectionHelper
             {
                 if (sent.IsFaulted)
                 {
-                    ThrowHelper.mqn(sent.Exception);
+                    ThrowHelper.RethrowIfCritical(sent.Exception);
                     Exception failure = sent.Exception;
                     // A send failure reaches the callback with a Succeeded status, not the
                     // pipeline's call options.
