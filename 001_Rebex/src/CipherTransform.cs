@@ -196,7 +196,7 @@ internal class CipherTransform
 		private readonly int blockSize;
 		private readonly MacAlgorithm mac;
 		private readonly IDisposable owner;
-		private readonly bool etm;
+		private readonly bool encryptThenMac;
 		private int sequenceNumber;
 		private bool firstBlockDone;
 
@@ -207,19 +207,19 @@ internal class CipherTransform
 			this.transform = transform;
 			this.blockSize = blockSize;
 			this.mac = mac;
-			this.etm = mac.IsEncryptThenMac;
+			this.encryptThenMac = mac.IsEncryptThenMac;
 		}
 
 		public override int SequenceNumber => sequenceNumber;
 
-		public override int ExtraLength => etm ? 4 : blockSize;
+		public override int ExtraLength => encryptThenMac ? 4 : blockSize;
 
 		// Blocks are always whole: SSH packets are padded to the block size.
 		private void Transform(byte[] buffer, int offset, int count) => transform(buffer, offset, count);
 
 		public override int Decode(byte[] buffer, int offset, int count)
 		{
-			if (etm)
+			if (encryptThenMac)
 				return count;
 			Transform(buffer, offset, count);
 			firstBlockDone = true;
@@ -229,7 +229,7 @@ internal class CipherTransform
 		public override int Encode(byte[] buffer, int offset, int count)
 		{
 			int packetLength = ReadLength(buffer, offset);
-			if (packetLength < 12 || (packetLength + (etm ? 0 : 4)) % blockSize != 0 || packetLength > 262144)
+			if (packetLength < 12 || (packetLength + (encryptThenMac ? 0 : 4)) % blockSize != 0 || packetLength > 262144)
 				throw new SshException(false, DisconnectReason.ProtocolError, "Invalid packet length.");
 			return packetLength + 4 + mac.HashSize;
 		}
@@ -240,7 +240,7 @@ internal class CipherTransform
 			int offset = packet.Offset;
 			int length = packet.Count - mac.HashSize;
 			sequenceNumber++;
-			if (etm)
+			if (encryptThenMac)
 			{
 				CheckMac(buffer, offset, length);
 				Transform(buffer, offset + 4, length - 4);
@@ -264,10 +264,10 @@ internal class CipherTransform
 
 		public override int EncodeInto(byte[] payload, int length, byte[] output)
 		{
-			int count = Frame(payload, length, output, blockSize, etm);
+			int count = Frame(payload, length, output, blockSize, encryptThenMac);
 			sequenceNumber++;
 			byte[] hash;
-			if (etm)
+			if (encryptThenMac)
 			{
 				Transform(output, 4, count - 4);
 				hash = mac.ComputeHash(sequenceNumber, output, 0, count);
