@@ -25,7 +25,7 @@ internal class BCryptSymmetricAlgorithmDescriptor
     /// </summary>
     static BCryptSymmetricAlgorithmDescriptor()
     {
-        if (!ConfigWarnings.nvc)
+        if (!ConfigWarnings.IsCngSupported)
             return;
 
         // Keys are the algorithm name joined with the mode text, so GCM is looked up by its native
@@ -122,7 +122,7 @@ internal class BCryptSymmetricAlgorithmDescriptor
         if (algName == null)
             throw new ArgumentNullException("algName");
 
-        if (!ConfigWarnings.nvc)
+        if (!ConfigWarnings.IsCngSupported)
             return null;
 
         string key = MakeKey(algName, chainMode);

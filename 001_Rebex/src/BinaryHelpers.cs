@@ -16,7 +16,7 @@ internal abstract class BinaryHelpers
 
 		static RandomPool()
 		{
-			Rng = ConfigWarnings.wcc();
+			Rng = ConfigWarnings.CreateRandomNumberGenerator();
 			randomBuffer = new byte[1024];
 			bufferPosition = 0;
 		}

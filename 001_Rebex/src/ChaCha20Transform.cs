@@ -22,7 +22,7 @@ internal class ChaCha20Transform : ICipherTransform, IDisposable
             throw new ArgumentException("Key must have " + 32 + " bytes", "key");
         if (nonce.Length != 12)
             throw new ArgumentException("Nonce must have " + 12 + " bytes", "nonce");
-        if (ConfigWarnings.nvb)
+        if (ConfigWarnings.FipsMode)
             throw new CryptographicException("Algorithm not supported in FIPS-compliant mode.");
 
         workingState = new uint[16];

@@ -9,12 +9,12 @@ internal static partial class ConfigWarnings
 	/// <summary>
 	/// The bcrypt provider exists only on Windows.
 	/// </summary>
-	public static bool nvc => OperatingSystem.IsWindows();
+	public static bool IsCngSupported => OperatingSystem.IsWindows();
 
 	/// <summary>
 	/// Whether keys may use the native provider; part of the key-type cache key.
 	/// </summary>
-	public static bool NativeProvider => nvc;
+	public static bool NativeProvider => IsCngSupported;
 
 	public static bool ManagedOnly => !NativeProvider;
 

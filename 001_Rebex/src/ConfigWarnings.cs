@@ -34,7 +34,7 @@ internal static partial class ConfigWarnings
 	/// <summary>
 	/// The cryptographically strong random source.
 	/// </summary>
-	public static RandomNumberGenerator wcc()
+	public static RandomNumberGenerator CreateRandomNumberGenerator()
 	{
 		return RandomNumberGenerator.Create();
 	}
@@ -44,6 +44,4 @@ internal static partial class ConfigWarnings
 	/// policy, so it is never set.
 	/// </summary>
 	public static bool FipsMode => false;
-
-	public static bool nvb => FipsMode;
 }

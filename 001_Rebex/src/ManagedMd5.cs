@@ -24,7 +24,7 @@ internal class ManagedMd5 : MD5
 		// Construction fails in FIPS-compliant mode unless the caller opts out.
 		if (!skipFipsCheck)
 		{
-			if (ConfigWarnings.nvb)
+			if (ConfigWarnings.FipsMode)
 			{
 				throw new CryptographicException("Algorithm not supported in FIPS-compliant mode.");
 			}

@@ -24,7 +24,7 @@ internal class ManagedSha1 : HashAlgorithm
 		if (!skipFipsCheck)
 		{
 			// Same FIPS gate as the MD5 wrapper, skipped only on request.
-			if (ConfigWarnings.nvb)
+			if (ConfigWarnings.FipsMode)
 			{
 				throw new CryptographicException("Algorithm not supported in FIPS-compliant mode.");
 			}

@@ -8,7 +8,7 @@ internal partial class SshAlgorithmDescriptor
 {
 	static SshAlgorithmDescriptor()
 	{
-		if (ConfigWarnings.nvc)
+		if (ConfigWarnings.IsCngSupported)
 		{
 			InitFactoryResolver();
 			Initialize();
@@ -64,7 +64,7 @@ internal partial class SshAlgorithmDescriptor
 
 	public bool IsTertiaryAvailable => IsTertiaryAvailableFactory();
 
-	public bool IsRestricted => ConfigWarnings.nvc && AesniIsOptimalFunc();
+	public bool IsRestricted => ConfigWarnings.IsCngSupported && AesniIsOptimalFunc();
 
 	public CngKeyDescriptor Identity { get; private set; }
 	public CngKeyInfo KeyInfo { get; private set; }
@@ -92,7 +92,7 @@ internal partial class SshAlgorithmDescriptor
 		if (complexName is null)
 			throw new ArgumentNullException(nameof(complexName));
 
-		if (!ConfigWarnings.nvc)
+		if (!ConfigWarnings.IsCngSupported)
 			return null;
 
 		return ComplexNameToDescriptorCacheInternal(complexName);
@@ -106,7 +106,7 @@ internal partial class SshAlgorithmDescriptor
 		if (bCryptAlgorithmTraits.IsValid())
 			throw new ArgumentException(nameof(bCryptAlgorithmTraits));
 
-		if (!ConfigWarnings.nvc)
+		if (!ConfigWarnings.IsCngSupported)
 			return null;
 
 		return FromName(BCryptAlgorithmTraitsToAgorithmName(bCryptAlgorithmTraits));
@@ -345,7 +345,7 @@ internal partial class SshAlgorithmDescriptor
 		namesToAlgorithmMap = new ConcurrentDictionary<string, SshAlgorithmDescriptor>(descriptors);
 	}
 
-	private static bool sha2bptest() => !ConfigWarnings.nvb && wjb.sqn();
+	private static bool sha2bptest() => !ConfigWarnings.FipsMode && wjb.sqn();
 
 	private static bool curve25519test() => sha2bptest();
 

@@ -26,7 +26,7 @@ internal abstract class ZipCryptoTransform : ICryptoTransform, IDisposable
 
 	public ZipCryptoTransform(byte[] password)
 	{
-		if (ConfigWarnings.nvb)
+		if (ConfigWarnings.FipsMode)
 		{
 			throw new CryptographicException("Traditional PKWARE encryption is not available in FIPS mode.");
 		}
