@@ -102,8 +102,6 @@ internal class CryptoProvider : IDisposable
 		}
 	}
 
-	public static bool rek(AsymmetricKeyAlgorithmId algorithm, string curve, int keySize) => IsAlgorithmSupported(algorithm, curve, keySize);
-
 	public static bool res(AsymmetricKeyAlgorithmId algorithm, string curve, int keySize) => IsAlgorithmSupported(algorithm, curve, keySize);
 
 	// key generation
@@ -507,8 +505,6 @@ internal class CryptoProvider : IDisposable
 		};
 	}
 
-	public void rei(DiffieHellmanParameters parameters) => ImportParameters(parameters);
-
 	public void GenerateDhKey(DiffieHellmanParameters parameters) => ImportParameters(parameters);
 
 	public AsymmetricKeyAlgorithmId AlgorithmId => _algorithm;
@@ -523,8 +519,6 @@ internal class CryptoProvider : IDisposable
 		value.CopyTo(padded, padded.Length - value.Length);
 		return padded;
 	}
-
-	public int gbw => KeySize;
 
 	public DiffieHellmanParameters ExportParameters(bool includePrivateParameters)
 	{
@@ -555,7 +549,7 @@ internal class CryptoProvider : IDisposable
 	public static DiffieHellmanParameters GetGroupParameters(int group) => ModpGroups.Get(group);
 
 	/// <summary>The MODP group of the given prime size in bits.</summary>
-	public static DiffieHellmanParameters ren(int keySize) => ModpGroups.GetBySize(keySize);
+	public static DiffieHellmanParameters GetGroupParametersBySize(int keySize) => ModpGroups.GetBySize(keySize);
 
 	private void Reset()
 	{

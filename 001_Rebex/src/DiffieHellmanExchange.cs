@@ -24,9 +24,9 @@ internal class DiffieHellmanExchange : KeyExchangeAlgorithm2
         using (CryptoProvider provider = new CryptoProvider())
         {
             var diffieHellmanParameters = CryptoProvider.rep(groupBits);
-            provider.rei(diffieHellmanParameters);
+            provider.ImportParameters(diffieHellmanParameters);
             int minimumBits = transport.szg.tik;
-            int primeBits = provider.gbw;
+            int primeBits = provider.KeySize;
             transport.qdc(Rebex.LogLevel.Debug, "Using {0}-bit Diffie-Hellman prime (minimum allowed size is {1} bits).", primeBits, minimumBits);
             if (primeBits < minimumBits)
                 throw new System.InvalidOperationException(string.Format("Diffie-Hellman prime size {0} bits is below the minimum allowed size of {1} bits.", primeBits, minimumBits));

@@ -190,7 +190,7 @@ public class DiffieHellmanParameterCache
 		// set, so later calls find the list and rotate through it.
 		if (list == null)
 		{
-			Rebex.Security.Cryptography.DiffieHellmanParameters generated = CryptoProvider.ren(keySize);
+			Rebex.Security.Cryptography.DiffieHellmanParameters generated = CryptoProvider.GetGroupParametersBySize(keySize);
 			ValidateParameters(generated);
 			return generated;
 		}
@@ -225,7 +225,7 @@ public class DiffieHellmanParameterCache
 			try
 			{
 				// The size reported below is read only after this call succeeds.
-				_alg.rei(dh);
+				_alg.ImportParameters(dh);
 			}
 			catch (System.Security.Cryptography.CryptographicException e)
 			{
@@ -234,7 +234,7 @@ public class DiffieHellmanParameterCache
 				throw new InvalidOperationException("Key not supported.", e);
 			}
 
-			int keyLength = _alg.gbw;
+			int keyLength = _alg.KeySize;
 			// The set is stored under the size the provider reports, not under any requested size.
 			// CacheParameters checks it again, so a set outside the range throws here.
 			CacheParameters(dh, keyLength);

@@ -46,25 +46,25 @@ internal class PrivateKeyCollection : ICollection<SshPrivateKey>
 			// ECDSA and ED25519 keys are accepted only if the crypto provider reports support for
 			// that algorithm and curve. Otherwise NotSupportedException is thrown before anything
 			// is stored.
-			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
+			if (!CryptoProvider.IsAlgorithmSupported(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.2.840.10045.3.1.7", 0))
 			{
 				throw new NotSupportedException("NIST P-256 ECDSA keys are not supported on this platform.");
 			}
 			break;
 		case SshHostKeyAlgorithm.ECDsaNistP384:
-			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.34", 0))
+			if (!CryptoProvider.IsAlgorithmSupported(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.34", 0))
 			{
 				throw new NotSupportedException("NIST P-384 ECDSA keys are not supported on this platform.");
 			}
 			break;
 		case SshHostKeyAlgorithm.ECDsaNistP521:
-			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.35", 0))
+			if (!CryptoProvider.IsAlgorithmSupported(Security::AsymmetricKeyAlgorithmId.ECDsa, "1.3.132.0.35", 0))
 			{
 				throw new NotSupportedException("NIST P-521 ECDSA keys are not supported on this platform.");
 			}
 			break;
 		case SshHostKeyAlgorithm.ED25519:
-			if (!CryptoProvider.rek(Security::AsymmetricKeyAlgorithmId.EdDsa, "1.3.101.112", 0))
+			if (!CryptoProvider.IsAlgorithmSupported(Security::AsymmetricKeyAlgorithmId.EdDsa, "1.3.101.112", 0))
 			{
 				throw new NotSupportedException("ED25519 keys are only supported with a plugin.");
 			}
