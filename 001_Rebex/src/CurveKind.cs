@@ -16,11 +16,4 @@ internal enum CurveKind
 	BrainpoolBBlob = 1162038102,
 	BrainpoolAAlias = 1162036224,
 	BrainpoolBAlias = 4539211,
-
-	// The names the algorithm table gives the kinds of its descriptors.
-	aeb = None,
-	aec = NistA,
-	aed = NistB,
-	aei = BrainpoolAAlias,
-	aej = BrainpoolBAlias,
 }

@@ -179,13 +179,13 @@ internal partial class SshAlgorithmDescriptor
 	}
 
 	private static SshAlgorithmDescriptor CreateRsaDescriptor(string complexName, CngKeyInfo keyInfo)
-		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), keyInfo, KeyFactoryTable.DhEncoderFactory);
+		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), keyInfo, KeyFactoryTable.DhEncoderFactory);
 
 	private static SshAlgorithmDescriptor CreateDhDescriptor(string complexName, CngKeyInfo keyInfo)
-		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dh", CurveKind.aed, CngAlgorithm.Dh, AsymmetricKeyAlgorithmId.DiffieHellman), keyInfo, KeyFactoryTable.EcdsaEncoderFactory);
+		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dh", CurveKind.NistB, CngAlgorithm.Dh, AsymmetricKeyAlgorithmId.DiffieHellman), keyInfo, KeyFactoryTable.EcdsaEncoderFactory);
 
 	private static SshAlgorithmDescriptor CreateDsaDescriptor(string complexName, CngKeyInfo keyInfo)
-		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.aeb, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), keyInfo, KeyFactoryTable.RsaEncoderFactory);
+		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), keyInfo, KeyFactoryTable.RsaEncoderFactory);
 
 	private static CngKeyInfo CreateKeyInfo(string complexName) => CngKeyInfo.FromAlgorithmName(complexName);
 
@@ -291,23 +291,23 @@ internal partial class SshAlgorithmDescriptor
 
 	private static void InitRegularDescriptors()
 	{
-		var ecdhNistP256 = new CngKeyDescriptor("ecdh-sha2-nistp256", CurveKind.aed, CngAlgorithm.EcdhP256, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdhNistP384 = new CngKeyDescriptor("ecdh-sha2-nistp384", CurveKind.aed, CngAlgorithm.EcdhP384, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdhNistP521 = new CngKeyDescriptor("ecdh-sha2-nistp521", CurveKind.aed, CngAlgorithm.EcdhP521, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdsaNistP256 = new CngKeyDescriptor("ecdsa-sha2-nistp256", CurveKind.aec, CngAlgorithm.EcdsaP256, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdsaNistP384 = new CngKeyDescriptor("ecdsa-sha2-nistp384", CurveKind.aec, CngAlgorithm.EcdsaP384, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdsaNistP521 = new CngKeyDescriptor("ecdsa-sha2-nistp521", CurveKind.aec, CngAlgorithm.EcdsaP521, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdhBrainpoolP256 = new CngKeyDescriptor("ecdh-sha2-brainpoolp256r1", CurveKind.aej, CngAlgorithm.EcdhBrainpoolP256, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdhBrainpoolP384 = new CngKeyDescriptor("ecdh-sha2-brainpoolp384r1", CurveKind.aej, CngAlgorithm.EcdhBrainpoolP384, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdhBrainpoolP512 = new CngKeyDescriptor("ecdh-sha2-brainpoolp512r1", CurveKind.aej, CngAlgorithm.EcdhBrainpoolP512, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdhCurve25519 = new CngKeyDescriptor("ecdh-sha2-curve25519", CurveKind.aej, CngAlgorithm.EcdhCurve25519, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdsaBrainpoolP256 = new CngKeyDescriptor("ecdsa-sha2-brainpoolp256r1", CurveKind.aei, CngAlgorithm.EcdsaBrainpoolP256, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdsaBrainpoolP384 = new CngKeyDescriptor("ecdsa-sha2-brainpoolp384r1", CurveKind.aei, CngAlgorithm.EcdsaBrainpoolP384, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdsaBrainpoolP512 = new CngKeyDescriptor("ecdsa-sha2-brainpoolp512r1", CurveKind.aei, CngAlgorithm.EcdsaBrainpoolP512, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdhSecP256k1 = new CngKeyDescriptor("ecdh-sha2-secp256k1", CurveKind.aej, CngAlgorithm.EcdhSecP256k1, AsymmetricKeyAlgorithmId.ECDH);
-		var ecdsaSecP256k1 = new CngKeyDescriptor("ecdsa-sha2-secp256k1", CurveKind.aei, CngAlgorithm.EcdsaSecP256k1, AsymmetricKeyAlgorithmId.ECDsa);
-		var ecdsaCurve25519 = new CngKeyDescriptor("ecdsa-sha2-curve25519", CurveKind.aei, CngAlgorithm.EcdsaCurve25519, AsymmetricKeyAlgorithmId.ECDsa);
-		var dh = new CngKeyDescriptor("dh", CurveKind.aed, CngAlgorithm.Dh, AsymmetricKeyAlgorithmId.DiffieHellman);
+		var ecdhNistP256 = new CngKeyDescriptor("ecdh-sha2-nistp256", CurveKind.NistB, CngAlgorithm.EcdhP256, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdhNistP384 = new CngKeyDescriptor("ecdh-sha2-nistp384", CurveKind.NistB, CngAlgorithm.EcdhP384, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdhNistP521 = new CngKeyDescriptor("ecdh-sha2-nistp521", CurveKind.NistB, CngAlgorithm.EcdhP521, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdsaNistP256 = new CngKeyDescriptor("ecdsa-sha2-nistp256", CurveKind.NistA, CngAlgorithm.EcdsaP256, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdsaNistP384 = new CngKeyDescriptor("ecdsa-sha2-nistp384", CurveKind.NistA, CngAlgorithm.EcdsaP384, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdsaNistP521 = new CngKeyDescriptor("ecdsa-sha2-nistp521", CurveKind.NistA, CngAlgorithm.EcdsaP521, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdhBrainpoolP256 = new CngKeyDescriptor("ecdh-sha2-brainpoolp256r1", CurveKind.BrainpoolBAlias, CngAlgorithm.EcdhBrainpoolP256, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdhBrainpoolP384 = new CngKeyDescriptor("ecdh-sha2-brainpoolp384r1", CurveKind.BrainpoolBAlias, CngAlgorithm.EcdhBrainpoolP384, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdhBrainpoolP512 = new CngKeyDescriptor("ecdh-sha2-brainpoolp512r1", CurveKind.BrainpoolBAlias, CngAlgorithm.EcdhBrainpoolP512, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdhCurve25519 = new CngKeyDescriptor("ecdh-sha2-curve25519", CurveKind.BrainpoolBAlias, CngAlgorithm.EcdhCurve25519, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdsaBrainpoolP256 = new CngKeyDescriptor("ecdsa-sha2-brainpoolp256r1", CurveKind.BrainpoolAAlias, CngAlgorithm.EcdsaBrainpoolP256, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdsaBrainpoolP384 = new CngKeyDescriptor("ecdsa-sha2-brainpoolp384r1", CurveKind.BrainpoolAAlias, CngAlgorithm.EcdsaBrainpoolP384, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdsaBrainpoolP512 = new CngKeyDescriptor("ecdsa-sha2-brainpoolp512r1", CurveKind.BrainpoolAAlias, CngAlgorithm.EcdsaBrainpoolP512, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdhSecP256k1 = new CngKeyDescriptor("ecdh-sha2-secp256k1", CurveKind.BrainpoolBAlias, CngAlgorithm.EcdhSecP256k1, AsymmetricKeyAlgorithmId.ECDH);
+		var ecdsaSecP256k1 = new CngKeyDescriptor("ecdsa-sha2-secp256k1", CurveKind.BrainpoolAAlias, CngAlgorithm.EcdsaSecP256k1, AsymmetricKeyAlgorithmId.ECDsa);
+		var ecdsaCurve25519 = new CngKeyDescriptor("ecdsa-sha2-curve25519", CurveKind.BrainpoolAAlias, CngAlgorithm.EcdsaCurve25519, AsymmetricKeyAlgorithmId.ECDsa);
+		var dh = new CngKeyDescriptor("dh", CurveKind.NistB, CngAlgorithm.Dh, AsymmetricKeyAlgorithmId.DiffieHellman);
 
 		var descriptors = new Dictionary<string, SshAlgorithmDescriptor>
 		{
@@ -327,14 +327,14 @@ internal partial class SshAlgorithmDescriptor
 			{ "ecdsa-sha2-secp256k1", new SshAlgorithmDescriptor(ecdsaSecP256k1, CngKeyInfo.FromEccKey(ecdsaSecP256k1, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.DsaEncoderFactory, sha2bptest) }
 		};
 
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize2048Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize2048Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize4096Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize4096Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize8192Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize8192Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize16384Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.aeb, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize16384Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("dsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.aeb, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.RsaEncoderFactory));
-		descriptors.Add("dsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.aeb, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.RsaEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.DhEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.DhEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize2048Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize2048Value), KeyFactoryTable.DhEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize4096Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize4096Value), KeyFactoryTable.DhEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize8192Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize8192Value), KeyFactoryTable.DhEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize16384Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize16384Value), KeyFactoryTable.DhEncoderFactory));
+		descriptors.Add("dsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.RsaEncoderFactory));
+		descriptors.Add("dsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.RsaEncoderFactory));
 		descriptors.Add("ecdsa-sha2-curve25519", new SshAlgorithmDescriptor(ecdsaCurve25519, CngKeyInfo.FromEccKey(ecdsaCurve25519, AsymmetricKeySize.KeySize255Value), KeyFactoryTable.DsaEncoderFactory, curve25519test));
 		descriptors.Add("ecdh-sha2-curve25519", new SshAlgorithmDescriptor(ecdhCurve25519, CngKeyInfo.FromEccKey(ecdhCurve25519, AsymmetricKeySize.KeySize255Value), KeyFactoryTable.EcdhEncoderFactory, curve25519test));
 		descriptors.Add("dh" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.EcdsaEncoderFactory));

@@ -43,7 +43,7 @@ namespace Pritemex.Tests.Crypto
 				spki = ec.ExportSubjectPublicKeyInfo();
 				parameters = ec.ExportParameters(false);
 			}
-			var descriptor = new CngKeyDescriptor("ecdsa-sha2-nistp256", CurveKind.aec, CngAlgorithm.EcdsaP256, AsymmetricKeyAlgorithmId.ECDsa);
+			var descriptor = new CngKeyDescriptor("ecdsa-sha2-nistp256", CurveKind.NistA, CngAlgorithm.EcdsaP256, AsymmetricKeyAlgorithmId.ECDsa);
 			var converter = new AsymmetricKeyConverter(descriptor, AsymmetricKeySize.KeySize256Value);
 
 			byte[] blob = converter.EncodePublicKey(new PublicKeyInfo(spki));
