@@ -26,7 +26,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     /// <param name="handler">Handler</param>
     public DataflowProcessor(
         Func<AsyncResult<TContext>, TState, Task<OutputMessage<TState, AsyncResult<TResponse>>>> handler)
-        : base(handler, Defaults2.knv, Array.Empty<Hook<AsyncResult<TResponse>>>())
+        : base(handler, Defaults2.ProcessorSettings, Array.Empty<Hook<AsyncResult<TResponse>>>())
     {
     }
 
@@ -38,7 +38,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     public DataflowProcessor(
         Func<AsyncResult<TContext>, TState, Task<OutputMessage<TState, AsyncResult<TResponse>>>> handler,
         Func<AsyncResult<TContext>, CallOptions, bool> connectionState)
-        : base(handler, Defaults2.knv, connectionState, Array.Empty<Hook<AsyncResult<TResponse>>>())
+        : base(handler, Defaults2.ProcessorSettings, connectionState, Array.Empty<Hook<AsyncResult<TResponse>>>())
     {
     }
 
@@ -50,7 +50,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     public DataflowProcessor(
         Func<AsyncResult<TContext>, TState, CallOptions, Task<OutputMessage<TState, AsyncResult<TResponse>>>> handler,
         Func<AsyncResult<TContext>, CallOptions, bool> connectionState)
-        : base(handler, Defaults2.knv, connectionState, Array.Empty<Hook<AsyncResult<TResponse>>>())
+        : base(handler, Defaults2.ProcessorSettings, connectionState, Array.Empty<Hook<AsyncResult<TResponse>>>())
     {
     }
 
@@ -60,7 +60,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     /// <param name="handler">Handler</param>
     public DataflowProcessor(
         Func<AsyncResult<TContext>, TState, CallOptions, Task<OutputMessage<TState, AsyncResult<TResponse>>>> handler)
-        : base(handler, Defaults2.knv, Array.Empty<Hook<AsyncResult<TResponse>>>())
+        : base(handler, Defaults2.ProcessorSettings, Array.Empty<Hook<AsyncResult<TResponse>>>())
     {
     }
 
@@ -72,7 +72,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
     public DataflowProcessor(
         Func<AsyncResult<TContext>, TState, CallOptions, OutputMessage<TState, AsyncResult<TResponse>>> handler,
         Func<AsyncResult<TContext>, CallOptions, bool> connectionState)
-        : base(handler, Defaults2.knv, connectionState, Array.Empty<Hook<AsyncResult<TResponse>>>())
+        : base(handler, Defaults2.ProcessorSettings, connectionState, Array.Empty<Hook<AsyncResult<TResponse>>>())
     {
     }
 

@@ -18,5 +18,5 @@ internal static class Defaults2
 	public static NodeSettings ActorNodeSettings => ordered;
 
 	/// <summary>The record and message processors.</summary>
-	public static NodeSettings knv => ordered;
+	public static NodeSettings ProcessorSettings => ordered;
 }
