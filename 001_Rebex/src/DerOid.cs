@@ -28,12 +28,12 @@ internal class DerOid : IAsn1Node
 	/// <summary>
 	/// The identifier.
 	/// </summary>
-	public ObjectIdentifier lvb => oid;
+	public ObjectIdentifier Oid => oid;
 
 	/// <summary>
 	/// Decodes the contents octets of an object identifier.
 	/// </summary>
-	public static DerOid otb(byte[] content)
+	public static DerOid FromContents(byte[] content)
 	{
 		if (content == null)
 			throw new ArgumentNullException("content");
@@ -43,7 +43,7 @@ internal class DerOid : IAsn1Node
 	/// <summary>
 	/// Returns the contents octets of a dotted object identifier; throws on a malformed one.
 	/// </summary>
-	public static byte[] osz(string value)
+	public static byte[] EncodeContents(string value)
 	{
 		var writer = new AsnWriter(AsnEncodingRules.DER);
 		try
@@ -96,7 +96,7 @@ internal class DerOid : IAsn1Node
 
 	void IAsn1Node.Accept(Asn1Visitor visitor)
 	{
-		byte[] content = osz(oid.Value);
+		byte[] content = EncodeContents(oid.Value);
 		visitor.WriteValue(Asn1Type.ObjectIdentifier, content, 0, content.Length);
 	}
 }

@@ -108,7 +108,7 @@ internal class DistinguishedName2 : List<DistinguishedName2.RelativeName>, IAsn1
 		{
 			if (typeNode == null || valueNode == null)
 				throw new CryptographicException("Invalid distinguished name attribute.");
-			objectID = typeNode.lvb;
+			objectID = typeNode.Oid;
 			value = Asn1Visitor.Write(valueNode);
 		}
 

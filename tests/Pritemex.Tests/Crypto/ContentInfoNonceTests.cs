@@ -24,7 +24,7 @@ namespace Pritemex.Tests.Crypto
 		{
 			var node = new ContentInfoNode();
 			Asn1Codec.Decode(node, DataContentInfo);
-			Assert.Equal("1.2.840.113549.1.7.1", node.ContentType.lvb.Value);
+			Assert.Equal("1.2.840.113549.1.7.1", node.ContentType.Oid.Value);
 			Assert.Equal(Content, node.GetContent().ToArray());
 			Assert.Equal(DataContentInfo, Asn1Visitor.Write(node));
 			Assert.Equal(DataContentInfo, Asn1Visitor.Write(node.Clone()));

@@ -29,7 +29,7 @@ namespace Rebex.Security.Certificates
 		{
 		}
 
-		public string Oid => oidNode.lvb.Value;
+		public string Oid => oidNode.Oid.Value;
 
 		public bool Critical => criticalNode != null && criticalNode.GetValue();
 

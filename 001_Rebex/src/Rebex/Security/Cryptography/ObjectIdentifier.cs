@@ -45,7 +45,7 @@ namespace Rebex.Security.Cryptography
 
 		public static ObjectIdentifier FromEncoded(byte[] encoded)
 		{
-			return DerOid.otb(encoded).lvb;
+			return DerOid.FromContents(encoded).Oid;
 		}
 
 		internal ObjectIdentifier(string oid, string friendlyName)
@@ -94,7 +94,7 @@ namespace Rebex.Security.Cryptography
 		{
 			if (!includeHeader)
 			{
-				return DerOid.osz(_oid);
+				return DerOid.EncodeContents(_oid);
 			}
 
 			// With the header the full encoded form is returned; without it only the content
@@ -104,7 +104,7 @@ namespace Rebex.Security.Cryptography
 
 		private static void Validate(string oid)
 		{
-			DerOid.osz(oid);
+			DerOid.EncodeContents(oid);
 		}
 
 		public override string ToString()

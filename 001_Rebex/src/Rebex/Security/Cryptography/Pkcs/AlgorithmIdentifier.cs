@@ -83,7 +83,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			if (oidNode == null)
 				throw new CryptographicException("Algorithm identifier does not contain an algorithm.");
-			Oid = new Oid(oidNode.lvb.Value);
+			Oid = new Oid(oidNode.Oid.Value);
 			Parameters = parametersNode == null ? null : Asn1Visitor.Write(parametersNode);
 		}
 

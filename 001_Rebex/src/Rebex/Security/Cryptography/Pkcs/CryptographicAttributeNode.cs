@@ -60,7 +60,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		{
 			if (oidNode == null || valueSet == null)
 				throw new CryptographicException("Invalid cryptographic attribute.");
-			Oid = oidNode.lvb;
+			Oid = oidNode.Oid;
 			Values = new List<byte[]>();
 			foreach (Asn1SetContainer value in valueSet.Items)
 				Values.Add(value.RawData);
