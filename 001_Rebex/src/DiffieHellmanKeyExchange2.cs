@@ -3,7 +3,7 @@ using Rebex.Security.Cryptography;
 
 class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
 {
-    private readonly bool gex;
+    private readonly bool isGroupExchange;
     private readonly AlgorithmProvider gateway;
     protected readonly DirectTcpipChannel packetDispatcher;
     protected readonly AsymmetricKeyProvider keyPairFactory;
@@ -23,7 +23,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
     public DiffieHellmanKeyExchange2(DirectTcpipChannel packetDispatcher, AlgorithmProvider gateway, AsymmetricKeyProvider keyPairFactory, int groupSize)
         : this(packetDispatcher, gateway, keyPairFactory)
     {
-        gex = false;
+        isGroupExchange = false;
         // With a fixed group the first packet must already be the client's exchange value.
         parameters = CryptoProvider.GetGroupParameters(groupSize);
     }
@@ -31,7 +31,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
     public DiffieHellmanKeyExchange2(DirectTcpipChannel packetDispatcher, AlgorithmProvider gateway, AsymmetricKeyProvider keyPairFactory)
     {
         // The fixed-group constructor chains here and then sets this back to false.
-        gex = true;
+        isGroupExchange = true;
         this.packetDispatcher = packetDispatcher;
         this.gateway = gateway;
         this.keyPairFactory = keyPairFactory;
@@ -44,7 +44,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
     /// </summary>
     public override bool ProcessPacket(SshPacketType type, BigEndianWriter msg)
     {
-        if (state == 0 && gex)
+        if (state == 0 && isGroupExchange)
         {
             // the group is negotiated first
             SshPacketType replyType;
@@ -98,7 +98,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
         }
 
         ExchangeValuePacket init;
-        if (gex)
+        if (isGroupExchange)
         {
             if (type != SshPacketType.SSH_MSG_KEX_DH_GEX_INIT)
                 throw new SshException(true, DisconnectReason.ProtocolError, "Unexpected packet received.");
@@ -120,7 +120,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
         byte[] signature = keyPairFactory.SignData(ExchangeHash);
 
         DhReplyPacketBase reply;
-        if (gex)
+        if (isGroupExchange)
             reply = new DhGexReplyPacket(hostKey, serverValue, signature);
         else
             reply = new DhReplyPacket(hostKey, serverValue, signature);
@@ -149,7 +149,7 @@ class DiffieHellmanKeyExchange2 : KeyExchangeAlgorithm
         msg.WriteString(serverKexInit);
         msg.WriteString(hostKey);
 
-        if (gex)
+        if (isGroupExchange)
         {
             // The legacy request carries only the preferred size, so only that is hashed for it;
             // the hash must match what the client hashes.
