@@ -100,7 +100,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		// extension is sent with the empty segment.
 		if (settings.EnableEarlyData)
 		{
-			Logger.ypo(LogLevel.Debug, "TLS", "Generating key shares.");
+			Logger.Write(LogLevel.Debug, "TLS", "Generating key shares.");
 			// Peek passes each generated exchange to request.AddExtension as it is enumerated, so
 			// this happens once, during the ToArray below.
 			IEnumerable<KeyExchange> keyExchanges = EnumerableExtensions.Peek(
@@ -113,7 +113,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 			// An empty result is logged rather than treated as an error, and the hello is still
 			// built.
 			if (keyShares.Count == 0)
-				Logger.ypo(LogLevel.Debug, "TLS", "No key shares generated.");
+				Logger.Write(LogLevel.Debug, "TLS", "No key shares generated.");
 			else if (Logger.Level <= LogLevel.Debug)
 				LogHelper.WriteDeferred(Logger, LogLevel.Debug, "TLS", () =>
 					StringFormatter.Format(

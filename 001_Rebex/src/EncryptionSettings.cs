@@ -29,14 +29,14 @@ internal class EncryptionSettings : ILogSink
 		get { return LogWriter == null ? LogLevel.Off : LogWriter.Level; }
 	}
 
-	public void ypo(LogLevel level, string area, string message)
+	public void Write(LogLevel level, string area, string message)
 	{
 		ILogWriter writer = LogWriter;
 		if (writer != null && level >= writer.Level)
 			writer.Write(level, objectType, objectId, area, message);
 	}
 
-	public void ypo(LogLevel level, string area, string message, byte[] buffer, int offset, int count)
+	public void Write(LogLevel level, string area, string message, byte[] buffer, int offset, int count)
 	{
 		ILogWriter writer = LogWriter;
 		if (writer != null && level >= writer.Level)
@@ -45,11 +45,11 @@ internal class EncryptionSettings : ILogSink
 
 	void ILogSink.Write(LogLevel messageLevel, string sender, string text)
 	{
-		ypo(messageLevel, sender, text);
+		Write(messageLevel, sender, text);
 	}
 
 	void ILogSink.WriteBinary(LogLevel messageLevel, string sender, string title, byte[] buffer, int offset, int count)
 	{
-		ypo(messageLevel, sender, title, buffer, offset, count);
+		Write(messageLevel, sender, title, buffer, offset, count);
 	}
 }

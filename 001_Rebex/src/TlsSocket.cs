@@ -514,7 +514,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             }
             catch (Exception ex)
             {
-                tlsLogWriter.ypo(LogLevel.Info, "Info", ex.ToString());
+                tlsLogWriter.Write(LogLevel.Info, "Info", ex.ToString());
             }
         }
     }
@@ -545,7 +545,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             }
             catch (Exception ex)
             {
-                tlsLogWriter.ypo(LogLevel.Info, "Info", ex.ToString());
+                tlsLogWriter.Write(LogLevel.Info, "Info", ex.ToString());
             }
         }
     }
@@ -1238,7 +1238,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             }
             else
             {
-                tlsLogWriter.ypo(LogLevel.Error, "TLS", error.ToString());
+                tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
                 // The message uses the alert's description name when the error carries an alert,
                 // otherwise the exception's own message.
                 throw new TlsException(error.scg.ssp<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
@@ -1270,7 +1270,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         // Sockets without the system socket details use the older stream-based channel.
         if (!holder.muz)
         {
-            tlsLogWriter.ypo(LogLevel.Debug, "TLS", "Using legacy transport layer.");
+            tlsLogWriter.Write(LogLevel.Debug, "TLS", "Using legacy transport layer.");
             return new SocketChannel2(socket);
         }
 
@@ -1282,7 +1282,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             throw new InvalidOperationException(SocketMustBeRawSocketOrProxySocketMessage);
         }
 
-        tlsLogWriter.ypo(LogLevel.Debug, "TLS", "Using modern transport layer.");
+        tlsLogWriter.Write(LogLevel.Debug, "TLS", "Using modern transport layer.");
         return new SocketChannel(holder.mva.ssk());
     }
 
@@ -1317,7 +1317,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         // read here is set; otherwise the choice falls to the constructor flag.
         if (UsesTls13(tlsProps))
         {
-            tlsLogWriter.ypo(LogLevel.Debug, "TLS", "Using TLS 1.3 core.");
+            tlsLogWriter.Write(LogLevel.Debug, "TLS", "Using TLS 1.3 core.");
 
             TlsSocket2 tls13Core = CreateTls13Core();
             SwitchCore(tls13Core);
@@ -1337,7 +1337,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         }
         else if (useTls12Core)
         {
-            tlsLogWriter.ypo(LogLevel.Debug, "TLS", "Using TLS 1.2 core.");
+            tlsLogWriter.Write(LogLevel.Debug, "TLS", "Using TLS 1.2 core.");
 
             if (tlsRefactored12SocketCore == null)
                 CreateTls12Core();
@@ -1352,7 +1352,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         }
         else
         {
-            tlsLogWriter.ypo(LogLevel.Debug, "TLS", "Using classic TLS core.");
+            tlsLogWriter.Write(LogLevel.Debug, "TLS", "Using classic TLS core.");
 
             if (tlsRefactoredSocket == null)
                 CreateClassicCore();
@@ -1389,7 +1389,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
                 return;
             }
 
-            tlsLogWriter.ypo(LogLevel.Error, "TLS", error.ToString());
+            tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
             throw new TlsException(error.scg.ssp<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
         }
     }
@@ -1424,7 +1424,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
         if (!TlsHelpers.IsKnownProtocolVersion(requestedVersion)
             || !TlsCapabilityExtensions.SupportsVersion(currentRefactoredSocket.vgv, TlsVersionExtensions.ToTlsVersion(requestedVersion)))
         {
-            tlsLogWriter.ypo(LogLevel.Error, "TLS", error.ToString());
+            tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
             throw new TlsException(
                 xii.Fatal,
                 AlertDescription.ProtocolVersion,

@@ -279,13 +279,13 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	{
 		if (this.encryptionSettings.Level <= LogLevel.Error)
 		{
-			this.encryptionSettings.ypo(LogLevel.Error, "Info", exception.ToString());
+			this.encryptionSettings.Write(LogLevel.Error, "Info", exception.ToString());
 		}
 	}
 
 	internal void Log(LogLevel level, string message)
 	{
-		this.encryptionSettings.ypo(level, "ZIP", message);
+		this.encryptionSettings.Write(level, "ZIP", message);
 	}
 
 	internal void LogFormat(LogLevel level, string format, params object[] args)
@@ -295,7 +295,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 
 	internal void LogBytes(LogLevel level, string message, byte[] data, int offset, int count)
 	{
-		this.encryptionSettings.ypo(level, "ZIP", message, data, offset, count);
+		this.encryptionSettings.Write(level, "ZIP", message, data, offset, count);
 	}
 
 	private static void ValidatePath(string paramName, string path, ArchiveMode mode, char[] separators)
