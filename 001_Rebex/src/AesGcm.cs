@@ -125,7 +125,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
             // EnsureCipher comes first because it clears the finished flag and either builds the
             // cipher or reinitialises it with the current IV, auth data and nonce.
             EnsureCipher();
-            _cipher.wqt();
+            _cipher.EndChain();
 
             var result = ProcessBlock(inputBuffer, inputOffset, inputCount, outputBuffer, outputOffset);
             // Must run after ProcessBlock, because it reads the cipher's auth data only once the
@@ -244,7 +244,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         // into it.
         if (_authData.IsEmpty)
             EnsureAuthData(ref _authData);
-        _cipher.wqs(ref _authData);
+        _cipher.CopyTag(ref _authData);
     }
 
     private int Transform(ref NativeBuffer input, ref NativeBuffer output)
@@ -317,7 +317,7 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         {
             ClearFinished();
             if (_cipher != null)
-                _cipher.wqx(IV, _authData, BlockSize2, Nonce);
+                _cipher.Initialize(IV, _authData, BlockSize2, Nonce);
         }
 
         if (_cipher == null)

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// The native authenticated-cipher information (BCRYPT_AUTHENTICATED_CIPHER_MODE_INFO) of one GCM
 /// transform: the nonce, the associated data, the tag and the MAC context of chained calls, kept
 /// in unmanaged memory that lives until Dispose. It starts in chained mode, so block calls carry
-/// the hash state from one call to the next; wqt ends the chain before the final call, which then
+/// the hash state from one call to the next; EndChain ends the chain before the final call, which then
 /// writes or checks the tag.
 /// </summary>
 [System.Security.SecuritySafeCritical]
@@ -23,14 +23,14 @@ internal sealed class GcmCipher : IDisposable
 	public GcmCipher(byte[] iv, Segment<byte> authTag, int blockSize, byte[] associatedData)
 	{
 		info = Marshal.AllocHGlobal(Marshal.SizeOf<BCryptNative.KeyBlobLayout>());
-		wqx(iv, authTag, blockSize, associatedData);
+		Initialize(iv, authTag, blockSize, associatedData);
 	}
 
 	/// <summary>
 	/// Sets the cipher up anew for the next message: the buffers are written again and the chain
 	/// restarts.
 	/// </summary>
-	public void wqx(byte[] iv, Segment<byte> authTag, int blockSize, byte[] associatedData)
+	public void Initialize(byte[] iv, Segment<byte> authTag, int blockSize, byte[] associatedData)
 	{
 		FreeBuffers();
 
@@ -62,7 +62,7 @@ internal sealed class GcmCipher : IDisposable
 	/// <summary>
 	/// Ends the chain: the next call is the final one.
 	/// </summary>
-	public void wqt()
+	public void EndChain()
 	{
 		var layout = Marshal.PtrToStructure<BCryptNative.KeyBlobLayout>(info);
 		layout.dwFlags &= ~AuthModeChainCallsFlag;
@@ -72,7 +72,7 @@ internal sealed class GcmCipher : IDisposable
 	/// <summary>
 	/// Copies the tag the native side holds into the given segment.
 	/// </summary>
-	public void wqs(ref Segment<byte> authTag)
+	public void CopyTag(ref Segment<byte> authTag)
 	{
 		Marshal.Copy(tag, authTag.Array, authTag.Offset, Math.Min(authTag.Count, tagLength));
 	}
