@@ -6,7 +6,7 @@ internal static class AccumulatorAdder
 	/// <summary>
 	/// accumulator += value; a carry out of the accumulator's last word is dropped.
 	/// </summary>
-	public static void awg(uint[] accumulator, uint[] value)
+	public static void Add(uint[] accumulator, uint[] value)
 	{
 		ulong carry = 0;
 		for (int i = 0; i < accumulator.Length; i++)

@@ -143,7 +143,7 @@ internal class ChaCha20Transform : ICipherTransform, IDisposable
 
         chacha.GenerateKeyStreamBlock();
         out128 = new byte[32];
-        Poly1305Encoding.aew(chacha.workingState, 0, out128);
+        Poly1305Encoding.WriteWords(chacha.workingState, 0, out128);
 
         return out128;
     }

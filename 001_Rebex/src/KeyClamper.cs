@@ -6,7 +6,7 @@ internal static class KeyClamper
 	/// <summary>
 	/// Clears in the words the bits that are clear in the mask.
 	/// </summary>
-	public static void lrt(uint[] words, uint[] mask)
+	public static void Clamp(uint[] words, uint[] mask)
 	{
 		for (int i = 0; i < words.Length; i++)
 		{

@@ -12,7 +12,7 @@ internal static class ModularReducer
 	/// as the words of the remainder. Where a quotient array is given, the quotient is written to
 	/// it; quotientLength is its word count.
 	/// </summary>
-	public static void lyl(uint[] value, ref int length, uint[] modulus, int modulusLength, uint[] quotient, out int quotientLength)
+	public static void Reduce(uint[] value, ref int length, uint[] modulus, int modulusLength, uint[] quotient, out int quotientLength)
 	{
 		BigInteger dividend = ToInteger(value, length);
 		BigInteger divisor = ToInteger(modulus, modulusLength);

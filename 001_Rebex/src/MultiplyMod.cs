@@ -6,7 +6,7 @@ internal static class MultiplyMod
 	/// <summary>
 	/// product += a * b; the product has room for a.Length + b.Length words.
 	/// </summary>
-	public static void npw(uint[] a, uint[] b, uint[] product)
+	public static void MultiplyAdd(uint[] a, uint[] b, uint[] product)
 	{
 		for (int i = 0; i < a.Length; i++)
 		{

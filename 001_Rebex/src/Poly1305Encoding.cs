@@ -9,17 +9,17 @@ internal static class Poly1305Encoding
 	/// <summary>
 	/// Reads count bytes at the offset into new words.
 	/// </summary>
-	public static uint[] afc(byte[] buffer, int offset, int count)
+	public static uint[] ToWords(byte[] buffer, int offset, int count)
 	{
 		uint[] words = new uint[(count + 3) / 4];
-		afd(buffer, offset, count, words);
+		ReadWords(buffer, offset, count, words);
 		return words;
 	}
 
 	/// <summary>
 	/// Reads count bytes at the offset into the words, a short last word taking the low bytes.
 	/// </summary>
-	public static void afd(byte[] buffer, int offset, int count, uint[] words)
+	public static void ReadWords(byte[] buffer, int offset, int count, uint[] words)
 	{
 		for (int i = 0; i < count; i++)
 		{
@@ -30,7 +30,7 @@ internal static class Poly1305Encoding
 	/// <summary>
 	/// Writes the low count bytes of the words to the buffer at the offset.
 	/// </summary>
-	public static void afg(uint[] words, byte[] buffer, int offset, int count)
+	public static void WriteWords(uint[] words, byte[] buffer, int offset, int count)
 	{
 		for (int i = 0; i < count; i++)
 		{
@@ -41,7 +41,7 @@ internal static class Poly1305Encoding
 	/// <summary>
 	/// Writes the words from the word index on until the output is full.
 	/// </summary>
-	public static void aew(uint[] words, int index, byte[] output)
+	public static void WriteWords(uint[] words, int index, byte[] output)
 	{
 		for (int i = 0; i < output.Length; i++)
 		{

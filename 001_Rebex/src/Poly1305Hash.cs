@@ -20,9 +20,9 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
 
         // The first 16 key bytes become r and are clamped with Rm, clearing the bits Poly1305
         // requires to be zero in r.
-        r = Poly1305Encoding.afc(key, 0, 16);
-        KeyClamper.lrt(r, Rm);
-        s = Poly1305Encoding.afc(key, 16, 16);
+        r = Poly1305Encoding.ToWords(key, 0, 16);
+        KeyClamper.Clamp(r, Rm);
+        s = Poly1305Encoding.ToWords(key, 16, 16);
         this.Reset();
         // Set after Reset so the base class reports a 128-bit, 16-byte tag.
         this.HashSizeValue = 128;
@@ -106,7 +106,7 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
         // Adding s happens only once; repeated WriteTag calls return the same tag without adding s
         // again.
         this.FinalizeHash();
-        Poly1305Encoding.afg(h, tag, tagOffset, 16);
+        Poly1305Encoding.WriteWords(h, tag, tagOffset, 16);
     }
 
     protected override void HashCore(byte[] array, int offset, int count)
@@ -150,7 +150,7 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
             pendingLen = 0;
         }
 
-        AccumulatorAdder.awg(h, s);
+        AccumulatorAdder.Add(h, s);
         
         finalized = true;
     }
@@ -165,16 +165,16 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
     private void addblock(byte[] buf, int loc, int len)
     {
         Array.Clear(tmp, 0, tmp.Length);
-        Poly1305Encoding.afd(buf, loc, len, tmp);
+        Poly1305Encoding.ReadWords(buf, loc, len, tmp);
         // Appends the 0x01 byte right after the message bytes: for 16 bytes it sets bit 128 in
         // word 4, for 3 bytes bit 24 in word 0.
         int arr = len * 8 / 32 + 1;
         tmp[arr - 1] |= 1u << len * 8 % 32;
-        AccumulatorAdder.awg(h, tmp);
+        AccumulatorAdder.Add(h, tmp);
 
         /* h = h * r */
         Array.Clear(product, 0, product.Length);
-        MultiplyMod.npw(r, h, product);
+        MultiplyMod.MultiplyAdd(r, h, product);
 
         int mind = product.Length;
         // Drops leading zero words so the reducer sees the product's real length; mind is the word
@@ -184,7 +184,7 @@ class Poly1305Hash : System.Security.Cryptography.KeyedHashAlgorithm, IHashAlgor
 
         /* h = h mod p */
         int ret;
-        ModularReducer.lyl(product, ref mind, prime, prime.Length, null, out ret);
+        ModularReducer.Reduce(product, ref mind, prime, prime.Length, null, out ret);
 
         // After reduction mod 2^130 - 5 the value fits in h's five words, so the words above mind
         // are cleared.
