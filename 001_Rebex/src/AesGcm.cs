@@ -230,8 +230,8 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         finally
         {
             // Both native buffers are released even if the native call fails.
-            first.cwo();
-            second.cwo();
+            first.Release();
+            second.Release();
         }
     }
 
@@ -254,10 +254,10 @@ internal class AesGcmTransform : BCryptTransformBase, IDecryptor, ICipherTransfo
         BCryptNative.CheckStatus(
             TransformDelegate(
                 KeyHandle,
-                input.cwp(), input.mbv,
+                input.GetPointer(), input.Length,
                 (BCryptNative.BCryptNativeHandle)_cipher,
                 _macContext, GetMacContextLength(),
-                output.cwp(), output.mbv,
+                output.GetPointer(), output.Length,
                 out var result, 0u));
         return result;
     }

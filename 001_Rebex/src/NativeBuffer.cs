@@ -48,8 +48,6 @@ internal struct NativeBuffer : IDisposable
 
     public int Length => length;
 
-    public int mbv => length;
-
     public IntPtr GetPointer()
     {
         if (memory != IntPtr.Zero)
@@ -58,8 +56,6 @@ internal struct NativeBuffer : IDisposable
             return IntPtr.Zero;
         return IntPtr.Add(handle.AddrOfPinnedObject(), offset);
     }
-
-    public IntPtr cwp() => GetPointer();
 
     public void WriteInt32(int position, int value) => Marshal.WriteInt32(GetPointer(), position, value);
 
@@ -78,8 +74,6 @@ internal struct NativeBuffer : IDisposable
             memory = IntPtr.Zero;
         }
     }
-
-    public void cwo() => Release();
 
     public void Dispose() => Release();
 }
