@@ -165,12 +165,12 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
     private AsyncResult<Unit> StoreClientCertificate(Optional<CertificateChain> clientCertificate)
     {
         // With no chain present nothing is recorded and the step succeeds.
-        if (clientCertificate.aef)
+        if (clientCertificate.IsNone)
         {
             return Unit.Value;
         }
 
-        var chain = clientCertificate.ssk();
+        var chain = clientCertificate.GetValue();
         LocalCertificates = chain.moo();
         var info = _tlsConnectionInfo;
         // The stored certificates are rebuilt from the existing holder's entries plus the new
@@ -262,7 +262,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             return MaybeFactory.None<CertificateChain>();
         }
 
-        return CertificateAuthLogic.AuthenticateClientCertificate(Optional<CertificateRequestMessage>.fsk, message.CertificateChain, secrets, false, messages, _certificateService, hashContext, this, message.PskIdentities, message.PskBinders, Logger);
+        return CertificateAuthLogic.AuthenticateClientCertificate(Optional<CertificateRequestMessage>.None, message.CertificateChain, secrets, false, messages, _certificateService, hashContext, this, message.PskIdentities, message.PskBinders, Logger);
     }
 
     private AsyncResult<HandshakeContext2> CreateTranscriptHash(HashingAlgorithmId algorithm)
@@ -283,7 +283,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         // With a pre-shared key the input keying material is the ticket's key. Without one it is a
         // zero-filled block whose length is the hash output length.
-        var keyingMaterial = message.CertificateRequest.ssp<InputKeyingMaterial>(
+        var keyingMaterial = message.CertificateRequest.Match<InputKeyingMaterial>(
             psk => new InputKeyingMaterial(psk.SessionTicket.Psk.Secret),
             new Func<InputKeyingMaterial>(context.CreateZeroVerifyData));
         // The early secret depends on the endpoint role, the keying material, the transcript hash
@@ -304,7 +304,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         Segment<byte> transcript = ComputeBinderTranscript(message);
 
         BinderResult computed = _binderEntryService.ComputeBinder((Secret)secrets.Keys.PrivateKey, transcript, message.HashAlgorithm);
-        BinderResult expected = message.CertificateRequest.ssk().BinderResult;
+        BinderResult expected = message.CertificateRequest.GetValue().BinderResult;
 
         // The byte comparison below runs over the computed length, so the lengths must match first
         // or the two buffers would be compared over different spans.
@@ -352,14 +352,14 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             // group. Otherwise an empty value reaches the key schedule.
             if (message.HasExtension(group))
             {
-                keyMaterial = new KeyMaterial2(NamedGroupTable.GetGroupParameters(group).AlgorithmId, message.GetExtension(group).Certificates, message.KeyShares.ssk().KeyExchange);
+                keyMaterial = new KeyMaterial2(NamedGroupTable.GetGroupParameters(group).AlgorithmId, message.GetExtension(group).Certificates, message.KeyShares.GetValue().KeyExchange);
             }
             else
             {
-                _ = message.CertificateRequest.ssk().BinderData;
+                _ = message.CertificateRequest.GetValue().BinderData;
             }
 
-            ChannelStateBase secrets = _keyScheduleService.qmx(earlySecrets, TranscriptHash.ssk(), keyMaterial, group, message.CipherSuite);
+            ChannelStateBase secrets = _keyScheduleService.qmx(earlySecrets, TranscriptHash.GetValue(), keyMaterial, group, message.CipherSuite);
             // Records is replaced by the handshake secrets so the application secret step reads
             // them.
             Records = secrets;
@@ -394,7 +394,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // A key share is generated when no pre-shared key is used. With a pre-shared key, one is
         // generated only when the offer allows PSK with DHE and the client sent key shares.
         if (!message.HasCertificateRequest
-            || (message.CertificateRequest.ssk().BinderData.SupportsPskDheKe() && message.KeyShares.aeg))
+            || (message.CertificateRequest.GetValue().BinderData.SupportsPskDheKe() && message.KeyShares.HasValue))
         {
             KeyExchange keyExchange = _privatePublicKeyPairGenerator.ket(message.SelectedKeyShareGroup);
             // The generated exchange is added to the message so that key derivation later finds it
@@ -407,7 +407,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         if (message.HasCertificateRequest)
         {
-            OfferedPsk psk = message.CertificateRequest.ssk();
+            OfferedPsk psk = message.CertificateRequest.GetValue();
             var identityIndex = psk.IdentityIndex;
             // The chosen identity index is sent as a 16-bit value, the width of that field.
             var preSharedKey = new PreSharedKeyExtension((ushort)identityIndex);
@@ -422,7 +422,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         context.finishedMessage = new ServerHelloMessage(ProtocolVersion.Tls12, random, clientHello.CompressionMethods, (ushort)message.CipherSuite, 0, extensions.ToArray());
         // The server hello is appended with no handshake secrets, since those are derived only
         // after it is built.
-        context.messages.Add(new HandshakeContext(context.finishedMessage, Optional<ChannelStateBase>.fsk, false, false));
+        context.messages.Add(new HandshakeContext(context.finishedMessage, Optional<ChannelStateBase>.None, false, false));
 
         return DeferredExtensions.SelectMany<HandshakeMessage, HandshakeMessage, List<HandshakeContext>>(
             SerializeMessage(context.finishedMessage),
@@ -435,7 +435,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // The application secrets need both Records and the transcript hash. If either is missing
         // the step fails with an error carrying no exception.
         var secrets = Enumerables.SelectMany<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.qmu(records, hash));
-        return secrets.ssp<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.Create(Optional<Exception>.fsk));
+        return secrets.Match<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.Create(Optional<Exception>.None));
     }
 
     private sealed class HandshakeStepContext

@@ -9,8 +9,8 @@ internal class ClientHandshakeState2 : HandshakeState
     {
       // The version comes from the first ServerHello kept in PendingMessage. Until one arrives,
       // the version is empty.
-      bool flag = !PendingMessage.aeg;
-      return flag ? Optional<ProtocolVersion>.fsk : PendingMessage.ssk().GetNegotiatedVersion();
+      bool flag = !PendingMessage.HasValue;
+      return flag ? Optional<ProtocolVersion>.None : PendingMessage.GetValue().GetNegotiatedVersion();
     }
   }
 
@@ -24,11 +24,11 @@ internal class ClientHandshakeState2 : HandshakeState
     if (flag)
     {
       // Only the first inv message is kept; later ones are ignored.
-      if (ReceivedMessage.aef)
+      if (ReceivedMessage.IsNone)
         ReceivedMessage = message;
       return;
     }
-    bool flag2 = message.Header.isw == HandshakeType.ServerHello && !PendingMessage.aeg;
+    bool flag2 = message.Header.isw == HandshakeType.ServerHello && !PendingMessage.HasValue;
     if (flag2)
       PendingMessage = message;
   }
@@ -43,10 +43,10 @@ internal class ClientHandshakeState2 : HandshakeState
     DeserializeRecordResult lastRecord = flight.Records.Last<DeserializeRecordResult>();
     Segment<byte> fragment = SegmentExtensions.Concat<byte>(lastRecord.Data, lastRecord.FragmentStart);
     byte[] array = fragment.GetArray();
-    HandshakeMessage pending = PendingMessage.ssk();
-    Segment<byte> received = ReceivedMessage.ssk().Bytes;
-    Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.ssk(), received, (Segment<byte>)array);
-    ErrorFactory result = new ErrorFactory(Optional<Alert>.fsk, (Optional<Exception>)error, true);
+    HandshakeMessage pending = PendingMessage.GetValue();
+    Segment<byte> received = ReceivedMessage.GetValue().Bytes;
+    Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.GetValue(), received, (Segment<byte>)array);
+    ErrorFactory result = new ErrorFactory(Optional<Alert>.None, (Optional<Exception>)error, true);
     // The pending ServerHello is disposed only after its bytes and version have gone into the
     // alert.
     pending.Dispose();

@@ -24,7 +24,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		BinderCalculator pskBinderService
 	) : base(
 		super,
-		previousResult, AlertLevel.bsg, ConnectionInfo.xhv, credentialIndex, Optional<HandshakeContext2>.fsk
+		previousResult, AlertLevel.bsg, ConnectionInfo.xhv, credentialIndex, Optional<HandshakeContext2>.None
 	)
 	{
 		// All four services are required; a null one fails here instead of partway through the
@@ -164,14 +164,14 @@ class ClientHelloStep : HandshakeConnectionStateBase
 
 		// When a provider is present it may append application-protocol extensions to this list;
 		// with no provider nothing is added.
-		settings.Providers.ssq(
+		settings.Providers.Match(
 			provider => ClientHelloBuilder.AddApplicationProtocols(provider, extensions),
 			() => { }
 		);
 
 		// Only tickets whose IsExpired is true are offered.
 		IEnumerable<SessionTicket> tickets = ((IEnumerable<SessionTicket>) settings.CustomExtensions).Where(ticket => ticket.IsExpired);
-		Optional<PreSharedKeyExtension> pskExtension = Optional<PreSharedKeyExtension>.fsk;
+		Optional<PreSharedKeyExtension> pskExtension = Optional<PreSharedKeyExtension>.None;
 
 		// The pre-shared-key extension is appended after every other extension, so it stays last
 		// in the list.
@@ -192,7 +192,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		);
 
 		// A provider may replace the hello; without one the hello built above is used unchanged.
-		ClientHelloMessage finalHello = settings.Providers.ssp(
+		ClientHelloMessage finalHello = settings.Providers.Match(
 			provider => ClientHelloBuilder.CreateClientHello(clientHello, provider),
 			() => clientHello
 		);
@@ -218,7 +218,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 
 		// ssk unwraps the optional; the caller reaches this only when a pre-shared-key extension
 		// was added.
-		PreSharedKeyExtension preSharedKey = pskExtension.ssk();
+		PreSharedKeyExtension preSharedKey = pskExtension.GetValue();
 		OfferedPsks offeredPsks = preSharedKey.Psks;
 		Segment<PskIdentity> identities = offeredPsks.Identities;
 

@@ -35,7 +35,7 @@ internal static partial class DataFlowPump
 		// so IsReady is false on later calls.
 		if (dataFlowChannelState.IsReady())
 		{
-			TaskExtensions2.ContinueWithNoAttach(dataFlowChannel.xot(new RecordPayload(ChangeCipherSpecMessage.Default.Bytes, ContentType.ChangeCipherSpec), Optional<ChannelStateBase>.fsk, Optional<ChannelStateBase>.fsk), delegate(Task innerTask)
+			TaskExtensions2.ContinueWithNoAttach(dataFlowChannel.xot(new RecordPayload(ChangeCipherSpecMessage.Default.Bytes, ContentType.ChangeCipherSpec), Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None), delegate(Task innerTask)
 			{
 				// Sending is not awaited; a fault in the send task is rethrown from the
 				// continuation instead of being lost.
@@ -50,7 +50,7 @@ internal static partial class DataFlowPump
 
 	private static bool MetadataIsChanging(Optional<ChannelStateBase> o1, Optional<ChannelStateBase> o2)
 	{
-		return !o1.ssr(o2);
+		return !o1.Equals(o2);
 	}
 
 	private static bool SameDirection(int expectedDirection, int currentDirection)
@@ -68,7 +68,7 @@ internal static partial class DataFlowPump
 		public DataFlowState()
 		{
 			IsInitialized = false;
-			PendingRecord = Optional<ChannelStateBase>.fsk;
+			PendingRecord = Optional<ChannelStateBase>.None;
 			IsClosed = false;
 		}
 

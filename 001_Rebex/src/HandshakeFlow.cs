@@ -59,17 +59,17 @@ internal static class HandshakeFlow
 		{
 			// With a pending header the deserializer continues that message; otherwise, or on the
 			// first call, it starts reading a new one from the buffer.
-			messagesData = ((messagesData != null) ? messagesData.Header.ssp((HandshakeHeader messageData) => deserializer.Deserialize(buffer, messageData), () => deserializer.Parse(buffer)) : deserializer.Parse(buffer));
-			bool handled = messagesData.Message.ssp(delegate(HandshakeMessage hsm)
+			messagesData = ((messagesData != null) ? messagesData.Header.Match((HandshakeHeader messageData) => deserializer.Deserialize(buffer, messageData), () => deserializer.Parse(buffer)) : deserializer.Parse(buffer));
+			bool handled = messagesData.Message.Match(delegate(HandshakeMessage hsm)
 			{
 				LogMessage(log, hsm);
 				list.Add(hsm);
 				// Reading stops once a message yields a negotiated version, leaving any following
 				// bytes for the next call.
-				done = hsm.GetNegotiatedVersion().aeg;
+				done = hsm.GetNegotiatedVersion().HasValue;
 				// The header is cleared after a full message so the next pass starts a new message
 				// rather than continuing this one.
-				messagesData = new ParseResult<HandshakeMessage>(Optional<HandshakeHeader>.fsk, messagesData.RawBytes);
+				messagesData = new ParseResult<HandshakeMessage>(Optional<HandshakeHeader>.None, messagesData.RawBytes);
 				return true;
 			}, () => false);
 			buffer = messagesData.RawBytes;
@@ -116,7 +116,7 @@ internal static class HandshakeFlow
 		int baseOffset = messageData.RawBytes.Count;
 		// Without a header the 4 header bytes are assumed; 5 is then added, so an empty parse
 		// gives 9.
-		return messageData.Header.ssp((HandshakeHeader messagePart) => (int)messagePart.Length - baseOffset, () => 4) + 5;
+		return messageData.Header.Match((HandshakeHeader messagePart) => (int)messagePart.Length - baseOffset, () => 4) + 5;
 	}
 
 	private static Segment<byte> GetAvailableDataBuffer(DeserializeRecordResult rec, ParseResult<HandshakeMessage> messagesData)

@@ -23,10 +23,10 @@ internal class EntryNewStateMessage : HandshakeMessage
 	public EntryNewStateMessage(Optional<StateTransition> nextState)
 	{
 		// A null Optional is replaced by the empty value so NextState is never null.
-		this.NextState = ((object)nextState != null) ? nextState : Optional<StateTransition>.fsk;
+		this.NextState = ((object)nextState != null) ? nextState : Optional<StateTransition>.None;
 	}
 
-	private EntryNewStateMessage() : this(Optional<StateTransition>.fsk)
+	private EntryNewStateMessage() : this(Optional<StateTransition>.None)
 	{
 	}
 
@@ -236,7 +236,7 @@ internal abstract class HandshakeMessage : IDisposable
 
 	public virtual Optional<ProtocolVersion> GetNegotiatedVersion()
 	{
-		return Optional<ProtocolVersion>.fsk;
+		return Optional<ProtocolVersion>.None;
 	}
 
 	public override string ToString()
@@ -668,7 +668,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 	public virtual bool AllowsAnyKeyMode()
 	{
 		EnsureNotDisposed();
-		return HandshakeSettings.Providers.ssp<bool>(provider => provider.ClientCertificateMode == xjv.qml || provider.ClientCertificateMode == xjv.qmm, () => false);
+		return HandshakeSettings.Providers.Match<bool>(provider => provider.ClientCertificateMode == xjv.qml || provider.ClientCertificateMode == xjv.qmm, () => false);
 	}
 
 	/// <summary>
@@ -677,7 +677,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 	public virtual bool AllowsSpecificKeyMode()
 	{
 		EnsureNotDisposed();
-		return HandshakeSettings.Providers.ssp<bool>(provider => provider.ClientCertificateMode == xjv.qmm, () => false);
+		return HandshakeSettings.Providers.Match<bool>(provider => provider.ClientCertificateMode == xjv.qmm, () => false);
 	}
 
 	protected override int GetBodyLength()
@@ -843,7 +843,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// No version is reported for a retry request, a downgrade, or a hello carrying
 		// SupportedVersions; only a plain hello without that extension yields its legacy
 		// ProtocolVersion.
-		return (IsHelloRetryRequest || IsTls12Downgrade() || HasExtension(ExtensionType.SupportedVersions)) ? Optional<ProtocolVersion>.fsk : MaybeFactory.Some<ProtocolVersion>(ProtocolVersion);
+		return (IsHelloRetryRequest || IsTls12Downgrade() || HasExtension(ExtensionType.SupportedVersions)) ? Optional<ProtocolVersion>.None : MaybeFactory.Some<ProtocolVersion>(ProtocolVersion);
 	}
 
 	public override string GetMessageName()
@@ -987,7 +987,7 @@ internal class ServerNegotiatedParamsMessage : HandshakeMessage
 		{
 			EnsureNotDisposed();
 			// With no key share, NamedGroup.bso is returned as the selected group.
-			return KeyShares.ssp<NamedGroup>(entry => entry.Group, () => NamedGroup.bso);
+			return KeyShares.Match<NamedGroup>(entry => entry.Group, () => NamedGroup.bso);
 		}
 	}
 
@@ -1007,7 +1007,7 @@ internal class ServerNegotiatedParamsMessage : HandshakeMessage
 		get
 		{
 			EnsureNotDisposed();
-			return CertificateRequest.aeg;
+			return CertificateRequest.HasValue;
 		}
 	}
 
@@ -1175,8 +1175,8 @@ internal class ServerNegotiatedParamsMessage : HandshakeMessage
 		this.cipherSuite = cipherSuite;
 		// Null Optionals are replaced by the empty value, and a null server name becomes an empty
 		// string, so these getters never return null.
-		keyShares = (((object)keyShare != null) ? keyShare : Optional<KeyShareEntry>.fsk);
-		this.certificateRequest = (((object)certificateRequest != null) ? certificateRequest : Optional<OfferedPsk>.fsk);
+		keyShares = (((object)keyShare != null) ? keyShare : Optional<KeyShareEntry>.None);
+		this.certificateRequest = (((object)certificateRequest != null) ? certificateRequest : Optional<OfferedPsk>.None);
 		this.pskIdentities = pskIdentities;
 		this.pskBinders = pskBinders;
 		keyShareCollection = new KeyShareCollection();

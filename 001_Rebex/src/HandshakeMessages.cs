@@ -52,7 +52,7 @@ class ServerHelloReader2 : MessageDeserializer<ServerHelloMessage> {
         // When a negotiated version exists, the message is returned without checking extensions.
         // Otherwise every extension must be allowed for this header, and the first one that is not
         // aborts with a protocol exception.
-        if (message.GetNegotiatedVersion().aeg) {
+        if (message.GetNegotiatedVersion().HasValue) {
             return message;
         }
 
@@ -420,7 +420,7 @@ class ClientStartHandshakeMessage : HandshakeMessage {
 }
 class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions)
-        : this(header, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, Optional<PreSharedKeyExtension>.fsk) {
+        : this(header, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, Optional<PreSharedKeyExtension>.None) {
     }
 
     public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions,
@@ -445,7 +445,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         cipherSuites = cipherSuite;
         // A null optional is normalised to the empty one, so HasPreSharedKeys never has to deal
         // with null.
-        this.preSharedKeys = preSharedKeys ?? Optional<PreSharedKeyExtension>.fsk;
+        this.preSharedKeys = preSharedKeys ?? Optional<PreSharedKeyExtension>.None;
         // Both truncation buffers start empty, so EncodedBytes falls back to the base encoding
         // until CalculateBinders runs.
         initialBytes = Segment<byte>.Empty;
@@ -454,7 +454,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     }
 
     public ClientHelloMessage(ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions)
-        : this(null, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, Optional<PreSharedKeyExtension>.fsk) {
+        : this(null, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, Optional<PreSharedKeyExtension>.None) {
     }
 
     public ClientHelloMessage(ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions,
@@ -578,7 +578,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     public bool HasPreSharedKeys {
         get {
             EnsureNotDisposed();
-            return preSharedKeys.aeg;
+            return preSharedKeys.HasValue;
         }
     }
 
@@ -646,7 +646,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         extensions[extensions.Count - 1] = fullPresharedKeyExtension;
         // Clearing the optional ends the truncated state, so BinderBytes, EndsWithPreSharedKey and
         // further AddPreSharedKey calls then see no pre-shared keys.
-        preSharedKeys = Optional<PreSharedKeyExtension>.fsk;
+        preSharedKeys = Optional<PreSharedKeyExtension>.None;
         // The lookup collection is built from the segment, so it is rebuilt after the in-place
         // swap to stay in step with Extensions.
         extensionCollection = ExtensionCollection.Create(extensions);
@@ -673,7 +673,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         var versionExtensions = GetExtensions(ExtensionType.SupportedVersions);
         var extensionCount = versionExtensions.Count();
         if (extensionCount > 1) {
-            return Optional<ProtocolVersion>.fsk;
+            return Optional<ProtocolVersion>.None;
         }
 
         if (extensionCount == 0) {
@@ -682,12 +682,12 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
 
         var supportedVersions = versionExtensions.Single().As<SupportedVersionsExtension>();
         if (!supportedVersions.IsServerSide || !supportedVersions.IncludesLegacy) {
-            return Optional<ProtocolVersion>.fsk;
+            return Optional<ProtocolVersion>.None;
         }
 
         var versions = supportedVersions.Versions;
         if (versions.Exists(version => version == ProtocolVersion.lhz)) {
-            return Optional<ProtocolVersion>.fsk;
+            return Optional<ProtocolVersion>.None;
         }
 
         return (Optional<ProtocolVersion>)versions.GetFirst();

@@ -60,7 +60,7 @@ internal abstract class HandshakeState
     get
     {
       bool flag = !IsFinished;
-      return flag && HandshakeOutput.aeg;
+      return flag && HandshakeOutput.HasValue;
     }
   }
 
@@ -78,8 +78,8 @@ internal abstract class HandshakeState
 
   public void ResetMessages()
   {
-    ReceivedMessage = Optional<HandshakeMessage>.fsk;
-    PendingMessage = Optional<HandshakeMessage>.fsk;
+    ReceivedMessage = Optional<HandshakeMessage>.None;
+    PendingMessage = Optional<HandshakeMessage>.None;
   }
 
   /// <summary>

@@ -8,7 +8,7 @@ internal static class HandshakeStateMachine
 {
 	public const string InvalidTransitionMessage = "Handshake transition is not allowed: Initial state {0} - target state {1} - message {2}.";
 
-	private static readonly AsyncResult<StateTransition> NoTransition = new AsyncResult<StateTransition>(ErrorFactory.Create(Optional<Exception>.fsk));
+	private static readonly AsyncResult<StateTransition> NoTransition = new AsyncResult<StateTransition>(ErrorFactory.Create(Optional<Exception>.None));
 
 	/// <summary>
 	/// Returns the action that is executed by the state machine when a handshake message is processed.
@@ -49,7 +49,7 @@ internal static class HandshakeStateMachine
 		// another pass, until nothing is pending or a step fails.
 		do
 		{
-			HandshakeMessage message = pendingMessages.ssk();
+			HandshakeMessage message = pendingMessages.GetValue();
 			result = message.AcceptChecked(currentState);
 			currentState = result.Match((ErrorFactory error) => GetErrorState(error, transitionStates, currentState), delegate(StateTransition transition)
 			{
@@ -74,11 +74,11 @@ internal static class HandshakeStateMachine
 					pendingMessages = context.HandshakeMessage;
 					return nextState;
 				}
-				pendingMessages = Optional<HandshakeMessage>.fsk;
+				pendingMessages = Optional<HandshakeMessage>.None;
 				return nextState;
 			});
 		}
-		while (pendingMessages.aeg && result.IsSuccess);
+		while (pendingMessages.HasValue && result.IsSuccess);
 		return OutputBuilder.CreateSingle(currentState, result);
 	}
 

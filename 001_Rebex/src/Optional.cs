@@ -22,15 +22,11 @@ internal sealed class Optional<T> : IEquatable<Optional<T>>
         hasValue = true;
     }
 
-    public static Optional<T> fsk => None;
-
     public static Optional<T> Empty => None;
 
     public static Optional<T> Some(T value) => new Optional<T>(value);
 
     public bool HasValue => hasValue;
-
-    public bool aeg => hasValue;
 
     public bool IsSome => hasValue;
 
@@ -39,8 +35,6 @@ internal sealed class Optional<T> : IEquatable<Optional<T>>
     public bool IsEmpty => !hasValue;
 
     public bool HasNoValue => !hasValue;
-
-    public bool aef => !hasValue;
 
     public T Value => GetValue();
 
@@ -52,17 +46,13 @@ internal sealed class Optional<T> : IEquatable<Optional<T>>
         return value;
     }
 
-    public T ssk() => GetValue();
-
     public T ValueOr(T fallback) => hasValue ? value : fallback;
 
-    public T sso(T fallback) => ValueOr(fallback);
+    public T GetValueOrDefault(T fallback) => ValueOr(fallback);
 
     public T Accept(T fallback) => ValueOr(fallback);
 
     public T ValueOr(Func<T> fallback) => hasValue ? value : fallback();
-
-    public T ssn(Func<T> fallback) => ValueOr(fallback);
 
     /// <summary>The value, or an exception naming <paramref name="what"/> when there is none.</summary>
     public T ValueOrThrow(object what)
@@ -76,8 +66,6 @@ internal sealed class Optional<T> : IEquatable<Optional<T>>
 
     public TResult Match<TResult>(Func<T, TResult> some, Func<TResult> none) => hasValue ? some(value) : none();
 
-    public TResult ssp<TResult>(Func<T, TResult> some, Func<TResult> none) => Match(some, none);
-
     public void Match(Action<T> some, Action none)
     {
         if (hasValue)
@@ -85,8 +73,6 @@ internal sealed class Optional<T> : IEquatable<Optional<T>>
         else
             none();
     }
-
-    public void ssq(Action<T> some, Action none) => Match(some, none);
 
     public void Do(Action<T> some, Action none) => Match(some, none);
 
@@ -107,8 +93,6 @@ internal sealed class Optional<T> : IEquatable<Optional<T>>
             return false;
         return !hasValue || EqualityComparer<T>.Default.Equals(value, other.value);
     }
-
-    public bool ssr(Optional<T> other) => Equals(other);
 
     public override bool Equals(object obj) => Equals(obj as Optional<T>);
 

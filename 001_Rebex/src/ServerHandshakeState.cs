@@ -7,18 +7,18 @@ internal class ServerHandshakeState : HandshakeState
   {
     get
     {
-      bool flag = !ReceivedMessage.aeg;
+      bool flag = !ReceivedMessage.HasValue;
       bool flag2 = flag;
       Optional<ProtocolVersion> result;
       if (flag2)
       {
-        result = Optional<ProtocolVersion>.fsk;
+        result = Optional<ProtocolVersion>.None;
       }
       else
       {
         // Unlike the client side, the server normalizes the version read from the received
         // message.
-        result = Enumerables.Map<ProtocolVersion, ProtocolVersion>(ReceivedMessage.ssk().GetNegotiatedVersion(), (ProtocolVersion version) => TlsVersionExtensions.Normalize(version));
+        result = Enumerables.Map<ProtocolVersion, ProtocolVersion>(ReceivedMessage.GetValue().GetNegotiatedVersion(), (ProtocolVersion version) => TlsVersionExtensions.Normalize(version));
       }
       return result;
     }
@@ -34,7 +34,7 @@ internal class ServerHandshakeState : HandshakeState
     bool flag = message.Header.isw != HandshakeType.inv;
     if (flag)
       return;
-    if (ReceivedMessage.aef)
+    if (ReceivedMessage.IsNone)
       ReceivedMessage = message;
   }
 
@@ -45,13 +45,13 @@ internal class ServerHandshakeState : HandshakeState
   protected override ErrorFactory BuildResult(BufferedFlight flight)
   {
     DeserializeRecordResult lastRecord = flight.Records.Last<DeserializeRecordResult>();
-    Segment<byte> received = ReceivedMessage.ssk().Bytes;
+    Segment<byte> received = ReceivedMessage.GetValue().Bytes;
     Segment<byte> fragment = SegmentExtensions.Concat<byte>(lastRecord.Data, lastRecord.FragmentStart);
     byte[] array = fragment.GetArray();
-    Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.ssk(), received, (Segment<byte>)array);
-    ErrorFactory result = new ErrorFactory(Optional<Alert>.fsk, (Optional<Exception>)error, true);
+    Exception error = new Tls13DowngradeAlert(EndPointRole, HandshakeOutput.GetValue(), received, (Segment<byte>)array);
+    ErrorFactory result = new ErrorFactory(Optional<Alert>.None, (Optional<Exception>)error, true);
     // Disposed last, since received and HandshakeOutput still read from this message above.
-    ReceivedMessage.ssk().Dispose();
+    ReceivedMessage.GetValue().Dispose();
     return result;
   }
 }

@@ -74,7 +74,7 @@ internal
 			case ContentType.Alert:
 				{
 					var alert =
-						request.Payload.sso(null) as Alert;
+						request.Payload.GetValueOrDefault(null) as Alert;
 
 					if (alert != null)
 					{
@@ -103,7 +103,7 @@ internal
 			case ContentType.Handshake:
 				{
 					var handshakeMessageContent =
-						request.Payload.sso(null) as HandshakeContext;
+						request.Payload.GetValueOrDefault(null) as HandshakeContext;
 
 					if (handshakeMessageContent != null)
 					{

@@ -30,7 +30,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     bool flag = certificateChain != null && certificateChain.LeafCertificate != null;
     if (flag)
       return certificateChain;
-    return Optional<CertificateChain>.fsk;
+    return Optional<CertificateChain>.None;
   }
 
   public override Segment<CertificateEntry> GetCertificateEntries(CertificateChain chain)
@@ -63,7 +63,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     }).ToArray<CertificateChain>();
     bool flag4 = array.Length == 0;
     if (flag4)
-      return Optional<CertificateChain>.fsk;
+      return Optional<CertificateChain>.None;
     for (int i = 0; i < array.Length; i++)
     {
       CertificateChain certificateChain = array[i];
@@ -99,7 +99,7 @@ internal class TlsClientCertificateSelector : SettingsStore
           return certificateChain3;
       }
     }
-    return Optional<CertificateChain>.fsk;
+    return Optional<CertificateChain>.None;
   }
 
   private static bool IsSignatureSupported(CertificateChain chain, int index, Segment<SignatureScheme> supported)

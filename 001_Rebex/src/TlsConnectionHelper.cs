@@ -65,18 +65,18 @@ internal static class TlsConnectionHelper
                 if (!string.IsNullOrEmpty(err.Message))
                     LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Message);
                 // Only one of the two inner values is logged, and the first takes priority.
-                if (err.Exception.aeg)
-                    LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Exception.ssk());
-                else if (err.Alert.aeg)
+                if (err.Exception.HasValue)
+                    LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Exception.GetValue());
+                else if (err.Alert.HasValue)
                     LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}.",
-                        err.Alert.ssk());
+                        err.Alert.GetValue());
             }
         }
     }
     static void SendAlert(Segment<byte> data, Alert alert, IVisitor channel, bool closeAfter, Func<ErrorFactory, CallOptions, Task> errorHandler)
     {
         TaskExtensions2.ContinueWithResultFunc(
-            channel.xot(new RecordPayload(data, ContentType.Alert, alert), Optional<ChannelStateBase>.fsk, Optional<ChannelStateBase>.fsk, closeAfter),
+            channel.xot(new RecordPayload(data, ContentType.Alert, alert), Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None, closeAfter),
             async sent =>
             {
                 if (sent.IsFaulted)

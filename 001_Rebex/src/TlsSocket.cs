@@ -1241,7 +1241,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
                 tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
                 // The message uses the alert's description name when the error carries an alert,
                 // otherwise the exception's own message.
-                throw new TlsException(error.scg.ssp<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
+                throw new TlsException(error.scg.Match<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
             }
         }
 
@@ -1276,14 +1276,14 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
 
         // The modern channel needs the system .NET socket, so the socket is closed and the call
         // fails when that socket is not available.
-        if (holder.mva.aef)
+        if (holder.mva.IsNone)
         {
             FuncUtils.WithExceptionGuard(new Action(socket.Close));
             throw new InvalidOperationException(SocketMustBeRawSocketOrProxySocketMessage);
         }
 
         tlsLogWriter.Write(LogLevel.Debug, "TLS", "Using modern transport layer.");
-        return new SocketChannel(holder.mva.ssk());
+        return new SocketChannel(holder.mva.GetValue());
     }
 
     private void AddDebugHandler(ITlsChannel core, EventHandler<TlsDebugEventArgs> handler)
@@ -1390,7 +1390,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             }
 
             tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
-            throw new TlsException(error.scg.ssp<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
+            throw new TlsException(error.scg.Match<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
         }
     }
 

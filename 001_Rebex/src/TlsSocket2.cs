@@ -46,13 +46,13 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         // ms.
         _timeouts = new TimeoutOverrides(TimeSpan.MaxValue, TimeSpan.MaxValue, TimeSpan.FromMilliseconds(60000d));
         _engine = TlsEngine.ngl(_lowerLayerChannel);
-        _connectionInfo = Optional<TlsConnectionInfo>.fsk;
+        _connectionInfo = Optional<TlsConnectionInfo>.None;
         _oldTlsSocket = context.OldTlsSocket ?? new TlsSocket();
 
         // Only a TlsSocket created here is owned, and Close and DisposeAsync close it only in that
         // case. A socket supplied through the context is left to its owner.
         _ownsOldTlsSocket = context.OldTlsSocket == null;
-        _tlsChannel = _disposableChannel = Optional<ChannelBase2>.fsk;
+        _tlsChannel = _disposableChannel = Optional<ChannelBase2>.None;
         ConnectionParameters = _oldTlsSocket.SecurityParameters;
         _asyncSocketAccessor = GetAsyncSocket;
         // The cast of _socket to IAsyncSocket is done once and the result reused by every later
@@ -71,8 +71,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     {
         try
         {
-            if (_tlsChannel.aeg)
-                return PollChannel(microSeconds, _tlsChannel.ssk());
+            if (_tlsChannel.HasValue)
+                return PollChannel(microSeconds, _tlsChannel.GetValue());
 
             if (_receiveClosedLatch.IsLocked)
                 return true;
@@ -204,8 +204,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             // disposed here.
             Optional<ChannelBase2> channel = _tlsChannel;
             ResetChannel();
-            if (channel.aeg)
-                channel.ssk().Dispose();
+            if (channel.HasValue)
+                channel.GetValue().Dispose();
         }
         catch (InternalTlsException ex)
         {
@@ -237,8 +237,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
             // _disposableChannel survives ResetChannel, so a secured socket is closed by disposing
             // its channel. The raw socket is closed directly only when securing never happened.
-            if (_disposableChannel.aeg)
-                _disposableChannel.ssk().Dispose();
+            if (_disposableChannel.HasValue)
+                _disposableChannel.GetValue().Dispose();
             else
                 _socket.Close();
 
@@ -278,7 +278,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
     public Endpoint CreateSocket() => throw new NotSupportedException("This method is no longer supported.");
 
-    public Socket InnerSocket => SessionProvider.yoj(_socket).mva.sso(null);
+    public Socket InnerSocket => SessionProvider.yoj(_socket).mva.GetValueOrDefault(null);
 
     public int Timeout
     {
@@ -302,9 +302,9 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             Optional<Socket> socket = holder.mva;
             // When a raw Socket is reachable, its own timeout is set; otherwise the endpoint's
             // shared Timeout is used.
-            if (socket.aeg)
+            if (socket.HasValue)
             {
-                socket.ssk().ReceiveTimeout = _timeouts.ConnectTimeoutMs;
+                socket.GetValue().ReceiveTimeout = _timeouts.ConnectTimeoutMs;
                 return;
             }
             _socket.Timeout = _timeouts.ConnectTimeoutMs;
@@ -319,9 +319,9 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             _timeouts.SetWriteTimeout(value);
             SessionProvider.SocketHolder holder = SessionProvider.yoj(_socket);
             Optional<Socket> socket = holder.mva;
-            if (socket.aeg)
+            if (socket.HasValue)
             {
-                socket.ssk().SendTimeout = _timeouts.SendTimeoutMs;
+                socket.GetValue().SendTimeout = _timeouts.SendTimeoutMs;
                 return;
             }
             _socket.Timeout = _timeouts.SendTimeoutMs;
@@ -344,7 +344,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             {
                 Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
                 Optional<SessionTicket> ticket = Enumerables.Map<TlsConnectionInfo, SessionTicket>(active, info => Enumerable.FirstOrDefault<SessionTicket>(info.vek));
-                return Enumerables.Map<SessionTicket, Rebex.Net.TlsSession>(ticket, t => new Rebex.Net.TlsSession(t)).sso(null);
+                return Enumerables.Map<SessionTicket, Rebex.Net.TlsSession>(ticket, t => new Rebex.Net.TlsSession(t)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
             {
@@ -361,11 +361,11 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             {
                 // Before any handshake has started there is no connection info at all, and None is
                 // returned instead of null.
-                if (_connectionInfo.aef)
+                if (_connectionInfo.IsNone)
                     return Rebex.Net.TlsCipher.None;
 
                 Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.Flatten<Rebex.Net.TlsCipher>(Enumerables.Map<TlsConnectionInfo, Optional<Rebex.Net.TlsCipher>>(active, info => info.vej)).sso(null);
+                return Enumerables.Flatten<Rebex.Net.TlsCipher>(Enumerables.Map<TlsConnectionInfo, Optional<Rebex.Net.TlsCipher>>(active, info => info.vej)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
             {
@@ -382,7 +382,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             {
                 Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
                 Optional<string> protocol = Enumerables.Map<TlsConnectionInfo, string>(active, info => string.IsNullOrEmpty(info.vem) ? null : info.vem);
-                return protocol.ssn(() => null);
+                return protocol.ValueOr(() => null);
             }
             catch (InternalTlsException ex)
             {
@@ -398,7 +398,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             try
             {
                 Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetLocalChains)).sso(null);
+                return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetLocalChains)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
             {
@@ -414,7 +414,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             try
             {
                 Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetPeerChains)).sso(null);
+                return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetPeerChains)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
             {
@@ -429,7 +429,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     private static Optional<CertificateChain> GetPeerChains(TlsConnectionInfo info) =>
         Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wof));
 
-    public bool IsSecured => _tlsChannel.aeg;
+    public bool IsSecured => _tlsChannel.HasValue;
 
     public Rebex.Net.TlsConnectionEnd ConnectionEnd => ConnectionParameters.iwt;
 
@@ -504,7 +504,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         // A stored ticket is offered only when the resumption holder actually has one; otherwise
         // the list is empty.
         if (_parameters.ixh != null && _parameters.ixh.HasTicket)
-            tickets = (Segment<SessionTicket>)new SessionTicket[] { _parameters.ixh.PskTicket.ssk() };
+            tickets = (Segment<SessionTicket>)new SessionTicket[] { _parameters.ixh.PskTicket.GetValue() };
         else
             tickets = Segment<SessionTicket>.Empty;
 
@@ -527,7 +527,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
     private void ResetChannel()
     {
-        _tlsChannel = Optional<ChannelBase2>.fsk;
+        _tlsChannel = Optional<ChannelBase2>.None;
         if (_engine != null)
             _engine.guq = null;
     }
@@ -535,8 +535,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     private T WithAsyncSocket<T>(Func<IAsyncSocket, T> action)
     {
         Optional<IAsyncSocket> socket = _asyncSocketAccessor();
-        if (socket.aeg)
-            return action(socket.ssk());
+        if (socket.HasValue)
+            return action(socket.GetValue());
 
         // Thrown when the endpoint does not implement IAsyncSocket, so the Begin/End connect
         // methods work only with such endpoints.
@@ -602,8 +602,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             // Before securing, the lower-layer channel is used directly and bounded by Timeout;
             // once secured, the TLS channel applies its own timeouts.
-            Task task = _tlsChannel.aeg
-                ? _tlsChannel.ssk().ReadAsync((ArraySegment<byte>)segment)
+            Task task = _tlsChannel.HasValue
+                ? _tlsChannel.GetValue().ReadAsync((ArraySegment<byte>)segment)
                 : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.ReadAsync((ArraySegment<byte>)segment), Timeout);
             return AsyncResults.fxo(callback, state, task);
         }
@@ -630,8 +630,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         Segment<byte> segment = ArrayExtensions2.AsSegment<byte>(buffer, offset, size);
         try
         {
-            Task task = _tlsChannel.aeg
-                ? _tlsChannel.ssk().WriteAsync((ArraySegment<byte>)segment)
+            Task task = _tlsChannel.HasValue
+                ? _tlsChannel.GetValue().WriteAsync((ArraySegment<byte>)segment)
                 : TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.WriteAsync((ArraySegment<byte>)segment), Timeout);
             return AsyncResults.fxo(callback, state, task);
         }
@@ -749,8 +749,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
     private async Task<int> ReceiveCoreAsync(byte[] buffer, int offset, int count, Segment<byte> segment)
     {
-        Task<int> read = _tlsChannel.aeg
-            ? _tlsChannel.ssk().ReadAsync((ArraySegment<byte>)segment)
+        Task<int> read = _tlsChannel.HasValue
+            ? _tlsChannel.GetValue().ReadAsync((ArraySegment<byte>)segment)
             : TaskExtensions2.WrapInTask<int>(_socket.Receive(buffer, offset, count, SocketFlags.None));
 
         int result = await read.ConfigureAwait(false);
@@ -765,8 +765,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     {
         Segment<byte> segment = ArrayExtensions2.AsSegment<byte>(buffer, offset, count);
 
-        if (_tlsChannel.aeg)
-            return _tlsChannel.ssk().WriteAsync((ArraySegment<byte>)segment);
+        if (_tlsChannel.HasValue)
+            return _tlsChannel.GetValue().WriteAsync((ArraySegment<byte>)segment);
 
         return TaskExtensions2.WithTimeoutMilliseconds<int>(_lowerLayerChannel.WriteAsync((ArraySegment<byte>)segment), Timeout);
     }
@@ -784,9 +784,9 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
             // When secured, the TLS channel performs the shutdown and the raw socket is not
             // touched.
-            if (_tlsChannel.aeg)
+            if (_tlsChannel.HasValue)
             {
-                await _tlsChannel.ssk().ShutdownAsync().ConfigureAwait(false);
+                await _tlsChannel.GetValue().ShutdownAsync().ConfigureAwait(false);
                 return;
             }
 
@@ -809,8 +809,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
             // Follows the same order as Close, but awaits the channel's asynchronous disposal.
             ResetChannel();
 
-            if (_disposableChannel.aeg)
-                await _disposableChannel.ssk().DisposeAsync().ConfigureAwait(false);
+            if (_disposableChannel.HasValue)
+                await _disposableChannel.GetValue().DisposeAsync().ConfigureAwait(false);
             else
                 _socket.Close();
 
