@@ -102,8 +102,6 @@ namespace Rebex.Net
 		/// <summary>Tells whether the other key is the same public key.</summary>
 		public bool IsSame(SshPublicKey other) => other != null && _blob.SequenceEqual(other._blob);
 
-		public bool yzu(SshPublicKey other) => IsSame(other);
-
 		/// <summary>The one-line OpenSSH form: "type base64 [comment]".</summary>
 		public override string ToString()
 		{

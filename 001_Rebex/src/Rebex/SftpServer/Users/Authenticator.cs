@@ -110,7 +110,7 @@ namespace Rebex.SftpServer.Users
 				}
 				else if (user.Keys.Any())
 				{
-					if (user.Keys.Any(k => k.PublicKey.yzu(publicKey)))
+					if (user.Keys.Any(k => k.PublicKey.IsSame(publicKey)))
 					{
 						Log.Debug("{ClientId} authenticated using public key {Fingerprint}.", clientId,
 						          publicKey.Fingerprint);
