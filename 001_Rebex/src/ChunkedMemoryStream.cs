@@ -508,9 +508,9 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 
 	public void Serialize(SafeSerializer context, string path)
 	{
-		context.cod(path + ".chunks", _chunks);
-		context.cod(path + ".chunkSize", _chunkSize);
-		context.cod(path + ".length", _length);
+		context.AddValue(path + ".chunks", _chunks);
+		context.AddValue(path + ".chunkSize", _chunkSize);
+		context.AddValue(path + ".length", _length);
 	}
 
 	public static ChunkedMemoryStream Deserialize(SafeSerializer context, string path)
@@ -523,8 +523,8 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 	/// </summary>
 	private ChunkedMemoryStream(SafeSerializer context, string path)
 	{
-		_chunks = (List<byte[]>)context.coc(path + ".chunks", typeof(List<byte[]>));
-		_chunkSize = (int)context.coc(path + ".chunkSize", typeof(int));
-		_length = (long)context.coc(path + ".length", typeof(long));
+		_chunks = (List<byte[]>)context.GetValue(path + ".chunks", typeof(List<byte[]>));
+		_chunkSize = (int)context.GetValue(path + ".chunkSize", typeof(int));
+		_length = (long)context.GetValue(path + ".length", typeof(long));
 	}
 }

@@ -4,19 +4,19 @@ using System.Collections.Generic;
 namespace Rebex
 {
 	/// <summary>
-	/// Named values of an object's saved state: cod stores a value under its name, coc gives it back
+	/// Named values of an object's saved state: AddValue stores a value under its name, GetValue gives it back
 	/// as the type asked for.
 	/// </summary>
 	internal class SafeSerializer
 	{
 		private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
 
-		public void cod(string name, object value)
+		public void AddValue(string name, object value)
 		{
 			_values[name] = value;
 		}
 
-		public object coc(string name, Type type)
+		public object GetValue(string name, Type type)
 		{
 			object value;
 			if (!_values.TryGetValue(name, out value))
