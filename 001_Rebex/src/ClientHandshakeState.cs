@@ -171,13 +171,13 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         }
 
         var chain = clientCertificate.GetValue();
-        LocalCertificates = chain.moo();
+        LocalCertificates = chain.Clone();
         var info = _tlsConnectionInfo;
         // The stored certificates are rebuilt from the existing holder's entries plus the new
         // local chain.
         info.vei = new ChainHolder(
             Enumerables.Flatten(Enumerables.Map(_tlsConnectionInfo.vei, (ChainHolder holder) => holder.wof)),
-            Enumerables.Map(LocalCertificates, (CertificateChain item) => item.moo()));
+            Enumerables.Map(LocalCertificates, (CertificateChain item) => item.Clone()));
 
         return Unit.Value;
     }

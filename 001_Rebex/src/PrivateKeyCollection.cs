@@ -81,7 +81,7 @@ internal class PrivateKeyCollection : ICollection<SshPrivateKey>
 		}
 		// A certificate is accepted only when its private key can be acquired, since a host key
 		// has to sign.
-		if (certificate != null && !certificate.tem())
+		if (certificate != null && !certificate.HasPrivateKey())
 		{
 			throw new InvalidOperationException("Unable to acquire the private key associated with the certificate.");
 		}

@@ -210,7 +210,7 @@ internal class SettingsStore : CertificateService
 		int count = chain.Count;
 		if (mode == CertificateChainMode.LeafOnly)
 			count = Math.Min(count, 1);
-		else if (mode == CertificateChainMode.WithoutRoot && count > 1 && chain[count - 1].vjm)
+		else if (mode == CertificateChainMode.WithoutRoot && count > 1 && chain[count - 1].IsSelfIssued)
 			count--;
 
 		var entries = new CertificateEntry[count];

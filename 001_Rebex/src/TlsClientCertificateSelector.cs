@@ -106,7 +106,7 @@ internal class TlsClientCertificateSelector : SettingsStore
   {
     // A certificate flagged vjm passes without any check of its signature scheme.
     Certificate certificate = chain[index];
-    if (certificate.vjm)
+    if (certificate.IsSelfIssued)
       return true;
     // The signer of chain[index] is the next entry. The last entry has none, so its scheme is
     // derived from the certificate alone.

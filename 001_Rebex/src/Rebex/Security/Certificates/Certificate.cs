@@ -49,15 +49,12 @@ namespace Rebex.Security.Certificates
 
 		public bool HasPrivateKey() => _certificate.HasPrivateKey;
 
-		/// <summary>Tells whether the private key of the certificate can be used.</summary>
-		internal bool tem() => _certificate.HasPrivateKey;
-
 		public byte[] GetRawCertData() => _certificate.RawData;
 
 		public string GetSubjectName() => _certificate.Subject;
 
 		/// <summary>Whether the certificate is self-issued (its issuer is its subject), as a root's is.</summary>
-		internal bool vjm => _certificate.SubjectName.RawData.AsSpan().SequenceEqual(_certificate.IssuerName.RawData);
+		internal bool IsSelfIssued => _certificate.SubjectName.RawData.AsSpan().SequenceEqual(_certificate.IssuerName.RawData);
 
 		public PublicKeyInfo GetPublicKeyInfo() => new PublicKeyInfo(_certificate.PublicKey.ExportSubjectPublicKeyInfo());
 

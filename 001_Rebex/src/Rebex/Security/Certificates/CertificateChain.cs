@@ -29,8 +29,6 @@ namespace Rebex.Security.Certificates
 
 		public CertificateChain Duplicate() => Clone();
 
-		internal CertificateChain moo() => Clone();
-
 		/// <summary>
 		/// Drops this chain's certificates. Clones share the certificates, so they stay usable there.
 		/// </summary>
