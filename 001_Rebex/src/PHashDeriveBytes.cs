@@ -19,9 +19,9 @@ internal class PHashDeriveBytes : DeriveBytes
 	public PHashDeriveBytes(HashingAlgorithmId algorithm, byte[] secret, byte[] seed)
 	{
 		HashProvider provider = new HashProvider(algorithm);
-		provider.hmw = SignatureEncoding.Asn1;
-		provider.dam(secret);
-		hash = provider.dau();
+		provider.Encoding = SignatureEncoding.Asn1;
+		provider.SetKey(secret);
+		hash = provider.CreateHashAlgorithm();
 		this.seed = seed;
 		output = new ResultBuffer();
 		Reset();

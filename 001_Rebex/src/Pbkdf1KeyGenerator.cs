@@ -60,7 +60,7 @@ class Pbkdf1KeyGenerator : DeriveBytes
 		if (null == password)
 			throw new ArgumentNullException("password");
 
-		m_hash = new HashProvider(hashingAlgorithm).dau();
+		m_hash = new HashProvider(hashingAlgorithm).CreateHashAlgorithm();
 
 		// Sizes the leftover buffer; HashSize is in bits, so a 160-bit hash gives 20 bytes per
 		// block.

@@ -23,7 +23,7 @@ class Pkcs12KeyGenerator2 : DeriveBytes
 	{
 		// The hash is created before the null checks, so a null password or salt still constructs
 		// a hash provider first.
-		m_hash_algorithm = new HashProvider(hashingAlgorithm).dau();
+		m_hash_algorithm = new HashProvider(hashingAlgorithm).CreateHashAlgorithm();
 
 		if (null == password)
 			throw new ArgumentNullException("password");
@@ -62,7 +62,7 @@ class Pkcs12KeyGenerator2 : DeriveBytes
 		if (null == salt)
 			throw new ArgumentNullException("salt");
 
-		m_hash_algorithm = HashProvider.daw((HashAlgorithm)Activator.CreateInstance(hashAlgorithmType));
+		m_hash_algorithm = HashProvider.Wrap((HashAlgorithm)Activator.CreateInstance(hashAlgorithmType));
 
 		Initialize(password, salt, iterations, purpose);
 	}

@@ -73,7 +73,7 @@ internal class Pkcs12KeyGenerator2 : DeriveBytes
 		if (password == null) throw new ArgumentNullException("password");
 		if (salt == null) throw new ArgumentNullException("salt");
 
-		hashAlg = HashProvider.fsb((HashAlgorithm) Activator.CreateInstance(alg));
+		hashAlg = HashProvider.Wrap((HashAlgorithm) Activator.CreateInstance(alg));
 
 		Init(password, salt, iterations, id);
 	}

@@ -35,12 +35,6 @@ namespace Rebex.Security.Cryptography
 			set => Encoding = value;
 		}
 
-		internal SignatureEncoding hmw
-		{
-			get => Encoding;
-			set => Encoding = value;
-		}
-
 		/// <summary>
 		/// Sets the key: this provider's ComputeHash and the hash algorithms created afterwards
 		/// compute HMACs (RFC 2104) with it.
@@ -51,8 +45,6 @@ namespace Rebex.Security.Cryptography
 			_hash.Dispose();
 			_hash = CreateAlgorithm(_algorithm, _key);
 		}
-
-		public void dam(byte[] key) => SetKey(key);
 
 		/// <summary>
 		/// Creates a new hash algorithm of this kind (an HMAC when a key is set).
@@ -71,8 +63,6 @@ namespace Rebex.Security.Cryptography
 		}
 
 		internal IHashAlgorithm CreateHash() => CreateHashAlgorithm();
-
-		internal IHashAlgorithm dau() => CreateHashAlgorithm();
 
 		/// <summary>Hash size in bits.</summary>
 		public int HashSize => GetHashSize(_algorithm).Value * 8;
@@ -147,9 +137,7 @@ namespace Rebex.Security.Cryptography
 		}
 
 		/// <summary>Wraps a platform hash algorithm instance.</summary>
-		internal static IHashAlgorithm daw(HashAlgorithm algorithm) => new PlatformHashAlgorithm(algorithm);
-
-		internal static IHashAlgorithm fsb(HashAlgorithm algorithm) => daw(algorithm);
+		internal static IHashAlgorithm Wrap(HashAlgorithm algorithm) => new PlatformHashAlgorithm(algorithm);
 
 		private sealed class PlatformHashAlgorithm : IHashAlgorithm
 		{
