@@ -18,7 +18,7 @@ internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 	{
 		if (privateKeyInfo == null) throw new ArgumentNullException("privateKeyInfo");
 
-		var parameters = privateKeyInfo.nfs(); //parameters
+		var parameters = privateKeyInfo.GetDsaParameters(); //parameters
 
 		return WriteKeyBlob(ref parameters, true);
 	}
@@ -32,7 +32,7 @@ internal class DsaKeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKeyIn
 	{
 		if (publicKeyInfo == null) throw new ArgumentNullException("publicKeyInfo");
 
-		var parameters = publicKeyInfo.ljk();
+		var parameters = publicKeyInfo.GetDsaParameters();
 
 		return WriteKeyBlob(ref parameters, false);
 	}

@@ -18,7 +18,7 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 	public byte[] EncodePrivateKey(PrivateKeyInfo privateKeyInfo)
 	{
 		if (privateKeyInfo == null) throw new ArgumentNullException("privateKeyInfo");
-		var parameters = privateKeyInfo.nfs(); //parameters
+		var parameters = privateKeyInfo.GetDsaParameters(); //parameters
 
 		return WriteKeyBlob(ref parameters, true);
 	}
@@ -31,7 +31,7 @@ internal class DsaV2KeyBlobConverter : IKeyBlobConverter, IKeyInfoPackager, IKey
 	public byte[] EncodePublicKey(PublicKeyInfo publicKeyInfo)
 	{
 		if (publicKeyInfo == null) throw new ArgumentNullException("publicKeyInfo");
-		var parameters = publicKeyInfo.ljk();
+		var parameters = publicKeyInfo.GetDsaParameters();
 
 		return WriteKeyBlob(ref parameters, false);
 	}

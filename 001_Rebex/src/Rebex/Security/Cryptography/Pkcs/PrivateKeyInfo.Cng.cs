@@ -63,7 +63,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// The DSA parameters of a DSA key.
 		/// </summary>
-		internal DSAParameters nfs()
+		internal DSAParameters GetDsaParameters()
 		{
 			using (var dsa = DSA.Create())
 			{

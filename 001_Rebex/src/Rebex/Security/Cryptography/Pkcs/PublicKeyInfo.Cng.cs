@@ -27,7 +27,7 @@ namespace Rebex.Security.Cryptography.Pkcs
 		/// <summary>
 		/// The DSA parameters of a DSA key.
 		/// </summary>
-		internal DSAParameters ljk()
+		internal DSAParameters GetDsaParameters()
 		{
 			using (var dsa = DSA.Create())
 			{
