@@ -141,8 +141,8 @@ internal partial class SshAlgorithmDescriptor
 	private static string BCryptAlgorithmTraitsToAgorithmName(AsymmetricKeyInfo traits)
 	{
 		return traits.HasCurve ?
-			StringFormatter.usw(new string[] { traits.AlgorithmId.ToString().ToLowerInvariant(), "-", "sha2", "-", traits.Curve }) :
-			StringFormatter.usx(new object[] { traits.AlgorithmId.ToString().ToLowerInvariant(), traits.KeySizeInBits });
+			StringFormatter.Concat(new string[] { traits.AlgorithmId.ToString().ToLowerInvariant(), "-", "sha2", "-", traits.Curve }) :
+			StringFormatter.ConcatInvariant(new object[] { traits.AlgorithmId.ToString().ToLowerInvariant(), traits.KeySizeInBits });
 	}
 
 	private static void InitFactoryResolver()

@@ -5,7 +5,7 @@ internal static partial class StringFormatter
 	/// <summary>
 	/// The parts joined without separators.
 	/// </summary>
-	internal static string usw(string[] parts)
+	internal static string Concat(string[] parts)
 	{
 		return string.Concat(parts);
 	}
@@ -14,7 +14,7 @@ internal static partial class StringFormatter
 	/// The values' invariant-culture text joined without separators (e.g. "rsa" and 2048 give
 	/// "rsa2048").
 	/// </summary>
-	internal static string usx(object[] values)
+	internal static string ConcatInvariant(object[] values)
 	{
 		var parts = new string[values.Length];
 		for (int i = 0; i < values.Length; i++)
