@@ -24,7 +24,7 @@ internal class CertificateStoreHandle
 	/// <summary>
 	/// Lists the certificates of the store.
 	/// </summary>
-	public IEnumerable<Certificate> anz(FeatureFlags2 flags)
+	public IEnumerable<Certificate> GetCertificates(FeatureFlags2 flags)
 	{
 		using (var store = new X509Store(_storeName, StoreLocation.CurrentUser))
 		{

@@ -31,7 +31,7 @@ namespace Rebex.SftpServer.AdminWeb.Configuration {
 			var store = new CertificateStoreHandle(StoreName, BufferSizeMode.Size128K);
 			// SingleOrDefault throws if the store holds two entries with the same thumbprint, and
 			// TryLoadCertificate turns that into null.
-			var result = store.anz(FeatureFlags2.Logging).SingleOrDefault(c => c.Thumbprint == normalizedThumbprint);
+			var result = store.GetCertificates(FeatureFlags2.Logging).SingleOrDefault(c => c.Thumbprint == normalizedThumbprint);
 
 			if (result == null) throw new InvalidOperationException("Certificate with thumbprint '" + normalizedThumbprint + "' was not found in store '" + StoreName + "'.");
 
