@@ -66,7 +66,7 @@ internal static partial class AclNativeMethods
 	/// </summary>
 	public static bool HasServiceLogonRight(SecurityIdentifier sid)
 	{
-		return LsaRights.vlr(sid).Contains("SeServiceLogonRight");
+		return LsaRights.GetAccountRights(sid).Contains("SeServiceLogonRight");
 	}
 
 	public static string GetAccountName(SecurityIdentifier sid)

@@ -35,7 +35,7 @@ internal static class LsaRights
 	/// The rights (privileges) the account holds in the local security policy; none when the
 	/// account has no entry in it.
 	/// </summary>
-	public static string[] vlr(SecurityIdentifier sid)
+	public static string[] GetAccountRights(SecurityIdentifier sid)
 	{
 		var hPolicy = LsaOpenPolicy();
 
