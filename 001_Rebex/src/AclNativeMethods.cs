@@ -78,7 +78,7 @@ internal static partial class AclNativeMethods
 
 	/// <summary>
 	/// Returns only rights that were requested and whose matching OpenFlags bits are absent from
-	/// the value ucc yields for this SID and path. Example: requesting Read | Delete when only
+	/// the value GetDeniedAccess yields for this SID and path. Example: requesting Read | Delete when only
 	/// OpenFlags.OwnerRead is set returns Read.
 	/// </summary>
 	public static FileAccessRights GetFileAccessRights(string path, SecurityIdentifier sid,
@@ -89,7 +89,7 @@ internal static partial class AclNativeMethods
 
 		var ret = FileAccessRights.None;
 		// Must be set before the CheckRight calls, which read it through the shared state.
-		state.Source = ucc(sid, path);
+		state.Source = GetDeniedAccess(sid, path);
 		ret |= CheckRight(FileAccessRights.Read, OpenFlags.Read, ref state);
 		// Write is reported only when neither Write nor Append is set, so each bit is checked on its
 		// own.
@@ -175,7 +175,7 @@ internal static partial class AclNativeMethods
 	/// The access the account lacks, in the flags that <see cref="GetFileAccessRights"/> tests:
 	/// Read, Write and Append, and OwnerRead for delete.
 	/// </summary>
-	private static OpenFlags ucc(SecurityIdentifier sid, string path)
+	private static OpenFlags GetDeniedAccess(SecurityIdentifier sid, string path)
 	{
 		var granted = GetEffectiveAccess(sid, path);
 		var denied = default(OpenFlags);
