@@ -12,67 +12,67 @@ internal static class KeyFactoryTable
 		{
 			{
 				CngAlgorithm.Dsa.FullName,
-				RsaEncoderFactory
+				DsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhBrainpoolP256.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhBrainpoolP384.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhBrainpoolP512.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.EcdsaBrainpoolP256.FullName,
-				DsaEncoderFactory
+				EcdsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdsaBrainpoolP384.FullName,
-				DsaEncoderFactory
+				EcdsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdsaBrainpoolP512.FullName,
-				DsaEncoderFactory
+				EcdsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhP256.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhP384.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhP521.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.EcdsaP256.FullName,
-				DsaEncoderFactory
+				EcdsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdsaP384.FullName,
-				DsaEncoderFactory
+				EcdsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdsaP521.FullName,
-				DsaEncoderFactory
+				EcdsaKeyFactory
 			},
 			{
 				CngAlgorithm.EcdhSecP256k1.FullName,
-				EcdhEncoderFactory
+				EcdhKeyFactory
 			},
 			{
 				CngAlgorithm.Rsa.FullName,
-				DhEncoderFactory
+				RsaKeyFactory
 			},
 			{
 				CngAlgorithm.Dh.FullName,
-				EcdsaEncoderFactory
+				DhKeyFactory
 			}
 		};
 	}
@@ -83,27 +83,27 @@ internal static class KeyFactoryTable
 	/// Each factory property returns a new delegate on every read, and each delegate call builds a
 	/// new key object for the given descriptor.
 	/// </summary>
-	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> EcdsaEncoderFactory => (SshAlgorithmDescriptor descriptor) =>
+	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> DhKeyFactory => (SshAlgorithmDescriptor descriptor) =>
 	{
 		return new DiffieHellmanKeyExchange(descriptor);
 	};
 
-	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> DhEncoderFactory => (SshAlgorithmDescriptor descriptor) =>
+	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> RsaKeyFactory => (SshAlgorithmDescriptor descriptor) =>
 	{
 		return new HashedSignatureEngine(descriptor);
 	};
 
-	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> RsaEncoderFactory => (SshAlgorithmDescriptor descriptor) =>
+	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> DsaKeyFactory => (SshAlgorithmDescriptor descriptor) =>
 	{
 		return new RsaSignatureKey(descriptor);
 	};
 
-	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> DsaEncoderFactory => (SshAlgorithmDescriptor descriptor) =>
+	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> EcdsaKeyFactory => (SshAlgorithmDescriptor descriptor) =>
 	{
 		return new SignatureHashKey(descriptor);
 	};
 
-	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> EcdhEncoderFactory => (SshAlgorithmDescriptor descriptor) =>
+	public static System.Func<SshAlgorithmDescriptor, AsymmetricKeyAlgorithmBase> EcdhKeyFactory => (SshAlgorithmDescriptor descriptor) =>
 	{
 		return new EcdhKeyExchange(descriptor);
 	};

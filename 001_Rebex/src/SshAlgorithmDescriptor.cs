@@ -179,13 +179,13 @@ internal partial class SshAlgorithmDescriptor
 	}
 
 	private static SshAlgorithmDescriptor CreateRsaDescriptor(string complexName, CngKeyInfo keyInfo)
-		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), keyInfo, KeyFactoryTable.DhEncoderFactory);
+		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), keyInfo, KeyFactoryTable.RsaKeyFactory);
 
 	private static SshAlgorithmDescriptor CreateDhDescriptor(string complexName, CngKeyInfo keyInfo)
-		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dh", CurveKind.NistB, CngAlgorithm.Dh, AsymmetricKeyAlgorithmId.DiffieHellman), keyInfo, KeyFactoryTable.EcdsaEncoderFactory);
+		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dh", CurveKind.NistB, CngAlgorithm.Dh, AsymmetricKeyAlgorithmId.DiffieHellman), keyInfo, KeyFactoryTable.DhKeyFactory);
 
 	private static SshAlgorithmDescriptor CreateDsaDescriptor(string complexName, CngKeyInfo keyInfo)
-		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), keyInfo, KeyFactoryTable.RsaEncoderFactory);
+		=> new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), keyInfo, KeyFactoryTable.DsaKeyFactory);
 
 	private static CngKeyInfo CreateKeyInfo(string complexName) => CngKeyInfo.FromAlgorithmName(complexName);
 
@@ -311,36 +311,36 @@ internal partial class SshAlgorithmDescriptor
 
 		var descriptors = new Dictionary<string, SshAlgorithmDescriptor>
 		{
-			{ "ecdh-sha2-nistp256", new SshAlgorithmDescriptor(ecdhNistP256, CngKeyInfo.FromEccKey(ecdhNistP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdhEncoderFactory) },
-			{ "ecdh-sha2-nistp384", new SshAlgorithmDescriptor(ecdhNistP384, CngKeyInfo.FromEccKey(ecdhNistP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.EcdhEncoderFactory) },
-			{ "ecdh-sha2-nistp521", new SshAlgorithmDescriptor(ecdhNistP521, CngKeyInfo.FromEccKey(ecdhNistP521, AsymmetricKeySize.KeySize521Value), KeyFactoryTable.EcdhEncoderFactory) },
-			{ "ecdsa-sha2-nistp256", new SshAlgorithmDescriptor(ecdsaNistP256, CngKeyInfo.FromEccKey(ecdsaNistP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.DsaEncoderFactory) },
-			{ "ecdsa-sha2-nistp384", new SshAlgorithmDescriptor(ecdsaNistP384, CngKeyInfo.FromEccKey(ecdsaNistP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.DsaEncoderFactory) },
-			{ "ecdsa-sha2-nistp521", new SshAlgorithmDescriptor(ecdsaNistP521, CngKeyInfo.FromEccKey(ecdsaNistP521, AsymmetricKeySize.KeySize521Value), KeyFactoryTable.DsaEncoderFactory) },
-			{ "ecdh-sha2-brainpoolp256r1", new SshAlgorithmDescriptor(ecdhBrainpoolP256, CngKeyInfo.FromEccKey(ecdhBrainpoolP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdhEncoderFactory, sha2bptest) },
-			{ "ecdh-sha2-brainpoolp384r1", new SshAlgorithmDescriptor(ecdhBrainpoolP384, CngKeyInfo.FromEccKey(ecdhBrainpoolP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.EcdhEncoderFactory, sha2bptest) },
-			{ "ecdh-sha2-brainpoolp512r1", new SshAlgorithmDescriptor(ecdhBrainpoolP512, CngKeyInfo.FromEccKey(ecdhBrainpoolP512, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.EcdhEncoderFactory, sha2bptest) },
-			{ "ecdsa-sha2-brainpoolp256r1", new SshAlgorithmDescriptor(ecdsaBrainpoolP256, CngKeyInfo.FromEccKey(ecdsaBrainpoolP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.DsaEncoderFactory, sha2bptest) },
-			{ "ecdsa-sha2-brainpoolp384r1", new SshAlgorithmDescriptor(ecdsaBrainpoolP384, CngKeyInfo.FromEccKey(ecdsaBrainpoolP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.DsaEncoderFactory, sha2bptest) },
-			{ "ecdsa-sha2-brainpoolp512r1", new SshAlgorithmDescriptor(ecdsaBrainpoolP512, CngKeyInfo.FromEccKey(ecdsaBrainpoolP512, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.DsaEncoderFactory, sha2bptest) },
-			{ "ecdh-sha2-secp256k1", new SshAlgorithmDescriptor(ecdhSecP256k1, CngKeyInfo.FromEccKey(ecdhSecP256k1, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdhEncoderFactory, sha2bptest) },
-			{ "ecdsa-sha2-secp256k1", new SshAlgorithmDescriptor(ecdsaSecP256k1, CngKeyInfo.FromEccKey(ecdsaSecP256k1, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.DsaEncoderFactory, sha2bptest) }
+			{ "ecdh-sha2-nistp256", new SshAlgorithmDescriptor(ecdhNistP256, CngKeyInfo.FromEccKey(ecdhNistP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdhKeyFactory) },
+			{ "ecdh-sha2-nistp384", new SshAlgorithmDescriptor(ecdhNistP384, CngKeyInfo.FromEccKey(ecdhNistP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.EcdhKeyFactory) },
+			{ "ecdh-sha2-nistp521", new SshAlgorithmDescriptor(ecdhNistP521, CngKeyInfo.FromEccKey(ecdhNistP521, AsymmetricKeySize.KeySize521Value), KeyFactoryTable.EcdhKeyFactory) },
+			{ "ecdsa-sha2-nistp256", new SshAlgorithmDescriptor(ecdsaNistP256, CngKeyInfo.FromEccKey(ecdsaNistP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdsaKeyFactory) },
+			{ "ecdsa-sha2-nistp384", new SshAlgorithmDescriptor(ecdsaNistP384, CngKeyInfo.FromEccKey(ecdsaNistP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.EcdsaKeyFactory) },
+			{ "ecdsa-sha2-nistp521", new SshAlgorithmDescriptor(ecdsaNistP521, CngKeyInfo.FromEccKey(ecdsaNistP521, AsymmetricKeySize.KeySize521Value), KeyFactoryTable.EcdsaKeyFactory) },
+			{ "ecdh-sha2-brainpoolp256r1", new SshAlgorithmDescriptor(ecdhBrainpoolP256, CngKeyInfo.FromEccKey(ecdhBrainpoolP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdhKeyFactory, sha2bptest) },
+			{ "ecdh-sha2-brainpoolp384r1", new SshAlgorithmDescriptor(ecdhBrainpoolP384, CngKeyInfo.FromEccKey(ecdhBrainpoolP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.EcdhKeyFactory, sha2bptest) },
+			{ "ecdh-sha2-brainpoolp512r1", new SshAlgorithmDescriptor(ecdhBrainpoolP512, CngKeyInfo.FromEccKey(ecdhBrainpoolP512, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.EcdhKeyFactory, sha2bptest) },
+			{ "ecdsa-sha2-brainpoolp256r1", new SshAlgorithmDescriptor(ecdsaBrainpoolP256, CngKeyInfo.FromEccKey(ecdsaBrainpoolP256, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdsaKeyFactory, sha2bptest) },
+			{ "ecdsa-sha2-brainpoolp384r1", new SshAlgorithmDescriptor(ecdsaBrainpoolP384, CngKeyInfo.FromEccKey(ecdsaBrainpoolP384, AsymmetricKeySize.KeySize384Value), KeyFactoryTable.EcdsaKeyFactory, sha2bptest) },
+			{ "ecdsa-sha2-brainpoolp512r1", new SshAlgorithmDescriptor(ecdsaBrainpoolP512, CngKeyInfo.FromEccKey(ecdsaBrainpoolP512, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.EcdsaKeyFactory, sha2bptest) },
+			{ "ecdh-sha2-secp256k1", new SshAlgorithmDescriptor(ecdhSecP256k1, CngKeyInfo.FromEccKey(ecdhSecP256k1, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdhKeyFactory, sha2bptest) },
+			{ "ecdsa-sha2-secp256k1", new SshAlgorithmDescriptor(ecdsaSecP256k1, CngKeyInfo.FromEccKey(ecdsaSecP256k1, AsymmetricKeySize.KeySize256Value), KeyFactoryTable.EcdsaKeyFactory, sha2bptest) }
 		};
 
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize2048Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize2048Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize4096Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize4096Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize8192Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize8192Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("rsa" + AsymmetricKeySize.KeySize16384Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize16384Value), KeyFactoryTable.DhEncoderFactory));
-		descriptors.Add("dsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.RsaEncoderFactory));
-		descriptors.Add("dsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.RsaEncoderFactory));
-		descriptors.Add("ecdsa-sha2-curve25519", new SshAlgorithmDescriptor(ecdsaCurve25519, CngKeyInfo.FromEccKey(ecdsaCurve25519, AsymmetricKeySize.KeySize255Value), KeyFactoryTable.DsaEncoderFactory, curve25519test));
-		descriptors.Add("ecdh-sha2-curve25519", new SshAlgorithmDescriptor(ecdhCurve25519, CngKeyInfo.FromEccKey(ecdhCurve25519, AsymmetricKeySize.KeySize255Value), KeyFactoryTable.EcdhEncoderFactory, curve25519test));
-		descriptors.Add("dh" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.EcdsaEncoderFactory));
-		descriptors.Add("dh" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.EcdsaEncoderFactory));
-		descriptors.Add("dh" + AsymmetricKeySize.KeySize2048Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize2048Value), KeyFactoryTable.EcdsaEncoderFactory));
-		descriptors.Add("dh" + AsymmetricKeySize.KeySize4096Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize4096Value), KeyFactoryTable.EcdsaEncoderFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.RsaKeyFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.RsaKeyFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize2048Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize2048Value), KeyFactoryTable.RsaKeyFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize4096Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize4096Value), KeyFactoryTable.RsaKeyFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize8192Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize8192Value), KeyFactoryTable.RsaKeyFactory));
+		descriptors.Add("rsa" + AsymmetricKeySize.KeySize16384Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("rsa", CurveKind.None, CngAlgorithm.Rsa, AsymmetricKeyAlgorithmId.RSA), CngKeyInfo.FromRsaKey(AsymmetricKeySize.KeySize16384Value), KeyFactoryTable.RsaKeyFactory));
+		descriptors.Add("dsa" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize512Value), KeyFactoryTable.DsaKeyFactory));
+		descriptors.Add("dsa" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(new CngKeyDescriptor("dsa", CurveKind.None, CngAlgorithm.Dsa, AsymmetricKeyAlgorithmId.DSA), CngKeyInfo.FromDsaKey(AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.DsaKeyFactory));
+		descriptors.Add("ecdsa-sha2-curve25519", new SshAlgorithmDescriptor(ecdsaCurve25519, CngKeyInfo.FromEccKey(ecdsaCurve25519, AsymmetricKeySize.KeySize255Value), KeyFactoryTable.EcdsaKeyFactory, curve25519test));
+		descriptors.Add("ecdh-sha2-curve25519", new SshAlgorithmDescriptor(ecdhCurve25519, CngKeyInfo.FromEccKey(ecdhCurve25519, AsymmetricKeySize.KeySize255Value), KeyFactoryTable.EcdhKeyFactory, curve25519test));
+		descriptors.Add("dh" + AsymmetricKeySize.KeySize512Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize512Value), KeyFactoryTable.DhKeyFactory));
+		descriptors.Add("dh" + AsymmetricKeySize.KeySize1024Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize1024Value), KeyFactoryTable.DhKeyFactory));
+		descriptors.Add("dh" + AsymmetricKeySize.KeySize2048Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize2048Value), KeyFactoryTable.DhKeyFactory));
+		descriptors.Add("dh" + AsymmetricKeySize.KeySize4096Value.SizeInBits.ToString(), new SshAlgorithmDescriptor(dh, CngKeyInfo.FromDhKey(dh, AsymmetricKeySize.KeySize4096Value), KeyFactoryTable.DhKeyFactory));
 
 		namesToAlgorithmMap = new ConcurrentDictionary<string, SshAlgorithmDescriptor>(descriptors);
 	}
