@@ -235,7 +235,7 @@ internal abstract class BCryptTransformBase : ICryptoTransform, IDisposable
         if (inputBuffer != outputBuffer)
             return ArrayExtensions2.AsSegment<byte>(outputBuffer, outputOffset);
 
-        bool useTempBuffer = NativeCryptoHelpers.IsLegalKeySize(inputOffset, inputCount, outputOffset);
+        bool useTempBuffer = NativeCryptoHelpers.OverlapsPartially(inputOffset, inputCount, outputOffset);
         byte[] array = useTempBuffer ? GetTempBuffer(inputCount) : outputBuffer;
         int offset = useTempBuffer ? 0 : outputOffset;
         return ArrayExtensions2.AsSegment<byte>(array, offset);

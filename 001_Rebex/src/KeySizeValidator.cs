@@ -18,7 +18,7 @@ internal static class KeySizeValidator
 	/// Tells whether count bytes at offset and count bytes at otherOffset of one buffer overlap
 	/// without coinciding, so that working in place would overwrite input not yet read.
 	/// </summary>
-	public static bool IsLegal(int offset, int count, int otherOffset)
+	public static bool OverlapsPartially(int offset, int count, int otherOffset)
 	{
 		return otherOffset != offset && otherOffset < offset + count && offset < otherOffset + count;
 	}

@@ -81,9 +81,9 @@ internal static class NativeCryptoHelpers
 	// Converts the specified length in bits to bytes.
 	public static int BytesFromBits(int blockLength) => blockLength / 8;
 
-	// Determines if the supplied key size is supported by the cipher.
-	public static bool IsLegalKeySize(int keySize, int currentSize, int maximumSize)
-		=> KeySizeValidator.IsLegal(keySize, currentSize, maximumSize);
+	// Tells whether two ranges of one buffer overlap without coinciding.
+	public static bool OverlapsPartially(int offset, int count, int otherOffset)
+		=> KeySizeValidator.OverlapsPartially(offset, count, otherOffset);
 
 	// Allocates an unmanaged buffer of the algorithm's object length.
 	public static Tuple<BCryptNative.BCryptNativeHandle, int> AllocateNativeBuffer(AlgorithmHandle cipherHandle)
