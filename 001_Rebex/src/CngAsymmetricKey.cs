@@ -365,7 +365,7 @@ internal partial class CngAsymmetricKey : AsymmetricKeyWrapper
 		if (!this.UsesECKey())
 			return;
 
-		if (EcKeyBlobs.IsKnownKeyBlob(blob))
+		if (EcKeyBlobs.IsGenericKeyBlob(blob))
 			asnObject.Curve = this.Get("ECCCurveName").ToLowerInvariant();
 		else
 			asnObject.Curve = NIST_PREFIX + asnObject.KeySizeInBits.ToString();

@@ -10,7 +10,7 @@ internal static class EcKeyBlobs
     /// <summary>
     /// Kinds in this list are written with a zero low byte and identified by their exact value.
     /// </summary>
-    private static List<CurveKind> KnownCurves = new List<CurveKind>()
+    private static List<CurveKind> GenericCurves = new List<CurveKind>()
     {
         CurveKind.BrainpoolABlob, CurveKind.BrainpoolA, CurveKind.BrainpoolBBlob,
         CurveKind.BrainpoolB, CurveKind.BrainpoolAAlias, CurveKind.BrainpoolBAlias
@@ -230,7 +230,7 @@ internal static class EcKeyBlobs
         size = privateKey.Length;
         // Known curve kinds always get a zero marker; only other kinds get a size marker, which
         // also throws for any size other than 32, 48 or 66 before the size check runs.
-        marker = IsKnownCurve(kind) ? (byte)0 : GetSizeMarker(size, true);
+        marker = IsGenericCurve(kind) ? (byte)0 : GetSizeMarker(size, true);
 
         if (size != expectedSize)
             throw new CryptographicException("Unsupported EC key size.");
@@ -282,7 +282,7 @@ internal static class EcKeyBlobs
 
         // Known curves are checked against the unmasked value because they are written with a zero
         // marker, so any nonzero low byte makes them fall through to the NIST switch.
-        if (IsKnownCurve((CurveKind)value))
+        if (IsGenericCurve((CurveKind)value))
         {
             oid = GetBrainpoolOid(size);
         }
@@ -384,7 +384,7 @@ internal static class EcKeyBlobs
             size = EcCurveHelper.GetKeySize(key);
             // For public keys the size comes from the point, not the array length, so the marker
             // and header size byte describe the coordinate length.
-            marker = IsKnownCurve(kind) ? (byte)0 : GetSizeMarker(size, false);
+            marker = IsGenericCurve(kind) ? (byte)0 : GetSizeMarker(size, false);
         }
 
         if (size != expectedSize)
@@ -430,7 +430,7 @@ internal static class EcKeyBlobs
         size = reader.ReadByte();
         reader.Skip(3);
 
-        if (!IsKnownCurve((CurveKind)value))
+        if (!IsGenericCurve((CurveKind)value))
         {
             switch ((CurveKind)(value & ~0xFF))
             {
@@ -472,19 +472,19 @@ internal static class EcKeyBlobs
     }
 
     /// <summary>
-    /// Returns true if the given key blob's curve kind is a known one.
+    /// Returns true if the given key blob's curve kind is a generic one (a named curve, no size digit).
     /// </summary>
-    public static bool IsKnownKeyBlob(byte[] blob)
+    public static bool IsGenericKeyBlob(byte[] blob)
     {
-        return IsKnownCurve((CurveKind)new BigEndianWriter(blob).ReadInt32());
+        return IsGenericCurve((CurveKind)new BigEndianWriter(blob).ReadInt32());
     }
 
     /// <summary>
-    /// Returns true if the given curve kind is a known one.
+    /// Returns true if the given curve kind is a generic one.
     /// </summary>
-    private static bool IsKnownCurve(CurveKind kind)
+    private static bool IsGenericCurve(CurveKind kind)
     {
-        return KnownCurves.Contains(kind);
+        return GenericCurves.Contains(kind);
     }
 
     /// <summary>
