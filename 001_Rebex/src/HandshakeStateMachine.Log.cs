@@ -23,7 +23,7 @@ internal static class LogWriterFactory
 			{
 				// The log level is left at its default value and the text is built lazily, so
 				// formatting only runs when the entry is written.
-				LogHelper.WriteDeferred(log, default(Rebex.LogLevel), "TLS", () => StringFormatter.Format("Connection Id: {0}; Request Id: {1}; Transformed Object: {2}.", requestContext.ConnectionId, requestContext.Request.Id, xli.cmg(transformedObject)));
+				LogHelper.WriteDeferred(log, default(Rebex.LogLevel), "TLS", () => StringFormatter.Format("Connection Id: {0}; Request Id: {1}; Transformed Object: {2}.", requestContext.ConnectionId, requestContext.Request.Id, ObjectExtensions.ToDisplayString(transformedObject)));
 				// The data flow history is added only when the request context asks for it.
 				if (requestContext.DataFlowHistoryEnabled)
 				{

@@ -1,8 +1,8 @@
 /// <summary>
 /// Gives the objects the data flow log names as text.
 /// </summary>
-internal static class xli
+internal static class ObjectExtensions
 {
 	/// <summary>The object's text, or "null".</summary>
-	public static string cmg(object value) => value == null ? "null" : value.ToString();
+	public static string ToDisplayString(object value) => value == null ? "null" : value.ToString();
 }
