@@ -32,13 +32,13 @@ internal static class TlsConnectionHelper
                 // Successful results pass through untouched.
                 if (pipeOut.IsSuccess) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
                 var error = pipeOut.Error;
-                if (!xlg.tbe(error) || !error.ShouldPropagate())
+                if (!ErrorAlertRules.IsFailure(error) || !error.ShouldPropagate())
                     return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
                 LogError(log, error);
                 // Errors matching this check are logged but send no alert and skip the callback.
-                if (xlg.tbg(error)) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
-                var alert = xlg.tbd(error);
-                var closeAfter = xlg.tbc(error);
+                if (ErrorAlertRules.IsRemoteAlert(error)) return OutputBuilder.CreateSingle<AsyncResult<TRight>, Unit>(Unit.Value, pipeOut);
+                var alert = ErrorAlertRules.GetAlert(error);
+                var closeAfter = ErrorAlertRules.IsFatal(error);
                 // Sending is not awaited; a failed send reports through the callback later, from
                 // its continuation.
                 SendAlert(SerializeAlert(alert, alertSerializer), alert, mainChannel, closeAfter, errorCallback1);
@@ -60,7 +60,7 @@ internal static class TlsConnectionHelper
         if (LogHelper.IsEnabled(log, LogLevel.Error))
         {
             // Errors whose alert closes the connection are not logged here.
-            if (!xlg.tbc(err))
+            if (!ErrorAlertRules.IsFatal(err))
             {
                 if (!string.IsNullOrEmpty(err.Message))
                     LogHelper.Write(log, LogLevel.Error, "TLS", "An error occurred: {0}", err.Message);
