@@ -345,7 +345,7 @@ internal partial class SshAlgorithmDescriptor
 		namesToAlgorithmMap = new ConcurrentDictionary<string, SshAlgorithmDescriptor>(descriptors);
 	}
 
-	private static bool sha2bptest() => !ConfigWarnings.FipsMode && wjb.sqn();
+	private static bool sha2bptest() => !ConfigWarnings.FipsMode && CngFeatureProbe.IsEcdsaBrainpoolAvailable();
 
 	private static bool curve25519test() => sha2bptest();
 

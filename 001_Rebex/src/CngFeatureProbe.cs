@@ -5,7 +5,7 @@ using Rebex.Utils.Functional;
 /// <summary>
 /// Probes what the platform's CNG provider supports (the web part's CngFeatureProbe).
 /// </summary>
-internal static class wjb
+internal static class CngFeatureProbe
 {
 	/// <summary>
 	/// CNG's status for an algorithm it does not have (STATUS_NOT_FOUND), as CheckStatus writes it.
@@ -17,7 +17,7 @@ internal static class wjb
 	/// <summary>
 	/// Whether CNG makes keys on the brainpool curves; probed once.
 	/// </summary>
-	public static bool sqn() => brainpoolProbe();
+	public static bool IsEcdsaBrainpoolAvailable() => brainpoolProbe();
 
 	private static bool ProbeEcdsaBrainpool()
 	{
