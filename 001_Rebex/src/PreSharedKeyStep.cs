@@ -22,22 +22,22 @@ class PreSharedKeyStep : SimpleStep
 		var validated = DeferredExtensions.SelectMany(
 			CertificateAuthLogic.ValidateEmptyRequestContext(message),
 			_ => CertificateAuthLogic.ValidateSignatureAlgorithms(message),
-			(context, algorithms) => new wxj<Unit, Unit>(context, algorithms));
+			(context, algorithms) => new SignatureAlgorithmsCheckedPair<Unit, Unit>(context, algorithms));
 
 		var authorized = DeferredExtensions.SelectMany(
 			validated,
 			_ => CertificateAuthLogic.ValidateCertificateAuthorities(message),
-			(pair, authorities) => new wxk<wxj<Unit, Unit>, Unit>(pair, authorities));
+			(pair, authorities) => new AuthoritiesCheckedPair<SignatureAlgorithmsCheckedPair<Unit, Unit>, Unit>(pair, authorities));
 
 		var processed = DeferredExtensions.SelectMany(
 			authorized,
 			_ => ProcessHandshakeMessage(message),
-			(triple, received) => new StoreMessageResultPair<wxk<wxj<Unit, Unit>, Unit>, HandshakeMessage>(triple, received));
+			(triple, received) => new StoreMessageResultPair<AuthoritiesCheckedPair<SignatureAlgorithmsCheckedPair<Unit, Unit>, Unit>, HandshakeMessage>(triple, received));
 
 		// The next state is created with flag xia, and the transition carries it.
 		var withState = DeferredExtensions.Select(
 			processed,
-			quad => new WaitForCertificateStatePair<StoreMessageResultPair<wxk<wxj<Unit, Unit>, Unit>, HandshakeMessage>, ConnectionState>(
+			quad => new WaitForCertificateStatePair<StoreMessageResultPair<AuthoritiesCheckedPair<SignatureAlgorithmsCheckedPair<Unit, Unit>, Unit>, HandshakeMessage>, ConnectionState>(
 				quad, StateFactory.yov((ConnectionState) this, ConnectionInfo.xia, MessageFlags)));
 
 		return DeferredExtensions.Select(

@@ -8,7 +8,7 @@ using System.Diagnostics;
 /// <summary>
 /// A step's link of a query chain: the earlier checks and the certificate authorities check of a CertificateRequest; compared by value.
 /// </summary>
-internal sealed class wxk<TEarlier, TAuthoritiesChecked>
+internal sealed class AuthoritiesCheckedPair<TEarlier, TAuthoritiesChecked>
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private readonly TEarlier earlier;
@@ -17,7 +17,7 @@ internal sealed class wxk<TEarlier, TAuthoritiesChecked>
     private readonly TAuthoritiesChecked authoritiesChecked;
 
     [DebuggerHidden]
-    public wxk(TEarlier earlier, TAuthoritiesChecked authoritiesChecked)
+    public AuthoritiesCheckedPair(TEarlier earlier, TAuthoritiesChecked authoritiesChecked)
     {
         this.earlier = earlier;
         this.authoritiesChecked = authoritiesChecked;
@@ -29,7 +29,7 @@ internal sealed class wxk<TEarlier, TAuthoritiesChecked>
 
     [DebuggerHidden]
     public override bool Equals(object value) =>
-        value is wxk<TEarlier, TAuthoritiesChecked> other
+        value is AuthoritiesCheckedPair<TEarlier, TAuthoritiesChecked> other
         && EqualityComparer<TEarlier>.Default.Equals(this.earlier, other.earlier)
         && EqualityComparer<TAuthoritiesChecked>.Default.Equals(this.authoritiesChecked, other.authoritiesChecked);
 

@@ -8,7 +8,7 @@ using System.Diagnostics;
 /// <summary>
 /// A step's link of a query chain: the request context check and the signature algorithms check of a CertificateRequest; compared by value.
 /// </summary>
-internal sealed class wxj<TEarlier, TSignatureAlgorithmsChecked>
+internal sealed class SignatureAlgorithmsCheckedPair<TEarlier, TSignatureAlgorithmsChecked>
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private readonly TEarlier earlier;
@@ -17,7 +17,7 @@ internal sealed class wxj<TEarlier, TSignatureAlgorithmsChecked>
     private readonly TSignatureAlgorithmsChecked signatureAlgorithmsChecked;
 
     [DebuggerHidden]
-    public wxj(TEarlier earlier, TSignatureAlgorithmsChecked signatureAlgorithmsChecked)
+    public SignatureAlgorithmsCheckedPair(TEarlier earlier, TSignatureAlgorithmsChecked signatureAlgorithmsChecked)
     {
         this.earlier = earlier;
         this.signatureAlgorithmsChecked = signatureAlgorithmsChecked;
@@ -29,7 +29,7 @@ internal sealed class wxj<TEarlier, TSignatureAlgorithmsChecked>
 
     [DebuggerHidden]
     public override bool Equals(object value) =>
-        value is wxj<TEarlier, TSignatureAlgorithmsChecked> other
+        value is SignatureAlgorithmsCheckedPair<TEarlier, TSignatureAlgorithmsChecked> other
         && EqualityComparer<TEarlier>.Default.Equals(this.earlier, other.earlier)
         && EqualityComparer<TSignatureAlgorithmsChecked>.Default.Equals(this.signatureAlgorithmsChecked, other.signatureAlgorithmsChecked);
 
