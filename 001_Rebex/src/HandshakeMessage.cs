@@ -668,7 +668,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 	public virtual bool AllowsAnyKeyMode()
 	{
 		EnsureNotDisposed();
-		return HandshakeSettings.Providers.Match<bool>(provider => provider.ClientCertificateMode == xjv.qml || provider.ClientCertificateMode == xjv.qmm, () => false);
+		return HandshakeSettings.Providers.Match<bool>(provider => provider.ClientCertificateMode == ClientCertificateMode.Request || provider.ClientCertificateMode == ClientCertificateMode.Require, () => false);
 	}
 
 	/// <summary>
@@ -677,7 +677,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 	public virtual bool AllowsSpecificKeyMode()
 	{
 		EnsureNotDisposed();
-		return HandshakeSettings.Providers.Match<bool>(provider => provider.ClientCertificateMode == xjv.qmm, () => false);
+		return HandshakeSettings.Providers.Match<bool>(provider => provider.ClientCertificateMode == ClientCertificateMode.Require, () => false);
 	}
 
 	protected override int GetBodyLength()

@@ -6,7 +6,7 @@ using Rebex.Security.Certificates;
 internal class Provider
 {
 	/// <summary>Whether the server asks the client for a certificate; None unless set.</summary>
-	public xjv ClientCertificateMode { get; set; }
+	public ClientCertificateMode ClientCertificateMode { get; set; }
 
 	/// <summary>The certificate chains this end may present.</summary>
 	public Segment<CertificateChain> CertificateChains { get; set; }
