@@ -1,6 +1,6 @@
 /// <summary>
 /// A state of the TLS handshake state machine. Each handshake message is visited on the current
-/// state (double dispatch: the message's Accept calls the ond overload of its own type), which
+/// state (double dispatch: the message's Accept calls the HandleMessage overload of its own type), which
 /// answers with the transition to the next state.
 /// </summary>
 internal interface ConnectionState
@@ -17,35 +17,35 @@ internal interface ConnectionState
 	/// <summary>The end of the connection this state runs on (EndPointRole).</summary>
 	AlertLevel xkg { get; }
 
-	AsyncResult<StateTransition> ond(ClientStartHandshakeMessage message);
+	AsyncResult<StateTransition> HandleMessage(ClientStartHandshakeMessage message);
 
-	AsyncResult<StateTransition> ond(ServerHandshakeStartMessage message);
+	AsyncResult<StateTransition> HandleMessage(ServerHandshakeStartMessage message);
 
-	AsyncResult<StateTransition> ond(KeyUpdateMessage message);
+	AsyncResult<StateTransition> HandleMessage(KeyUpdateMessage message);
 
-	AsyncResult<StateTransition> ond(CertificateRequestMessage message);
+	AsyncResult<StateTransition> HandleMessage(CertificateRequestMessage message);
 
-	AsyncResult<StateTransition> ond(CertificateMessage message);
+	AsyncResult<StateTransition> HandleMessage(CertificateMessage message);
 
-	AsyncResult<StateTransition> ond(CertificateVerifyMessage message);
+	AsyncResult<StateTransition> HandleMessage(CertificateVerifyMessage message);
 
-	AsyncResult<StateTransition> ond(ServerHelloMessage message);
+	AsyncResult<StateTransition> HandleMessage(ServerHelloMessage message);
 
-	AsyncResult<StateTransition> ond(EncryptedExtensionsMessage message);
+	AsyncResult<StateTransition> HandleMessage(EncryptedExtensionsMessage message);
 
-	AsyncResult<StateTransition> ond(FinishedMessage message);
+	AsyncResult<StateTransition> HandleMessage(FinishedMessage message);
 
-	AsyncResult<StateTransition> ond(NewSessionTicketMessage message);
+	AsyncResult<StateTransition> HandleMessage(NewSessionTicketMessage message);
 
-	AsyncResult<StateTransition> ond(ClientHelloMessage message);
+	AsyncResult<StateTransition> HandleMessage(ClientHelloMessage message);
 
-	AsyncResult<StateTransition> ond(EndOfEarlyDataMessage message);
+	AsyncResult<StateTransition> HandleMessage(EndOfEarlyDataMessage message);
 
-	AsyncResult<StateTransition> ond(ClientDisconnectedMessage message);
+	AsyncResult<StateTransition> HandleMessage(ClientDisconnectedMessage message);
 
-	AsyncResult<StateTransition> ond(ServerNegotiatedParamsMessage message);
+	AsyncResult<StateTransition> HandleMessage(ServerNegotiatedParamsMessage message);
 
-	AsyncResult<StateTransition> ond(EntryNewStateMessage message);
+	AsyncResult<StateTransition> HandleMessage(EntryNewStateMessage message);
 
-	AsyncResult<StateTransition> ond(InitKeyUpdateMessage message);
+	AsyncResult<StateTransition> HandleMessage(InitKeyUpdateMessage message);
 }

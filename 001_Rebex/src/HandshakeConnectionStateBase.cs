@@ -170,37 +170,37 @@ internal abstract class HandshakeConnectionStateBase : ConnectionState, IDisposa
         }
     }
 
-    public AsyncResult<StateTransition> ond(ClientStartHandshakeMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(ClientStartHandshakeMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(ServerHandshakeStartMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(ServerHandshakeStartMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(KeyUpdateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(KeyUpdateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(CertificateRequestMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(CertificateRequestMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(CertificateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(CertificateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(CertificateVerifyMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(CertificateVerifyMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(ServerHelloMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(ServerHelloMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(EncryptedExtensionsMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(EncryptedExtensionsMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(FinishedMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(FinishedMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(NewSessionTicketMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(NewSessionTicketMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(ClientHelloMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(ClientHelloMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(EndOfEarlyDataMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(EndOfEarlyDataMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(ClientDisconnectedMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(ClientDisconnectedMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(ServerNegotiatedParamsMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(ServerNegotiatedParamsMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(EntryNewStateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(EntryNewStateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
-    public AsyncResult<StateTransition> ond(InitKeyUpdateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
+    public AsyncResult<StateTransition> HandleMessage(InitKeyUpdateMessage message) => GuardedProcess(message, () => ProcessMessage(message));
 
     public virtual Optional<ChannelStateBase> GetRecord(HandshakeContext3 key)
     {

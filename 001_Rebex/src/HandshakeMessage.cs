@@ -64,7 +64,7 @@ internal class EntryNewStateMessage : HandshakeMessage
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 }
 
@@ -129,7 +129,7 @@ internal class FinishedMessage : HandshakeMessage
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 }
 
@@ -399,7 +399,7 @@ internal class InitKeyUpdateMessage : HandshakeMessage
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 
 	protected override int GetBodyLength()
@@ -473,7 +473,7 @@ internal class KeyUpdateMessage : HandshakeMessage
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 }
 
@@ -623,7 +623,7 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 }
 
@@ -692,7 +692,7 @@ internal class ServerHandshakeStartMessage : HandshakeMessage
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 
 	protected override void Dispose(bool disposing)
@@ -874,7 +874,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 
 	/// <summary>
@@ -1154,7 +1154,7 @@ internal class ServerNegotiatedParamsMessage : HandshakeMessage
 
 	protected override AsyncResult<StateTransition> Accept(ConnectionState connectionState)
 	{
-		return connectionState.ond(this);
+		return connectionState.HandleMessage(this);
 	}
 
 	/// <summary>

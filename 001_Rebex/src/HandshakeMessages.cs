@@ -131,7 +131,7 @@ class CertificateMessage : HandshakeMessage {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     public override string ToString() {
@@ -207,7 +207,7 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     protected override int GetBodyLength() {
@@ -283,7 +283,7 @@ class CertificateVerifyMessage : HandshakeMessage {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     public const string TypeName = "CertificateVerify";
@@ -308,7 +308,7 @@ class ClientDisconnectedMessage : HandshakeMessage {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     protected override int GetBodyLength() {
@@ -392,7 +392,7 @@ class ClientStartHandshakeMessage : HandshakeMessage {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     protected override int GetBodyLength() {
@@ -694,7 +694,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     protected override int GetBodyLength() {
@@ -828,7 +828,7 @@ class EncryptedExtensionsMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 
     protected override int GetBodyLength() {
@@ -871,6 +871,6 @@ class EndOfEarlyDataMessage : HandshakeMessage {
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
-        return state.ond(this);
+        return state.HandleMessage(this);
     }
 }

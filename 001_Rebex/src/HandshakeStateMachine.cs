@@ -32,7 +32,7 @@ internal static class HandshakeStateMachine
 		}
 		// The initial state must accept the entry message; failing that, the factory throws before
 		// any message is handled.
-		AsyncResult<StateTransition> b = initialState.ond(EntryNewStateMessage.Instance);
+		AsyncResult<StateTransition> b = initialState.HandleMessage(EntryNewStateMessage.Instance);
 		if (b.IsFailure)
 		{
 			throw new ArgumentException("initialState", b.Error.Message);
@@ -92,7 +92,7 @@ internal static class HandshakeStateMachine
 		// A fatal alert level leads to Aborted; any other level leads to Failed.
 		ConnectionState errorState = (state.xkg == AlertLevel.Fatal) ? transitionStates.yov(state, ConnectionInfo.Aborted) : transitionStates.yov(state, ConnectionInfo.Failed);
 		// The error state is sent its entry message before it is returned.
-		errorState.ond(new EntryNewStateMessage(new StateTransition(errorState)));
+		errorState.HandleMessage(new EntryNewStateMessage(new StateTransition(errorState)));
 		return errorState;
 	}
 

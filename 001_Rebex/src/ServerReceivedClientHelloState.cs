@@ -47,7 +47,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
     protected override AsyncResult<StateTransition> ProcessMessage(EntryNewStateMessage message) {
         return from transition in base.ProcessMessage(message)
                let clientHello = GetOutgoingMessages<ClientHelloMessage>().Last()
-               from result in ond(clientHello)
+               from result in HandleMessage(clientHello)
                select result;
     }
     protected override AsyncResult<StateTransition> ProcessMessage(ClientHelloMessage clientHello) {
