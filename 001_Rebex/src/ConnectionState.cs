@@ -11,11 +11,8 @@ internal interface ConnectionState
 	/// <summary>The record protection keys this state holds, if any.</summary>
 	Optional<ChannelStateBase> Records { get; }
 
-	/// <summary>StateId under the name the state machine reads.</summary>
-	ConnectionInfo xkh { get; }
-
-	/// <summary>The end of the connection this state runs on (EndPointRole).</summary>
-	AlertLevel xkg { get; }
+	/// <summary>The end of the connection this state runs on.</summary>
+	AlertLevel EndPointRole { get; }
 
 	AsyncResult<StateTransition> HandleMessage(ClientStartHandshakeMessage message);
 

@@ -345,10 +345,6 @@ internal abstract class HandshakeConnectionStateBase : ConnectionState, IDisposa
     /// <summary>
     /// The endpoint role: client or server.
     /// </summary>
-    public ConnectionInfo xkh => StateId;
-
-    public AlertLevel xkg => EndPointRole;
-
     public AlertLevel EndPointRole
     {
         get

@@ -85,12 +85,12 @@ internal static class HandshakeStateMachine
 	private static ConnectionState GetErrorState(ErrorFactory error, ConnectionContext transitionStates, ConnectionState state)
 	{
 		// Closed and Failed states are final and are kept as they are on further errors.
-		if (state.xkh == ConnectionInfo.Closed || state.xkh == ConnectionInfo.Failed)
+		if (state.StateId == ConnectionInfo.Closed || state.StateId == ConnectionInfo.Failed)
 		{
 			return state;
 		}
 		// A fatal alert level leads to Aborted; any other level leads to Failed.
-		ConnectionState errorState = (state.xkg == AlertLevel.Fatal) ? transitionStates.yov(state, ConnectionInfo.Aborted) : transitionStates.yov(state, ConnectionInfo.Failed);
+		ConnectionState errorState = (state.EndPointRole == AlertLevel.Fatal) ? transitionStates.yov(state, ConnectionInfo.Aborted) : transitionStates.yov(state, ConnectionInfo.Failed);
 		// The error state is sent its entry message before it is returned.
 		errorState.HandleMessage(new EntryNewStateMessage(new StateTransition(errorState)));
 		return errorState;
@@ -109,6 +109,6 @@ internal static class HandshakeStateMachine
 
 	private static AsyncResult<StateTransition> CreateErrorState(ConnectionState previousState, ConnectionState currentState, HandshakeMessage handshakeMessage)
 	{
-		return DeferredExtensions.Failure<StateTransition>(ErrorFactory.Create(new ProtocolViolationException(StringFormatter.Format(InvalidTransitionMessage, previousState.xkh, currentState.xkh, handshakeMessage.GetMessageName()))));
+		return DeferredExtensions.Failure<StateTransition>(ErrorFactory.Create(new ProtocolViolationException(StringFormatter.Format(InvalidTransitionMessage, previousState.StateId, currentState.StateId, handshakeMessage.GetMessageName()))));
 	}
 }
