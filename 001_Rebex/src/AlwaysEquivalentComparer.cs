@@ -7,5 +7,5 @@ internal class AlwaysEquivalentComparer : ExtensionComparerBase
 
     public bool AreEquivalent(ConnectionState first, ConnectionState second, HandshakeType handshakeType) => true;
 
-    public bool xgx(ConnectionState first, ConnectionState second, HandshakeMessage message) => true;
+    public bool IsValidTransition(ConnectionState first, ConnectionState second, HandshakeMessage message) => true;
 }

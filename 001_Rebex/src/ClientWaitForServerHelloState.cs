@@ -96,7 +96,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
             let @group = keys.KeyShareEntries.Match(share => share.ServerShare.Group, () => NamedGroup.None)
             let logged = LogPskResumption(keys, version, @group, cipherSuite)
             from cipherStored in StoreTlsCipher(version, @group, cipherSuite)
-            select new StateTransition(StateFactory.yov(this, ConnectionInfo.WaitForEncryptedExtensions, MessageFlags));
+            select new StateTransition(StateFactory.Create(this, ConnectionInfo.WaitForEncryptedExtensions, MessageFlags));
     }
 
     protected virtual AsyncResult<StateTransition> HandleHelloRetryRequest(ServerHelloMessage helloRetryRequest)

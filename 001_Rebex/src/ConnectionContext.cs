@@ -5,8 +5,8 @@
 internal interface ConnectionContext
 {
 	/// <summary>The state with the given id that continues the current one.</summary>
-	ConnectionState yov(ConnectionState current, ConnectionInfo next);
+	ConnectionState Create(ConnectionState current, ConnectionInfo next);
 
 	/// <summary>The state with the given id that continues the current one, over the given services.</summary>
-	ConnectionState yov(ConnectionState current, ConnectionInfo next, ResourceSet resources);
+	ConnectionState Create(ConnectionState current, ConnectionInfo next, ResourceSet resources);
 }

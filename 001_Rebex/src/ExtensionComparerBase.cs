@@ -3,5 +3,5 @@
 /// </summary>
 internal interface ExtensionComparerBase
 {
-	bool xgx(ConnectionState currentState, ConnectionState nextState, HandshakeMessage message);
+	bool IsValidTransition(ConnectionState currentState, ConnectionState nextState, HandshakeMessage message);
 }

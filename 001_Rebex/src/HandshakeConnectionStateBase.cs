@@ -554,7 +554,7 @@ internal abstract class HandshakeConnectionStateBase : ConnectionState, IDisposa
     /// A disconnect in the Disconnected state stays on this state. From any other state the factory
     /// builds a Disconnected state, which continues this one through the copy constructor.
     /// </summary>
-    protected virtual AsyncResult<StateTransition> ProcessMessage(ClientDisconnectedMessage message) => StateId == ConnectionInfo.Disconnected ? new StateTransition(this) : new StateTransition(StateFactory.yov(this, ConnectionInfo.Disconnected, MessageFlags));
+    protected virtual AsyncResult<StateTransition> ProcessMessage(ClientDisconnectedMessage message) => StateId == ConnectionInfo.Disconnected ? new StateTransition(this) : new StateTransition(StateFactory.Create(this, ConnectionInfo.Disconnected, MessageFlags));
 
     /// <summary>
     /// The default for a protocol message is to reject it as unexpected, using its type name.

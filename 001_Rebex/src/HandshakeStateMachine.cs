@@ -56,7 +56,7 @@ internal static class HandshakeStateMachine
 				ConnectionState nextState = transition.NextState;
 				// A transition the descriptor does not allow becomes a protocol violation and
 				// moves the machine to an error state.
-				if (!descriptor.xgx(currentState, nextState, message))
+				if (!descriptor.IsValidTransition(currentState, nextState, message))
 				{
 					result = CreateErrorState(currentState, nextState, message);
 					return GetErrorState(result.Error, transitionStates, currentState);
@@ -90,7 +90,7 @@ internal static class HandshakeStateMachine
 			return state;
 		}
 		// A fatal alert level leads to Aborted; any other level leads to Failed.
-		ConnectionState errorState = (state.EndPointRole == AlertLevel.Fatal) ? transitionStates.yov(state, ConnectionInfo.Aborted) : transitionStates.yov(state, ConnectionInfo.Failed);
+		ConnectionState errorState = (state.EndPointRole == AlertLevel.Fatal) ? transitionStates.Create(state, ConnectionInfo.Aborted) : transitionStates.Create(state, ConnectionInfo.Failed);
 		// The error state is sent its entry message before it is returned.
 		errorState.HandleMessage(new EntryNewStateMessage(new StateTransition(errorState)));
 		return errorState;

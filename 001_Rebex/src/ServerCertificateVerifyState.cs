@@ -47,7 +47,7 @@ internal class ServerCertificateVerifyState : HandshakeConnectionStateBase
 		return from managedServerCertificateClone in ParseCertificate(message)
 			from handshakeMessage in ProcessHandshakeMessage(message)
 			from certificateStored in StoreCertificate(managedServerCertificateClone)
-			let waitFinishedState = StateFactory.yov(this, ConnectionInfo.WaitFinished, MessageFlags)
+			let waitFinishedState = StateFactory.Create(this, ConnectionInfo.WaitFinished, MessageFlags)
 			select new StateTransition(waitFinishedState);
 	}
 

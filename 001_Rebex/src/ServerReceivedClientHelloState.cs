@@ -193,7 +193,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
         var settings = CreateConnectionSettings(sniExtension, alpnExtension, psk);
         clientHelloNotifyService.HandleExtension(settings);
         var message = new ServerNegotiatedParamsMessage(version, cipherSuite, hashService.GetHashAlgorithmId(cipherSuite), keyShare.OfferedShares, psk, signatureAlgorithms, signatureAlgorithmsCert, startMessage, sniExtension, settings.ExpectedChain, settings.Alias);
-        return new StateTransition(StateFactory.yov(this, ConnectionInfo.ServerNegotiated, MessageFlags), message);
+        return new StateTransition(StateFactory.Create(this, ConnectionInfo.ServerNegotiated, MessageFlags), message);
     }
     private static ConnectionSettings CreateConnectionSettings(Optional<ServerNameExtension> sniExtension, Optional<AppLayerProtocolNegotiationExtension> alpnExtension, Optional<OfferedPsk> psk) {
         string hostName = GetServerHostName(sniExtension);

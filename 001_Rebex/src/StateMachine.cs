@@ -208,13 +208,13 @@ internal class StateMachine : ConnectionContext, System.IDisposable
 	/// The current state must be a HandshakeConnectionStateBase, or the cast throws
 	/// InvalidCastException. This method does not check the move against StateTransitionRules.
 	/// </summary>
-	public virtual ConnectionState yov(ConnectionState current, ConnectionInfo next)
+	public virtual ConnectionState Create(ConnectionState current, ConnectionInfo next)
 	{
 		ThrowIfDisposed();
 		return CreateState((HandshakeConnectionStateBase)current, next, DefaultResources);
 	}
 
-	public ConnectionState yov(ConnectionState current, ConnectionInfo next, ResourceSet resources)
+	public ConnectionState Create(ConnectionState current, ConnectionInfo next, ResourceSet resources)
 	{
 		ThrowIfDisposed();
 		return CreateState((HandshakeConnectionStateBase)current, next, resources);

@@ -150,7 +150,7 @@ internal class StateTransitionRules : ExtensionComparerBase
 		return this.IsValidTransition(oldState.StateId, newState.StateId, messageType);
 	}
 
-	public bool xgx(ConnectionState oldState, ConnectionState newState, HandshakeMessage handshakeMessageBase)
+	public bool IsValidTransition(ConnectionState oldState, ConnectionState newState, HandshakeMessage handshakeMessageBase)
 	{
 		if (handshakeMessageBase == null)
 		{
