@@ -32,7 +32,7 @@ internal class ArchiveCompressor
         {
             // Argument validation
             if (value < 0 || value > 9)
-                throw ArgumentChecks.ttd("value", value, "Invalid compression level. Possible values are 0-9.");
+                throw ArgumentChecks.CreateArgumentOutOfRangeException("value", value, "Invalid compression level. Possible values are 0-9.");
 
             compressionLevel = value;
         }

@@ -8,7 +8,4 @@ internal static partial class ArgumentChecks
 	/// </summary>
 	internal static ArgumentOutOfRangeException CreateArgumentOutOfRangeException(string paramName, object actualValue, string message)
 		=> new ArgumentOutOfRangeException(paramName, actualValue, message);
-
-	internal static ArgumentOutOfRangeException ttd(string paramName, object actualValue, string message)
-		=> new ArgumentOutOfRangeException(paramName, actualValue, message);
 }

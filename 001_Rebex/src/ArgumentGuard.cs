@@ -9,7 +9,7 @@ internal static class ArgumentGuard
 	{
 		if (!Enum.IsDefined(typeof(HostSystemKind), value))
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -17,7 +17,7 @@ internal static class ArgumentGuard
 	{
 		if (!Enum.IsDefined(typeof(CharsetMode), value))
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -25,7 +25,7 @@ internal static class ArgumentGuard
 	{
 		if (!Enum.IsDefined(typeof(ArchiveMode), value))
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -33,7 +33,7 @@ internal static class ArgumentGuard
 	{
 		if (!Enum.IsDefined(typeof(TransferMethod), value))
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 }

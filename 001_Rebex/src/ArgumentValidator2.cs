@@ -7,7 +7,7 @@ internal static class ArgumentValidator2
 		switch (mode)
 		{
 		default:
-			throw ArgumentChecks.ttd("mode", mode, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException("mode", mode, "Invalid enum value.");
 		case LegacyTraversalMode.MatchFilesDeep:
 			return ArchiveMode.frm;
 		case LegacyTraversalMode.NonRecursive:
@@ -21,7 +21,7 @@ internal static class ArgumentValidator2
 	{
 		if ((value | ItemTypeFilter.All) != ItemTypeFilter.All)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -29,7 +29,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != LegacyTraversalMode.Recursive && value != LegacyTraversalMode.NonRecursive && value != LegacyTraversalMode.MatchFilesDeep)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -37,7 +37,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != ArchiveAction.Rewrite && value != ArchiveAction.Close)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -45,7 +45,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != ArchiveState.Delayed)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -53,7 +53,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != LegacyLinkAction.jif && value != LegacyLinkAction.jie)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -61,7 +61,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != AccessMode3.Skip)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -69,7 +69,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != CommentRuleSet.Always && value != CommentRuleSet.Disabled)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -89,14 +89,14 @@ internal static class ArgumentValidator2
 		case Rebex.IO.Compression.ArchiveProblemActions.OverwriteIfDifferentChecksum:
 			return;
 		}
-		throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+		throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 	}
 
 	public static void ValidateCopyMode(LegacyActionOnExisting value, string paramName)
 	{
 		if (value != 0 && value != LegacyActionOnExisting.jkt && value != LegacyActionOnExisting.jkr && value != LegacyActionOnExisting.jkq && value != LegacyActionOnExisting.Rename)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -104,7 +104,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != ArchiveOpenMode.CreateNew && value != ArchiveOpenMode.Create && value != ArchiveOpenMode.Open && value != ArchiveOpenMode.Truncate)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -112,7 +112,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != AccessMode2.Read && value != AccessMode2.Restricted)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -120,7 +120,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != Rebex.IO.Compression.CompressionMethod.Store && value != Rebex.IO.Compression.CompressionMethod.Deflate && value != Rebex.IO.Compression.CompressionMethod.Deflate64)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -128,7 +128,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != Rebex.IO.Compression.EncryptionAlgorithm.None && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes128 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes192 && value != Rebex.IO.Compression.EncryptionAlgorithm.Aes256 && value != Rebex.IO.Compression.EncryptionAlgorithm.Unknown && value != Rebex.IO.Compression.EncryptionAlgorithm.Zip20)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -136,7 +136,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != Rebex.IO.Compression.ArchivePasswordActions.UsePassword && value != Rebex.IO.Compression.ArchivePasswordActions.SkipFile && value != Rebex.IO.Compression.ArchivePasswordActions.Cancel)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -144,7 +144,7 @@ internal static class ArgumentValidator2
 	{
 		if (value != 0 && value != CloseMode.LeaveOpen)
 		{
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 
@@ -153,7 +153,7 @@ internal static class ArgumentValidator2
 		switch (value)
 		{
 		default:
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		case CodePage.None:
 		case CodePage.npo:
 		case CodePage.npp:
@@ -178,7 +178,7 @@ internal static class ArgumentValidator2
 		case ActionOnExistingFiles.vkh:
 			throw new ArgumentException(StringFormatter.Format("Enum value '{0}' is not supported.", value), paramName);
 		default:
-			throw ArgumentChecks.ttd(paramName, value, "Invalid enum value.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException(paramName, value, "Invalid enum value.");
 		}
 	}
 

@@ -83,7 +83,7 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 			// A position past Length is allowed here. Write fills the gap by growing the stream,
 			// and Read returns 0 there.
 			if (value < 0)
-				throw ArgumentChecks.ttd("value", value, "Argument is out of range of valid values.");
+				throw ArgumentChecks.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 
 			_position = value;
 		}
@@ -125,7 +125,7 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 		// SeekOrigin.Begin and End assign through Position, which throws on its own. This check
 		// covers an origin outside the three cases, where Position does not change.
 		if (Position < 0)
-			throw ArgumentChecks.ttd("offset", offset, "Argument is out of range of valid values.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException("offset", offset, "Argument is out of range of valid values.");
 
 		return Position;
 	}
@@ -137,7 +137,7 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 	public override void SetLength(long value)
 	{
 		if (value < 0)
-			throw ArgumentChecks.ttd("value", value, "Argument is out of range of valid values.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException("value", value, "Argument is out of range of valid values.");
 
 		if (value == 0)
 			ClearChunks();
@@ -194,7 +194,7 @@ internal class ChunkedMemoryStream : OutputStreamBase, IIndexedCollection<byte>,
 	public virtual byte GetByte(long index)
 	{
 		if ((index < 0) || (index > Length - 1))
-			throw ArgumentChecks.ttd("index", index, "Argument is out of range of valid values.");
+			throw ArgumentChecks.CreateArgumentOutOfRangeException("index", index, "Argument is out of range of valid values.");
 
 		var chunk = GetCurrentChunkArray(index);
 		var chunkPos = GetCurrentPositionInChunk(index);

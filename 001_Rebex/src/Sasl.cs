@@ -24,7 +24,7 @@ internal class CodeWriter
     public CodeWriter(int initialIdent)
     {
         // Negative levels are rejected because they would make a negative space count.
-        if (initialIdent < 0) throw ArgumentChecks.ttd("initialIdent", initialIdent, "Argument must not be negative number.");
+        if (initialIdent < 0) throw ArgumentChecks.CreateArgumentOutOfRangeException("initialIdent", initialIdent, "Argument must not be negative number.");
 
         _sb = new StringBuilder(128);
         // Indent is counted in two-space units, e.g. an initial level of 3 gives 6 spaces and a

@@ -115,7 +115,7 @@ public class VirtualPathHost : ServerUser, IPropertyBag
                 this.shellType = shellType;
                 break;
             default:
-                throw ArgumentChecks.ttd("shellType", shellType, "Unsupported shell type.");
+                throw ArgumentChecks.CreateArgumentOutOfRangeException("shellType", shellType, "Unsupported shell type.");
         }
     }
 
