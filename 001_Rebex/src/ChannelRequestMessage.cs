@@ -21,7 +21,7 @@ internal class ChannelRequestMessage : BinaryWriterBase
 	public void Dispatch(IChannelRequestHandler handler)
 	{
 		// The payload is parsed with a fixed encoding, not the one the message was read with.
-		DataReader bp = new DataReader(data, 0, data.Length, CodePageProvider.nwv);
+		DataReader bp = new DataReader(data, 0, data.Length, CodePageProvider.Ascii);
 		string type = requestType;
 
 		// Request types other than these two are ignored without error.

@@ -48,7 +48,7 @@ internal class CombinedPrfDeriveBytes : DeriveBytes
 	public CombinedPrfDeriveBytes(SignatureHashAlgorithm algorithm, byte[] secret, string label, byte[] seed)
 	{
 		this.algorithm = algorithm;
-		byte[] bytes = CodePageProvider.nwv.GetBytes(label);
+		byte[] bytes = CodePageProvider.Ascii.GetBytes(label);
 		// The P_hash seed is the label bytes followed by the caller's seed.
 		byte[] array = new byte[bytes.Length + seed.Length];
 		Array.Copy(bytes, 0, array, 0, bytes.Length);

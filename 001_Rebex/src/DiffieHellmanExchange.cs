@@ -35,7 +35,7 @@ internal class DiffieHellmanExchange : KeyExchangeAlgorithm2
             clientPublic = KeyExchangeAlgorithm2.mlt(provider.rec());
             transport.qdi(new KeyExchangeMessage(clientPublic), true);
             byte[] array = transport.qdz(KeyExchangeMessageType.qfm);
-            var replyMessage = new DhKeyExchangeReplyMessage(array, 0, array.Length, CodePageProvider.nwv);
+            var replyMessage = new DhKeyExchangeReplyMessage(array, 0, array.Length, CodePageProvider.Ascii);
             signature = replyMessage.GetSignatureBlob();
             serverHostKey = replyMessage.GetHostKey();
             serverPublic = replyMessage.GetServerPublicValue();

@@ -30,7 +30,7 @@ internal class EcdhKeyExchange3 : KeyExchangeAlgorithm2
         transport.qdi(new KeyExchangeDataMessage(clientPublic), true);
         var array5 = transport.qdz(KeyExchangeMessageType.qfm);
 
-        var replyMessage = new KeyExchangeReplyBaseMessage(array5, 0, array5.Length, CodePageProvider.nwv);
+        var replyMessage = new KeyExchangeReplyBaseMessage(array5, 0, array5.Length, CodePageProvider.Ascii);
         serverHostKey = replyMessage.GetHostKey();
         serverPublic = replyMessage.GetServerPublicValue();
         signature = replyMessage.GetSignature();

@@ -15,7 +15,7 @@ internal class Tls12SecretDeriver : SecretDeriver
 		KeyDerivationParameters obj = new KeyDerivationParameters
 		{
 			MacAlgorithm = "TLS_PRF",
-			Label = CodePageProvider.nwv.GetBytes("master secret"),
+			Label = CodePageProvider.Ascii.GetBytes("master secret"),
 			Seed = seed,
 			Protocol = (int)protocol
 		};
