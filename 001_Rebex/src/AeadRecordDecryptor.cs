@@ -21,7 +21,7 @@ internal class AeadRecordDecryptor:AeadCipherState {
 		buffer[3]=(byte) ((length-5)>>8);
 		buffer[4]=(byte) ((length-5)&0xff);
 		Array.Copy(buffer,0,this.additionalData,8,5);
-		ArrayCopier.kzx(this.additionalData,0,this.sequenceNumber);
+		ArrayCopier.WriteInt64(this.additionalData,0,this.sequenceNumber);
 		this.sequenceNumber++;
 		this.cipher.SetKey(this.implicitNonce);
 		this.cipher.SetIv(this.additionalData);

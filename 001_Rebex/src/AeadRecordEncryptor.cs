@@ -14,7 +14,7 @@ internal class AeadRecordEncryptor:AeadCipherState {
 	public override int EncryptAeadRecord(byte[] buffer,int length) {
 		// The sequence number fills additional data bytes 0..7 and then also serves as the
 		// explicit nonce.
-		ArrayCopier.kzx(this.additionalData,0,this.sequenceNumber);
+		ArrayCopier.WriteInt64(this.additionalData,0,this.sequenceNumber);
 		this.sequenceNumber++;
 		Array.Copy(buffer,0,this.additionalData,8,5);
 		this.cipher.SetIv(this.additionalData);

@@ -1,7 +1,7 @@
 internal static partial class ArrayCopier
 {
 	/// <summary>True when both arrays hold the same bytes (a null array equals only null).</summary>
-	internal static bool kzi(byte[] first, byte[] second)
+	internal static bool AreEqual(byte[] first, byte[] second)
 	{
 		if (first == null || second == null)
 			return first == second;
@@ -12,7 +12,7 @@ internal static partial class ArrayCopier
 	/// True when the ranges match; a range outside either array (a negative offset included)
 	/// does not match.
 	/// </summary>
-	internal static bool kzk(byte[] first, int firstOffset, byte[] second, int secondOffset, int count)
+	internal static bool RangeEquals(byte[] first, int firstOffset, byte[] second, int secondOffset, int count)
 	{
 		if (firstOffset < 0 || secondOffset < 0 || count < 0 || firstOffset > first.Length - count || secondOffset > second.Length - count)
 			return false;

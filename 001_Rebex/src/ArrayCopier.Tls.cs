@@ -23,7 +23,7 @@ internal static partial class ArrayCopier
 	/// <summary>
 	/// Writes the 64-bit value in network byte order (a TLS record sequence number).
 	/// </summary>
-	internal static void kzx(byte[] buffer, int offset, long value)
+	internal static void WriteInt64(byte[] buffer, int offset, long value)
 	{
 		for (int i = 7; i >= 0; i--)
 		{

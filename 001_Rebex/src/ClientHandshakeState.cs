@@ -313,7 +313,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }
 
-        if (!ArrayCopier.kzk(computed.Value.ToArray(), 0, expected.Value.ToArray(), 0, computed.Value.Count))
+        if (!ArrayCopier.RangeEquals(computed.Value.ToArray(), 0, expected.Value.ToArray(), 0, computed.Value.Count))
         {
             return ErrorFactory.DecryptError("ServerNegotiatedState/checkSupportedVersionExtension - tryValidatePskBinder" + BinderMismatchMessage);
         }

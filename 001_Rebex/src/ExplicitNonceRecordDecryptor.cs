@@ -17,7 +17,7 @@ internal class ExplicitNonceRecordDecryptor:ExplicitNonceCipherState {
 		// authenticated data.
 		buffer[4]=(byte) ((length-5)&0xff);
 		Array.Copy(buffer,0,this.additionalData,8,5);
-		ArrayCopier.kzx(this.additionalData,0,this.sequenceNumber);
+		ArrayCopier.WriteInt64(this.additionalData,0,this.sequenceNumber);
 		// The counter advances even when authentication then fails, so a later record uses the
 		// next number.
 		this.sequenceNumber++;

@@ -8,7 +8,7 @@ internal class ExplicitNonceRecordEncryptor:ExplicitNonceCipherState {
 		this.cipher=aes;
 	}
 	public override int EncryptExplicitNonceRecord(byte[] buffer,int length) {
-		ArrayCopier.kzx(this.additionalData,0,this.sequenceNumber);
+		ArrayCopier.WriteInt64(this.additionalData,0,this.sequenceNumber);
 		this.sequenceNumber++;
 		this.baseNonce.CopyTo(this.nonce,0);
 		// XOR with the 8 big-endian sequence bytes into nonce bytes 4..11 keeps each record's

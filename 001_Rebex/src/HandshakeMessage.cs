@@ -907,7 +907,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// A retry request is recognized only by the server random equalling
 		// Tls13Constants.HelloRetryRequestHash, so the flag is fixed at construction and
 		// GetMessageName reports it under the retry name.
-		isHelloRetryRequest = ArrayCopier.kzi(Random.ToArray(), Tls13Constants.HelloRetryRequestHash);
+		isHelloRetryRequest = ArrayCopier.AreEqual(Random.ToArray(), Tls13Constants.HelloRetryRequestHash);
 		// The downgrade flag is set when the random's tail matches either marker; both checks read
 		// Random, so the random must be assigned before this line.
 		isTls12Downgrade = MatchesTls12Marker() || MatchesTls11Marker();
@@ -928,7 +928,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// Example: a 32-byte random and an 8-byte marker give offset 24, so bytes 24..31 are
 		// compared.
 		int offset = serverRandom.Count - markerLength;
-		return ArrayCopier.kzk(serverRandom.ToArray(), offset, marker.ToArray(), 0, markerLength);
+		return ArrayCopier.RangeEquals(serverRandom.ToArray(), offset, marker.ToArray(), 0, markerLength);
 	}
 }
 

@@ -39,7 +39,7 @@ internal abstract class RecordCipherBase
 	/// </summary>
 	protected byte[] klp(byte[] buffer, int offset, int length)
 	{
-		ArrayCopier.kzx(sequence, 0, sequenceNumber);
+		ArrayCopier.WriteInt64(sequence, 0, sequenceNumber);
 		mac.Reset();
 		mac.Update(sequence, 0, sequence.Length);
 		mac.Update(buffer, offset, length);
