@@ -8,37 +8,37 @@ using System.Diagnostics;
 /// <summary>
 /// A stage of ClientHandshakeState's query chain: the earlier stages and the early key schedule; compared by value.
 /// </summary>
-internal sealed class BinderPair<TFen, TFeo>
+internal sealed class BinderPair<TPrevious, TKeySchedule>
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly TFen _fen;
+    private readonly TPrevious previous;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly TFeo _feo;
+    private readonly TKeySchedule keySchedule;
 
     [DebuggerHidden]
-    public BinderPair(TFen _fen, TFeo _feo)
+    public BinderPair(TPrevious previous, TKeySchedule keySchedule)
     {
-        this._fen = _fen;
-        this._feo = _feo;
+        this.previous = previous;
+        this.keySchedule = keySchedule;
     }
 
-    public TFen fen => this._fen;
+    public TPrevious Previous => this.previous;
 
-    public TFeo feo => this._feo;
+    public TKeySchedule KeySchedule => this.keySchedule;
 
     [DebuggerHidden]
     public override bool Equals(object value) =>
-        value is BinderPair<TFen, TFeo> other
-        && EqualityComparer<TFen>.Default.Equals(this._fen, other._fen)
-        && EqualityComparer<TFeo>.Default.Equals(this._feo, other._feo);
+        value is BinderPair<TPrevious, TKeySchedule> other
+        && EqualityComparer<TPrevious>.Default.Equals(this.previous, other.previous)
+        && EqualityComparer<TKeySchedule>.Default.Equals(this.keySchedule, other.keySchedule);
 
     [DebuggerHidden]
     public override int GetHashCode() =>
-        unchecked((-659966740 * -1521134295 + EqualityComparer<TFen>.Default.GetHashCode(this._fen)) * -1521134295
-            + EqualityComparer<TFeo>.Default.GetHashCode(this._feo));
+        unchecked((-659966740 * -1521134295 + EqualityComparer<TPrevious>.Default.GetHashCode(this.previous)) * -1521134295
+            + EqualityComparer<TKeySchedule>.Default.GetHashCode(this.keySchedule));
 
     [DebuggerHidden]
     public override string ToString() =>
-        string.Format(null, "{{ _fen = {0}, _feo = {1} }}", this._fen?.ToString(), this._feo?.ToString());
+        string.Format(null, "{{ previous = {0}, keySchedule = {1} }}", this.previous?.ToString(), this.keySchedule?.ToString());
 }

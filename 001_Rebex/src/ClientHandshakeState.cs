@@ -148,11 +148,11 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         var nextState = DeferredExtensions.Select<ServerNameStage, NextStateStage>(serverName, context.CreateFlowPipeline);
 
         // The message list built by the first stage is passed on with the next state. It is
-        // reached by stepping back 13 Previous links to the transcript stage, so adding or
+        // reached by stepping back 15 Previous links to the transcript stage, so adding or
         // removing a stage changes that count.
         return DeferredExtensions.Select<NextStateStage, StateTransition>(nextState, stage => new StateTransition(
             stage.NextState,
-            stage.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.fen.dkc.lmo.ToArray()));
+            stage.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Messages.ToArray()));
     }
 
     private AsyncResult<Unit> PublishServerName(string serverName)
@@ -451,48 +451,48 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         internal AsyncResult<ChannelStateBase> ComputeKeySchedule(HashStage stage)
         {
-            return owner.CreateHandshakeSecrets(incomingMessage, stage.dkd);
+            return owner.CreateHandshakeSecrets(incomingMessage, stage.TranscriptHash);
         }
 
         internal AsyncResult<Unit> ValidateBinderStep(KeyScheduleStage stage)
         {
-            return owner.ValidatePskBinder(incomingMessage, stage.feo);
+            return owner.ValidatePskBinder(incomingMessage, stage.KeySchedule);
         }
 
         internal AsyncResult<List<HandshakeContext>> BuildClientHelloStep(BinderStage stage)
         {
-            return owner.CreateServerHello(incomingMessage, stage.Previous.fen.dkc.lmo);
+            return owner.CreateServerHello(incomingMessage, stage.Previous.Previous.Previous.Messages);
         }
 
         internal AsyncResult<ChannelStateBase> ProcessServerFinishedStep(ServerHelloStage stage)
         {
-            return owner.DeriveHandshakeKeys(incomingMessage, stage.Previous.Previous.feo);
+            return owner.DeriveHandshakeKeys(incomingMessage, stage.Previous.Previous.KeySchedule);
         }
 
         internal AsyncResult<List<HandshakeContext>> BuildSignatureStep(HandshakeSecretsStage stage)
         {
-            return owner.CreateEncryptedExtensions(incomingMessage, stage.Previous.Previous.Previous.fen.dkc.lmo, stage.HandshakeSecrets);
+            return owner.CreateEncryptedExtensions(incomingMessage, stage.Previous.Previous.Previous.Previous.Previous.Messages, stage.HandshakeSecrets);
         }
 
         internal AsyncResult<List<HandshakeContext>> BuildCertificateStep(EncryptedExtensionsStage stage)
         {
-            return owner.CreateCertificateRequest(incomingMessage, stage.Previous.Previous.Previous.Previous.fen.dkc.lmo, stage.Previous.HandshakeSecrets);
+            return owner.CreateCertificateRequest(incomingMessage, stage.Previous.Previous.Previous.Previous.Previous.Previous.Messages, stage.Previous.HandshakeSecrets);
         }
 
         internal AsyncResult<Optional<CertificateChain>> ProcessCertificateStep(CertificateRequestStage stage)
         {
-            return owner.AuthenticateClient(incomingMessage, stage.Previous.Previous.Previous.Previous.Previous.fen.dkc.lmo, stage.Previous.Previous.HandshakeSecrets, stage.Previous.Previous.Previous.Previous.Previous.fen.dkd);
+            return owner.AuthenticateClient(incomingMessage, stage.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Messages, stage.Previous.Previous.HandshakeSecrets, stage.Previous.Previous.Previous.Previous.Previous.Previous.TranscriptHash);
         }
 
         internal AsyncResult<List<HandshakeContext>> BuildVerifyStep(ClientCertificateStage stage)
         {
             return CertificateAuthLogic.BuildCertificateEntries(
-                stage.Previous.Previous.Previous.Previous.Previous.Previous.fen.dkc.lmo,
+                stage.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Previous.Messages,
                 false,
                 new Func<Secret, TranscriptHash, HashingAlgorithmId, Segment<byte>>(owner._serverVerifyFinishedDataService.DeriveExpandedSecret),
                 stage.Previous.Previous.Previous.HandshakeSecrets,
                 false,
-                stage.Previous.Previous.Previous.Previous.Previous.Previous.fen.dkd,
+                stage.Previous.Previous.Previous.Previous.Previous.Previous.Previous.TranscriptHash,
                 owner);
         }
 

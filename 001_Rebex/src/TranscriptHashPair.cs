@@ -8,37 +8,37 @@ using System.Diagnostics;
 /// <summary>
 /// A stage of ClientHandshakeState's query chain: the earlier stage and the transcript hash; compared by value.
 /// </summary>
-internal sealed class TranscriptHashPair<TDkc, TDkd>
+internal sealed class TranscriptHashPair<TPrevious, TTranscriptHash>
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly TDkc _dkc;
+    private readonly TPrevious previous;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly TDkd _dkd;
+    private readonly TTranscriptHash transcriptHash;
 
     [DebuggerHidden]
-    public TranscriptHashPair(TDkc _dkc, TDkd _dkd)
+    public TranscriptHashPair(TPrevious previous, TTranscriptHash transcriptHash)
     {
-        this._dkc = _dkc;
-        this._dkd = _dkd;
+        this.previous = previous;
+        this.transcriptHash = transcriptHash;
     }
 
-    public TDkc dkc => this._dkc;
+    public TPrevious Previous => this.previous;
 
-    public TDkd dkd => this._dkd;
+    public TTranscriptHash TranscriptHash => this.transcriptHash;
 
     [DebuggerHidden]
     public override bool Equals(object value) =>
-        value is TranscriptHashPair<TDkc, TDkd> other
-        && EqualityComparer<TDkc>.Default.Equals(this._dkc, other._dkc)
-        && EqualityComparer<TDkd>.Default.Equals(this._dkd, other._dkd);
+        value is TranscriptHashPair<TPrevious, TTranscriptHash> other
+        && EqualityComparer<TPrevious>.Default.Equals(this.previous, other.previous)
+        && EqualityComparer<TTranscriptHash>.Default.Equals(this.transcriptHash, other.transcriptHash);
 
     [DebuggerHidden]
     public override int GetHashCode() =>
-        unchecked((-659966740 * -1521134295 + EqualityComparer<TDkc>.Default.GetHashCode(this._dkc)) * -1521134295
-            + EqualityComparer<TDkd>.Default.GetHashCode(this._dkd));
+        unchecked((-659966740 * -1521134295 + EqualityComparer<TPrevious>.Default.GetHashCode(this.previous)) * -1521134295
+            + EqualityComparer<TTranscriptHash>.Default.GetHashCode(this.transcriptHash));
 
     [DebuggerHidden]
     public override string ToString() =>
-        string.Format(null, "{{ _dkc = {0}, _dkd = {1} }}", this._dkc?.ToString(), this._dkd?.ToString());
+        string.Format(null, "{{ previous = {0}, transcriptHash = {1} }}", this.previous?.ToString(), this.transcriptHash?.ToString());
 }
