@@ -6,5 +6,5 @@ using Rebex.Security.Certificates;
 /// </summary>
 internal interface CertificateService : CertificateSelector
 {
-	Segment<DistinguishedName> ymk(ServerName2 serverName);
+	Segment<DistinguishedName> GetDistinguishedNames(ServerName2 serverName);
 }

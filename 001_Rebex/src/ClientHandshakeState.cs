@@ -215,7 +215,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         ClientHandshakeSettings settings = message.HandshakeStart.HandshakeSettings;
         var signatureAlgorithms = new SignatureSchemeListExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SignatureAlgorithms, settings.SignatureAlgorithms);
-        var certificateAuthorities = new CertificateAuthoritiesExtension(_certificateService.ymk(settings.Protocol));
+        var certificateAuthorities = new CertificateAuthoritiesExtension(_certificateService.GetDistinguishedNames(settings.Protocol));
         // The request context is empty, the value used for a request sent during the handshake.
         // The extensions list the accepted signature schemes and authorities.
         context.keyPair = new CertificateRequestMessage(Segment<byte>.Empty, new Extension[] { signatureAlgorithms, certificateAuthorities });

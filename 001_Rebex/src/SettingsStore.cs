@@ -179,7 +179,7 @@ internal class SettingsStore : CertificateService
 	}
 
 	/// <summary>No certificate authorities are named unless a subclass names them.</summary>
-	public virtual Segment<DistinguishedName> ymk(ServerName2 serverName)
+	public virtual Segment<DistinguishedName> GetDistinguishedNames(ServerName2 serverName)
 	{
 		ThrowIfDisposed();
 		return Segment<DistinguishedName>.Empty;

@@ -127,7 +127,7 @@ internal class TlsClientCertificateSelector : SettingsStore
     return parameters.ixb.wez(socket, name, chain);
   }
 
-  public override Segment<DistinguishedName> ymk(ServerName2 serverName)
+  public override Segment<DistinguishedName> GetDistinguishedNames(ServerName2 serverName)
   {
     this.ThrowIfDisposed();
     // A null list of names is sent as an empty list, never as null.
