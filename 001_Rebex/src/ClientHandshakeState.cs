@@ -601,7 +601,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
         internal Segment<byte> ComputeBinderHash(Segment<byte> hash, HandshakeMessage handshakeMessage)
         {
-            HandshakeType type = handshakeMessage.Header.isw;
+            HandshakeType type = handshakeMessage.Header.MessageType;
             if (type == HandshakeType.ClientHello && handshakeMessage.Equals((object)pskIdentity))
             {
                 return SegmentExtensions.Concat(hash, binderKey);

@@ -16,11 +16,11 @@ internal class ClientHandshakeState2 : HandshakeState
 
   public override void ProcessMessage(HandshakeMessage message)
   {
-    HandshakeType type = message.Header.isw;
+    HandshakeType type = message.Header.MessageType;
     // A Finished message clears both kept messages before it is itself examined.
     if (type == HandshakeType.Finished)
       this.ResetMessages();
-    bool flag = message.Header.isw == HandshakeType.inv;
+    bool flag = message.Header.MessageType == HandshakeType.inv;
     if (flag)
     {
       // Only the first inv message is kept; later ones are ignored.
@@ -28,7 +28,7 @@ internal class ClientHandshakeState2 : HandshakeState
         ReceivedMessage = message;
       return;
     }
-    bool flag2 = message.Header.isw == HandshakeType.ServerHello && !PendingMessage.HasValue;
+    bool flag2 = message.Header.MessageType == HandshakeType.ServerHello && !PendingMessage.HasValue;
     if (flag2)
       PendingMessage = message;
   }

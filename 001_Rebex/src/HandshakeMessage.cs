@@ -292,10 +292,6 @@ internal class HandshakeHeader
 
 	private Uint24 length;
 
-	public HandshakeType isw => MessageType;
-
-	public Uint24 isx => Length;
-
 	public HandshakeType MessageType
 	{
 		get

@@ -26,12 +26,12 @@ internal class ServerHandshakeState : HandshakeState
 
   public override void ProcessMessage(HandshakeMessage message)
   {
-    HandshakeType type = message.Header.isw;
+    HandshakeType type = message.Header.MessageType;
     if (type == HandshakeType.Finished)
       this.ResetMessages();
     // The server keeps only the first inv message. Every other message type is ignored, except
     // that Finished clears the kept messages.
-    bool flag = message.Header.isw != HandshakeType.inv;
+    bool flag = message.Header.MessageType != HandshakeType.inv;
     if (flag)
       return;
     if (ReceivedMessage.IsNone)

@@ -19,7 +19,7 @@ internal static class TlsAlertFilters
         return (pipeOut, behave, messages) =>
         {
             var ch = messages.Request as BufferedFlight;
-            var size = pipeOut.Header.isx;
+            var size = pipeOut.Header.Length;
             // Overwrites the sequence with the header value, and the cast truncates values beyond
             // the int range.
             ch.Sequence = (int)size;
@@ -41,5 +41,5 @@ internal static class TlsAlertFilters
         var behave = DeferredExtensions.Success(ch);
         return OutputBuilder.CreateSingle<AsyncResult<BufferedFlight>, Unit>(Unit.Value, behave);
     }
-    static bool HasExpectedType(HandshakeMessage ack) => ack.Header.isw == HandshakeType.ioi;
+    static bool HasExpectedType(HandshakeMessage ack) => ack.Header.MessageType == HandshakeType.ioi;
 }
