@@ -267,7 +267,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
     private AsyncResult<HandshakeContext2> CreateTranscriptHash(HashingAlgorithmId algorithm)
     {
-        HandshakeContext2 hash = _hashServiceProvider.vlg(algorithm);
+        HandshakeContext2 hash = _hashServiceProvider.GetHashService(algorithm);
         // The hash is kept on the state because key derivation and the application secrets read it
         // in later steps.
         TranscriptHash = MaybeFactory.Some(hash);
@@ -396,7 +396,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         if (!message.HasCertificateRequest
             || (message.CertificateRequest.GetValue().BinderData.SupportsPskDheKe() && message.KeyShares.HasValue))
         {
-            KeyExchange keyExchange = _privatePublicKeyPairGenerator.ket(message.SelectedKeyShareGroup);
+            KeyExchange keyExchange = _privatePublicKeyPairGenerator.CreateKeyExchange(message.SelectedKeyShareGroup);
             // The generated exchange is added to the message so that key derivation later finds it
             // for the same group.
             message.AddExtension(keyExchange);
@@ -587,7 +587,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         {
             // The length comes from the hash, for example 32 zero bytes for SHA-256 or 48 for
             // SHA-384.
-            return new InputKeyingMaterial(new byte[(int)hashAlgorithm.urr]);
+            return new InputKeyingMaterial(new byte[(int)hashAlgorithm.HashSize]);
         }
     }
 

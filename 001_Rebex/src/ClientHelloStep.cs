@@ -105,7 +105,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 			// this happens once, during the ToArray below.
 			IEnumerable<KeyExchange> keyExchanges = EnumerableExtensions.Peek(
 				NamedGroupTable.FilterSupportedGroups((IEnumerable<NamedGroup>) settings.NamedGroups)
-					.Select(group => keyPairGenerator.ket(group)),
+					.Select(group => keyPairGenerator.CreateKeyExchange(group)),
 				request.AddExtension);
 			keyShares = (Segment<KeyShareEntry>) keyExchanges
 				.Select(keyExchange => new KeyShareEntry(keyExchange.NamedGroup, keyExchange.PublicKey))

@@ -33,8 +33,6 @@ internal sealed class HandshakeContext2 : IDisposable
 
 	public HashAlgorithm2 HashLength => hashSize;
 
-	public HashAlgorithm2 urr => hashSize;
-
 	/// <summary>Adds a handshake message (its header and body as sent) to the transcript.</summary>
 	public void Update(Segment<byte> message)
 	{

@@ -15,8 +15,6 @@ internal interface IHashServiceProvider : IDisposable
 	/// </summary>
 	HandshakeContext2 GetHashService(HashingAlgorithmId algorithm) => new HandshakeContext2(algorithm);
 
-	HandshakeContext2 vlg(HashingAlgorithmId algorithm) => GetHashService(algorithm);
-
 	/// <summary>
 	/// A new transcript hash under the hash of the cipher suite.
 	/// </summary>

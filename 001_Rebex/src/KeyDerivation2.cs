@@ -8,6 +8,4 @@ internal interface KeyDerivation2 : IDisposable
 	KeyExchange CreateExchange(NamedGroup namedGroup);
 
 	KeyExchange CreateKeyExchange(NamedGroup namedGroup) => CreateExchange(namedGroup);
-
-	KeyExchange ket(NamedGroup namedGroup) => CreateExchange(namedGroup);
 }
