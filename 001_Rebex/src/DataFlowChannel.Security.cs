@@ -35,7 +35,7 @@ internal static partial class DataFlowPump
 		// so IsReady is false on later calls.
 		if (dataFlowChannelState.IsReady())
 		{
-			TaskExtensions2.ContinueWithNoAttach(dataFlowChannel.xot(new RecordPayload(ChangeCipherSpecMessage.Default.Bytes, ContentType.ChangeCipherSpec), Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None), delegate(Task innerTask)
+			TaskExtensions2.ContinueWithNoAttach(dataFlowChannel.SendAsync(new RecordPayload(ChangeCipherSpecMessage.Default.Bytes, ContentType.ChangeCipherSpec), Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None), delegate(Task innerTask)
 			{
 				// Sending is not awaited; a fault in the send task is rethrown from the
 				// continuation instead of being lost.

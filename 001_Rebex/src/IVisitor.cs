@@ -26,8 +26,4 @@ internal interface IVisitor : ChannelBase
 	Task ProcessAsync(Optional<ChannelStateBase> state);
 
 	Task Visit(IProtocolPeer peer) => AcceptVisitor(peer);
-
-	Task<int> xot(RecordPayload payload, Optional<ChannelStateBase> currentState, Optional<ChannelStateBase> nextState) => SendAsync(payload, currentState, nextState);
-
-	Task<int> xot(RecordPayload payload, Optional<ChannelStateBase> currentState, Optional<ChannelStateBase> nextState, bool flush) => SendAsync(payload, currentState, nextState, flush);
 }

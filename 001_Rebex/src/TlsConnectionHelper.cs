@@ -76,7 +76,7 @@ internal static class TlsConnectionHelper
     static void SendAlert(Segment<byte> data, Alert alert, IVisitor channel, bool closeAfter, Func<ErrorFactory, CallOptions, Task> errorHandler)
     {
         TaskExtensions2.ContinueWithResultFunc(
-            channel.xot(new RecordPayload(data, ContentType.Alert, alert), Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None, closeAfter),
+            channel.SendAsync(new RecordPayload(data, ContentType.Alert, alert), Optional<ChannelStateBase>.None, Optional<ChannelStateBase>.None, closeAfter),
             async sent =>
             {
                 if (sent.IsFaulted)
