@@ -192,7 +192,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
 
     private AsyncResult<ChannelStateBase> CreateApplicationKeys(ChannelStateBase handshakeSecrets, ChannelStateBase appSecrets)
     {
-        ChannelStateBase keys = _keyScheduleService.qmy(handshakeSecrets, appSecrets);
+        ChannelStateBase keys = _keyScheduleService.MergeSecrets(handshakeSecrets, appSecrets);
         // Records now holds the application keys, replacing the handshake secrets.
         Records = keys;
 
@@ -288,7 +288,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
             new Func<InputKeyingMaterial>(context.CreateZeroVerifyData));
         // The early secret depends on the endpoint role, the keying material, the transcript hash
         // and the client's settings.
-        return _keyScheduleService.qmt(EndPointRole, keyingMaterial, context.hashAlgorithm, message.HandshakeStart.HandshakeSettings.CreateParameters());
+        return _keyScheduleService.CreateEarlySecret(EndPointRole, keyingMaterial, context.hashAlgorithm, message.HandshakeStart.HandshakeSettings.CreateParameters());
     }
 
     private AsyncResult<Unit> ValidatePskBinder(ServerNegotiatedParamsMessage message, ChannelStateBase secrets)
@@ -359,7 +359,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
                 _ = message.CertificateRequest.GetValue().BinderData;
             }
 
-            ChannelStateBase secrets = _keyScheduleService.qmx(earlySecrets, TranscriptHash.GetValue(), keyMaterial, group, message.CipherSuite);
+            ChannelStateBase secrets = _keyScheduleService.DeriveHandshakeSecrets(earlySecrets, TranscriptHash.GetValue(), keyMaterial, group, message.CipherSuite);
             // Records is replaced by the handshake secrets so the application secret step reads
             // them.
             Records = secrets;
@@ -434,7 +434,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
     {
         // The application secrets need both Records and the transcript hash. If either is missing
         // the step fails with an error carrying no exception.
-        var secrets = Enumerables.SelectMany<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.qmu(records, hash));
+        var secrets = Enumerables.SelectMany<ChannelStateBase, HandshakeContext2, ChannelStateBase>(Records, (ChannelStateBase records) => TranscriptHash, (ChannelStateBase records, HandshakeContext2 hash) => _keyScheduleService.DeriveApplicationSecrets(records, hash));
         return secrets.Match<AsyncResult<ChannelStateBase>>(value => DeferredExtensions.Success(value), () => ErrorFactory.Create(Optional<Exception>.None));
     }
 

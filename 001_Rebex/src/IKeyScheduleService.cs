@@ -39,9 +39,6 @@ internal interface IKeyScheduleService : IDisposable
 	ChannelStateBase CreateEarlySecret(AlertLevel role, InputKeyingMaterial psk, HandshakeContext2 hashService, RecordCounter2 recordCounter)
 		=> DeriveHandshakeSecrets(role, psk, hashService, recordCounter);
 
-	ChannelStateBase qmt(AlertLevel role, InputKeyingMaterial psk, HandshakeContext2 hashService, RecordCounter2 recordCounter)
-		=> DeriveHandshakeSecrets(role, psk, hashService, recordCounter);
-
 	/// <summary>
 	/// The client's handshake traffic secrets after the ServerHello; its write keys wait until its
 	/// second flight.
@@ -49,17 +46,11 @@ internal interface IKeyScheduleService : IDisposable
 	ChannelStateBase DeriveHandshakeSecrets(ChannelStateBase earlySecrets, HandshakeContext2 hashService, Optional<KeyMaterial2> keyMaterial, NamedGroup? namedGroup, CipherSuite cipherSuite)
 		=> DeriveClientSecrets(earlySecrets, hashService, keyMaterial, namedGroup, cipherSuite);
 
-	ChannelStateBase qmx(ChannelStateBase earlySecrets, HandshakeContext2 hashService, Optional<KeyMaterial2> keyMaterial, NamedGroup? namedGroup, CipherSuite cipherSuite)
-		=> DeriveClientSecrets(earlySecrets, hashService, keyMaterial, namedGroup, cipherSuite);
-
 	/// <summary>
 	/// The application traffic secrets after the server's Finished.
 	/// </summary>
-	ChannelStateBase qmu(ChannelStateBase handshakeSecrets, HandshakeContext2 hashService)
+	ChannelStateBase DeriveApplicationSecrets(ChannelStateBase handshakeSecrets, HandshakeContext2 hashService)
 		=> DeriveEarlySecrets(handshakeSecrets, hashService);
-
-	ChannelStateBase qmy(ChannelStateBase handshakeSecrets, ChannelStateBase appSecrets)
-		=> MergeSecrets(handshakeSecrets, appSecrets);
 
 	/// <summary>
 	/// An own key update: new write keys.
