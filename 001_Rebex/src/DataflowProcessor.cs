@@ -142,7 +142,7 @@ internal partial class DataflowProcessor<TContext, TResponse, TState> : Processo
         if (tlsException != null)
         {
             LogError(logSink, ex, request);
-            ErrorFactory error = new ErrorFactory(tlsException.scg, tlsException, false);
+            ErrorFactory error = new ErrorFactory(tlsException.Alert, tlsException, false);
             request.SetError(tlsException);
             return error;
         }

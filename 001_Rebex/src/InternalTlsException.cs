@@ -2,7 +2,7 @@ using System;
 using System.Runtime.Serialization;
 
 /// <summary>
-/// A failure inside the TLS data flow. It reports the alert the connection fails with (scg): a
+/// A failure inside the TLS data flow. It reports the alert the connection fails with (Alert): a
 /// fatal internal_error unless a subclass reports another code (a protocol downgrade sends none).
 /// </summary>
 internal class InternalTlsException : Exception
@@ -27,7 +27,7 @@ internal class InternalTlsException : Exception
 	public virtual AlertDescription2 AlertCode => AlertDescription2.InternalError;
 
 	/// <summary>The alert to send for this failure, if any.</summary>
-	public Optional<Alert> scg
+	public Optional<Alert> Alert
 		=> AlertCode == AlertDescription2.ProtocolDowngrade
 			? Optional<Alert>.None
 			: new Alert(AlertLevel2.Fatal, (AlertDescription3)(byte)AlertCode);

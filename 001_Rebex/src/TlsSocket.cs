@@ -1241,7 +1241,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
                 tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
                 // The message uses the alert's description name when the error carries an alert,
                 // otherwise the exception's own message.
-                throw new TlsException(error.scg.Match<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
+                throw new TlsException(error.Alert.Match<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
             }
         }
 
@@ -1390,7 +1390,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
             }
 
             tlsLogWriter.Write(LogLevel.Error, "TLS", error.ToString());
-            throw new TlsException(error.scg.Match<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
+            throw new TlsException(error.Alert.Match<string>(alert => TlsHelpers.GetAlertDescriptionName(alert.Description), () => error.Message), error);
         }
     }
 
