@@ -30,7 +30,7 @@ internal static class ExtensionFlags2
 	public static bool AllowClientCompletion => true;
 
 	/// <summary>A TLS socket made without a choice uses the TLS 1.3 data flow engine, not the TLS 1.2 core.</summary>
-	public static bool jfr => false;
+	public static bool UseTls12Core => false;
 
 	/// <summary>A handshake context does not own the message it is made with.</summary>
 	public static bool None => false;

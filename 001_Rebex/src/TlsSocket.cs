@@ -49,7 +49,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
 
     private readonly string preferredVersionName = TlsCipher.qlt(TlsProtocol.TLS13);
 
-    public TlsSocket(Endpoint socket) : this(socket, ExtensionFlags2.jfr, TlsHandshakeLayer.Default)
+    public TlsSocket(Endpoint socket) : this(socket, ExtensionFlags2.UseTls12Core, TlsHandshakeLayer.Default)
     {
     }
 
