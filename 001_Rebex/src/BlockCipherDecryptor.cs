@@ -29,11 +29,11 @@ internal class BlockCipherDecryptor:RecordCipherBase {
 			// Padding byte larger than the decrypted body would leave no room for a header, so the
 			// record is rejected before any index underflows.
 			if(length2<5) throw new TlsException(AlertDescription.BadRecordMac);
-			if(muy>=TlsVersion.Tls1_0) {
+			if(version>=TlsVersion.Tls1_0) {
 				// check the padding
 				for(int i=length2+this.hashSize;i<length;i++) if(buffer[i]!=padding) failed=true;
 			}
-			if(muy>=TlsVersion.Tls1_1) {
+			if(version>=TlsVersion.Tls1_1) {
 				// TLS 1.1 and later - remove one additional block (IV)
 				length2-=this.blockSize;
 				// Example: 16-byte blocks and a 20-byte MAC need at least 5+16+20+1 bytes before
@@ -46,7 +46,7 @@ internal class BlockCipherDecryptor:RecordCipherBase {
 		// calculate hash
 		buffer[3]=(byte) ((length2-5)>>8);
 		buffer[4]=(byte) ((length2-5)&0xff);
-		byte[] hash2=this.klp(buffer,0,length2);
+		byte[] hash2=this.ComputeMac(buffer,0,length2);
 		for(int i=0;i<this.hashSize;i++) if(buffer[length2+i]!=hash2[i]) {
 			// hash mismatch
 			failed=true;
@@ -54,12 +54,12 @@ internal class BlockCipherDecryptor:RecordCipherBase {
 		if(failed) throw new TlsException(AlertDescription.BadRecordMac);
 		// Only reached after a matching MAC, so state advanced here never moves on a rejected
 		// record.
-		this.klo();
+		this.IncrementSequenceNumber();
 		return length2;
 	}
 	public override void ReleaseBlockCipher() {
 		this.transform.Dispose();
-		base.oes();
+		base.DisposeMac();
 	}
 	private ICryptoTransform transform;
 	private int hashSize;

@@ -12,12 +12,12 @@ internal abstract class RecordCipherBase
 	private readonly byte[] sequence = new byte[8];
 	private long sequenceNumber;
 
-	protected readonly TlsVersion muy;
+	protected readonly TlsVersion version;
 
 	protected RecordCipherBase(IHashAlgorithm mac, TlsProtocol protocol)
 	{
 		this.mac = mac;
-		muy = (TlsVersion)(int)protocol;
+		version = (TlsVersion)(int)protocol;
 	}
 
 	public abstract ICryptoTransform Transform { get; }
@@ -30,14 +30,14 @@ internal abstract class RecordCipherBase
 
 	public virtual void ReleaseBlockCipher()
 	{
-		oes();
+		DisposeMac();
 	}
 
 	/// <summary>
 	/// The MAC of the record that starts at offset (header with the plaintext length, then the
 	/// plaintext) under the current sequence number.
 	/// </summary>
-	protected byte[] klp(byte[] buffer, int offset, int length)
+	protected byte[] ComputeMac(byte[] buffer, int offset, int length)
 	{
 		ArrayCopier.WriteInt64(sequence, 0, sequenceNumber);
 		mac.Reset();
@@ -49,12 +49,12 @@ internal abstract class RecordCipherBase
 	/// <summary>
 	/// Moves on to the next record's sequence number.
 	/// </summary>
-	protected void klo()
+	protected void IncrementSequenceNumber()
 	{
 		sequenceNumber++;
 	}
 
-	protected void oes()
+	protected void DisposeMac()
 	{
 		mac.Dispose();
 	}
