@@ -175,8 +175,8 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         var info = _tlsConnectionInfo;
         // The stored certificates are rebuilt from the existing holder's entries plus the new
         // local chain.
-        info.vei = new ChainHolder(
-            Enumerables.Flatten(Enumerables.Map(_tlsConnectionInfo.vei, (ChainHolder holder) => holder.wof)),
+        info.CertificateChains = new ChainHolder(
+            Enumerables.Flatten(Enumerables.Map(_tlsConnectionInfo.CertificateChains, (ChainHolder holder) => holder.wof)),
             Enumerables.Map(LocalCertificates, (CertificateChain item) => item.Clone()));
 
         return Unit.Value;
@@ -185,7 +185,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
     private AsyncResult<Unit> PublishCipher(ServerNegotiatedParamsMessage message)
     {
         // The cipher info is built from the negotiated version, key share group and cipher suite.
-        _tlsConnectionInfo.vej = TlsHelpers.CreateCipher(message.ProtocolVersion, message.SelectedKeyShareGroup, message.CipherSuite);
+        _tlsConnectionInfo.Cipher = TlsHelpers.CreateCipher(message.ProtocolVersion, message.SelectedKeyShareGroup, message.CipherSuite);
 
         return Unit.Value;
     }

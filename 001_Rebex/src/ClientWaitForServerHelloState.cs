@@ -521,7 +521,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
     private AsyncResult<Unit> StoreTlsCipher(ProtocolVersion version, NamedGroup group, CipherSuite cipherSuite)
     {
         TlsCipher cipher = TlsHelpers.CreateCipher(version, group, cipherSuite);
-        m_tlsConnectionInfo.vej = cipher;
+        m_tlsConnectionInfo.Cipher = cipher;
         return Unit.Value;
     }
 

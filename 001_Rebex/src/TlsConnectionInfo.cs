@@ -7,27 +7,25 @@ using Rebex.Net;
 internal class TlsConnectionInfo
 {
 	/// <summary>The negotiated cipher.</summary>
-	public Optional<TlsCipher> vej { get; set; } = Optional<TlsCipher>.None;
+	public Optional<TlsCipher> Cipher { get; set; } = Optional<TlsCipher>.None;
 
 	/// <summary>The server name the client asked for (server_name, RFC 6066).</summary>
 	public string vem { get; set; }
 
 	/// <summary>The certificate chains of both ends.</summary>
-	public Optional<ChainHolder> vei { get; set; } = Optional<ChainHolder>.None;
-
-	public Optional<ChainHolder> CertificateChains { get => vei; set => vei = value; }
+	public Optional<ChainHolder> CertificateChains { get; set; } = Optional<ChainHolder>.None;
 
 	/// <summary>Whether the handshake has completed, so that what it negotiated is in force.</summary>
-	public bool vel { get; private set; }
+	public bool IsHandshakeCompleted { get; private set; }
 
 	public void OnHandshakeCompleted()
 	{
-		vel = true;
+		IsHandshakeCompleted = true;
 	}
 
 	/// <summary>A handshake that failed after it had completed once (a later key update) withdraws what it negotiated.</summary>
 	public void OnHandshakeAborted()
 	{
-		vel = false;
+		IsHandshakeCompleted = false;
 	}
 }

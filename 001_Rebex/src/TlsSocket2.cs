@@ -342,7 +342,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.IsHandshakeCompleted);
                 Optional<SessionTicket> ticket = Enumerables.Map<TlsConnectionInfo, SessionTicket>(active, info => Enumerable.FirstOrDefault<SessionTicket>(info.vek));
                 return Enumerables.Map<SessionTicket, Rebex.Net.TlsSession>(ticket, t => new Rebex.Net.TlsSession(t)).GetValueOrDefault(null);
             }
@@ -364,8 +364,8 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
                 if (_connectionInfo.IsNone)
                     return Rebex.Net.TlsCipher.None;
 
-                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
-                return Enumerables.Flatten<Rebex.Net.TlsCipher>(Enumerables.Map<TlsConnectionInfo, Optional<Rebex.Net.TlsCipher>>(active, info => info.vej)).GetValueOrDefault(null);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.IsHandshakeCompleted);
+                return Enumerables.Flatten<Rebex.Net.TlsCipher>(Enumerables.Map<TlsConnectionInfo, Optional<Rebex.Net.TlsCipher>>(active, info => info.Cipher)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
             {
@@ -380,7 +380,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.IsHandshakeCompleted);
                 Optional<string> protocol = Enumerables.Map<TlsConnectionInfo, string>(active, info => string.IsNullOrEmpty(info.vem) ? null : info.vem);
                 return protocol.ValueOr(() => null);
             }
@@ -397,7 +397,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.IsHandshakeCompleted);
                 return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetLocalChains)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
@@ -413,7 +413,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
         {
             try
             {
-                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.vel);
+                Optional<TlsConnectionInfo> active = Enumerables.Where<TlsConnectionInfo>(_connectionInfo, info => info.IsHandshakeCompleted);
                 return Enumerables.Flatten<CertificateChain>(Enumerables.Map<TlsConnectionInfo, Optional<CertificateChain>>(active, GetPeerChains)).GetValueOrDefault(null);
             }
             catch (InternalTlsException ex)
@@ -424,10 +424,10 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
     }
 
     private static Optional<CertificateChain> GetLocalChains(TlsConnectionInfo info) =>
-        Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wog));
+        Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.CertificateChains, holder => holder.wog));
 
     private static Optional<CertificateChain> GetPeerChains(TlsConnectionInfo info) =>
-        Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.vei, holder => holder.wof));
+        Enumerables.Flatten<CertificateChain>(Enumerables.Map<ChainHolder, Optional<CertificateChain>>(info.CertificateChains, holder => holder.wof));
 
     public bool IsSecured => _tlsChannel.HasValue;
 
