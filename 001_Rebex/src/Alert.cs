@@ -50,18 +50,18 @@ internal class Alert : IEquatable<Alert>
 
   public bool IsRemote()
   {
-    return Source == EndpointRole.eev;
+    return Source == EndpointRole.Remote;
   }
 
   public bool IsLocal()
   {
-    return Source == EndpointRole.eeu;
+    return Source == EndpointRole.Local;
   }
 
   /// <summary>
-  /// Alerts built without a source default to eeu, which IsLocal treats as local.
+  /// Alerts built without a source default to Local, which IsLocal treats as local.
   /// </summary>
-  public Alert(AlertLevel2 level, AlertDescription3 description) : this(level, description, EndpointRole.eeu)
+  public Alert(AlertLevel2 level, AlertDescription3 description) : this(level, description, EndpointRole.Local)
   {
   }
 

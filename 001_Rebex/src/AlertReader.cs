@@ -16,7 +16,7 @@ internal class AlertReader
       throw new DecodeException("Unexpected alert size.");
     byte d = reader.ReadByte();
     AlertDescription3 description = (AlertDescription3)reader.ReadByte();
-    // Alerts that are read are always marked eev, the remote source.
-    return new Alert((AlertLevel2)d, description, EndpointRole.eev);
+    // Alerts that are read are always marked Remote, the remote source.
+    return new Alert((AlertLevel2)d, description, EndpointRole.Remote);
   }
 }

@@ -19,7 +19,7 @@ internal static class ChangeCipherSpecHandlers
   }
 
   /// <summary>
-  /// True only for a successful result whose record has protection kind yur and content type
+  /// True only for a successful result whose record has protection kind Parsed and content type
   /// ChangeCipherSpec. A failed result is never matched.
   /// </summary>
   public static bool IsChangeCipherSpec(AsyncResult<DeserializeRecordResult> record, CallOptions options)
@@ -33,7 +33,7 @@ internal static class ChangeCipherSpecHandlers
     }
     else
     {
-      bool flag4 = record.Value.RecordType == ProtectionKind.yur;
+      bool flag4 = record.Value.RecordType == ProtectionKind.Parsed;
       bool flag5 = flag4;
       if (flag5)
       {

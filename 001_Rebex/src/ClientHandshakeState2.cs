@@ -20,10 +20,10 @@ internal class ClientHandshakeState2 : HandshakeState
     // A Finished message clears both kept messages before it is itself examined.
     if (type == HandshakeType.Finished)
       this.ResetMessages();
-    bool flag = message.Header.MessageType == HandshakeType.inv;
+    bool flag = message.Header.MessageType == HandshakeType.ClientHello;
     if (flag)
     {
-      // Only the first inv message is kept; later ones are ignored.
+      // Only the first ClientHello message is kept; later ones are ignored.
       if (ReceivedMessage.IsNone)
         ReceivedMessage = message;
       return;
@@ -33,7 +33,7 @@ internal class ClientHandshakeState2 : HandshakeState
       PendingMessage = message;
   }
 
-  public ClientHandshakeState2() : base(AlertLevel.bsg)
+  public ClientHandshakeState2() : base(AlertLevel.Client)
   {
   }
 

@@ -24,7 +24,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		BinderCalculator pskBinderService
 	) : base(
 		super,
-		previousResult, AlertLevel.bsg, ConnectionInfo.xhv, credentialIndex, Optional<HandshakeContext2>.None
+		previousResult, AlertLevel.Client, ConnectionInfo.xhv, credentialIndex, Optional<HandshakeContext2>.None
 	)
 	{
 		// All four services are required; a null one fails here instead of partway through the
@@ -232,11 +232,11 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		ClientHandshakeSettings settings
 	)
 	{
-		// The versions are read from PskKeyExchangeModes, and the handshake is refused when lhz is
+		// The versions are read from PskKeyExchangeModes, and the handshake is refused when Tls13 is
 		// absent from them.
 		Segment<ProtocolVersion> versions = settings.PskKeyExchangeModes;
 
-		if (!versions.Contains(ProtocolVersion.lhz))
+		if (!versions.Contains(ProtocolVersion.Tls13))
 			throw new TlsException("TLS 1.3 was not enabled.");
 
 		return versions;

@@ -7,7 +7,4 @@ internal enum EndpointRole
 	None = 0,
 	Local = 1,
 	Remote = 2,
-
-	eeu = Local,
-	eev = Remote,
 }

@@ -982,8 +982,8 @@ internal class ServerNegotiatedParamsMessage : HandshakeMessage
 		get
 		{
 			EnsureNotDisposed();
-			// With no key share, NamedGroup.bso is returned as the selected group.
-			return KeyShares.Match<NamedGroup>(entry => entry.Group, () => NamedGroup.bso);
+			// With no key share, NamedGroup.None is returned as the selected group.
+			return KeyShares.Match<NamedGroup>(entry => entry.Group, () => NamedGroup.None);
 		}
 	}
 

@@ -88,7 +88,7 @@ class ServerHelloWriter : MessageSerializer<ServerHelloMessage> {
 }
 class CertificateMessage : HandshakeMessage {
     public CertificateMessage(HandshakeHeader header, Segment<byte> requestContext, Segment<CertificateEntry> certificateEntries) : base(header) {
-        if (header != null && header.MessageType != HandshakeType.ioa) {
+        if (header != null && header.MessageType != HandshakeType.Certificate) {
             throw new System.ArgumentException(nameof(header));
         }
 
@@ -122,7 +122,7 @@ class CertificateMessage : HandshakeMessage {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.ioa;
+        return HandshakeType.Certificate;
     }
 
     public override string GetMessageName() {
@@ -148,7 +148,7 @@ class CertificateMessage : HandshakeMessage {
 }
 class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
     public CertificateRequestMessage(HandshakeHeader header, Segment<byte> requestContext, Segment<Extension> extensions) : base(header) {
-        if (header != null && header.MessageType != HandshakeType.iob) {
+        if (header != null && header.MessageType != HandshakeType.CertificateRequest) {
             throw new System.ArgumentException(nameof(header));
         }
         this.requestContext = requestContext;
@@ -217,7 +217,7 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.iob;
+        return HandshakeType.CertificateRequest;
     }
 
     public const string TypeName = "CertificateRequest";
@@ -231,7 +231,7 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
 }
 class CertificateVerifyMessage : HandshakeMessage {
     public CertificateVerifyMessage(HandshakeHeader header, SignatureScheme signatureScheme, Segment<byte> signature) : base(header) {
-        if (header != null && header.MessageType != HandshakeType.ioc) {
+        if (header != null && header.MessageType != HandshakeType.CertificateVerify) {
             throw new System.ArgumentException(nameof(header));
         }
 
@@ -279,7 +279,7 @@ class CertificateVerifyMessage : HandshakeMessage {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.ioc;
+        return HandshakeType.CertificateVerify;
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
@@ -316,7 +316,7 @@ class ClientDisconnectedMessage : HandshakeMessage {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.ioh;
+        return HandshakeType.PseudoClientDisconnect;
     }
 }
 /// <summary>
@@ -400,7 +400,7 @@ class ClientStartHandshakeMessage : HandshakeMessage {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.iog;
+        return HandshakeType.PseudoClientStartHandshake;
     }
 
     /// <summary>
@@ -425,7 +425,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
 
     public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions,
                Optional<PreSharedKeyExtension> preSharedKeys) : base(header) {
-        if (header != null && header.MessageType != HandshakeType.inv) {
+        if (header != null && header.MessageType != HandshakeType.ClientHello) {
             throw new System.ArgumentException(nameof(header));
         }
 
@@ -665,8 +665,8 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
 
     /// <summary>
     /// Returns no version when SupportedVersions appears more than once, when it is not a
-    /// server-side list including the legacy value, or when the list contains lhz. Without the
-    /// extension, a legacy value of lhz maps to lhy and any other value is returned as is.
+    /// server-side list including the legacy value, or when the list contains Tls13. Without the
+    /// extension, a legacy value of Tls13 maps to Tls12 and any other value is returned as is.
     /// Otherwise the result comes from thn on the versions.
     /// </summary>
     public override Optional<ProtocolVersion> GetNegotiatedVersion() {
@@ -677,7 +677,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
 
         if (extensionCount == 0) {
-            return (Optional<ProtocolVersion>)(legacyVersion == ProtocolVersion.lhz ? ProtocolVersion.lhy : legacyVersion);
+            return (Optional<ProtocolVersion>)(legacyVersion == ProtocolVersion.Tls13 ? ProtocolVersion.Tls12 : legacyVersion);
         }
 
         var supportedVersions = versionExtensions.Single().As<SupportedVersionsExtension>();
@@ -686,7 +686,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
 
         var versions = supportedVersions.Versions;
-        if (versions.Exists(version => version == ProtocolVersion.lhz)) {
+        if (versions.Exists(version => version == ProtocolVersion.Tls13)) {
             return Optional<ProtocolVersion>.None;
         }
 
@@ -705,7 +705,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.inv;
+        return HandshakeType.ClientHello;
     }
 
     public const string TypeName = "ClientHello";
@@ -768,7 +768,7 @@ class EmptyPseudoMessage : HandshakeMessage {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.ioi;
+        return HandshakeType.PseudoEmpty;
     }
 
     protected override AsyncResult<StateTransition> Accept(ConnectionState state) {
@@ -783,7 +783,7 @@ class EmptyPseudoMessage : HandshakeMessage {
 }
 class EncryptedExtensionsMessage : HandshakeMessage, IExtensionCollection {
     public EncryptedExtensionsMessage(HandshakeHeader header, Segment<Extension> extensions) : base(header) {
-        if (header != null && header.MessageType != HandshakeType.inz) {
+        if (header != null && header.MessageType != HandshakeType.EncryptedExtensions) {
             throw new System.ArgumentException(nameof(header));
         }
 
@@ -836,7 +836,7 @@ class EncryptedExtensionsMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override HandshakeType GetMessageType() {
-        return HandshakeType.inz;
+        return HandshakeType.EncryptedExtensions;
     }
 
     public const string TypeName = "EncryptedExtensions";

@@ -7,5 +7,4 @@ internal enum HandshakeMode
 	AwaitResult = 0,
 	FireAndForget = 1,
 	KeyUpdate = 2,
-	awi = AwaitResult,
 }

@@ -106,8 +106,8 @@ internal abstract class HandshakeState
 
   public static HandshakeState Create(AlertLevel endPointRole)
   {
-    // Any role other than bsg gets the server-side state.
-    return endPointRole != AlertLevel.bsg ? (HandshakeState)new ServerHandshakeState() : new ClientHandshakeState2();
+    // Any role other than Client gets the server-side state.
+    return endPointRole != AlertLevel.Client ? (HandshakeState)new ServerHandshakeState() : new ClientHandshakeState2();
   }
 
   public abstract void ProcessMessage(HandshakeMessage message);

@@ -28,12 +28,4 @@ internal enum HandshakeType : byte
 
 	ClientHandshakeStart = PseudoClientStartHandshake,
 	Certificate2 = EndOfEarlyData,
-	inv = ClientHello,
-	inz = EncryptedExtensions,
-	ioa = Certificate,
-	iob = CertificateRequest,
-	ioc = CertificateVerify,
-	iog = PseudoClientStartHandshake,
-	ioh = PseudoClientDisconnect,
-	ioi = PseudoEmpty,
 }

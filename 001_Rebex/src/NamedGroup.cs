@@ -18,6 +18,7 @@ internal enum NamedGroup : ushort
 	Ffdhe8192 = 260,
 	MaybePseudo = 0xFE00,
 
+	// Taking this alias out would change the name Enum.ToString gives for other values.
 	bso = None,
 	secp256r1 = Secp256r1,
 	secp384r1 = Secp384r1,

@@ -1,6 +1,6 @@
 /// <summary>
-/// What the record layer made of the bytes it was given: a whole record (yur), too few bytes for
-/// one (yus), or bytes only, no record read (yut).
+/// What the record layer made of the bytes it was given: a whole record (Parsed), too few bytes
+/// for one (NeedMoreData), or bytes only, no record read (PayloadOnly).
 /// </summary>
 internal enum ProtectionKind
 {
@@ -8,9 +8,6 @@ internal enum ProtectionKind
 	NeedMoreData = 2,
 	PayloadOnly = 3,
 
-	yur = Parsed,
-	yus = NeedMoreData,
-	yut = PayloadOnly,
 	Fragmented = NeedMoreData,
 	Complete = Parsed,
 	Plaintext = Parsed,

@@ -7,8 +7,4 @@ internal enum ProtocolVersion : ushort
 	Tls11 = 0x0302,
 	Tls12 = 0x0303,
 	Tls13 = 0x0304,
-
-	lhw = Tls10,
-	lhy = Tls12,
-	lhz = Tls13,
 }

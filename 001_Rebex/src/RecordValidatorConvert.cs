@@ -105,8 +105,8 @@ internal
 					false,
 
 					record =>
-					record.RecordType == ProtectionKind.yus ||
-					record.RecordType == ProtectionKind.yut);
+					record.RecordType == ProtectionKind.NeedMoreData ||
+					record.RecordType == ProtectionKind.PayloadOnly);
 	}
 
 	public static
@@ -125,7 +125,7 @@ internal
 					true,
 
 				    record =>
-					record.RecordType == ProtectionKind.yur);
+					record.RecordType == ProtectionKind.Parsed);
 	}
 
 	static

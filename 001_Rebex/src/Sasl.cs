@@ -275,9 +275,9 @@ internal static class TlsVersionExtensions
         // remapped.
         if (TlsHelpers.IsKnownProtocolVersion(v)) return v;
         // A version is treated as a draft when bits 0x7F00 are all set, e.g. 0x7F1C & 0x7F00 ==
-        // 0x7F00; such values fold into ProtocolVersion.lhy, and any other unknown value is
+        // 0x7F00; such values fold into ProtocolVersion.Tls12, and any other unknown value is
         // returned unchanged.
-        if ((v & (ProtocolVersion)0x7F00) == (ProtocolVersion)0x7F00) return ProtocolVersion.lhy;
+        if ((v & (ProtocolVersion)0x7F00) == (ProtocolVersion)0x7F00) return ProtocolVersion.Tls12;
         return v;
     }
 }

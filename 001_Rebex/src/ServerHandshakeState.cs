@@ -29,16 +29,16 @@ internal class ServerHandshakeState : HandshakeState
     HandshakeType type = message.Header.MessageType;
     if (type == HandshakeType.Finished)
       this.ResetMessages();
-    // The server keeps only the first inv message. Every other message type is ignored, except
+    // The server keeps only the first ClientHello message. Every other message type is ignored, except
     // that Finished clears the kept messages.
-    bool flag = message.Header.MessageType != HandshakeType.inv;
+    bool flag = message.Header.MessageType != HandshakeType.ClientHello;
     if (flag)
       return;
     if (ReceivedMessage.IsNone)
       ReceivedMessage = message;
   }
 
-  public ServerHandshakeState() : base(AlertLevel.bsh)
+  public ServerHandshakeState() : base(AlertLevel.Server)
   {
   }
 

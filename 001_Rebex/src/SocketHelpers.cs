@@ -100,7 +100,7 @@ internal static class SocketHelpers {
 			case TimeoutException _:
 				return true;
 			case ErrorDetail errorDetail:
-				if (errorDetail.Kind == ErrorKind.bvx) {
+				if (errorDetail.Kind == ErrorKind.Timeout) {
 					return true;
 				}
 				break;

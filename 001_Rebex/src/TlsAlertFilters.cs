@@ -29,7 +29,7 @@ internal static class TlsAlertFilters
     public static bool MatchesAlertFilter(AsyncResult<DeserializeRecordResult> ping, CallOptions messages)
     {
         // Errors never match. Only records of the two listed protection kinds count.
-        return ping.Match(error => false, record => record.RecordType == ProtectionKind.yus || record.RecordType == ProtectionKind.yut);
+        return ping.Match(error => false, record => record.RecordType == ProtectionKind.NeedMoreData || record.RecordType == ProtectionKind.PayloadOnly);
     }
     public static bool HasFatalAlert(AsyncResult<HandshakeMessage> ack, CallOptions messages)
     {
@@ -41,5 +41,5 @@ internal static class TlsAlertFilters
         var behave = DeferredExtensions.Success(ch);
         return OutputBuilder.CreateSingle<AsyncResult<BufferedFlight>, Unit>(Unit.Value, behave);
     }
-    static bool HasExpectedType(HandshakeMessage ack) => ack.Header.MessageType == HandshakeType.ioi;
+    static bool HasExpectedType(HandshakeMessage ack) => ack.Header.MessageType == HandshakeType.PseudoEmpty;
 }

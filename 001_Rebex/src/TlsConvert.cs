@@ -17,11 +17,11 @@ internal
 		// the second.
 		if
 			(sendDataRequest.Request.IsEarlyData &&
-			 settings.Side == AlertLevel.bsg)
+			 settings.Side == AlertLevel.Client)
 		{
-			return ProtocolVersion.lhw;
+			return ProtocolVersion.Tls10;
 		}
 
-		return ProtocolVersion.lhy;
+		return ProtocolVersion.Tls12;
 	}
 }

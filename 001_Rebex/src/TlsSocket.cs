@@ -1416,7 +1416,7 @@ public class TlsSocket : Endpoint, ISelectable, IAsyncSocket, IDisposable, IAsyn
     {
         ProtocolVersion requestedVersion = downgrade.ProtocolState;
         ITlsCore previousCore = currentRefactoredSocket;
-        bool isClientSide = downgrade.EndPointRole == AlertLevel.bsg;
+        bool isClientSide = downgrade.EndPointRole == AlertLevel.Client;
 
         // The version the peer asks for must be both recognised and enabled in the current
         // settings; otherwise the connection fails with a fatal protocol-version alert instead of

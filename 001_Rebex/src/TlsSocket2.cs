@@ -125,7 +125,7 @@ internal class TlsSocket2 : ITlsCore, ITlsChannel, IDisposable, IAsyncDisposable
 
             // Starts the next read and keeps it in _pendingRead, so a timeout here still leaves
             // exactly one read outstanding for the next call.
-            _pendingRead = receiver.ReceiveAsync(HandshakeMode.awi, TimeoutOptions.Infinite.ConnectTimeout);
+            _pendingRead = receiver.ReceiveAsync(HandshakeMode.AwaitResult, TimeoutOptions.Infinite.ConnectTimeout);
             if (!IsWithinTimeout(microSeconds, start))
                 return false;
         }

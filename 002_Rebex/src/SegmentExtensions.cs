@@ -125,8 +125,8 @@ internal static class ExceptionExtensions
     {
         if (exception is null)
             throw new ArgumentNullException(nameof(exception));
-        // Any exception other than TlsProtocolException, or one without an alert, maps to uhg.
-        return !(exception is TlsProtocolException a) ? AlertDescription3.uhg : a.Alert.ibq(alert => alert.Description, () => AlertDescription3.uhg);
+        // Any exception other than TlsProtocolException, or one without an alert, maps to InternalError.
+        return !(exception is TlsProtocolException a) ? AlertDescription3.InternalError : a.Alert.ibq(alert => alert.Description, () => AlertDescription3.InternalError);
     }
 }
 

@@ -60,6 +60,7 @@ internal enum AlertDescription3 : byte
 	UnknownPskIdentity = Type115,
 	CertificateRequired = Type116,
 	NoApplicationProtocol = Type120,
+	// Taking this alias out would change the name Enum.ToString gives for other values.
 	uhg = InternalError,
 }
 
@@ -72,8 +73,6 @@ internal enum AlertLevel : byte
 	// The TLS states name the values by the end of the connection they stand for.
 	Client = Kind1,
 	Server = Kind2,
-	bsg = Client,
-	bsh = Server,
 
 	// The alert levels of RFC 5246 section 7.2 under the same codes (a server-side ticket service
 	// names its end Fatal).
@@ -119,8 +118,7 @@ internal enum ErrorKind : byte
 	Kind8 = 8,
 
 	// The kind a timed-out operation reports: DataflowHandshakeController gives it to the
-	// exception of a handshake that timed out, SocketHelpers reads it as bvx. No caller gives
+	// exception of a handshake that timed out, SocketHelpers reads it. No caller gives
 	// its number.
 	Timeout = Kind8,
-	bvx = Timeout,
 }
