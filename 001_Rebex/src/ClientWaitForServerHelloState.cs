@@ -185,7 +185,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
             return ErrorFactory.IllegalParameter("ClientWaitForServerHelloState/checkServerHelloVersion - " + SupportedVersionsInvalidCountMessage);
 
         SupportedVersionsExtension supportedVersions = extensions.Single().As<SupportedVersionsExtension>();
-        if (!supportedVersions.IncludesDraft)
+        if (!supportedVersions.IsSingle)
             return ErrorFactory.IllegalParameter("ClientWaitForServerHelloState/checkServerHelloVersion - " + SupportedVersionsInvalidSelectedVersionMessage);
 
         // Only TLS 1.3 is accepted as the selected version.

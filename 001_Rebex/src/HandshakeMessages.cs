@@ -681,7 +681,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
 
         var supportedVersions = versionExtensions.Single().As<SupportedVersionsExtension>();
-        if (!supportedVersions.IsServerSide || !supportedVersions.IncludesLegacy) {
+        if (!supportedVersions.IsValidated || !supportedVersions.HasVersionList) {
             return Optional<ProtocolVersion>.None;
         }
 

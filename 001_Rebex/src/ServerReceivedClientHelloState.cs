@@ -160,7 +160,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
         if (!extensions.Any()) return ErrorFactory.MissingExtension("ServerReceivedClientHelloState/checkSupportedVersionExtension - " + SupportedVersionsCountMessage);
         if (1 != extensions.Count) return ErrorFactory.IllegalParameter("ServerReceivedClientHelloState/checkSupportedVersionExtension - " + SupportedVersionsCountMessage);
         var extension = extensions.Single().As<SupportedVersionsExtension>();
-        if (!extension.IncludesLegacy) return ErrorFactory.IllegalParameter("ServerReceivedClientHelloState/checkSupportedVersionExtension - " + SupportedVersionsInvalidMessage);
+        if (!extension.HasVersionList) return ErrorFactory.IllegalParameter("ServerReceivedClientHelloState/checkSupportedVersionExtension - " + SupportedVersionsInvalidMessage);
         var versions = extension.Versions;
         if (versions.Contains(ProtocolVersion.Tls13)) return ProtocolVersion.Tls13;   // Tls13
         return ErrorFactory.HandshakeFailure("ServerReceivedClientHelloState/checkSupportedVersionExtension - " + SupportedVersionsTls13Message);

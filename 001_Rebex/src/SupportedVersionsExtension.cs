@@ -11,9 +11,9 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     [Sensitive] private readonly HandshakeType _handshakeType;
     [Sensitive] private readonly Segment<ProtocolVersion> _versions;
     [Sensitive] private readonly ProtocolVersion _version;
-    [Sensitive] private readonly bool _includesLegacy;
-    [Sensitive] private readonly bool _includesDraft;
-    [Sensitive] private readonly bool _isServerSide;
+    [Sensitive] private readonly bool _hasVersionList;
+    [Sensitive] private readonly bool _isSingle;
+    [Sensitive] private readonly bool _isValidated;
 
     public SupportedVersionsExtension(Segment<ProtocolVersion> versions, HandshakeType handshakeType)
         : this()
@@ -23,13 +23,13 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
 
         _handshakeType = handshakeType;
         _versions = versions;
-        _isServerSide = true;
-        _includesDraft = false;
-        _includesLegacy = true;
+        _isValidated = true;
+        _isSingle = false;
+        _hasVersionList = true;
     }
 
     /// <summary>
-    /// Single-version form, marked by IncludesDraft, which ToExtension uses to choose the 2-byte
+    /// Single-version form, marked by IsSingle, which ToExtension uses to choose the 2-byte
     /// writer.
     /// </summary>
     public SupportedVersionsExtension(ProtocolVersion version, HandshakeType handshakeType)
@@ -37,16 +37,16 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     {
         _handshakeType = handshakeType;
         _version = version;
-        _isServerSide = true;
-        _includesDraft = true;
-        _includesLegacy = false;
+        _isValidated = true;
+        _isSingle = true;
+        _hasVersionList = false;
     }
 
     public Segment<ProtocolVersion> Versions => _versions;
     public ProtocolVersion SingleVersion => _version;
-    public bool IncludesLegacy => _includesLegacy;
-    public bool IncludesDraft => _includesDraft;
-    public bool IsServerSide => _isServerSide;
+    public bool HasVersionList => _hasVersionList;
+    public bool IsSingle => _isSingle;
+    public bool IsValidated => _isValidated;
 
     public static Func<Extension, SupportedVersionsExtension> RawParser => _converter;
 
@@ -105,10 +105,10 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     public Extension ToExtension()
     {
         // Both constructors set this flag, so only a default struct fails here.
-        if (!IsServerSide) ThrowHelper.ThrowNotInitialized<SupportedVersionsExtension>();
+        if (!IsValidated) ThrowHelper.ThrowNotInitialized<SupportedVersionsExtension>();
 
         ushort length;
-        var writer = IncludesDraft ? MakeSingleWriter(out length) : MakeWriter(out length);
+        var writer = IsSingle ? MakeSingleWriter(out length) : MakeWriter(out length);
         return new TypedExtension<SupportedVersionsExtension>(ExtensionType.SupportedVersions, this, writer, _handshakeType, length);
     }
 
@@ -150,9 +150,9 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     {
         return Versions.Equals(other.Versions)
             && SingleVersion == other.SingleVersion
-            && IncludesLegacy == other.IncludesLegacy
-            && IncludesDraft == other.IncludesDraft
-            && IsServerSide == other.IsServerSide;
+            && HasVersionList == other.HasVersionList
+            && IsSingle == other.IsSingle
+            && IsValidated == other.IsValidated;
     }
 
     public override bool Equals(object obj) => obj is SupportedVersionsExtension extension && Equals(extension);
@@ -160,5 +160,5 @@ internal struct SupportedVersionsExtension : IEquatable<SupportedVersionsExtensi
     /// <summary>
     /// Combines all five fields with the multiplier 397 so that Equals and GetHashCode agree.
     /// </summary>
-    public override int GetHashCode() => (((Versions.GetHashCode() * 397 ^ (ushort) SingleVersion) * 397 ^ IncludesLegacy.GetHashCode()) * 397 ^ IncludesDraft.GetHashCode()) * 397 ^ IsServerSide.GetHashCode();
+    public override int GetHashCode() => (((Versions.GetHashCode() * 397 ^ (ushort) SingleVersion) * 397 ^ HasVersionList.GetHashCode()) * 397 ^ IsSingle.GetHashCode()) * 397 ^ IsValidated.GetHashCode();
 }

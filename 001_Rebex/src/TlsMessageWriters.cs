@@ -252,9 +252,9 @@ internal static class TlsMessageWriters
 	public static CodeWriter WriteSupportedVersionsExtension(this SupportedVersionsExtension x, CodeWriter s)
 	{
 		s.OpenNamedBlock(TlsHelpers.GetExtensionName(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType.SupportedVersions));
-		// When IncludesLegacy is false, the versions line is still written, with a null value, so
+		// When HasVersionList is false, the versions line is still written, with a null value, so
 		// the field always appears in the output.
-		if (x.IncludesLegacy)
+		if (x.HasVersionList)
 		{
 			s.WriteSequenceWith<ProtocolVersion>("versions", x.Versions, (ch) => TlsHelpers.GetProtocolVersionName(ch));
 		}
@@ -264,7 +264,7 @@ internal static class TlsMessageWriters
 		}
 		// This is independent of the check above. When both flags are false, the block contains
 		// two lines with null values.
-		if (x.IncludesDraft)
+		if (x.IsSingle)
 		{
 			s.WriteNamedLine("selected_version", TlsHelpers.GetProtocolVersionName(x.SingleVersion));
 		}

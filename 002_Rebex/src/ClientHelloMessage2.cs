@@ -383,7 +383,7 @@ internal class ClientHelloMessage2 : HandshakeMessage2, IExtensionCollection
             return (Optional<ProtocolVersion>)(legacyVersion == ProtocolVersion.Version4 ? ProtocolVersion.Version3 : legacyVersion);
 
         SupportedVersionsExtension supportedVersionsExtension = supportedVersionsExtensions.Single().As<SupportedVersionsExtension>();
-        if (!supportedVersionsExtension.IsValidated || !supportedVersionsExtension.HasSelected)
+        if (!supportedVersionsExtension.IsValidated || !supportedVersionsExtension.HasVersionList)
             return Optional<ProtocolVersion>.None;
 
         // Any Version4 in the list gives None here, even if other versions are present.

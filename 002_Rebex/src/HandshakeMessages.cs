@@ -349,10 +349,10 @@ internal static class HandshakeMessages
     public static CodeWriter WriteSupportedVersions(this SupportedVersionsExtension extension, CodeWriter writer)
     {
         writer.OpenBlock(TlsValueHelpers.GetExtensionTypeName(ExtensionType.SupportedVersions));
-        // The versions list is printed only under HasSelected, and selected_version only under
+        // The versions list is printed only under HasVersionList, and selected_version only under
         // IsSingle. When a flag is false the field is still emitted with a null value, so both
         // keys are always present.
-        if (extension.HasSelected)
+        if (extension.HasVersionList)
         {
             writer.WriteSequence("versions", extension.Versions, version => TlsValueHelpers.GetProtocolVersionName(version));
         }

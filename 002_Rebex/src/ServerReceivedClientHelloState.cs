@@ -330,7 +330,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
             return TlsAlert.IllegalParameterAlert("ServerReceivedClientHelloState/checkSupportedVersionExtension - SupportedVersions extension - invalid number of extensions (expected 1).");
         }
         SupportedVersionsExtension supportedVersionExt = supportedVersionExtsAsIEnumerable.Single<Extension>().As<SupportedVersionsExtension>();
-        if (!supportedVersionExt.HasSelected)
+        if (!supportedVersionExt.HasVersionList)
         {
             return TlsAlert.IllegalParameterAlert("ServerReceivedClientHelloState/checkSupportedVersionExtension - SupportedVersions extension - SupportedVersions does not have valid Versions property.");
         }

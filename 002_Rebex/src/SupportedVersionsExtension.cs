@@ -30,7 +30,7 @@ internal readonly struct SupportedVersionsExtension : IEquatable<SupportedVersio
         this.Versions = versions;
         this.IsValidated = true;
         this.IsSingle = false;
-        this.HasSelected = true;
+        this.HasVersionList = true;
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ internal readonly struct SupportedVersionsExtension : IEquatable<SupportedVersio
     {
         this.IsValidated = true;
         this.IsSingle = true;
-        this.HasSelected = false;
+        this.HasVersionList = false;
         this.Selected = version;
         this.ForMessage = forMessage;
     }
@@ -58,19 +58,19 @@ internal readonly struct SupportedVersionsExtension : IEquatable<SupportedVersio
     /// </summary>
     public ProtocolVersion Selected { get; }
 
-    public bool HasSelected { get; }
+    public bool HasVersionList { get; }
 
     public bool IsSingle { get; }
 
     public bool IsValidated { get; }
 
     public bool Equals(SupportedVersionsExtension other) =>
-        this.Versions.Equals(other.Versions) && this.Selected == other.Selected && this.HasSelected == other.HasSelected &&
+        this.Versions.Equals(other.Versions) && this.Selected == other.Selected && this.HasVersionList == other.HasVersionList &&
         this.IsSingle == other.IsSingle && this.IsValidated == other.IsValidated;
 
     public override bool Equals(object obj) => !(obj is null) && obj is SupportedVersionsExtension && Equals((SupportedVersionsExtension) obj);
 
-    public override int GetHashCode() => ((((this.Versions.GetHashCode() * 397 ^ (ushort) this.Selected) * 397 ^ this.HasSelected.GetHashCode()) * 397 ^ this.IsSingle.GetHashCode()) * 397 ^ this.IsValidated.GetHashCode());
+    public override int GetHashCode() => ((((this.Versions.GetHashCode() * 397 ^ (ushort) this.Selected) * 397 ^ this.HasVersionList.GetHashCode()) * 397 ^ this.IsSingle.GetHashCode()) * 397 ^ this.IsValidated.GetHashCode());
 
     public static Func<Extension, SupportedVersionsExtension> FromExtensionFactory { get; } = ConvertFromRawData;
 
