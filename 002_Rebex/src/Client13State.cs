@@ -199,9 +199,9 @@ internal class ClientHelloBuilder : HandshakeConnectionState
     private static DataBuffer<ProtocolVersion> GetSupportedVersions(HandshakeOptions settings)
     {
         var versions = settings.PskModes;
-        // TLS 1.3 is mandatory here: a list without Version4 throws instead of returning a failed
+        // TLS 1.3 is mandatory here: a list without Tls13 throws instead of returning a failed
         // result.
-        if (!versions.Contains(ProtocolVersion.Version4))
+        if (!versions.Contains(ProtocolVersion.Tls13))
             throw new TlsException("TLS 1.3 was not enabled.");
 
         return versions;

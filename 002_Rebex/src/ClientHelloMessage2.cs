@@ -377,17 +377,17 @@ internal class ClientHelloMessage2 : HandshakeMessage2, IExtensionCollection
         if (count > 1)
             return Optional<ProtocolVersion>.None;
 
-        // Without the extension the legacy field decides, and Version4 in that field is read as
-        // Version3.
+        // Without the extension the legacy field decides, and Tls13 in that field is read as
+        // Tls12.
         if (count == 0)
-            return (Optional<ProtocolVersion>)(legacyVersion == ProtocolVersion.Version4 ? ProtocolVersion.Version3 : legacyVersion);
+            return (Optional<ProtocolVersion>)(legacyVersion == ProtocolVersion.Tls13 ? ProtocolVersion.Tls12 : legacyVersion);
 
         SupportedVersionsExtension supportedVersionsExtension = supportedVersionsExtensions.Single().As<SupportedVersionsExtension>();
         if (!supportedVersionsExtension.IsValidated || !supportedVersionsExtension.HasVersionList)
             return Optional<ProtocolVersion>.None;
 
-        // Any Version4 in the list gives None here, even if other versions are present.
-        if (supportedVersionsExtension.Versions.Any(version => version == ProtocolVersion.Version4))
+        // Any Tls13 in the list gives None here, even if other versions are present.
+        if (supportedVersionsExtension.Versions.Any(version => version == ProtocolVersion.Tls13))
             return Optional<ProtocolVersion>.None;
 
         return (Optional<ProtocolVersion>)supportedVersionsExtension.Versions.First();

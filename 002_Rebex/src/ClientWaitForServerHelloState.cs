@@ -242,7 +242,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionState
         }
 
         // Only TLS 1.3 is accepted as the selected version.
-        if (supportedVersions.Selected != ProtocolVersion.Version4)
+        if (supportedVersions.Selected != ProtocolVersion.Tls13)
         {
             return TlsAlert.IllegalParameterAlert("ClientWaitForServerHelloState/checkServerHelloVersion - " + _supportedVersionsNotExpectedVersion);
         }

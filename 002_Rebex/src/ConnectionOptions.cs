@@ -19,14 +19,14 @@ internal class ConnectionOptions
     /// Initializes a new instance of the <see cref="ConnectionOptions"/> class.
     /// </summary>
     /// <param name="endPointRole">The <see cref="EndPointRole"/> value.</param>
-    public ConnectionOptions(ReadPhase endPointRole) : this(endPointRole, TimeoutSettings.Infinite, new[] { ProtocolVersion.Version4 }, ResourceBundle.Instance) { }
+    public ConnectionOptions(ReadPhase endPointRole) : this(endPointRole, TimeoutSettings.Infinite, new[] { ProtocolVersion.Tls13 }, ResourceBundle.Instance) { }
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ConnectionOptions"/> class.
     /// </summary>
     /// <param name="endPointRole">The <see cref="EndPointRole"/> value.</param>
     /// <param name="timeouts">The timeouts of the TLS negotiation.</param>
-    public ConnectionOptions(ReadPhase endPointRole, TimeoutSettings timeouts) : this(endPointRole, timeouts, new[] { ProtocolVersion.Version4 }, ResourceBundle.Instance) { }
+    public ConnectionOptions(ReadPhase endPointRole, TimeoutSettings timeouts) : this(endPointRole, timeouts, new[] { ProtocolVersion.Tls13 }, ResourceBundle.Instance) { }
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ConnectionOptions"/> class.
@@ -44,9 +44,9 @@ internal class ConnectionOptions
         // The default value of the role is rejected, so every instance carries an explicitly
         // chosen role.
         if (endPointRole == default(ReadPhase)) throw new System.ArgumentException("endPointRole");
-        // Version4 must be among the allowed versions; a null sequence throws here from Any rather
+        // Tls13 must be among the allowed versions; a null sequence throws here from Any rather
         // than with an argument-null message, and an empty one is rejected as invalid.
-        if (!allowedVersions.Any(version => version == ProtocolVersion.Version4)) throw new System.ArgumentException("allowedVersions");
+        if (!allowedVersions.Any(version => version == ProtocolVersion.Tls13)) throw new System.ArgumentException("allowedVersions");
 
         this.EndPointRole = endPointRole;
         this.Timeouts = timeouts;

@@ -16,7 +16,7 @@ internal struct EncryptedRecord : IEquatable<EncryptedRecord>
     }
 
     /// <summary>
-    /// Always ApplicationData and Version3: the outer header of every TLS 1.3 encrypted record
+    /// Always ApplicationData and Tls12: the outer header of every TLS 1.3 encrypted record
     /// carries these fixed values.
     /// </summary>
     public ContentType ContentType => ContentType.ApplicationData;

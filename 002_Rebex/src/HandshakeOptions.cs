@@ -50,7 +50,7 @@ internal class HandshakeOptions : System.IDisposable
 
         this.signatureAlgorithms = signatureAlgorithms;
         // Both PSK modes are offered by default, in this order.
-        pskModes = (DataBuffer<ProtocolVersion>)new ProtocolVersion[] { ProtocolVersion.Version4, ProtocolVersion.Version3 };
+        pskModes = (DataBuffer<ProtocolVersion>)new ProtocolVersion[] { ProtocolVersion.Tls13, ProtocolVersion.Tls12 };
         allowEarlyData = false;
         receiveBuffer = new ResourceBundle();
         useSessionTickets = true;

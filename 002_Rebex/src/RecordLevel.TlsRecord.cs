@@ -18,13 +18,13 @@ internal static class SendRequestValidation
 			throw new ArgumentNullException(nameof(sendDataRequest));
 		}
 
-		// Only a closing send from the Header role gets Version1; every other request gets
-		// Version3.
+		// Only a closing send from the Header role gets Tls10; every other request gets
+		// Tls12.
 		if (sendDataRequest.DataInfo.IsClosing && options.EndPointRole == ReadPhase.Header)
 		{
-			return ProtocolVersion.Version1;
+			return ProtocolVersion.Tls10;
 		}
 
-		return ProtocolVersion.Version3;
+		return ProtocolVersion.Tls12;
 	}
 }

@@ -27,7 +27,7 @@ internal class RecordSerializer2 : IRecordEncryptor, IDisposable
 
 	public TlsResult<SerializedRecord> WriteRecord(DataBuffer<byte> arraySegment, RecordType2 tlsContentType, Optional<HmacTransform> cipherSpecs, IEpochSequenceSource writeRecordCounter)
 	{
-		return WriteRecord(arraySegment, tlsContentType, ProtocolVersion.Version3, cipherSpecs, writeRecordCounter);
+		return WriteRecord(arraySegment, tlsContentType, ProtocolVersion.Tls12, cipherSpecs, writeRecordCounter);
 	}
 
 	/// <summary>
@@ -149,9 +149,9 @@ internal class RecordSerializer2 : IRecordEncryptor, IDisposable
 		AeadAdditionalData2 additionalData = RecordSerializer.Encode(length, RecordType2.ApplicationData, transform.GetAdditionalDataWriter());
 		transform.SetAdditionalData(additionalData);
 		transform.Transform(innerPlainText, innerPlainText);
-		// Protected records always go out as application data with version Version3. The real type
+		// Protected records always go out as application data with version Tls12. The real type
 		// exists only inside the ciphertext.
-		WriteRecordHeader(writer, RecordType2.ApplicationData, ProtocolVersion.Version3);
+		WriteRecordHeader(writer, RecordType2.ApplicationData, ProtocolVersion.Tls12);
 		writer.WriteUInt16((ushort)length);
 		PacketWriterExtensions.WriteBuffer(writer, innerPlainText);
 		// Room for the tag is ensured before its bytes are sliced from the writer, and the

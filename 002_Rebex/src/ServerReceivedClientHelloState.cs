@@ -315,7 +315,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
 
     /// <summary>
     /// A missing SupportedVersions raises missing_extension, while duplicates raise
-    /// illegal_parameter. Only TLS 1.3 (Version4) is accepted. A list without it fails the
+    /// illegal_parameter. Only TLS 1.3 (Tls13) is accepted. A list without it fails the
     /// handshake rather than falling back to an older version.
     /// </summary>
     private static TlsResult<ProtocolVersion> checkSupportedVersionExtension(ClientHelloMessage2 clientHello)
@@ -334,9 +334,9 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
         {
             return TlsAlert.IllegalParameterAlert("ServerReceivedClientHelloState/checkSupportedVersionExtension - SupportedVersions extension - SupportedVersions does not have valid Versions property.");
         }
-        if (supportedVersionExt.Versions.Exists((ProtocolVersion a) => a == ProtocolVersion.Version4))
+        if (supportedVersionExt.Versions.Exists((ProtocolVersion a) => a == ProtocolVersion.Tls13))
         {
-            return ProtocolVersion.Version4;
+            return ProtocolVersion.Tls13;
         }
         return TlsAlert.HandshakeFailureAlert("ServerReceivedClientHelloState/checkSupportedVersionExtension - SupportedVersions extension - expected Tls13 version.");
     }
@@ -361,7 +361,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
     /// </summary>
     private static TlsResult<ProtocolVersion> checkLegacyVersion(ClientHelloMessage2 clientHello)
     {
-        if (clientHello.LegacyVersion != ProtocolVersion.Version3)
+        if (clientHello.LegacyVersion != ProtocolVersion.Tls12)
         {
             return TlsAlert.IllegalParameterAlert("ServerReceivedClientHelloState/checkLegacyVersion - The ClientHello legacy_version field must be set to 0x0303 (TLS 1.2).");
         }
@@ -471,14 +471,14 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionState
             // retry value in place of the random. It echoes the client's session id, carries
             // compression 0, and asks for a share in the chosen group.
             return new ServerHelloMessage(
-                ProtocolVersion.Version3,
+                ProtocolVersion.Tls12,
                 (DataBuffer<byte>)Tls13Labels.HelloRetryRequestHash,
                 clientHello.SessionId,
                 (ushort)cipherSuiteId,
                 0,
                 (DataBuffer<Extension>)new Extension[]
                 {
-                    new SupportedVersionsExtension(ProtocolVersion.Version4, AlertDescription2.HelloRetryRequest),
+                    new SupportedVersionsExtension(ProtocolVersion.Tls13, AlertDescription2.HelloRetryRequest),
                     new KeyShareRetryExtension(namedGroup)
                 });
         }

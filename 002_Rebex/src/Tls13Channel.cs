@@ -327,9 +327,9 @@ using Rebex.Utils.Functional;
             if (channelSettings == null)
                 throw new ArgumentNullException("channelSettings");
 
-            // The channel refuses settings whose allowed versions lack ProtocolVersion.Version4,
+            // The channel refuses settings whose allowed versions lack ProtocolVersion.Tls13,
             // before any state is built.
-            if (!channelSettings.AllowedVersions.Any(v => v == ProtocolVersion.Version4))
+            if (!channelSettings.AllowedVersions.Any(v => v == ProtocolVersion.Tls13))
                 throw new ArgumentException("TLS 1.3 is not allowed.", "channelSettings");
 
             this.id = GetId();

@@ -180,10 +180,10 @@ internal interface ITimedReader : IAsyncWriter, IAsyncReader, IDisposable, IAsyn
 internal enum ProtocolVersion : ushort
 {
 	Unspecified = 0,
-	Version1 = 769,
-	Version2 = 770,
-	Version3 = 771,
-	Version4 = 772
+	Tls10 = 769,
+	Tls11 = 770,
+	Tls12 = 771,
+	Tls13 = 772
 }
 
 /// <summary>

@@ -50,7 +50,7 @@ internal static class TlsMappingExtensions
 	public static Rebex.Net.TlsProtocol ToTlsProtocol(this ProtocolVersion version) => protocolMap[version];
 
 	/// <summary>
-	/// Normalizes protocol version. Unsupported identifiers with the 0x7F00 bits set map to <see cref="ProtocolVersion.Version3"/>.
+	/// Normalizes protocol version. Unsupported identifiers with the 0x7F00 bits set map to <see cref="ProtocolVersion.Tls12"/>.
 	/// </summary>
 	public static ProtocolVersion NormalizeVersion(this ProtocolVersion negotiationId)
 	{
@@ -59,10 +59,10 @@ internal static class TlsMappingExtensions
 			return negotiationId;
 
 		// Only identifiers with every bit of 0x7F00 set are rewritten, e.g. 0x7F1C maps to
-		// Version3 while 0x0305 is returned as is.
+		// Tls12 while 0x0305 is returned as is.
 		if (((ushort)negotiationId & 0x7F00) != 0x7F00)
 			return negotiationId;
 
-		return ProtocolVersion.Version3;
+		return ProtocolVersion.Tls12;
 	}
 }

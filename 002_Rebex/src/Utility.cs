@@ -90,10 +90,10 @@ default: return Rebex.Net.TlsKeyExchangeAlgorithm.None;
 }
 private static Rebex.Net.TlsProtocol GetProtocol(ProtocolVersion version) => version switch
 {
-ProtocolVersion.Version1 => Rebex.Net.TlsProtocol.TLS10,
-ProtocolVersion.Version2 => Rebex.Net.TlsProtocol.TLS11,
-ProtocolVersion.Version3 => Rebex.Net.TlsProtocol.TLS12,
-ProtocolVersion.Version4 => Rebex.Net.TlsProtocol.TLS13,
+ProtocolVersion.Tls10 => Rebex.Net.TlsProtocol.TLS10,
+ProtocolVersion.Tls11 => Rebex.Net.TlsProtocol.TLS11,
+ProtocolVersion.Tls12 => Rebex.Net.TlsProtocol.TLS12,
+ProtocolVersion.Tls13 => Rebex.Net.TlsProtocol.TLS13,
 _ => Rebex.Net.TlsProtocol.None,
 };
 /// <summary>
@@ -387,18 +387,18 @@ _ => "Unknown",
 /// </summary>
 public static string GetProtocolVersionName(ProtocolVersion version) => version switch
 {
-ProtocolVersion.Version1 => "TLS_1.0",
-ProtocolVersion.Version2 => "TLS_1.1",
-ProtocolVersion.Version3 => "TLS_1.2",
-ProtocolVersion.Version4 => "TLS_1.3",
+ProtocolVersion.Tls10 => "TLS_1.0",
+ProtocolVersion.Tls11 => "TLS_1.1",
+ProtocolVersion.Tls12 => "TLS_1.2",
+ProtocolVersion.Tls13 => "TLS_1.3",
 _ => FormatHex((ushort)version),
 };
 internal static string GetProtocolDisplayName(ProtocolVersion version) => version switch
 {
-ProtocolVersion.Version1 => "TLS 1.0",
-ProtocolVersion.Version2 => "TLS 1.1",
-ProtocolVersion.Version3 => "TLS 1.2",
-ProtocolVersion.Version4 => "TLS 1.3",
+ProtocolVersion.Tls10 => "TLS 1.0",
+ProtocolVersion.Tls11 => "TLS 1.1",
+ProtocolVersion.Tls12 => "TLS 1.2",
+ProtocolVersion.Tls13 => "TLS 1.3",
 _ => StringFormatter.Format("TLS {0}", FormatHex((ushort)version)),
 };
 public static string GetPskKeyExchangeModeName(FlagKind mode) => mode switch
@@ -563,7 +563,7 @@ public static bool IsValidPskKeyExchangeMode(FlagKind mode) => mode == FlagKind.
 /// <summary>
 /// True exactly for the four versions that GetProtocol maps to a non-None protocol.
 /// </summary>
-public static bool IsSupportedProtocolVersion(ProtocolVersion version) => version == ProtocolVersion.Version1 || version == ProtocolVersion.Version2 || version == ProtocolVersion.Version3 || version == ProtocolVersion.Version4;
+public static bool IsSupportedProtocolVersion(ProtocolVersion version) => version == ProtocolVersion.Tls10 || version == ProtocolVersion.Tls11 || version == ProtocolVersion.Tls12 || version == ProtocolVersion.Tls13;
 /// <summary>
 /// Log names for flag values. A flag matches only when exactly one listed value is set. Combined
 /// flags print as hex through the outer FormatHex, which a nested class can reach even though it is
