@@ -169,9 +169,9 @@ internal class StateMachine : ConnectionContext, System.IDisposable
 		return BeginHandshake(sequenceNumber, DefaultResources, log);
 	}
 
-	public ConnectionState BeginClose(int sequenceNumber, ILogSink log)
+	public ConnectionState BeginServerHandshake(int sequenceNumber, ILogSink log)
 	{
-		return BeginClose(sequenceNumber, DefaultResources, log);
+		return BeginServerHandshake(sequenceNumber, DefaultResources, log);
 	}
 
 	public virtual ConnectionState BeginHandshake(int sequenceNumber, ResourceSet resources, ILogSink log)
@@ -189,7 +189,7 @@ internal class StateMachine : ConnectionContext, System.IDisposable
 		return state;
 	}
 
-	public ConnectionState BeginClose(int sequenceNumber, ResourceSet resources, ILogSink log)
+	public ConnectionState BeginServerHandshake(int sequenceNumber, ResourceSet resources, ILogSink log)
 	{
 		ThrowIfDisposed();
 		if (log == null)

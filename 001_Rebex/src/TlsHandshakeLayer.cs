@@ -111,7 +111,7 @@ internal class TlsHandshakeLayer : IDataFlowFactory, System.IAsyncDisposable {
         // state. Both calls receive the same channel id, options and log.
         ConnectionState connectionState = channelSettings.Side == AlertLevel.Client
             ? connectionStateFactory.BeginHandshake(channelId, channelSettings.Options, log)
-            : connectionStateFactory.BeginClose(channelId, channelSettings.Options, log);
+            : connectionStateFactory.BeginServerHandshake(channelId, channelSettings.Options, log);
         DataFlowBlock<AsyncResult<BufferedFlight>, AsyncResult<Segment<byte>>> receiveChannel = DataFlowBlocks.CreateSourceBlock<BufferedFlight, Segment<byte>, RecordReceiver.RecordRequest>(
             RecordReceiver.CreateReceiver(lowerLayerChannel), new System.Func<AsyncResult<BufferedFlight>, CallOptions, bool>(RecordReceiver.CanContinueReceive));
         receiveChannel.Name = ReceiveChannelName;
