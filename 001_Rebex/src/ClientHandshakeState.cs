@@ -419,7 +419,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         // TLS 1.3 keeps the legacy version field at TLS 1.2; the real version goes in the
         // supported versions extension added above. Compression methods are copied from the last
         // ClientHello.
-        context.finishedMessage = new ServerHelloMessage(ProtocolVersion.Tls12, random, clientHello.CompressionMethods, (ushort)message.CipherSuite, 0, extensions.ToArray());
+        context.finishedMessage = new ServerHelloMessage(ProtocolVersion.Tls12, random, clientHello.SessionId, (ushort)message.CipherSuite, 0, extensions.ToArray());
         // The server hello is appended with no handshake secrets, since those are derived only
         // after it is built.
         context.messages.Add(new HandshakeContext(context.finishedMessage, Optional<ChannelStateBase>.None, false, false));

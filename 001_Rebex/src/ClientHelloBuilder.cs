@@ -22,7 +22,7 @@ internal static partial class ClientHelloBuilder
 		// The older hello's random and compression methods win when present; the TLS 1.3 values
 		// are used only when they are empty.
 		var random = ArrayExtensions2.AsSegment(tls12ClientHello.Random).IsEmpty ? tls13ClientHello.Random : (Segment<byte>)tls12ClientHello.Random;
-		var compressionMethods = ArrayExtensions2.AsSegment(tls12ClientHello.CompressionMethods).IsEmpty ? tls13ClientHello.CompressionMethods : (Segment<byte>)tls12ClientHello.CompressionMethods;
+		var compressionMethods = ArrayExtensions2.AsSegment(tls12ClientHello.CompressionMethods).IsEmpty ? tls13ClientHello.SessionId : (Segment<byte>)tls12ClientHello.CompressionMethods;
 
 		// Older cipher suites come first, then the TLS 1.3 suites, so the older preference order
 		// is kept ahead.
@@ -46,7 +46,7 @@ internal static partial class ClientHelloBuilder
 			random,
 			compressionMethods,
 			(Segment<ushort>)cipherSuites,
-			tls13ClientHello.LegacySessionId,
+			tls13ClientHello.CompressionMethods,
 			extensions,
 			tls13ClientHello.PreSharedKeys);
 	}

@@ -456,7 +456,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
     private static AsyncResult<Unit> CheckLegacySession(ServerHelloMessage serverHello, ClientHelloMessage clientHello)
     {
         Segment<byte> serverSessionId = serverHello.SessionId;
-        Segment<byte> clientSessionId = clientHello.CompressionMethods;
+        Segment<byte> clientSessionId = clientHello.SessionId;
 
         // The lengths are compared first, so the byte comparison over clientSessionId.Count never
         // reads past the server value.
@@ -492,7 +492,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
         Extensions.Clear();
 
         if (!tickets.Any())
-            return new ClientHelloMessage(clientHello.LegacyVersion, clientHello.Random, clientHello.CompressionMethods, new ushort[] { (ushort)cipherSuite }, clientHello.LegacySessionId, extensions);
+            return new ClientHelloMessage(clientHello.LegacyVersion, clientHello.Random, clientHello.SessionId, new ushort[] { (ushort)cipherSuite }, clientHello.CompressionMethods, extensions);
 
         Extensions.AddRange(tickets);
         PreSharedKeyExtension preSharedKey = PskExtensionFactory.CreatePskExtension(tickets.Select(t => t.SessionTicket));
@@ -500,7 +500,7 @@ internal class ClientWaitForServerHelloState : HandshakeConnectionStateBase
         // The pre-shared key extension is appended after every other extension.
         // ParseServerKeyShare accepts a server PSK only when the client hello ends with it.
         extensions = extensions.Concat(new Extension[] { preSharedKey });
-        ClientHelloMessage retryHello = new ClientHelloMessage(clientHello.LegacyVersion, clientHello.Random, clientHello.CompressionMethods, new ushort[] { (ushort)cipherSuite }, clientHello.LegacySessionId, extensions, preSharedKey);
+        ClientHelloMessage retryHello = new ClientHelloMessage(clientHello.LegacyVersion, clientHello.Random, clientHello.SessionId, new ushort[] { (ushort)cipherSuite }, clientHello.CompressionMethods, extensions, preSharedKey);
         // The serialized retry hello is kept as BinderBytes so binders can be computed over its
         // encoded form.
         retryHello.BinderBytes = MessageSerializer.Serialize(retryHello);

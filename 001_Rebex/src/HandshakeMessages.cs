@@ -419,11 +419,11 @@ class ClientStartHandshakeMessage : HandshakeMessage {
     private KeyShareCollection keyShares;
 }
 class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
-    public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions)
-        : this(header, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, Optional<PreSharedKeyExtension>.None) {
+    public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> sessionId, Segment<ushort> cipherSuite, Segment<byte> compressionMethods, Segment<Extension> extensions)
+        : this(header, legacyVersion, random, sessionId, cipherSuite, compressionMethods, extensions, Optional<PreSharedKeyExtension>.None) {
     }
 
-    public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions,
+    public ClientHelloMessage(HandshakeHeader header, ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> sessionId, Segment<ushort> cipherSuite, Segment<byte> compressionMethods, Segment<Extension> extensions,
                Optional<PreSharedKeyExtension> preSharedKeys) : base(header) {
         if (header != null && header.MessageType != HandshakeType.ClientHello) {
             throw new System.ArgumentException(nameof(header));
@@ -438,10 +438,10 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
 
         this.random = random;
-        this.compressionMethods = compressionMethods;
+        this.sessionId = sessionId;
         this.extensions = extensions;
         this.legacyVersion = legacyVersion;
-        this.legacySessionId = legacySessionId;
+        this.compressionMethods = compressionMethods;
         cipherSuites = cipherSuite;
         // A null optional is normalised to the empty one, so HasPreSharedKeys never has to deal
         // with null.
@@ -453,12 +453,12 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         extensionCollection = ExtensionCollection.Create(this.extensions);
     }
 
-    public ClientHelloMessage(ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions)
-        : this(null, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, Optional<PreSharedKeyExtension>.None) {
+    public ClientHelloMessage(ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> sessionId, Segment<ushort> cipherSuite, Segment<byte> compressionMethods, Segment<Extension> extensions)
+        : this(null, legacyVersion, random, sessionId, cipherSuite, compressionMethods, extensions, Optional<PreSharedKeyExtension>.None) {
     }
 
-    public ClientHelloMessage(ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> compressionMethods, Segment<ushort> cipherSuite, Segment<byte> legacySessionId, Segment<Extension> extensions,
-               Optional<PreSharedKeyExtension> preSharedKeys) : this(null, legacyVersion, random, compressionMethods, cipherSuite, legacySessionId, extensions, preSharedKeys) {
+    public ClientHelloMessage(ProtocolVersion legacyVersion, Segment<byte> random, Segment<byte> sessionId, Segment<ushort> cipherSuite, Segment<byte> compressionMethods, Segment<Extension> extensions,
+               Optional<PreSharedKeyExtension> preSharedKeys) : this(null, legacyVersion, random, sessionId, cipherSuite, compressionMethods, extensions, preSharedKeys) {
     }
 
     public ProtocolVersion LegacyVersion {
@@ -477,11 +477,11 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
     }
 
-    public Segment<byte> CompressionMethods {
+    public Segment<byte> SessionId {
         get {
 
             EnsureNotDisposed();
-            return compressionMethods;
+            return sessionId;
         }
     }
 
@@ -493,11 +493,11 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         }
     }
 
-    public Segment<byte> LegacySessionId {
+    public Segment<byte> CompressionMethods {
         get {
 
             EnsureNotDisposed();
-            return legacySessionId;
+            return compressionMethods;
         }
     }
 
@@ -701,7 +701,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         // The fixed 35 is the 2-byte legacy version plus the 32-byte random plus 1 length byte.
         // The other terms are the length prefixes and contents; each cipher suite takes 2 bytes.
         // The extension part adds only the extension count.
-        return 35 + CompressionMethods.Count + 2 + CipherSuites.Count * 2 + 1 + LegacySessionId.Count + 2 + GetExtensionCount();
+        return 35 + SessionId.Count + 2 + CipherSuites.Count * 2 + 1 + CompressionMethods.Count + 2 + GetExtensionCount();
     }
 
     protected override HandshakeType GetMessageType() {
@@ -716,10 +716,10 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     private Segment<Extension> extensions;
 
     [Sensitive]
-    private Segment<byte> legacySessionId;
+    private Segment<byte> compressionMethods;
 
     [Sensitive]
-    private Segment<byte> compressionMethods;
+    private Segment<byte> sessionId;
 
     [Sensitive]
     private ProtocolVersion legacyVersion;

@@ -166,8 +166,8 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
         return ErrorFactory.HandshakeFailure("ServerReceivedClientHelloState/checkSupportedVersionExtension - " + SupportedVersionsTls13Message);
     }
     private static AsyncResult<Segment<byte>> CheckLegacyCompression(ClientHelloMessage clientHello) {
-        if (clientHello.LegacySessionId.Count != 1 || clientHello.LegacySessionId[0] != 0) return ErrorFactory.IllegalParameter("ServerReceivedClientHelloState/checkLegacyCompression - " + LegacyCompressionMessage);
-        return clientHello.LegacySessionId;
+        if (clientHello.CompressionMethods.Count != 1 || clientHello.CompressionMethods[0] != 0) return ErrorFactory.IllegalParameter("ServerReceivedClientHelloState/checkLegacyCompression - " + LegacyCompressionMessage);
+        return clientHello.CompressionMethods;
     }
     /// <summary>
     /// The legacy field must read TLS 1.2; the real version comes from SupportedVersions.
@@ -229,7 +229,7 @@ internal class ServerReceivedClientHelloState : HandshakeConnectionStateBase {
     private AsyncResult<ServerHelloMessage> CreateHelloRetryRequest(ClientHelloMessage clientHello, CipherSuite cipherSuite, NamedGroup namedGroup) {
         // Only one HelloRetryRequest is allowed per handshake. If a ServerHello was already sent,
         // a second retry gives UnexpectedMessage.
-        if (false == this.GetSingleOutgoingMessage<ServerHelloMessage>().HasValue) return new ServerHelloMessage(ProtocolVersion.Tls12, Tls13Constants.HelloRetryRequestHash, clientHello.CompressionMethods, (ushort)cipherSuite, 0, new Extension[] {
+        if (false == this.GetSingleOutgoingMessage<ServerHelloMessage>().HasValue) return new ServerHelloMessage(ProtocolVersion.Tls12, Tls13Constants.HelloRetryRequestHash, clientHello.SessionId, (ushort)cipherSuite, 0, new Extension[] {
             new SupportedVersionsExtension(ProtocolVersion.Tls13, HandshakeType.ServerHello),
             new KeyShareHelloRetryRequestExtension(namedGroup)
         });

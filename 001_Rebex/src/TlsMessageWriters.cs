@@ -12,9 +12,9 @@ internal static class TlsMessageWriters
 		// The random value uses the summary byte format, while short identifiers elsewhere use the
 		// full format.
 		s.WriteBytesLine("random", x.Random, CodeWriter.ByteFormat.Summary);
-		s.WriteBytesLine("legacy_session_id", x.CompressionMethods, CodeWriter.ByteFormat.Hex);
+		s.WriteBytesLine("legacy_session_id", x.SessionId, CodeWriter.ByteFormat.Hex);
 		s.WriteSequenceWith<ushort>("cipher_suites", x.CipherSuites, (ch) => TlsHelpers.GetCipherSuiteName((CipherSuite)ch));
-		s.WriteSequenceWith<byte>("legacy_compression_methods", x.LegacySessionId, (ch) => TlsHelpers.GetCompressionMethodName((CompressionMethod3)ch));
+		s.WriteSequenceWith<byte>("legacy_compression_methods", x.CompressionMethods, (ch) => TlsHelpers.GetCompressionMethodName((CompressionMethod3)ch));
 		// Each extension is routed through WriteExtension, so unreadable extensions are shown as
 		// raw bytes instead of ending the message.
 		s.WriteBlock<Extension>("extensions", x.Extensions, (ch) => TlsMessageWriters.WriteExtension(ch, s));

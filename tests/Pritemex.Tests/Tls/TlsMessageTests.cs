@@ -31,8 +31,8 @@ namespace Pritemex.Tests.Tls
             var sessionId = Enumerable.Range(100, 32).Select(i => (byte)i).ToArray();
             Extension versions = new SupportedVersionsExtension((Segment<ProtocolVersion>)new[] { ProtocolVersion.Tls13 }, HandshakeType.ClientHello);
             Extension groups = new NamedGroupsExtension((Segment<NamedGroup>)new[] { NamedGroup.X25519 });
-            // The message keeps the legacy session id under CompressionMethods and the
-            // compression methods under LegacySessionId, as its reader builds it.
+            // The message keeps the legacy session id under SessionId and the
+            // compression methods under CompressionMethods, as its reader builds it.
             var hello = new ClientHelloMessage(ProtocolVersion.Tls12, random, sessionId,
                 (Segment<ushort>)new ushort[] { 0x1301, 0x1302 }, new byte[] { 0 }, new[] { versions, groups });
 
@@ -49,7 +49,7 @@ namespace Pritemex.Tests.Tls
             var message = (ClientHelloMessage)parsed.Message.GetValue();
             Assert.Equal(0, parsed.RawBytes.Count);
             Assert.Equal(random, message.Random.ToArray());
-            Assert.Equal(sessionId, message.CompressionMethods.ToArray());
+            Assert.Equal(sessionId, message.SessionId.ToArray());
             Assert.Equal(new ushort[] { 0x1301, 0x1302 }, message.CipherSuites.ToArray());
             Assert.Equal(new[] { ExtensionType.SupportedVersions, ExtensionType.SupportedGroups }, message.Extensions.Select(e => e.Type).ToArray());
             Assert.Equal(new[] { NamedGroup.X25519 }, message.GetExtensions(ExtensionType.SupportedGroups).Single().As<NamedGroupsExtension>().Groups.ToArray());
