@@ -120,7 +120,7 @@ internal struct CertificateEntry : IEquatable<CertificateEntry>, IExtensionColle
     /// </summary>
     public IEnumerable<Extension> GetExtensions(ExtensionType extensionType) => ExtensionProvider.GetExtensions(extensionType);
 
-    public int GetExtensionCount() => ExtensionProvider.GetExtensionCount();
+    public int GetExtensionsLength() => ExtensionProvider.GetExtensionsLength();
 
     public bool HasExtension(ExtensionType extensionType) => ExtensionProvider.HasExtension(extensionType);
 

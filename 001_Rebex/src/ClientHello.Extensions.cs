@@ -43,7 +43,7 @@ internal class ExtensionCollection : IExtensionCollection
 		return _getExtensions(extensionType);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		return _getTotalLength();
 	}
@@ -89,7 +89,7 @@ internal class ExtensionCollection : IExtensionCollection
 			return Enumerable.Empty<Extension>();
 		}
 
-		public int GetExtensionCount()
+		public int GetExtensionsLength()
 		{
 			return 0;
 		}

@@ -586,10 +586,10 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 		return extensionCollection.GetExtensions(extensionType);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		EnsureNotDisposed();
-		return extensionCollection.GetExtensionCount();
+		return extensionCollection.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType extensionType)
@@ -609,7 +609,7 @@ internal class NewSessionTicketMessage : HandshakeMessage, IExtensionCollection
 		// 9 covers the lifetime (4), the age add (4) and the nonce length byte (1); the two 2s are
 		// the length prefixes of the ticket and of the extension block. Example: an 8-byte nonce,
 		// a 100-byte ticket and no extensions give 9+8+2+100+2+0 = 121.
-		return 9 + TicketNonce.Count + 2 + Ticket.Count + 2 + GetExtensionCount();
+		return 9 + TicketNonce.Count + 2 + Ticket.Count + 2 + GetExtensionsLength();
 	}
 
 	protected override HandshakeType GetMessageType()
@@ -785,10 +785,10 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		return extensionCollection.GetExtensions(extensionType);
 	}
 
-	public int GetExtensionCount()
+	public int GetExtensionsLength()
 	{
 		EnsureNotDisposed();
-		return extensionCollection.GetExtensionCount();
+		return extensionCollection.GetExtensionsLength();
 	}
 
 	public bool HasExtension(ExtensionType extensionType)
@@ -860,7 +860,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 		// id, 2 for the cipher suite, 1 for compression, 2 for the extensions length plus the
 		// extensions. Example: 32-byte random, 32-byte id, 10 bytes of extensions give
 		// 2+32+1+32+2+1+2+10 = 82.
-		return (int)(2U + Random.Count + 1 + SessionId.Count + 2 + 1 + 2 + GetExtensionCount());
+		return (int)(2U + Random.Count + 1 + SessionId.Count + 2 + 1 + 2 + GetExtensionsLength());
 	}
 
 	protected override HandshakeType GetMessageType()

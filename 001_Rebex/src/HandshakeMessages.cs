@@ -180,9 +180,9 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
         return extensionCollection.GetExtensions(extensionType);
     }
 
-    public int GetExtensionCount() {
+    public int GetExtensionsLength() {
         EnsureNotDisposed();
-        return extensionCollection.GetExtensionCount();
+        return extensionCollection.GetExtensionsLength();
     }
 
     public bool HasExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType) {
@@ -213,7 +213,7 @@ class CertificateRequestMessage : HandshakeMessage, IExtensionCollection {
     protected override int GetBodyLength() {
         // The 1 prefixes the request context and the 2 prefixes the extension list, to which only
         // the extension count is added.
-        return 1 + RequestContext.Count + 2 + GetExtensionCount();
+        return 1 + RequestContext.Count + 2 + GetExtensionsLength();
     }
 
     protected override HandshakeType GetMessageType() {
@@ -515,9 +515,9 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         return extensionCollection.GetExtensions(extensionType);
     }
 
-    public int GetExtensionCount() {
+    public int GetExtensionsLength() {
         EnsureNotDisposed();
-        return extensionCollection.GetExtensionCount();
+        return extensionCollection.GetExtensionsLength();
     }
 
     public bool HasExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType) {
@@ -701,7 +701,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
         // The fixed 35 is the 2-byte legacy version plus the 32-byte random plus 1 length byte.
         // The other terms are the length prefixes and contents; each cipher suite takes 2 bytes.
         // The extension part adds only the extension count.
-        return 35 + SessionId.Count + 2 + CipherSuites.Count * 2 + 1 + CompressionMethods.Count + 2 + GetExtensionCount();
+        return 35 + SessionId.Count + 2 + CipherSuites.Count * 2 + 1 + CompressionMethods.Count + 2 + GetExtensionsLength();
     }
 
     protected override HandshakeType GetMessageType() {
@@ -807,9 +807,9 @@ class EncryptedExtensionsMessage : HandshakeMessage, IExtensionCollection {
         return extensionCollection.GetExtensions(extensionType);
     }
 
-    public int GetExtensionCount() {
+    public int GetExtensionsLength() {
         EnsureNotDisposed();
-        return extensionCollection.GetExtensionCount();
+        return extensionCollection.GetExtensionsLength();
     }
 
     public bool HasExtension(Rebex.Net.Tls13.HandshakeProtocol.Extensions.ExtensionType extensionType) {
@@ -832,7 +832,7 @@ class EncryptedExtensionsMessage : HandshakeMessage, IExtensionCollection {
     }
 
     protected override int GetBodyLength() {
-        return 2 + GetExtensionCount();
+        return 2 + GetExtensionsLength();
     }
 
     protected override HandshakeType GetMessageType() {

@@ -12,7 +12,7 @@ internal interface IExtensionCollection
 	IEnumerable<Extension> GetExtensions(ExtensionType extensionType);
 
 	/// <summary>The length in bytes of the extension block, without its own 2-byte length field.</summary>
-	int GetExtensionCount();
+	int GetExtensionsLength();
 
 	bool HasExtension(ExtensionType extensionType);
 }

@@ -43,8 +43,8 @@ internal abstract class MessageSerializer<TMessage> : CipherSuiteRegistry where 
         if (packetStream == null) throw new ArgumentNullException(nameof(packetStream));
         if (extensionsOwner == null) throw new ArgumentNullException(nameof(extensionsOwner));
 
-        int extensionsLength = extensionsOwner.GetExtensionCount();
-        // The 16-bit field is filled from GetExtensionCount(); values above 65,535 wrap in the
+        int extensionsLength = extensionsOwner.GetExtensionsLength();
+        // The 16-bit field is filled from GetExtensionsLength(); values above 65,535 wrap in the
         // cast.
         packetStream.WriteUInt16((ushort)extensionsLength);
         Segment<Extension> extensions = extensionsOwner.Extensions;

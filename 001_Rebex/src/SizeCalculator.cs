@@ -13,7 +13,7 @@ internal static class SizeCalculator
 	{
 		int size = 0;
 		foreach (CertificateEntry entry in entries)
-			size += 3 + entry.SelectData().Count + 2 + entry.GetExtensionCount();
+			size += 3 + entry.SelectData().Count + 2 + entry.GetExtensionsLength();
 		return size;
 	}
 }
