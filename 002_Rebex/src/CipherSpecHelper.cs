@@ -22,7 +22,7 @@ internal static class CipherSpecHelper
 	{
 		// Only sent records of the change-cipher-spec type are routed to the handler; failed
 		// results are never routed.
-		if ((result.HasValue == true) && (result.Value.Type == HandshakeStep.Sent))
+		if ((result.HasValue == true) && (result.Value.Type == HandshakeStep.Parsed))
 		{
 			return result.Value.ContentType == RecordType2.ChangeCipherSpec;
 		}

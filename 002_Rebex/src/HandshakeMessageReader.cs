@@ -38,7 +38,7 @@ internal static class HandshakeMessageReader
         // handshake content type.
         return result.Match(
             alert => true,
-            record => record.Type == HandshakeStep.Sent && record.ContentType == RecordType2.Handshake);
+            record => record.Type == HandshakeStep.Parsed && record.ContentType == RecordType2.Handshake);
     }
 
     private static MessageReadResult Deserialize(

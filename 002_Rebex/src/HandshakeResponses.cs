@@ -28,10 +28,10 @@ internal static class HandshakeResponses
 
 	public static bool HasMatchingRecord(TlsResult<RecordParseResult> result, IFlowContext context)
 	{
-		// Alerts never match. Only records of the Received or Finished type do.
+		// Alerts never match. Only records of the NeedMoreData or PayloadOnly type do.
 		return result.Match(
 			alert => false,
-			record => record.Type == HandshakeStep.Received || record.Type == HandshakeStep.Finished);
+			record => record.Type == HandshakeStep.NeedMoreData || record.Type == HandshakeStep.PayloadOnly);
 	}
 
 	public static bool IsCloseNotifyResult(TlsResult<HandshakeMessage2> result, IFlowContext context)

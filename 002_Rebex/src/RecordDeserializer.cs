@@ -163,7 +163,7 @@ internal class RecordDeserializer : IKeyScheduler
 		// with no header and no missing count, so the caller reads more.
 		if (arraySegment.Count < 5)
 		{
-			return new RecordParseResult(HandshakeStep.Received, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty, arraySegment, default(RecordType2), null, Optional<RecordHeader>.None, 0);
+			return new RecordParseResult(HandshakeStep.NeedMoreData, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty, arraySegment, default(RecordType2), null, Optional<RecordHeader>.None, 0);
 		}
 		RecordHeader header;
 		// A header parsed on an earlier call is reused, so a partially received record is not
@@ -205,7 +205,7 @@ internal class RecordDeserializer : IKeyScheduler
 			// Example: a header length of 300 with 120 body bytes present gives missingLength =
 			// 180. The whole buffer is kept as pending.
 			int missingLength = header.Length - arraySegment2.Count;
-			return new RecordParseResult(HandshakeStep.Received, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty, arraySegment, header.ContentType, null, header, missingLength);
+			return new RecordParseResult(HandshakeStep.NeedMoreData, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty, arraySegment, header.ContentType, null, header, missingLength);
 		}
 		DataBuffer<byte> remaining = arraySegment2.Slice(header.Length);
 		// The processing order is: decrypt or pass through, then the 16384-byte plaintext limit,
@@ -234,7 +234,7 @@ internal class RecordDeserializer : IKeyScheduler
 	{
 		// The raw span reported covers the 5-byte header plus the fragment length from that
 		// header, the wire length of the record.
-		return new RecordParseResult(HandshakeStep.Sent, arraySegment.Slice(0, 5 + header.Length), deserializationResult.Payload, remaining, deserializationResult.ContentType, deserializationResult.IsDecrypted, header, 0);
+		return new RecordParseResult(HandshakeStep.Parsed, arraySegment.Slice(0, 5 + header.Length), deserializationResult.Payload, remaining, deserializationResult.ContentType, deserializationResult.IsDecrypted, header, 0);
 	}
 
 	private static TlsResult<DecryptedRecord> CheckNonEmptyRecordForNonApplicationDataRecord(DecryptedRecord deserializationResult)

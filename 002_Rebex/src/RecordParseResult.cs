@@ -3,11 +3,11 @@ using System;
 internal class RecordParseResult
 {
     /// <summary>
-    /// The shared Default carries a Finished step, empty buffers and ApplicationData as content
+    /// The shared Default carries a PayloadOnly step, empty buffers and ApplicationData as content
     /// type.
     /// </summary>
     static RecordParseResult() =>
-        Default = new RecordParseResult(HandshakeStep.Finished, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty,
+        Default = new RecordParseResult(HandshakeStep.PayloadOnly, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty,
             DataBuffer<byte>.Empty, RecordType2.ApplicationData, null, Optional<RecordHeader>.None, 0);
 
     public RecordParseResult(HandshakeStep type, DataBuffer<byte> header, DataBuffer<byte> body,
@@ -74,6 +74,6 @@ internal class RecordParseResult
     /// header.
     /// </summary>
     public static RecordParseResult FromFragment(DataBuffer<byte> fragmentStart) =>
-        new RecordParseResult(HandshakeStep.Finished, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty,
+        new RecordParseResult(HandshakeStep.PayloadOnly, DataBuffer<byte>.Empty, DataBuffer<byte>.Empty,
             fragmentStart, default(RecordType2), null, Optional<RecordHeader>.None, 0);
 }

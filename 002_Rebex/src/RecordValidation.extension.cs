@@ -42,14 +42,14 @@ internal static class RecordValidation
 
 	public static bool IsEarlyDataRecord(TlsResult<RecordParseResult> result, IFlowContext context)
 	{
-		// Matches records in the Finished or Received step. Errors never match.
-		return result.Match<bool>((TlsAlert error) => false, (RecordParseResult record) => record.Type == HandshakeStep.Finished || record.Type == HandshakeStep.Received);
+		// Matches records in the PayloadOnly or NeedMoreData step. Errors never match.
+		return result.Match<bool>((TlsAlert error) => false, (RecordParseResult record) => record.Type == HandshakeStep.PayloadOnly || record.Type == HandshakeStep.NeedMoreData);
 	}
 
 	public static bool IsKnownRecord(TlsResult<RecordParseResult> result, IFlowContext context)
 	{
 		// Errors count as known, so they are passed through rather than dropped.
-		return result.Match<bool>((TlsAlert error) => true, (RecordParseResult record) => record.Type == HandshakeStep.Sent);
+		return result.Match<bool>((TlsAlert error) => true, (RecordParseResult record) => record.Type == HandshakeStep.Parsed);
 	}
 
 	private static TlsResult<RecordParseResult> ValidateNotInterleaved(RecordParseResult record, RecordParseResult previous)

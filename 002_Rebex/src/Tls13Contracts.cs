@@ -258,9 +258,9 @@ internal interface IEpochSequenced
 internal enum HandshakeStep
 {
 	Start = 0,
-	Sent = 1,
-	Received = 2,
-	Finished = 3
+	Parsed = 1,
+	NeedMoreData = 2,
+	PayloadOnly = 3
 }
 
 /// <summary>

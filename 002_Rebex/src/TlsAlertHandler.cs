@@ -45,6 +45,6 @@ internal static class TlsAlertHandler
         TlsResult<RecordParseResult> record, IFlowContext context)
         => record.Match(
             alert => true,
-            value => (value.Type == HandshakeStep.Sent)
+            value => (value.Type == HandshakeStep.Parsed)
                 && (value.ContentType == RecordType2.Alert));
 }

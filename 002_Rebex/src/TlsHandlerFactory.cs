@@ -47,6 +47,6 @@ internal static class TlsHandlerFactory
             return record.Error.IsErrorPropagated;
         var value = record.Value;
         // Despite the name, this matches sent application-data records, not alerts.
-        return value.Type == HandshakeStep.Sent && value.ContentType == RecordType2.ApplicationData;
+        return value.Type == HandshakeStep.Parsed && value.ContentType == RecordType2.ApplicationData;
     }
 }

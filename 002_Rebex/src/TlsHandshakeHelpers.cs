@@ -192,7 +192,7 @@ internal class PendingMessageBuffer : DataRequest, IHandshakeState, IHandshakeHa
     /// An empty buffer never counts as final, so IsComplete stays false until at least one record
     /// arrives.
     /// </summary>
-    public bool AllMessagesFinal => records.Count != 0 && records.All(record => record.Type == HandshakeStep.Received);
+    public bool AllMessagesFinal => records.Count != 0 && records.All(record => record.Type == HandshakeStep.NeedMoreData);
 
     public bool AnyMessageFinal => records.Any(record => record.FragmentStart.vfw > 0 || record.Header.vfw > 0);
 
@@ -300,7 +300,7 @@ internal class PendingMessageBuffer : DataRequest, IHandshakeState, IHandshakeHa
             if (last.ContentType != RecordType2.ApplicationData) return DataBuffer<byte>.dkp;
             // Only an application data record that is not yet received yields its body; anything
             // else yields an empty buffer.
-            if (last.Type != HandshakeStep.Received) return last.Body;
+            if (last.Type != HandshakeStep.NeedMoreData) return last.Body;
             return DataBuffer<byte>.dkp;
         }
     }

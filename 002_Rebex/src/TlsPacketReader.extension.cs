@@ -38,8 +38,8 @@ internal static class TlsPacketReader
 				}
 				PendingMessageBuffer pending = flowContext.tex as PendingMessageBuffer;
 				// Earlier headers are passed on only while the previous record is still in the
-				// Received step.
-				TlsResult<RecordParseResult> result = deserializer.DeriveKeys(data, (lastRecord.Type == HandshakeStep.Received) ? lastRecord.Records : Optional<RecordHeader>.nen, pending.ReceivedVersions, pending.ContentType);
+				// NeedMoreData step.
+				TlsResult<RecordParseResult> result = deserializer.DeriveKeys(data, (lastRecord.Type == HandshakeStep.NeedMoreData) ? lastRecord.Records : Optional<RecordHeader>.nen, pending.ReceivedVersions, pending.ContentType);
 				// After any early-data record decrypts, decrypt failures are no longer skipped and
 				// become real errors.
 				bool flag6 = result.HasValue && pending.IsEarlyData;
@@ -85,9 +85,9 @@ internal static class TlsPacketReader
 		}
 		RecordParseResult record = result.Value;
 		pending.Append(record);
-		// Only records in the Sent step are logged, but every successful record is appended to the
+		// Only records in the Parsed step are logged, but every successful record is appended to the
 		// request.
-		bool flag2 = record.Type == HandshakeStep.Sent;
+		bool flag2 = record.Type == HandshakeStep.Parsed;
 		if (flag2)
 		{
 			TlsPacketReader.LogReceivedPacket(log, record);
