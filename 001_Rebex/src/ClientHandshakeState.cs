@@ -528,7 +528,7 @@ internal class ClientHandshakeState : HandshakeConnectionStateBase
         {
             return new NextStateStage(
                 stage,
-                owner.StateFactory.Create((ConnectionState)owner, ConnectionInfo.xii, owner.MessageFlags));
+                owner.StateFactory.Create(owner, ConnectionInfo.xii, owner.MessageFlags));
         }
     }
 

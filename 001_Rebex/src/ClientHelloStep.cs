@@ -77,7 +77,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		var withState = DeferredExtensions.Select(
 			processed,
 			quad => new wxi<wxh<wxg<wxf<HandshakeMessage, ClientHelloMessage>, HandshakeMessage>, HandshakeMessage>, ConnectionState>(
-				quad, StateFactory.Create((ConnectionState) this, ConnectionInfo.xhw, MessageFlags)));
+				quad, StateFactory.Create(this, ConnectionInfo.xhw, MessageFlags)));
 
 		return DeferredExtensions.Select(
 			withState,

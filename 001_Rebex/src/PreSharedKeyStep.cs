@@ -38,7 +38,7 @@ class PreSharedKeyStep : SimpleStep
 		var withState = DeferredExtensions.Select(
 			processed,
 			quad => new WaitForCertificateStatePair<StoreMessageResultPair<AuthoritiesCheckedPair<SignatureAlgorithmsCheckedPair<Unit, Unit>, Unit>, HandshakeMessage>, ConnectionState>(
-				quad, StateFactory.Create((ConnectionState) this, ConnectionInfo.xia, MessageFlags)));
+				quad, StateFactory.Create(this, ConnectionInfo.xia, MessageFlags)));
 
 		return DeferredExtensions.Select(
 			withState,

@@ -24,7 +24,7 @@ class SimpleStep : HandshakeConnectionStateBase
 			DeferredExtensions.Select(
 				ProcessHandshakeMessage(message),
 				received => new WaitForCertificateVerifyStatePair<HandshakeMessage, ConnectionState>(
-					received, StateFactory.Create((ConnectionState) this, ConnectionInfo.xib, MessageFlags))
+					received, StateFactory.Create(this, ConnectionInfo.xib, MessageFlags))
 			),
 			b => new StateTransition(b.WaitForCertificateVerifyState));
 	}
