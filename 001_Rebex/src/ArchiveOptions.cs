@@ -118,7 +118,7 @@ internal class ArchiveOptions
 
 	public int ThreadCount
 	{
-		// A stored zero means "not yet chosen", and the value then comes from wvq on first read.
+		// A stored zero means "not yet chosen", and the value then comes from GetProcessorCount on first read.
 		// The setter never stores zero, so this path runs only before any assignment.
 		get
 		{
@@ -198,7 +198,7 @@ internal class ArchiveOptions
 			preferForwardSlash = value;
 			if (value)
 			{
-				// When gtg is a backslash, the backslash comes first and so becomes
+				// When DirectorySeparator is a backslash, the backslash comes first and so becomes
 				// PrimarySeparator.
 				if (ArgumentValidator.DirectorySeparator == '\\')
 					Separators = new char[] { '\\', '/' };
@@ -331,7 +331,7 @@ internal class ArchiveOptions
 	internal static IArchiveOptions DefaultFlags()
 	{
 		// Name validation and separator normalization are on by default. Backslash-first
-		// separators are added when gtg or gth is a backslash.
+		// separators are added when DirectorySeparator or AltPathSeparator is a backslash.
 		IArchiveOptions flags = IArchiveOptions.ValidateNames | IArchiveOptions.NormalizeSeparators;
 		if (ArgumentValidator.DirectorySeparator == '\\' || ArgumentValidator.AltPathSeparator == '\\')
 			flags |= IArchiveOptions.PreferForwardSlash;

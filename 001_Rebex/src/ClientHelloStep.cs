@@ -216,7 +216,7 @@ class ClientHelloStep : HandshakeConnectionStateBase
 		Segment<byte> serialized = MessageSerializer.yqx(clientHello);
 		clientHello.BinderBytes = serialized;
 
-		// ssk unwraps the optional; the caller reaches this only when a pre-shared-key extension
+		// GetValue unwraps the optional; the caller reaches this only when a pre-shared-key extension
 		// was added.
 		PreSharedKeyExtension preSharedKey = pskExtension.GetValue();
 		OfferedPsks offeredPsks = preSharedKey.Psks;

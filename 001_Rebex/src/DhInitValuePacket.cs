@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// Uses the same message type as DhInitPacket, but encodes the value with wmg/wnd instead of
-/// wmj/wnh. Each class can only decode its own payloads.
+/// Uses the same message type as DhInitPacket, but encodes the value with WriteString/ReadBytes instead of
+/// WriteMpint/ReadMpint. Each class can only decode its own payloads.
 /// </summary>
 internal class DhInitValuePacket : SshPacket
 {

@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// Shared reply layout: host key, server value, signature. The server value uses wmj/wnh while the
-/// other two use wmg/wnd, so the encodings cannot be swapped.
+/// Shared reply layout: host key, server value, signature. The server value uses WriteMpint/ReadMpint while the
+/// other two use WriteString/ReadBytes, so the encodings cannot be swapped.
 /// </summary>
 internal abstract class DhReplyPacketBase : SshPacket
 {

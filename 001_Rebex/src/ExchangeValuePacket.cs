@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// Base for key-exchange messages that carry a single value. The value is written with wmj and read
-/// with wnh, so the two must stay paired.
+/// Base for key-exchange messages that carry a single value. The value is written with WriteMpint and read
+/// with ReadMpint, so the two must stay paired.
 /// </summary>
 internal abstract class ExchangeValuePacket : SshPacket
 {

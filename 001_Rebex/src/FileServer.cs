@@ -207,7 +207,7 @@ public class FileServer : SshServer
 			if (writeAccess != null)
 				writeAccess.Dispose();
 		}
-		// Returns the handler's IsCanceled flag, so true means a handler cancelled the operation.
+		// Returns the handler's IsAllowed flag, so true means a handler allowed the operation.
 		// With no subscriber the method returns true, and when a handler throws it returns false.
 		return e.IsAllowed;
 	}

@@ -913,7 +913,7 @@ internal class ServerHelloMessage : HandshakeMessage, IExtensionCollection
 	}
 
 	/// <summary>
-	/// Compares the last marker.tod bytes of the server random with the marker. The constructor
+	/// Compares the last marker.Count bytes of the server random with the marker. The constructor
 	/// rejects only an empty random, so a random shorter than the marker gives a negative offset
 	/// here.
 	/// </summary>

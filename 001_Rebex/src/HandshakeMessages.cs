@@ -667,7 +667,7 @@ class ClientHelloMessage : HandshakeMessage, IExtensionCollection {
     /// Returns no version when SupportedVersions appears more than once, when it is not a
     /// server-side list including the legacy value, or when the list contains Tls13. Without the
     /// extension, a legacy value of Tls13 maps to Tls12 and any other value is returned as is.
-    /// Otherwise the result comes from thn on the versions.
+    /// Otherwise the result comes from GetFirst on the versions.
     /// </summary>
     public override Optional<ProtocolVersion> GetNegotiatedVersion() {
         var versionExtensions = GetExtensions(ExtensionType.SupportedVersions);

@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Same message type and field order as DhReplyPacket. Here the server value is also encoded with
-/// wmg/wnd, like the host key and signature, so the peer must use this class.
+/// WriteString/ReadBytes, like the host key and signature, so the peer must use this class.
 /// </summary>
 internal class KexReplyPacket : SshPacket
 {

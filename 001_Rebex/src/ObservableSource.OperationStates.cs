@@ -454,7 +454,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 		public IFilterStage Child;
 
 		/// <summary>
-		/// activeOwner is replaced by whatever wrd returns, so the field holds a new value
+		/// activeOwner is replaced by whatever Combine returns, so the field holds a new value
 		/// afterwards.
 		/// </summary>
 		internal void AppendChild() { Tree.activeOwner = Tree.activeOwner.Combine(this.Child); }
@@ -468,7 +468,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 		internal void TransformChild()
 		{
-			// The current owner is read once and replaced by the result of wre with the given
+			// The current owner is read once and replaced by the result of Transform with the given
 			// transform.
 			var current = Tree.activeOwner;
 			Tree.activeOwner = current.Transform(this.Transform);

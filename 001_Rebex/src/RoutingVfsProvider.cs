@@ -269,7 +269,7 @@ internal class RoutingVfsProvider : ProviderWrapper
     }
 
     /// <summary>
-    /// The stage is merged with the current resolver (wrd), and the result replaces the field. The
+    /// The stage is merged with the current resolver (Combine), and the result replaces the field. The
     /// base unregistration runs afterwards with the stage alone.
     /// </summary>
     public override void ReleaseOwner(IFilterStage stage)

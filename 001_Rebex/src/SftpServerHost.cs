@@ -285,7 +285,7 @@ public class SftpServerHost
 		// The cast assumes every authorized session was created by AcceptUser.
 		var allowed = _pathAuthorizer.Authorize(e.SourcePath, e.Handler, e.Operation, ((UserMountRoot)e.Session).User);
 
-		// A denied operation is reset; an allowed one goes through the Cancel path.
+		// A denied operation is refused with Deny; an allowed one goes through Allow.
 		if (allowed == false)
 		{
 			e.Deny();

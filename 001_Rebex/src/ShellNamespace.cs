@@ -1119,7 +1119,7 @@ internal sealed class ShellNamespace : INodeContainer, IVfsProvider, IPropertySt
     public void SetOwner(IFilterStage resolver) => ((IIdentified)_Container).SetOwner(resolver);
 
     /// <summary>
-    /// The container is updated first. Resolver.Swap then gives the resolver that ApplyResolver
+    /// The container is updated first. Resolver.Combine then gives the resolver that ApplyResolver
     /// installs and pushes down to the providers.
     /// </summary>
     public void ReleaseOwner(IFilterStage resolver)

@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Reply under SSH_MSG_KEXDH_REPLY that holds one value, encoded with wmg/wnd. Unlike
+/// Reply under SSH_MSG_KEXDH_REPLY that holds one value, encoded with WriteString/ReadBytes. Unlike
 /// DhReplyPacket, it has no host key or signature.
 /// </summary>
 internal class SingleValuePacket : SshPacket

@@ -86,7 +86,7 @@ internal class SshChannel : ChannelBase3, IChannel
   {
     lock (_sync)
     {
-      // Close runs at most once, and never after NotifyRemoteClosed has set wwi.
+      // Close runs at most once, and never after NotifyRemoteClosed has set SessionClosed.
       if ((_state & ChannelState2.CloseSent) == ChannelState2.CloseSent)
         return;
       if ((_state & ChannelState2.SessionClosed) == ChannelState2.SessionClosed)
@@ -115,7 +115,7 @@ internal class SshChannel : ChannelBase3, IChannel
 
   /// <summary>
   /// Returns how many bytes were handed to the session. This can be less than count when the remote
-  /// window runs out. After wwi it reports the whole count as sent.
+  /// window runs out. After SessionClosed it reports the whole count as sent.
   /// </summary>
   public int RequestData(int dataType, byte[] buffer, int offset, int count)
   {
@@ -128,7 +128,7 @@ internal class SshChannel : ChannelBase3, IChannel
       {
         if ((_state & ChannelState2.SessionClosed) == ChannelState2.SessionClosed)
           return sent + count;
-        // Sending needs wwh set and wwj clear. Sending before a handler has started, or after our
+        // Sending needs Started set and EofSent clear. Sending before a handler has started, or after our
         // own EOF, is a protocol error.
         if ((_state & (ChannelState2.Started | ChannelState2.EofSent)) != ChannelState2.Started)
           throw new SshException(false, DisconnectReason.ProtocolError, "Data cannot be sent in the current channel state.");
@@ -250,7 +250,7 @@ internal class SshChannel : ChannelBase3, IChannel
 
     lock (_sync)
     {
-      // wwh is set before Start2 starts the handler, so data it sends right away is accepted.
+      // Started is set before Start2 starts the handler, so data it sends right away is accepted.
       // UpdateWindow then opens the local window for incoming data.
       _state |= ChannelState2.Started;
       _subsystem.Start2();
@@ -323,7 +323,7 @@ internal class SshChannel : ChannelBase3, IChannel
           lock (_sync)
           {
             // Incoming data is accepted only after a handler has started and before the peer's EOF
-            // (wwl).
+            // (EofReceived).
             if ((_state & (ChannelState2.Started | ChannelState2.EofReceived)) != ChannelState2.Started)
               throw new SshException(true, DisconnectReason.ProtocolError, "Received data in an unsuitable channel state.");
             // A peer that sends more than the window it was granted breaks flow control, and the
@@ -444,7 +444,7 @@ internal class SshChannel : ChannelBase3, IChannel
   }
 
   /// <summary>
-  /// Marks the channel with wwi, after which Close, SendEof and SendData do nothing and any
+  /// Marks the channel with SessionClosed, after which Close, SendEof and SendData do nothing and any
   /// incoming packet is an error.
   /// </summary>
   internal void NotifyRemoteClosed()

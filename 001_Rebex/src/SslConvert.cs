@@ -25,7 +25,7 @@ internal
 				var buffer =
 					request.Buffer2;
 
-				// When kro is set, nothing is written and nothing is logged, but the request is
+				// When IsEmpty is set, nothing is written and nothing is logged, but the request is
 				// still returned to the caller.
 				if
 					(buffer.IsEmpty == false)

@@ -104,7 +104,7 @@ internal class TlsClientCertificateSelector : SettingsStore
 
   private static bool IsSignatureSupported(CertificateChain chain, int index, Segment<SignatureScheme> supported)
   {
-    // A certificate flagged vjm passes without any check of its signature scheme.
+    // A certificate flagged IsSelfIssued passes without any check of its signature scheme.
     Certificate certificate = chain[index];
     if (certificate.IsSelfIssued)
       return true;

@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Two values in fixed order, both encoded with wmj/wnh. The caller supplies the packet type, so
+/// Two values in fixed order, both encoded with WriteMpint/ReadMpint. The caller supplies the packet type, so
 /// one class serves several message types.
 /// </summary>
 internal class TwoBlobPacket : SshPacket
