@@ -50,9 +50,8 @@ internal class TlsHandshakeLayer : IDataFlowFactory, System.IAsyncDisposable {
         messageDeserializer = CreateMessageDeserializer(messageReaderPool);
         alertReader = new AlertReader();
         alertWriter = new AlertWriter();
-        // This comparer treats all extension sets as equivalent, so comparing extensions never
-        // rejects a message.
-        extensionComparer = new AlwaysEquivalentComparer();
+        // The transition rules reject any state change that the handshake does not allow.
+        extensionComparer = new StateTransitionRules();
     }
     public static IDataFlowFactory Default {
         get => defaultInstance;
