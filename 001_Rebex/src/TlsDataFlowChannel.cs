@@ -409,7 +409,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 				}
 
 				EnqueueBuffer(payload);
-				// When the request has a buffer but nothing has been read yet and data is
+				// When the request has no buffer, nothing has been read yet and data is
 				// buffered, the result is 1 instead of the byte count.
 				result = ShouldSkipRead(flight, result) ? 1 : ReadAvailableBytes(receivedMessage.Flight.Data);
 				flight.Dispatch();
@@ -997,7 +997,7 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 	}
 
 	private bool ShouldSkipRead(DataRequestBase request, int count) {
-		if (!request.HasData || count != 0)
+		if (request.HasData || count != 0)
 			return false;
 
 		return HasBufferedData();

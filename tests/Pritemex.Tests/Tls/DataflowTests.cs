@@ -124,5 +124,29 @@ namespace Pritemex.Tests.Tls
 			Assert.Equal(0, laterSteps);
 			Assert.Equal(6, (from a in DeferredExtensions.FromResult(1) from b in later(2) let c = 3 select a + b + c).Value);
 		}
+
+		// Application data that arrives for a pending read with a buffer is copied into that
+		// buffer, and the read completes with the number of bytes copied.
+		[Fact]
+		public async Task ApplicationDataFillsThePendingReadsBuffer()
+		{
+			Func<object, CallOptions, Task> none = (item, options) => Task.CompletedTask;
+			var channel = new TlsDataFlowChannel(new ChannelConfiguration(1,
+				new AsyncActionNode<AsyncResult<BufferedFlight>>(none, Defaults2.Standard, DefaultFilters.FilterDefaults<AsyncResult<BufferedFlight>>.AcceptAll),
+				new AsyncActionNode<AsyncResult<SendRequest>>(none, Defaults2.Standard, DefaultFilters.FilterDefaults<AsyncResult<SendRequest>>.AcceptAll),
+				new AsyncActionNode<object>(none, Defaults2.Standard, DefaultFilters.FilterDefaults<object>.AcceptAll),
+				() => Task.CompletedTask, request => CompletionStatus.Pending, null,
+				new ChannelSettings(AlertLevel.Client, TimeoutOptions.Infinite, Segment<ProtocolVersion>.Empty, new ResourceSet()), LogDefaults.Null));
+			channel.StartNodes();
+
+			var buffer = new byte[8];
+			var read = new ResultSource<int>();
+			var flight = new BufferedFlight((Segment<byte>)buffer, 1, 5000, Optional<ChannelStateBase>.None, read, CancellationToken.None, new CancellationTokenSource(), 0, false);
+			flight.AddRecord(new DeserializeRecordResult(ProtectionKind.PayloadOnly, Segment<byte>.Empty, (Segment<byte>)new byte[] { 1, 2, 3 }, Segment<byte>.Empty, ContentType.ApplicationData, true, Optional<FragmentInfo>.None, 0));
+			await channel.AcceptVisitor((IFlight)flight);
+
+			Assert.Equal(3, await read.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+			Assert.Equal(new byte[] { 1, 2, 3, 0, 0, 0, 0, 0 }, buffer);
+		}
 	}
 }
