@@ -415,9 +415,9 @@ internal partial class TlsDataFlowChannel : IVisitor, ChannelBase, IChannelReade
 				flight.Dispatch();
 			} else {
 				result = GetFlightResult(flight);
-				// A non-application record with no target buffer leads to a new read rather than a
-				// result.
-				if (HasNoData(flight)) {
+				// A non-application record for a request with a target buffer leads to a new read
+				// rather than a result.
+				if (!HasNoData(flight)) {
 					await ProcessReceivedDataAsync(flight.Data, _Schedule, flight.Buffer, flight.CancellationToken, flight.Timeout).ConfigureAwait(false);
 					return;
 				}

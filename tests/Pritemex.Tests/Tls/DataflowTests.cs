@@ -147,6 +147,13 @@ namespace Pritemex.Tests.Tls
 
 			Assert.Equal(3, await read.Task.WaitAsync(TimeSpan.FromSeconds(10)));
 			Assert.Equal(new byte[] { 1, 2, 3, 0, 0, 0, 0, 0 }, buffer);
+
+			// A handshake record (such as a ticket) leaves a read with a buffer waiting for data.
+			read = new ResultSource<int>();
+			flight = new BufferedFlight((Segment<byte>)buffer, 1, 5000, Optional<ChannelStateBase>.None, read, CancellationToken.None, new CancellationTokenSource(), 0, false);
+			flight.AddRecord(new DeserializeRecordResult(ProtectionKind.Parsed, (Segment<byte>)new byte[9], (Segment<byte>)new byte[4], Segment<byte>.Empty, ContentType.Handshake, true, Optional<FragmentInfo>.None, 0));
+			await channel.AcceptVisitor((IFlight)flight);
+			Assert.False(read.Task.IsCompleted);
 		}
 	}
 }
