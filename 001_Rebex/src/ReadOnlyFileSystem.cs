@@ -104,6 +104,7 @@ internal class ReadOnlyFileSystem : ProviderWrapper {
 
 	public override VfsNode DetachByPath(NodePath path) {
 		EnsureNotDisposed();
+		CheckNoPreviewMode(path);
 		return ((IVfsProvider)this.WrappedProvider).DetachByPath(path);
 	}
 

@@ -149,5 +149,21 @@ namespace Pritemex.Tests.FileSystem
 
 			Assert.Single(nodes);
 		}
+
+		[Fact]
+		public void ReadOnlyWrapperRefusesToDetachANodeByItsPathBeforeTheWrappedProvider()
+		{
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "kept");
+			var path = (NodePath)(root + "a.txt");
+			var provider = (INodeContainer)((INodeQuery)ShellNamespace.Default).ExtractNode(path).Provider;
+			int detachesStarted = 0;
+			provider.ItemAdded2 += (sender, e) => detachesStarted++;
+			var readOnly = (IVfsProvider)new ReadOnlyFileSystem(provider);
+
+			Assert.Throws<Rebex.IO.FileSystem.FileSystemIsReadOnlyException>(() => readOnly.DetachByPath(path));
+			Assert.Equal(0, detachesStarted);
+			Assert.Equal("kept", FileOperations.ReadAllText(root + "a.txt"));
+		}
 	}
 }
