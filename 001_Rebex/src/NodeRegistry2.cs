@@ -71,6 +71,8 @@ internal class NodeRegistry2
 	{
 		DirectoryNode link;
 		this.links.TryRemove(node.Path, out link);
+		// The node also leaves its parent's bag, so GetChildren no longer lists it.
+		this.children.AddOrUpdate(node.Path.Parent, new ConcurrentBag<VfsNode>(), (key, existing) => new ConcurrentBag<VfsNode>(existing.Where(child => !child.Path.Equals(node.Path))));
 	}
 	public bool ContainsPath(NodePath path)
 	{

@@ -14,8 +14,7 @@ internal class NodeCache
     /// </summary>
     private readonly ConcurrentDictionary<INodePath, IParentNode> nodes;
     /// <summary>
-    /// Children are grouped under their parent path; a bag only grows, and RemoveNode leaves it
-    /// alone.
+    /// Children are grouped under their parent path; RemoveNode takes a node out of its bag.
     /// </summary>
     private readonly ConcurrentDictionary<INodePath, ConcurrentBag<INode>> childBags;
 
@@ -135,8 +134,9 @@ internal class NodeCache
     /// <param name="node">Node to delete.</param>
     public void RemoveNode(INode node)
     {
-        // Only the link entry is removed; the node stays in its parent's child bag.
+        // The link entry is removed, and the node leaves its parent's child bag.
         nodes.TryRemove(node.FullPath, out _);
+        childBags.AddOrUpdate(node.FullPath.Parent, new ConcurrentBag<INode>(), (p, b) => new ConcurrentBag<INode>(b.Where(child => !child.FullPath.Equals(node.FullPath))));
     }
 
     /// <summary>

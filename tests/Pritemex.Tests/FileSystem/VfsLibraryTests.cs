@@ -127,6 +127,22 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void DeletedLinkLeavesTheListing()
+		{
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "target");
+			var tree = (INodeQuery)ShellNamespace.Default;
+			var folder = (Attachment)tree.ExtractNode((NodePath)root);
+			var properties = new PropertyStore();
+			properties.Set(ObservableSource.LinkTargetPropertyName, tree.ExtractNode((NodePath)(root + "a.txt")));
+			var link = ((IChangeTracker)folder.Provider).CreateDirectoryNode("ln", folder, properties).Create();
+
+			link.ResolveTarget();
+
+			Assert.DoesNotContain("ln", folder.EnumerateChildren().Select(child => child.Name));
+		}
+
+		[Fact]
 		public void ListingHandlerReachesAProviderThatJoinsLater()
 		{
 			var shell = new ShellNamespace("joinlater", new DefaultResolver(new IVfsProvider[0]));
