@@ -95,12 +95,12 @@ internal abstract class ProviderBase : VfsProviderBase
         // built lazily when enumerated.
         IEnumerable<VfsNode2> result = Enumerable.Empty<VfsNode2>();
 
-        if (ExcludesFiles(filter))
+        if (ExcludesDirectories(filter))
         {
             result = result.Union(ListFiles(directory).Cast<VfsNode2>());
         }
 
-        if (ExcludesDirectories(filter))
+        if (ExcludesFiles(filter))
         {
             result = result.Union(ListDirectories(directory).Cast<VfsNode2>());
         }

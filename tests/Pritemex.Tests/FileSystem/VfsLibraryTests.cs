@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -140,6 +141,28 @@ namespace Pritemex.Tests.FileSystem
 			link.ResolveTarget();
 
 			Assert.DoesNotContain("ln", folder.EnumerateChildren().Select(child => child.Name));
+		}
+
+		[Fact]
+		public void DirectoryFilterListsOnlyDirectories()
+		{
+			Assert.Equal("directories ", new KindLister().List(NodeKind.Directory));
+		}
+
+		private sealed class KindLister : ProviderBase
+		{
+			private string listed = "";
+			public string List(NodeKind kind) { EnumerateChildren(null, kind).ToArray(); return listed; }
+			protected override IEnumerable<FileNode> ListDirectories(FileNode directory) { listed += "directories "; return new FileNode[0]; }
+			protected override IEnumerable<DirectoryNodeHandler> ListFiles(FileNode directory) { listed += "files "; return new DirectoryNodeHandler[0]; }
+			protected override FileTimes GetDirectoryInfo(FileNode directory) => null;
+			protected override FileTimes GetFileInfo(DirectoryNodeHandler file) => null;
+			protected override FileNode OpenDirectoryChild(string name, FileNode directory) => null;
+			protected override bool IsDirectoryLink(VirtualPath path) => false;
+			protected override bool LinkExists(VirtualPath path) => false;
+			protected override long GetFileSize(DirectoryNodeHandler file) => 0;
+			protected override FileContent GetFileAttributes(DirectoryNodeHandler file, AccessOptions access) => null;
+			protected override VfsNode2 OpenChild(string name, FileNode directory) => null;
 		}
 
 		[Fact]
