@@ -316,7 +316,7 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
         {
         }
 
-        public VirtualDirectory Directory => new VirtualDirectory(FullPath);
+        public VirtualDirectory Directory => new VirtualDirectory(PathRef.Parent.FullPath);
 
         public string FullPath => PathRef.GetInfo().FullPath;
 

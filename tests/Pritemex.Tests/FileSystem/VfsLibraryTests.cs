@@ -25,6 +25,14 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void FileInfoDirectoryIsTheFolderHoldingTheFile()
+		{
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
+
+			Assert.Equal(root + "sub", new NodeFileInfo(root + "sub/a.txt").Directory.FullName);
+		}
+
+		[Fact]
 		public void MissingFileIsNotFound()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
