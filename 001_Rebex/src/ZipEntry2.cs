@@ -251,13 +251,11 @@ internal class ZipEntry2 : IZipEntry
 		{
 			return;
 		}
-		// The check is on HasAccessTime while the modified time is written; callers rely on this
-		// pairing as it stands.
 		if (!this.extraFields.Ntfs.HasAccessTime)
 		{
 			return;
 		}
-		this.extraFields.Ntfs.LastModifiedTime = lastWriteTime;
+		this.extraFields.Ntfs.LastAccessTime = lastWriteTime;
 		this.isDirty = true;
 	}
 

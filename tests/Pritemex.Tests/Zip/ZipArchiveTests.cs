@@ -117,6 +117,25 @@ namespace Pritemex.Tests.Zip
 		}
 
 		[Fact]
+		public void AccessTimeSetOnAnItemGoesToTheAccessSlotOfTheLocalHeader()
+		{
+			// One stored "a.txt" whose local and central headers both carry NTFS times
+			// (modified, access, creation), as written by Python's zipfile.
+			byte[] before = Convert.FromBase64String("UEsDBBQAAAAAAAAAIVCDFtyMAQAAAAEAAAAFACQAYS50eHQKACAAAAAAAAEAGAAAAAVpNsDVAQCANQzR39YBAEA+8GSh1AF4UEsBAhQDFAAAAAAAAAAhUIMW3IwBAAAAAQAAAAUAJAAAAAAAAAAAAIABAAAAAGEudHh0CgAgAAAAAAABABgAAAAFaTbA1QEAgDUM0d/WAQBAPvBkodQBUEsFBgAAAAABAAEAVwAAAEgAAAAAAA==");
+			string zip = Path.Combine(dir, "times.zip");
+			File.WriteAllBytes(zip, before);
+			var accessed = new DateTime(2022, 5, 5, 5, 5, 6);
+
+			using (var archive = new global::ZipArchive(zip))
+				archive["a.txt"].LastAccessTime = accessed;
+
+			byte[] after = File.ReadAllBytes(zip);
+			// The local header's modified time sits at offset 47, its access time at 55.
+			Assert.Equal(BitConverter.ToInt64(before, 47), BitConverter.ToInt64(after, 47));
+			Assert.Equal(accessed.ToFileTime(), BitConverter.ToInt64(after, 55));
+		}
+
+		[Fact]
 		public void FailedDeleteLeavesTheArchiveAsItWas()
 		{
 			string source = Path.Combine(dir, "a.txt");
