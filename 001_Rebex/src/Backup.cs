@@ -347,7 +347,7 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
             }
         }
 
-        public StreamWriter CreateText() => FileOperations.AppendText(PathRef.FullPath);
+        public StreamWriter CreateText() => FileOperations.CreateText(PathRef.FullPath);
 
         public NodeFileInfo CopyTo(string destFileName, bool overwrite)
         {
@@ -361,11 +361,11 @@ internal sealed class NodeFileInfo : FileSystemInfoBase
 
         public Stream Create() => FileOperations.Create(PathRef.FullPath);
 
-        public StreamWriter AppendText() => FileOperations.CreateText(PathRef.FullPath);
+        public StreamWriter AppendText() => FileOperations.AppendText(PathRef.FullPath);
 
-        public void Delete() => FileOperations.NoOp(PathRef.FullPath);
+        public void Delete() => FileOperations.DeleteFile(PathRef.FullPath);
 
-        public void ClearFlags() => FileOperations.DeleteFile(PathRef.FullPath);
+        public void ClearFlags() => FileOperations.NoOp(PathRef.FullPath);
 
         public void SetFlags() => FileOperations.NoOpFolder(PathRef.FullPath);
 

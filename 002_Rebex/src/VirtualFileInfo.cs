@@ -52,7 +52,7 @@ internal sealed class VirtualFileInfo : VirtualEntry
 
 	public StreamWriter CreateText()
 	{ 
-		return FileFacade.AppendText(path.Value);
+		return FileFacade.CreateText(path.Value);
 	}
 
 	public VirtualFileInfo CopyTo(string destFileName, bool overwrite)
@@ -74,7 +74,7 @@ internal sealed class VirtualFileInfo : VirtualEntry
 
 	public StreamWriter AppendText()
 	{ 
-		return FileFacade.CreateText(path.Value);
+		return FileFacade.AppendText(path.Value);
 	}
 
 	public void Decrypt()
@@ -84,12 +84,12 @@ internal sealed class VirtualFileInfo : VirtualEntry
 
 	public void Encrypt()
 	{
-		FileFacade.DeleteFile(path.Value);
+		FileFacade.PrepareDirectory(path.Value);
 	}
 
 	public void Delete()
 	{
-		FileFacade.PrepareDirectory(path.Value);
+		FileFacade.DeleteFile(path.Value);
 	}
 
 	public FileSystemOptions GetAccessControl()

@@ -34,6 +34,20 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void FileInfoAppendsToTheFileAndDeletesIt()
+		{
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "xyz");
+			var info = new NodeFileInfo(root + "a.txt");
+
+			using (var writer = info.AppendText()) writer.Write("q");
+			Assert.Equal("xyzq", FileOperations.ReadAllText(root + "a.txt"));
+
+			info.Delete();
+			Assert.False(FileOperations.Exists(root + "a.txt"));
+		}
+
+		[Fact]
 		public void MissingFileIsNotFound()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
