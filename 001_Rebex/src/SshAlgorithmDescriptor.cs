@@ -33,8 +33,8 @@ internal partial class SshAlgorithmDescriptor
 		this.KeyInfo = keyInfo;
 		this.algFactory = algFactory;
 		this.IsPrimaryAvailableFactory = FuncUtils.Memoize<bool>(IsInPrimaryGroup);
-		this.IsSecondaryAvailableFactory = FuncUtils.Memoize<bool>(IsInTertiaryGroup);
-		this.IsTertiaryAvailableFactory = FuncUtils.Memoize<bool>(IsInSecondaryGroup);
+		this.IsSecondaryAvailableFactory = FuncUtils.Memoize<bool>(IsInSecondaryGroup);
+		this.IsTertiaryAvailableFactory = FuncUtils.Memoize<bool>(IsInTertiaryGroup);
 		this.AesniIsOptimalFunc = aesniIsOptimalFunc;
 	}
 
