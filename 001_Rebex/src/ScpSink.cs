@@ -381,6 +381,10 @@ internal class ScpSink : CommandBase
                 // follows the data is read separately after the file is closed.
                 int num = (int)Math.Min(length, buffer.Length);
                 int num2 = InputStream.Read(buffer, 0, num);
+                if (num2 == 0)
+                {
+                    return false;
+                }
                 handle.Write(buffer, 0, num2);
                 length -= num2;
             }

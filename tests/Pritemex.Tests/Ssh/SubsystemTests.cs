@@ -148,6 +148,21 @@ namespace Pritemex.Tests.Ssh
         }
 
         [Fact]
+        public async Task Scp_UploadCutShort_EndsTheCommand()
+        {
+            using var server = await StartAsync();
+            using var client = new SshClient(server.Connection());
+            client.Connect();
+
+            // The C record announces 10 bytes, but the input ends after 3.
+            using var command = client.CreateCommand("scp -t /");
+            var run = command.BeginExecute();
+            using (var input = command.CreateInputStream())
+                input.Write(Encoding.ASCII.GetBytes("C0644 10 short.txt\nabc"));
+            Assert.True(run.AsyncWaitHandle.WaitOne(20000));
+        }
+
+        [Fact]
         public async Task Scp_WildcardDownloadWithoutRecursion_SendsTheMatch()
         {
             using var server = await StartAsync();
