@@ -232,7 +232,7 @@ internal partial class BCryptNative
     [DllImport("Bcrypt.dll", EntryPoint = "BCryptDuplicateHash", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern uint BCryptDuplicateHash(
         NativeKeyHandle hHash,
-        NativeKeyHandle phNewHash,
+        out NativeKeyHandle phNewHash,
         BCryptNativeHandle pbHashObject,
         int cbHashObject,
         uint dwFlags);
