@@ -43,7 +43,7 @@ internal class GcmChainingMode : BCryptSymmetricAlgorithm, ICipherFactory {
     public virtual IDecryptor CreateDecryptor(byte[] key, CipherParameters parameters) => CreateAeadTransform(CipherDirection.Decrypt, key, parameters);
     public virtual IEncryptor CreateEncryptor(byte[] key, CipherParameters parameters) => CreateAeadTransform(CipherDirection.Encrypt, key, parameters);
 
-    public override void GenerateKey() => Key = Descriptor.GenerateKey(12);
+    public override void GenerateKey() => Key = Descriptor.GenerateKey(NativeCryptoHelpers.BytesFromBits(KeySize));
 
     /// <summary>
     /// A null IV is accepted. Otherwise only a 12-byte nonce passes.
