@@ -12,8 +12,8 @@ internal static class TlsAlertHandler
         if (log is null) throw new ArgumentNullException(nameof(log));
         return record =>
         {
-            // Value is read without checking for an error; pair this with a filter such as
-            // IsAlertRecord.
+            // An error let through by a filter such as IsAlertRecord is passed on as it is.
+            if (record.IsError) return ResultMonadExtensions.AsResult<TlsAlert2>(record.Error);
             var value = record.Value;
             TlsAlert2 alert;
             // The pooled reader is disposed before logging, so the alert must not depend on it
