@@ -1046,7 +1046,7 @@ internal sealed partial class NodeScope : TypedBase, INodeContainer, IVfsProvide
 			// A root that has no file system yet is tied to the instance published above. A root
 			// the factory already tied elsewhere is left unchanged.
 			if (root.FileSystem == null)
-				root.FileSystem = Current.Scope;
+				root.FileSystem = result;
 		}
 		finally
 		{
