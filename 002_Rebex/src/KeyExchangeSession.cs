@@ -181,8 +181,8 @@ internal class KeyExchangeSession
 			hash_provider,
 			client_identification,
 			server_identification,
-			this.server_key_exchange_init,
-			this.client_key_exchange_init);
+			this.client_key_exchange_init,
+			this.server_key_exchange_init);
 
 		return this.cipher;
 	}

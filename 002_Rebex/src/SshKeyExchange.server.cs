@@ -213,9 +213,9 @@ internal class DiffieHellmanKeyExchange : KeyExchangeBase
     {
         var writer = new PacketWriter();
 
-        // The server's KEXINIT is written before the client's, and then the client's version
-        // before the server's; both sides must hash the same order or the signature will not
-        // verify.
+        // The four fields are hashed in Initialize's parameter order, which KeyExchangeSession
+        // fills with V_C, V_S, I_C and I_S; both sides must hash the same order or the signature
+        // will not verify.
         writer.WriteString(this.serverKexInit);
         writer.WriteString(this.clientKexInit);
         writer.WriteString(this.clientVersion);
