@@ -59,32 +59,28 @@ internal class ScriptExecutionEventArgs : EventArgs
 		private set { isOutputWritten = value; }
 	}
 
-	/// <summary>
-	/// This WriteLine-named method calls output.Write, and WriteObject below calls WriteLine; the
-	/// format pair is swapped the same way.
-	/// </summary>
 	public void WriteLineObject(object value)
-	{
-		IsOutputWritten = true;
-		output.Write(value);
-	}
-
-	public void WriteObject(object value)
 	{
 		IsOutputWritten = true;
 		output.WriteLine(value);
 	}
 
+	public void WriteObject(object value)
+	{
+		IsOutputWritten = true;
+		output.Write(value);
+	}
+
 	public void WriteLineFormat(string format, params object[] args)
 	{
 		IsOutputWritten = true;
-		output.Write(format, args);
+		output.WriteLine(format, args);
 	}
 
 	public void WriteFormat(string format, params object[] args)
 	{
 		IsOutputWritten = true;
-		output.WriteLine(format, args);
+		output.Write(format, args);
 	}
 
 	/// <summary>
