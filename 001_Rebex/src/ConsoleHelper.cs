@@ -283,14 +283,19 @@ internal static class ConsoleHelper
 
     private static void RunAtCursor((int CursorLeft, int CursorTop) position, Action action)
     {
-        (int CursorLeft, int CursorTop) savedPosition = PreviousCursorPosition;
-
-        // This restores the caller's cursor after writing at another position, including when
-        // Ctrl+C arrives in between.
-        RunWithCancelHandler(() => PreviousCursorPosition = savedPosition, () =>
+        // Console.Out's writes lock on the writer itself, so holding it keeps other threads' output
+        // from landing between the save, the draw and the restore.
+        lock (Console.Out)
         {
-            PreviousCursorPosition = position;
-            action();
-        });
+            (int CursorLeft, int CursorTop) savedPosition = PreviousCursorPosition;
+
+            // This restores the caller's cursor after writing at another position, including when
+            // Ctrl+C arrives in between.
+            RunWithCancelHandler(() => PreviousCursorPosition = savedPosition, () =>
+            {
+                PreviousCursorPosition = position;
+                action();
+            });
+        }
     }
 }

@@ -218,9 +218,14 @@ internal static partial class ConsoleHelper
 
     private static void RunAtPosition((Int32 Left, Int32 Top) position, Action action)
     {
-        var saved = CursorPosition;
-        // The first delegate puts the cursor back where it was after drawing at the given
-        // position.
-        jlp(() => { CursorPosition = saved; }, () => { CursorPosition = position; action(); });
+        // Console.Out's writes lock on the writer itself, so holding it keeps other threads' output
+        // from landing between the save, the draw and the restore.
+        lock (Console.Out)
+        {
+            var saved = CursorPosition;
+            // The first delegate puts the cursor back where it was after drawing at the given
+            // position.
+            jlp(() => { CursorPosition = saved; }, () => { CursorPosition = position; action(); });
+        }
     }
 }
