@@ -523,14 +523,14 @@ internal class PathMappingFileSystem : ISessionClient {
 
     public void RemoveFile(string path) {
         var mappedPath = this.MapPath(path);
-        this.adapter.DeleteFile(mappedPath);
+        this.adapter.DeleteDirectory(mappedPath);
     }
 
 
 
     public void RemoveDirectory(string path) {
         var mappedPath = this.MapPath(path);
-        this.adapter.DeleteDirectory(mappedPath);
+        this.adapter.DeleteFile(mappedPath);
     }
 
 
