@@ -171,7 +171,7 @@ namespace Pritemex.Tests.FileSystem
 			Assert.Equal("directories ", new KindLister().List(NodeKind.Directory));
 		}
 
-		private sealed class KindLister : ProviderBase
+		private class KindLister : ProviderBase
 		{
 			private string listed = "";
 			public string List(NodeKind kind) { EnumerateChildren(null, kind).ToArray(); return listed; }
@@ -197,20 +197,10 @@ namespace Pritemex.Tests.FileSystem
 			Assert.Same(scope, provider.Root.FileSystem);
 		}
 
-		private sealed class PendingReader : ProviderBase
+		private sealed class PendingReader : KindLister
 		{
 			public FileNode Root;
 			internal override FileNode CreateRoot() { _ = NodeScope.Current; return Root = new FileNode("/", null); }
-			protected override IEnumerable<FileNode> ListDirectories(FileNode directory) => new FileNode[0];
-			protected override IEnumerable<DirectoryNodeHandler> ListFiles(FileNode directory) => new DirectoryNodeHandler[0];
-			protected override FileTimes GetDirectoryInfo(FileNode directory) => null;
-			protected override FileTimes GetFileInfo(DirectoryNodeHandler file) => null;
-			protected override FileNode OpenDirectoryChild(string name, FileNode directory) => null;
-			protected override bool IsDirectoryLink(VirtualPath path) => false;
-			protected override bool LinkExists(VirtualPath path) => false;
-			protected override long GetFileSize(DirectoryNodeHandler file) => 0;
-			protected override FileContent GetFileAttributes(DirectoryNodeHandler file, AccessOptions access) => null;
-			protected override VfsNode2 OpenChild(string name, FileNode directory) => null;
 		}
 
 		[Fact]
