@@ -77,7 +77,7 @@ internal static class CngFeatureProbe
         {
             // The provider is opened only to see whether it can be; it is closed at once. Any
             // exception means unavailable.
-            using (new AlgorithmHandle(BCryptAlgorithmName.Aes))
+            using (new AlgorithmHandle(BCryptAlgorithmName.Dsa))
             {
                 return true;
             }
