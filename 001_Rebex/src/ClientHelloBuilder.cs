@@ -19,10 +19,10 @@ internal static partial class ClientHelloBuilder
 		if (tls12ClientHello == null)
 			throw new ArgumentNullException("tls12ClientHello");
 
-		// The older hello's random and compression methods win when present; the TLS 1.3 values
-		// are used only when they are empty.
+		// The older hello's random and session id win when present; the TLS 1.3 values are used
+		// only when they are empty.
 		var random = ArrayExtensions2.AsSegment(tls12ClientHello.Random).IsEmpty ? tls13ClientHello.Random : (Segment<byte>)tls12ClientHello.Random;
-		var compressionMethods = ArrayExtensions2.AsSegment(tls12ClientHello.CompressionMethods).IsEmpty ? tls13ClientHello.SessionId : (Segment<byte>)tls12ClientHello.CompressionMethods;
+		var sessionId = ArrayExtensions2.AsSegment(tls12ClientHello.SessionId).IsEmpty ? tls13ClientHello.SessionId : (Segment<byte>)tls12ClientHello.SessionId;
 
 		// Older cipher suites come first, then the TLS 1.3 suites, so the older preference order
 		// is kept ahead.
@@ -44,7 +44,7 @@ internal static partial class ClientHelloBuilder
 		return new ClientHelloMessage(
 			ProtocolVersion.Tls12,
 			random,
-			compressionMethods,
+			sessionId,
 			(Segment<ushort>)cipherSuites,
 			tls13ClientHello.CompressionMethods,
 			extensions,
