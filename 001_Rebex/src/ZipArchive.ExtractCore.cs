@@ -418,7 +418,7 @@ internal partial class ZipArchive : IDisposable, IEnumerable<ZipItem>, IEnumerab
 	{
 		try
 		{
-			int remainingRetries = (!skipStatistics && item.IsEncrypted) ? Options.CompressionLevel : 0;
+			int remainingRetries = (!skipStatistics && item.IsEncrypted) ? Options.PasswordRetryCount : 0;
 			long startPosition = targetStream.CanSeek ? targetStream.Position : -1;
 			while (true)
 			{

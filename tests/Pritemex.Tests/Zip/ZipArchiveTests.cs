@@ -136,6 +136,29 @@ namespace Pritemex.Tests.Zip
 		}
 
 		[Fact]
+		public void WrongPasswordIsAskedForAgainThePasswordRetryCountOfTimes()
+		{
+			string source = Path.Combine(dir, "secret.txt");
+			File.WriteAllText(source, "alpha");
+			string zip = Path.Combine(dir, "secret.zip");
+			using (var archive = new global::ZipArchive(zip))
+			{
+				archive.Password = "right";
+				archive.Encryption = Rebex.IO.Compression.EncryptionAlgorithm.Aes256;
+				archive.AddFile(source);
+			}
+
+			int asked = 0;
+			using (var archive = new global::ZipArchive(zip))
+			{
+				archive.Password = "wrong";
+				archive.PasswordRequired += (sender, e) => { asked++; e.Password = "wrong"; };
+				Assert.Throws<Rebex.IO.Compression.ZipException>(() => archive.Extract("secret.txt", Path.Combine(dir, "out.txt")));
+			}
+			Assert.Equal(2, asked);
+		}
+
+		[Fact]
 		public void FailedDeleteLeavesTheArchiveAsItWas()
 		{
 			string source = Path.Combine(dir, "a.txt");
