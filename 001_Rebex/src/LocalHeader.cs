@@ -34,14 +34,14 @@ internal class LocalHeader
 	}
 
 	/// <summary>
-	/// Throws when entry is null, as it is after the version-and-name constructor. The 48 comes
-	/// from BaseSize, not from the bytes written.
+	/// Without an entry, as after the version-and-name constructor, counts the flags-only header
+	/// that WriteHeader writes. With one, the 48 comes from BaseSize, not from the bytes written.
 	/// </summary>
 	public int TotalLength
 	{
 		get
 		{
-			int num = this.name.Length + this.entry.BaseSize;
+			int num = this.name.Length + (this.entry != null ? this.entry.BaseSize : (this.version >= 4 ? 5 : 4));
 			if (this.version < 4)
 			{
 				num += this.longName.Length;
