@@ -180,7 +180,7 @@ internal class ClientHelloMessage2 : HandshakeMessage2, IExtensionCollection
     }
 
     /// <summary>
-    /// Returns number of sent extensions.
+    /// Returns the encoded length of the sent extensions, in bytes.
     /// </summary>
     public int Count()
     {
