@@ -208,7 +208,7 @@ internal class VfsLinkFileSystem : EventSourceBase {
 
 
     protected override NodeInfo GetProperty(INode node, AccessOptions options) {
-        if (!node.IsDirectory) return NodeInfo.Empty();
+        if (node.IsDirectory) return NodeInfo.Empty();
         var path = node.FullPath;
         // A link's content lives in its prefixed file, so the path is redirected there. GetEntry
         // and SetProperty do the same.
@@ -253,7 +253,7 @@ internal class VfsLinkFileSystem : EventSourceBase {
 
 
     protected override INode SetProperty(INode node, NodeInfo info) {
-        if (!node.IsDirectory) return node;
+        if (node.IsDirectory) return node;
         var path = node.FullPath;
         if (node.IsMountPoint) path = this.GetLinkPath(path);
         this.WriteContent(this.MapPath(PathUtil.RemoveScheme(path.PathString)), info.GetStream());
