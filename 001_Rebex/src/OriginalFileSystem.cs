@@ -438,8 +438,8 @@ internal class OriginalFileSystem : FileSystemBase
     private FileContent OpenContent(OpenTarget target, FileAccessOptions access)
     {
         Stream value = null;
-        // When AllowWrites is set, this holds the provider content that gets swapped for a wrapped
-        // stream, and the finally block disposes it once the wrapper is built.
+        // When AllowWrites is set and the handle writes, this holds the provider content that gets
+        // swapped for a wrapped stream, and the finally block disposes it once the wrapper is built.
         FileContent replaced = null;
         try
         {
@@ -460,10 +460,11 @@ internal class OriginalFileSystem : FileSystemBase
                 content = Provider.Lookup(target.FileNode, options);
                 value = content.GetStream();
             }
-            // With AllowWrites set, the handle works on an in-memory copy instead of the provider
-            // stream. ReadWrite copies the current bytes and rewinds to position 0, and Write
-            // starts from an empty stream. The data reaches the provider only through SaveContent.
-            if (AllowWrites)
+            // With AllowWrites set, a handle that writes works on an in-memory copy instead of the
+            // provider stream. ReadWrite copies the current bytes and rewinds to position 0, and
+            // Write starts from an empty stream. The data reaches the provider only through
+            // SaveContent. Read keeps the provider content.
+            if (AllowWrites && access != FileAccessOptions.Read)
             {
                 if (access == FileAccessOptions.ReadWrite)
                 {

@@ -430,11 +430,11 @@ internal class NodeFileSystemProvider : FileSystemProvider {
 				inputStream = content.GetStream();
 			}
 
-			// With IsReadOnly set, the handle works on a detached copy. ReadWrite copies the
-			// existing bytes into memory, Write starts from an empty memory stream, and Read keeps
-			// the input stream as it is. The wrapped stream is stored back to the node only
-			// through WriteFile or FileHandle.Synchronize.
-			if( IsReadOnly ) {
+			// With IsReadOnly set, a handle that writes works on a detached copy. ReadWrite copies
+			// the existing bytes into memory and Write starts from an empty memory stream; Read
+			// keeps the entry and its stream as they are. The wrapped stream is stored back to the
+			// node only through WriteFile or FileHandle.Synchronize.
+			if( IsReadOnly && flags != OpenFlags.Read ) {
 
 				// copy the content to a memory stream
 				if( flags == OpenFlags.ReadWrite ) {

@@ -121,6 +121,29 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void FileOpenedForReadingWhileWritesAreAllowedIsRead()
+		{
+			var provider = new OwnedContentFileSystem();
+			string root = ((IVfsProvider)provider).Description + ":/";
+			FileOperations.WriteAllText(root + "a.txt", "hello");
+			var fs = new OriginalFileSystem(provider) { AllowWrites = true };
+
+			FileHandle h = fs.OpenFile(root + "a.txt", FileOpenMode.Open, FileAccessOptions.Read);
+			var buffer = new byte[5];
+			int read = h.Read(buffer, 0, buffer.Length);
+			h.Close(true);
+
+			Assert.Equal("hello", System.Text.Encoding.UTF8.GetString(buffer, 0, read));
+		}
+
+		/// <summary>A memory file system whose content, like a disk file's, owns a stream of its own.</summary>
+		private sealed class OwnedContentFileSystem : MemoryFileSystem
+		{
+			public OwnedContentFileSystem() : base("ownedcontent") { ((IIdentified)this).MarkDisposed(); }
+			protected override FileContent GetAccess(VfsNode node, AccessOptions options) => FileContent.FromStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("hello")));
+		}
+
+		[Fact]
 		public void AppendedTextAndLinesGoAfterTheContent()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
