@@ -275,7 +275,10 @@ internal static class FileSystemExtensions
                 fileRecord.Write(buffer, offset, count);
                 position += count;
             },
-            Close = () => { },
+            Close = () =>
+            {
+                fileRecord.Close(true);
+            },
             SetPosition = (value) =>
             {
                 // Seeking from the start with the new value keeps the handle and the cached

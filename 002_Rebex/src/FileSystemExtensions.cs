@@ -237,7 +237,7 @@ internal static class FileSystemExtensions
             CanRead = () => true,
             CanSeek = () => true,
             CanWrite = () => true,
-            Flush = () => channel.ReleaseResources(true),
+            Flush = () => channel.Flush(),
             Seek = (inputOffset, origin) =>
             {
                 // The position the channel reports after seeking becomes the tracked position, so
@@ -245,7 +245,7 @@ internal static class FileSystemExtensions
                 offset = channel.Seek2(ToInternalSeekOrigin(origin), inputOffset);
                 return offset;
             },
-            Close = () => { },
+            Close = () => channel.ReleaseResources(true),
             GetLength = () => originalProperties.Length,
             GetPosition = () => offset,
             Read = (buffer, index, count) =>

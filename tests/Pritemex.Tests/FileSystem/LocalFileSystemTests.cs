@@ -68,6 +68,18 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void StreamOverTheFileSystemClosesItsFileWhenDisposed()
+		{
+			string path = Path.Combine(root, "f.txt");
+			File.WriteAllText(path, "abc");
+
+			using (var stream = FileSystemExtensions.OpenFile(new LocalFileSystemProvider(), path, AccessOptions.Write))
+				stream.Write(Encoding.ASCII.GetBytes("x"), 0, 1);
+
+			Assert.Equal("xbc", File.ReadAllText(path));
+		}
+
+		[Fact]
 		public void RenamesFilesAndDirectories()
 		{
 			fs.WriteFile("/f.txt", "x");
