@@ -368,7 +368,7 @@ internal static class FileOperations
         }
 
         destination.ResolveTarget();
-        Move(sourcePath, destinationPath);
+        Copy(sourcePath, destinationPath);
         source.ResolveTarget();
     }
 

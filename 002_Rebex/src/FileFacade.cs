@@ -311,7 +311,7 @@ internal static class FileFacade
     if (destinationBackupFileName != null)
       FileFacade.CopyFile(destinationFileName, destinationBackupFileName, true);
     destinationNode.Clone();
-    FileFacade.MoveFile(sourceFileName, destinationFileName);
+    FileFacade.Copy(sourceFileName, destinationFileName);
     sourceNode.Clone();
   }
 

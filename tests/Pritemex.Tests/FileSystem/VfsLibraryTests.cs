@@ -121,6 +121,24 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void ReplaceDeletesTheReplacedFileAndTheSourceOnceEach()
+		{
+			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
+			FileFacade.OpenDirectory(root + "src");
+			FileOperations.WriteAllText(root + "src/a.txt", "new");
+			FileOperations.WriteAllText(root + "a.txt", "old");
+			var provider = (INodeContainer)((INodeQuery)ShellNamespace.Default).ExtractNode((NodePath)(root + "a.txt")).Provider;
+			int deletes = 0;
+			provider.ItemAdded2 += (sender, e) => deletes++;
+
+			FileOperations.Replace(root + "src/a.txt", root + "a.txt", null);
+
+			Assert.Equal("new", FileOperations.ReadAllText(root + "a.txt"));
+			Assert.False(FileOperations.Exists(root + "src/a.txt"));
+			Assert.Equal(2, deletes);
+		}
+
+		[Fact]
 		public void FileOpenedForReadingWhileWritesAreAllowedIsRead()
 		{
 			var provider = new OwnedContentFileSystem();
