@@ -133,6 +133,7 @@ internal class ServerSessionHost : SubsystemBase
     {
         foreach (var s in GetConnections())
             s.AddReference();
+        base.RaiseDisposed();
     }
 
     protected internal override void ServeCore(Socket socket)

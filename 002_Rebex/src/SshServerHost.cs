@@ -129,6 +129,7 @@ internal class SshServerHost : ModuleSession
         // the collection being looped over.
         foreach (var session in GetChannels())
             session.Disconnect();
+        base.OnClosed();
     }
 
     internal DiffieHellmanKeyCache DhGroups

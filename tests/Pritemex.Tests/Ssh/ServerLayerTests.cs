@@ -103,6 +103,22 @@ namespace Pritemex.Tests.Ssh
             }
         }
 
+        private class ModuleServer : FileServer
+        {
+            public SubsystemBase Create() => CreateModule(FileServerProtocol.Sftp);
+        }
+
+        [Fact]
+        public void DisposedHost_LeavesTheServersHosts()
+        {
+            using var server = new ModuleServer();
+            var host = server.Create();
+
+            host.Dispose();
+
+            Assert.DoesNotContain(host, server.GetHandlers());
+        }
+
         [Fact]
         public async Task UnbindingAnEndPoint_KeepsTheOtherPortOfItsAddress()
         {
