@@ -18,7 +18,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 	/// <summary>
 	/// A node from this provider is returned unchanged. A foreign node is wrapped in a new
-	/// directory node whose LinkTarget property points at it, named from its full name with the
+	/// directory node whose LinkTarget property points at it, named from its name with the
 	/// drive separator trimmed.
 	/// </summary>
 	private VfsNode ResolveLinkTarget(VfsNode node, Attachment parent)
@@ -27,7 +27,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 			return node;
 		var properties = new PropertyStore();
 		properties.Set(LinkTargetPropertyName, node);
-		return CreateDirectoryNode(PathHelpers.TrimDriveSeparator(node.FullPath), parent, properties);
+		return CreateDirectoryNode(PathHelpers.TrimDriveSeparator(node.Name), parent, properties);
 	}
 
 	/// <summary>

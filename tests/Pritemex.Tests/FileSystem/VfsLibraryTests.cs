@@ -191,6 +191,20 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void ForeignNodeCreatedOnAMemoryFileSystemBecomesALink()
+		{
+			var inner = new MemoryFileSystem("foreigninner");
+			var outer = new MemoryFileSystem("foreignouter");
+			((IIdentified)inner).MarkDisposed();
+			((IIdentified)outer).MarkDisposed();
+
+			var link = ((IVfsProvider)outer).Create(outer.Root(), inner.Root());
+
+			Assert.True(link.IsLink);
+			Assert.Equal("foreigninner", link.Name);
+		}
+
+		[Fact]
 		public void DeletedLinkLeavesTheListing()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
