@@ -165,7 +165,7 @@ internal abstract partial class ObservableSource
             // The root must be attached to the host before the initial nodes are added under it.
             AttachNode(root, Host);
 
-            initialNodes.ForEach(node => AddChildNode(root, node));
+            initialNodes.ForEach(new CallState { Tree = this, Options = root }.EnsureDirectory);
 
             // Children are detached only after all initial nodes have been added, so the option
             // applies to them too.

@@ -205,6 +205,17 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void InitialNodesOfAMemoryFileSystemStandUnderItsRoot()
+		{
+			var inner = new MemoryFileSystem("initialinner");
+			((IIdentified)inner).MarkDisposed();
+			var outer = new MemoryFileSystem("initialouter", inner.Root());
+			((IIdentified)outer).MarkDisposed();
+
+			Assert.Equal(new[] { "initialinner" }, outer.Root().EnumerateChildren().Select(child => child.Name));
+		}
+
+		[Fact]
 		public void DeletedLinkLeavesTheListing()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
