@@ -184,7 +184,7 @@ internal abstract partial class ObservableSource : INodeContainer, IVfsProvider,
 
 	private bool RemoveFromBackend(VfsNode node)
 	{
-		if (!node.IsLink)
+		if (node.IsLink)
 			Backend.AddNode(node);
 		return true;
 	}

@@ -216,6 +216,18 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void RegistryFilledAfterSetupKeepsOnlyLinks()
+		{
+			var inner = new MemoryFileSystem("registryinner");
+			((IIdentified)inner).MarkDisposed();
+			var outer = new MemoryFileSystem("registryouter", new SessionOptions { DetachChildren = true }, inner.Root());
+			((IIdentified)outer).MarkDisposed();
+
+			Assert.True(((INodeQuery)outer).ExtractNode((NodePath)"registryouter:/registryinner").IsLink);
+			Assert.False(outer.Backend.ContainsPath((NodePath)"registryouter:/"));
+		}
+
+		[Fact]
 		public void DeletedLinkLeavesTheListing()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
