@@ -254,7 +254,14 @@ internal static class FileSystemExtensions
 
                 return position;
             },
-            GetLength = () => attributesRecord.Length,
+            GetLength = () =>
+            {
+                // The length is read from the handle's end, so writes and SetLength through this
+                // stream count; the handle is put back at the tracked position.
+                long length = fileRecord.Seek(SeekMode.End, 0);
+                fileRecord.Seek(SeekMode.Begin, position);
+                return length;
+            },
             GetPosition = () => position,
             Read = (buffer, offset, count) =>
             {

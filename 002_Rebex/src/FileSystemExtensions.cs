@@ -225,8 +225,6 @@ internal static class FileSystemExtensions
 
         // The handle is opened before the item info is read; both use the same path.
         IStreamChannel channel = filesystem.OpenHandle(filePath, AccessMode.Open, FromInternalFileAccess(openFileMode));
-        // The length is captured once here; GetLength keeps returning this value even after writes
-        // or SetLength grow or shrink the file.
         FileEntry2 originalProperties = filesystem.GetItemInfo(filePath);
 
         // The stream keeps its own position and never asks the channel for it, so every read,
@@ -246,7 +244,14 @@ internal static class FileSystemExtensions
                 return offset;
             },
             Close = () => channel.ReleaseResources(true),
-            GetLength = () => originalProperties.Length,
+            GetLength = () =>
+            {
+                // The length is read from the channel's end, so writes and SetLength through this
+                // stream count; the channel is put back at the tracked position.
+                long length = channel.Seek2(SeekMode.End, 0);
+                channel.Seek2(SeekMode.Begin, offset);
+                return length;
+            },
             GetPosition = () => offset,
             Read = (buffer, index, count) =>
             {

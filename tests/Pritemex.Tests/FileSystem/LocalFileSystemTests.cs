@@ -80,6 +80,20 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void StreamOverTheFileSystemGivesTheLengthAfterItsWrites()
+		{
+			string path = Path.Combine(root, "f.txt");
+			File.WriteAllText(path, "abc");
+
+			using var stream = FileSystemExtensions.OpenFile(new LocalFileSystemProvider(), path, AccessOptions.ReadWrite);
+			stream.Seek(0, SeekOrigin.End);
+			stream.Write(Encoding.ASCII.GetBytes("de"), 0, 2);
+
+			Assert.Equal(5L, stream.Length);
+			Assert.Equal(5L, stream.Position);
+		}
+
+		[Fact]
 		public void RenamesFilesAndDirectories()
 		{
 			fs.WriteFile("/f.txt", "x");
