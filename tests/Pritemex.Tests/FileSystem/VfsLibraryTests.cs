@@ -191,6 +191,43 @@ namespace Pritemex.Tests.FileSystem
 		}
 
 		[Fact]
+		public void ForeignNodeCreatedOnAMemoryFileSystemBecomesALink()
+		{
+			var inner = new MemoryFileSystem("foreigninner");
+			var outer = new MemoryFileSystem("foreignouter");
+			((IIdentified)inner).MarkDisposed();
+			((IIdentified)outer).MarkDisposed();
+
+			var link = ((IVfsProvider)outer).Create(outer.Root(), inner.Root());
+
+			Assert.True(link.IsLink);
+			Assert.Equal("foreigninner", link.Name);
+		}
+
+		[Fact]
+		public void InitialNodesOfAMemoryFileSystemStandUnderItsRoot()
+		{
+			var inner = new MemoryFileSystem("initialinner");
+			((IIdentified)inner).MarkDisposed();
+			var outer = new MemoryFileSystem("initialouter", inner.Root());
+			((IIdentified)outer).MarkDisposed();
+
+			Assert.Equal(new[] { "initialinner" }, outer.Root().EnumerateChildren().Select(child => child.Name));
+		}
+
+		[Fact]
+		public void RegistryFilledAfterSetupKeepsOnlyLinks()
+		{
+			var inner = new MemoryFileSystem("registryinner");
+			((IIdentified)inner).MarkDisposed();
+			var outer = new MemoryFileSystem("registryouter", new SessionOptions { DetachChildren = true }, inner.Root());
+			((IIdentified)outer).MarkDisposed();
+
+			Assert.True(((INodeQuery)outer).ExtractNode((NodePath)"registryouter:/registryinner").IsLink);
+			Assert.False(outer.Backend.ContainsPath((NodePath)"registryouter:/"));
+		}
+
+		[Fact]
 		public void DeletedLinkLeavesTheListing()
 		{
 			string root = ((IVfsProvider)NodeScope.CreateInMemory()).Description + ":/";
